@@ -1,0 +1,18 @@
+using System;
+
+namespace OBNELIN.SPICE3.RTB.AdapterBoardExtensions
+{
+    /// <summary>
+    /// Only classes can carry this attribute, and only one instance per class.
+    /// </summary>
+    [AttributeUsage(AttributeTargets.Class)]
+    public class AdapterBoardExtension : Attribute
+    {
+        public string AdapterName = null;
+
+        public AdapterBoardExtension(string adapterName)
+        {
+            this.AdapterName = adapterName;
+        }
+    }
+}

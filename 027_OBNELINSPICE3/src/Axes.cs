@@ -1,0 +1,24 @@
+using System;
+
+namespace OBNELIN.SPICE3
+{
+	/// <summary>
+	/// Bit flags; bit n matches Axis value n, so X 0 → 1 and SensorZ 5 → 0x20.
+	/// </summary>
+	[Flags]
+	public enum Axes
+	{
+		None = 0,
+		X = 1,
+		Y = 2,
+		Z = 4,
+		ZoomZ = 8,
+		Auxiliary = 0x10,
+		SensorZ = 0x20,
+		/// <summary>
+		/// XY 3 is X | Y; XYZ 7 also adds Z.
+		/// </summary>
+		XY = 3,
+		XYZ = 7
+	}
+}

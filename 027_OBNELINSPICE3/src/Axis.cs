@@ -1,0 +1,15 @@
+namespace OBNELIN.SPICE3
+{
+	/// <summary>
+	/// Zero-based index; 1 shifted left by this value gives the matching Axes flag.
+	/// </summary>
+	public enum Axis
+	{
+		X,
+		Y,
+		Z,
+		ZoomZ,
+		Auxiliary,
+		SensorZ
+	}
+}

@@ -1,0 +1,46 @@
+namespace OBNELIN.SPICE3
+{
+    /// <summary>
+    /// Values must equal the calibration file header codes, so renumbering breaks reading existing
+    /// files.
+    /// </summary>
+    public enum ScanHeadFormat
+    {
+        [System.Obsolete("Please use XY2_Single3D")]
+        XY2_100 = 0,
+        /// <summary>
+        /// Shares 0 with obsolete XY2_100, so ToString on 0 may return either name.
+        /// </summary>
+        XY2_Single3D = 0,
+        XY2_Dual3D = 8,
+
+        SL2_Single3D = 1,
+        SL2_Single3DX = 33,
+        SL2_Single3DA = 17,
+
+        SL2_Single4DF = 69,
+        SL2_Single4DFX = 101,
+        SL2_Single4DFA = 85,
+
+        SL2_Single4D = 65,
+
+        SL2_Dual2D = 9,
+
+        RL3_Single3D = 2,
+        RL3_Single3DX = 34,
+        RL3_Single3DA = 18,
+        RL3_Single3DXA = 50,
+
+        RL3_Single4DF = 70,
+        RL3_Single4DFX = 102,
+        RL3_Single4DFA = 86,
+        RL3_Single4DFXA = 118,
+
+        RL3_Single4D = 66,
+        RL3_Single4DX = 98,
+        RL3_Single4DA = 82,
+        RL3_Single4DXA = 114,
+
+        RL3_Dual3D = 10
+    }
+}

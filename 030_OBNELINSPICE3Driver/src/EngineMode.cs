@@ -1,0 +1,12 @@
+namespace OBNELIN.SPICE3.Driver {
+	/// <summary>
+	/// Values are implicit, so reordering changes them.
+	/// </summary>
+	public enum EngineMode {
+		Reset,
+		Kick,
+		ForceKick,
+		Abort,
+		ResumeAbortedEngine,
+	}
+}

@@ -1,0 +1,369 @@
+using System;
+using System.Diagnostics;
+using System.Drawing;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Timers;
+using System.Windows;
+using Telerik.Windows.Controls;
+using GongSolutions.Wpf.DragDrop;
+using Prism.Mvvm;
+using Prism.Commands;
+using Prism.Services.Dialogs;
+using OBNELIN.Logging;
+using OBNELIN.Marker.GUI.Common;
+using OBNELIN.Marker.GUI.Common.Helper;
+using OBNELIN.Marker.GUI.Common.Properties;
+using OBNELIN.Marker.GUI.Events;
+using OBNELIN.Marker.GUI.Plugin.Extensions;
+using OBNELIN.Marker.GUI.Plugin.Views;
+using OBNELIN.Marker.Device;
+using OBNELIN.Marker.Device.DeviceController;
+using OBNELIN.Marker.Device.LaserController;
+using OBNELIN.Marker.Device.ScanController;
+using OBNELIN.Marker.Events;
+using OBNELIN.Marker.GlobalConfig;
+using OBNELIN.Marker.Job;
+using OBNELIN.Marker.Job.Executor;
+using OBNELIN.Marker.Job.MarkProperty;
+using OBNELIN.Marker.JobElement.Execution;
+using OBNELIN.Marker.Permission;
+using OBNELIN.Marker.PreviewModes;
+using OBNELIN.Marker.VectorGraphicElement;
+using OBNELIN.Marker.VectorGraphicElement.Color;
+using OBNELIN.Marker.VectorGraphicElement.Path.Commands;
+using Action = System.Action;
+using GlmSharp;
+using Prism.Events;
+using Prism.Regions;
+using OBNELIN.Marker.JobElement.RemoteJobElement;
+using OBNELIN.Marker.PermissionModes;
+using Telerik.Windows;
+using Task = System.Threading.Tasks.Task;
+
+namespace OBNELIN.Marker.GUI.Main.Views
+{
+    /// <summary>
+    /// Datacontext for marker window
+    /// </summary>
+    public partial class MarkingViewModel : BindableBase
+    {
+        #region Methods
+        /// <summary>
+        /// Timer callbacks run on a pool thread and async void cannot surface exceptions, so any
+        /// failure is caught and logged here to keep the process alive.
+        /// </summary>
+        private async void PreviewTimer_Elapsed(object? @_, ElapsedEventArgs a)
+        {
+            try
+            {
+                // Runs a preview without user prompts; a failure of one tick is logged and the
+                // next tick tries again.
+                await Preview(true, true, false, null);
+            }
+            catch (Exception)
+            {
+                _markerAPI.Logger.Error("Error while updating preview");
+            }
+        }
+        
+        /// <summary>
+        /// Set status text and color
+        /// </summary>
+        /// <param name="text">Text</param>
+        /// <param name="region">Region to display notification</param>
+        private void NotifyWarning(string text, string region = GUIConstants.MainWindow.JobsStatusRegion)
+        {
+            _eventAggregator.GetEvent<NotifyEvent<string>>().Publish(
+                new NotifyEventArgs<string>(text, RegionKey: region));
+        }
+
+        /// <summary>
+        /// Wait for job execution to complete
+        /// </summary>
+        /// <param name="jobDefinition">Job</param>
+        /// <returns>Task</returns>
+        private Task WaitForJobExecution(JobDefinition jobDefinition)
+        {
+            var resetEvent = new ManualResetEventSlim(false);
+
+            void OnProgressed(JobDefinition runningJobDefinition, RunJobStage runJobStage)
+            {
+                // Progress events arrive for every running job; only the job passed in may release
+                // the wait.
+                if (runningJobDefinition != jobDefinition) return;
+                if (runJobStage == RunJobStage.Finished) resetEvent.Set();
+            }
+
+            _markerAPI.JobManager.RunJobProgressed += OnProgressed;
+            
+            // The wait blocks a pool thread instead of the caller; the handler is detached only
+            // after Finished arrives, so a job that never reports Finished keeps both the thread
+            // and the subscription alive.
+            return Task.Run(() =>
+            {
+                resetEvent.Wait();
+                _markerAPI.JobManager.RunJobProgressed -= OnProgressed;
+            });
+        }
+        
+        /// <summary>
+        /// Stops all remaining preview executions for a job and its related scan controllers
+        /// </summary>
+        /// <param name="toStopPreviewJobDefinitions">Job definitions to stop preview</param>
+        /// <param name="excludedFromRestoreScanControllers">Scan controllers to exclude from restoring</param>
+        /// <param name="reset">Execute preview again?</param>
+        /// <returns>Task</returns>
+        private async Task StopPreviewJobs(ISet<JobDefinition> toStopPreviewJobDefinitions, ISet<BaseScanController> excludedFromRestoreScanControllers, bool reset)
+        {
+            var scanControllers = toStopPreviewJobDefinitions
+                .SelectMany(x => x.GetScanControllers())
+                .ToHashSet();
+
+            // Job looping is switched off before the stop request, so a controller does not start
+            // another pass while its tasks are winding down.
+            foreach (var scanController in scanControllers)
+            {
+                scanController.EnableJobLoop(false);
+            }
+
+            foreach (var jobDefinition in toStopPreviewJobDefinitions)
+            {
+                RemoveThumbPreviews(jobDefinition);
+            }
+
+            // Only entries that still own tasks are flagged; the task list is captured now, so
+            // tasks added later are not awaited.
+            var previewTaskInfos = _previewTaskMap.Values.Where(x => toStopPreviewJobDefinitions.Contains(x.JobDefinition) && x.Tasks.Any()).ToList();
+            var tasks = previewTaskInfos.SelectMany(x => x.Tasks).ToList();
+            foreach (var previewTaskInfo in previewTaskInfos)
+            {
+                previewTaskInfo.IsStopRequested = true;
+            }
+
+            if (reset)
+            {
+                // With reset set, the preview is about to run again, so laser and pointer state
+                // are left as they are and nothing is restored.
+                await Task.Factory.StartNew(() => Task.WaitAll(tasks.ToArray()));
+            }
+            else
+            {
+                UpdateMarkingCapabilities();
+                // WaitAll runs on a separate task so the caller is not blocked; the continuation
+                // also runs when a preview task faults.
+                await Task.Factory.StartNew(() => Task.WaitAll(tasks.ToArray())).ContinueWith(_ =>
+                {
+                    RaisePropertyChanged(nameof(CanArm));
+                    RaisePropertyChanged(nameof(CanChangeJobSelection));
+                    // Excluded controllers keep whatever state the caller is setting for them.
+                    scanControllers.ExceptWith(excludedFromRestoreScanControllers);
+                    
+                    foreach (var scanController in scanControllers)
+                    {
+                        // A controller shared with another still-running preview is restored only
+                        // when that preview finishes too.
+                        if (_previewTaskMap.Any(x =>
+                                x.Value.Tasks.Any(y => !y.IsCompleted) &&
+                                x.Value.JobDefinition.GetScanControllers().Contains(scanController)))
+                        {
+                            _logger.Debug("Skip re-arming after preview: Unfinished task.");
+                            continue;
+                        }
+                        
+                        if (scanController.IsExecutionInProgress())
+                        {
+                            _logger.Debug("Skip re-arming after preview: Execution in progress.");
+                            continue;
+                        }
+
+                        // Arm and pointer state saved at preview start are keyed by the plugin's
+                        // short label; the entry is removed once applied, so the state is restored
+                        // only once.
+                        var containsKey = _previewStartStateMap.ContainsKey(scanController.PluginMetadata.ShortLabel);
+                        if (containsKey)
+                        {
+                            var laserController = scanController.LaserController;
+                            // Without a laser controller the saved entry stays in the map.
+                            if (laserController != null)
+                            {
+                                laserController.ArmLaser(_previewStartStateMap[scanController.PluginMetadata.ShortLabel].Item1);
+                                laserController.EnablePointer(_previewStartStateMap[scanController.PluginMetadata.ShortLabel].Item2);
+                                _previewStartStateMap.TryRemove(scanController.PluginMetadata.ShortLabel, out _);
+                            }
+                        }
+                    }
+
+                    // The execute-all setting is restored only after every preview task in the map
+                    // has ended, not just those of this job.
+                    if (_previewStartExecuteAllJobs.HasValue && _previewTaskMap.Values.All(x => x.Tasks.All(y => (y.IsCompleted || y.IsFaulted))))
+                    {
+                        ExecuteAllJobs = _previewStartExecuteAllJobs.Value;
+                        _previewStartExecuteAllJobs = null;
+                    }
+
+                    // No controllers means no preview ran on hardware, so no finish event is sent.
+                    if (scanControllers.Count > 0) _eventAggregator.GetEvent<PreviewFinishedEvent>().Publish(); // do not send event, if there are no scan controller for a job
+                });
+            }
+        }
+
+        /// <summary>
+        /// Remove old preview tasks for a JobDefinition
+        /// </summary>
+        /// <param name="previewJob">JobDefinition</param>
+        private void CancelPreviousPreview(JobDefinition previewJob)
+        {
+            // While the optimizer works on this job its previews are not interrupted.
+            if (IsOptimizerActive(previewJob)) return;
+            var previewTask = _previewTaskMap.Values.Where(x => x.JobDefinition == previewJob).OrderByDescending(x => x.TimeStamp).FirstOrDefault();
+            if (previewTask == null) return;
+                
+            // Stops every preview for other jobs started after this job's newest preview, waiting
+            // on each synchronously before turning off its looping.
+            foreach (var task in _previewTaskMap.Values.Where(x => x.TimeStamp > previewTask.TimeStamp && x.JobDefinition != previewJob).ToList())
+            {
+                task.IsStopRequested = true;
+                Task.WaitAll(task.Tasks.ToArray());
+                StopReArm(task.JobDefinition);
+            }
+        }
+
+        /// <summary>
+        /// Execute job preview
+        /// </summary>
+        /// <param name="previewStopWatch">Preview Stopwatch</param>
+        /// <param name="previewJob">Preview JobDefinition</param>
+        /// <param name="previewJobExecutorProfile">Preview job executor</param>
+        /// <param name="previousTaskCancellationTokenSource">Preview task cancellation token source</param>
+        /// <param name="previousJobDefinition">Previous Job</param>
+        private void ExecutePreviewJob(Stopwatch? previewStopWatch, JobDefinition previewJob, BaseJobExecutorProfile previewJobExecutorProfile, CancellationTokenSource previousTaskCancellationTokenSource, JobDefinition? previousJobDefinition)
+        {
+            // The preview runs on its own task; RunAsync is waited on inside it so the task ends
+            // only when the job run ends.
+            Task task = Task.Factory.StartNew(() => // run preview on separate thread
+            {
+                _markerAPI.JobManager.RunAsync(previewJob, previewJobExecutorProfile, previousTaskCancellationTokenSource).Wait();
+            });
+            
+            int taskID = task.Id;
+            // The queue check keeps each task id listed once.
+            if (!_previewIDs.Contains(taskID)) _previewIDs.Enqueue(taskID);
+
+            if (previousJobDefinition != null)
+            {
+                // _processingJobs is shared across preview threads, so changes are made under its
+                // lock.
+                lock (_processingJobs)
+                {
+                    _processingJobs.Remove(previousJobDefinition);
+                }
+            }
+
+            // Any map entry under this new task id is dropped right after start.
+            _previewTaskMap.TryRemove(taskID, out _);
+        }
+
+        /// <summary>
+        /// Command to stop modules from re-arm after preview
+        /// </summary>
+        /// <param name="jobDefinition">Job that stopp modules'rearm</param>
+        private void StopReArm(JobDefinition jobDefinition)
+        {
+            var scanControllers = jobDefinition.GetScanControllers();
+            foreach (var scanController in scanControllers)
+            {
+                scanController.EnableJobLoop(false);
+            }
+        }
+
+        /// <summary>
+        /// Check if optimizer is active
+        /// </summary>
+        /// <param name="jobDefinition">JobDefinition</param>
+        /// <returns>Optimizer active</returns>
+        private bool IsOptimizerActive(JobDefinition jobDefinition)
+        {
+            // When the optimizer is active, thumbPreviews are permanently deleted (RemoveThumbPreviews()).
+            // However, since the optimizer is constantly attempting to calculate a new thumbPreview,
+            // preventing multiple threads from running at the same time is extremely valuable.
+            // Without this check, the preview images will cease to function when the path tracking is also active.
+            return Preferences.OptimizerEnabled && _processingJobs.Contains(jobDefinition) && !jobDefinition.GetPluginController<BaseLaserController>().IsHatchingCommandEnabled;
+        }
+
+        /// <summary>
+        /// Ask user to proceed if there are invalid job definitions.
+        /// </summary>
+        private bool AskForValidationWarningAndProceed(bool isToExecute = true)
+        {
+            Action<string> notifyWarning = categorie =>
+            {
+                var status = GUIResources.Jobsvalidationresults + ": " + GUIResources.ValidationProblemsDetectedConcerning + " " + categorie + ".";
+                NotifyWarning(status);
+            };
+
+            // Validates every job with the current traverse mode; each invalid category gives one
+            // status warning, however many jobs fail it.
+            var validations = GetJobDefinitions().Select(x => _markerAPI.JobManager.Validate(x, GetTraverseMode(), true, x.GetScanModules().ToList(), false)).ToList();
+            bool anyInvalid = false;
+            if (validations.Any(v => v.AreaValidation?.Status == Status.Invalid))
+            {
+                anyInvalid = true;
+                notifyWarning(GUIResources.JobAreaValidationCategory);
+            }
+
+            if (validations.Any(v => v.SystemValidation?.Status == Status.Invalid))
+            {
+                anyInvalid = true;
+                notifyWarning(GUIResources.JobSystemValidationCategory);
+            }
+
+            if (validations.Any(v => v.TimeAndCountValidation?.Status == Status.Invalid))
+            {
+                anyInvalid = true;
+                notifyWarning(GUIResources.JobTimeAndCountValidationCategory);
+            }
+            // The dialog also opens with no invalid result when the preference asks for validation
+            // before every run, but never when there are no jobs or no dialog callback is set.
+            if ((Preferences.ValidateBeforeExecution || anyInvalid) && validations.Any() && _dialogExecutable is not null)
+            {
+                var dialogParameter = new DialogParameters
+                {
+                    { "Validations", new ValidationViewModel(_configController, _repository, _markerAPI, _eventAggregator) }
+                };
+                _dialogExecutable(GUIConstants.RegionNames.ValidationView, dialogResult =>
+                {
+                    // Execution goes ahead only if the dialog returned action index 0; a missing
+                    // index counts as cancel.
+                    if (!dialogResult.Parameters.TryGetValue("SelectedActionIndex", out int index) || index != 0)
+                    {
+                        isToExecute = false;
+                    }
+                }, dialogParameter);
+            }
+
+            // This value is read after the dialog callback, so the decision holds only if the
+            // callback has already run.
+            return isToExecute;
+        }
+
+        /// <summary>
+        /// Get traverse mode from preferences
+        /// </summary>
+        /// <returns>Tranverse mode</returns>
+        private TraverseMode GetTraverseMode()
+        {
+            if (Preferences.TraverseModeActive)
+            {
+                return TraverseMode.AlwaysEnabled;
+            }
+            else
+            {
+                return TraverseMode.AlwaysDisabled;
+            }
+        }
+        #endregion
+    }
+}

@@ -1,0 +1,15 @@
+using OBNELIN.Shared.GUI;
+
+namespace OBNELIN.Marker.GUI.Plugin.Views
+{
+    public partial class SystemPenSetManagerView : BaseBindableView
+    {
+        /// <summary>
+        /// The code-behind only loads the XAML and adds no logic.
+        /// </summary>
+        public SystemPenSetManagerView()
+        {
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,13 @@
+using OBNELIN.Marker.Configuration.SettingsProvider;
+using OBNELIN.Shared.Logging;
+
+namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3.Connector
+{
+    /// <summary>
+    /// Adds no behaviour of its own; everything comes from GenericLaserDeviceConnector.
+    /// </summary>
+    public class CO2LaserDeviceConnector : GenericLaserDeviceConnector
+    {
+
+    }
+}
