@@ -1,7 +1,6 @@
 namespace OBNELIN.SPICE3.ClientLib
 {
     using System.Collections.Generic;
-    using ClientLib.Client;   
 
     /// <summary>
 	/// An API class to control the SP-ICE-3 Adapter Board.

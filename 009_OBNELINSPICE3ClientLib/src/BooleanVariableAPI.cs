@@ -1,8 +1,6 @@
 namespace OBNELIN.SPICE3.ClientLib
 {
     using System.Collections.Generic;
-    using ClientLib.Client;
-    using Variables;
 
     /// <summary>
     /// An API class to control boolean variables on the card.

@@ -14,14 +14,7 @@ using OBNELIN.MsgPack.Rpc;
 
 namespace OBNELIN.SPICE3.ClientLib
 {
-    using Client;
-    using ClientLib.Serialization;
-    using Laser;
-    using MarkStation;
-    using Motf;
     using OBNELIN.SPICE3.MsgPack.CustomSerialization;
-    using Text;
-    using Variables;
 
     /// <summary>
     /// OBNELIN SP-ICE-3
@@ -284,7 +277,7 @@ namespace OBNELIN.SPICE3.ClientLib
         /// <param name="cardDisposition">Specifies that a card is built-in or installed.</param>
         /// <param name="useIPv6">Return an IPv6 address. For installed cards, only IPv6 will be supported.</param>
         /// <returns>An IP address as a string.</returns>
-        public static string PredictIPAddressFromSerialNumber(string serialNumber, CardDisposition cardDisposition = CardDisposition.BuiltIn, bool useIPv6 = true)
+        public static string PredictIPAddressFromSerialNumber(string serialNumber, CardDisposition cardDisposition = CardDisposition.Internal, bool useIPv6 = true)
         {
             // Strips any run of S/P letters before a "3", so "SP3123", "sp3123" and "123" all
             // reduce to "123".
@@ -303,11 +296,11 @@ namespace OBNELIN.SPICE3.ClientLib
             }
 
             // For installed cards only the IPv6 form can be computed.
-            if (cardDisposition == CardDisposition.Installed && !useIPv6) {
+            if (cardDisposition == CardDisposition.ExternalP2P && !useIPv6) {
                 throw new NotSupportedException($"Cannot predict IPv4 address for {Enum.GetName(typeof(CardDisposition), cardDisposition)} installed card.");
             }
 
-            return IPCalc.SerialNumberToAddress(SerialNumber, useIPv6, cardDisposition == CardDisposition.BuiltIn).ToString();
+            return IPCalc.SerialNumberToAddress(SerialNumber, useIPv6, cardDisposition == CardDisposition.Internal).ToString();
         }
 
         private void RediscoverAndConnect(CardInfo card)

@@ -15,8 +15,6 @@ using OBNELIN.SPICE3.MsgPack.CustomSerialization;
 
 namespace OBNELIN.SPICE3.ClientLib
 {
-    using global::OBNELIN.SPICE3.ClientLib.Client;
-    using Variables;
 
     /// <summary>
     /// A RPC message based adapter class for client-server communication.

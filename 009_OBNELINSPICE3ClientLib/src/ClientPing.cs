@@ -30,10 +30,10 @@ namespace OBNELIN.SPICE3.ClientLib
             // Find all potentially relevant card IPs for the serial numbers
             // and all resulting IPv6 and IPv4 candidates
             for (int sn = fromSerialNumber; sn <= toSerialNumber; sn++) {
-                addressesToPing.Add(IPCalc.SerialNumberToAddress(sn, useIPv6: false, builtIn: false)); // IPv4 installed card
-                addressesToPing.Add(IPCalc.SerialNumberToAddress(sn, useIPv6: true, builtIn: false));  // IPv6 installed card
-                addressesToPing.Add(IPCalc.SerialNumberToAddress(sn, useIPv6: false, builtIn: true));  // IPv4 builtIn card
-                addressesToPing.Add(IPCalc.SerialNumberToAddress(sn, useIPv6: true, builtIn: true));   // IPv6 builtIn card
+                addressesToPing.Add(IPCalc.SerialNumberToAddress(sn, isIPv6: false, isEth1: false)); // IPv4 installed card
+                addressesToPing.Add(IPCalc.SerialNumberToAddress(sn, isIPv6: true, isEth1: false));  // IPv6 installed card
+                addressesToPing.Add(IPCalc.SerialNumberToAddress(sn, isIPv6: false, isEth1: true));  // IPv4 builtIn card
+                addressesToPing.Add(IPCalc.SerialNumberToAddress(sn, isIPv6: true, isEth1: true));   // IPv6 builtIn card
             }
 
             // Only a few IP addresses can be pinged at a time. Otherwise timeouts may happen.

@@ -4,8 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 
 using OBNELIN.SPICE3.Utils;
-using OBNELIN.SPICE3.Utils.Logging;
-using OBNELIN.SPICE3.ClientLib.Utils.IO;
 
 namespace OBNELIN.SPICE3.ClientLib
 {

@@ -2,7 +2,6 @@ using System;
 
 namespace OBNELIN.SPICE3.ClientLib
 {
-    using global::OBNELIN.SPICE3.ClientLib.Client;
 
     /// <summary>
     /// Provides data for the MessageEvent,

@@ -8,8 +8,6 @@ namespace OBNELIN.SPICE3.RTB
     using NLog;
     using OBNELIN.SPICE3.Driver;
     using OBNELIN.SPICE3.RTB.AdapterBoardExtensions;
-    using OBNELIN.SPICE3.Spice3.Configuration;
-    using OBNELIN.SPICE3.Spice3.DeviceConfiguration;
     using OBNELIN.SPICE3.Utils;
 
     /// <summary>
@@ -48,7 +46,7 @@ namespace OBNELIN.SPICE3.RTB
 
         private AdapterBoardManager()
         {
-            AdapterGlobalPath = "/etc/spice3/AdapterBoards/SupportedAdapters";
+            AdapterGlobalPath = Driver.Utils.HardwarePath("/etc/spice3/AdapterBoards/SupportedAdapters");
             // This path has no leading slash, so it is resolved against the current working
             // directory.
             AdapterUserPath = "home/spice3/AdapterBoards/SupportedAdapters";

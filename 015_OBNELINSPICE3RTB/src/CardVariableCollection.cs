@@ -1,3 +1,6 @@
+using System;
+using System.IO;
+using System.Collections.Generic;
 using System.Runtime.Serialization.Json;
 using OBNELIN.SPICE3.Driver;
 using OBNELIN.SPICE3.Utils;

@@ -2,9 +2,12 @@ using NLog;
 using OBNELIN.SPICE3.Driver;
 
 using OBNELIN.SPICE3.Utils;
+using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Runtime.CompilerServices;
+using System.Threading;
 
 namespace OBNELIN.SPICE3.RTB;
 internal class CommandExecutor
@@ -569,8 +572,8 @@ internal class CommandExecutor
                         controller.AddWaitMotf(
                             distance: distance,
                             mode: mode,
-                            jumpSpeed: pvm.ScaledJumpSpeed,
-                            stopMotfAndInvalidate: stopMotf,
+                            stopSpeed: pvm.ScaledJumpSpeed,
+                            shouldTrack: stopMotf,
                             timeout: motfTimeout);
                         break;
                     }
@@ -640,44 +643,44 @@ internal class CommandExecutor
                     {
                         Point3D center = macroVectorExecutor.CmdPosition - pvm.CompositeTransformation.Transform(_valueReader.AsPoint2DCast3D(currentUserPositionZ));
                         macroVectorExecutor.cmdParametrizedGeometry(GeneralEllipse.FromEllipticalHelixParameters(
-                            position: ref macroVectorExecutor.CmdPosition,
-                            center: ref center,
-                            radius_x: _valueReader.AsDouble,
-                            radius_y: _valueReader.AsDouble,
-                            turns: _valueReader.AsDouble));
+                            ref macroVectorExecutor.CmdPosition,
+                            ref center,
+                            _valueReader.AsDouble,
+                            _valueReader.AsDouble,
+                            _valueReader.AsDouble));
                     }
                     break;
                 case CommandCode.CMD_PARAM_ELLIPSE_CENTER_RELATIVE_2D:
                     {
                         Point3D center = -pvm.CompositeTransformation.TransformRel(_valueReader.AsPoint2D);
                         macroVectorExecutor.cmdParametrizedGeometry(GeneralEllipse.FromEllipticalHelixParameters(
-                            position: ref macroVectorExecutor.CmdPosition,
-                            center: ref center,
-                            radius_x: _valueReader.AsDouble,
-                            radius_y: _valueReader.AsDouble,
-                            turns: _valueReader.AsDouble));
+                            ref macroVectorExecutor.CmdPosition,
+                            ref center,
+                            _valueReader.AsDouble,
+                            _valueReader.AsDouble,
+                            _valueReader.AsDouble));
                     }
                     break;
                 case CommandCode.CMD_PARAM_ELLIPSE_CENTER_ABSOLUTE_Z:
                     {
                         Point3D center = macroVectorExecutor.CmdPosition - pvm.CompositeTransformation.Transform(setZ(_valueReader.AsPoint3D));
                         macroVectorExecutor.cmdParametrizedGeometry(GeneralEllipse.FromEllipticalHelixParameters(
-                            position: ref macroVectorExecutor.CmdPosition,
-                            center: ref center,
-                            radius_x: _valueReader.AsDouble,
-                            radius_y: _valueReader.AsDouble,
-                            turns: _valueReader.AsDouble));
+                            ref macroVectorExecutor.CmdPosition,
+                            ref center,
+                            _valueReader.AsDouble,
+                            _valueReader.AsDouble,
+                            _valueReader.AsDouble));
                     }
                     break;
                 case CommandCode.CMD_PARAM_ELLIPSE_CENTER_RELATIVE_Z:
                     {
                         Point3D center = -pvm.CompositeTransformation.TransformRel(addZ(_valueReader.AsPoint3D));
                         macroVectorExecutor.cmdParametrizedGeometry(GeneralEllipse.FromEllipticalHelixParameters(
-                            position: ref macroVectorExecutor.CmdPosition,
-                            center: ref center,
-                            radius_x: _valueReader.AsDouble,
-                            radius_y: _valueReader.AsDouble,
-                            turns: _valueReader.AsDouble));
+                            ref macroVectorExecutor.CmdPosition,
+                            ref center,
+                            _valueReader.AsDouble,
+                            _valueReader.AsDouble,
+                            _valueReader.AsDouble));
                     }
                     break;
 
@@ -852,64 +855,64 @@ internal class CommandExecutor
 
                 case CommandCode.CMD_PIXELARRAY_ABSOLUTE_2D:
                     macroVectorExecutor.cmdBitmap(
-                        start: pvm.CompositeTransformation.Transform(_valueReader.AsPoint2DCast3D(currentUserPositionZ)),
-                        end: pvm.CompositeTransformation.Transform(_valueReader.AsPoint2DCast3D(currentUserPositionZ)),
-                        data: _valueReader.AsArray,
-                        powerChannel: _valueReader.HasNext ? (PowerChannels)(byte)_valueReader.AsInt32 : PowerChannels.POWER_P1);
+                        startPosition: pvm.CompositeTransformation.Transform(_valueReader.AsPoint2DCast3D(currentUserPositionZ)),
+                        targetPosition: pvm.CompositeTransformation.Transform(_valueReader.AsPoint2DCast3D(currentUserPositionZ)),
+                        powerValues: _valueReader.AsArray,
+                        powerTargetChannel: _valueReader.HasNext ? (PowerChannels)(byte)_valueReader.AsInt32 : PowerChannels.POWER_P1);
                     break;
                 case CommandCode.CMD_PIXELARRAY_RELATIVE_2D:
                     macroVectorExecutor.cmdBitmap(
-                        start: macroVectorExecutor.CmdPosition + pvm.CompositeTransformation.TransformRel(_valueReader.AsPoint2D),
-                        end: macroVectorExecutor.CmdPosition + pvm.CompositeTransformation.TransformRel(_valueReader.AsPoint2D),
-                        data: _valueReader.AsArray,
-                        powerChannel: _valueReader.HasNext ? (PowerChannels)(byte)_valueReader.AsInt32 : PowerChannels.POWER_P1);
+                        startPosition: macroVectorExecutor.CmdPosition + pvm.CompositeTransformation.TransformRel(_valueReader.AsPoint2D),
+                        targetPosition: macroVectorExecutor.CmdPosition + pvm.CompositeTransformation.TransformRel(_valueReader.AsPoint2D),
+                        powerValues: _valueReader.AsArray,
+                        powerTargetChannel: _valueReader.HasNext ? (PowerChannels)(byte)_valueReader.AsInt32 : PowerChannels.POWER_P1);
                     break;
                 case CommandCode.CMD_PIXELARRAY_ABSOLUTE_Z:
                     macroVectorExecutor.cmdBitmap(
-                        start: pvm.CompositeTransformation.Transform(_valueReader.AsPoint3D),
-                        end: pvm.CompositeTransformation.Transform(setZ(_valueReader.AsPoint3D)),
-                        data: _valueReader.AsArray,
-                        powerChannel: _valueReader.HasNext ? (PowerChannels)(byte)_valueReader.AsInt32 : PowerChannels.POWER_P1);
+                        startPosition: pvm.CompositeTransformation.Transform(_valueReader.AsPoint3D),
+                        targetPosition: pvm.CompositeTransformation.Transform(setZ(_valueReader.AsPoint3D)),
+                        powerValues: _valueReader.AsArray,
+                        powerTargetChannel: _valueReader.HasNext ? (PowerChannels)(byte)_valueReader.AsInt32 : PowerChannels.POWER_P1);
                     break;
                 case CommandCode.CMD_PIXELARRAY_RELATIVE_Z:
                     macroVectorExecutor.cmdBitmap(
-                        start: macroVectorExecutor.CmdPosition + pvm.CompositeTransformation.TransformRel(_valueReader.AsPoint3D),
-                        end: macroVectorExecutor.CmdPosition + pvm.CompositeTransformation.TransformRel(addZ(_valueReader.AsPoint3D)),
-                        data: _valueReader.AsArray,
-                        powerChannel: _valueReader.HasNext ? (PowerChannels)(byte)_valueReader.AsInt32 : PowerChannels.POWER_P1);
+                        startPosition: macroVectorExecutor.CmdPosition + pvm.CompositeTransformation.TransformRel(_valueReader.AsPoint3D),
+                        targetPosition: macroVectorExecutor.CmdPosition + pvm.CompositeTransformation.TransformRel(addZ(_valueReader.AsPoint3D)),
+                        powerValues: _valueReader.AsArray,
+                        powerTargetChannel: _valueReader.HasNext ? (PowerChannels)(byte)_valueReader.AsInt32 : PowerChannels.POWER_P1);
                     break;
 
                 case CommandCode.CMD_POINT_AND_SHOOT_ABSOLUTE_2D:
                     macroVectorExecutor.cmdPointAndShoot(
-                        start: pvm.CompositeTransformation.Transform(_valueReader.AsPoint2DCast3D(currentUserPositionZ)),
-                        end: pvm.CompositeTransformation.Transform(_valueReader.AsPoint2DCast3D(currentUserPositionZ)),
-                        delay: _valueReader.AsArray,
-                        exposureTime: _valueReader.AsArray,
-                        powerChannel: _valueReader.HasNext ? (PowerChannels)(byte)_valueReader.AsInt32 : PowerChannels.POWER_P1);
+                        startPosition: pvm.CompositeTransformation.Transform(_valueReader.AsPoint2DCast3D(currentUserPositionZ)),
+                        targetPosition: pvm.CompositeTransformation.Transform(_valueReader.AsPoint2DCast3D(currentUserPositionZ)),
+                        powerValues: _valueReader.AsArray,
+                        exposureTimes: _valueReader.AsArray,
+                        powerTargetChannel: _valueReader.HasNext ? (PowerChannels)(byte)_valueReader.AsInt32 : PowerChannels.POWER_P1);
                     break;
                 case CommandCode.CMD_POINT_AND_SHOOT_RELATIVE_2D:
                     macroVectorExecutor.cmdPointAndShoot(
-                        start: macroVectorExecutor.CmdPosition + pvm.CompositeTransformation.TransformRel(_valueReader.AsPoint2D),
-                        end: macroVectorExecutor.CmdPosition + pvm.CompositeTransformation.TransformRel(_valueReader.AsPoint2D),
-                        delay: _valueReader.AsArray,
-                        exposureTime: _valueReader.AsArray,
-                        powerChannel: _valueReader.HasNext ? (PowerChannels)(byte)_valueReader.AsInt32 : PowerChannels.POWER_P1);
+                        startPosition: macroVectorExecutor.CmdPosition + pvm.CompositeTransformation.TransformRel(_valueReader.AsPoint2D),
+                        targetPosition: macroVectorExecutor.CmdPosition + pvm.CompositeTransformation.TransformRel(_valueReader.AsPoint2D),
+                        powerValues: _valueReader.AsArray,
+                        exposureTimes: _valueReader.AsArray,
+                        powerTargetChannel: _valueReader.HasNext ? (PowerChannels)(byte)_valueReader.AsInt32 : PowerChannels.POWER_P1);
                     break;
                 case CommandCode.CMD_POINT_AND_SHOOT_ABSOLUTE_Z:
                     macroVectorExecutor.cmdPointAndShoot(
-                        start: pvm.CompositeTransformation.Transform(_valueReader.AsPoint3D),
-                        end: pvm.CompositeTransformation.Transform(setZ(_valueReader.AsPoint3D)),
-                        delay: _valueReader.AsArray,
-                        exposureTime: _valueReader.AsArray,
-                        powerChannel: _valueReader.HasNext ? (PowerChannels)(byte)_valueReader.AsInt32 : PowerChannels.POWER_P1);
+                        startPosition: pvm.CompositeTransformation.Transform(_valueReader.AsPoint3D),
+                        targetPosition: pvm.CompositeTransformation.Transform(setZ(_valueReader.AsPoint3D)),
+                        powerValues: _valueReader.AsArray,
+                        exposureTimes: _valueReader.AsArray,
+                        powerTargetChannel: _valueReader.HasNext ? (PowerChannels)(byte)_valueReader.AsInt32 : PowerChannels.POWER_P1);
                     break;
                 case CommandCode.CMD_POINT_AND_SHOOT_RELATIVE_Z:
                     macroVectorExecutor.cmdPointAndShoot(
-                        start: macroVectorExecutor.CmdPosition + pvm.CompositeTransformation.TransformRel(_valueReader.AsPoint3D),
-                        end: macroVectorExecutor.CmdPosition + pvm.CompositeTransformation.TransformRel(addZ(_valueReader.AsPoint3D)),
-                        delay: _valueReader.AsArray,
-                        exposureTime: _valueReader.AsArray,
-                        powerChannel: _valueReader.HasNext ? (PowerChannels)(byte)_valueReader.AsInt32 : PowerChannels.POWER_P1);
+                        startPosition: macroVectorExecutor.CmdPosition + pvm.CompositeTransformation.TransformRel(_valueReader.AsPoint3D),
+                        targetPosition: macroVectorExecutor.CmdPosition + pvm.CompositeTransformation.TransformRel(addZ(_valueReader.AsPoint3D)),
+                        powerValues: _valueReader.AsArray,
+                        exposureTimes: _valueReader.AsArray,
+                        powerTargetChannel: _valueReader.HasNext ? (PowerChannels)(byte)_valueReader.AsInt32 : PowerChannels.POWER_P1);
                     break;
 
                 case CommandCode.CMD_JUMPANDDRILL_ABSOLUTE_2D:
@@ -1164,7 +1167,7 @@ internal class CommandExecutor
         Command problemCommand = null;
         try
         {
-            _stack.Push(listId, isPrimaryExecutionRequest: true);
+            _stack.Push(listId, force: true);
             ProcessCommandLoop(listId, cancel);
             // The callback runs after the loop ends. Its result decides whether execution
             // continues from the last active list, through a deferred CMD_LIST_ID command, or ends

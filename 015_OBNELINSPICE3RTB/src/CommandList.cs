@@ -17,8 +17,8 @@ namespace OBNELIN.SPICE3.RTB {
   public class CommandList : Spice3CommandList {
     private static readonly Logger _log = LogManager.GetCurrentClassLogger();
 
-    private static readonly ObjectPool<Command> _commandPool = new ObjectPool<Command>(maxSize: CommandList._maxCommandObjectPoolSize, maxStackCapacity: CommandList._maxCommandObjectPoolSize / 4);
-    private static readonly ObjectPool<CommandList> _commandListPool = new ObjectPool<CommandList>(maxSize: 100, maxStackCapacity: 10);
+    private static readonly ObjectPool<Command> _commandPool = new ObjectPool<Command>(maxSize: CommandList._maxCommandObjectPoolSize, initialSize: CommandList._maxCommandObjectPoolSize / 4);
+    private static readonly ObjectPool<CommandList> _commandListPool = new ObjectPool<CommandList>(maxSize: 100, initialSize: 10);
     private static readonly ArrayPool<byte> _byteArrayPool = ArrayPool<byte>.Create(maxArrayLength: CommandList._poolMaxArrayLength, maxArraysPerBucket: CommandList._maxCommandObjectPoolSize / 4);
 
     private readonly object _unusedLock = new object();
@@ -185,7 +185,7 @@ namespace OBNELIN.SPICE3.RTB {
     }
 
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
-    protected override void UnpackCommand(Command c, MsgPack.Unpacker unpacker) {
+    protected override void UnpackCommand(Command c, global::MsgPack.Unpacker unpacker) {
       unpacker.Read();
       CommandCode cmd = (CommandCode)unpacker.LastReadData.AsInt32();
 

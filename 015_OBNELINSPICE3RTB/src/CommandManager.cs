@@ -36,7 +36,7 @@ namespace OBNELIN.SPICE3.RTB {
         return;
       try {
         ConfigurationUpdater.Instance.Flush();
-        listExecutor.AbortExecutionAndReset(requestReset: true, doAbort: true);
+        listExecutor.AbortExecutionAndReset(block: true, suppressErrors: true);
         MotfSysOperations.Instance.ResetToDefaults();
         QuadratureDecoderSysOperations.Instance.ResetToDefaults();
         PortSysOperations.Instance.ResetToDefaults();

@@ -171,7 +171,7 @@ namespace OBNELIN.SPICE3.RTB
                 {
                     // A list counts as at its limit only when it exists, has a limit and has
                     // reached it; an unknown id uses the normal settings.
-                    if (EventConfigManager.Instance.IdleSettings.IsEnabled(listID,
+                    if (EventConfigManager.Instance.IsIdleEnabled(listID,
                         CommandManager.Instance.listManager.ContainsList(listID) ? CommandManager.Instance.listManager[listID].HasLimit && CommandManager.Instance.listManager[listID].LimitReached : false))
                         raiseEvent(new RpcListIdleEventArgs(listID));
                 }
@@ -186,12 +186,17 @@ namespace OBNELIN.SPICE3.RTB
             }
         }
 
+        internal void RaiseMoveDoneEvent(MotorAxis axis)
+        {
+            raiseEvent(new RpcMoveDoneEventArgs(axis));
+        }
+
         internal void RaiseListDoneEvent(int listID)
         {
             try
             {
                 // Done events always use the normal settings, never the limit ones.
-                if (EventConfigManager.Instance.DoneSettings.IsEnabled(listID,false))
+                if (EventConfigManager.Instance.IsDoneEnabled(listID))
                     raiseEvent(new RpcListDoneEventArgs(listID));
             }
             catch (Exception error)

@@ -84,7 +84,7 @@ internal class FileManager
             if (string.IsNullOrEmpty(path))
             {
                 // use default
-                path = Path.Combine(Path.DirectorySeparatorChar.ToString(), "home", "spice3", name.ToLowerInvariant());
+                path = Driver.Utils.HardwarePath(Path.Combine(Path.DirectorySeparatorChar.ToString(), "home", "spice3", name.ToLowerInvariant()));
             }
 
             if (!path.EndsWith(Path.DirectorySeparatorChar.ToString()))

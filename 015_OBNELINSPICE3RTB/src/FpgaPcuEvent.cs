@@ -69,7 +69,7 @@ namespace OBNELIN.SPICE3.RTB
         private const int _defaultWaitForInternalListDoneTimeout = 3600;
 
 
-        private readonly FpgaEvents _fpgaEvents = new FpgaEvents();
+        private FpgaEvents _fpgaEvents;
         private bool _wakeupError;
         private bool _abortInProgress;
         private bool _abortDoneInterrupted;
@@ -86,7 +86,7 @@ namespace OBNELIN.SPICE3.RTB
 
         internal void Init()
         {
-            _fpgaEvents.StartEvent(eventHandler);
+            _fpgaEvents = new FpgaEvents(eventHandler);
         }
 
         private void eventHandler(object sender, FpgaEventArgs args)
@@ -104,18 +104,18 @@ namespace OBNELIN.SPICE3.RTB
                 {
                     // Pulse wakes one waiter in WaitUntilFrame; _wakeupError stays false, so that
                     // waiter returns normally.
-                    case PcuIrqStatus.IrqWakeup:
+                    case PcuIrqStatus.PCU_IRQ_WAKEUP:
                         lock (_wakeupLock)
                         {
                             Monitor.Pulse(_wakeupLock);
                         }
                         break;
 
-                    case PcuIrqStatus.IrqProgress:
+                    case PcuIrqStatus.PCU_IRQ_PROGRESS:
                         ChannelManager.Instance.EnqueueEvent(new RpcProgressEventArgs(args.ID));
                         break;
 
-                    case PcuIrqStatus.IrqListDone:
+                    case PcuIrqStatus.PCU_IRQ_ENGINE_DONE:
                         if (ListManager.IsClientList(args.ID))
                         {
                             if (EventConfigManager.Instance.IsDoneEnabled(args.ID))
@@ -137,7 +137,7 @@ namespace OBNELIN.SPICE3.RTB
 
                     // PulseAll, because several threads may be blocked in CheckAbortNotActive at
                     // once.
-                    case PcuIrqStatus.IrqAbortDone:
+                    case PcuIrqStatus.PCU_IRQ_ABORT_HW_DONE:
                         lock (_abortDoneLock)
                         {
                             Monitor.PulseAll(_abortDoneLock);
@@ -154,12 +154,12 @@ namespace OBNELIN.SPICE3.RTB
                         {
                             log.Error("FPGA PCU Status (Error): " + args.Status);
 
-                            ListExecutor.Instance.Reset();
-                            ExecutionException exception = args.AsException;
+                            ListExecutor.Instance.AbortExecutionAndReset(block: false, suppressErrors: true);
+                            ExecutionException exception = args.BuildExceptionWithAdditionalFPGAInformation();
 
                             // After an invalid list every encoder is reset, counting down from
                             // EncoderCount - 1 to 0.
-                            if ((args.Status & PcuIrqStatus.IrqListInvalid) != 0)
+                            if ((args.Status & PcuIrqStatus.PCU_IRQ_ENGINE_ERROR) != 0)
                             {
                                 int i = QuadratureDecoderSysOperations.EncoderCount;
                                 while (--i >= 0)
@@ -167,7 +167,7 @@ namespace OBNELIN.SPICE3.RTB
                                     QuadratureDecoderSysOperations.Instance.ResetEncoder(i);
                                 }
                             }
-                            else if ((args.Status & (PcuIrqStatus.IrqMonitoringError | PcuIrqStatus.IrqMonitoringWarning)) != 0)
+                            else if ((args.Status & (PcuIrqStatus.PCU_IRQ_SCANNER_MONITORING_ERROR | PcuIrqStatus.PCU_IRQ_SCANNER_MONITORING_TIMEOUT)) != 0)
                             {
                                 if (SystemConfigManager.Instance.Config.ScannerMonitoring.ContinueOnError)
                                 {
@@ -183,7 +183,7 @@ namespace OBNELIN.SPICE3.RTB
                                 }
                                 else
                                 {
-                                    OperatingStateManager.Instance.SetError(OperatingState.ScannerMonitoringError);
+                                    OperatingStateManager.Instance.SetError(OperatingState.ScannerError);
                                     log.Error("Switching into scanner monitoring error state! Lists can not longer be executed until this error state is cleared!");
                                 }
                             }
@@ -211,16 +211,38 @@ namespace OBNELIN.SPICE3.RTB
                     {
                         // Standalone mode starts on its own thread after _errorLock is released,
                         // so the event thread is not blocked by the run.
-                        new Thread(() => CommandManager.Instance.listExecutor.ExecuteStandAloneOnError()).Start();
+                        new Thread(() => CommandManager.Instance.listExecutor.EnqueueStandAloneList()).Start();
                     }
 
                     break;
                 }
             }
+        }
 
-            // The args go back to the pool on every path, so they must not be used after this
-            // line.
-            FpgaEventArgs.EventPool.InsertOrDispose(args);
+        /// <summary>
+        /// Per motor axis: true while a caller waits for the axis' move done itself, so that the move
+        /// is not reported to clients.
+        /// </summary>
+        private readonly bool[] _clientMoveDoneDisabled = new bool[Enum.GetValues(typeof(MotorAxis)).Length];
+
+        internal void DisableClientMoveDone(MotorAxis axis) => _clientMoveDoneDisabled[(int)axis] = true;
+
+        internal void EnableClientMoveDone(MotorAxis axis) => _clientMoveDoneDisabled[(int)axis] = false;
+
+        /// <summary>
+        /// Waits until the axis no longer moves, at most timeOutMs, then reports its moves to clients
+        /// again. Returns false when the axis still moves.
+        /// </summary>
+        internal bool WaitForMoveDoneAndReEnable(MotorAxis axis, int timeOutMs)
+        {
+            long end = Stopwatch.GetTimestamp() + (long)timeOutMs * Stopwatch.Frequency / 1000;
+            bool moving;
+            while ((moving = MotorSysOperations.Instance.IsMoving(axis)) && Stopwatch.GetTimestamp() < end)
+            {
+                Thread.Sleep(1);
+            }
+            EnableClientMoveDone(axis);
+            return !moving;
         }
 
         /// <summary>
@@ -360,7 +382,7 @@ namespace OBNELIN.SPICE3.RTB
                 // The flag is cleared before the list starts, so only this run's list-done can end
                 // the wait. The event handler cannot set it until Wait releases the lock.
                 _internalListDone = false;
-                CommandManager.Instance.listExecutor.ExecuteList(listID, false, false);
+                CommandManager.Instance.listExecutor.EnqueueLists(new ReadOnlySpan<int>(in listID));
 
                 if (AbortInProgress)
                 {
@@ -397,7 +419,7 @@ namespace OBNELIN.SPICE3.RTB
         /// </summary>
         public void Dispose()
         {
-            _fpgaEvents.StopEvent();
+            _fpgaEvents?.Dispose();
         }
 
         #endregion

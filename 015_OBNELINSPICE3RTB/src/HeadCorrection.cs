@@ -152,7 +152,7 @@ namespace OBNELIN.SPICE3.RTB
         private void writeCorrection(int logicalHead, int table, int correction, CorrectionFile cf)
         {
             EngineSysOperations.Instance.SetFieldCorrectionSettings(logicalHead, correction, cf.Header, ScannerConfigManager.Instance.Config.HeadFormat);
-            string filePath = Path.Combine(Path.DirectorySeparatorChar.ToString(), "/dev/spice3", $"fcorr{EngineSysOperations.ToDeviceCorrectionIndex(logicalHead, correction)}");
+            string filePath = Path.Combine(Driver.Utils.HardwarePath("/dev/spice3"), $"fcorr{EngineSysOperations.ToDeviceCorrectionIndex(logicalHead, correction)}");
             try
             {
                 using (var data = new NativeFileStream(filePath, FileAccess.Write, 8192))

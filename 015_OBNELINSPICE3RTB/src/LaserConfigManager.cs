@@ -1,4 +1,3 @@
-using OBNELIN.SPICE3.Common;
 using OBNELIN.SPICE3.Driver;
 using OBNELIN.SPICE3.Utils;
 using OBNELIN.SPICE3.RTB.DeprecatedConfig.LC6;

@@ -9,7 +9,7 @@ using OBNELIN.SPICE3.Driver;
 using OBNELIN.SPICE3.RTB.ListCommand;
 using OBNELIN.SPICE3.Utils;
 using static System.Math;
-using static OBNELIN.SPICE3.Driver.CommandCode;
+using static OBNELIN.SPICE3.CommandCode;
 
 
 namespace OBNELIN.SPICE3.RTB;

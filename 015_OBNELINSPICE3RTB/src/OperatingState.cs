@@ -7,7 +7,7 @@ namespace OBNELIN.SPICE3.RTB
     /// Bit flags, so several errors can be pending at once and are cleared one by one.
     /// </summary>
     [Flags]
-    internal enum OperatingState
+    public enum OperatingState
     {
         None = 0b000,
         ConfigurationError = 0b001,

@@ -140,7 +140,7 @@ namespace OBNELIN.SPICE3.RTB
                     {
                         try
                         {
-                            using (var nativefs = new NativeFileStream("/dev/spice3/pcorr", FileAccess.Write, _defaultBufferSize, false))
+                            using (var nativefs = new NativeFileStream(Driver.Utils.HardwarePath("/dev/spice3/pcorr"), FileAccess.Write, _defaultBufferSize, false))
                             {
                                 correctionFile.PayloadToStream(nativefs);
                             }
@@ -211,7 +211,7 @@ namespace OBNELIN.SPICE3.RTB
             length *= Math.Max(1 << (int)header.MLayers, 0) + 1;
             try
             {
-                using (var nativefs = new NativeFileStream("/dev/spice3/pcorr", FileAccess.Read, _defaultBufferSize, false))
+                using (var nativefs = new NativeFileStream(Driver.Utils.HardwarePath("/dev/spice3/pcorr"), FileAccess.Read, _defaultBufferSize, false))
                 using (var fs = new FileStream(binPath, FileMode.Create, FileAccess.Write))
                 {
                     long n = length * 8;
@@ -269,7 +269,7 @@ namespace OBNELIN.SPICE3.RTB
 
             try
             {
-                using (var nativefs = new NativeFileStream("/dev/spice3/pcorr", FileAccess.Write, _defaultBufferSize, true))    // Do a read-write cycle
+                using (var nativefs = new NativeFileStream(Driver.Utils.HardwarePath("/dev/spice3/pcorr"), FileAccess.Write, _defaultBufferSize, true))    // Do a read-write cycle
                 {
                     // Factor 1.0 is stored as 0x20000, the same value as the default table.
                     ulong writeValue = (ulong)(factor * 0x20000);

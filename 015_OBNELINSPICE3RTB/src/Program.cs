@@ -26,6 +26,21 @@ namespace OBNELIN.SPICE3.RTB
 
         public static CmdLineOptions CmdLineOptions { get; private set; } = new CmdLineOptions();
 
+        public static int Main(string[] args)
+        {
+            if (CommandLineParser.Default.ParseArguments<CmdLineOptions>(args) is not Parsed<CmdLineOptions> parsed)
+            {
+                return 1;
+            }
+            CmdLineOptions = parsed.Value;
+            AppDomain.CurrentDomain.UnhandledException += rtbUnhandledException;
+            AppDomain.CurrentDomain.ProcessExit += CurrentDomain_ProcessExit;
+            Init();
+            asyncInitPools();
+            run();
+            return 0;
+        }
+
         public static void Init()
         {
             _log.Info($"TID={Thread.CurrentThread.ManagedThreadId} Initing.");
@@ -36,11 +51,13 @@ namespace OBNELIN.SPICE3.RTB
                 Exception threadException = null;
 
                 // Initialize the singletons
-                EngineSysOperations.Instance.Init("/sys/class/engine/engine");
-                QuadratureDecoderSysOperations.Instance.Init("/sys/class/engine/engine");
-                MotfSysOperations.Instance.Init("/sys/class/engine/engine");
-                PortSysOperations.Instance.Init("/sys/class/engine/engine");
-                SpiSysOperations.Instance.Init("/sys/class/engine/engine");
+                var engineSysPath = Driver.Utils.HardwarePath("/sys/class/engine/engine");
+                EngineSysOperations.Instance.Init(engineSysPath);
+                QuadratureDecoderSysOperations.Instance.Init(engineSysPath);
+                MotfSysOperations.Instance.Init(engineSysPath);
+                PortSysOperations.Instance.Init(engineSysPath);
+                SpiSysOperations.Instance.Init(engineSysPath);
+                MotorSysOperations.Instance.Init(engineSysPath);
 
                 // parallelize the ScannerControllers, SPI, and EEPROM animation threads to speed up the initialization
                 Controller.Instance.Init();
@@ -99,7 +116,7 @@ namespace OBNELIN.SPICE3.RTB
                 }
 
                 // init the network manager
-                NetworkManager.Instance.Init();
+                ChannelManager.Instance.Init();
 
                 //Init everything config related
                 FileManager.Instance.Init();
@@ -113,6 +130,7 @@ namespace OBNELIN.SPICE3.RTB
                 QuadratureDecoderConfigManager.Instance.Init();
                 ProcessVariableManager.Instance.Init();
                 SerialPortConfigManager.Instance.Init();
+                TraceBufferConfigManager.Instance.Init();
 
                 // power calibration needs LaserConfig, ScanheadFormat and the data tables
                 PowerCalibration.Instance.Init();
@@ -133,9 +151,9 @@ namespace OBNELIN.SPICE3.RTB
             {
                 _log.Error(ex, "Initialization failure - card may not function as expected!");
                 // Modify Operating State
-                OperatingStateManager.Instance.SetError(OperatingState.ERROR_INITIALIZATION);
+                OperatingStateManager.Instance.SetError(OperatingState.InitializationError);
                 // Configure is skipped after an initialization failure. The card stays in
-                // ERROR_INITIALIZATION instead of being reset to defaults.
+                // InitializationError instead of being reset to defaults.
                 return;
             }
 
@@ -152,13 +170,13 @@ namespace OBNELIN.SPICE3.RTB
             {
                 _log.Error(ex, "Configuration failure - card may not function as expected!");
                 // Modify Operating State
-                OperatingStateManager.Instance.SetError(OperatingState.ERROR_CONFIGURATION);
+                OperatingStateManager.Instance.SetError(OperatingState.ConfigurationError);
             }
         }
 
         private static void run()
         {
-            NetworkManager.Instance.Run();
+            ChannelManager.Instance.Run();
 
             // Load supported time zones on low priority thread
             var initTimeZone = new Thread(
@@ -174,7 +192,7 @@ namespace OBNELIN.SPICE3.RTB
             ) { Name = "Init \"GetSupportedTimeZones\"", Priority = ThreadPriority.Lowest, IsBackground = true };
             initTimeZone.Start();
 
-            NetworkManager.Instance.WaitForEnd();
+            ChannelManager.Instance.WaitForEnd();
         }
 
         /// <summary>
@@ -233,7 +251,7 @@ namespace OBNELIN.SPICE3.RTB
         private static void CurrentDomain_ProcessExit(object sender, EventArgs e)
         {
             _log.Info("Requesting Stop.");
-            NetworkManager.Instance.Stop();
+            ChannelManager.Instance.Stop();
             _log.Info("Done.");
         }
     }
@@ -832,7 +850,7 @@ namespace OBNELIN.SPICE3.RTB
                     }
                 }
 
-                var ack = Driver.HeadCommunicationDevice.Instances[_Head].Read(ref nack, _Axes, _RxBuffer, awaitDelay);
+                var ack = Driver.HeadCommunicationDevice.Instances[_Head].Read(out nack, _Axes, _RxBuffer, awaitDelay);
                 // A word is handled only when exactly this axis reported data.
                 if (ack == _Axes)
                 {

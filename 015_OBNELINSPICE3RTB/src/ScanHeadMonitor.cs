@@ -153,7 +153,7 @@ internal class ScanHeadMonitor
 
                                         if (!monitoringConfig.ContinueOnError)
                                         {
-                                            OperatingStateManager.Instance.SetError(OperatingState.SCAN_HEAD_ERROR);
+                                            OperatingStateManager.Instance.SetError(OperatingState.ScannerError);
                                             log.Error(
                                                 "Switching into scanner monitoring error state! " +
                                                 "Lists can not longer be executed until this error state is cleared!");
@@ -185,7 +185,7 @@ internal class ScanHeadMonitor
 
                                 if (!monitoringConfig.ContinueOnError)
                                 {
-                                    OperatingStateManager.Instance.SetError(OperatingState.SCAN_HEAD_ERROR);
+                                    OperatingStateManager.Instance.SetError(OperatingState.ScannerError);
                                     log.Error(
                                         "Switching into scanner monitoring error state! " +
                                         "Lists can not longer be executed until this error state is cleared!");
@@ -203,7 +203,7 @@ internal class ScanHeadMonitor
             // An existing scanner error is kept rather than replaced by the generic ERROR state.
             if (!OperatingStateManager.Instance.HasScannerError)
             {
-                OperatingStateManager.Instance.SetError(OperatingState.ERROR);
+                OperatingStateManager.Instance.SetError(OperatingState.ScannerError);
             }
 
             log.Error(ein,

@@ -74,10 +74,10 @@ namespace OBNELIN.SPICE3.TraceBuffer
 
         public TraceBufferServer(int port)
         {
-            TraceBufferSysOperations.Instance.Init("/sys/class/engine/engine");
+            TraceBufferSysOperations.Instance.Init(Driver.Utils.HardwarePath("/sys/class/engine/engine"));
             TraceBufferSysOperations.Instance.ResetToDefaults();
             this._port = port;
-            this._Fd = new NativeFileStream("/dev/spice3/trace", FileAccess.Read, 4096, false);
+            this._Fd = new NativeFileStream(Driver.Utils.HardwarePath("/dev/spice3/trace"), FileAccess.Read, 4096, false);
             this._running = true;
 
             // Start listener thread
@@ -214,7 +214,7 @@ namespace OBNELIN.SPICE3.TraceBuffer
                                             try
                                             {
                                                 uint ioevents = 0, posEvents = 0, powEvents = 0, ctrlEvents = 0;
-                                                TraceBufferLib.ConfigValuesFromByte(msg, ref ioevents, ref posEvents, ref powEvents, ref ctrlEvents,
+                                                TraceBufferLib.ConfigValuesFromByte(msg, out ioevents, out posEvents, out powEvents, out ctrlEvents,
                                                             2);
                                                 setConfig(ioevents, posEvents, powEvents, ctrlEvents);
                                                 commandResponse();

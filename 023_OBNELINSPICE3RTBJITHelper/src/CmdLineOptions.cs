@@ -18,22 +18,20 @@ namespace OBNELIN.SPICE3.RTBJITHelper
         /// </summary>
         private string _Context;
 
-        [Option('a', "address", DefaultValue = "::1", HelpText = "IP - Address to use for connections.")]
+        [Option('a', "address", Default = "::1", HelpText = "IP - Address to use for connections.")]
         public string IPAddress { get; set; }
 
-        [Option('p', "port", DefaultValue = 49374, HelpText = "Port Number to use for connections.")]
+        [Option('p', "port", Default = 49374, HelpText = "Port Number to use for connections.")]
         public int PortNumber { get; set; }
 
-        [Option('v', "verbose", DefaultValue = false, HelpText = "switch on Verbose Tracing, regardless of NLog.config-file setting.")]
+        [Option('v', "verbose", Default = false, HelpText = "switch on Verbose Tracing, regardless of NLog.config-file setting.")]
         public Boolean Verbose { get; set; }
 
-        [Option("veryverbose", DefaultValue = false, HelpText = "switch on Very Verbose Tracing, regardless of NLog.config-file setting.")]
+        [Option("veryverbose", Default = false, HelpText = "switch on Very Verbose Tracing, regardless of NLog.config-file setting.")]
         public Boolean VeryVerbose { get; set; }
 
-        [ParserState]
-        public IParserState LastParserState { get; set; }
+        public ParserResult<CmdLineOptions> LastParserState { get; set; }
 
-        [HelpOption(HelpText = "Display this help screen.")]
         public string GetUsage()
         {
             var assembly = Assembly.GetEntryAssembly();
@@ -46,8 +44,8 @@ namespace OBNELIN.SPICE3.RTBJITHelper
 
             // Parse errors recorded in LastParserState are added to the help text by the default
             // handler.
-            var helpText = HelpText.AutoBuild(this,
-                current => HelpText.DefaultParsingErrorsHandler(this, current), false);
+            var helpText = HelpText.AutoBuild(LastParserState,
+                current => HelpText.DefaultParsingErrorsHandler(LastParserState, current), e => e, false);
             helpText.Heading = new HeadingInfo(exeName, version);
             helpText.Copyright = company + ", " + copyright;
 

@@ -76,11 +76,15 @@ namespace OBNELIN.SPICE3.RTBJITHelper
             {
                 // On a parse failure the tool still runs, with a fresh options object, so every
                 // setting falls back to its default.
-                if (!Parser.Default.ParseArguments(args, CmdLineOptions))
+                var parsed = new Parser(s => s.HelpWriter = null).ParseArguments<CmdLineOptions>(args);
+                if (!(parsed is Parsed<CmdLineOptions> ok))
                 {
+                    CmdLineOptions.LastParserState = parsed;
+                    Console.Error.WriteLine(CmdLineOptions.GetUsage());
                     log.Warn("Could not parse command-line args: {0}", String.Join(" ", args));
                     CmdLineOptions = new CmdLineOptions();
                 }
+                else CmdLineOptions = ok.Value;
 
                 // Only rules whose first target name contains "console" are widened; file and
                 // other targets keep their configured levels.

@@ -19,6 +19,13 @@ namespace OBNELIN.SPICE3
 		/// XY 3 is X | Y; XYZ 7 also adds Z.
 		/// </summary>
 		XY = 3,
-		XYZ = 7
+		XYZ = 7,
+		/// <summary>
+		/// Names other parts use: A0..A5 are bits 0..5, SPICE the XY base of every head.
+		/// </summary>
+		A0 = X, A1 = Y, A2 = Z, A3 = ZoomZ, A4 = Auxiliary, A5 = SensorZ,
+		SPICE = XY, ZAxis = Z, OpticalZoom = ZoomZ,
+		AuxiliaryAxis = Auxiliary, Auxiliary1 = Auxiliary,
+		SensorAxis = SensorZ, Auxiliary2 = SensorZ
 	}
 }

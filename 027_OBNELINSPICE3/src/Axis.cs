@@ -10,6 +10,10 @@ namespace OBNELIN.SPICE3
 		Z,
 		ZoomZ,
 		Auxiliary,
-		SensorZ
+		SensorZ,
+		/// <summary>
+		/// The Z axis under the name the scanner configuration uses.
+		/// </summary>
+		FastZ = Z
 	}
 }

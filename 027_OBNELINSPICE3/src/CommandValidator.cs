@@ -618,7 +618,7 @@ namespace OBNELIN.SPICE3
                                 // then reports the mismatch.
                                 if (command.DIndex > (dCount + 0))
                                 {
-                                    command.Get(dCount++, out var x);
+                                    command.Get(dCount++, out double x);
                                     returnValue.Add(x, true);
                                 }
                             }
@@ -632,7 +632,7 @@ namespace OBNELIN.SPICE3
                                         // flag. One branch adds a byte, and the other turns any
                                         // nonzero value into true and zero into false.
                                         case 1:
-                                            command.Get(iCount++, out var x1);
+                                            command.Get(iCount++, out long x1);
                                             if (isSigned)
                                             {
                                                 returnValue.Add((byte)x1, true);
@@ -646,7 +646,7 @@ namespace OBNELIN.SPICE3
                                             // The legacy integer is cast down to the slot width.
                                             // Values outside the target range wrap as C# unchecked
                                             // casts do.
-                                            command.Get(iCount++, out var x2);
+                                            command.Get(iCount++, out long x2);
                                             if (isUnsigned)
                                             {
                                                 returnValue.Add((ushort)x2, true);
@@ -657,7 +657,7 @@ namespace OBNELIN.SPICE3
                                             }
                                             break;
                                         case 4:
-                                            command.Get(iCount++, out var x4);
+                                            command.Get(iCount++, out long x4);
                                             if (isUnsigned)
                                             {
                                                 returnValue.Add((uint)x4, true);
@@ -668,7 +668,7 @@ namespace OBNELIN.SPICE3
                                             }
                                             break;
                                         case 8:
-                                            command.Get(iCount++, out var x8);
+                                            command.Get(iCount++, out long x8);
                                             if (isUnsigned)
                                             {
                                                 // An 8-byte slot keeps the full legacy integer,
@@ -695,8 +695,8 @@ namespace OBNELIN.SPICE3
                                 // read.
                                 if (command.DIndex > (dCount + 1))
                                 {
-                                    command.Get(dCount++, out var x);
-                                    command.Get(dCount++, out var y);
+                                    command.Get(dCount++, out double x);
+                                    command.Get(dCount++, out double y);
                                     returnValue.Add(x, y, true);
                                 }
                             }
@@ -704,8 +704,8 @@ namespace OBNELIN.SPICE3
                             {
                                 if (command.IIndex > (iCount + 1))
                                 {
-                                    command.Get(iCount++, out var x);
-                                    command.Get(iCount++, out var y);
+                                    command.Get(iCount++, out long x);
+                                    command.Get(iCount++, out long y);
                                     // Integer vector components are narrowed to int, whatever
                                     // width the slot has.
                                     returnValue.Add((int)x, (int)y, true);
@@ -719,9 +719,9 @@ namespace OBNELIN.SPICE3
                                 // example, dCount = 2 requires DIndex > 4.
                                 if (command.DIndex > (dCount + 2))
                                 {
-                                    command.Get(dCount++, out var x);
-                                    command.Get(dCount++, out var y);
-                                    command.Get(dCount++, out var z);
+                                    command.Get(dCount++, out double x);
+                                    command.Get(dCount++, out double y);
+                                    command.Get(dCount++, out double z);
                                     returnValue.Add(x, y, z, true);
                                 }
                             }
@@ -729,9 +729,9 @@ namespace OBNELIN.SPICE3
                             {
                                 if (command.IIndex > (iCount + 2))
                                 {
-                                    command.Get(iCount++, out var x);
-                                    command.Get(iCount++, out var y);
-                                    command.Get(iCount++, out var z);
+                                    command.Get(iCount++, out long x);
+                                    command.Get(iCount++, out long y);
+                                    command.Get(iCount++, out long z);
                                     returnValue.Add((int)x, (int)y, (int)z, true);
                                 }
                             }
@@ -743,10 +743,10 @@ namespace OBNELIN.SPICE3
                                 // read, and the cursor stays where it was.
                                 if (command.DIndex > (dCount + 3))
                                 {
-                                    command.Get(dCount++, out var x);
-                                    command.Get(dCount++, out var y);
-                                    command.Get(dCount++, out var z);
-                                    command.Get(dCount++, out var w);
+                                    command.Get(dCount++, out double x);
+                                    command.Get(dCount++, out double y);
+                                    command.Get(dCount++, out double z);
+                                    command.Get(dCount++, out double w);
                                     returnValue.Add(x, y, z, w, true);
                                 }
                             }
@@ -754,10 +754,10 @@ namespace OBNELIN.SPICE3
                             {
                                 if (command.IIndex > (iCount + 3))
                                 {
-                                    command.Get(iCount++, out var x);
-                                    command.Get(iCount++, out var y);
-                                    command.Get(iCount++, out var z);
-                                    command.Get(iCount++, out var w);
+                                    command.Get(iCount++, out long x);
+                                    command.Get(iCount++, out long y);
+                                    command.Get(iCount++, out long z);
+                                    command.Get(iCount++, out long w);
                                     returnValue.Add((int)x, (int)y, (int)z, (int)w, true);
                                 }
                             }

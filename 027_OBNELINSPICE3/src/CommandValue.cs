@@ -191,7 +191,18 @@ namespace OBNELIN.SPICE3
         /// <summary>
         /// Array of 4D points with integer accuracy
         /// </summary>
-        Point4DIntArr = 0b11110010
+        Point4DIntArr = 0b11110010,
+
+        // Names CommandValidator's argument map uses for the same types.
+        Double2D = Point2D,
+        Double3D = Point3D,
+        DoubleArray = DoubleArr,
+        DoubleArray2D = Point2DArr,
+        DoubleArray3D = Point3DArr,
+        Int32Array2D = Point2DIntArr,
+        Int32Array3D = Point3DIntArr,
+        UInt16Array = UInt16Arr,
+        UInt8Array = ByteArr
     }
 
     /// <summary>

@@ -33,6 +33,16 @@ namespace OBNELIN.SPICE3 {
             return ConfigVersion;
         }
 
+        /// <summary>
+        /// As ConfigBase.VersionChecker: true when current, false when older, and
+        /// VersionMismatchException when newer than this version supports.
+        /// </summary>
+        public bool VersionChecker() {
+            if (ConfigVersion > CurrentConfigVersion)
+                throw new VersionMismatchException($"The supplied configuration {GetType().FullName} version {ConfigVersion} is newer than the latest version {CurrentConfigVersion} supported.");
+            return ConfigVersion == CurrentConfigVersion;
+        }
+
         public void init() {
             Configs = new Dictionary<ConfigSection, IConfig>();
         }

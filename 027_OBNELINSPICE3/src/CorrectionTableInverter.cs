@@ -228,6 +228,53 @@ namespace OBNELIN.SPICE3 {
 		/// Maximum allowed exploration distance.
 		private const double domainMarginExploration = 0.002;
 
+		/// <summary>
+		/// Builds the inverse table: the same grid laid over the forward table's output range, each
+		/// point holding the input that the Newton solver finds for it. A point the solver cannot
+		/// reach takes the value of the last point that was solved.
+		/// </summary>
+		internal static unsafe CorrectionTable Invert(CorrectionTable original) {
+			var dims = original.Dimensions;
+			var mode = dims.Z > 1
+				? (dims.M > 1 ? InversionMode.InverseTakesXYZMtoXYZM : InversionMode.InverseTakesXYZtoXYZ)
+				: (dims.M > 1 ? InversionMode.InverseTakesXYMtoXYM : InversionMode.InverseTakesXYtoXY);
+			var (outMin, outMax) = original.FindMinMax();
+			var inverse = new CorrectionTable(!original.IsInverse, dims, outMin, outMax, original.InMin, original.InMax);
+			var cells = 1.0 * (dims - 1);
+			var inverter = new NewtonInverter {
+				original = original,
+				mode = mode,
+				domainUnscaled_Normalization = CorrectionTable.NonFiniteToZero(1.0 / cells),
+				domainUnscaled_MinSample = Point4D.Zero,
+				domainUnscaled_MaxSample = cells,
+			};
+			var lastSolved = new Point4D(double.NaN, double.NaN, double.NaN, double.NaN);
+			var grid = new Point4DInt();
+			for (grid.M = 0; grid.M < dims.M; ++grid.M)
+			for (grid.Z = 0; grid.Z < dims.Z; ++grid.Z)
+			for (grid.Y = 0; grid.Y < dims.Y; ++grid.Y)
+			for (grid.X = 0; grid.X < dims.X; ++grid.X) {
+				var guess = 1.0 * grid;
+				// The grid point in output units of the forward table, then in its raw integers.
+				var value = outMin + CorrectionTable.NonFiniteToZero(guess / cells) * (outMax - outMin);
+				var target = CorrectionTable.NonFiniteToZero((value - original.OutIntOffset) / original.OutIntScale);
+				if (dims.Z <= 1) target.Z = 0.0;
+				if (dims.M <= 1) target.M = 0.0;
+				var solved = inverter.InvertAtUnscaled(in target, in guess);
+				if (double.IsNaN(solved.X) && !double.IsNaN(lastSolved.X))
+					solved = inverter.InvertAtUnscaled(in target, in lastSolved);
+				if (double.IsNaN(solved.X))
+					solved = double.IsNaN(lastSolved.X) ? guess : lastSolved;
+				lastSolved = solved;
+				// Grid index of the forward table back to its input units, then to the inverse's raw
+				// integers.
+				var input = original.InMin + CorrectionTable.NonFiniteToZero(solved / original.InIntScale);
+				var raw = CorrectionTable.NonFiniteToZero((input - inverse.OutIntOffset) / inverse.OutIntScale);
+				inverse.Entries[inverse.CalcEntryIndex(grid)] = new Point4DInt(Integerize(raw.X), Integerize(raw.Y), Integerize(raw.Z), Integerize(raw.M));
+			}
+			return inverse;
+		}
+
 		private const int floodFillDistance = 2;
 
 		private const double domainMarginForStepThrough = 64.0;

@@ -41,6 +41,19 @@ namespace OBNELIN.SPICE3
         RL3_Single4DA = 82,
         RL3_Single4DXA = 114,
 
-        RL3_Dual3D = 10
+        RL3_Dual3D = 10,
+
+        /// <summary>
+        /// The axis bits: 16 (A, auxiliary) and 32 (X, extended) add an axis each, 64 (4D) the
+        /// fifth.
+        /// </summary>
+        Auxiliary = 16,
+        Extended = 32,
+        ACMask1 = Auxiliary,
+        ACMask2 = Extended,
+        ACMask4 = 64,
+
+        ProjectiveCorrection_FClass = SL2_Single4DFX,
+        ProjectiveCorrection_FClass2 = RL3_Single4DX
     }
 }

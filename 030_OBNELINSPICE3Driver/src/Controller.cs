@@ -8,7 +8,7 @@ using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Linq;
 
-using Utils;
+using OBNELIN.SPICE3.Utils;
 
 /// <summary>
 /// Represents the interface to the SPiCE3 driver, enabling communication with a scanhead

@@ -20,7 +20,7 @@ public class EmulatedEeprom : Eeprom
     private EmulatedEeprom()
     {
         DeviceCount = _deviceCount;
-        EepromPath = "/home/spice3/AdapterBoards/eeprom";
+        EepromPath = Utils.HardwarePath("/home/spice3/AdapterBoards/eeprom");
     }
 
     public override void Init()

@@ -76,7 +76,7 @@ public sealed class Engines : IDisposable
                 _EngineFd.Dispose();
                 // When hardware access is disabled, engine writes go to /dev/null, but the pcu
                 // status stream stays open on the real device.
-                string filePath = value ? "/dev/null" : "/dev/spice3/engine0";
+                string filePath = value ? "/dev/null" : Utils.HardwarePath("/dev/spice3/engine0");
                 _EngineFd = new UnmanagedEngineFileStream(filePath, NumberOfStreams);
                 SysFile.HardwareAccessDisabled = value;
                 _hardwareAccessDisabled = value;
@@ -86,11 +86,11 @@ public sealed class Engines : IDisposable
 
     public void Init()
     {
-        _pcuFd = new NativeFileStream("/dev/spice3/pcu0", FileAccess.Read, 2048, false);
+        _pcuFd = new NativeFileStream(Utils.HardwarePath("/dev/spice3/pcu0"), FileAccess.Read, 2048, false);
 
         // Init must run before any Write, Kick or Reset, because those use _EngineFd without a
         // null check.
-        string enginePath = _hardwareAccessDisabled ? "/dev/null" : "/dev/spice3/engine0";
+        string enginePath = _hardwareAccessDisabled ? "/dev/null" : Utils.HardwarePath("/dev/spice3/engine0");
         _EngineFd = new UnmanagedEngineFileStream(enginePath, NumberOfStreams);
     }
 

@@ -1,7 +1,5 @@
 using System.IO;
 using NLog;
-using OBNELIN.SPICE3.ECF;
-using static OBNELIN.SPICE3.Driver.EepromControlRegs;
 using static OBNELIN.SPICE3.Driver.EepromSysOperations;
 
 namespace OBNELIN.SPICE3.Driver
@@ -26,7 +24,7 @@ namespace OBNELIN.SPICE3.Driver
         private HardwareEeprom()
         {
             DeviceCount = _deviceCount;
-            EepromPath = "/dev/spice3/eeprom";
+            EepromPath = Utils.HardwarePath("/dev/spice3/eeprom");
         }
 
         /// <summary>
@@ -34,7 +32,7 @@ namespace OBNELIN.SPICE3.Driver
         /// </summary>
         public override void Init()
         {
-            EepromSysOperations.Instance.Init("/sys/class/eeprom/eeprom");
+            EepromSysOperations.Instance.Init(Utils.HardwarePath("/sys/class/eeprom/eeprom"));
             _eepromDevices = new NativeFileStream[DeviceCount];
             IsConnectedArray = new bool[DeviceCount];
             for (var i = 0; i < DeviceCount; i++)

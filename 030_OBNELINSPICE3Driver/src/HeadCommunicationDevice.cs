@@ -50,7 +50,7 @@ public class HeadCommunicationDevice : IDisposable
 
 	public void Init()
 	{
-		_Fd = new NativeFileStream("/dev/spice3/headcomm" + _Head.ToString(), FileAccess.Read, 1024, false);
+		_Fd = new NativeFileStream(Utils.HardwarePath("/dev/spice3/headcomm" + _Head.ToString()), FileAccess.Read, 1024, false);
 		_Enabled = true;
 		_ReaderThread = new Thread(receiver);
 		_ReaderThread.Name = "HeadCommunicationDevice Receiver";

@@ -256,10 +256,10 @@ namespace OBNELIN.SPICE3.Driver
 
       // The presence of this marker file turns on a second handle to a copy file in the same
       // directory. The result of that open is not checked.
-      _shouldLog = File.Exists(@"/home/spice3/log_engine0");
+      _shouldLog = File.Exists(Utils.HardwarePath("/home/spice3/log_engine0"));
       if (_shouldLog)
       {
-        string logPath = "/home/spice3/" + Path.GetFileName(path);
+        string logPath = Utils.HardwarePath("/home/spice3/") + Path.GetFileName(path);
         _logHandle = libc_open(logPath, 66); // O_RDWR | O_CREAT
         _log.Debug("Handle={0} LogHandle={1} LogPath={2}", _handle, _logHandle, logPath);
       }

@@ -42,7 +42,7 @@ namespace OBNELIN.SPICE3.Driver
             _receiveBuffer = new RingBuffer<uint>(maxTransferCount);
             // Opens the device file for this module number; the module number is also the index
             // passed to the sysfs start file.
-            _fd = new NativeFileStream("/dev/spice3/spi" + _module, System.IO.FileAccess.ReadWrite, 1024, false);
+            _fd = new NativeFileStream(Utils.HardwarePath("/dev/spice3/spi" + _module), System.IO.FileAccess.ReadWrite, 1024, false);
 
             _readerThread = new Thread(this.receiver);
             _readerThread.Name = "SpiDevice Receiver";

@@ -4,6 +4,7 @@ namespace OBNELIN.SPICE3.Driver
     using System.Diagnostics.CodeAnalysis;
     using System.Text;
 
+    using Mono.Unix.Native;
     using NLog;
 
     /// <summary>
@@ -51,7 +52,7 @@ namespace OBNELIN.SPICE3.Driver
 
                 // The RTC is set first; failure there is only logged, and the system clock is set
                 // below anyway.
-                int rtc = LinuxNative.Syscall.Open(deviceName, OpenFlags.O_RDONLY);
+                int rtc = LinuxNative.Syscall.Open(Utils.HardwarePath(deviceName), OpenFlags.O_RDONLY);
                 LinuxNative.Syscall.Ioctl(
                     rtc,
                     LinuxNative.RequestCode.RTC_SET_TIME,

@@ -9,6 +9,7 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using OBNELIN.DeviceUpdater.SPICE3.Lib;
+using OBNELIN.ProductInstaller;
 using Timeout = System.Threading.Timeout;
 
 namespace OBNELIN.DeviceUpdater.SPICE3

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using OBNELIN.Marker.Common.ExtensionMethods;
 
 namespace OBNELIN.Marker.Common
 {

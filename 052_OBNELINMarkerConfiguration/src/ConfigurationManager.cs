@@ -72,6 +72,11 @@ namespace OBNELIN.Marker.Configuration
         public string MarkerDirectory { get; internal set; }
         public bool IsCustomPath { get; internal set; }
 
+        public ConfigurationManager()
+        {
+            InjectDependencies();
+        }
+
         public void Initialize(string systemDirectory, string userDirectory)
         {
             ConfigurationDirectory = ConfigurationSubDirectory;

@@ -15,5 +15,21 @@ namespace OBNELIN.Marker.Corrections
         Ct5 = 7,
         Cti = 8,
         Ucf = 9,
+
+        // Further names the callers use for the same formats
+        Standard = Standard16,
+        FieldCorrectionGCD = Standard16,
+        SpIce3 = Standard20,
+        FC3 = Standard20,
+        FieldCorrectionFC3 = Standard20,
+        Hs16 = UHSS16,
+        Hs20 = UHSS20,
+        Power = PowerCorrection,
+        PowerCorrectionPC3 = PowerCorrection,
+        Rtc4 = Ctb,
+        Rtc5 = Ct5,
+        CT5 = Ct5,
+        XmlUtah = Cti,
+        XmlScaps = Ucf,
     }
 }

@@ -16,7 +16,6 @@ using MathNet.Numerics.LinearAlgebra;
 using MathNet.Numerics.Optimization;
 using slf4net;
 
-using OBNELIN.SPICE3.CorrectionFileLib;
 
 namespace OBNELIN.Marker.Corrections
 {

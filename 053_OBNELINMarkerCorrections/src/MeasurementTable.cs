@@ -1,5 +1,4 @@
 using GlmSharp;
-using OBNELIN.CommonUtils.MathHelper.MathHelpers;
 using OBNELIN.Marker.VectorGraphicElement;
 using System;
 using System.Collections.Generic;

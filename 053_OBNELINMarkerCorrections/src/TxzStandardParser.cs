@@ -1,5 +1,4 @@
 using OBNELIN.SPICE3.Utils;
-using OBNELIN.SPICE3.CorrectionFileLib;
 using System;
 using System.Linq;
 

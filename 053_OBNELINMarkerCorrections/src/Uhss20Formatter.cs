@@ -1,6 +1,5 @@
 using OBNELIN.SPICE3;
 using OBNELIN.SPICE3.Utils;
-using OBNELIN.SPICE3.CorrectionFileLib;
 using System;
 using System.Globalization;
 using System.IO;

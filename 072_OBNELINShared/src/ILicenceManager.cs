@@ -5,7 +5,7 @@ namespace OBNELIN.Shared
     /// <summary>
     /// Licence manager interface
     /// </summary>
-    public interface ILicenceManager
+    public interface ILicenseManager
     {
         /// <summary>
         /// Activate a new licence(s) from a dongle (.zeta file)
@@ -16,7 +16,7 @@ namespace OBNELIN.Shared
         /// Throws an NotLicensedException if feature is not enabled
         /// </summary>
         /// <param name="feature">The feature</param>
-        void CheckFeature(LicenceFeature feature);
+        void CheckFeature(LicenseFeature feature);
         /// <summary>
         /// Generate a licence request that is to be sent to Obnelin to activate a licence
         /// </summary>
@@ -25,7 +25,7 @@ namespace OBNELIN.Shared
         /// <summary>
         /// Get a set of all licences
         /// </summary>
-        ISet<(string SN, string ND, LicenceType type)> GetContainters();
+        ISet<(string SN, string ND, LicenseType type)> GetContainters();
         /// <summary>
         /// Get a list of available licence features
         /// </summary>
@@ -34,14 +34,14 @@ namespace OBNELIN.Shared
         /// Check if a feature is enabled
         /// </summary>
         /// <returns>true if feature is enabled</returns>
-        bool IsFeatureEnabled(LicenceFeature feature);
+        bool IsFeatureEnabled(LicenseFeature feature);
         /// <summary>
         /// Check if a feature is enabled
         /// </summary>
         /// <param name="feature">The licensed feature</param>
         /// <param name="status">out: Status as a string in case feature is not enabled</param>
         /// <returns>true if feature is enabled</returns>
-        bool IsFeatureEnabled(LicenceFeature feature, out string status);
+        bool IsFeatureEnabled(LicenseFeature feature, out string status);
         /// <summary>
         /// Return one ore more licence(s): write back the licence into the licence container for further use
         /// </summary>
@@ -53,7 +53,7 @@ namespace OBNELIN.Shared
     /// <summary>
     /// LicenceManager licence features
     /// </summary>
-    public enum LicenceFeature
+    public enum LicenseFeature
     {
         /// <summary>
         /// Zero is the enum default, so an uninitialised feature value reads as None.
@@ -95,12 +95,28 @@ namespace OBNELIN.Shared
         /// Enables the Scan Field Calibration MultiField functionality of native laserappz runtime software
         /// </summary>
         ScanFieldCalibratorMultiField = 9,
+        /// <summary>
+        /// Entitles to the GUI of the marker
+        /// </summary>
+        MarkerGui = 10,
+        /// <summary>
+        /// Entitles to the C# SDK of the marker
+        /// </summary>
+        MarkerSdk = 11,
+        /// <summary>
+        /// Enables the customer specific user interface
+        /// </summary>
+        CustomUst = 12,
+        /// <summary>
+        /// Enables the optical calibration of the ClickAndTeach plugin
+        /// </summary>
+        ObrotorOpticalCalibration = 13,
     }
 
     /// <summary>
     /// Type of the licence
     /// </summary>
-    public enum LicenceType
+    public enum LicenseType
     {
         /// <summary>
         /// protected by hardware

@@ -6,11 +6,11 @@ namespace OBNELIN.SPICE3.RTB.AdapterBoardExtensions
     /// Only classes can carry this attribute, and only one instance per class.
     /// </summary>
     [AttributeUsage(AttributeTargets.Class)]
-    public class AdapterBoardExtension : Attribute
+    public class AdapterBoardExtensionAttribute : Attribute
     {
         public string AdapterName = null;
 
-        public AdapterBoardExtension(string adapterName)
+        public AdapterBoardExtensionAttribute(string adapterName)
         {
             this.AdapterName = adapterName;
         }

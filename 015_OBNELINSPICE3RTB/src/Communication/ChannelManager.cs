@@ -25,6 +25,8 @@ namespace OBNELIN.SPICE3.RTB.Communication
         private Thread _tcpInitThread;
         private RpcManager _tcpCommunicationsChannelManager;
 
+        internal EventManager EventManager { get; private set; }
+
         private ChannelManager()
         {
         }
@@ -35,6 +37,7 @@ namespace OBNELIN.SPICE3.RTB.Communication
         public void Stop()
         {
             _tcpCommunicationsChannelManager?.server.Stop();
+            EventManager?.Dispose();
         }
 
         internal void Init()
@@ -44,6 +47,7 @@ namespace OBNELIN.SPICE3.RTB.Communication
             _tcpInitThread = new Thread(() =>
             {
                 _tcpCommunicationsChannelManager = new RpcManager();
+                EventManager = new EventManager { Rpc = _tcpCommunicationsChannelManager.server };
             });
             _tcpInitThread.Start();
         }
@@ -63,13 +67,13 @@ namespace OBNELIN.SPICE3.RTB.Communication
             try
             {
                 // start standalone mode if not errors have been signaled
-                if (OperatingStateManager.Instance.OperatingState == OperatingState.Ok)
+                if (OperatingStateManager.Instance.OperatingState == OperatingState.None)
                 {
                     EngineSysOperations.Instance.SetPowerLedPattern(PowerLedPattern.MotionOnline);
 
                     if (SystemConfigManager.Instance.Config.EnableStandAloneMode)
                     {
-                        CommandManager.Instance.listExecutor.ExecuteStandAlone();
+                        CommandManager.Instance.listExecutor.EnqueueStandAloneList();
                     }
                 }
 

@@ -1,7 +1,6 @@
 using System;
 using OBNELIN.MsgPack.Rpc.Serialization;
 using OBNELIN.SPICE3.Driver;
-using OBNELIN.SPICE3.Msg;
 using OBNELIN.SPICE3.RTB.ListCommand;
 using OBNELIN.SPICE3.Utils;
 namespace OBNELIN.SPICE3.RTB.Dispatcher

@@ -88,7 +88,7 @@ namespace OBNELIN.SPICE3.RTB.Dispatcher
 
     [MsgPackRpcMethod]
     public void AbortExecution()
-      => ListExecutor.Instance.AbortExecutionAndReset();
+      => ListExecutor.Instance.AbortExecutionAndReset(block: true, suppressErrors: false);
 
     [MsgPackRpcMethod]
     public ListStatus GetListStatus(int listID)

@@ -2,17 +2,11 @@ using System.Linq;
 using OBNELIN.MsgPack.Rpc.Serialization;
 using OBNELIN.SPICE3;
 using OBNELIN.SPICE3.Driver;
-using OBNELIN.SPICE3.RTB.EventConfig;
-using OBNELIN.SPICE3.RTB.BoardConfig;
-using OBNELIN.SPICE3.RTB.GpioConfig;
 using OBNELIN.SPICE3.Utils;
 using System;
 using System.Collections.Generic;
 using System.IO;
 using OBNELIN.MsgPack.Rpc;
-using OBNELIN.SPICE3.RTB.Commands;
-using OBNELIN.SPICE3.RTB.Exceptions;
-using PinAction = OBNELIN.SPICE3.Driver.Write.WriteManager.PinAction;
 
 namespace OBNELIN.SPICE3.RTB.Dispatcher
 {
@@ -228,13 +222,13 @@ namespace OBNELIN.SPICE3.RTB.Dispatcher
     }
 
     [MsgPackRpcMethod]
-    public EventConfig.EventConfig GetEventConfig()
+    public EventConfig GetEventConfig()
     {
       return EventConfigManager.Instance.Config;
     }
 
     [MsgPackRpcMethod]
-    public void SetEventConfig(EventConfig.EventConfig config)
+    public void SetEventConfig(EventConfig config)
     {
       EventConfigManager.Instance.Config = config;
     }

@@ -14,25 +14,25 @@ namespace OBNELIN.SPICE3.RTB.Dispatcher
     /// </summary>
     [MsgPackRpcMethod]
     public void TransmitEnhancedCommand( int head, int axes, uint[] commands, int timeoutMilliseconds )
-      => EnhancedProtocol.Instance.Transmit( head, (OBNELIN.SPICE3.Msg.Axes)axes, commands, timeoutMilliseconds );
+      => EnhancedProtocol.Instance.Transmit( head, (Axes)axes, commands, timeoutMilliseconds );
 
     [MsgPackRpcMethod]
     public UInt32[] TransceiveEnhancedCommand( int head, int axes, uint[] commands, int timeoutMilliseconds )
-      => EnhancedProtocol.Instance.Transceive( head, (OBNELIN.SPICE3.Msg.Axes)axes, commands, timeoutMilliseconds );
+      => EnhancedProtocol.Instance.Transceive( head, (Axes)axes, commands, timeoutMilliseconds );
 
     [MsgPackRpcMethod]
     public UInt32[] ReceiveEnhancedCommand( int head, int axes, int timeoutMilliseconds )
-      => EnhancedProtocol.Instance.Receive( head, (OBNELIN.SPICE3.Msg.Axes)axes, timeoutMilliseconds );
+      => EnhancedProtocol.Instance.Receive( head, (Axes)axes, timeoutMilliseconds );
     
     /// <summary>
     /// Uses the transceive call with the response flag set to false, so no reply is returned.
     /// </summary>
     [MsgPackRpcMethod]
-    public void TransmitObnelinMessage( int head, OBNELIN.SPICE3.Msg.Axis axis, byte[] transmitMessage, int timeoutMilliseconds )
+    public void TransmitObnelinMessage( int head, Axis axis, byte[] transmitMessage, int timeoutMilliseconds )
       => ObnelinProtocol.Instance.TransceiveMessage( head, axis, transmitMessage, false, timeoutMilliseconds );
 
     [MsgPackRpcMethod]
-    public byte[] TransceiveObnelinMessage( int head, OBNELIN.SPICE3.Msg.Axis axis, byte[] transmitMessage, int timeoutMilliseconds )
+    public byte[] TransceiveObnelinMessage( int head, Axis axis, byte[] transmitMessage, int timeoutMilliseconds )
       => ObnelinProtocol.Instance.TransceiveMessage( head, axis, transmitMessage, true, timeoutMilliseconds );
   }
 }

@@ -141,7 +141,7 @@ namespace OBNELIN.SPICE3.RTB.ListCommand
 
 		public void EnqueueLists(ReadOnlySpan<int> listIDs)
 		{
-			if (OperatingStateManager.Instance.OperatingState != OperatingState.No_Error)
+			if (OperatingStateManager.Instance.OperatingState != OperatingState.None)
 			{
 				string msg = String.Format("List Execution not allowed when OperatingState is {0}. Clear the error in order to be able to execute again.",
 							OperatingStateManager.Instance.OperatingState.ToString());
@@ -535,7 +535,7 @@ namespace OBNELIN.SPICE3.RTB.ListCommand
 							}
 							else
 							{
-								OperatingStateManager.Instance.SetError(OperatingState.Scanner_Monitoring_Alert);
+								OperatingStateManager.Instance.SetError(OperatingState.ScannerError);
 								_log.Error("Switching into scanner monitoring error state! Lists can not longer be executed until this error state is cleared!");
 							}
 						}
@@ -575,11 +575,11 @@ namespace OBNELIN.SPICE3.RTB.ListCommand
 					{
 						if (exception is ListExecutionException e)
 						{
-							NetworkManager.Instance.EnqueueEvent(new RpcErrorEventArgs(e.CurrentListId, exception));
+							ChannelManager.Instance.EnqueueEvent(new RpcErrorEventArgs(e.CurrentListId, exception));
 						}
 						else if (exception != null)
 						{
-							NetworkManager.Instance.EnqueueEvent(new RpcErrorEventArgs(exception));
+							ChannelManager.Instance.EnqueueEvent(new RpcErrorEventArgs(exception));
 						}
 					}
 					catch (Exception e)
@@ -714,7 +714,7 @@ namespace OBNELIN.SPICE3.RTB.ListCommand
 					break;
 				case PcuIrqStatus.PCU_IRQ_PROGRESS:
 					_log.Debug("FPGA PCU Status: PCU_IRQ_PROGRESS.");
-					NetworkManager.Instance.EnqueueEvent(new RpcProgressEventArgs(args.ID));
+					ChannelManager.Instance.EnqueueEvent(new RpcProgressEventArgs(args.ID));
 					break;
 				case PcuIrqStatus.PCU_IRQ_ENGINE_DONE:
 					_log.Debug("FPGA PCU Status: PCU_IRQ_ENGINE_DONE.");
@@ -724,7 +724,7 @@ namespace OBNELIN.SPICE3.RTB.ListCommand
 					{
 						if (EventConfigManager.Instance.IsDoneEnabled(args.ID))
 						{
-							NetworkManager.Instance.EnqueueEvent(new RpcListDoneEventArgs(args.ID));
+							ChannelManager.Instance.EnqueueEvent(new RpcListDoneEventArgs(args.ID));
 						}
 					}
 					else

@@ -378,7 +378,7 @@ namespace OBNELIN.SPICE3.RTB.ListCommand
                 // still asked about it.
                 bool limitReached = ContainsList(listID) && this[listID].HasLimit && this[listID].LimitReached;
                 if (EventConfigManager.Instance.IsIdleEnabled(listID, limitReached))
-                    NetworkManager.Instance.EnqueueEvent(new RemoteProcedureCalls.RpcListIdleEventArgs(listID));
+                    ChannelManager.Instance.EnqueueEvent(new RpcListIdleEventArgs(listID));
             }
         }
 

@@ -46,7 +46,7 @@ namespace OBNELIN.SPICE3.RTB.ListCommand
             {
                 // When the operating state is not OK, the list is logged and skipped rather than
                 // pushed, unless force is set.
-                if ((OperatingStateManager.Instance.OperatingState == OperatingState.OK) || force)
+                if ((OperatingStateManager.Instance.OperatingState == OperatingState.None) || force)
                     _stack.Push(ListElement.Create(listID));
                 else
                     _log.Error("Ignoring list with id {0}, because scanner monitoring error state is active!", listID);

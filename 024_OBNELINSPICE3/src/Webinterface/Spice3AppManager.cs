@@ -40,10 +40,10 @@ namespace OBNELIN.SPICE3.Webinterface
 
     internal class Spice3AppManager
     {
-        private static readonly String[] _appBaseDirs = { "/opt/OBNELIN/SPICE3/apps" , "/home/spice3/binfiles" };
-        private const String _appAutostartDir = "/home/spice3/autostart";
-        private const String _autostartHelper = @"/opt/OBNELIN/SPICE3/bin/autostartstop";
-        private const String _autostartFactoryHelper = @"/opt/OBNELIN/SPICE3/bin/autostartstopfactory";
+        private static readonly String[] _appBaseDirs = { Driver.Utils.HardwarePath("/opt/OBNELIN/SPICE3/apps") , Driver.Utils.HardwarePath("/home/spice3/binfiles") };
+        private static readonly String _appAutostartDir = Driver.Utils.HardwarePath("/home/spice3/autostart");
+        private static readonly String _autostartHelper = Driver.Utils.HardwarePath(@"/opt/OBNELIN/SPICE3/bin/autostartstop");
+        private static readonly String _autostartFactoryHelper = Driver.Utils.HardwarePath(@"/opt/OBNELIN/SPICE3/bin/autostartstopfactory");
 
 
         /// <summary>

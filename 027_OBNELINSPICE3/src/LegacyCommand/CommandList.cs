@@ -1,4 +1,5 @@
 using MsgPack.Serialization;
+using OBNELIN.SPICE3.Utils;
 using System.Collections.Generic;
 using System.Linq;
 using System.IO;

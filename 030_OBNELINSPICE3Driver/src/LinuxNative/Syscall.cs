@@ -1,6 +1,7 @@
 using System;
 using System.Runtime.InteropServices;
 using System.Text;
+using Mono.Unix.Native;
 
 namespace OBNELIN.SPICE3.Driver.LinuxNative {
 	internal class Syscall {

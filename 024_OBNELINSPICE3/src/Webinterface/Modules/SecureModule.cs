@@ -22,14 +22,14 @@ namespace OBNELIN.SPICE3.Webinterface.Modules
 
     public class SecureModule : NancyModule
     {
-        private const string _logPath = "/home/spice3/log/";
-        private const string _configPath = "/home/spice3/procvarfiles/";
-        private const string _correctionPath = "/home/spice3/corrfiles/";
-        private const string _updatePath = "/var/updates/";
+        private static readonly string _logPath = Driver.Utils.HardwarePath("/home/spice3/log/");
+        private static readonly string _configPath = Driver.Utils.HardwarePath("/home/spice3/procvarfiles/");
+        private static readonly string _correctionPath = Driver.Utils.HardwarePath("/home/spice3/corrfiles/");
+        private static readonly string _updatePath = Driver.Utils.HardwarePath("/var/updates/");
         private Pages _pages;
         private SystemSettings _setting;
         private CardReset _cardreset;
-        private readonly string[] _additionalLogs = { "/var/log/daemon.log", "/var/log/kern.log", "/var/log/syslog" };
+        private readonly string[] _additionalLogs = { Driver.Utils.HardwarePath("/var/log/daemon.log"), Driver.Utils.HardwarePath("/var/log/kern.log"), Driver.Utils.HardwarePath("/var/log/syslog") };
         private readonly Regex _imageVerRevRegex = new Regex(@"[^-]+-spice3-(\d+)\.(\d+)\.(\d+).*\.tar\.bz2", RegexOptions.IgnoreCase);
 
         public SecureModule() : base("/secure")
@@ -142,12 +142,12 @@ namespace OBNELIN.SPICE3.Webinterface.Modules
                 // simulate a ro file system
                 try
                 {
-                    if (File.Exists("/media/fat/donottouch"))
+                    if (File.Exists(Driver.Utils.HardwarePath("/media/fat/donottouch")))
                         throw new InvalidOperationException("Not allowed to touch '/media/fat'");
                 }
                 catch (Exception ex)
                 {
-                    var pageEx = _pages.CreatePage(_pages.Items[3], user, ex.Message);
+                    var pageEx = _pages.CreatePage(_pages.Items[4], user, ex.Message);
                     if (pageEx == null)
                     {
                         return HttpStatusCode.NotFound;
@@ -334,7 +334,7 @@ namespace OBNELIN.SPICE3.Webinterface.Modules
                 }
                 catch (Exception ex)
                 {
-                    var page = _pages.CreatePage(_pages.Items[4], user, ex.Message);
+                    var page = _pages.CreatePage(_pages.Items[5], user, ex.Message);
 
                     if (page == null)
                     {
@@ -380,7 +380,7 @@ namespace OBNELIN.SPICE3.Webinterface.Modules
                 }
                 catch (Exception ex)
                 {
-                    var page = _pages.CreatePage(_pages.Items[4], user, ex.Message);
+                    var page = _pages.CreatePage(_pages.Items[5], user, ex.Message);
 
                     if (page == null)
                     {
@@ -426,7 +426,7 @@ namespace OBNELIN.SPICE3.Webinterface.Modules
                 }
                 catch (Exception ex)
                 {
-                    var pageEx = _pages.CreatePage(_pages.Items[4], user, ex.Message);
+                    var pageEx = _pages.CreatePage(_pages.Items[5], user, ex.Message);
 
                     if (pageEx == null)
                     {
@@ -527,7 +527,7 @@ namespace OBNELIN.SPICE3.Webinterface.Modules
                         {
                             streamw.WriteLine("{0} Webinterface: {1}", DateTime.Now.ToString("o"), pageMessage);
                         }
-                        var pageNegative = _pages.CreatePage(_pages.Items[2], user, pageMessage);
+                        var pageNegative = _pages.CreatePage(_pages.Items[3], user, pageMessage);
 
                         if (pageNegative == null)
                         {
@@ -557,7 +557,7 @@ namespace OBNELIN.SPICE3.Webinterface.Modules
 
                                 try
                                 {
-                                    using (var writer = new StreamWriter(File.Open("/opt/OBNELIN/SPICE3/lib/Content/update.txt", FileMode.Truncate, FileAccess.Write)))
+                                    using (var writer = new StreamWriter(File.Open(Driver.Utils.HardwarePath("/opt/OBNELIN/SPICE3/lib/Content/update.txt"), FileMode.Truncate, FileAccess.Write)))
                                     {
                                         writer.Write("1");
                                     }

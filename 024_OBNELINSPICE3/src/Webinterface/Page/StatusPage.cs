@@ -19,19 +19,19 @@ namespace OBNELIN.SPICE3.Webinterface.Page
         /// <summary>
         /// Item1 is the label shown on the page and Item2 is the file it is read from.
         /// </summary>
-        readonly Tuple<string, string> _sysVersion = new Tuple<string, string>("SP-ICE 3 firmware version", "/spice3-image-version");
+        readonly Tuple<string, string> _sysVersion = new Tuple<string, string>("SP-ICE 3 firmware version", Driver.Utils.HardwarePath("/spice3-image-version"));
         readonly Tuple<string, string> _osVersion = new Tuple<string, string>("OS Version", "/proc/version");
-        readonly Tuple<string, string> _fpgaVersion = new Tuple<string, string>("FPGA image version", "/sys/class/engine/engine/fpga_version");
-        readonly Tuple<string, string> _fpgaDriverVersion = new Tuple<string, string>("FPGA driver version", "/sys/class/engine/engine/drv_version");
+        readonly Tuple<string, string> _fpgaVersion = new Tuple<string, string>("FPGA image version", Driver.Utils.HardwarePath("/sys/class/engine/engine/fpga_version"));
+        readonly Tuple<string, string> _fpgaDriverVersion = new Tuple<string, string>("FPGA driver version", Driver.Utils.HardwarePath("/sys/class/engine/engine/drv_version"));
         /// <summary>
         /// Here Item2 is the program to run and Item3 its argument string, so this entry goes
         /// through getBootloaderVersion instead of a file read.
         /// </summary>
-        readonly Tuple<string, string, string> _sysBootVersion = new Tuple<string, string, string>("Bootloader", $"strings", " -d -n 30 /media/fat/u-boot.img");
+        readonly Tuple<string, string, string> _sysBootVersion = new Tuple<string, string, string>("Bootloader", $"strings", " -d -n 30 " + Driver.Utils.HardwarePath("/media/fat/u-boot.img"));
         readonly Tuple<string, string> _sysMem = new Tuple<string, string>("Memory", "/proc/meminfo");
         readonly Tuple<string, string> _sysLoad = new Tuple<string, string>("Load", "/proc/loadavg");
         readonly Tuple<string, string> _sysUptime = new Tuple<string, string>("Uptime", "/proc/uptime");
-        readonly Tuple<string, string> _sysNet = new Tuple<string, string>("Ethernet address", "/sys/class/net/");
+        readonly Tuple<string, string> _sysNet = new Tuple<string, string>("Ethernet address", Driver.Utils.HardwarePath("/sys/class/net/"));
 
         readonly string[] _memElements = { "MemTotal", "MemFree", "SwapTotal", "SwapFree" };
         /// <summary>
@@ -236,7 +236,7 @@ namespace OBNELIN.SPICE3.Webinterface.Page
             try
             {
                 // The log is reversed so that the newest "Booted from" line is the one found.
-                string[] logLines = File.ReadAllLines("/home/spice3/log/update.spice3.log").Reverse().ToArray();
+                string[] logLines = File.ReadAllLines(Driver.Utils.HardwarePath("/home/spice3/log/update.spice3.log")).Reverse().ToArray();
                 List<string> bootLines = new List<string>();
                 foreach (string line in logLines)
                 {
@@ -282,7 +282,7 @@ namespace OBNELIN.SPICE3.Webinterface.Page
             try
             {
                 // Keeps the last 100 lines and then reverses again, so they appear oldest first.
-                string[] logLines = File.ReadAllLines("/home/spice3/log/spice3rtb.error.log").Reverse().Take(100).Reverse().ToArray();
+                string[] logLines = File.ReadAllLines(Driver.Utils.HardwarePath("/home/spice3/log/spice3rtb.error.log")).Reverse().Take(100).Reverse().ToArray();
                 return string.Join("\n", logLines);
             }
             catch (Exception ex)

@@ -17,7 +17,7 @@ namespace OBNELIN.SPICE3.MsgPack
         /// <returns>MessagePackObject from unpacker</returns>
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         // ReSharper disable once MemberCanBeInternal
-        public static MessagePackObject Read(Unpacker unpacker)
+        public static MessagePackObject Read(this Unpacker unpacker)
         {
             // Read advances to the next datum of any kind; a false return means the stream ended
             // before every member of the object was read, so a truncated message throws instead of
@@ -40,7 +40,7 @@ namespace OBNELIN.SPICE3.MsgPack
         /// </summary>
         /// <returns>Int</returns>
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
-        public static int ReadInt32(Unpacker unpacker)
+        public static int ReadInt32(this Unpacker unpacker)
         {
             // Fails when the stream has ended or when the next datum cannot be read as an Int32,
             // for example a string or nil.
@@ -60,7 +60,7 @@ namespace OBNELIN.SPICE3.MsgPack
         /// </summary>
         /// <returns>Uint32</returns>
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
-        public static uint ReadUInt32(Unpacker unpacker)
+        public static uint ReadUInt32(this Unpacker unpacker)
         {
             // A negative or out-of-range integer makes this fail rather than wrap around to a
             // large unsigned value.
@@ -80,7 +80,7 @@ namespace OBNELIN.SPICE3.MsgPack
         /// </summary>
         /// <returns>short</returns>
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
-        public static short ReadInt16(Unpacker unpacker)
+        public static short ReadInt16(this Unpacker unpacker)
         {
             if(!unpacker.ReadInt16(out var data))
             {
@@ -98,7 +98,7 @@ namespace OBNELIN.SPICE3.MsgPack
         /// </summary>
         /// <returns>ushort</returns>
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
-        public static ushort ReadUInt16(Unpacker unpacker)
+        public static ushort ReadUInt16(this Unpacker unpacker)
         {
             if(!unpacker.ReadUInt16(out var data))
             {
@@ -116,7 +116,7 @@ namespace OBNELIN.SPICE3.MsgPack
         /// </summary>
         /// <returns>long</returns>
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
-        public static long ReadInt64(Unpacker unpacker)
+        public static long ReadInt64(this Unpacker unpacker)
         {
             if(!unpacker.ReadInt64(out var data))
             {
@@ -134,7 +134,7 @@ namespace OBNELIN.SPICE3.MsgPack
         /// </summary>
         /// <returns>ulong</returns>
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
-        public static ulong ReadUInt64(Unpacker unpacker)
+        public static ulong ReadUInt64(this Unpacker unpacker)
         {
             if(!unpacker.ReadUInt64(out var data))
             {
@@ -152,7 +152,7 @@ namespace OBNELIN.SPICE3.MsgPack
         /// </summary>
         /// <returns>byte</returns>
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
-        public static byte ReadByte(Unpacker unpacker)
+        public static byte ReadByte(this Unpacker unpacker)
         {
             if(!unpacker.ReadByte(out var data))
             {
@@ -170,7 +170,7 @@ namespace OBNELIN.SPICE3.MsgPack
         /// </summary>
         /// <returns>bool</returns>
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
-        public static bool ReadBool(Unpacker unpacker)
+        public static bool ReadBool(this Unpacker unpacker)
         {
             // Only a MessagePack boolean is accepted here.
             if(!unpacker.ReadBoolean(out bool data))
@@ -189,7 +189,7 @@ namespace OBNELIN.SPICE3.MsgPack
         /// </summary>
         /// <returns>double</returns>
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
-        public static double ReadDouble(Unpacker unpacker)
+        public static double ReadDouble(this Unpacker unpacker)
         {
             if(!unpacker.ReadDouble(out var data))
             {
@@ -207,7 +207,7 @@ namespace OBNELIN.SPICE3.MsgPack
         /// </summary>
         /// <returns>uint</returns>
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
-        public static uint ReadArrayHeader(Unpacker unpacker)
+        public static uint ReadArrayHeader(this Unpacker unpacker)
         {
             // Both this and ReadMapHeader advance the unpacker past the header, so the entries
             // that follow are read with the scalar helpers, not a sub-unpacker.
@@ -229,7 +229,7 @@ namespace OBNELIN.SPICE3.MsgPack
         /// </summary>
         /// <returns>uint</returns>
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
-        public static uint ReadMapHeader(Unpacker unpacker)
+        public static uint ReadMapHeader(this Unpacker unpacker)
         {
             // ReSharper disable once RedundantAssignment
             if (!unpacker.ReadMapLength(out var data))
@@ -251,7 +251,7 @@ namespace OBNELIN.SPICE3.MsgPack
         /// </summary>
         /// <returns>uint?</returns>
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
-        public static uint? ReadMapHeaderOrNull(Unpacker unpacker)
+        public static uint? ReadMapHeaderOrNull(this Unpacker unpacker)
         {
             // A map header and nil are both legal here, so the generic Read is used and the datum
             // kind is checked afterwards.
@@ -278,7 +278,7 @@ namespace OBNELIN.SPICE3.MsgPack
         /// </summary>
         /// <returns>uint - array length</returns>
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
-        public static uint GetArrayHeader(Unpacker unpacker)
+        public static uint GetArrayHeader(this Unpacker unpacker)
         {
             // Unlike ReadArrayHeader this does not advance the unpacker; it checks the datum
             // already current, typically the root array header that MsgPack has read before
@@ -298,7 +298,7 @@ namespace OBNELIN.SPICE3.MsgPack
         /// Set the version of the deserializing instance. 
         /// Checks if supplied version can be correctly deserialized.
         /// </summary>
-        public static void SetAndVerifyConfigVersion(ConfigBase instance, int version)
+        public static void SetAndVerifyConfigVersion(this ConfigBase instance, int version)
         {
             // ConfigVersion is looked up on the direct base class of the runtime type, so this
             // only works for configs that derive straight from the class declaring that property;

@@ -9,7 +9,8 @@ namespace OBNELIN.SPICE3.Card
     public class EepromManager
     {
         private static string _cardSerialNumber = null;
-        private const string _eepromCacheDir = "/tmp/eeprom";
+        // Taken under the hardware stand-in's folder when SPICE3_HW_ROOT is set.
+        private static readonly string _eepromCacheDir = Environment.GetEnvironmentVariable("SPICE3_HW_ROOT") + "/tmp/eeprom";
         private const string _serialNumberFileName = "/SN.txt";
 
         /// <summary>

@@ -1,0 +1,9 @@
+namespace OBNELIN.SPICE3
+{
+    public enum EventType
+    {
+        Idle,
+        IdleAtLimit,
+        Done,
+    }
+}

@@ -1,0 +1,13 @@
+namespace OBNELIN.SPICE3
+{
+    public enum FatalExceptionError
+    {
+        Unknown,
+        ScannerError,
+        FifoUnderflow,
+        FifoOverflow,
+        LaserAlarm,
+        BeamIsAtRisk,
+        ImminentArmingFailed,
+    }
+}

@@ -1,0 +1,11 @@
+namespace OBNELIN.SPICE3
+{
+    public enum LaserSignal
+    {
+        Fps,
+        FPS = Fps,
+        Gate,
+        GATE = Gate,
+        LM,
+    }
+}

@@ -1,0 +1,7 @@
+namespace OBNELIN.SPICE3
+{
+    public enum MotfOperatingMode
+    {
+        Standard,
+    }
+}

@@ -1,0 +1,10 @@
+namespace OBNELIN.SPICE3
+{
+    public enum MotfSourceType
+    {
+        QuadratureDecoder,
+        Module,
+        Ttl,
+        Spi,
+    }
+}

@@ -1,0 +1,29 @@
+using System;
+
+namespace OBNELIN.SPICE3
+{
+    /// <summary>
+    /// Where the laser power goes; SyncLMWidthToFrequency is a flag added to a target. The
+    /// PowerTarget_* names are the driver's names of the digital targets by resolution.
+    /// </summary>
+    [Flags]
+    public enum PowerTarget
+    {
+        None = 0,
+        Dac0 = 1, DAC0 = Dac0, Dac_A0 = Dac0,
+        Dac1 = 2, DAC1 = Dac1, Dac_A1 = Dac1,
+        LmFrequency = 3,
+        LmWidth = 4,
+        Digital1Bit = 5, PowerTarget_1Bit = Digital1Bit,
+        Digital2Bit = 6, PowerTarget_2Bits = Digital2Bit,
+        Digital8Bit = 7, PowerTarget_8Bits = Digital8Bit,
+        Digital16Bit = 8, PowerTarget_16Bits = Digital16Bit,
+        PowerTarget_8Bits_Simple = 9,
+        PowerTarget_10Bits = 10,
+        PowerTarget_12Bits = 11,
+        PowerTarget_14Bits = 12,
+        PowerTarget_16Bits_Simple = 13,
+        PowerControlSecondary = 14,
+        SyncLMWidthToFrequency = 0x100,
+    }
+}

@@ -1,0 +1,11 @@
+namespace OBNELIN.Marker.Common
+{
+    public enum Axis
+    {
+        X,
+        Y,
+        Z,
+        Zoom,
+        SensorZ,
+    }
+}

@@ -1,0 +1,16 @@
+using System;
+
+namespace OBNELIN.Marker.Common
+{
+    /// <summary>Estimated execution of one job element: its contour and filling lists.</summary>
+    public class JobElementStatistics
+    {
+        public Guid ID { get; set; }
+        public string Tag { get; set; }
+        public int Index { get; set; }
+        public string JobElementName { get; set; }
+        public bool IsAutomation { get; set; }
+        public ListTypeStatistics Contour { get; set; }
+        public ListTypeStatistics Filling { get; set; }
+    }
+}

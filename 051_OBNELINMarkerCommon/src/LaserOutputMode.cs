@@ -1,0 +1,8 @@
+namespace OBNELIN.Marker.Common
+{
+    public enum LaserOutputMode
+    {
+        CW,
+        Pulsed,
+    }
+}

@@ -1,0 +1,10 @@
+namespace OBNELIN.Marker.Common
+{
+    public enum RampingMode
+    {
+        None,
+        Time,
+        Distance,
+        BeamProfile,
+    }
+}

@@ -1,0 +1,9 @@
+namespace OBNELIN.Marker.Common
+{
+    public enum SkyWritingMode
+    {
+        Disabled,
+        ForceAtStartFinish,
+        MinimumCoH,
+    }
+}
