@@ -1,6 +1,5 @@
 using MsgPack;
 using MsgPack.Serialization;
-using OBNELIN.SPICE3.Events;
 using OBNELIN.MsgPack.Rpc;
 
 namespace OBNELIN.SPICE3.MsgPack.CustomSerialization

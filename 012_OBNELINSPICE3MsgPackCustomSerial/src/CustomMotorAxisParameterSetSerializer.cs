@@ -1,6 +1,5 @@
 using MsgPack;
 using MsgPack.Serialization;
-using static OBNELIN.SPICE3.MsgPack.CustomSerialization.MsgPackSerializerHelper;
 
 namespace OBNELIN.SPICE3.MsgPack.CustomSerialization
 {
@@ -34,14 +33,14 @@ namespace OBNELIN.SPICE3.MsgPack.CustomSerialization
 		{
 			var result = new MotorAxisParameterSet();
 			// The header's count is not checked; fields are read strictly by position.
-			GetArrayHeader(unpacker);
-			result.UnitsPerStep = ReadDouble(unpacker);
-			result.MaximumSoftLimit = ReadDouble(unpacker);
-			result.MinimumSoftLimit = ReadDouble(unpacker);
-			result.EnableSoftLimit = (Limit)ReadInt32(unpacker);
-			result.EnableLimitSensor = ReadBool(unpacker);
-			result.MinimumVelocity = ReadDouble(unpacker);
-			result.StepWidth = ReadDouble(unpacker);
+			unpacker.GetArrayHeader();
+			result.UnitsPerStep = unpacker.ReadDouble();
+			result.MaximumSoftLimit = unpacker.ReadDouble();
+			result.MinimumSoftLimit = unpacker.ReadDouble();
+			result.EnableSoftLimit = (Limit)unpacker.ReadInt32();
+			result.EnableLimitSensor = unpacker.ReadBool();
+			result.MinimumVelocity = unpacker.ReadDouble();
+			result.StepWidth = unpacker.ReadDouble();
 			return result;
 		}
 	}

@@ -1,6 +1,5 @@
 using MsgPack;
 using MsgPack.Serialization;
-using static OBNELIN.SPICE3.MsgPack.CustomSerialization.MsgPackSerializerHelper;
 
 namespace OBNELIN.SPICE3.MsgPack.CustomSerialization
 {
@@ -34,15 +33,15 @@ namespace OBNELIN.SPICE3.MsgPack.CustomSerialization
 			var result = new MotorAxisVariables();
 			// Count is not compared with eight; each read assumes the next element is the expected
 			// field.
-			GetArrayHeader(unpacker);
-			result.Velocity = ReadDouble(unpacker);
-			result.Acceleration = ReadDouble(unpacker);
-			result.HomingMethod = (HomingMethod)ReadInt32(unpacker);
-			result.HomingFastSpeed = ReadDouble(unpacker);
-			result.HomingSlowSpeed = ReadDouble(unpacker);
-			result.HomingAcceleration = ReadDouble(unpacker);
-			result.OriginPosition = ReadDouble(unpacker);
-			result.HomeOffset = ReadDouble(unpacker);
+			unpacker.GetArrayHeader();
+			result.Velocity = unpacker.ReadDouble();
+			result.Acceleration = unpacker.ReadDouble();
+			result.HomingMethod = (HomingMethod)unpacker.ReadInt32();
+			result.HomingFastSpeed = unpacker.ReadDouble();
+			result.HomingSlowSpeed = unpacker.ReadDouble();
+			result.HomingAcceleration = unpacker.ReadDouble();
+			result.OriginPosition = unpacker.ReadDouble();
+			result.HomeOffset = unpacker.ReadDouble();
 			return result;
 		}
 	}

@@ -24,6 +24,11 @@ namespace OBNELIN.SPICE3.RTB {
 
     internal readonly object SignalMonitor = new object();
 
+    /// <summary>
+    /// Set when an abort wakes the threads waiting on SignalMonitor.
+    /// </summary>
+    internal bool SignalError;
+
     public CommandManager() {
       InitPredefinedVariables();
     }

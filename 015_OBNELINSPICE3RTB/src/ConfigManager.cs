@@ -177,7 +177,7 @@ namespace OBNELIN.SPICE3.RTB {
         if (fi.Length <= 0) {
           throw new Exception($"File is empty: {tempFileName}");
         }
-        NativeFile.RenameWithBackup(oldFile: tempFileName, newFile: _absolutePath, $"{_absolutePath}.bak");
+        NativeFile.RenameWithBackup(oldFileName: tempFileName, newFileName: _absolutePath, $"{_absolutePath}.bak");
         log.Info("Stored {0} in '{1}', Version: {2}", typeof(T).Name, this._absolutePath, this._config.GetConfigVersion());
       } catch (Exception e) {
         throw new IOException($"Unable to serialize {_absolutePath} to disk.", e);

@@ -182,7 +182,7 @@ namespace OBNELIN.SPICE3.RTB
             }
             else if(ListManager.IsInternalList(listID))
             {
-                CommandManager.Instance.listManager.Remove(listID, false);
+                CommandManager.Instance.listManager.Remove(listID);
             }
         }
 
@@ -223,7 +223,7 @@ namespace OBNELIN.SPICE3.RTB
             }
             else if (ListManager.IsInternalList(listID))
             {
-                CommandManager.Instance.listManager.Remove(listID, false);
+                CommandManager.Instance.listManager.Remove(listID);
             }
         }
 

@@ -76,7 +76,7 @@ internal class FileManager
         _fileHandle = 0;
         Instance = new FileManager();
         _FileDirs = new Dictionary<DirectorySelector, string>();
-        foreach (DirectorySelector mode in Enum.GetValues(typeof(DirectorySelector)))
+        foreach (DirectorySelector mode in Enum.GetValues(typeof(DirectorySelector)).Cast<DirectorySelector>().Distinct())
         {
             string name = Enum.GetName(typeof(DirectorySelector), mode).ToUpperInvariant();
             string path = Environment.GetEnvironmentVariable(name);

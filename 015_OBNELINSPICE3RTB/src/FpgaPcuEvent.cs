@@ -223,7 +223,7 @@ namespace OBNELIN.SPICE3.RTB
         /// Per motor axis: true while a caller waits for the axis' move done itself, so that the move
         /// is not reported to clients.
         /// </summary>
-        private readonly bool[] _clientMoveDoneDisabled = new bool[Enum.GetValues(typeof(MotorAxis)).Length];
+        private readonly bool[] _clientMoveDoneDisabled = new bool[(int)MotorAxis.Coordinated + 1];
 
         internal void DisableClientMoveDone(MotorAxis axis) => _clientMoveDoneDisabled[(int)axis] = true;
 

@@ -1723,7 +1723,7 @@ sealed class MacroVectorExecutor
     internal void cmdParametrizedGeometry<T>(in T geometry) where T : IParametrizedGeometry
     {
         Point3D evStartPosition = default, evHeadingAtStartPosition = default, evAccelerationExtension = default;
-        geometry.EvaluateStartAndEnd(ref evStartPosition, ref evHeadingAtStartPosition, ref evAccelerationExtension);
+        geometry.EvaluateStartAndEnd(out evStartPosition, out evHeadingAtStartPosition, out evAccelerationExtension);
 
 
         var startHeading = new Heading(evHeadingAtStartPosition, pvmConfig.HeadingScale);

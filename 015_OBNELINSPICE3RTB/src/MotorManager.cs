@@ -231,7 +231,7 @@ namespace OBNELIN.SPICE3.RTB
 
         public bool CheckSoftLimit(MotorAxis axis, double absUserPosition, bool throwException)
         {
-            if  ((MotorConfigManager.Instance.Config.Axes[(int)axis].EnableSoftLimit & MotorSoftLimits.Minimum) != 0 &&
+            if  ((MotorConfigManager.Instance.Config.Axes[(int)axis].EnableSoftLimit & Limit.Minimum) != 0 &&
                  absUserPosition < MotorConfigManager.Instance.Config.Axes[(int)axis].MinimumSoftLimit)
             {
                 if (throwException) {
@@ -241,7 +241,7 @@ namespace OBNELIN.SPICE3.RTB
                         absUserPosition));
                 } else return false;
             }
-            else if ((MotorConfigManager.Instance.Config.Axes[(int)axis].EnableSoftLimit & MotorSoftLimits.Maximum) != 0 &&
+            else if ((MotorConfigManager.Instance.Config.Axes[(int)axis].EnableSoftLimit & Limit.Maximum) != 0 &&
                      absUserPosition > MotorConfigManager.Instance.Config.Axes[(int)axis].MaximumSoftLimit)
             {
                 if (throwException) {
@@ -304,13 +304,13 @@ namespace OBNELIN.SPICE3.RTB
         {
             uint aux;
             switch (input) {
-                case HomeInput.HomeSensor:
+                case HomeInput.Home:
                     aux = PortSysOperations.Instance.ReadSfio(1) & (1u << (int) axis);
                     break;
-                case HomeInput.LimitSensorRight:
+                case HomeInput.Limit1:
                     aux = PortSysOperations.Instance.ReadSfio(2) & (1u << (int) axis);
                     break;
-                case HomeInput.LimitSensorLeft:
+                case HomeInput.Limit0:
                     // Left-limit bits sit four bits above the right-limit bits in the same
                     // register. The shift binds before &, so the mask is the axis bit shifted up
                     // by 4.
@@ -371,8 +371,8 @@ namespace OBNELIN.SPICE3.RTB
                 // The e-stop deceleration is set to the homing acceleration so a limit-triggered
                 // stop brakes at the same rate the homing moves use.
                 MotorSysOperations.Instance.SetEstopAcceleration(axis, mav.HomingAcceleration);
-                MotorAxisCommand homeToLimit = input == HomeInput.LimitSensorRight ? MotorAxisCommand.BreakToRightLimit
-                                             : input == HomeInput.LimitSensorLeft  ? MotorAxisCommand.BreakToLeftLimit
+                MotorAxisCommand homeToLimit = input == HomeInput.Limit1 ? MotorAxisCommand.BreakToRightLimit
+                                             : input == HomeInput.Limit0  ? MotorAxisCommand.BreakToLeftLimit
                                              : default(MotorAxisCommand);
                 // Only limit-sensor homing sets the break-to-limit command and clears the alarm
                 // first; home-sensor homing leaves both unchanged.
@@ -381,8 +381,8 @@ namespace OBNELIN.SPICE3.RTB
                     MotorSysOperations.Instance.ClearAlarm(axis);
                 }
 
-                bool isMethodAscending = mav.HomingMethod == HomingMethod.Method4
-                    || mav.HomingMethod == HomingMethod.Method2;
+                bool isMethodAscending = mav.HomingMethod == HomingMethod.MaximumHome
+                    || mav.HomingMethod == HomingMethod.MaximumLimit;
 
                 if (!(maxDistance > 0)) {
                     // unlimited homing: limit at position limit of 24 bit signed
@@ -616,14 +616,14 @@ namespace OBNELIN.SPICE3.RTB
                     MotorSysOperations.Instance.ClearHome(axis);
 
                     double pos = double.NaN;
-                    if (mav.HomingMethod == HomingMethod.Method0)
+                    if (mav.HomingMethod == HomingMethod.CurrentPosition)
                     {
                         pos = homeAtCurrentPosition(axis, setOrigin);
                     }
-                    else if (mav.HomingMethod == HomingMethod.Method1
-                          || mav.HomingMethod == HomingMethod.Method2
-                          || mav.HomingMethod == HomingMethod.Method3
-                          || mav.HomingMethod == HomingMethod.Method4)
+                    else if (mav.HomingMethod == HomingMethod.MinimumLimit
+                          || mav.HomingMethod == HomingMethod.MaximumLimit
+                          || mav.HomingMethod == HomingMethod.MinimumHome
+                          || mav.HomingMethod == HomingMethod.MaximumHome)
                     {
                         pos = homeToSensor(axis, input, mav, maxDistance, setOrigin, cancellationToken);
                     }

@@ -3,18 +3,6 @@ using System;
 
 namespace OBNELIN.SPICE3.RTB
 {
-    /// <summary>
-    /// Bit flags, so several errors can be pending at once and are cleared one by one.
-    /// </summary>
-    [Flags]
-    public enum OperatingState
-    {
-        None = 0b000,
-        ConfigurationError = 0b001,
-        InitializationError = 0b010,
-        ScannerError = 0b100
-    }
-
     internal class OperatingStateManager
     {
         internal static OperatingStateManager Instance { get; } = new OperatingStateManager();

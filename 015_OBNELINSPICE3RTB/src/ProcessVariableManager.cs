@@ -132,21 +132,21 @@ namespace OBNELIN.SPICE3.RTB
                         log.Debug($"Power {Config.Power}, Power1 {Config.Power1}, listID {ListManager.InternalListId_SetPower}");
                     }
 
-                    int engine0 = (int)PowerEngine.Engine0;
-                    int engine1 = (int)PowerEngine.Engine1;
+                    int engine0 = (int)PowerChannels.Engine0;
+                    int engine1 = (int)PowerChannels.Engine1;
 
                     CommandList commandList = CommandList.Create();
-                    int size = sizeof(int) + ((int)CommandArgumentCount.PowerCommand * sizeof(float));
+                    int size = sizeof(int) + (2 * sizeof(float));
 
                     commandList.Add(CommandList.NewCommand(CommandCode.SetPower, size));
-                    ((RawCommand)commandList[0]).Add(Config.Power, IsGLE: false);
-                    ((RawCommand)commandList[0]).Add(engine0, IsGLE: false);
+                    ((RawCommand)commandList[0]).Add(Config.Power);
+                    ((RawCommand)commandList[0]).Add(engine0);
 
                     commandList.Add(CommandList.NewCommand(CommandCode.SetPower, size));
-                    ((RawCommand)commandList[1]).Add(Config.Power1, IsGLE: false);
-                    ((RawCommand)commandList[1]).Add(engine1, IsGLE: false);
+                    ((RawCommand)commandList[1]).Add(Config.Power1);
+                    ((RawCommand)commandList[1]).Add(engine1);
 
-                    CommandManager.Instance.listManager.Set(ListManager.InternalListId_SetPower, commandList);
+                    CommandManager.Instance.listManager.Set(ListManager.InternalListId_SetPower, commandList, append: false);
                     ListExecutor.Instance.EnqueueInternalListAndTryWaitForDone(ListManager.InternalListId_SetPower);
                 }
                 catch (Exception ex)

@@ -94,8 +94,8 @@ internal class ScanHeadMonitor
                     for (int headCount = ScannerConfigManager.Instance.Config.HeadCount, head = 0; head < headCount; head++)
                     {
                         var axes = monitoringConfig.ScanHeadAxes
-                            .Length > head ? monitoringConfig.ScanHeadAxes[head] : Axes.NONE;
-                        if (axes == Axes.NONE)
+                            .Length > head ? monitoringConfig.ScanHeadAxes[head] : Axes.None;
+                        if (axes == Axes.None)
                         {
                             continue;
                         }

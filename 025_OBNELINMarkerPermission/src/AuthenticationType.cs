@@ -1,12 +1,13 @@
 namespace OBNELIN.Marker.Permission
 {
     /// <summary>
-    /// Who names the current user: Windows, or a log-in with the permission file's local users.
+    /// Who names the current user: Windows, or a log-in with the local users of the permission
+    /// file (LocalHost is the same log-in under the name some callers use).
     /// </summary>
     public enum AuthenticationType
     {
         Windows = 0,
-        LocalHost = 1,
-        Obrotor = 2,
+        Obrotor = 1,
+        LocalHost = Obrotor,
     }
 }

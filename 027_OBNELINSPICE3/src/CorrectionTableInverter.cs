@@ -229,18 +229,25 @@ namespace OBNELIN.SPICE3 {
 		private const double domainMarginExploration = 0.002;
 
 		/// <summary>
-		/// Builds the inverse table: the same grid laid over the forward table's output range, each
-		/// point holding the input that the Newton solver finds for it. A point the solver cannot
-		/// reach takes the value of the last point that was solved.
+		/// Builds the inverse table over the forward table's output range: 257 grid points on each
+		/// inverted axis (65 when all four are inverted), each holding the input that the Newton
+		/// solver finds for it. A point the solver cannot reach takes the value of the last point
+		/// that was solved.
 		/// </summary>
 		internal static unsafe CorrectionTable Invert(CorrectionTable original) {
 			var dims = original.Dimensions;
 			var mode = dims.Z > 1
 				? (dims.M > 1 ? InversionMode.InverseTakesXYZMtoXYZM : InversionMode.InverseTakesXYZtoXYZ)
 				: (dims.M > 1 ? InversionMode.InverseTakesXYMtoXYM : InversionMode.InverseTakesXYtoXY);
+			int points = mode == InversionMode.InverseTakesXYZMtoXYZM ? 65 : 257;
+			var inverseDims = new Point4DInt(points, points, dims.Z > 1 ? points : 1, dims.M > 1 ? points : 1);
 			var (outMin, outMax) = original.FindMinMax();
-			var inverse = new CorrectionTable(!original.IsInverse, dims, outMin, outMax, original.InMin, original.InMax);
+			// The inverse's output is the forward input range widened by the margin the inverse file
+			// format stores.
+			var margin = CorrectionFile.inverseMarginFactor * (original.InMax - original.InMin);
+			var inverse = new CorrectionTable(!original.IsInverse, inverseDims, outMin, outMax, original.InMin - margin, original.InMax + margin);
 			var cells = 1.0 * (dims - 1);
+			var inverseCells = 1.0 * (inverseDims - 1);
 			var inverter = new NewtonInverter {
 				original = original,
 				mode = mode,
@@ -250,16 +257,17 @@ namespace OBNELIN.SPICE3 {
 			};
 			var lastSolved = new Point4D(double.NaN, double.NaN, double.NaN, double.NaN);
 			var grid = new Point4DInt();
-			for (grid.M = 0; grid.M < dims.M; ++grid.M)
-			for (grid.Z = 0; grid.Z < dims.Z; ++grid.Z)
-			for (grid.Y = 0; grid.Y < dims.Y; ++grid.Y)
-			for (grid.X = 0; grid.X < dims.X; ++grid.X) {
-				var guess = 1.0 * grid;
+			for (grid.M = 0; grid.M < inverseDims.M; ++grid.M)
+			for (grid.Z = 0; grid.Z < inverseDims.Z; ++grid.Z)
+			for (grid.Y = 0; grid.Y < inverseDims.Y; ++grid.Y)
+			for (grid.X = 0; grid.X < inverseDims.X; ++grid.X) {
+				var fraction = CorrectionTable.NonFiniteToZero(1.0 * grid / inverseCells);
 				// The grid point in output units of the forward table, then in its raw integers.
-				var value = outMin + CorrectionTable.NonFiniteToZero(guess / cells) * (outMax - outMin);
+				var value = outMin + fraction * (outMax - outMin);
 				var target = CorrectionTable.NonFiniteToZero((value - original.OutIntOffset) / original.OutIntScale);
 				if (dims.Z <= 1) target.Z = 0.0;
 				if (dims.M <= 1) target.M = 0.0;
+				var guess = fraction * cells;
 				var solved = inverter.InvertAtUnscaled(in target, in guess);
 				if (double.IsNaN(solved.X) && !double.IsNaN(lastSolved.X))
 					solved = inverter.InvertAtUnscaled(in target, in lastSolved);

@@ -24,6 +24,7 @@ namespace OBNELIN.SPICE3
         /// </summary>
         public ListExecutionException(Exception innerException) : base(_defaultMessage, innerException) { }
         public ListExecutionException(string message) : base(message) { }
+        public ListExecutionException(string message, Exception innerException) : base(message, innerException) { }
         public ListExecutionException(int queuedListId, int currentListId, string message) : base(message)
         {
             QueuedListId = queuedListId;

@@ -4,7 +4,7 @@ namespace OBNELIN.SPICE3
 {
     /// <summary>
     /// Where the laser power goes; SyncLMWidthToFrequency is a flag added to a target. The
-    /// PowerTarget_* names are the driver's names of the digital targets by resolution.
+    /// PowerTarget_* and product names are the driver's names of the digital targets, by resolution.
     /// </summary>
     [Flags]
     public enum PowerTarget
@@ -14,15 +14,15 @@ namespace OBNELIN.SPICE3
         Dac1 = 2, DAC1 = Dac1, Dac_A1 = Dac1,
         LmFrequency = 3,
         LmWidth = 4,
-        Digital1Bit = 5, PowerTarget_1Bit = Digital1Bit,
-        Digital2Bit = 6, PowerTarget_2Bits = Digital2Bit,
-        Digital8Bit = 7, PowerTarget_8Bits = Digital8Bit,
-        Digital16Bit = 8, PowerTarget_16Bits = Digital16Bit,
-        PowerTarget_8Bits_Simple = 9,
-        PowerTarget_10Bits = 10,
-        PowerTarget_12Bits = 11,
-        PowerTarget_14Bits = 12,
-        PowerTarget_16Bits_Simple = 13,
+        Digital1Bit = 5, PowerTarget_1Bit = Digital1Bit, PowerMultiplexerPulse = Digital1Bit,
+        Digital2Bit = 6, PowerTarget_2Bits = Digital2Bit, PowerMultiplexerPwm = Digital2Bit,
+        Digital8Bit = 7, PowerTarget_8Bits = Digital8Bit, LaserIIplus = Digital8Bit,
+        Digital16Bit = 8, PowerTarget_16Bits = Digital16Bit, I3C_16Bit = Digital16Bit,
+        PowerTarget_8Bits_Simple = 9, SPICE3_O3_FlashMlo_1MHz = PowerTarget_8Bits_Simple,
+        PowerTarget_10Bits = 10, ISM = PowerTarget_10Bits,
+        PowerTarget_12Bits = 11, SPICE3_O3_Pulse_1MHz = PowerTarget_12Bits,
+        PowerTarget_14Bits = 12, SPICE3_O3_Flash_1MHz = PowerTarget_14Bits,
+        PowerTarget_16Bits_Simple = 13, SPICE3_O3_PulseMlo_1MHz = PowerTarget_16Bits_Simple,
         PowerControlSecondary = 14,
         SyncLMWidthToFrequency = 0x100,
     }

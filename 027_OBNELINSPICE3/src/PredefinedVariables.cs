@@ -14,7 +14,17 @@ namespace OBNELIN.SPICE3
             Aborted = 1, 
             OutOfField = 2, 
             LaserAlarm = 3, 
-            ScannerError = 4
+            ScannerError = 4,
+            LaserAlertMWArea1 = 5,
+            LaserAlertMWArea2 = 6,
+            // The card server's names for the codes above.
+            Abort = Aborted,
+            BeamOutOfLimit = OutOfField
         }
+
+        /// <summary>
+        /// The code set for a stop that no other code describes.
+        /// </summary>
+        public const ErrorCode ErrorCodeDefault = ErrorCode.Unknown;
     }
 }

@@ -498,8 +498,8 @@ namespace OBNELIN.SPICE3
 				builder.AppendFormat("{{ {0}", (CommandCodeAcronym)CmdCode);
 
 				CommandValueType type;
-				// A type of 0 marks the end of the values.
-				while ((type = reader.PeekType) != 0)
+				// PeekType gives Invalid after the last value.
+				while ((type = reader.PeekType) != CommandValueType.Invalid)
 				{
 					builder.AppendFormat(", {0}[ ", (CommandValueTypeAcronym)type);
 

@@ -54,6 +54,31 @@ namespace OBNELIN.SPICE3
         ACMask4 = 64,
 
         ProjectiveCorrection_FClass = SL2_Single4DFX,
-        ProjectiveCorrection_FClass2 = RL3_Single4DX
+        ProjectiveCorrection_FClass2 = RL3_Single4DX,
+
+        // The card's head format codes, as the driver reads and writes them.
+        F2 = 256,
+        F2A = 257,
+        F2D = 258,
+        F3 = 259,
+        F3A = 260,
+        F3B = 261,
+        F3D = 262,
+        F3G = 263,
+        F3J = 264,
+        F3P = 265,
+        F4 = 266,
+        F4A = 267,
+        F4D = 268,
+        F4G = 269,
+        F4J = 270,
+        F4P = 271,
+        F4X = 272,
+        F4D_2 = 273,
+        F4G_2 = 274,
+        F4J_2 = 275,
+        F4P_2 = 276,
+        F4X_2 = 277,
+        F5 = 278
     }
 }

@@ -434,7 +434,7 @@ private void addPause(uint waitCommand, int timeout,
   /// <param name="shouldTrack">whether to stop position tracking (on or off, i.e. last value compensation active or not)</param>
   /// <param name="timeout">The timeout to allow the operation to last at maximum <b>[max 2^24-1]</b></param>
   public void AddWaitPart(double stopSpeed, bool shouldTrack, int timeout)
-    => addPause(Engines.MakeCommand((ControlCommand)((uint)ControlCommand.WAIT_PART | (shouldTrack ? 1u : 0u)), 0), timeout, true, stopSpeed);
+    => addPause(Engines.MakeCommand((ControlCommand)((uint)ControlCommand.WAIT_PART_DONTTRACK | (shouldTrack ? 1u : 0u)), 0), timeout, true, stopSpeed);
 
   /// <summary>
   /// Adds a wait command for the protocol command in the current list to wait until the macro-position has progressed
@@ -535,7 +535,7 @@ private void addPause(uint waitCommand, int timeout,
     // This is a unit heading along +X in the 2^22 fixed-point format used for headings.
     Engines.Write(Engine.Control, ControlCommand.HEADING_X, (uint)FastMath.RoundToIntChecked(1.0 * (1 << 22), -(1 << 24), (1 << 24) - 1, "wobble heading X"));
     Engines.Write(Engine.Control, ControlCommand.HEADING_Y, (uint)FastMath.RoundToIntChecked(0.0, -(1 << 24), (1 << 24) - 1, "wobble heading Y"));
-    Engines.Write(Engine.Control, enable ? ControlCommand.WOBBLE_ON : ControlCommand.WOBBLE_OFF);
+    Engines.Write(Engine.Control, enable ? ControlCommand.START_WOBBLE : ControlCommand.STOP_WOBBLE);
   }
 
   // Needed for the computation of the stopping radius in addLine and addParametrizedGeometry
@@ -1153,6 +1153,17 @@ private void addPause(uint waitCommand, int timeout,
     if (powerPulse > 0)
       packedPower >>= 32 - powerPulse*bitsPerPowerValue;
     addPackedPower(t0, packedPower, engine, false);
+  }
+
+  /// <summary>
+  /// Writes packed power values to the engine's power stream and plays them at <paramref name="t0"/>
+  /// as AddRampPower does for a ramp of one pulse; <paramref name="isRamp"/> is false for a value set
+  /// on its own, as AddPower does.
+  /// </summary>
+  private void addPackedPower(double t0, uint packedPower, Engine engine, bool isRamp)
+  {
+    WritePowerStream(packedPower, engine);
+    AddRampPower(t0, 0.0, 1, engine);
   }
 
   [MethodImpl(MethodImplOptions.AggressiveInlining)]

@@ -12,6 +12,10 @@ namespace OBNELIN.SPICE3.Driver {
 		Power1,
 		Power0Data,
 		Power1Data,
+		ENGINE0						= Control,
+		LmGate						= Gate,
+		PowerScale0					= Power0,
+		PowerScale1					= Power1,
 	}
 
 }

@@ -8,5 +8,6 @@ namespace OBNELIN.SPICE3.Driver {
 		ForceKick,
 		Abort,
 		ResumeAbortedEngine,
+		ENGINE_MODE_ABORT_SW		= Abort,
 	}
 }

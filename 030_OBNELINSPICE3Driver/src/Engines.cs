@@ -315,6 +315,21 @@ public sealed class Engines : IDisposable
     }
 
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
+    internal void Write(Engine engine, ControlCommand command) => Write(engine, (uint)command);
+
+    [MethodImpl(MethodImplOptions.AggressiveInlining)]
+    internal void Write(Engine engine, PulseCommand command) => Write(engine, (uint)command);
+
+    [MethodImpl(MethodImplOptions.AggressiveInlining)]
+    internal void Write(Engine engine, TriggerCommand command) => Write(engine, (uint)command);
+
+    [MethodImpl(MethodImplOptions.AggressiveInlining)]
+    internal void Write(Engine engine, PeripheralCommand command) => Write(engine, (uint)command);
+
+    [MethodImpl(MethodImplOptions.AggressiveInlining)]
+    internal void Write(Engine engine, PowerCommand command) => Write(engine, (uint)command);
+
+    [MethodImpl(MethodImplOptions.AggressiveInlining)]
     internal void Write(Engine engine, ControlCommand command, uint argument)
     {
         Write(engine, MakeCommand(command, argument));
@@ -357,7 +372,7 @@ public sealed class Engines : IDisposable
     }
 
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
-    internal double WriteAndCheckTimeUs(Engine engine, double timeUs, ulong engineDelayTicks)
+    internal double WriteAndCheckTimeUs(Engine engine, double timeUs, ulong engineDelayTicks = 0)
     {
         // Compensate for ticks being truncated when converting to FPGA time (causing some time
         // discrepancy between python time and FPGA time).

@@ -7,5 +7,6 @@ namespace OBNELIN.SPICE3.Driver {
 		OnPdo,
 		OnChange,
 		Both,
+		All							= Both,
 	}
 }

@@ -382,6 +382,16 @@ namespace OBNELIN.SPICE3.Driver
 		}
 
 		/// <summary>
+		/// Applies a MOTF configuration: sources, part distance and transform.
+		/// </summary>
+		internal void SetMotfConfig(MotfInternalConfig config)
+		{
+			SetMotfSource(config.W0, config.W1, config.M);
+			SetPartDistance(config.PartDistance);
+			SetMotfTransform(config.ScaleM, config.ScaleN, config.Offset);
+		}
+
+		/// <summary>
 		/// Returns the speed that is mapped to factor 1.
 		/// </summary>
 		/// <returns></returns>

@@ -13,5 +13,7 @@ namespace OBNELIN.SPICE3.Driver {
 		SPI1						= 0x7,
 		SPI2						= 0x8,
 		SPI3						= 0x9,
+		SourceNone					= None,
+		LaserActiveSignal			= Motf,
 	}
 }

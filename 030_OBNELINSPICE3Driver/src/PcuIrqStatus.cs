@@ -41,5 +41,11 @@ namespace OBNELIN.SPICE3.Driver {
 		PCU_IRQ_SCANNER_MONITORING_ERROR			= 1 << 0x14,
 		PCU_IRQ_SCANNER_MONITORING_TIMEOUT			= 1 << 0x15,
 		PCU_IRQ_TIMEOUT								= 1 << 0x16,
+		/// <summary>
+		/// Name the server compares against; this FPGA has no such interrupt, bit 23 is never raised.
+		/// </summary>
+		PCU_IRQ_STACK_OVERFLOW						= 1 << 0x17,
+		PCU_IRQ_GALVO_POSITION_ERROR				= PCU_IRQ_SCANNER_MONITORING_ERROR,
+		PCU_IRQ_GALVO_POSITION_INTERLOCK			= PCU_IRQ_SCANNER_MONITORING_TIMEOUT,
     }
 }

@@ -9,6 +9,7 @@ namespace OBNELIN.SPICE3.Driver {
 		ListPending					= 1 << 0x2,
 		StartMark					= 1 << 0x4,
 		AbortMark					= 1 << 0x5,
+		Abort						= AbortMark,
 		WaitingForMark				= 1 << 0x10,
 		WaitingForPart				= 1 << 0x11,
 		WaitingForMotf				= 1 << 0x12,

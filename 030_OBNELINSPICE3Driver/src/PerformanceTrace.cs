@@ -126,7 +126,7 @@ namespace OBNELIN.SPICE3.Driver
                 {
                   // The -1 is passed through as TryRead's second argument. Reading stops when
                   // TryRead fails, and a batch ends once the text reaches _returnBufferSize chars.
-                  if (!_elements.TryRead(ref item, -1))
+                  if (!_elements.TryRead(out item, -1))
                     break;
                   var timeDelta = Stopwatch.GetElapsedTime(startTimestamp, item.Timestamp);
                   // Argument indices are out of order on purpose: the columns are wall time, then

@@ -46,6 +46,7 @@ namespace OBNELIN.SPICE3.Driver {
 		TRACE_CFG2_H				= 0xF00D_0000u,
 		TRACE_CFG3_L				= 0xF00E_0000u,
 		TRACE_CFG3_H				= 0xF00F_0000u,
+		TRACE_CFG_MAX				= TRACE_CFG3_H,
 		SET_TRACE_LABEL				= 0xF010_0000u,
 		/// <summary>
 		/// Each SPI value is split into low and high halves, like SET_TIME.

@@ -21,6 +21,10 @@ namespace OBNELIN.SPICE3.Driver {
 		Blink1xLong                 = 5,
 		Blink2xLong                 = 6,
 		On							= 7,
+		InitOk						= Blink1x,
+		Ready_NoScannerValues		= Blink2x,
+		Ready_BootedDriverAndConfig	= Blink1xLong,
+		MotionOnline				= On,
 	}
 
 }

@@ -14,6 +14,7 @@ namespace OBNELIN.SPICE3.Driver
         /// Encoder IDs are 0 and 1. CheckEncoderIndex enforces this range.
         /// </summary>
         public const int NumberOfEncoders = 2;
+        public const int EncoderCount = NumberOfEncoders;
 
         private SysFile _sysResetEncoder;
         private SysFile _sysEncoderPosition;

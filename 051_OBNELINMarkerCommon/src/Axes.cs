@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 
 namespace OBNELIN.Marker.Common
 {
@@ -11,7 +13,17 @@ namespace OBNELIN.Marker.Common
         Z = 4,
         Zoom = 8,
         SensorZ = 0x10,
+        Galvo = 0x20,
+        HiddenController = 0x40,
         XY = X | Y,
+        Xy = XY,
         XYZ = X | Y | Z,
+    }
+
+    public static class AxesExtensions
+    {
+        /// <summary>The single-axis flags set in the value, lowest first.</summary>
+        public static IList<Axes> ExtractAxesFlags(this Axes axes)
+            => Enumerable.Range(0, 31).Select(bit => (Axes)(1 << bit)).Where(flag => (axes & flag) != 0).ToList();
     }
 }

@@ -4,5 +4,10 @@ namespace OBNELIN.Marker.Common
     {
         CW,
         Pulsed,
+        None,
+        Analog,
+        Percent,
+        LSK,
+        ScanHead,
     }
 }

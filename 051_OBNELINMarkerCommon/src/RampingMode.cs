@@ -3,8 +3,12 @@ namespace OBNELIN.Marker.Common
     public enum RampingMode
     {
         None,
+        Off = None,
+        Disabled = None,
         Time,
         Distance,
+        Length = Distance,
         BeamProfile,
+        Gain,
     }
 }

@@ -118,6 +118,18 @@ namespace OBNELIN.Marker.Corrections
         }
 
         /// <summary>
+        /// True once a grid has been loaded or created
+        /// </summary>
+        public bool HasValidCorrections => Rows > 1 && Columns > 1;
+
+        /// <summary>
+        /// Field position in micrometres (x, y) of a grid point, the field centred on 0
+        /// </summary>
+        public double[] ToPosition(int row, int column)
+            => new[] { (Columns > 1 ? column / (double)(Columns - 1) - 0.5 : 0) * FieldSizeX,
+                       (Rows > 1 ? row / (double)(Rows - 1) - 0.5 : 0) * FieldSizeY };
+
+        /// <summary>
         /// A new grid; X and Y hold the ideal positions, all other axes 0.
         /// </summary>
         public void Create(int rows, int columns, int layers, int magnifications, int axes)
@@ -157,7 +169,7 @@ namespace OBNELIN.Marker.Corrections
             return fieldCorrection;
         }
 
-        public static FieldCorrection Create(CorrectionType correctionType, int rows, int columns, int layers, int magnifications)
+        public static FieldCorrection Create(CorrectionType correctionType, int rows, int columns, int layers, int magnifications = 1)
         {
             var fieldCorrection = new FieldCorrection(correctionType);
             fieldCorrection.Create(rows, columns, layers, magnifications, 3);
@@ -329,6 +341,110 @@ namespace OBNELIN.Marker.Corrections
                 double At(int l, int r, int c) => _values[axis, ActiveMagnification, l, r, c];
                 double Plane(int l) => (At(l, r0, c0) * (1 - fx) + At(l, r0, c1) * fx) * (1 - fy) + (At(l, r1, c0) * (1 - fx) + At(l, r1, c1) * fx) * fy;
                 command[axis] = Plane(l0) * (1 - fz) + Plane(l1) * fz;
+            }
+        }
+
+        /// <summary>
+        /// Replaces the values by data[axis, magnification, layer, row, column] of the same grid size;
+        /// axes the data lacks stay as they are.
+        /// </summary>
+        public void SetCommands(double[,,,,] data)
+        {
+            for (int a = 0; a < Math.Min(Axes, data.GetLength(0)); a++)
+                for (int m = 0; m < Magnifications; m++)
+                    for (int l = 0; l < Layers; l++)
+                        for (int r = 0; r < Rows; r++)
+                            for (int c = 0; c < Columns; c++)
+                                _values[a, m, l, r, c] = data[a, m, l, r, c];
+        }
+
+        /// <summary>
+        /// Resamples the correction onto a grid of the given size over the same field
+        /// </summary>
+        public void Interpolate(int rows, int columns, int layers, int magnifications)
+            => Interpolation.InterpolateFieldCorrection(this, rows, columns, layers, magnifications);
+
+        /// <summary>
+        /// Keeps one layer: the correction becomes 2D
+        /// </summary>
+        public void ConvertTo2D(int layer)
+        {
+            var values = new double[Axes, Magnifications, 1, Rows, Columns];
+            for (int a = 0; a < Axes; a++)
+                for (int m = 0; m < Magnifications; m++)
+                    for (int r = 0; r < Rows; r++)
+                        for (int c = 0; c < Columns; c++)
+                            values[a, m, 0, r, c] = _values[a, m, layer, r, c];
+            _values = values;
+            ActiveLayer = 0;
+            OpticalParam.ZLayers = 1.ToLayer();
+            OpticalParam.UsedAxes &= ~SPICE3.Axes.ZAxis;
+        }
+
+        /// <summary>
+        /// Moves the field by offsets[0], offsets[1] micrometres in X and Y
+        /// </summary>
+        public void ApplyOffset(double[] offsets) => ApplyTransformation(0, new dvec2(1, 1), new dvec2(offsets[0], offsets[1]));
+
+        /// <summary>
+        /// Scales the field about its centre
+        /// </summary>
+        public void ApplyScale(double scaleX, double scaleY) => ApplyTransformation(0, new dvec2(scaleX, scaleY), dvec2.Zero);
+
+        /// <summary>
+        /// Turns the field about its centre by angle (radians, counter-clockwise)
+        /// </summary>
+        public void ApplyRotation(double angle) => ApplyTransformation(angle, new dvec2(1, 1), dvec2.Zero);
+
+        /// <summary>
+        /// Scales, then turns (radians) and moves (micrometres) the X/Y commands of every grid point
+        /// </summary>
+        public void ApplyTransformation(double rotation, dvec2 scale, dvec2 translation)
+        {
+            double cos = Math.Cos(rotation), sin = Math.Sin(rotation);
+            var offset = translation * CalFactor;
+            for (int m = 0; m < Magnifications; m++)
+                for (int l = 0; l < Layers; l++)
+                    for (int r = 0; r < Rows; r++)
+                        for (int c = 0; c < Columns; c++)
+                        {
+                            double x = _values[0, m, l, r, c] * scale.x, y = _values[1, m, l, r, c] * scale.y;
+                            _values[0, m, l, r, c] = x * cos - y * sin + offset.x;
+                            _values[1, m, l, r, c] = x * sin + y * cos + offset.y;
+                        }
+        }
+
+        /// <summary>
+        /// Lowest and highest command of an axis along the line from start to end (field positions
+        /// in micrometres), sampled at the grid spacing. A point outside the field (in Z only for a
+        /// 3D correction) throws
+        /// OutOfFieldException with the failing axis in Data["axis"].
+        /// </summary>
+        public void GetLineZRange(dvec3 start, dvec3 end, out double rangeFrom, out double rangeTo, int axis)
+        {
+            var size = new dvec3(FieldSizeX, FieldSizeY, FieldSizeZ);
+            var spacing = size / new dvec3(Math.Max(1, Columns - 1), Math.Max(1, Rows - 1), Math.Max(1, Layers - 1));
+            var steps = 1;
+            for (int i = 0; i < 3; i++)
+                if (spacing[i] > 0) steps = Math.Max(steps, (int)Math.Ceiling(Math.Abs(end[i] - start[i]) / spacing[i]));
+            rangeFrom = double.MaxValue;
+            rangeTo = double.MinValue;
+            var command = new double[Axes];
+            for (int step = 0; step <= steps; step++)
+            {
+                var position = start + (end - start) * (step / (double)steps);
+                for (int i = 0; i < (Layers > 1 ? 3 : 2); i++)
+                {
+                    if (Math.Abs(position[i]) > size[i] / 2 + 1e-6)
+                    {
+                        var ex = new OutOfFieldException($"Position {position} is outside the correction field on axis {i}");
+                        ex.Data["axis"] = i;
+                        throw ex;
+                    }
+                }
+                GetCommandAt(command, position);
+                rangeFrom = Math.Min(rangeFrom, command[axis]);
+                rangeTo = Math.Max(rangeTo, command[axis]);
             }
         }
 

@@ -111,6 +111,36 @@ namespace OBNELIN.Marker.Corrections
         public FieldParameter Clone() => new FieldParameter().CopyFrom(this);
 
         /// <summary>
+        /// Gives the correction this field size and these scan angles
+        /// </summary>
+        public void ApplyTo(FieldCorrection fieldCorrection)
+        {
+            fieldCorrection.FieldSizeX = FieldSizeX;
+            fieldCorrection.FieldSizeY = FieldSizeY;
+            fieldCorrection.FieldSizeZ = FieldSizeZ;
+            fieldCorrection.MaxAngleX = MaxAngleX * Math.PI / 180;
+            fieldCorrection.MaxAngleY = MaxAngleY * Math.PI / 180;
+            _standardMaxAngleX = MaxAngleX;
+            _standardMaxAngleY = MaxAngleY;
+        }
+
+        /// <summary>
+        /// X range of the sub field at height y (micrometres); a circular sub field narrows towards
+        /// its top and bottom
+        /// </summary>
+        public (double min, double max) GetXBounds(double y) => Bounds(OffsetX, SubFieldSizeX, (y - OffsetY) / (SubFieldSizeY / 2));
+
+        public (double min, double max) GetYBounds(double x) => Bounds(OffsetY, SubFieldSizeY, (x - OffsetX) / (SubFieldSizeX / 2));
+
+        private (double min, double max) Bounds(double offset, double size, double otherRelative)
+        {
+            var half = size / 2;
+            if (IsCircularField)
+                half *= Math.Sqrt(Math.Max(0, 1 - otherRelative * otherRelative));
+            return (offset - half, offset + half);
+        }
+
+        /// <summary>
         /// Position in micrometres of a point of a grid of columns x rows spread over the sub field
         /// </summary>
         private dvec2 GridPosition(int column, int row, int columns, int rows)

@@ -1,5 +1,4 @@
 using GlmSharp;
-using OBNELIN.Marker.VectorGraphicElement;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -26,7 +25,10 @@ namespace OBNELIN.Marker.Corrections
             Error,
             Edit,
             Offset,
-            Scale
+            Scale,
+            Focus,
+            DeltaFocus,
+            Power
         }
 
         public FieldParameter FieldParameter { get; set; }

@@ -1,5 +1,4 @@
 using System;
-using OBNELIN.Marker.VectorGraphicElement;
 using OBNELIN.SPICE3;
 using OBNELIN.SPICE3.Utils;
 

@@ -6,7 +6,6 @@ using System.Linq;
 using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
-using OBNELIN.Marker.VectorGraphicElement;
 using OBNELIN.SPICE3;
 using OBNELIN.SPICE3.Utils;
 using static OBNELIN.Marker.Corrections.CorrectionFileAnalyzer;

@@ -58,8 +58,8 @@ namespace GlmSharp
         public static dvec2 Min(dvec2 a, dvec2 b) => new dvec2(Math.Min(a.x, b.x), Math.Min(a.y, b.y));
         public static dvec2 Max(dvec2 a, dvec2 b) => new dvec2(Math.Max(a.x, b.x), Math.Max(a.y, b.y));
         public static dvec2 Abs(dvec2 v) => new dvec2(Math.Abs(v.x), Math.Abs(v.y));
-        public static dvec2 Round(dvec2 v) => new dvec2((double)Math.Round(v.x), (double)Math.Round(v.y));
         public static bvec2 LesserThanEqual(dvec2 a, dvec2 b) => new bvec2(a.x <= b.x, a.y <= b.y);
+        public static dvec2 Round(dvec2 v) => new dvec2((double)Math.Round(v.x), (double)Math.Round(v.y));
         /// <summary>True when every component differs by at most eps.</summary>
         public static bool ApproxEqual(dvec2 a, dvec2 b, double eps = 0.1f) => Math.Abs(a.x - b.x) <= eps && Math.Abs(a.y - b.y) <= eps;
 
@@ -145,8 +145,8 @@ namespace GlmSharp
         public static dvec3 Min(dvec3 a, dvec3 b) => new dvec3(Math.Min(a.x, b.x), Math.Min(a.y, b.y), Math.Min(a.z, b.z));
         public static dvec3 Max(dvec3 a, dvec3 b) => new dvec3(Math.Max(a.x, b.x), Math.Max(a.y, b.y), Math.Max(a.z, b.z));
         public static dvec3 Abs(dvec3 v) => new dvec3(Math.Abs(v.x), Math.Abs(v.y), Math.Abs(v.z));
-        public static dvec3 Round(dvec3 v) => new dvec3((double)Math.Round(v.x), (double)Math.Round(v.y), (double)Math.Round(v.z));
         public static bvec3 LesserThanEqual(dvec3 a, dvec3 b) => new bvec3(a.x <= b.x, a.y <= b.y, a.z <= b.z);
+        public static dvec3 Round(dvec3 v) => new dvec3((double)Math.Round(v.x), (double)Math.Round(v.y), (double)Math.Round(v.z));
         /// <summary>True when every component differs by at most eps.</summary>
         public static bool ApproxEqual(dvec3 a, dvec3 b, double eps = 0.1f) => Math.Abs(a.x - b.x) <= eps && Math.Abs(a.y - b.y) <= eps && Math.Abs(a.z - b.z) <= eps;
 
@@ -173,8 +173,6 @@ namespace GlmSharp
         public static bvec3 operator <=(dvec3 a, dvec3 b) => new bvec3(a.x <= b.x, a.y <= b.y, a.z <= b.z);
         public static explicit operator dvec2(dvec3 v) => new dvec2(v.x, v.y);
         public static explicit operator ivec3(dvec3 v) => new ivec3((int)v.x, (int)v.y, (int)v.z);
-        public static explicit operator lvec3(dvec3 v) => new lvec3((long)v.x, (long)v.y, (long)v.z);
-        public static explicit operator vec3(dvec3 v) => new vec3((float)v.x, (float)v.y, (float)v.z);
         public bool Equals(dvec3 o) => x.Equals(o.x) && y.Equals(o.y) && z.Equals(o.z);
         public override bool Equals(object obj) => obj is dvec3 o && Equals(o);
         public override int GetHashCode() { unchecked { int h = 17; h = h * 397 ^ x.GetHashCode(); h = h * 397 ^ y.GetHashCode(); h = h * 397 ^ z.GetHashCode(); return h; } }
@@ -237,7 +235,6 @@ namespace GlmSharp
         public static dvec4 Max(dvec4 a, dvec4 b) => new dvec4(Math.Max(a.x, b.x), Math.Max(a.y, b.y), Math.Max(a.z, b.z), Math.Max(a.w, b.w));
         public static dvec4 Abs(dvec4 v) => new dvec4(Math.Abs(v.x), Math.Abs(v.y), Math.Abs(v.z), Math.Abs(v.w));
         public static dvec4 Round(dvec4 v) => new dvec4((double)Math.Round(v.x), (double)Math.Round(v.y), (double)Math.Round(v.z), (double)Math.Round(v.w));
-        public static bvec4 LesserThanEqual(dvec4 a, dvec4 b) => new bvec4(a.x <= b.x, a.y <= b.y, a.z <= b.z, a.w <= b.w);
         /// <summary>True when every component differs by at most eps.</summary>
         public static bool ApproxEqual(dvec4 a, dvec4 b, double eps = 0.1f) => Math.Abs(a.x - b.x) <= eps && Math.Abs(a.y - b.y) <= eps && Math.Abs(a.z - b.z) <= eps && Math.Abs(a.w - b.w) <= eps;
 
@@ -260,13 +257,9 @@ namespace GlmSharp
         public static dvec4 operator +(dvec4 a) => a;
         public static bool operator ==(dvec4 a, dvec4 b) => a.Equals(b);
         public static bool operator !=(dvec4 a, dvec4 b) => !a.Equals(b);
-        public static bvec4 operator >=(dvec4 a, dvec4 b) => new bvec4(a.x >= b.x, a.y >= b.y, a.z >= b.z, a.w >= b.w);
-        public static bvec4 operator <=(dvec4 a, dvec4 b) => new bvec4(a.x <= b.x, a.y <= b.y, a.z <= b.z, a.w <= b.w);
         public static explicit operator dvec2(dvec4 v) => new dvec2(v.x, v.y);
         public static explicit operator dvec3(dvec4 v) => new dvec3(v.x, v.y, v.z);
         public static explicit operator ivec4(dvec4 v) => new ivec4((int)v.x, (int)v.y, (int)v.z, (int)v.w);
-        public static explicit operator lvec4(dvec4 v) => new lvec4((long)v.x, (long)v.y, (long)v.z, (long)v.w);
-        public static explicit operator vec4(dvec4 v) => new vec4((float)v.x, (float)v.y, (float)v.z, (float)v.w);
         public bool Equals(dvec4 o) => x.Equals(o.x) && y.Equals(o.y) && z.Equals(o.z) && w.Equals(o.w);
         public override bool Equals(object obj) => obj is dvec4 o && Equals(o);
         public override int GetHashCode() { unchecked { int h = 17; h = h * 397 ^ x.GetHashCode(); h = h * 397 ^ y.GetHashCode(); h = h * 397 ^ z.GetHashCode(); h = h * 397 ^ w.GetHashCode(); return h; } }
@@ -417,8 +410,6 @@ namespace GlmSharp
         public static bvec3 operator <=(ivec3 a, ivec3 b) => new bvec3(a.x <= b.x, a.y <= b.y, a.z <= b.z);
         public static explicit operator ivec2(ivec3 v) => new ivec2(v.x, v.y);
         public static implicit operator dvec3(ivec3 v) => new dvec3((double)v.x, (double)v.y, (double)v.z);
-        public static implicit operator lvec3(ivec3 v) => new lvec3((long)v.x, (long)v.y, (long)v.z);
-        public static implicit operator vec3(ivec3 v) => new vec3((float)v.x, (float)v.y, (float)v.z);
         public bool Equals(ivec3 o) => x.Equals(o.x) && y.Equals(o.y) && z.Equals(o.z);
         public override bool Equals(object obj) => obj is ivec3 o && Equals(o);
         public override int GetHashCode() { unchecked { int h = 17; h = h * 397 ^ x.GetHashCode(); h = h * 397 ^ y.GetHashCode(); h = h * 397 ^ z.GetHashCode(); return h; } }
@@ -496,13 +487,9 @@ namespace GlmSharp
         public static ivec4 operator <<(ivec4 a, int s) => new ivec4(a.x << s, a.y << s, a.z << s, a.w << s);
         public static bool operator ==(ivec4 a, ivec4 b) => a.Equals(b);
         public static bool operator !=(ivec4 a, ivec4 b) => !a.Equals(b);
-        public static bvec4 operator >=(ivec4 a, ivec4 b) => new bvec4(a.x >= b.x, a.y >= b.y, a.z >= b.z, a.w >= b.w);
-        public static bvec4 operator <=(ivec4 a, ivec4 b) => new bvec4(a.x <= b.x, a.y <= b.y, a.z <= b.z, a.w <= b.w);
         public static explicit operator ivec2(ivec4 v) => new ivec2(v.x, v.y);
         public static explicit operator ivec3(ivec4 v) => new ivec3(v.x, v.y, v.z);
         public static implicit operator dvec4(ivec4 v) => new dvec4((double)v.x, (double)v.y, (double)v.z, (double)v.w);
-        public static implicit operator lvec4(ivec4 v) => new lvec4((long)v.x, (long)v.y, (long)v.z, (long)v.w);
-        public static implicit operator vec4(ivec4 v) => new vec4((float)v.x, (float)v.y, (float)v.z, (float)v.w);
         public bool Equals(ivec4 o) => x.Equals(o.x) && y.Equals(o.y) && z.Equals(o.z) && w.Equals(o.w);
         public override bool Equals(object obj) => obj is ivec4 o && Equals(o);
         public override int GetHashCode() { unchecked { int h = 17; h = h * 397 ^ x.GetHashCode(); h = h * 397 ^ y.GetHashCode(); h = h * 397 ^ z.GetHashCode(); h = h * 397 ^ w.GetHashCode(); return h; } }
@@ -519,8 +506,6 @@ namespace GlmSharp
 
         public lvec2(long x, long y) { this.x = x; this.y = y; }
         public lvec2(long v) { x = v; y = v; }
-        public lvec2(lvec3 v) { x = v.x; y = v.y; }
-        public lvec2(lvec4 v) { x = v.x; y = v.y; }
         public lvec2(lvec2 v) { x = v.x; y = v.y; }
         public lvec2(IEnumerable<long> v) : this(v.ToArray()) { }
         public lvec2(long[] v) { x = v.Length > 0 ? v[0] : default(long); y = v.Length > 1 ? v[1] : default(long); }
@@ -583,169 +568,6 @@ namespace GlmSharp
         public string ToString(string sep) => string.Join(sep, Values);
     }
 
-    /// <summary>Vector of 3 long components (x, y, z).</summary>
-    [Serializable]
-    public struct lvec3 : IReadOnlyList<long>, IEquatable<lvec3>
-    {
-        public long x;
-        public long y;
-        public long z;
-
-        public lvec3(long x, long y, long z) { this.x = x; this.y = y; this.z = z; }
-        public lvec3(long v) { x = v; y = v; z = v; }
-        public lvec3(lvec2 v, long z) { x = v.x; y = v.y; this.z = z; }
-        public lvec3(lvec2 v) { x = v.x; y = v.y; z = 0; }
-        public lvec3(lvec4 v) { x = v.x; y = v.y; z = v.z; }
-        public lvec3(lvec3 v) { x = v.x; y = v.y; z = v.z; }
-        public lvec3(IEnumerable<long> v) : this(v.ToArray()) { }
-        public lvec3(long[] v) { x = v.Length > 0 ? v[0] : default(long); y = v.Length > 1 ? v[1] : default(long); z = v.Length > 2 ? v[2] : default(long); }
-
-        public long this[int index]
-        {
-            get { switch (index) { case 0: return x; case 1: return y; case 2: return z; default: throw new ArgumentOutOfRangeException(nameof(index)); } }
-            set { switch (index) { case 0: x = value; break; case 1: y = value; break; case 2: z = value; break; default: throw new ArgumentOutOfRangeException(nameof(index)); } }
-        }
-        public int Count => 3;
-        public long[] Values => new[] { x, y, z };
-        public long[] ToArray() => Values;
-        public IEnumerator<long> GetEnumerator() { yield return x; yield return y; yield return z; }
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-        public lvec2 xy { get => new lvec2(x, y); set { x = value.x; y = value.y; } }
-        public lvec2 xz { get => new lvec2(x, z); set { x = value.x; z = value.y; } }
-        public lvec3 xyz { get => new lvec3(x, y, z); set { x = value.x; y = value.y; z = value.z; } }
-        public double LengthSqr => x * x + y * y + z * z;
-        public double Length => Math.Sqrt(x * x + y * y + z * z);
-
-        public static lvec3 Zero => new lvec3(0);
-        public static lvec3 Ones => new lvec3(1);
-        public static lvec3 UnitX => new lvec3(1, 0, 0);
-        public static lvec3 UnitY => new lvec3(0, 1, 0);
-        public static lvec3 UnitZ => new lvec3(0, 0, 1);
-        public static lvec3 MinValue => new lvec3(long.MinValue);
-        public static lvec3 MaxValue => new lvec3(long.MaxValue);
-        public static long Dot(lvec3 a, lvec3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
-        public static lvec3 Min(lvec3 a, lvec3 b) => new lvec3(Math.Min(a.x, b.x), Math.Min(a.y, b.y), Math.Min(a.z, b.z));
-        public static lvec3 Max(lvec3 a, lvec3 b) => new lvec3(Math.Max(a.x, b.x), Math.Max(a.y, b.y), Math.Max(a.z, b.z));
-        public static lvec3 Abs(lvec3 v) => new lvec3(Math.Abs(v.x), Math.Abs(v.y), Math.Abs(v.z));
-
-        public static lvec3 operator +(lvec3 a, lvec3 b) => new lvec3(a.x + b.x, a.y + b.y, a.z + b.z);
-        public static lvec3 operator +(lvec3 a, long s) => new lvec3(a.x + s, a.y + s, a.z + s);
-        public static lvec3 operator +(long s, lvec3 a) => new lvec3(s + a.x, s + a.y, s + a.z);
-        public static lvec3 operator -(lvec3 a, lvec3 b) => new lvec3(a.x - b.x, a.y - b.y, a.z - b.z);
-        public static lvec3 operator -(lvec3 a, long s) => new lvec3(a.x - s, a.y - s, a.z - s);
-        public static lvec3 operator -(long s, lvec3 a) => new lvec3(s - a.x, s - a.y, s - a.z);
-        public static lvec3 operator *(lvec3 a, lvec3 b) => new lvec3(a.x * b.x, a.y * b.y, a.z * b.z);
-        public static lvec3 operator *(lvec3 a, long s) => new lvec3(a.x * s, a.y * s, a.z * s);
-        public static lvec3 operator *(long s, lvec3 a) => new lvec3(s * a.x, s * a.y, s * a.z);
-        public static lvec3 operator /(lvec3 a, lvec3 b) => new lvec3(a.x / b.x, a.y / b.y, a.z / b.z);
-        public static lvec3 operator /(lvec3 a, long s) => new lvec3(a.x / s, a.y / s, a.z / s);
-        public static lvec3 operator /(long s, lvec3 a) => new lvec3(s / a.x, s / a.y, s / a.z);
-        public static lvec3 operator %(lvec3 a, lvec3 b) => new lvec3(a.x % b.x, a.y % b.y, a.z % b.z);
-        public static lvec3 operator %(lvec3 a, long s) => new lvec3(a.x % s, a.y % s, a.z % s);
-        public static lvec3 operator %(long s, lvec3 a) => new lvec3(s % a.x, s % a.y, s % a.z);
-        public static lvec3 operator -(lvec3 a) => new lvec3(-a.x, -a.y, -a.z);
-        public static lvec3 operator +(lvec3 a) => a;
-        public static lvec3 operator >>(lvec3 a, int s) => new lvec3(a.x >> s, a.y >> s, a.z >> s);
-        public static lvec3 operator <<(lvec3 a, int s) => new lvec3(a.x << s, a.y << s, a.z << s);
-        public static bool operator ==(lvec3 a, lvec3 b) => a.Equals(b);
-        public static bool operator !=(lvec3 a, lvec3 b) => !a.Equals(b);
-        public static bvec3 operator >=(lvec3 a, lvec3 b) => new bvec3(a.x >= b.x, a.y >= b.y, a.z >= b.z);
-        public static bvec3 operator <=(lvec3 a, lvec3 b) => new bvec3(a.x <= b.x, a.y <= b.y, a.z <= b.z);
-        public static explicit operator lvec2(lvec3 v) => new lvec2(v.x, v.y);
-        public static implicit operator dvec3(lvec3 v) => new dvec3((double)v.x, (double)v.y, (double)v.z);
-        public static explicit operator ivec3(lvec3 v) => new ivec3((int)v.x, (int)v.y, (int)v.z);
-        public static implicit operator vec3(lvec3 v) => new vec3((float)v.x, (float)v.y, (float)v.z);
-        public bool Equals(lvec3 o) => x.Equals(o.x) && y.Equals(o.y) && z.Equals(o.z);
-        public override bool Equals(object obj) => obj is lvec3 o && Equals(o);
-        public override int GetHashCode() { unchecked { int h = 17; h = h * 397 ^ x.GetHashCode(); h = h * 397 ^ y.GetHashCode(); h = h * 397 ^ z.GetHashCode(); return h; } }
-        public override string ToString() => ToString(", ");
-        public string ToString(string sep) => string.Join(sep, Values);
-    }
-
-    /// <summary>Vector of 4 long components (x, y, z, w).</summary>
-    [Serializable]
-    public struct lvec4 : IReadOnlyList<long>, IEquatable<lvec4>
-    {
-        public long x;
-        public long y;
-        public long z;
-        public long w;
-
-        public lvec4(long x, long y, long z, long w) { this.x = x; this.y = y; this.z = z; this.w = w; }
-        public lvec4(long v) { x = v; y = v; z = v; w = v; }
-        public lvec4(lvec2 v, long z, long w) { x = v.x; y = v.y; this.z = z; this.w = w; }
-        public lvec4(lvec2 v) { x = v.x; y = v.y; z = 0; w = 0; }
-        public lvec4(lvec2 v, long z) { x = v.x; y = v.y; this.z = z; w = 0; }
-        public lvec4(lvec3 v, long w) { x = v.x; y = v.y; z = v.z; this.w = w; }
-        public lvec4(lvec3 v) { x = v.x; y = v.y; z = v.z; w = 0; }
-        public lvec4(lvec4 v) { x = v.x; y = v.y; z = v.z; w = v.w; }
-        public lvec4(IEnumerable<long> v) : this(v.ToArray()) { }
-        public lvec4(long[] v) { x = v.Length > 0 ? v[0] : default(long); y = v.Length > 1 ? v[1] : default(long); z = v.Length > 2 ? v[2] : default(long); w = v.Length > 3 ? v[3] : default(long); }
-
-        public long this[int index]
-        {
-            get { switch (index) { case 0: return x; case 1: return y; case 2: return z; case 3: return w; default: throw new ArgumentOutOfRangeException(nameof(index)); } }
-            set { switch (index) { case 0: x = value; break; case 1: y = value; break; case 2: z = value; break; case 3: w = value; break; default: throw new ArgumentOutOfRangeException(nameof(index)); } }
-        }
-        public int Count => 4;
-        public long[] Values => new[] { x, y, z, w };
-        public long[] ToArray() => Values;
-        public IEnumerator<long> GetEnumerator() { yield return x; yield return y; yield return z; yield return w; }
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-        public lvec2 xy { get => new lvec2(x, y); set { x = value.x; y = value.y; } }
-        public lvec2 xz { get => new lvec2(x, z); set { x = value.x; z = value.y; } }
-        public lvec3 xyz { get => new lvec3(x, y, z); set { x = value.x; y = value.y; z = value.z; } }
-        public double LengthSqr => x * x + y * y + z * z + w * w;
-        public double Length => Math.Sqrt(x * x + y * y + z * z + w * w);
-
-        public static lvec4 Zero => new lvec4(0);
-        public static lvec4 Ones => new lvec4(1);
-        public static lvec4 UnitX => new lvec4(1, 0, 0, 0);
-        public static lvec4 UnitY => new lvec4(0, 1, 0, 0);
-        public static lvec4 UnitZ => new lvec4(0, 0, 1, 0);
-        public static lvec4 UnitW => new lvec4(0, 0, 0, 1);
-        public static lvec4 MinValue => new lvec4(long.MinValue);
-        public static lvec4 MaxValue => new lvec4(long.MaxValue);
-        public static long Dot(lvec4 a, lvec4 b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
-        public static lvec4 Min(lvec4 a, lvec4 b) => new lvec4(Math.Min(a.x, b.x), Math.Min(a.y, b.y), Math.Min(a.z, b.z), Math.Min(a.w, b.w));
-        public static lvec4 Max(lvec4 a, lvec4 b) => new lvec4(Math.Max(a.x, b.x), Math.Max(a.y, b.y), Math.Max(a.z, b.z), Math.Max(a.w, b.w));
-        public static lvec4 Abs(lvec4 v) => new lvec4(Math.Abs(v.x), Math.Abs(v.y), Math.Abs(v.z), Math.Abs(v.w));
-
-        public static lvec4 operator +(lvec4 a, lvec4 b) => new lvec4(a.x + b.x, a.y + b.y, a.z + b.z, a.w + b.w);
-        public static lvec4 operator +(lvec4 a, long s) => new lvec4(a.x + s, a.y + s, a.z + s, a.w + s);
-        public static lvec4 operator +(long s, lvec4 a) => new lvec4(s + a.x, s + a.y, s + a.z, s + a.w);
-        public static lvec4 operator -(lvec4 a, lvec4 b) => new lvec4(a.x - b.x, a.y - b.y, a.z - b.z, a.w - b.w);
-        public static lvec4 operator -(lvec4 a, long s) => new lvec4(a.x - s, a.y - s, a.z - s, a.w - s);
-        public static lvec4 operator -(long s, lvec4 a) => new lvec4(s - a.x, s - a.y, s - a.z, s - a.w);
-        public static lvec4 operator *(lvec4 a, lvec4 b) => new lvec4(a.x * b.x, a.y * b.y, a.z * b.z, a.w * b.w);
-        public static lvec4 operator *(lvec4 a, long s) => new lvec4(a.x * s, a.y * s, a.z * s, a.w * s);
-        public static lvec4 operator *(long s, lvec4 a) => new lvec4(s * a.x, s * a.y, s * a.z, s * a.w);
-        public static lvec4 operator /(lvec4 a, lvec4 b) => new lvec4(a.x / b.x, a.y / b.y, a.z / b.z, a.w / b.w);
-        public static lvec4 operator /(lvec4 a, long s) => new lvec4(a.x / s, a.y / s, a.z / s, a.w / s);
-        public static lvec4 operator /(long s, lvec4 a) => new lvec4(s / a.x, s / a.y, s / a.z, s / a.w);
-        public static lvec4 operator %(lvec4 a, lvec4 b) => new lvec4(a.x % b.x, a.y % b.y, a.z % b.z, a.w % b.w);
-        public static lvec4 operator %(lvec4 a, long s) => new lvec4(a.x % s, a.y % s, a.z % s, a.w % s);
-        public static lvec4 operator %(long s, lvec4 a) => new lvec4(s % a.x, s % a.y, s % a.z, s % a.w);
-        public static lvec4 operator -(lvec4 a) => new lvec4(-a.x, -a.y, -a.z, -a.w);
-        public static lvec4 operator +(lvec4 a) => a;
-        public static lvec4 operator >>(lvec4 a, int s) => new lvec4(a.x >> s, a.y >> s, a.z >> s, a.w >> s);
-        public static lvec4 operator <<(lvec4 a, int s) => new lvec4(a.x << s, a.y << s, a.z << s, a.w << s);
-        public static bool operator ==(lvec4 a, lvec4 b) => a.Equals(b);
-        public static bool operator !=(lvec4 a, lvec4 b) => !a.Equals(b);
-        public static bvec4 operator >=(lvec4 a, lvec4 b) => new bvec4(a.x >= b.x, a.y >= b.y, a.z >= b.z, a.w >= b.w);
-        public static bvec4 operator <=(lvec4 a, lvec4 b) => new bvec4(a.x <= b.x, a.y <= b.y, a.z <= b.z, a.w <= b.w);
-        public static explicit operator lvec2(lvec4 v) => new lvec2(v.x, v.y);
-        public static explicit operator lvec3(lvec4 v) => new lvec3(v.x, v.y, v.z);
-        public static implicit operator dvec4(lvec4 v) => new dvec4((double)v.x, (double)v.y, (double)v.z, (double)v.w);
-        public static explicit operator ivec4(lvec4 v) => new ivec4((int)v.x, (int)v.y, (int)v.z, (int)v.w);
-        public static implicit operator vec4(lvec4 v) => new vec4((float)v.x, (float)v.y, (float)v.z, (float)v.w);
-        public bool Equals(lvec4 o) => x.Equals(o.x) && y.Equals(o.y) && z.Equals(o.z) && w.Equals(o.w);
-        public override bool Equals(object obj) => obj is lvec4 o && Equals(o);
-        public override int GetHashCode() { unchecked { int h = 17; h = h * 397 ^ x.GetHashCode(); h = h * 397 ^ y.GetHashCode(); h = h * 397 ^ z.GetHashCode(); h = h * 397 ^ w.GetHashCode(); return h; } }
-        public override string ToString() => ToString(", ");
-        public string ToString(string sep) => string.Join(sep, Values);
-    }
-
     /// <summary>Vector of 2 float components (x, y).</summary>
     [Serializable]
     public struct vec2 : IReadOnlyList<float>, IEquatable<vec2>
@@ -755,8 +577,6 @@ namespace GlmSharp
 
         public vec2(float x, float y) { this.x = x; this.y = y; }
         public vec2(float v) { x = v; y = v; }
-        public vec2(vec3 v) { x = v.x; y = v.y; }
-        public vec2(vec4 v) { x = v.x; y = v.y; }
         public vec2(vec2 v) { x = v.x; y = v.y; }
         public vec2(IEnumerable<float> v) : this(v.ToArray()) { }
         public vec2(float[] v) { x = v.Length > 0 ? v[0] : default(float); y = v.Length > 1 ? v[1] : default(float); }
@@ -792,8 +612,8 @@ namespace GlmSharp
         public static vec2 Min(vec2 a, vec2 b) => new vec2(Math.Min(a.x, b.x), Math.Min(a.y, b.y));
         public static vec2 Max(vec2 a, vec2 b) => new vec2(Math.Max(a.x, b.x), Math.Max(a.y, b.y));
         public static vec2 Abs(vec2 v) => new vec2(Math.Abs(v.x), Math.Abs(v.y));
-        public static vec2 Round(vec2 v) => new vec2((float)Math.Round(v.x), (float)Math.Round(v.y));
         public static bvec2 LesserThanEqual(vec2 a, vec2 b) => new bvec2(a.x <= b.x, a.y <= b.y);
+        public static vec2 Round(vec2 v) => new vec2((float)Math.Round(v.x), (float)Math.Round(v.y));
         /// <summary>True when every component differs by at most eps.</summary>
         public static bool ApproxEqual(vec2 a, vec2 b, float eps = 0.1f) => Math.Abs(a.x - b.x) <= eps && Math.Abs(a.y - b.y) <= eps;
 
@@ -824,184 +644,6 @@ namespace GlmSharp
         public bool Equals(vec2 o) => x.Equals(o.x) && y.Equals(o.y);
         public override bool Equals(object obj) => obj is vec2 o && Equals(o);
         public override int GetHashCode() { unchecked { int h = 17; h = h * 397 ^ x.GetHashCode(); h = h * 397 ^ y.GetHashCode(); return h; } }
-        public override string ToString() => ToString(", ");
-        public string ToString(string sep) => string.Join(sep, Values);
-    }
-
-    /// <summary>Vector of 3 float components (x, y, z).</summary>
-    [Serializable]
-    public struct vec3 : IReadOnlyList<float>, IEquatable<vec3>
-    {
-        public float x;
-        public float y;
-        public float z;
-
-        public vec3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
-        public vec3(float v) { x = v; y = v; z = v; }
-        public vec3(vec2 v, float z) { x = v.x; y = v.y; this.z = z; }
-        public vec3(vec2 v) { x = v.x; y = v.y; z = 0; }
-        public vec3(vec4 v) { x = v.x; y = v.y; z = v.z; }
-        public vec3(vec3 v) { x = v.x; y = v.y; z = v.z; }
-        public vec3(IEnumerable<float> v) : this(v.ToArray()) { }
-        public vec3(float[] v) { x = v.Length > 0 ? v[0] : default(float); y = v.Length > 1 ? v[1] : default(float); z = v.Length > 2 ? v[2] : default(float); }
-
-        public float this[int index]
-        {
-            get { switch (index) { case 0: return x; case 1: return y; case 2: return z; default: throw new ArgumentOutOfRangeException(nameof(index)); } }
-            set { switch (index) { case 0: x = value; break; case 1: y = value; break; case 2: z = value; break; default: throw new ArgumentOutOfRangeException(nameof(index)); } }
-        }
-        public int Count => 3;
-        public float[] Values => new[] { x, y, z };
-        public float[] ToArray() => Values;
-        public IEnumerator<float> GetEnumerator() { yield return x; yield return y; yield return z; }
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-        public vec2 xy { get => new vec2(x, y); set { x = value.x; y = value.y; } }
-        public vec2 xz { get => new vec2(x, z); set { x = value.x; z = value.y; } }
-        public vec3 xyz { get => new vec3(x, y, z); set { x = value.x; y = value.y; z = value.z; } }
-        public float LengthSqr => x * x + y * y + z * z;
-        public float Length => (float)Math.Sqrt(x * x + y * y + z * z);
-        public float Norm2 => Length;
-        public vec3 Normalized => this / Length;
-
-        public static vec3 Zero => new vec3(0);
-        public static vec3 Ones => new vec3(1);
-        public static vec3 UnitX => new vec3(1, 0, 0);
-        public static vec3 UnitY => new vec3(0, 1, 0);
-        public static vec3 UnitZ => new vec3(0, 0, 1);
-        public static vec3 NaN => new vec3(float.NaN);
-        public static vec3 MinValue => new vec3(float.MinValue);
-        public static vec3 MaxValue => new vec3(float.MaxValue);
-        public static float Dot(vec3 a, vec3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
-        public static float Distance(vec3 a, vec3 b) => (a - b).Length;
-        public static float DistanceSqr(vec3 a, vec3 b) => (a - b).LengthSqr;
-        public static vec3 Cross(vec3 a, vec3 b) => new vec3(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
-        public static vec3 Min(vec3 a, vec3 b) => new vec3(Math.Min(a.x, b.x), Math.Min(a.y, b.y), Math.Min(a.z, b.z));
-        public static vec3 Max(vec3 a, vec3 b) => new vec3(Math.Max(a.x, b.x), Math.Max(a.y, b.y), Math.Max(a.z, b.z));
-        public static vec3 Abs(vec3 v) => new vec3(Math.Abs(v.x), Math.Abs(v.y), Math.Abs(v.z));
-        public static vec3 Round(vec3 v) => new vec3((float)Math.Round(v.x), (float)Math.Round(v.y), (float)Math.Round(v.z));
-        public static bvec3 LesserThanEqual(vec3 a, vec3 b) => new bvec3(a.x <= b.x, a.y <= b.y, a.z <= b.z);
-        /// <summary>True when every component differs by at most eps.</summary>
-        public static bool ApproxEqual(vec3 a, vec3 b, float eps = 0.1f) => Math.Abs(a.x - b.x) <= eps && Math.Abs(a.y - b.y) <= eps && Math.Abs(a.z - b.z) <= eps;
-
-        public static vec3 operator +(vec3 a, vec3 b) => new vec3(a.x + b.x, a.y + b.y, a.z + b.z);
-        public static vec3 operator +(vec3 a, float s) => new vec3(a.x + s, a.y + s, a.z + s);
-        public static vec3 operator +(float s, vec3 a) => new vec3(s + a.x, s + a.y, s + a.z);
-        public static vec3 operator -(vec3 a, vec3 b) => new vec3(a.x - b.x, a.y - b.y, a.z - b.z);
-        public static vec3 operator -(vec3 a, float s) => new vec3(a.x - s, a.y - s, a.z - s);
-        public static vec3 operator -(float s, vec3 a) => new vec3(s - a.x, s - a.y, s - a.z);
-        public static vec3 operator *(vec3 a, vec3 b) => new vec3(a.x * b.x, a.y * b.y, a.z * b.z);
-        public static vec3 operator *(vec3 a, float s) => new vec3(a.x * s, a.y * s, a.z * s);
-        public static vec3 operator *(float s, vec3 a) => new vec3(s * a.x, s * a.y, s * a.z);
-        public static vec3 operator /(vec3 a, vec3 b) => new vec3(a.x / b.x, a.y / b.y, a.z / b.z);
-        public static vec3 operator /(vec3 a, float s) => new vec3(a.x / s, a.y / s, a.z / s);
-        public static vec3 operator /(float s, vec3 a) => new vec3(s / a.x, s / a.y, s / a.z);
-        public static vec3 operator %(vec3 a, vec3 b) => new vec3(a.x % b.x, a.y % b.y, a.z % b.z);
-        public static vec3 operator %(vec3 a, float s) => new vec3(a.x % s, a.y % s, a.z % s);
-        public static vec3 operator %(float s, vec3 a) => new vec3(s % a.x, s % a.y, s % a.z);
-        public static vec3 operator -(vec3 a) => new vec3(-a.x, -a.y, -a.z);
-        public static vec3 operator +(vec3 a) => a;
-        public static bool operator ==(vec3 a, vec3 b) => a.Equals(b);
-        public static bool operator !=(vec3 a, vec3 b) => !a.Equals(b);
-        public static bvec3 operator >=(vec3 a, vec3 b) => new bvec3(a.x >= b.x, a.y >= b.y, a.z >= b.z);
-        public static bvec3 operator <=(vec3 a, vec3 b) => new bvec3(a.x <= b.x, a.y <= b.y, a.z <= b.z);
-        public static explicit operator vec2(vec3 v) => new vec2(v.x, v.y);
-        public static implicit operator dvec3(vec3 v) => new dvec3((double)v.x, (double)v.y, (double)v.z);
-        public static explicit operator ivec3(vec3 v) => new ivec3((int)v.x, (int)v.y, (int)v.z);
-        public static explicit operator lvec3(vec3 v) => new lvec3((long)v.x, (long)v.y, (long)v.z);
-        public bool Equals(vec3 o) => x.Equals(o.x) && y.Equals(o.y) && z.Equals(o.z);
-        public override bool Equals(object obj) => obj is vec3 o && Equals(o);
-        public override int GetHashCode() { unchecked { int h = 17; h = h * 397 ^ x.GetHashCode(); h = h * 397 ^ y.GetHashCode(); h = h * 397 ^ z.GetHashCode(); return h; } }
-        public override string ToString() => ToString(", ");
-        public string ToString(string sep) => string.Join(sep, Values);
-    }
-
-    /// <summary>Vector of 4 float components (x, y, z, w).</summary>
-    [Serializable]
-    public struct vec4 : IReadOnlyList<float>, IEquatable<vec4>
-    {
-        public float x;
-        public float y;
-        public float z;
-        public float w;
-
-        public vec4(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
-        public vec4(float v) { x = v; y = v; z = v; w = v; }
-        public vec4(vec2 v, float z, float w) { x = v.x; y = v.y; this.z = z; this.w = w; }
-        public vec4(vec2 v) { x = v.x; y = v.y; z = 0; w = 0; }
-        public vec4(vec2 v, float z) { x = v.x; y = v.y; this.z = z; w = 0; }
-        public vec4(vec3 v, float w) { x = v.x; y = v.y; z = v.z; this.w = w; }
-        public vec4(vec3 v) { x = v.x; y = v.y; z = v.z; w = 0; }
-        public vec4(vec4 v) { x = v.x; y = v.y; z = v.z; w = v.w; }
-        public vec4(IEnumerable<float> v) : this(v.ToArray()) { }
-        public vec4(float[] v) { x = v.Length > 0 ? v[0] : default(float); y = v.Length > 1 ? v[1] : default(float); z = v.Length > 2 ? v[2] : default(float); w = v.Length > 3 ? v[3] : default(float); }
-
-        public float this[int index]
-        {
-            get { switch (index) { case 0: return x; case 1: return y; case 2: return z; case 3: return w; default: throw new ArgumentOutOfRangeException(nameof(index)); } }
-            set { switch (index) { case 0: x = value; break; case 1: y = value; break; case 2: z = value; break; case 3: w = value; break; default: throw new ArgumentOutOfRangeException(nameof(index)); } }
-        }
-        public int Count => 4;
-        public float[] Values => new[] { x, y, z, w };
-        public float[] ToArray() => Values;
-        public IEnumerator<float> GetEnumerator() { yield return x; yield return y; yield return z; yield return w; }
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-        public vec2 xy { get => new vec2(x, y); set { x = value.x; y = value.y; } }
-        public vec2 xz { get => new vec2(x, z); set { x = value.x; z = value.y; } }
-        public vec3 xyz { get => new vec3(x, y, z); set { x = value.x; y = value.y; z = value.z; } }
-        public float LengthSqr => x * x + y * y + z * z + w * w;
-        public float Length => (float)Math.Sqrt(x * x + y * y + z * z + w * w);
-        public float Norm2 => Length;
-        public vec4 Normalized => this / Length;
-
-        public static vec4 Zero => new vec4(0);
-        public static vec4 Ones => new vec4(1);
-        public static vec4 UnitX => new vec4(1, 0, 0, 0);
-        public static vec4 UnitY => new vec4(0, 1, 0, 0);
-        public static vec4 UnitZ => new vec4(0, 0, 1, 0);
-        public static vec4 UnitW => new vec4(0, 0, 0, 1);
-        public static vec4 NaN => new vec4(float.NaN);
-        public static vec4 MinValue => new vec4(float.MinValue);
-        public static vec4 MaxValue => new vec4(float.MaxValue);
-        public static float Dot(vec4 a, vec4 b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
-        public static float Distance(vec4 a, vec4 b) => (a - b).Length;
-        public static float DistanceSqr(vec4 a, vec4 b) => (a - b).LengthSqr;
-        public static vec4 Min(vec4 a, vec4 b) => new vec4(Math.Min(a.x, b.x), Math.Min(a.y, b.y), Math.Min(a.z, b.z), Math.Min(a.w, b.w));
-        public static vec4 Max(vec4 a, vec4 b) => new vec4(Math.Max(a.x, b.x), Math.Max(a.y, b.y), Math.Max(a.z, b.z), Math.Max(a.w, b.w));
-        public static vec4 Abs(vec4 v) => new vec4(Math.Abs(v.x), Math.Abs(v.y), Math.Abs(v.z), Math.Abs(v.w));
-        public static vec4 Round(vec4 v) => new vec4((float)Math.Round(v.x), (float)Math.Round(v.y), (float)Math.Round(v.z), (float)Math.Round(v.w));
-        public static bvec4 LesserThanEqual(vec4 a, vec4 b) => new bvec4(a.x <= b.x, a.y <= b.y, a.z <= b.z, a.w <= b.w);
-        /// <summary>True when every component differs by at most eps.</summary>
-        public static bool ApproxEqual(vec4 a, vec4 b, float eps = 0.1f) => Math.Abs(a.x - b.x) <= eps && Math.Abs(a.y - b.y) <= eps && Math.Abs(a.z - b.z) <= eps && Math.Abs(a.w - b.w) <= eps;
-
-        public static vec4 operator +(vec4 a, vec4 b) => new vec4(a.x + b.x, a.y + b.y, a.z + b.z, a.w + b.w);
-        public static vec4 operator +(vec4 a, float s) => new vec4(a.x + s, a.y + s, a.z + s, a.w + s);
-        public static vec4 operator +(float s, vec4 a) => new vec4(s + a.x, s + a.y, s + a.z, s + a.w);
-        public static vec4 operator -(vec4 a, vec4 b) => new vec4(a.x - b.x, a.y - b.y, a.z - b.z, a.w - b.w);
-        public static vec4 operator -(vec4 a, float s) => new vec4(a.x - s, a.y - s, a.z - s, a.w - s);
-        public static vec4 operator -(float s, vec4 a) => new vec4(s - a.x, s - a.y, s - a.z, s - a.w);
-        public static vec4 operator *(vec4 a, vec4 b) => new vec4(a.x * b.x, a.y * b.y, a.z * b.z, a.w * b.w);
-        public static vec4 operator *(vec4 a, float s) => new vec4(a.x * s, a.y * s, a.z * s, a.w * s);
-        public static vec4 operator *(float s, vec4 a) => new vec4(s * a.x, s * a.y, s * a.z, s * a.w);
-        public static vec4 operator /(vec4 a, vec4 b) => new vec4(a.x / b.x, a.y / b.y, a.z / b.z, a.w / b.w);
-        public static vec4 operator /(vec4 a, float s) => new vec4(a.x / s, a.y / s, a.z / s, a.w / s);
-        public static vec4 operator /(float s, vec4 a) => new vec4(s / a.x, s / a.y, s / a.z, s / a.w);
-        public static vec4 operator %(vec4 a, vec4 b) => new vec4(a.x % b.x, a.y % b.y, a.z % b.z, a.w % b.w);
-        public static vec4 operator %(vec4 a, float s) => new vec4(a.x % s, a.y % s, a.z % s, a.w % s);
-        public static vec4 operator %(float s, vec4 a) => new vec4(s % a.x, s % a.y, s % a.z, s % a.w);
-        public static vec4 operator -(vec4 a) => new vec4(-a.x, -a.y, -a.z, -a.w);
-        public static vec4 operator +(vec4 a) => a;
-        public static bool operator ==(vec4 a, vec4 b) => a.Equals(b);
-        public static bool operator !=(vec4 a, vec4 b) => !a.Equals(b);
-        public static bvec4 operator >=(vec4 a, vec4 b) => new bvec4(a.x >= b.x, a.y >= b.y, a.z >= b.z, a.w >= b.w);
-        public static bvec4 operator <=(vec4 a, vec4 b) => new bvec4(a.x <= b.x, a.y <= b.y, a.z <= b.z, a.w <= b.w);
-        public static explicit operator vec2(vec4 v) => new vec2(v.x, v.y);
-        public static explicit operator vec3(vec4 v) => new vec3(v.x, v.y, v.z);
-        public static implicit operator dvec4(vec4 v) => new dvec4((double)v.x, (double)v.y, (double)v.z, (double)v.w);
-        public static explicit operator ivec4(vec4 v) => new ivec4((int)v.x, (int)v.y, (int)v.z, (int)v.w);
-        public static explicit operator lvec4(vec4 v) => new lvec4((long)v.x, (long)v.y, (long)v.z, (long)v.w);
-        public bool Equals(vec4 o) => x.Equals(o.x) && y.Equals(o.y) && z.Equals(o.z) && w.Equals(o.w);
-        public override bool Equals(object obj) => obj is vec4 o && Equals(o);
-        public override int GetHashCode() { unchecked { int h = 17; h = h * 397 ^ x.GetHashCode(); h = h * 397 ^ y.GetHashCode(); h = h * 397 ^ z.GetHashCode(); h = h * 397 ^ w.GetHashCode(); return h; } }
         public override string ToString() => ToString(", ");
         public string ToString(string sep) => string.Join(sep, Values);
     }
@@ -1054,33 +696,6 @@ namespace GlmSharp
         public bool Equals(bvec3 o) => x == o.x && y == o.y && z == o.z;
         public override bool Equals(object obj) => obj is bvec3 o && Equals(o);
         public override int GetHashCode() => x.GetHashCode() << 0 ^ y.GetHashCode() << 1 ^ z.GetHashCode() << 2;
-        public override string ToString() => string.Join(", ", this);
-    }
-
-    /// <summary>Vector of 4 bool components.</summary>
-    [Serializable]
-    public struct bvec4 : IReadOnlyList<bool>, IEquatable<bvec4>
-    {
-        public bool x;
-        public bool y;
-        public bool z;
-        public bool w;
-        public bvec4(bool x, bool y, bool z, bool w) { this.x = x; this.y = y; this.z = z; this.w = w; }
-        public bvec4(bool v) { x = v; y = v; z = v; w = v; }
-        public bvec4(IEnumerable<bool> v) { var a = v.ToArray(); x = a.Length > 0 && a[0]; y = a.Length > 1 && a[1]; z = a.Length > 2 && a[2]; w = a.Length > 3 && a[3]; }
-        public bool this[int index] => index switch { 0 => x, 1 => y, 2 => z, 3 => w, _ => throw new ArgumentOutOfRangeException(nameof(index)) };
-        public int Count => 4;
-        public bool All => x && y && z && w;
-        public bool Any => x || y || z || w;
-        public static bvec4 Zero => new bvec4(false);
-        public IEnumerator<bool> GetEnumerator() { yield return x; yield return y; yield return z; yield return w; }
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-        public static bvec4 operator !(bvec4 a) => new bvec4(!a.x, !a.y, !a.z, !a.w);
-        public static bool operator ==(bvec4 a, bvec4 b) => a.Equals(b);
-        public static bool operator !=(bvec4 a, bvec4 b) => !a.Equals(b);
-        public bool Equals(bvec4 o) => x == o.x && y == o.y && z == o.z && w == o.w;
-        public override bool Equals(object obj) => obj is bvec4 o && Equals(o);
-        public override int GetHashCode() => x.GetHashCode() << 0 ^ y.GetHashCode() << 1 ^ z.GetHashCode() << 2 ^ w.GetHashCode() << 3;
         public override string ToString() => string.Join(", ", this);
     }
 

@@ -26,7 +26,7 @@ namespace OBNELIN.Marker.Host.Tests
             return Activator.CreateInstance(type, true);
         }
 
-        private ConfigurationManager NewManager()
+        private IConfigurationManager NewManager()
         {
             var manager = new ConfigurationManager();
             manager.Initialize(Path.Combine(_root, "system"), Path.Combine(_root, "user"));
@@ -38,39 +38,39 @@ namespace OBNELIN.Marker.Host.Tests
             if (Directory.Exists(_root)) Directory.Delete(_root, true);
         }
 
+        // ApplicationConfiguration is left out: its pen sets hold WPF colours (MarkerPen.Color), which
+        // Mono cannot load. The start's first save of it makes the user's configuration folder,
+        // so the tests make that folder themselves.
+        private IConfigurationManager NewManagerWithFolders()
+        {
+            var manager = NewManager();
+            Directory.CreateDirectory(Path.Combine(manager.UserDirectory, manager.ConfigurationDirectory));
+            return manager;
+        }
+
         [Fact]
         public void ConfigurationsAreSavedAndLoadedAtSystemAndUserLevel()
         {
-            var manager = NewManager();
-            var system = manager.LoadApplicationConfiguration(ConfigurationLevel.System);
-            system.Language = "de";
-            system.LicenceServer = "127.0.0.1";
-            manager.SaveApplicationConfiguration(system, ConfigurationLevel.System);
-            var user = manager.LoadApplicationConfiguration(ConfigurationLevel.User);
-            user.DefaultJobFile = "job.json";
-            manager.SaveApplicationConfiguration(user, ConfigurationLevel.User);
-            manager.SaveConfiguration(new SharedConfiguration { LastUsedBitmapPath = "logo.bmp" }, "Shared", ConfigurationLevel.User);
+            var manager = NewManagerWithFolders();
+            manager.SaveConfiguration(new SharedConfiguration { LastUsedBitmapPath = "system.bmp" }, "Shared", ConfigurationLevel.System);
+            manager.SaveConfiguration(new SharedConfiguration { LastUsedBitmapPath = "user.bmp" }, "Shared", ConfigurationLevel.User);
 
             var reloaded = NewManager();
-            Assert.Equal("127.0.0.1", reloaded.LoadApplicationConfiguration(ConfigurationLevel.System).LicenceServer);
-            var reloadedUser = reloaded.LoadApplicationConfiguration(ConfigurationLevel.User);
-            Assert.Equal("job.json", reloadedUser.DefaultJobFile);
-            Assert.Equal("de", reloadedUser.Language);
-            Assert.Equal("logo.bmp", reloaded.LoadConfiguration<SharedConfiguration>("Shared", ConfigurationLevel.User).LastUsedBitmapPath);
-            Assert.Null(reloaded.LoadConfiguration<SharedConfiguration>("Shared", ConfigurationLevel.System));
+            Assert.Equal("OBROTOR", reloaded.AppName);
+            Assert.Equal("system.bmp", reloaded.LoadConfiguration<SharedConfiguration>("Shared", ConfigurationLevel.System).LastUsedBitmapPath);
+            Assert.Equal("user.bmp", reloaded.LoadConfiguration<SharedConfiguration>("Shared", ConfigurationLevel.User).LastUsedBitmapPath);
+            Assert.Null(reloaded.LoadConfiguration<SharedConfiguration>("Other", ConfigurationLevel.User));
         }
 
         [Fact]
         public void SavingKeepsTheFormerFileInTheArchive()
         {
-            var manager = NewManager();
-            var system = manager.LoadApplicationConfiguration(ConfigurationLevel.System);
-            manager.SaveApplicationConfiguration(system, ConfigurationLevel.System);
-            system.Language = "fr";
-            manager.SaveApplicationConfiguration(system, ConfigurationLevel.System);
+            var manager = NewManagerWithFolders();
+            manager.SaveConfiguration(new SharedConfiguration(), "Shared", ConfigurationLevel.System);
+            manager.SaveConfiguration(new SharedConfiguration { LastUsedBitmapPath = "new.bmp" }, "Shared", ConfigurationLevel.System);
 
-            var archive = Path.Combine(Path.GetDirectoryName(Path.Combine(manager.SystemDirectory, manager.ConfigurationDirectory, "System.json")), "Archive");
-            Assert.Single(Directory.GetFiles(archive, "System-*.json"));
+            var archive = Path.Combine(Path.GetDirectoryName(Path.Combine(manager.SystemDirectory, manager.ConfigurationDirectory, "Shared.json")), "Archive");
+            Assert.Single(Directory.GetFiles(archive, "Shared-*.json"));
         }
     }
 }

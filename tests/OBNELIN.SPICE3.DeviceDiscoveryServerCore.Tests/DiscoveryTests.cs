@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Runtime.ExceptionServices;
 using System.Runtime.InteropServices;
 using System.Threading;
@@ -17,12 +18,8 @@ namespace OBNELIN.SPICE3.DeviceDiscoveryServerCore.Tests
 
         const int CLONE_NEWNET = 0x40000000;
 
-        static string RepoRoot()
-        {
-            var dir = new DirectoryInfo(AppContext.BaseDirectory);
-            while (!File.Exists(Path.Combine(dir.FullName, "stubs", "spice3-card", "make-card.sh"))) dir = dir.Parent;
-            return dir.FullName;
-        }
+        static string Setting(string key) =>
+            typeof(DiscoveryTests).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().Single(a => a.Key == key).Value;
 
         static void Sh(string script)
         {
@@ -58,32 +55,36 @@ namespace OBNELIN.SPICE3.DeviceDiscoveryServerCore.Tests
             InPrivateNetwork(() =>
             {
                 string root = Path.Combine(Path.GetTempPath(), "spice3-discovery-" + Guid.NewGuid().ToString("N"));
-                Sh($"bash '{RepoRoot()}/stubs/spice3-card/make-card.sh' '{root}'");
-                string serial = File.ReadAllLines(Path.Combine(root, "tmp", "eeprom", "SN.txt"))[0];
-
-                var psi = new ProcessStartInfo("dotnet", new[] { Path.Combine(AppContext.BaseDirectory, "OBNELIN.SPICE3.DeviceDiscoveryServerCore.dll") })
-                { RedirectStandardOutput = true };
-                psi.Environment["SPICE3_HW_ROOT"] = root;
-                using (var responder = Process.Start(psi))
+                Sh($"bash '{Setting("MakeCard")}' '{root}' > /dev/null");
+                try
                 {
-                    try
+                    string serial = File.ReadAllLines(Path.Combine(root, "tmp", "eeprom", "SN.txt"))[0];
+                    var psi = new ProcessStartInfo("dotnet", new[] { Setting("Responder") }) { RedirectStandardOutput = true };
+                    psi.Environment["SPICE3_HW_ROOT"] = root;
+                    using (var responder = Process.Start(psi))
                     {
-                        // One receive loop a family and interface that has an address: IPv6 on v0 and v1.
-                        for (int listening = 0; listening < 2;)
-                            if (responder.StandardOutput.ReadLine().Contains("listening")) listening++;
+                        try
+                        {
+                            // One receive loop for each interface with an address of the family: IPv6 on v0 and v1.
+                            for (int listening = 0; listening < 2;)
+                                if (responder.StandardOutput.ReadLine().Contains("listening")) listening++;
 
-                        var cards = ClientAPI.Discover();
-                        Assert.NotEmpty(cards);
-                        Assert.All(cards, c => Assert.Equal(serial, c.SerialNumber));
+                            var cards = ClientAPI.Discover();
+                            Assert.NotEmpty(cards);
+                            Assert.All(cards, c => Assert.Equal(serial, c.SerialNumber));
+                        }
+                        finally
+                        {
+                            responder.Kill();
+                            responder.WaitForExit();
+                        }
                     }
-                    finally
-                    {
-                        responder.Kill();
-                        responder.WaitForExit();
-                    }
+                    Assert.Empty(ClientAPI.Discover());
                 }
-                Assert.Empty(ClientAPI.Discover());
-                Directory.Delete(root, true);
+                finally
+                {
+                    Directory.Delete(root, true);
+                }
             });
         }
     }

@@ -29,7 +29,7 @@ namespace OBNELIN.SPICE3.RTB.Dispatcher
     /// </summary>
     [MsgPackRpcMethod]
     public uint[] GetPowerCalibration()
-      => GetPowerCalibrationByEngine( OBNELIN.SPICE3.Msg.PowerChannels.PowerController1 );
+      => GetPowerCalibrationByEngine( PowerChannels.PowerController1 );
     /// <summary>
     /// Maps PowerController1 to engine index 0 and PowerController2 to index 1; any other value
     /// throws ArgumentException.

@@ -88,7 +88,7 @@ namespace OBNELIN.SPICE3.RTB.Dispatcher
         public double MotorReadPosition(MotorAxis axis) {
             // The virtual axis has no position readback, so it is rejected before reaching the
             // motor manager.
-            if (axis == MotorAxis.Virtual)
+            if (axis == MotorAxis.Coordinated)
                 throw new ArgumentException($"{axis} is a virtual axis.");
 
             return MotorManager.Instance.ReadUserPosition(axis);
@@ -96,7 +96,7 @@ namespace OBNELIN.SPICE3.RTB.Dispatcher
 
         [MsgPackRpcMethod]
         public bool MotorAxisIsWithinSoftLimits(MotorAxis axis) {
-            if (axis == MotorAxis.Virtual)
+            if (axis == MotorAxis.Coordinated)
                 throw new ArgumentException($"{axis} is a virtual axis.");
 
             return MotorManager.Instance.IsWithinSoftLimits(axis);
@@ -104,7 +104,7 @@ namespace OBNELIN.SPICE3.RTB.Dispatcher
 
         [MsgPackRpcMethod]
         public bool MotorAxisHasAlarm(MotorAxis axis) {
-            if (axis == MotorAxis.Virtual)
+            if (axis == MotorAxis.Coordinated)
                 throw new ArgumentException($"{axis} is a virtual axis.");
 
             return MotorSysOperations.Instance.HasAlarm(axis);
@@ -122,7 +122,7 @@ namespace OBNELIN.SPICE3.RTB.Dispatcher
 
         [MsgPackRpcMethod]
         public void MotorAxisClearAlarm(MotorAxis axis) {
-            if (axis == MotorAxis.Virtual)
+            if (axis == MotorAxis.Coordinated)
                 throw new ArgumentException($"{axis} is a virtual axis.");
 
             MotorSysOperations.Instance.ClearAlarm(axis);
@@ -140,7 +140,7 @@ namespace OBNELIN.SPICE3.RTB.Dispatcher
 
         [MsgPackRpcMethod]
         public bool MotorAxisIsHomed(MotorAxis axis) {
-            if (axis == MotorAxis.Virtual)
+            if (axis == MotorAxis.Coordinated)
                 throw new ArgumentException($"{axis} is a virtual axis.");
 
             return MotorManager.Instance.IsHomed(axis);
@@ -158,7 +158,7 @@ namespace OBNELIN.SPICE3.RTB.Dispatcher
 
         [MsgPackRpcMethod]
         public void MotorAxisClearHome(MotorAxis axis) {
-            if (axis == MotorAxis.Virtual)
+            if (axis == MotorAxis.Coordinated)
                 throw new ArgumentException($"{axis} is a virtual axis.");
 
             MotorManager.Instance.ClearHome(axis);
@@ -175,7 +175,7 @@ namespace OBNELIN.SPICE3.RTB.Dispatcher
 
         [MsgPackRpcMethod]
         public double MotorAxisHome(MotorAxis axis, HomeInput input, double maxDistance, bool async, bool positionToZero) {
-            if (axis == MotorAxis.Virtual)
+            if (axis == MotorAxis.Coordinated)
                 throw new ArgumentException($"{axis} is a virtual axis.");
 
             // A non-null token source marks a homing run in progress on this axis; a second
@@ -188,7 +188,7 @@ namespace OBNELIN.SPICE3.RTB.Dispatcher
             var result = double.NaN;
             MotorManager.Instance.HomingCts[(int)axis] = new CancellationTokenSource();
             MotorManager.Instance.ActiveHoming[(int)axis] =
-                Task.Run(() => result = MotorManager.Instance.Home(axis, input, maxDistance, positionToZero));
+                Task.Run(() => result = MotorManager.Instance.Home(axis, input, maxDistance, positionToZero, MotorManager.Instance.HomingCts[(int)axis].Token));
             if (!async)
                 MotorManager.Instance.ActiveHoming[(int)axis].Wait();
             return result;
@@ -196,7 +196,7 @@ namespace OBNELIN.SPICE3.RTB.Dispatcher
 
         [MsgPackRpcMethod]
         public void MotorMoveAbs1D(MotorAxis axis, double target) {
-            if (axis == MotorAxis.Virtual)
+            if (axis == MotorAxis.Coordinated)
                 throw new ArgumentException($"{axis} is a virtual axis.");
 
             // The third argument marks the move as absolute here and relative in MotorMoveRel1D;
@@ -232,7 +232,7 @@ namespace OBNELIN.SPICE3.RTB.Dispatcher
 
         [MsgPackRpcMethod]
         public void MotorMoveRel1D(MotorAxis axis, double target) {
-            if (axis == MotorAxis.Virtual)
+            if (axis == MotorAxis.Coordinated)
                 throw new ArgumentException($"{axis} is a virtual axis.");
 
             MotorManager.Instance.Move1D(axis, target, true, true);
@@ -262,7 +262,7 @@ namespace OBNELIN.SPICE3.RTB.Dispatcher
 
         [MsgPackRpcMethod]
         public void MotorMoveAtVelocity(MotorAxis axis) {
-            if (axis == MotorAxis.Virtual)
+            if (axis == MotorAxis.Coordinated)
                 throw new ArgumentException($"{axis} is a virtual axis.");
 
             MotorManager.Instance.MoveAtVelocity(axis, true);
@@ -270,7 +270,7 @@ namespace OBNELIN.SPICE3.RTB.Dispatcher
 
         [MsgPackRpcMethod]
         public void MotorAxisStop(MotorAxis axis) {
-            if (axis == MotorAxis.Virtual)
+            if (axis == MotorAxis.Coordinated)
                 throw new ArgumentException($"{axis} is a virtual axis.");
 
             MotorManager.Instance.Stop(axis);

@@ -353,7 +353,7 @@ namespace OBNELIN.SPICE3.RTB.Dispatcher
       // Enumerates every IOPort value, so the result holds adapter-card ports even when the stored
       // GPIO config has no entry for them. Ports that are neither on an adapter card nor in the
       // stored config are left out of the result.
-      foreach (IOPort ioPort in Enum.GetValues(typeof(IOPort)))
+      foreach (IOPort ioPort in Enum.GetValues(typeof(IOPort)).Cast<IOPort>().Distinct())
       {
         // Adapter-card ports report the adapter board's configuration, not the stored GPIO config,
         // so a client always sees what the adapter card imposes.

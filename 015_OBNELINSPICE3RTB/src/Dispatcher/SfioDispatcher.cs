@@ -23,29 +23,9 @@ public class SfioDispatcher
             case SfRegister.Register0:
                 return PortSysOperations.Instance.ReadSfio(0);
             case SfRegister.Register1:
-                // Each MOTF status flag maps to one Sfr1Bits bit. If no flag is set, the result is
-                // zero.
-                var ret = Sfr1Bits.None;
-                var motfStatus = MotfSysOperations.Instance.GetStatus();
-                
-                if ((motfStatus & MotfStatus.MotfActiveFrame) != 0)
-                    ret |= Sfr1Bits.MotfActive;
-                if ((motfStatus & MotfStatus.MotfStart) != 0)
-                    ret |= Sfr1Bits.MfMotfStart;
-                if ((motfStatus & MotfStatus.MotfFrame) != 0)
-                    ret |= Sfr1Bits.MfMotfFrame;
-                if ((motfStatus & MotfStatus.ElementStart) != 0)
-                    ret |= Sfr1Bits.MfElementStart;
-                if ((motfStatus & MotfStatus.ElementEnd) != 0)
-                    ret |= Sfr1Bits.MfElementEnd;
-                if ((motfStatus & MotfStatus.ElementStep) != 0)
-                    ret |= Sfr1Bits.MfElementStep;
-                if ((motfStatus & MotfStatus.FrameSync) != 0)
-                    ret |= Sfr1Bits.MfFrameSync;
-
-                // The cast exposes the assembled flag set as the raw register word that clients
-                // expect.
-                return ((UInt32)ret);
+                // The register's bits (Sfr1Bits: QA0, QB0, Index0, QA1, QB1, Index1, PartSensor)
+                // are the MOTF status bits.
+                return ((UInt32)MotfSysOperations.Instance.GetStatus());
 
             // Only Register0 and Register1 are handled. Any other enum value, including an
             // out-of-range cast, throws.

@@ -471,7 +471,7 @@ namespace OBNELIN.SPICE3.RTB.ListCommand
 						}
 						else if (hasCachedFpgaCancel &&
 							cachedFpgaCancelCause.Status != PcuIrqStatus.PCU_IRQ_STACK_OVERFLOW &&
-							cachedFpgaCancelCause.Status != PcuIrqStatus.PCU_IRQ_ABORT_HW_SET &&
+							cachedFpgaCancelCause.Status != PcuIrqStatus.PCU_IRQ_ABORTED_HW &&
 							cachedFpgaCancelCause.Status != PcuIrqStatus.PCU_IRQ_ABORT_SW_DONE)
 						{
 							exception = cachedFpgaCancelCause.BuildExceptionWithAdditionalFPGAInformation();
@@ -739,7 +739,7 @@ namespace OBNELIN.SPICE3.RTB.ListCommand
 					// abort anything.
 					return;
 				default:
-					if (args.Status == PcuIrqStatus.PCU_IRQ_ABORT_HW_SET)
+					if (args.Status == PcuIrqStatus.PCU_IRQ_ABORTED_HW)
 					{
 						_fpgaHardwareAbortDone.Reset();
 					}

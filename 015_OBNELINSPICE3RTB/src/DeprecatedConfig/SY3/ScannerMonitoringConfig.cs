@@ -21,8 +21,8 @@ namespace OBNELIN.SPICE3.RTB.DeprecatedConfig.SY3
             // same length.
             ScanheadAxes = new Axes[2];
 
-            ScanheadAxes[0] = Axes.x;
-            ScanheadAxes[1] = Axes.y;
+            ScanheadAxes[0] = Axes.X;
+            ScanheadAxes[1] = Axes.Y;
         }
 
         #region Serialized contract
@@ -46,8 +46,8 @@ namespace OBNELIN.SPICE3.RTB.DeprecatedConfig.SY3
             // rebuilt here before any members are read.
             ScanheadAxes = new Axes[2];
 
-            ScanheadAxes[0] = Axes.x;
-            ScanheadAxes[1] = Axes.y;
+            ScanheadAxes[0] = Axes.X;
+            ScanheadAxes[1] = Axes.Y;
         }
 
         /// <summary>
@@ -62,8 +62,8 @@ namespace OBNELIN.SPICE3.RTB.DeprecatedConfig.SY3
             {
                 ScanheadAxes = new Axes[2];
 
-                ScanheadAxes[0] = Axes.x;
-                ScanheadAxes[1] = Axes.y;
+                ScanheadAxes[0] = Axes.X;
+                ScanheadAxes[1] = Axes.Y;
             }
         }
         #endregion

@@ -30,7 +30,7 @@ namespace OBNELIN.SPICE3.RTB.DeprecatedConfig.SY4
             if (ScanHeadAxes == null)
             {
                 ScanHeadAxes = new Axes[2];
-                ScanHeadAxes[0] = Axes.XY2_100;
+                ScanHeadAxes[0] = Axes.XYZ;
                 ScanHeadAxes[1] = Axes.None;
             }
         }
@@ -46,7 +46,7 @@ namespace OBNELIN.SPICE3.RTB.DeprecatedConfig.SY4
             // Two entries, one per scan head; the converter requires the target array to have the
             // same length.
             ScanHeadAxes = new Axes[2];
-            ScanHeadAxes[0] = Axes.XY2_100;
+            ScanHeadAxes[0] = Axes.XYZ;
             ScanHeadAxes[1] = Axes.None;
             ContinueOnError = false;
         }

@@ -27,7 +27,7 @@ namespace OBNELIN.SPICE3.Utils
         }
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
-        public static int RoundToIntChecked(double value, double min = int.MinValue, double max = int.MaxValue, string name = null)
+        public static int RoundToIntChecked(this double value, double min = int.MinValue, double max = int.MaxValue, string name = null)
         {
             // Written as !(value >= min) so NaN also fails.
             if (!(value >= min) || value > max)

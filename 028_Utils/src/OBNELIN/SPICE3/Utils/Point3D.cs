@@ -82,6 +82,14 @@ namespace OBNELIN.SPICE3.Utils
             get { return X * X + Y * Y + Z * Z; }
         }
 
+        /// <summary>
+        /// False when any component is NaN or infinite.
+        /// </summary>
+        public bool IsFinite
+        {
+            get { return !double.IsNaN(X - X) && !double.IsNaN(Y - Y) && !double.IsNaN(Z - Z); }
+        }
+
         public static readonly Point3D Zero = new Point3D(0, 0, 0);
         public static readonly Point3D XAxis = new Point3D(1, 0, 0);
         public static readonly Point3D YAxis = new Point3D(0, 1, 0);

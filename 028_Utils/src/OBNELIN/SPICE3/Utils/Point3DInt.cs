@@ -23,6 +23,22 @@ namespace OBNELIN.SPICE3.Utils
         [DataMember]
         public int Z { get; set; }
 
+        /// <summary>
+        /// Setting XY writes only X and Y, leaving Z as it was.
+        /// </summary>
+        public Point2DInt XY
+        {
+            [MethodImpl(MethodImplOptions.AggressiveInlining)]
+            get { return new Point2DInt(X, Y); }
+
+            [MethodImpl(MethodImplOptions.AggressiveInlining)]
+            set
+            {
+                X = value.X;
+                Y = value.Y;
+            }
+        }
+
         public int this[int index]
         {
             [MethodImpl(MethodImplOptions.AggressiveInlining)]

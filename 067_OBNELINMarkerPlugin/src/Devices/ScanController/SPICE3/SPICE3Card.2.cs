@@ -12,8 +12,6 @@ using OBNELIN.Marker.Profile.Model;
 using OBNELIN.Marker.VectorGraphicElement;
 using OBNELIN.SPICE3;
 using OBNELIN.SPICE3.ClientLib;
-using OBNELIN.SPICE3.CorrectionFileLib.FactoryCorrection;
-using OBNELIN.SPICE3.CorrectionFileLib.MarkerCsv;
 using OBNELIN.SPICE3.Utils;
 using System;
 using System.Collections.Generic;

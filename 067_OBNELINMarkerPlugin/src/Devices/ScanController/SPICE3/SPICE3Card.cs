@@ -16,7 +16,6 @@ using OBNELIN.Marker.Service.ExecutionPartition;
 using OBNELIN.Marker.Utils;
 using OBNELIN.SPICE3;
 using OBNELIN.SPICE3.ClientLib;
-using OBNELIN.SPICE3.Hardware.Common;
 using OBNELIN.SPICE3.Utils;
 using Polarity = OBNELIN.Marker.Device.IOController.Polarity;
 using IOVoltage = OBNELIN.Marker.Device.IOController.IOVoltage;

@@ -1,0 +1,180 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Threading;
+using OBNELIN.SPICE3.ClientLib;
+using Xunit;
+
+namespace OBNELIN.SPICE3.RTB.Tests
+{
+    /// <summary>
+    /// The RTB server (as a user starts it, with -p) on a stand-in card made by make-card.sh, on a free port of 127.0.0.1.
+    /// </summary>
+    public sealed class CardServer : IDisposable
+    {
+        static string Setting(string key) =>
+            typeof(CardServer).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().Single(a => a.Key == key).Value;
+
+        public readonly string Root = Path.Combine(Path.GetTempPath(), "spice3-rtb-" + Guid.NewGuid().ToString("N"));
+        public readonly int Port;
+        readonly int _responderPid;
+        Process _server;
+
+        public CardServer()
+        {
+            using (var make = Process.Start(new ProcessStartInfo("bash", new[] { Setting("MakeCard"), Root }) { RedirectStandardOutput = true }))
+            {
+                _responderPid = int.Parse(make.StandardOutput.ReadToEnd().Trim());
+                make.WaitForExit();
+            }
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            Port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            Start();
+        }
+
+        void Start()
+        {
+            var psi = new ProcessStartInfo("dotnet", new[] { Setting("RtbServer"), "-p", Port.ToString() }) { WorkingDirectory = Root };
+            psi.Environment["SPICE3_HW_ROOT"] = Root;
+            _server = Process.Start(psi);
+            for (var until = DateTime.Now.AddSeconds(60); ; Thread.Sleep(200))
+            {
+                try
+                {
+                    using (var probe = new TcpClient())
+                    {
+                        probe.Connect(IPAddress.Loopback, Port);
+                        return;
+                    }
+                }
+                catch (SocketException) when (DateTime.Now < until && !_server.HasExited) { }
+            }
+        }
+
+        void Stop()
+        {
+            _server.Kill();
+            _server.WaitForExit();
+        }
+
+        public void Restart()
+        {
+            Stop();
+            Start();
+        }
+
+        public ClientAPI Connect() => new ClientAPI("127.0.0.1", Port);
+
+        public void Dispose()
+        {
+            Stop();
+            Process.GetProcessById(_responderPid).Kill();
+            Directory.Delete(Root, true);
+        }
+    }
+
+    public class RtbServerTests : IClassFixture<CardServer>
+    {
+        readonly CardServer _card;
+
+        public RtbServerTests(CardServer card) => _card = card;
+
+        [Fact]
+        public void ClientConnectsAndReadsTheCardsSerialNumber()
+        {
+            using (var client = _card.Connect())
+            {
+                Assert.Equal(File.ReadAllLines(Path.Combine(_card.Root, "tmp/eeprom/SN.txt"))[0], client.System.GetCardSerialNumber());
+            }
+        }
+
+        [Fact]
+        public void ListIsUploadedExecutedAndReportedDone()
+        {
+            using (var client = _card.Connect())
+            {
+                var list = new CommandList();
+                list.AppendJumpAbs(0, 0);
+                list.AppendMarkAbs(1000, 1000);
+                list.AppendJumpAbs(-500, 200);
+                client.List.Set(3, list);
+                client.List.Execute(3);
+
+                Assert.True(client.List.WaitForListDone(out int? doneID, 20000));
+                Assert.Equal(3, doneID);
+            }
+        }
+
+        [Fact]
+        public void ExecutingAListThatWasNeverSetGivesTheListError()
+        {
+            using (var client = _card.Connect())
+            using (var error = new ManualResetEventSlim())
+            {
+                Exception received = null;
+                client.List.RegisterErrorEventCallback((c, id, ex) => { received = ex; error.Set(); });
+                client.List.Execute(4711);
+
+                Assert.True(error.Wait(20000));
+                Assert.Contains("4711", received.ToString());
+            }
+        }
+
+        [Fact]
+        public void ConfigurationsAreChangedAndSurviveARestart()
+        {
+            using (var client = _card.Connect())
+            {
+                var laser = client.Laser.GetConfig();
+                laser.FpsWidth = 7.5;
+                client.Laser.SetConfig(laser);
+                client.Laser.StoreConfig();
+                var scanner = client.Scanner.GetConfig();
+                scanner.ScanHeadDelay = 120;
+                client.Scanner.SetConfig(scanner);
+                client.Scanner.StoreConfig();
+                var system = client.System.GetConfig();
+                system.StandAloneListID = 42;
+                client.System.SetConfig(system);
+                client.System.StoreConfig();
+                Assert.Equal(120, client.Scanner.GetConfig().ScanHeadDelay);
+            }
+
+            _card.Restart();
+            using (var client = _card.Connect())
+            {
+                Assert.Equal(7.5, client.Laser.GetConfig().FpsWidth);
+                Assert.Equal(120, client.Scanner.GetConfig().ScanHeadDelay);
+                Assert.Equal(42, client.System.GetConfig().StandAloneListID);
+            }
+        }
+
+        [Fact]
+        public void ProcessVariablesGpioMarkCountersAndSignalsChangeTheCardsState()
+        {
+            using (var client = _card.Connect())
+            {
+                client.Process.SetSpeedScale(2.5);
+                Assert.Equal(2.5, client.Process.GetSpeedScale());
+
+                client.Gpio.SetWriteDelay(IOPort.PortB, 3);
+                Assert.Equal(3, client.Gpio.GetWriteDelay(IOPort.PortB));
+
+                client.Variables.MarkCounter.Create("parts", 5);
+                client.Variables.MarkCounter.SetValue("parts", 9);
+                Assert.Equal(9, client.Variables.MarkCounter.GetAndResetValue("parts"));
+                Assert.Equal(0, client.Variables.MarkCounter.GetValue("parts"));
+
+                client.Variables.Signal.Create("door");
+                client.Variables.Signal.Set("door");
+                Assert.True(client.Variables.Signal.IsSet("door"));
+            }
+        }
+    }
+}
