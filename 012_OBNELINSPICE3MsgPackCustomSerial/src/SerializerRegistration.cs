@@ -52,6 +52,7 @@ namespace OBNELIN.SPICE3.MsgPack.CustomSerialization
             // is registered after them.
             context.Serializers.Register(new CustomTraceBufferConfig0Serializer(context));
             context.Serializers.Register(new CustomTraceBufferConfig1Serializer(context));
+            context.Serializers.Register(new CustomTraceBufferConfig2Serializer(context));
             context.Serializers.Register(new CustomTraceBufferConfig3Serializer(context));
             context.Serializers.Register(new CustomTraceBufferConfigSerializer(context, rpc));
             context.Serializers.Register(new CustomFontSerializer(context));
@@ -60,6 +61,10 @@ namespace OBNELIN.SPICE3.MsgPack.CustomSerialization
             context.Serializers.Register(new CustomScannerMonitoringConfigSerializer(context));
             context.Serializers.Register(new CustomSystemConfigSerializer(context, rpc));
             context.Serializers.Register(new CustomSerialPortConfigSerializer(context, rpc));
+            context.Serializers.Register(new CustomMotorAxisParameterSetSerializer(context));
+            context.Serializers.Register(new CustomMotorAxisVariablesSerializer(context));
+            context.Serializers.Register(new CustomMotorConfigSerializer(context, rpc));
+            context.Serializers.Register(new CustomMotorVariablesSerializer(context, rpc));
         }
     }
 }

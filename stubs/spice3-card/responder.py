@@ -5,8 +5,10 @@ Holds the other end of the /dev/spice3 FIFOs open so that the driver's blocking 
 on pcu0 what the driver waits for: a list's end-of-list word on engine0 is reported as its engine-done
 event, a progress id as a progress event, a write of wakeup_id as the wakeup event and a write of 1 to
 abort_mark as the software-abort-done event. The trace buffer records one set of samples on each clear, and its
-control registers read back what was written. Exits once the tree's folder is removed.
+control registers read back what was written. The registers in REGISTERS read back what the driver wrote (GPIO
+outputs, port settings, mode, power and LED registers). Exits once the tree's folder is removed.
 """
+import ctypes
 import os
 import struct
 import sys
@@ -90,6 +92,101 @@ def trace_registers():
 
 
 threading.Thread(target=trace_registers, daemon=True).start()
+
+# Registers that read back what was written: name -> how a line shows its value ('hex', 'dec', 'bool', 'whole'
+# for a file whose one line is the whole last write, 'dac' for "commanded actual"). The driver writes "value" (line 0)
+# or "index value" at its file offset; each file is kept as fixed-width "index: value" lines, so the written text
+# is found as the bytes after the lines or, before the driver's first read, the bytes from the start.
+REGISTERS = dict(
+    {n: 'hex' for n in ('mode', 'power_wr_delay', 'power_wr_width', 'leds_mux', 'leds_latch', 'pow_led_pattern',
+                        'headcomm_config', 'port_polarity', 'port_mux', 'port_direction', 'port_wr_delay',
+                        'port_wr_width', 'port_latch')},
+    **{n: 'dec' for n in ('power0_scale', 'power1_scale', 'port_level', 'disable_axes')},
+    **{n: 'bool' for n in ('enable_pcorr0', 'enable_pcorr1', 'enable_vcorr0', 'enable_vcorr1', 'enable_power0cal',
+                           'enable_power1cal', 'enable_pilot', 'arm_laser', 'enable_port')},
+    power0_config='whole', power1_config='whole', dac='dac')
+PORT_ACTIONS = {'port_set': lambda old, v: old | v, 'port_clear': lambda old, v: old & ~v,
+                'port_toggle': lambda old, v: old ^ v}
+WIDTH = 40
+registers = {}   # name -> [values, last content, offset of the driver's next write before its first read]
+
+
+def show(kind, value):
+    if kind == 'hex':
+        return '0x%08X' % (int(value, 0) & 0xFFFF_FFFF_FFFF_FFFF)
+    if kind == 'dec':
+        return str(int(value, 0))
+    if kind == 'bool':
+        return '1' if int(value, 0) else '0'
+    return value
+
+
+def store(name, values):
+    content = b''.join(('%d: %s' % (i, v)).ljust(WIDTH - 1).encode() + b'\n' for i, v in enumerate(values))
+    with open(os.path.join(sysfs, name), 'r+b') as f:
+        f.write(content)
+        f.truncate(len(content))
+    registers[name][1] = content
+
+
+def written_lines(name, data):
+    """The driver's writes since the last look: the bytes after the fixed lines, and before its first read the
+    bytes from its write offset up to the end of the last changed line."""
+    values, last, cursor = registers[name]
+    lines = data[len(last):].replace(b'\0', b'').split(b'\n')
+    head = data[:len(last)]
+    if head != last:
+        end = max(i for i in range(len(head)) if head[i] != last[i])
+        end = head.index(b'\n', end) + 1 if b'\n' in head[end:] else len(head)
+        start = cursor if head[:cursor] == last[:cursor] else 0
+        lines = head[start:end].split(b'\n') + lines
+        registers[name][2] = end
+    return [line.decode('ascii', 'replace').split() for line in lines if line.strip()]
+
+
+def apply(name, data):
+    kind, values = REGISTERS.get(name), registers[name][0]
+    for tokens in written_lines(name, data):
+        if kind == 'whole':
+            values[0] = ' '.join(tokens)
+            continue
+        index, value = (0, tokens[0]) if len(tokens) == 1 else (int(tokens[0]), tokens[1])
+        if name in PORT_ACTIONS:
+            latch = registers['port_latch'][0]
+            latch[index] = show('hex', str(PORT_ACTIONS[name](int(latch[index], 0), int(value, 0))))
+        elif index < len(values):
+            values[index] = '%s %s' % (value, value) if kind == 'dac' else show(kind, value)
+    if name in PORT_ACTIONS:   # write-only: the file keeps growing, only the new bytes count
+        registers[name][1] = data
+        name = 'port_latch'
+    store(name, registers[name][0])
+
+
+def emulate_registers():
+    libc = ctypes.CDLL(None, use_errno=True)
+    fd = libc.inotify_init()
+    libc.inotify_add_watch(fd, sysfs.encode(), 0x2)   # IN_MODIFY
+    for name in REGISTERS:
+        with open(os.path.join(sysfs, name)) as f:
+            lines = [line.split(': ', 1)[1].strip() for line in f if ': ' in line]
+        registers[name] = [[v if REGISTERS[name] in ('whole', 'dac') else show(REGISTERS[name], v) for v in lines], b'', 0]
+        store(name, registers[name][0])
+    for name in PORT_ACTIONS:
+        registers[name] = [[], b'', 0]
+    while True:
+        events = os.read(fd, 4096)
+        while events:
+            _, _, _, size = struct.unpack_from('iIII', events)
+            name = events[16:16 + size].rstrip(b'\0').decode()
+            events = events[16 + size:]
+            if name in registers:
+                with open(os.path.join(sysfs, name), 'rb') as f:
+                    data = f.read()
+                if data != registers[name][1]:
+                    apply(name, data)
+
+
+threading.Thread(target=emulate_registers, daemon=True).start()
 
 # the driver appends each write to these plain files: answer the new lines
 watched = {'wakeup_id': lambda line: report(PCU_IRQ_WAKEUP),

@@ -72,6 +72,23 @@ namespace OBNELIN.Marker.Host.Tests
         }
 
         [Fact]
+        public void MultiPointCorrectionApplyErrorWritesTheCorrectedFile()
+        {
+            var input = Path.Combine(_dir, "field.fc3");
+            var output = Path.Combine(_dir, "out.fc3");
+            var created = CalculatedCorrection();
+            created.Save(input);
+
+            typeof(MultiPointCorrection.MultiPointCorrection).Assembly.EntryPoint
+                .Invoke(null, new object[] { new[] { "applyError", input, ErrorTable(10), output } });
+
+            var result = new FieldCorrection(CorrectionType.FieldCorrectionFC3);
+            result.Load(output);
+            Assert.Equal(Math.Round(created[0, 0, 0, 4, 4] - 10 * created.CalFactor), result[0, 0, 0, 4, 4]);
+            Assert.Equal(Math.Round(created[1, 0, 0, 4, 4]), result[1, 0, 0, 4, 4]);
+        }
+
+        [Fact]
         public void CorrectionsBeyondTheCommandRangeAreClippedBeforeSaving()
         {
             var correction = CalculatedCorrection();

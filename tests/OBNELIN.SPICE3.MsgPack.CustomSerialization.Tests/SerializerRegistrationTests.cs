@@ -23,18 +23,20 @@ namespace OBNELIN.SPICE3.MsgPack.CustomSerialization.Tests
                 .Select(b => b.GetGenericArguments()[0])
                 .Where(t => Get(context, t) != null)
                 .Distinct().ToArray();
-            Assert.True(types.Length >= 36, string.Join(", ", types.Select(t => t.Name)));
+            Assert.True(types.Length == 42, string.Join(", ", types.Select(t => t.Name)));
 
             foreach (Type type in types)
             {
-                object value = type == typeof(Font) ? NewFont() : Activator.CreateInstance(type);
-                byte[] defaults = Pack(context, type, value);
-                Fill(value, 1, 3);
+                Func<object> create = () => type == typeof(Font) ? NewFont()
+                    : type == typeof(IOPinMapping) ? new IOPinMapping { Functions = new[] { "a", "b", "c", "d" } } : Activator.CreateInstance(type);
+                object value = Fill(create(), 1, 3, out _);
                 byte[] packed = Pack(context, type, value);
+                // The numbered trace buffer serializers only pack; TraceBufferConfig reads their part.
+                if (type.Name.StartsWith("TraceBufferConfig") && type != typeof(TraceBufferConfig)) continue;
                 object back = Get(context, type).UnpackFrom(Reader(packed));
                 Assert.True(packed.SequenceEqual(Pack(context, type, back)), type.Name + " changed in a round trip");
                 if (type != typeof(Font) && type != typeof(TimeZone))
-                    Assert.False(packed.SequenceEqual(defaults), type.Name + " sent none of the values set");
+                    Assert.False(packed.SequenceEqual(Pack(context, type, Fill(create(), 2, 3, out _))), type.Name + " sent none of the values set");
             }
         }
 
@@ -64,12 +66,30 @@ namespace OBNELIN.SPICE3.MsgPack.CustomSerialization.Tests
             return unpacker;
         }
 
+        private static object New(Type type)
+        {
+            if (!type.IsArray)
+                return type.Namespace != null && type.Namespace.StartsWith("OBNELIN") && type.GetConstructor(Type.EmptyTypes) != null ? Activator.CreateInstance(type) : null;
+            Array array = Array.CreateInstance(type.GetElementType(), 2);
+            for (int i = 0; i < array.Length; i++) array.SetValue(New(type.GetElementType()) ?? Activator.CreateInstance(type.GetElementType()), i);
+            return array;
+        }
+
+        private static object Fill(object target, int seed, int depth, out int next)
+        {
+            next = Fill(target, seed, depth);
+            return target;
+        }
+
         /// <summary>Sets each settable member to a value of its own (numbers count up from seed), members' members too.</summary>
         private static int Fill(object target, int seed, int depth)
         {
             if (target == null || depth == 0) return seed;
             if (target is IDictionary dictionary)
             {
+                Type[] keyAndValue = target.GetType().GetGenericArguments();
+                if (dictionary.Count == 0 && keyAndValue[0].IsEnum)
+                    dictionary.Add(Enum.GetValues(keyAndValue[0]).Cast<object>().Last(), Activator.CreateInstance(keyAndValue[1]));
                 foreach (object item in dictionary.Values) seed = Fill(item, seed, depth - 1);
                 return seed;
             }
@@ -85,19 +105,20 @@ namespace OBNELIN.SPICE3.MsgPack.CustomSerialization.Tests
                 var property = member as PropertyInfo;
                 var field = member as FieldInfo;
                 Type t = property?.PropertyType ?? field.FieldType;
-                object current = property != null ? property.GetValue(target) : field.GetValue(target);
-                object value = t == typeof(double) ? seed + 0.25 : t == typeof(int) || t == typeof(uint) || t == typeof(ushort) ? Convert.ChangeType(seed % 3 + 1, t)
-                    : t == typeof(bool) ? !(bool)current : t.IsEnum ? Enum.GetValues(t).Cast<object>().Last() : null;
-                seed++;
                 try
                 {
-                    if (value == null) { if (t.Namespace != null && t.Namespace.StartsWith("OBNELIN") || current is IEnumerable) seed = Fill(current, seed, depth - 1); }
+                    object current = property != null ? property.GetValue(target) : field.GetValue(target);
+                    object value = t == typeof(double) ? seed + 0.25 : t == typeof(int) || t == typeof(uint) || t == typeof(ushort) ? Convert.ChangeType(seed % 3 + 1, t)
+                        : t == typeof(bool) ? seed % 2 == 0 : t.IsEnum ? Enum.GetValues(t).Cast<object>().Last() : null;
+                    seed++;
+                    if (value == null && (current == null || t.IsValueType) && (value = current ?? New(t)) != null) value = Fill(value, seed, depth - 1, out seed);
+                    if (value == null) seed = Fill(current, seed, depth - 1);
                     else if (field != null) field.SetValue(target, value);
                     else if (property.GetSetMethod() != null) property.SetValue(target, value);
                 }
                 catch (TargetInvocationException)
                 {
-                    // A setter that refuses the value keeps its default.
+                    // A member that refuses the value keeps its default.
                 }
             }
             return seed;

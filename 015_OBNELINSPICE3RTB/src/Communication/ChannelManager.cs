@@ -47,7 +47,6 @@ namespace OBNELIN.SPICE3.RTB.Communication
             _tcpInitThread = new Thread(() =>
             {
                 _tcpCommunicationsChannelManager = new RpcManager();
-                EventManager = new EventManager { Rpc = _tcpCommunicationsChannelManager.server };
             });
             _tcpInitThread.Start();
         }
@@ -58,6 +57,8 @@ namespace OBNELIN.SPICE3.RTB.Communication
         internal void Run()
         {
             _tcpInitThread.Join();
+            // Made once the configurations are loaded, which its first events read.
+            EventManager = new EventManager { Rpc = _tcpCommunicationsChannelManager.server };
             _tcpCommunicationsChannelManager.Run();
         }
 

@@ -1,0 +1,29 @@
+using System;
+using GlmSharp;
+using OBNELIN.Shared.GUI;
+
+namespace OBNELIN.Shared
+{
+    public static class Extensions
+    {
+        public static BindablePoint ToBindablePoint(this dvec3 value) => new BindablePoint(value.x, value.y, value.z);
+
+        public static BindablePoint ToBindablePoint(this dvec2 value) => new BindablePoint(value.x, value.y, 0);
+
+        /// <summary>
+        /// Whether the type is, derives from or implements baseType, and the type that matched. An
+        /// open generic baseType (e.g. typeof(List&lt;&gt;)) matches whatever its type arguments are.
+        /// </summary>
+        public static (bool, Type) InheritsFrom(this Type type, Type baseType)
+        {
+            bool Matches(Type candidate) => candidate == baseType
+                || (baseType.IsGenericTypeDefinition && candidate.IsGenericType && candidate.GetGenericTypeDefinition() == baseType);
+
+            for (var current = type; current != null; current = current.BaseType)
+                if (Matches(current)) return (true, current);
+            foreach (var implemented in type.GetInterfaces())
+                if (Matches(implemented)) return (true, implemented);
+            return (false, null);
+        }
+    }
+}
