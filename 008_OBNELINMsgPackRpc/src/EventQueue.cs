@@ -56,8 +56,8 @@ namespace OBNELIN.MsgPack.Rpc
                     else
                     {
                         _transport.ProcessClientEvent(@event);
+                        Interlocked.Decrement(ref _eventsToSend);
                     }
-                    Interlocked.Decrement(ref _eventsToSend);
                 }
                 catch (ThreadInterruptedException)
                 {

@@ -385,6 +385,14 @@ namespace OBNELIN.SPICE3.ClientLib
                         _Events.ProgressEvent.AddAndInvoke(new RpcProgressEventArgs(clientEvent.Args[0].AsInt32()));
                         break;
 
+                    case RpcEventType.HomeDone:
+                        _Events.HomeDoneEvent.AddAndInvoke(new RpcHomeDoneEventArgs((MotorAxis)clientEvent.Args[0].AsInt32()));
+                        break;
+
+                    case RpcEventType.MoveDone:
+                        _Events.MoveDoneEvent.AddAndInvoke(new RpcMoveDoneEventArgs((MotorAxis)clientEvent.Args[0].AsInt32()));
+                        break;
+
                     default:
                         // Any other event id is handled as an error, with an integer code when an
                         // argument is present.

@@ -2689,6 +2689,24 @@ namespace OBNELIN.SPICE3.ClientLib
         {
             this.appendJumpAndShoot(points, powerTargetChannel);
         }
+
+        private void appendJumpAndShoot<T>(IList<JumpAndShootItem<T>> points, PowerChannels powerTargetChannel) where T : IPointDouble
+        {
+            // One double array holds each item's coordinates, delay and exposure time (4 values an
+            // item in 2D, 5 in 3D); the power channel follows.
+            var values = new List<double>();
+            foreach (JumpAndShootItem<T> item in points)
+            {
+                for (int i = 0; i < item.Position.Dimensions; i++)
+                    values.Add(item.Position[i]);
+                values.Add(item.Delay);
+                values.Add(item.ExposureTime);
+            }
+            var cmd = new Command(typeof(T) == typeof(Point2D) ? CommandCodeAcronym.CCA_TIME_POS_LIST_2D : CommandCodeAcronym.CCA_TIME_POS_LIST_3D, values.Count * 8 + 2 * 4);
+            cmd.Add(values.ToArray());
+            cmd.Add((int)powerTargetChannel);
+            Add(cmd);
+        }
         #endregion
         #region interaction
         #region misc

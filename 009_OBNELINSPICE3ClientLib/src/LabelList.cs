@@ -160,11 +160,11 @@ namespace OBNELIN.SPICE3.ClientLib
 
                     switch(((RawCommand)commandList[idx]).CmdCode)
                     { 
-                        case CommandCode.Call:
-                        case CommandCode.CallCond:
-                        case CommandCode.Jump:
-                        case CommandCode.JumpCond:
-                        case CommandCode.JumpCondNaN:
+                        case (CommandCode)CommandCodeAcronym.CCA_JUMP:
+                        case (CommandCode)CommandCodeAcronym.CCA_JUMP_CONDITIONAL:
+                        case (CommandCode)CommandCodeAcronym.CCA_BOOLEAN_JUMP:
+                        case (CommandCode)CommandCodeAcronym.CCA_CASE_ABS:
+                        case (CommandCode)CommandCodeAcronym.CCA_DEFAULT_ABS:
                             using (var cw = new CommandValueReader((RawCommand)commandList[idx]))
                             {
                                 cw.AsInt32 = entry.Value.Target.Value; //Replace reference with real intListOffset

@@ -172,6 +172,8 @@ namespace OBNELIN.SPICE3.ClientLib
         internal readonly Spice3Event<RpcProgressEventArgs, int> ProgressEvent;
         internal readonly Spice3Event<RpcListIdleEventArgs, int> ListIdleEvent;
         internal readonly Spice3Event<RpcListDoneEventArgs, int> ListDoneEvent;
+        internal readonly Spice3Event<RpcHomeDoneEventArgs, int> HomeDoneEvent;
+        internal readonly Spice3Event<RpcMoveDoneEventArgs, int> MoveDoneEvent;
         private RpcErrorEventArgs _pendingError;
         private object _Lock = new object();
 
@@ -183,6 +185,8 @@ namespace OBNELIN.SPICE3.ClientLib
             ProgressEvent = new Spice3Event<RpcProgressEventArgs, int>("Progress", this);
             ListIdleEvent = new Spice3Event<RpcListIdleEventArgs, int>("ListIdle", this);
             ListDoneEvent = new Spice3Event<RpcListDoneEventArgs, int>("ListDone", this);
+            HomeDoneEvent = new Spice3Event<RpcHomeDoneEventArgs, int>("HomeDone", this);
+            MoveDoneEvent = new Spice3Event<RpcMoveDoneEventArgs, int>("MoveDone", this);
         }
 
         internal void RegisterEventCallbacks()
@@ -190,6 +194,8 @@ namespace OBNELIN.SPICE3.ClientLib
             ProgressEvent.RegisterCallbackHandle();
             ListIdleEvent.RegisterCallbackHandle();
             ListDoneEvent.RegisterCallbackHandle();
+            HomeDoneEvent.RegisterCallbackHandle();
+            MoveDoneEvent.RegisterCallbackHandle();
             // The error handler is attached last and removed first.
             ErrorReceived += OnErrorReceived;
         }
@@ -197,6 +203,8 @@ namespace OBNELIN.SPICE3.ClientLib
         internal void RemoveEventCallbacks()
         {
             ErrorReceived -= OnErrorReceived;
+            MoveDoneEvent.RemoveCallbackHandle();
+            HomeDoneEvent.RemoveCallbackHandle();
             ListDoneEvent.RemoveCallbackHandle();
             ListIdleEvent.RemoveCallbackHandle();
             ProgressEvent.RemoveCallbackHandle();
@@ -219,6 +227,8 @@ namespace OBNELIN.SPICE3.ClientLib
                 ProgressEvent.EventSet();
                 ListIdleEvent.EventSet();
                 ListDoneEvent.EventSet();
+                HomeDoneEvent.EventSet();
+                MoveDoneEvent.EventSet();
             }
 
             lock (_errorEventCallbacks)
@@ -251,6 +261,8 @@ namespace OBNELIN.SPICE3.ClientLib
             ProgressEvent.Clear();
             ListIdleEvent.Clear();
             ListDoneEvent.Clear();
+            HomeDoneEvent.Clear();
+            MoveDoneEvent.Clear();
         }
 
         internal void CheckAndClearError()

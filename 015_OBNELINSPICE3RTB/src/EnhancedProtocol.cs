@@ -104,7 +104,7 @@ internal class EnhancedProtocol
         device.Lock(timeoutMilliseconds);
         try
         {
-            device.SetReceiveMode(axes, HeadReceiveMode.Hash);
+            device.SetReceiveMode(axes, HeadReceiveMode.OnChange);
             device.ClearBuffer();
             device.Write(axes, commands, requestResponse, ResponseDelay);
             if (requestResponse)

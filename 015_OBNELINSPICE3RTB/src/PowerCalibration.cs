@@ -11,8 +11,6 @@ namespace OBNELIN.SPICE3.RTB
     /// </summary>
     internal class PowerCalibration
     {
-        internal static PowerCalibration Instance { get; } = new PowerCalibration();
-
         private static readonly NLog.Logger _log = NLog.LogManager.GetCurrentClassLogger();
 
         private const int _powerCalibrationCount = 2; // number of power engines, which have calibration files
@@ -22,6 +20,9 @@ namespace OBNELIN.SPICE3.RTB
         private static readonly string[] _tempCalibrationFilePath = new string[_powerCalibrationCount];
         private readonly string[] _tempCalibrationFile = new string[_powerCalibrationCount] { "_tmpPowerCalibration0.bin", "_tmpPowerCalibration1.bin" };
         private const int NumberOfDatapoints = 1025;
+
+        // Declared after the static path arrays that the constructor fills, as static fields are initialized in declaration order.
+        internal static PowerCalibration Instance { get; } = new PowerCalibration();
 
         private PowerCalibration()
         {
@@ -100,7 +101,7 @@ namespace OBNELIN.SPICE3.RTB
             byte[] powercalibrationValues = File.ReadAllBytes(path);
 
             using (var nativefs = new NativeFileStream(
-                Path.Combine(Path.DirectorySeparatorChar.ToString(), "dev", "spice3", $"powercal{powerEngine}"),
+                Path.Combine(Driver.Utils.HardwarePath("/dev/spice3"), $"powercal{powerEngine}"),
                 FileAccess.Write, 1024))
             {
                 // Each of the 1024 device words holds the slope to the next point in the high 16

@@ -264,7 +264,7 @@ namespace OBNELIN.SPICE3.RTBJITHelper
                 cl.AppendJumpAbs(start3D);
                 // Sky writing stays in the state set here for the rest of the list until changed
                 // again.
-                cl.AppendEnableSkyWriting(WithSkyWriting);
+                cl.AppendSkyWritingMode(WithSkyWriting ? SkyWritingMode.Angular : SkyWritingMode.Off);
                 cl.AppendMarkAbs(end2D);
                 cl.AppendMarkAbs(end3D);
                 cl.AppendJumpRel(-1 * end2D);
@@ -310,7 +310,7 @@ namespace OBNELIN.SPICE3.RTBJITHelper
             {
                 cl.AppendJumpAbs(start2D);
                 cl.AppendJumpAbs(start3D);
-                cl.AppendEnableSkyWriting(WithSkyWriting);
+                cl.AppendSkyWritingMode(WithSkyWriting ? SkyWritingMode.Angular : SkyWritingMode.Off);
                 cl.AppendArcAbs(centre2D, sweepAngle);
                 cl.AppendArcAbs(centre3D, sweepAngle);
                 cl.AppendJumpAbs(start2D);
@@ -464,7 +464,7 @@ namespace OBNELIN.SPICE3.RTBJITHelper
             {
                 var config = new ScannerConfig()
                 {
-                    HeadFormat = ScanHeadFormat.ServoONetwork3,
+                    HeadFormat = ScanHeadFormat.RL3_Single3D,
                     FieldSize = fieldSize,
                     Heads =
                     {

@@ -9,7 +9,7 @@ using GlmSharp;
 using OBNELIN.Marker.Assets;
 using OBNELIN.Marker.Configuration;
 using OBNELIN.Marker.VectorGraphicElement.MetafileCommand;
-using FontStyle = OBNELIN.Marker.Common.FontStyle;
+using FontStyle = OBNELIN.Marker.VectorGraphicElement.FontStyle;
 using PathFigure = System.Windows.Media.PathFigure;
 using slf4net;
 

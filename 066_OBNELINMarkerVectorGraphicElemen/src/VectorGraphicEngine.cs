@@ -23,7 +23,7 @@ using OBNELIN.Shared;
 
 using SkiaSharp;
 
-using RenderSettings = OBNELIN.Marker.VectorGraphicElement.Importer.RenderSettings;
+using RenderSettings = OBNELIN.Marker.VectorGraphicElement.RenderSettings;
 
 namespace OBNELIN.Marker.VectorGraphicElement
 {

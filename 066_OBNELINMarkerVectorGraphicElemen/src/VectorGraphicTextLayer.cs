@@ -5,7 +5,6 @@ using GlmSharp;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;
 
-using OBNELIN.Marker.Common.MarkerConfiguration;
 using OBNELIN.Marker.Common.TextGenerator;
 using OBNELIN.Marker.DependencyFactory;
 

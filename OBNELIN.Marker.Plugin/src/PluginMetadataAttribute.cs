@@ -11,7 +11,7 @@ namespace OBNELIN.Marker.Plugin
     [AttributeUsage(AttributeTargets.Class, Inherited = false)]
     public class PluginMetadataAttribute : Attribute
     {
-        public PluginMetadataAttribute(string label, string description, [CallerFilePath] string sourceFilePath = "")
+        public PluginMetadataAttribute(string label, string description = "", [CallerFilePath] string sourceFilePath = "")
         {
             PluginTypeMetadata = new Metadata { ShortLabel = label, Description = description };
             SourceFilePath = sourceFilePath;

@@ -33,9 +33,11 @@ attr "$sys/motf_offset" "0: 0 0 0"
 attr "$sys/power0_config" "0: 0 0"; attr "$sys/power1_config" "0: 0 0"
 attr "$sys/debounce_part_sensor" "0: 0 0"; attr "$sys/suppress_part_sensor" "0: 0 0"
 attr "$sys/speed_limit" "x: 0 0" "y: 0 0" "z: 0 0"
-for f in enable_fcorr dac encoder_sim_speed corr_config motor_position; do
+for f in enable_fcorr dac encoder_sim_speed motor_position; do
   attr "$sys/$f" "0: 0 0 0 0 0x0" "1: 0 0 0 0 0x0" "2: 0 0 0 0 0x0" "3: 0 0 0 0 0x0"
 done
+# correction slots hold the layers (X Y Z M) of the server's default correction, which it checks right after writing them
+attr "$sys/corr_config" "0: 8 8 -1 -1 0x0" "1: 8 8 -1 -1 0x0" "2: 8 8 -1 -1 0x0" "3: 8 8 -1 -1 0x0"
 sed -i 's/ 0 0 0 0x0$/ 0/' "$sys/enable_fcorr" "$sys/dac" "$sys/motor_position"
 sed -i 's/ 0 0x0$//' "$sys/encoder_sim_speed"
 for h in 0 1; do
@@ -57,7 +59,7 @@ attr "$ee/dev_addr" "0: 80" "1: 81"; attr "$ee/mem_addr" "0: 0" "1: 0"; : > "$ee
 # devices read in blocking loops are FIFOs (responder.py holds their other end); the rest are plain files
 for f in engine0 pcu0 headcomm0 headcomm1 spi0 spi1 spi2 spi3 trace; do [ -p "$dev/$f" ] || { rm -f "$dev/$f"; mkfifo "$dev/$f"; }; done
 for f in eeprom0 eeprom1; do [ -f "$dev/$f" ] || head -c 32768 /dev/zero > "$dev/$f"; done
-for f in pcorr fcorr0 fcorr1 fcorr2 fcorr3; do : > "$dev/$f"; done
+for f in pcorr powercal0 powercal1 fcorr0 fcorr1 fcorr2 fcorr3; do : > "$dev/$f"; done
 : > "$root/dev/rtc0"
 [ -f "$root/tmp/eeprom/SN.txt" ] || echo "SN312345" > "$root/tmp/eeprom/SN.txt"
 

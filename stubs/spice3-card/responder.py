@@ -135,10 +135,12 @@ def written_lines(name, data):
     values, last, cursor = registers[name]
     lines = data[len(last):].replace(b'\0', b'').split(b'\n')
     head = data[:len(last)]
-    if head != last:
-        end = max(i for i in range(len(head)) if head[i] != last[i])
+    changed = [i for i in range(len(head)) if head[i] != last[i]]
+    if changed:
+        first, end = changed[0], changed[-1]
         end = head.index(b'\n', end) + 1 if b'\n' in head[end:] else len(head)
-        start = cursor if head[:cursor] == last[:cursor] else 0
+        # the writes start at the driver's offset; a write's first bytes may equal the old ones
+        start = cursor if cursor <= first <= cursor + 3 else first
         lines = head[start:end].split(b'\n') + lines
         registers[name][2] = end
     return [line.decode('ascii', 'replace').split() for line in lines if line.strip()]
@@ -147,15 +149,18 @@ def written_lines(name, data):
 def apply(name, data):
     kind, values = REGISTERS.get(name), registers[name][0]
     for tokens in written_lines(name, data):
-        if kind == 'whole':
-            values[0] = ' '.join(tokens)
-            continue
-        index, value = (0, tokens[0]) if len(tokens) == 1 else (int(tokens[0]), tokens[1])
-        if name in PORT_ACTIONS:
-            latch = registers['port_latch'][0]
-            latch[index] = show('hex', str(PORT_ACTIONS[name](int(latch[index], 0), int(value, 0))))
-        elif index < len(values):
-            values[index] = '%s %s' % (value, value) if kind == 'dac' else show(kind, value)
+        try:
+            if kind == 'whole':
+                values[0] = ' '.join(tokens)
+                continue
+            index, value = (0, tokens[0]) if len(tokens) == 1 else (int(tokens[0]), tokens[1])
+            if name in PORT_ACTIONS:
+                latch = registers['port_latch'][0]
+                latch[index] = show('hex', str(PORT_ACTIONS[name](int(latch[index], 0), int(value, 0))))
+            elif index < len(values):
+                values[index] = '%s %s' % (value, value) if kind == 'dac' else show(kind, value)
+        except (ValueError, IndexError):   # a write torn by a concurrent rewrite: keep the old value
+            pass
     if name in PORT_ACTIONS:   # write-only: the file keeps growing, only the new bytes count
         registers[name][1] = data
         name = 'port_latch'
@@ -180,8 +185,13 @@ def emulate_registers():
             name = events[16:16 + size].rstrip(b'\0').decode()
             events = events[16 + size:]
             if name in registers:
-                with open(os.path.join(sysfs, name), 'rb') as f:
-                    data = f.read()
+                path = os.path.join(sysfs, name)
+                while True:   # let a burst of writes end before the file is rewritten
+                    with open(path, 'rb') as f:
+                        data = f.read()
+                    time.sleep(0.002)
+                    if os.path.getsize(path) == len(data):
+                        break
                 if data != registers[name][1]:
                     apply(name, data)
 

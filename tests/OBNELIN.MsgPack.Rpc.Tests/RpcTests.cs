@@ -104,11 +104,13 @@ namespace OBNELIN.MsgPack.Rpc.Tests
                 error = Assert.Throws<RpcRemoteException>(() => client.Call("NoSuchMethod"));
                 Assert.IsType<MissingMethodException>(error.InnerException);
 
-                // Events raised during a call are sent before its response.
-                client.Call("Raise", 42);
-                RpcClientEvent received = Assert.Single(events);
-                Assert.Equal(42, received.EventID);
-                Assert.Null(received.Error);
+                // Events raised during a call are sent before its response, call after call.
+                for (int i = 0; i < 20; i++)
+                {
+                    client.Call("Raise", i);
+                    lock (events) Assert.Equal(i, events.Last().EventID);
+                }
+                Assert.Null(events[0].Error);
 
                 Assert.True(client.Connected);
             });

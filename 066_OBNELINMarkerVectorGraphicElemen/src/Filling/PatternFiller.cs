@@ -9,7 +9,6 @@ namespace OBNELIN.Marker.VectorGraphicElement.Filling
 
     using GlmSharp;
 
-    using OBNELIN.Marker.EasySceneLib;
 
     using Clipper = ClipperLib.Clipper;
     using PlotPaths = System.Collections.Generic.List<System.Collections.Generic.List<ClipperLib.IntPoint>>;

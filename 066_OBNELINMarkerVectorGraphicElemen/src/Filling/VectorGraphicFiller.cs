@@ -5,7 +5,6 @@ using Clipper2Lib;
 using Common;
 using GlmSharp;
 using Importer;
-using Measure;
 using MetafileCommand;
 
 /// <summary>

@@ -1,6 +1,5 @@
 using GlmSharp;
 using OBNELIN.Marker.Common.GUI;
-using OBNELIN.Marker.VectorGraphicElement.Core;
 using OBNELIN.Marker.VectorGraphicElement.MetafileCommand;
 using System.Windows;
 using static OBNELIN.Marker.VectorGraphicElement.MetafileCommand.EllipseToMetafileCommand;

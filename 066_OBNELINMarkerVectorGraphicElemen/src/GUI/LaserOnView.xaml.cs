@@ -1,5 +1,4 @@
 using OBNELIN.Marker.Common.GUI;
-using OBNELIN.Marker.VectorGraphicElement.Core;
 using OBNELIN.Marker.VectorGraphicElement.MetafileCommand;
 using QuickConverter;
 
