@@ -7,8 +7,10 @@ namespace OBNELIN.SPICE3
     {
         ListIdle = 1,
         ListDone = 2,
-        ListError = 3,
-        Exception = 4,
+        // Error events are negative: the RPC layer sends those as error notifications, carrying the
+        // exception (RpcErrorEventArgs), which clients read back as event -1.
+        ListError = -1,
+        Exception = -2,
         Progress = 5,
         HomeDone = 6,
         MoveDone = 7,

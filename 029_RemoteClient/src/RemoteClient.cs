@@ -203,9 +203,8 @@ namespace RemoteClient
         {
             if (RemoteCommand.IsCommand("address"))
             {
-                // Values always ends with "eol", so a length of 2 means one real value followed by
-                // "eol". Two real values plus "eol" give a length of 3 and are rejected.
-                if (RemoteCommand.Values.Length != 2)
+                // Values always ends with "eol": address and port plus "eol" give a length of 3.
+                if (RemoteCommand.Values.Length != 3)
                 {
                     WriteColoredLine("Command 'address' needs two parameters - address and port unchanged", ConsoleColor.Red);
                 }

@@ -104,6 +104,8 @@ namespace OBNELIN.Marker.Configuration
         public class MarkOntheFlySettings
         {
             public bool Enable { get; set; }
+
+            public OBNELIN.Marker.Profile.Model.MarkOnTheFlyMode Mode { get; set; }
         }
     }
 }

@@ -31,5 +31,6 @@ namespace OBNELIN.Marker.Corrections
         CT5 = Ct5,
         XmlUtah = Cti,
         XmlScaps = Ucf,
+        DUMMY = Unknown,
     }
 }

@@ -961,7 +961,7 @@ namespace OBNELIN.Marker.VectorGraphicElement
             return result;
         }
 
-        public override (ISet<int> PenNumbers, int FirstPenNumber, int LastPenNumber)
+        public override (ISet<int>, int, int)
             GetPenNumbers(IList<int> defaultSequencePenNumbers)
         {
             IList<int> resolvedSequencePenNumbers = ResolveSequencePenNumbers(defaultSequencePenNumbers);

@@ -1017,7 +1017,7 @@ public abstract class VectorGraphicPath : BaseVectorGraphicElement
         return result;
     }
 
-    public override (ISet<int> UsedPenNumbers, int FirstPen, int LastPen) GetPenNumbers(
+    public override (ISet<int>, int, int) GetPenNumbers(
         IList<int>? defaultSequencePenNumbers)
     {
         var sequencePenNumbers = ResolveSequencePenNumbers(defaultSequencePenNumbers, false);

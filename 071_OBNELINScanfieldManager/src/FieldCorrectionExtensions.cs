@@ -9,20 +9,21 @@ namespace OBNELIN.ScanfieldManager
 {
     internal static class FieldCorrectionExtensions
     {
-        public static double GetApproximateConversionFactorZ(this FieldCorrection correction)
+        public static double GetApproximateConversionFactorZ(this FieldCorrection correction, double positionZ)
         {
             double O2X = double.IsNaN(correction.OpticalParam.O2X) ? 0 : correction.OpticalParam.O2X;
             double X2Y = double.IsNaN(correction.OpticalParam.X2Y) ? 0 : correction.OpticalParam.X2Y;
             double Y2Z = double.IsNaN(correction.OpticalParam.Y2Z0) ? correction.OpticalParam.FocalLength : correction.OpticalParam.Y2Z0; 
 
-            // Unfolded beam path length at the field centre. NaN distances count as zero, and a
-            // NaN Y2Z0 falls back to the focal length.
-            double length0 = O2X + X2Y + Y2Z;
+            // Unfolded beam path length to the field centre of the plane at positionZ (a higher
+            // plane is nearer). NaN distances count as zero, and a NaN Y2Z0 falls back to the
+            // focal length.
+            double length0 = O2X + X2Y + Y2Z - positionZ;
             int centerColumn = correction.Columns / 2;
             int centerRow = correction.Rows / 2;
             // Focus-shift command at the table centre, the baseline that every ratio is measured
             // from.
-            int command0 = correction[2, centerRow, centerColumn];
+            double command0 = correction[2, centerRow, centerColumn];
             double bitsPerMicron = 0;
 
             // Samples a 5x5 grid; e.g. 65 columns gives 0, 16, 32, 48, 64.

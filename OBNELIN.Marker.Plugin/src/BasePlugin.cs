@@ -27,7 +27,7 @@ namespace OBNELIN.Marker.Plugin
         /// </summary>
         public Metadata PluginMetadata { get; set; }
 
-        protected ILogger Logger { get; }
+        public ILogger Logger { get; }
 
         protected IConfigurationManager ConfigurationManager { get; }
 

@@ -72,5 +72,7 @@ echo "00:00:00:00:00:00" > "$root/sys/class/net/eth0/address"
 [ -f "$root/home/spice3/log/update.spice3.log" ] || echo "Booted from the stand-in card" > "$root/home/spice3/log/update.spice3.log"
 
 here=$(dirname "$(realpath "$0")")
+rm -f "$root/responder.ready"
 setsid python3 "$here/responder.py" "$root" > "$root/responder.log" 2>&1 < /dev/null &
 echo $! | tee "$root/responder.pid"
+for _ in $(seq 100); do [ -f "$root/responder.ready" ] && break; sleep 0.05; done

@@ -6,7 +6,8 @@ on pcu0 what the driver waits for: a list's end-of-list word on engine0 is repor
 event, a progress id as a progress event, a write of wakeup_id as the wakeup event and a write of 1 to
 abort_mark as the software-abort-done event. The trace buffer records one set of samples on each clear, and its
 control registers read back what was written. The registers in REGISTERS read back what the driver wrote (GPIO
-outputs, port settings, mode, power and LED registers). Exits once the tree's folder is removed.
+outputs, port settings, mode, power and LED registers) about a millisecond after the write. Exits once the tree's
+folder is removed.
 """
 import ctypes
 import os
@@ -178,6 +179,7 @@ def emulate_registers():
         store(name, registers[name][0])
     for name in PORT_ACTIONS:
         registers[name] = [[], b'', 0]
+    open(os.path.join(root, 'responder.ready'), 'w').close()
     while True:
         events = os.read(fd, 4096)
         while events:
@@ -185,13 +187,8 @@ def emulate_registers():
             name = events[16:16 + size].rstrip(b'\0').decode()
             events = events[16 + size:]
             if name in registers:
-                path = os.path.join(sysfs, name)
-                while True:   # let a burst of writes end before the file is rewritten
-                    with open(path, 'rb') as f:
-                        data = f.read()
-                    time.sleep(0.002)
-                    if os.path.getsize(path) == len(data):
-                        break
+                with open(os.path.join(sysfs, name), 'rb') as f:
+                    data = f.read()
                 if data != registers[name][1]:
                     apply(name, data)
 

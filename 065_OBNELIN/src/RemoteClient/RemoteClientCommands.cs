@@ -230,7 +230,7 @@ namespace RemoteClient
                     var value = values[j];
 
                     // start of json string
-                    if (!isJsonString && (value.StartsWith('{') || value.StartsWith('[')))
+                    if (!isJsonString && (value.StartsWith("{") || value.StartsWith("[")))
                     {
                         // Stays set for the rest of the list, so any plain value after the JSON
                         // start is also folded into the JSON string until an "eol" is met.
@@ -297,7 +297,7 @@ namespace RemoteClient
 
                 // If the values in a command contain a comma, the parser will create multiple values. 
                 // This handles the case where the values are JSON strings or files.
-                if (values.Any(e => e.StartsWith('{') || e.StartsWith('[')) && values.Count > 1)
+                if (values.Any(e => e.StartsWith("{") || e.StartsWith("[")) && values.Count > 1)
                 {
                     // Needs at least two values, because a single value has not been split and
                     // needs no rejoining.

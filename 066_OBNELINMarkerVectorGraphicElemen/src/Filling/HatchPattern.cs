@@ -5,16 +5,17 @@ namespace OBNELIN.Marker.VectorGraphicElement.Filling
     using System.IO;
     using System.Text.RegularExpressions;
 
-    using ClipperLib;
+    using Clipper2Lib;
 
     using GlmSharp;
 
-    using CLIPtype = ClipperLib.ClipType;
-    using PFtype = ClipperLib.PolyFillType;
-    using PlotPath = System.Collections.Generic.List<ClipperLib.IntPoint>;
-    using PlotPaths = System.Collections.Generic.List<System.Collections.Generic.List<ClipperLib.IntPoint>>;
-    using POLYtype = ClipperLib.PolyType;
-    using RectType = ClipperLib.IntRect;
+    using CLIPtype = Clipper2Lib.ClipType;
+    using IntPoint = Clipper2Lib.Point64;
+    using PFtype = Clipper2Lib.FillRule;
+    using PlotPath = Clipper2Lib.Path64;
+    using PlotPaths = Clipper2Lib.Paths64;
+    using POLYtype = Clipper2Lib.PathType;
+    using RectType = Clipper2Lib.Rect64;
 
     /// <summary>The hatch pattern.</summary>
     public class HatchPattern

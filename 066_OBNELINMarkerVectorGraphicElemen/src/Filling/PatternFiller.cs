@@ -5,18 +5,17 @@ namespace OBNELIN.Marker.VectorGraphicElement.Filling
     using System.Diagnostics;
     using System.Linq;
 
-    using ClipperLib;
+    using Clipper2Lib;
 
     using GlmSharp;
 
 
-    using Clipper = ClipperLib.Clipper;
-    using PlotPaths = System.Collections.Generic.List<System.Collections.Generic.List<ClipperLib.IntPoint>>;
-    using RectType = ClipperLib.IntRect;
+    using PlotPaths = Clipper2Lib.Paths64;
+    using RectType = Clipper2Lib.Rect64;
 
     internal class PatternFiller : BaseFiller
     {
-        protected override IList<IList<VectorGraphicPath>> DoExecute(IList<VectorGraphicPath> paths, BaseFillingProfile baseFillingProfile, dmat4 transformation, int sequenceCount, int sequenceOffset, Cuboid referenceMask)
+        protected override IList<IList<VectorGraphicPath>> DoExecute(IList<VectorGraphicPath> paths, BaseFillingProfile baseFillingProfile, dmat4 transformation, int sequenceCount, int sequenceOffset, Cuboid referenceMask, bool shouldMultiThread)
         {
             PatternFillingProfile profile = baseFillingProfile as PatternFillingProfile;
             if (profile == null)
@@ -44,7 +43,7 @@ namespace OBNELIN.Marker.VectorGraphicElement.Filling
             dmat4 transform = new dmat4 { Column0 = dvec4.UnitX * scale.x, Column1 = dvec4.UnitY * scale.y, Column2 = dvec4.UnitZ, Column3 = dvec4.UnitW };
 
             // Convert the input paths to internal paths
-            List<List<IntPoint>> sourcePaths;
+            Paths64 sourcePaths;
 
             if (Math.Abs(profile.Padding) < Delta)
             {
@@ -55,14 +54,14 @@ namespace OBNELIN.Marker.VectorGraphicElement.Filling
                 ClipperOffset co = new ClipperOffset(profile.MiterLimit, ScaleFactor * profile.ArcTolerance);
 
                 // Convert the paths to internal paths
-                List<List<IntPoint>> pathsInt = ToInternalPaths(paths, transform);
+                Paths64 pathsInt = ToInternalPaths(paths, transform);
                 co.AddPaths(pathsInt, profile.JoinType, profile.EndType);
-                sourcePaths = new List<List<IntPoint>>();
-                co.Execute(ref sourcePaths, -profile.Padding * ScaleFactor);
+                sourcePaths = new Paths64();
+                co.Execute(-profile.Padding * ScaleFactor, sourcePaths);
             }
 
             // Rotate the source contours if the hatch angle is different from 0
-            List<List<IntPoint>> rotatedSourcePaths = Math.Abs(profile.Angle) < Delta ? sourcePaths : this.RotatePaths(sourcePaths, -profile.Angle);
+            Paths64 rotatedSourcePaths = Math.Abs(profile.Angle) < Delta ? sourcePaths : this.RotatePaths(sourcePaths, -profile.Angle);
 
             // Retrieve the bounding box of the source paths
             RectType bBox = Clipper.GetBounds(rotatedSourcePaths);
@@ -76,24 +75,22 @@ namespace OBNELIN.Marker.VectorGraphicElement.Filling
             watch.Restart();
 
             // With cutter polyTree
-            Clipper intersectionClipper = new ClipperLib.Clipper();
-            PolyTree outputPolyTree = new PolyTree();
-            intersectionClipper.AddPaths(rotatedSourcePaths, PolyType.ptClip, true);
-            intersectionClipper.AddPaths(hatchPaths, PolyType.ptSubject, false);
+            Clipper64 intersectionClipper = new Clipper64();
+            Paths64 closedPaths = new Paths64();
+            Paths64 outputTreeAsPaths = new Paths64();
+            intersectionClipper.AddClip(rotatedSourcePaths);
+            intersectionClipper.AddOpenSubject(hatchPaths);
 
             watch.Restart();
 
             // Points in the Path that are within or on edge will be included in the result set.
-            if (!intersectionClipper.Execute(ClipType.ctIntersection, outputPolyTree, profile.FillType))
+            if (!intersectionClipper.Execute(ClipType.Intersection, profile.FillType, closedPaths, outputTreeAsPaths))
             {
                 return new List<IList<VectorGraphicPath>> { new List<VectorGraphicPath>() };
             }
 
-            // Need to convert tree to paths for this version of clipper
-            List<List<IntPoint>> outputTreeAsPaths = ClipperLib.Clipper.PolyTreeToPaths(outputPolyTree);
-
             // Rotate the result with pattern angle if necessary
-            List<List<IntPoint>> rotatedResult = Math.Abs(profile.Angle) < Delta ? outputTreeAsPaths : this.RotatePaths(outputTreeAsPaths, profile.Angle);
+            Paths64 rotatedResult = Math.Abs(profile.Angle) < Delta ? outputTreeAsPaths : this.RotatePaths(outputTreeAsPaths, profile.Angle);
 
             // Convert the internal paths to output paths
             IList<VectorGraphicPath> fillPaths = FromInternalPaths(rotatedResult, transform);

@@ -1,5 +1,5 @@
 using System;
-using ClipperLib;
+using Clipper2Lib;
 
 namespace OBNELIN.Marker.VectorGraphicElement.Filling
 {
@@ -16,7 +16,7 @@ namespace OBNELIN.Marker.VectorGraphicElement.Filling
 
 		private double patternHeight = 10000;
 
-		private PolyFillType fillType;
+		private FillRule fillType;
 
 		/// <summary>
 		/// Tells the marking system to fill shapes with this profile through PatternFiller.
@@ -71,7 +71,7 @@ namespace OBNELIN.Marker.VectorGraphicElement.Filling
 			}
 		}
 
-		public PolyFillType FillType
+		public FillRule FillType
 		{
 			get
 			{

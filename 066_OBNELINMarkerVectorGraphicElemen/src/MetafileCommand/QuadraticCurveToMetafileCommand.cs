@@ -319,7 +319,7 @@ public class QuadraticCurveToMetafileCommand : BaseMetafileCommand
         return retVal;
     }
 
-    protected override (BaseMetafileCommand firstCommand, BaseMetafileCommand secondCommand) DoSplitByLength(double length, dmat4 transformation)
+    protected override (BaseMetafileCommand leftPart, BaseMetafileCommand rightPart) DoSplitByLength(double length, dmat4 transformation)
     {
         BezierArithmetic.SplitMetafileCommandByLength(length, this, transformation, 1.0, out BaseMetafileCommand firstCommand, out BaseMetafileCommand secondCommand);
 

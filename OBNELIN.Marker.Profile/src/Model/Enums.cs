@@ -116,6 +116,7 @@ namespace OBNELIN.Marker.Profile.Model
         Ylp = 1L << 41,
         L2LaserSpi = 1L << 42,
         Urban4 = 1L << 43,
+        ModulationPortOnSecondary = 1L << 44,
     }
 
     /// <summary>
@@ -161,6 +162,7 @@ namespace OBNELIN.Marker.Profile.Model
         StreamOut,
         Off_Prepotting,
         On_Prepotting,
+        byFrame,
     }
 
     /// <summary>

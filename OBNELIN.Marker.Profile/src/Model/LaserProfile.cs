@@ -39,6 +39,8 @@ namespace OBNELIN.Marker.Profile.Model
         public double GateSetup { get; set; }
         public double GateHold { get; set; }
         public double LaserTriggerDelay { get; set; }
+        public double OnDelay { get; set; }
+        public double OffDelay { get; set; }
         public double PowerChangeSetup { get; set; }
         public double PowerWriteDelay { get; set; }
         public double PowerWriteWidth { get; set; }
@@ -46,12 +48,15 @@ namespace OBNELIN.Marker.Profile.Model
         public bool SimmerOnlyWhileMarking { get; set; }
         public double SimmerActivationDelay { get; set; }
 
+        public bool EnableTickle { get; set; }
+        public bool EnableEquallySpacedPulses { get; set; }
         public bool EnableGateModulatesLm { get; set; }
         public bool EnableLaserSync { get; set; }
         public bool EnablePointer { get; set; }
 
         public bool EnablePowerCalibration { get; set; }
         public string PowerCalibrationFile { get; set; }
+        public bool EnableSecondaryPowerCalibration { get; set; }
         public string SecondaryPowerCalibrationFile { get; set; }
         public bool EnablePowerCorrection { get; set; }
         public string PowerCorrectionFile { get; set; }

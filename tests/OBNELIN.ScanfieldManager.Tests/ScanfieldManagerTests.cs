@@ -1,0 +1,84 @@
+using System;
+using System.Drawing;
+using System.IO;
+using GlmSharp;
+using Xunit;
+
+namespace OBNELIN.ScanfieldManager.Tests
+{
+    public class ScanfieldManagerTests
+    {
+        private static void Near(dvec2 expected, dvec2 actual)
+        {
+            Assert.Equal(expected.x, actual.x, 9);
+            Assert.Equal(expected.y, actual.y, 9);
+        }
+
+        [Fact]
+        public void Transform2DAppliesRotateScaleTranslateAndInverts()
+        {
+            var transform = new Transform2D();
+            transform.Rotate(Math.PI / 2);
+            transform.Scale(new dvec2(2, 3));
+            transform.Translate(new dvec2(1, 2));
+
+            Near(new dvec2(1, 5), transform.Transform(new dvec2(1, 0)));
+            Assert.Equal(-2.0, transform[0, 1], 9);
+            Near(new dvec2(1, 0), transform.Inverse().Transform(new dvec2(1, 5)));
+            Assert.Throws<ArithmeticException>(() => { var flat = new Transform2D(); flat.Scale(new dvec2(1, 0)); flat.Inverse(); });
+        }
+
+        [Fact]
+        public void RigidTransformRotatesAboutACentreAndMatchesItsTransform2D()
+        {
+            var rigid = new RigidTransform2D();
+            rigid.Translate(new dvec2(3, 0));
+            rigid.Rotate(Math.PI / 2, new dvec2(1, 1));
+            rigid.Rotate(Math.PI / 2, new dvec2(1, 1));
+
+            var point = new dvec2(2, 5);
+            // Two quarter turns about (1, 1) after a shift by (3, 0).
+            Near(new dvec2(-3, -3), rigid.Transform(point));
+            Near(rigid.Transform(point), rigid.ToTransform2D().Transform(point));
+            Near(point, rigid.Inverse().Transform(rigid.Transform(point)));
+        }
+
+        [Fact]
+        public void DeviceCalibrationSurvivesSaveAndLoadAndInterpolates()
+        {
+            var calibration = new DeviceCalibration(100, 100, 3, 3);
+            calibration.CorrectionTableX[1] = new PointF(2, 0);
+            calibration.CorrectionTableY[2] = new PointF(0, -4);
+            var writer = new StringWriter();
+            calibration.Save(writer);
+
+            var loaded = DeviceCalibration.Load(new StringReader(writer.ToString()));
+            Assert.Equal(calibration.GetHashCode(false), loaded.GetHashCode(false));
+            // x = 25 is halfway to entry 1 of the X table, y = 75 halfway between entries 1 and 2 of the Y table.
+            Assert.Equal(new PointF(26, 73), loaded.Correct(new PointF(25, 75)));
+        }
+
+        [Fact]
+        public void ImageContainerKeepsPixelsAndMetadataInAPngFile()
+        {
+            var file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".png");
+            var bitmap = new Bitmap(4, 3);
+            bitmap.SetPixel(2, 1, Color.FromArgb(255, 10, 20, 30));
+            var metadata = new ImageMetadata { DpiX = 600, DpiY = 300, PositionX = -1.5, PositionY = 2.25, Author = "Test", Source = "Scanner", Comment = "Größe" };
+            metadata.Temperatures.AddRange(new[] { 21.5, 22.25 });
+            try
+            {
+                using (var container = new ImageContainer(bitmap, DeviceCalibration.None, metadata))
+                    container.Save(file);
+                using (var loaded = ImageContainer.FromFile(file))
+                {
+                    Assert.Equal(Color.FromArgb(255, 10, 20, 30), loaded.Bitmap.GetPixel(2, 1));
+                    Assert.Equal(new Size(4, 3), loaded.Bitmap.Size);
+                    Assert.True(metadata.Equals(loaded.Metadata));
+                    Assert.Equal(metadata.Temperatures, loaded.Metadata.Temperatures);
+                }
+            }
+            finally { File.Delete(file); }
+        }
+    }
+}
