@@ -632,7 +632,7 @@ namespace OBNELIN.Marker.VectorGraphicElement
             // This is a second rotation, 1 degree further than the sort angle. It is used only as
             // a fallback cutting direction when the straight cut gives a discontinuous time
             // function.
-            var rotMat2 = dmat4.RotateZ(-angle - 1 * MathNet.Numerics.Constants.PiOver180);
+            var rotMat2 = dmat4.RotateZ(-angle - 1 * MathNet.Numerics.Constants.Degree);
             var fullTransformation = rotMat * transformation;
             var fullTransformation2 = rotMat2 * transformation;
             var combindedActive = fullTransformation;
@@ -2105,7 +2105,7 @@ namespace OBNELIN.Marker.VectorGraphicElement
 
             // A heading change of more than 20 degrees counts as a corner when forceCorners is
             // set.
-            var minCoh = 20 * MathNet.Numerics.Constants.PiOver180;
+            var minCoh = 20 * MathNet.Numerics.Constants.Degree;
             for(int i = 0; i < layer.Paths.Count; i++)
             {
                 var path = layer.Paths[i];

@@ -157,7 +157,7 @@ namespace OBNELIN.ScanfieldManager
             var lostBins = new List<ivec2>();
             foreach (var kvPair in _bins)
             {
-                if (!selector((dvec2)kvPair.Key, kvPair.Value))
+                if (!selector(ComputePosition(kvPair.Key), kvPair.Value))
                 {
                     lostBins.Add(kvPair.Key);
                 }

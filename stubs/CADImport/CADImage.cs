@@ -25,7 +25,7 @@ namespace CADImport
         public static int SetNumberOfPartsInCurve(DRect rect) => 64;
     }
 
-    public class CADImage : IDisposable
+    public partial class CADImage : IDisposable
     {
         public CADImage()
         {

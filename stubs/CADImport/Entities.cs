@@ -24,6 +24,7 @@ namespace CADImport
         public static DPoint operator +(DPoint a, DPoint b) => new DPoint(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
         public static DPoint operator -(DPoint a, DPoint b) => new DPoint(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
         public static DPoint operator *(DPoint a, double f) => new DPoint(a.X * f, a.Y * f, a.Z * f);
+        public static DPoint operator *(double f, DPoint a) => a * f;
         public static bool operator ==(DPoint a, DPoint b) => ReferenceEquals(a, b) || (a is object && b is object && a.X == b.X && a.Y == b.Y && a.Z == b.Z);
         public static bool operator !=(DPoint a, DPoint b) => !(a == b);
 

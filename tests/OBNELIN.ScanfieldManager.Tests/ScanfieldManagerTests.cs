@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using GlmSharp;
 using Xunit;
 
@@ -41,6 +42,22 @@ namespace OBNELIN.ScanfieldManager.Tests
             Near(new dvec2(-3, -3), rigid.Transform(point));
             Near(rigid.Transform(point), rigid.ToTransform2D().Transform(point));
             Near(point, rigid.Inverse().Transform(rigid.Transform(point)));
+        }
+
+        [Fact]
+        public void BinsCollectElementsByGridPositionAndFilterByPosition()
+        {
+            var bins = new XYBinsContainer<string>(new dvec2(10, 0), new dvec2(2, 2));
+            bins.Add(new dvec2(13.2, 0.9), "a");
+            bins.Add(new dvec2(14.4, -0.2), "b");
+            bins.Add(new dvec2(16.1, 2.2), "c");
+
+            Assert.Equal(new[] { "a", "b" }, bins.GetBin(new dvec2(14, 0)).OrderBy(e => e));
+            Assert.Equal(2, bins.GetNeighborBins(new dvec2(14, 0)).Count());
+            // The selector sees each bin's field position: (14, 0) and (16, 2).
+            bins.FilterBins((position, elements) => position.x > 15);
+            Assert.Equal(new[] { "c" }, bins.GetBins().SelectMany(b => b.bin));
+            Assert.Throws<InvalidOperationException>(() => new XYBinsContainer<string>(dvec2.Zero, new dvec2(1, 0)));
         }
 
         [Fact]

@@ -67,7 +67,7 @@ internal class InsetFiller : BaseFiller
 
         // Growing insets and open paths are not clipped; shrinking insets of closed shapes are
         // trimmed to the shape reduced by both paddings.
-        insetSolution = fillingProfile.Pitch < 0d || isOpenEndType ? insetSolution : Clip(insetSolution, GenerateClippedMaskingSolution(solidPaths, fillingProfile, -(fillingProfile.Padding + fillingProfile.NonShiftingPadding) * ScaleFactor), ClosedPath: true);
+        insetSolution = fillingProfile.Pitch < 0d || isOpenEndType ? insetSolution : Clip(insetSolution, GenerateClippedMaskingSolution(solidPaths, fillingProfile, -(fillingProfile.Padding + fillingProfile.NonShiftingPadding) * ScaleFactor), isOpen: true);
 
         resultingVectorGraphicPaths.AddRange(FromInternalPaths(insetSolution, transformation));
         

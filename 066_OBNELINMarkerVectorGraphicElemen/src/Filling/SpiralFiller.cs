@@ -66,7 +66,7 @@ internal class SpiralFiller : BaseFiller
         
         Paths64 spiralSolution = SpiralFillPattern(bounds, internalOffset, (long)(fillingProfile.Pitch * ScaleFactor), fillingProfile.ChordLength, fillingProfile.Angle, fillingProfile.RotationAngle + rotationAngle, fillingProfile.ShouldCenter, fillingProfile.Direction == SpiralDirection.Inwards, orientation);
         
-        Paths64 clippedSolution = Clip(spiralSolution, clippingMaskSolution, ClosedPath: true);
+        Paths64 clippedSolution = Clip(spiralSolution, clippingMaskSolution, isOpen: true);
         
         IList<VectorGraphicPath> resultingPaths = FromInternalPaths(clippedSolution, transformation);
 

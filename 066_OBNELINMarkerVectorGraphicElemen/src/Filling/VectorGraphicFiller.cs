@@ -37,7 +37,7 @@ internal class VectorGraphicFiller : BaseFiller
         
         Paths64 vectorFillingSolution = VectorFillPattern(fillingProfile, bounds);
 
-        Paths64 filled = Clip(vectorFillingSolution, clippingMaskSolution, ClosedPath: true);
+        Paths64 filled = Clip(vectorFillingSolution, clippingMaskSolution, isOpen: true);
         
         IList<VectorGraphicPath> resultingVectorGraphicPaths = FromInternalPaths(filled, transformation);
         

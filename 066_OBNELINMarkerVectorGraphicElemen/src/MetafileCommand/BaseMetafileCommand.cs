@@ -35,7 +35,7 @@ namespace OBNELIN.Marker.VectorGraphicElement.MetafileCommand
 
         public bool IsGeometric { get; protected set; }
         protected Func<Type, BaseMetafileCommand> MetafileCommandFactory { get; private set; }
-        public (GlmSharp.dvec3, GlmSharp.dvec3) SegmentEndPointPair { get; set; }
+        public (GlmSharp.dvec3 startPoint, GlmSharp.dvec3 endPoint) SegmentEndPointPair { get; set; }
         internal string CommandType { get; }
 
         public virtual double? Length { get => null; }

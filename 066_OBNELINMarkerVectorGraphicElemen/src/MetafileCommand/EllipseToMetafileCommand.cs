@@ -184,7 +184,7 @@ namespace OBNELIN.Marker.VectorGraphicElement.MetafileCommand
 
         private static dvec3 TransformPoint(dvec3 point, 
             in TransformPointReadonlyArgs a) => 
-            Utils.TransformPoint(point, a.transformation, unpackWithZOffset: true);
+            Utils.TransformPoint(point, a.transformation, useOffset: true);
 
         protected override void DoTransform(dmat4 transformation)
         {
