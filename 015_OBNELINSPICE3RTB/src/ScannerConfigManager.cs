@@ -45,6 +45,7 @@ namespace OBNELIN.SPICE3.RTB
 
         protected override void ApplyConfig()
         {
+            Controller.Instance.SetFieldVolume(Config.FieldSize);
             for (int head = 0; head < Config.HeadCount; head++)
             {
                 EngineSysOperations.Instance.SetFieldTransform(head, Config.Heads[head].FieldTransform);

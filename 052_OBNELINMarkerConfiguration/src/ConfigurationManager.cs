@@ -169,7 +169,7 @@ namespace OBNELIN.Marker.Configuration
             _contractResolver = InstanceResolver.Create<ConfigurationContractResolver>();
         }
         
-        public ApplicationConfiguration LoadApplicationConfiguration(ConfigurationLevel configurationLevel)
+        public ApplicationConfiguration LoadApplicationConfiguration(ConfigurationLevel configurationLevel = ConfigurationLevel.User)
         {
             if (_systemConfiguration == null)
                 _systemConfiguration = Deserialize(_systemFilePath) ?? _applicationConfigurationFactory();

@@ -19,7 +19,7 @@ namespace OBNELIN.Marker.Configuration
         string MarkerDirectory { get; }
         bool IsCustomPath { get; }
 
-        ApplicationConfiguration LoadApplicationConfiguration(ConfigurationLevel configurationLevel);
+        ApplicationConfiguration LoadApplicationConfiguration(ConfigurationLevel configurationLevel = ConfigurationLevel.User);
         void SaveApplicationConfiguration(ApplicationConfiguration configuration, ConfigurationLevel configurationLevel);
 
         IList<WorkspaceConfiguration> LoadWorkspaceConfigurations();

@@ -41,6 +41,20 @@ namespace OBNELIN.Marker.Corrections
             CorrectionType = correctionType;
         }
 
+        /// <summary>
+        /// Loads a correction file; its extension (.fc3, .ct5, .gcd) gives the format.
+        /// </summary>
+        public FieldCorrection(string filename)
+        {
+            switch (Path.GetExtension(filename).ToLower())
+            {
+                case ".fc3": CorrectionType = CorrectionType.FC3; break;
+                case ".ct5": CorrectionType = CorrectionType.CT5; break;
+                case ".gcd": CorrectionType = CorrectionType.Standard; break;
+            }
+            Load(filename);
+        }
+
         public CorrectionType CorrectionType { get; set; }
 
         public OpticalParameters OpticalParam { get; set; } = new OpticalParameters();

@@ -367,6 +367,9 @@ namespace OBNELIN.Marker.Device
 
         private void OnDevicesChanged()
         {
+            var devices = new HashSet<BaseDeviceController>(_devices);
+            foreach (var device in _devices)
+                device.NotifyDevicesChanged(devices);
             DevicesChanged?.Invoke();
         }
 

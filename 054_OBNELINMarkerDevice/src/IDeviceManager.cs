@@ -3,9 +3,7 @@ using System.Collections.Generic;
 using OBNELIN.Marker.Assets;
 using OBNELIN.Marker.Common;
 using OBNELIN.Marker.Device.IOController;
-using OBNELIN.Marker.Device.IOController.Data;
 using OBNELIN.Marker.Plugin;
-using OBNELIN.Marker.Plugin.Device;
 
 namespace OBNELIN.Marker.Device
 {
@@ -18,7 +16,11 @@ namespace OBNELIN.Marker.Device
         LaserPower = 1 << 0,
         LaserPulseRepetition = 1 << 1,
         LaserPulseWidth = 1 << 2,
-        LaserOpticalPulseWidth = 1 << 3
+        LaserOpticalPulseWidth = 1 << 3,
+        PowerScale = 1 << 4,
+        ModulationEnable = 1 << 5,
+        CoreLaserEnable = 1 << 6,
+        Shutter = 1 << 7
     }
 
     /// <summary>
@@ -28,8 +30,9 @@ namespace OBNELIN.Marker.Device
     public enum TransmitterReceiverType
     {
         None = 0,
-        Transmitter = 1 << 0,
+        Transmitter = 1 << 0, TransmitterOnly = Transmitter,
         Receiver = 1 << 1,
+        Both = Transmitter | Receiver,
     }
 
     /// <summary>

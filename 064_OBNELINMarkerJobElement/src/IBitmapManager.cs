@@ -9,7 +9,7 @@ namespace OBNELIN.Marker.JobElement
 	/// </summary>
 	public interface IBitmapManager
 	{
-		int LoadFromFile(string filePath, bool useFromCache);
+		int LoadFromFile(string filePath, bool useFromCache = true);
 		int EmbedBitmap(SKBitmap bitmap, string filePath);
 		int LoadFromFileAndEmbed(string filePath, bool useFromCache);
 		void MoveResource(int sourceID, int targetID);
@@ -21,7 +21,7 @@ namespace OBNELIN.Marker.JobElement
 		/// <summary>
 		/// The GlobalConvert variants return nothing, while the Copy variants return an ID.
 		/// </summary>
-		void GlobalConvertToNonEmbedded(int resourceID, string filePath, bool shouldOverwrite);
+		void GlobalConvertToNonEmbedded(int resourceID, string filePath, bool shouldOverwrite = false);
 		int CopyToEmbedded(int resourceID);
 		int CopyToNonEmbedded(int resourceID, string filePath, bool shouldOverwrite);
 		IReadOnlyDictionary<int, Common.BitmapHolder> BitmapMap { get; }

@@ -328,7 +328,7 @@ namespace OBNELIN.Marker.VectorGraphicElement
                 var message = e.DetailedMessage.StartsWith("Error: ") ? e.DetailedMessage.Substring(7) : e.DetailedMessage;
 
                 if (profile.Type == BarcodeType.Codabar18)
-                    throw new NotImplementedException("Codabar18 is not yet implemented. Please contact support, in case this type is needed.", innerException: e);
+                    throw new NotImplementedException("Codabar18 is not yet implemented. Please contact support, in case this type is needed.", e);
 
                 // The original exception is not passed on; only its message text is kept.
                 throw new ArgumentException("Error creating barcode:\n" + message);

@@ -376,7 +376,7 @@ namespace OBNELIN.Marker.VectorGraphicElement
         /// number, or no sequence at that index, falls back to the default. Example: defaults
         /// [1,2,3] with outline pens [5,null] give [5,2,3].
         /// </summary>
-        public IList<int> ResolveSequencePenNumbers(IList<int> sequencePenNumbers, bool isFilling)
+        public IList<int> ResolveSequencePenNumbers(IList<int> sequencePenNumbers, bool isFilling = false)
         {
             IList<int> resolvedPenNumbers = new List<int>();
 

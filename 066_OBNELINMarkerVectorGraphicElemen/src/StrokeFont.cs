@@ -188,7 +188,7 @@ namespace OBNELIN.Marker.VectorGraphicElement
                             if (layer.Paths.Any() && layer.Paths.Last().Commands.Any() && layer.Paths.Last().Commands.Last() is PolyLineMetafileCommand polyLine)
                                 polyLine.Points.Add(new(rx, ry, 0));
                             else
-                                layer.Paths.Last().PolyLineTo(new() { new(rx, ry, 0) });
+                                layer.Paths.Last().PolyLineTo(new List<GlmSharp.dvec3> { new(rx, ry, 0) });
                         }
 
                         if (rx > xmax)

@@ -448,7 +448,7 @@ namespace OBNELIN.Marker.VectorGraphicElement
             Executions = 1;
         }
 
-        public IList<VectorGraphicPathWrapper> GetFlattenedPaths(bool? isFilling)
+        public IList<VectorGraphicPathWrapper> GetFlattenedPaths(bool? isFilling = null)
         {
             var flattened = new List<VectorGraphicPathWrapper>();
 

@@ -45,7 +45,7 @@ namespace OBNELIN.Marker.VectorGraphicElement
 
         public void OptimizeVectors(IList<VectorGraphicLayer> layers, OptimizationSettings optimizationSettings, dmat4 transformation, double motfAngle = 0, int defaultPenNumber = 1, CancellationToken? cancellationToken = null) => this.OptimizeVectors(layers, optimizationSettings, transformation, CleanUpLayer, motfAngle, defaultPenNumber, new PenSet(), cancellationToken);
         public void OptimizeVectors(IList<VectorGraphicLayer> layers, OptimizationSettings optimizationSettings, dmat4 transformation, double motfAngle, int defaultPenNumber, PenSet penSet, CancellationToken? cancellationToken = null) => this.OptimizeVectors(layers, optimizationSettings, transformation, CleanUpLayer, motfAngle, defaultPenNumber, penSet, cancellationToken);
-        internal void OptimizeVectors(IList<VectorGraphicLayer> layers, OptimizationSettings optimizationSettings, dmat4 transformation, Action<IList<VectorGraphicLayer>,VectorGraphicLayer> cleanUpLayerDelegate, double motfAngle, int defaultPenNumber, PenSet penSet, CancellationToken? cancellationToken)
+        internal void OptimizeVectors(IList<VectorGraphicLayer> layers, OptimizationSettings optimizationSettings, dmat4 transformation, Action<IList<VectorGraphicLayer>,VectorGraphicLayer> cleanUpLayerDelegate, double motfAngle, int defaultPenNumber, PenSet penSet, CancellationToken? cancellationToken = null)
         {
             // Layers are joined before grouping, so grouping sees all paths in one list. After
             // grouping, the layer list holds one layer per pen.

@@ -10,6 +10,17 @@ namespace OBNELIN.Shared
 
         public static BindablePoint ToBindablePoint(this dvec2 value) => new BindablePoint(value.x, value.y, 0);
 
+        public static dvec2 ToDvec2(this System.Windows.Point value) => new dvec2(value.X, value.Y);
+
+        public static dvec3 ToDvec3(this System.Windows.Point value) => new dvec3(value.X, value.Y, 0);
+
+        public static double ToRadians(this double degrees) => degrees * Math.PI / 180;
+
+        public static double ToDegree(this double radians) => radians * 180 / Math.PI;
+
+        /// <summary>Visible for true, Collapsed for false.</summary>
+        public static System.Windows.Visibility ToVisibility(this bool visible) => visible ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
+
         /// <summary>
         /// Whether the type is, derives from or implements baseType, and the type that matched. An
         /// open generic baseType (e.g. typeof(List&lt;&gt;)) matches whatever its type arguments are.

@@ -77,7 +77,7 @@ namespace CADImport
         public CADLayer LayerByName(string name)
         {
             if (!_layers.TryGetValue(name, out var layer))
-                _layers[name] = layer = new CADLayer { Name = name };
+                _layers[name] = layer = new CADLayer { EntName = name };
             return layer;
         }
 
@@ -97,6 +97,7 @@ namespace CADImport
     public class CADLayer
     {
         public string Name { get; set; }
+        public string EntName { get => Name; set => Name = value; }
         public System.Drawing.Color Color { get; set; }
         public bool Visible { get; set; } = true;
     }

@@ -20,6 +20,7 @@ namespace CADImport
         public double X { get; set; }
         public double Y { get; set; }
         public double Z { get; set; }
+        public double Length => Math.Sqrt(X * X + Y * Y + Z * Z);
 
         public static DPoint operator +(DPoint a, DPoint b) => new DPoint(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
         public static DPoint operator -(DPoint a, DPoint b) => new DPoint(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
@@ -167,7 +168,25 @@ namespace CADImport
         public CADCollection<DPoint> Fit { get; } = new CADCollection<DPoint>();
         public CADCollection<double> Knots { get; } = new CADCollection<double>();
         public int Degree { get; set; } = 3;
+        public int ControlCount => Controls.Count;
         public CADCollection<DPoint> PolyPoints { get; } = new CADCollection<DPoint>();
+
+        /// <summary>Takes over the source's curve and its display settings.</summary>
+        public void Clone(CADSpline source)
+        {
+            Controls.Clear();
+            Controls.AddRange(source.Controls);
+            Fit.Clear();
+            Fit.AddRange(source.Fit);
+            Knots.Clear();
+            Knots.AddRange(source.Knots);
+            Degree = source.Degree;
+            Layer = source.Layer;
+            Color = source.Color;
+            Visible = source.Visible;
+            Visibility = source.Visibility;
+            Extrusion = source.Extrusion;
+        }
     }
 
     public class CADText : CADEntity
@@ -196,6 +215,7 @@ namespace CADImport
     {
         public string Name { get; set; } = "";
         public string FontName { get; set; } = "";
+        public double WidthFactor { get; set; } = 1;
     }
 
     public class CADBlock : CADEntity
@@ -214,6 +234,17 @@ namespace CADImport
     {
         public override EntityType EntType => EntityType.CurvePolygon;
         public List<CAD2DBoundaryList> BoundaryData { get; } = new List<CAD2DBoundaryList>();
+        public List<CAD2DPolyline> Boundaries { get; } = new List<CAD2DPolyline>();
+    }
+
+    /// <summary>Polygons given as one point list; Counts holds the number of points of each.</summary>
+    public class FlatPoly : CADEntity
+    {
+        public override EntityType EntType => EntityType.FlatPoly;
+        public List<int> Counts { get; } = new List<int>();
+        public CADCollection<DPoint> Points { get; } = new CADCollection<DPoint>();
+
+        public DPoint GetXY(int index) => Points[index];
     }
 
     public class CAD3dFace : CADEntity
@@ -226,6 +257,8 @@ namespace CADImport
 
     public class CAD2DPolyline : List<CAD2DPoint>
     {
+        public bool Closed { get; set; }
+
         public void AddVertex(CAD2DPoint point) => Add(point);
     }
 
@@ -240,7 +273,7 @@ namespace CADImport
         public DPoint offset { get; set; } = new DPoint();
         public double lineAngle { get; set; }
         public bool isDash { get; set; }
-        public List<double> dashNum { get; } = new List<double>();
+        public int dashNum { get; set; }
     }
 
     public class CADHatch : CADCurvePolygon
@@ -248,5 +281,7 @@ namespace CADImport
         public override EntityType EntType => EntityType.Hatch;
         public string HatchName { get; set; }
         public List<HatchPatternData> HatchPatternData { get; } = new List<HatchPatternData>();
+        /// <summary>The hatch lines as start and end point pairs.</summary>
+        public CADCollection<DPoint> ParsedLines { get; } = new CADCollection<DPoint>();
     }
 }

@@ -92,6 +92,8 @@ namespace GlmSharp
         public override int GetHashCode() { unchecked { int h = 17; h = h * 397 ^ x.GetHashCode(); h = h * 397 ^ y.GetHashCode(); return h; } }
         public override string ToString() => ToString(", ");
         public string ToString(string sep) => string.Join(sep, Values);
+        public string ToString(string sep, string format) => string.Join(sep, Array.ConvertAll(Values, v => v.ToString(format)));
+        public string ToString(string sep, IFormatProvider provider) => string.Join(sep, Array.ConvertAll(Values, v => v.ToString(provider)));
     }
 
     /// <summary>Vector of 3 double components (x, y, z).</summary>
@@ -178,6 +180,8 @@ namespace GlmSharp
         public override int GetHashCode() { unchecked { int h = 17; h = h * 397 ^ x.GetHashCode(); h = h * 397 ^ y.GetHashCode(); h = h * 397 ^ z.GetHashCode(); return h; } }
         public override string ToString() => ToString(", ");
         public string ToString(string sep) => string.Join(sep, Values);
+        public string ToString(string sep, string format) => string.Join(sep, Array.ConvertAll(Values, v => v.ToString(format)));
+        public string ToString(string sep, IFormatProvider provider) => string.Join(sep, Array.ConvertAll(Values, v => v.ToString(provider)));
     }
 
     /// <summary>Vector of 4 double components (x, y, z, w).</summary>
@@ -265,6 +269,8 @@ namespace GlmSharp
         public override int GetHashCode() { unchecked { int h = 17; h = h * 397 ^ x.GetHashCode(); h = h * 397 ^ y.GetHashCode(); h = h * 397 ^ z.GetHashCode(); h = h * 397 ^ w.GetHashCode(); return h; } }
         public override string ToString() => ToString(", ");
         public string ToString(string sep) => string.Join(sep, Values);
+        public string ToString(string sep, string format) => string.Join(sep, Array.ConvertAll(Values, v => v.ToString(format)));
+        public string ToString(string sep, IFormatProvider provider) => string.Join(sep, Array.ConvertAll(Values, v => v.ToString(provider)));
     }
 
     /// <summary>Vector of 2 int components (x, y).</summary>

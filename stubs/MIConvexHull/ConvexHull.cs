@@ -24,7 +24,7 @@ namespace MIConvexHull
     public static class ConvexHull
     {
         /// <summary>Convex hull of points given as [x, y] arrays.</summary>
-        public static ConvexHullCreationResult<DefaultVertex2D> Create2D(IList<double[]> data)
+        public static ConvexHullCreationResult<DefaultVertex2D> Create2D(IList<double[]> data, double tolerance = 0)
         {
             var pts = data.Select(p => new DefaultVertex2D(p[0], p[1]))
                           .OrderBy(p => p.X).ThenBy(p => p.Y).ToList();
@@ -38,7 +38,7 @@ namespace MIConvexHull
                 int start = hull.Count;
                 foreach (var p in pass == 0 ? pts : Enumerable.Reverse(pts))
                 {
-                    while (hull.Count >= start + 2 && Cross(hull[hull.Count - 2], hull[hull.Count - 1], p) <= 0)
+                    while (hull.Count >= start + 2 && Cross(hull[hull.Count - 2], hull[hull.Count - 1], p) <= tolerance)
                         hull.RemoveAt(hull.Count - 1);
                     hull.Add(p);
                 }

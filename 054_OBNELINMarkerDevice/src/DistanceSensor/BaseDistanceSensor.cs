@@ -11,7 +11,6 @@ using Newtonsoft.Json;
 using OBNELIN.Marker.Assets;
 using OBNELIN.Marker.Common;
 using OBNELIN.Marker.Corrections;
-using OBNELIN.Marker.Corrections.Extensions;
 using OBNELIN.Marker.Device.ScanController;
 using OBNELIN.Marker.Device.ScanHead;
 using OBNELIN.SPICE3;

@@ -11,7 +11,6 @@ using OBNELIN.Marker.Device;
 using OBNELIN.Marker.Profile.Model;
 using OBNELIN.Shared;
 using OBNELIN.Shared.GUI;
-using OBNELIN.Marker.Device.CustomSettings;
 using QuickConverter;
 using System.Windows.Controls;
 

@@ -4,10 +4,7 @@ using OBNELIN.Marker.Profile.Model;
 using SimpleValidator;
 using SimpleValidator.Results;
 using OBNELIN.Marker.DependencyFactory;
-using OBNELIN.Marker.Device.GUI.Illumination;
 using OBNELIN.Marker.Plugin.GUI;
-using OBNELIN.Shared.UX;
-using SimpleValidator.Exceptions;
 
 namespace OBNELIN.Marker.Device.IlluminationController
 {

@@ -55,6 +55,11 @@ namespace OBNELIN.Marker.Device.LaserController
             }
         }
 
+        /// <summary>
+        /// State codes the laser last reported; serial lasers show the first one.
+        /// </summary>
+        protected IList<string> Statuses { get; } = new List<string>();
+
         public bool AutoConfigureIO { get; set; }
         public bool IsInAlarm { get; set; }
 

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Threading;
 using System.Media;
 using OBNELIN.Marker.Device.ScanController;
-using OBNELIN.Marker.Plugin.Interface;
 using SimpleValidator.Results;
 using System.Windows;
 using System.Windows.Media;

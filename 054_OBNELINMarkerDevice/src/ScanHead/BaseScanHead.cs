@@ -6,14 +6,9 @@ using System.Linq;
 using GlmSharp;
 
 using OBNELIN.Marker.Common;
-using OBNELIN.Marker.Common.TAB;
 using OBNELIN.Marker.Corrections;
 using OBNELIN.Marker.Device.Connector;
-using OBNELIN.Marker.Device.Data.Convert;
-using OBNELIN.Marker.Device.Data.Wrapper;
 using OBNELIN.Marker.Device.ScanController;
-using OBNELIN.Marker.Device.ScanHead.DE2D.UI;
-using OBNELIN.Marker.JobData;
 using OBNELIN.Marker.Plugin;
 using OBNELIN.Shared;
 using System.Collections.ObjectModel;

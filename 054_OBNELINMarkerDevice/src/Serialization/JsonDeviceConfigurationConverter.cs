@@ -15,6 +15,7 @@ using OBNELIN.Marker.Device.ScanController;
 using OBNELIN.Marker.Device.ScanHead;
 using OBNELIN.Marker.Device.SerialController;
 using OBNELIN.Marker.Profile.Model;
+using LaserOutputMode = OBNELIN.Marker.Profile.Model.LaserOutputMode;
 
 namespace OBNELIN.Marker.Device.Serialization
 {

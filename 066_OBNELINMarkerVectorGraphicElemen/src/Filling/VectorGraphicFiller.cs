@@ -1,5 +1,6 @@
 namespace OBNELIN.Marker.VectorGraphicElement.Filling;
 
+using System.IO;
 using System.Windows;
 using Clipper2Lib;
 using Common;

@@ -1,3 +1,5 @@
+using System;
+using System.Windows;
 using GlmSharp;
 
 namespace OBNELIN.Marker.VectorGraphicElement.GUI
@@ -46,6 +48,11 @@ namespace OBNELIN.Marker.VectorGraphicElement.GUI
             get => _length;
             set => SetProperty(ref _length, value);
         }
+
+        /// <summary>Called when the user asks to edit the pen.</summary>
+        public Action EditPenClicked { get; set; }
+
+        protected void OnEditPenClick(object sender, RoutedEventArgs e) => EditPenClicked?.Invoke();
 
         protected virtual void OnStartPointChanged() { }
 

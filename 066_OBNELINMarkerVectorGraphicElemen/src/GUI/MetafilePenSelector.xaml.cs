@@ -60,8 +60,8 @@ namespace OBNELIN.Marker.VectorGraphicElement.GUI
             }
         }
 
-        private FontWeight _weight;
-        public FontWeight Weight { get => _weight; set => SetProperty(ref _weight, value); }
+        private System.Windows.FontWeight _weight;
+        public System.Windows.FontWeight Weight { get => _weight; set => SetProperty(ref _weight, value); }
 
         public MetafilePenSelector()
         {

@@ -1,0 +1,12 @@
+using Unity;
+
+namespace OBNELIN.Marker.Builder
+{
+    /// <summary>
+    /// A part of the composition root that registers its own types in the container.
+    /// </summary>
+    internal interface ISubBuilder
+    {
+        void Build(IUnityContainer unityContainer);
+    }
+}

@@ -1,0 +1,13 @@
+using System;
+
+namespace OBNELIN.Marker.Device
+{
+    /// <summary>
+    /// Raised when a monitored device reports an error; Source is the device.
+    /// </summary>
+    public class DeviceMonitoringErrorEventArgs : EventArgs
+    {
+        public object Source { get; set; }
+        public string Message { get; set; }
+    }
+}

@@ -1,0 +1,50 @@
+using System;
+using System.Collections.Generic;
+using Newtonsoft.Json;
+using OBNELIN.Marker.Common;
+using OBNELIN.Marker.DependencyFactory;
+using OBNELIN.Marker.VectorGraphicElement.Barcode;
+using Xunit;
+
+namespace OBNELIN.Marker.VectorGraphicElement.Tests
+{
+    public class VectorGraphicElementTests
+    {
+        /// <summary>
+        /// What the Marker API's composition root hands out for this part, created directly: the
+        /// container's reflection would load the WPF types in the engine's signatures, which Mono
+        /// lacks. The text generator and the pen set need the (WPF) application configuration and
+        /// are not on this path; factories it does not call are left out.
+        /// </summary>
+        static VectorGraphicElementTests()
+        {
+            var factories = new Dictionary<Type, Func<object>>
+            {
+                [typeof(VectorGraphicEngine)] = () => new InternalVectorGraphicEngine(),
+                [typeof(IFillingManager)] = () => new FillingManager(),
+                [typeof(TextGenerator)] = () => null,
+                [typeof(PenSet)] = () => null,
+                [typeof(JsonConverter[])] = () => new JsonConverter[0],
+                [typeof(Func<VectorGraphicLayer>)] = () => new Func<VectorGraphicLayer>(() => new InternalVectorGraphicLayer()),
+                [typeof(Func<bool, VectorGraphicPath>)] = () => new Func<bool, VectorGraphicPath>(nonJump =>
+                    nonJump ? new InternalNonJumpVectorGraphicPath() : new InternalVectorGraphicPath()),
+            };
+            InstanceResolver.ResolverDelegate = type => factories.TryGetValue((Type)type, out var create) ? create()
+                : typeof(Delegate).IsAssignableFrom((Type)type) ? null : Activator.CreateInstance((Type)type, true);
+        }
+
+        private static VectorGraphicEngine Engine() => InstanceResolver.Create<VectorGraphicEngine>();
+
+        // The filling and the barcode jobs themselves build polyline commands, whose settings
+        // views are WPF controls that Mono cannot load: they are followed through the code
+        // instead (see the README). The error path below stops before any command is built.
+
+        [Fact]
+        public void BarcodeThatCanNotBeEncodedIsReportedAsArgumentException()
+        {
+            var exception = Assert.Throws<ArgumentException>(() =>
+                Engine().CreateBarcode(new EanProfile { Data = "not digits" }, out _, out _));
+            Assert.StartsWith("Error creating barcode:", exception.Message);
+        }
+    }
+}
