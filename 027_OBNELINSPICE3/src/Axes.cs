@@ -19,7 +19,7 @@ namespace OBNELIN.SPICE3
 		/// XY 3 is X | Y; XYZ 7 also adds Z.
 		/// </summary>
 		XY = 3,
-		XYZ = 7,
+		XYZ = 7, All = XYZ,
 		/// <summary>
 		/// Names other parts use: A0..A5 are bits 0..5, SPICE the XY base of every head.
 		/// </summary>

@@ -23,7 +23,7 @@ namespace OBNELIN.SPICE3
         PowerTarget_12Bits = 11, SPICE3_O3_Pulse_1MHz = PowerTarget_12Bits,
         PowerTarget_14Bits = 12, SPICE3_O3_Flash_1MHz = PowerTarget_14Bits,
         PowerTarget_16Bits_Simple = 13, SPICE3_O3_PulseMlo_1MHz = PowerTarget_16Bits_Simple,
-        PowerControlSecondary = 14,
+        PowerControlSecondary = Dac1,
         SyncLMWidthToFrequency = 0x100,
     }
 }

@@ -22,8 +22,9 @@ namespace OBNELIN.SPICE3.Driver
             get => (PowerTarget)_powerTargets[powerEngineIndex];
             set
             {
-                _powerFormats[powerEngineIndex] = (int)(value is PowerTarget.None or PowerTarget.Dac0 or PowerTarget.Dac1
-                    or PowerTarget.LmFrequency or PowerTarget.LmWidth ? PowerFormat.Resolution16Bits : GetPowerFormat(value));
+                var target = value & ~PowerTarget.SyncLMWidthToFrequency;   // a flag beside the target
+                _powerFormats[powerEngineIndex] = (int)(target is PowerTarget.None or PowerTarget.Dac0 or PowerTarget.Dac1
+                    or PowerTarget.LmFrequency or PowerTarget.LmWidth ? PowerFormat.Resolution16Bits : GetPowerFormat(target));
                 _powerTargets[powerEngineIndex] = (int)value;
             }
         }

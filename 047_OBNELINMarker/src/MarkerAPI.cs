@@ -1,5 +1,4 @@
 using OBNELIN.Marker.Builder;
-using OBNELIN.Marker.Common.ApiTypeCreate;
 using OBNELIN.Marker.Common.VariableManager;
 using OBNELIN.Marker.Configuration;
 using OBNELIN.Marker.Device;

@@ -14,9 +14,10 @@ namespace OBNELIN.Marker.Job
             ValidationErrors validationErrors, bool verbose = false)
         {
             // None and All are skipped so that only single categories get a validator; an All
-            // value would throw in CreateValidator.
+            // value would throw in CreateValidator. Aliases repeat a value, so each is taken once.
             return Enum.GetValues(typeof(JobValidatorCategory))
                 .OfType<JobValidatorCategory>()
+                .Distinct()
                 .Where(c => c != JobValidatorCategory.None && c != JobValidatorCategory.All)
                 .SelectMany(jobValidatorCategory =>
                     CreateMatchingValidators(category, jobValidatorCategory, validationErrors, verbose))

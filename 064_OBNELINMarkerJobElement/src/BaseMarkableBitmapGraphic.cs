@@ -654,7 +654,7 @@ public abstract class BaseMarkableBitmapGraphic : BaseMarkableJobElement,
 	/// and return null for the other side; otherwise each half gets a polygon mask clipped at the
 	/// plane.
 	/// </summary>
-	public override (BaseMarkableJobElement p0, BaseMarkableJobElement p1) SplitAtPlane(Func<BaseMarkableJobElement> jobElementFactory,
+	public override (BaseMarkableJobElement, BaseMarkableJobElement) SplitAtPlane(Func<BaseMarkableJobElement> jobElementFactory,
 	                                                                                    dvec3                        p0,
 	                                                                                    dvec3                        p1,
 	                                                                                    dvec3                        p2,

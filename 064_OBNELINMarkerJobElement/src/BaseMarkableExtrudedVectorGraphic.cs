@@ -2,7 +2,6 @@ using System.IO;
 using System.Linq;
 using GlmSharp;
 using OBNELIN.Marker.DependencyFactory;
-using OBNELIN.Marker.JobElement.PathCommand;
 using OBNELIN.Marker.VectorGraphicElement;
 using OBNELIN.Marker.VectorGraphicElement.Importer;
 

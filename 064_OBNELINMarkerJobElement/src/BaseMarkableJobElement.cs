@@ -9,7 +9,6 @@ using OBNELIN.Marker.Profile.Model;
 using OBNELIN.Marker.VectorGraphicElement;
 using OBNELIN.Marker.VectorGraphicElement.Filling;
 using OBNELIN.Marker.VectorGraphicElement.GUI;
-using OBNELIN.Marker.VectorGraphicElement.Legacy;
 using System;
 using System.Collections.Generic;
 using System.Linq;

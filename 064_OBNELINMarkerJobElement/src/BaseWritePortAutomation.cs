@@ -1,6 +1,5 @@
 using OBNELIN.Marker.DependencyFactory;
 using OBNELIN.Marker.Device.ScanController;
-using OBNELIN.Marker.Device.ScanControllerService;
 using System;
 
 namespace OBNELIN.Marker.JobElement

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using OBNELIN.Marker.Plugin.MasterFlow;
 
 namespace OBNELIN.Marker.JobElement
 {

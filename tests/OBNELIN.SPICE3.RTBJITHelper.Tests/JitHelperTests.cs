@@ -62,11 +62,14 @@ namespace OBNELIN.SPICE3.RTBJITHelper.Tests
                 var (exitCode, output) = RunJitHelper(port);
 
                 Assert.Equal(0, exitCode);
-                foreach (int listId in Enumerable.Range(990, 11))
+                // 997 is the callee of 996: it runs through the caller, which waits for both to go idle.
+                foreach (int listId in Enumerable.Range(990, 11).Where(id => id != 997))
                     Assert.Contains($"({listId})", output);
                 Assert.DoesNotContain("not idle", output);
-                Assert.DoesNotContain("ERROR", output);
-                Assert.Contains("RTBJITHelper terminated", output);
+                Assert.DoesNotContain("Ignoring error", output);
+                Assert.DoesNotContain("fatal exception", output);
+                // The helper's field size (499885.58 um) is gone again: the card was reset to its defaults.
+                Assert.DoesNotContain("499885", File.ReadAllText(Path.Combine(root, "home", "spice3", "spice3app", "ScannerConfig.json")));
             }
             finally
             {

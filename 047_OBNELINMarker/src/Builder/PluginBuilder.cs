@@ -22,7 +22,6 @@ using OBNELIN.Marker.InternalPlugin.JobElements;
 using OBNELIN.Marker.InternalPlugin.JobDefinitionConverters;
 using OBNELIN.Marker.InternalPlugin.JobExecutors;
 using OBNELIN.Marker.VectorGraphicElement;
-using SimpleValidator.Extensions;
 using System;
 using System.Collections.Generic;
 using System.Reflection;

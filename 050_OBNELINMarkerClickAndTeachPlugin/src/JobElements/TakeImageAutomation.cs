@@ -30,7 +30,7 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin.JobElements
     [OBNELIN.Marker.Plugin.PluginMetadataAttribute("Acquire and save Image", "Take image and save to file", "")]
     public class TakeImageAutomation : BaseAutomationJobElement<bool>
                                      , IClickAndTeachRenderWorkspaceToImage
-                                     , IMarkableConfigurationExecuter
+                                     , IMarkableConfigurationExecutor
                                      , ICustomRenderableJobElement
     {
         private const int MaxImageHelperWidth = 4000;

@@ -51,5 +51,17 @@ namespace OBNELIN.Marker.Common.GUI
                 Mask.AddFlag(Mask.GetPropertyFullName(callerType ?? GetType(), propertyName), MultipleValuesFlag.Dirty);
             return true;
         }
+
+        /// <summary>
+        /// Marks a property as set by the user when its value changed in place (for example items
+        /// of a collection), and lets bound views read the mask again.
+        /// </summary>
+        protected void UpdateMask(Type callerType, string propertyName)
+        {
+            if (Mask == null)
+                return;
+            Mask.AddFlag(Mask.GetPropertyFullName(callerType ?? GetType(), propertyName), MultipleValuesFlag.Dirty);
+            RaisePropertyChanged(nameof(Mask));
+        }
     }
 }

@@ -1,18 +1,13 @@
 using GlmSharp;
 using OBNELIN.Marker.Device;
 using OBNELIN.Marker.JobElement;
-using OBNELIN.Marker.JobElement.Content;
-using OBNELIN.Marker.JobElement.DataStructures;
-using OBNELIN.Marker.JobElement.JobElementAttribute;
 using OBNELIN.Marker.JobElement.Plugin;
 using OBNELIN.Marker.Plugin;
-using OBNELIN.Marker.Plugin.Api;
 using OBNELIN.Marker.Plugin.GUI;
 using OBNELIN.Marker.VectorGraphicElement;
 using System;
 using System.Linq;
 using System.Windows.Controls;
-using OBNELIN.Marker.VectorGraphicElement.Mark;
 
 namespace OBNELIN.Marker.InternalPlugin.JobElements
 {

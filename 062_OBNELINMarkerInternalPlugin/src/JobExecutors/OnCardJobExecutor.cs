@@ -1,4 +1,5 @@
 using OBNELIN.Marker.Job.Executor;
+using JobElementExecutor = OBNELIN.Marker.Job.Executor.JobElementExecutor;
 using OBNELIN.Marker.Plugin;
 using OBNELIN.Marker.Plugin.GUI;
 using System.Windows.Controls;

@@ -1,7 +1,6 @@
 using OBNELIN.Marker.Job.Executor;
-using OBNELIN.Marker.Job.Executor.FlowManagement;
+using JobElementExecutor = OBNELIN.Marker.Job.Executor.JobElementExecutor;
 using OBNELIN.Marker.Plugin;
-using OBNELIN.Marker.Plugin.Api;
 using OBNELIN.Marker.Plugin.GUI;
 using System.Windows.Controls;
 

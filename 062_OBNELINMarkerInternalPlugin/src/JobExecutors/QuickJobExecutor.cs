@@ -1,11 +1,9 @@
 using OBNELIN.Marker.Job;
 using OBNELIN.Marker.Job.Executor;
-using OBNELIN.Marker.Job.Executor.FlowManagement;
+using JobElementExecutor = OBNELIN.Marker.Job.Executor.JobElementExecutor;
 using OBNELIN.Marker.JobElement;
-using OBNELIN.Marker.JobElement.JobElementAttribute;
 using OBNELIN.Marker.JobElement.Plugin;
 using OBNELIN.Marker.Plugin;
-using OBNELIN.Marker.Plugin.Api;
 using OBNELIN.Marker.Plugin.GUI;
 using System.Windows.Controls;
 

@@ -6,7 +6,6 @@ using OBNELIN.Marker.Configuration;
 using OBNELIN.Marker.JobElement;
 using OBNELIN.Marker.Job.Executor.JobElementExecutor;
 using OBNELIN.Marker.Plugin;
-using OBNELIN.Marker.Shared.Device;
 using OBNELIN.Marker.VectorGraphicElement;
 using OBNELIN.Shared;
 

@@ -5,7 +5,6 @@ using OBNELIN.Marker.Device.ScanController;
 using OBNELIN.Marker.Plugin;
 using OBNELIN.Marker.Plugin.GUI;
 using OBNELIN.Marker.Profile.Model;
-using OBNELIN.Marker.Profile.Model.Exception;
 
 namespace OBNELIN.Marker.JobElement.Plugin
 {

@@ -1,12 +1,9 @@
 using Prism.Commands;
 using Prism.Ioc;
 using Prism.Mvvm;
-using OBNELIN.Marker.Common.Conveyor;
 using OBNELIN.Marker.Common.GUI;
 using OBNELIN.Marker.Device;
 using OBNELIN.Marker.Device.ScanController;
-using OBNELIN.Marker.DeviceElements;
-using OBNELIN.Marker.DeviceElements.Conveyor;
 using OBNELIN.Shared.GUI;
 using System.Collections.ObjectModel;
 using System.Windows;

@@ -13,5 +13,7 @@ namespace OBNELIN.Marker.JobElement.Serialization {
     protected BaseFreshJobElementJsonConverter() {
       JobElementManager = InstanceResolver.Create<IJobElementManager>();
     }
+
+    public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer) => throw new System.NotSupportedException();
   }
 }

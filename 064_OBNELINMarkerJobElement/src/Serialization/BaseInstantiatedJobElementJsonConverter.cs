@@ -8,5 +8,7 @@ namespace OBNELIN.Marker.JobElement.Serialization {
   /// Declares no members beyond those of JsonConverter.
   /// </summary>
   internal abstract class BaseInstantiatedJobElementJsonConverter : JsonConverter {
+
+    public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer) => throw new System.NotSupportedException();
   }
 }

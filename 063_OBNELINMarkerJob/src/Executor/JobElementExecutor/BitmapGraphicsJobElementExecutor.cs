@@ -335,7 +335,7 @@ namespace OBNELIN.Marker.Job.Executor.JobElementExecutor
 				SendChainRequest(bitmapPen);
 			}
 
-			ScanController.ExecuteList(listId, CancellationToken: CancellationToken);
+			ScanController.ExecuteList(listId, true, CancellationToken);
 			JobElementExecuteListCalledDelegate?.Invoke(JobElement);
 		}
 
@@ -490,7 +490,7 @@ namespace OBNELIN.Marker.Job.Executor.JobElementExecutor
 
 			Logger?.Trace($"JobElementID={joeID} Executor={ExecutorId}: executing list {listId}...");
 
-			ScanController.ExecuteList(listId, CancellationToken: CancellationToken);
+			ScanController.ExecuteList(listId, true, CancellationToken);
 			JobElementExecuteListCalledDelegate?.Invoke(JobElement);
 		}
 

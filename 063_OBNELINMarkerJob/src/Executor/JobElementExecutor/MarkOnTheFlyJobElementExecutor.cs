@@ -49,7 +49,7 @@ namespace OBNELIN.Marker.Job.Executor.JobElementExecutor
 		{
 			var listId = AllocationInfo.ListIDs[0];
 
-			ScanController.ExecuteList(listId, CancellationToken: CancellationToken);
+			ScanController.ExecuteList(listId, true, CancellationToken);
 			JobElementExecuteListCalledDelegate?.Invoke(JobElement);
 		}
 

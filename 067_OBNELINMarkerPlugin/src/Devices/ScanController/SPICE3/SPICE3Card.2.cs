@@ -287,7 +287,7 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
 				SystemClient.PowerCorrection.Set(path);
 			};
 
-			LaserController.ReadLaserStatusDelegate = ReadLaserStatus;
+			LaserController.ReadLaserStatusDelegate = ReadLaserStatusFromCard;
 			LaserController.CheckControllerFeatureDelegate = HasAutomationFeature;
 		}
 

@@ -82,7 +82,8 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
                     SetEventConfig(true);
             }
 
-            var oldLists = new HashSet<Guid>();
+            var closure = new cg { listGuid = listGuid, acf = this, oldLists = new HashSet<Guid>() };
+            var oldLists = closure.oldLists;
             var listGuids = _masterListMap.Keys.ToList();
             Logger.Trace($"{PluginMetadata.ShortLabel}: removing old lists: {listGuids.Count} items");
             foreach (var lGuid in listGuids)
@@ -98,7 +99,7 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
                 // Other lists bound to the same list ID are handed to AddListToRemove, since this
                 // list replaces them on the card.
                 if (scanWrapper.MasterID is int scanWrapperMasterID && scanWrapperMasterID == listID)
-                    AddListToRemove(scanWrapper);
+                    closure.aci(scanWrapper);
             }
 
             foreach (var guid in oldLists)
@@ -107,7 +108,7 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
                 _listHashMap.Remove(guid);
             }
 
-            var masterList = new CommandList();
+            var masterList = closure.masterList = new CommandList();
             AppendTraceLabel(masterList, StartTraceLabel);
 
             var sw = new Stopwatch();
@@ -375,7 +376,7 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
                                         motfSubList[stopMotfInsertIndex - 1].CmdCode !=
                                         CommandCode.EnduringStopMOTFComp) // add enduring stop, if not already done
                                     {
-                                        AddFinalMotfStop(motfSubList, stopMotfInsertIndex);
+                                        closure.acj(motfSubList, stopMotfInsertIndex);
                                         // AddFinalMotfStop adds two commands before both indices.
                                         motfStart += 2;
                                         mark += 2;
@@ -410,7 +411,7 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
                                         }
                                         else
                                         {
-                                            AddFinalMotfStop(motfSubList, preExistingMOTFWaitIndex + 1);
+                                            closure.acj(motfSubList, preExistingMOTFWaitIndex + 1);
                                             motfStart += 2;
                                         }
                                     }
@@ -445,7 +446,7 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
                                     !(innerMotfEndIndex < 0 || innerMotfEndIndex >= innerMarkIndex)
                                         ? innerMotfEndIndex
                                         : innerMarkIndex;
-                                AddFinalMotfStop(innerScanList, innerWaitPosIndex);
+                                closure.acj(innerScanList, innerWaitPosIndex);
                             }
                         }
                         // The command at motfStart is replaced by the whole inner list, so
@@ -551,7 +552,7 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
                 {
                     var dumpDebugLog = wrapper.SingleListWrapper != null;
                     var logTask = dumpDebugLog 
-                        ? Task.Run<string>(logScanList) 
+                        ? Task.Run<string>(closure.ach) 
                         : Task.CompletedTask;
 
                     SetList(client.List, listID, masterList, appendMode);
@@ -591,14 +592,25 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
         private void PostProcessCommandList(CommandList commandList, dvec3 scanControllerOffset,
             double startWaitDistance, bool resetTileOffset, bool callProcessTrafoList)
         {
-            var reader = new CommandValueReader();
-            // Start wait is applied first, then tile offset, then the transformation call, then
-            // the scan controller offset.
-            ApplyStartWait(commandList, startWaitDistance);
-            ApplyResetTileOffset(commandList, reader, resetTileOffset);
-            if(callProcessTrafoList)
-                ApplyCallProcessTrafoList(commandList, reader);
-            ApplyScanControllerOffset(commandList, reader, scanControllerOffset);
+            var ctx = new ci
+            {
+                commandList = commandList,
+                reader = new CommandValueReader(),
+                dummyList = new CommandList(),
+                acl = this,
+                scanControllerOffset = scanControllerOffset,
+                startWaitDistance = startWaitDistance,
+                resetTileOffset = resetTileOffset,
+                callProcessTrafoList = callProcessTrafoList
+            };
+            // MOTF stops are matched to the following lines first; the start wait, tile offsets
+            // and scan controller offset go in with the split wait distances, then the
+            // transformation call.
+            OptimizeMotfStops(ref ctx);
+            MoveMipCommandsBeforeMotfStops(ref ctx);
+            if (commandList.Any(x => x.CmdCode == CommandCode.MOTF_WP_WAIT_DISTANCE))
+                SplitMotfWaitDistances(ref ctx);
+            InsertTransformationSync(ref ctx);
         }
 
         internal void SetProcessTransformationList()

@@ -257,6 +257,14 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
                     throw new ArgumentException("Unknown scan direction");
             }
 
+            var ctx = new cl
+            {
+                acq = this, transformation = transformation, pixelMap = pixelMap, bitmapMarkerProfile = bitmapMarkerProfile,
+                width = width, height = height, laserPower = laserPower, exposureTime = exposureTime,
+                usePowerMapping = usePowerMapping, powerScale = powerScale, horizontal = horizontal,
+                startBitmap = startBitmap, deltaPixel = deltaPixel, max = max, isMasked = isMasked, constantPower = constantPower
+            };
+
             int i = 0;
             // Only the lines from beginScanLine onward are visited. The loop also stops early once
             // scanlineCount lines have been handled.
@@ -324,32 +332,33 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
                 var bidirectional = bitmapMarkerProfile.Bidirectional
                     && (scanLine % 2) != 0;
 
-                LoadLine(i, out var start, out var end, bidirectional);
+                ctx.transformation = transformation;
+                GetScanLine(i, out var start, out var end, bidirectional, ref ctx);
 
                 // Next line...
                 for (int j = 0; j < line.Length; ++j)
                 {
                     var index = bidirectional ? (line.Length - 1 - j) : j;
-                    line[j] = CalcPixel(index, scanLine);
+                    line[j] = GetPixel(index, scanLine, ref ctx);
                 }
 
                 // If this returns false, the line is skipped, but its MOTF tail is still appended.
-                if (AbsoluteHorizontalUsePositionListForJumps(line, ref start, ref end))
+                if (ApplyScanLineModulation(line, ref start, ref end, ref ctx))
                 {
                     // Either StepAndRepeat creates abs. list for jumps or MOTF...
                     if (bitmapMarkerProfile.BitmapMode == BitmapMode.Bitmap)
                     {
-                        list.AppendBitmapLineAbs(start, end, modulatedPower, PowerChannels.Channel1);
+                        list.AppendBitmapLineAbs(start, end, ctx.modulatedPower, PowerChannels.Channel1);
                     }
                     else
                     {
                         if (constantPower)
                         {
-                            list.AppendPointAndShootLineAbs(start, end, modulatedExposure!, defaultLaserPower, PowerChannels.Channel1);
+                            list.AppendPointAndShootLineAbs(start, end, ctx.modulatedExposure!, defaultLaserPower, PowerChannels.Channel1);
                         }
                         else
                         {
-                            list.AppendPointAndShootLineAbs(start, end, exposureTime, modulatedPower, PowerChannels.Channel1);
+                            list.AppendPointAndShootLineAbs(start, end, exposureTime, ctx.modulatedPower, PowerChannels.Channel1);
                         }
                     }
                 }

@@ -14,7 +14,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
-using static OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3.IOController;
 using static OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3.SPICE3DeviceExtensions;
 
 namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
@@ -464,9 +463,9 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
             // Reads three consecutive values from the command: the port must match the
             // mark-in-progress port, the second value must be zero and the third must equal the
             // single-bit mask of the mark-in-progress pin (pin 3 gives 8).
-            return ctx.reader.AsUInt32 == (uint)SpecialFunctions.Mip.Port &&
+            return ctx.reader.AsUInt32 == (uint)IOController.SpecialFunctions.Mip.Port &&
                    ctx.reader.AsUInt32 == 0 &&
-                   ctx.reader.AsUInt32 == 1 << SpecialFunctions.Mip.Pin;
+                   ctx.reader.AsUInt32 == 1 << IOController.SpecialFunctions.Mip.Pin;
         }
 
         private Point3D TransformBitmapPoint(double px, double py, ref cl ctx) => UseTransformationList || ctx.transformation == dmat4.Zero ? new Point3D(px, py, 0) :
@@ -596,7 +595,7 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
             for (int i = 0; i < li.Points.Count; i++)
             {
                 ctx.delay = i == li.PointCount - 1 ? tmpDelay : 0;
-                jd(li.Points[i], ctx.markSpeed, ctx.delay, Axes.XYZ, ref ctx);
+                AddLinearMove(li.Points[i], ctx.markSpeed, ctx.delay, Axes.XYZ, ref ctx);
                 // Stops at the first point that leaves the field, without removing the path that
                 // was added.
                 if (!IsInsideField(ref ctx)) return false;

@@ -188,7 +188,7 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
 				Point3D point3D = (ignoreTransformation ? location.ToRPoint3D() : this.abf(location));
 				// The jump is skipped when the target matches the last transformed position
 				// according to ic, but dashed-line reset and position tracking still happen.
-				if (!this.abe.lastPositionTransformed.HasValue || !SPICE3Card.ic(this.abe.lastPositionTransformed.Value, point3D))
+				if (!this.abe.lastPositionTransformed.HasValue || !SPICE3Card.ArePointsClose(this.abe.lastPositionTransformed.Value, point3D))
 				{
 					list.AppendJumpAbs(ignoreTransformation ? location.ToRPoint3D() : this.abf(location));
 				}

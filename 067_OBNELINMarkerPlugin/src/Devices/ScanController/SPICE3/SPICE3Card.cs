@@ -138,14 +138,14 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3 {
         {
             if(!parentListGuid.HasValue || parentListGuid == Guid.Empty)
                 return;
-            var parentSpice3List = _masterListMap[parentListGuid.Value].spice3List;
+            var parentSpice3List = _masterListMap[parentListGuid.Value].Wrapper;
             // A MasterID of -1 on the child but not on the parent triggers a walk up the chain of
             // masters holding the parent as a child copy. Each one is re-added as a child, and its
             // MasterID is cleared until a master that has a MasterID other than -1 is reached.
             if(spice3List.MasterID != -1 && parentSpice3List.MasterID == -1) {
                 var localParentList = parentSpice3List;
                 while(true) {
-                    var master = _masterListMap.FirstOrDefault(x => x.Value.spice3List.ChildListsCopies.Contains(localParentList)).Value.spice3List;
+                    var master = _masterListMap.FirstOrDefault(x => x.Value.Wrapper.ChildListsCopies.Contains(localParentList)).Value.Wrapper;
                     if(master != null) {
                         // Remove and then add again, so the master's child entry is rebuilt for
                         // the changed list.

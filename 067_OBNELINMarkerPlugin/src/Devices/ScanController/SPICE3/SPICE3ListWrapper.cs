@@ -46,11 +46,11 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
 		}
 		public SPICE3ListWrapper SingleListWrapper { get; set; }
 		public int? MasterID { get; set; }
-		public (CommandList, int?) Transformation { get; set; }
-		public IDictionary<int, (MarkerPen, CommandList, int?)> PenIdMap { get; set; }
-		public (CommandList, int?) Content { get; set; }
-		public (CommandList, int?) MotfHead { get; set; }
-		public (CommandList, int?) MotfTail { get; set; }
+		public (CommandList List, int? ListID) Transformation { get; set; }
+		public IDictionary<int, (MarkerPen pen, CommandList list, int? listID)> PenIdMap { get; set; }
+		public (CommandList List, int? ListID) Content { get; set; }
+		public (CommandList List, int? ListID) MotfHead { get; set; }
+		public (CommandList List, int? ListID) MotfTail { get; set; }
 
 		public dvec3 ScanControllerOffset { get; set; }
 
@@ -88,7 +88,7 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
 		public SPICE3ListWrapper()
 		{
 			Guid = Guid.NewGuid();
-			PenIdMap = new Dictionary<int, (MarkerPen, CommandList, int?)>();
+			PenIdMap = new Dictionary<int, (MarkerPen pen, CommandList list, int? listID)>();
 			_childLists = new List<SPICE3ListWrapper>();
 			_childListLock = new object();
 		}

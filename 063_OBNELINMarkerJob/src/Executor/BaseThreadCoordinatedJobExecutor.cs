@@ -1,0 +1,109 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.ExceptionServices;
+using System.Threading;
+using System.Threading.Tasks;
+using OBNELIN.Marker.Configuration;
+using OBNELIN.Marker.DependencyFactory;
+using OBNELIN.Marker.Device.ScanController;
+using OBNELIN.Marker.Job.Executor.FlowManagement;
+using OBNELIN.Marker.Job.Executor.JobElementExecutor;
+
+namespace OBNELIN.Marker.Job.Executor
+{
+    /// <summary>
+    /// Job executor that runs the job on each of its scan controllers in a thread of its own; on
+    /// each controller the job's element executors are coordinated by a JobElementExecutorCoordinator.
+    /// Without a scan controller (IgnoreScanController) the job is run once with none.
+    /// </summary>
+    public abstract class BaseThreadCoordinatedJobExecutor : BaseJobExecutor
+    {
+        private Func<Type, BaseJobElementExecutor> _jobElementExecutorFactory;
+        private IConfigurationManager _configurationManager;
+
+        protected BaseThreadCoordinatedJobExecutor()
+        {
+            InjectDependencies();
+        }
+
+        private void InjectDependencies()
+        {
+            _jobElementExecutorFactory = InstanceResolver.Create<Func<Type, BaseJobElementExecutor>>();
+            _configurationManager = InstanceResolver.Create<IConfigurationManager>();
+        }
+
+        protected internal override void Run(JobDefinition jobDefinition, string variableScopeName)
+        {
+            var profile = JobExecutorProfile;
+            var cancellationToken = CancellationTokenSource?.Token ?? CancellationToken.None;
+            var workspaceConfiguration = string.IsNullOrWhiteSpace(jobDefinition.WorkspaceConfiguration)
+                ? null
+                : _configurationManager?.LoadWorkspaceConfigurations().FirstOrDefault(x => x.Name == jobDefinition.WorkspaceConfiguration);
+
+            IList<BaseScanController> scanControllers = profile.IgnoreScanController
+                ? new List<BaseScanController> { null }
+                : jobDefinition.GetScanControllers().ToList();
+            if (!scanControllers.Any()) throw new ApplicationException($"The job '{jobDefinition.Label}' has no scan controller to run on.");
+
+            profile.OptimizationSettings ??= jobDefinition.ExecutionOptimization;
+            profile.JobStatisticsMap.Clear();
+
+            OnRunJobStarted();
+            try
+            {
+                var tasks = scanControllers
+                    .Select(scanController => Task.Factory.StartNew(() => RunOnScanController(jobDefinition, scanController, workspaceConfiguration, cancellationToken), TaskCreationOptions.LongRunning))
+                    .ToArray();
+                try
+                {
+                    Task.WaitAll(tasks);
+                }
+                catch (AggregateException exception)
+                {
+                    ExceptionDispatchInfo.Capture(exception.Flatten().InnerExceptions.First()).Throw();
+                }
+            }
+            finally
+            {
+                if (profile.CalculateStatistics) jobDefinition.SetJobStatisticsMap(profile.JobStatisticsMap);
+                OnRunJobEnded();
+            }
+        }
+
+        protected internal override void ExecuteSingleList(JobDefinition jobDefinition, BaseScanController scanController)
+        {
+            // The job's lists are already on the card: run the list of the static pool.
+            var listID = JobExecutorProfile.ListPoolMap.FirstOrDefault(x => x.Value == PoolType.Static).Key;
+            var cancellationToken = CancellationTokenSource?.Token ?? CancellationToken.None;
+            var listGuid = scanController.ExecuteList(listID, true, cancellationToken);
+            scanController.WaitExecution(listGuid, cancellationToken);
+        }
+
+        private void RunOnScanController(JobDefinition jobDefinition, BaseScanController scanController, WorkspaceConfiguration workspaceConfiguration, CancellationToken cancellationToken)
+        {
+            var coordinator = new JobElementExecutorCoordinator(jobDefinition, JobExecutorProfile, scanController, workspaceConfiguration,
+                _jobElementExecutorFactory, PrepareJobElementExecutor, cancellationToken);
+            try
+            {
+                coordinator.Run();
+            }
+            finally
+            {
+                JobExecutorProfile.ExecutorFinishedDelegate?.Invoke(this, new ExecutorFinishedEventArgs { ScanController = scanController });
+            }
+        }
+
+        /// <summary>
+        /// Hands the executor's events to this job executor's events.
+        /// </summary>
+        private void PrepareJobElementExecutor(BaseJobElementExecutor jobElementExecutor)
+        {
+            jobElementExecutor.JobElementSetListCalledDelegate = OnJobElementSetListCalled;
+            jobElementExecutor.JobElementExecuteListCalledDelegate = OnJobElementExecuteListCalled;
+            jobElementExecutor.CancelExecutionDelegate = () => CancellationTokenSource?.Cancel();
+        }
+
+        protected override void ApplyBaseProfile(BaseJobExecutorProfile jobExecutorProfile) { }
+    }
+}

@@ -1,0 +1,28 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using OBNELIN.Marker.Common;
+
+namespace OBNELIN.Marker.JobElement
+{
+    /// <summary>
+    /// The estimated execution of a job on one scan controller: the statistics of each job
+    /// element, in the order they run.
+    /// </summary>
+    public class JobStatistics
+    {
+        private readonly List<JobElementStatistics> _jobElementStatistics = new List<JobElementStatistics>();
+
+        public IReadOnlyList<JobElementStatistics> JobElementStatistics => _jobElementStatistics;
+
+        public int JobElementCount => _jobElementStatistics.Count;
+
+        public double EndlessMotfBeltSpeed { get; set; }
+
+        public string ListHash { get; set; }
+
+        public void AddStatistics(JobElementStatistics jobElementStatistics) => _jobElementStatistics.Add(jobElementStatistics);
+
+        public TimeSpan GetExecutionTime() => _jobElementStatistics.Aggregate(TimeSpan.Zero, (sum, x) => sum + x.GetExecutionTime());
+    }
+}
