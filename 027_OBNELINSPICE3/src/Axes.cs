@@ -20,6 +20,7 @@ namespace OBNELIN.SPICE3
 		/// </summary>
 		XY = 3,
 		XYZ = 7, All = XYZ,
+		Zoom = ZoomZ, Sensor = SensorZ, Aux1 = Auxiliary,
 		/// <summary>
 		/// Names other parts use: A0..A5 are bits 0..5, SPICE the XY base of every head.
 		/// </summary>

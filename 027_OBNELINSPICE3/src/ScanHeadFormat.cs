@@ -55,6 +55,10 @@ namespace OBNELIN.SPICE3
 
         ProjectiveCorrection_FClass = SL2_Single4DFX,
         ProjectiveCorrection_FClass2 = RL3_Single4DX,
+        // Single head formats of the three head protocols, as 067 names them.
+        Magnification_170 = XY2_Single3D,
+        Magnification_170_TEL = SL2_Single3D,
+        Magnification_320_DMS = RL3_Single3D,
 
         // The card's head format codes, as the driver reads and writes them.
         F2 = 256,

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Runtime.CompilerServices;
 using OBNELIN.Marker.Corrections;
-using OBNELIN.Marker.Device.Corrections.SPICE3;
 
 namespace MultiPointEditor.Common
 {

@@ -18,6 +18,8 @@ namespace OBNELIN.Marker.Common
         XY = X | Y,
         Xy = XY,
         XYZ = X | Y | Z,
+        // Axis groups of a scan head's configuration (067's SP-ICE-3 card); AxisA has its own bit.
+        AxisXY = XY, AxisZ = Z, AxisM = Zoom, AxisS = SensorZ, AxisA = 0x80,
     }
 
     public static class AxesExtensions

@@ -10,6 +10,10 @@ namespace OBNELIN.Marker.Configuration
         System,
         User,
         Null,
+        /// <summary>The application's own settings of the current user (job elements).</summary>
+        Application = User,
+        /// <summary>Shared by all users of the machine (job element and filling templates).</summary>
+        Environment = System,
     }
 
     /// <summary>

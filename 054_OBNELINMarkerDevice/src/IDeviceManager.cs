@@ -20,7 +20,11 @@ namespace OBNELIN.Marker.Device
         PowerScale = 1 << 4,
         ModulationEnable = 1 << 5,
         CoreLaserEnable = 1 << 6,
-        Shutter = 1 << 7
+        Shutter = 1 << 7,
+        Positioning = 1 << 8,
+        Template = 1 << 9,
+        CircumCircle = 1 << 10,
+        MarkArea = 1 << 11
     }
 
     /// <summary>

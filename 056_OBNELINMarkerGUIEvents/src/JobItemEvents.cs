@@ -69,11 +69,13 @@ namespace OBNELIN.Marker.GUI.Events
     /// <summary>Payload: the clicked point in world coordinates.</summary>
     public class WorkspaceMouseClickedEvent : PubSubEvent<dvec3> { }
     /// <summary>Payload: the picked point, and the opposite corner of the drawn rectangle (null for a single pick).</summary>
-    public class SelectionRectangleCreatedEvent : PubSubEvent<(dvec3, dvec3?)>
+    public class SelectionRectangleCreatedEvent : PubSubEvent<(dvec3, dvec3?)> { }
+
+    public static class SelectionRectangleCreatedEventExtensions
     {
-        /// <summary>Receives drawn rectangles only, as their two corners.</summary>
-        public SubscriptionToken Subscribe(Action<(dvec3, dvec3)> action)
-            => Subscribe(x => action((x.Item1, x.Item2.Value)), ThreadOption.PublisherThread, false, x => x.Item2.HasValue);
+        /// <summary>Receives drawn rectangles only, as their two corners (an extension, so that handlers of the full payload bind to the event's own Subscribe).</summary>
+        public static SubscriptionToken Subscribe(this SelectionRectangleCreatedEvent selectionEvent, Action<(dvec3, dvec3)> action)
+            => selectionEvent.Subscribe(x => action((x.Item1, x.Item2.Value)), ThreadOption.PublisherThread, false, x => x.Item2.HasValue);
     }
     /// <summary>Payload: the world rectangle to zoom to.</summary>
     public class ZoomToRectangleEvent : PubSubEvent<System.Windows.Rect> { }

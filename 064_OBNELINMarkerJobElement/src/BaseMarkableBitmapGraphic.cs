@@ -719,7 +719,7 @@ public abstract class BaseMarkableBitmapGraphic : BaseMarkableJobElement,
 			dvec2 positionB = positions[i];
 			VectorGraphicElementTiler.Space spaceB = vgElementTiler.GetSpaceSingleBound(vgElementTiler.Plane, new dvec3(positionB, 0));
 			// Boundary points stay in the current half without switching sides.
-			if (spaceB == VectorGraphicElementTiler.Space.Boundary || spaceB == spaceShifted)
+			if (spaceB == VectorGraphicElementTiler.Space.Neutral || spaceB == spaceShifted)
 			{
 				shiftedMask.Add(positionB);
 				continue;

@@ -6,6 +6,9 @@ using GlmSharp;
 using OBNELIN.Marker.Common;
 using OBNELIN.Marker.Corrections;
 using OBNELIN.Marker.VectorGraphicElement;
+using OBNELIN.ScanfieldManager;
+using MetafileCommand = OBNELIN.Marker.VectorGraphicElement.MetafileCommand;
+using OutOfFieldException = OBNELIN.SPICE3.OutOfFieldException;
 
 namespace OBNELIN.Marker.JobElement
 {
@@ -220,7 +223,7 @@ namespace OBNELIN.Marker.JobElement
                     _vgLayer = VectorGraphicEngine.AddLayer();
                     // Every level starts with a path that restores the configured bias, so a level
                     // never inherits the bias left by the previous one.
-                    VectorGraphicPath configuredBias = _vgLayer.AddPath(dvec3.Zero, customData: true);
+                    VectorGraphicPath configuredBias = _vgLayer.AddPath(dvec3.Zero, isNonJump: true);
                     SetBias(configuredBias, ConfiguredZBias);
                     // Forces the first line drawn in this level to set its own level bias.
                     _biasActive = false;

@@ -74,7 +74,7 @@ namespace OBNELIN.Marker.JobElement {
       var type = typeof(T);
       // Only job element types are accepted; the error is raised before the plugin factory is
       // called.
-      if (!typeof(BaseJobElement).IsAssignableFrom(type)) throw new ApplicationException($"Plugin of type '{type}' is not a job element. Please use a plugin that is derived from {nameof(BaseJobElementSetup)}");
+      if (!typeof(BaseJobElement).IsAssignableFrom(type)) throw new ApplicationException($"Plugin of type '{type}' is not a job element. Please use a plugin that is derived from {nameof(BaseJobElement)}");
 
       T jobElementSetup = (T)(object)_pluginFactory(type) ;
       ((BaseJobElement)(object)jobElementSetup).PluginMetadata.Description = string.Empty;
@@ -363,7 +363,7 @@ namespace OBNELIN.Marker.JobElement {
       var allLayers = new List<VectorGraphicLayer>();
       allLayers.AddRange(layers);
       // Fillings are added as ordinary layers, so fill paths are split like outline paths.
-      var fillLayers = vectorGraphic.VectorGraphicEngine.GetAllFillings();
+      var fillLayers = vectorGraphic.VectorGraphicEngine.GetAllFillings(null, 1);
       allLayers.AddRange(fillLayers);
 
       foreach (var layer in allLayers) {

@@ -54,7 +54,7 @@ namespace OBNELIN.Marker.JobElement
                 {
                     // The matrix holds only absolute scale, so the sign is taken from FlippedAxes,
                     // e.g. abs (2,1,1) with X flipped gives (-2,1,1).
-                    var scale = ModelMatrix.GetScaleAbs3D() * (dvec3)new ivec3(FlippedAxes.Select(x => x ? -1 : 1));
+                    var scale = Utils.GetScaleAbs3D(ModelMatrix) * (dvec3)new ivec3(FlippedAxes.Select(x => x ? -1 : 1));
                     _scale = scale;
                 }
 
@@ -65,7 +65,7 @@ namespace OBNELIN.Marker.JobElement
                 _scale = value;
                 // Writes the backing field, so setting the matrix here leaves the cached scale and
                 // rotation in place.
-                _modelMatrix = value.GetTransformation(Rotation, Offset);
+                _modelMatrix = Utils.GetTransformation(value, Rotation, Offset);
             }
         }
 
@@ -77,7 +77,7 @@ namespace OBNELIN.Marker.JobElement
                 {
                     // Rotation depends on FlippedAxes; change FlippedAxes before the cache is
                     // filled, since a cached value is not derived again.
-                    ModelMatrix.GetScaleAbsRotation3D(FlippedAxes, out _, out var rotation);
+                    Utils.GetScaleAbsRotation3D(ModelMatrix, FlippedAxes, out _, out var rotation);
                     _rotation = rotation;
                 }
 
@@ -86,7 +86,7 @@ namespace OBNELIN.Marker.JobElement
             private set
             {
                 _rotation = value;
-                _modelMatrix = Scale.GetTransformation(value, Offset);
+                _modelMatrix = Utils.GetTransformation(Scale, value, Offset);
             }
         }
 
@@ -142,7 +142,7 @@ namespace OBNELIN.Marker.JobElement
 
         public void SetTransformation(dvec3 scale, dvec3 rotation, dvec3 offset)
         {
-            _modelMatrix = scale.GetTransformation(rotation, offset);
+            _modelMatrix = Utils.GetTransformation(scale, rotation, offset);
             _scale = scale;
             _rotation = rotation;
             // Negative scale components mark the mirrored axes, so Scale gets back the same signs

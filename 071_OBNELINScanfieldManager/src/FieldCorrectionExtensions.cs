@@ -7,7 +7,7 @@ using System.Linq;
 
 namespace OBNELIN.ScanfieldManager
 {
-    internal static class FieldCorrectionExtensions
+    public static class FieldCorrectionExtensions
     {
         public static double GetApproximateConversionFactorZ(this FieldCorrection correction, double positionZ)
         {

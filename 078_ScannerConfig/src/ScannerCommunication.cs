@@ -18,7 +18,7 @@ namespace ScannerConfig
     {
         public static string ErrorCodeToMessage(UInt32 errnum)
         {
-            return ErrorCodeToMessage(errnum & 0x7fffffff);
+            return String.Format("Scanner error code 0x{0:X8}", errnum & 0x7fffffff);
         }
 
         private static byte[] transceive(ScannerCommunicationAPI api, ScannerCommunicationSettings settings, byte[] payload)

@@ -1,6 +1,4 @@
 using System.Windows;
-using OBNELIN.Marker.JobElement.Common;
-using OBNELIN.Marker.Plugin.Common;
 
 namespace MultiPointEditor.Common.Dialogs;
 

@@ -71,15 +71,6 @@ namespace OBNELIN.Marker.Job.Executor
             }
         }
 
-        protected internal override void ExecuteSingleList(JobDefinition jobDefinition, BaseScanController scanController)
-        {
-            // The job's lists are already on the card: run the list of the static pool.
-            var listID = JobExecutorProfile.ListPoolMap.FirstOrDefault(x => x.Value == PoolType.Static).Key;
-            var cancellationToken = CancellationTokenSource?.Token ?? CancellationToken.None;
-            var listGuid = scanController.ExecuteList(listID, true, cancellationToken);
-            scanController.WaitExecution(listGuid, cancellationToken);
-        }
-
         private void RunOnScanController(JobDefinition jobDefinition, BaseScanController scanController, WorkspaceConfiguration workspaceConfiguration, CancellationToken cancellationToken)
         {
             var coordinator = new JobElementExecutorCoordinator(jobDefinition, JobExecutorProfile, scanController, workspaceConfiguration,
@@ -103,7 +94,5 @@ namespace OBNELIN.Marker.Job.Executor
             jobElementExecutor.JobElementExecuteListCalledDelegate = OnJobElementExecuteListCalled;
             jobElementExecutor.CancelExecutionDelegate = () => CancellationTokenSource?.Cancel();
         }
-
-        protected override void ApplyBaseProfile(BaseJobExecutorProfile jobExecutorProfile) { }
     }
 }

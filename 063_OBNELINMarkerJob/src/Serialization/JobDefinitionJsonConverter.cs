@@ -6,7 +6,6 @@ using Newtonsoft.Json.Linq;
 using OBNELIN.Marker.Common;
 using OBNELIN.Marker.Device;
 using OBNELIN.Marker.Device.ScanController;
-using OBNELIN.Marker.Device.ScanController.Primitives;
 using OBNELIN.Marker.Device.Serialization;
 using OBNELIN.Marker.JobElement;
 using OBNELIN.Marker.JobElement.Plugin;

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using OBNELIN.Marker.Common;
 using OBNELIN.Marker.Configuration;
 using OBNELIN.Marker.Job.Validation;
 using OBNELIN.Marker.JobElement;

@@ -5,7 +5,6 @@ using OBNELIN.Marker.Common;
 using OBNELIN.Marker.Configuration;
 using OBNELIN.Marker.Device.ScanController;
 using OBNELIN.Marker.Device.ScanHead;
-using OBNELIN.Marker.Device.SourceController;
 
 namespace OBNELIN.Marker.Job.Validation
 {

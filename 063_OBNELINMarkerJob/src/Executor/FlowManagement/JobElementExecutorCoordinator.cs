@@ -60,11 +60,14 @@ namespace OBNELIN.Marker.Job.Executor.FlowManagement
         }
 
         /// <summary>
-        /// The stages every element runs: the profile's, or all four when it names none.
+        /// The stages every element runs: the profile's, or all four when it names none. A job
+        /// kept on the card (KeepUploadedJob, NoListUpload) is only executed again.
         /// </summary>
         internal static ExecutorOptions ResolveExecutorOptions(ExecutorOptions options, MarkOnTheFlyMode markOnTheFlyMode)
         {
-            if ((options & ExecutorOptions.ALL_ACTIVE) == ExecutorOptions.None) options |= ExecutorOptions.ALL_ACTIVE;
+            if ((options & (ExecutorOptions.KeepUploadedJob | ExecutorOptions.NoListUpload)) != ExecutorOptions.None)
+                options = (options & ~ExecutorOptions.ALL_ACTIVE) | ExecutorOptions.Execute;
+            else if ((options & ExecutorOptions.ALL_ACTIVE) == ExecutorOptions.None) options |= ExecutorOptions.ALL_ACTIVE;
             if (!options.HasFlag(ExecutorOptions.IgnoreMakeOnTheFlyPreview))
             {
                 if (markOnTheFlyMode == MarkOnTheFlyMode.On) options |= ExecutorOptions.EnableMarkOnTheFly;

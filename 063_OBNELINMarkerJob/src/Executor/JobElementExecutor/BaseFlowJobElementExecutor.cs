@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using OBNELIN.Marker.Device;
 using OBNELIN.Marker.JobElement;
-using OBNELIN.Marker.JobElement.JobElementBuilderContext;
-using OBNELIN.Marker.JobElement.JobElementDefinition;
 using OBNELIN.Marker.JobElement.Plugin;
 using OBNELIN.Marker.VectorGraphicElement;
 

@@ -15,6 +15,7 @@ using OBNELIN.Marker.JobElement.Plugin;
 using OBNELIN.Marker.Plugin;
 using OBNELIN.Marker.Profile.Model;
 using OBNELIN.Marker.VectorGraphicElement;
+using MetafileCommand = OBNELIN.Marker.VectorGraphicElement.MetafileCommand;
 
 namespace OBNELIN.Marker.Job.Executor.JobElementExecutor {
     internal abstract class BaseMarkableJobElementExecutor : BaseJobElementExecutor {

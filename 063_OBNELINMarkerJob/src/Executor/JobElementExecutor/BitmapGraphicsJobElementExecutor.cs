@@ -5,8 +5,6 @@ using GlmSharp;
 using OBNELIN.Marker.Common;
 using OBNELIN.Marker.Device;
 using OBNELIN.Marker.JobElement;
-using OBNELIN.Marker.JobElement.Common;
-using OBNELIN.Marker.JobElement.Exceptions;
 using OBNELIN.Marker.JobElement.Plugin;
 using OBNELIN.Marker.Profile.Model;
 using OBNELIN.Marker.VectorGraphicElement;

@@ -1,6 +1,5 @@
 using System.Threading;
 using OBNELIN.Marker.JobElement;
-using OBNELIN.Marker.JobElement.Common.Agent;
 
 namespace OBNELIN.Marker.Job.Executor.JobElementExecutor
 {

@@ -1,4 +1,3 @@
-using OBNELIN.Marker.Common.Job;
 using OBNELIN.Marker.JobElement;
 using OBNELIN.Shared;
 using slf4net;

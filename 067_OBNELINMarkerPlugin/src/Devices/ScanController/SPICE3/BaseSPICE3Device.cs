@@ -108,7 +108,8 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
         public abstract void ReleaseList(List<int> listIDs);
 
         public abstract void GoToXY(dvec2 position, double jumpSpeed, bool async, CancellationToken? cancellationToken);
-        public abstract void GoToXY(dvec2 position, double jumpSpeed, double jumpDelay, bool async, CancellationToken? cancellationToken);
+        public virtual void GoToXY(dvec2 position, double jumpSpeed, double jumpDelay, bool async, CancellationToken? cancellationToken) =>
+            GoToXYZ(new dvec3(position, 0), jumpSpeed, jumpDelay, async, cancellationToken);
         public abstract void GoToXYZ(dvec3 position, double jumpSpeed, bool async, CancellationToken? cancellationToken);
         public abstract void GoToXYZ(dvec3 position, double jumpSpeed, double jumpDelay, bool async, CancellationToken? cancellationToken);
 
@@ -172,7 +173,7 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
         public virtual Task HandleExternalDeviceRequestAsync(IList<Tuple<ChainableFeatureType, ExpandoObject>> chainRequests, CancellationToken cancellationToken) => Task.FromResult(0);
         public virtual double ConvertListToEndlessMotf(int listID) => 0;
 
-        public virtual Guid PrepareEnhancedCommand(int head, IList<(Axes axes, uint command)> commandsMap, int delay, IOPortCondition condition, Guid? parentListGuid) => Guid.Empty;
+        public virtual Guid PrepareEnhancedCommand(int head, IList<(Axes axes, uint value)> commandsMap, int delay, IOPortCondition condition, Guid? parentListGuid) => Guid.Empty;
         public virtual Guid PrepareSetDataCommand(SetDataMetafileCommand command, int delay, IOPortCondition condition, Guid? parentListGuid) => Guid.Empty;
         public virtual Guid PrepareExecutionInProgress(bool isActive, Guid? parentListGuid) => Guid.Empty;
         public virtual Guid PrepareSetCorrectionFileIndex(int index, Guid? parentListGuid) => Guid.Empty;

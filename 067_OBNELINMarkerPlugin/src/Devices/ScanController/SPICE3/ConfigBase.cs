@@ -1,6 +1,7 @@
 using OBNELIN.Marker.Device.Camera;
 using OBNELIN.Marker.Device.IOController;
 using OBNELIN.SPICE3;
+using Polarity = OBNELIN.Marker.Device.IOController.Polarity;
 
 namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
 {

@@ -7,7 +7,6 @@ using OBNELIN.Marker.JobElement;
 using OBNELIN.Marker.JobElement.Element;
 using OBNELIN.Marker.JobElement.Interface;
 using OBNELIN.Marker.JobElement.Trace;
-using OBNELIN.Marker.Plugin.CorrectionFile;
 using OBNELIN.Marker.Profile.Model;
 using OBNELIN.Marker.VectorGraphicElement;
 using OBNELIN.SPICE3;

@@ -6,7 +6,6 @@ using System.IO.Compression;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using OBNELIN.Marker.Assets.Properties;
 using OBNELIN.Marker.Common;
 using OBNELIN.Marker.Device;
 using OBNELIN.Marker.Job;

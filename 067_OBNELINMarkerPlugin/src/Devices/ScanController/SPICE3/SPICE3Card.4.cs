@@ -1,6 +1,4 @@
 #nullable enable
-using Obnelin.PCCB;
-using Obnelin.Shared.Extensions;
 using OBNELIN.Marker.Common;
 using OBNELIN.Marker.Device;
 using OBNELIN.Marker.JobElement.ContentElements;
@@ -14,7 +12,6 @@ using OBNELIN.MarkerPlugin.IOPorts;
 using OBNELIN.MarkerPlugin.IPG_Parallel_Port_Interface;
 using OBNELIN.SPICE3;
 using OBNELIN.SPICE3.ClientLib;
-using OBNELIN.SPICE3.CorrectionFileLib;
 using OBNELIN.SPICE3.Utils;
 using SkiaSharp;
 using System;
@@ -22,7 +19,6 @@ using System.Collections.Generic;
 using System.Collections.Concurrent;
 using System.Linq;
 using System.Runtime.CompilerServices;
-using Tracer = OBNELIN.Marker.Common.Tracer;
 using LaserOutputMode = OBNELIN.Marker.Profile.Model.LaserOutputMode;
 using System.IO.Compression;
 

@@ -9,19 +9,17 @@ using GlmSharp;
 using OBNELIN.Marker;
 using OBNELIN.Marker.Common;
 using OBNELIN.Marker.Corrections;
+using OBNELIN.Marker.Device;
 using OBNELIN.Marker.Device.ScanController;
 using OBNELIN.Marker.Device.ScanHead;
 using OBNELIN.Marker.Device.SerialController;
-using OBNELIN.Marker.Extensions;
-using OBNELIN.Marker.Plugin.Common;
-using OBNELIN.MarkerPlugin.Configuration;
 using OBNELIN.MsgPack.Rpc;
 using OBNELIN.Shared;
 using OBNELIN.SPICE3;
 using OBNELIN.SPICE3.ClientLib;
-using OBNELIN.SPICE3.CorrectionFileLib;
 using OBNELIN.SPICE3.Utils;
 using slf4net;
+using Axes = OBNELIN.Marker.Common.Axes;
 
 namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
 {
@@ -266,7 +264,7 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
                 TEData[i] = commands[i] << 4;
             }
 
-            var response = SystemClient.ScannerCommunication.TransceiveEnhanced(head, axes, TEData, timeoutMilliseconds);
+            var response = SystemClient.ScannerCommunication.TransceiveEnhanced(head, (OBNELIN.SPICE3.Axes)axes, TEData, timeoutMilliseconds);
 
             // Shift MSB aligned result to LSB
             for (int i = 0; i < response.Length; i++)
@@ -289,7 +287,7 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
                 TEData[i] = commands[i] << 4;
             }
 
-            SystemClient.ScannerCommunication.TransmitEnhanced(head, axes, TEData);
+            SystemClient.ScannerCommunication.TransmitEnhanced(head, (OBNELIN.SPICE3.Axes)axes, TEData);
         }
 
         /// <summary>
@@ -299,7 +297,7 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
         public override uint[] ReceiveEnhanced(int head, Axes axes, int timeoutMilliseconds = 1)
         {
             var response =
-                SystemClient.ScannerCommunication.ReceiveEnhanced(head, axes, timeoutMilliseconds);
+                SystemClient.ScannerCommunication.ReceiveEnhanced(head, (OBNELIN.SPICE3.Axes)axes, timeoutMilliseconds);
 
             // Shift MSB aligned result to LSB
             for (int i = 0; i < response.Length; i++)

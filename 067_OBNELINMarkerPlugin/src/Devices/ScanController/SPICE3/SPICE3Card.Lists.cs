@@ -161,11 +161,26 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
         private void InitializeSPICE()
         {
             EnsureSyncVariable(_trafoSyncVariable, true);
+            // Heads and laser assigned while the card was offline are connected now, as the
+            // device does when they are assigned to a connected card.
+            for (var i = 0; i < ScanHeads.Count; i++)
+            {
+                if (ScanHeads[i] == null || ScanHeads[i].IsConnected) continue;
+                Wrapper.ScanHeadConnectors[i]?.SetupConnection();
+                ScanHeads[i].Connect();
+                ScanHeads[i].Initialize();
+            }
             OnUpdateScanHeadConfiguration();
             IOController.Initialize();
             SerialController.SetSerialConfig();
             if (LaserController != null)
             {
+                if (!LaserController.IsConnected)
+                {
+                    LaserConnector?.SetupConnection();
+                    LaserController.Connect();
+                    LaserController.Initialize();
+                }
                 SetLaserDelegates();
                 if (UseLaserDeviceProfile) SetLaserConfigDelegate();
                 LaserController.SetLaserConfig();
@@ -531,7 +546,7 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
             return spice3List.Guid;
         }
 
-        public override Guid PrepareEnhancedCommand(int head, IList<(Axes axes, uint command)> commandsMap, int delay, IOPortCondition condition, Guid? parentListGuid)
+        public override Guid PrepareEnhancedCommand(int head, IList<(Axes axes, uint value)> commandsMap, int delay, IOPortCondition condition, Guid? parentListGuid)
         {
             var commands = new bz { commandsMap = commandsMap, head = head, delay = delay };
             var spice3List = CreateContentList(condition, commands.abp);
@@ -654,6 +669,21 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
         }
 
         #endregion
+
+        /// <summary>
+        /// The card axes of a head, as the scanner monitoring addresses them.
+        /// </summary>
+        private OBNELIN.SPICE3.Axes GetAxes(int head)
+        {
+            var scanHead = ScanHeads[head];
+            if (scanHead == null) return OBNELIN.SPICE3.Axes.None;
+            var axes = OBNELIN.SPICE3.Axes.XY;
+            if (scanHead.Axes > 2) axes |= OBNELIN.SPICE3.Axes.Z;
+            if (scanHead.HasOpticalZoom) axes |= OBNELIN.SPICE3.Axes.ZoomZ;
+            if (scanHead.HasAuxiliaryAxis) axes |= OBNELIN.SPICE3.Axes.Auxiliary;
+            if (scanHead.HasSensorAxis) axes |= OBNELIN.SPICE3.Axes.SensorZ;
+            return axes;
+        }
 
         #region Go to and trigger
 

@@ -27,6 +27,7 @@ using OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3.Connector;
 using OBNELIN.SPICE3;
 using OBNELIN.SPICE3.ClientLib;
 using Timer = System.Timers.Timer;
+using Axes = OBNELIN.Marker.Common.Axes;
 
 namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
 {
@@ -1071,7 +1072,7 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
 
         public override Guid PrepareDelay(double delay, IOPortCondition condition, Guid? parentListGuid) => _activeScanController.PrepareDelay(delay, condition, parentListGuid);
 
-        public override Guid PrepareEnhancedCommand(int head, IList<(Axes axes, uint command)> commandsMap, int delay, IOPortCondition condition, Guid? parentListGuid) => _activeScanController.PrepareEnhancedCommand(head, commandsMap, delay, condition, parentListGuid);
+        public override Guid PrepareEnhancedCommand(int head, IList<(Axes axes, uint value)> commandsMap, int delay, IOPortCondition condition, Guid? parentListGuid) => _activeScanController.PrepareEnhancedCommand(head, commandsMap, delay, condition, parentListGuid);
 
         public override Guid PrepareSetDataCommand(SetDataMetafileCommand command, int delay, IOPortCondition condition, Guid? parentListGuid) => _activeScanController.PrepareSetDataCommand(command, delay, condition, parentListGuid);
 

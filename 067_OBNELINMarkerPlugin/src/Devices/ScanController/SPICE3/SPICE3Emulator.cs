@@ -17,6 +17,7 @@ using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
 using glm = GlmSharp;
+using Axes = OBNELIN.Marker.Common.Axes;
 
 namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
 {

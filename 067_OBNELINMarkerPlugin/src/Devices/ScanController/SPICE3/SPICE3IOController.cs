@@ -4,18 +4,14 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using OBNELIN.Marker.Device;
-using OBNELIN.Marker.Device.DelayController;
 using OBNELIN.Marker.Device.IOController;
 using OBNELIN.Marker.Device.ScanController;
-using OBNELIN.Marker.Device.ScanController.GoToPositionAndLaserControl;
-using OBNELIN.Marker.Plugin.Device;
 using OBNELIN.Marker.Profile.Model;
-using OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3.Util;
-using OBNELIN.MarkerPlugin.Devices.SPICE3;
 using OBNELIN.SPICE3;
 using OBNELIN.SPICE3.ClientLib;
+using IOVoltage = OBNELIN.Marker.Device.IOController.IOVoltage;
+using Polarity = OBNELIN.Marker.Device.IOController.Polarity;
 using Prism.Mvvm;
-using Prism.Logging;
 using System.IO;
 using Newtonsoft.Json;
 using System.Collections.ObjectModel;
@@ -23,8 +19,6 @@ using System.Windows.Controls;
 using OBNELIN.Marker.Plugin.GUI;
 using System.Windows;
 using System.Dynamic;
-using OBNELIN.Marker.Device.ScanController.Correction;
-using Utils = OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3.Util;
 
 namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
 {
@@ -135,10 +129,10 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
 
         // Input
 
-        public override (Guid guid, bool doBreak) WaitForExternalStart(double timeout, IOPortCondition condition = null, Guid? parentListGuid = null)
+        public override (Guid, bool) WaitForExternalStart(double timeout, IOPortCondition condition = null, Guid? parentListGuid = null)
             => WaitForExternalStartDelegate?.Invoke(timeout, condition, parentListGuid) ?? (Guid.Empty, false);
 
-        public override (Guid guid, bool doBreak) WaitPort(PortDefinition port, uint value, double timeout, IOPortCondition condition = null, Guid? parentListGuid = null)
+        public override (Guid, bool) WaitPort(PortDefinition port, uint value, double timeout, IOPortCondition condition = null, Guid? parentListGuid = null)
             => WaitPortDelegate?.Invoke(port, value, timeout, condition, parentListGuid) ?? (Guid.Empty, false);
 
         public override void Connect()
