@@ -45,8 +45,8 @@ namespace OBNELIN.Marker.SolarWaferPlugin
         /// Effect ids stored on paths with SetData; the CoH id is set only on the last path when
         /// jerk limiting is off.
         /// </summary>
-        private const long CoHEffectId = 12;
-        private const long DashOffsetEffectId = 102;
+        private const SetDataMetafileCommandCode CoHEffectId = (SetDataMetafileCommandCode)12;
+        private const SetDataMetafileCommandCode DashOffsetEffectId = (SetDataMetafileCommandCode)102;
         #endregion
 
         #region Computed Parameter and constants
@@ -125,6 +125,11 @@ namespace OBNELIN.Marker.SolarWaferPlugin
                 IsJerkLimited = value;
             }
         }
+
+        /// <summary>
+        /// Whether the paths are joined by jerk-limited trajectories (set through LimitJerk).
+        /// </summary>
+        protected bool IsJerkLimited { get; private set; }
 
         public double Theta1
         {
@@ -432,7 +437,7 @@ namespace OBNELIN.Marker.SolarWaferPlugin
             }
 
             // Build path
-            currentPath.MicroVectorTo(points.Skip(1).Select(point => new dvec3(point, 0)));
+            currentPath.MicroVectorTo(points.Skip(1).Select(point => new dvec3(point, 0)), MicroVectorType.Jump);
 
             // After the acceleration curve, a new path starts at the actual line start so the line
             // is its own path.

@@ -33,6 +33,10 @@ namespace OBNELIN.SPICE3
 		Point4DArr = 251,
 		Point2DIntArr = 114,
 		Point3DIntArr = 178,
-		Point4DIntArr = 242
+		Point4DIntArr = 242,
+		// Names the host plug-in (067) compares values with; CommandList and MailBox are its own.
+		Empty = Invalid, ByteArray = ByteArr, UInt16Array = UInt16Arr, DoubleArray = DoubleArr,
+		Point2DArray = Point2DArr, Point3DArray = Point3DArr, Point2DIntArray = Point2DIntArr, Point3DIntArray = Point3DIntArr,
+		CommandList = 60, MailBox = 61
 	}
 }

@@ -67,6 +67,13 @@ namespace OBNELIN.SPICE3
 
 
         ///////////////////////////////////////////////////////////////////////
+        /// <summary>Sets the function of every pin of an 8-pin group (group 0: pins 0-7).</summary>
+        public void SetFunction(int group, int function)
+        {
+            for (var pin = group * 8; pin < Math.Min(group * 8 + 8, Functions.Length); pin++)
+                Functions[pin] = function;
+        }
+
         public static int GetPinCount(IOPort port)
         {
             // Every switch here lists the same seven ports; a new IOPort value throws

@@ -11,6 +11,8 @@ using OBNELIN.Marker.InternalPlugin.JobExecutors;
 using OBNELIN.Marker.Job;
 using OBNELIN.Marker.JobElement;
 using OBNELIN.SPICE3;
+using OBNELIN.Shared.GUI;
+using LmWidthMode = OBNELIN.Marker.Profile.Model.LmWidthDefinition;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

@@ -241,6 +241,15 @@ public partial class MainWindow : INotifyPropertyChanged
 
     public event PropertyChangedEventHandler PropertyChanged;
 
+    /// <summary>
+    /// Opens the editor on a marker the host owns (the GUI's device settings); the host then calls
+    /// SetMarkerLib.
+    /// </summary>
+    public MainWindow(MarkerAPI marker) : this(false)
+    {
+        _marker = marker;
+    }
+
     public MainWindow(bool initMarker)
     {
         if (initMarker)
@@ -567,8 +576,8 @@ public partial class MainWindow : INotifyPropertyChanged
 
     private void ApplyCardTransformation()
     {
-        dmat4 cardTrans = _primaryScanController.GetActiveFieldTransformation();
-        var bias = _primaryScanController.GetActiveBias();
+        dmat4 cardTrans = _primaryScanController.GetActiveFieldTransformation(_headIndex);
+        var bias = _primaryScanController.GetActiveBias(_headIndex);
         // Bias index 2 is always the Z focus and index 3 is Z2. The extended focus sits at index 4
         // when a magnification axis exists, otherwise at 3. Missing entries count as zero. Each
         // bias is multiplied by MaxPower20 to give the offset in correction bits shown in the

@@ -8,6 +8,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 
 using OBNELIN.Marker.Corrections;
+using OBNELIN.Shared.GUI;
 
 using static OBNELIN.Marker.Corrections.MeasurementTable;
 

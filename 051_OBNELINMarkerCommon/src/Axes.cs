@@ -20,6 +20,7 @@ namespace OBNELIN.Marker.Common
         XYZ = X | Y | Z,
         // Axis groups of a scan head's configuration (067's SP-ICE-3 card); AxisA has its own bit.
         AxisXY = XY, AxisZ = Z, AxisM = Zoom, AxisS = SensorZ, AxisA = 0x80,
+        ZoomPlane = AxisM, Sensor = AxisS, Axis6 = AxisA,
     }
 
     public static class AxesExtensions

@@ -14,6 +14,10 @@ namespace OBNELIN.Marker.Configuration
         Application = User,
         /// <summary>Shared by all users of the machine (job element and filling templates).</summary>
         Environment = System,
+        /// <summary>The current user's settings, whose pen sets follow the system's (job pen sets).</summary>
+        Default = User,
+        /// <summary>The settings the machine was delivered with.</summary>
+        FactorySpecific = System,
     }
 
     /// <summary>
@@ -37,6 +41,13 @@ namespace OBNELIN.Marker.Configuration
         IndividualFields,
         IntersectedField,
         UnifiedField,
+        /// <summary>Each head marks what lies in its own field (the other parts' names).</summary>
+        Individual = IndividualFields, Standalone = IndividualFields, STANDALONE = IndividualFields, Parallel = IndividualFields,
+        Disabled = IndividualFields, Off = IndividualFields, Single = IndividualFields,
+        Intersected = IntersectedField,
+        /// <summary>The heads' fields joined into one.</summary>
+        Unified = UnifiedField, Join = UnifiedField, JOINED = UnifiedField, Multi = UnifiedField,
+        DynamicDotSizing,
     }
 
     /// <summary>

@@ -96,6 +96,10 @@ namespace OBNELIN.Marker.Configuration
         {
             public dvec2 P0 { get; set; }
             public dvec2 P1 { get; set; }
+            /// <summary>Which side of the line from P0 to P1 the head keeps, and how far each side reaches over it.</summary>
+            public bool PositiveSide { get; set; }
+            public double DeltaPositiveSide { get; set; }
+            public double DeltaNegativeSide { get; set; }
         }
 
         /// <summary>

@@ -22,6 +22,7 @@ namespace OBNELIN.Marker.Corrections
         SpIce3 = Standard20,
         FC3 = Standard20,
         FieldCorrectionFC3 = Standard20,
+        Obnelin = Standard20,
         Hs16 = UHSS16,
         Hs20 = UHSS20,
         Power = PowerCorrection,

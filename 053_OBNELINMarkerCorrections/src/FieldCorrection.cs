@@ -132,6 +132,49 @@ namespace OBNELIN.Marker.Corrections
         }
 
         /// <summary>
+        /// The commands of all axes at a grid point of the active layer and magnification (a copy)
+        /// </summary>
+        public double[] this[int row, int column]
+        {
+            get
+            {
+                var values = new double[Axes];
+                for (int a = 0; a < Axes; a++)
+                    values[a] = this[a, row, column];
+                return values;
+            }
+        }
+
+        /// <summary>
+        /// One axis of the active layer and magnification as [row, column]
+        /// </summary>
+        public double[,] ToArray(int axis)
+        {
+            var values = new double[Rows, Columns];
+            for (int r = 0; r < Rows; r++)
+                for (int c = 0; c < Columns; c++)
+                    values[r, c] = this[axis, r, c];
+            return values;
+        }
+
+        /// <summary>
+        /// Z command units per micrometre of height at height z (micrometres, the layers spanning
+        /// -FieldSizeZ/2 .. FieldSizeZ/2), taken from the Z axis at the field centre between the two
+        /// layers around z. Without two layers: the 20 bit range over the lens travel.
+        /// </summary>
+        public double GetApproximateConversionFactorZ(double z)
+        {
+            if (Layers < 2 || FieldSizeZ == 0 || Axes < 3)
+                return 2 * MaxPower20 / MaxLensTravel;
+            double spacing = FieldSizeZ / (Layers - 1);
+            int layer = Math.Max(0, Math.Min(Layers - 2, (int)Math.Floor((z + FieldSizeZ / 2) / spacing)));
+            int row = Rows / 2, column = Columns / 2;
+            return Math.Abs(this[2, layer + 1, row, column] - this[2, layer, row, column]) / spacing;
+        }
+
+        private static double[] ToDoubles(int?[] values) => values?.Select(x => (double)x.GetValueOrDefault()).ToArray();
+
+        /// <summary>
         /// True once a grid has been loaded or created
         /// </summary>
         public bool HasValidCorrections => Rows > 1 && Columns > 1;
@@ -260,14 +303,14 @@ namespace OBNELIN.Marker.Corrections
         /// Corrects X and Y by measured position errors in micrometres, given on a grid over the
         /// whole field for the selected layers and magnifications.
         /// </summary>
-        public void ApplyErrors(double?[,,,,] errors, double[] layersSelected, double[] magnificationsSelected)
-            => SubtractErrors(Interpolation.InterpolateError(errors, Rows, Columns, Layers, layersSelected, Magnifications, magnificationsSelected), CalFactor);
+        public void ApplyErrors(double?[,,,,] errors, int?[] layersSelected, int?[] magnificationsSelected)
+            => SubtractErrors(Interpolation.InterpolateError(errors, Rows, Columns, Layers, ToDoubles(layersSelected), Magnifications, ToDoubles(magnificationsSelected)), CalFactor);
 
         /// <summary>
         /// As above, for errors measured on the sub field from bottomLeft to topRight
         /// </summary>
-        public void ApplyErrors(dvec2 bottomLeft, dvec2 topRight, double?[,,,,] errors, double[] layersSelected, double[] magnificationsSelected)
-            => SubtractErrors(Interpolation.InterpolateError(errors, Rows, Columns, Layers, layersSelected, Magnifications, magnificationsSelected,
+        public void ApplyErrors(dvec2 bottomLeft, dvec2 topRight, double?[,,,,] errors, int?[] layersSelected, int?[] magnificationsSelected)
+            => SubtractErrors(Interpolation.InterpolateError(errors, Rows, Columns, Layers, ToDoubles(layersSelected), Magnifications, ToDoubles(magnificationsSelected),
                                                              bottomLeft, topRight, new dvec2(FieldSizeX, FieldSizeY)), CalFactor);
 
         private void SubtractErrors(double[,,,,] errors, double unitsPerMicron)
@@ -285,9 +328,9 @@ namespace OBNELIN.Marker.Corrections
         /// Adds offsets given in command units to every axis they have values for (X, Y, Z ...),
         /// on the whole field or on the sub field from bottomLeft to topRight.
         /// </summary>
-        public void ApplyBitErrors(double?[,,,,] errors, double[] layersSelected, double[] magnificationsSelected, dvec2? bottomLeft, dvec2? topRight)
+        public void ApplyBitErrors(double?[,,,,] errors, int?[] layersSelected, int?[] magnificationsSelected, dvec2? bottomLeft, dvec2? topRight)
         {
-            var interpolated = Interpolation.InterpolateError(errors, Rows, Columns, Layers, layersSelected, Magnifications, magnificationsSelected,
+            var interpolated = Interpolation.InterpolateError(errors, Rows, Columns, Layers, ToDoubles(layersSelected), Magnifications, ToDoubles(magnificationsSelected),
                                                               bottomLeft, topRight, bottomLeft.HasValue ? new dvec2(FieldSizeX, FieldSizeY) : (dvec2?)null);
             int axes = Math.Min(Axes, interpolated.GetLength(0));
             for (int axis = 0; axis < axes; axis++)
@@ -409,6 +452,22 @@ namespace OBNELIN.Marker.Corrections
         /// Turns the field about its centre by angle (radians, counter-clockwise)
         /// </summary>
         public void ApplyRotation(double angle) => ApplyTransformation(angle, new dvec2(1, 1), dvec2.Zero);
+
+        /// <summary>
+        /// Scales one axis (0 X, 1 Y) by a factor that runs linearly from scaleNear at the first
+        /// grid line of the other axis to scaleFar at its last
+        /// </summary>
+        public void ApplyTrapezoid(double scaleNear, double scaleFar, int axis)
+        {
+            for (int m = 0; m < Magnifications; m++)
+                for (int l = 0; l < Layers; l++)
+                    for (int r = 0; r < Rows; r++)
+                        for (int c = 0; c < Columns; c++)
+                        {
+                            double t = axis == 0 ? r / (double)Math.Max(1, Rows - 1) : c / (double)Math.Max(1, Columns - 1);
+                            _values[axis, m, l, r, c] *= scaleNear + (scaleFar - scaleNear) * t;
+                        }
+        }
 
         /// <summary>
         /// Scales, then turns (radians) and moves (micrometres) the X/Y commands of every grid point

@@ -28,12 +28,20 @@ namespace OBNELIN.Marker.Corrections
             Scale,
             Focus,
             DeltaFocus,
-            Power
+            Power,
+
+            // Further names the multi point editor uses for the same tables
+            Errors = Error,
+            MarkerCalibration = Error,
+            Absolute = Focus,
+            Absolut = Focus,
+            Z_Lines = DeltaFocus,
+            Stack25 = DeltaFocus,
         }
 
         public FieldParameter FieldParameter { get; set; }
-        public double[] LayersSelected { get; private set; }
-        public double[] MagnificationsSelected { get; private set; }
+        public int?[] LayersSelected { get; private set; }
+        public int?[] MagnificationsSelected { get; private set; }
         public HashSet<(int column, int row)> MaskedCells { get; private set; } = new HashSet<(int column, int row)>();
 
         private int _activeLayer;
@@ -98,7 +106,7 @@ namespace OBNELIN.Marker.Corrections
         /// Allocates the grid for all five axes and fills it through Reset, which needs
         /// FieldParameter set unless type is Scale.
         /// </summary>
-        public void Create(int rows, int columns, int layers, int magnifications, double[] layersSelected, double[] magnificationsSelected, MeasurementType type)
+        public void Create(int rows, int columns, int layers, int magnifications, int?[] layersSelected, int?[] magnificationsSelected, MeasurementType type)
         {
             _values = new double[_supportedAxes, magnifications, layers, rows, columns];
             LayersSelected = layersSelected;
@@ -372,13 +380,13 @@ namespace OBNELIN.Marker.Corrections
                         // Splits on comma, semicolon, space and tab and keeps only the parts that
                         // parse as numbers, so the label text drops out.
                         var sArray = Regex.Split(line, @"[,; \t]+");
-                        LayersSelected = sArray.Where(n => double.TryParse(n, NumberStyles.Number, dotNet, out val)).Select(n => (double)val).ToArray();
+                        LayersSelected = sArray.Where(n => double.TryParse(n, NumberStyles.Number, dotNet, out val)).Select(n => (int?)(int)val).ToArray();
                     }
                     else if ((line.ToLower().Contains("selected magnifications:") || line.ToLower().Contains("selected magnitudes:")) && !keepTable)
                     {
                         var val = 0.0;
                         var sArray = Regex.Split(line, @"[,; \t]+");
-                        MagnificationsSelected = sArray.Where(n => double.TryParse(n, NumberStyles.Number, dotNet, out val)).Select(n => (double)val).ToArray();
+                        MagnificationsSelected = sArray.Where(n => double.TryParse(n, NumberStyles.Number, dotNet, out val)).Select(n => (int?)(int)val).ToArray();
                     }
                     else if (checkFieldSize && line.ToLower().Contains("subfieldsize:"))
                     {
@@ -502,13 +510,13 @@ namespace OBNELIN.Marker.Corrections
             // in, highest first. Example with 10 layers and 4 counted: 9, 6, 3, 0.
             if (LayersSelected == null && layerCount > 1)
             {
-                LayersSelected = new double[layerCount];
+                LayersSelected = new int?[layerCount];
                 for (int i = 0; i < layerCount; i++)
                     LayersSelected[i] = Convert.ToInt32((FieldParameter.Layers - 1.0) / (layerCount - 1) * (layerCount - i - 1.0));
             }
             if (MagnificationsSelected == null && magnificationCount > 1)
             {
-                MagnificationsSelected = new double[magnificationCount];
+                MagnificationsSelected = new int?[magnificationCount];
                 for (int i = 0; i < magnificationCount; i++)
                     MagnificationsSelected[i] = Convert.ToInt32((FieldParameter.Magnifications - 1.0) / (magnificationCount - 1) * (magnificationCount - i - 1.0));
             }
@@ -650,9 +658,9 @@ namespace OBNELIN.Marker.Corrections
                     writer.WriteLine();
                 }
                 if (LayersSelected != null)
-                    writer.WriteLine("; Selected layers: " + string.Join("\t", LayersSelected.Select(x => x.ToString(enUS))));
+                    writer.WriteLine("; Selected layers: " + string.Join("\t", LayersSelected.Select(x => x.GetValueOrDefault().ToString(enUS))));
                 if (MagnificationsSelected != null)
-                    writer.WriteLine("; Selected magnifications: " + string.Join("\t", MagnificationsSelected.Select(x => x.ToString(enUS))));
+                    writer.WriteLine("; Selected magnifications: " + string.Join("\t", MagnificationsSelected.Select(x => x.GetValueOrDefault().ToString(enUS))));
                 if (LayersSelected != null || MagnificationsSelected != null)
                     writer.WriteLine();
                 writer.WriteLine(fcColumHeads[Type]);

@@ -5,8 +5,8 @@ namespace OBNELIN.Marker.Device.IOController
     /// <summary>Active level of an I/O port or trigger signal.</summary>
     public enum Polarity
     {
-        ActiveHigh = 0,
-        ActiveLow = 1
+        ActiveHigh = 0, Direct = ActiveHigh, Normal = ActiveHigh,
+        ActiveLow = 1, Inverted = ActiveLow
     }
 
     /// <summary>Signal level of an I/O port. Several spellings name one level.</summary>
@@ -65,10 +65,10 @@ namespace OBNELIN.Marker.Device.ScanHead
     /// <summary>Mounting direction of a scan head; ToAngle gives its rotation.</summary>
     public enum Orientation
     {
-        North, orientationA = North,
-        East,
-        South,
-        West
+        North, orientationA = North, Normal = North, Default = North,
+        East, Rotated90Degree = East, OrientationA = East,
+        South, Rotated180Degree = South, OrientationB = South,
+        West, Rotated270Degree = West, OrientationC = West
     }
 
     /// <summary>Scan head properties a controller leaves untouched when it marks.</summary>

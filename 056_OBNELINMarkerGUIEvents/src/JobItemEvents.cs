@@ -63,8 +63,8 @@ namespace OBNELIN.Marker.GUI.Events
     public class ShowRDMLineProfilerEvent : PubSubEvent<(dvec2 MinBound, dvec2 MaxBound, Action Apply)> { }
     public class UpdateRDMLineProfilerPositionsEvent : PubSubEvent<(dvec2 MinBound, dvec2 MaxBound, Action Apply)> { }
 
-    /// <summary>Payload: whether the whole workspace is redrawn, and whether only the selection is updated.</summary>
-    public class RefreshWorkspaceEvent : PubSubEvent<(bool, bool)> { }
+    /// <summary>Payload: whether the render cache is cleared, and whether only the selection is updated.</summary>
+    public class RefreshWorkspaceEvent : PubSubEvent<(bool ClearCache, bool OnlyUpdateSelection)> { }
     public class WorkspaceRefreshedEvent : PubSubEvent<(string JobName, bool IsSimulation)> { }
     /// <summary>Payload: the clicked point in world coordinates.</summary>
     public class WorkspaceMouseClickedEvent : PubSubEvent<dvec3> { }

@@ -414,7 +414,7 @@ namespace OBNELIN.Marker.Job
                 var lastTag = "";
                 var maxTime = TimeSpan.Zero;
 
-                var lastJobElementHolder = InternalMasterJobElementHolder;
+                JobElementHolder lastJobElementHolder = InternalMasterJobElementHolder;
                 foreach (var localScanControllerLabel in _jobStatisticsMap.Keys)
                 {
                     // Statistics for controllers not in the current workspace are ignored.

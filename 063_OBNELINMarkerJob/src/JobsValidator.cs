@@ -11,6 +11,7 @@ using OBNELIN.Marker.Job.Validation;
 using OBNELIN.Marker.JobElement;
 using OBNELIN.Marker.Profile.Model;
 using OBNELIN.Marker.VectorGraphicElement;
+using Orientation = OBNELIN.Marker.Device.ScanHead.Orientation;
 
 namespace OBNELIN.Marker.Job
 {

@@ -67,6 +67,11 @@ namespace OBNELIN.Marker.JobElement
         /// </summary>
         public virtual bool SupportsCellFilling => true;
 
+        /// <summary>
+        /// Fillings fit the element; shapes without an inside (lines, drills) turn it off.
+        /// </summary>
+        public bool IsFillable { get; protected set; } = true;
+
         public IEnumerable<BaseFillingProfile> FillingProfiles => VectorGraphicEngine.FillingManager.FillingProfiles;
 
         /// <summary>
@@ -115,7 +120,7 @@ namespace OBNELIN.Marker.JobElement
         /// Generates the filling paths of the element's filling profiles, one set per execution
         /// sequence.
         /// </summary>
-        protected void BuildFillings(dmat4 modelMatrix)
+        protected virtual void BuildFillings(dmat4 modelMatrix)
         {
             VectorGraphicEngine.FillingManager.GenerateFillingElements(VectorGraphicEngine.Layers, Math.Max(1, ExecutionSequences.Count), PenNumber, modelMatrix);
         }

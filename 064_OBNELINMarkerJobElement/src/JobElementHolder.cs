@@ -243,9 +243,13 @@ namespace OBNELIN.Marker.JobElement
             }
         }
 
+        /// <summary>
+        /// Holders handed to a master flow (to clone or copy them) are only borrowed: they become
+        /// children of this holder but keep their parent.
+        /// </summary>
         private void OnJobElementHoldersAdded(object sender, IList<JobElementHolder> jobElementHolders)
         {
-            foreach (var jobElementHolder in jobElementHolders) InsertChild(jobElementHolder, _children.Count);
+            _children.AddRange(jobElementHolders);
         }
 
         public override string ToString() => JobElement?.PluginMetadata.ShortLabel ?? base.ToString();

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using GlmSharp;
 using OBNELIN.Marker.Common;
 
 namespace OBNELIN.Marker.JobElement
@@ -20,6 +21,13 @@ namespace OBNELIN.Marker.JobElement
         public double EndlessMotfBeltSpeed { get; set; }
 
         public string ListHash { get; set; }
+
+        /// <summary>
+        /// Where the first element starts and the last one ends, as far as known.
+        /// </summary>
+        public dvec3? FirstPosition { get; set; }
+
+        public dvec3? LastPosition { get; set; }
 
         public void AddStatistics(JobElementStatistics jobElementStatistics) => _jobElementStatistics.Add(jobElementStatistics);
 

@@ -94,7 +94,7 @@ namespace OBNELIN.Marker.VectorGraphicElement
 		/// <param name="transformation">Th transformation to apply</param>
 		/// <param name="useOffset">When false omits the translation of the <paramref name="transformation"/></param>
 		/// <returns>The transformed point in the coordinate space of the <paramref name="transformation"/></returns>
-		public static dvec3 TransformPoint(dvec3 point, dmat4 transformation, bool useOffset = true) => (transformation * new dvec4(point, useOffset ? 1 : 0)).xyz;
+		public static dvec3 TransformPoint(this dvec3 point, dmat4 transformation, bool useOffset = true) => (transformation * new dvec4(point, useOffset ? 1 : 0)).xyz;
 
 		/// <summary>
 		/// Applies a scale and offset to any point coordinates contained within the provided

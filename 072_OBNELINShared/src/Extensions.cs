@@ -8,6 +8,22 @@ namespace OBNELIN.Shared
     {
         public static BindablePoint ToBindablePoint(this dvec3 value) => new BindablePoint(value.x, value.y, value.z);
 
+        /// <summary>The messages of an exception and its inner exceptions, one a line.</summary>
+        public static string GetAllMessages(this Exception exception)
+        {
+            var messages = new System.Collections.Generic.List<string>();
+            for (var e = exception; e != null; e = e.InnerException) messages.Add(e.Message);
+            return string.Join(Environment.NewLine, messages);
+        }
+
+        /// <summary>The stack traces of an exception and its inner exceptions, one after the other.</summary>
+        public static string GetAllStackTraces(this Exception exception)
+        {
+            var traces = new System.Collections.Generic.List<string>();
+            for (var e = exception; e != null; e = e.InnerException) traces.Add(e.StackTrace);
+            return string.Join(Environment.NewLine, traces);
+        }
+
         public static BindablePoint ToBindablePoint(this dvec2 value) => new BindablePoint(value.x, value.y, 0);
 
         public static dvec2 ToDvec2(this System.Windows.Point value) => new dvec2(value.X, value.Y);

@@ -133,6 +133,8 @@ namespace GlmSharp
         /// <summary>Elements in column order (m00, m01, ...).</summary>
         public dmat4(double m00, double m01, double m02, double m03, double m10, double m11, double m12, double m13, double m20, double m21, double m22, double m23, double m30, double m31, double m32, double m33) { this.m00 = m00; this.m01 = m01; this.m02 = m02; this.m03 = m03; this.m10 = m10; this.m11 = m11; this.m12 = m12; this.m13 = m13; this.m20 = m20; this.m21 = m21; this.m22 = m22; this.m23 = m23; this.m30 = m30; this.m31 = m31; this.m32 = m32; this.m33 = m33; }
         public dmat4(dvec4 c0, dvec4 c1, dvec4 c2, dvec4 c3) { m00 = c0.x; m01 = c0.y; m02 = c0.z; m03 = c0.w; m10 = c1.x; m11 = c1.y; m12 = c1.z; m13 = c1.w; m20 = c2.x; m21 = c2.y; m22 = c2.z; m23 = c2.w; m30 = c3.x; m31 = c3.y; m32 = c3.z; m33 = c3.w; }
+        /// <summary>Elements in column order, as enumerated (so a matrix read back from JSON).</summary>
+        public dmat4(IEnumerable<double> v) { var a = System.Linq.Enumerable.ToArray(v); m00 = a[0]; m01 = a[1]; m02 = a[2]; m03 = a[3]; m10 = a[4]; m11 = a[5]; m12 = a[6]; m13 = a[7]; m20 = a[8]; m21 = a[9]; m22 = a[10]; m23 = a[11]; m30 = a[12]; m31 = a[13]; m32 = a[14]; m33 = a[15]; }
         public dmat4(dmat4 m) { m00 = m.m00; m01 = m.m01; m02 = m.m02; m03 = m.m03; m10 = m.m10; m11 = m.m11; m12 = m.m12; m13 = m.m13; m20 = m.m20; m21 = m.m21; m22 = m.m22; m23 = m.m23; m30 = m.m30; m31 = m.m31; m32 = m.m32; m33 = m.m33; }
         /// <summary>Copies the common upper-left block; the rest is taken from the identity.</summary>
         public dmat4(dmat2 m) { this = Identity; m00 = m.m00; m01 = m.m01; m10 = m.m10; m11 = m.m11; }

@@ -182,6 +182,7 @@ namespace GlmSharp
         public string ToString(string sep) => string.Join(sep, Values);
         public string ToString(string sep, string format) => string.Join(sep, Array.ConvertAll(Values, v => v.ToString(format)));
         public string ToString(string sep, IFormatProvider provider) => string.Join(sep, Array.ConvertAll(Values, v => v.ToString(provider)));
+        public string ToString(string sep, string format, IFormatProvider provider) => string.Join(sep, Array.ConvertAll(Values, v => v.ToString(format, provider)));
     }
 
     /// <summary>Vector of 4 double components (x, y, z, w).</summary>

@@ -15,7 +15,7 @@ namespace MahApps.Metro.Controls
         public static readonly DependencyProperty IsCloseButtonEnabledProperty = DependencyProperty.Register(
             nameof(IsCloseButtonEnabled), typeof(bool), typeof(MetroWindow), new PropertyMetadata(true));
 
-        /// <summary>While false, the window refuses to close.</summary>
+        /// <summary>Kept only: the stand-in's window uses the system title bar.</summary>
         public bool IsCloseButtonEnabled
         {
             get => (bool)GetValue(IsCloseButtonEnabledProperty);
@@ -39,12 +39,6 @@ namespace MahApps.Metro.Controls
         public WindowCommands LeftWindowCommands { get; set; }
 
         public WindowCommands RightWindowCommands { get; set; }
-
-        protected override void OnClosing(System.ComponentModel.CancelEventArgs e)
-        {
-            if (!IsCloseButtonEnabled) e.Cancel = true;
-            base.OnClosing(e);
-        }
     }
 
     public class WindowCommands : ItemsControl

@@ -6,6 +6,7 @@ using OBNELIN.Marker.Common;
 using OBNELIN.Marker.Corrections;
 using OBNELIN.Marker.JobElement;
 using OBNELIN.Marker.VectorGraphicElement;
+using OutOfFieldException = OBNELIN.SPICE3.OutOfFieldException;
 
 namespace OBNELIN.CalibrationPlugin.JobElements
 {
@@ -289,13 +290,13 @@ namespace OBNELIN.CalibrationPlugin.JobElements
 
         private void SetZAndBiasCommand(VectorGraphicPath path, double bias)
         {
-            // The bias travels as the last element of command 11. Command 12 carries the settling
-            // delay, which always follows it.
+            // The bias travels as the last element of the Z bias command. The bias delay command
+            // carries the settling delay, which always follows it.
             var vgPath = path ?? layer.Paths.Last();
-            vgPath.SetData(11, "BYTE", new List<double>()
+            vgPath.SetData(Marker.VectorGraphicElement.MetafileCommand.SetDataMetafileCommandCode.SetActiveZBias, "BYTE", new List<double>()
                 {0x00, 0x07, 0x00, 0x00, bias});
 
-            vgPath.SetData(12, "BYTE",
+            vgPath.SetData(Marker.VectorGraphicElement.MetafileCommand.SetDataMetafileCommandCode.SetBiasDelay, "BYTE",
                 new List<double> {biasDelay});
         }
     }

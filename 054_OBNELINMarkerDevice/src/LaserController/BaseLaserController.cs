@@ -62,6 +62,8 @@ namespace OBNELIN.Marker.Device.LaserController
 
         public bool AutoConfigureIO { get; set; }
         public bool IsInAlarm { get; set; }
+        /// <summary>Whether the laser takes part in the device chain of its scan controller.</summary>
+        public bool EnableChainableFeature { get; set; }
 
         public Action<double> SetPowerScaleMultiplierDelegate { get; set; }
         public Func<double> GetPowerScaleMultiplierDelegate { get; set; }

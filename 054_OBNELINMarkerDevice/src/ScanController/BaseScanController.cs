@@ -37,6 +37,7 @@ public abstract class BaseScanController : BaseDeviceController
         ScanHead = 2,
         Motf = 4,
         IO = 8,
+        MotionTuning = Motf, ControllerIO = IO, Io = IO,
         All = Laser | ScanHead | Motf | IO
     }
 

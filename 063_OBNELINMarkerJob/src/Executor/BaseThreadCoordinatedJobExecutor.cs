@@ -49,11 +49,12 @@ namespace OBNELIN.Marker.Job.Executor
             profile.OptimizationSettings ??= jobDefinition.ExecutionOptimization;
             profile.JobStatisticsMap.Clear();
 
+            var scanControllerTieBreaker = new ScanControllerTieBreaker();
             OnRunJobStarted();
             try
             {
                 var tasks = scanControllers
-                    .Select(scanController => Task.Factory.StartNew(() => RunOnScanController(jobDefinition, scanController, workspaceConfiguration, cancellationToken), TaskCreationOptions.LongRunning))
+                    .Select(scanController => Task.Factory.StartNew(() => RunOnScanController(jobDefinition, scanController, workspaceConfiguration, scanControllerTieBreaker, cancellationToken), TaskCreationOptions.LongRunning))
                     .ToArray();
                 try
                 {
@@ -71,10 +72,10 @@ namespace OBNELIN.Marker.Job.Executor
             }
         }
 
-        private void RunOnScanController(JobDefinition jobDefinition, BaseScanController scanController, WorkspaceConfiguration workspaceConfiguration, CancellationToken cancellationToken)
+        private void RunOnScanController(JobDefinition jobDefinition, BaseScanController scanController, WorkspaceConfiguration workspaceConfiguration, ScanControllerTieBreaker scanControllerTieBreaker, CancellationToken cancellationToken)
         {
             var coordinator = new JobElementExecutorCoordinator(jobDefinition, JobExecutorProfile, scanController, workspaceConfiguration,
-                _jobElementExecutorFactory, PrepareJobElementExecutor, cancellationToken);
+                _jobElementExecutorFactory, PrepareJobElementExecutor, scanControllerTieBreaker, cancellationToken);
             try
             {
                 coordinator.Run();

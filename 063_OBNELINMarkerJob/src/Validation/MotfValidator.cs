@@ -79,7 +79,7 @@ namespace OBNELIN.Marker.Job.Validation
             // Job length is measured per controller direction. That is not defined for several
             // heads in multihead mode, so it aborts with an exception instead of reporting an
             // error.
-            if (usedScanControllers.Count > 1 && workspaceConfiguration.MultiHeadMode != MultiheadMode.Off)
+            if (usedScanControllers.Count > 1 && workspaceConfiguration.MultiHeadMode != MultiHeadMode.Off)
                 throw new ApplicationException("MOTF with multiple scan controllers in multihead mode is not supported.");
 
             foreach (var scanController in usedScanControllers)

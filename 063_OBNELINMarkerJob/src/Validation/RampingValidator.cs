@@ -256,8 +256,8 @@ namespace OBNELIN.Marker.Job.Validation
             double endRampingDistanceInUm, endRampingTimeInSeconds;
             int startSegments = pen.RampingStartSegments.Count;
             int endSegments = pen.RampingEndSegments.Count;
-            double startRampingDistanceOrTime = startSegments > 0 ? pen.RampingStartSegments[startSegments - 1].dist : 0;
-            double endRampingDistanceOrTime = endSegments > 0 ? pen.RampingEndSegments[endSegments - 1].dist : 0;
+            double startRampingDistanceOrTime = startSegments > 0 ? pen.RampingStartSegments[startSegments - 1].Item1 : 0;
+            double endRampingDistanceOrTime = endSegments > 0 ? pen.RampingEndSegments[endSegments - 1].Item1 : 0;
 
             if (pen.RampingMode != RampingMode.Distance)
             {

@@ -6,6 +6,12 @@ namespace OBNELIN.MarkerPlugin.JobElements
         Rectangular
     }
 
+    public enum SpiralDirection
+    {
+        Outwards,
+        Inwards
+    }
+
     public enum PolygonType
     {
         Regular,

@@ -185,6 +185,8 @@ namespace OBNELIN.Marker.Profile.Model
         PercentageModulation = 1, DutyCycle = PercentageModulation,
         /// <summary>The pen's LmWidth, limited by the maximum frequency.</summary>
         Frequency = 2, UsePenValue = Frequency,
+        /// <summary>No width of the laser's own: the pen's LmWidth is used (the multi point editor shows it).</summary>
+        Off = Frequency,
         Piecewise = 3,
         WriteDelay = 4,
     }

@@ -27,6 +27,7 @@ namespace OBNELIN.Marker.Job.Executor.FlowManagement
         private readonly Func<Type, BaseJobElementExecutor> _jobElementExecutorFactory;
         private readonly Action<BaseJobElementExecutor> _prepareExecutor;
         private readonly CancellationToken _cancellationToken;
+        private readonly ScanControllerTieBreaker _scanControllerTieBreaker;
         private readonly Guid _ownerID = Guid.NewGuid();
         private readonly IDictionary<PoolType, ListPool> _listPools;
         private readonly IDictionary<Guid, ProcessingHolder> _listToJobElementMap = new Dictionary<Guid, ProcessingHolder>();
@@ -36,8 +37,9 @@ namespace OBNELIN.Marker.Job.Executor.FlowManagement
 
         public JobElementExecutorCoordinator(JobDefinition jobDefinition, BaseJobExecutorProfile profile, BaseScanController scanController,
             WorkspaceConfiguration workspaceConfiguration, Func<Type, BaseJobElementExecutor> jobElementExecutorFactory,
-            Action<BaseJobElementExecutor> prepareExecutor, CancellationToken cancellationToken)
+            Action<BaseJobElementExecutor> prepareExecutor, ScanControllerTieBreaker scanControllerTieBreaker, CancellationToken cancellationToken)
         {
+            _scanControllerTieBreaker = scanControllerTieBreaker;
             _jobDefinition = jobDefinition;
             _profile = profile;
             _scanController = scanController;
@@ -128,6 +130,7 @@ namespace OBNELIN.Marker.Job.Executor.FlowManagement
             executor.OwnerID = _ownerID;
             executor.ListToJobElementMap = _listToJobElementMap;
             executor.ListPools = _listPools;
+            executor.ScanControllerTieBreaker = _scanControllerTieBreaker;
             _prepareExecutor(executor);
 
             var allocationInfo = new JobElementAllocationInfo

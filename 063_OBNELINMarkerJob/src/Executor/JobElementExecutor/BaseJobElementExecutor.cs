@@ -62,6 +62,12 @@ namespace OBNELIN.Marker.Job.Executor.JobElementExecutor
 
         internal JobsValidator JobsValidator { get; private set; }
 
+        /// <summary>
+        /// Shared by all executors of a run: picks the controller that marks an element that
+        /// several fields hold.
+        /// </summary>
+        protected internal ScanControllerTieBreaker ScanControllerTieBreaker { get; internal set; }
+
         protected internal JobDefinition JobDefinition { get; internal set; }
 
         protected internal ProcessingHolder ParentProcessingHolder { get; private set; }

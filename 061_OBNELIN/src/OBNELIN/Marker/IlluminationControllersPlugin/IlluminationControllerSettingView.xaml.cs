@@ -778,6 +778,17 @@ public partial class IlluminationControllerSettingView : BaseBindableView, IHelp
 
 	public bool IsNotConnected => !IsConnected;
 
+	/// <summary>
+	/// The controller's status and command messages, shown in the events panel.
+	/// </summary>
+	public ObservableCollection<string> Messages { get; } = new ObservableCollection<string>();
+
+	internal void AddMessageToList(string message)
+	{
+		// Controller events may come from the SDK's threads.
+		base.Dispatcher.Invoke(() => Messages.Add(message));
+	}
+
 	public string ControllerID
 	{
 		get

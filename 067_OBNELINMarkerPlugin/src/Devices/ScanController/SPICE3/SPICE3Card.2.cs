@@ -4,9 +4,6 @@ using OBNELIN.Marker.Device.IOController;
 using OBNELIN.Marker.Device.LaserController;
 using OBNELIN.Marker.Device.ScanController;
 using OBNELIN.Marker.JobElement;
-using OBNELIN.Marker.JobElement.Element;
-using OBNELIN.Marker.JobElement.Interface;
-using OBNELIN.Marker.JobElement.Trace;
 using OBNELIN.Marker.Profile.Model;
 using OBNELIN.Marker.VectorGraphicElement;
 using OBNELIN.SPICE3;
@@ -81,7 +78,7 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
 				// Power is a fraction mapped onto the full 16-bit range: 1.0 gives 65535, 0.5
 				// gives 32767 after truncation.
 				var powerUnsigned = (ushort)(65_535 * power);
-				var hasSecondaryPower = LaserController != null && LaserController.LaserProfile.SecondaryPowerTarget != PowerTargetAuxiliary.None;
+				var hasSecondaryPower = LaserController != null && LaserController.LaserProfile.SecondaryPowerTarget != OBNELIN.Marker.Profile.Model.PowerTarget.None;
 				// With a parent list the power change is queued as a list command and its Guid
 				// returned; without one it is written straight into the process variables and
 				// Guid.Empty is returned.

@@ -515,7 +515,7 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
                 // Simmer power is set to zero at the end only when simmer is not per frame and is
                 // limited to marking.
                 if (LaserController != null &&
-                    LaserController.LaserProfile.SimmerPowerTarget != PowerTarget.byFrame &&
+                    LaserController.LaserProfile.SimmerPowerTarget != OBNELIN.Marker.Profile.Model.PowerTarget.byFrame &&
                     LaserController.LaserProfile.SimmerOnlyWhileMarking)
                     masterList.AppendSimmerPower(0);
 

@@ -1,11 +1,6 @@
 #nullable enable
 using OBNELIN.Marker.Common;
 using OBNELIN.Marker.Device;
-using OBNELIN.Marker.JobElement.ContentElements;
-using OBNELIN.Marker.JobElement.JumpElements;
-using OBNELIN.Marker.JobElement.MarkElements;
-using OBNELIN.Marker.JobElement.SpecialElements;
-using OBNELIN.Marker.JobElement.SpecialElements.TriggerElements;
 using OBNELIN.Marker.Profile.Model;
 using OBNELIN.Marker.VectorGraphicElement;
 using OBNELIN.MarkerPlugin.IOPorts;
@@ -21,6 +16,7 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using LaserOutputMode = OBNELIN.Marker.Profile.Model.LaserOutputMode;
 using System.IO.Compression;
+using SkyWritingMode = OBNELIN.Marker.Common.SkyWritingMode;
 
 namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
 {
@@ -145,7 +141,7 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
 
             // Scale the bitmap so that it fits into the resolution.
             var profileResolution = bitmapMarkerProfile.Resolution;
-            var bitmapscale = VectorGraphicElement.Utils.GetScaleAbs(modelmatirx);
+            var bitmapscale = Marker.VectorGraphicElement.Utils.GetScaleAbs(modelmatirx);
 
             // maximum extent of scaling to fit bitmap into given resolution in um
             var max = (new GlmSharp.dvec2(bitmap.Width, bitmap.Height) / (2.0 * profileResolution * bitmapscale)) * _inchToUm;
@@ -454,7 +450,7 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
             var skyWritingMode = pen.SkyWritingMode != null && pen.SkyWritingMode.Value != SkyWritingMode.Off;
             // The mode is always sent, with Off as the default. The sky-writing parameters are
             // sent only when it is active.
-            commands.AppendSkyWritingMode(pen.SkyWritingMode ?? SkyWritingMode.Off);
+            commands.AppendSkyWritingMode((OBNELIN.SPICE3.SkyWritingMode)(pen.SkyWritingMode ?? SkyWritingMode.Off));
             if(skyWritingMode)
             {
                 // Sky Writing Minimum Crop on Hatch
@@ -618,7 +614,7 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
             }
 
             // Simmer power (only if target is defined)
-            if(LaserController is not null && LaserController.LaserProfile.SimmerPowerTarget != SecondaryPowerTarget.None)
+            if(LaserController is not null && LaserController.LaserProfile.SimmerPowerTarget != OBNELIN.Marker.Profile.Model.PowerTarget.None)
             {
                 var scale = (pen.SecondaryPower!.Value * 65535);
                 var secondaryPower = (ushort)scale;
@@ -749,11 +745,11 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
                 list.AppendPower(laserPower, PowerChannels.Channel1);
             }
             // Secondary Laser Power
-            if (shouldAppendSecondary && LaserController is not null && LaserController.LaserProfile.SecondaryPowerTarget != SecondaryPowerTarget.None)
+            if (shouldAppendSecondary && LaserController is not null && LaserController.LaserProfile.SecondaryPowerTarget != OBNELIN.Marker.Profile.Model.PowerTarget.None)
             {
                 var scale = (pen.SecondaryPower!.GetValueOrDefault() * 65535);
                 var secondaryPower = (ushort)scale;
-                list.AppendPower(value: secondaryPower, PowerChannels.Channel2);
+                list.AppendPower(power: secondaryPower, PowerChannels.Channel2);
             }
         }
         #endregion

@@ -206,7 +206,7 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
             {
                 if (cancellationToken.HasValue)
                 {
-                    eventHolder.ResetEvent.WaitOne(cancellationToken.Value);
+                    WaitHandle.WaitAny(new[] { eventHolder.ResetEvent, cancellationToken.Value.WaitHandle });
                 }
                 else
                 {
@@ -446,7 +446,7 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
                         // TransformBack maps it into process coordinates, so that the process
                         // transformation on the jump lands it there.
                         var safePosition = -scanHeadConfig.FieldTransform.Offset;
-                        transformation.TransformBack(ref safePosition);
+                        safePosition = transformation.Inverse().Transform(safePosition);
 
                         var goToSafePosition = new CommandList();
                         goToSafePosition.AppendJumpSpeed(5);
@@ -583,7 +583,7 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
         /// setting when the head index is past the array.
         /// </summary>
         private void AssignScanHeadConfig(int head, bool usePointer, ScannerConfig scannerConfig,
-            bool? enableFieldCorrection, int correctionFileIndex)
+            bool? enableFieldCorrection = null, int correctionFileIndex = 0)
         {
             var scanHeadConfig = new ScanHeadConfig();
             var axesParameters = scannerConfig.Heads[head].Axes;

@@ -162,7 +162,7 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
 
             OBNELIN.SPICE3.LaserStatus li = SystemClient.Laser.ReadLaserStatus();
 
-            return li;
+            return (OBNELIN.Marker.Device.LaserController.LaserStatus)li;
         }
 
         /// <summary>

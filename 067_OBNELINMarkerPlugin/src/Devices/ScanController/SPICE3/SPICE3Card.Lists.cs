@@ -18,6 +18,7 @@ using OBNELIN.SPICE3;
 using OBNELIN.SPICE3.ClientLib;
 using OBNELIN.SPICE3.Utils;
 using Axes = OBNELIN.Marker.Common.Axes;
+using ScanControllerErrorCode = OBNELIN.Marker.Common.ScanControllerError;
 
 namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
 {
@@ -30,7 +31,7 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
     {
         // Internal list ids sit just below the first id handed out by GetNewId.
         internal const int ProcessTrafoListID = MasterListOffset - 1;
-        internal const int ErrorListID = MasterListOffset - 2;
+        internal int ErrorListID => MasterListOffset - 2;
 
         private static readonly Version _minVersionTransformationQueue = new Version(3, 6);
         private static readonly Version _minVersionSkyWritingMerge = new Version(3, 6);
@@ -74,7 +75,7 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
 
         internal ClientAPI SystemClient => _systemClient;
 
-        public int ListCount => ErrorListID;
+        public int ListCount => MasterListOffset - 2;
 
         public bool UseTransformationList => Wrapper.UseTransformationList;
 
@@ -251,21 +252,21 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
         {
             Logger.Warn($"{PluginMetadata.ShortLabel} error on list {listId}: {e}");
             if (!_exceptionToErrorMap.TryGetValue(e.GetType(), out var error))
-                error = ScanControllerError.Unknown;
+                error = ScanControllerErrorCode.Unknown;
             OnScanControllerError(new ScannerErrorEventArgs { Error = error, Exception = e, Source = Wrapper });
         }
 
         private static readonly Dictionary<Type, ScanControllerError> _exceptionToErrorMap = new Dictionary<Type, ScanControllerError>
         {
-            {typeof(AbortedException), ScanControllerError.SPICE3AbortedException},
-            {typeof(ExecutionException), ScanControllerError.SPICE3ExecutionException},
-            {typeof(ListException), ScanControllerError.SPICE3ListException},
-            {typeof(ListExecutionException), ScanControllerError.SPICE3ListExecutionException},
-            {typeof(ListNotFoundException), ScanControllerError.SPICE3ListNotFoundException},
-            {typeof(NotConnectedException), ScanControllerError.SPICE3NotConnectedException},
-            {typeof(OutOfFieldException), ScanControllerError.SPICE3OutOfFieldException},
-            {typeof(ScannerCommunicationException), ScanControllerError.SPICE3ScannerCommunicationException},
-            {typeof(VersionMismatchException), ScanControllerError.SPICE3VersionMismatchException}
+            {typeof(AbortedException), ScanControllerErrorCode.SPICE3AbortedException},
+            {typeof(ExecutionException), ScanControllerErrorCode.SPICE3ExecutionException},
+            {typeof(ListException), ScanControllerErrorCode.SPICE3ListException},
+            {typeof(ListExecutionException), ScanControllerErrorCode.SPICE3ListExecutionException},
+            {typeof(ListNotFoundException), ScanControllerErrorCode.SPICE3ListNotFoundException},
+            {typeof(NotConnectedException), ScanControllerErrorCode.SPICE3NotConnectedException},
+            {typeof(OutOfFieldException), ScanControllerErrorCode.SPICE3OutOfFieldException},
+            {typeof(ScannerCommunicationException), ScanControllerErrorCode.SPICE3ScannerCommunicationException},
+            {typeof(VersionMismatchException), ScanControllerErrorCode.SPICE3VersionMismatchException}
         };
 
         private void SetEventConfig(bool listIdle)

@@ -204,7 +204,7 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3 {
                 var port         = map.PhysicalPort;
                 var startBit     = map.LogicalPort.StartingBitOffset;
                 var size         = map.LogicalPort.DataSize;
-                var portConfig   = gpioConfig.GetPortConfig(port);
+                var portConfig   = gpioConfig.Ports[port];
                 var direction    = map.LogicalPort.Direction;
                 // On GPIO1 and GPIO2, index 0 covers bits 0 to 7 and index 1 covers bits 8 and up.
                 // For example, startBit 6 with size 4 touches both blocks and clears both.
@@ -229,7 +229,7 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3 {
             // Steps through IOPort values 0 up to portLevels.Length - 1, so the array is indexed
             // by the enum's integer values. Any voltage other than V33 or V24 maps to V50.
             for( var port = (IOPort)0; (int)port < portLevels.Length; ++port) {
-                var portConfig = gpioConfig.GetPortConfig(port);
+                var portConfig = gpioConfig.Ports[port];
                 portConfig.IOLevel = portLevels[(int)port] == IOVoltage.V33 ? OBNELIN.SPICE3.IOVoltage.V33 : portLevels[(int)port] == IOVoltage.V24 ? OBNELIN.SPICE3.IOVoltage.V24 : OBNELIN.SPICE3.IOVoltage.V50; 
             }
             // Special functions are applied after the port maps, so their function, direction and
@@ -238,7 +238,7 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3 {
                 setting.GetPortPin(out var port, out var pin, out var isUsed);
                 if(!isUsed)
                     continue;
-                var portConfig = gpioConfig.GetPortConfig(port);
+                var portConfig = gpioConfig.Ports[port];
                 portConfig.Functions[pin] = setting.Function;
                 if(port == IOPort.GPIO1 || port == IOPort.GPIO2) {
                     // GPIO direction works per 8-pin block, e.g. pin 11 is in block 1. Two special
@@ -265,20 +265,12 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3 {
         /// </summary>
         GpioConfig CreateEmptyGpioConfig(){
             var result = new GpioConfig();
-            foreach(IOPort port in Enum.GetValues(typeof(IOPort))) {
-                result.Ports[port] = new PortConfig {
-                    Functions                           = new byte[OBNELIN.SPICE3.GpioConfig.NumBits],
-                    Directions                          = new OBNELIN.SPICE3.IODirection[OBNELIN.SPICE3.GpioConfig.NumBits],
-                    Polarities                          = new OBNELIN.SPICE3.Polarity[OBNELIN.SPICE3.GpioConfig.NumBits],
-                    IOLevel                             = OBNELIN.SPICE3.IOVoltage.V50,
-                    Port                                = port,
-                    DebounceFilterTimeConstantNegative  = 0,
-                    DebounceFilterTimeConstantPositive  = 0,
-                    DebounceFilterWidthNegative         = 0,
-                    DebounceFilterWidthPositive         = 0,
-                    FrameCountsForSynchronization       = 0,
-                    DebounceFilterApplicationTimeConstantLowerLimitation_nsec = 0                    
-                };
+            foreach(var port in Enum.GetValues(typeof(IOPort)).Cast<IOPort>().Distinct()) {
+                var portConfig = CreateDefaultPortConfig(port);
+                portConfig.Directions = new OBNELIN.SPICE3.IODirection[portConfig.Directions.Length];
+                portConfig.Polarities = new OBNELIN.SPICE3.Polarity[portConfig.Polarities.Length];
+                portConfig.IOLevel = OBNELIN.SPICE3.IOVoltage.V50;
+                result.Ports[port] = portConfig;
             }
             return result;
         }

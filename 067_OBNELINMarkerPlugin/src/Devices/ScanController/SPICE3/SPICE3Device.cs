@@ -74,6 +74,9 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
         // Own setting view
         private SPICE3SettingView _settingView;
 
+        // Folder of the device logs
+        private static string LogDirectory => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Logs") + Path.DirectorySeparatorChar;
+
         // Number of connections
         public int Connections { get; set; } = 4;
 

@@ -18,6 +18,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using glm = GlmSharp;
 using Axes = OBNELIN.Marker.Common.Axes;
+using ScanControllerErrorCode = OBNELIN.Marker.Common.ScanControllerError;
 
 namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
 {
@@ -145,7 +146,7 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
             {
                 // Abort is reported the same way as a card error, through the scanner error event
                 // with the aborted code.
-                OnScanControllerError(new ScannerErrorEventArgs { Error = ScanControllerError.SPICE3AbortedException, Exception = new AbortedException(), Source = Wrapper });
+                OnScanControllerError(new ScannerErrorEventArgs { Error = ScanControllerErrorCode.SPICE3AbortedException, Exception = new AbortedException(), Source = Wrapper });
 
             }
             catch
@@ -432,7 +433,7 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
             if (!_resetEventMap.TryGetValue(listID, out var pair))
                 Logger.Warn($"Waiting for a list ({listID}) that has not been executed");
             // If the list has not started yet, pair is null and the call returns without blocking.
-            pair?.Item1.WaitOne(cancellationToken);
+            if (pair != null) WaitHandle.WaitAny(new[] { pair.Item1, cancellationToken.WaitHandle });
         }
 
         # region Helper methods
@@ -489,21 +490,21 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
 
             var exceptionToErrorMap = new Dictionary<Type, ScanControllerError>
             {
-                {typeof(AbortedException), ScanControllerError.SPICE3AbortedException},
-                {typeof(ExecutionException), ScanControllerError.SPICE3ExecutionException},
-                {typeof(ListException), ScanControllerError.SPICE3ListException},
-                {typeof(ListExecutionException), ScanControllerError.SPICE3ListExecutionException},
-                {typeof(ListNotFoundException), ScanControllerError.SPICE3ListNotFoundException},
-                {typeof(NotConnectedException), ScanControllerError.SPICE3NotConnectedException},
-                {typeof(OutOfFieldException), ScanControllerError.SPICE3OutOfFieldException},
-                {typeof(ScannerCommunicationException), ScanControllerError.SPICE3ScannerCommunicationException},
-                {typeof(VersionMismatchException), ScanControllerError.SPICE3VersionMismatchException}
+                {typeof(AbortedException), ScanControllerErrorCode.SPICE3AbortedException},
+                {typeof(ExecutionException), ScanControllerErrorCode.SPICE3ExecutionException},
+                {typeof(ListException), ScanControllerErrorCode.SPICE3ListException},
+                {typeof(ListExecutionException), ScanControllerErrorCode.SPICE3ListExecutionException},
+                {typeof(ListNotFoundException), ScanControllerErrorCode.SPICE3ListNotFoundException},
+                {typeof(NotConnectedException), ScanControllerErrorCode.SPICE3NotConnectedException},
+                {typeof(OutOfFieldException), ScanControllerErrorCode.SPICE3OutOfFieldException},
+                {typeof(ScannerCommunicationException), ScanControllerErrorCode.SPICE3ScannerCommunicationException},
+                {typeof(VersionMismatchException), ScanControllerErrorCode.SPICE3VersionMismatchException}
             };
 
             // The lookup uses the exact runtime type, so derived exception types are reported as
             // Unknown.
             if (!exceptionToErrorMap.TryGetValue(e.GetType(), out var error))
-                error = ScanControllerError.Unknown;
+                error = ScanControllerErrorCode.Unknown;
 
             OnScanControllerError(new ScannerErrorEventArgs { Error = error, Exception = e, Source = Wrapper });
         }

@@ -16,7 +16,9 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
     using System.Windows.Controls;
     using System.Windows.Input;
     using System.Windows.Markup;
-    using Common;
+    using OBNELIN.Marker.Common;
+    using IOVoltage = OBNELIN.Marker.Device.IOController.IOVoltage;
+    using Polarity = OBNELIN.Marker.Device.IOController.Polarity;
     public partial class SPICE3IOControllerSettingView : BaseBindableView
     {
         private bool _suppressCollectionChanged;

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Timers;
+using Timer = System.Timers.Timer;
 using static System.Linq.Enumerable;
 using System.Windows;
 using System.Windows.Threading;

@@ -1,6 +1,7 @@
 using System;
 using System.Threading.Tasks;
 using System.Timers;
+using Timer = System.Timers.Timer;
 using System.Windows;
 using Prism.Mvvm;
 using OBNELIN.Marker.Common.Toolkit;

@@ -96,7 +96,7 @@ namespace OBNELIN.Marker.IlluminationControllersPlugin.Base
         /// Drivers write the named value to the given channel. isResultToRetrieve chooses whether
         /// the returned value is read back from the device.
         /// </summary>
-        public abstract double SetControllerValue(int channelIndex, string name, double value, bool isBlocked, bool isResultToRetrieve = false);
+        public abstract double SetControllerValue(int channelIndex, string name, double value, bool isBlocked, bool isResultToRetrieve = false, bool sendTrigger = false);
         public abstract ControllerData DownloadControllerDataFromController();
         public abstract ChannelConfigurationData DownloadChannelDataFromController(int channelIndex);
         public abstract ChannelStatusData DownloadChannelStatusDataFromController(int channelIndex);

@@ -141,12 +141,12 @@ namespace OBNELIN.Marker.IlluminationControllersPlugin.Gardasoft
             return Controller.SendCommand(command);
         }
 
-        public object ReadRegister(Gardasoft.Controller.API.Model.Register register)
+        public object ReadRegister(global::Gardasoft.Controller.API.Model.Register register)
         {
             return Controller.ReadRegister(register);
         }
 
-        public void WriteRegister(Gardasoft.Controller.API.Model.Register register, object value)
+        public void WriteRegister(global::Gardasoft.Controller.API.Model.Register register, object value)
         {
             Controller.WriteRegister(register, value);
         }

@@ -23,7 +23,7 @@ namespace OBNELIN.Marker.IlluminationControllersPlugin.Gardasoft
 
         #region Settings Specific Data
 
-        private GardasoftIlluminationControllerSettingView _gardasoftIlluminationControllerSettingView;
+        private IlluminationControllerSettingView _gardasoftIlluminationControllerSettingView;
 
         /// <summary>
         /// Register keys are the ToString() names of the API's channel register enum, because the
@@ -174,7 +174,7 @@ namespace OBNELIN.Marker.IlluminationControllersPlugin.Gardasoft
 
                 if (_gardasoftIlluminationControllerSettingView != null)
                 {
-                    _gardasoftIlluminationControllerSettingView.Controllers = new ObservableCollection<GardasoftController>(Controllers);
+                    _gardasoftIlluminationControllerSettingView.Controllers = new ObservableCollection<IIlluminationController>(Controllers);
                     _gardasoftIlluminationControllerSettingView.SelectedController = GetSelectedController();
                 }
                 if (Logger.IsDebugEnabled)
@@ -266,7 +266,7 @@ namespace OBNELIN.Marker.IlluminationControllersPlugin.Gardasoft
             gardasoftChannel.Registers[RegisterChannelCurrentRating].CurrentValue = channelData.ChannelCurrentRating;
         }
 
-        public override double SetControllerValue(int channelIndex, string name, double value, bool isBlocked, bool isResultToRetrieve = false)
+        public override double SetControllerValue(int channelIndex, string name, double value, bool isBlocked, bool isResultToRetrieve = false, bool sendTrigger = false)
         {
             if (Logger.IsDebugEnabled) {
                 Logger.Debug(string.Format(Resources.LogIlluminationControllerSetControllerValue, channelIndex, name, value));
@@ -285,6 +285,10 @@ namespace OBNELIN.Marker.IlluminationControllersPlugin.Gardasoft
             var gardasoftChannel = _controller.Channels[channelIndex];
             var register = gardasoftChannel.Registers[name];
             register.CurrentValue = value;
+            if (sendTrigger) {
+                // A software trigger of the channel, so pulse timing changes take effect at once.
+                _controller.SendCommand("TR" + gardasoftChannel.Number);
+            }
             if (isResultToRetrieve) {
                 // Reads the register back so the caller sees the value the controller reports. A
                 // controller that clamped the value shows up here.
@@ -540,10 +544,10 @@ namespace OBNELIN.Marker.IlluminationControllersPlugin.Gardasoft
                     _backupChannelDataList.Add(new ChannelConfigurationData(channelData));
                 }
             }
-            _gardasoftIlluminationControllerSettingView = new GardasoftIlluminationControllerSettingView
+            _gardasoftIlluminationControllerSettingView = new IlluminationControllerSettingView
             {
                 DataContext = this,
-                Controllers = new ObservableCollection<GardasoftController>(Controllers),
+                Controllers = new ObservableCollection<IIlluminationController>(Controllers),
                 SelectedController = GetSelectedController(),
                 ConnectedController = new GardasoftController(_controller),
                 IsAutoConnect = IsAutoConnect,
@@ -559,8 +563,8 @@ namespace OBNELIN.Marker.IlluminationControllersPlugin.Gardasoft
 
         protected override void DoShowUICallback(OBNELIN.Marker.Plugin.GUI.PluginSettingsView pluginSettingView)
         {
-            var tempSettingView = (GardasoftIlluminationControllerSettingView)pluginSettingView.CustomSettingsView;
-            Controllers = new List<GardasoftController>(tempSettingView.Controllers);
+            var tempSettingView = (IlluminationControllerSettingView)pluginSettingView.CustomSettingsView;
+            Controllers = new List<GardasoftController>(tempSettingView.Controllers.OfType<GardasoftController>());
             ControllerID = tempSettingView.ControllerID;
             SerialNumber = tempSettingView.SerialNumber?.ToString();
             ChannelDataList = tempSettingView.ChannelDataList;

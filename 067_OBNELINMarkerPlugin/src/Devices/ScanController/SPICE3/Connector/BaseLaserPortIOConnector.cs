@@ -1,12 +1,10 @@
 using System;
-using OBNELIN.Marker.Common.Geometry.Vector;
 using OBNELIN.Marker.Device;
 using OBNELIN.Marker.Device.Connector;
 using OBNELIN.Marker.Device.IOController;
 using OBNELIN.Marker.JobElement;
 using OBNELIN.Marker.Profile;
 using OBNELIN.SPICE3;
-using FireMode = OBNELIN.Marker.Device.IOController.FireMode;
 using Polarity = OBNELIN.Marker.Device.IOController.Polarity;
 
 namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3.Connector
@@ -17,7 +15,7 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3.Connector
     /// </summary>
     public abstract class BaseLaserPortIOConnector : BaseLaserDeviceConnector
     {
-        protected SPICE3Device ScanController => Device as SPICE3Device;
+        protected SPICE3Device ScanController => Device1 as SPICE3Device;
 
         public override void SetupConnection()
         {

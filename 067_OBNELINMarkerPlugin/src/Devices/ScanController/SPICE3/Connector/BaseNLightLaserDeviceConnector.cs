@@ -11,6 +11,7 @@ using OBNELIN.MarkerPlugin.Devices.Laser.NLight;
 using OBNELIN.SPICE3;
 using OBNELIN.SPICE3.ClientLib;
 using System.Runtime.CompilerServices;
+using Polarity = OBNELIN.SPICE3.Polarity;
 
 namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3.Connector
 {

@@ -1,5 +1,3 @@
-using OBNELIN.Marker.Configuration.SettingsProvider;
-using OBNELIN.Shared.Logging;
 
 namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3.Connector
 {

@@ -10,6 +10,7 @@ using OBNELIN.MarkerPlugin.Devices.ScanHead;
 using OBNELIN.SPICE3;
 using OBNELIN.SPICE3.ClientLib;
 using OBNELIN.Shared;
+using Axes = OBNELIN.Marker.Common.Axes;
 
 namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3.Connector
 {

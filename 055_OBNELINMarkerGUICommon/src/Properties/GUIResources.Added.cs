@@ -1,0 +1,118 @@
+namespace OBNELIN.Marker.GUI.Common.Properties {
+    // Keys the GUI uses that the other pieces of this class lack.
+    public partial class GUIResources {
+        public static string ChangingTransformationSettings {
+            get {
+                return ResourceManager.GetString("ChangingTransformationSettings", resourceCulture);
+            }
+        }
+        
+        public static string ClickAndTeachTakeImageFilter {
+            get {
+                return ResourceManager.GetString("ClickAndTeachTakeImageFilter", resourceCulture);
+            }
+        }
+        
+        public static string Edit {
+            get {
+                return ResourceManager.GetString("Edit", resourceCulture);
+            }
+        }
+        
+        public static string Enabled {
+            get {
+                return ResourceManager.GetString("Enabled", resourceCulture);
+            }
+        }
+        
+        public static string Error {
+            get {
+                return ResourceManager.GetString("Error", resourceCulture);
+            }
+        }
+        
+        public static string ExecutionTitle {
+            get {
+                return ResourceManager.GetString("ExecutionTitle", resourceCulture);
+            }
+        }
+        
+        public static string Executionnolaserconnected {
+            get {
+                return ResourceManager.GetString("Executionnolaserconnected", resourceCulture);
+            }
+        }
+        
+        public static string Executionnoscancontrollerconnected {
+            get {
+                return ResourceManager.GetString("Executionnoscancontrollerconnected", resourceCulture);
+            }
+        }
+        
+        public static string Exportingfilesfromuserornetworkfolders {
+            get {
+                return ResourceManager.GetString("Exportingfilesfromuserornetworkfolders", resourceCulture);
+            }
+        }
+        
+        public static string Exportsettings {
+            get {
+                return ResourceManager.GetString("Exportsettings", resourceCulture);
+            }
+        }
+        
+        public static string Filesnotrestoredtooriginallocation {
+            get {
+                return ResourceManager.GetString("Filesnotrestoredtooriginallocation", resourceCulture);
+            }
+        }
+        
+        public static string FocusFinderTitle {
+            get {
+                return ResourceManager.GetString("FocusFinderTitle", resourceCulture);
+            }
+        }
+        
+        public static string JobAreaValidationCategory {
+            get {
+                return ResourceManager.GetString("JobAreaValidationCategory", resourceCulture);
+            }
+        }
+        
+        public static string JobSystemValidationCategory {
+            get {
+                return ResourceManager.GetString("JobSystemValidationCategory", resourceCulture);
+            }
+        }
+        
+        public static string JobTimeAndCountValidationCategory {
+            get {
+                return ResourceManager.GetString("JobTimeAndCountValidationCategory", resourceCulture);
+            }
+        }
+        
+        public static string Propertiessmall {
+            get {
+                return ResourceManager.GetString("Propertiessmall", resourceCulture);
+            }
+        }
+        
+        public static string SystemWorkflowError {
+            get {
+                return ResourceManager.GetString("SystemWorkflowError", resourceCulture);
+            }
+        }
+        
+        public static string TakeImageAutomationFileDialogTitle {
+            get {
+                return ResourceManager.GetString("TakeImageAutomationFileDialogTitle", resourceCulture);
+            }
+        }
+        
+        public static string Unique {
+            get {
+                return ResourceManager.GetString("Unique", resourceCulture);
+            }
+        }
+    }
+}

@@ -1,0 +1,40 @@
+// Plain stand-in for the Gardasoft SDK's controller manager (a device SDK): one shared instance
+// whose discovery finds no controller, as no Gardasoft hardware is reachable here.
+using System.Collections.Generic;
+using Gardasoft.Controller.API.Interfaces;
+
+namespace Gardasoft.Controller.API.Managers
+{
+    public class ControllerManager
+    {
+        private static ControllerManager _instance;
+
+        private ControllerManager()
+        {
+        }
+
+        public static ControllerManager Instance() => _instance ?? (_instance = new ControllerManager());
+
+        public APIInfo APIInfo { get; } = new APIInfo();
+
+        public List<IController> Controllers { get; } = new List<IController>();
+
+        /// <summary>
+        /// Searches the network for controllers; the stand-in has none to find.
+        /// </summary>
+        public void DiscoverControllers()
+        {
+            Controllers.Clear();
+        }
+    }
+
+    public class APIInfo
+    {
+        public string Version => typeof(APIInfo).Assembly.GetName().Version.ToString();
+    }
+
+    public enum SaveMode
+    {
+        SaveAll
+    }
+}
