@@ -202,7 +202,11 @@ namespace OBNELIN.SPICE3
         Int32Array2D = Point2DIntArr,
         Int32Array3D = Point3DIntArr,
         UInt16Array = UInt16Arr,
-        UInt8Array = ByteArr
+        UInt8Array = ByteArr,
+        // Names the host plug-in (067) compares values with; CommandList and MailBox are its own.
+        Empty = Invalid, ByteArray = ByteArr, Point2DArray = Point2DArr, Point3DArray = Point3DArr,
+        Point2DIntArray = Point2DIntArr, Point3DIntArray = Point3DIntArr,
+        CommandList = 0b00001110, MailBox = 0b00001111
     }
 
     /// <summary>

@@ -25,5 +25,9 @@ namespace OBNELIN.SPICE3
         PowerTarget_16Bits_Simple = 13, SPICE3_O3_PulseMlo_1MHz = PowerTarget_16Bits_Simple,
         PowerControlSecondary = Dac1,
         SyncLMWidthToFrequency = 0x100,
+        // Targets the host plug-in (067) maps laser profiles to; the card's power formats know none
+        // of them, so it refuses a laser configuration that names one.
+        WaitForData = 0x200, Dot = 0x201, Line = 0x202, Spiral = 0x203, Jump = 0x204, Polyline = 0x205,
+        StreamOut = 0x206, Off_Prepotting = 0x207, On_Prepotting = 0x208,
     }
 }

@@ -24,7 +24,6 @@ using OBNELIN.Shared;
 using OBNELIN.Marker.Common;
 using SkiaSharp;
 using SkiaSharp.Views.WPF;
-using OBNELIN.Marker.CamerasPlugin.Calibration;
 using System.Windows.Media.Imaging;
 using System.ComponentModel;
 using Color = System.Windows.Media.Color;
@@ -87,6 +86,9 @@ namespace OBNELIN.Marker.CamerasPlugin
         private const int _displayMagnification = 9; // display magnification of margin area in the mat
 
         public bool IsEmulator { get; set; }
+
+        /// <summary>Set in the emulator's settings view (right Shift held while it loads).</summary>
+        public bool CalculateCalibration { get; set; }
 
         public bool HasScanHeadLensMounted { get; set; }
 
@@ -957,6 +959,10 @@ namespace OBNELIN.Marker.CamerasPlugin
         {
             [JsonPropertyAttribute("A")]
             internal SortedDictionary<int, CalibrationData> _dicCalibrationData = new SortedDictionary<int, CalibrationData>();
+
+            /// <summary>The calibration data by focus level in µm.</summary>
+            [JsonIgnore]
+            public SortedDictionary<int, CalibrationData> FocusValuesToCalibrationData => _dicCalibrationData;
 
             public int Count { get => _dicCalibrationData.Count; }
 
@@ -2075,7 +2081,7 @@ namespace OBNELIN.Marker.CamerasPlugin
             }
         }
 
-        public void InterpolateCalibrations(double z)
+        public void InterpolateCalibrations(double z = 0)
         {
             this.Logger.Debug($"InterpolateCalibrations z:{z}");
 
@@ -2986,7 +2992,7 @@ namespace OBNELIN.Marker.CamerasPlugin
             var scanControllers = _deviceManager.Devices.Where(d => d is BaseScanController).Select(d => (BaseScanController)d).ToList();
             foreach (var scanController in scanControllers)
             {
-                BaseScanHead[] scannerHeads = scanController.ScanHeads;
+                BaseScanHead[] scannerHeads = scanController.ScanHeads.ToArray();
                 foreach (var currentScannerHead in scannerHeads)
                 {
                     if (currentScannerHead == scannerHead)
@@ -3229,7 +3235,7 @@ namespace OBNELIN.Marker.CamerasPlugin
             return false;
         }
 
-        public virtual bool SetCameraFieldSize(int wantedWidthPixel, int wantedHeightPixel, int wantedBinningValue)
+        public virtual bool SetCameraFieldSize(int wantedWidthPixel, int wantedHeightPixel, int wantedBinningValue = 0)
         {
             bool isPixelChanged = FieldWidthPixel != wantedWidthPixel || FieldHeightPixel != wantedHeightPixel;
             FieldWidthPixel = wantedWidthPixel;
@@ -3486,6 +3492,7 @@ namespace OBNELIN.Marker.CamerasPlugin
         public enum State
         {
             ClickAndTeachDeactivated,
+            Uninitialized = ClickAndTeachDeactivated,
             Idle,
             AutoCalib,
             CalibResolution,

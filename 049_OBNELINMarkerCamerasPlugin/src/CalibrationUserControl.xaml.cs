@@ -184,7 +184,7 @@ namespace OBNELIN.Marker.CamerasPlugin
 		{
 			var maxFileDialogFilter = "XML|*.xml";
 
-			var pluginConfiguration = ConfigurationManager.LoadConfiguration<PluginConfiguration>(Constants.PluginName) ?? new PluginConfiguration();
+			var pluginConfiguration = ConfigurationManager.LoadConfiguration<PluginConfiguration>(Constants.PluginName, ConfigurationLevel.User) ?? new PluginConfiguration();
 			var lastCameraCalibrationPath = pluginConfiguration.LastUsedPaths.CameraCalibration;
 
 			var title = CameraGUIResources.ClickAndTeachLoadCalibrationData;
@@ -239,7 +239,7 @@ namespace OBNELIN.Marker.CamerasPlugin
 
 		private void btnSaveCalibrationSet_Click(object sender, RoutedEventArgs e)
 		{
-			var pluginConfiguration = ConfigurationManager.LoadConfiguration<PluginConfiguration>(Constants.PluginName) ?? new PluginConfiguration();
+			var pluginConfiguration = ConfigurationManager.LoadConfiguration<PluginConfiguration>(Constants.PluginName, ConfigurationLevel.User) ?? new PluginConfiguration();
 			// The save dialog falls back to the Downloads folder when no path was stored. The load
 			// dialog has no such fallback.
 			var lastCameraCalibrationPath = pluginConfiguration.LastUsedPaths.CameraCalibration ?? "%USERPROFILE%\\Downloads";

@@ -18,6 +18,8 @@ namespace OBNELIN.Marker.Configuration
         Default = User,
         /// <summary>The settings the machine was delivered with.</summary>
         FactorySpecific = System,
+        /// <summary>The machine's device settings (the camera emulator's pictures).</summary>
+        Device = System,
     }
 
     /// <summary>
@@ -31,6 +33,8 @@ namespace OBNELIN.Marker.Configuration
         Info,
         Warn,
         Error,
+        Warning = Warn,
+        Normal = Info,
     }
 
     /// <summary>

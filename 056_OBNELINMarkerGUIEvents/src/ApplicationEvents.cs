@@ -26,4 +26,9 @@ namespace OBNELIN.Marker.GUI.Events
     public class ShowErrorHandlingEvent : PubSubEvent { }
     public class ShowLaserDiagnosticsEvent : PubSubEvent { }
     public class ProcessVariablesChangedEvent : PubSubEvent { }
+
+    /// <summary>A notification and the key of the region that shows it.</summary>
+    public record struct NotifyEventArgs<T>(T Content, string RegionKey = null);
+
+    public class NotifyEvent<T> : PubSubEvent<NotifyEventArgs<T>> { }
 }

@@ -21,6 +21,8 @@ namespace OBNELIN.Marker.GUI.Events
     public class RefreshMetafileCommandListEvent : PubSubEvent<BaseMarkableVectorGraphic> { }
     public class CutJobItemEvent : PubSubEvent { }
     public class CopyJobItemEvent : PubSubEvent { }
+    /// <summary>Payload: the item that was replaced and the item that replaced it (the undo/redo mementos follow it).</summary>
+    public class JobItemReplacedEvent<T> : PubSubEvent<(T OldItem, T NewItem)> { }
     /// <summary>Payload: where to paste; null keeps the items' positions.</summary>
     public class PasteJobItemEvent : PubSubEvent<dvec3?> { }
     public class DeleteJobItemEvent : PubSubEvent { }

@@ -149,14 +149,7 @@ namespace OBNELIN.Marker.Job
             // the elements of this run only.
             if (jobExecutorProfile.PrepareJobValidation) _jobsValidator.AddJobDefinition(jobDefinition);
 
-            try
-            {
-                jobExecutor.Run(jobDefinition, GetOrRegisterVariableScope(jobDefinition));
-            }
-            finally
-            {
-                (jobExecutor as IDisposable)?.Dispose();
-            }
+            jobExecutor.Run(jobDefinition, GetOrRegisterVariableScope(jobDefinition));
         }
 
         public Task RunAsync(JobDefinition jobDefinition, Type jobExecutorType, CancellationTokenSource cancellationTokenSource = null) =>

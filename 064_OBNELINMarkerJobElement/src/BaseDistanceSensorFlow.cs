@@ -79,5 +79,29 @@ namespace OBNELIN.Marker.JobElement
         {
             IsDirty = true;
         }
+
+        /// <summary>
+        /// Estimates the list of the measured layers of the engine, marked with the given pens
+        /// (the default pen without any).
+        /// </summary>
+        public JobElementStatistics GetExecutionStats(OBNELIN.Marker.Profile.Model.MarkingMode mode, PenSet pens, GlmSharp.dmat4 transformation, GlmSharp.dvec3? startPosition)
+        {
+            var wrapper = new VectorGraphicLayersWrapper();
+            foreach (var layer in VectorGraphicEngine.Layers)
+            {
+                var layerWrapper = new VectorGraphicLayerWrapper();
+                foreach (var path in layer.Paths)
+                    layerWrapper.PathWrappers.Add(new VectorGraphicPathWrapper { Path = path, PenNumber = path.PenNumber ?? layer.PenNumber ?? 1 });
+                wrapper.LayerWrappers.Add(layerWrapper);
+            }
+            return new JobElementStatistics
+            {
+                ID = JobElementID,
+                JobElementName = PluginMetadata.ShortLabel,
+                FirstPosition = startPosition,
+                Contour = new ExecutionAnalysis().GetSequenceListStats(new System.Collections.Generic.List<VectorGraphicLayersWrapper> { wrapper }, false, startPosition, pens ?? new PenSet(),
+                    transformation, int.MaxValue, int.MaxValue, 0, int.MaxValue, out _)
+            };
+        }
     }
 }

@@ -14,7 +14,7 @@ namespace OBNELIN.Marker.JobElement
     {
         private readonly List<JobElementStatistics> _jobElementStatistics = new List<JobElementStatistics>();
 
-        public IReadOnlyList<JobElementStatistics> JobElementStatistics => _jobElementStatistics;
+        public IList<JobElementStatistics> JobElementStatistics => _jobElementStatistics;
 
         public int JobElementCount => _jobElementStatistics.Count;
 

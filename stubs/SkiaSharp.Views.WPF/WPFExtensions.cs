@@ -1,5 +1,5 @@
 // Stand-in for SkiaSharp.Views.WPF (not served by the registry): the conversion the project
-// calls, copying a SkiaSharp bitmap's pixels into a WPF bitmap.
+// calls, copying pixels between SkiaSharp and WPF bitmaps.
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
@@ -20,6 +20,14 @@ namespace SkiaSharp.Views.WPF
             }
             bitmap.WritePixels(new Int32Rect(0, 0, info.Width, info.Height), pixels, info.RowBytes, 0);
             return bitmap;
+        }
+
+        public static SKBitmap ToSKBitmap(this BitmapSource bitmap)
+        {
+            var converted = new FormatConvertedBitmap(bitmap, PixelFormats.Pbgra32, null, 0);
+            var skiaBitmap = new SKBitmap(new SKImageInfo(converted.PixelWidth, converted.PixelHeight, SKColorType.Bgra8888, SKAlphaType.Premul));
+            converted.CopyPixels(new Int32Rect(0, 0, converted.PixelWidth, converted.PixelHeight), skiaBitmap.GetPixels(), skiaBitmap.ByteCount, skiaBitmap.RowBytes);
+            return skiaBitmap;
         }
     }
 }

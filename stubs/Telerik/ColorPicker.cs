@@ -14,11 +14,11 @@ namespace Telerik.Windows.Controls
     public class RadSplitButton : ContentControl
     {
         public static readonly DependencyProperty DropDownContentProperty = DependencyProperty.Register(
-            nameof(DropDownContent), typeof(object), typeof(RadSplitButton), new PropertyMetadata(null, (d, e) => ((RadSplitButton)d).DropDownContentChanged?.Invoke()));
+            nameof(DropDownContent), typeof(FrameworkElement), typeof(RadSplitButton), new PropertyMetadata(null, (d, e) => ((RadSplitButton)d).DropDownContentChanged?.Invoke()));
 
-        public object DropDownContent
+        public FrameworkElement DropDownContent
         {
-            get => GetValue(DropDownContentProperty);
+            get => (FrameworkElement)GetValue(DropDownContentProperty);
             set => SetValue(DropDownContentProperty, value);
         }
 
@@ -35,7 +35,7 @@ namespace Telerik.Windows.Controls
             new FrameworkPropertyMetadata(Colors.Black, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault));
 
         public static readonly DependencyProperty AdditionalContentProperty = DependencyProperty.Register(
-            nameof(AdditionalContent), typeof(object), typeof(RadColorPicker), new PropertyMetadata(null, (d, e) => ((RadColorPicker)d).FillDropDown()));
+            nameof(AdditionalContent), typeof(FrameworkElement), typeof(RadColorPicker), new PropertyMetadata(null, (d, e) => ((RadColorPicker)d).FillDropDown()));
 
         public static readonly DependencyProperty IsDropDownOpenProperty = DependencyProperty.Register(
             nameof(IsDropDownOpen), typeof(bool), typeof(RadColorPicker), new PropertyMetadata(false));
@@ -75,9 +75,9 @@ namespace Telerik.Windows.Controls
             set => SetValue(SelectedColorProperty, value);
         }
 
-        public object AdditionalContent
+        public FrameworkElement AdditionalContent
         {
-            get => GetValue(AdditionalContentProperty);
+            get => (FrameworkElement)GetValue(AdditionalContentProperty);
             set => SetValue(AdditionalContentProperty, value);
         }
 
@@ -87,7 +87,7 @@ namespace Telerik.Windows.Controls
             set => SetValue(IsDropDownOpenProperty, value);
         }
 
-        private UIElement CreatePalette()
+        private FrameworkElement CreatePalette()
         {
             var palette = new WrapPanel { Width = 8 * 20 };
             foreach (var color in new[] { Colors.Black, Colors.White, Colors.Red, Colors.Orange, Colors.Yellow, Colors.Lime, Colors.Green, Colors.Cyan,

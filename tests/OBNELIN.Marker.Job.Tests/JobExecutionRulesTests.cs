@@ -35,7 +35,7 @@ public class JobExecutionRulesTests
         errors.AddError("no scan controller", JobValidatorCategory.None);
         var (categories, text) = errors.FullError("job");
 
-        Assert.Equal(new[] { JobValidatorCategory.Geometry }, categories);
+        Assert.Equal(JobValidatorCategory.Geometry, Assert.Single(categories));
         Assert.Single(text.Split('\n').Where(x => x.Contains("outside the field")));
         Assert.Contains("'job'", text);
     }
@@ -58,7 +58,8 @@ public class JobExecutionRulesTests
         var map = new Dictionary<int, PoolType> { { 3, PoolType.PoolOne }, { 1, PoolType.Static }, { 10, PoolType.PoolTwo }, { 91, PoolType.Virtual } };
         var pools = JobElementExecutorCoordinator.CreateListPools(map);
 
-        Assert.Equal(new[] { PoolType.Static, PoolType.Stream }, pools.Keys.OrderBy(x => x));
+        Assert.Equal(2, pools.Count);
+        Assert.Equal(1, pools[PoolType.Stream].Count);
         var pool = pools[PoolType.Static];
         Assert.Equal(new List<int> { 1, 3 }, pool.Acquire(2));
         Assert.Empty(pool.Acquire(1));

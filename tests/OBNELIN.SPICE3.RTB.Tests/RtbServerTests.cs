@@ -155,6 +155,19 @@ namespace OBNELIN.SPICE3.RTB.Tests
             }
         }
 
+        // The stand-in's registers show a write only once its responder has rewritten the file
+        // (up to ~50 ms later), and a read during that rewrite can see a torn line: read again.
+        static double ReadBack(Func<double> read, double expected)
+        {
+            double value = double.NaN;
+            for (int attempt = 0; attempt < 20 && value != expected; attempt++)
+            {
+                try { value = read(); } catch (OBNELIN.MsgPack.Rpc.RpcRemoteException) { }
+                if (value != expected) System.Threading.Thread.Sleep(25);
+            }
+            return value;
+        }
+
         [Fact]
         public void ProcessVariablesGpioMarkCountersAndSignalsChangeTheCardsState()
         {
@@ -164,7 +177,7 @@ namespace OBNELIN.SPICE3.RTB.Tests
                 Assert.Equal(2.5, client.Process.GetSpeedScale());
 
                 client.Gpio.SetWriteDelay(IOPort.PortB, 3);
-                Assert.Equal(3, client.Gpio.GetWriteDelay(IOPort.PortB));
+                Assert.Equal(3, ReadBack(() => client.Gpio.GetWriteDelay(IOPort.PortB), 3));
 
                 client.Variables.MarkCounter.Create("parts", 5);
                 client.Variables.MarkCounter.SetValue("parts", 9);

@@ -57,7 +57,7 @@ namespace OBNELIN.Marker.Builder
                MaxArchiveFiles = 30,
                ArchiveAboveSize = 10 * 1024 * 1024,
                Layout = new EscapedText("${longdate:universalTime=false}\t${level}\t${message}"),
-               Levels = new HashSet<LoggerLevel> { Info, Warning, Error }
+               Levels = new HashSet<LoggerLevel> { Info, Warn, Error }
             };
 
             customerLogger = _logManager.CreateLogger("RAYGUDECustomer", loggerConfiguration, userConfiguration.ApplicationDataDirectory);

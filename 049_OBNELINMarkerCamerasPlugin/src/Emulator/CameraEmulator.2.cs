@@ -9,7 +9,6 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
-using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
@@ -22,12 +21,10 @@ using Emgu.CV.Structure;
 
 using GlmSharp;
 
-using OBNELIN.Marker.Common.Data;
 using OBNELIN.Marker.Configuration;
 using OBNELIN.Marker.Device;
 using OBNELIN.Marker.Plugin;
 using OBNELIN.Marker.Plugin.GUI;
-using OBNELIN.Marker.VectorGraphicElement.Model;
 
 
 namespace OBNELIN.Marker.CamerasPlugin.Emulator

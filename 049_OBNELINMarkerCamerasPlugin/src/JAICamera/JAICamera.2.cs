@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using GlmSharp;
 using OBNELIN.Marker.Common;
-using OBNELIN.Marker.Configuration.Serialization;
 using OBNELIN.Marker.Device;
 using OBNELIN.Marker.Plugin;
 using Emgu.CV;

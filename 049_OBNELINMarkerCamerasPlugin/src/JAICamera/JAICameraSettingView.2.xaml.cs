@@ -11,13 +11,8 @@ using OBNELIN.Marker.Common.GUI;
 using OBNELIN.Marker.Configuration;
 using OBNELIN.Marker.Device;
 using OBNELIN.Marker.Device.ScanHead;
-using OBNELIN.Marker.Plugin.Interfaces;
-using OBNELIN.MarkerPlugin.Commands;
 using OBNELIN.MarkerPlugin.Devices.ScanHead;
-using OBNELIN.MarkerPlugin.Interfaces.AOGeometrics;
-using OBNELIN.MarkerPlugin.Interfaces.CameraTransformation;
 using OBNELIN.Shared.GUI;
-using OBNELIN.Shared.Helpers;
 using PvDotNet;
 
 namespace OBNELIN.Marker.CamerasPlugin.JAICamera
@@ -561,7 +556,7 @@ namespace OBNELIN.Marker.CamerasPlugin.JAICamera
 		private void ResetCameraFieldSizeClicked(object sender, RoutedEventArgs e)
 		{
 			// Resets the field size without saving it to file.
-			DataContext.ResetCameraFieldSize(saveFile: false);
+			DataContext.ResetCameraFieldSize(isToApply: false);
 		}
 
 		private void OnShowDevice(object sender, ExecutedRoutedEventArgs args)

@@ -1473,5 +1473,23 @@ namespace OBNELIN.Marker.CamerasPlugin.Properties {
                 return ResourceManager.GetString("WaveLengthScaleFactor", resourceCulture);
             }
         }
+
+        public static string ContentDefaultCenterOffset {
+            get {
+                return ResourceManager.GetString("ContentDefaultCenterOffset", resourceCulture);
+            }
+        }
+        
+        public static string ContentDefaultMeasure {
+            get {
+                return ResourceManager.GetString("ContentDefaultMeasure", resourceCulture);
+            }
+        }
+        
+        public static string DefaultName {
+            get {
+                return ResourceManager.GetString("DefaultName", resourceCulture);
+            }
+        }
     }
 }

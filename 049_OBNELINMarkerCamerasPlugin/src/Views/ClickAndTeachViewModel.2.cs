@@ -974,7 +974,7 @@ namespace OBNELIN.Marker.CamerasPlugin.Views
             LoadSettings();
 
             // Click and teach stays disabled unless the licence enables the ClickAndTeach feature.
-            IsClickAndTeachEnabled = markerAPI.LicenceManager.IsFeatureEnabled(LicenceFeature.ClickAndTeach);
+            IsClickAndTeachEnabled = markerAPI.LicenseManager.IsFeatureEnabled(LicenseFeature.ClickAndTeach);
             // Loading the last used tiles is offered only with a selected camera and an existing
             // background file on disk.
             IsLoadLastUsedTilesEnabled = _camera != null && File.Exists(_settings.LastUsedBackgroundFile);

@@ -49,11 +49,11 @@ namespace OBNELIN.Marker.Device.SerialController
         /// <summary>
         /// Register a list of string data being written to a defined serial port.
         /// </summary>
-        public abstract Guid WritePort(string portName, IList<SerialPortTextData> values, int delay, IOPortCondition condition, Guid? parentListGuid);
+        public abstract Guid WritePort(string portName, IList<SerialPortTextData> values, int delay, IOPortCondition condition = null, Guid? parentListGuid = null);
         /// <summary>
         /// Register a list of byte[] arrays being written to a defined serial port.
         /// </summary>
-        public abstract Guid WritePort(string portName, IList<SerialPortBinaryData> values, int delay, IOPortCondition condition, Guid? parentListGuid);
+        public abstract Guid WritePort(string portName, IList<SerialPortBinaryData> values, int delay, IOPortCondition condition = null, Guid? parentListGuid = null);
         /// <summary>
         /// Applies new serial settings. The handeling of the exception need to be dealt with be the implementation.
         /// </summary>

@@ -19,7 +19,6 @@ using Prism.Ioc;
 using Prism.Services.Dialogs;
 using OBNELIN.Marker.Common.GUI;
 using OBNELIN.Marker.GUI.Common.Interactivity.PopupWindows;
-using OBNELIN.Marker.GUI.Common.ViewModels;
 using OBNELIN.Marker.GUI.Events;
 using OBNELIN.Shared;
 

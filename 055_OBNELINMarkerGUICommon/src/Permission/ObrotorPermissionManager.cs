@@ -1,3 +1,4 @@
+using System.IO;
 using System.Security.Cryptography;
 using System.Text;
 using Prism.Events;
@@ -160,7 +161,10 @@ namespace OBNELIN.Marker.GUI.Common.Permission
         {
             var permissionManager = PermissionManager;
             var configuration = new PermissionConfiguration();
-            var users = permissionManager.LocalUsers.ToDictionary(x => x.Username, x => new User().CopyFrom(x));
+            // The local administrator is the DefaultLocalAdmin instance itself, so the views can
+            // tell it by reference.
+            var users = permissionManager.LocalUsers.ToDictionary(x => x.Username,
+                x => x.Username == DefaultLocalAdmin.Username ? DefaultLocalAdmin.CopyFrom(x) : new User().CopyFrom(x));
             foreach (var operation in permissionManager.Operations)
                 configuration.Operations.Add(CreateOperation(operation));
 

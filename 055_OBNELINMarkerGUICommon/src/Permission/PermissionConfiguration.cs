@@ -15,30 +15,26 @@ namespace OBNELIN.Marker.GUI.Common.Permission
         public IDictionary<string, HashSet<PermissionOperation>> OperationRoleMap { get; } = new Dictionary<string, HashSet<PermissionOperation>>();
 
         /// <summary>
-        /// Replaces this configuration's content by a copy of the source's. Users, roles and
-        /// operations are copied, so editing the copy leaves the source alone; the maps refer to
-        /// the copies.
+        /// Replaces this configuration's content by the source's. The collections and maps are
+        /// new, the users, roles and operations in them are the source's own, so a user compares
+        /// equal by reference in both (the default local administrator, for example).
         /// </summary>
         public PermissionConfiguration CopyFrom(PermissionConfiguration source)
         {
-            var users = source.Users.ToDictionary(x => x, x => new User().CopyFrom(x));
-            var operations = source.Operations.ToDictionary(x => x, x => new PermissionOperation().CopyFrom(x));
-
             Users.Clear();
-            Users.UnionWith(users.Values);
+            Users.UnionWith(source.Users);
             Roles.Clear();
             foreach (var role in source.Roles)
-                Roles.Add(new PermissionRole().CopyFrom(role));
+                Roles.Add(role);
             Operations.Clear();
-            foreach (var operation in operations.Values)
+            foreach (var operation in source.Operations)
                 Operations.Add(operation);
-
             UserRoleMap.Clear();
             foreach (var entry in source.UserRoleMap)
-                UserRoleMap[entry.Key] = new HashSet<User>(entry.Value.Select(x => users.TryGetValue(x, out var user) ? user : new User().CopyFrom(x)));
+                UserRoleMap[entry.Key] = new HashSet<User>(entry.Value);
             OperationRoleMap.Clear();
             foreach (var entry in source.OperationRoleMap)
-                OperationRoleMap[entry.Key] = new HashSet<PermissionOperation>(entry.Value.Select(x => operations.TryGetValue(x, out var operation) ? operation : new PermissionOperation().CopyFrom(x)));
+                OperationRoleMap[entry.Key] = new HashSet<PermissionOperation>(entry.Value);
             return this;
         }
     }

@@ -46,6 +46,15 @@ namespace OBNELIN.Marker.Job.Executor
                 : jobDefinition.GetScanControllers().ToList();
             if (!scanControllers.Any()) throw new ApplicationException($"The job '{jobDefinition.Label}' has no scan controller to run on.");
 
+            // A job that names no workspace configuration runs on its own scan controllers, each
+            // one marking in its own field.
+            workspaceConfiguration ??= new WorkspaceConfiguration
+            {
+                ScanControllers = scanControllers.Where(x => x != null)
+                    .Select(x => new WorkspaceConfiguration.ScanControllerSettings { Name = x.PluginMetadata.ShortLabel, IsEnabled = true, FieldSize = x.FieldSize })
+                    .ToList()
+            };
+
             profile.OptimizationSettings ??= jobDefinition.ExecutionOptimization;
             profile.JobStatisticsMap.Clear();
 
@@ -54,7 +63,7 @@ namespace OBNELIN.Marker.Job.Executor
             try
             {
                 var tasks = scanControllers
-                    .Select(scanController => Task.Factory.StartNew(() => RunOnScanController(jobDefinition, scanController, workspaceConfiguration, scanControllerTieBreaker, cancellationToken), TaskCreationOptions.LongRunning))
+                    .Select(scanController => Task.Factory.StartNew(() => RunOnScanController(jobDefinition, scanController, workspaceConfiguration, scanControllerTieBreaker, variableScopeName, cancellationToken), TaskCreationOptions.LongRunning))
                     .ToArray();
                 try
                 {
@@ -62,7 +71,11 @@ namespace OBNELIN.Marker.Job.Executor
                 }
                 catch (AggregateException exception)
                 {
-                    ExceptionDispatchInfo.Capture(exception.Flatten().InnerExceptions.First()).Throw();
+                    // A cancelled run ends as an abort, which the callers tell from an error.
+                    var innerException = exception.Flatten().InnerExceptions.First();
+                    if (innerException is OperationCanceledException || cancellationToken.IsCancellationRequested)
+                        throw new ExecutionAbortedException("The job execution was aborted.", innerException);
+                    ExceptionDispatchInfo.Capture(innerException).Throw();
                 }
             }
             finally
@@ -72,10 +85,10 @@ namespace OBNELIN.Marker.Job.Executor
             }
         }
 
-        private void RunOnScanController(JobDefinition jobDefinition, BaseScanController scanController, WorkspaceConfiguration workspaceConfiguration, ScanControllerTieBreaker scanControllerTieBreaker, CancellationToken cancellationToken)
+        private void RunOnScanController(JobDefinition jobDefinition, BaseScanController scanController, WorkspaceConfiguration workspaceConfiguration, ScanControllerTieBreaker scanControllerTieBreaker, string variableScopeName, CancellationToken cancellationToken)
         {
             var coordinator = new JobElementExecutorCoordinator(jobDefinition, JobExecutorProfile, scanController, workspaceConfiguration,
-                _jobElementExecutorFactory, PrepareJobElementExecutor, scanControllerTieBreaker, cancellationToken);
+                _jobElementExecutorFactory, PrepareJobElementExecutor, scanControllerTieBreaker, variableScopeName, cancellationToken);
             try
             {
                 coordinator.Run();

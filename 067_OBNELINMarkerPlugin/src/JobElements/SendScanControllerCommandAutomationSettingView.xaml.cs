@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Windows.Controls;
+using OBNELIN.Marker.Device.ScanController;
 
 namespace OBNELIN.MarkerPlugin.JobElements;
 

@@ -28,6 +28,7 @@ namespace OBNELIN.Marker.Job.Executor.FlowManagement
         private readonly Action<BaseJobElementExecutor> _prepareExecutor;
         private readonly CancellationToken _cancellationToken;
         private readonly ScanControllerTieBreaker _scanControllerTieBreaker;
+        private readonly string _variableScopeName;
         private readonly Guid _ownerID = Guid.NewGuid();
         private readonly IDictionary<PoolType, ListPool> _listPools;
         private readonly IDictionary<Guid, ProcessingHolder> _listToJobElementMap = new Dictionary<Guid, ProcessingHolder>();
@@ -37,8 +38,9 @@ namespace OBNELIN.Marker.Job.Executor.FlowManagement
 
         public JobElementExecutorCoordinator(JobDefinition jobDefinition, BaseJobExecutorProfile profile, BaseScanController scanController,
             WorkspaceConfiguration workspaceConfiguration, Func<Type, BaseJobElementExecutor> jobElementExecutorFactory,
-            Action<BaseJobElementExecutor> prepareExecutor, ScanControllerTieBreaker scanControllerTieBreaker, CancellationToken cancellationToken)
+            Action<BaseJobElementExecutor> prepareExecutor, ScanControllerTieBreaker scanControllerTieBreaker, string variableScopeName, CancellationToken cancellationToken)
         {
+            _variableScopeName = variableScopeName;
             _scanControllerTieBreaker = scanControllerTieBreaker;
             _jobDefinition = jobDefinition;
             _profile = profile;
@@ -123,6 +125,8 @@ namespace OBNELIN.Marker.Job.Executor.FlowManagement
             if (executorType == null) return null;
 
             processingHolder.ScanController ??= _scanController;
+            // The elements read and write their variables in the job's scope.
+            jobElement.VariableScopeName = _variableScopeName;
             var executor = _jobElementExecutorFactory(executorType);
             executor.JobExecutorProfile = _profile;
             executor.JobDefinition = _jobDefinition;

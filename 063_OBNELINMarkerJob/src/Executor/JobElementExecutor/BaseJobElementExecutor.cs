@@ -211,7 +211,10 @@ namespace OBNELIN.Marker.Job.Executor.JobElementExecutor
                 if (ownLists && options.HasFlag(ExecutorOptions.Set) && AllocationInfo.ListIDs.Any()) SetLists();
                 WakeupExecutorsWaitingFor(WaitType.ExecutionAppended);
 
-                if (ownLists && options.HasFlag(ExecutorOptions.Execute) && AllocationInfo.ListIDs.Any())
+                // An element runs its lists; one that prepared none and marks nothing (an
+                // automation on the host) runs without any.
+                var runsOnHost = !PreparedLists.Any() && !(JobElement is BaseMarkableJobElement);
+                if (ownLists && options.HasFlag(ExecutorOptions.Execute) && (AllocationInfo.ListIDs.Any() || runsOnHost))
                 {
                     Execute();
                     WaitExecution();

@@ -10,6 +10,7 @@ namespace OBNELIN.MarkerPlugin.Devices.Laser
   using OBNELIN.Marker.Device.LaserController;
   using OBNELIN.Marker.Plugin;
   using OBNELIN.Marker.Profile.Model;
+  using ValidationError = SimpleValidator.Results.ValidationError;
 
   using System;
   using System.Collections.Generic;

@@ -11,6 +11,7 @@ using OBNELIN.Marker.GUI.Plugin.Services;
 using OBNELIN.Marker.GUI.Plugin.Views;
 using OBNELIN.Marker.IlluminationControllersPlugin.Base;
 using OBNELIN.Marker.IlluminationControllersPlugin.Properties;
+using OBNELIN.Shared.GUI.Dialog;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

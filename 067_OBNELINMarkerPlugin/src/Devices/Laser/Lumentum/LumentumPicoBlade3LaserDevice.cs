@@ -15,6 +15,7 @@ using Prism.Commands;
 using System;
 using System.Windows;
 using System.Windows.Input;
+using ValidationError = SimpleValidator.Results.ValidationError;
 
 namespace OBNELIN.MarkerPlugin.Devices.Laser.Lumentum;
 

@@ -254,6 +254,21 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
             if (!_exceptionToErrorMap.TryGetValue(e.GetType(), out var error))
                 error = ScanControllerErrorCode.Unknown;
             OnScanControllerError(new ScannerErrorEventArgs { Error = error, Exception = e, Source = Wrapper });
+
+            // The card ends the list on an error without a done event, so whoever waits for the
+            // executing lists is released here.
+            lock (_resetEventMap)
+            {
+                foreach (var entry in _resetEventMap.ToList())
+                {
+                    foreach (var holder in entry.Value.Where(x => x.IsExecuting).ToList())
+                    {
+                        holder.ResetEvent.Set();
+                        entry.Value.Remove(holder);
+                    }
+                    if (!entry.Value.Any()) _resetEventMap.TryRemove(entry.Key, out _);
+                }
+            }
         }
 
         private static readonly Dictionary<Type, ScanControllerError> _exceptionToErrorMap = new Dictionary<Type, ScanControllerError>

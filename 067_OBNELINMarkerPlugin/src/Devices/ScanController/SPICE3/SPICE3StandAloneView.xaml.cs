@@ -7,7 +7,7 @@ using OBNELIN.Marker.Configuration;
 using OBNELIN.Marker.Device;
 using OBNELIN.Marker.Device.IOController;
 using OBNELIN.Marker.Device.ScanController;
-using OBNELIN.Marker.Device.StandAloneConfiguration;
+using static OBNELIN.Marker.Device.StandAloneConfiguration;
 using OBNELIN.MarkerPlugin.JobElements;
 using OBNELIN.MarkerPlugin.Properties;
 using OBNELIN.Shared.GUI;

@@ -285,10 +285,6 @@ namespace OBNELIN.Marker.IlluminationControllersPlugin.Gardasoft
             var gardasoftChannel = _controller.Channels[channelIndex];
             var register = gardasoftChannel.Registers[name];
             register.CurrentValue = value;
-            if (sendTrigger) {
-                // A software trigger of the channel, so pulse timing changes take effect at once.
-                _controller.SendCommand("TR" + gardasoftChannel.Number);
-            }
             if (isResultToRetrieve) {
                 // Reads the register back so the caller sees the value the controller reports. A
                 // controller that clamped the value shows up here.

@@ -19,6 +19,7 @@ using OBNELIN.Marker.Plugin;
 using OBNELIN.Marker.Plugin.GUI;
 using OBNELIN.Marker.Profile.Model;
 using OBNELIN.Shared;
+using ValidationError = SimpleValidator.Results.ValidationError;
 
 namespace OBNELIN.MarkerPlugin.Devices.Laser.IPG.YLP
 {
