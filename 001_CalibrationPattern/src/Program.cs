@@ -73,7 +73,7 @@ namespace CalibrationPattern
                 // Only the workspace size is used below, for the pattern width and height and the
                 // preview workspace; the correction field size is read but not used.
                 dvec3 correctionFieldSize = default(dvec3);
-                CorrectionFileAnalyzer.GetCorrectionFileInfo(correctionFile, ref workspaceSize, ref correctionFieldSize);
+                CorrectionFileAnalyzer.GetCorrectionFileInfo(correctionFile, out workspaceSize, out correctionFieldSize);
 
                 // create job and add controller
                 JobDefinition job = markerAPI.JobManager.CreateNewJob("Mark correction pattern");

@@ -107,19 +107,19 @@ namespace CameraAndClickAndTeach
                     if(camera.IsEmulator) camera.ScanHeadPosition = posTRIn;
                     else scannerController.GoToXYZ(posTRIn, clickAndTeach.JumpSpeed);
 
-                    var bitmapHolderPos0000 = camera.TakePicture(false, 0 ,0, 1.0);
+                    var bitmapHolderPos0000 = camera.TakePicture(false, false, 0, 0, 1.0);
                     
                     Console.WriteLine("Writing '" + Environment.ExpandEnvironmentVariables(@"%temp%\picPos0000.png") + "' ...");
                     SaveBitmapHolderAsPng(bitmapHolderPos0000, @"%temp%\picPos0000.png");        
 
                     if (camera.IsEmulator) camera.ScanHeadPosition = posTROut;
                     else scannerController.GoToXYZ(posTROut, clickAndTeach.JumpSpeed);
-                    var bitmapHolderPos1010 = camera.TakePicture(false, 0, 0, 1.0);
+                    var bitmapHolderPos1010 = camera.TakePicture(false, false, 0, 0, 1.0);
 
                     Console.WriteLine("Writing '" + Environment.ExpandEnvironmentVariables(@"%temp%\picPos1010.png") + "' ...");
                     SaveBitmapHolderAsPng(bitmapHolderPos1010, @"%temp%\picPos1010.png");        
 
-                    var bitmapHolderPos0000Tile = clickAndTeach.Tile(new dvec3( 0, 0, 0), TilingSize.Normal);
+                    var bitmapHolderPos0000Tile = clickAndTeach.Tile(new dvec3( 0, 0, 0), TilingSize.Size3x3);
 
                     Console.WriteLine("Writing '" + Environment.ExpandEnvironmentVariables(@"%temp%\tilesPos0000.png") + "' ...");
                     SaveBitmapHolderAsPng(bitmapHolderPos0000Tile, @"%temp%\tilesPos0000.png");        
@@ -129,7 +129,7 @@ namespace CameraAndClickAndTeach
                     clickAndTeach.CrossHairsSize = 10.0;
                     clickAndTeach.CrossHairsThickness = 3;
                     clickAndTeach.AreCrossHairs = true;
-                    var bitmapHolderPos1010Tile = clickAndTeach.Tile(new dvec3( 10000, 10000, 0), TilingSize.Large);
+                    var bitmapHolderPos1010Tile = clickAndTeach.Tile(new dvec3( 10000, 10000, 0), TilingSize.Size5x5);
 
                     Console.WriteLine("Writing '" + Environment.ExpandEnvironmentVariables(@"%temp%\tilesPos1010.png") + "' ...");
                     SaveBitmapHolderAsPng(bitmapHolderPos1010Tile, @"%temp%\tilesPos1010.png");        

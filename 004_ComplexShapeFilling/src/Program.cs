@@ -127,7 +127,7 @@ internal class Program
                                                //the property defines the distance between the elements outer borders and the first (outermost) inset (see also page 90 in the OBNELIN SP-ICE-3 User Manual)
                                                Padding = 1000,
                                                //define the join type in conner regions. Using miter keeps the edges sharp.
-                                               JoinType = ClipperLib.JoinType.jtMiter,
+                                               JoinType = Clipper2Lib.JoinType.Miter,
                                            };
         // With padding 1000 and pitch 500, the insets lie 1000, 1500, 2000 … µm inside the outer
         // border.

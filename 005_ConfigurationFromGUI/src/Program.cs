@@ -2,6 +2,7 @@ using OBNELIN.Marker;
 using System;
 using System.IO;
 using System.Linq;
+using Device = OBNELIN.Marker.Device;
 
 namespace ConfigurationFromGUI
 {

@@ -1,6 +1,7 @@
 using OBNELIN.Marker;
 using CommonCode;
 using OBNELIN.Marker.Job.Executor;
+using JobElementExecutor = OBNELIN.Marker.Job.Executor.JobElementExecutor;
 
 namespace Executor
 {

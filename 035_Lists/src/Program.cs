@@ -8,6 +8,7 @@ using OBNELIN.Marker.Device.ScanHead;
 using OBNELIN.Marker.InternalPlugin.JobExecutors;
 using OBNELIN.Marker.Job;
 using OBNELIN.Marker.Job.Executor;
+using JobElementExecutor = OBNELIN.Marker.Job.Executor.JobElementExecutor;
 using OBNELIN.Marker.Profile.Model;
 using OBNELIN.MarkerPlugin.JobElements;
 using OBNELIN.MarkerPlugin.Devices.ScanHead;

@@ -4,6 +4,7 @@ using OBNELIN.Marker;
 using OBNELIN.Marker.Device.ScanController;
 using OBNELIN.Marker.Device.LaserController;
 using OBNELIN.Marker.Job.Executor;
+using JobElementExecutor = OBNELIN.Marker.Job.Executor.JobElementExecutor;
 using OBNELIN.Marker.JobElement;
 using OBNELIN.Marker.InternalPlugin.JobExecutors;
 using OBNELIN.MarkerPlugin.Devices.ScanHead;

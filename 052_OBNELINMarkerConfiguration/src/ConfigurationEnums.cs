@@ -20,6 +20,8 @@ namespace OBNELIN.Marker.Configuration
         FactorySpecific = System,
         /// <summary>The machine's device settings (the camera emulator's pictures).</summary>
         Device = System,
+        /// <summary>Shared by all users of the machine (the remote interface's GUI limits and devices).</summary>
+        Machine = System,
     }
 
     /// <summary>
@@ -35,6 +37,9 @@ namespace OBNELIN.Marker.Configuration
         Error,
         Warning = Warn,
         Normal = Info,
+        INFO = Info,
+        WARN = Warn,
+        ERROR = Error,
     }
 
     /// <summary>

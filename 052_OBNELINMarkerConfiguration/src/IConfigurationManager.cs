@@ -28,8 +28,8 @@ namespace OBNELIN.Marker.Configuration
         /// <summary>
         /// The named configuration of the level, or default(T) when there is no such file
         /// </summary>
-        T LoadConfiguration<T>(string configurationName, ConfigurationLevel configurationLevel, JsonSerializerSettings jsonSerializerSettings = null, bool appendJsonExtension = true);
-        void SaveConfiguration<T>(T configuration, string configurationName, ConfigurationLevel configurationLevel, JsonSerializerSettings jsonSerializerSettings = null, bool appendJsonExtension = true);
+        T LoadConfiguration<T>(string configurationName, ConfigurationLevel configurationLevel = ConfigurationLevel.User, JsonSerializerSettings jsonSerializerSettings = null, bool appendJsonExtension = true);
+        void SaveConfiguration<T>(T configuration, string configurationName, ConfigurationLevel configurationLevel = ConfigurationLevel.User, JsonSerializerSettings jsonSerializerSettings = null, bool appendJsonExtension = true);
         void RemoveConfigurationFromCache(string configurationName, ConfigurationLevel configurationLevel);
     }
 

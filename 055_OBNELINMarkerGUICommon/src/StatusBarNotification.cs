@@ -10,7 +10,9 @@ namespace OBNELIN.Marker.GUI.Common
             Message,
             Error,
             Warning,
-            ProcessDone
+            ProcessDone,
+            Debug,
+            Info = Message
         }
 
         public string Message { get; set; }

@@ -358,6 +358,16 @@ namespace OBNELIN.Marker.JobElement
         {
         }
 
+        /// <summary>
+        /// The public property of this element named <paramref name="propertyName"/>, to be set from
+        /// text; null when the element has no such property.
+        /// </summary>
+        public JobElementProperty FindProperty(string propertyName)
+        {
+            var propertyInfo = GetType().GetProperty(propertyName, System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance);
+            return propertyInfo == null ? null : new JobElementProperty(this, propertyInfo);
+        }
+
         protected sealed override Control DoShowUI(string id)
         {
             return this.DoShowUI(null, id);

@@ -1,4 +1,4 @@
-using ClipperLib;
+using Clipper2Lib;
 using CommonCode;
 using GlmSharp;
 using OBNELIN.Marker;
@@ -105,7 +105,7 @@ namespace SimpleShapeFilling
                 {
                     Pitch = 2000,
                     Padding = 0,
-                    JoinType = JoinType.jtMiter
+                    JoinType = JoinType.Miter
                 };
                 GenerateFillings(shapeToFill2, new List<BaseFillingProfile>() { insetFilling });
 
@@ -135,7 +135,7 @@ namespace SimpleShapeFilling
                 {
                     Pitch = 1500,
                     Padding = 0,
-                    JoinType = JoinType.jtMiter
+                    JoinType = JoinType.Miter
                 };
 
                 var spiralFilling2 = new SpiralFillingProfile()

@@ -12,7 +12,6 @@ using OBNELIN.Marker.Device.ScanHead;
 using OBNELIN.Marker.GUI.Common;
 using OBNELIN.Marker.GUI.Common.Events;
 using OBNELIN.Marker.GUI.Events;
-using OBNELIN.Marker.GUI.Plugin.UndoRedoActions;
 using OBNELIN.Marker.GUI.Plugin.Views;
 using OBNELIN.Marker.Job;
 using OBNELIN.Marker.Plugin.GUI;

@@ -7,7 +7,6 @@ using OBNELIN.Marker.Common;
 using OBNELIN.Marker.Assets;
 using OBNELIN.Marker.GUI.Common;
 using OBNELIN.Marker.GUI.Common.Interactivity;
-using OBNELIN.Marker.GUI.Common.Wpf.Converter;
 using OBNELIN.Marker.GUI.Plugin.Converters;
 using OBNELIN.Marker.Job;
 using OBNELIN.Marker.JobElement;

@@ -1,7 +1,6 @@
 namespace OBNELIN.Marker.GUI.Plugin.Views {
     using System.Windows;
     using OBNELIN.Marker.GUI.Common;
-    using OBNELIN.Shared.GUI.Controls;
     using OBNELIN.Shared.GUI;
     
     

@@ -327,3 +327,17 @@ namespace OBNELIN.Marker.GUI.Plugin.Views
         }
     }
 }
+
+namespace OBNELIN.Marker.GUI.Plugin.Views
+{
+    /// <summary>The directions the 3D preview's camera can be set to look from.</summary>
+    public enum CameraView
+    {
+        Top,
+        Bottom,
+        Left,
+        Right,
+        Back,
+        Front
+    }
+}

@@ -6,7 +6,6 @@ using GlmSharp;
 using OBNELIN.Marker.Common;
 using OBNELIN.Marker.Common.GUI;
 using OBNELIN.Marker.JobElement;
-using OBNELIN.Marker.JobElement.Statistics;
 using OBNELIN.Marker.Plugin;
 using OBNELIN.Marker.Plugin.GUI;
 using OBNELIN.Marker.VectorGraphicElement;

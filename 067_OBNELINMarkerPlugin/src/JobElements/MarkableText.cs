@@ -9,7 +9,6 @@ using OBNELIN.Marker.VectorGraphicElement;
 using OBNELIN.Marker.VectorGraphicElement.GUI;
 using OBNELIN.Shared;
 using OBNELIN.Marker.Common.GUI;
-using OBNELIN.Marker.Common.Job;
 using OBNELIN.Marker.Configuration;
 using OBNELIN.Marker.JobElement;
 using OBNELIN.Marker.Plugin;

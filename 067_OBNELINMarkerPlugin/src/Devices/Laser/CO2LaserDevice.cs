@@ -1,6 +1,5 @@
 namespace OBNELIN.MarkerPlugin.Devices.Laser
 {
-  using Microsoft.WindowsAPICodePack.Dialogs.Controls;
 
   using Newtonsoft.Json;
   using Newtonsoft.Json.Linq;

@@ -1,9 +1,7 @@
 using OBNELIN.Marker.Device;
 using OBNELIN.Marker.Device.SerialController;
 using OBNELIN.Marker.Plugin;
-using OBNELIN.Marker.Plugin.Exceptions;
 using OBNELIN.Marker.Plugin.GUI;
-using OBNELIN.Shared.Serialization;
 using slf4net;
 using System;
 using System.Collections.Generic;

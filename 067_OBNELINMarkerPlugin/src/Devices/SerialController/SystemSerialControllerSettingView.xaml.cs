@@ -2,7 +2,6 @@ using OBNELIN.Marker.Common.GUI;
 using OBNELIN.Marker.Device.SerialController;
 using OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3;
 using OBNELIN.Shared.GUI;
-using OBNELIN.Shared.Misc;
 using System;
 using System.Collections.ObjectModel;
 using System.IO.Ports;

@@ -12,7 +12,7 @@ namespace OBNELIN.Marker.RemoteInterfacePlugin
         /// Entries are (title, view type, help reference); this provider adds exactly one, in the
         /// constructor.
         /// </summary>
-        public IList<(string title, Type uiType, string helpReference)> CustomUITypes { get; } = new List<(string title, Type uiType, string helpReference)>();
+        public IList<(string, Type, string)> CustomUITypes { get; } = new List<(string, Type, string)>();
 
         public CustomUIsProvider()
         {

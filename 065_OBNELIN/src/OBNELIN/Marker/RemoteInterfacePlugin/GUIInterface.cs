@@ -15,7 +15,7 @@ using OBNELIN.Marker.InternalPlugin.JobExecutors;
 using OBNELIN.Marker.Job;
 using OBNELIN.Marker.JobElement;
 using OBNELIN.MarkerPlugin.JobElements;
-using OBNELIN.Marker.RemoteInterfacePlugin.RemoteClient;
+using RemoteClient;
 using OBNELIN.Marker.VectorGraphicElement;
 using OBNELIN.Marker.VectorGraphicElement.MetafileCommand;
 using OBNELIN.Shared;

@@ -30,5 +30,16 @@ namespace OBNELIN.Marker.RemoteInterfacePlugin
             }
             DataContext = RemoteInstances;
         }
+
+        /// <summary>
+        /// Saves the connection settings of every remote instance (GuiElements' setters call it).
+        /// </summary>
+        internal void SaveSettings()
+        {
+            foreach (var instance in RemoteInstances)
+            {
+                instance.SaveSettings();
+            }
+        }
     }
 }

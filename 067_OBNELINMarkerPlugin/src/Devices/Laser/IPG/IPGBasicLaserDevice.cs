@@ -1,6 +1,4 @@
-using OBNELIN.Marker.Common.Unit;
 using OBNELIN.Marker.Device;
-using OBNELIN.Marker.Job.Rendering.Model;
 using OBNELIN.Marker.Plugin;
 using OBNELIN.Marker.Profile.Model;
 using System;

@@ -1,9 +1,6 @@
-using OBNELIN.Marker.Common.Unit;
 using OBNELIN.Marker.Device;
-using OBNELIN.Marker.Job.Rendering.Model;
 using OBNELIN.Marker.Plugin;
 using OBNELIN.Marker.Profile.Model;
-using OBNELIN.Shared.MarkSetting;
 using System;
 using System.Collections.Generic;
 using System.Dynamic;

@@ -1,5 +1,4 @@
 using OBNELIN.Marker.Device;
-using OBNELIN.Marker.Job.Rendering.Model;
 using OBNELIN.Marker.Plugin;
 using OBNELIN.Marker.Plugin.GUI;
 using OBNELIN.Marker.Profile.Model;
@@ -9,7 +8,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Controls;
 using OBNELIN.Marker.Device.GUI;
-using OBNELIN.Marker.Common.Unit;
 using SimpleValidator.Results;
 using Prism.Commands;
 using System;

@@ -7,7 +7,6 @@ using OBNELIN.Marker.Assets;
 using OBNELIN.Marker.Plugin;
 using OBNELIN.Marker.Plugin.GUI;
 using OBNELIN.Shared;
-using OBNELIN.Shared.Dialogs;
 using System;
 using System.Collections;
 using System.Collections.Generic;

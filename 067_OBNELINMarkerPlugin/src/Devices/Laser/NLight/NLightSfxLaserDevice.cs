@@ -1,4 +1,3 @@
-using OBNELIN.Marker.Job.Rendering.Model;
 using OBNELIN.Marker.Plugin;
 using OBNELIN.Marker.Profile.Model;
 

@@ -9,17 +9,13 @@ using OBNELIN.Marker.Device.ScanController;
 using OBNELIN.Marker.Common;
 using OBNELIN.Marker.Configuration;
 using OBNELIN.Shared.GUI;
-using static OBNELIN.Shared.ConverterService.Mapping;
-using static OBNELIN.Shared.ConverterService.ValueConvert;
 using Application = System.Windows.Application;
 using System.Windows.Controls;
 using System.Windows.Media;
-using static OBNELIN.Shared.Threading.Extensions;
 using SkiaSharp;
 using SkiaSharp.Views.Desktop;
 using SkiaSharp.Views.WPF;
 using OBNELIN.SPICE3.ClientLib;
-using static OBNELIN.Shared.Functions.Functions;
 using OBNELIN.SPICE3;
 
 namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3

@@ -6,11 +6,8 @@ using OBNELIN.Marker.Device.ScanController;
 using OBNELIN.Marker.Plugin;
 using OBNELIN.SPICE3;
 using OBNELIN.SPICE3.ClientLib;
-using static OBNELIN.Shared.ConverterService.ValueConvert;
 using Command = OBNELIN.SPICE3.Command;
 using IOPortCondition = OBNELIN.Marker.Device.IOPortCondition;
-using static OBNELIN.Shared.Threading.Extensions;
-using static OBNELIN.SPICE3.ClientLib.Facade;
 
 namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
 {

@@ -1,6 +1,5 @@
 using OBNELIN.Shared;
 using System.Windows;
-using static OBNELIN.Shared.ConverterService.ValueConvert;
 
 namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
 {

@@ -4,9 +4,7 @@ using System.Timers;
 using Timer = System.Timers.Timer;
 using System.Windows;
 using Prism.Mvvm;
-using OBNELIN.Marker.Common.Toolkit;
 using OBNELIN.Marker.Device.ScanController;
-using OBNELIN.Marker.Device.Scancontroller.SPICE3;
 using OBNELIN.Shared.GUI;
 using OBNELIN.SPICE3.ClientLib;
 // ReSharper disable InconsistentNaming

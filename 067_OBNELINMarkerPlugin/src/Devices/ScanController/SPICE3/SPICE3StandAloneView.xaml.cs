@@ -22,7 +22,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using static OBNELIN.MarkerPlugin.JobElements.WritePortAutomationSettingView;
 
 #endregion
 

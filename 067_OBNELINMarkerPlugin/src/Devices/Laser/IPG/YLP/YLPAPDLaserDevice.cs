@@ -1,5 +1,4 @@
 using slf4net;
-using SimpleValidator.Exceptions;
 using SimpleValidator.Results;
 using System;
 using System.Collections.Generic;
