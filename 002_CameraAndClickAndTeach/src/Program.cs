@@ -5,6 +5,7 @@ using GlmSharp;
 using OBNELIN.Marker;
 using OBNELIN.Marker.CamerasPlugin;
 using OBNELIN.Marker.CamerasPlugin.Emulator;
+using OBNELIN.Marker.ClickAndTeachPlugin;
 using OBNELIN.Marker.Common;
 using OBNELIN.Marker.Device;
 using OBNELIN.Marker.Device.Camera;
@@ -50,7 +51,7 @@ namespace CameraAndClickAndTeach
             using (var markerApi = new MarkerAPI())
             {
                 BaseScanController scannerController;
-                BaseScanHead scanHead;
+                OBNELIN.MarkerPlugin.Devices.ScanHead.GenericScanHead scanHead;
                 BaseLaserController laserController;
                 try
                 {
@@ -81,8 +82,8 @@ namespace CameraAndClickAndTeach
                 camera.DownscaleFactor = 0.3;
                 camera.FieldWidthWorld = 36000;
                 camera.FieldHeightWorld = 24000;
-                camera.PixelWidthWorld = 100;
-                camera.PixelHeightWorld = 100;
+                camera.FieldWidthPixel = 360;
+                camera.FieldHeightPixel = 240;
                 camera.CenterOffsetWorld = new dvec2(1200, -2400);
                 camera.WaveLengthScaleFactor = new dvec2(1.0, 1.0);
                 camera.StartStreaming();

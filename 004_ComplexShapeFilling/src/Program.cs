@@ -301,7 +301,7 @@ internal class Program
         shape.MarkableConfiguration.MarkerProfile.DefaultPen.Color = System.Windows.Media.Colors.Yellow;
        
         //mark only the shape itself. For shape filling, MarkingMode should be either ContoursAndHatches or only Hatches otherwise the job will not run.
-        shape.MarkableConfiguration.MarkerProfile.MarkingMode = MarkingMode.Hatches;
+        shape.MarkerProfile.MarkingMode = MarkingMode.Hatches;
         return shape;
     }
 }

@@ -32,7 +32,7 @@ namespace Executor
             using (MarkerAPI api = new MarkerAPI())
             {
                 OBNELIN.Marker.Device.ScanController.BaseScanController scanner = null;
-                OBNELIN.Marker.Device.ScanHead.BaseScanHead scanHead = null;
+                OBNELIN.MarkerPlugin.Devices.ScanHead.GenericScanHead scanHead = null;
                 OBNELIN.Marker.Device.LaserController.BaseLaserController laser = null;
                 try
                 {

@@ -105,12 +105,12 @@ namespace MyPlugins2
                     maskValueEyeScaleFactor = mask.PropertyMap[name];
                 }
 
-                // Without a mask every value is taken; with one, only fields flagged
-                // NotSetHasValue are written, so differing values left untouched stay per element.
+                // Without a mask every value is taken; with one, only fields the view flagged
+                // Changed are written, so differing values left untouched stay per element.
                 // A null view value keeps the current one.
-                if (mask == null || maskValueRadius.HasFlag(SettingsControlBase.NotSetHasValue))
+                if (mask == null || maskValueRadius.HasFlag(MultipleValuesFlag.Changed))
                     Radius = view.Radius ?? _radius;
-                if (mask == null || maskValueEyeScaleFactor.HasFlag(SettingsControlBase.NotSetHasValue))
+                if (mask == null || maskValueEyeScaleFactor.HasFlag(MultipleValuesFlag.Changed))
                     EyeScaleFactor = view.EyeScaleFactor ?? _eyeScaleFactor;
             }
         }

@@ -12,6 +12,7 @@ using OBNELIN.Marker.Profile.Model;
 using OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3;
 using OBNELIN.MarkerPlugin.JobElements;
 using OBNELIN.SPICE3;
+using Polarity = OBNELIN.Marker.Device.IOController.Polarity;
 using System;
 using System.Diagnostics;
 using System.Threading;
@@ -58,7 +59,7 @@ namespace StandAlone
 					scanController.StoreStandAloneJob(id);
 				}
 
-				BaseScanHead scanHead;
+				OBNELIN.MarkerPlugin.Devices.ScanHead.GenericScanHead scanHead;
 				BaseLaserController laser;
 				try
 				{

@@ -12,10 +12,18 @@ namespace OBNELIN.Marker.Permission
 
         public string Password { get; set; }
 
+        /// <summary>How the user logs in: a local user of the application, or a Windows account or group.</summary>
+        public AuthenticationType Type { get; set; }
+
+        /// <summary>A Windows group: every member of it holds the user's roles.</summary>
+        public bool IsGroup { get; set; }
+
         public User CopyFrom(User source)
         {
             Username = source.Username;
             Password = source.Password;
+            Type = source.Type;
+            IsGroup = source.IsGroup;
             return this;
         }
 

@@ -2,7 +2,6 @@ using System;
 using OBNELIN.Marker;
 using OBNELIN.Marker.Configuration;
 using OBNELIN.Marker.Device;
-using OBNELIN.Marker.Device.Base;
 using OBNELIN.Marker.Job;
 using OBNELIN.MarkerPlugin.JobElements;
 using GlmSharp;

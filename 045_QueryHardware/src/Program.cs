@@ -32,7 +32,7 @@ namespace QueryHardware
             {
 
                 BaseScanController scanController;
-                BaseScanHead scanHead;
+                OBNELIN.MarkerPlugin.Devices.ScanHead.GenericScanHead scanHead;
                 BaseLaserController laserController;
 
                 try

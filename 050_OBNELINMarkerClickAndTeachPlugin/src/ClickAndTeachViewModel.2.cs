@@ -17,7 +17,7 @@ using OBNELIN.Marker.GUI.Common.Behaviours;
 using OBNELIN.Marker.GUI.Common.Interactivity;
 using OBNELIN.Marker.GUI.Common.Properties;
 using OBNELIN.Marker.GUI.Common.Services;
-using OBNELIN.Marker.GUI.Common.StatusBarNotification;
+using static OBNELIN.Marker.GUI.Common.StatusBarNotification;
 using OBNELIN.Marker.GUI.Events;
 using OBNELIN.Marker.GUI.Main.Views;
 using OBNELIN.Marker.GUI.Plugin.Events;
@@ -66,17 +66,11 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
         private double _crossHairsThickness = 2d;
         private double _overlappingFactor = 1.02;
         private double _crossHairsSize = 10d;
-        private double _jumpDelay = 1d;
         private Color _crossHairsColor = Colors.Red;
         private readonly double _defaultCropFactor = 0.8;
         private bool _crossHairsWithCircle = true;
         private double _previewSpeed = 5d;
-        private bool _isAutoZoom = true;
         private dvec3 _sensingPoint = dvec3.Zero;
-        private bool _isRectify = true;
-        private SolidColorBrush _workspaceRegionColor = new SolidColorBrush(Colors.Blue);
-        private bool _clearWorkspaceBackgroundAfterExecution = true;
-        private double _contrast = 100d;
 
         /// <summary>
         /// Stopwatch to measure time for preview
@@ -470,7 +464,7 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
             if (!selection.Item2.HasValue)
             {
                 var cameraPoint = GetPointInScanfield(startPoint, false);
-                SelectionRectangleCalculated?.Invoke(this, new ClickAndTeachSelectionRectangleCalculatedArgument((startPoint, cameraPoint, default(dvec2?))));
+                _selectionRectangleCalculated?.Invoke(this, new ClickAndTeachSelectionRectangleCalculatedArgument((startPoint, cameraPoint, default(dvec2?))));
                 return;
             }
 
@@ -485,7 +479,7 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
             startPoint = selection.Item1 + (endPoint - selection.Item1) / 2;
             var cameraSelectionRectangleCenter = GetPointInScanfield(startPoint, false);
 
-            SelectionRectangleCalculated?.Invoke(this, new ClickAndTeachSelectionRectangleCalculatedArgument((startPoint, cameraSelectionRectangleCenter, new dvec2?(new dvec2(width, height)))));
+            _selectionRectangleCalculated?.Invoke(this, new ClickAndTeachSelectionRectangleCalculatedArgument((startPoint, cameraSelectionRectangleCenter, new dvec2?(new dvec2(width, height)))));
 
             // Tiling starts from the raw corners, not the centre computed above.
             if (PickingMode == ClickAndTeachSelectionMode.TileWithRectangle)
@@ -636,7 +630,7 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
                 {
                     // GetScanController returns null (after showing a message) when no controller
                     // owns the camera's scan head, and it is dereferenced directly here.
-                    var oriProcessTrafo = GetScanController(Camera).GetProcessTransformation();
+                    sdmat4 oriProcessTrafo = GetScanController(Camera).GetProcessTransformation();
                     var finalMatrix = sdmat4.Identity;
                     // The rotation arrives in degrees and is converted to radians here, so 180
                     // becomes π.
@@ -665,7 +659,7 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
                     // two lines above, so the final M34 is always offset.z.
                     finalMatrix.M34 = offset.z;
 
-                    GetScanController(Camera).SetProcessTransformationMatrix(finalMatrix);
+                    GetScanController(Camera).SetProcessTransformation(finalMatrix);
                     SetCanvasBackground();
                 }
             }));

@@ -6,7 +6,7 @@ using OBNELIN.Marker.ClickAndTeachPlugin.JobElements;
 using OBNELIN.Marker.CamerasPlugin;
 using OBNELIN.Marker.Configuration;
 using OBNELIN.Marker.Device.LaserController;
-using OBNELIN.Marker.GUI.Common.StatusBarNotification;
+using static OBNELIN.Marker.GUI.Common.StatusBarNotification;
 using OBNELIN.Marker.GUI.Events;
 using OBNELIN.Marker.Job;
 using OBNELIN.Marker.JobElement;

@@ -28,7 +28,7 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
 {
     public partial class ClickAndTeachViewModel : BindableBase, IClickAndTeachSelectionModeChanged
     {
-        private readonly MarkerAPI _markerApi;
+        private readonly MarkerAPI _markerAPI;
         private readonly IDeviceManager _deviceManager;
         private readonly IEventAggregator _eventAggregator;
         private readonly JobDefinitionService _jobDefinitionService;
@@ -45,7 +45,7 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
         private bool _isDistortionToRectify;
         private int _liveViewRotation;
         private int _brightness;
-        private int _contrast;
+        private int _contrast = 100;
         private Brush _grayValueProgressionBackground;
         private Visibility _grayValueProgressionVisibility;
         private bool _isLiveImageEnabled;
@@ -68,7 +68,7 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
         private double _liveViewHeight;
         private double _liveViewAspectRatio;
         private bool _isTilingChecked;
-        private double _jumpDelay;
+        private double _jumpDelay = 1d;
         private double _tileWidth;
         private double _tileHeight;
         private int _tileColumns;
@@ -100,8 +100,8 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
         private bool _isPreviewRunning;
         private bool _areCrossHairsChecked;
         private bool _isPreviewChecked;
-        private bool _isAutoZoom;
-        private bool _isRectify;
+        private bool _isAutoZoom = true;
+        private bool _isRectify = true;
         private bool _isMouseDown;
         private bool _isDragging;
         private int _mouseDownX;
@@ -152,8 +152,8 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
         private Rect _liveViewImageRect;
         private bool _isSettingEnabled;
         private bool _zoomEnabled;
-        private Color _workspaceRegionColor;
-        private bool _clearWorkspaceBackgroundAfterExecution;
+        private Color _workspaceRegionColor = Colors.Blue;
+        private bool _clearWorkspaceBackgroundAfterExecution = true;
         private bool _hidePointerWhileTakePicture;
         private DelegateCommand _additionalCommand1;
         private DelegateCommand _additionalCommand2;

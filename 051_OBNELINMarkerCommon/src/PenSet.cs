@@ -151,7 +151,7 @@ namespace OBNELIN.Marker.Common
         /// <param name="source"></param>
         /// <param name="keepPens"></param>
         /// <returns></returns>
-        public PenSet CopyFrom(PenSet source, bool keepPens)
+        public PenSet CopyFrom(PenSet source, bool keepPens = false)
         {
             if (source == null) return this;
             Name = source.Name;

@@ -22,6 +22,18 @@ namespace OBNELIN.Marker.Configuration
         Device = System,
         /// <summary>Shared by all users of the machine (the remote interface's GUI limits and devices).</summary>
         Machine = System,
+        /// <summary>The GUI's settings of the current user (monitoring notifications).</summary>
+        Global = User,
+        /// <summary>The current user's shared settings and pen sets (active devices view).</summary>
+        MachineSpecific = User,
+        /// <summary>The pen sets that every user of the machine sees first (active pen set index below zero).</summary>
+        UserSpecific = System,
+        /// <summary>The system pen sets shown beside the user's.</summary>
+        Enterprise = System,
+        /// <summary>The settings the program was installed with (the support data's log location).</summary>
+        Packaged = System,
+        /// <summary>The machine's GUI settings, beside the user's (marking resets).</summary>
+        Local = System,
     }
 
     /// <summary>

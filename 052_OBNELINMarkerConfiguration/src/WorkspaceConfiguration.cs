@@ -67,6 +67,29 @@ namespace OBNELIN.Marker.Configuration
         }
 
         /// <summary>
+        /// Recomputes the intersected and unified fields of the enabled scan heads and sets the
+        /// workspace to the field the multi-head mode uses (boxes by centre and size).
+        /// </summary>
+        public void UpdateSize()
+        {
+            var fields = ScanControllers.Where(x => x.IsEnabled).ToList();
+            if (fields.Count == 0) return;
+            var intersectedMin = fields.Select(x => x.Offset - x.FieldSize / 2).Aggregate(dvec3.Max);
+            var intersectedMax = fields.Select(x => x.Offset + x.FieldSize / 2).Aggregate(dvec3.Min);
+            var unifiedMin = fields.Select(x => x.Offset - x.FieldSize / 2).Aggregate(dvec3.Min);
+            var unifiedMax = fields.Select(x => x.Offset + x.FieldSize / 2).Aggregate(dvec3.Max);
+            // Fields that do not overlap give an empty intersection at the middle of the gap.
+            IntersectedField = new Field { Offset = (intersectedMin + intersectedMax) / 2, Size = dvec3.Max(intersectedMax - intersectedMin, dvec3.Zero) };
+            UnifiedField = new Field { Offset = (unifiedMin + unifiedMax) / 2, Size = unifiedMax - unifiedMin };
+            Workspace = MultiHeadMode switch
+            {
+                MultiHeadMode.IntersectedField => new Field { Offset = IntersectedField.Offset, Size = IntersectedField.Size },
+                MultiHeadMode.UnifiedField => new Field { Offset = UnifiedField.Offset, Size = UnifiedField.Size },
+                _ => new Field { Offset = fields[0].Offset, Size = fields[0].FieldSize }
+            };
+        }
+
+        /// <summary>
         /// A box given by its centre and size
         /// </summary>
         public class Field

@@ -7,7 +7,7 @@ namespace OBNELIN.Marker.Device
     /// </summary>
     public class DeviceMonitoringErrorEventArgs : EventArgs
     {
-        public object Source { get; set; }
+        public BaseDeviceController Source { get; set; }
         public string Message { get; set; }
     }
 }

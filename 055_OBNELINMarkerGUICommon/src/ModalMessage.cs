@@ -14,7 +14,8 @@ namespace OBNELIN.Marker.GUI.Common
             Error,
             License,
             Plugin,
-            All
+            All,
+            Information
         }
 
         /// <summary>

@@ -12,6 +12,8 @@ namespace OBNELIN.Marker.GUI.Common
             Warning,
             ProcessDone,
             Debug,
+            StatusBar,
+            Success,
             Info = Message
         }
 

@@ -47,7 +47,7 @@ namespace OBNELIN.Marker.VectorGraphicElement
         /// </summary>
         /// <param name="defaultSequencePenNumbers">Default outline pen numbers.</param>
         /// <returns>Outline pen numbers.</returns>
-        public abstract (ISet<int>, int, int) GetPenNumbers(IList<int> defaultSequencePenNumbers);
+        public abstract (ISet<int> Contour, int penNumber, int lastPenNumber) GetPenNumbers(IList<int> defaultSequencePenNumbers);
 
         /// <summary>
         ///   Returns a set with filling pen numbers in <see cref="ExecutionSequences"/>.

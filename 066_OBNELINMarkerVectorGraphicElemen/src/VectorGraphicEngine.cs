@@ -961,7 +961,7 @@ namespace OBNELIN.Marker.VectorGraphicElement
             return result;
         }
 
-        public override (ISet<int>, int, int)
+        public override (ISet<int> Contour, int penNumber, int lastPenNumber)
             GetPenNumbers(IList<int> defaultSequencePenNumbers)
         {
             IList<int> resolvedSequencePenNumbers = ResolveSequencePenNumbers(defaultSequencePenNumbers);

@@ -239,7 +239,7 @@ namespace OBNELIN.Marker.VectorGraphicElement
             return profiles;
         }
 
-        public override (ISet<int>, int, int) GetPenNumbers(IList<int> defaultSequencePenNumbers)
+        public override (ISet<int> Contour, int penNumber, int lastPenNumber) GetPenNumbers(IList<int> defaultSequencePenNumbers)
         {
             var sequencePenNumbers = ResolveSequencePenNumbers(defaultSequencePenNumbers, false);
             // The resolved sequence pen list must hold at least one entry, since First throws on

@@ -1017,7 +1017,7 @@ public abstract class VectorGraphicPath : BaseVectorGraphicElement
         return result;
     }
 
-    public override (ISet<int>, int, int) GetPenNumbers(
+    public override (ISet<int> Contour, int penNumber, int lastPenNumber) GetPenNumbers(
         IList<int>? defaultSequencePenNumbers)
     {
         var sequencePenNumbers = ResolveSequencePenNumbers(defaultSequencePenNumbers, false);

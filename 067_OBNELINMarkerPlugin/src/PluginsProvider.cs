@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using OBNELIN.Marker.Plugin;
 using OBNELIN.MarkerPlugin.Devices.Laser;
 using OBNELIN.MarkerPlugin.Devices.Laser.Coherent;
-using OBNELIN.MarkerPlugin.Devices.Laser.InnoLasLaser.Nanio;
 using OBNELIN.MarkerPlugin.Devices.Laser.IPG;
 using OBNELIN.MarkerPlugin.Devices.Laser.IPG.YLP;
 using OBNELIN.MarkerPlugin.Devices.Laser.JPT;
@@ -13,7 +12,6 @@ using OBNELIN.MarkerPlugin.Devices.Laser.SPI;
 using OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3;
 using OBNELIN.MarkerPlugin.Devices.ScanHead;
 using OBNELIN.MarkerPlugin.Devices.SerialController;
-using OBNELIN.MarkerPlugin.Exporters;
 using OBNELIN.MarkerPlugin.JobElements;
 
 namespace OBNELIN.MarkerPlugin {
@@ -53,16 +51,13 @@ namespace OBNELIN.MarkerPlugin {
       typeof( MarkableExtrudedVectorGraphic ),
       typeof( MatrixCopy ),
       typeof( PolarCopy ),
-      typeof( SendEnhancedCommandAutomation ),
       typeof( SendScanControllerCommandAutomation ),
-      typeof( Tiler ),
       typeof( WaitForExternalStartAutomation ),
       typeof( WaitPortAutomation ),
       typeof( WritePortAutomation ),
       typeof( WriteTextSerialPortAutomation ),
       typeof( ZShifter ),
       typeof( CoherentHighLightARMLaserDevice ),
-      typeof( NanioLaserDevice ),
       typeof( YLPAPDLaserDevice ),
       typeof( IPGBasicLaserDevice ),
       typeof( YLSAMBLaserDevice ),
@@ -80,13 +75,6 @@ namespace OBNELIN.MarkerPlugin {
       typeof( SPICE3Device ),
       typeof( GenericScanHead ),
       typeof( SystemSerialController ),
-      typeof( CgmExportJobDefinitionConverter ),
-      typeof( DxfExportJobDefinitionConverter ),
-      typeof( EmfExportJobDefinitionConverter ),
-      typeof( PdfExportJobDefinitionConverter ),
-      typeof( PltExportJobDefinitionConverter ),
-      typeof( PngExportJobDefinitionConverter ),
-      typeof( PngExportJobDefinitionConverter ),
       typeof( WaitForCommandAutomation ),
     };
 

@@ -28,6 +28,8 @@ namespace OBNELIN.Shared
 
         public static dvec2 ToDvec2(this System.Windows.Point value) => new dvec2(value.X, value.Y);
 
+        public static System.Windows.Point ToPoint(this dvec2 value) => new System.Windows.Point(value.x, value.y);
+
         public static dvec3 ToDvec3(this System.Windows.Point value) => new dvec3(value.X, value.Y, 0);
 
         public static double ToRadians(this double degrees) => degrees * Math.PI / 180;

@@ -31,8 +31,8 @@ namespace SampleGui
             BarcodeHeight = height;
 
             // Items are sorted by name, so a combo index does not match the enum value. The value
-            // is kept in Tag and read back on OK.
-            foreach (var val in Enum.GetValues(typeof(BarcodeType)).OfType<BarcodeType>().OrderBy(e => e.ToString()))
+            // is kept in Tag and read back on OK. Aliased names share a value and are listed once.
+            foreach (var val in Enum.GetValues(typeof(BarcodeType)).OfType<BarcodeType>().Distinct().OrderBy(e => e.ToString()))
             {
                 var cbi = new ComboBoxItem();
                 cbi.Content = val.ToString();

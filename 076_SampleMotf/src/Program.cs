@@ -149,7 +149,7 @@ namespace SampleMotf
                 {
                     ShortLabel = "Triangle"
                 },
-                Type = PolygonType.STAR,
+                Type = PolygonType.Star,
                 Radius = 10000,
                 SpokeRatio = 0.5,
                 Sides = 3

@@ -19,6 +19,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Windows.Media;
 using System.Diagnostics;
+using Orientation = OBNELIN.Marker.VectorGraphicElement.Filling.Orientation;
 
 namespace SimpleShapeFilling
 {
@@ -49,7 +50,7 @@ namespace SimpleShapeFilling
             using (var markerAPI = new MarkerAPI())
             {
                 BaseScanController scanController;
-                BaseScanHead scanHead;
+                OBNELIN.MarkerPlugin.Devices.ScanHead.GenericScanHead scanHead;
                 BaseLaserController laserController;
                 try
                 {
@@ -115,7 +116,7 @@ namespace SimpleShapeFilling
                     Pitch = 2000,
                     ChordLenght = 5000,
                     Angle = Math.PI*4,
-                    Orientation = Orientation.ConvexV2C,
+                    Orientation = Orientation.CW,
                     Inbound = true
                 };
                 GenerateFillings(shapeToFill3, new List<BaseFillingProfile>() { spiralFilling });
@@ -143,7 +144,7 @@ namespace SimpleShapeFilling
                     Pitch = 2000,
                     ChordLenght = 5000,
                     Angle = 0,
-                    Orientation = Orientation.ConvexV2C,
+                    Orientation = Orientation.CW,
                 };
 
                 // Both profiles are added to the same FillingManager in list order. The hatch has

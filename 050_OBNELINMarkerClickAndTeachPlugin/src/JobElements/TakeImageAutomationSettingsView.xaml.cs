@@ -26,7 +26,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using Telerik.Windows.Controls;
-using static OBNELIN.Marker.ClickAndTeachPlugin.JobElements.ClickAndTeachViewModel;
+using static OBNELIN.Marker.ClickAndTeachPlugin.ClickAndTeachViewModel;
 using Color = System.Windows.Media.Color;
 using Size = System.Drawing.Size;
 

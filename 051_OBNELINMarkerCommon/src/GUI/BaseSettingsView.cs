@@ -56,7 +56,7 @@ namespace OBNELIN.Marker.Common.GUI
         /// Marks a property as set by the user when its value changed in place (for example items
         /// of a collection), and lets bound views read the mask again.
         /// </summary>
-        protected void UpdateMask(Type callerType, string propertyName)
+        protected void UpdateMask(Type callerType, [CallerMemberName] string propertyName = null)
         {
             if (Mask == null)
                 return;

@@ -306,13 +306,13 @@ namespace OBNELIN.Marker.Device.LaserController
         }
         #endregion
 
-        protected bool ValidateRange(double minBoundary, double minValue, double maxValue, double maxBoundary)
+        protected bool ValidateRange(double minBoundary, double minValue, double maxValue, double maxBoundary = double.MaxValue)
         {
             // Checks that minBoundary ≤ minValue ≤ maxValue ≤ maxBoundary, each step within Delta.
             return minBoundary < minValue + Delta && minValue < maxValue + Delta && maxValue < maxBoundary + Delta;
         }
 
-        protected bool ValidateDouble(double minValue, double value, double maxValue)
+        protected bool ValidateDouble(double minValue, double value, double maxValue = double.MaxValue)
         {
             return minValue < value + Delta && value < maxValue + Delta;
         }

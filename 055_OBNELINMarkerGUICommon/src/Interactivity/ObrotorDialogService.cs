@@ -153,8 +153,8 @@ public class ObrotorDialogService : IDialogService
     string defaultExtension,
     string initialDirectory,
     string filter,
-    bool isMultiSelect,
-    bool isFolderPicker)
+    bool isMultiSelect = false,
+    bool isFolderPicker = false)
   {
     ObrotorOpenFileDialog fileDialog = this.ContainerExtension.Resolve<ObrotorOpenFileDialog>();
     ((CommonFileDialog) fileDialog.Dialog).Title = title;

@@ -1,6 +1,48 @@
 namespace OBNELIN.Marker.GUI.Common.Properties {
     // Keys the GUI uses that the other pieces of this class lack.
     public partial class GUIResources {
+        public static string JobmissingTooltip {
+            get {
+                return ResourceManager.GetString("JobmissingTooltip", resourceCulture);
+            }
+        }
+        
+        public static string JobnotuploadedyetTooltip {
+            get {
+                return ResourceManager.GetString("JobnotuploadedyetTooltip", resourceCulture);
+            }
+        }
+        
+        public static string Jobuploadedanduptodate {
+            get {
+                return ResourceManager.GetString("Jobuploadedanduptodate", resourceCulture);
+            }
+        }
+        
+        public static string None {
+            get {
+                return ResourceManager.GetString("None", resourceCulture);
+            }
+        }
+        
+        public static string Porta {
+            get {
+                return ResourceManager.GetString("Porta", resourceCulture);
+            }
+        }
+        
+        public static string Portb {
+            get {
+                return ResourceManager.GetString("Portb", resourceCulture);
+            }
+        }
+        
+        public static string UploadedjobisoutofdateTooltip {
+            get {
+                return ResourceManager.GetString("UploadedjobisoutofdateTooltip", resourceCulture);
+            }
+        }
+        
         public static string ChangingTransformationSettings {
             get {
                 return ResourceManager.GetString("ChangingTransformationSettings", resourceCulture);
@@ -28,6 +70,12 @@ namespace OBNELIN.Marker.GUI.Common.Properties {
         public static string Error {
             get {
                 return ResourceManager.GetString("Error", resourceCulture);
+            }
+        }
+        
+        public static string ErrorHandling {
+            get {
+                return ResourceManager.GetString("ErrorHandling", resourceCulture);
             }
         }
         

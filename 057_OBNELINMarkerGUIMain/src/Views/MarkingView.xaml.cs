@@ -2,11 +2,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using Prism.Events;
-using OBNELIN.Marker.Configuration.Settings.Application;
-using OBNELIN.Marker.Configuration.Setup;
 using OBNELIN.Marker.GUI.Common;
-using OBNELIN.Marker.GUI.Events.ApplicationMode;
-using OBNELIN.Marker.GUI.Main.Helpers;
 using OBNELIN.Shared.GUI;
 
 namespace OBNELIN.Marker.GUI.Main.Views

@@ -2,24 +2,16 @@ using GlmSharp;
 using Prism.Dialogs;
 using Prism.Events;
 using Prism.Mvvm;
-using OBNELIN.Marker.Base.Media;
-using OBNELIN.Marker.CLI;
 using OBNELIN.Marker.Common;
 using OBNELIN.Marker.Configuration;
-using OBNELIN.Marker.Core.Interface;
-using OBNELIN.Marker.GUI.API.Services;
-using OBNELIN.Marker.GUI.API.Services.Session;
-using OBNELIN.Marker.GUI.ApplicationConfiguration;
 using OBNELIN.Marker.GUI.Common;
 using OBNELIN.Marker.GUI.Common.Properties;
 using OBNELIN.Marker.GUI.Common.Services;
 using OBNELIN.Marker.GUI.Events;
-using OBNELIN.Marker.GUI.Main.Properties;
 using OBNELIN.Marker.GUI.Plugin.Services;
 using OBNELIN.Marker.GUI.Plugin.Views;
 using OBNELIN.Marker.GUI.Renderer2D;
 using OBNELIN.Marker.Job;
-using OBNELIN.Marker.Properties;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -28,7 +20,6 @@ using System.Windows;
 using System.Windows.Threading;
 using OBNELIN.Marker.GUI.Common.Permission;
 using OBNELIN.Marker.GUI.Common.Events;
-using OBNELIN.Marker.Device.LaserProvider;
 using OBNELIN.Marker.Device;
 using System.Windows.Media;
 using OBNELIN.Marker.Device.LaserController;
@@ -414,6 +405,17 @@ namespace OBNELIN.Marker.GUI.Main.Views
             }
 
             MarkingErrorMessage = markingErrorMessage;
+        }
+
+        /// <summary>
+        /// Set status text and color
+        /// </summary>
+        /// <param name="text">Text</param>
+        /// <param name="region">Region to display notification</param>
+        private void NotifyWarning(string text, string region = null)
+        {
+            _eventAggregator.GetEvent<NotifyEvent<string>>().Publish(
+                new NotifyEventArgs<string>(text, RegionKey: region));
         }
 
         private void Mark(bool? repeat)

@@ -17,16 +17,15 @@ using OBNELIN.Marker.Configuration;
 using OBNELIN.Marker.Device;
 using OBNELIN.Marker.Device.ScanController;
 using OBNELIN.Marker.GUI.Common;
-using OBNELIN.Marker.GUI.Common.ExtensionMethods;
 using OBNELIN.Marker.GUI.Common.Interactivity;
 using OBNELIN.Marker.GUI.Common.JobItems;
-using OBNELIN.Marker.GUI.Common.Mvvm;
 using OBNELIN.Marker.GUI.Common.Properties;
 using OBNELIN.Marker.GUI.Common.Services;
 using OBNELIN.Marker.GUI.Events;
 using OBNELIN.Marker.GUI.Plugin.Views;
 using OBNELIN.Marker.GUI.Renderer2D.OpenGL;
 using OBNELIN.Marker.Job;
+using JobElementExecutor = OBNELIN.Marker.Job.Executor.JobElementExecutor;
 using OBNELIN.Marker.Job.Executor;
 using OBNELIN.Marker.JobElement;
 using OBNELIN.Marker.Assets;
@@ -35,7 +34,6 @@ using OBNELIN.Marker.Permission;
 using OBNELIN.Marker.VectorGraphicElement;
 using OBNELIN.Marker.VectorGraphicElement.MetafileCommand;
 using OBNELIN.Shared;
-using OBNELIN.Marker.GUI.Main.Services;
 
 namespace OBNELIN.Marker.GUI.Main.Views
 {

@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using MahApps.Metro.IconPacks;
 using QuickConverter;
-using OBNELIN.Marker.GUI.Main.Properties;
 using OBNELIN.Marker.GUI.Plugin.Views;
 using OBNELIN.Marker.Plugin;
 using OBNELIN.Marker.Profile;

@@ -1,6 +1,3 @@
-using OBNELIN.Marker.GUI.Common.Models.Job;
-using OBNELIN.Marker.GUI.Common.Util.Validation;
-using OBNELIN.Marker.GUI.Main.Util;
 using OBNELIN.Marker.Job;
 using System.Collections.Generic;
 using System.Windows;

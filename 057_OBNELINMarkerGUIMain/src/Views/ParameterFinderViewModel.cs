@@ -12,6 +12,7 @@ using OBNELIN.Marker.GUI.Common.Properties;
 using OBNELIN.Marker.GUI.Common.Services;
 using OBNELIN.Marker.GUI.Events;
 using OBNELIN.Marker.Job;
+using JobElementExecutor = OBNELIN.Marker.Job.Executor.JobElementExecutor;
 using OBNELIN.Marker.Job.Executor;
 using OBNELIN.Marker.JobElement;
 using OBNELIN.Marker.VectorGraphicElement;
@@ -33,7 +34,6 @@ using OBNELIN.Marker.Configuration;
 using OBNELIN.Marker.InternalPlugin.JobElements;
 using OBNELIN.Marker.InternalPlugin.JobExecutors;
 using OBNELIN.Marker.Plugin;
-using OBNELIN.Marker.VectorGraphicElement.Imaging;
 using OBNELIN.Shared;
 using Point = GlmSharp.dvec3;
 
@@ -474,7 +474,7 @@ namespace OBNELIN.Marker.GUI.Main.Views
 
                     Templates.Remove(templateToRemove);
                     // The whole list is rewritten, so only templates still in Templates survive.
-                    _markerAPI.ConfigurationManager.SaveConfiguration("ParameterFinders", Templates.ToList());
+                    _markerAPI.ConfigurationManager.SaveConfiguration(Templates.ToList(), "ParameterFinders");
 
                     RefreshTemplates();
                     IsLoadEnabled = Templates.Any();
@@ -586,7 +586,7 @@ namespace OBNELIN.Marker.GUI.Main.Views
                 RefreshTemplates();
 
                 Templates.Add(template);
-                _markerAPI.ConfigurationManager.SaveConfiguration("ParameterFinders", Templates.ToList());
+                _markerAPI.ConfigurationManager.SaveConfiguration(Templates.ToList(), "ParameterFinders");
                 IsLoadEnabled = true;
             }
         }
@@ -1046,7 +1046,7 @@ namespace OBNELIN.Marker.GUI.Main.Views
                         }
 
                         // Copies the holder's configuration onto the newly added holder.
-                        newElement.SetJobElement(jobElementHolder);
+                        newElement.CopyConfigurationFrom(jobElementHolder);
                         newElement.JobElement.PluginMetadata.ShortLabel = $"{i}_{j}_{newElement.JobElement.PluginMetadata.ShortLabel}";
 
                         foreach (var penNumber in pens)

@@ -14,6 +14,7 @@ using OBNELIN.Marker.GUI.Common.Properties;
 using OBNELIN.Marker.GUI.Common.Views;
 using OBNELIN.Marker.GUI.Main.Events;
 using OBNELIN.Marker.Permission;
+using OBNELIN.Shared;
 
 namespace OBNELIN.Marker.GUI.Main.Views
 {
@@ -296,11 +297,12 @@ namespace OBNELIN.Marker.GUI.Main.Views
         /// <param name="roleViewModel">The given <see cref="RoleViewModel"/></param>
         private void AssignOperationToRole(RoleViewModel roleViewModel)
         {
-            // Toggles membership: a second call with the same instance undoes the first. The check
-            // is by reference, not by role name.
-            if (RoleViewModels.Any(x => x == roleViewModel))
+            // Toggles membership: a second call with the same role undoes the first. The check is
+            // by role name, since the rows hold their own instances of the roles.
+            var held = RoleViewModels.FirstOrDefault(x => x.Name == roleViewModel.Name);
+            if (held != null)
             {
-                RoleViewModels.Remove(roleViewModel);
+                RoleViewModels.Remove(held);
                 return;
             }
             RoleViewModels.Add(roleViewModel);

@@ -15,9 +15,8 @@ using OBNELIN.Marker.GUI.Common.Permission;
 using OBNELIN.Marker.GUI.Common.Views;
 using OBNELIN.Marker.GUI.Main.Events;
 using OBNELIN.Marker.GUI.Plugin;
-using OBNELIN.Marker.Logging.Common;
 using OBNELIN.Marker.Permission;
-using OBNELIN.Shared.Logging;
+using OBNELIN.Shared;
 using Tulpep.ActiveDirectoryObjectPicker;
 
 using ICommand = System.Windows.Input.ICommand;
@@ -306,7 +305,7 @@ namespace OBNELIN.Marker.GUI.Main.Views
                 });
         }
 
-        protected internal override bool CanDeleteCurrentSelection()
+        protected override bool CanDeleteCurrentSelection()
         {
             return SelectedIndex >= 0 && _permissionManager.CanDeleteUser(Rows[SelectedIndex].UserViewModel.User);
         }

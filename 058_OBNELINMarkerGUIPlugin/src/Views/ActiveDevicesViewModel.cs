@@ -1054,3 +1054,12 @@ namespace OBNELIN.Marker.GUI.Plugin.Views
         #endregion
     }
 }
+
+namespace OBNELIN.Marker.GUI.Plugin.Views
+{
+    /// <summary>A device settings view that reloads what it shows when the job's scan controllers change.</summary>
+    public interface IRefreshable
+    {
+        void Refresh();
+    }
+}

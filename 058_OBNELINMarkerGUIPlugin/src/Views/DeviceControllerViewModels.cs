@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using System.Collections.ObjectModel;
 using OBNELIN.Marker.Device;
 using OBNELIN.Marker.Device.LaserController;
@@ -20,6 +19,7 @@ namespace OBNELIN.Marker.GUI.Plugin.Views
         private bool _isInitialized;
         private bool _isSelected;
         private string _lastErrorMessage;
+        private BaseDeviceController _masterDevice;
 
         public BaseDeviceController DeviceController { get => _deviceController; set => SetProperty(ref _deviceController, value); }
         public bool IsDefault { get => _isDefault; set => SetProperty(ref _isDefault, value); }
@@ -28,6 +28,8 @@ namespace OBNELIN.Marker.GUI.Plugin.Views
         public bool IsInitialized { get => _isInitialized; set => SetProperty(ref _isInitialized, value); }
         public bool IsSelected { get => _isSelected; set => SetProperty(ref _isSelected, value); }
         public string LastErrorMessage { get => _lastErrorMessage; set => SetProperty(ref _lastErrorMessage, value); }
+        /// <summary>The scan controller that drives this laser or scan head, if one does.</summary>
+        public BaseDeviceController MasterDevice { get => _masterDevice; set => SetProperty(ref _masterDevice, value); }
     }
 
     /// <summary>
@@ -65,23 +67,13 @@ namespace OBNELIN.Marker.GUI.Plugin.Views
 
     public class LaserControllerViewModel : DeviceControllerViewModel
     {
-        private readonly MarkerAPI _markerAPI;
         private bool _isArmed;
         private bool _isPointerEnabled;
         private bool _hasPointer;
 
-        public LaserControllerViewModel(MarkerAPI markerAPI)
-        {
-            _markerAPI = markerAPI;
-        }
-
         public bool IsArmed { get => _isArmed; set => SetProperty(ref _isArmed, value); }
         public bool IsPointerEnabled { get => _isPointerEnabled; set => SetProperty(ref _isPointerEnabled, value); }
         public bool HasPointer { get => _hasPointer; set => SetProperty(ref _hasPointer, value); }
-
-        /// <summary>The scan controller that drives this laser, if one does.</summary>
-        public BaseDeviceController MasterDevice => _markerAPI?.DeviceManager.Devices.OfType<BaseScanController>()
-            .FirstOrDefault(x => x.LaserController == DeviceController);
 
         /// <summary>The laser's armed, pointer and pointer-support changes are followed from the device.</summary>
         protected override void OnPropertyChanged(System.ComponentModel.PropertyChangedEventArgs args)
@@ -97,12 +89,12 @@ namespace OBNELIN.Marker.GUI.Plugin.Views
 
     public class SerialLaserControllerViewModel : LaserControllerViewModel
     {
-        public SerialLaserControllerViewModel(MarkerAPI markerAPI) : base(markerAPI) { }
-
         private bool _isSerialPortOpen;
         private bool _isCommunicationOk;
+        private bool _isStillUnused;
 
         public bool IsSerialPortOpen { get => _isSerialPortOpen; set => SetProperty(ref _isSerialPortOpen, value); }
         public bool IsCommunicationOk { get => _isCommunicationOk; set => SetProperty(ref _isCommunicationOk, value); }
+        public bool IsStillUnused { get => _isStillUnused; set => SetProperty(ref _isStillUnused, value); }
     }
 }

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Windows.Input;
 using OBNELIN.Marker.Common;
 using OBNELIN.Marker.Configuration;
+using OBNELIN.Marker.Device.ScanController;
 using OBNELIN.Marker.GUI.Plugin.Events;
 using OBNELIN.Marker.GUI.Plugin.Services;
 using Prism.Commands;
@@ -121,31 +122,46 @@ namespace OBNELIN.Marker.GUI.Plugin.Views
     public class MarkerPenViewModel : BindableBase
     {
         private MarkerPen _markerPen;
+        private MarkerPen _resolvedMarkerPen;
+        private MarkerPen _dirtyStatusMaskingPen;
         private int _penNumber;
         private bool _isSelected;
+        private bool _hasUserPermission = true;
+        private BaseScanController _scanControllerToUse;
 
-        public MarkerPen MarkerPen { get => _markerPen; set { SetProperty(ref _markerPen, value); RaisePropertyChanged(nameof(ResolvedMarkerPen)); } }
+        public MarkerPen MarkerPen { get => _markerPen; set => SetProperty(ref _markerPen, value); }
+        /// <summary>The values the pen takes effect with (its unset values filled from above).</summary>
+        public MarkerPen ResolvedMarkerPen { get => _resolvedMarkerPen; set => SetProperty(ref _resolvedMarkerPen, value); }
+        /// <summary>Marks the values changed in the editor.</summary>
+        public MarkerPen DirtyStatusMaskingPen { get => _dirtyStatusMaskingPen; set => SetProperty(ref _dirtyStatusMaskingPen, value); }
         public int PenNumber { get => _penNumber; set => SetProperty(ref _penNumber, value); }
         public bool IsSelected { get => _isSelected; set => SetProperty(ref _isSelected, value); }
+        public bool HasUserPermission { get => _hasUserPermission; set => SetProperty(ref _hasUserPermission, value); }
+        /// <summary>The scan controller whose laser limits the pen editor applies.</summary>
+        public BaseScanController ScanControllerToUse { get => _scanControllerToUse; set => SetProperty(ref _scanControllerToUse, value); }
+        /// <summary>Which groups of pen values the editor shows.</summary>
+        public PenPropertyConfig Visibilities { get; } = new PenPropertyConfig();
         public PenSetViewModel PenSetViewModel { get; private set; }
-
-        /// <summary>The pen's values, with the unset ones taken from the set's default pen.</summary>
-        public MarkerPen ResolvedMarkerPen => MarkerPen == null ? null
-            : new MarkerPen().CopyFrom(MarkerPen).InheritValuesFrom(PenSetViewModel?.PenSet?.DefaultPen ?? new MarkerPen());
 
         public void Initialize(MarkerPen markerPen, int penNumber, PenSetViewModel penSetViewModel)
         {
             PenSetViewModel = penSetViewModel;
             PenNumber = penNumber;
             MarkerPen = markerPen;
+            Resolve();
+            DirtyStatusMaskingPen = new MarkerPen();
         }
+
+        // The pen's values, with the unset ones taken from the set's default pen.
+        private void Resolve() => ResolvedMarkerPen = MarkerPen == null ? null
+            : new MarkerPen().CopyFrom(MarkerPen).InheritValuesFrom(PenSetViewModel?.PenSet?.DefaultPen ?? new MarkerPen());
 
         /// <summary>Takes all values of the given pen.</summary>
         public void ReplaceWith(MarkerPen pen)
         {
             MarkerPen.CopyFrom(pen);
             RaisePropertyChanged(nameof(MarkerPen));
-            RaisePropertyChanged(nameof(ResolvedMarkerPen));
+            Resolve();
         }
 
         /// <summary>Takes the values the given pen sets and keeps the rest.</summary>
@@ -153,7 +169,7 @@ namespace OBNELIN.Marker.GUI.Plugin.Views
         {
             MarkerPen.CopyFrom(new MarkerPen().CopyFrom(pen).InheritValuesFrom(MarkerPen));
             RaisePropertyChanged(nameof(MarkerPen));
-            RaisePropertyChanged(nameof(ResolvedMarkerPen));
+            Resolve();
         }
     }
 }

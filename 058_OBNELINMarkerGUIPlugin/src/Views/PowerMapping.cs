@@ -279,3 +279,12 @@ namespace OBNELIN.Marker.GUI.Plugin.Views
         #endregion
     }
 }
+
+namespace OBNELIN.Marker.GUI.Plugin.Views
+{
+    internal static class ObjectExtensions
+    {
+        /// <summary>Casts the object to T (the chart's data point behind an ellipse).</summary>
+        public static T To<T>(this object value) => (T)value;
+    }
+}

@@ -267,7 +267,7 @@ namespace OBNELIN.Marker.GUI.Plugin.Views
     }
 
     // Extension/utility methods for vector graphics
-    static class Extensions
+    static class VectorGraphicExtensions
     {
         public static PointFloat3D ToPointFloat3D(this GlmSharp.dvec3 value, double scale)
         {

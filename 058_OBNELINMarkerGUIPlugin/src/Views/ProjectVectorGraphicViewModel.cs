@@ -219,6 +219,9 @@ namespace OBNELIN.Marker.GUI.Plugin.Views
             // the WPF dispatcher.
             _updateTimer.Elapsed += (a,b) => UpdateProjectionPreview(true);
             
+            // The job element manager creates the plug-in, so it comes with its configuration and logger.
+            T CreatePlugin<T>(Type pluginType, MarkerAPI api) where T : BaseJobElement => (T)api.JobElementManager.Create(pluginType);
+
             Type GetPluginType<T>()
             {
                 foreach( var dict in pluginMap.Values )

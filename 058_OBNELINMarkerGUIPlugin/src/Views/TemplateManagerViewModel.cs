@@ -202,6 +202,15 @@ namespace OBNELIN.Marker.GUI.Plugin.Views
                 ConfirmationType.YesNo);
         }
 
+        private void OnRefreshFillings()
+        {
+            foreach (FillingTemplateViewModel template in FillingTemplates)
+                template.Rename = null;
+            FillingTemplates.Clear();
+            foreach (var name in TemplateManager?.GetFillingTemplateNames() ?? new List<string>())
+                FillingTemplates.Add(new FillingTemplateViewModel { Name = name, Rename = (oldName, newName) => TemplateManager.RenameFillingTemplate(oldName, newName) });
+        }
+
         private void OnJobElementDirectoryRefresh()
         {
             // Detaches callbacks from the outgoing instances so they no longer call into this view

@@ -15,12 +15,9 @@ using OBNELIN.Marker.Common;
 using OBNELIN.Marker.Configuration;
 using OBNELIN.Marker.Device.ScanController;
 using OBNELIN.Marker.Device.ScanHead;
-using OBNELIN.Marker.Device.ScanSubSystem;
 using OBNELIN.Marker.GUI.Common;
 using OBNELIN.Marker.GUI.Common.JobItems;
-using OBNELIN.Marker.GUI.Common.Mvvm;
 using OBNELIN.Marker.GUI.Events;
-using OBNELIN.Marker.GUI.Events.JobItems;
 using OBNELIN.Marker.JobElement;
 using OBNELIN.Marker.Job;
 using OBNELIN.Marker.Job.Executor;
@@ -28,8 +25,6 @@ using OBNELIN.Marker.Plugin;
 using OBNELIN.Marker.UndoRedo;
 using OBNELIN.Marker.VectorGraphicElement;
 using OBNELIN.Marker.Profile.Model;
-using OBNELIN.Marker.GUI.Renderer2D.Adorners;
-using OBNELIN.Marker.GUI.Renderer2D.Models;
 using OBNELIN.Marker.GUI.Renderer2D.Views;
 using SkiaSharp;
 
@@ -265,6 +260,11 @@ internal partial class Workspace2DCanvas : BaseWorkspaceCanvas, IDisposable
     #endregion
 
     #region Render methods
+
+    /// <summary>
+    ///     A new job document renders its workspace from scratch.
+    /// </summary>
+    protected override void UpdateDataContext() => _ = RenderAsync(true, null, false, false);
 
     /// <summary>
     ///     Pre render calculations

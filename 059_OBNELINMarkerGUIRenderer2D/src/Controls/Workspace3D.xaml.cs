@@ -10,6 +10,7 @@ using LightningChartLib.WPF.Charting.Series3D;
 using LightningChartLib.WPF.Charting.Views.View3D;
 using OBNELIN.Marker.Common;
 using OBNELIN.Marker.GUI.Common;
+using OBNELIN.Marker.GUI.Plugin.Views;
 using OBNELIN.Marker.GUI.Renderer2D.Views;
 using OBNELIN.Marker.Job;
 using OBNELIN.Marker.Job.Executor;
@@ -18,7 +19,6 @@ using OBNELIN.Marker.Profile.Model;
 using OBNELIN.Marker.VectorGraphicElement;
 using OBNELIN.Marker.VectorGraphicElement.MetafileCommand;
 using OBNELIN.Marker.VectorGraphicElement.Solid;
-using SimpleValidator.Extensions;
 
 namespace OBNELIN.Marker.GUI.Renderer2D.Controls
 {

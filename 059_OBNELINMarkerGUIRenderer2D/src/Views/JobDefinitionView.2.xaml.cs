@@ -24,19 +24,9 @@ using OBNELIN.Marker.Device;
 using GlmSharp;
 using OBNELIN.Marker.GUI.Plugin.Services;
 using OBNELIN.Marker.Profile;
-using OBNELIN.Marker.Profile.Configuration;
 using OBNELIN.Marker.Configuration;
 using OBNELIN.Marker.GUI.Common.JobItems;
-using OBNELIN.Marker.GUI.Renderer2D.Windows;
-using OBNELIN.Marker.GUI.Renderer2D.Features.RayCloudsFeature.Configuration;
-using OBNELIN.Marker.GUI.Renderer2D.Views.ModifyPaths;
-using OBNELIN.Marker.GUI.Renderer2D.ViewModels.JobElements;
-using OBNELIN.Marker.GUI.Renderer2D.ViewModels.Paths;
 using OBNELIN.Marker.GUI.Renderer2D.Services;
-using OBNELIN.Marker.GUI.Renderer2D.Features.CostFunctionFeature.Configuration;
-using OBNELIN.Marker.GUI.Renderer2D.ViewModels.Layers;
-using OBNELIN.Marker.GUI.Renderer2D.Views.VectorGraphicEditor;
-using OBNELIN.Marker.GUI.Renderer2D.Features.GCodeMetaFileCreation_AdjustTraverseStop_.Configuration;
 
 namespace OBNELIN.Marker.GUI.Renderer2D.Views
 {

@@ -8,10 +8,7 @@ using System.Windows;
 using OBNELIN.Marker.Common;
 using OBNELIN.Marker.UndoRedo;
 using OBNELIN.Marker.GUI.Common;
-using SimpleValidator.Exceptions;
-using SimpleValidator.Validators;
 using OBNELIN.Marker.Configuration;
-using OBNELIN.Marker.Common.Enums;
 using JobDefinition = OBNELIN.Marker.Job.JobDefinition;
 
 namespace OBNELIN.Marker.GUI.Renderer2D.Views

@@ -4,16 +4,11 @@ using Prism.Events;
 using Prism.Mvvm;
 using OBNELIN.Marker.Configuration;
 using OBNELIN.Marker.GUI.Common;
-using OBNELIN.Marker.GUI.Common.CustomEvents;
 using OBNELIN.Marker.GUI.Common.Events;
 using OBNELIN.Marker.GUI.Common.Services;
-using OBNELIN.Marker.GUI.Common.Util;
 using OBNELIN.Marker.GUI.Events;
-using OBNELIN.Marker.GUI.Renderer2D.GUIRenderer;
 using OBNELIN.Marker.GUI.Renderer2D.Views;
-using OBNELIN.Marker.GUI.Windows;
 using OBNELIN.Marker.JobElement;
-using OBNELIN.Shared.Util;
 using OBNELIN.Marker.VectorGraphicElement;
 using OBNELIN.Marker.VectorGraphicElement.MetafileCommand;
 using OBNELIN.Shared;
@@ -28,9 +23,6 @@ using OBNELIN.Marker.GUI.Common.JobItems;
 using OBNELIN.Marker.Plugin;
 using OBNELIN.Marker.Profile;
 using OBNELIN.Marker.Device;
-using OBNELIN.Shared.Informing;
-using OBNELIN.Marker.Common.Filtering;
-using OBNELIN.Marker.GUI.Common.Extensions;
 
 namespace OBNELIN.Marker.GUI.Renderer2D.Views
 {

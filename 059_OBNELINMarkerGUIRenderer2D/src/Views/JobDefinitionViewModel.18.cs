@@ -18,16 +18,12 @@ using OBNELIN.Marker.GUI.Common.Interactivity;
 using OBNELIN.Marker.GUI.Common.JobItems;
 using OBNELIN.Marker.GUI.Common.Permission;
 using OBNELIN.Marker.GUI.Common.Properties;
-using OBNELIN.Marker.GUI.Events.Commands;
 using OBNELIN.Marker.GUI.Plugin.Services;
 using OBNELIN.Marker.Job;
-using OBNELIN.Marker.Job.Pointbeam;
 using OBNELIN.Marker.JobElement;
-using OBNELIN.Marker.JobElement.Common;
 using OBNELIN.Marker.JobElement.GUI;
 using OBNELIN.Marker.JobElement.ImageProcessing;
 using OBNELIN.Marker.UndoRedo;
-using OBNELIN.Marker.UndoRedo.Action;
 using OBNELIN.Marker.VectorGraphicElement.MetafileCommand;
 
 

@@ -11,37 +11,28 @@ using Prism.Events;
 using Prism.Mvvm;
 using Prism.Services.Dialogs;
 using OBNELIN.Marker.Common;
-using OBNELIN.Marker.Common.Station;
 using OBNELIN.Marker.Configuration;
 using OBNELIN.Marker.Device.ScanController;
 using OBNELIN.Marker.GUI.Common;
-using OBNELIN.Marker.GUI.Common.Contracts.Base;
-using OBNELIN.Marker.GUI.Common.FileHelper;
 using OBNELIN.Marker.GUI.Common.Interactivity;
 using OBNELIN.Marker.GUI.Common.JobItems;
 using OBNELIN.Marker.GUI.Common.Services;
 using OBNELIN.Marker.GUI.Events;
-using OBNELIN.Marker.GUI.Plugin.Extensions;
 using OBNELIN.Marker.GUI.Plugin.Services;
 using OBNELIN.Marker.GUI.Plugin.Views;
 using OBNELIN.Marker.Job;
 using OBNELIN.Marker.JobElement;
 using OBNELIN.Marker.JobElement.GUI;
-using OBNELIN.Marker.Language;
-using OBNELIN.Marker.PluginSystem;
 using OBNELIN.Marker.Profile;
-using OBNELIN.Marker.Ticket;
 using OBNELIN.Marker.UndoRedo;
 using OBNELIN.Marker.VectorGraphicElement;
 using OBNELIN.Marker.VectorGraphicElement.Filling;
 using OBNELIN.Shared;
 using OBNELIN.Shared.GUI;
-using OBNELIN.Shared.Station;
 using Unity;
 using Application = System.Windows.Application;
 using Cursors = System.Windows.Input.Cursors;
 using DragDropEffects = System.Windows.DragDropEffects;
-using GUIResources = OBNELIN.Marker.Assets.GUIResources;
 using MessageBox = System.Windows.MessageBox;
 using MessageBoxButton = System.Windows.MessageBoxButton;
 using MessageBoxResult = System.Windows.MessageBoxResult;
@@ -115,14 +106,14 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
             switch (jobElement)
             {
                 case BaseWritePortAutomation writePortJobElement:
-                    writePortJobElement.ShowControllerUIDelegate = ShowPortView;
+                    writePortJobElement.ShowControllerUIDelegate = ShowDeviceUIRequested;
                     break;
                 case BaseWaitPortAutomation waitPortJobElement:
-                    waitPortJobElement.ShowControllerUIDelegate = ShowPortView;
+                    waitPortJobElement.ShowControllerUIDelegate = ShowDeviceUIRequested;
                     break;
             }
 
-            jobElement.ShowConditionControllerUIDelegate = ShowConditionView;
+            jobElement.ShowConditionControllerUIDelegate = ShowDeviceUIRequested;
 
             if (jobElement is BaseMarkableJobElement markableElement)
             {
@@ -145,15 +136,12 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
             {
                 // These handlers are added each time the dialog opens and are never removed here,
                 // so opening the same element again adds them again.
-                bitmapGraphics.BitmapManagerRequested += (hasVectorGraphic, canSyncCorrection) =>
-                {
-                    ShowBitmapManager(bitmapGraphics, hasVectorGraphic, canSyncCorrection);
-                };
-                bitmapGraphics.PowerMappingDialogRequested += ShowPowerMappingDialog;
+                bitmapGraphics.BitmapManagerRequested += OnBitmapManagerRequestedEvent;
+                bitmapGraphics.PowerMappingDialogRequested += OnPowerMappingDialogRequestedEvent;
             }
 
             JobElementSettingsHolderView jobElementSettings = null;
-            FillingEditView fillingView = null;
+            FillingView fillingView = null;
 
             var markableJobElement = jobElement as IMarkableJobElement;
             BaseMarkableVectorGraphic vectorGraphic = markableJobElement as BaseMarkableVectorGraphic;
@@ -180,12 +168,12 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
                     ? baseMarkableJobElement.PenNumber
                     : defaultPenNumber;
 
-                SetupMarkerPenViewModels(markablePenNumber);
+                ResolveMarkerPenViewModel(markablePenNumber);
 
                 // The pen editor works on a clone, so edits made in the dialog do not reach the
                 // shared pen view model until they are saved.
                 clonedMarkerPenViewModel = markerPenViewModel is not null
-                    ? CloneMarkerPenViewModel(markerPenViewModel)
+                    ? CopyMarkerPenViewModel(markerPenViewModel)
                     : null;
 
                 jobElementSettings = (JobElementSettingsHolderView)ui.CustomSettingsView;
@@ -221,7 +209,7 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
                 }
                 
                 jobElementSettings.PenNumberResolutionMap = penNumberResolutionMap;
-                jobElementSettings.PenNumberChanged += SelectedPenNumberChanged; 
+                jobElementSettings.PenNumberChanged += OnPenNumberChange; 
 
                 if (markableJobElement is BaseMarkableJobElement)
                 {
@@ -296,8 +284,8 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
 
             var actions = new List<ConfirmationAction>(3)
             {
-               new(){ Title = OBNELIN.Marker.GUI.Common.Properties.GUIResources.Dashok, IsInteractionEnd = true, IsDefaultHandler = true, IsEnabled = HasUserEditJobsPermission},
-               new() { Title = OBNELIN.Marker.GUI.Common.Properties.GUIResources.Dashcancel, IsInteractionEnd = true, IsCancelHandler = true, Callback = result=> { _subDialogService.Caller = null; _uiDisposeDelegate?.Invoke(); } },
+               new(){ Title = OBNELIN.Marker.GUI.Common.Properties.GUIResources.Dashok, IsInteractionEnd = true, IsDefaultHandler = true, IsEnabled = HasUserEditJobsPermission, Callback = result => ShowEditJobElement() },
+               new() { Title = OBNELIN.Marker.GUI.Common.Properties.GUIResources.Dashcancel, IsInteractionEnd = true, IsCancelHandler = true, Callback = result=> { OnJobElementUICancel(); _subDialogService.Caller = null; _uiDisposeDelegate?.Invoke(); } },
                new() { Title = OBNELIN.Marker.GUI.Common.Properties.GUIResources.Dashapply, IsInteractionEnd = false, IsCancelHandler = false, IsEnabled = HasUserEditJobsPermission,
                    Callback = result=>
                    {
@@ -320,6 +308,7 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
 
             _uiDisposeDelegate = () =>
             {
+                DisposeUI();
                 ui.Dispose();
                 if (clonedMarkerPenViewModel is not null)
                     clonedMarkerPenViewModel.LastSelectedSettingsValues = ui.SharedSettingsView.PenSettingsValues;
@@ -362,6 +351,366 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
                 // same tab; when no settings holder view was created, the index falls back to 0.
                 _activeIndex = jobElementSettings?.ActiveTabIndex ?? 0;
                 _subDialogService.Caller = null;
+            }
+
+            void ShowEditJobElement()
+            {
+              // The property memento is captured before ShowUICallback applies the dialog's values, so it
+              // holds the pre-edit state for undo.
+              JobElementPropertyMemento undoRedoMemento = CreateJobElementPropertyMemento(jobElementHolderViewModel.Item);
+              JobElementFillingMemento fillingUndoRedoMemento = null;
+              jobElement.ShowUICallback(jobElementHolderViewModel.JobElementHolder, ui);
+              bool penSetSaved = false;
+              if (markableJobElement != null)
+              {
+                int penSavingOption = -1;
+                bool isCopiedToBasePenSet = false;
+                if (ui.CustomSettingsView is JobElementSettingsHolderView customSettingsView && customSettingsView.MarkerPenView != null)
+                {
+                  penSavingOption = ((EditMultiplePensViewModel) ((FrameworkElement) customSettingsView.MarkerPenView).DataContext).PenSavingOption;
+                  isCopiedToBasePenSet = ((EditMultiplePensViewModel) ((FrameworkElement) customSettingsView.MarkerPenView).DataContext).IsCopiedToBasePenSet;
+                }
+                if (penSavingOption >= 0)
+                  penSetSaved = HandlePensChanged(penSavingOption);
+                if (markableJobElement is BaseMarkableJobElement)
+                {
+                  SharedMarkableJobElementSettingsView sharedMarkableSettingsView = (SharedMarkableJobElementSettingsView) ((SharedJobElementSettingsView) ui.SharedSettingsView).SharedSettingsView;
+                  ((BaseSelectedJobItem) jobElementHolderViewModel.Item).JobElementHolder.MarkableConfiguration.ModelMatrix = sharedMarkableSettingsView.GetModelMatrix();
+                  SaveLockTransformationRatioSetting(sharedMarkableSettingsView.LockTransformationRatio);
+                  if (vectorGraphic != null)
+                  {
+                    if (vectorGraphic.PersistVectorGraphic)
+                      jobElementHolderViewModel.RefreshCommands();
+                    if (fillingView != null)
+                    {
+                      // The filling memento is taken only when a filling view exists, and before the
+                      // filling list is cleared, so undo can restore the previous fillings.
+                      fillingUndoRedoMemento = CreateJobElementFillingMemento(jobElementHolderViewModel.Item);
+                      ((BaseVectorGraphicElement) vectorGraphic.VectorGraphicEngine).FillingManager.ClearAllFillings();
+                      // Fillings are rebuilt in the dialog's list order, and each profile's
+                      // advanced-properties flag is remembered by profile instance.
+                      foreach (FillingProfileViewModel filling in fillingView.Fillings)
+                      {
+                        ((BaseVectorGraphicElement) vectorGraphic.VectorGraphicEngine).FillingManager.AddFilling(filling.Profile);
+                        _showFillingAdvancedPropertyMap[filling.Profile] = filling.ShowAdvancedProperties;
+                      }
+                    }
+                  }
+                }
+                else if (jobElement is BaseFlowJobElement)
+                {
+                  SharedFlowJobElementSettingsView flowJobElementView = (SharedFlowJobElementSettingsView) ((SharedJobElementSettingsView) ui.SharedSettingsView).SharedSettingsView;
+                  ((BaseSelectedJobItem) jobElementHolderViewModel.Item).JobElementHolder.MarkableConfiguration.ModelMatrix = flowJobElementView.GetModelMatrix();
+                  // For flow elements the lock flag is read from the view held on the parent view model,
+                  // not from the local flowJobElementView.
+                  SaveLockTransformationRatioSetting(_activeSharedFlowJobElementSettingsView.LockTransformationRatio);
+                }
+                if (isCopiedToBasePenSet)
+                {
+                  int penNumber;
+                  // Same pen-number rule as in HandlePensChanged: a markable element's own number,
+                  // otherwise the settings view's number, otherwise pen 1.
+                  if (!(markableJobElement is BaseMarkableJobElement baseMarkableJobElement))
+                  {
+                    if (jobElementSettings == null)
+                      penNumber = 1;
+                    else
+                      penNumber = jobElementSettings.PenNumber;
+                  }
+                  else
+                    penNumber = baseMarkableJobElement.PenNumber;
+                  // The element's pen set is resolved against the top pen set, so values left unset on the
+                  // clone are taken from the pen that pen number resolves to there.
+                  PenSet jobElementPenSet = ((BaseSelectedJobItem) jobElementHolderViewModel.Item).JobElementHolder.ResolvePenSet(_penResolutionService.GetTopPenSet(JobDefinition, false), false);
+                  List<PenClipboardItem> penItems = new List<PenClipboardItem>(1)
+                  {
+                    new PenClipboardItem()
+                    {
+                      SourcePenSet = activePenSet,
+                      PenNumber = penNumber,
+                      Pen = new MarkerPen().CopyFrom(clonedMarkerPenViewModel?.MarkerPen).InheritValuesFrom(jobElementPenSet[penNumber]),
+                      ResolvedPen = clonedMarkerPenViewModel?.ResolvedMarkerPen
+                    }
+                  };
+                  _penClipboardService.Copy((IList<PenClipboardItem>) penItems);
+                  (_systemPenSetService.PenSetViewModels.FirstOrDefault<PenSetViewModel>((Func<PenSetViewModel, bool>) (x => x.PenSet.ID == StoredPenSet?.ID)))?.PastePensCommand.Execute((object) null);
+                }
+                if (jobElement is BaseMultiCrossSectionVectorGraphic item)
+                  _eventAggregator.GetEvent<SliceCountChanged>().Publish(item.SliceCount);
+                jobElementHolderViewModel.RefreshShouldMark();
+              }
+              // Both mementos go into one compound entry so that a single undo reverts properties and
+              // fillings together.
+              List<IMemento<JobDefinition>> undoRedoMementos = new List<IMemento<JobDefinition>>()
+              {
+                (IMemento<JobDefinition>) undoRedoMemento
+              };
+              if (fillingUndoRedoMemento != null)
+                undoRedoMementos.Add((IMemento<JobDefinition>) fillingUndoRedoMemento);
+              _mementoService.AddCompoundMemento(UndoRedoManager, (IList<IMemento<JobDefinition>>) undoRedoMementos, "property and filling change", (Action) null, (Action) null);
+              jobElementHolderViewModel.RefreshShortLabel();
+              // Sent last, after the undo entry and label refresh, so listeners see the final state. The
+              // pen-set-saved flag tells them whether pen sets changed.
+              OnJobSelectedItemsChanged(true, penSetSaved, false);
+            }
+
+            void SaveLockTransformationRatioSetting(bool isLocked)
+            {
+              // Falls back to a new configuration when none is stored for the user, so the first save
+              // creates it.
+              GuiConfiguration guiConfiguration = _markerAPI.ConfigurationManager.LoadConfiguration<GuiConfiguration>("Gui", ConfigurationLevel.User, (JsonSerializerSettings) null, true) ?? new GuiConfiguration();
+              guiConfiguration.LockTransformationRatio.JobElement = isLocked;
+              _markerAPI.ConfigurationManager.SaveConfiguration<GuiConfiguration>(guiConfiguration, "Gui", ConfigurationLevel.User, (JsonSerializerSettings) null, true);
+            }
+
+            void OnJobElementUICancel()
+            {
+              jobElement.ShowUICancelCallback(jobElementHolderViewModel.JobElementHolder, ui);
+            }
+
+            void OnBitmapManagerRequestedEvent(bool doEmbed, bool showBitmapManager)
+            {
+              _bitmapManagerViewModel.DoEmbed = doEmbed;
+              if (showBitmapManager)
+              {
+                // The manager is opened in browse mode instead of selection mode.
+                _bitmapManagerViewModel.ShowSelect = false;
+                _eventAggregator.GetEvent<ShowBitmapManagerEvent>().Publish();
+              }
+              else
+                _bitmapManagerViewModel.OnLoadBitmap(doEmbed);
+            }
+
+            void OnPowerMappingDialogRequestedEvent(
+              BaseMarkableBitmapGraphic.PowerMappingDialogRequest request)
+            {
+              DialogService.ShowDialog("PowerMapping", (IDialogParameters) new DialogParameters()
+              {
+                {
+                  "InternalTitle",
+                  (object) GUIResources.Editpowermapping
+                },
+                {
+                  "ConfirmationType",
+                  (object) ConfirmationType.Callback
+                },
+                {
+                  "InitialSetPoints",
+                  (object) request.SetPoints
+                },
+                {
+                  "InitialMapping",
+                  (object) request.PowerMapping
+                },
+                {
+                  "MinPower",
+                  (object) request.MinPower
+                },
+                {
+                  "MaxPower",
+                  (object) request.MaxPower
+                }
+              }, (Action<IDialogResult>) (dialogResult =>
+              {
+                PowerMapping result;
+                // The callback is skipped when the dialog returns no mapping, so cancelling leaves the
+                // request untouched.
+                if (!dialogResult.Parameters.TryGetValue<PowerMapping>("PowerMapping", out result))
+                  return;
+                request.Callback(new BaseMarkableBitmapGraphic.PowerMappingDialogRequest()
+                {
+                  PowerMapping = result.Mapping.Select<PowerMappingPoint, double>((Func<PowerMappingPoint, double>) (m => m.Power)).ToArray<double>(),
+                  SetPoints = result.SetPoints.Select<PowerMappingPoint, (int, double)>((Func<PowerMappingPoint, (int, double)>) (m => (m.PixelValue, m.Power))).ToArray<(int, double)>()
+                });
+              }));
+            }
+
+
+            void OnPenNumberChange(int penNumber)
+            {
+              if (jobElementSettings != null && jobElementSettings.MarkerPenView != null)
+              {
+                EditMultiplePensViewModel dataContext = (EditMultiplePensViewModel) ((FrameworkElement) jobElementSettings.MarkerPenView).DataContext;
+                // A null holder in the resolution map means the pen comes from the job definition's own
+                // pen set.
+                activePenSet = penNumberResolutionMap[penNumber].Item1?.MarkableConfiguration.MarkerProfile.PenSet ?? JobDefinition.PenSet;
+                dataContext.IsJobElementPenSet = activePenSet == jobElementHolderPenSet;
+                // Saving option 2 targets the element's own pen set. Option 0 is selected when the pen
+                // belongs to another set.
+                dataContext.PenSavingOption = dataContext.IsJobElementPenSet ? 2 : 0;
+                ResolveMarkerPenViewModel(penNumber);
+                // The dialog edits a clone so that cancelling leaves the shared pen view model unchanged;
+                // HandlePensChanged copies the clone back on confirm.
+                clonedMarkerPenViewModel = CopyMarkerPenViewModel(markerPenViewModel);
+                dataContext.MarkerPenViewModel = clonedMarkerPenViewModel;
+                jobElementSettings.PenNumberResolutionMap = penNumberResolutionMap;
+              }
+              if (fillingView == null)
+                return;
+              fillingView.DefaultPenNumber = penNumber;
+            }
+
+            MarkerPenViewModel CopyMarkerPenViewModel(MarkerPenViewModel source)
+            {
+              MarkerPenViewModel markerPenViewModel = _markerPenViewModelFactory();
+              markerPenViewModel.PenNumber = source.PenNumber;
+              markerPenViewModel.MarkerPen = new MarkerPen().CopyFrom(source.MarkerPen);
+              markerPenViewModel.ResolvedMarkerPen = source.ResolvedMarkerPen;
+              markerPenViewModel.IsCloned = true;
+              markerPenViewModel.HasUserPermission = source.HasUserPermission;
+              markerPenViewModel.IsInDialog = true;
+              return markerPenViewModel;
+            }
+
+            void ResolveMarkerPenViewModel(int penNumber)
+            {
+              // An existing view model is reused only when the active shared pen set is the same pen set
+              // this dialog edits; otherwise a fresh one is built below.
+              markerPenViewModel = _sharedPenSetService.ActivePenSetViewModel.PenSet == activePenSet ? _sharedPenSetService.ActivePenSetViewModel.MarkerPenViewModels.FirstOrDefault<MarkerPenViewModel>((Func<MarkerPenViewModel, bool>) (x => x.PenNumber == penNumber)) : (MarkerPenViewModel) null;
+              if (markerPenViewModel == null)
+              {
+                MarkerPen markerPen;
+                if (penNumberResolutionMap.ContainsKey(penNumber))
+                {
+                  PenSet penSet = penNumberResolutionMap[penNumber].Item1?.MarkableConfiguration.MarkerProfile.PenSet ?? JobDefinition.PenSet;
+                  // A pen number absent from the owning pen set gets an empty MarkerPen instead of a
+                  // lookup failure.
+                  markerPen = !penSet.PenMap.ContainsKey(penNumber) ? new MarkerPen() : penSet[penNumber];
+                }
+                else
+                  markerPen = new MarkerPen();
+                // Pen 0 resolves to the top pen set's default pen. Any other number is looked up in the
+                // resolution map without a key check, so a number missing from the map throws here.
+                MarkerPen resolvedMarkerPen = penNumber == 0 ? topPenSet.DefaultPen : penNumberResolutionMap[penNumber].Item3;
+                markerPenViewModel = _markerPenViewModelFactory();
+                markerPenViewModel.PenNumber = penNumber;
+                markerPenViewModel.MarkerPen = markerPen;
+                markerPenViewModel.ResolvedMarkerPen = resolvedMarkerPen;
+              }
+              markerPenViewModel.HasUserPermission = HasUserEditPensPermission;
+            }
+
+            bool HandlePensChanged(int penSavingOption)
+            {
+              bool penSetSaved = false;
+              // Option 2 writes to the job element holder's own pen set; every other option writes to the
+              // currently active pen set.
+              PenSet penSet = penSavingOption == 2 ? jobElementHolderPenSet : activePenSet;
+              if (markerPenViewModel != null && clonedMarkerPenViewModel != null)
+              {
+                MarkerPen markerPen = clonedMarkerPenViewModel?.MarkerPen;
+                int penNumber;
+                if (!(markableJobElement is BaseMarkableJobElement markableJobElement))
+                {
+                  if (jobElementSettings == null)
+                    penNumber = 1;
+                  else
+                    penNumber = jobElementSettings.PenNumber;
+                }
+                else
+                  penNumber = markableJobElement.PenNumber;
+                if (penSavingOption == 1)
+                {
+                  // A new pen takes the next number after the highest key in the pen map, e.g. keys 1, 2
+                  // and 5 give pen 6. Max throws if the pen map is empty.
+                  int key = penSet.PenMap.Max<KeyValuePair<int, MarkerPen>>((Func<KeyValuePair<int, MarkerPen>, int>) (x => x.Key)) + 1;
+                  penSet.AddPen(key, new MarkerPen().CopyFrom(markerPen));
+                  penNumber = key;
+                  if (markableJobElement is BaseMarkableJobElement newPenJobElement)
+                    newPenJobElement.PenNumber = key;
+                }
+                // When the target pen set is the one shown in the shared pen list and that pen number is
+                // already listed, the existing view model is updated in place. Otherwise the pen is added
+                // to the set and the caller is told the pen set was saved.
+                if (_sharedPenSetService.ActivePenSetViewModel.PenSet == penSet)
+                {
+                  if (_sharedPenSetService.ActivePenSetViewModel.MarkerPenViewModels.Any<MarkerPenViewModel>((Func<MarkerPenViewModel, bool>) (x => x.PenNumber == penNumber)))
+                  {
+                    markerPenViewModel?.ReplaceWith(markerPen);
+                  }
+                  else
+                  {
+                    penSetSaved = true;
+                    penSet.AddPen(penNumber, markerPen);
+                  }
+                }
+                else
+                {
+                  penSetSaved = true;
+                  penSet.AddPen(penNumber, markerPen);
+                }
+              }
+              return penSetSaved;
+            }
+
+            void OnFillingViewHasFillingsChanged(bool hasFilling)
+            {
+              // The filling flag also stays set when any layer already has filling profiles, even if the
+              // dialog's own list is empty.
+              _activeSharedMarkableJobElementSettingsView.HasFilling = hasFilling || vectorGraphic.VectorGraphicEngine.Layers.Any<VectorGraphicLayer>((Func<VectorGraphicLayer, bool>) (x => ((BaseVectorGraphicElement) x).GetAllFillingProfiles().Any<BaseFillingProfile>()));
+            }
+
+            void ShowDeviceUIRequested(BaseIOController ioController)
+            {
+              DeviceControllerGroupViewModel ioControllerGroupViewModel = _deviceControllerService.AllDeviceControllerViewModels.FirstOrDefault<DeviceControllerGroupViewModel>((Func<DeviceControllerGroupViewModel, bool>) (deviceGroup => deviceGroup.InterfaceType == typeof (BaseIOController)));
+              // The controller is matched by reference, first among IO controllers and then through each
+              // scan controller's IO controller.
+              DeviceControllerViewModel controllerViewModel = ioControllerGroupViewModel?.DeviceControllerViewModels.FirstOrDefault<DeviceControllerViewModel>((Func<DeviceControllerViewModel, bool>) (viewModel => (object) viewModel.DeviceController == ioController));
+              if (controllerViewModel == null)
+              {
+                DeviceControllerGroupViewModel scanControllerGroupViewModel = _deviceControllerService.AllDeviceControllerViewModels.FirstOrDefault<DeviceControllerGroupViewModel>((Func<DeviceControllerGroupViewModel, bool>) (deviceGroup => deviceGroup.InterfaceType == typeof (BaseScanController)));
+                // This cast assumes every controller in the scan group is a BaseScanController.
+                controllerViewModel = scanControllerGroupViewModel?.DeviceControllerViewModels.FirstOrDefault<DeviceControllerViewModel>((Func<DeviceControllerViewModel, bool>) (viewModel => (object) ((BaseScanController) viewModel.DeviceController).IOController == ioController));
+              }
+              // If no registered view model matches, a temporary non-default one is built so the device UI
+              // can still be shown.
+              if (controllerViewModel == null)
+                controllerViewModel = new DeviceControllerViewModel()
+                {
+                  DeviceController = (BaseDeviceController) ioController,
+                  IsDefault = false,
+                  ShortLabel = ((BasePlugin) ioController).PluginMetadata.ShortLabel,
+                  IsConnected = ((BaseDeviceController) ioController).IsConnected
+                };
+              _eventAggregator.GetEvent<ShowDeviceUIRequested>().Publish(controllerViewModel);
+            }
+
+            void DisposeUI()
+            {
+              // Closing is announced before any handlers are detached, so listeners can still reach the
+              // settings view.
+              _eventAggregator.GetEvent<JobElementUIClosing>().Publish(((object) this, (object) ui.CustomSettingsView as BaseBindableView));
+              if (jobElement is BaseImageProcessingAutomation imageProcessingAutomation)
+                imageProcessingAutomation.ImageProcessingElementUIRequested -= new Action<BaseImageProcessingAutomation, object, BaseImageProcessingElement, int, Action<BaseImageProcessingElement>>(OnImageProcessingElementUIRequested);
+              if (ui.CustomSettingsView is JobElementSettingsHolderView customSettingsView)
+              {
+                customSettingsView.ActiveTabIndexChanged -= new Action<int>(SelectedTabItemChanged);
+                customSettingsView.PenNumberChanged -= new Action<int>(OnPenNumberChange);
+                // The shared-view references are cleared so later filling callbacks don't write to a
+                // closed dialog.
+                _activeSharedMarkableJobElementSettingsView = (SharedMarkableJobElementSettingsView) null;
+                _activeSharedFlowJobElementSettingsView = (SharedFlowJobElementSettingsView) null;
+              }
+              if (jobElement is BaseWritePortAutomation baseWritePortAutomation)
+                ((BasePortAutomation<Guid>) baseWritePortAutomation).ShowControllerUIDelegate = (Action<BaseIOController>) null;
+              if (vectorGraphic != null && vectorGraphic.IsFillable)
+              {
+                _subDialogService.Caller = (Control) null;
+                if (fillingView != null)
+                {
+                  fillingView.EditPenDelegate = (Action<BaseFillingProfile>) null;
+                  fillingView.PenNumberChangedDelegate = (Action<BaseFillingProfile>) null;
+                  fillingView.PenNumberResolutionMap = (IDictionary<int, (JobElementHolder, bool, MarkerPen)>) null;
+                  fillingView.HasFillingsChanged -= new Action<bool>(OnFillingViewHasFillingsChanged);
+                }
+              }
+              BaseMarkableBitmapGraphic markableBitmapGraphic = jobElement as BaseMarkableBitmapGraphic;
+              if (markableBitmapGraphic != null)
+              {
+                markableBitmapGraphic.BitmapManagerRequested -= new Action<bool, bool>(OnBitmapManagerRequestedEvent);
+                markableBitmapGraphic.PowerMappingDialogRequested -= new Action<BaseMarkableBitmapGraphic.PowerMappingDialogRequest>(OnPowerMappingDialogRequestedEvent);
+              }
+              ((BasePlugin) jobElement).DisposeUI((object) ui);
             }
 
             void SelectedTabItemChanged(int index)

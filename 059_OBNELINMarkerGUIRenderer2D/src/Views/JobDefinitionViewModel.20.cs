@@ -7,7 +7,6 @@ using OBNELIN.Marker.Common;
 using OBNELIN.Marker.Common.TextGenerator;
 using OBNELIN.Marker.Configuration;
 using OBNELIN.Marker.GUI.Common.Interactivity;
-using OBNELIN.Marker.GUI.Plugin.Controls.Fillings;
 using OBNELIN.Marker.JobElement;
 using OBNELIN.Marker.UndoRedo;
 using OBNELIN.Marker.VectorGraphicElement;

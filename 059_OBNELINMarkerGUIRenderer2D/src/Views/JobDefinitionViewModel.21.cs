@@ -5,7 +5,6 @@ using Prism.Events;
 using Prism.Mvvm;
 using Prism.Services.Dialogs;
 using OBNELIN.Marker.GUI.Common;
-using OBNELIN.Marker.GUI.Common.ExtensionMethods;
 using OBNELIN.Marker.GUI.Common.Interactivity;
 using OBNELIN.Marker.GUI.Common.JobItems;
 using OBNELIN.Marker.GUI.Common.Services;

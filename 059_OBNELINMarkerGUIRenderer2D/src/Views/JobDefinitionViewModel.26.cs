@@ -38,12 +38,12 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
 
         /// <summary>
         /// This walks the whole subtree and refreshes the commands of every view model whose holder
-        /// carries context.jobElement. The root match only looks at SelectedJobElementHolder keys.
+        /// carries jobElement. The root match only looks at SelectedJobElementHolder keys.
         /// Child matches accept any key type.
         /// </summary>
-        private void UpdateParentCommands(JobElementHolder parentJobElementHolder, ref CommonArg context)
+        private void UpdateParentCommands(JobElementHolder parentJobElementHolder, BaseJobElement jobElement)
         {
-            if (parentJobElementHolder.JobElement == context.jobElement)
+            if (parentJobElementHolder.JobElement == jobElement)
             {
                 BaseJobItemViewModel parentViewModel = _jobItemHolderService.JobItemHolderMap
                     .FirstOrDefault(x => x.Key is SelectedJobElementHolder && x.Key.JobElementHolder == parentJobElementHolder).Value;
@@ -54,9 +54,9 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
             {
                 // The recursion runs before the child's own check, so deeper matches are refreshed
                 // first.
-                UpdateParentCommands(childJobElementHolder, ref context);
+                UpdateParentCommands(childJobElementHolder, jobElement);
 
-                if (childJobElementHolder.JobElement == context.jobElement)
+                if (childJobElementHolder.JobElement == jobElement)
                 {
                     BaseJobItemViewModel parentViewModel = _jobItemHolderService.JobItemHolderMap
                         .FirstOrDefault(x => x.Key.JobElementHolder == childJobElementHolder).Value;
@@ -75,25 +75,25 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
         /// between different parents need no correction, so both offsets are 0.
         /// </summary>
         private static void ComputeOffsets(BaseJobItemViewModel sourceParentSelectableViewModel,
-            BaseJobItemViewModel targetParentSelectableViewModel, ref CommonArg2 context)
+            BaseJobItemViewModel targetParentSelectableViewModel, int sourceIndex, int targetIndex, ref int sourceOffset, ref int targetOffset)
         {
             if (sourceParentSelectableViewModel == targetParentSelectableViewModel)
             {
-                if (context.targetIndex > context.sourceIndex)
+                if (targetIndex > sourceIndex)
                 {
-                    context.sourceOffset = 0;
-                    context.targetOffset--;
+                    sourceOffset = 0;
+                    targetOffset--;
                 }
                 else
                 {
-                    context.sourceOffset++;
-                    context.targetOffset = 0;
+                    sourceOffset++;
+                    targetOffset = 0;
                 }
             }
             else
             {
-                context.sourceOffset = 0;
-                context.targetOffset = 0;
+                sourceOffset = 0;
+                targetOffset = 0;
             }
         }
 
@@ -213,28 +213,28 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
             return statisticView;
         }
 
-        private void SetTextGenerator(TextGeneratorType type, ref TextLayerArg context)
+        private void SetTextGenerator(TextGeneratorType type, VectorGraphicTextLayer textLayer)
         {
             // Nothing happens if the source already has this type, so the existing generator and
             // its settings are kept. Choosing None when Source is already null also does nothing.
-            if (context.textLayer.Source?.Type == type) return;
+            if (textLayer.Source?.Type == type) return;
 
             switch (type)
             {
                 case TextGeneratorType.File:
-                    context.textLayer.Source = new FileTextGenerator();
+                    textLayer.Source = new FileTextGenerator();
                     break;
                 case TextGeneratorType.Date:
-                    context.textLayer.Source = new DateTextGenerator();
+                    textLayer.Source = new DateTextGenerator();
                     break;
                 case TextGeneratorType.IncrementalNumber:
-                    context.textLayer.Source = new IncrementalNumber();
+                    textLayer.Source = new IncrementalNumber();
                     break;
                 case TextGeneratorType.Custom:
-                    context.textLayer.Source = new CustomTextGenerator();
+                    textLayer.Source = new CustomTextGenerator();
                     break;
                 case TextGeneratorType.None:
-                    context.textLayer.Source = null;
+                    textLayer.Source = null;
                     break;
             }
         }
@@ -245,29 +245,29 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
         /// because the list grows by at most one per call. When no configuration is stored, a new
         /// one is created and saved.
         /// </summary>
-        private void UpdateLastUsedFonts(ref TextLayerArg context)
+        private void UpdateLastUsedFonts(VectorGraphicTextLayer textLayer)
         {
             var sharedConfiguration = _markerAPI.ConfigurationManager.LoadConfiguration<SharedConfiguration>("Shared",
                                           ConfigurationLevel.User, null, true) ?? new SharedConfiguration();
-            IList<string> lastUsedFonts = context.textLayer.FontInformation.Type == FontType.TrueType
+            IList<string> lastUsedFonts = textLayer.FontInformation.Type == FontType.TrueType
                 ? sharedConfiguration.LastUsedTrueTypeFonts
                 : sharedConfiguration.LastUsedStrokeFonts;
-            lastUsedFonts.Remove(context.textLayer.FontInformation.FamilyName);
-            lastUsedFonts.Insert(0, context.textLayer.FontInformation.FamilyName);
+            lastUsedFonts.Remove(textLayer.FontInformation.FamilyName);
+            lastUsedFonts.Insert(0, textLayer.FontInformation.FamilyName);
             if (lastUsedFonts.Count > 5) lastUsedFonts.RemoveAt(5);
             _markerAPI.ConfigurationManager.SaveConfiguration<SharedConfiguration>(sharedConfiguration, "Shared",
                 ConfigurationLevel.User, null, true);
         }
 
         private static JobElementHolderViewModel FindJobElementHolderViewModel(
-            IEnumerable<JobElementHolderViewModel> vieModels, ref HolderSearchArg context)
+            IEnumerable<JobElementHolderViewModel> vieModels, JobElementHolder jobElementHolder)
         {
             foreach (var viewModel in vieModels)
             {
                 // The search is depth-first and returns the first view model whose holder matches
-                // args.Item3, or null if none does.
-                if (viewModel.JobElementHolder == context.args.Item3) return viewModel;
-                var childViewModel = FindJobElementHolderViewModel(viewModel.ChildJobElementHolderViewModels, ref context);
+                // jobElementHolder, or null if none does.
+                if (viewModel.JobElementHolder == jobElementHolder) return viewModel;
+                var childViewModel = FindJobElementHolderViewModel(viewModel.ChildJobElementHolderViewModels, jobElementHolder);
                 if (childViewModel != null) return childViewModel;
             }
 

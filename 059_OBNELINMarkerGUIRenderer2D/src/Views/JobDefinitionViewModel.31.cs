@@ -15,7 +15,6 @@ using OBNELIN.Marker.Common.TextGenerator;
 using OBNELIN.Marker.GUI.Common.Events;
 using OBNELIN.Marker.GUI.Common.JobItems;
 using OBNELIN.Marker.GUI.Events;
-using OBNELIN.Marker.GUI.Plugin.Controls.Fillings;
 using OBNELIN.Marker.Job;
 using OBNELIN.Marker.UndoRedo;
 using OBNELIN.Marker.VectorGraphicElement;

@@ -10,7 +10,6 @@ using OBNELIN.Marker.VectorGraphicElement.MetafileCommand;
 using OBNELIN.Marker.UndoRedo;
 using Prism.Events;
 using Prism.Mvvm;
-using OBNELIN.Marker.GUI.Elements;
 using MahApps.Metro.Controls;
 using System;
 using System.Collections.Generic;

@@ -9,26 +9,20 @@ using OBNELIN.Marker.Configuration;
 using OBNELIN.Marker.GUI.Common;
 using OBNELIN.Marker.GUI.Common.JobItems;
 using OBNELIN.Marker.GUI.Common.Properties;
-using OBNELIN.Marker.GUI.Renderer2D.Models;
 using OBNELIN.Marker.GUI.Renderer2D.Services;
 using OBNELIN.Marker.JobElement;
 using OBNELIN.Marker.Job;
-using OBNELIN.Marker.Profile.Services;
 using OBNELIN.Marker.UndoRedo;
 using OBNELIN.Marker.VectorGraphicElement;
 using OBNELIN.Marker.VectorGraphicElement.Exporter;
 using OBNELIN.Marker.VectorGraphicElement.Filling;
-using OBNELIN.Marker.VectorGraphicElement.Geometry;
 using OBNELIN.Marker.VectorGraphicElement.Solid;
-using OBNELIN.Marker.VectorGraphicElement.Validation;
 using Prism.Events;
 using OBNELIN.Marker.GUI.Common.Interactivity;
 using OBNELIN.Marker.GUI.Common.Events;
 using OBNELIN.Marker.GUI.Events;
 using OBNELIN.Marker.Profile.Model;
 using OBNELIN.Marker.Common;
-using OBNELIN.Marker.JobElement.DynamicMarking;
-using OBNELIN.Views;
 
 namespace OBNELIN.Marker.GUI.Renderer2D.Views
 {

@@ -4,8 +4,6 @@ using System.Linq;
 using System.Windows;
 using GlmSharp;
 using GongSolutions.Wpf.DragDrop;
-using OBNELIN.Marker.GUI.Plugin.Models;
-using OBNELIN.Marker.GUI.Renderer2D.Models;
 using OBNELIN.Marker.JobElement;
 using OBNELIN.Marker.Job;
 using OBNELIN.Marker.Plugin;
@@ -14,7 +12,6 @@ using OBNELIN.Marker.VectorGraphicElement;
 using static OBNELIN.Marker.GUI.Renderer2D.Services.JobItemHolderService;
 using OBNELIN.Marker.GUI.Common.Events;
 using OBNELIN.Marker.GUI.Plugin.Services;
-using OBNELIN.Marker.JobElement.Interface;
 
 namespace OBNELIN.Marker.GUI.Renderer2D.Views
 {

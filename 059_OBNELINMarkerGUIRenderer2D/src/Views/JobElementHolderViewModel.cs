@@ -6,7 +6,6 @@ using System.Windows;
 using Prism.Mvvm;
 using OBNELIN.Marker.GUI.Common.JobItems;
 using OBNELIN.Marker.GUI.Common.Services;
-using OBNELIN.Marker.GUI.Renderer2D.JobItems;
 using OBNELIN.Marker.GUI.Renderer2D.Services;
 using OBNELIN.Marker.JobElement;
 using OBNELIN.Marker.VectorGraphicElement;

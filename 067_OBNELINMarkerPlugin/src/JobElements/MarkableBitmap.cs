@@ -163,7 +163,7 @@ namespace OBNELIN.MarkerPlugin.JobElements
             if (ResourceID == 0)
             {
                 var defaultConfig = ConfigurationManager.LoadConfiguration<PluginConfiguration>("Plugin", 
-                    level: ConfigurationLevel.Local) ?? new PluginConfiguration();
+                    ConfigurationLevel.User) ?? new PluginConfiguration();
                 MarkerProfile.BitmapMode = defaultConfig.Bitmap.BitmapMode;
                 MarkerProfile.Bidirectional = defaultConfig.Bitmap.Bidirectional;
                 MarkerProfile.ScanDirection = defaultConfig.Bitmap.ScanDirection;

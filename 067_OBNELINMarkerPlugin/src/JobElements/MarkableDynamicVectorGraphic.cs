@@ -198,6 +198,14 @@ namespace OBNELIN.MarkerPlugin.JobElements
 			IsDirty = true;
 		}
 
+		protected override Control DoShowUI(JobElementHolder jobElementHolder, string id)
+		{
+			var configuration = ConfigurationManager.LoadConfiguration<PluginConfiguration>("Plugin", ConfigurationLevel.User) ?? new PluginConfiguration();
+			var view = new MarkableVectorGraphicSettingView { AutomaticReload = AutomaticReload };
+			view.Load(ImportSettings, configuration.VectorGraphic, _unit);
+			return view;
+		}
+
 		protected override void DoShowUICallback(JobElementHolder jobElementHolder, PluginSettingsView settingsView)
 	    {
 		    if (!(settingsView.CustomSettingsView is MarkableVectorGraphicSettingView settings))

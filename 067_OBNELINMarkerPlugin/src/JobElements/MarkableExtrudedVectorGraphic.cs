@@ -45,7 +45,7 @@ namespace OBNELIN.MarkerPlugin.JobElements
 
         private void LoadImportSettings()
         {
-            PluginConfiguration pluginConfiguration = ConfigurationManager.LoadConfiguration<PluginConfiguration>("Plugin", ConfigurationLevel.UserLevel) ?? new PluginConfiguration();
+            PluginConfiguration pluginConfiguration = ConfigurationManager.LoadConfiguration<PluginConfiguration>("Plugin", ConfigurationLevel.User) ?? new PluginConfiguration();
 
             var vectorGraphicConfig = pluginConfiguration.VectorGraphic;
             bool shouldScale = vectorGraphicConfig.ScaleToSize;
@@ -95,7 +95,7 @@ namespace OBNELIN.MarkerPlugin.JobElements
                 return;
 
             var path = Path.GetDirectoryName(settings.FilePath);
-            PluginConfiguration pluginConfiguration = ConfigurationManager.LoadConfiguration<PluginConfiguration>("Plugin", ConfigurationLevel.UserLevel) ?? new PluginConfiguration();
+            PluginConfiguration pluginConfiguration = ConfigurationManager.LoadConfiguration<PluginConfiguration>("Plugin", ConfigurationLevel.User) ?? new PluginConfiguration();
 
             // This lock is only held on an instance loaded just above, so it only orders this
             // block within the call.
@@ -108,7 +108,7 @@ namespace OBNELIN.MarkerPlugin.JobElements
                 pluginConfiguration.LastUsedPaths.VectorGraphics.Insert(0, settings.FilePath);
                 if (pluginConfiguration.LastUsedPaths.VectorGraphics.Count > 10)
                     pluginConfiguration.LastUsedPaths.VectorGraphics.RemoveAt(10);
-                ConfigurationManager.SaveConfiguration(pluginConfiguration, "Plugin", ConfigurationLevel.UserLevel);
+                ConfigurationManager.SaveConfiguration(pluginConfiguration, "Plugin", ConfigurationLevel.User);
             }
         }
 
@@ -220,9 +220,9 @@ namespace OBNELIN.MarkerPlugin.JobElements
             slice.FillingManager.AddFilling(fillingProfile);
 
             // calculate filling
-            slice.FillingManager.GenerateFillingElements(new List<VectorGraphicLayer> { slice }, modelMatrix);
+            slice.FillingManager.GenerateFillingElements(new List<VectorGraphicLayer> { slice }, modelMatrix, 1, 0);
             // retrieve all new paths from slice
-            var allFillings = slice.GetAllFillings(allFillingPasses: 0);
+            var allFillings = slice.GetAllFillings(0, 1);
             var contourLayers = JobElementManager.CloneLayers(allFillings);
             foreach (var layer in contourLayers)
             {
@@ -304,7 +304,7 @@ namespace OBNELIN.MarkerPlugin.JobElements
                         path.RemoveMetafileCommand(metaCommand);
                         path.InsertMetafileCommand(itemIndex, newFirstCommand);
                         path.InsertMetafileCommand(itemIndex + 1, newSecondCommand);
-                        path.SetNewStart(newFirstCommand);
+                        path.SetNewStart(newFirstCommand, -1);
                         break;
                     }
                     commandOffset = itemOffset;
@@ -337,7 +337,7 @@ namespace OBNELIN.MarkerPlugin.JobElements
 
             slice.FillingManager.GenerateFillingElements(slice.Paths.ToList(), modelMatrix, overallFillings, sliceIndex * overallFillings,
                 true, GetTransformedBoundingBox(new dmat4(modelMatrixForAngles) { Column3 = dvec4.UnitW }), true, 
-                multiThread: shouldMultiThread);
+                shouldMultiThread: shouldMultiThread);
 
             // offset brim filling layers
             var modelMatInverse = modelMatrix.Inverse;
@@ -443,6 +443,21 @@ namespace OBNELIN.MarkerPlugin.JobElements
         }
 
 
+        protected override System.Windows.Controls.Control DoShowUI(JobElementHolder jobElementHolder, string id)
+        {
+            var configuration = ConfigurationManager.LoadConfiguration<PluginConfiguration>("Plugin", ConfigurationLevel.User) ?? new PluginConfiguration();
+            var view = new MarkableVectorGraphicSettingView
+            {
+                ChildControl = new MarkableExtrudedVectorGraphicSettingView
+                {
+                    DeltaZ = DeltaZ, ProcessingOrder = ProcessingOrder, SliceCount = ExtrudedSliceCount,
+                    StartOffset = StartingPointShift, TopChamfer = TopChamfer, BottomChamfer = BottomChamfer
+                }
+            };
+            view.Load(ImportSettings, configuration.VectorGraphic, _unit);
+            return view;
+        }
+
         protected override void DoShowUICallback(JobElementHolder jobElementHolder, PluginSettingsView settingsView)
         {
             if (settingsView.CustomSettingsView is not MarkableVectorGraphicSettingView settingFile)
@@ -478,16 +493,16 @@ namespace OBNELIN.MarkerPlugin.JobElements
             ImportSettings.OptimizationSettings.JoinLayers = settingFile.JoinLayers;
             ImportSettings.OptimizationSettings.JoinTouchingPaths = settingFile.JoinTouchingPaths;
 
-            PluginConfiguration pluginConfiguration = ConfigurationManager.LoadConfiguration<PluginConfiguration>("Plugin", ConfigurationLevel.UserLevel) ?? new PluginConfiguration();
+            PluginConfiguration pluginConfiguration = ConfigurationManager.LoadConfiguration<PluginConfiguration>("Plugin", ConfigurationLevel.User) ?? new PluginConfiguration();
             pluginConfiguration.VectorGraphic.OptimizationsExpanded = settingFile.OptimizationsExpanded;
-            ConfigurationManager.SaveConfiguration(pluginConfiguration, "Plugin", ConfigurationLevel.UserLevel);
+            ConfigurationManager.SaveConfiguration(pluginConfiguration, "Plugin", ConfigurationLevel.User);
 
             // The label is only replaced while it still has the default text, so a name the user
             // entered is kept.
             if (settingsView.SharedPluginSettingsView.ShortLabel == "Extruded vector graphic" && !string.IsNullOrWhiteSpace(ImportSettings.FilePath))
                 settingsView.SharedPluginSettingsView.ShortLabel = settingFile.VectorGraphicName;
 
-            var config = ConfigurationManager.LoadConfiguration<SharedConfiguration>("Shared", ConfigurationLevel.UserLevel) ?? new SharedConfiguration();
+            var config = ConfigurationManager.LoadConfiguration<SharedConfiguration>("Shared", ConfigurationLevel.User) ?? new SharedConfiguration();
             var tolerances = config.Tolerances;
             ImportSettings.OptimizationSettings.TolerancesLocation = tolerances.Location;
             ImportSettings.OptimizationSettings.Sort.TolerancesSort = tolerances.Sort;

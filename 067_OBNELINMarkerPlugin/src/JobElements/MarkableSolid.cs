@@ -192,6 +192,28 @@ namespace OBNELIN.MarkerPlugin.JobElements
                 BuildSlice(MarkedSliceIndex, modelMatrix);
         }
 
+        protected override System.Windows.Controls.Control DoShowUI(JobElementHolder jobElementHolder, string id)
+        {
+            var settings = _importSettings;
+            return new MarkableSolidSettingsView
+            {
+                Path = settings?.FilePath,
+                IsEmpty = string.IsNullOrWhiteSpace(settings?.FilePath),
+                Scale = settings?.ScaleSize != null,
+                ScaleSize = settings?.ScaleSize ?? 0,
+                Center = settings?.Center ?? false,
+                ZAlignment = settings?.ZAlignment ?? default,
+                ZReference = settings?.ZReference ?? 0,
+                FlipHorizontally = settings?.FlipHorizontally ?? false,
+                FlipVertically = settings?.FlipVertically ?? false,
+                FlipZ = settings?.FlipZ ?? false,
+                DeltaZ = DeltaZ,
+                FirstLayerOffset = FirstLayerOffset,
+                IsNegative = IsNegative,
+                ProcessingOrder = ProcessingOrder
+            };
+        }
+
         protected override void DoShowUICallback(JobElementHolder jobElementHolder, PluginSettingsView settingsView)
         {
             var markableSolidSettingsView = settingsView.CustomSettingsView as MarkableSolidSettingsView;

@@ -229,7 +229,7 @@ namespace OBNELIN.MarkerPlugin.JobElements
         {
             // A missing shared configuration falls back to defaults, which gives empty recent-font
             // lists.
-            var config = ConfigurationManager.LoadConfiguration<SharedConfiguration>() ?? new SharedConfiguration();
+            var config = ConfigurationManager.LoadConfiguration<SharedConfiguration>("Shared") ?? new SharedConfiguration();
 
             var textSettingView = new TextSettingView(VariableManager)
             {
@@ -365,7 +365,7 @@ namespace OBNELIN.MarkerPlugin.JobElements
 
         private void UpdateLastUsedFontNames()
         {
-            var config = ConfigurationManager.LoadConfiguration<SharedConfiguration>() ?? new SharedConfiguration();
+            var config = ConfigurationManager.LoadConfiguration<SharedConfiguration>("Shared") ?? new SharedConfiguration();
 
             var list = FontInformation.Type == FontType.TrueType
                 ? config.LastUsedTrueTypeFonts
@@ -378,7 +378,7 @@ namespace OBNELIN.MarkerPlugin.JobElements
             if (list.Count > 5)
                 list.RemoveAt(5);
 
-            ConfigurationManager.SaveConfiguration(config);
+            ConfigurationManager.SaveConfiguration(config, "Shared");
         }
 
         public override void CreateFromBox(dvec3 p0, dvec3 p1)

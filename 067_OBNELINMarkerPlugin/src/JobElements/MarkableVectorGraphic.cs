@@ -132,6 +132,14 @@ namespace OBNELIN.MarkerPlugin.JobElements
             Logger.Debug(string.Format("Rebuilding vector graphic '{0}' with center at {1}", PluginMetadata.ShortLabel, MarkableConfiguration.Offset));
         }
 
+        protected override System.Windows.Controls.Control DoShowUI(JobElementHolder jobElementHolder, string id)
+        {
+            PluginConfiguration configuration = ConfigurationManager.LoadConfiguration<PluginConfiguration>("Plugin") ?? new PluginConfiguration();
+            var view = new MarkableVectorGraphicSettingView();
+            view.Load(_importSettings, configuration.VectorGraphic, configuration.VectorGraphic.Unit);
+            return view;
+        }
+
         protected override void DoShowUICallback(JobElementHolder jobElementHolder, PluginSettingsView settingsView)
         {
             // Shortcuts

@@ -54,7 +54,7 @@ namespace OBNELIN.MarkerPlugin.Devices.Laser
     {
       // A missing project configuration becomes a fresh PluginConfiguration, so the view gets its
       // default paths instead of throwing.
-      var configuration = this.ConfigurationManager.LoadConfiguration<PluginConfiguration>("Plugin", ConfigurationLevel.Project) ?? new PluginConfiguration();
+      var configuration = this.ConfigurationManager.LoadConfiguration<PluginConfiguration>("Plugin", ConfigurationLevel.User) ?? new PluginConfiguration();
       // If no delegate is set, view is null and null is returned.
       var view = this.DoShowUIDelegate?.Invoke(id);
 
@@ -77,7 +77,7 @@ namespace OBNELIN.MarkerPlugin.Devices.Laser
     {
       // The configuration is reloaded here rather than kept from ShowUI, so the values saved are
       // the latest on disk.
-      var configuration = this.ConfigurationManager.LoadConfiguration<PluginConfiguration>("Plugin", ConfigurationLevel.Project) ?? new PluginConfiguration();
+      var configuration = this.ConfigurationManager.LoadConfiguration<PluginConfiguration>("Plugin", ConfigurationLevel.User) ?? new PluginConfiguration();
 
       // Path.GetDirectoryName returns null for a null file name, and Directory.Exists(null) is
       // false, so an empty profile path leaves the stored folder unchanged.
@@ -90,7 +90,7 @@ namespace OBNELIN.MarkerPlugin.Devices.Laser
         configuration.LastUsedPaths.PowerCalibration = powerCalibrationPath;
 
       // The configuration is saved even when neither folder changed.
-      this.ConfigurationManager.SaveConfiguration(configuration, "Plugin", ConfigurationLevel.Project);
+      this.ConfigurationManager.SaveConfiguration(configuration, "Plugin", ConfigurationLevel.User);
 
       // This runs after the save, so a derived callback sees the updated folders.
       this.DoShowUICallbackDelegate?.Invoke(settingsView);

@@ -56,7 +56,7 @@ namespace OBNELIN.MarkerPlugin.Devices.Laser
 
         public override void Initialize()
         {
-            ((BaseDeviceController)this).IsInitialized = true;
+            IsInitialized = true;
         }
 
         protected override void DoConnect()

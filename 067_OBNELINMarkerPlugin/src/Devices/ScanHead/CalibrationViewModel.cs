@@ -115,8 +115,8 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanHead
         /// <param name="source"></param>
         public void CopyFrom(CalibrationViewModel source)
         {
-            Gain.CopyFrom(source.Gain);
-            Offset.CopyFrom(source.Offset);
+            Gain.CopyFrom(source.Gain.X, source.Gain.Y, source.Gain.Z);
+            Offset.CopyFrom(source.Offset.X, source.Offset.Y, source.Offset.Z);
             Rotation = source.Rotation;
             // Clears and refills instead of replacing the collection, so bindings to Bias stay on
             // the same instance.

@@ -179,7 +179,7 @@ namespace OBNELIN.MarkerPlugin.Devices.Laser.NLight
         protected override void CreateDefaultProfile()
         {
             LaserProfile.EnablePointer = true;
-            LaserProfile.OutputMode = LaserOutputMode.ScanHead;
+            LaserProfile.OutputMode = OBNELIN.Marker.Profile.Model.LaserOutputMode.ScanHead;
             LaserProfile.FpsPolarity = Polarity.Normal;
             LaserProfile.GatePolarity = Polarity.Normal;
             LaserProfile.LMPolarity = Polarity.Normal;

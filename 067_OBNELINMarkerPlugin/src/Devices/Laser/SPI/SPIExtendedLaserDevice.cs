@@ -62,7 +62,7 @@ namespace OBNELIN.MarkerPlugin.Devices.Laser.SPI
 
         public override void Initialize()
         {
-            ((BaseDeviceController)this).IsInitialized = true;
+            IsInitialized = true;
         }
 
         protected override void DoConnect()

@@ -9,6 +9,7 @@ using OBNELIN.Marker.Device.IOController;
 using OBNELIN.Marker.Device.ScanController;
 using static OBNELIN.Marker.Device.StandAloneConfiguration;
 using OBNELIN.MarkerPlugin.JobElements;
+using static OBNELIN.MarkerPlugin.JobElements.WritePortAutomationSettingView;
 using OBNELIN.MarkerPlugin.Properties;
 using OBNELIN.Shared.GUI;
 using System;
@@ -554,10 +555,10 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
                         job.PropertyChanged -= OnJobChanged;
                     }
                 }
-                var shared = ConfigurationManager.LoadConfiguration<SharedConfiguration>("Shared", ConfigurationLevel.Custom) ?? new SharedConfiguration();
+                var shared = ConfigurationManager.LoadConfiguration<SharedConfiguration>("Shared", ConfigurationLevel.User) ?? new SharedConfiguration();
                 var cardConfig = shared.StandAloneConfigurations.ContainsKey(SelectedController.PluginMetadata.ShortLabel) ? shared.StandAloneConfigurations[SelectedController.PluginMetadata.ShortLabel] : new StandAloneCardSettings();
                 cardConfig.TimeStamps.Clear();
-                ConfigurationManager.SaveConfiguration(shared, "Shared", ConfigurationLevel.Custom);
+                ConfigurationManager.SaveConfiguration(shared, "Shared", ConfigurationLevel.User);
             });
             await Task.Factory.StartNew(() => task.Wait());
         }

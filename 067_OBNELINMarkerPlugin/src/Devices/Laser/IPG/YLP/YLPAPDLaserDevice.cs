@@ -35,6 +35,8 @@ namespace OBNELIN.MarkerPlugin.Devices.Laser.IPG.YLP
         private bool? _lastLaserArmedState;
         private bool? _lastLaserEmissionState;
 
+        public ISet<ChainableFeatureType> ActivatedChainableFeatures { get; } = new HashSet<ChainableFeatureType>();
+
         public Func<CommandProtocol> ReadLaserMainStateCommand { get; set; }
         public Func<double, CommandProtocol> SetOperatingPowerCommand { get; set; }
         public Func<double, CommandProtocol> SetPulseRepetitionCommand { get; set; }
@@ -64,7 +66,7 @@ namespace OBNELIN.MarkerPlugin.Devices.Laser.IPG.YLP
             SerialPort.WriteTimeout = 1000;
             SerialPort.ReadTimeout = 1000;
             SerialPort.NewLine = "\r";
-            SerialPort.Encoding = Encoding.GetEncoding("Latin1");
+            SerialPort.Encoding = System.Text.Encoding.GetEncoding("Latin1");
             BuildCommandHandlers();
             IsSerialPortOpen = false;
             InvokeSerialPortClosed();
@@ -261,13 +263,13 @@ namespace OBNELIN.MarkerPlugin.Devices.Laser.IPG.YLP
                     dynamic value = tuple.Item2;
                     switch (chainableFeatureType)
                     {
-                        case ChainableFeatureType.LP:
+                        case ChainableFeatureType.LaserPower:
                             SetPowerScaleMultiplier(value.LaserPower, false);
                             break;
-                        case ChainableFeatureType.LFB:
+                        case ChainableFeatureType.LaserPulseRepetition:
                             SetPulseRepetition(value.LaserPulseRepetition);
                             break;
-                        case ChainableFeatureType.LOPW:
+                        case ChainableFeatureType.LaserOpticalPulseWidth:
                             Logger.Info($"Setting LaserOpticalPulseWidth to {value.LaserOpticalPulseWidth} ns.");
                             SetPulseWidth(value.LaserOpticalPulseWidth);
                             break;
@@ -613,7 +615,7 @@ namespace OBNELIN.MarkerPlugin.Devices.Laser.IPG.YLP
 
                     // Converted as ASCII even though the port uses Latin1, so bytes above 127
                     // become '?'.
-                    var readBytes = Encoding.ASCII.GetBytes(firstMsg);
+                    var readBytes = System.Text.Encoding.ASCII.GetBytes(firstMsg);
                     Debug.WriteLine($"Bytes read: {readBytes.Length}");
                     
                     // IsNew is passed through on every read and is set back to true whenever a
