@@ -10,6 +10,16 @@ using GongSolutions.Wpf.DragDrop;
 using Prism.Events;
 using Prism.Mvvm;
 using Prism.Services.Dialogs;
+using Newtonsoft.Json;
+using OBNELIN.Marker.Device;
+using OBNELIN.Marker.Device.IOController;
+using OBNELIN.Marker.GUI.Plugin;
+using OBNELIN.Marker.GUI.Plugin.Events;
+using OBNELIN.Marker.GUI.Plugin.Mementos;
+using OBNELIN.Marker.JobElement.ImageProcessing;
+using OBNELIN.Marker.Plugin;
+using OBNELIN.Marker.Plugin.GUI;
+using OBNELIN.Marker.VectorGraphicElement.GUI;
 using OBNELIN.Marker.Common;
 using OBNELIN.Marker.Configuration;
 using OBNELIN.Marker.Device.ScanController;
@@ -106,14 +116,14 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
             switch (jobElement)
             {
                 case BaseWritePortAutomation writePortJobElement:
-                    writePortJobElement.ShowControllerUIDelegate = ShowDeviceUIRequested;
+                    writePortJobElement.ShowControllerUIDelegate = ShowPortView;
                     break;
                 case BaseWaitPortAutomation waitPortJobElement:
-                    waitPortJobElement.ShowControllerUIDelegate = ShowDeviceUIRequested;
+                    waitPortJobElement.ShowControllerUIDelegate = ShowPortView;
                     break;
             }
 
-            jobElement.ShowConditionControllerUIDelegate = ShowDeviceUIRequested;
+            jobElement.ShowConditionControllerUIDelegate = ShowPortView;
 
             if (jobElement is BaseMarkableJobElement markableElement)
             {
@@ -600,7 +610,7 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
               {
                 MarkerPen markerPen = clonedMarkerPenViewModel?.MarkerPen;
                 int penNumber;
-                if (!(markableJobElement is BaseMarkableJobElement markableJobElement))
+                if (!(markableJobElement is BaseMarkableJobElement markableElement))
                 {
                   if (jobElementSettings == null)
                     penNumber = 1;
@@ -608,7 +618,7 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
                     penNumber = jobElementSettings.PenNumber;
                 }
                 else
-                  penNumber = markableJobElement.PenNumber;
+                  penNumber = markableElement.PenNumber;
                 if (penSavingOption == 1)
                 {
                   // A new pen takes the next number after the highest key in the pen map, e.g. keys 1, 2
@@ -650,7 +660,7 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
               _activeSharedMarkableJobElementSettingsView.HasFilling = hasFilling || vectorGraphic.VectorGraphicEngine.Layers.Any<VectorGraphicLayer>((Func<VectorGraphicLayer, bool>) (x => ((BaseVectorGraphicElement) x).GetAllFillingProfiles().Any<BaseFillingProfile>()));
             }
 
-            void ShowDeviceUIRequested(BaseIOController ioController)
+            void ShowPortView(BaseIOController ioController)
             {
               DeviceControllerGroupViewModel ioControllerGroupViewModel = _deviceControllerService.AllDeviceControllerViewModels.FirstOrDefault<DeviceControllerGroupViewModel>((Func<DeviceControllerGroupViewModel, bool>) (deviceGroup => deviceGroup.InterfaceType == typeof (BaseIOController)));
               // The controller is matched by reference, first among IO controllers and then through each

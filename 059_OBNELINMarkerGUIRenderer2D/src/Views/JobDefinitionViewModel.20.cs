@@ -1,3 +1,9 @@
+using System.ComponentModel;
+using OBNELIN.Marker.GUI.Common.Events;
+using OBNELIN.Marker.GUI.Common.JobItems;
+using OBNELIN.Marker.GUI.Events;
+using OBNELIN.Marker.Job;
+using OBNELIN.Marker.VectorGraphicElement.MetafileCommand;
 using GlmSharp;
 using GongSolutions.Wpf.DragDrop;
 using Prism.Mvvm;
@@ -189,7 +195,85 @@ public partial class JobDefinitionViewModel : BindableBase, IDragSource, IDropTa
             { "Content", ui},
         };
 
-        DialogService.Show("ShowUIRequest", parameters, OnShowUIResult);
+        DialogService.Show("ShowUIRequest", parameters, OnLayerDialogClosed);
+
+        /// <summary>
+        /// Applies the layer dialog's values as one undo step. Rendering is suspended until
+        /// every field has been written, and a single refresh follows.
+        /// </summary>
+        void OnLayerDialogClosed(IDialogResult dialogResult)
+        {
+            _eventAggregator.GetEvent<SuspendRenderChangedEvent>().Publish(true);
+
+            // Both mementos are captured before the layer is changed, so undo restores the
+            // previous properties and fillings. The list holds two items, so the compound
+            // branch below is taken.
+            var mementos = new List<IMemento<JobDefinition>>()
+            {
+                CreateLayerPropertyMemento(layerViewModel.Item),
+                CreateLayerFillingMemento(layerViewModel.Item),
+            };
+            string mementoName = "edit layer";
+
+            // The execution sequences are rebuilt from the dialog rows in order. An empty
+            // dialog list leaves the layer with none.
+            layer.ExecutionSequences.Clear();
+            foreach (var executionSequenceViewModel in ui.ExecutionSequences)
+            {
+                var executionSequence = new ExecutionSequence()
+                {
+                    OutlinePenNumber = executionSequenceViewModel.OutlinePenNumber,
+                    FillingPenNumber = executionSequenceViewModel.FillingPenNumber,
+                };
+                layer.ExecutionSequences.Add(executionSequence);
+            }
+
+            layerViewModel.Label = ui.Label;
+            layerViewModel.ShouldMark = ui.LayerShouldMark;
+
+            if (layerViewModel.Item.VectorGraphicElement is VectorGraphicTextLayer vectorGraphicTextLayer)
+                CopyToTextLayer(ui, vectorGraphicTextLayer, vectorGraphic);
+
+            // Existing fillings are replaced, not merged, by the profiles currently shown in
+            // the filling view.
+            layer.FillingManager.ClearAllFillings();
+            foreach (var fillingProfileViewModel in fillingView.Fillings)
+                layerViewModel.Item.VectorGraphicElement.FillingManager.AddFilling(fillingProfileViewModel.Profile);
+            // The dialog's filling flag follows the final filling list. An empty list clears
+            // it.
+            ui.HasFilling = fillingView.Fillings.Any();
+
+            if (mementos.Count == 1)
+                _mementoService.AddMemento(UndoRedoManager, mementos[0]);
+            else
+                _mementoService.AddCompoundMemento(UndoRedoManager, mementos, mementoName);
+
+            layerViewModel.MarkableVectorGraphic.IsDirty = true;
+            layerViewModel.RefreshLabels();
+            layerViewModel.RefreshIcon();
+
+            _eventAggregator.GetEvent<SuspendRenderChangedEvent>().Publish(false);
+            _eventAggregator.GetEvent<RefreshWorkspaceEvent>().Publish((false, false));
+        }
+
+        void OnResetCounter()
+        {
+            var textLayer = (VectorGraphicTextLayer)layer;
+            // Only incremental generators have a counter. Other sources are left unchanged and
+            // the text is not regenerated.
+            if (textLayer.Source is BaseIncrementalTextGenerator incrementalTextGenerator)
+            {
+                incrementalTextGenerator.ResetCounter();
+                textLayer.UpdateDynamicContent(true, false, Guid.NewGuid());
+            }
+        }
+
+        void OnHasFillingsChanged(bool hasFilling)
+        {
+            // A layer counts as filled if it has its own fillings or any of its paths has one.
+            ui.HasFilling = hasFilling || layer.Paths.Any(x => x.GetAllFillingProfiles().Any());
+        }
+    
     }
 
     /// <summary>
