@@ -68,8 +68,6 @@ namespace OBNELIN.Marker.GUI.Events
     /// <summary>Payload: whether the render cache is cleared, and whether only the selection is updated.</summary>
     public class RefreshWorkspaceEvent : PubSubEvent<(bool ClearCache, bool OnlyUpdateSelection)> { }
     public class WorkspaceRefreshedEvent : PubSubEvent<(string jobName, bool isSimulation)> { }
-    /// <summary>Payload: true while rendering of the workspace is suspended.</summary>
-    public class SuspendRenderChangedEvent : PubSubEvent<bool> { }
     /// <summary>Payload: the clicked point in world coordinates.</summary>
     public class WorkspaceMouseClickedEvent : PubSubEvent<dvec3> { }
     /// <summary>Payload: the picked point, and the opposite corner of the drawn rectangle (null for a single pick).</summary>

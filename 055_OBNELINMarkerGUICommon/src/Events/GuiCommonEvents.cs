@@ -16,4 +16,7 @@ namespace OBNELIN.Marker.GUI.Common.Events
 
     /// <summary>Payload: a device's monitoring error and the action the GUI takes on it.</summary>
     public class DeviceMonitoringErrorEvent : PubSubEvent<(DeviceMonitoringErrorEventArgs eventArgs, MonitoringAction monitoringAction)> { }
+
+    /// <summary>Payload: true while rendering of the workspace is suspended.</summary>
+    public class SuspendRenderChangedEvent : PubSubEvent<bool> { }
 }

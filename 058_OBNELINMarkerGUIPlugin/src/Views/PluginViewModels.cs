@@ -102,7 +102,11 @@ namespace OBNELIN.Marker.GUI.Plugin.Views
         private readonly SharedPenSetService _sharedPenSetService;
         private readonly IEventAggregator _eventAggregator;
 
+        private SharedPenSetRefreshingEventArgs _refreshingEventArgs = new SharedPenSetRefreshingEventArgs();
+
         public PenSetViewModel PenSetViewModel => _sharedPenSetService.ActivePenSetViewModel;
+        /// <summary>The name, level, neighbours and pens in use the job view last published for the active pen set.</summary>
+        public SharedPenSetRefreshingEventArgs RefreshingEventArgs { get => _refreshingEventArgs; private set => SetProperty(ref _refreshingEventArgs, value); }
         public ICommand AddPenCommand { get; }
         public ICommand RemovePensCommand { get; }
         public ICommand ShowSystemPenSetsCommand { get; }
@@ -115,6 +119,7 @@ namespace OBNELIN.Marker.GUI.Plugin.Views
             RemovePensCommand = new DelegateCommand(RemovePens);
             ShowSystemPenSetsCommand = new DelegateCommand(() => dialogService.ShowDialog("ShowPenSetUIRequest", new DialogParameters(), _ => { }));
             eventAggregator.GetEvent<PenSetSwitching>().Subscribe(_ => RaisePropertyChanged(nameof(PenSetViewModel)));
+            eventAggregator.GetEvent<RefreshSharedPenSetEvent>().Subscribe(x => RefreshingEventArgs = x);
         }
 
         /// <summary>Adds a pen with the next free number.</summary>

@@ -44,17 +44,6 @@ namespace OBNELIN.Marker.GUI.Plugin.Views
                 Points.Add(new RampingPoint { X = x, Y = y < 0 ? DefaultLaserPower : y, IsEndSegment = true });
         }
 
-        /// <summary>A point moved on the chart: its segment value takes the new position.</summary>
-        public void MovePoint(RampingPoint point, double x, double y)
-        {
-            var values = point.IsEndSegment ? EndSegmentValues : StartSegmentValues;
-            var index = values.FindIndex(v => Math.Abs(v.Item1 - point.X) < 0.001);
-            if (index < 0) return;
-            values[index] = (x, values[index].Item2 < 0 ? -1 : y);
-            RefreshValues();
-            RampingChanged?.Invoke(this, EventArgs.Empty);
-        }
-
         public void SelectPoint(RampingPoint point)
         {
             if (point?.IsEndSegment == true) SelectEndSegmentPointDelegate?.Invoke(point);

@@ -30,10 +30,10 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
             // records the step. The same two-part pattern holds for every path and layer variant
             // below.
             var p1 = PreparePathUndoPart1(pathViewModel);
-            var modifyIndex = p1.index;
-            var undoStep = p1.undoStep;
-            var parentLayerViewModel = p1.parentLayerViewModel;
-            var vectorGraphicPath = p1.vectorGraphicPath;
+            var modifyIndex = p1.pathIndex;
+            var undoStep = p1.mementos;
+            var parentLayerViewModel = p1.layerViewModel;
+            var vectorGraphicPath = p1.clonedPath;
 
             var vgo = pathViewModel.MarkableVectorGraphic.VectorGraphicEngine.VectorGraphicOptimizer;
 
@@ -72,9 +72,9 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
             // Part 1 hands over a copy of the layer together with its index in the parent; the
             // copy, not the live layer, is what gets modified.
             var p1 = PrepareLayerUndoPart1(layerViewModel);
-            var modifyIndex = p1.index;
-            var undoStep = p1.undoStep;
-            var vectorGraphicLayer = p1.vectorGraphicLayer;
+            var modifyIndex = p1.layerIndex;
+            var undoStep = p1.mementos;
+            var vectorGraphicLayer = p1.clonedLayer;
 
             var vgo = layerViewModel.MarkableVectorGraphic.VectorGraphicEngine.VectorGraphicOptimizer;
 
@@ -111,9 +111,9 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
         private void ReplaceStraightCurvesByLinesOnLayer(LayerViewModel layerViewModel)
         {
             var p1 = PrepareLayerUndoPart1(layerViewModel);
-            var modifyIndex = p1.index;
-            var undoStep = p1.undoStep;
-            var vectorGraphicLayer = p1.vectorGraphicLayer;
+            var modifyIndex = p1.layerIndex;
+            var undoStep = p1.mementos;
+            var vectorGraphicLayer = p1.clonedLayer;
 
             var vgo = layerViewModel.MarkableVectorGraphic.VectorGraphicEngine.VectorGraphicOptimizer;
 
@@ -128,10 +128,10 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
         private void ReplaceStraightCurvesByLinesOnPath(PathViewModel pathViewModel)
         {
             var p1 = PreparePathUndoPart1(pathViewModel);
-            var modifyIndex = p1.index;
-            var undoStep = p1.undoStep;
-            var parentLayerViewModel = p1.parentLayerViewModel;
-            var vectorGraphicPath = p1.vectorGraphicPath;
+            var modifyIndex = p1.pathIndex;
+            var undoStep = p1.mementos;
+            var parentLayerViewModel = p1.layerViewModel;
+            var vectorGraphicPath = p1.clonedPath;
 
             var vgo = pathViewModel.MarkableVectorGraphic.VectorGraphicEngine.VectorGraphicOptimizer;
 
@@ -156,9 +156,9 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
         private void ReplaceArcsByDrillsOnLayer(LayerViewModel layerViewModel)
         {
             var p1 = PrepareLayerUndoPart1(layerViewModel);
-            var modifyIndex = p1.index;
-            var undoStep = p1.undoStep;
-            var vectorGraphicLayer = p1.vectorGraphicLayer;
+            var modifyIndex = p1.layerIndex;
+            var undoStep = p1.mementos;
+            var vectorGraphicLayer = p1.clonedLayer;
 
             var vgo = layerViewModel.MarkableVectorGraphic.VectorGraphicEngine.VectorGraphicOptimizer;
 
@@ -175,10 +175,10 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
         private void ReplaceArcsByDrillsOnPath(PathViewModel pathViewModel)
         {
             var p1 = PreparePathUndoPart1(pathViewModel);
-            var modifyIndex = p1.index;
-            var undoStep = p1.undoStep;
-            var parentLayerViewModel = p1.parentLayerViewModel;
-            var vectorGraphicPath = p1.vectorGraphicPath;
+            var modifyIndex = p1.pathIndex;
+            var undoStep = p1.mementos;
+            var parentLayerViewModel = p1.layerViewModel;
+            var vectorGraphicPath = p1.clonedPath;
 
             var vgo = pathViewModel.MarkableVectorGraphic.VectorGraphicEngine.VectorGraphicOptimizer;
 
@@ -205,9 +205,9 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
         private void ReplaceDrillsByCirclesOnLayer(LayerViewModel layerViewModel)
         {
             var p1 = PrepareLayerUndoPart1(layerViewModel);
-            var modifyIndex = p1.index;
-            var undoStep = p1.undoStep;
-            var vectorGraphicLayer = p1.vectorGraphicLayer;
+            var modifyIndex = p1.layerIndex;
+            var undoStep = p1.mementos;
+            var vectorGraphicLayer = p1.clonedLayer;
 
             var vgo = layerViewModel.MarkableVectorGraphic.VectorGraphicEngine.VectorGraphicOptimizer;
 
@@ -222,10 +222,10 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
         private void ReplaceDrillsByCirclesOnPath(PathViewModel pathViewModel)
         {
             var p1 = PreparePathUndoPart1(pathViewModel);
-            var modifyIndex = p1.index;
-            var undoStep = p1.undoStep;
-            var parentLayerViewModel = p1.parentLayerViewModel;
-            var vectorGraphicPath = p1.vectorGraphicPath;
+            var modifyIndex = p1.pathIndex;
+            var undoStep = p1.mementos;
+            var parentLayerViewModel = p1.layerViewModel;
+            var vectorGraphicPath = p1.clonedPath;
 
             var vgo = pathViewModel.MarkableVectorGraphic.VectorGraphicEngine.VectorGraphicOptimizer;
 
@@ -246,9 +246,9 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
         private void ReplaceAllByPolylinesOnLayer(LayerViewModel layerViewModel)
         {
             var p1 = PrepareLayerUndoPart1(layerViewModel);
-            var modifyIndex = p1.index;
-            var undoStep = p1.undoStep;
-            var vectorGraphicLayer = p1.vectorGraphicLayer;
+            var modifyIndex = p1.layerIndex;
+            var undoStep = p1.mementos;
+            var vectorGraphicLayer = p1.clonedLayer;
 
             var vgo = layerViewModel.MarkableVectorGraphic.VectorGraphicEngine.VectorGraphicOptimizer;
 
@@ -265,10 +265,10 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
         private void ReplaceAllByPolylinesOnPath(PathViewModel pathViewModel)
         {
             var p1 = PreparePathUndoPart1(pathViewModel);
-            var modifyIndex = p1.index;
-            var undoStep = p1.undoStep;
-            var parentLayerViewModel = p1.parentLayerViewModel;
-            var vectorGraphicPath = p1.vectorGraphicPath;
+            var modifyIndex = p1.pathIndex;
+            var undoStep = p1.mementos;
+            var parentLayerViewModel = p1.layerViewModel;
+            var vectorGraphicPath = p1.clonedPath;
 
             var vgo = pathViewModel.MarkableVectorGraphic.VectorGraphicEngine.VectorGraphicOptimizer;
 
@@ -285,9 +285,9 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
             var layerOptimizer = new OptimizeLayer(layerViewModel =>
             {
                 var p1 = PrepareLayerUndoPart1(layerViewModel);
-                var modifyIndex = p1.index;
-                var undoStep = p1.undoStep;
-                var vectorGraphicLayer = p1.vectorGraphicLayer;
+                var modifyIndex = p1.layerIndex;
+                var undoStep = p1.mementos;
+                var vectorGraphicLayer = p1.clonedLayer;
 
                 var vgo = layerViewModel.MarkableVectorGraphic.VectorGraphicEngine.VectorGraphicOptimizer;
 
@@ -354,9 +354,9 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
         private void ReplacePolylinesByArcsOnLayer(LayerViewModel layerViewModel)
         {
             var p1 = PrepareLayerUndoPart1(layerViewModel);
-            var modifyIndex = p1.index;
-            var undoStep = p1.undoStep;
-            var vectorGraphicLayer = p1.vectorGraphicLayer;
+            var modifyIndex = p1.layerIndex;
+            var undoStep = p1.mementos;
+            var vectorGraphicLayer = p1.clonedLayer;
 
             var vgo = layerViewModel.MarkableVectorGraphic.VectorGraphicEngine.VectorGraphicOptimizer;
 
@@ -369,10 +369,10 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
         private void ReplacePolylinesByArcsOnPath(PathViewModel pathViewModel)
         {
             var p1 = PreparePathUndoPart1(pathViewModel);
-            var modifyIndex = p1.index;
-            var undoStep = p1.undoStep;
-            var parentLayerViewModel = p1.parentLayerViewModel;
-            var vectorGraphicPath = p1.vectorGraphicPath;
+            var modifyIndex = p1.pathIndex;
+            var undoStep = p1.mementos;
+            var parentLayerViewModel = p1.layerViewModel;
+            var vectorGraphicPath = p1.clonedPath;
 
             var vgo = pathViewModel.MarkableVectorGraphic.VectorGraphicEngine.VectorGraphicOptimizer;
 
@@ -385,9 +385,9 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
         private void ReplacePolylineSectionsByArcsOnLayer(LayerViewModel layerViewModel)
         {
             var p1 = PrepareLayerUndoPart1(layerViewModel);
-            var modifyIndex = p1.index;
-            var undoStep = p1.undoStep;
-            var vectorGraphicLayer = p1.vectorGraphicLayer;
+            var modifyIndex = p1.layerIndex;
+            var undoStep = p1.mementos;
+            var vectorGraphicLayer = p1.clonedLayer;
 
             var vgo = layerViewModel.MarkableVectorGraphic.VectorGraphicEngine.VectorGraphicOptimizer;
 
@@ -400,10 +400,10 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
         private void ReplacePolylineSectionsByArcsOnPath(PathViewModel pathViewModel)
         {
             var p1 = PreparePathUndoPart1(pathViewModel);
-            var modifyIndex = p1.index;
-            var undoStep = p1.undoStep;
-            var parentLayerViewModel = p1.parentLayerViewModel;
-            var vectorGraphicPath = p1.vectorGraphicPath;
+            var modifyIndex = p1.pathIndex;
+            var undoStep = p1.mementos;
+            var parentLayerViewModel = p1.layerViewModel;
+            var vectorGraphicPath = p1.clonedPath;
 
             var vgo = pathViewModel.MarkableVectorGraphic.VectorGraphicEngine.VectorGraphicOptimizer;
 
@@ -426,9 +426,9 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
         private void ReplacePolylinesByQuadraticCurvesOnLayer(LayerViewModel layerViewModel)
         {
             var p1 = PrepareLayerUndoPart1(layerViewModel);
-            var modifyIndex = p1.index;
-            var undoStep = p1.undoStep;
-            var vectorGraphicLayer = p1.vectorGraphicLayer;
+            var modifyIndex = p1.layerIndex;
+            var undoStep = p1.mementos;
+            var vectorGraphicLayer = p1.clonedLayer;
 
             var vgo = layerViewModel.MarkableVectorGraphic.VectorGraphicEngine.VectorGraphicOptimizer;
 
@@ -441,10 +441,10 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
         private void ReplacePolylinesByQuadraticCurvesOnPath(PathViewModel pathViewModel)
         {
             var p1 = PreparePathUndoPart1(pathViewModel);
-            var modifyIndex = p1.index;
-            var undoStep = p1.undoStep;
-            var parentLayerViewModel = p1.parentLayerViewModel;
-            var vectorGraphicPath = p1.vectorGraphicPath;
+            var modifyIndex = p1.pathIndex;
+            var undoStep = p1.mementos;
+            var parentLayerViewModel = p1.layerViewModel;
+            var vectorGraphicPath = p1.clonedPath;
 
             var vgo = pathViewModel.MarkableVectorGraphic.VectorGraphicEngine.VectorGraphicOptimizer;
 
@@ -465,9 +465,9 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
         private void ReplacePolylinesByCubicCurvesOnLayer(LayerViewModel layerViewModel)
         {
             var p1 = PrepareLayerUndoPart1(layerViewModel);
-            var modifyIndex = p1.index;
-            var undoStep = p1.undoStep;
-            var vectorGraphicLayer = p1.vectorGraphicLayer;
+            var modifyIndex = p1.layerIndex;
+            var undoStep = p1.mementos;
+            var vectorGraphicLayer = p1.clonedLayer;
 
             var vgo = layerViewModel.MarkableVectorGraphic.VectorGraphicEngine.VectorGraphicOptimizer;
 
@@ -480,10 +480,10 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
         private void ReplacePolylinesByCubicCurvesOnPath(PathViewModel pathViewModel)
         {
             var p1 = PreparePathUndoPart1(pathViewModel);
-            var modifyIndex = p1.index;
-            var undoStep = p1.undoStep;
-            var parentLayerViewModel = p1.parentLayerViewModel;
-            var vectorGraphicPath = p1.vectorGraphicPath;
+            var modifyIndex = p1.pathIndex;
+            var undoStep = p1.mementos;
+            var parentLayerViewModel = p1.layerViewModel;
+            var vectorGraphicPath = p1.clonedPath;
 
             var vgo = pathViewModel.MarkableVectorGraphic.VectorGraphicEngine.VectorGraphicOptimizer;
 
@@ -497,9 +497,9 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
         private void DoublePointsInPolylinessOnLayer(LayerViewModel layerViewModel)
         {
             var p1 = PrepareLayerUndoPart1(layerViewModel);
-            var modifyIndex = p1.index;
-            var undoStep = p1.undoStep;
-            var vectorGraphicLayer = p1.vectorGraphicLayer;
+            var modifyIndex = p1.layerIndex;
+            var undoStep = p1.mementos;
+            var vectorGraphicLayer = p1.clonedLayer;
 
             var vgo = layerViewModel.MarkableVectorGraphic.VectorGraphicEngine.VectorGraphicOptimizer;
 
@@ -513,10 +513,10 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
         private void DoublePointsInPolylinesOnPath(PathViewModel pathViewModel)
         {
             var p1 = PreparePathUndoPart1(pathViewModel);
-            var modifyIndex = p1.index;
-            var undoStep = p1.undoStep;
-            var parentLayerViewModel = p1.parentLayerViewModel;
-            var vectorGraphicPath = p1.vectorGraphicPath;
+            var modifyIndex = p1.pathIndex;
+            var undoStep = p1.mementos;
+            var parentLayerViewModel = p1.layerViewModel;
+            var vectorGraphicPath = p1.clonedPath;
 
             var vgo = pathViewModel.MarkableVectorGraphic.VectorGraphicEngine.VectorGraphicOptimizer;
 

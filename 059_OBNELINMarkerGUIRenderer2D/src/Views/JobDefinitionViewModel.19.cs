@@ -11,6 +11,7 @@ using Prism.Events;
 using Prism.Mvvm;
 using Prism.Services.Dialogs;
 using Newtonsoft.Json;
+using OBNELIN.Marker.GUI.Plugin.Controls.Fillings;
 using OBNELIN.Marker.Device;
 using OBNELIN.Marker.Device.IOController;
 using OBNELIN.Marker.GUI.Plugin;

@@ -1,4 +1,5 @@
 using System.ComponentModel;
+using OBNELIN.Marker.GUI.Plugin.Controls.Fillings;
 using OBNELIN.Marker.GUI.Common.Events;
 using OBNELIN.Marker.GUI.Common.JobItems;
 using OBNELIN.Marker.GUI.Events;
@@ -462,6 +463,118 @@ public partial class JobDefinitionViewModel : BindableBase, IDragSource, IDropTa
         };
 
         DialogService.Show("ShowUIRequest", parameters, OnShowUIResult);
+
+
+        void OnFillingsApplied()
+        {
+            // The memento is captured before the fillings are cleared, so undo restores the
+            // previous set.
+            var memento = CreatePathFillingMemento(pathViewModel.Item);
+
+            path.FillingManager.ClearAllFillings();
+            foreach (var fillingProfileViewModel in fillingView.Fillings)
+                path.FillingManager.AddFilling(fillingProfileViewModel.Profile);
+
+            pathViewModel.MarkableVectorGraphic.IsDirty = true;
+            pathViewModel.RefreshLabel();
+
+            _mementoService.AddMemento(UndoRedoManager, memento);
+
+            _eventAggregator.GetEvent<RefreshWorkspaceEvent>().Publish((false, false));
+        }
+
+        void performPropertyUpdate(bool doRerender = true)
+        {
+            _eventAggregator.GetEvent<SuspendRenderChangedEvent>().Publish(true);
+
+            // Recorded before location and sequences change, so this state is what undo
+            // returns to.
+            _mementoService.AddMemento(UndoRedoManager, CreatePathPropertyMemento(pathViewModel.Item, false));
+
+            path.Location = ui.Location;
+
+            path.ExecutionSequences.Clear();
+            foreach (var executionSequenceViewModel in ui.ExecutionSequences)
+            {
+                var executionSequence = new ExecutionSequence()
+                {
+                    OutlinePenNumber = executionSequenceViewModel.OutlinePenNumber,
+                    FillingPenNumber = executionSequenceViewModel.FillingPenNumber,
+                };
+                path.ExecutionSequences.Add(executionSequence);
+            }
+
+            pathViewModel.MarkableVectorGraphic.IsDirty = true;
+            pathViewModel.RefreshLabel();
+
+            // The length is shown in machine coordinates only when actual coordinates are
+            // enabled. Otherwise the path's own coordinates are used.
+            var modelMatrix = _showActualCoordinates
+                ? pathViewModel.JobElementHolderViewModel.JobElementHolder.MarkableConfiguration.ModelMatrix
+                : dmat4.Identity;
+            ui.Length = path.GetTransformedLength(modelMatrix);
+
+            _eventAggregator.GetEvent<SuspendRenderChangedEvent>().Publish(false);
+
+            if (doRerender)
+                _eventAggregator.GetEvent<RefreshWorkspaceEvent>().Publish((false, false));
+
+            // A non-zero first item means the mass-update pens dialog is open. It is re-shown
+            // so it reflects the changed pens.
+            if (_isShowingMassUpdatePensUI.Item1 != 0)
+            {
+                ShowMassUpdatePensUI(_subDialogService, false);
+            }
+
+            // _isShowingUI is cleared only while the event is published, so subscribers see it
+            // as false. It is then restored to its previous value.
+            var isShowingUI = _isShowingUI;
+            _isShowingUI = false;
+            _eventAggregator.GetEvent<MetafileCommandPropertiesChangedEvent>().Publish();
+            _isShowingUI = isShowingUI;
+        }
+
+        void editPens(AddPathView view)
+        {
+            ShowMassUpdatePensUI(_subDialogService, false);
+        }
+
+        void OnShowUIResult(IDialogResult x)
+        {
+            foreach (var executionSequenceViewModel in ui.ExecutionSequences)
+                executionSequenceViewModel.PropertyChanged -= OnExecutionSequencePropertyChanged;
+
+            // Results from a dialog older than the last request are ignored, so the owner's UI
+            // flags are not reset by a dialog that has already been replaced. The
+            // execution-sequence handlers above are detached before this check, so they are
+            // removed in either case.
+            if (x.Parameters.TryGetValue<Guid>("ID", out var id) == false || id != _lastUIRequestID)
+                return;
+
+            fillingView.HasFillingsChanged -= OnHasFillingsChanged;
+
+            _isShowingUI = false;
+            _isShowingMassUpdatePensUI = (0, null);
+        }
+
+        void OnExecutionSequencePropertyChanged(object sender, PropertyChangedEventArgs propertyChangedEventArgs)
+        {
+            switch (propertyChangedEventArgs.PropertyName)
+            {
+                // Only pen number changes count as a command change. Other property changes on
+                // a row are ignored.
+                case nameof(ExecutionSequenceViewModel.OutlinePenNumber):
+                case nameof(ExecutionSequenceViewModel.FillingPenNumber):
+                    ui.CommandChanged.Invoke(true);
+                    break;
+            }
+        }
+
+        void OnHasFillingsChanged(bool hasFilling)
+        {
+            ui.HasFilling = hasFilling;
+        }
+    
     }
 
     /// <summary>

@@ -8,6 +8,7 @@ using Prism.Ioc;
 using Prism.Mvvm;
 using Prism.Regions;
 using Prism.Services.Dialogs;
+using OBNELIN.Marker.GUI.Plugin.Controls.Fillings;
 using OBNELIN.Marker.Common;
 using OBNELIN.Marker.Configuration;
 using OBNELIN.Marker.Device;

@@ -15,6 +15,7 @@ using Prism.Common;
 using Prism.Events;
 using Prism.Mvvm;
 using Prism.Services.Dialogs;
+using OBNELIN.Marker.GUI.Plugin.Controls.Fillings;
 using OBNELIN.Marker.Assets;
 using OBNELIN.Marker.Common;
 using OBNELIN.Marker.Configuration;

@@ -16,6 +16,7 @@ using OBNELIN.Marker.GUI.Common.Interactivity;
 using OBNELIN.Marker.GUI.Common.JobItems;
 using OBNELIN.Marker.GUI.Common.Services;
 using OBNELIN.Marker.GUI.Events;
+using OBNELIN.Marker.GUI.Plugin.Events;
 using OBNELIN.Marker.GUI.Plugin.Services;
 using OBNELIN.Marker.GUI.Plugin.Views;
 using OBNELIN.Marker.GUI.Renderer2D.Services;

@@ -9,6 +9,7 @@ using GlmSharp;
 using OBNELIN.Marker.Configuration;
 using OBNELIN.Marker.Device.ScanController;
 using OBNELIN.Marker.GUI.Common;
+using OBNELIN.Marker.GUI.Common.Events;
 using OBNELIN.Marker.GUI.Common.Interactivity;
 using OBNELIN.Marker.GUI.Common.JobItems;
 using OBNELIN.Marker.GUI.Common.Services;
