@@ -820,6 +820,25 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
 
         #endregion
 
+        #region Stand-alone jobs and position decoders
+
+        /// <summary>
+        /// Keeps the list last set under this ID on the card, so a stand-alone list can call it.
+        /// </summary>
+        public override void StoreStandAloneJob(int listID) => SystemClient.List.Store(listID);
+
+        public override int PositionDecoderCount => QuadratureDecoderConfig.ModuleCount;
+
+        public override int ReadEncoderCounts(int decoderID) => SystemClient.Motf.QuadratureDecoder.ReadEncoderPosition(decoderID);
+
+        /// <summary>
+        /// The raw count times the decoder's distance per count, as SetMarkOnTheFlyProfile configured it.
+        /// </summary>
+        public override double ReadEncoderPosition(int decoderID) =>
+            ReadEncoderCounts(decoderID) * SystemClient.Motf.QuadratureDecoder.GetConfig().Modules[decoderID].DistancePerCount;
+
+        #endregion
+
         /// <summary>
         /// State of one run of the list compiler, shared by the pen, jump and mark steps of
         /// <see cref="bu"/>.
