@@ -1120,6 +1120,12 @@ namespace OBNELIN.Marker.CamerasPlugin
             Auto,
             ShowCenterTile,
             Rectification,
+            TileAll,
+            RestoreCalibrationState,
+            // The names the click & teach plug-in (050) uses for the commands above.
+            ResolutionCalibration = Resolution, CenterCalibration = CenterOffset, WaveLengthCalibration = Wavelength,
+            AbortCalibration = Abort, CalibrationFinished = Finish, CreateCalibrationJob = CreateJob,
+            StartAutoCalibration = Auto, StartRectificationCalibration = Rectification,
         }
 
 
@@ -3512,6 +3518,12 @@ namespace OBNELIN.Marker.CamerasPlugin
             CalibRectificationBottomLeft,
             CalibRectificationBottomMiddle,
             CalibRectificationBottomRight,
+            // Camera states the click & teach plug-in (050) sets.
+            Enabled,
+            Selected,
+            Default,
+            Calibrated,
+            LiveWithoutCalibration,
         }
 
         public enum Rotation
@@ -3519,7 +3531,11 @@ namespace OBNELIN.Marker.CamerasPlugin
             Rot0,
             Rot90,
             Rot180,
-            Rot270
+            Rot270,
+            // The names the click & teach plug-in (050) uses for the same rotations.
+            None = Rot0, Rotate90 = Rot90, Rotate180 = Rot180, Rotate270 = Rot270,
+            ClockWise90 = Rot90, ClockWise180 = Rot180, ClockWise270 = Rot270,
+            D90 = Rot90, D180 = Rot180, D270 = Rot270
         }
 
         #endregion

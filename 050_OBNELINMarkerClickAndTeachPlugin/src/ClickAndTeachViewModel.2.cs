@@ -7,6 +7,7 @@ using OBNELIN.Marker.CamerasPlugin;
 using OBNELIN.Marker.ClickAndTeachPlugin.JobElements;
 using OBNELIN.Marker.Common;
 using OBNELIN.Marker.ClickAndTeachPlugin.Properties;
+using OBNELIN.Marker.ClickAndTeachPlugin.language;
 using OBNELIN.Marker.Configuration;
 using OBNELIN.Marker.Device;
 using OBNELIN.Marker.Device.Camera;

@@ -168,7 +168,7 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
             srcMat.ConvertTo(tmp, DepthType.Default, alpha, beta);
             return tmp;
         }
-        public static Mat CreateFromByteArray(byte[] bytes)
+        public static Mat CreateFromByteArray(this byte[] bytes)
         {
             Mat output = new Mat();
             // Unchanged keeps any alpha channel and original depth of the encoded image; an

@@ -22,6 +22,8 @@ namespace OBNELIN.Marker.Configuration
         Device = System,
         /// <summary>Shared by all users of the machine (the remote interface's GUI limits and devices).</summary>
         Machine = System,
+        /// <summary>The marking software's settings of the machine (click &amp; teach settings).</summary>
+        MarkingSoftwareMachine = System,
         /// <summary>The GUI's settings of the current user (monitoring notifications).</summary>
         Global = User,
         /// <summary>The current user's shared settings and pen sets (active devices view).</summary>

@@ -14,7 +14,7 @@ using Emgu.CV.CvEnum;
 
 namespace Emgu.CV
 {
-    public static class CvInvoke
+    public static partial class CvInvoke
     {
         public static bool Imwrite(string filename, Mat image)
         {
@@ -41,7 +41,7 @@ namespace Emgu.CV
         /// <summary>This stand-in is managed code: there is no native library to load.</summary>
         public static bool CheckLibraryLoaded() => true;
 
-        public static void CvtColor(Mat src, Mat dst, ColorConversion code)
+        public static void CvtColor(Mat src, Mat dst, ColorConversion code, int dstCn = 0)
         {
             int outCh = code == ColorConversion.Bgr2Gray || code == ColorConversion.Bgra2Gray ? 1
                 : code == ColorConversion.Gray2Bgr || code == ColorConversion.Bgra2Bgr ? 3 : 4;

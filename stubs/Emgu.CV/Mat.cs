@@ -11,7 +11,7 @@ using System.Linq;
 
 namespace Emgu.CV
 {
-    public class Mat : IDisposable
+    public partial class Mat : IDisposable
     {
         private bool _ownsData;
         private Mat _parent;
@@ -38,7 +38,7 @@ namespace Emgu.CV
                 throw new ArgumentOutOfRangeException(nameof(roi), $"ROI {roi} is outside the {mat.Cols}x{mat.Rows} image.");
             _parent = mat;
             Rows = roi.Height; Cols = roi.Width; Depth = mat.Depth; NumberOfChannels = mat.NumberOfChannels; Step = mat.Step;
-            DataPointer = mat.DataPointer + roi.Y * mat.Step + roi.X * mat.NumberOfChannels * ElementSize(mat.Depth);
+            DataPointer = mat.DataPointer + roi.Y * mat.Step + roi.X * mat.NumberOfChannels * SizeOf(mat.Depth);
         }
 
         public int Rows { get; private set; }
@@ -52,7 +52,7 @@ namespace Emgu.CV
         public IntPtr DataPointer { get; private set; }
         public bool IsEmpty => Rows == 0 || Cols == 0 || DataPointer == IntPtr.Zero;
 
-        internal static int ElementSize(DepthType type) =>
+        internal static int SizeOf(DepthType type) =>
             type == DepthType.Cv8U || type == DepthType.Cv8S ? 1 : type == DepthType.Cv16U || type == DepthType.Cv16S ? 2 : type == DepthType.Cv64F ? 8 : 4;
 
         /// <summary>Gives this Mat its own memory of the given shape, unless it has that shape already.</summary>
@@ -62,14 +62,15 @@ namespace Emgu.CV
                 return;
             Release();
             Rows = rows; Cols = cols; Depth = type; NumberOfChannels = channels;
-            Step = cols * channels * ElementSize(type);
+            Step = cols * channels * SizeOf(type);
             DataPointer = Marshal.AllocHGlobal(Math.Max(1, rows * Step));
+            Marshal.Copy(new byte[Math.Max(1, rows * Step)], 0, DataPointer, Math.Max(1, rows * Step)); // new memory starts zeroed
             _ownsData = true;
         }
 
         internal double Get(int row, int col, int channel)
         {
-            IntPtr p = DataPointer + row * Step + (col * NumberOfChannels + channel) * ElementSize(Depth);
+            IntPtr p = DataPointer + row * Step + (col * NumberOfChannels + channel) * SizeOf(Depth);
             switch (Depth)
             {
                 case DepthType.Cv8U: return Marshal.ReadByte(p);
@@ -84,7 +85,7 @@ namespace Emgu.CV
 
         internal void Set(int row, int col, int channel, double value)
         {
-            IntPtr p = DataPointer + row * Step + (col * NumberOfChannels + channel) * ElementSize(Depth);
+            IntPtr p = DataPointer + row * Step + (col * NumberOfChannels + channel) * SizeOf(Depth);
             switch (Depth)
             {
                 case DepthType.Cv8U: Marshal.WriteByte(p, (byte)Math.Max(0, Math.Min(255, Math.Round(value)))); break;
@@ -103,7 +104,7 @@ namespace Emgu.CV
         {
             if (m.IsEmpty || m.Rows != Rows || m.Cols != Cols || m.Depth != Depth || m.NumberOfChannels != NumberOfChannels)
                 m.Create(Rows, Cols, Depth, NumberOfChannels);
-            int rowBytes = Cols * NumberOfChannels * ElementSize(Depth);
+            int rowBytes = Cols * NumberOfChannels * SizeOf(Depth);
             var row = new byte[rowBytes];
             for (int r = 0; r < Rows; r++)
             {
@@ -259,7 +260,7 @@ namespace Emgu.CV.Util
         public void Push(PointF[] values) => _points.AddRange(values);
         public void Clear() => _points.Clear();
         public int Size => _points.Count;
-        public PointF this[int index] => _points[index];
+        public PointF this[int index] { get => _points[index]; internal set => _points[index] = value; }
         public PointF[] ToArray() => _points.ToArray();
         public void Dispose() { }
     }
@@ -283,7 +284,7 @@ namespace Emgu.CV.CvEnum
     public enum FlipType { Vertical = 0, Horizontal = 1, Both = -1 }
     public enum LineType { Filled = -1, FourConnected = 4, EightConnected = 8, AntiAlias = 16 }
     public enum Inter { Nearest = 0, Linear = 1 }
-    public enum FontFace { HersheySimplex = 0, HersheyPlain = 1, HersheyDuplex = 2, HersheyComplex = 3 }
+    public enum FontFace { HersheySimplex = 0, HersheyPlain = 1, HersheyDuplex = 2, HersheyComplex = 3, HersheyScriptSimplex = 6 }
     public enum RotateFlags { Rotate90Clockwise = 0, Rotate180 = 1, Rotate90CounterClockwise = 2 }
 }
 

@@ -216,7 +216,7 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin.JobElements
 
         public static (Rectangle imageRoi, Mat imageMat, Size imageSize) CreateRoiImage(BasePluginCamera camera, WorkspaceRegion roi, bool doOverlay)
         {
-            var imageRoi = camera.GetRegionInPixel(roi, false).imageRoi;
+            var imageRoi = camera.GetRegionInPixel(roi, false).firstRect;
             var imageMat = camera.GetRegionMat(roi);
 
             // The camera image is only shrunk when an overlay is blended; without overlay it is
@@ -232,7 +232,7 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin.JobElements
 
             // The ROI rectangle is scaled with the same factor as the image so it still addresses
             // the same area of the reduced rendering.
-            var imageRoiPixel = camera.GetRegionInPixel(roi, true).roiPixel;
+            var imageRoiPixel = camera.GetRegionInPixel(roi, true).firstRect;
             imageRoiPixel = new Rectangle()
             {
                 X = (int)(imageRoiPixel.X * reducedRoiPixelFactor),

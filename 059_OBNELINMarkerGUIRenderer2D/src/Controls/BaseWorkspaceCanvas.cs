@@ -103,7 +103,7 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Controls
         protected virtual void Clear(bool clearCache) { }
 
 
-        internal async Task RenderAsync(bool clearCache, JobElementHolder editJobElementHolder, bool keepCurrentEdit, bool onlyUpdateSelection)
+        internal async Task RenderAsync(bool clearCache, JobElementHolder editJobElementHolder, bool keepCurrentEdit = false, bool onlyUpdateSelection = false)
         {
             // PreRender runs even when the render is then skipped because a job is running.
             PreRender(clearCache, editJobElementHolder, keepCurrentEdit, onlyUpdateSelection);

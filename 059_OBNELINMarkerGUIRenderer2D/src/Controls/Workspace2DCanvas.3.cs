@@ -95,7 +95,7 @@ internal partial class Workspace2DCanvas : BaseWorkspaceCanvas, IDisposable
         MainWorkspaceViewModel?.RefreshSelectedJobElementsCommand?.Execute(EventArgs.Empty);
         // skipClean keeps the existing panels, so those still valid for the new edit mode are
         // reused from the cache instead of rebuilt.
-        await RenderAsync(refreshIndex: false, jobElementHolders: null, skipClean: true, suppressUi: false);
+        await Render(refreshIndex: false, jobElementHolders: null, skipClean: true, suppressUi: false);
     }
 
     private async System.Threading.Tasks.Task Render(

@@ -343,7 +343,7 @@ internal partial class Workspace2DCanvas : BaseWorkspaceCanvas, IDisposable
             {
                 AddAdorner();
             }
-            else SetEditJobElementHolder(editJobElementHolder);
+            else SelectJobElementHolder(editJobElementHolder, false);
         }
     }
 

@@ -288,7 +288,7 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Controls
         /// Same mapping as ScrollTo, shifted by half the viewport so the point lands in the centre.
         /// With ignoreZoom, the point is taken as already scaled.
         /// </summary>
-        internal void CenterToPoint(Point point, bool ignoreZoom)
+        internal void CenterToPoint(Point point, bool ignoreZoom = false)
         {
             var view = (Grid)Content;
             var workspace2D = (Workspace2DCanvas)view.Children[0];

@@ -269,7 +269,7 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
             return false;
         }
 
-        private void ExpandAll(bool expand)
+        private void ExpandAll(bool expand = true)
         {
             foreach (BaseJobItemViewModel? jobItemViewModel in _jobItemHolderService.JobItemHolderMap.Values)
             {

@@ -31,7 +31,7 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
         /// <summary>
         /// Handle paste, without undo/redo
         /// </summary>
-        private void PasteJobItem(Nullable<dvec3> position)
+        private void PasteJobItem(Nullable<dvec3> position = null)
         {
             // This flag is to read job definition during paste operation.
             _eventAggregator.GetEvent<SuspendRenderChangedEvent>().Publish(true);

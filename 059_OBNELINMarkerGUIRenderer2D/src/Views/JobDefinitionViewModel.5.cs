@@ -218,7 +218,7 @@ public partial class
     /// their points, then the next holder. Forward steps go one level down where children exist,
     /// and backward steps go to the deepest last item of the previous sibling.
     /// </summary>
-    private void SelectNextPoint(bool next)
+    private void SelectNextPoint(bool next = true)
     {
         var selectedJobItem = SelectedJobItems.LastOrDefault();
         BaseSelectedJobItem newSelectedJobItem = null;

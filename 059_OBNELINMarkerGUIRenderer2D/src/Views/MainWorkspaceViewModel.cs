@@ -63,7 +63,7 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
 
 		public event Action OutlineChanged;
 
-		public event Action<dvec3> RefreshPreviewPosition;
+		public event Action<dvec2> RefreshPreviewPosition;
 
 		public event Action<dvec2> ThumbDraggingPosition;
 
@@ -174,7 +174,7 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
 
 		public void RaiseOutlineChanged() => OutlineChanged?.Invoke();
 
-		public void RaiseRefreshPreviewPosition(dvec3 position) => RefreshPreviewPosition?.Invoke(position);
+		public void RaiseRefreshPreviewPosition(dvec2 position) => RefreshPreviewPosition?.Invoke(position);
 
 		public void SendThumbDraggingPosition(dvec2 position) => ThumbDraggingPosition?.Invoke(position);
 
