@@ -199,6 +199,9 @@ namespace OBNELIN.SPICE3.RTB.ListCommand
 					int listId = config.StandAloneListID;
 					int listIdOnError = config.StandAloneExecuteOnErrorListID;
 
+					// The stored stand-alone list, its error list, the lists they call and the
+					// stored variables are loaded from disk first.
+					CommandManager.Instance.InitStandAlone(listId, listIdOnError);
 					EnqueueLists(new ReadOnlySpan<int>(in listId));
 				}
 				catch (Exception e)

@@ -32,6 +32,7 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
         // Internal list ids sit just below the first id handed out by GetNewId.
         internal const int ProcessTrafoListID = MasterListOffset - 1;
         internal int ErrorListID => MasterListOffset - 2;
+        internal int StandAloneListID => MasterListOffset - 3;
 
         private static readonly Version _minVersionTransformationQueue = new Version(3, 6);
         private static readonly Version _minVersionSkyWritingMerge = new Version(3, 6);
@@ -75,7 +76,7 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
 
         internal ClientAPI SystemClient => _systemClient;
 
-        public int ListCount => MasterListOffset - 2;
+        public int ListCount => MasterListOffset - 3;
 
         public bool UseTransformationList => Wrapper.UseTransformationList;
 
@@ -382,6 +383,9 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
 
         public override void AbortExecution(bool forceStopStandAlone)
         {
+            // With stand-alone mode on, the card answers an abort with its error list.
+            if (forceStopStandAlone && IsStandAlone)
+                EnableStandAloneMode(false);
             DoAbortExecution();
             Wrapper.SetAbortState();
         }
@@ -820,12 +824,125 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
 
         #endregion
 
-        #region Stand-alone jobs and position decoders
+        #region Stand-alone mode and position decoders
 
         /// <summary>
         /// Keeps the list last set under this ID on the card, so a stand-alone list can call it.
         /// </summary>
         public override void StoreStandAloneJob(int listID) => SystemClient.List.Store(listID);
+
+        public override void DeleteStandAloneJob(int listID) => SystemClient.List.Delete(listID, true);
+
+        public override bool IsStandAlone => IsConnected && SystemClient.System.GetConfig().EnableStandAloneMode;
+
+        /// <summary>
+        /// Builds the card's stand-alone list and its error list from the configuration, stores both and
+        /// points the card's system config at them: the card starts the stand-alone list on its own when
+        /// it boots with stand-alone mode enabled, and the error list after a list error.
+        /// One pass: optionally arm the laser and wait for the external start, call each stored job (a job
+        /// with binning only while its bit mask is set on the binning input port), then branch back to the
+        /// stand-alone list.
+        /// </summary>
+        public override void SetStandAloneList(StandAloneConfiguration configuration)
+        {
+            var standAlone = new ce { client = GetClient(), abz = this, configuration = configuration, systemConfig = SystemClient.System.GetConfig() };
+            try
+            {
+                if (configuration.UseProcessTransformationQueue)
+                {
+                    // The stored jobs wait for the process transformations the host hands on after
+                    // each list idle event, as in SetList.
+                    if (_firmwareVersion < _minVersionTransformationQueue)
+                        throw new ApplicationException("SPICE3 firmware for setting process transformation queue has to be 3.6 or higher.");
+                    if (!_listIdleSubscribed)
+                        SetEventConfig(true);
+                }
+
+                var error = configuration.Error;
+                var errorList = new CommandList();
+                if (error.DisarmLaser)
+                    standAlone.acd(errorList, false);
+                if (error.DoWritePort && error.WritePort != null)
+                {
+                    ValidatePort(error.WritePort, PortDirection.Out, error.WritePortValue);
+                    var (errorPort, errorStartBit) = FindPhysicalPort(error.WritePort);
+                    var valueMask = (1u << error.WritePort.DataSize) - 1u;
+                    var setMask = (error.WritePortValue & valueMask) << errorStartBit;
+                    var clearMask = (~error.WritePortValue & valueMask) << errorStartBit;
+                    if (error.EnableSetupTime && error.SetupTime > 0)
+                    {
+                        errorList.AppendGpioValue(errorPort, PinAction.Clear, setMask);
+                        errorList.AppendGpioValue(errorPort, PinAction.Set, clearMask);
+                        errorList.AppendLaserOff();
+                        errorList.AppendSleep(error.SetupTime);
+                        errorList.AppendGpioValue(errorPort, PinAction.Toggle, setMask | clearMask);
+                    }
+                    else
+                    {
+                        errorList.AppendGpioValue(errorPort, PinAction.Set, setMask);
+                        errorList.AppendGpioValue(errorPort, PinAction.Clear, clearMask);
+                    }
+                    if (error.EnablePulse && error.PulseWidth > 0)
+                    {
+                        errorList.AppendLaserOff();
+                        errorList.AppendSleep(error.PulseWidth);
+                        errorList.AppendGpioValue(errorPort, PinAction.Toggle, setMask | clearMask);
+                    }
+                }
+                if (error.DelayOnError > 0)
+                {
+                    errorList.AppendLaserOff();
+                    errorList.AppendSleep(error.DelayOnError);
+                }
+                if (error.RestartOnError)
+                    errorList.AppendBranchStandAloneList();
+                SetList(standAlone.client.List, ErrorListID, errorList);
+                standAlone.aca();
+
+                var list = new CommandList();
+                if (configuration.ArmLaser != StandAloneConfiguration.LaserArmMode.Disabled)
+                    standAlone.acd(list, true);
+                if (configuration.WaitStart)
+                    list.AppendWaitStart();
+                var binningPort = IOController.PortMaps.FirstOrDefault(standAlone.acb);
+                foreach (var job in configuration.JobLists)
+                {
+                    if (!job.UseBinning)
+                    {
+                        list.AppendCallList(job.ListID);
+                        continue;
+                    }
+                    if (binningPort == null)
+                        throw new ApplicationException($"The stand-alone input port {configuration.Port?.Name} is not mapped to a port of {PluginMetadata.ShortLabel}.");
+                    var startBit = binningPort.LogicalPort.StartingBitOffset;
+                    var fieldMask = ((1u << binningPort.LogicalPort.DataSize) - 1u) << startBit;
+                    list.AppendCallList(job.ListID, (job.PortValue << startBit) & fieldMask, binningPort.PhysicalPort, true, false, fieldMask);
+                }
+                list.AppendBranchStandAloneList();
+                SetList(standAlone.client.List, StandAloneListID, list);
+                standAlone.client.List.Store(StandAloneListID);
+
+                standAlone.systemConfig.EnableStandAloneMode = configuration.Enable;
+                standAlone.systemConfig.StandAloneListID = StandAloneListID;
+                standAlone.systemConfig.StandAloneExecuteOnErrorListID = ErrorListID;
+                standAlone.acc();
+                SystemClient.System.StoreConfig();
+            }
+            finally
+            {
+                ReleaseClient(standAlone.client);
+            }
+        }
+
+        public override void EnableStandAloneMode(bool enable)
+        {
+            var config = SystemClient.System.GetConfig();
+            config.EnableStandAloneMode = enable;
+            SystemClient.System.SetConfig(config);
+            SystemClient.System.StoreConfig();
+        }
+
+        public override void RunStandAloneList() => SystemClient.List.Execute(StandAloneListID);
 
         public override int PositionDecoderCount => QuadratureDecoderConfig.ModuleCount;
 
