@@ -75,13 +75,15 @@ namespace CameraAndClickAndTeach
                 // position.
                 camera.ScanHead = scanHead;
                 camera.CameraID = "Virtual camera 1";
-                camera.Connect();
                 
                 // The field and pixel sizes are in world units: 36000 x 24000 at 100 per pixel
                 // gives a 360 x 240 pixel frame before the 0.3 downscale is applied.
                 camera.DownscaleFactor = 0.3;
                 camera.FieldWidthWorld = 36000;
                 camera.FieldHeightWorld = 24000;
+                // Connected once the world size is set: the emulator takes it as its calibration,
+                // which click & teach requires.
+                camera.Connect();
                 camera.FieldWidthPixel = 360;
                 camera.FieldHeightPixel = 240;
                 camera.CenterOffsetWorld = new dvec2(1200, -2400);

@@ -287,5 +287,14 @@ namespace OBNELIN.Marker.Assets {
                 return ResourceManager.GetString("System.Windows.Media.ToleranceType___Relative", resourceCulture);
             }
         }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Endless.
+        /// </summary>
+        public static string OBNELIN_Marker_Profile_Model_MarkOnTheFlyMode___Endless {
+            get {
+                return ResourceManager.GetString("OBNELIN.Marker.Profile.Model.MarkOnTheFlyMode___Endless", resourceCulture);
+            }
+        }
     }
 }

@@ -36,6 +36,10 @@ namespace OBNELIN.Marker.Configuration
         Packaged = System,
         /// <summary>The machine's GUI settings, beside the user's (marking resets).</summary>
         Local = System,
+        /// <summary>The current user's GUI settings as the job editor reads them (transformation ratio lock).</summary>
+        Project = User,
+        /// <summary>The current user's GUI settings file (error handling of the job editor).</summary>
+        File = User,
     }
 
     /// <summary>

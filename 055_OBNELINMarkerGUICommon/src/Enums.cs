@@ -24,6 +24,12 @@ namespace OBNELIN.Marker.GUI.Common
         Absolute = 1,
     }
 
+    /// <summary>What a click on the 2D workspace does; only Selector shows the resize frame.</summary>
+    public enum RenderEditMode
+    {
+        Selector = 0,
+    }
+
     /// <summary>When the workspace centres the view on the selected commands.</summary>
     public enum CenterMode
     {

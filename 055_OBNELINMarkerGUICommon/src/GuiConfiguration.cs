@@ -51,6 +51,8 @@ namespace OBNELIN.Marker.GUI.Common
             ShowVectorTips = source.ShowVectorTips;
             ShowGrid = source.ShowGrid;
             ShowGuideLines = source.ShowGuideLines;
+            EditMode = source.EditMode;
+            BlankMarksAsSpaces = source.BlankMarksAsSpaces;
             ShowSharpCorners = source.ShowSharpCorners;
             LockWorkspace = source.LockWorkspace;
             ShowActualCoordinates = source.ShowActualCoordinates;
@@ -202,6 +204,9 @@ namespace OBNELIN.Marker.GUI.Common
         public bool ShowVectorTips { get; set; }
         public bool ShowGrid { get; set; }
         public bool ShowGuideLines { get; set; }
+        public RenderEditMode EditMode { get; set; }
+        /// <summary>Blank marks of text elements are rendered as spaces.</summary>
+        public bool BlankMarksAsSpaces { get; set; } = true;
         public bool ShowSharpCorners { get; set; }
         /// <summary>
         /// Angle in radians; PI / 2 is 90 degrees.

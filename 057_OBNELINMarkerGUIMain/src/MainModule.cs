@@ -6,6 +6,7 @@ using OBNELIN.Marker.GUI.Common.Interactivity;
 using OBNELIN.Marker.GUI.Common.Services;
 using OBNELIN.Marker.GUI.Main.ViewModels;
 using OBNELIN.Marker.GUI.Main.Views;
+using OBNELIN.Marker.GUI.Plugin.Views;
 using slf4net;
 using Unity;
 
@@ -49,6 +50,10 @@ namespace OBNELIN.Marker.GUI.Main
             RegisterDialog<WorkspaceConfigurationView, WorkspaceConfigurationViewModel>(containerRegistry, "WorkspaceConfiguration");
             RegisterDialog<MarkingShortcutsView, MarkingShortcutsViewModel>(containerRegistry, "MarkingShortcuts");
             RegisterDialog<MissingScanControllerAssignmentView, MissingScanControllerAssignmentViewModel>(containerRegistry, "MissingScanControllerAssignment");
+            RegisterDialog<JobsValidationView, JobsValidationViewModel>(containerRegistry, "JobsValidation");
+            // The device configuration: the plug-in module's view, a new one each time, on its own view model.
+            _container.RegisterFactory<object>("ConfigureDevices", container => new ConfigureDevicesView { DataContext = container.Resolve<ConfigureDevicesViewModel>() });
+            containerRegistry.Register(typeof(object), typeof(BaseDialogAwareViewModel), "ConfigureDevicesViewModel");
         }
 
         public void OnInitialized(IContainerProvider containerProvider)

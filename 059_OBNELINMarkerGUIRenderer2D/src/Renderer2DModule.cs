@@ -92,6 +92,9 @@ namespace OBNELIN.Marker.GUI.Renderer2D
 			// The region only builds the view when "JobRegion" appears, so this name must match
 			// the region defined in the shell.
 			_regionManager.RegisterViewWithRegion("JobRegion", typeof(JobDefinitionView));
+			// A job document pane shows its MainWorkspaceViewModel through the workspace view.
+			System.Windows.Application.Current?.Resources.Add(new System.Windows.DataTemplateKey(typeof(MainWorkspaceViewModel)),
+				new System.Windows.DataTemplate(typeof(MainWorkspaceViewModel)) { VisualTree = new System.Windows.FrameworkElementFactory(typeof(Controls.WorkspaceView)) });
 		}
 	}
 }

@@ -35,6 +35,11 @@ namespace OBNELIN.Marker.Job
 
         public event Action WorkspaceChanged;
 
+        /// <summary>Raised when a change of the job's contents made outside it is reported (pens edited in the GUI).</summary>
+        public event Action ObjectChanged;
+
+        public void RaiseObjectChanged() => ObjectChanged?.Invoke();
+
         public string Label { get; set; }
 
         public string Description { get; set; }

@@ -30,6 +30,28 @@ namespace OBNELIN.Marker.JobElement
 
         public Guid JobElementID { get; set; }
 
+        /// <summary>Joins the element type and its holder's index into an execution ID.</summary>
+        public const string _separator = "#";
+
+        /// <summary>The holder that holds this element, set when the holder takes it.</summary>
+        [Newtonsoft.Json.JsonIgnore]
+        public JobElementHolder JobElementHolder { get; internal set; }
+
+        /// <summary>The panel the workspace drew this element as.</summary>
+        [Newtonsoft.Json.JsonIgnore]
+        public VectorGraphicElement.BaseJobElementPanel JobElementArtifact { get; set; }
+
+        [Newtonsoft.Json.JsonIgnore]
+        public string DisplayLabel => PluginMetadata?.ShortLabel;
+
+        /// <summary>The element type and its holder's index, joined by _separator.</summary>
+        [Newtonsoft.Json.JsonIgnore]
+        public string ExecutionID => GetType().FullName + _separator + (JobElementHolder?.IndexNumber ?? 0);
+
+        /// <summary>Whether the element's run time counts into the job's duration estimation.</summary>
+        [Newtonsoft.Json.JsonIgnore]
+        public virtual bool UseForDurationEstimation => this is IMarkableJobElement;
+
         protected string ApplicationDataDirectory { get; private set; }
 
         public bool IsDirty { get; set; }

@@ -15,7 +15,7 @@ using System.Linq;
 
 namespace OBNELIN.Marker.JobElement
 {
-    public abstract class BaseMarkableJobElement : BaseJobElement, IMarkableJobElement, ITransformable, IRenderableJobElement
+    public abstract class BaseMarkableJobElement : BaseJobElement, IMarkableJobElement, ITransformable, IRenderableJobElement, IVectorGraphicDataReferenceModel
     {
         private Func<CommonMarkableJobElement> _commonMarkableJobElementFactory;
 
@@ -48,6 +48,29 @@ namespace OBNELIN.Marker.JobElement
         protected abstract void BuildContent();
 
         public abstract bool IsEmpty();
+
+        /// <summary>
+        /// Takes the configuration of a processing pass into the panel the workspace draws the
+        /// element as, and gives the geometry to draw; null when there is nothing to draw (an empty
+        /// element, or one without vector data).
+        /// </summary>
+        public virtual JobElementGeometry JobElementArtifactUpdater(ProcessingHolder processingHolder, JobElementPanel panel)
+        {
+            var configuration = processingHolder.MarkableProcessConfiguration;
+            panel.ModelMatrix = configuration.ModelMatrix;
+            panel.Rotation = configuration.Rotation;
+            panel.FlippedAxes = configuration.FlippedAxes;
+            panel.PenSet = configuration.MarkerProfile.PenSet;
+            return !IsEmpty() && ReferenceModelVectorGraphicData is VectorGraphicEngine engine ? new JobElementGeometry(engine) : null;
+        }
+
+        public virtual object ReferenceModelVectorGraphicData => (this as BaseMarkableVectorGraphic)?.VectorGraphicEngine;
+
+        public virtual object Layer => null;
+
+        public virtual bool TraverseGraph => false;
+
+        public virtual double ReduceTravelDistanceSkeletonSize => 0;
 
         protected abstract Cuboid GetTransformedBoundingBox(dmat4 transformation);
 

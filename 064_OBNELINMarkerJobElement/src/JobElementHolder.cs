@@ -84,6 +84,7 @@ namespace OBNELIN.Marker.JobElement
             if (JobElement is BaseMarkableJobElement oldMarkable) oldMarkable.PenSetUpdated -= TransferAndResetPensFromJobElement;
 
             JobElement = jobElement;
+            if (jobElement != null) jobElement.JobElementHolder = this;
             _children.Clear();
 
             if (jobElement is BaseFlowJobElement flow)
@@ -135,6 +136,33 @@ namespace OBNELIN.Marker.JobElement
         public void Translate(dvec3 translation) => _commonMarkableJobElement.Translate(translation);
 
         public void Rotate(double angle) => _commonMarkableJobElement.Rotate(angle, new dvec3(0, 0, 1));
+
+        public void Rotate(double angle, dvec3 axis) => _commonMarkableJobElement.Rotate(angle, axis);
+
+        public void ScalePrepend(dvec3 scale) => _commonMarkableJobElement.ScalePrepend(scale);
+
+        /// <summary>The tile this holder stands for, when it is a tile of a tiled element.</summary>
+        [JsonIgnore]
+        public TileItem TileItem { get; set; }
+
+        /// <summary>The processing holder last made for this holder.</summary>
+        [JsonIgnore]
+        public ProcessingHolder LastProcessingHolder { get; set; }
+
+        /// <summary>Counts the renders of this holder; the rendered generation of its panels.</summary>
+        [JsonIgnore]
+        public int RenderingExecuted { get; set; }
+
+        /// <summary>
+        /// The pen penNumber in force for this holder (see ResolvePenSet), its unset values taken
+        /// from parentPen and then from defaultPen.
+        /// </summary>
+        public MarkerPen ResolvePen(int penNumber, MarkerPen parentPen, MarkerPen defaultPen, bool includeJobElement = true)
+        {
+            var penSet = ResolvePenSet(new PenSet(), includeJobElement);
+            var pen = penSet.PenMap.TryGetValue(penNumber, out var own) ? new MarkerPen().CopyFrom(own) : new MarkerPen();
+            return pen.InheritValuesFrom(parentPen).InheritValuesFrom(defaultPen);
+        }
 
         public void MoveTo(dvec3 offset) => _commonMarkableJobElement.MoveTo(offset);
 

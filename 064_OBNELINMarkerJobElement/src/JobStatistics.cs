@@ -16,6 +16,31 @@ namespace OBNELIN.Marker.JobElement
 
         public IList<JobElementStatistics> JobElementStatistics => _jobElementStatistics;
 
+        private readonly List<ElementStatistics> _elementStatistics = new List<ElementStatistics>();
+
+        public JobStatistics()
+        {
+        }
+
+        /// <summary>Statistics of a workspace render, started with its first element.</summary>
+        public JobStatistics(ElementStatistics elementStatistics)
+        {
+            _elementStatistics.Add(elementStatistics);
+            ExecutionTimeState = elementStatistics.ElementStatisticsMap.Values.DefaultIfEmpty(ExecutionTimeState.Inactive).Min();
+        }
+
+        public IList<ElementStatistics> ElementStatistics => _elementStatistics;
+
+        /// <summary>How far the time estimation of the rendered elements has come.</summary>
+        public ExecutionTimeState ExecutionTimeState { get; private set; } = ExecutionTimeState.Inactive;
+
+        /// <summary>Takes in the state of another rendered element; returns these statistics.</summary>
+        public JobStatistics Update(JobElementExecutionStatus executionStatus)
+        {
+            ExecutionTimeState = executionStatus.ExecutionTimeState;
+            return this;
+        }
+
         public int JobElementCount => _jobElementStatistics.Count;
 
         public double EndlessMotfBeltSpeed { get; set; }

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using OBNELIN.Marker.Common;
 using OBNELIN.Marker.DependencyFactory;
@@ -118,6 +119,29 @@ namespace OBNELIN.Marker.JobElement
             FlippedMatrix = dmat4.Identity;
             TransformationCenter = Offset;
         }
+
+        public MarkableConfiguration(MarkableConfiguration source) : this()
+        {
+            CopyFrom(source);
+        }
+
+        /// <summary>The area a workspace lays the element out in, and the gap kept inside it.</summary>
+        [JsonIgnore]
+        public Cuboid Boundaries { get; set; }
+
+        [JsonIgnore]
+        public double Gap { get; set; }
+
+        /// <summary>Blank marks of text elements are rendered as spaces.</summary>
+        [JsonIgnore]
+        public bool BlankMarkAsSpace { get; set; }
+
+        /// <summary>The execution IDs of the elements met in a render pass, and of those processed in it.</summary>
+        [JsonIgnore]
+        public HashSet<string> ExecutionId { get; } = new HashSet<string>();
+
+        [JsonIgnore]
+        public HashSet<string> ProccessedExecutionId { get; } = new HashSet<string>();
 
         private void InjectDependencies()
         {

@@ -9,6 +9,44 @@ namespace OBNELIN.Marker.JobElement
 {
     public class ProcessingHolder
     {
+        private MarkableConfiguration _markableProcessConfiguration;
+
+        public ProcessingHolder()
+        {
+        }
+
+        /// <summary>
+        /// The editable holder a workspace renders for the element itself (not a processed copy);
+        /// the holder remembers it as its last processing holder.
+        /// </summary>
+        public ProcessingHolder(JobElementHolder jobElementHolder, Guid jobElementId)
+        {
+            JobElementHolder = jobElementHolder;
+            JobElementId = jobElementId;
+            IsEditable = true;
+            jobElementHolder.LastProcessingHolder = this;
+        }
+
+        /// <summary>Identifies this processing pass of the holder, e.g. in per-thread maps.</summary>
+        public Guid Id { get; } = Guid.NewGuid();
+        public Guid JobElementId { get; set; }
+        public BaseJobElement JobElement => JobElementHolder?.JobElement;
+        public int ThreadId { get; set; }
+        public int Priority { get; set; }
+        public bool IsTile => TileItem != null;
+        public bool IsMainProcessingGeneration => IsEditable && IsFirstIteration;
+        public JobElementExecutionStatus ExecutionStatus { get; set; }
+
+        /// <summary>
+        /// The configuration this pass was processed with; the holder's own one until the
+        /// processing sets another.
+        /// </summary>
+        public MarkableConfiguration MarkableProcessConfiguration
+        {
+            get => _markableProcessConfiguration ?? JobElementHolder?.MarkableConfiguration;
+            set => _markableProcessConfiguration = value;
+        }
+
         public JobElementHolder JobElementHolder { get; set; }
         public bool IsStreaming { get; set; }
         public bool IsIgnored { get; set; }
@@ -59,6 +97,11 @@ namespace OBNELIN.Marker.JobElement
             HasBinning = source.HasBinning;
             IsEditable = source.IsEditable;
             IsMultiHead = source.IsMultiHead;
+            JobElementId = source.JobElementId;
+            ThreadId = source.ThreadId;
+            Priority = source.Priority;
+            _markableProcessConfiguration = source._markableProcessConfiguration;
+            ExecutionStatus = source.ExecutionStatus;
             return this;
         }
 

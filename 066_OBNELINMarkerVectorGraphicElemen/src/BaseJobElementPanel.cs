@@ -27,6 +27,41 @@ namespace OBNELIN.Marker.VectorGraphicElement
         public bool IsRendered { get; set; }
         public bool DraggingEnabled { get; set; }
 
+        /// <summary>
+        /// Set between BeginReplay and EndReplay, while the panel's content is drawn anew; it is
+        /// laid out and drawn once at EndReplay.
+        /// </summary>
+        public bool IsReplaying { get; private set; }
+
+        /// <summary>Puts the panel behind every other panel of its canvas.</summary>
+        public System.Windows.Input.ICommand SendToBackCommand { get; }
+
+        public BaseJobElementPanel()
+        {
+            SendToBackCommand = new Prism.Commands.DelegateCommand(() => SetZIndex(this, int.MinValue));
+        }
+
+        public void BeginReplay() => IsReplaying = true;
+
+        public void EndReplay()
+        {
+            IsReplaying = false;
+            RefreshTrafo();
+            RefreshStyle();
+        }
+
+        /// <summary>Lays the panel out again after its transformation changed.</summary>
+        public void RefreshTrafo()
+        {
+            if (!IsReplaying) InvalidateArrange();
+        }
+
+        /// <summary>Draws the panel again after its colours or line style changed.</summary>
+        public void RefreshStyle()
+        {
+            if (!IsReplaying) InvalidateVisual();
+        }
+
         public override string ToString()
         {
             return $"{GetType().Name}: {Label}";

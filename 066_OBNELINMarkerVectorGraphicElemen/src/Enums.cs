@@ -1,5 +1,12 @@
 namespace OBNELIN.Marker.VectorGraphicElement
 {
+    /// <summary>How a panel's new transformation compares with the one it was drawn with.</summary>
+    public enum ScaledTransformationHit
+    {
+        Changed,
+        Identical
+    }
+
     /// <summary>Which list of an engine a change or a clear concerns.</summary>
     public enum CommandListType
     {

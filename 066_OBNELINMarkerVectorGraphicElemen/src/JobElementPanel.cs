@@ -133,6 +133,30 @@ namespace OBNELIN.Marker.VectorGraphicElement
 
         public bool IsHidden { get; set; } = false;
 
+        /// <summary>The centre of the bounding box, in panel units.</summary>
+        public double CenterX => _centerX;
+
+        public double CenterY => _centerY;
+
+        /// <summary>The colour the element is drawn in, and the one it had before it was highlighted.</summary>
+        public Color Color { get; set; } = Colors.Black;
+
+        public Color NormalColor { get; set; } = Colors.Black;
+
+        /// <summary>The label shown for the element: its number in the job and its short label.</summary>
+        public string PrimarySecondaryText { get; set; }
+
+        /// <summary>The WPF shapes and lines drawn for the element.</summary>
+        public List<Shape> Shapes { get; } = new List<Shape>();
+
+        public List<Line> Lines { get; } = new List<Line>();
+
+        /// <summary>How the last drawn transformation compares with the one drawn before.</summary>
+        public ScaledTransformationHit TrafoHit { get; set; }
+
+        /// <summary>The corners of the convex hull of the element, when the processing gave them.</summary>
+        public IList<dvec2> ConvexEdges { get; set; }
+
         public JobElementPanel()
         {
             // This falls back to a fixed colour when there is no application or the theme resource

@@ -28,6 +28,13 @@ namespace LightningChartLib.WPF.Charting
         public float X, Y, Z;
     }
 
+    /// <summary>Packs a colour into the ARGB integer the mesh models take per vertex.</summary>
+    public static class ColorExtensions
+    {
+        /// <summary>alpha replaces the colour's own alpha unless it is 0.</summary>
+        public static int ToInt(this Color color, int alpha) => ((alpha == 0 ? color.A : alpha) << 24) | (color.R << 16) | (color.G << 8) | color.B;
+    }
+
     public struct PointDoubleXYZ
     {
         public PointDoubleXYZ(double x, double y, double z) { X = x; Y = y; Z = z; }

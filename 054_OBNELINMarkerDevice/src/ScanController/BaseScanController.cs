@@ -171,6 +171,9 @@ public abstract class BaseScanController : BaseDeviceController
     public ISet<ScanControllerAutomationFeatureType> AutomationFeatureSet { get; }
     public int MaxCorrectionFiles { get; protected set; } = 1;
     public int MaxScanHeads { get; protected set; }
+
+    /// <summary>The clock of the controller's output signals in Hz; 0 while unknown.</summary>
+    public double SignalClock { get; protected set; }
     /// <summary>
     /// Counts slots up to the first empty one, checking from index 1, so slot 0 is always counted.
     /// For example, [A, B, null, D] gives 2, [null, null] gives 1 and [A, B, C] gives 3. An empty

@@ -21,6 +21,7 @@ namespace OBNELIN.Marker.GUI.Common.Interactivity
         private bool _isDisabled;
         private bool _isCloseEnabled = true;
         private Action<IDialogResult> _closeHandler;
+        private Guid? _requestID;
 
         public BaseDialogAwareViewModel()
         {
@@ -92,6 +93,9 @@ namespace OBNELIN.Marker.GUI.Common.Interactivity
                 Content = content;
             if (parameters.TryGetValue("ConfirmationType", out ConfirmationType confirmationType))
                 ConfirmationType = confirmationType;
+            // The caller's request ID comes back with the result, so it can tell the close of its
+            // latest request from older ones.
+            _requestID = parameters.TryGetValue("ID", out Guid requestID) ? requestID : null;
 
             Actions.Clear();
             // Actions given by the caller replace the default buttons of the confirmation type.
@@ -150,6 +154,8 @@ namespace OBNELIN.Marker.GUI.Common.Interactivity
         {
             var parameters = new DialogParameters();
             AppendResultParameters(parameters);
+            if (_requestID != null && !parameters.ContainsKey("ID"))
+                parameters.Add("ID", _requestID.Value);
             var action = SelectedActionIndex >= 0 && SelectedActionIndex < Actions.Count ? Actions[SelectedActionIndex] : null;
             var buttonResult = action == null || action.IsCancelHandler ? ButtonResult.Cancel : ButtonResult.OK;
             return new DialogResult(buttonResult, parameters);

@@ -162,5 +162,11 @@ namespace OBNELIN.Marker.GUI.Common.Properties {
                 return ResourceManager.GetString("Unique", resourceCulture);
             }
         }
+        
+        public static string Editpowermapping {
+            get {
+                return ResourceManager.GetString("Editpowermapping", resourceCulture);
+            }
+        }
     }
 }

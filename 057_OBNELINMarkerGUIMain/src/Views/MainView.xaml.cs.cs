@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.Specialized;
 using System.IO;
 using System.Linq;
 using System.Windows;
@@ -111,6 +112,32 @@ namespace OBNELIN.Marker.GUI.Main.Views
             _dataContext.AddCustomUIsDelegate = AddCustomUIs;
             _dataContext.DialogService.Caller = this;
             ((ObrotorDialogService)_dataContext.ConfigureDevicesDialogService).Caller = this;
+            _dataContext.Documents.CollectionChanged += OnDocumentsChanged;
+            foreach (var document in _dataContext.Documents) AddJobPane(document);
+        }
+
+        /// <summary>
+        /// Each job document of the view model has a document pane in the document host.
+        /// </summary>
+        private void OnDocumentsChanged(object sender, NotifyCollectionChangedEventArgs e)
+        {
+            foreach (var document in e.OldItems?.OfType<MainWorkspaceViewModel>() ?? Enumerable.Empty<MainWorkspaceViewModel>())
+                Docking.Panes.OfType<RadDocumentPane>().FirstOrDefault(x => x.DataContext == document)?.RemoveFromParent();
+            foreach (var document in e.NewItems?.OfType<MainWorkspaceViewModel>() ?? Enumerable.Empty<MainWorkspaceViewModel>())
+                AddJobPane(document);
+        }
+
+        private void AddJobPane(MainWorkspaceViewModel document)
+        {
+            // The job panes go into the first pane group of the document host, as after a layout load.
+            object paneMembers = ((RadSplitContainer)Docking.DocumentHost).Items[0];
+            while (paneMembers is RadSplitContainer container)
+                paneMembers = container.Items[0];
+            if (paneMembers is not RadPaneGroup paneGroup) return;
+
+            var pane = new RadDocumentPane { DataContext = document, Content = document };
+            pane.SetBinding(System.Windows.Controls.HeaderedContentControl.HeaderProperty, "JobDefinitionLabel");
+            paneGroup.Items.Add(pane);
         }
 
         /// <summary>

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
 using System.Windows.Input;
@@ -18,8 +19,9 @@ using OBNELIN.Marker.Job;
 namespace OBNELIN.Marker.GUI.Main.Views
 {
     /// <summary>
-    /// The main view's logic: the job documents, the docking layout (through the delegates the
-    /// view hands in), custom UI panes and help.
+    /// The main view's logic: the job documents (created, opened, saved, closed and made active on
+    /// the job events), the docking layout (through the delegates the view hands in), custom UI
+    /// panes and help.
     /// </summary>
     public class MainViewModel : BindableBase
     {
@@ -31,10 +33,19 @@ namespace OBNELIN.Marker.GUI.Main.Views
         private readonly CustomUIFactory _customUIFactory;
         private object _activeContent;
         private Dictionary<string, bool> _controlsVisibility = new Dictionary<string, bool>();
+        private readonly JobDefinitionService _jobDefinitionService;
+        private readonly Func<MainWorkspaceViewModel> _mainWorkspaceViewModelFactory;
+        /// <summary>The file each open job was opened from or saved to.</summary>
+        private readonly Dictionary<JobDefinition, string> _jobFilePaths = new Dictionary<JobDefinition, string>();
+        private readonly List<string> _recentDocuments = new List<string>();
+        private int _newJobCount;
 
         public MainViewModel(MarkerAPI markerAPI, IEventAggregator eventAggregator, IContainerExtension container,
-            CustomUIService customUIService, CustomUIFactory customUIFactory)
+            CustomUIService customUIService, CustomUIFactory customUIFactory, JobDefinitionService jobDefinitionService,
+            Func<MainWorkspaceViewModel> mainWorkspaceViewModelFactory)
         {
+            _jobDefinitionService = jobDefinitionService;
+            _mainWorkspaceViewModelFactory = mainWorkspaceViewModelFactory;
             _markerAPI = markerAPI;
             _eventAggregator = eventAggregator;
             _customUIService = customUIService;
@@ -48,7 +59,26 @@ namespace OBNELIN.Marker.GUI.Main.Views
             SaveLayoutCommand = new DelegateCommand(() => SaveLayoutConfigurationDelegate?.Invoke());
             OpenLayoutCommand = new DelegateCommand(() => OpenLayoutConfigurationDelegate?.Invoke());
             ResetLayoutCommand = new DelegateCommand<LayoutType?>(x => ResetToDefaultLayoutConfigurationDelegate?.Invoke(x));
+            ConfigureDevicesCommand = new DelegateCommand(() => ConfigureDevicesDialogService.ShowDialog("ConfigureDevices", new DialogParameters
+            {
+                { "InternalTitle", "Devices" },
+                { "ConfirmationType", ConfirmationType.Ok },
+            }, null));
+
+            // The job requests of the tool bar, the job tree, the parameter finder and the remote
+            // interface; handled at once, as their publishers read the active job right after.
+            _eventAggregator.GetEvent<CreateJobEvent>().Subscribe(_ => CreateJob());
+            _eventAggregator.GetEvent<OpenJobEvent>().Subscribe(x => OpenJob(x.FilePath));
+            _eventAggregator.GetEvent<SaveJobEvent>().Subscribe(x => SaveJob(x.Job ?? _jobDefinitionService.ActiveJobDefinition, x.FilePath));
+            _eventAggregator.GetEvent<CloseJobEvent>().Subscribe(x => CloseJob(x.Job));
+            _eventAggregator.GetEvent<ChangeActiveJobEvent>().Subscribe(label => ActivateJob(Documents.FirstOrDefault(x => x.JobDefinition.Label == label)));
+            _eventAggregator.GetEvent<ChangeActiveJobFromPathEvent>().Subscribe(x => ActivateJob(
+                Documents.FirstOrDefault(y => !string.IsNullOrEmpty(x.FilePath) && _jobFilePaths.TryGetValue(y.JobDefinition, out var path) && IsSamePath(path, x.FilePath))
+                ?? Documents.FirstOrDefault(y => y.JobDefinition.Label == x.Label)));
         }
+
+        /// <summary>The open jobs, one document pane each.</summary>
+        public ObservableCollection<MainWorkspaceViewModel> Documents { get; } = new ObservableCollection<MainWorkspaceViewModel>();
 
         public ObrotorDialogService DialogService { get; }
         public IDialogService ConfigureDevicesDialogService { get; }
@@ -71,6 +101,7 @@ namespace OBNELIN.Marker.GUI.Main.Views
         public ICommand SaveLayoutCommand { get; }
         public ICommand OpenLayoutCommand { get; }
         public ICommand ResetLayoutCommand { get; }
+        public ICommand ConfigureDevicesCommand { get; }
 
         /// <summary>The job document (a MainWorkspaceViewModel) that is active in the docking.</summary>
         public object ActiveContent
@@ -98,6 +129,9 @@ namespace OBNELIN.Marker.GUI.Main.Views
                 Files.Add(file);
             foreach (var file in Files.Where(File.Exists))
                 _eventAggregator.GetEvent<OpenJobEvent>().Publish((file, false));
+            // The GUI always has an active job.
+            if (!Documents.Any())
+                CreateJob();
         }
 
         /// <summary>
@@ -133,7 +167,135 @@ namespace OBNELIN.Marker.GUI.Main.Views
         private void ChangeJob(bool? isFlagged)
         {
             if (ActiveContent is MainWorkspaceViewModel workspace && workspace.JobDefinition != null)
+            {
+                _jobDefinitionService.ActiveJobDefinitionTuple = (workspace.JobDefinition, workspace.UndoRedoManager);
+                _jobDefinitionService.ActiveJobPath = _jobFilePaths.TryGetValue(workspace.JobDefinition, out var path) ? path : string.Empty;
+                _jobDefinitionService.SelectedItems.Clear();
                 _eventAggregator.GetEvent<ActiveJobChangedEvent>().Publish(workspace.JobDefinition);
+            }
         }
+
+        private void ActivateJob(MainWorkspaceViewModel workspace)
+        {
+            if (workspace == null)
+                return;
+            ActiveContent = workspace;
+            SetActivePaneDelegate?.Invoke();
+            ChangeJob(false);
+        }
+
+        private void AddJob(JobDefinition job)
+        {
+            var workspace = _mainWorkspaceViewModelFactory();
+            workspace.JobDefinition = job;
+            workspace.UndoRedoManager = _markerAPI.CreateUndoRedoManager<JobDefinition>();
+            _jobDefinitionService.Jobs.Add(job);
+            Documents.Add(workspace);
+            ActivateJob(workspace);
+        }
+
+        private void CreateJob()
+        {
+            AddJob(_markerAPI.JobManager.CreateNewJob($"Job{++_newJobCount}"));
+        }
+
+        /// <summary>
+        /// A job already open from the file is made active; otherwise the file is loaded as a new
+        /// document.
+        /// </summary>
+        private void OpenJob(string filePath)
+        {
+            var open = Documents.FirstOrDefault(x => _jobFilePaths.TryGetValue(x.JobDefinition, out var path) && IsSamePath(path, filePath));
+            if (open != null)
+            {
+                ActivateJob(open);
+                return;
+            }
+
+            JobDefinition job;
+            try
+            {
+                job = _markerAPI.JobManager.LoadJob(filePath)?.JobDefinition;
+            }
+            catch (Exception exception)
+            {
+                _markerAPI.Logger.Error($"Opening {filePath} failed: {exception}");
+                DialogService.ShowMessage("Open", exception.Message);
+                return;
+            }
+
+            if (job == null)
+                return;
+            _jobFilePaths[job] = filePath;
+            AddJob(job);
+            AddRecentDocument(filePath);
+        }
+
+        /// <summary>
+        /// Saves the job to the given file, else to the file it came from, else to a file the
+        /// user picks.
+        /// </summary>
+        private void SaveJob(JobDefinition job, string filePath)
+        {
+            if (job == null)
+                return;
+            if (string.IsNullOrWhiteSpace(filePath))
+                _jobFilePaths.TryGetValue(job, out filePath);
+            if (string.IsNullOrWhiteSpace(filePath))
+                filePath = DialogService.ShowSaveFileDialog("Save", job.Label + ".rg", ".rg", _markerAPI.ConfigurationManager.UserDirectory, "Job (*.rg)|*.rg");
+            if (string.IsNullOrWhiteSpace(filePath))
+                return;
+
+            try
+            {
+                _markerAPI.JobManager.SaveJob(job, filePath);
+            }
+            catch (Exception exception)
+            {
+                _markerAPI.Logger.Error($"Saving {filePath} failed: {exception}");
+                DialogService.ShowMessage("Save", exception.Message);
+                return;
+            }
+
+            _jobFilePaths[job] = filePath;
+            if (job == _jobDefinitionService.ActiveJobDefinition)
+                _jobDefinitionService.ActiveJobPath = filePath;
+            AddRecentDocument(filePath);
+        }
+
+        /// <summary>
+        /// Closes the job, or every job when none is given. Another open job becomes active; when
+        /// none is left a new one is created.
+        /// </summary>
+        private void CloseJob(JobDefinition job)
+        {
+            var workspaces = Documents.Where(x => job == null || x.JobDefinition == job).ToList();
+            foreach (var workspace in workspaces)
+            {
+                Documents.Remove(workspace);
+                _jobFilePaths.Remove(workspace.JobDefinition);
+                _eventAggregator.GetEvent<JobClosedEvent>().Publish(workspace.JobDefinition);
+            }
+
+            if (job == null)
+                _eventAggregator.GetEvent<AllJobsClosedEvent>().Publish();
+
+            if (!Documents.Any())
+                CreateJob();
+            else if (workspaces.Contains(ActiveContent))
+                ActivateJob(Documents.Last());
+        }
+
+        private void AddRecentDocument(string filePath)
+        {
+            _recentDocuments.RemoveAll(x => IsSamePath(x, filePath));
+            _recentDocuments.Insert(0, filePath);
+            if (_recentDocuments.Count > 10)
+                _recentDocuments.RemoveAt(10);
+            _eventAggregator.GetEvent<RecentDocumentsChangedEvent>().Publish(_recentDocuments.ToList());
+        }
+
+        private static bool IsSamePath(string path, string otherPath) =>
+            string.Equals(Path.GetFullPath(path), Path.GetFullPath(otherPath), StringComparison.OrdinalIgnoreCase);
     }
 }

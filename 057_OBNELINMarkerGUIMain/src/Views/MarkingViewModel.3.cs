@@ -23,7 +23,6 @@ using OBNELIN.Marker.GUI.Common.Properties;
 using OBNELIN.Marker.GUI.Common.Services;
 using OBNELIN.Marker.GUI.Events;
 using OBNELIN.Marker.GUI.Plugin.Views;
-using OBNELIN.Marker.GUI.Renderer2D.OpenGL;
 using OBNELIN.Marker.Job;
 using JobElementExecutor = OBNELIN.Marker.Job.Executor.JobElementExecutor;
 using OBNELIN.Marker.Job.Executor;
@@ -209,6 +208,7 @@ namespace OBNELIN.Marker.GUI.Main.Views
 				try
 				{
 					var executor = _markerAPI.JobManager.GenerateJobExecutorProfile(typeof(OnCardJobExecutor));
+					previewTaskInfo.Executor = executor;
 					executor.PreviewMarkingMode = previewMode;
 					executor.SupportsDynamicContent = false;
 					executor.ListPoolMap.Clear();

@@ -40,24 +40,6 @@ namespace OBNELIN.Marker.GUI.Main.Views
     {
         #region Methods
         /// <summary>
-        /// Timer callbacks run on a pool thread and async void cannot surface exceptions, so any
-        /// failure is caught and logged here to keep the process alive.
-        /// </summary>
-        private async void PreviewTimer_Elapsed(object? @_, ElapsedEventArgs a)
-        {
-            try
-            {
-                // Runs a preview without user prompts; a failure of one tick is logged and the
-                // next tick tries again.
-                await Preview(true, true, false, null);
-            }
-            catch (Exception)
-            {
-                _markerAPI.Logger.Error("Error while updating preview");
-            }
-        }
-        
-        /// <summary>
         /// Set status text and color
         /// </summary>
         /// <param name="text">Text</param>
@@ -95,107 +77,6 @@ namespace OBNELIN.Marker.GUI.Main.Views
                 resetEvent.Wait();
                 _markerAPI.JobManager.RunJobProgressed -= OnProgressed;
             });
-        }
-        
-        /// <summary>
-        /// Stops all remaining preview executions for a job and its related scan controllers
-        /// </summary>
-        /// <param name="toStopPreviewJobDefinitions">Job definitions to stop preview</param>
-        /// <param name="excludedFromRestoreScanControllers">Scan controllers to exclude from restoring</param>
-        /// <param name="reset">Execute preview again?</param>
-        /// <returns>Task</returns>
-        private async Task StopPreviewJobs(ISet<JobDefinition> toStopPreviewJobDefinitions, ISet<BaseScanController> excludedFromRestoreScanControllers, bool reset)
-        {
-            var scanControllers = toStopPreviewJobDefinitions
-                .SelectMany(x => x.GetScanControllers())
-                .ToHashSet();
-
-            // Job looping is switched off before the stop request, so a controller does not start
-            // another pass while its tasks are winding down.
-            foreach (var scanController in scanControllers)
-            {
-                scanController.EnableJobLoop(false);
-            }
-
-            foreach (var jobDefinition in toStopPreviewJobDefinitions)
-            {
-                RemoveThumbPreviews(jobDefinition);
-            }
-
-            // Only entries that still own tasks are flagged; the task list is captured now, so
-            // tasks added later are not awaited.
-            var previewTaskInfos = _previewTaskMap.Values.Where(x => toStopPreviewJobDefinitions.Contains(x.JobDefinition) && x.Tasks.Any()).ToList();
-            var tasks = previewTaskInfos.SelectMany(x => x.Tasks).ToList();
-            foreach (var previewTaskInfo in previewTaskInfos)
-            {
-                previewTaskInfo.IsStopRequested = true;
-            }
-
-            if (reset)
-            {
-                // With reset set, the preview is about to run again, so laser and pointer state
-                // are left as they are and nothing is restored.
-                await Task.Factory.StartNew(() => Task.WaitAll(tasks.ToArray()));
-            }
-            else
-            {
-                UpdateMarkingCapabilities();
-                // WaitAll runs on a separate task so the caller is not blocked; the continuation
-                // also runs when a preview task faults.
-                await Task.Factory.StartNew(() => Task.WaitAll(tasks.ToArray())).ContinueWith(_ =>
-                {
-                    RaisePropertyChanged(nameof(CanArm));
-                    RaisePropertyChanged(nameof(CanChangeJobSelection));
-                    // Excluded controllers keep whatever state the caller is setting for them.
-                    scanControllers.ExceptWith(excludedFromRestoreScanControllers);
-                    
-                    foreach (var scanController in scanControllers)
-                    {
-                        // A controller shared with another still-running preview is restored only
-                        // when that preview finishes too.
-                        if (_previewTaskMap.Any(x =>
-                                x.Value.Tasks.Any(y => !y.IsCompleted) &&
-                                x.Value.JobDefinition.GetScanControllers().Contains(scanController)))
-                        {
-                            _logger.Debug("Skip re-arming after preview: Unfinished task.");
-                            continue;
-                        }
-                        
-                        if (scanController.IsExecutionInProgress())
-                        {
-                            _logger.Debug("Skip re-arming after preview: Execution in progress.");
-                            continue;
-                        }
-
-                        // Arm and pointer state saved at preview start are keyed by the plugin's
-                        // short label; the entry is removed once applied, so the state is restored
-                        // only once.
-                        var containsKey = _previewStartStateMap.ContainsKey(scanController.PluginMetadata.ShortLabel);
-                        if (containsKey)
-                        {
-                            var laserController = scanController.LaserController;
-                            // Without a laser controller the saved entry stays in the map.
-                            if (laserController != null)
-                            {
-                                laserController.ArmLaser(_previewStartStateMap[scanController.PluginMetadata.ShortLabel].Item1);
-                                laserController.EnablePointer(_previewStartStateMap[scanController.PluginMetadata.ShortLabel].Item2);
-                                _previewStartStateMap.TryRemove(scanController.PluginMetadata.ShortLabel, out _);
-                            }
-                        }
-                    }
-
-                    // The execute-all setting is restored only after every preview task in the map
-                    // has ended, not just those of this job.
-                    if (_previewStartExecuteAllJobs.HasValue && _previewTaskMap.Values.All(x => x.Tasks.All(y => (y.IsCompleted || y.IsFaulted))))
-                    {
-                        ExecuteAllJobs = _previewStartExecuteAllJobs.Value;
-                        _previewStartExecuteAllJobs = null;
-                    }
-
-                    // No controllers means no preview ran on hardware, so no finish event is sent.
-                    if (scanControllers.Count > 0) _eventAggregator.GetEvent<PreviewFinishedEvent>().Publish(); // do not send event, if there are no scan controller for a job
-                });
-            }
         }
 
         /// <summary>

@@ -20,7 +20,6 @@ using OBNELIN.Marker.Configuration;
 using OBNELIN.Marker.Device;
 using static OBNELIN.Marker.GUI.Common.Extensions;
 using OBNELIN.Marker.GUI.Renderer2D;
-using OBNELIN.Marker.GUI.Renderer2D.Renderers;
 using OBNELIN.Marker.InternalPlugin.JobExecutors;
 using OBNELIN.Marker.JobElement;
 using OBNELIN.Marker.Permission;

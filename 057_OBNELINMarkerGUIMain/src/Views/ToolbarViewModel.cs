@@ -40,6 +40,7 @@ namespace OBNELIN.Marker.GUI.Main.Views
 
             NewJobCommand = new DelegateCommand(() => _eventAggregator.GetEvent<CreateJobEvent>().Publish(true));
             OpenJobCommand = new DelegateCommand(OpenJob);
+            SaveJobCommand = new DelegateCommand(() => _eventAggregator.GetEvent<SaveJobEvent>().Publish((null, string.Empty, false)));
             ShowPermissionManagerCommand = new DelegateCommand(ShowPermissionManager, CanShowPermissionManager);
             ShowCustomUICommand = new DelegateCommand<string>(x => _mainViewModel.ShowControlCommand.Execute(x));
 
@@ -56,6 +57,8 @@ namespace OBNELIN.Marker.GUI.Main.Views
 
         public ICommand NewJobCommand { get; }
         public ICommand OpenJobCommand { get; }
+        public ICommand SaveJobCommand { get; }
+        public ICommand ConfigureDevicesCommand => _mainViewModel.ConfigureDevicesCommand;
         public DelegateCommand ShowPermissionManagerCommand { get; }
         public ICommand ShowCustomUICommand { get; }
 

@@ -142,6 +142,10 @@ namespace OBNELIN.Marker.GUI.Plugin.Views
         /// <summary>Which groups of pen values the editor shows.</summary>
         public PenPropertyConfig Visibilities { get; } = new PenPropertyConfig();
         public PenSetViewModel PenSetViewModel { get; private set; }
+        /// <summary>Whether this is an editing copy of a pen of a pen set, not the pen set's own view model.</summary>
+        public bool IsCloned { get; set; }
+        /// <summary>Whether the pen is edited inside another dialog (a job element's settings).</summary>
+        public bool IsInDialog { get; set; }
 
         public void Initialize(MarkerPen markerPen, int penNumber, PenSetViewModel penSetViewModel)
         {

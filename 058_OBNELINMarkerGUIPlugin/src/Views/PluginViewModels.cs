@@ -191,11 +191,12 @@ namespace OBNELIN.Marker.GUI.Plugin.Views
         }
     }
 
-    /// <summary>Where edited pens are stored.</summary>
+    /// <summary>Where edited pens are stored: the active pen set, a new pen in it, or the element's own pen set.</summary>
     public enum PenSavingOption
     {
-        JobDefinition,
-        JobElement
+        JobDefinition = 0,
+        NewPen = 1,
+        JobElement = 2
     }
 
     /// <summary>

@@ -160,7 +160,7 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Controls
                                     MainWorkspaceViewModel.ExecutionTimeMap.Clear();
                                     foreach (BaseScanController scanController in scanControllers)
                                     {
-                                        MainWorkspaceViewModel.ExecutionTimeMap.Add(scanController, new());
+                                        MainWorkspaceViewModel.ExecutionTimeMap.TryAdd(scanController, new());
                                     }
 
                                     var jobExecutorProfile = MainWorkspaceViewModel.JobManager.GenerateJobExecutorProfile(typeof(QuickJobExecutor));

@@ -113,6 +113,9 @@ internal partial class Workspace2DCanvas : BaseWorkspaceCanvas, IDisposable
         try
         {
             System.Diagnostics.Debug.WriteLineIf(false, $"Entered performing render, ID = {Environment.CurrentManagedThreadId}");
+            // A pass that ended with the sort leaves no semaphore; each pass counts its elements on a
+            // new one.
+            jobElementSemaphore ??= new SemaphoreSlim(0);
             // Get all markable job elements
             var jobElements = jobElementHolders is null ? GetOnWorkspaceJobElements().Where(x => !ProcessingJobElements.Contains(x.jobElement.JobElementID)) : jobElementHolders.Select(x => (jobElementHolder: x, jobElement: x.JobElement));
             // A vector element is left out once its execution has moved past its iteration level.
@@ -181,6 +184,21 @@ internal partial class Workspace2DCanvas : BaseWorkspaceCanvas, IDisposable
 
 
                 var jobElementHolder = e.jobElementHolder;
+
+                // The configuration, transformation, scan controllers and canvas offsets the
+                // element is drawn with, worked out as OnProcessingStageFinished does.
+                var markableConfiguration = processingHolder.MarkableProcessConfiguration;
+                var isMainJobElement = processingHolder.IsEditable;
+                var scanControllers = new HashSet<BaseScanController>(referenceMarkableJobElement.AllowedScanControllers);
+                if (scanControllers.Count == 0)
+                    scanControllers.UnionWith(MainWorkspaceViewModel.JobDefinition.GetScanControllers());
+                var vcTrafo = jobElementHolder.CalculateResultingModelMatrix();
+                var scaleTrafo = new dvec3(vcTrafo.Column0.Length, vcTrafo.Column1.Length, vcTrafo.Column2.Length);
+                var scaleField = (Math.Abs(_width) > _delta && Math.Abs(_height) > _delta)
+                    ? new dvec2(_width, _height) / _unifiedFieldSize.xy
+                    : new dvec2(800d / _unifiedFieldSize.y);
+                var offsetCanvasCenter = _origin;
+                var offsetJobElement = vcTrafo.Column3.xyz.ToProjection(_projection) * scaleField * new dvec2(1d, -1d);
                 // The ID is added to ProcessingJobElements under the paint lock. A later render
                 // with no explicit holders skips any ID still in this set.
                 lock (_paintLock)
@@ -189,7 +207,7 @@ internal partial class Workspace2DCanvas : BaseWorkspaceCanvas, IDisposable
                     // A tiled holder takes its tag from the profile's IterationLevel. Otherwise
                     // the tag is the processing holder's tile iteration, or 0 when it has no tile.
                     // The cache lookup below matches panels on this tag.
-                    processingHolder.IterationTag = jobElementHolder.TileItem is not null ? (int)(jobElement.MarkerProfile!.IterationLevel)! : (processingHolder.TileItem is not null ? (int)(processingHolder.TileItem.Iteration) : 0);
+                    processingHolder.Tag = (jobElementHolder.TileItem is not null ? (int)((referenceMarkableJobElement as BaseMarkableVectorGraphic)?.MarkerProfile.IterationLevel ?? default) : (processingHolder.TileItem is not null ? (int)(processingHolder.TileItem.Iteration) : 0)).ToString();
                 }
 
                 var p = processingHolder;
@@ -446,7 +464,7 @@ internal partial class Workspace2DCanvas : BaseWorkspaceCanvas, IDisposable
 
                                     var matrix = uiJobElement.RenderTransform.Value; // Current matrix
 
-                                    var projectionMatrix = Utils.GetProjectionMatrix(_projection);
+                                    var projectionMatrix = Utils.GetProjectionMatrix(_projection, false);
                                     var rotation = uiJobElement.Rotation.ProjectRotation(_projection);
                                     var sinTheta = Math.Sin(rotation);
                                     var cosTheta = Math.Cos(rotation);
@@ -525,10 +543,9 @@ internal partial class Workspace2DCanvas : BaseWorkspaceCanvas, IDisposable
             {
                 System.Diagnostics.Debug.WriteLineIf(false, $"Waiting for semaphores, ID = {Environment.CurrentManagedThreadId}");
 
-                // The tuple Min returns the lowest index among holders rendered in this pass,
-                // comparing the item first and then the index. It is only evaluated on the UI
-                // context.
-                var (indices, _) = _jobElementHoldersRenderingOrder.Select((item, index) => (item, index)).Where(x => _renderedJobElements.Contains(x.item)).Min();
+                // The lowest index among holders rendered in this pass. It is only evaluated on the
+                // UI context.
+                var indices = _jobElementHoldersRenderingOrder.Select((item, index) => (item, index)).Where(x => _renderedJobElements.Contains(x.item)).Select(x => (int?)x.index).Min();
                 if (indices is not null)
                     jobElementHolderIndex = (int)indices;
 

@@ -32,9 +32,9 @@ internal partial class Workspace2DCanvas
     private CartesianAxis _projection => Projection;
 
     private readonly ConcurrentDictionary<JobElementPanel, ProcessingHolder> _jobElementMap = new();
-    private readonly List<ProcessingHolder> _renderedJobElements = new();
+    private List<ProcessingHolder> _renderedJobElements = new();
     private readonly object _renderedJobElementsLock = new();
-    private readonly List<UIElement> _renderedUiElements = new();
+    private readonly List<JobElementPanel> _renderedUiElements = new();
     private readonly List<Rectangle> _tileUiElements = new();
     private readonly List<(dmat4 transform, Cuboid bound, bool pathWithError)> _tiles = new();
     private readonly HashSet<Guid> _warnedJobElements = new();
@@ -122,6 +122,7 @@ internal partial class Workspace2DCanvas
         EditLayer = new EditLayer { Workspace2DCanvas = this };
         SKElement = new SKElement();
         SKElement.PaintSurface += OnPaintSurface;
+        InitializeMembers();
     }
 
     private void RedrawSKElement() => SKElement.InvalidateVisual();
@@ -132,6 +133,7 @@ internal partial class Workspace2DCanvas
         canvas.Clear(SKColors.Transparent);
         RenderSkiaField(canvas);
         RenderSkiaOrdinates(canvas);
+        RenderSkiaMeasure(canvas);
         var offset = TranslatePoint(new Point(0, 0), SKElement);
         EditLayer.PaintSurface(e, new dvec2(offset.X, offset.Y), _zoom);
     }

@@ -111,7 +111,7 @@ internal partial class Workspace2DCanvas : BaseWorkspaceCanvas, IDisposable
         var jobElementHolderViewModel = GetJobElementHolderViewModel(processingHolder.JobElementHolder);
         if (jobElementHolderViewModel is null) return false;
 
-        var (_, isLocked, _) = GetVisibleLocked(jobElementHolderViewModel);
+        var (_, isLocked) = GetVisibleLocked(jobElementHolderViewModel);
         return isLocked;
     }
 
@@ -134,8 +134,8 @@ internal partial class Workspace2DCanvas : BaseWorkspaceCanvas, IDisposable
             else
             {
                 if (MainWorkspaceViewModel.SelectedItems.Count <= 0) return;
-                var selectedJobElements = MainWorkspaceViewModel.SelectedItems.OfType<SelectedJobItem>()
-                    .Select(x => x.ProcessingHolder.JobElementHolder.JobElement as BaseMarkableJobElement)
+                var selectedJobElements = MainWorkspaceViewModel.SelectedItems
+                    .Select(x => x.JobElementHolder.JobElement as BaseMarkableJobElement)
                     .ToList();
                 // The adorner is built only when every selected element has a panel artifact;
                 // several selected panels are wrapped in a new group, and their own selection
@@ -150,7 +150,7 @@ internal partial class Workspace2DCanvas : BaseWorkspaceCanvas, IDisposable
                 }
                 else
                 {
-                    _jobElementGroup = new JobElementGroupPanel(jobElements);
+                    _jobElementGroup = new JobElementGroupPanel(jobElements, _multiSelection.rotation);
 
                     foreach (var item in jobElements) item.IsSelected = false;
 
@@ -167,8 +167,7 @@ internal partial class Workspace2DCanvas : BaseWorkspaceCanvas, IDisposable
                     double centerX = 0, centerY = 0;
 
                     foreach (JobElementPanel jobElement in MainWorkspaceViewModel.SelectedItems
-                                 .OfType<SelectedJobItem>()
-                                 .Select(item => item.ProcessingHolder.JobElementHolder.JobElement))
+                                 .Select(item => item.JobElementHolder.JobElement.JobElementArtifact))
                     {
                         centerX += jobElement.CenterX;
                         centerY += jobElement.CenterY;
@@ -183,10 +182,10 @@ internal partial class Workspace2DCanvas : BaseWorkspaceCanvas, IDisposable
                     double offsetX = 0, offsetY = 0;
 
                     foreach (var markableHolder in
-                             from SelectedJobItem item in MainWorkspaceViewModel.SelectedItems
+                             from BaseSelectedJobItem item in MainWorkspaceViewModel.SelectedItems
                              select _jobElementMap
                                  .Where(x =>
-                                     x.Value.JobElementHolder == item.ProcessingHolder.JobElementHolder &&
+                                     x.Value.JobElementHolder == item.JobElementHolder &&
                                      x.Key.IsVisible).ToList() as IList<KeyValuePair<JobElementPanel,
                                      ProcessingHolder>>)
                     {
@@ -223,7 +222,7 @@ internal partial class Workspace2DCanvas : BaseWorkspaceCanvas, IDisposable
             _adorner = new ResizingAdorner(_adornedElement);
             if (_adornedElement is JobElementPanel panel) panel.IsSelected = true;
 
-            var scrollViewer = (ScrollViewer)Parent;
+            ScrollViewer scrollViewer = ZoomViewer;
 
             // The mouse handlers are attached to both the adorned element and the parent scroll
             // viewer so dragging keeps working when the pointer leaves the element.
@@ -272,6 +271,8 @@ internal partial class Workspace2DCanvas : BaseWorkspaceCanvas, IDisposable
     protected override void PreRender(bool clearCache, JobElementHolder editJobElementHolder, bool keepCurrentEdit,
         bool onlyUpdateSelection)
     {
+        UpdateFieldLayout();
+
         // The group rotation and transform center are carried into this render only for a
         // multi-selection group that was not asked to reset its center; the pending delta rotation
         // is added once and then cleared.
@@ -396,7 +397,7 @@ internal partial class Workspace2DCanvas : BaseWorkspaceCanvas, IDisposable
         var scanControllers = jobDefinition!.GetScanControllers();
         MainWorkspaceViewModel.ExecutionTimeMap.Clear();
         foreach (var scanController in scanControllers)
-            MainWorkspaceViewModel.ExecutionTimeMap.Add(scanController, new JobStatistics());
+            MainWorkspaceViewModel.ExecutionTimeMap.TryAdd(scanController, new JobStatistics());
 
         _updatedJobElements = [];
         lock (_renderedJobElementsLock)
@@ -547,7 +548,7 @@ internal partial class Workspace2DCanvas : BaseWorkspaceCanvas, IDisposable
             if (MainWorkspaceViewModel.JobDefinition.MarkOnTheFlyMode == MarkOnTheFlyMode.Disabled ||
                 jobElement is not BaseMarkableVectorGraphic { IsDynamic: true }) return;
 
-            var panel = GetPanelWithProcessingHolder(processingHolder);
+            var panel = GetPanelFromProcessingHolder(processingHolder);
             if (panel is not null)
             {
                 _jobElementMap.TryRemove(panel, out _);
@@ -586,7 +587,7 @@ internal partial class Workspace2DCanvas : BaseWorkspaceCanvas, IDisposable
         var isMainJobElement = processingHolder.IsEditable;
 
         var sendToBack = MainWorkspaceViewModel.SelectedItems.Any(x =>
-            x.ProcessingHolder.JobElementHolder.JobElement.JobElementID ==
+            x.JobElementHolder.JobElement.JobElementID ==
             jobElement.JobElementID);
         if (jobElement is BaseMarkableJobElement markableJobElement)
         {
@@ -634,9 +635,11 @@ internal partial class Workspace2DCanvas : BaseWorkspaceCanvas, IDisposable
                 if (jobElement.JobElementArtifact is not JobElementPanel panel)
                 {
                     jobElement.JobElementArtifact =
-                        panel = new JobElementPanel(jobElement.PluginMetadata, processingHolder)
+                        panel = new JobElementPanel
                         {
-                            MarkableConfiguration = new MarkableConfiguration(markableConfiguration),
+                            Label = jobElement.PluginMetadata.ShortLabel,
+                            ModelMatrix = markableConfiguration.ModelMatrix,
+                            FlippedAxes = markableConfiguration.FlippedAxes,
                             ConvexEdges = e.ConvexEdges
                         };
                 }
@@ -713,7 +716,7 @@ internal partial class Workspace2DCanvas : BaseWorkspaceCanvas, IDisposable
                 if (!processingHolder.IsTile)
                     _renderedJobElements.Add(processingHolder);
 
-                var mainJobElementIndex = MainWorkspaceViewModel.JobDefinition.JobElementHolderList.IndexOf(jobElementHolder);
+                var mainJobElementIndex = MainWorkspaceViewModel.JobDefinition.JobElements.ToList().IndexOf(jobElementHolder);
                 var primarySecondaryText = mainJobElementIndex + 1 + ": " + jobElement.PluginMetadata.ShortLabel;
 
                 if (processingHolder.IsMainProcessingGeneration)
@@ -787,9 +790,10 @@ internal partial class Workspace2DCanvas : BaseWorkspaceCanvas, IDisposable
                                     lineSegments ?? elementGeometry.ToLineSegments(executionStatus.Trafo);
                             }
 
-                            // The first element of a scan controller set creates its statistics;
-                            // later ones fold their status into the existing entry.
-                            MainWorkspaceViewModel.ExecutionTimeMap.AddOrUpdate(executionStatus.ScanControllers,
+                            // The first element of a scan controller creates its statistics; later
+                            // ones fold their status into the existing entry.
+                            foreach (var scanController in executionStatus.ScanControllers)
+                            MainWorkspaceViewModel.ExecutionTimeMap.AddOrUpdate(scanController,
                                 new JobStatistics(
                                     new ElementStatistics
                                     {

@@ -111,6 +111,9 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Controls
                 e.Handled = true;
         }
         
+        /// <summary>The size of the visible part of the content.</summary>
+        public System.Windows.Point ScrollableArea => new System.Windows.Point(ViewportWidth, ViewportHeight);
+
         public void Center()
         {
             _doCenter = true;

@@ -429,6 +429,28 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
             _eventAggregator.GetEvent<RefreshWorkspaceEvent>().Publish(new ValueTuple<bool, bool>(false, false));
         }
 
+        /// <summary>
+        /// Offsets for the next of the dragged items, which are moved from the last to the first:
+        /// within one parent, an item behind the target is found one place further back for each
+        /// item already inserted before it, and an item before the target lowers the target by
+        /// one for each item already taken out before it. Between parents no offset applies.
+        /// </summary>
+        private static void SortOrder(object sourceParent, object targetParent, ref (int sourceOffset, int targetOffset, int targetIndex, int sourceIndex) order)
+        {
+            if (!ReferenceEquals(sourceParent, targetParent))
+            {
+                order.sourceOffset = 0;
+                order.targetOffset = 0;
+            }
+            else if (order.sourceIndex >= order.targetIndex)
+                order.sourceOffset++;
+            else
+            {
+                order.sourceOffset = 0;
+                order.targetOffset--;
+            }
+        }
+
         private void HandleJobElementDrop(IDropInfo dropInfo)
         {
             int index = dropInfo.InsertIndex;

@@ -161,7 +161,7 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
             if (!_dataContext.SuppressSelectItem
                 && !_isSameSelection
                 && !_suspendSelectionChanged)
-                _dataContext.OnJobSelectedItemsChanged(JobTree.SelectedItems.Cast<BaseJobItemViewModel>().Select(x => (x, new HashSet<int>() { -1 })).ToList(), shouldFocusTree: false);
+                _dataContext.OnJobSelectedItemsChanged(JobTree.SelectedItems.Cast<BaseJobItemViewModel>().Select(x => (x, new HashSet<int>() { -1 })).ToList(), false, false, false, true);
         }
 
         private void OnJobItemDoubleClick(object sender, MouseButtonEventArgs mouseButtonEventArgs) => _dataContext.ShowUICommand.Execute(null);
@@ -171,7 +171,7 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
             // No tree item saw this mouse-up, so the click landed on empty space and the selection
             // is cleared.
             if (_clearSelectionOnMouseUp)
-                _dataContext.OnJobSelectedItemsChanged(new List<(BaseJobItemViewModel, HashSet<int>)>(), shouldFocusTree: false);
+                _dataContext.OnJobSelectedItemsChanged(new List<(BaseJobItemViewModel, HashSet<int>)>(), false, false, false, true);
 
             // Re-armed for the next click.
             _clearSelectionOnMouseUp = true;

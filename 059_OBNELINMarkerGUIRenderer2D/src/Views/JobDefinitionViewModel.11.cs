@@ -262,6 +262,18 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
             expandedPathsIndices.RemoveAll(x => x == -1);
         }
 
+        private static void ShiftLeft(List<int> indices, int start)
+        {
+            for (int i = start; i < indices.Count; i++)
+                indices[i]--;
+        }
+
+        private static void ShiftRight(List<int> indices, int start)
+        {
+            for (int i = start; i < indices.Count; i++)
+                indices[i]++;
+        }
+
         private void AdjustExpandedPathsIndicesBecauseOfAddedPaths(List<int> expandedPathsIndices, List<int> addedPathsIndices)
         {
             for (int k = 0; k < addedPathsIndices.Count; k++)

@@ -323,7 +323,7 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
             var cmdsOptimizer = new OptimizeCommands(RearrangePolylineDummy);
             // Only a command-level delegate is given, so whole layers and paths are not rearranged
             // by this pass.
-            OptimizeOrChangePenOnAllLevels(cmdsOptimizer: cmdsOptimizer);
+            OptimizeOrChangePenOnAllLevels(optCmd: cmdsOptimizer);
         }
 
         private void ReplacePolylinesByArcs()

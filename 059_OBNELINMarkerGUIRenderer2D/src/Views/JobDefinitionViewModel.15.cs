@@ -23,6 +23,7 @@ using OBNELIN.Marker.GUI.Common.JobItems;
 using OBNELIN.Marker.Plugin;
 using OBNELIN.Marker.Profile;
 using OBNELIN.Marker.Device;
+using OBNELIN.Marker.Job.Executor;
 
 namespace OBNELIN.Marker.GUI.Renderer2D.Views
 {
@@ -245,7 +246,7 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
             var vectorGraphicOptimizer = layerViewModel.MarkableVectorGraphic!.VectorGraphicEngine!.VectorGraphicOptimizer!;
             // The pen falls back from the layer to the engine and then to the graphic itself. The
             // first one that is set wins.
-            vectorGraphicOptimizer.JoinTouchingPaths(layer, location: _tolerances.Location, penNumber: layer.PenNumber ?? layerViewModel.MarkableVectorGraphic!.VectorGraphicEngine!.PenNumber ?? layerViewModel!.MarkableVectorGraphic.PenNumber);
+            vectorGraphicOptimizer.JoinTouchingPaths(layer, locationDistance: _tolerances.Location, defaultPenNumber: layer.PenNumber ?? layerViewModel.MarkableVectorGraphic!.VectorGraphicEngine!.PenNumber ?? layerViewModel!.MarkableVectorGraphic.PenNumber);
             PrepareLayerUndoPart2(layerViewModel, layerIndex, layer, mementoCollection!, "join touching paths", true);
         }
         private void JoinTouchingPathsOnPath(PathViewModel pathViewModel)
@@ -259,7 +260,7 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
             {
                 var layerViewModel = affectedPath.Key;
                 var (layerIndex, mementoCollection, layer) = PrepareLayerUndoPart1(layerViewModel);
-                vectorGraphicOptimizer.JoinTouchingPaths(layer, location: _tolerances.Location, penNumber: layer.PenNumber ?? layerViewModel!.MarkableVectorGraphic.VectorGraphicEngine!.PenNumber ?? layerViewModel!.MarkableVectorGraphic.PenNumber);
+                vectorGraphicOptimizer.JoinTouchingPaths(layer, locationDistance: _tolerances.Location, defaultPenNumber: layer.PenNumber ?? layerViewModel!.MarkableVectorGraphic.VectorGraphicEngine!.PenNumber ?? layerViewModel!.MarkableVectorGraphic.PenNumber);
                 PrepareLayerUndoPart2(layerViewModel, layerIndex, layer, mementoCollection!, "join touching paths", true);
             }
         }
@@ -338,6 +339,38 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
             if (Application.Current == null)
                 ReplaceJobElementHolders();
             else Application.Current?.Dispatcher.Invoke(ReplaceJobElementHolders);
+
+            // A dry run of the job reports every markable element once per iteration tag after it
+            // was processed, with the model matrix it was processed with.
+            void ProcessJobElementHoldersPenerationAtBackground()
+            {
+                void onProcessingStageFinished(object sender, ProcessingStageFinishedEventArgs e)
+                {
+                    if (e.WaitType != JobElementExecutor.WaitType.AfterProcessing || e.JobElement.JobElementHolder.JobElement is not BaseMarkableJobElement)
+                        return;
+                    var tag = e.JobElement.IterationTag;
+                    if (processedJobElementHolders.Any(x => x.JobElementHolder == e.JobElement.JobElementHolder && x.Tag == tag))
+                        return;
+                    processedJobElementHolders.Add(new JobElementHolderAndProcessData(e.JobElement.JobElementHolder, e.ProcessMarkableConfiguration, tag));
+                }
+
+                _markerAPI.JobManager.DryRunAsync(JobDefinition, false, null, onProcessingStageFinished).Wait();
+            }
+
+            BaseMarkableVectorGraphic CopyToBaseMarkableVectorGraphic(List<JobElementHolder> holders)
+                => CreateNewVectorGraphicFromProcessedJobElementHolders(processedJobElementHolders, holders);
+
+            // The combined graphic takes the place of the selected elements in one undo step.
+            void ReplaceJobElementHolders()
+            {
+                _eventAggregator.GetEvent<SuspendRenderChangedEvent>().Publish(true);
+                var mementos = new List<IMemento<JobDefinition>>();
+                SmartInsertJobElement(newJobElementHolder, true, true, mementos);
+                DeleteJobElement(selectedJobElementHolders.Cast<BaseJobItemViewModel>().ToList(), mementos);
+                _mementoService.AddCompoundMemento(UndoRedoManager, mementos, "combine into new vector graphic");
+                _eventAggregator.GetEvent<SuspendRenderChangedEvent>().Publish(false);
+                _eventAggregator.GetEvent<RefreshWorkspaceEvent>().Publish((false, false));
+            }
         }
 
         private void JoinStraightLines()
@@ -379,14 +412,14 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
             var (layerIndex, mementoCollection, layer) = PrepareLayerUndoPart1(layerViewModel);
             var vectorGraphicOptimizer = layerViewModel.MarkableVectorGraphic!.VectorGraphicEngine!.VectorGraphicOptimizer!;
             // Arcs are compared using the location tolerance.
-            vectorGraphicOptimizer.JoinSimilarArcs(layer, penLocationTolerance: _tolerances.Location);
+            vectorGraphicOptimizer.JoinSimilarArcs(layer, locationDistance: _tolerances.Location);
             PrepareLayerUndoPart2(layerViewModel, layerIndex, layer, mementoCollection!, "join similar arcs", true);
         }
         private void JoinSimilarArcsOnPath(PathViewModel pathViewModel)
         {
             var (pathIndex, mementoCollection, layerViewModel, path) = PreparePathUndoPart1(pathViewModel);
             var vectorGraphicOptimizer = pathViewModel.MarkableVectorGraphic!.VectorGraphicEngine!.VectorGraphicOptimizer!;
-            vectorGraphicOptimizer.JoinSimilarArcs(path, penLocationTolerance: _tolerances.Location);
+            vectorGraphicOptimizer.JoinSimilarArcs(path, locationDistance: _tolerances.Location);
             PreparePathUndoPart2(layerViewModel, pathViewModel, pathIndex, path, mementoCollection!, "join similar arcs");
         }
 

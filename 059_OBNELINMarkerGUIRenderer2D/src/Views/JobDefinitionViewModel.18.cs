@@ -25,6 +25,8 @@ using OBNELIN.Marker.JobElement.GUI;
 using OBNELIN.Marker.JobElement.ImageProcessing;
 using OBNELIN.Marker.UndoRedo;
 using OBNELIN.Marker.VectorGraphicElement.MetafileCommand;
+using OBNELIN.Marker.VectorGraphicElement.GUI;
+using OBNELIN.Marker.GUI.Events;
 
 
 namespace OBNELIN.Marker.GUI.Renderer2D.Views
@@ -169,7 +171,7 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
                 _lastUIRequestID = Guid.NewGuid();
                 // A new request ID is created before the Apply callback is built. That callback
                 // compares against _lastUIRequestID, so an Apply from an older dialog is ignored.
-                var ui = clonedJobElement.ShowUI(clonedJobElementHolder, settingName: "Setting", commonMask);
+                var ui = clonedJobElement.ShowUI(clonedJobElementHolder, "Setting", commonMask);
 
                 ui.HasUserEditPermission = _permissionManager.IsCurrentUserAllowedToCreateOrEdit(clonedJobElement.PluginMetadata);
                 ui.CustomSettingViewHasUserEditJobsPermission = clonedJobElement is not BaseAutomationJobElement || HasUserEditJobsPermission;
@@ -236,27 +238,19 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
                             if(!dialogResult.Parameters.TryGetValue<Guid>("ID", out var requestID) || requestID != _lastUIRequestID || ui.CustomSettingsView is not JobElementSettingsHolderView settingsHolderView )
                                 return;
 
-                            ICustomSettingsView customSettingsView = (ICustomSettingsView)settingsHolderView.SettingsView;
-                            // Nothing is recorded when there is no valid change, so no empty undo
-                            // step is pushed.
-                            if ( !customSettingsView.HasChangedValidSettings)
-                                return;
-
-                                
-                            // Each selected element gets the same edited validation model, and
-                            // each element turns it into its own property actions.
-                            object newValidationModel = settingsHolderView.Validation.GetNewValidationModelCopy();
-                            List<PropertyAction> propertyActions = [];
+                            // Each selected element takes the edited values of the dialog; their
+                            // mementos form one compound, so a single undo reverts the change on
+                            // every selected element.
+                            var mementos = new List<IMemento<JobDefinition>>();
                             foreach (BaseJobItemViewModel selectedEntry in selectedJobItems)
                             {
-                                BaseJobElement selectedJobElement = ((BaseSelectedJobItem)selectedEntry.Item).JobElementHolder.JobElement;
-
-                                propertyActions.AddRange(selectedJobElement.GetEditActionsFromCustomView(newValidationModel, customSettingsView));
+                                var selectedJobElementHolderViewModel = selectedEntry.JobElementHolderViewModel;
+                                mementos.Add(CreateJobElementPropertyMemento(selectedJobElementHolderViewModel.Item));
+                                selectedJobElementHolderViewModel.JobElementHolder.JobElement.ShowUICallback(selectedJobElementHolderViewModel.JobElementHolder, ui);
                             }
-                            
-                            // All edits are run as one combined action, so a single undo reverts
-                            // the change on every selected element.
-                            _markerAPI.ActionManager.Execute(new MultiplePropertyAction(propertyActions, true));
+
+                            _mementoService.AddCompoundMemento(UndoRedoManager, mementos, $"common property changes for {selectedJobItems.Count} objects.");
+                            _eventAggregator.GetEvent<RefreshWorkspaceEvent>().Publish((false, false));
                         }
                     }
                 };
@@ -288,7 +282,7 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
             // The selection is regrouped first. This appears meant to stop a command from being
             // picked up both directly and through a selected parent; the regrouping's behaviour is
             // not shown.
-            RegroupSelectedJobItemsAndPerformOperation(SelectedJobItems.ToList(), items => regroupedSelectedJobItems.AddRange(items.Select(x =>x.item)));
+            RegroupSelectedJobItemsAndPerformOperation(SelectedJobItems.ToList(), items => regroupedSelectedJobItems.AddRange(items.Select(x =>x.Item1)));
 
             var selectedJobItems = new List<BaseJobItemViewModel>();
             foreach (BaseJobItemViewModel regroupedItem in regroupedSelectedJobItems)
@@ -342,10 +336,13 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
                 }
 
                 var ui = clonedMetafileCommand.ShowUI("Settings", commonMask);
-                ui.HasUserEditJobsPermission = HasUserEditJobsPermission;
-                // When actual coordinates are shown, points are displayed through the first
-                // command's holder model matrix. Otherwise they are shown in local coordinates.
-                ui.PointTransformation = _showActualCoordinates ? metafileCommandViewModel.JobElementHolderViewModel.JobElementHolder.MarkableConfiguration.ModelMatrix : dmat4.Identity;
+                if (ui is BaseVectorGraphicElementView vectorGraphicElementView)
+                {
+                    vectorGraphicElementView.HasUserEditJobsPermission = HasUserEditJobsPermission;
+                    // When actual coordinates are shown, points are displayed through the first
+                    // command's holder model matrix. Otherwise they are shown in local coordinates.
+                    vectorGraphicElementView.PointTransformation = _showActualCoordinates ? metafileCommandViewModel.JobElementHolderViewModel.JobElementHolder.MarkableConfiguration.ModelMatrix : dmat4.Identity;
+                }
                 // A shared size scope keeps the grid columns inside the settings UI aligned with
                 // each other.
                 Grid.SetIsSharedSizeScope(ui, true);
@@ -366,31 +363,27 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
                             if(!dialogResult.Parameters.TryGetValue<Guid>("ID", out var requestID) || requestID != _lastUIRequestID)
                                 return ;
 
-                            if ( !ui.HasChangedValidSettings)
+                            // Nothing is recorded when no value was edited, so no empty undo
+                            // step is pushed.
+                            if (ui.Mask?.PropertyMap.Values.Any(flag => flag.HasFlag(MultipleValuesFlag.Modified)) != true)
                                 return ;
 
-                            List<PropertyAction> propertyActions = [];
-                            foreach (LaserOnMetafileCommandViewModel selectedLaserOnCmd in selectedJobItems)
+                            // Every laser-on command takes the edited values; their mementos form
+                            // one compound, which gives a single undo step.
+                            var mementos = new List<IMemento<JobDefinition>>();
+                            foreach (MetafileCommandViewModel selectedLaserOnCmd in selectedJobItems)
                             {
                                 // Skips commands that have no element or no owning holder, so the
                                 // remaining ones can still be edited.
                                 if (selectedLaserOnCmd.Item.VectorGraphicElement == null || selectedLaserOnCmd.JobElementHolderViewModel == null )
                                     continue;
 
-                                propertyActions.AddRange(selectedLaserOnCmd.Item.VectorGraphicElement.GetEditActionsFromCustomView(ui.ValidationModel, ui));
-                                // Transformation edits belong to the owning holder, not to the
-                                // command. They are re-parented and captioned so that undo shows
-                                // them under the holder.
-                                var hasTransformationAction= selectedLaserOnCmd.JobElementHolderViewModel.JobElementHolder.GetEditActionsFromCustomView(ui.ValidationModel, ui);
-                                propertyActions.AddRange(hasTransformationAction.Select(propertyAction => propertyAction with
-                                {
-                                    VisualParent = selectedLaserOnCmd.JobElementHolderViewModel,
-                                    Caption = GUIResources.ChangingTransformationSettings
-                                }));
+                                mementos.Add(CreateMetafileCommandPropertyMemento(selectedLaserOnCmd.Item));
+                                selectedLaserOnCmd.Item.VectorGraphicElement.ShowUICallback(ui);
+                                selectedLaserOnCmd.MarkableVectorGraphic.IsDirty = true;
                             }
-                            // All command and transformation edits go into one combined action,
-                            // which gives a single undo step.
-                            _markerAPI.ActionManager.Execute(new MultiplePropertyAction(propertyActions, true));
+                            _mementoService.AddCompoundMemento(UndoRedoManager, mementos, $"common property changes for {mementos.Count} commands.");
+                            _eventAggregator.GetEvent<RefreshWorkspaceEvent>().Publish((false, false));
                         }
                     }
                 };

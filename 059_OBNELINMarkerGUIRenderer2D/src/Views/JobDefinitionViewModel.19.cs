@@ -169,7 +169,7 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
             // default pen number is looked up instead.
             var activePenSet = markableJobElement is null
                 ? JobDefinition.PenSet
-                : penNumberResolutionMap[vectorGraphic?.PenNumber ?? defaultPenNumber].jobElementHolder?.MarkableConfiguration.MarkerProfile.PenSet ?? JobDefinition.PenSet;
+                : penNumberResolutionMap[vectorGraphic?.PenNumber ?? defaultPenNumber].Item1?.MarkableConfiguration.MarkerProfile.PenSet ?? JobDefinition.PenSet;
             
             if (markableJobElement is not null)
             {
@@ -300,9 +300,8 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
                new() { Title = OBNELIN.Marker.GUI.Common.Properties.GUIResources.Dashapply, IsInteractionEnd = false, IsCancelHandler = false, IsEnabled = HasUserEditJobsPermission,
                    Callback = result=>
                    {
-                       // Apply calls with false, so the element is updated while the dialog stays
-                       // open.
-                       jobElement.BeforeUIShowChanged(ui, false);
+                       // Apply takes over the values as OK does, while the dialog stays open.
+                       ShowEditJobElement();
                    }
                }
             };
@@ -321,18 +320,6 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
             {
                 DisposeUI();
                 ui.Dispose();
-                if (clonedMarkerPenViewModel is not null)
-                    clonedMarkerPenViewModel.LastSelectedSettingsValues = ui.SharedSettingsView.PenSettingsValues;
-                if (markerPenViewModel is not null && ui.SharedSettingsView.PenSettingsValues is not null)
-                {
-                    // For a markable element with a pen number, only that pen's icons get the new
-                    // fill hash; otherwise every pen setting does.
-                    var penIcons = jobElement is BaseMarkableJobElement { PenNumber: { } pen }
-                        ? clonedMarkerPenViewModel?.GetPenIcons(pen).Select(viewModel => new PenIconSetting(viewModel))
-                        : markerPenViewModel.PenSettings.Select(s => new PenIconSetting(s));
-
-                    penIcons?.ForEach(s => s.FillHash = ui.SharedSettingsView.PenSettingsValues.GetPenColorHash());
-                }
 
             };
 
@@ -378,7 +365,7 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
                 bool isCopiedToBasePenSet = false;
                 if (ui.CustomSettingsView is JobElementSettingsHolderView customSettingsView && customSettingsView.MarkerPenView != null)
                 {
-                  penSavingOption = ((EditMultiplePensViewModel) ((FrameworkElement) customSettingsView.MarkerPenView).DataContext).PenSavingOption;
+                  penSavingOption = (int) ((EditMultiplePensViewModel) ((FrameworkElement) customSettingsView.MarkerPenView).DataContext).PenSavingOption;
                   isCopiedToBasePenSet = ((EditMultiplePensViewModel) ((FrameworkElement) customSettingsView.MarkerPenView).DataContext).IsCopiedToBasePenSet;
                 }
                 if (penSavingOption >= 0)
@@ -548,7 +535,7 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
                 dataContext.IsJobElementPenSet = activePenSet == jobElementHolderPenSet;
                 // Saving option 2 targets the element's own pen set. Option 0 is selected when the pen
                 // belongs to another set.
-                dataContext.PenSavingOption = dataContext.IsJobElementPenSet ? 2 : 0;
+                dataContext.PenSavingOption = (PenSavingOption) (dataContext.IsJobElementPenSet ? 2 : 0);
                 ResolveMarkerPenViewModel(penNumber);
                 // The dialog edits a clone so that cancelling leaves the shared pen view model unchanged;
                 // HandlePensChanged copies the clone back on confirm.
@@ -721,7 +708,7 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
                 markableBitmapGraphic.BitmapManagerRequested -= new Action<bool, bool>(OnBitmapManagerRequestedEvent);
                 markableBitmapGraphic.PowerMappingDialogRequested -= new Action<BaseMarkableBitmapGraphic.PowerMappingDialogRequest>(OnPowerMappingDialogRequestedEvent);
               }
-              ((BasePlugin) jobElement).DisposeUI((object) ui);
+              ((BasePlugin) jobElement).DisposeUI(ui);
             }
 
             void SelectedTabItemChanged(int index)

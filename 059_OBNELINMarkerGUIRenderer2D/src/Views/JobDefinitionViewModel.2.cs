@@ -58,7 +58,7 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
                 foreach (var jobElementHolder in newJobElems)
                 {
                     // Each clone is prepared before it is moved or inserted into the tree.
-                    InitPasteJobElementHolder(jobElementHolder);
+                    RenewJobElementID(jobElementHolder);
                     
                     // if a position is given, move the clone there
                     if (position != null) jobElementHolder.MoveTo((dvec3)position);
@@ -266,7 +266,7 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
                 var splitType = pluginMap[type].Keys.FirstOrDefault(x => baseSplitType.IsAssignableFrom(x));
 
                 (var origSplitPositive, var origSplitNegative) = originalJobElement.SplitAtPlane(() =>
-                            ResolveJobElement(splitType), args.Item1, args.Item2, args.Item3, jobElementHolder.JobElementHolder.MarkableConfiguration.ModelMatrix);
+                            CreateDefaultNewInstanceFromeType(splitType), args.Item1, args.Item2, args.Item3, jobElementHolder.JobElementHolder.MarkableConfiguration.ModelMatrix);
 
                 // only iterate available halves
                 var splitHalves = new List<BaseMarkableJobElement>(2) { origSplitPositive, origSplitNegative };

@@ -75,14 +75,10 @@ public partial class JobDefinitionViewModel : BindableBase, IDragSource, IDropTa
                 CurrentIteration = (textLayer.Source as BaseIncrementalTextGenerator)?.CurrentIteration - 1 ?? 0,
                 ResetCounter = () =>
                 {
-                    // Resetting the counter from the dialog runs inside its own undo scope, so the
-                    // reset can be undone apart from the other edits in the dialog.
-                    var undoRedoScope = _markerAPI.UndoRedoManager.GetJobChangeScope(JobDefinition,
-                        Guid.NewGuid(),
-                        UndoRedoConstants.ACTION_DISPLAY_GROUP_ADD_TEXT_LAYER);
-
-                    undoRedoScope.Do(() => { (textLayer.Source as BaseIncrementalTextGenerator)?.ResetCounter(); });
-                    undoRedoScope.EndDo();
+                    // Resetting the counter from the dialog is its own undo step, apart from the
+                    // other edits in the dialog.
+                    _mementoService.AddMemento(UndoRedoManager, CreateLayerPropertyMemento(layerViewModel.Item));
+                    OnResetCounter();
                 },
                 DateFormat = (textLayer.Source as DateTextGenerator)?.Format ?? "yyyy'-'MM'-'dd HH':'mm':'ss",
                 LogPath = textLayer.Source?.LogPath,
@@ -128,12 +124,7 @@ public partial class JobDefinitionViewModel : BindableBase, IDragSource, IDropTa
         }
 
         var fillingView = CreateFillingView(defaultPen, penNumberResolutionMap, vectorGraphic.SupportsCellFilling, layer.FillingManager);
-        fillingView.HasFillingsChanged += new Action<bool>((hasFilling) =>
-        {
-            // Only tab index 1 shows the filling profile count; all other tab numbers stay
-            // unchanged.
-            ui.TabNumbers = ui.TabNumbers.Select((n, index) => index == 1 ? fillingView.Profiles.Count : n).ToArray();
-        });
+        fillingView.HasFillingsChanged += OnFillingViewHasFillingsChanged;
 
         ui.HasFilling = layer.GetAllFillingProfiles().Any();
         ui.FillingView = fillingView;
@@ -166,24 +157,10 @@ public partial class JobDefinitionViewModel : BindableBase, IDragSource, IDropTa
                 IsInteractionEnd = false,
                 IsCancelHandler = false,
                 IsEnabled = HasUserEditJobsPermission,
-                Callback = (opt) =>
-                {
-                     // The preview scope is made on the first Apply and reused after that, so
-                     // repeated Apply presses gather into one undo step; AutoCommit is turned off
-                     // so the changes stay open until the dialog ends.
-                     if (ui.ScopePreview == null)
-                     {
-                         ui.ScopePreview = _markerAPI.UndoRedoManager.GetJobChangeScope(JobDefinition,
-                         Guid.NewGuid(),
-                         UndoRedoConstants.ACTION_DISPLAY_GROUP_ADD_VECTOR_LAYER);
-                         ui.ScopePreview.AutoCommit = false;
-                     }
+                // Apply writes the dialog's values to the layer as an undo step, as OK does, and
+                // leaves the dialog open.
+                Callback = OnLayerDialogClosed
 
-                     currentMacroLayerForUndo = ScopedExtensions.ModifyVectorGraphicLayer(layer, ui.ScopePreview, () =>
-                     {
-                        performPropertyUpdate();
-                     });
-                }
             },
         };
 
@@ -196,7 +173,20 @@ public partial class JobDefinitionViewModel : BindableBase, IDragSource, IDropTa
             { "Content", ui},
         };
 
-        DialogService.Show("ShowUIRequest", parameters, OnLayerDialogClosed);
+        DialogService.Show("ShowUIRequest", parameters, x => OnAddLayerDialogClosed(x, fillingView, OnFillingViewHasFillingsChanged, OnLayerDialogClosed));
+
+        void OnFillingViewHasFillingsChanged(bool hasFilling)
+        {
+            // Only tab index 1 shows the filling profile count; all other tab numbers stay
+            // unchanged.
+            ui.TabNumbers = ui.TabNumbers.Select((n, index) => index == 1 ? fillingView.Profiles.Count : n).ToArray();
+            OnHasFillingsChanged(hasFilling);
+        }
+
+        void editPens(AddLayerView view)
+        {
+            ShowMassUpdatePensUI(_subDialogService, false);
+        }
 
         /// <summary>
         /// Applies the layer dialog's values as one undo step. Rendering is suspended until
@@ -294,7 +284,7 @@ public partial class JobDefinitionViewModel : BindableBase, IDragSource, IDropTa
         // The source type is applied before the source is read, so the checks below see the
         // generator that matches the chosen type; a type that leaves Source null skips all
         // per-source settings.
-        ApplyTextSourceType(textLayer, layerView.TextSettingView.SourceType);
+        SetTextGenerator(layerView.TextSettingView.SourceType, textLayer);
 
         if (textLayer.Source != null)
         {
@@ -352,7 +342,7 @@ public partial class JobDefinitionViewModel : BindableBase, IDragSource, IDropTa
         textLayer.UpdateDynamicContent(true, true, lastGuid);
         textLayer.UpdateDynamicContent(true, false, lastGuid);
 
-        OnTextLayerUpdated(textLayer);
+        UpdateLastUsedFonts(textLayer);
     }
 
     /// <summary>

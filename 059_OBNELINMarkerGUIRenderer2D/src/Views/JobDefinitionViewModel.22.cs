@@ -87,7 +87,7 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
                     // fillings.
                     addLayerView.FillingView = fillingView = CreateFillingView(currentPenNumber, penResolutionMap,
                         ((BaseMarkableVectorGraphic) commandViewModel.JobElementHolderViewModel.JobElementHolder.JobElement)
-                        .SupportsCellFilling);
+                        .SupportsCellFilling, null);
                     jobElement = (BaseMarkableVectorGraphic)vm.JobElementHolder.JobElement;
                     var sharedConfiguration = _markerAPI.ConfigurationManager.LoadConfiguration<SharedConfiguration>("Shared") ?? new SharedConfiguration();
                     // These are the starting values shown when the new layer is made a text layer;
@@ -141,7 +141,7 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
                     addPathView.DefaultPenNumber = currentPenNumber;
                     addPathView.FillingView = fillingView = CreateFillingView(currentPenNumber, penResolutionMap,
                         ((BaseMarkableVectorGraphic) commandViewModel.JobElementHolderViewModel.JobElementHolder.JobElement)
-                        .SupportsCellFilling);
+                        .SupportsCellFilling, null);
                     content = addPathView;
                     jobElement = vm.MarkableVectorGraphic;
                     break;

@@ -170,7 +170,7 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
                         // The Apply action assigns the dialog's pen number to the first selected
                         // item only, while the pen values are copied into every collected pen set
                         // and number.
-                        setPenNumberDelegate(jobItems.First(), (int)dialogResult.Parameters["PenNumber"]);
+                        setPenNumberDelegate(jobItems.First(), dialogResult.Parameters.GetValue<int>("PenNumber"));
                         foreach (var penSet in penMap)
                         {
                             foreach (var penNumb in penSet.Value)
@@ -178,7 +178,7 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
                                 // CopyFrom overwrites every field here, unlike the OK path, which
                                 // chooses between CopyFrom and InheritValuesFrom depending on
                                 // ForceRerender.
-                                penSet.Key[penNumb].CopyFrom((MarkerPen)dialogResult.Parameters["MarkerPen"]);
+                                penSet.Key[penNumb].CopyFrom(dialogResult.Parameters.GetValue<MarkerPen>("MarkerPen"));
                             }
                         }
                         JobDefinition.RaiseObjectChanged();
@@ -210,7 +210,9 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
 
             dialogService.Show("MassUpdateJobElementPensUIRequest", parameters, dialogResult =>
             {
-                var tempCommonMarkerPen = (MarkerPen)dialogResult.Parameters["MarkerPen"];
+                if (!OnMassUpdatePensDialogClosed(dialogResult))
+                    return;
+                var tempCommonMarkerPen = dialogResult.Parameters.GetValue<MarkerPen>("MarkerPen");
                 foreach (var jobItem in jobItems)
                 {
                     var penSetHolder = penNumberMap[jobItem];
@@ -220,7 +222,7 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
                         // With ForceRerender every value is replaced. Without it,
                         // InheritValuesFrom is used, so the existing values of each stored pen are
                         // the ones kept.
-                        if ((bool)dialogResult.Parameters["ForceRerender"])
+                        if (dialogResult.Parameters.GetValue<bool>("ForceRerender"))
                         {
                             resolvedPen.CopyFrom(tempCommonMarkerPen);
                         }

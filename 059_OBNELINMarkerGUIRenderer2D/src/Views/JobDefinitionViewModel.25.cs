@@ -170,10 +170,10 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
             {
                 var vm = _jobItemHolderService.JobItemHolderMap
                     .First(jobItem => jobItem.Key is SelectedJobElementHolder jobElementHolder &&
-                                      jobElementHolder.VectorGraphicElement == memento.Path?.VectorGraphicElement).Value as JobElementHolderViewModel;
+                                      (jobElementHolder.VectorGraphicElement.JobElement as BaseMarkableVectorGraphic)?.VectorGraphicEngine == memento.Path).Value as JobElementHolderViewModel;
                 var markable = vm!.JobElementHolder.JobElement as BaseMarkableJobElement;
                 markable!.IsDirty = true;
-                DoReverseLayerOrder(vm);
+                DoReverseVectorGraphicOrder(vm);
             };
             memento.Description = "reverse command orders";
 

@@ -391,6 +391,63 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
 
             return newJeh;
         }
+
+        /// <summary>Adds the holder's parents, from the nearest up to the root.</summary>
+        private static void GetAllJobElementHolder(JobElementHolder jobElementHolder, List<JobElementHolder> jobElementHolders)
+        {
+            for (var parent = jobElementHolder.Parent; parent != null; parent = parent.Parent)
+                jobElementHolders.Add(parent);
+        }
+
+        private static bool IsIncludedJobElementHolders(List<JobElementHolder> jobElementHolders, List<JobElementHolder> selectedJobElementHolders)
+            => jobElementHolders.Any(selectedJobElementHolders.Contains);
+
+        /// <summary>The matrix of all the holder's parents, applied to the given matrix.</summary>
+        private static dmat4 ComputeCumulativeModelMatrix(JobElementHolder jobElementHolder, dmat4 modelMatrix)
+            => (jobElementHolder.Parent?.CalculateResultingModelMatrix() ?? dmat4.Identity) * modelMatrix;
+
+        /// <summary>
+        /// A matrix that mirrors turns the sweep of arcs and ellipses the other way, which moving
+        /// their points alone does not do.
+        /// </summary>
+        private static void UpdatelocationAspectArcType(VectorGraphicEngine vectorGraphicEngine, dmat4 modelMatrix, VectorGraphicLayer layer)
+        {
+            if (modelMatrix.m00 * modelMatrix.m11 - modelMatrix.m01 * modelMatrix.m10 >= 0)
+                return;
+            foreach (var command in layer.Paths.SelectMany(path => path.Commands))
+            {
+                if (command is ArcToMetafileCommand arc)
+                    arc.Angle = -arc.Angle;
+                else if (command is EllipseToMetafileCommand ellipse)
+                    ellipse.SweepAngle = -ellipse.SweepAngle;
+            }
+        }
+
+        /// <summary>
+        /// Replaces the circular arc at the index by the same arc as an ellipse, which a matrix
+        /// with unequal scales can bend.
+        /// </summary>
+        private static BaseMetafileCommand ConvertArcToToArcTo3PointCommand(VectorGraphicPath path, int commandIndex)
+        {
+            var ellipse = path.Commands[commandIndex].CreateEllipse();
+            path.RemoveMetafileCommandAt(commandIndex);
+            path.InsertMetafileCommand(commandIndex, ellipse);
+            return ellipse;
+        }
+
+        /// <summary>
+        /// Scales the axes and turns the orientation of the ellipse at the index; its center is
+        /// moved with the other points.
+        /// </summary>
+        private static void UpdateEllipseCmd(VectorGraphicPath path, int commandIndex, dmat4 modelMatrix)
+        {
+            var ellipse = (EllipseToMetafileCommand)path.Commands[commandIndex];
+            Utils.GetScaleAbsRotation(modelMatrix, out dvec2 scale, out double rotation);
+            ellipse.AxesRatio = EllipseArithmetic.CalcScaledAxesRatio(ellipse.SegmentEndPointPair.startPoint.TransformPoint(modelMatrix),
+                ellipse.CenterPoint.TransformPoint(modelMatrix), ellipse.OrientationAngle, ellipse.AxesRatio, scale,
+                out double scaledOrientation, out _, out _);
+            ellipse.OrientationAngle = scaledOrientation + rotation;
+        }
         #endregion
 
         #region CommonSettings
@@ -401,7 +458,8 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
 
             // Settings are edited on a deep clone of the first element; the originals change only
             // when applied.
-            var clonedJobElement = selectedJobItems.First().JobElementHolderViewModel.Item.JobElement.DeepClone();
+            var clonedJobElementHolder = _markerAPI.JobElementManager.Clone(selectedJobItems.First().JobElementHolderViewModel.JobElementHolder);
+            var clonedJobElement = clonedJobElementHolder.JobElement;
 
             // Only one element type is handled; a mixed selection shows no dialog.
             bool isSameJobElementType = selectedJobItems.All(x => x is JobElementHolderViewModel jvm && jvm.JobElementHolder.JobElement.GetType() == clonedJobElement.GetType());
@@ -420,13 +478,14 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
             dp.Add("RequestID", _lastUIRequestID);
 
 
-            var ui = clonedJobElement.ShowUICallback(System.Windows.Media.Colors.Blue);
+            var ui = clonedJobElement.ShowUI(clonedJobElementHolder, "Setting");
 
             if (ui == null) return;
 
             // The dialog is non-modal; changes come either through the callback or through the
             // close event below.
-            _dialogService.Show(null, ui, dp, action);
+            dp.Add("Content", ui);
+            DialogService.Show("ShowUIRequest", dp, action);
             this._isShowingUI = true;
 
 
@@ -450,9 +509,7 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
 
                 _mementoService.AddCompoundMemento(UndoRedoManager, collectionUndo, $"common property changes for {selectedJobItems.Count} objects.");
 
-                OnJobSelectedItemsChanged(
-                                          isOnlyUpdateJobInfoBySelection: true,
-                                          preselectionEnabled: false);
+                OnJobSelectedItemsChanged(false, false, true);
             }
 
             void handler(IDialogResult x)
@@ -495,7 +552,8 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
                     {
                         // A polyline with selected points is replaced in the dialog by the view
                         // models of those points.
-                        var pointData = GetSelectedPointsInPolyline(item.PointIndices, polyLineCmd);
+                        var pointData = GetSelectedPointsInPolyline(_jobDefinitionService.SelectedItems.OfType<SelectedMetafileCommand>()
+                            .Where(x => x.VectorGraphicElement == polyLineCmd).Select(x => x.PointIndex), polyLineCmd);
                         int pointCount = pointData.Count;
 
                         if (pointCount > 0)
@@ -535,9 +593,10 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
 
             // Every regrouped item is cast to MetafileCommandViewModel, so the selection has to be
             // commands only.
-            var cmdView = new BaseMetafileCommandView(regroupedSelectedJobItems.Select(x => ((MetafileCommandViewModel)x).Item.VectorGraphicElement).ToList());
+            var cmdView = CreateCommonMetafileCommandView(regroupedSelectedJobItems.Select(x => ((MetafileCommandViewModel)x).Item.VectorGraphicElement).ToList());
 
-            _dialogService.Show(null, cmdView, dp, action);
+            dp.Add("Content", cmdView);
+            DialogService.Show("ShowUIRequest", dp, action);
             this._isShowingUI = true;
 
             void applyChanges()
@@ -585,6 +644,34 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
         }
 
         #endregion
+
+        /// <summary>
+        /// The command view models of the selected points of a polyline, each with its point
+        /// index; indices outside the polyline (-1 for the whole command) are left out.
+        /// </summary>
+        private List<(BaseJobItemViewModel baseJobItemViewModel, int index)> GetSelectedPointsInPolyline(IEnumerable<int> pointIndices, PolyLineMetafileCommand polyLine)
+        {
+            var result = new List<(BaseJobItemViewModel baseJobItemViewModel, int index)>();
+            var viewModel = _jobItemHolderService.JobItemHolderMap.Values.OfType<MetafileCommandViewModel>().FirstOrDefault(x => x.Item.VectorGraphicElement == polyLine);
+            if (viewModel == null)
+                return result;
+            foreach (var pointIndex in pointIndices.Distinct().Where(x => x >= 0 && x < polyLine.PointCount))
+                result.Add((viewModel, pointIndex));
+            return result;
+        }
+
+        /// <summary>
+        /// The settings view of a clone of the first command; values the commands do not share are
+        /// marked in its mask.
+        /// </summary>
+        private BaseMetafileCommandView CreateCommonMetafileCommandView(IList<BaseMetafileCommand> metafileCommands)
+        {
+            var commonMask = new PropertyMask();
+            var clonedMetafileCommand = _markerAPI.JobElementManager.CloneMetafileCommands(new List<BaseMetafileCommand> { metafileCommands.First() }).First();
+            foreach (var metafileCommand in metafileCommands.Skip(1))
+                clonedMetafileCommand.CompareWith(metafileCommand, commonMask);
+            return clonedMetafileCommand.ShowUI("Settings", commonMask);
+        }
 
         #region DeviceSettings
 

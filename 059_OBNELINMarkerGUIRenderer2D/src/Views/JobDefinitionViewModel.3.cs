@@ -199,7 +199,7 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
             // pen.
             _eventAggregator.GetEvent<ChangePenEvent>().Subscribe(delegate(int penIndex)
             {
-                ChangePen(penIndex);
+                ChangePen(penIndex, false);
                 _eventAggregator.GetEvent<RefreshWorkspaceEvent>().Publish((false, false));
             });
             _eventAggregator.GetEvent<PathStartChangedEvent>().Subscribe(OnPathStartChanged);
@@ -308,6 +308,27 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
                 RecursiveAll(jobElement, x => { x.IsVisible = view; });
 
             _eventAggregator.GetEvent<RefreshWorkspaceEvent>().Publish((true, false));
+        }
+
+        /// <summary>
+        /// Runs the action on the holder's view model and on every item below it: child holders,
+        /// layers, paths and commands.
+        /// </summary>
+        private static void RecursiveAll(JobElementHolderViewModel jobElementHolderViewModel, Action<BaseJobItemViewModel> action)
+        {
+            action(jobElementHolderViewModel);
+            foreach (var child in jobElementHolderViewModel.ChildJobElementHolderViewModels)
+                RecursiveAll(child, action);
+            foreach (var layerViewModel in jobElementHolderViewModel.Layers)
+            {
+                action(layerViewModel);
+                foreach (var pathViewModel in layerViewModel.Paths)
+                {
+                    action(pathViewModel);
+                    foreach (var metafileCommandViewModel in pathViewModel.MetafileCommands)
+                        action(metafileCommandViewModel);
+                }
+            }
         }
         #endregion // Constructor
     }

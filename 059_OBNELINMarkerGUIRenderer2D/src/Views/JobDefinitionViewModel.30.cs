@@ -52,35 +52,26 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views;
 #nullable disable
 public partial class JobDefinitionViewModel : BindableBase, IDragSource, IDropTarget
 {
-  private sealed partial class AddLayerUISession
+  /// <summary>
+  /// Close handler of the layer dialog: only the close of the latest request is handled, and
+  /// only its action 0 applies the dialog to the layer.
+  /// </summary>
+  private void OnAddLayerDialogClosed(IDialogResult dialogResult, FillingView fillingView, Action<bool> onFillingViewHasFillingsChanged, Action<IDialogResult> applyAddLayerResult)
   {
-    public JobDefinitionViewModel viewModel;
-    public FillingView fillingView;
-    public LayerViewModel layerViewModel;
-    public VectorGraphicLayer layer;
-    public AddLayerView ui;
-    public BaseMarkableVectorGraphic vectorGraphic;
-    public VectorGraphicTextLayer textLayer;
-
-    internal void ShowMassUpdatePensUI() => this.viewModel.ShowMassUpdatePensUI(this.viewModel._subDialogService, false);
-
-    internal void OnAddLayerDialogClosed(IDialogResult dialogResult)
-    {
-      Guid requestId;
-      // Results from older dialog requests are ignored; only the most recent request ID is
-      // handled.
-      if (!dialogResult.Parameters.TryGetValue<Guid>("ID", out requestId) || requestId != this.viewModel._lastUIRequestID)
-        return;
-      // The filling handler and UI flags are reset for every matching close, including cancel,
-      // before the confirm check.
-      this.fillingView.HasFillingsChanged -= new Action<bool>(this.OnFillingViewHasFillingsChanged);
-      this.viewModel._isShowingUI = false;
-      this.viewModel._isShowingMassUpdatePensUI = (0, (BaseFillingProfile) null);
-      int selectedActionIndex;
-      // Only action index 0 applies the new layer; any other action, or none at all, discards it.
-      if (!dialogResult.Parameters.TryGetValue<int>("SelectedActionIndex", out selectedActionIndex) || selectedActionIndex != 0)
-        return;
-      this.ApplyAddLayerResult(dialogResult);
-    }
+    Guid requestId;
+    // Results from older dialog requests are ignored; only the most recent request ID is
+    // handled.
+    if (!dialogResult.Parameters.TryGetValue<Guid>("ID", out requestId) || requestId != this._lastUIRequestID)
+      return;
+    // The filling handler and UI flags are reset for every matching close, including cancel,
+    // before the confirm check.
+    fillingView.HasFillingsChanged -= onFillingViewHasFillingsChanged;
+    this._isShowingUI = false;
+    this._isShowingMassUpdatePensUI = (0, (BaseFillingProfile) null);
+    int selectedActionIndex;
+    // Only action index 0 applies the new layer; any other action, or none at all, discards it.
+    if (!dialogResult.Parameters.TryGetValue<int>("SelectedActionIndex", out selectedActionIndex) || selectedActionIndex != 0)
+      return;
+    applyAddLayerResult(dialogResult);
   }
 }

@@ -26,35 +26,27 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
 {
     public partial class JobDefinitionViewModel : BindableBase, IDragSource, IDropTarget
     {
-        private sealed partial class cl
+        /// <summary>
+        /// Close handler of the mass-update pens dialog: tells whether the close is the latest
+        /// request's and confirmed, so its pens are to be applied.
+        /// </summary>
+        private bool OnMassUpdatePensDialogClosed(IDialogResult x)
         {
-            public JobDefinitionViewModel owner;
-            public Dictionary<PenSet, HashSet<int>> penMap;
-            public MarkerPen commonMarkerPen;
-            public MarkerPen dirtyStatusMaskingPen;
-            public IList<BaseJobItemViewModel> jobItems;
-            public Dictionary<BaseJobItemViewModel, (PenSet, HashSet<int>)> penNumberMap;
-            public Action<BaseJobItemViewModel, int> setPenNumberDelegate;
-            public bool forceRerender;
+            var found = x.Parameters.TryGetValue<Guid>("ID", out var id);
 
-            internal void OnMassUpdatePensDialogClosed(IDialogResult x)
-            {
-                var found = x.Parameters.TryGetValue<Guid>("ID", out var id);
+            // Only the most recent mass-update dialog may clear the flag or apply its result.
+            if (found == false || id != _lastMassUpdatePensUIRequestID)
+                return false;
 
-                // Only the most recent mass-update dialog may clear the flag or apply its result.
-                if (found == false || id != owner._lastMassUpdatePensUIRequestID)
-                    return;
+            _isShowingMassUpdatePensUI = (0, null);
 
-                owner._isShowingMassUpdatePensUI = (0, null);
+            found = x.Parameters.TryGetValue<int>("SelectedActionIndex", out var selectedActionIndex);
+            // Pens are applied only when action 0 was chosen. A missing index is treated the
+            // same as any other action and does nothing.
+            if (found == false || selectedActionIndex != 0)
+                return false;
 
-                found = x.Parameters.TryGetValue<int>("SelectedActionIndex", out var selectedActionIndex);
-                // Pens are applied only when action 0 was chosen. A missing index is treated the
-                // same as any other action and does nothing.
-                if (found == false || selectedActionIndex != 0)
-                    return;
-
-                abi(x);
-            }
+            return true;
         }
     }
 }

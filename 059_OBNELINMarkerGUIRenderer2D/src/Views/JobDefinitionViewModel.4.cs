@@ -217,7 +217,8 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
                 }
             }
 
-            FindPenUsage(JobElementHolderViewModels, penSet, penNumbers, ancestorPenSetMap);
+            var penUsage = ((object)penSet, penNumbers, ancestorPenSetMap);
+            FindPensInUse(JobElementHolderViewModels, ref penUsage);
         }
 
         private bool DoHasCommonResolvedPenSet()
@@ -242,7 +243,7 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
         private void OnPreferencesUpdated()
         {
             // Panel visibility comes from machine-level settings.
-            GuiConfiguration appConfiguration = _markerAPI.ConfigurationManager.LoadConfiguration<GuiConfiguration>("Gui", ConfigurationLevel.Machine, optional: true);
+            GuiConfiguration appConfiguration = _markerAPI.ConfigurationManager.LoadConfiguration<GuiConfiguration>("Gui", ConfigurationLevel.Machine) ?? new GuiConfiguration();
 
             IsCardsVisible = appConfiguration.Visibility.JobOverview.Cards;
             IsExecutionsVisible = appConfiguration.Visibility.JobOverview.Executions;
@@ -252,14 +253,14 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
             IsPenSetVisible = appConfiguration.Visibility.JobOverview.PenSet;
 
             // The coordinate display mode is read from user-level settings instead.
-            GuiConfiguration c = _markerAPI.ConfigurationManager.LoadConfiguration<GuiConfiguration>("Gui", optional: true,
-                configurationLevel: ConfigurationLevel.User);
+            GuiConfiguration c = _markerAPI.ConfigurationManager.LoadConfiguration<GuiConfiguration>("Gui",
+                configurationLevel: ConfigurationLevel.User) ?? new GuiConfiguration();
             // The old value is kept so the UI is rebuilt only on a real change.
             bool oldShowActualCoordinates = _showActualCoordinates;
             _showActualCoordinates = c.ShowActualCoordinates;
 
             // Shared settings fall back to defaults when no user file exists.
-            var s = _markerAPI.ConfigurationManager.LoadConfiguration<SharedConfiguration>("Shared", ConfigurationLevel.User, optional: true) ?? new SharedConfiguration();
+            var s = _markerAPI.ConfigurationManager.LoadConfiguration<SharedConfiguration>("Shared", ConfigurationLevel.User) ?? new SharedConfiguration();
             _tolerances = s.Tolerances;
 
             // Rebuilding is skipped while the UI is hidden.

@@ -41,7 +41,7 @@ public partial class
             var isSelected = false;
             foreach (var selectedItem in selectedItems)
             {
-                if (pair.Key != selectedItem) continue;
+                if (!JobItemHolderService.TreeItemComparer.Equals(pair.Key, selectedItem)) continue;
                 isSelected = true;
                 UpdateSelectedJobItem(pair.Key);
                 break;
@@ -173,13 +173,13 @@ public partial class
     /// any mix of BaseVectorGraphicElementViewModel&lt;&gt; subclasses counts as the open generic
     /// type.
     /// </summary>
-    private Type GetListItemCommonType(IEnumerable<object> items, bool shouldGroupVectorGraphicElement)
+    private Type GetListItemCommonType(IEnumerable<object> items, bool checkDeeper)
     {
         var itemList = items.ToList();
         if (!itemList.Any())
             return null;
         var itemType = itemList.First().GetType();
-        if (shouldGroupVectorGraphicElement &&
+        if (checkDeeper &&
             itemType.InheritsFrom(typeof(BaseVectorGraphicElementViewModel<>)).Item1)
         {
             itemType = typeof(BaseVectorGraphicElementViewModel<>);
@@ -351,7 +351,7 @@ public partial class
                                 };
                             }
                             else
-                                newSelectedJobItem = lastPath?.Item ?? previousLayer.Item;
+                                newSelectedJobItem = (BaseSelectedJobItem)lastPath?.Item ?? previousLayer.Item;
                         }
                     }
 
@@ -517,21 +517,60 @@ public partial class
 
         // Maps a point index to the neighbouring one inside the element's command range, or null
         // when it leaves the range. A null input always yields 0, whatever the offset, so entering
-        // a command from either side starts at point 0. Example: 5 commands, index 4, offset +1
+        // a command from either side starts at point 0. Example: 5 points, index 4, offset +1
         // gives 5, which is out of range, so the result is null; index 2, offset -1 gives 1. The
         // offset is passed by ref but is never changed here.
         int? ModifyMetafileCommandPointIndex(
-            int?                   pointIndex, BaseVectorGraphicElement vectorGraphicElement,
+            int?                   pointIndex, BaseMetafileCommand metafileCommand,
             ref                    int offset)
         {
             var newPointIndex = pointIndex == null ? 0 : pointIndex.Value + offset;
             if (newPointIndex >= 0 &&
-                newPointIndex < vectorGraphicElement.VectorGraphicEngine.GetCommandsCount())
+                newPointIndex < metafileCommand.PointCount)
                 return newPointIndex;
 
             return null;
         }
     }
+
+    /// <summary>
+    /// Expands the tree down to the view model of a newly selected item, so it can be seen.
+    /// </summary>
+    private void UpdateSelectedJobItem(BaseSelectedJobItem selectedJobItem)
+    {
+        if (!_jobItemHolderService.JobItemHolderMap.TryGetValue(selectedJobItem, out var viewModel))
+            return;
+        if (viewModel is JobElementHolderViewModel jobElementHolderViewModel)
+            for (var parent = jobElementHolderViewModel.Parent; parent != null; parent = parent.Parent)
+                parent.IsExpanded = true;
+        else
+        {
+            switch (viewModel)
+            {
+                case LayerViewModel layerViewModel: layerViewModel.Show(); break;
+                case PathViewModel pathViewModel: pathViewModel.Show(); break;
+                case MetafileCommandViewModel metafileCommandViewModel: metafileCommandViewModel.Show(); break;
+            }
+            for (var parent = viewModel.JobElementHolderViewModel; parent != null; parent = parent.Parent)
+                parent.IsExpanded = true;
+        }
+    }
+
+    /// <summary>
+    /// The holders in the order the workspace runs them: each holder, then the holders inside it.
+    /// </summary>
+    private IEnumerable<JobElementHolderViewModel> GetJobElementHolderViewModelsInWorkspace()
+    {
+        IEnumerable<JobElementHolderViewModel> Flatten(IEnumerable<JobElementHolderViewModel> viewModels)
+            => viewModels.SelectMany(x => new[] { x }.Concat(Flatten(x.ChildJobElementHolderViewModels)));
+        return Flatten(JobElementHolderViewModels);
+    }
+
+    private JobElementHolderViewModel GetNextJobElementHolderViewModelInWorkspace(JobElementHolderViewModel jobElementHolderViewModel)
+        => GetJobElementHolderViewModelsInWorkspace().SkipWhile(x => x != jobElementHolderViewModel).Skip(1).FirstOrDefault();
+
+    private JobElementHolderViewModel GetPreviousJobElementHolderViewModelInWorkspace(JobElementHolderViewModel jobElementHolderViewModel)
+        => GetJobElementHolderViewModelsInWorkspace().TakeWhile(x => x != jobElementHolderViewModel).LastOrDefault();
 
     /// <summary>
     /// Root selection re-selects the root with a forced pen set refresh. Otherwise the current

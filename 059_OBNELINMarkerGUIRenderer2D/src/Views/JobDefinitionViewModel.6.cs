@@ -486,14 +486,14 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
                 if (holder.JobElement == jobElement)
                 {
                     //Refreshes the metafile list.
-                    RaisePropertyChanged(nameof(MetafileCommandListViewModel.Visibility));
+                    RaisePropertyChanged("Visibility");
                 }
                 // Only containers have children to descend into.
-                if (holder.JobElement is not BaseFlowJobElement markableContainer)
+                if (holder.JobElement is not BaseFlowJobElement)
                 {
                     return;
                 }
-                foreach (var childHolder in markableContainer.ChildJobElementHolders)
+                foreach (var childHolder in holder.Children)
                 {
                     CheckCommandListRefresh(childHolder);
                 }
@@ -718,7 +718,7 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
         private JobElementHolderViewModel DoAddRootJobElement(JobElementHolder jobElementHolder, int index)
         {
             var newJobElementHolder = JobDefinition.InsertJobElement(jobElementHolder.JobElement, index);
-            newJobElementHolder.SetJobElement(jobElementHolder);
+            TakeOverJobElementHolderState(newJobElementHolder, jobElementHolder);
 
             var jobItemHolderViewModel = InsertJobElementHolder(JobElementHolderViewModels, newJobElementHolder, index);
             return jobItemHolderViewModel;

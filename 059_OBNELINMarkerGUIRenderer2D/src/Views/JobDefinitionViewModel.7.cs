@@ -28,12 +28,23 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views {
             // then filled from the passed-in holder. This relies on Children mirroring the flow
             // element's job list.
             JobElementHolder newJobElementHolder = parentJobElementHolderViewModel.JobElementHolder.Children[index];
-            newJobElementHolder.SetJobElement(jobElementHolder);
+            TakeOverJobElementHolderState(newJobElementHolder, jobElementHolder);
             JobElementHolderViewModel newJobElementHolderViewModel = InsertJobElementHolder(parentJobElementHolderViewModel.ChildJobElementHolderViewModels, newJobElementHolder, index);
             newJobElementHolderViewModel.Parent = parentJobElementHolderViewModel;
             parentJobElementHolderViewModel.IsExpanded = true;
             return newJobElementHolderViewModel;
         }
+        /// <summary>
+        /// The new holder of an element takes over the configuration and condition of the holder
+        /// it had before, and so do the holders of the elements inside it.
+        /// </summary>
+        private static void TakeOverJobElementHolderState(JobElementHolder newJobElementHolder, JobElementHolder jobElementHolder)
+        {
+            newJobElementHolder.CopyConfigurationFrom(jobElementHolder);
+            for (var i = 0; i < Math.Min(newJobElementHolder.Children.Count, jobElementHolder.Children.Count); i++)
+                TakeOverJobElementHolderState(newJobElementHolder.Children[i], jobElementHolder.Children[i]);
+        }
+
         private JobElementHolderViewModel InsertJobElementHolder(IList<JobElementHolderViewModel> parentJobElementHolderViewModels, JobElementHolder jobElementHolder, int index){
             JobElementHolderViewModel jobElementHolderViewModel = _container.Resolve<JobElementHolderViewModel>();
             jobElementHolderViewModel.JobElementHolder = jobElementHolder;
@@ -122,7 +133,7 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views {
                         int index2 = ((PathViewModel)deleteMetafileCommandViewModel.Parent).MetafileCommands.IndexOf(deleteMetafileCommandViewModel);
                         mementos.Add(CreateAddMetafileCommandMemento(deleteMetafileCommandViewModel, index2, false));
                         DoDeleteMetafileCommand((PathViewModel)deleteMetafileCommandViewModel.Parent, index2);
-                        parent.RefreshLabel();
+                        ((PathViewModel)parent).RefreshLabel();
                     }
                     break;
                 }

@@ -1,6 +1,7 @@
 using Prism.Events;
 using Prism.Mvvm;
 using OBNELIN.Marker.Configuration;
+using OBNELIN.Marker.GUI.Common;
 using OBNELIN.Marker.GUI.Common.Events;
 using OBNELIN.Marker.GUI.Common.JobItems;
 using OBNELIN.Marker.GUI.Common.Mementos;

@@ -17,6 +17,7 @@ using OBNELIN.Marker.GUI.Common;
 using OBNELIN.Marker.GUI.Common.Events;
 using OBNELIN.Marker.GUI.Common.Services;
 using OBNELIN.Marker.GUI.Plugin.Services;
+using OBNELIN.Marker.GUI.Plugin.Events;
 using OBNELIN.Marker.Job;
 using OBNELIN.Marker.JobElement;
 using OBNELIN.Marker.VectorGraphicElement;

@@ -213,7 +213,7 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
             var transformation = jobElementHolder.MarkableConfiguration.ModelMatrix;
 
             // Retrieve the default PenSet.
-            var penSet = new PenSet().CopyFrom(GetDefaultPenSet(), setNull: false).InheritFromDefault();
+            var penSet = new PenSet().CopyFrom(GetDefaultPenSet()).InheritFromDefault();
 
             jobElement.VectorGraphicEngine.AddToCadImage(transformation, cadExporter, penSet);
 

@@ -12,6 +12,9 @@ using OBNELIN.Marker.VectorGraphicElement;
 using static OBNELIN.Marker.GUI.Renderer2D.Services.JobItemHolderService;
 using OBNELIN.Marker.GUI.Common.Events;
 using OBNELIN.Marker.GUI.Plugin.Services;
+using OBNELIN.Marker.GUI.Common;
+using OBNELIN.Marker.GUI.Common.JobItems;
+using Unity;
 
 namespace OBNELIN.Marker.GUI.Renderer2D.Views
 {

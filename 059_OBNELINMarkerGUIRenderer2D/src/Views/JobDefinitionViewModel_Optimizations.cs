@@ -11,6 +11,7 @@ using OBNELIN.Marker.VectorGraphicElement;
 using Prism.Services.Dialogs;
 using MetafileCommand = OBNELIN.Marker.VectorGraphicElement.MetafileCommand;
 using System.Windows.Markup;
+using OBNELIN.Marker.VectorGraphicElement.GUI;
 
 namespace OBNELIN.Marker.GUI.Renderer2D.Views
 {
@@ -45,7 +46,7 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
             ReplaceCommandsByPathsCommand = new DelegateCommand(ReplaceCommandsByPaths);
             DoublePointsCommand = new DelegateCommand(DoublePoints);
             RearrangePolylinesCommand = new DelegateCommand(RearrangePolylines);
-            ReplacePolylinesByArcsCommand = new(ReplacePolylinesByArcs);
+            ReplacePolylinesByArcsCommand = new DelegateCommand(ReplacePolylinesByArcs);
             ReplacePolylinesByQuadraticCurvesCommand = new DelegateCommand(ReplacePolylinesByQuadraticCurves);
             ReplacePolylinesByCubicCurvesCommand = new DelegateCommand(ReplacePolylinesByCubicCurves);
             ReplaceCircularArcsByLinesCommand = new DelegateCommand(ReplaceCircularArcsByLines);
@@ -213,7 +214,7 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
 
             try
             {
-                PenSelector picpp = new() { PenNumberResolutionMap = pens, IsNullable = false, DefaultPenNumber = defaultPenNumber, PenNumber = defaultPenNumber };
+                MetafilePenSelector picpp = new() { PenNumberResolutionMap = pens?.ToDictionary(x => x.Key, x => (x.Value.isDefault, x.Value.penSet)), IsNullable = false, DefaultPenNumber = defaultPenNumber, PenNumber = defaultPenNumber };
                 DialogParameters dialogParameters = new()
                 {
                     { "InternalTitle", GUI.Common.Properties.GUIResources.SelectPen },
@@ -309,6 +310,8 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
             {
                 ShowChangePenDialog();
             }
+
+            void ShowChangePenDialog() => ChangePen(cvms, pvms, selectedItems, lvms, jvms, newPen, isSinglePen, undoText);
         }
 
         private List<PathViewModel> GetAffectedOrgPathViewModels(

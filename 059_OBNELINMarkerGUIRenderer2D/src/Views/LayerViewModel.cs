@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
+using System.Threading.Tasks;
 using OBNELIN.Marker.GUI.Common.JobItems;
 using OBNELIN.Marker.GUI.Renderer2D.Services;
 using OBNELIN.Marker.JobElement;
@@ -28,7 +29,7 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
 			_container = container;
 		}
 
-		public void RefreshCommands()
+		public Task RefreshCommands()
 		{
 			foreach (var pathViewModel in Paths)
 				pathViewModel.Dispose();
@@ -49,6 +50,7 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
 			}
 
 			RefreshIcon();
+			return Task.CompletedTask;
 		}
 
 		public void RefreshLabels()

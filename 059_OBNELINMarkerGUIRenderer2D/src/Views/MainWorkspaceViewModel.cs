@@ -133,6 +133,9 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
 
 		public ConcurrentDictionary<BaseScanController, JobStatistics> ExecutionTimeMap { get; } = new ConcurrentDictionary<BaseScanController, JobStatistics>();
 
+		/// <summary>Whether each markable element is shown on the 2D canvas, with its place in the tree.</summary>
+		public ConcurrentDictionary<BaseMarkableJobElement, Controls.ROVectorGraphicKeyDataViewModel2D> VisibilityStatusPer2DCanvas { get; } = new ConcurrentDictionary<BaseMarkableJobElement, Controls.ROVectorGraphicKeyDataViewModel2D>();
+
 		public Dictionary<BaseJobElement, int> ExecutionOrder { get; } = new Dictionary<BaseJobElement, int>();
 
 		public bool SuspendRender

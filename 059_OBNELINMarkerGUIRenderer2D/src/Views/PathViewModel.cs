@@ -25,6 +25,11 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
 			IconName = "Path";
 		}
 
+		/// <summary>The path's position among its layer's paths.</summary>
+		public int Index => (Parent as LayerViewModel)?.Paths.IndexOf(this) ?? -1;
+
+		public int GetCommandIndex(MetafileCommandViewModel metafileCommandViewModel) => MetafileCommands.IndexOf(metafileCommandViewModel);
+
 		public void RefreshCommands()
 		{
 			foreach (var commandViewModel in MetafileCommands)

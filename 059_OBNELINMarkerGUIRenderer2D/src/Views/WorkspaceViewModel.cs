@@ -104,7 +104,7 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
 
 		public BindablePoint ResultingOffset => Resulting(GetConfiguration()).Offset.ToBindablePoint();
 
-		public ObservableCollection<WorkspaceScanControllerViewModel> ScanControllerViewModels { get; } = new ObservableCollection<WorkspaceScanControllerViewModel>();
+		public ObservableCollection<ScanControllerViewModelWrapper> ScanControllerViewModels { get; } = new ObservableCollection<ScanControllerViewModelWrapper>();
 
 		/// <summary>
 		/// One row for every configured scan controller, with its field centred at the origin.
@@ -117,7 +117,7 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
 				.Where(x => x.DeviceController is BaseScanController);
 			foreach (var deviceControllerViewModel in scanControllers)
 			{
-				ScanControllerViewModels.Add(new WorkspaceScanControllerViewModel
+				ScanControllerViewModels.Add(new ScanControllerViewModelWrapper
 				{
 					DeviceControllerViewModel = deviceControllerViewModel,
 					FieldSize = ((BaseScanController)deviceControllerViewModel.DeviceController).FieldSize.ToBindablePoint()
@@ -188,7 +188,7 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
 	/// A scan controller's row in a workspace: whether it takes part, and its field's offset, size,
 	/// home position and corner radius.
 	/// </summary>
-	public class WorkspaceScanControllerViewModel : BindableBase
+	public class ScanControllerViewModelWrapper : BindableBase
 	{
 		private bool _isSelected;
 

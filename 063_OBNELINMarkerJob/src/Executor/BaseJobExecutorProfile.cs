@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Linq;
 using OBNELIN.Marker.Common;
 using OBNELIN.Marker.Configuration;
+using OBNELIN.Marker.Device.ScanController;
 using OBNELIN.Marker.JobElement;
 using OBNELIN.Marker.Job.Executor.JobElementExecutor;
 using OBNELIN.Marker.Plugin;
@@ -84,6 +86,42 @@ namespace OBNELIN.Marker.Job.Executor
         public bool PrepareJobValidation { get; set; } = false;
         public bool SyncProcessTransformationQueue { get; set; } = false;
         internal OptimizationSettings OptimizationSettings { get; set; }
+
+        /// <summary>
+        /// The scan controllers the latest run with this profile marks on.
+        /// </summary>
+        internal ISet<BaseScanController> RunScanControllers { get; } = new HashSet<BaseScanController>();
+
+        /// <summary>
+        /// True while a scan controller of the latest run (a preview) still executes its lists.
+        /// </summary>
+        public bool IsPreviewRunning
+        {
+            get
+            {
+                lock (RunScanControllers)
+                {
+                    return RunScanControllers.Any(x => x.IsExecutionInProgress());
+                }
+            }
+        }
+
+        /// <summary>
+        /// Ends a preview run: its scan controllers leave the job loop, and one that still
+        /// executes aborts.
+        /// </summary>
+        public void StopPreview()
+        {
+            lock (RunScanControllers)
+            {
+                foreach (var scanController in RunScanControllers)
+                {
+                    scanController.EnableJobLoop(false);
+                    if (scanController.IsExecutionInProgress()) scanController.AbortExecution();
+                }
+                RunScanControllers.Clear();
+            }
+        }
 
         protected BaseJobExecutorProfile()
         {

@@ -56,6 +56,11 @@ namespace OBNELIN.Marker.Job.Executor
             };
 
             profile.OptimizationSettings ??= jobDefinition.ExecutionOptimization;
+            lock (profile.RunScanControllers)
+            {
+                profile.RunScanControllers.Clear();
+                profile.RunScanControllers.UnionWith(scanControllers.Where(x => x != null));
+            }
             profile.JobStatisticsMap.Clear();
 
             var scanControllerTieBreaker = new ScanControllerTieBreaker();

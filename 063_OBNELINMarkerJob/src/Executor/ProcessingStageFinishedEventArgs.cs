@@ -16,5 +16,7 @@ namespace OBNELIN.Marker.Job.Executor
         public ProcessingHolder JobElement { get; set; } = null;
         public MarkableConfiguration ProcessMarkableConfiguration { get; set; } = null;
         public bool IgnoreScanController { get; set; }
+        /// <summary>The corners of the convex hull of the processed element, when known.</summary>
+        public System.Collections.Generic.IList<GlmSharp.dvec2> ConvexEdges { get; set; }
     }
 }

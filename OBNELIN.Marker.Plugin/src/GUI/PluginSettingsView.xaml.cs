@@ -1,3 +1,4 @@
+using System;
 using System.Windows;
 using System.Windows.Controls;
 using OBNELIN.Shared.GUI;
@@ -8,7 +9,7 @@ namespace OBNELIN.Marker.Plugin.GUI
     /// Settings dialog content of a plug-in: label and description on top, then the settings
     /// shared by a kind of plug-in, then the plug-in's own view.
     /// </summary>
-    public partial class PluginSettingsView : BaseBindableView
+    public partial class PluginSettingsView : BaseBindableView, IDisposable
     {
         private Control _sharedSettingsView;
         private Control _customSettingsView;
@@ -75,6 +76,29 @@ namespace OBNELIN.Marker.Plugin.GUI
                 SetProperty(ref _customSettingViewHasUserEditJobsPermission, value);
                 UpdateViews();
             }
+        }
+
+        /// <summary>Shows or hides the settings shared by all plug-ins (label and description).</summary>
+        public Visibility SharedPluginSettingsVis
+        {
+            get => SharedPluginSettingsPresenter.Visibility;
+            set => SharedPluginSettingsPresenter.Visibility = value;
+        }
+
+        /// <summary>
+        /// Raised before the dialog showing this view closes or applies: whether its values were
+        /// accepted, and whether the dialog stays shown.
+        /// </summary>
+        public event Action<bool, bool> UIShowChanging;
+
+        public void BeforeUIShowChanged(bool accepted, bool stayShown) => UIShowChanging?.Invoke(accepted, stayShown);
+
+        /// <summary>Detaches the shared and custom views from this view, so they can be shown elsewhere.</summary>
+        public void Dispose()
+        {
+            SharedSettingsPresenter.Content = null;
+            CustomSettingsPresenter.Content = null;
+            UIShowChanging = null;
         }
 
         /// <summary>

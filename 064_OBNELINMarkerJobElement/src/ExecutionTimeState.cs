@@ -1,4 +1,4 @@
-namespace OBNELIN.Marker.GUI.Renderer2D.Controls;
+namespace OBNELIN.Marker.JobElement;
 
 /// <summary>How far the execution time estimation of a rendered job element has come.</summary>
 public enum ExecutionTimeState
