@@ -14,7 +14,6 @@ using OBNELIN.Marker.Device.Camera;
 using OBNELIN.Marker.Device.ScanController;
 using OBNELIN.Marker.Device.ScanHead;
 using OBNELIN.Marker.GUI.Common;
-using OBNELIN.Marker.GUI.Common.Behaviours;
 using OBNELIN.Marker.GUI.Common.Interactivity;
 using OBNELIN.Marker.GUI.Common.Properties;
 using OBNELIN.Marker.GUI.Common.Services;
@@ -25,7 +24,6 @@ using OBNELIN.Marker.GUI.Plugin.Events;
 using OBNELIN.Marker.GUI.Plugin.Services;
 using OBNELIN.Marker.GUI.Plugin.Views;
 using OBNELIN.Marker.GUI.Renderer2D.Services;
-using OBNELIN.Marker.GUI.Renderer2D.Util.Events;
 using OBNELIN.Marker.Job;
 using OBNELIN.Marker.JobElement;
 using OBNELIN.Marker.VectorGraphicElement;
@@ -47,7 +45,6 @@ using ErrorEventArgs = System.IO.ErrorEventArgs;
 using MouseEventArgs = System.Windows.Input.MouseEventArgs;
 using Emgu.CV;
 using Emgu.CV.CvEnum;
-using Emgu.CV.Aruco;
 using Emgu.CV.Structure;
 
 namespace OBNELIN.Marker.ClickAndTeachPlugin
@@ -614,7 +611,7 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
         {
             // Short labels are compared exactly; if none matches, the current camera stays
             // selected.
-            var requestedCamera = Cameras.FirstOrDefault(it => it.ShortLabel == cameraShortLabel);
+            var requestedCamera = Cameras.FirstOrDefault(it => it.PluginMetadata.ShortLabel == cameraShortLabel);
             if (requestedCamera != null)
             {
                 Camera = requestedCamera;
@@ -675,7 +672,7 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
             var processSettingsDouble = GetScanController(Camera).GetProcessTransformation();
             // The scale returned has only two components; the dvec3 built from it below repeats
             // the last argument as z, so the third value does not come from the matrix.
-            _ = Utils.GetScaleAbsRotation(processSettingsDouble, out dvec2 scale, out double rotation);
+            Utils.GetScaleAbsRotation(processSettingsDouble, out dvec2 scale, out double rotation);
             var offset = processSettingsDouble.Column3.xyz;
             var scaleDvec3 = new dvec3(scale);
             var procTrafo = (offset, scaleDvec3, rotation);

@@ -3,20 +3,14 @@ using OBNELIN.Marker.ClickAndTeachPlugin.JobElements;
 using Prism.Events;
 using Prism.Mvvm;
 using OBNELIN.Marker.CamerasPlugin;
-using OBNELIN.Marker.ClickAndTeachPlugin.Util;
-using OBNELIN.Marker.Common.Extension;
 using OBNELIN.Marker.Configuration;
 using OBNELIN.Marker.Device;
 using OBNELIN.Marker.Device.Camera;
 using OBNELIN.Marker.GUI.Common.Properties;
 using OBNELIN.Marker.GUI.Common.Services;
 using OBNELIN.Marker.GUI.Events;
-using OBNELIN.Marker.GUI.Main.Resources;
 using OBNELIN.Marker.GUI.Main.Views;
 using OBNELIN.Marker.VectorGraphicElement;
-using OBNELIN.Marker.VectorGraphicElement.Geometry;
-using OBNELIN.Marker.VectorGraphicElement.Shared;
-using OBNELIN.MarkerPlugin.Extensions;
 using Telerik.Windows.Controls;
 
 using Emgu.CV;
@@ -24,7 +18,6 @@ using Emgu.CV.CvEnum;
 using Emgu.CV.Structure;
 using OBNELIN.Marker.Device.ScanController;
 using OBNELIN.Marker.Plugin;
-using OBNELIN.Shared.Type;
 
 using slf4net;
 using System;
@@ -185,7 +178,7 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
         {
             // Only eligible plugin cameras are listed. The list is rebuilt only when their number
             // differs from the count stored in ir.
-            var cams = he.Devices.OfType<BasePluginCamera>().Where(x => x.Eligible).ToArray();
+            var cams = he.Devices.OfType<BasePluginCamera>().Where(x => x.IsConnected).ToArray();
             var camCount = cams.Length;
             var hasCamsCountChanged = camCount != ir;
             var isSelectedCameraInList = false;

@@ -31,10 +31,11 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
         private bool _isKeyCheckBlockedForValueCalibration;
         private bool _isSettingUpApplicationSettings;
         private bool _isTilingAborted;
-        private bool _isPreviewing;
+        private ref bool _isPreviewing => ref _isPreviewRunning;
         private JobDefinition _activeJobDefinition;
-        private dvec3 _selectionRectangleStartPointWrld;
-        private dvec3 _selectionRectangleEndPointWrld;
+        // The selection rectangle is the rectangle TileRectangle tiles.
+        private ref dvec3 _selectionRectangleStartPointWrld => ref _tilingUpperLeftCorner;
+        private ref dvec3 _selectionRectangleEndPointWrld => ref _tilingLowerRightCorner;
 
         /// <summary>The name the click &amp; teach settings are stored under (as in the older click &amp; teach).</summary>
         private const string PluginIdentifier = nameof(ClickAndTeachSettings);

@@ -112,6 +112,11 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
             DrawCross(colorMat, new System.Windows.Point(center.X, center.Y), size, colorCorner, colorCorner2, lineThickness);
         }
 
+        public static void DrawCross(this Mat colorMat, System.Windows.Point center, int size, MCvScalar color, int thickness)
+        {
+            DrawCross(colorMat, center, size, color, null, thickness);
+        }
+
         public static void DrawCross(this Mat colorMat, System.Windows.Point center, int size, MCvScalar colorCorner, MCvScalar? colorCorner2, int lineThickness)
         {
             // A thickness of zero or less is raised to 1, because OpenCV treats negative thickness
@@ -263,7 +268,7 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
         /// <summary>
         /// histogram rajzolása
         /// </summary>
-        public static Mat DrawHistoramChart(this Mat sourceMat, int histSize, System.Windows.Media.Color? chartBackGround = null, System.Windows.Media.Color? chartForeGround = null)
+        public static Mat DrawHistoramChart(this Mat sourceMat, int histSize = 256, System.Windows.Media.Color? chartBackGround = null, System.Windows.Media.Color? chartForeGround = null)
         {
             Mat histogramData = GetHistoramData(sourceMat, histSize);
             // Rounds the maximum up to a round axis limit, e.g. 3470 becomes 4000 and 87 becomes

@@ -25,6 +25,15 @@ namespace slf4net
         void Error(Exception exception, string format, params object[] args);
     }
 
+    /// <summary>
+    /// The one-argument form of a log level, so a caller can hand a level on as an Action&lt;string&gt;
+    /// (e.g. new AutoStopWatch(logger.Debug)).
+    /// </summary>
+    public static class LoggerExtensions
+    {
+        public static void Debug(this ILogger logger, string message) => logger.Debug(message, new object[0]);
+    }
+
     public interface ILoggerFactory
     {
         ILogger GetLogger(string name);

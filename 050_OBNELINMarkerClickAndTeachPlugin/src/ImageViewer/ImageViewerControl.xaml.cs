@@ -10,10 +10,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using OBNELIN.Marker.ClickAndTeachPlugin.Common;
 using OBNELIN.Marker.ClickAndTeachPlugin.language;
-using OBNELIN.Marker.Common.Logging;
-using OBNELIN.Marker.Common.Util;
 using Prism.Commands;
 using Emgu.CV;
 

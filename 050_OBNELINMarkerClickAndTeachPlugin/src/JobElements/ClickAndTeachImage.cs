@@ -1,4 +1,3 @@
-using OBNELIN.Marker.Common.Workspace;
 using OBNELIN.Marker.Configuration;
 using OBNELIN.Marker.JobElement;
 using System;

@@ -21,6 +21,7 @@ using OBNELIN.Marker.JobElement;
 using OBNELIN.Marker.Plugin.GUI;
 using OBNELIN.Marker.VectorGraphicElement;
 using static OBNELIN.Marker.CamerasPlugin.BasePluginCamera;
+using slf4net;
 using static System.Linq.Enumerable;
 using Size = System.Drawing.Size;
 using Rectangle = System.Drawing.Rectangle;
