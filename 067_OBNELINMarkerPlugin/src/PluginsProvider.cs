@@ -12,6 +12,7 @@ using OBNELIN.MarkerPlugin.Devices.Laser.SPI;
 using OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3;
 using OBNELIN.MarkerPlugin.Devices.ScanHead;
 using OBNELIN.MarkerPlugin.Devices.SerialController;
+using OBNELIN.MarkerPlugin.Exporters;
 using OBNELIN.MarkerPlugin.JobElements;
 
 namespace OBNELIN.MarkerPlugin {
@@ -51,7 +52,9 @@ namespace OBNELIN.MarkerPlugin {
       typeof( MarkableExtrudedVectorGraphic ),
       typeof( MatrixCopy ),
       typeof( PolarCopy ),
+      typeof( SendEnhancedCommandAutomation ),
       typeof( SendScanControllerCommandAutomation ),
+      typeof( Tiler ),
       typeof( WaitForExternalStartAutomation ),
       typeof( WaitPortAutomation ),
       typeof( WritePortAutomation ),
@@ -75,6 +78,13 @@ namespace OBNELIN.MarkerPlugin {
       typeof( SPICE3Device ),
       typeof( GenericScanHead ),
       typeof( SystemSerialController ),
+      typeof( CgmExportJobDefinitionConverter ),
+      typeof( DxfExportJobDefinitionConverter ),
+      typeof( EmfExportJobDefinitionConverter ),
+      typeof( PdfExportJobDefinitionConverter ),
+      typeof( PltExportJobDefinitionConverter ),
+      typeof( PngExportJobDefinitionConverter ),
+      typeof( PngExportJobDefinitionConverter ),
       typeof( WaitForCommandAutomation ),
     };
 

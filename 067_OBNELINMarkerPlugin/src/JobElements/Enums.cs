@@ -17,4 +17,13 @@ namespace OBNELIN.MarkerPlugin.JobElements
         Regular,
         Star
     }
+
+    /// <summary>Commands the send-enhanced-command automation can issue to a scan head.</summary>
+    public enum EnhancedCommandType
+    {
+        SetBias,
+        SetProcessTransformation,
+        SetTraceLabel,
+        SetTuning
+    }
 }
