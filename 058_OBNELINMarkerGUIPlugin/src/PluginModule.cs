@@ -128,6 +128,10 @@ namespace OBNELIN.Marker.GUI.Plugin
             // The view model name does not follow the view name here, so the request key is
             // "EditRampingSegments" but the class is EditAllRampingSegmentsViewModel.
             containerRegistry.Register(typeof(object), typeof(EditRampingSegmentsView), "EditRampingSegments");
+
+            // Opened by the job tree for a bitmap element's power mapping.
+            containerRegistry.Register(typeof(object), typeof(PowerMappingViewModel), "PowerMappingViewModel");
+            containerRegistry.Register(typeof(object), typeof(PowerMappingView), "PowerMapping");
         }
 
         private void UpdateConverter()

@@ -260,6 +260,13 @@ namespace OBNELIN.Marker.GUI.Wrapper
 			if (appConfig.AuthenticationType == AuthenticationType.Obrotor)
 				eventAggregator.GetEvent<LoginObrotorEvent>().Publish();
 			#endregion
+			// The settings import and the start-up settings take effect after a restart: the GUI
+			// starts again and this one ends.
+			eventAggregator.GetEvent<RestartObrotorEvent>().Subscribe(() =>
+			{
+				Process.Start(Assembly.GetEntryAssembly().Location);
+				Application.Current.Shutdown();
+			}, ThreadOption.UIThread);
 		}
 
 		public void OnExit()

@@ -1,7 +1,8 @@
 // Stand-in for GongSolutions.Wpf.DragDrop (not served by a registry): an items control marked as
-// drag source starts a WPF drag of the pressed item through its IDragSource handler; an element
-// marked as drop target hands DragEnter/DragOver/DragLeave/Drop to its IDropTarget handler with
-// the item under the pointer and the insert index. Adorners are not drawn.
+// drag source starts a WPF drag of the pressed item through its IDragSource handler (or the default
+// one, which drags the item itself); an element marked as drop target hands DragEnter/DragOver/
+// DragLeave/Drop to its IDropTarget handler with the item under the pointer and the insert index.
+// Adorners are not drawn.
 using System;
 using System.Collections;
 using System.Windows;
@@ -75,6 +76,23 @@ namespace GongSolutions.Wpf.DragDrop
 
     public class DropTargetInsertionAdorner { }
 
+    /// <summary>Drags the pressed item itself, to be copied or moved.</summary>
+    public class DefaultDragHandler : IDragSource
+    {
+        public virtual bool CanStartDrag(IDragInfo dragInfo) => true;
+
+        public virtual void StartDrag(IDragInfo dragInfo)
+        {
+            dragInfo.Data = dragInfo.SourceItem;
+            dragInfo.Effects = dragInfo.Data != null ? DragDropEffects.Copy | DragDropEffects.Move : DragDropEffects.None;
+        }
+
+        public virtual void Dropped(IDropInfo dropInfo) { }
+        public virtual void DragDropOperationFinished(DragDropEffects operationResult, IDragInfo dragInfo) { }
+        public virtual void DragCancelled() { }
+        public virtual bool TryCatchOccurredException(Exception exception) => false;
+    }
+
     internal sealed class DragInfo : IDragInfo
     {
         public object Data { get; set; }
@@ -105,6 +123,9 @@ namespace GongSolutions.Wpf.DragDrop
     public static class DragDrop
     {
         private static DragInfo _dragInfo;
+
+        /// <summary>Used by a drag source without a DragHandler: drags the pressed item.</summary>
+        public static IDragSource DefaultDragHandler { get; } = new DefaultDragHandler();
 
         public static readonly DependencyProperty IsDragSourceProperty = DependencyProperty.RegisterAttached(
             "IsDragSource", typeof(bool), typeof(DragDrop), new PropertyMetadata(false, OnIsDragSourceChanged));
@@ -189,7 +210,7 @@ namespace GongSolutions.Wpf.DragDrop
             if (info == null || e.LeftButton != MouseButtonState.Pressed || info.Source != sender) return;
             var delta = e.GetPosition(info.Source) - info.Start;
             if (Math.Abs(delta.X) < SystemParameters.MinimumHorizontalDragDistance && Math.Abs(delta.Y) < SystemParameters.MinimumVerticalDragDistance) return;
-            var handler = GetDragHandler(info.Source);
+            var handler = GetDragHandler(info.Source) ?? DefaultDragHandler;
             _dragInfo = null;
             if (handler == null || !handler.CanStartDrag(info)) return;
             try
@@ -246,7 +267,7 @@ namespace GongSolutions.Wpf.DragDrop
             Handle(sender, e, (h, i) =>
             {
                 h.Drop(i);
-                if (_current != null) GetDragHandler(_current.Source)?.Dropped(i);
+                if (_current != null) (GetDragHandler(_current.Source) ?? DefaultDragHandler).Dropped(i);
             });
         }
     }

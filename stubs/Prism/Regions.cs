@@ -1,5 +1,6 @@
 // Stand-in for Prism.Regions (Prism is not served by a registry): views registered under a region
-// name are resolved from the container and shown by the elements that carry that region name.
+// name are resolved from the container, get their view model wired, and are shown by the elements
+// that carry that region name.
 using System;
 using System.Collections.Generic;
 using System.Windows;
@@ -51,6 +52,10 @@ namespace Prism.Regions
         private static void Show(DependencyObject host, Type viewType)
         {
             var view = ContainerLocator.Container.Resolve(viewType);
+            // As Prism does for region views: a view that brings no DataContext and does not set
+            // AutoWireViewModel itself gets the view model the locator names for it.
+            if (view is FrameworkElement element && element.DataContext == null && Mvvm.ViewModelLocator.GetAutoWireViewModel(element) == null)
+                Mvvm.ViewModelLocator.SetAutoWireViewModel(element, true);
             switch (host)
             {
                 case ContentControl contentControl:

@@ -7,8 +7,9 @@ namespace OBNELIN.Marker.GUI.Common.Interactivity
     [Flags]
     public enum ConfirmationType
     {
-        None = 0,
-        Ok = 1,
+        // 0, as the OK button is the first (confirming) action: callers compare the chosen
+        // action index with (int)Ok.
+        Ok = 0,
         OK = Ok,
         OkOnly = Ok,
         OkOnlyButton = Ok,

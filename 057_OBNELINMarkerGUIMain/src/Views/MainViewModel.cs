@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
+using System.Windows;
 using System.Windows.Input;
 using Prism.Commands;
 using Prism.Events;
@@ -10,6 +11,7 @@ using Prism.Ioc;
 using Prism.Mvvm;
 using Prism.Services.Dialogs;
 using OBNELIN.Marker.GUI.Common;
+using OBNELIN.Marker.GUI.Common.Events;
 using OBNELIN.Marker.GUI.Common.Interactivity;
 using OBNELIN.Marker.GUI.Common.Services;
 using OBNELIN.Marker.GUI.Events;
@@ -75,6 +77,10 @@ namespace OBNELIN.Marker.GUI.Main.Views
             _eventAggregator.GetEvent<ChangeActiveJobFromPathEvent>().Subscribe(x => ActivateJob(
                 Documents.FirstOrDefault(y => !string.IsNullOrEmpty(x.FilePath) && _jobFilePaths.TryGetValue(y.JobDefinition, out var path) && IsSamePath(path, x.FilePath))
                 ?? Documents.FirstOrDefault(y => y.JobDefinition.Label == x.Label)));
+            // The start-up settings choose a layout preset.
+            _eventAggregator.GetEvent<ResetLayoutEvent>().Subscribe(x => ResetLayoutCommand.Execute(x.LayoutType), ThreadOption.UIThread);
+            // Messages of the plug-ins and tools (focus finder, click and teach), shown over the main view.
+            _eventAggregator.GetEvent<ShowModalMessageEvent>().Subscribe(x => DialogService.ShowMessage(x.Title, x.Message), ThreadOption.UIThread);
         }
 
         /// <summary>The open jobs, one document pane each.</summary>
@@ -142,10 +148,23 @@ namespace OBNELIN.Marker.GUI.Main.Views
         {
             InitializeLayoutConfigurationDelegate?.Invoke();
             var customUIs = _customUIService.CustomUIs
-                .Select(x => (x.Name, x.Title, _customUIFactory.Create(x.Type), x.Key))
+                .Select(x => (x.Name, x.Title, CreateCustomUI(x.Type), x.Key))
                 .ToList();
             if (customUIs.Any())
                 AddCustomUIsDelegate?.Invoke(customUIs);
+        }
+
+        /// <summary>
+        /// The view is resolved from the container; one that brings no DataContext gets the view
+        /// model the locator names for it (e.g. ClickAndTeachView gets ClickAndTeachViewModel), as
+        /// the region views do.
+        /// </summary>
+        private object CreateCustomUI(Type customUIType)
+        {
+            var customUI = _customUIFactory.Create(customUIType);
+            if (customUI is FrameworkElement view && view.DataContext == null && ViewModelLocator.GetAutoWireViewModel(view) == null)
+                ViewModelLocator.SetAutoWireViewModel(view, true);
+            return customUI;
         }
 
         public void UpdateControlsVisibility(Dictionary<string, bool> controlsVisibility)

@@ -57,6 +57,12 @@ namespace OBNELIN.Marker.GUI.Main.Views
         private readonly HashSet<ScanControllerViewModel> _currentJobScanControllerViewModels = new HashSet<ScanControllerViewModel>();
         private readonly HashSet<LaserControllerViewModel> _currentJobLaserControllerViewModels = new HashSet<LaserControllerViewModel>();
         private bool _previewAll;
+        /// <summary>
+        /// Click and teach can turn the execution button off, and does so while it tiles or
+        /// calibrates.
+        /// </summary>
+        private bool _isExecutionButtonEnabled = true;
+        private bool _isClickAndTeachTilingOrCalibrating;
 
         public MarkingViewModel(MarkerAPI markerAPI, IEventAggregator eventAggregator, JobDefinitionService jobDefinitionService,
             DeviceControllerService deviceControllerService, ObrotorDialogService dialogService, ObrotorPermissionManager permissionManager,
@@ -137,6 +143,17 @@ namespace OBNELIN.Marker.GUI.Main.Views
             {
                 ExecuteAllJobs = mode == (int)ExecutorModeChangedEvent.ExecutorMode.AllJobs;
                 _eventAggregator.GetEvent<ExecutorModeChangedEvent>().Publish(mode);
+            }, ThreadOption.UIThread);
+            _eventAggregator.GetEvent<SetGlobalScalingEvent>().Subscribe(x => SetGlobalScaling(x.PowerScale, x.SpeedScale), ThreadOption.UIThread);
+            _eventAggregator.GetEvent<EnableOrDisableExecutionButtonEvent>().Subscribe(isToEnable =>
+            {
+                _isExecutionButtonEnabled = isToEnable;
+                UpdateMarkingCapabilities();
+            }, ThreadOption.UIThread);
+            _eventAggregator.GetEvent<ClickAndTeachTilingOrCalibratingEvent>().Subscribe(isTilingOrCalibrating =>
+            {
+                _isClickAndTeachTilingOrCalibrating = isTilingOrCalibrating;
+                UpdateMarkingCapabilities();
             }, ThreadOption.UIThread);
             _eventAggregator.GetEvent<SetPreviewParametersEvent>().Subscribe(parameters =>
             {
@@ -433,8 +450,9 @@ namespace OBNELIN.Marker.GUI.Main.Views
         }
 
         /// <summary>
-        /// Marking needs ready scan controllers for the jobs to execute and no running execution;
-        /// a preview needs an active job with ready scan controllers.
+        /// Marking needs ready scan controllers for the jobs to execute, no running execution and
+        /// no click and teach holding the execution button; a preview needs an active job with
+        /// ready scan controllers.
         /// </summary>
         private void UpdateMarkingCapabilities()
         {
@@ -446,7 +464,7 @@ namespace OBNELIN.Marker.GUI.Main.Views
                 _hasUploadBlockingJob = _processingJobs.Any();
             }
 
-            CanMark = activeJob != null && jobsReady;
+            CanMark = activeJob != null && jobsReady && _isExecutionButtonEnabled && !_isClickAndTeachTilingOrCalibrating;
             CanMarkWithExecutor = CanMark && ExecutorType != null && !ExecutionInProgress;
             CanPreview = activeJob != null && IsCurrentScanControllersReadyToMark && !ExecutionInProgress;
             UpdateMarkingErrorMessage();
@@ -455,6 +473,21 @@ namespace OBNELIN.Marker.GUI.Main.Views
             RaisePropertyChanged(nameof(CanChangeJobSelection));
             RaisePropertyChanged(nameof(CanDownloadAndHasUserPermission));
             PreviewCommand?.RaiseCanExecuteChanged();
+        }
+
+        /// <summary>
+        /// Sets the power and speed scale of the active job's scan controllers, the ones
+        /// ResetProcess resets, and reports the new scaling.
+        /// </summary>
+        private void SetGlobalScaling(double powerScale, double speedScale)
+        {
+            foreach (BaseScanController scanController in _jobDefinitionService.ActiveJobDefinition?.GetScanControllers() ?? new List<BaseScanController>())
+            {
+                scanController.LaserController?.SetPowerScaleMultiplier(powerScale, true);
+                scanController.SetSpeedScale(speedScale);
+            }
+            _eventAggregator.GetEvent<ProcessVariablesChangedEvent>().Publish();
+            _eventAggregator.GetEvent<GlobalScalingChangedEvent>().Publish((powerScale, speedScale));
         }
 
         private void CheckCanUpload()

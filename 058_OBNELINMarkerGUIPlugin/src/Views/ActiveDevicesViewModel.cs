@@ -153,6 +153,7 @@ namespace OBNELIN.Marker.GUI.Plugin.Views
             _eventAggregator.GetEvent<ShowDeviceUIRequested>().Subscribe(x => DoShowDeviceUI(x));
             _eventAggregator.GetEvent<UserPermissionsChangedEvent>().Subscribe(OnUserPermissionsChanged);
             _eventAggregator.GetEvent<JobScanControllerChangedEvent>().Subscribe(OnJobScanControllerChanged);
+            _eventAggregator.GetEvent<AssignScanHeadsEvent>().Subscribe(OnScanHeadsAssigning);
             // The permission is read once here, and again on each UserPermissionsChangedEvent.
             UpdateUserPermissions();
         }
@@ -166,6 +167,37 @@ namespace OBNELIN.Marker.GUI.Plugin.Views
                 _uiDisposeDelegate?.Invoke();
                 DoShowDeviceUI(_shownDeviceControllerViewModel);
             }
+        }
+
+        /// <summary>
+        /// The remote interface assigns scan heads, by short label (an empty label leaves the place
+        /// free), to a scan controller; it waits for "OK" or the reason it failed.
+        /// </summary>
+        private void OnScanHeadsAssigning((string Controller, string Head1, string Head2) request)
+        {
+            var devices = _markerAPI.DeviceManager.Devices;
+            bool IsNamed(BaseDeviceController device, string label) => device.PluginMetadata.ShortLabel.Equals(label, StringComparison.OrdinalIgnoreCase);
+            var scanController = devices.OfType<BaseScanController>().FirstOrDefault(x => IsNamed(x, request.Controller));
+            var labels = new[] { request.Head1, request.Head2 }.Where(x => !string.IsNullOrEmpty(x)).ToList();
+            var scanHeads = labels.Select(label => devices.OfType<BaseScanHead>().FirstOrDefault(x => IsNamed(x, label))).ToList();
+            var result = "OK";
+            if (scanController == null)
+                result = $"Scan controller {request.Controller} not found.";
+            else if (scanHeads.Contains(null))
+                result = $"Scan head {labels[scanHeads.IndexOf(null)]} not found.";
+            else
+            {
+                try
+                {
+                    scanController.AssignScanHeads(scanHeads);
+                    _eventAggregator.GetEvent<DevicesChangedEvent>().Publish();
+                }
+                catch (Exception exception)
+                {
+                    result = exception.Message;
+                }
+            }
+            _eventAggregator.GetEvent<ScanHeadsAssignedEvent>().Publish(result);
         }
 
         private void OnJobScanControllerChanged()

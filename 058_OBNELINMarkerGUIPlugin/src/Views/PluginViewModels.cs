@@ -3,7 +3,9 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Timers;
+using System.Windows;
 using System.Windows.Input;
+using GongSolutions.Wpf.DragDrop;
 using OBNELIN.Marker.Common;
 using OBNELIN.Marker.Configuration;
 using OBNELIN.Marker.Device;
@@ -308,7 +310,7 @@ namespace OBNELIN.Marker.GUI.Plugin.Views
     /// <summary>
     /// The job element plug-ins by category, and the templates the directory service holds.
     /// </summary>
-    public class JobElementDirectoryViewModel : BindableBase
+    public class JobElementDirectoryViewModel : BindableBase, IDragSource
     {
         private bool _isHorizontal;
 
@@ -324,5 +326,19 @@ namespace OBNELIN.Marker.GUI.Plugin.Views
                     .Select(x => new MetadataViewModel { Metadata = x }).OrderBy(x => x.Metadata.ShortLabel).ToList()));
             jobElementDirectoryService.Callback = () => RaisePropertyChanged(nameof(Categories));
         }
+
+        /// <summary>A plug-in is dragged as its metadata, which the job tree's drop creates the job element from.</summary>
+        public bool CanStartDrag(IDragInfo dragInfo) => dragInfo.SourceItem is MetadataViewModel;
+
+        public void StartDrag(IDragInfo dragInfo)
+        {
+            dragInfo.Data = ((MetadataViewModel)dragInfo.SourceItem).Metadata;
+            dragInfo.Effects = DragDropEffects.Copy | DragDropEffects.Move;
+        }
+
+        public void Dropped(IDropInfo dropInfo) { }
+        public void DragDropOperationFinished(DragDropEffects operationResult, IDragInfo dragInfo) { }
+        public void DragCancelled() { }
+        public bool TryCatchOccurredException(Exception exception) => false;
     }
 }

@@ -86,6 +86,14 @@ internal partial class Workspace2DCanvas
         }
     }
 
+    /// <summary>
+    /// Zooms the viewer onto a rectangle in world coordinates (click and teach's camera field),
+    /// mapped onto the canvas as RenderSkia maps world positions.
+    /// </summary>
+    internal void ZoomToWorldRectangle(Rect rectangle) =>
+        ZoomViewer?.ZoomToRect(new Point(_origin.x + rectangle.Left / _pixelToUm, _origin.y - rectangle.Top / _pixelToUm),
+            new Point(_origin.x + rectangle.Right / _pixelToUm, _origin.y - rectangle.Bottom / _pixelToUm));
+
     /// <summary>The adorner over the whole workspace (edit frame, muted while dragging).</summary>
     public WorkspaceAdorner WorkspaceAdorner { get; private set; }
 

@@ -511,7 +511,26 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
         public ICommand RefreshWorkspaceCommand { get; }
 
         public ICommand ExplodeCommand { get; }
+
+        public ICommand UndoCommand { get; }
+
+        public ICommand RedoCommand { get; }
         #endregion
+
+        /// <summary>
+        /// Undoes (or redoes) the last step the mementos recorded in the active job's history;
+        /// the mementos update the tree, then the workspace is drawn again.
+        /// </summary>
+        private void UndoRedo(bool undo)
+        {
+            if (UndoRedoManager is null || JobDefinition is null)
+                return;
+            if (undo)
+                UndoRedoManager.Undo(JobDefinition);
+            else
+                UndoRedoManager.Redo(JobDefinition);
+            _eventAggregator.GetEvent<RefreshWorkspaceEvent>().Publish((false, false));
+        }
 
         #region visibility
 

@@ -171,11 +171,15 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
             LockAllCommand = new DelegateCommand<bool?>(x => OnLockAll(x ?? false));
             // A null command parameter is passed on as true.
             ExplodeCommand = new DelegateCommand<bool?>(x => ExplodeFlowJobElement(x ?? true));
+            UndoCommand = new DelegateCommand(() => UndoRedo(true));
+            RedoCommand = new DelegateCommand(() => UndoRedo(false));
 
             InitializeOptimizations();
 
             _eventAggregator.GetEvent<RefreshJobEvent>().Subscribe(OnJobRefreshing);
             _eventAggregator.GetEvent<JobChangedEvent>().Subscribe(OnJobChanged);
+            // A job made active (created, opened or switched to) fills the tree like a changed job.
+            _eventAggregator.GetEvent<ActiveJobChangedEvent>().Subscribe(_ => OnJobChanged());
             _eventAggregator.GetEvent<RefreshJobSettingsEvent>().Subscribe(OnJobSettingsRefreshing);
             // Wrapped in a lambda because the event carries no payload and
             // UpdateJobElementStatistics is called with its default arguments.
