@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Windows.Controls;
 using OBNELIN.Marker.Common;
 using OBNELIN.Marker.Device;
@@ -93,10 +94,112 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanHead
         {
         }
 
-        protected override Control DoShowUI(string id) => null;
+        // Get plugin settings UI: the first correction file with its laser and pointer calibrations,
+        // and the tunings of each supported axis.
+        protected override Control DoShowUI(string id)
+        {
+            var calibrations = new CalibrationsViewModel(MaxLensTravel) { CorrectionFile = CorrectionFile };
+            calibrations.Laser.CopyFrom(new CalibrationViewModel(Calibration, MaxLensTravel));
+            calibrations.Pointer.CopyFrom(new CalibrationViewModel(PointerCalibration, MaxLensTravel));
 
+            var settingView = new GenericScanHeadSettingView
+            {
+                Calibrations = calibrations,
+                TuningResult = RefreshTuning(),
+                RequestFocusTester = InvokeFocusTesterRequested
+            };
+            // Index 0: the correction file the view edits; the settings dialog sets the handler
+            // after this view is made, so it is read when the button is pressed.
+            settingView.RequestCalibration = resultHandler =>
+            {
+                var fileChanged = false;
+                CalibrationRequested?.Invoke((0, path =>
+                {
+                    resultHandler(path);
+                    fileChanged = true;
+                }));
+                // The dialog resets the calibration once the editor saved the file; the view takes
+                // that over, so OK does not write the old values back.
+                if (fileChanged) calibrations.Laser.CopyFrom(new CalibrationViewModel(Calibration, MaxLensTravel));
+            };
+            return settingView;
+        }
+
+        // Get plugin settings UI callback
         protected override void DoShowUICallback(PluginSettingsView settingsView)
         {
+            if (!(settingsView.CustomSettingsView is GenericScanHeadSettingView settingView)) return;
+
+            CorrectionFile = settingView.Calibrations.CorrectionFile;
+            settingView.Calibrations.Laser.CopyTo(Calibration);
+            settingView.Calibrations.Pointer.CopyTo(PointerCalibration);
+
+            foreach (var entry in settingView.TuningResult.TuningMap)
+            {
+                if (!AxesStateMap.TryGetValue(entry.Key, out var axisState)) continue;
+                var axisStateViewModel = entry.Value.Item2;
+                axisState.IsDisabled = axisStateViewModel.IsDisabled;
+                axisState.IsDisabledOnPreview = axisStateViewModel.IsDisabledOnPreview;
+                // The view lists the tunings in the order of the axis state; the active and the
+                // default tuning are kept as storage numbers, as the scan controller looks them up.
+                for (var i = 0; i < axisStateViewModel.Tunings.Count && i < axisState.Tunings.Count; i++)
+                {
+                    var tuningViewModel = axisStateViewModel.Tunings[i];
+                    var tuning = axisState.Tunings[i];
+                    tuning.Name = tuningViewModel.CustomName;
+                    tuning.AxisParameter = new AxisParameter
+                    {
+                        TrackingError = tuningViewModel.Tuning.TrackingError,
+                        AccelerationTime = tuningViewModel.Tuning.AccelerationTime
+                    };
+                    if (tuningViewModel.IsActive) axisState.ActiveTuningIndex = tuning.StorageNumber;
+                    if (tuningViewModel.IsDefault) axisState.DefaultTuningIndex = tuning.StorageNumber;
+                }
+            }
+
+            // The scan controller the head is assigned to sends the new configuration to the card.
+            OnUpdateCardConfiguration();
+        }
+
+        /// <summary>
+        /// Fetches the head's information again and pairs it, per supported axis, with the axis
+        /// state and its tunings, each tuning with the preset of its storage number.
+        /// </summary>
+        private RefreshTuningResultWrapper RefreshTuning()
+        {
+            FetchScanHeadInfo();
+            var result = new RefreshTuningResultWrapper { HasBuiltInTuningData = ScanHeadInformationMap.Any() };
+            foreach (var axes in SupportedTuningAxes)
+            {
+                if (!AxesStateMap.TryGetValue(axes, out var axisState)) continue;
+                ScanHeadInformationMap.TryGetValue(axes, out var information);
+                var axisStateViewModel = new AxisStateViewModel
+                {
+                    IsDisabled = axisState.IsDisabled,
+                    IsDisabledOnPreview = axisState.IsDisabledOnPreview
+                };
+                foreach (var tuning in axisState.Tunings)
+                {
+                    var tuningViewModel = new TuningViewModel
+                    {
+                        CustomName = tuning.Name,
+                        IsActive = tuning.StorageNumber == axisState.ActiveTuningIndex,
+                        IsDefault = tuning.StorageNumber == axisState.DefaultTuningIndex,
+                        TuningPreset = axisState.TuningPresets.FirstOrDefault(x => x.StorageNumber == tuning.StorageNumber) ?? tuning
+                    };
+                    tuningViewModel.Tuning.TrackingError = tuning.AxisParameter?.TrackingError ?? 0;
+                    tuningViewModel.Tuning.AccelerationTime = tuning.AxisParameter?.AccelerationTime ?? 0;
+                    axisStateViewModel.Tunings.Add(tuningViewModel);
+                }
+
+                result.TuningMap.Add(axes, (new ScanHeadInformationViewModel
+                {
+                    Model = information?.Model,
+                    ArticleNumber = information?.ArticleNumber ?? 0
+                }, axisStateViewModel));
+            }
+
+            return result;
         }
     }
 }
