@@ -29,6 +29,7 @@ namespace OBNELIN.DeviceUpdater.SPICE3.Tests
             int port = FreePort();
             var web = Start("dotnet", $"{repo}/024_OBNELINSPICE3/bin/{config}/net10.0/OBNELIN.SPICE3.Webinterface.dll -p {port}", Root);
             web.StandardOutput.ReadLine();
+            for (int i = 0; i < 100 && !Listening(port); i++) System.Threading.Thread.Sleep(100);
             Start("openssl", $"req -x509 -newkey rsa:2048 -nodes -keyout {Root}/tls.pem -out {Root}/tls.crt -days 1 -subj /CN=localhost", null).WaitForExit();
             File.AppendAllText($"{Root}/tls.pem", File.ReadAllText($"{Root}/tls.crt"));
             Start("socat", $"OPENSSL-LISTEN:{TlsPort},bind=127.0.0.1,reuseaddr,fork,cert={Root}/tls.pem,verify=0 TCP:127.0.0.1:{port}", null);
