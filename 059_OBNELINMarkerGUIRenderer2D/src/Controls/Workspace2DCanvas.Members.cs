@@ -94,6 +94,9 @@ internal partial class Workspace2DCanvas
         ZoomViewer?.ZoomToRect(new Point(_origin.x + rectangle.Left / _pixelToUm, _origin.y - rectangle.Top / _pixelToUm),
             new Point(_origin.x + rectangle.Right / _pixelToUm, _origin.y - rectangle.Bottom / _pixelToUm));
 
+    /// <summary>A canvas point in world coordinates (z 0), the inverse of the mapping above.</summary>
+    private dvec3 CanvasToWorld(Point point) => new((point.X - _origin.x) * _pixelToUm, (_origin.y - point.Y) * _pixelToUm, 0);
+
     /// <summary>The adorner over the whole workspace (edit frame, muted while dragging).</summary>
     public WorkspaceAdorner WorkspaceAdorner { get; private set; }
 
@@ -116,6 +119,8 @@ internal partial class Workspace2DCanvas
         // clears the selection; a click on a panel selects it.
         Background = Brushes.Transparent;
         MouseLeftButtonDown += (_, e) => AddRemoveSelectedJobElement(e.OriginalSource);
+        // Every left click, on an element or not, reports its world point (click and teach picks there).
+        MouseLeftButtonDown += (_, e) => MainWorkspaceViewModel?.EventAggregator.GetEvent<OBNELIN.Marker.GUI.Events.WorkspaceMouseClickedEvent>().Publish(CanvasToWorld(e.GetPosition(this)));
         WorkspaceAdorner = new WorkspaceAdorner(this);
         Loaded += (_, _) => AdornerLayer.GetAdornerLayer(this)?.Add(WorkspaceAdorner);
     }
