@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Http;
 using System.Net.Sockets;
 using OBNELIN.ProductInstaller;
 using Xunit;
@@ -34,6 +35,9 @@ namespace OBNELIN.DeviceUpdater.SPICE3.Tests
             File.AppendAllText($"{Root}/tls.pem", File.ReadAllText($"{Root}/tls.crt"));
             Start("socat", $"OPENSSL-LISTEN:{TlsPort},bind=127.0.0.1,reuseaddr,fork,cert={Root}/tls.pem,verify=0 TCP:127.0.0.1:{port}", null);
             for (int i = 0; i < 50 && !Listening(TlsPort); i++) System.Threading.Thread.Sleep(100);
+            // The process's first TLS connection sets up Mono's TLS stack: done here, outside the updater's own timeouts.
+            using (var http = new HttpClient(new HttpClientHandler { ServerCertificateCustomValidationCallback = (m, c, ch, e) => true }) { Timeout = TimeSpan.FromSeconds(60) })
+                try { http.GetAsync($"https://127.0.0.1:{TlsPort}/").Wait(); } catch (AggregateException) { }
             processes.Add(Process.GetProcessById(int.Parse(pid)));
         }
 
