@@ -2355,7 +2355,7 @@ namespace OBNELIN.Marker.Corrections
 
             public Ct5Logger()
             {
-                _logger = InstanceResolver.Create<ILogger>();
+                _logger = InstanceResolver.Create<ILogger>() ?? LoggerFactory.GetLogger(nameof(Ct5Formatter));
             }
 
             /// <summary>

@@ -63,8 +63,8 @@ namespace OBNELIN.ScanfieldManager
 
         private Marker.Corrections.CorrectionType DetermineCorrectionType(string filename)
         {
-            // The comparison is case-sensitive, so ".FC3" falls through to DUMMY.
-            string extension = Path.GetExtension(filename);    
+            // Any other extension falls through to DUMMY.
+            string extension = Path.GetExtension(filename).ToLower();
             switch (extension)
             {
                 case ".fc3":

@@ -3,6 +3,9 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using GlmSharp;
+using OBNELIN.Marker.Corrections;
+using OBNELIN.SPICE3;
+using OBNELIN.SPICE3.Utils;
 using Xunit;
 
 namespace OBNELIN.ScanfieldManager.Tests
@@ -73,6 +76,29 @@ namespace OBNELIN.ScanfieldManager.Tests
             Assert.Equal(calibration.GetHashCode(false), loaded.GetHashCode(false));
             // x = 25 is halfway to entry 1 of the X table, y = 75 halfway between entries 1 and 2 of the Y table.
             Assert.Equal(new PointF(26, 73), loaded.Correct(new PointF(25, 75)));
+        }
+
+        [Fact]
+        public void CorrectionOpensACt5FileAndAnswersItsHashAndBitsPerMicron()
+        {
+            var file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".ct5");
+            // A calculated 100 mm correction written by the CT5 formatter
+            var fc = AxialscanCorrection.CalculateCorrection(new OpticalParameters
+            {
+                XLayers = LAYERS.L257, YLayers = LAYERS.L257, ZLayers = LAYERS.L1, MLayers = LAYERS.L1,
+                FieldSize = new Point3D(100000, 100000, 0),
+            });
+            fc.CorrectionType = CorrectionType.CT5;
+            try
+            {
+                fc.Save(file);
+                var correction = new Correction(file);
+                Assert.Matches("^[0-9A-F]+$", correction.GetHash());
+                Assert.Equal(correction.GetHash(), new Correction(file).GetHash());
+                // 2^20 bits over 100 mm
+                Assert.Equal(10.486, correction.GetMarkingBitsPerMicron(0), 3);
+            }
+            finally { File.Delete(file); }
         }
 
         [Fact]
