@@ -39,7 +39,7 @@ namespace MultiPointCorrection
             {
                 // The info file is expected beside the input with the same base name and a .txt
                 // extension, and it is loaded only if it exists.
-                var infoFile = string.Format("{0}{1}{2}.txt", Path.GetDirectoryName(inputFile), Path.DirectorySeparatorChar, Path.GetFileNameWithoutExtension(inputFile));
+                var infoFile = Path.Combine(Path.GetDirectoryName(inputFile), Path.GetFileNameWithoutExtension(inputFile) + ".txt");
                 if (File.Exists(infoFile))
                 {
                     _fieldCorrection.LoadInfo(infoFile);

@@ -26,6 +26,7 @@ namespace OBNELIN.Marker.Corrections
         {
             fc => new Standard16Formatter(fc),
             fc => new Fc3Formatter(fc),
+            fc => new Pc3Formatter(fc),
             fc => new Ct5Formatter(fc),
             fc => new CtbFormatter(fc),
             fc => new CtiFormatter(fc),
@@ -342,21 +343,25 @@ namespace OBNELIN.Marker.Corrections
         }
 
         /// <summary>
-        /// Scales a power correction by measured factors (1 = no change); false when there is
-        /// nothing to apply.
+        /// Scales a power correction by measured factors (1 = no change), each channel by its own;
+        /// a result above 4 is set to 4. True when a value had to be limited.
         /// </summary>
         public bool ApplyPowerErrors(double?[,,,,] powerErrors)
         {
             if (powerErrors == null || powerErrors.Length == 0) return false;
             var factors = Interpolation.InterpolatePowerError(powerErrors, Rows, Columns, Layers, Magnifications);
             int axes = Math.Min(Axes, factors.GetLength(0));
+            var limited = false;
             for (int axis = 0; axis < axes; axis++)
                 for (int m = 0; m < Magnifications; m++)
                     for (int l = 0; l < Layers; l++)
                         for (int r = 0; r < Rows; r++)
                             for (int c = 0; c < Columns; c++)
+                            {
                                 _values[axis, m, l, r, c] *= factors[axis, m, l, r, c];
-            return true;
+                                if (_values[axis, m, l, r, c] > 4) { _values[axis, m, l, r, c] = 4; limited = true; }
+                            }
+            return limited;
         }
 
         /// <summary>

@@ -38,6 +38,9 @@ namespace OBNELIN.Marker.Host.Tests
             return path;
         }
 
+        private static void Run(params string[] args)
+            => typeof(MultiPointCorrection.MultiPointCorrection).Assembly.EntryPoint.Invoke(null, new object[] { args });
+
         private static void Apply(FieldCorrection correction, string errorTablePath)
         {
             var fieldParameter = new FieldParameter();
@@ -79,13 +82,67 @@ namespace OBNELIN.Marker.Host.Tests
             var created = CalculatedCorrection();
             created.Save(input);
 
-            typeof(MultiPointCorrection.MultiPointCorrection).Assembly.EntryPoint
-                .Invoke(null, new object[] { new[] { "applyError", input, ErrorTable(10), output } });
+            Run("applyError", input, ErrorTable(10), output);
 
             var result = new FieldCorrection(CorrectionType.FieldCorrectionFC3);
             result.Load(output);
             Assert.Equal(Math.Round(created[0, 0, 0, 4, 4] - 10 * created.CalFactor), result[0, 0, 0, 4, 4]);
             Assert.Equal(Math.Round(created[1, 0, 0, 4, 4]), result[1, 0, 0, 4, 4]);
+        }
+
+        [Fact]
+        public void MultiPointCorrectionApplyErrorScalesAPowerCorrectionUpToFour()
+        {
+            // A power correction as the editor generates it: two channels, every factor 1
+            var input = Path.Combine(_dir, "power.pc3");
+            var output = Path.Combine(_dir, "out.pc3");
+            var generated = new FieldCorrection(CorrectionType.Power);
+            generated.Create(9, 9, 1, 1, 2);
+            generated.FieldSizeX = generated.FieldSizeY = FieldSize;
+            for (int channel = 0; channel < 2; channel++)
+                for (int row = 0; row < 9; row++)
+                    for (int column = 0; column < 9; column++)
+                        generated[channel, row, column] = 1;
+            generated.Save(input);
+            // Channel 1 doubled at the centre, channel 2 asked for 5 in the first corner
+            var sb = new StringBuilder("; Type: Power\n; FieldSize: " + FieldSize + "\t" + FieldSize + "\n");
+            for (int row = 0; row < 3; row++)
+                for (int column = 0; column < 3; column++)
+                    sb.Append($"{row}\t{column}\t{(row == 1 && column == 1 ? 2 : 1)}\t{(row + column == 0 ? 5 : 1)}\n");
+            var table = Path.Combine(_dir, "power.txt");
+            File.WriteAllText(table, sb.ToString());
+
+            Run("applyError", input, table, output);
+
+            var result = new FieldCorrection(CorrectionType.Power);
+            result.Load(output);
+            Assert.Equal(2, result[0, 4, 4]);
+            Assert.Equal(1.5, result[0, 4, 2]);
+            Assert.Equal(1, result[1, 4, 4]);
+            Assert.Equal(4, result[1, 0, 0]);
+        }
+
+        [Fact]
+        public void MultiPointCorrectionReadsTheInfoFileBesideARelativeGcdPath()
+        {
+            // A GCD file holds no field size: calFactor 655.35 bits/mm in its info file makes it 100 mm
+            var gcd = AxialscanCorrection.CalculateCorrection(new OpticalParameters
+            {
+                XLayers = LAYERS.L65, YLayers = LAYERS.L65, ZLayers = LAYERS.L1, MLayers = LAYERS.L1,
+                FieldSize = new Point3D(FieldSize, FieldSize, 0),
+            });
+            gcd.CorrectionType = CorrectionType.Standard;
+            gcd.Save(Path.Combine(_dir, "field.gcd"));
+            File.WriteAllText(Path.Combine(_dir, "field.txt"), "calFactor=655.35\n");
+            var errors = ErrorTable(10);
+            var cwd = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = _dir;
+            try { Run("applyError", "field.gcd", errors, "out.gcd"); }
+            finally { Environment.CurrentDirectory = cwd; }
+
+            // 10 um taken back at 20 bit units over 100 mm, stored in 16 bit steps
+            var result = new FieldCorrection(Path.Combine(_dir, "out.gcd"));
+            Assert.InRange(result[0, 32, 32], -10 * gcd.CalFactor - 16, -10 * gcd.CalFactor + 16);
         }
 
         [Fact]
