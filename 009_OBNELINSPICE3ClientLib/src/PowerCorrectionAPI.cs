@@ -4,7 +4,7 @@ using System.IO;
 namespace OBNELIN.SPICE3.ClientLib
 {
     /// <summary>
-    /// The correction file is exchanged through a fixed temporary file in general purpose memory.
+    /// The correction file is exchanged through a fixed temporary file in the card's config folder, where the card reads it.
     /// </summary>
     public class PowerCorrectionAPI : Spice3API
     {
@@ -45,7 +45,7 @@ namespace OBNELIN.SPICE3.ClientLib
             String remoteFile = $"_tmpPowerCorrection.{"sc3"}";
             // The file is uploaded first. SetPowerCorrection takes no arguments and reads the
             // temporary file.
-            Client.Internal.File.Put(DirectorySelector.GeneralPurpose, remoteFile, localFile);
+            Client.Internal.File.Put(DirectorySelector.Config, remoteFile, localFile);
             Client.Adapter.Call("SetPowerCorrection");
         }
 
@@ -63,15 +63,15 @@ namespace OBNELIN.SPICE3.ClientLib
             // the temporary file is missing, the code falls back to the stored file.
             Client.Adapter.Call("GetPowerCorrection");
             String remoteFile = $"_tmpPowerCorrection.{"sc3"}";
-            if (!Client.Internal.File.Exists(DirectorySelector.GeneralPurpose, remoteFile))
+            if (!Client.Internal.File.Exists(DirectorySelector.Config, remoteFile))
             {
                 remoteFile = $"powerCorrection.{"sc3"}";
-                if (!Client.Internal.File.Exists(DirectorySelector.GeneralPurpose, remoteFile))
+                if (!Client.Internal.File.Exists(DirectorySelector.Config, remoteFile))
                 {
                     throw new FileNotFoundException("No power correction exists on the card.");
                 }
             }
-            Client.Internal.File.Get(DirectorySelector.GeneralPurpose, remoteFile, localFile);
+            Client.Internal.File.Get(DirectorySelector.Config, remoteFile, localFile);
         }
 
         /// <summary>
