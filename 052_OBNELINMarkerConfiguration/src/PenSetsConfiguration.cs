@@ -12,7 +12,7 @@ namespace OBNELIN.Marker.Configuration
         [JsonProperty("PenSets")]
         private readonly List<PenSet> _penSets = new List<PenSet>();
 
-        public PenSet DefaultPenSet { get; } = new PenSet();
+        public PenSet DefaultPenSet { get; } = CreateDefaultPenSet();
 
         [JsonIgnore]
         public IReadOnlyList<PenSet> PenSets => _penSets;
@@ -22,5 +22,16 @@ namespace OBNELIN.Marker.Configuration
         public void AddPenSet(PenSet penSet) => _penSets.Add(penSet);
 
         public void ClearPenSet() => _penSets.Clear();
+
+        /// <summary>
+        /// The default pen (pen 0) holds every value, and pens 1 to 7 take theirs from it.
+        /// </summary>
+        private static PenSet CreateDefaultPenSet()
+        {
+            var penSet = new PenSet();
+            penSet.CopyToDefaultPen(new MarkerPen().InitializeDefault());
+            for (var penNumber = 1; penNumber <= 7; penNumber++) penSet.AddPen(penNumber, new MarkerPen());
+            return penSet;
+        }
     }
 }

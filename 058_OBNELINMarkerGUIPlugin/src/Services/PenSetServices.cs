@@ -151,10 +151,10 @@ namespace OBNELIN.Marker.GUI.Plugin.Services
     /// </summary>
     public class PenResolutionService
     {
-        /// <summary>The job's pen set; with inheritFromDefault every pen also takes the default pen's values it lacks.</summary>
+        /// <summary>The job's pen set over its stored pen set; with inheritFromDefault every pen also takes the default pen's values it lacks.</summary>
         public PenSet GetTopPenSet(JobDefinition jobDefinition, bool inheritFromDefault = true)
         {
-            var penSet = new PenSet().CopyFrom(jobDefinition?.PenSet, false);
+            var penSet = new PenSet().CopyFrom(jobDefinition?.PenSet, false).MergeFrom(jobDefinition?.StoredPenSet);
             return inheritFromDefault ? penSet.InheritFromDefault() : penSet;
         }
 

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Runtime.ExceptionServices;
 using System.Threading;
+using OBNELIN.Marker.Common;
 using OBNELIN.Marker.Configuration;
 using OBNELIN.Marker.Device.ScanController;
 using OBNELIN.Marker.Job.Executor.JobElementExecutor;
@@ -148,7 +149,7 @@ namespace OBNELIN.Marker.Job.Executor.FlowManagement
                 ParentProcessingHolder = parentProcessingHolder,
                 ProcessingHolder = processingHolder,
                 ProcessMarkableConfiguration = processMarkableConfiguration,
-                TopPenSet = _jobDefinition.PenSet,
+                TopPenSet = new PenSet().CopyFrom(_jobDefinition.PenSet).MergeFrom(_jobDefinition.StoredPenSet),
                 ScanController = _scanController,
                 ParentAllocationInfo = parentExecutor?.AllocationInfo,
                 AllocationInfo = allocationInfo,

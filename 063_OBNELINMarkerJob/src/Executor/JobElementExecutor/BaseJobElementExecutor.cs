@@ -433,7 +433,8 @@ namespace OBNELIN.Marker.Job.Executor.JobElementExecutor
         /// <summary>
         /// The configuration this element is marked with: the process, holder and element model
         /// matrices in that order, and the element's profile with the pens resolved from the job
-        /// down to the element. The result is kept; forceUpdate computes it again.
+        /// down to the element, each pen completed by the default pen. The result is kept;
+        /// forceUpdate computes it again.
         /// </summary>
         protected internal MarkableConfiguration ResolveMarkableConfiguration(bool forceUpdate = false)
         {
@@ -446,7 +447,7 @@ namespace OBNELIN.Marker.Job.Executor.JobElementExecutor
             var resolved = new MarkableConfiguration();
             var profile = (GenericMarkerProfile)Activator.CreateInstance(sourceProfile?.GetType() ?? typeof(GenericMarkerProfile));
             if (sourceProfile != null) profile.CopyFrom(sourceProfile);
-            profile.PenSet = jobElementHolder.ResolvePenSet(TopPenSet ?? new PenSet());
+            profile.PenSet = jobElementHolder.ResolvePenSet(TopPenSet ?? new PenSet()).InheritFromDefault();
             resolved.MarkerProfile = profile;
 
             var modelMatrix = (ProcessMarkableConfiguration?.ModelMatrix ?? dmat4.Identity) * jobElementHolder.MarkableConfiguration.ModelMatrix;
