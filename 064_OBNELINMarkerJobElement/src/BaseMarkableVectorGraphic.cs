@@ -101,10 +101,17 @@ namespace OBNELIN.Marker.JobElement
         }
 
         /// <summary>
-        /// Draws the content anew for the model matrix and fills it.
+        /// Draws the content anew for the model matrix and fills it; kept (imported) geometry is
+        /// only filled anew.
         /// </summary>
         public override void Rebuild(dmat4 modelMatrix)
         {
+            if (PersistVectorGraphic)
+            {
+                Rebuild(modelMatrix, CommandListType.Fill);
+                return;
+            }
+
             lock (_rebuildLock)
             {
                 if (IsDirty)
