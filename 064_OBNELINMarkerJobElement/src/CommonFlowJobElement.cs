@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using GlmSharp;
 using OBNELIN.Marker.DependencyFactory;
 
 namespace OBNELIN.Marker.JobElement
@@ -7,7 +8,7 @@ namespace OBNELIN.Marker.JobElement
     /// <summary>
     /// Runs one pass of a flow: hands each child holder, in order, to the flow with the process
     /// configuration of this pass, which is the flow's process configuration followed by the
-    /// pass's local one.
+    /// flow's holder and element matrices and the pass's local one.
     /// </summary>
     public class CommonFlowJobElement
     {
@@ -17,14 +18,13 @@ namespace OBNELIN.Marker.JobElement
 
         public void Execute(ProcessingHolder processingHolder, MarkableConfiguration processMarkableConfiguration, MarkableConfiguration localProcessConfiguration, IEnumerable<JobElementHolder> jobElements, int? maxFlowJobElementExecutions)
         {
-            var passConfiguration = processMarkableConfiguration;
-            if (localProcessConfiguration != null)
-            {
-                passConfiguration = InstanceResolver.Create<MarkableConfiguration>().CopyFrom(processMarkableConfiguration);
-                passConfiguration.ModelMatrix = processMarkableConfiguration.ModelMatrix * localProcessConfiguration.ModelMatrix;
-                if (localProcessConfiguration.MarkerProfile.BitMaskOverride != null)
-                    passConfiguration.MarkerProfile.BitMaskOverride = localProcessConfiguration.MarkerProfile.BitMaskOverride;
-            }
+            var flowHolder = processingHolder.JobElementHolder;
+            var passConfiguration = InstanceResolver.Create<MarkableConfiguration>().CopyFrom(processMarkableConfiguration);
+            passConfiguration.ModelMatrix = processMarkableConfiguration.ModelMatrix * flowHolder.MarkableConfiguration.ModelMatrix *
+                                            ((flowHolder.JobElement as ITransformable)?.MarkableConfiguration.ModelMatrix ?? dmat4.Identity) *
+                                            (localProcessConfiguration?.ModelMatrix ?? dmat4.Identity);
+            if (localProcessConfiguration?.MarkerProfile.BitMaskOverride != null)
+                passConfiguration.MarkerProfile.BitMaskOverride = localProcessConfiguration.MarkerProfile.BitMaskOverride;
 
             foreach (var jobElementHolder in jobElements)
                 LocalChildJobElementIsAvailable?.Invoke(processingHolder, jobElementHolder, passConfiguration, OwnerID, maxFlowJobElementExecutions);
