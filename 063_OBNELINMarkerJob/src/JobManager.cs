@@ -11,6 +11,7 @@ using GlmSharp;
 using OBNELIN.Marker.Common.VariableManager;
 using OBNELIN.Marker.Configuration;
 using OBNELIN.Marker.Job.Executor;
+using OBNELIN.Marker.Job.Executor.JobElementExecutor;
 using OBNELIN.Marker.JobElement;
 using OBNELIN.Marker.Plugin;
 using OBNELIN.Marker.VectorGraphicElement;
@@ -229,8 +230,9 @@ namespace OBNELIN.Marker.Job
         }
 
         /// <summary>
-        /// Draws the paths of every vector graphic of the job, in its pen's colour, onto a square
-        /// of size pixels that shows the job's workspace (times scale) around its offset.
+        /// Dry-runs the job and draws the contours and fillings of every vector graphic it
+        /// processes, once per iteration, in its pen's colour, onto a square of size pixels that
+        /// shows the job's workspace (times scale) around its offset.
         /// </summary>
         private SKBitmap Render(JobDefinition jobDefinition, int size, double scale, Color background)
         {
@@ -240,48 +242,43 @@ namespace OBNELIN.Marker.Job
 
             var pixelsPerUnit = size / Math.Max(Math.Max(jobDefinition.Workspace.x, jobDefinition.Workspace.y), 1e-9) * scale;
             var center = jobDefinition.WorkspaceOffset;
+            var processed = new HashSet<(JobElementHolder, string)>();
 
-            foreach (var jobElementHolder in GetVectorGraphicHolders(jobDefinition.JobElements))
+            DryRunAsync(jobDefinition, false, null, (sender, e) =>
             {
-                var vectorGraphic = (BaseMarkableVectorGraphic)jobElementHolder.JobElement;
-                if (vectorGraphic.IsDirty || vectorGraphic.VectorGraphicEngine.Layers.Count == 0)
-                    vectorGraphic.Rebuild(jobElementHolder.MarkableConfiguration.ModelMatrix * vectorGraphic.MarkableConfiguration.ModelMatrix);
-
-                var modelMatrix = jobElementHolder.CalculateResultingModelMatrix();
-                var penSet = jobElementHolder.ResolvePenSet(jobDefinition.PenSet);
-                SKPoint ToPixel(dvec3 point)
+                var jobElementHolder = e.JobElement?.JobElementHolder;
+                if (e.WaitType != WaitType.AfterProcessing || !(jobElementHolder?.JobElement is BaseMarkableVectorGraphic vectorGraphic)) return;
+                lock (processed)
                 {
-                    var p = (modelMatrix * new dvec4(point, 1)).xyz;
-                    return new SKPoint((float)(size / 2.0 + (p.x - center.x) * pixelsPerUnit), (float)(size / 2.0 - (p.y - center.y) * pixelsPerUnit));
-                }
-
-                foreach (var layer in vectorGraphic.VectorGraphicEngine.Layers)
-                foreach (var path in layer.Paths)
-                {
-                    var penNumber = path.PenNumber ?? layer.PenNumber ?? vectorGraphic.PenNumber;
-                    var penColor = penSet.GetPenOrDefault(penNumber).Color ?? Colors.Black;
-                    using var skPath = new SKPath();
-                    skPath.MoveTo(ToPixel(path.Location));
-                    foreach (var command in path.Commands)
+                    if (!processed.Add((jobElementHolder, e.JobElement.IterationTag))) return;
+                    var modelMatrix = e.ProcessMarkableConfiguration.ModelMatrix * jobElementHolder.MarkableConfiguration.ModelMatrix * vectorGraphic.MarkableConfiguration.ModelMatrix;
+                    var penSet = jobElementHolder.ResolvePenSet(jobDefinition.PenSet);
+                    SKPoint ToPixel(dvec3 point)
                     {
-                        if (command is SetPenMetafileCommand || command is LaserOffMetafileCommand) continue;
-                        _metafileCommandWrapperFactory(command, ToPixel).AddToPath(skPath, dmat4.Identity, dvec2.Ones, 0, null);
+                        var p = (modelMatrix * new dvec4(point, 1)).xyz;
+                        return new SKPoint((float)(size / 2.0 + (p.x - center.x) * pixelsPerUnit), (float)(size / 2.0 - (p.y - center.y) * pixelsPerUnit));
                     }
-                    using var paint = new SKPaint { Color = new SKColor(penColor.R, penColor.G, penColor.B), Style = SKPaintStyle.Stroke, StrokeWidth = 1, IsAntialias = true };
-                    canvas.DrawPath(skPath, paint);
+
+                    var engine = vectorGraphic.VectorGraphicEngine;
+                    foreach (var layer in engine.Layers.Concat(engine.GetAllFillings(null, 1)))
+                    foreach (var path in layer.Paths)
+                    {
+                        var penNumber = path.PenNumber ?? layer.PenNumber ?? vectorGraphic.PenNumber;
+                        var penColor = penSet.GetPenOrDefault(penNumber).Color ?? Colors.Black;
+                        using var skPath = new SKPath();
+                        skPath.MoveTo(ToPixel(path.Location));
+                        foreach (var command in path.Commands)
+                        {
+                            if (command is SetPenMetafileCommand || command is LaserOffMetafileCommand) continue;
+                            _metafileCommandWrapperFactory(command, ToPixel).AddToPath(skPath, dmat4.Identity, dvec2.Ones, 0, null);
+                        }
+                        using var paint = new SKPaint { Color = new SKColor(penColor.R, penColor.G, penColor.B), Style = SKPaintStyle.Stroke, StrokeWidth = 1, IsAntialias = true };
+                        canvas.DrawPath(skPath, paint);
+                    }
                 }
-            }
+            }).Wait();
 
             return bitmap;
-        }
-
-        private static IEnumerable<JobElementHolder> GetVectorGraphicHolders(IEnumerable<JobElementHolder> jobElementHolders)
-        {
-            foreach (var jobElementHolder in jobElementHolders)
-            {
-                if (jobElementHolder.JobElement is BaseMarkableVectorGraphic) yield return jobElementHolder;
-                foreach (var child in GetVectorGraphicHolders(jobElementHolder.Children)) yield return child;
-            }
         }
 
         #endregion

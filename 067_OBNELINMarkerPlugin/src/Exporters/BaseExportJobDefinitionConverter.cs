@@ -16,9 +16,10 @@ namespace OBNELIN.MarkerPlugin.Exporters
 {
     /// <summary>
     /// Base of the export-only job converters. The dry run hands over every vector graphic after
-    /// processing with the model matrix it was processed with; its contours and fillings are
-    /// flattened to polylines in mm (the job's µm times 1E-03, as the CAD export scales them), in
-    /// the colours of their pens, on the job's workspace, and the subclass writes them.
+    /// processing with the process matrix of its pass, followed by its holder's and its own; its
+    /// contours and fillings are flattened to polylines in mm (the job's µm times 1E-03, as the
+    /// CAD export scales them), in the colours of their pens, on the job's workspace, and the
+    /// subclass writes them.
     /// </summary>
     public abstract class BaseExportJobDefinitionConverter : BaseJobDefinitionConverter
     {
@@ -83,7 +84,8 @@ namespace OBNELIN.MarkerPlugin.Exporters
                 if (e.WaitType != WaitType.AfterProcessing || !(jobElementHolder?.JobElement is BaseMarkableVectorGraphic)) return;
                 lock (processed)
                     if (processed.Add((jobElementHolder, e.JobElement.IterationTag)))
-                        Add(jobDefinition, jobElementHolder, e.ProcessMarkableConfiguration.ModelMatrix, drawing);
+                        Add(jobDefinition, jobElementHolder, e.ProcessMarkableConfiguration.ModelMatrix * jobElementHolder.MarkableConfiguration.ModelMatrix *
+                                                             ((BaseMarkableVectorGraphic)jobElementHolder.JobElement).MarkableConfiguration.ModelMatrix, drawing);
             });
             Write(drawing, targetStream);
         }
