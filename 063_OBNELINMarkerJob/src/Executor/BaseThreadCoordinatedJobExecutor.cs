@@ -15,7 +15,8 @@ namespace OBNELIN.Marker.Job.Executor
     /// <summary>
     /// Job executor that runs the job on each of its scan controllers in a thread of its own; on
     /// each controller the job's element executors are coordinated by a JobElementExecutorCoordinator.
-    /// Without a scan controller (IgnoreScanController) the job is run once with none.
+    /// A run that ignores the scan controllers (a dry run) passes them on without sending them
+    /// anything, so the statistics are counted per controller; a job without any runs once with none.
     /// </summary>
     public abstract class BaseThreadCoordinatedJobExecutor : BaseJobExecutor
     {
@@ -41,9 +42,8 @@ namespace OBNELIN.Marker.Job.Executor
                 ? null
                 : _configurationManager?.LoadWorkspaceConfigurations().FirstOrDefault(x => x.Name == jobDefinition.WorkspaceConfiguration);
 
-            IList<BaseScanController> scanControllers = profile.IgnoreScanController
-                ? new List<BaseScanController> { null }
-                : jobDefinition.GetScanControllers().ToList();
+            IList<BaseScanController> scanControllers = jobDefinition.GetScanControllers().ToList();
+            if (!scanControllers.Any() && profile.IgnoreScanController) scanControllers.Add(null);
             if (!scanControllers.Any()) throw new ApplicationException($"The job '{jobDefinition.Label}' has no scan controller to run on.");
 
             // A job that names no workspace configuration runs on its own scan controllers, each
