@@ -69,4 +69,22 @@ public class JobExecutionRulesTests
         pool.Release(new List<int> { 3 });
         Assert.Equal(new List<int> { 3 }, pool.Acquire(1));
     }
+
+    [Fact]
+    public void StreamingElementsTakeEveryListOfTheStreamPoolOtherElementsOneStaticList()
+    {
+        var map = new Dictionary<int, PoolType> { { 0, PoolType.Static }, { 10, PoolType.Stream }, { 11, PoolType.Stream } };
+
+        var stream = JobElementExecutorCoordinator.CreateAllocationInfo(ExecutorOptions.ALL_ACTIVE | ExecutorOptions.OBEY_LAYER_STATE, map, true);
+        Assert.Equal((2, PoolType.Stream, RepeatMode.SetOnce), (stream.ReqLists, stream.ReqPoolType, stream.RepeatMode));
+        Assert.Equal(ExecutorOptions.ALL_ACTIVE | ExecutorOptions.OBEY_LAYER_STATE | ExecutorOptions.Stream, stream.ExecutorOptions);
+
+        var automation = JobElementExecutorCoordinator.CreateAllocationInfo(ExecutorOptions.ALL_ACTIVE, map, false);
+        Assert.Equal((1, PoolType.Static, ExecutorOptions.ALL_ACTIVE), (automation.ReqLists, automation.ReqPoolType, automation.ExecutorOptions));
+
+        // A run kept on the card and a profile with one stream list do not stream.
+        Assert.Equal(PoolType.Static, JobElementExecutorCoordinator.CreateAllocationInfo(ExecutorOptions.Execute, map, true).ReqPoolType);
+        map.Remove(11);
+        Assert.Equal(PoolType.Static, JobElementExecutorCoordinator.CreateAllocationInfo(ExecutorOptions.ALL_ACTIVE, map, true).ReqPoolType);
+    }
 }

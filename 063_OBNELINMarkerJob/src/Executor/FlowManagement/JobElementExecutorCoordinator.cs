@@ -81,6 +81,26 @@ namespace OBNELIN.Marker.Job.Executor.FlowManagement
             return options;
         }
 
+        /// <summary>
+        /// What an element asks of the list pools: an element that can stream (a vector graphic on
+        /// a scan controller, not in a single list) whose stages all run streams its content
+        /// through every list of the profile's stream pool, set once each (two lists at least, so
+        /// one is set while the other runs); any other element takes one list of the static pool.
+        /// </summary>
+        internal static JobElementAllocationInfo CreateAllocationInfo(ExecutorOptions options, IDictionary<int, PoolType> listPoolMap, bool canStream)
+        {
+            const ExecutorOptions listStages = ExecutorOptions.Prepare | ExecutorOptions.Set | ExecutorOptions.Execute;
+            var streamLists = listPoolMap.Count(x => x.Value == PoolType.Stream);
+            var stream = canStream && streamLists > 1 && (options & listStages) == listStages;
+            return new JobElementAllocationInfo
+            {
+                ReqLists = stream ? streamLists : 1,
+                ReqPoolType = stream ? PoolType.Stream : PoolType.Static,
+                RepeatMode = stream ? RepeatMode.SetOnce : RepeatMode.Trigger,
+                ExecutorOptions = stream ? options | ExecutorOptions.Stream : options
+            };
+        }
+
         public void Run()
         {
             var rootProcessingHolder = new ProcessingHolder
@@ -138,12 +158,8 @@ namespace OBNELIN.Marker.Job.Executor.FlowManagement
             executor.ScanControllerTieBreaker = _scanControllerTieBreaker;
             _prepareExecutor(executor);
 
-            var allocationInfo = new JobElementAllocationInfo
-            {
-                ReqLists = 1,
-                ReqPoolType = PoolType.Static,
-                ExecutorOptions = ResolveExecutorOptions(_profile.ExecutorOptions, _jobDefinition.MarkOnTheFlyMode)
-            };
+            var allocationInfo = CreateAllocationInfo(ResolveExecutorOptions(_profile.ExecutorOptions, _jobDefinition.MarkOnTheFlyMode), _profile.ListPoolMap,
+                jobElement is BaseMarkableVectorGraphic && !_profile.IsSingleList && !_profile.IgnoreScanController);
             executor.SetParameters(new JobElementExecutorParametersHolder
             {
                 ParentProcessingHolder = parentProcessingHolder,
