@@ -156,13 +156,14 @@ namespace OBNELIN.Marker.VectorGraphicElement.MetafileCommand
         Jump
     }
 
+    /// <summary>The codes the card takes: 11 and 12 for the Z bias and its delay, 102 for the dash offset.</summary>
     public enum SetDataMetafileCommandCode
     {
         Ramping,
         SecondaryRamping,
-        SetActiveZBias,
-        SetBiasDelay,
-        SetDashPattern,
+        SetActiveZBias = 11,
+        SetBiasDelay = 12,
+        SetDashPattern = 102,
         SetLabel
     }
 }

@@ -4,6 +4,7 @@ using Newtonsoft.Json;
 using OBNELIN.Marker.Common;
 using OBNELIN.Marker.DependencyFactory;
 using OBNELIN.Marker.VectorGraphicElement.Barcode;
+using OBNELIN.Marker.VectorGraphicElement.MetafileCommand;
 using Xunit;
 
 namespace OBNELIN.Marker.VectorGraphicElement.Tests
@@ -45,6 +46,15 @@ namespace OBNELIN.Marker.VectorGraphicElement.Tests
             var exception = Assert.Throws<ArgumentException>(() =>
                 Engine().CreateBarcode(new EanProfile { Data = "not digits" }, out _, out _));
             Assert.StartsWith("Error creating barcode:", exception.Message);
+        }
+
+        // The solar-wafer designer writes its dash offsets under code 102, the 3D calibration
+        // pattern its Z bias and bias delay under 11 and 12; the renderer reads them by name.
+        [Fact]
+        public void SetDataCodesAreTheNumbersTheElementsWrite()
+        {
+            Assert.Equal(SetDataMetafileCommandCode.SetDashPattern, (SetDataMetafileCommandCode)102);
+            Assert.Equal(new[] { 11, 12 }, new[] { (int)SetDataMetafileCommandCode.SetActiveZBias, (int)SetDataMetafileCommandCode.SetBiasDelay });
         }
     }
 }
