@@ -373,7 +373,7 @@ namespace OBNELIN.Marker.GUI.Plugin.Services
 
 		public void SaveDeviceConfiguration()
 		{
-			var generalDirectory = _markerAPI.ConfigurationManager.LoadApplicationConfiguration().ConfigurationDirectory;
+			var generalDirectory = _markerAPI.ConfigurationManager.LoadApplicationConfiguration(ConfigurationLevel.System).ConfigurationDirectory;
 			var deviceFile = generalDirectory + "Devices.json";
 			_markerAPI.DeviceManager.SaveConfiguration(deviceFile);
 		}
@@ -525,7 +525,7 @@ namespace OBNELIN.Marker.GUI.Plugin.Services
 		{
 			try
 			{
-				var generalDirectory = _markerAPI.ConfigurationManager.LoadApplicationConfiguration().ConfigurationDirectory;
+				var generalDirectory = _markerAPI.ConfigurationManager.LoadApplicationConfiguration(ConfigurationLevel.System).ConfigurationDirectory;
 				var deviceFile = generalDirectory + "Devices.json";
 				if (File.Exists(deviceFile))
 				{
