@@ -64,11 +64,12 @@ namespace OBNELIN.Marker.Job.Executor
             profile.JobStatisticsMap.Clear();
 
             var scanControllerTieBreaker = new ScanControllerTieBreaker();
+            using var loopIterationBarrier = profile.LoopIterationSync && scanControllers.Count > 1 ? new Barrier(scanControllers.Count) : null;
             OnRunJobStarted();
             try
             {
                 var tasks = scanControllers
-                    .Select(scanController => Task.Factory.StartNew(() => RunOnScanController(jobDefinition, scanController, workspaceConfiguration, scanControllerTieBreaker, variableScopeName, cancellationToken), TaskCreationOptions.LongRunning))
+                    .Select(scanController => Task.Factory.StartNew(() => RunOnScanController(jobDefinition, scanController, workspaceConfiguration, scanControllerTieBreaker, variableScopeName, loopIterationBarrier, cancellationToken), TaskCreationOptions.LongRunning))
                     .ToArray();
                 try
                 {
@@ -90,16 +91,18 @@ namespace OBNELIN.Marker.Job.Executor
             }
         }
 
-        private void RunOnScanController(JobDefinition jobDefinition, BaseScanController scanController, WorkspaceConfiguration workspaceConfiguration, ScanControllerTieBreaker scanControllerTieBreaker, string variableScopeName, CancellationToken cancellationToken)
+        private void RunOnScanController(JobDefinition jobDefinition, BaseScanController scanController, WorkspaceConfiguration workspaceConfiguration, ScanControllerTieBreaker scanControllerTieBreaker, string variableScopeName, Barrier loopIterationBarrier, CancellationToken cancellationToken)
         {
             var coordinator = new JobElementExecutorCoordinator(jobDefinition, JobExecutorProfile, scanController, workspaceConfiguration,
-                _jobElementExecutorFactory, PrepareJobElementExecutor, scanControllerTieBreaker, variableScopeName, cancellationToken);
+                _jobElementExecutorFactory, PrepareJobElementExecutor, scanControllerTieBreaker, variableScopeName, cancellationToken, loopIterationBarrier);
             try
             {
                 coordinator.Run();
             }
             finally
             {
+                // A controller that is done (or failed) no longer holds the others up.
+                loopIterationBarrier?.RemoveParticipant();
                 JobExecutorProfile.ExecutorFinishedDelegate?.Invoke(this, new ExecutorFinishedEventArgs { ScanController = scanController });
             }
         }

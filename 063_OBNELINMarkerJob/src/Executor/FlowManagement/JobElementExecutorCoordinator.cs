@@ -36,11 +36,15 @@ namespace OBNELIN.Marker.Job.Executor.FlowManagement
         private readonly ConditionalWeakTable<ProcessingHolder, BaseJobElementExecutor> _executorMap = new ConditionalWeakTable<ProcessingHolder, BaseJobElementExecutor>();
         private readonly List<BaseJobElementExecutor> _executors = new List<BaseJobElementExecutor>();
         private readonly HashSet<BaseFlowJobElement> _subscribedFlows = new HashSet<BaseFlowJobElement>();
+        private readonly Barrier _loopIterationBarrier;
+        private (string Tag, JobElementHolder Parent) _lastSyncPoint;
 
         public JobElementExecutorCoordinator(JobDefinition jobDefinition, BaseJobExecutorProfile profile, BaseScanController scanController,
             WorkspaceConfiguration workspaceConfiguration, Func<Type, BaseJobElementExecutor> jobElementExecutorFactory,
-            Action<BaseJobElementExecutor> prepareExecutor, ScanControllerTieBreaker scanControllerTieBreaker, string variableScopeName, CancellationToken cancellationToken)
+            Action<BaseJobElementExecutor> prepareExecutor, ScanControllerTieBreaker scanControllerTieBreaker, string variableScopeName, CancellationToken cancellationToken,
+            Barrier loopIterationBarrier = null)
         {
+            _loopIterationBarrier = loopIterationBarrier;
             _variableScopeName = variableScopeName;
             _scanControllerTieBreaker = scanControllerTieBreaker;
             _jobDefinition = jobDefinition;
@@ -132,6 +136,17 @@ namespace OBNELIN.Marker.Job.Executor.FlowManagement
             _executorMap.TryGetValue(e.ParentJobElement, out var parentExecutor);
             var childExecutor = CreateExecutor(parentExecutor, e.ParentJobElement, e.JobElement, e.ProcessMarkableConfiguration);
             if (childExecutor == null) return;
+
+            // With LoopIterationSync the scan controllers wait for each other where the job's
+            // statistics add their sync waits: before an automation, and where the iteration tag
+            // or the parent of the elements changes.
+            var jobElement = e.JobElement.JobElementHolder.JobElement;
+            if (_loopIterationBarrier != null && !(jobElement is BaseFlowJobElement))
+            {
+                var syncPoint = (e.JobElement.Tag, e.JobElement.JobElementHolder.Parent);
+                if (jobElement is BaseAutomationJobElement || syncPoint != _lastSyncPoint) _loopIterationBarrier.SignalAndWait(_cancellationToken);
+                _lastSyncPoint = syncPoint;
+            }
 
             childExecutor.Run();
             if (childExecutor.Error != null) ExceptionDispatchInfo.Capture(childExecutor.Error).Throw();
