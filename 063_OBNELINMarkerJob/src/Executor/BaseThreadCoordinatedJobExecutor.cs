@@ -15,7 +15,8 @@ namespace OBNELIN.Marker.Job.Executor
     /// <summary>
     /// Job executor that runs the job on each of its scan controllers in a thread of its own; on
     /// each controller the job's element executors are coordinated by a JobElementExecutorCoordinator.
-    /// Without a scan controller (IgnoreScanController) the job is run once with none.
+    /// A run that ignores the scan controllers (a dry run) passes them on without sending them
+    /// anything, so the statistics are counted per controller; a job without any runs once with none.
     /// </summary>
     public abstract class BaseThreadCoordinatedJobExecutor : BaseJobExecutor
     {
@@ -41,9 +42,8 @@ namespace OBNELIN.Marker.Job.Executor
                 ? null
                 : _configurationManager?.LoadWorkspaceConfigurations().FirstOrDefault(x => x.Name == jobDefinition.WorkspaceConfiguration);
 
-            IList<BaseScanController> scanControllers = profile.IgnoreScanController
-                ? new List<BaseScanController> { null }
-                : jobDefinition.GetScanControllers().ToList();
+            IList<BaseScanController> scanControllers = jobDefinition.GetScanControllers().ToList();
+            if (!scanControllers.Any() && profile.IgnoreScanController) scanControllers.Add(null);
             if (!scanControllers.Any()) throw new ApplicationException($"The job '{jobDefinition.Label}' has no scan controller to run on.");
 
             // A job that names no workspace configuration runs on its own scan controllers, each
@@ -64,11 +64,12 @@ namespace OBNELIN.Marker.Job.Executor
             profile.JobStatisticsMap.Clear();
 
             var scanControllerTieBreaker = new ScanControllerTieBreaker();
+            using var loopIterationBarrier = profile.LoopIterationSync && scanControllers.Count > 1 ? new Barrier(scanControllers.Count) : null;
             OnRunJobStarted();
             try
             {
                 var tasks = scanControllers
-                    .Select(scanController => Task.Factory.StartNew(() => RunOnScanController(jobDefinition, scanController, workspaceConfiguration, scanControllerTieBreaker, variableScopeName, cancellationToken), TaskCreationOptions.LongRunning))
+                    .Select(scanController => Task.Factory.StartNew(() => RunOnScanController(jobDefinition, scanController, workspaceConfiguration, scanControllerTieBreaker, variableScopeName, loopIterationBarrier, cancellationToken), TaskCreationOptions.LongRunning))
                     .ToArray();
                 try
                 {
@@ -90,16 +91,18 @@ namespace OBNELIN.Marker.Job.Executor
             }
         }
 
-        private void RunOnScanController(JobDefinition jobDefinition, BaseScanController scanController, WorkspaceConfiguration workspaceConfiguration, ScanControllerTieBreaker scanControllerTieBreaker, string variableScopeName, CancellationToken cancellationToken)
+        private void RunOnScanController(JobDefinition jobDefinition, BaseScanController scanController, WorkspaceConfiguration workspaceConfiguration, ScanControllerTieBreaker scanControllerTieBreaker, string variableScopeName, Barrier loopIterationBarrier, CancellationToken cancellationToken)
         {
             var coordinator = new JobElementExecutorCoordinator(jobDefinition, JobExecutorProfile, scanController, workspaceConfiguration,
-                _jobElementExecutorFactory, PrepareJobElementExecutor, scanControllerTieBreaker, variableScopeName, cancellationToken);
+                _jobElementExecutorFactory, PrepareJobElementExecutor, scanControllerTieBreaker, variableScopeName, cancellationToken, loopIterationBarrier);
             try
             {
                 coordinator.Run();
             }
             finally
             {
+                // A controller that is done (or failed) no longer holds the others up.
+                loopIterationBarrier?.RemoveParticipant();
                 JobExecutorProfile.ExecutorFinishedDelegate?.Invoke(this, new ExecutorFinishedEventArgs { ScanController = scanController });
             }
         }

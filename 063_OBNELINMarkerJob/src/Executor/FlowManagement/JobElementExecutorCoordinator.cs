@@ -4,6 +4,7 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Runtime.ExceptionServices;
 using System.Threading;
+using OBNELIN.Marker.Common;
 using OBNELIN.Marker.Configuration;
 using OBNELIN.Marker.Device.ScanController;
 using OBNELIN.Marker.Job.Executor.JobElementExecutor;
@@ -35,11 +36,15 @@ namespace OBNELIN.Marker.Job.Executor.FlowManagement
         private readonly ConditionalWeakTable<ProcessingHolder, BaseJobElementExecutor> _executorMap = new ConditionalWeakTable<ProcessingHolder, BaseJobElementExecutor>();
         private readonly List<BaseJobElementExecutor> _executors = new List<BaseJobElementExecutor>();
         private readonly HashSet<BaseFlowJobElement> _subscribedFlows = new HashSet<BaseFlowJobElement>();
+        private readonly Barrier _loopIterationBarrier;
+        private (string Tag, JobElementHolder Parent) _lastSyncPoint;
 
         public JobElementExecutorCoordinator(JobDefinition jobDefinition, BaseJobExecutorProfile profile, BaseScanController scanController,
             WorkspaceConfiguration workspaceConfiguration, Func<Type, BaseJobElementExecutor> jobElementExecutorFactory,
-            Action<BaseJobElementExecutor> prepareExecutor, ScanControllerTieBreaker scanControllerTieBreaker, string variableScopeName, CancellationToken cancellationToken)
+            Action<BaseJobElementExecutor> prepareExecutor, ScanControllerTieBreaker scanControllerTieBreaker, string variableScopeName, CancellationToken cancellationToken,
+            Barrier loopIterationBarrier = null)
         {
+            _loopIterationBarrier = loopIterationBarrier;
             _variableScopeName = variableScopeName;
             _scanControllerTieBreaker = scanControllerTieBreaker;
             _jobDefinition = jobDefinition;
@@ -80,6 +85,26 @@ namespace OBNELIN.Marker.Job.Executor.FlowManagement
             return options;
         }
 
+        /// <summary>
+        /// What an element asks of the list pools: an element that can stream (a vector graphic on
+        /// a scan controller, not in a single list) whose stages all run streams its content
+        /// through every list of the profile's stream pool, set once each (two lists at least, so
+        /// one is set while the other runs); any other element takes one list of the static pool.
+        /// </summary>
+        internal static JobElementAllocationInfo CreateAllocationInfo(ExecutorOptions options, IDictionary<int, PoolType> listPoolMap, bool canStream)
+        {
+            const ExecutorOptions listStages = ExecutorOptions.Prepare | ExecutorOptions.Set | ExecutorOptions.Execute;
+            var streamLists = listPoolMap.Count(x => x.Value == PoolType.Stream);
+            var stream = canStream && streamLists > 1 && (options & listStages) == listStages;
+            return new JobElementAllocationInfo
+            {
+                ReqLists = stream ? streamLists : 1,
+                ReqPoolType = stream ? PoolType.Stream : PoolType.Static,
+                RepeatMode = stream ? RepeatMode.SetOnce : RepeatMode.Trigger,
+                ExecutorOptions = stream ? options | ExecutorOptions.Stream : options
+            };
+        }
+
         public void Run()
         {
             var rootProcessingHolder = new ProcessingHolder
@@ -112,6 +137,17 @@ namespace OBNELIN.Marker.Job.Executor.FlowManagement
             var childExecutor = CreateExecutor(parentExecutor, e.ParentJobElement, e.JobElement, e.ProcessMarkableConfiguration);
             if (childExecutor == null) return;
 
+            // With LoopIterationSync the scan controllers wait for each other where the job's
+            // statistics add their sync waits: before an automation, and where the iteration tag
+            // or the parent of the elements changes.
+            var jobElement = e.JobElement.JobElementHolder.JobElement;
+            if (_loopIterationBarrier != null && !(jobElement is BaseFlowJobElement))
+            {
+                var syncPoint = (e.JobElement.Tag, e.JobElement.JobElementHolder.Parent);
+                if (jobElement is BaseAutomationJobElement || syncPoint != _lastSyncPoint) _loopIterationBarrier.SignalAndWait(_cancellationToken);
+                _lastSyncPoint = syncPoint;
+            }
+
             childExecutor.Run();
             if (childExecutor.Error != null) ExceptionDispatchInfo.Capture(childExecutor.Error).Throw();
         }
@@ -137,18 +173,14 @@ namespace OBNELIN.Marker.Job.Executor.FlowManagement
             executor.ScanControllerTieBreaker = _scanControllerTieBreaker;
             _prepareExecutor(executor);
 
-            var allocationInfo = new JobElementAllocationInfo
-            {
-                ReqLists = 1,
-                ReqPoolType = PoolType.Static,
-                ExecutorOptions = ResolveExecutorOptions(_profile.ExecutorOptions, _jobDefinition.MarkOnTheFlyMode)
-            };
+            var allocationInfo = CreateAllocationInfo(ResolveExecutorOptions(_profile.ExecutorOptions, _jobDefinition.MarkOnTheFlyMode), _profile.ListPoolMap,
+                jobElement is BaseMarkableVectorGraphic && !_profile.IsSingleList && !_profile.IgnoreScanController);
             executor.SetParameters(new JobElementExecutorParametersHolder
             {
                 ParentProcessingHolder = parentProcessingHolder,
                 ProcessingHolder = processingHolder,
                 ProcessMarkableConfiguration = processMarkableConfiguration,
-                TopPenSet = _jobDefinition.PenSet,
+                TopPenSet = new PenSet().CopyFrom(_jobDefinition.PenSet).MergeFrom(_jobDefinition.StoredPenSet),
                 ScanController = _scanController,
                 ParentAllocationInfo = parentExecutor?.AllocationInfo,
                 AllocationInfo = allocationInfo,
