@@ -82,11 +82,19 @@ namespace OBNELIN.ProductInstaller.Example
                 return 1;
             }
 
-            updater.RetrieveVersion(devices);
-            devices.ForEach(d => Console.WriteLine("{0}: firmware version {1}", d.ID, d.Version));
+            try
+            {
+                updater.RetrieveVersion(devices);
+                devices.ForEach(d => Console.WriteLine("{0}: firmware version {1}", d.ID, d.Version));
 
-            Console.WriteLine("Uploading {0}...", options.Image);
-            updater.Update(devices, options.Image);
+                Console.WriteLine("Uploading {0}...", options.Image);
+                updater.Update(devices, options.Image);
+            }
+            catch (Exception e) when (e.GetBaseException() is UpdateException error)
+            {
+                Console.WriteLine("{0}: {1}", error.Device.ID, error.Message);
+                return 1;
+            }
             return success ? 0 : 1;
         }
     }

@@ -208,7 +208,7 @@ namespace OBNELIN.SPICE3.Webinterface
             try 
             {
                 // Apps under /opt get the factory helper; all others the user helper.
-                UnixFileInfo autostartHelper = appInfo.Path.StartsWith("/opt") ? new UnixFileInfo(_autostartFactoryHelper) : new UnixFileInfo(_autostartHelper);
+                UnixFileInfo autostartHelper = appInfo.Path.StartsWith(Driver.Utils.HardwarePath("/opt")) ? new UnixFileInfo(_autostartFactoryHelper) : new UnixFileInfo(_autostartHelper);
                 // Both links point at the same helper; it can only tell start from stop by the
                 // name it was invoked as.
                 autostartHelper.CreateSymbolicLink(_appAutostartDir + "/" + appInfo.Name + ".start");
