@@ -527,12 +527,12 @@ namespace OBNELIN.DeviceUpdater.SPICE3
                 get { return _Status; }
                 private set
                 {
-                    // Setting Error never changes IsUpdating, so a read error in the middle of an
-                    // update does not end the polling loop.
+                    // Idle and LastUpdateFailed end the polling loop. Setting Error never changes
+                    // IsUpdating, so a read error in the middle of an update does not end it.
                     if (_Status != value)
                     {
                         _Status = value;
-                        if (value == UpdateStatus.Idle)
+                        if (value == UpdateStatus.Idle || value == UpdateStatus.LastUpdateFailed)
                         {
                             IsUpdating = false;
                         }

@@ -1,7 +1,8 @@
 #!/usr/bin/env bash
 # Stand-in for the SP-ICE-3 card's hardware (FPGA sysfs attributes, /dev/spice3 devices, RTC, EEPROM):
-# builds the folder tree that SPICE3_HW_ROOT points the card programs at, then starts responder.py on it.
-# Usage: make-card.sh <folder>   (prints the responder's pid; it also stops by itself once <folder> is removed)
+# builds the folder tree that SPICE3_HW_ROOT points the card programs at, then starts the card OS's update daemon
+# (update-daemon) and responder.py on it.
+# Usage: make-card.sh <folder>   (prints the responder's pid; both also stop by themselves once <folder> is removed)
 set -euo pipefail
 root=$(realpath -m "${1:?usage: make-card.sh <folder>}")
 sys=$root/sys/class/engine/engine
@@ -63,15 +64,19 @@ for f in pcorr powercal0 powercal1 fcorr0 fcorr1 fcorr2 fcorr3; do : > "$dev/$f"
 : > "$root/dev/rtc0"
 [ -f "$root/tmp/eeprom/SN.txt" ] || echo "SN312345" > "$root/tmp/eeprom/SN.txt"
 
-# web interface (024): firmware image and driver versions, a network interface, the update folder and update log
-# (the log has no "PID of Update Daemon" line, so an upload signals no process)
+# web interface (024): firmware image and driver versions, a network interface, the update folder and update log, the
+# update's progress file (served as /Content/update.txt), the card's sudo (<folder>/usr/bin) and its update daemon
 echo "1.38.2" > "$root/spice3-image-version"
 attr "$sys/drv_version" "1.0.0"
 mkdir -p "$root/sys/class/net/eth0" "$root/var/updates" "$root/var/log" "$root/media/fat"
 echo "00:00:00:00:00:00" > "$root/sys/class/net/eth0/address"
 [ -f "$root/home/spice3/log/update.spice3.log" ] || echo "Booted from the stand-in card" > "$root/home/spice3/log/update.spice3.log"
+mkdir -p "$root/opt/OBNELIN/SPICE3/lib/Content" "$root/usr/bin"
+touch "$root/opt/OBNELIN/SPICE3/lib/Content/update.txt"
 
 here=$(dirname "$(realpath "$0")")
+ln -sf "$here/sudo" "$root/usr/bin/sudo"
+setsid bash "$here/update-daemon" "$root" >> "$root/update-daemon.log" 2>&1 < /dev/null &
 rm -f "$root/responder.ready"
 setsid python3 "$here/responder.py" "$root" > "$root/responder.log" 2>&1 < /dev/null &
 echo $! | tee "$root/responder.pid"

@@ -45,6 +45,7 @@ namespace OBNELIN.DeviceUpdater.SPICE3.Tests
         {
             var info = new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
             if (hwRoot != null) info.EnvironmentVariables["SPICE3_HW_ROOT"] = hwRoot;
+            if (hwRoot != null) info.EnvironmentVariables["PATH"] = $"{hwRoot}/usr/bin:{Environment.GetEnvironmentVariable("PATH")}";
             var p = Process.Start(info);
             processes.Add(p);
             return p;
@@ -85,17 +86,20 @@ namespace OBNELIN.DeviceUpdater.SPICE3.Tests
     public class UpdaterTests
     {
         [Fact]
-        public void UpdaterReadsTheVersionAndUploadsTheImage()
+        public void UpdaterFollowsTheCardsProgressToTheUpdatesEnd()
         {
             using (var card = new Card())
             {
                 var image = Path.Combine(card.Root, "update-spice3-1.38.3.tar.bz2");
-                File.WriteAllBytes(image, new byte[] { 1, 2, 3 });
+                File.WriteAllText(card.Root + "/rootfs.img", "firmware");
+                Process.Start("tar", $"-cjf {image} -C {card.Root} rootfs.img").WaitForExit();
                 var updater = new SPICE3DeviceUpdater();
                 var progress = new List<int>();
                 var completed = new List<CompletedEventArgs>();
+                var progressFile = card.Root + "/opt/OBNELIN/SPICE3/lib/Content/update.txt";
+                var progressAtEnd = new List<string>();
                 updater.Progress += (s, e) => progress.Add(e.Progress);
-                updater.Completed += (s, e) => completed.Add(e);
+                updater.Completed += (s, e) => { completed.Add(e); progressAtEnd.Add(File.ReadAllText(progressFile).Trim()); };
                 var devices = new[] { card.Device("obnelin") };
 
                 updater.RetrieveVersion(devices);
@@ -103,8 +107,18 @@ namespace OBNELIN.DeviceUpdater.SPICE3.Tests
 
                 updater.Update(devices, image);
                 Assert.True(completed.Single().Success, completed.Single().ErrorMessage);
-                Assert.Equal(new[] { 0, 5, 100 }, progress);
-                Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(card.Root + "/var/updates/update-spice3-1.38.3.tar.bz2"));
+                Assert.Equal("100", progressAtEnd.Single());
+                // upload 0, uploaded 5, then the update daemon's steps as the card serves them
+                Assert.Equal(new[] { 0, 5 }, progress.Take(2));
+                Assert.Subset(new HashSet<int> { 1, 20, 40, 60, 80, 100 }, new HashSet<int>(progress.Skip(2)));
+                Assert.Equal(100, progress.Last());
+                updater.RetrieveVersion(devices);
+                Assert.Equal("1.38.3", devices[0].Version.ToString());
+
+                File.WriteAllBytes(image, new byte[] { 1, 2, 3 });
+                updater.Update(devices, image);
+                Assert.Equal("Update failed", completed.Last().ErrorMessage);
+                Assert.Equal("-1", progressAtEnd.Last());
             }
         }
 

@@ -32,11 +32,12 @@ namespace OBNELIN.SPICE3.Webinterface.Tests
             Url = $"http://127.0.0.1:{port}";
             var start = new ProcessStartInfo("dotnet", $"OBNELIN.SPICE3.Webinterface.dll -p {port}") { WorkingDirectory = AppContext.BaseDirectory, RedirectStandardOutput = true };
             start.Environment["SPICE3_HW_ROOT"] = Root;
+            start.Environment["PATH"] = $"{Root}/usr/bin:{Environment.GetEnvironmentVariable("PATH")}";
             program = Process.Start(start);
             program.StandardOutput.ReadLine();
         }
 
-        static string Run(string file, string args)
+        public static string Run(string file, string args)
         {
             var p = Process.Start(new ProcessStartInfo(file, args) { RedirectStandardOutput = true });
             var output = p.StandardOutput.ReadLine();
@@ -134,23 +135,48 @@ namespace OBNELIN.SPICE3.Webinterface.Tests
         }
 
         [Fact]
-        public void FirmwareUploadStoresAValidImageAndRefusesOthers()
+        public void FirmwareUploadStartsTheUpdateDaemonOnAValidImageAndRefusesOthers()
         {
             using var card = new Card();
+            File.WriteAllText(card.Root + "/rootfs.img", "firmware");
+            Card.Run("tar", $"-cjf {card.Root}/image -C {card.Root} rootfs.img");
+            var image = File.ReadAllBytes(card.Root + "/image");
             using var client = card.Client();
             Card.Login(client, "spice3", "obnelin");
             string Upload(string name)
             {
-                var form = new MultipartFormDataContent { { new ByteArrayContent(new byte[] { 1, 2, 3 }), "upload", name } };
+                var form = new MultipartFormDataContent { { new ByteArrayContent(image), "upload", name } };
                 return client.PostAsync("/secure/update", form).Result.Content.ReadAsStringAsync().Result;
             }
             var refused = Upload("update-spice3-1.38.3.zip");
             Assert.Contains("must be of type", refused);
             Assert.Contains("enctype=\"multipart/form-data\"", refused);
             Assert.Contains("Invalid image version", Upload("update-spice3-1.33.9.tar.bz2"));
-            Upload("update-spice3-1.38.3.tar.bz2");
+            Assert.Contains("the update is running", Upload("update-spice3-1.38.3.tar.bz2"));
             Assert.Equal(new[] { "update-spice3-1.38.3.tar.bz2" }, Directory.GetFiles(card.Root + "/var/updates").Select(Path.GetFileName));
-            Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(card.Root + "/var/updates/update-spice3-1.38.3.tar.bz2"));
+            Assert.Equal(image, File.ReadAllBytes(card.Root + "/var/updates/update-spice3-1.38.3.tar.bz2"));
+            var progress = new List<string>();
+            for (int i = 0; i < 100 && !progress.Contains("100"); i++, Thread.Sleep(200)) progress.Add(client.GetStringAsync("/Content/update.txt").Result.Trim());
+            // the web interface's "1" and the daemon's steps (read empty while it writes one)
+            Assert.Equal(new[] { "20", "40", "60", "80", "100" }, progress.Where(p => p != "1" && p != "").Distinct());
+            Assert.Equal("1.38.3", File.ReadAllText(card.Root + "/spice3-image-version").Trim());
+        }
+
+        [Fact]
+        public void FactoryAppsGetTheFactoryAutostartHelperAndUserAppsTheUserOne()
+        {
+            using var card = new Card();
+            foreach (var app in new[] { "/opt/OBNELIN/SPICE3/apps/factory", "/home/spice3/binfiles/user" })
+            {
+                Directory.CreateDirectory(card.Root + app);
+                File.WriteAllText(card.Root + app + "/" + Path.GetFileName(app), "");
+                File.SetUnixFileMode(card.Root + app + "/" + Path.GetFileName(app), UnixFileMode.UserRead | UnixFileMode.UserExecute);
+            }
+            using var client = card.Client();
+            Card.Login(client, "spice3", "obnelin");
+            Card.Post(client, "/secure/apps", new Dictionary<string, string> { ["factory"] = "on", ["user"] = "on" });
+            Assert.Equal(card.Root + "/opt/OBNELIN/SPICE3/bin/autostartstopfactory", new FileInfo(card.Root + "/home/spice3/autostart/factory.start").LinkTarget);
+            Assert.Equal(card.Root + "/opt/OBNELIN/SPICE3/bin/autostartstop", new FileInfo(card.Root + "/home/spice3/autostart/user.stop").LinkTarget);
         }
 
         [Fact]

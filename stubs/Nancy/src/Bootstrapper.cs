@@ -29,6 +29,7 @@ namespace Nancy
     using System;
     using System.Linq;
     using Nancy.Bootstrapper;
+    using Nancy.Conventions;
     using Nancy.ErrorHandling;
     using Nancy.ViewEngines;
 
@@ -39,10 +40,14 @@ namespace Nancy
 
         protected virtual void ApplicationStartup(IPipelines pipelines) { }
 
+        protected virtual void ConfigureConventions(NancyConventions nancyConventions) { }
+
         public NancyEngine GetEngine()
         {
             var pipelines = new Pipelines();
             ApplicationStartup(pipelines);
+            var conventions = new NancyConventions();
+            ConfigureConventions(conventions);
             var factory = new SimpleViewFactory(RootPath);
             var types = GetType().Assembly.GetTypes().Where(t => !t.IsAbstract && t.IsClass).ToArray();
             var modules = types.Where(t => typeof(NancyModule).IsAssignableFrom(t)).ToArray();
@@ -50,7 +55,7 @@ namespace Nancy
                 .Select(t => (IStatusCodeHandler)(t.GetConstructor(new[] { typeof(IViewFactory) }) is { } c
                     ? c.Invoke(new object[] { factory }) : Activator.CreateInstance(t)))
                 .ToArray();
-            return new NancyEngine(RootPath, pipelines, factory, modules, handlers);
+            return new NancyEngine(RootPath, pipelines, conventions, factory, modules, handlers);
         }
     }
 }

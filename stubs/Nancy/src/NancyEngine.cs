@@ -1,12 +1,12 @@
-// Stand-in for Nancy's request engine (not served by any registry): static files under /Content/,
+// Stand-in for Nancy's request engine (not served by any registry): static content conventions,
 // route matching, module hooks, views and status code handlers. Written from the callers; not the
 // maker's code.
 namespace Nancy
 {
     using System;
-    using System.IO;
     using System.Linq;
     using Nancy.Bootstrapper;
+    using Nancy.Conventions;
     using Nancy.ErrorHandling;
     using Nancy.Responses;
     using Nancy.Responses.Negotiation;
@@ -16,14 +16,16 @@ namespace Nancy
     {
         readonly string rootPath;
         readonly IPipelines pipelines;
+        readonly NancyConventions conventions;
         readonly IViewFactory viewFactory;
         readonly Type[] modules;
         readonly IStatusCodeHandler[] handlers;
 
-        public NancyEngine(string rootPath, IPipelines pipelines, IViewFactory viewFactory, Type[] modules, IStatusCodeHandler[] handlers)
+        public NancyEngine(string rootPath, IPipelines pipelines, NancyConventions conventions, IViewFactory viewFactory, Type[] modules, IStatusCodeHandler[] handlers)
         {
             this.rootPath = rootPath;
             this.pipelines = pipelines;
+            this.conventions = conventions;
             this.viewFactory = viewFactory;
             this.modules = modules;
             this.handlers = handlers;
@@ -35,7 +37,7 @@ namespace Nancy
             try
             {
                 context.Response = pipelines.BeforeRequest.Select(hook => hook(context)).FirstOrDefault(r => r != null)
-                    ?? StaticContent(request.Path) ?? Route(context);
+                    ?? conventions.StaticContentsConventions.Select(c => c(context, rootPath)).FirstOrDefault(r => r != null) ?? Route(context);
             }
             catch (Exception e)
             {
@@ -45,14 +47,6 @@ namespace Nancy
             pipelines.AfterRequest.ForEach(hook => hook(context));
             handlers.FirstOrDefault(h => h.HandlesStatusCode(context.Response.StatusCode, context))?.Handle(context.Response.StatusCode, context);
             return context;
-        }
-
-        Response StaticContent(string path)
-        {
-            if (!path.StartsWith("/Content/", StringComparison.OrdinalIgnoreCase)) return null;
-            var contentRoot = Path.GetFullPath(Path.Combine(rootPath, "Content"));
-            var file = Path.GetFullPath(Path.Combine(contentRoot, path.Substring("/Content/".Length)));
-            return file.StartsWith(contentRoot) && File.Exists(file) ? new StreamResponse(() => File.OpenRead(file), MimeTypes.GetMimeType(file)) : null;
         }
 
         Response Route(NancyContext context)
