@@ -7,8 +7,8 @@ namespace OBNELIN.SPICE3.Webinterface
 {
     /// <summary>
     /// Enables forms authentication: the login page is where requests without a user are sent,
-    /// and the user database maps the login cookie to the user. /Content/ is the card's program folder's,
-    /// where the update writes its progress (update.txt).
+    /// and the user database maps the login cookie to the user. /Content/ is served from the card's program
+    /// folder, where an update writes its progress (update.txt).
     /// </summary>
     public class Bootstrapper : DefaultNancyBootstrapper
     {
