@@ -11,7 +11,7 @@ namespace OBNELIN.Marker.GUI.Events
     public class RequestPenNumbersEvent : PubSubEvent<(string JobElementLabel, Action<string> Reply)> { }
     public class RequestPensEvent : PubSubEvent<(string JobElementLabel, Action<string> Reply)> { }
     public class GetJobElementTransformationEvent : PubSubEvent<(string ElementLabel, Action<string> Reply)> { }
-    public class SetJobElementTransformationEvent : PubSubEvent<(string ElementLabel, dvec3 Offset, dvec3 Rotation, double ZScale, Action<string> Reply)> { }
+    public class SetJobElementTransformationEvent : PubSubEvent<(string ElementLabel, dvec3 Offset, dvec3 Scale, double Rotation, Action<string> Reply)> { }
     /// <summary>Payload: (element label, parameter, value) triples and the reply callback.</summary>
     public class SetJobElementTransformationsEvent : PubSubEvent<((string, string, string)[] Data, Action<string> Reply)> { }
     /// <summary>Payload: the pen number, (element label, property, value) triples and the reply callback.</summary>

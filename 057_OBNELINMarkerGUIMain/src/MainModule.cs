@@ -51,6 +51,7 @@ namespace OBNELIN.Marker.GUI.Main
             RegisterDialog<MarkingShortcutsView, MarkingShortcutsViewModel>(containerRegistry, "MarkingShortcuts");
             RegisterDialog<MissingScanControllerAssignmentView, MissingScanControllerAssignmentViewModel>(containerRegistry, "MissingScanControllerAssignment");
             RegisterDialog<JobsValidationView, JobsValidationViewModel>(containerRegistry, "JobsValidation");
+            RegisterDialog<LoginView, LoginViewModel>(containerRegistry, "Login");
             // The device configuration: the plug-in module's view, a new one each time, on its own view model.
             _container.RegisterFactory<object>("ConfigureDevices", container => new ConfigureDevicesView { DataContext = container.Resolve<ConfigureDevicesViewModel>() });
             containerRegistry.Register(typeof(object), typeof(BaseDialogAwareViewModel), "ConfigureDevicesViewModel");

@@ -176,6 +176,7 @@ namespace OBNELIN.Marker.GUI.Plugin
             _regionManager.RegisterViewWithRegion("PensRegion", typeof(SharedPenSetView));
             _regionManager.RegisterViewWithRegion("TransformationRegion", typeof(TransformationView));
             _regionManager.RegisterViewWithRegion("TemplateManagerRegion", typeof(TemplateManagerView));
+            _regionManager.RegisterViewWithRegion("StatusBarRegion", typeof(StatusBarView));
         }
 
 

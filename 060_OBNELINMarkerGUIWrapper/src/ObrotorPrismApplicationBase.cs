@@ -1,5 +1,8 @@
 using Prism.Ioc;
+using Prism.Services.Dialogs;
 using Prism.Unity;
+
+using OBNELIN.Marker.GUI.Common.Interactivity;
 
 using System;
 using System.Collections.Generic;
@@ -51,6 +54,16 @@ namespace OBNELIN.Marker.GUI.Wrapper
 		protected override System.Windows.DependencyObject CreateShell()
 		{
 			return CreateShellDelegate?.Invoke();
+		}
+
+		/// <summary>
+		/// As Prism's application does, the dialog service is one of the required types; the GUI's
+		/// dialogs ("ShowPastePensConflictRequest", ...) are the ObrotorDialogService's.
+		/// </summary>
+		protected override void RegisterRequiredTypes(IContainerRegistry containerRegistry)
+		{
+			base.RegisterRequiredTypes(containerRegistry);
+			containerRegistry.Register<IDialogService, ObrotorDialogService>();
 		}
 
 	}

@@ -9,11 +9,13 @@ using OBNELIN.Marker.Configuration;
 using OBNELIN.Marker.GUI.Common;
 using OBNELIN.Marker.GUI.Common.Permission;
 using OBNELIN.Marker.GUI.Common.Services;
+using OBNELIN.Marker.GUI.Common.Views;
 using OBNELIN.Marker.GUI.Events;
 using OBNELIN.Marker.GUI.Main;
 using OBNELIN.Marker.GUI.Main.Views;
 using OBNELIN.Marker.GUI.Plugin;
 using OBNELIN.Marker.GUI.Plugin.Services;
+using OBNELIN.Marker.GUI.Plugin.Views;
 using OBNELIN.Marker.GUI.Renderer2D;
 using OBNELIN.Marker.JobElement;
 using OBNELIN.Marker.Permission;
@@ -126,6 +128,8 @@ namespace OBNELIN.Marker.GUI.Wrapper
 			containerRegistry.RegisterInstance(_markerAPI);
 			containerRegistry.RegisterInstance(_markerAPI.Logger);
 			containerRegistry.RegisterInstance(_markerAPI.TemplateManager);
+			// One list of custom UIs: LoadCustomUI fills the one the main view and tool bar read.
+			containerRegistry.RegisterSingleton<CustomUIService>();
 
 			// Overwrites the saved system setting, not just this session's value, so local
 			// authentication persists after restart.
@@ -193,6 +197,8 @@ namespace OBNELIN.Marker.GUI.Wrapper
 			{
 				if (viewType == typeof(MenubarView))
 					return typeof(ToolbarViewModel);
+				if (viewType == typeof(StatusBarView))
+					return typeof(StatusBarViewModel);
 
 				var viewName = viewType.FullName;
 				var viewAssemblyName = viewType.GetTypeInfo().Assembly.FullName;

@@ -81,6 +81,12 @@ namespace OBNELIN.Marker.GUI.Main.Views
             _eventAggregator.GetEvent<ResetLayoutEvent>().Subscribe(x => ResetLayoutCommand.Execute(x.LayoutType), ThreadOption.UIThread);
             // Messages of the plug-ins and tools (focus finder, click and teach), shown over the main view.
             _eventAggregator.GetEvent<ShowModalMessageEvent>().Subscribe(x => DialogService.ShowMessage(x.Title, x.Message), ThreadOption.UIThread);
+            // With the application's own authentication the start asks for a local user's login.
+            _eventAggregator.GetEvent<LoginObrotorEvent>().Subscribe(() => DialogService.ShowDialog("Login", new DialogParameters
+            {
+                { "InternalTitle", "Login" },
+                { "ConfirmationType", ConfirmationType.OkCancel },
+            }, null), ThreadOption.UIThread);
         }
 
         /// <summary>The open jobs, one document pane each.</summary>

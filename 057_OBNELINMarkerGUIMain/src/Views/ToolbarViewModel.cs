@@ -52,8 +52,8 @@ namespace OBNELIN.Marker.GUI.Main.Views
 
         public int IconSize { get; }
 
-        /// <summary>The custom UIs' pane tags and titles, for the menu.</summary>
-        public ObservableCollection<(string Name, string Title)> CustomUIs { get; } = new ObservableCollection<(string Name, string Title)>();
+        /// <summary>The custom UIs' pane tags (Item1) and titles (Item2), for the menu; a Tuple, whose properties WPF binds.</summary>
+        public ObservableCollection<Tuple<string, string>> CustomUIs { get; } = new ObservableCollection<Tuple<string, string>>();
 
         public ICommand NewJobCommand { get; }
         public ICommand OpenJobCommand { get; }
@@ -67,7 +67,7 @@ namespace OBNELIN.Marker.GUI.Main.Views
         {
             CustomUIs.Clear();
             foreach (var customUI in _customUIService.CustomUIs)
-                CustomUIs.Add((customUI.Name, customUI.Title));
+                CustomUIs.Add(Tuple.Create(customUI.Name, customUI.Title));
         }
 
         private void OpenJob()

@@ -272,8 +272,11 @@ namespace OBNELIN.Marker.GUI.Plugin.Views
         }
     }
 
-    /// <summary>Loads bitmaps for bitmap job elements, embedded in the job or linked by path.</summary>
-    public class BitmapManagerViewModel : BindableBase
+    /// <summary>
+    /// Loads bitmaps for bitmap job elements, embedded in the job or linked by path; also the
+    /// view model of the "ShowBitmapManagerRequest" dialog.
+    /// </summary>
+    public class BitmapManagerViewModel : BaseDialogAwareViewModel
     {
         private readonly ObrotorDialogService _dialogService;
         private bool _showSelect = true;

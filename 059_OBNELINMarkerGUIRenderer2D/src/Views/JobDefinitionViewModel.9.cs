@@ -329,10 +329,10 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
         }
 
         /// <summary>
-        /// Sets offset, rotation and Z scale on every element whose label matches exactly. Replies
-        /// E0 with no active job, E1 when nothing matches, and OK otherwise.
+        /// Sets offset, scale and rotation (radians, about Z) on every element whose label matches
+        /// exactly. Replies E0 with no active job, E1 when nothing matches, and OK otherwise.
         /// </summary>
-        private void OnChangeJobElementTransformation((string elLabel, dvec3 offset, dvec3 rotation, double zScale, Action<string> reply) data)
+        private void OnChangeJobElementTransformation((string elLabel, dvec3 offset, dvec3 scale, double rotation, Action<string> reply) data)
         {
             var job = _jobDefinitionService.ActiveJobDefinition;
             if (job == null)
@@ -349,12 +349,7 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
             }
 
             foreach (var jobElement in jobElements)
-            {
-                // X and Y scale are always set to 0 here; only the Z component comes from the
-                // request.
-                dvec3 newScale = new dvec3(0, 0, data.zScale);
-                jobElement.MarkableConfiguration.SetTransformation(data.rotation, newScale, data.offset);
-            }
+                jobElement.MarkableConfiguration.SetTransformation(data.scale, new dvec3(0, 0, data.rotation), data.offset);
             data.reply("OK");
         }
         
@@ -530,9 +525,6 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
                             rotationY ?? jobElement.MarkableConfiguration.Rotation.y,
                             rotationZ ?? jobElement.MarkableConfiguration.Rotation.z);
 
-                        // The argument order here is scale, rotation, offset.
-                        // OnChangeJobElementTransformation passes rotation, scale, offset to the
-                        // same method.
                         jobElement.MarkableConfiguration.SetTransformation(scale, rotation, offset);
                     }
 
