@@ -41,6 +41,8 @@ namespace OBNELIN.Marker.GUI.Main.Views
         private readonly Dictionary<JobDefinition, string> _jobFilePaths = new Dictionary<JobDefinition, string>();
         private readonly List<string> _recentDocuments = new List<string>();
         private int _newJobCount;
+        private bool _isGuiBlocked;
+        private bool _canUnblockGui;
 
         public MainViewModel(MarkerAPI markerAPI, IEventAggregator eventAggregator, IContainerExtension container,
             CustomUIService customUIService, CustomUIFactory customUIFactory, JobDefinitionService jobDefinitionService,
@@ -81,6 +83,16 @@ namespace OBNELIN.Marker.GUI.Main.Views
             _eventAggregator.GetEvent<ResetLayoutEvent>().Subscribe(x => ResetLayoutCommand.Execute(x.LayoutType), ThreadOption.UIThread);
             // Messages of the plug-ins and tools (focus finder, click and teach), shown over the main view.
             _eventAggregator.GetEvent<ShowModalMessageEvent>().Subscribe(x => DialogService.ShowMessage(x.Title, x.Message), ThreadOption.UIThread);
+            // The remote interface blocks the GUI (the user may unblock it when the request allows)
+            // and unblocks it; it waits for the answers.
+            UnblockGuiCommand = new DelegateCommand(UnblockGui).ObservesCanExecute(() => CanUnblockGui);
+            _eventAggregator.GetEvent<BlockGuiEvent>().Subscribe(allowGuiToUnblock =>
+            {
+                CanUnblockGui = allowGuiToUnblock;
+                IsGuiBlocked = true;
+                _eventAggregator.GetEvent<GuiBlockedEvent>().Publish();
+            }, ThreadOption.UIThread);
+            _eventAggregator.GetEvent<UnblockGuiEvent>().Subscribe(UnblockGui, ThreadOption.UIThread);
             // With the application's own authentication the start asks for a local user's login.
             _eventAggregator.GetEvent<LoginObrotorEvent>().Subscribe(() => DialogService.ShowDialog("Login", new DialogParameters
             {
@@ -114,6 +126,26 @@ namespace OBNELIN.Marker.GUI.Main.Views
         public ICommand OpenLayoutCommand { get; }
         public ICommand ResetLayoutCommand { get; }
         public ICommand ConfigureDevicesCommand { get; }
+        public ICommand UnblockGuiCommand { get; }
+
+        /// <summary>The remote interface has blocked the main view.</summary>
+        public bool IsGuiBlocked
+        {
+            get => _isGuiBlocked;
+            private set
+            {
+                SetProperty(ref _isGuiBlocked, value);
+                RaisePropertyChanged(nameof(IsGuiUnblocked));
+            }
+        }
+
+        public bool IsGuiUnblocked => !IsGuiBlocked;
+
+        public bool CanUnblockGui
+        {
+            get => _canUnblockGui;
+            private set => SetProperty(ref _canUnblockGui, value);
+        }
 
         /// <summary>The job document (a MainWorkspaceViewModel) that is active in the docking.</summary>
         public object ActiveContent
@@ -187,6 +219,12 @@ namespace OBNELIN.Marker.GUI.Main.Views
         public void OnHelpShowing(string helpId)
         {
             _eventAggregator.GetEvent<ShowHelpEvent>().Publish(helpId);
+        }
+
+        private void UnblockGui()
+        {
+            IsGuiBlocked = false;
+            _eventAggregator.GetEvent<GuiUnblockedEvent>().Publish();
         }
 
         private void ChangeJob(bool? isFlagged)

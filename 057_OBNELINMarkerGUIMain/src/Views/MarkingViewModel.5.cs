@@ -166,6 +166,9 @@ namespace OBNELIN.Marker.GUI.Main.Views
                     RefreshPreview();
                 _eventAggregator.GetEvent<PreviewParametersSetEvent>().Publish();
             }, ThreadOption.UIThread);
+            _eventAggregator.GetEvent<SetProcessTransformationEvent>().Subscribe(SetProcessTransformation, ThreadOption.UIThread);
+            // A deleted device leaves the job's devices (the device service does not report it as changed).
+            _eventAggregator.GetEvent<DeviceDeletedEvent>().Subscribe(_ => ChangeAndRefreshDevices(false), ThreadOption.UIThread);
 
             // The job documents report edited outlines and moved thumbs; a running preview follows them.
             mainViewModel.Documents.CollectionChanged += OnDocumentsChanged;
@@ -176,6 +179,25 @@ namespace OBNELIN.Marker.GUI.Main.Views
             }
 
             ChangeAndRefreshDevices(true);
+        }
+
+        /// <summary>
+        /// The process transformation the remote interface sets ("transform"): scale, rotation about
+        /// Z and offset, on every scan controller of the active job (scope "job" or none) or on the
+        /// one of that name; in mode "rel"/"relative" after the one in force. Answered by
+        /// ProcessTransformationChangedEvent.
+        /// </summary>
+        private void SetProcessTransformation((string Scope, string Mode, dvec3 Offset, dvec3 Scale, double Rotation) transformation)
+        {
+            var matrix = OBNELIN.Marker.VectorGraphicElement.Utils.GetTransformation(transformation.Scale, new dvec3(0, 0, transformation.Rotation), transformation.Offset);
+            bool isRelative = transformation.Mode.Equals("rel", StringComparison.OrdinalIgnoreCase) || transformation.Mode.Equals("relative", StringComparison.OrdinalIgnoreCase);
+            bool isJobScope = string.IsNullOrEmpty(transformation.Scope) || transformation.Scope.Equals("job", StringComparison.OrdinalIgnoreCase);
+            foreach (var scanController in _jobDefinitionService.ActiveJobDefinition?.GetScanControllers() ?? Enumerable.Empty<BaseScanController>())
+            {
+                if (isJobScope || scanController.PluginMetadata.ShortLabel == transformation.Scope)
+                    scanController.SetProcessTransformation(isRelative ? matrix * scanController.GetProcessTransformation() : matrix);
+            }
+            _eventAggregator.GetEvent<ProcessTransformationChangedEvent>().Publish((transformation.Offset, transformation.Scale, transformation.Rotation));
         }
 
         /// <summary>

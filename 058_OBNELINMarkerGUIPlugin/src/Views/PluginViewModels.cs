@@ -41,6 +41,14 @@ namespace OBNELIN.Marker.GUI.Plugin.Views
         {
             _clearTimer.Elapsed += (_, _) => Message = null;
             eventAggregator.GetEvent<AddNotificationEvent>().Subscribe(OnNotificationAdded);
+            // The marking pane's warnings ("Laser not armed") and the devices' errors (a scan head
+            // in error, a laser alarm) are shown here too.
+            eventAggregator.GetEvent<NotifyEvent<string>>().Subscribe(x => OnNotificationAdded(new StatusBarNotification { Message = x.Content, Type = StatusBarNotification.NotificationType.Warning }));
+            eventAggregator.GetEvent<HandleErrorEvent>().Subscribe(x => OnNotificationAdded(new StatusBarNotification
+            {
+                Message = $"{x.SourceController?.PluginMetadata?.ShortLabel}: {x.ErrorType}",
+                Type = StatusBarNotification.NotificationType.Error,
+            }), ThreadOption.PublisherThread, false, x => x.IsError);
         }
 
         private void OnNotificationAdded(StatusBarNotification notification)

@@ -215,6 +215,8 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
             _eventAggregator.GetEvent<ShowFocusTesterEvent>().Subscribe(ShowFocusTester);
             _eventAggregator.GetEvent<ShowErrorHandlingEvent>().Subscribe(ShowErrorHandling);
             _eventAggregator.GetEvent<RefreshCurrentSharedPenSetEvent>().Subscribe(OnCurrentSharedPenSetRefreshing);
+            // Pens pasted into a pen set (replaced, merged or added) refresh the pens shown for the selection.
+            _eventAggregator.GetEvent<PenAddedEvent>().Subscribe(_ => OnCurrentSharedPenSetRefreshing());
             _eventAggregator.GetEvent<PenSetSwitching>().Subscribe(OnPenSetSwitching);
             _eventAggregator.GetEvent<WorkspaceSelectedItemsChangedEvent>()
                 .Subscribe(OnWorkspaceSelectedItemsChanged);

@@ -57,6 +57,16 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
 				EventAggregator.GetEvent<WorkspaceSelectedItemsChangedEvent>().Publish(SelectedItems.ToList()));
 			EventAggregator.GetEvent<JobSettingsUpdatedEvent>().Subscribe(() => JobSettingsChanged?.Invoke());
 			EventAggregator.GetEvent<SuspendRenderChangedEvent>().Subscribe(x => SuspendRender = x);
+			// The remote interface's execution statistic: this job's execution time on the scan
+			// controller, as the workspace computed it.
+			EventAggregator.GetEvent<JobProcessingDataEvent>().Subscribe(x =>
+			{
+				if (x.Job == JobDefinition && ExecutionTimeMap.TryGetValue(x.ScanController, out var statistics))
+					x.Reply(new Dictionary<string, object>
+					{
+						[x.ScanController.PluginMetadata.ShortLabel] = new { ExecutionTime = statistics.GetExecutionTime().TotalSeconds, statistics.JobElementCount, ExecutionTimeState = statistics.ExecutionTimeState.ToString() },
+					});
+			});
 		}
 
 		public event Action JobSettingsChanged;
