@@ -121,6 +121,7 @@ internal partial class Workspace2DCanvas
         MouseLeftButtonDown += (_, e) => AddRemoveSelectedJobElement(e.OriginalSource);
         // Every left click, on an element or not, reports its world point (click and teach picks there).
         MouseLeftButtonDown += (_, e) => MainWorkspaceViewModel?.EventAggregator.GetEvent<OBNELIN.Marker.GUI.Events.WorkspaceMouseClickedEvent>().Publish(CanvasToWorld(e.GetPosition(this)));
+        InitializeClickAndTeach();
         WorkspaceAdorner = new WorkspaceAdorner(this);
         Loaded += (_, _) => AdornerLayer.GetAdornerLayer(this)?.Add(WorkspaceAdorner);
     }
@@ -395,10 +396,13 @@ internal partial class Workspace2DCanvas
         canvas.DrawText(distance.ToString("0.###"), to.X + 4, to.Y - 4, paint);
     }
 
-    /// <summary>Puts a line shape on the canvas for each guide line while guide lines are shown.</summary>
+    /// <summary>
+    /// Puts a line shape on the canvas for each guide line while guide lines are shown (always
+    /// during a calibration); pressed, a line follows the mouse until it is released.
+    /// </summary>
     private void AddSetRemoveGuideLineShapes(bool remove)
     {
-        var show = !remove && MainWorkspaceViewModel?.GuiConfigurationUser.ShowGuideLines == true;
+        var show = !remove && (MainWorkspaceViewModel?.GuiConfigurationUser.ShowGuideLines == true || _guideLinesMoved != null);
         foreach (var guideLine in _guideLines)
         {
             if (guideLine.Shape is not null) Children.Remove(guideLine.Shape);
@@ -410,6 +414,13 @@ internal partial class Workspace2DCanvas
                 : new Line { X1 = guideLine.Position, X2 = guideLine.Position, Y1 = 0, Y2 = ActualHeight };
             guideLine.Shape.Stroke = Brushes.DeepSkyBlue;
             guideLine.Shape.StrokeThickness = GuideLineThickness / Zoom;
+            var pressed = guideLine;
+            guideLine.Shape.MouseLeftButtonDown += (_, e) =>
+            {
+                _movingGuideLine = pressed;
+                CaptureMouse();
+                e.Handled = true;
+            };
             Children.Add(guideLine.Shape);
         }
     }
@@ -421,6 +432,7 @@ internal partial class Workspace2DCanvas
         _movingGuideLine = null;
         ReleaseMouseCapture();
         AddSetRemoveGuideLineShapes(false);
+        _guideLinesMoved?.Invoke();
     }
 
     /// <summary>

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Threading.Tasks;
 using System.Windows;
@@ -6,8 +7,12 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using OBNELIN.Marker.GUI.Events;
+using GlmSharp;
+using OBNELIN.Marker.GUI.Renderer2D.Events;
 using OBNELIN.Marker.GUI.Renderer2D.Views;
+using OBNELIN.Marker.JobElement;
 using Prism.Events;
+using SkiaSharp;
 
 namespace OBNELIN.Marker.GUI.Renderer2D.Controls;
 
@@ -25,6 +30,8 @@ internal class WorkspaceView : Grid
     private SubscriptionToken _refreshToken;
     private SubscriptionToken _zoomToken;
     private SubscriptionToken _renderAsBitmapToken;
+    /// <summary>Ends the subscriptions to the click and teach plug-in's events.</summary>
+    private readonly List<Action> _clickAndTeachUnsubscribers = new();
 
     public WorkspaceView()
     {
@@ -44,9 +51,12 @@ internal class WorkspaceView : Grid
             _viewModel.EventAggregator.GetEvent<RenderAsBitmapEvent>().Unsubscribe(_renderAsBitmapToken);
         }
         _refreshToken = null;
+        _clickAndTeachUnsubscribers.ForEach(unsubscribe => unsubscribe());
+        _clickAndTeachUnsubscribers.Clear();
 
         _viewModel = e.NewValue as MainWorkspaceViewModel;
         if (_viewModel is null) return;
+        SubscribeClickAndTeach();
         _refreshToken = _viewModel.EventAggregator.GetEvent<RefreshWorkspaceEvent>().Subscribe(
             args => _ = RefreshAsync(args.ClearCache, args.OnlyUpdateSelection),
             ThreadOption.UIThread);
@@ -57,6 +67,41 @@ internal class WorkspaceView : Grid
         _renderAsBitmapToken = _viewModel.EventAggregator.GetEvent<RenderAsBitmapEvent>().Subscribe(
             x => { if (IsVisible) RenderAsBitmap(x.File, x.OutputSize); },
             ThreadOption.UIThread);
+    }
+
+    /// <summary>
+    /// The click and teach plug-in's camera pictures, regions of interest and calibration guide
+    /// lines go onto the canvas; a calibration's moved guide lines are reported by its
+    /// ...GuideLinesSetEvent, and its end removes them.
+    /// </summary>
+    private void SubscribeClickAndTeach()
+    {
+        var events = _viewModel.EventAggregator;
+        void Subscribe<TEvent, TPayload>(Action<TPayload> action, ThreadOption threadOption = ThreadOption.UIThread) where TEvent : PubSubEvent<TPayload>, new()
+        {
+            var token = events.GetEvent<TEvent>().Subscribe(action, threadOption);
+            _clickAndTeachUnsubscribers.Add(() => events.GetEvent<TEvent>().Unsubscribe(token));
+        }
+        void ShowGuideLines(IList<(bool, double)> lines, Action<IList<double>> moved) => _canvas.SetCalibrationGuideLines(lines, moved);
+
+        // The pictures' pixels are only valid while the publisher waits, so they are copied at once.
+        Subscribe<SetWorkspaceBackgroundMapEvent, List<((string, int, int, int, IntPtr), (dvec3?, double, double, SKColor))>>(
+            x => Dispatcher.Invoke(() => _canvas.SetBackgroundMap(x)), ThreadOption.PublisherThread);
+        Subscribe<ShowRegionOfInterests, (IEnumerable<CustomJobElementData>, bool)?>(_canvas.ShowRegionsOfInterest);
+        Subscribe<CreateOrDeleteCenterCalibrationGuideLinesEvent, (bool IsToCreate, double FieldWidth, double FieldHeight, dvec2 Center)>(x =>
+            ShowGuideLines(x.IsToCreate ? [(false, x.Center.x), (true, x.Center.y)] : [],
+                p => events.GetEvent<CenterCalibrationGuideLinesSetEvent>().Publish((p[0], p[1]))));
+        Subscribe<CreateOrDeleteResolutionCalibrationGuideLinesEvent, dvec2>(x =>
+            ShowGuideLines([(false, x.x), (false, x.y)], p => events.GetEvent<ResolutionCalibrationGuideLinesSetEvent>().Publish((p[0], p[1]))));
+        // Of the rectification's crosses (middle, top left, top right, ...) the lines go through the top two.
+        Subscribe<CreateOrDeleteRectificationCalibrationGuideLinesEvent, List<dvec2>>(x =>
+            ShowGuideLines([(false, x[1].x), (false, x[2].x)], p => events.GetEvent<RectificationCalibrationGuideLinesSetEvent>().Publish((p[0], p[1]))));
+        Subscribe<CreateOrDeleteWaveLengthCalibrationGuideLinesEvent, dvec2>(x =>
+            ShowGuideLines([(false, x.x), (true, x.y)], p => events.GetEvent<WaveLengthCalibrationGuideLinesSetEvent>().Publish(new dvec2(p[0], p[1]))));
+        Subscribe<CenterCalibrationFinishedEvent, bool>(_ => ShowGuideLines([], null));
+        Subscribe<ResolutionCalibrationFinishedEvent, bool>(_ => ShowGuideLines([], null));
+        Subscribe<RectificationCalibrationFinishedEvent, bool>(_ => ShowGuideLines([], null));
+        Subscribe<WaveLengthCalibrationFinishedEvent, bool>(_ => ShowGuideLines([], null));
     }
 
     /// <summary>

@@ -115,6 +115,10 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
 		public GuiConfiguration GuiConfigurationUser =>
 			_markerAPI.ConfigurationManager.LoadConfiguration<GuiConfiguration>("Gui", ConfigurationLevel.User) ?? new GuiConfiguration();
 
+		/// <summary>The job's workspace configuration (where its scan controllers' fields lie); null when it names none.</summary>
+		public WorkspaceConfiguration WorkspaceConfiguration =>
+			_markerAPI.ConfigurationManager.LoadWorkspaceConfigurations().FirstOrDefault(x => x.Name == JobDefinition?.WorkspaceConfiguration);
+
 		public GuiConfiguration GuiConfigurationSystem =>
 			_markerAPI.ConfigurationManager.LoadConfiguration<GuiConfiguration>("Gui", ConfigurationLevel.System);
 
