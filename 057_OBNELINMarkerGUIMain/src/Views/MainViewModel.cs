@@ -93,6 +93,8 @@ namespace OBNELIN.Marker.GUI.Main.Views
                 _eventAggregator.GetEvent<GuiBlockedEvent>().Publish();
             }, ThreadOption.UIThread);
             _eventAggregator.GetEvent<UnblockGuiEvent>().Subscribe(UnblockGui, ThreadOption.UIThread);
+            // Help ("?" of a pane or a dialog) opens the topic in the manual.
+            _eventAggregator.GetEvent<ShowHelpEvent>().Subscribe(ShowHelp, ThreadOption.UIThread);
             // With the application's own authentication the start asks for a local user's login.
             _eventAggregator.GetEvent<LoginObrotorEvent>().Subscribe(() => DialogService.ShowDialog("Login", new DialogParameters
             {
@@ -219,6 +221,22 @@ namespace OBNELIN.Marker.GUI.Main.Views
         public void OnHelpShowing(string helpId)
         {
             _eventAggregator.GetEvent<ShowHelpEvent>().Publish(helpId);
+        }
+
+        /// <summary>
+        /// Opens the manual (the PDF in the program's Documentation folder) at the topic's named
+        /// destination; without one the user is told.
+        /// </summary>
+        private void ShowHelp(string helpId)
+        {
+            var folder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Documentation");
+            var manual = Directory.Exists(folder) ? Directory.GetFiles(folder, "*.pdf").FirstOrDefault() : null;
+            if (manual == null)
+            {
+                DialogService.ShowMessage("Help", "Documentation not found.");
+                return;
+            }
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo { UseShellExecute = true, FileName = new Uri(manual).AbsoluteUri + "#nameddest=" + helpId });
         }
 
         private void UnblockGui()

@@ -50,6 +50,9 @@ namespace OBNELIN.Marker.GUI.Main.Views
 
         public ObrotorDialogService DialogService { get; }
 
+        /// <summary>The main view's state (the tool bar is blocked with it).</summary>
+        public MainViewModel MainViewModel => _mainViewModel;
+
         public int IconSize { get; }
 
         /// <summary>The custom UIs' pane tags (Item1) and titles (Item2), for the menu; a Tuple, whose properties WPF binds.</summary>
