@@ -3,6 +3,7 @@ using Prism.Services.Dialogs;
 using Prism.Unity;
 
 using OBNELIN.Marker.GUI.Common.Interactivity;
+using OBNELIN.Marker.GUI.Common.Services;
 
 using System;
 using System.Collections.Generic;
@@ -58,12 +59,14 @@ namespace OBNELIN.Marker.GUI.Wrapper
 
 		/// <summary>
 		/// As Prism's application does, the dialog service is one of the required types; the GUI's
-		/// dialogs ("ShowPastePensConflictRequest", ...) are the ObrotorDialogService's.
+		/// dialogs ("ShowPastePensConflictRequest", ...) are the ObrotorDialogService's. There is one
+		/// list of custom UIs: the one LoadCustomUI fills is the one the main view and tool bar read.
 		/// </summary>
 		protected override void RegisterRequiredTypes(IContainerRegistry containerRegistry)
 		{
 			base.RegisterRequiredTypes(containerRegistry);
 			containerRegistry.Register<IDialogService, ObrotorDialogService>();
+			containerRegistry.RegisterSingleton<CustomUIService>();
 		}
 
 	}

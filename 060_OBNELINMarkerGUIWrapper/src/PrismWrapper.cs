@@ -128,8 +128,6 @@ namespace OBNELIN.Marker.GUI.Wrapper
 			containerRegistry.RegisterInstance(_markerAPI);
 			containerRegistry.RegisterInstance(_markerAPI.Logger);
 			containerRegistry.RegisterInstance(_markerAPI.TemplateManager);
-			// One list of custom UIs: LoadCustomUI fills the one the main view and tool bar read.
-			containerRegistry.RegisterSingleton<CustomUIService>();
 
 			// Overwrites the saved system setting, not just this session's value, so local
 			// authentication persists after restart.

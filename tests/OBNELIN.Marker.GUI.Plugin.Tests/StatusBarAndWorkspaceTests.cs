@@ -2,6 +2,7 @@ using GlmSharp;
 using OBNELIN.Marker.Configuration;
 using OBNELIN.Marker.GUI.Common;
 using OBNELIN.Marker.GUI.Common.Events;
+using OBNELIN.Marker.GUI.Events;
 using OBNELIN.Marker.GUI.Plugin.Views;
 using Prism.Events;
 using Xunit;
@@ -25,6 +26,16 @@ namespace OBNELIN.Marker.GUI.Plugin.Tests
             Assert.Equal("cleared", statusBar.Message);
             Thread.Sleep(300);
             Assert.Null(statusBar.Message);
+        }
+
+        [Fact]
+        public void TheMarkingPanesWarningShowsInTheStatusBar()
+        {
+            var events = new EventAggregator();
+            var statusBar = new StatusBarViewModel(events);
+            events.GetEvent<NotifyEvent<string>>().Publish(new NotifyEventArgs<string>("Laser not armed"));
+            Assert.Equal("Laser not armed", statusBar.Message);
+            Assert.Equal(StatusBarNotification.NotificationType.Warning, statusBar.Type);
         }
 
         // A changed scan head field reaches the workspaces through WorkspaceConfiguration.UpdateSize
