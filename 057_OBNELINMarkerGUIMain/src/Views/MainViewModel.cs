@@ -236,7 +236,7 @@ namespace OBNELIN.Marker.GUI.Main.Views
                 DialogService.ShowMessage("Help", "Documentation not found.");
                 return;
             }
-            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo { UseShellExecute = true, FileName = new Uri(manual).AbsoluteUri + "#nameddest=" + helpId });
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo { UseShellExecute = true, FileName = new Uri(manual).AbsoluteUri + "#" + helpId });
         }
 
         private void UnblockGui()
