@@ -9,11 +9,13 @@ using OBNELIN.Marker.Configuration;
 using OBNELIN.Marker.GUI.Common;
 using OBNELIN.Marker.GUI.Common.Permission;
 using OBNELIN.Marker.GUI.Common.Services;
+using OBNELIN.Marker.GUI.Common.Views;
 using OBNELIN.Marker.GUI.Events;
 using OBNELIN.Marker.GUI.Main;
 using OBNELIN.Marker.GUI.Main.Views;
 using OBNELIN.Marker.GUI.Plugin;
 using OBNELIN.Marker.GUI.Plugin.Services;
+using OBNELIN.Marker.GUI.Plugin.Views;
 using OBNELIN.Marker.GUI.Renderer2D;
 using OBNELIN.Marker.JobElement;
 using OBNELIN.Marker.Permission;
@@ -193,6 +195,8 @@ namespace OBNELIN.Marker.GUI.Wrapper
 			{
 				if (viewType == typeof(MenubarView))
 					return typeof(ToolbarViewModel);
+				if (viewType == typeof(StatusBarView))
+					return typeof(StatusBarViewModel);
 
 				var viewName = viewType.FullName;
 				var viewAssemblyName = viewType.GetTypeInfo().Assembly.FullName;
