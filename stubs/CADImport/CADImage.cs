@@ -1,8 +1,8 @@
-// Plain stand-in for the CADImport CAD library (not served). A CAD system is not rebuilt: this
-// stand-in reads no drawing file (CreateImageByExtension finds no reader and returns null, so an
-// import reports the file as unknown) and writes no CAD or raster file (the exports throw
-// NotSupportedException). What it does hold is an in-memory image of layouts, layers and entities
-// that the callers build and read. Protection.Register only records its arguments.
+// Stand-in for the CADImport CAD library (not served), written from the project's callers: an
+// in-memory image of layouts, layers and entities that the callers build and read, a reader for
+// HPGL plot files and ASCII DXF drawings (Readers.cs) and writers for DXF and HPGL (Export.cs).
+// Other drawing formats are not read (CreateImageByExtension returns null); a file that can't be
+// parsed leaves the image without a current layout. Protection.Register only records its arguments.
 using System;
 using System.Collections.Generic;
 using System.Drawing.Imaging;
@@ -32,8 +32,20 @@ namespace CADImport
             Converter = new CADConverter();
         }
 
-        /// <summary>No drawing format can be read: the stand-in has no reader for any extension.</summary>
-        public static CADImage CreateImageByExtension(string fileName) => null;
+        /// <summary>An image for an HPGL (.plt, .hpgl, .hgl) or DXF file, else null.</summary>
+        public static CADImage CreateImageByExtension(string fileName)
+        {
+            switch (Path.GetExtension(fileName)?.ToLowerInvariant())
+            {
+                case ".plt":
+                case ".hpgl":
+                case ".hgl":
+                case ".dxf":
+                    return new CADImage();
+                default:
+                    return null;
+            }
+        }
 
         public CADConverter Converter { get; }
         public List<CADLayout> Layouts { get; } = new List<CADLayout>();
@@ -58,9 +70,32 @@ namespace CADImport
             CurrentLayout = Layouts[0];
         }
 
-        public void LoadFromFile(string fileName) => throw new NotSupportedException("No CAD file reader: CADImport is a stand-in.");
+        /// <summary>
+        /// Reads the file into the model layout (and a paper layout for DXF paper-space entities).
+        /// A file that can't be parsed leaves no layouts, so CurrentLayout stays null.
+        /// </summary>
+        public void LoadFromFile(string fileName)
+        {
+            InitialNewImage();
+            var isDxf = Path.GetExtension(fileName)?.ToLowerInvariant() == ".dxf";
+            var text = File.ReadAllText(fileName, System.Text.Encoding.Default);
+            if (!(isDxf ? CADReaders.ReadDxf(text, this) : CADReaders.ReadHpgl(text, this)))
+            {
+                Layouts.Clear();
+                CurrentLayout = null;
+                return;
+            }
+            SetCurrentLayout(0);
+        }
 
-        public void SetCurrentLayout(int index) => CurrentLayout = Layouts[index];
+        /// <summary>Selects a layout; PureExtents, Extents and Center then describe its entities.</summary>
+        public void SetCurrentLayout(int index)
+        {
+            CurrentLayout = Layouts[index];
+            PureExtents = Extents = CADGeometry.Extents(CurrentLayout.Entities);
+            Center = new DPoint(PureExtents.TopLeft.X + PureExtents.Width / 2, PureExtents.BottomRight.Y + PureExtents.Height / 2,
+                (PureExtents.z1 + PureExtents.z2) / 2);
+        }
 
         public void SaveToStream(Stream stream, ImageFormat format, DRect rect) => throw new NotSupportedException("No CAD renderer: CADImport is a stand-in.");
 
@@ -89,6 +124,8 @@ namespace CADImport
         }
 
         public CADLayout LayoutByName(string name) => null;
+
+        internal IEnumerable<CADLayer> Layers => _layers.Values;
 
         /// <summary>Prepares an entity for the image.</summary>
         public void Loads(CADEntity entity) => _loaded.Add(entity);

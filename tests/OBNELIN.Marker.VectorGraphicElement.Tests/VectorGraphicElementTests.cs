@@ -1,9 +1,13 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 using Newtonsoft.Json;
 using OBNELIN.Marker.Common;
 using OBNELIN.Marker.DependencyFactory;
 using OBNELIN.Marker.VectorGraphicElement.Barcode;
+using OBNELIN.Marker.VectorGraphicElement.Importer;
+using slf4net;
 using Xunit;
 
 namespace OBNELIN.Marker.VectorGraphicElement.Tests
@@ -25,6 +29,7 @@ namespace OBNELIN.Marker.VectorGraphicElement.Tests
                 [typeof(TextGenerator)] = () => null,
                 [typeof(PenSet)] = () => null,
                 [typeof(JsonConverter[])] = () => new JsonConverter[0],
+                [typeof(ILogger)] = () => LoggerFactory.GetLogger("VectorGraphicElement"),
                 [typeof(Func<VectorGraphicLayer>)] = () => new Func<VectorGraphicLayer>(() => new InternalVectorGraphicLayer()),
                 [typeof(Func<bool, VectorGraphicPath>)] = () => new Func<bool, VectorGraphicPath>(nonJump =>
                     nonJump ? new InternalNonJumpVectorGraphicPath() : new InternalVectorGraphicPath()),
@@ -45,6 +50,73 @@ namespace OBNELIN.Marker.VectorGraphicElement.Tests
             var exception = Assert.Throws<ArgumentException>(() =>
                 Engine().CreateBarcode(new EanProfile { Data = "not digits" }, out _, out _));
             Assert.StartsWith("Error creating barcode:", exception.Message);
+        }
+
+        // The importers' jobs: each imported shape gets a pen of a WPF colour (MarkerPen), so the
+        // imports run where WPF does and are skipped under Mono; a refused file stops before.
+
+        private static IList<VectorGraphicLayer> Import(string extension, string content, PenSet penSet)
+        {
+            var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + extension);
+            File.WriteAllText(path, content);
+            try
+            {
+                return new VectorGraphicImporter().Import(new ImportSettings { FilePath = path }, penSet, out _);
+            }
+            finally
+            {
+                File.Delete(path);
+            }
+        }
+
+        [WpfFact]
+        public void SvgWithRectangleAndCircleImportsTwoClosedPaths()
+        {
+            var paths = Import(".svg", "<svg xmlns='http://www.w3.org/2000/svg' width='100' height='100'>" +
+                "<rect x='10' y='10' width='30' height='20' stroke='red' fill='none'/><circle cx='70' cy='70' r='20' fill='blue'/></svg>",
+                new PenSet()).SelectMany(layer => layer.Paths).ToList();
+            Assert.Equal(2, paths.Count);
+            Assert.All(paths, path => Assert.True(path.IsClosed));
+        }
+
+        [WpfFact]
+        public void HpglWithTwoPensImportsPolylinesOnBothPens()
+        {
+            var penSet = new PenSet();
+            var paths = Import(".plt", "IN;SP1;PU0,0;PD400,0,400,400;SP2;PU800,0;PR;PD0,400,400,0;PU;SP0;", penSet)
+                .SelectMany(layer => layer.Paths).ToList();
+            Assert.Equal(new int?[] { 1, 2 }, paths.Select(path => path.PenNumber));
+            Assert.Equal(2, penSet.PenMap.Count);
+        }
+
+        [WpfFact]
+        public void DxfWithLineArcAndPolylineImportsAllThree()
+        {
+            var dxf = string.Join("\n", "0", "SECTION", "2", "ENTITIES",
+                "0", "LINE", "8", "0", "10", "0", "20", "0", "11", "10", "21", "0",
+                "0", "ARC", "8", "0", "10", "30", "20", "30", "40", "5", "50", "0", "51", "90",
+                "0", "LWPOLYLINE", "8", "0", "90", "3", "70", "1", "10", "50", "20", "0", "42", "1", "10", "60", "20", "0", "10", "60", "20", "10",
+                "0", "ENDSEC", "0", "EOF");
+            var paths = Import(".dxf", dxf, new PenSet()).SelectMany(layer => layer.Paths).ToList();
+            Assert.Equal(3, paths.Count);
+        }
+
+        [Fact]
+        public void MalformedDrawingIsRefusedWithTheImportersMessage()
+        {
+            var exception = Assert.Throws<ArgumentException>(() =>
+                Import(".dxf", "0\nSECTION\n2\nENTITIES\n0\nLINE\n10\nnot a number\n0\nENDSEC\n0\nEOF\n", null));
+            Assert.Equal("CadImporter.ImportFile cadImage => CurrentLayout == null", exception.Message);
+        }
+    }
+
+    /// <summary>A fact that needs WPF (PresentationCore): skipped where it doesn't load, as under Mono.</summary>
+    public sealed class WpfFactAttribute : FactAttribute
+    {
+        public WpfFactAttribute()
+        {
+            if (Type.GetType("System.Windows.Media.Color, PresentationCore, Version=4.0.0.0, Culture=neutral, PublicKeyToken=31bf3856ad364e35") == null)
+                Skip = "WPF does not run under Mono";
         }
     }
 }
