@@ -1,6 +1,6 @@
 // Stand-in for the CADImport CAD library (not served): its exports. The image's entities are
-// written as ASCII DXF (CADtoDXF) and as HP-GL/2 (CADToHPGL, 40 plotter units per mm, the origin
-// at the image's Center); the other exports (PDF, CGM, DWG, metafiles, raster images) are not
+// written as ASCII DXF (CADtoDXF) and as HP-GL/2 (CADToHPGL, 40 plotter units per mm, the plotter
+// origin at the lower left corner of the Extents placed around the image's Center); the other exports (PDF, CGM, DWG, metafiles, raster images) are not
 // rebuilt and throw NotSupportedException. The raster size dialog only holds the size it is given.
 using System;
 using System.Collections.Generic;
@@ -86,8 +86,9 @@ namespace CADImport.Export
             var text = new StringBuilder("IN;NP" + Math.Max(2, colors.Count + 1) + ";");
             for (var i = 0; i < colors.Count; i++)
                 text.Append($"PC{i + 1},{colors[i] >> 16 & 255},{colors[i] >> 8 & 255},{colors[i] & 255};");
-            var center = Image.Center;
-            string Point(DPoint p) => Number(Math.Round((p.X - center.X) * PlotterUnitsPerMm)) + "," + Number(Math.Round((p.Y - center.Y) * PlotterUnitsPerMm));
+            var originX = Image.Center.X - Image.Extents.Width / 2;
+            var originY = Image.Center.Y - Image.Extents.Height / 2;
+            string Point(DPoint p) => Number(Math.Round((p.X - originX) * PlotterUnitsPerMm)) + "," + Number(Math.Round((p.Y - originY) * PlotterUnitsPerMm));
             foreach (var entity in Entities)
             {
                 text.Append("SP" + (colors.IndexOf(entity.Color.ToArgb() & 0xFFFFFF) + 1) + ";\n");
