@@ -1,6 +1,7 @@
 // Stand-in for the CADImport CAD library (not served), written from the project's callers: an
 // in-memory image of layouts, layers and entities that the callers build and read, a reader for
-// HPGL plot files and ASCII DXF drawings (Readers.cs) and writers for DXF and HPGL (Export.cs).
+// HPGL plot files, ASCII DXF drawings and Excellon drill files (Readers.cs) and writers for DXF
+// and HPGL (Export.cs).
 // Other drawing formats are not read (CreateImageByExtension returns null); a file that can't be
 // parsed leaves the image without a current layout. Protection.Register only records its arguments.
 using System;
@@ -32,7 +33,7 @@ namespace CADImport
             Converter = new CADConverter();
         }
 
-        /// <summary>An image for an HPGL (.plt, .hpgl, .hgl) or DXF file, else null.</summary>
+        /// <summary>An image for an HPGL (.plt, .hpgl, .hgl) or DXF file or an Excellon drill file (first line M48), else null.</summary>
         public static CADImage CreateImageByExtension(string fileName)
         {
             switch (Path.GetExtension(fileName)?.ToLowerInvariant())
@@ -43,7 +44,7 @@ namespace CADImport
                 case ".dxf":
                     return new CADImage();
                 default:
-                    return null;
+                    return IsExcellon(fileName) ? new CADImage() : null;
             }
         }
 
@@ -79,13 +80,21 @@ namespace CADImport
             InitialNewImage();
             var isDxf = Path.GetExtension(fileName)?.ToLowerInvariant() == ".dxf";
             var text = File.ReadAllText(fileName, System.Text.Encoding.Default);
-            if (!(isDxf ? CADReaders.ReadDxf(text, this) : CADReaders.ReadHpgl(text, this)))
+            if (!(isDxf ? CADReaders.ReadDxf(text, this) : IsExcellon(fileName) ? CADReaders.ReadExcellon(text, this) : CADReaders.ReadHpgl(text, this)))
             {
                 Layouts.Clear();
                 CurrentLayout = null;
                 return;
             }
             SetCurrentLayout(0);
+        }
+
+        private static bool IsExcellon(string fileName)
+        {
+            if (!File.Exists(fileName))
+                return false;
+            using (var reader = new StreamReader(fileName))
+                return reader.ReadLine()?.Trim() == "M48";
         }
 
         /// <summary>Selects a layout; PureExtents, Extents and Center then describe its entities.</summary>

@@ -1,8 +1,8 @@
 // Stand-in for the CADImport CAD library (not served): its file readers, written from what the
 // importers read. HPGL: pen select and colour, pen up/down, absolute and relative plotting (one
 // polyline per pen-down run, in mm at 40 plotter units per mm). ASCII DXF: layers, LINE, POINT,
-// CIRCLE, ARC, LWPOLYLINE and POLYLINE/VERTEX with bulges, 3DFACE. A file that can't be parsed is
-// refused (the reader returns false).
+// CIRCLE, ARC, LWPOLYLINE and POLYLINE/VERTEX with bulges, 3DFACE. Excellon: the drill hits as
+// points (in mm). A file that can't be parsed is refused (the reader returns false).
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -152,6 +152,69 @@ namespace CADImport
             }
             EndRun();
             return plotted;
+        }
+
+        /// <summary>
+        /// Excellon: the header (M48 up to %) gives the unit (INCH/M72 or METRIC/M71) and the zero
+        /// form of coordinates without a decimal point (LZ: leading zeros kept, so the digits are
+        /// read from the left; TZ or none: from the right), in the format 2.4 for inch, 3.3 for mm.
+        /// Each body line with X or Y is a hit; a missing axis keeps its last value, G91 makes
+        /// coordinates incremental.
+        /// </summary>
+        internal static bool ReadExcellon(string text, CADImage image)
+        {
+            bool inch = true, leadingZeros = false, header = true, incremental = false;
+            double x = 0, y = 0;
+            foreach (var rawLine in text.Split('\n'))
+            {
+                var line = rawLine.Trim().ToUpperInvariant();
+                if (line.StartsWith(";") || line.Length == 0)
+                    continue;
+                if (header)
+                {
+                    if (line.StartsWith("METRIC") || line == "M71")
+                        inch = false;
+                    else if (line.StartsWith("INCH") || line == "M72")
+                        inch = true;
+                    leadingZeros |= line.Contains(",LZ");
+                    header = line != "%" && line != "M95";
+                    continue;
+                }
+                incremental = line.StartsWith("G91") || !line.StartsWith("G90") && incremental;
+                if (line.StartsWith("M71") || line.StartsWith("M72"))
+                    inch = line.StartsWith("M72");
+                var match = System.Text.RegularExpressions.Regex.Match(line, @"^(?:G0?5)?(?:X([^XYG]*))?(?:Y([^XYG]*))?");
+                if (!match.Groups[1].Success && !match.Groups[2].Success)
+                    continue;
+                double Coordinate(string value, double last)
+                {
+                    if (value.Length == 0)
+                        return last;
+                    int integers = inch ? 2 : 3, decimals = inch ? 4 : 3;
+                    var sign = value.StartsWith("-") ? -1 : 1;
+                    var digits = value.TrimStart('+', '-');
+                    double number;
+                    if (digits.Contains("."))
+                        number = ParseNumber(digits);
+                    else if (digits.Length == 0 || !digits.All(char.IsDigit))
+                        throw new FormatException("not a coordinate: " + value);
+                    else
+                        number = double.Parse(leadingZeros ? digits.PadRight(integers + decimals, '0') : digits, CultureInfo.InvariantCulture) / Math.Pow(10, decimals);
+                    var millimetres = sign * number * (inch ? 25.4 : 1);
+                    return incremental ? last + millimetres : millimetres;
+                }
+                try
+                {
+                    x = Coordinate(match.Groups[1].Value, x);
+                    y = Coordinate(match.Groups[2].Value, y);
+                }
+                catch (FormatException)
+                {
+                    return false;
+                }
+                image.Layouts[0].AddEntity(new CADPoint { Point = new DPoint(x, y, 0), Color = Color.FromArgb(0, 0, 0) });
+            }
+            return image.Layouts[0].Count > 0;
         }
 
         /// <summary>One group of a DXF file: its code and its value.</summary>

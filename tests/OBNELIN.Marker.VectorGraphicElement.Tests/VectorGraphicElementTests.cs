@@ -55,19 +55,15 @@ namespace OBNELIN.Marker.VectorGraphicElement.Tests
         // The importers' jobs: each imported shape gets a pen of a WPF colour (MarkerPen), so the
         // imports run where WPF does and are skipped under Mono; a refused file stops before.
 
-        private static IList<VectorGraphicLayer> Import(string extension, string content, PenSet penSet)
+        private static string WriteInput(string extension, string content)
         {
-            var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + extension);
+            var path = Path.Combine(Path.GetTempPath(), "VectorGraphicElementTests" + extension);
             File.WriteAllText(path, content);
-            try
-            {
-                return new VectorGraphicImporter().Import(new ImportSettings { FilePath = path }, penSet, out _);
-            }
-            finally
-            {
-                File.Delete(path);
-            }
+            return path;
         }
+
+        private static IList<VectorGraphicLayer> Import(string extension, string content, PenSet penSet)
+            => new VectorGraphicImporter().Import(new ImportSettings { FilePath = WriteInput(extension, content) }, penSet, out _);
 
         [WpfFact]
         public void SvgWithRectangleAndCircleImportsTwoClosedPaths()
@@ -99,6 +95,14 @@ namespace OBNELIN.Marker.VectorGraphicElement.Tests
                 "0", "ENDSEC", "0", "EOF");
             var paths = Import(".dxf", dxf, new PenSet()).SelectMany(layer => layer.Paths).ToList();
             Assert.Equal(3, paths.Count);
+        }
+
+        [WpfFact]
+        public void ExcellonDrillFileImportsOnePathAtEachHit()
+        {
+            var paths = new VectorGraphicImporter().ImportPointCloud(new ImportSettings { FilePath = WriteInput(".drl",
+                "M48\nMETRIC,TZ\nT1C0.800\n%\nT1\nX1.5Y2.25\nX012000Y000500\nM30\n") }, new PenSet()).SelectMany(layer => layer.Paths).ToList();
+            Assert.Equal(new[] { 1.5, 12 }, paths.Select(path => Math.Round(path.Location.x, 3)));
         }
 
         [Fact]
