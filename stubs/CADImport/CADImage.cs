@@ -3,11 +3,13 @@
 // HPGL plot files, ASCII DXF drawings and Excellon drill files (Readers.cs) and writers for DXF
 // and HPGL (Export.cs).
 // Other drawing formats are not read (CreateImageByExtension returns null); a file that can't be
-// parsed leaves the image without a current layout. Protection.Register only records its arguments.
+// parsed leaves the image without a current layout. The import preview draws the entities as lines
+// through System.Drawing. Protection.Register only records its arguments.
 using System;
 using System.Collections.Generic;
 using System.Drawing.Imaging;
 using System.IO;
+using System.Linq;
 
 namespace CADImport
 {
@@ -106,7 +108,38 @@ namespace CADImport
                 (PureExtents.z1 + PureExtents.z2) / 2);
         }
 
-        public void SaveToStream(Stream stream, ImageFormat format, DRect rect) => throw new NotSupportedException("No CAD renderer: CADImport is a stand-in.");
+        /// <summary>
+        /// The preview: the current layout's entities drawn as lines into a picture of the rect's
+        /// size, fitted and centred (y up), in their colours (white ones in their layer's, white
+        /// as black on the white ground), or all black in Black mode.
+        /// </summary>
+        public void SaveToStream(Stream stream, ImageFormat format, DRect rect)
+        {
+            int width = Math.Max(1, (int)Math.Round(rect.Width)), height = Math.Max(1, (int)Math.Round(Math.Abs(rect.Height)));
+            var scale = Math.Min(width / Math.Max(PureExtents.Width, 1e-9), height / Math.Max(PureExtents.Height, 1e-9)) * (IsWithoutMargins ? 1 : 0.95);
+            System.Drawing.PointF ToPixel(DPoint p) => new System.Drawing.PointF((float)(width / 2.0 + (p.X - Center.X) * scale), (float)(height / 2.0 - (p.Y - Center.Y) * scale));
+            using (var bitmap = new System.Drawing.Bitmap(width, height))
+            using (var graphics = System.Drawing.Graphics.FromImage(bitmap))
+            {
+                graphics.Clear(System.Drawing.Color.White);
+                graphics.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
+                foreach (var entity in CurrentLayout?.Entities ?? new CADEntityCollection())
+                {
+                    var color = entity.Color.R == 255 && entity.Color.G == 255 && entity.Color.B == 255 && entity.Layer != null ? entity.Layer.Color : entity.Color;
+                    if (DrawMode == CADDrawMode.Black || color.R == 255 && color.G == 255 && color.B == 255)
+                        color = System.Drawing.Color.Black;
+                    using (var pen = new System.Drawing.Pen(System.Drawing.Color.FromArgb(255, color), Math.Max(1, NullWidth)))
+                        foreach (var run in CADGeometry.Runs(entity).Where(r => r.Count > 0))
+                        {
+                            if (run.Count > 1)
+                                graphics.DrawLines(pen, run.Select(ToPixel).ToArray());
+                            else
+                                graphics.FillRectangle(pen.Brush, ToPixel(run[0]).X, ToPixel(run[0]).Y, 1, 1);
+                        }
+                }
+                bitmap.Save(stream, format);
+            }
+        }
 
         public void Dispose() { }
     }
