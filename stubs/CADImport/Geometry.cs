@@ -33,6 +33,8 @@ namespace CADImport
                         boundary.Select(p => new DPoint(p.X, p.Y, 0)).Concat(boundary.Take(boundary.Closed ? 1 : 0).Select(p => new DPoint(p.X, p.Y, 0))).ToList());
                 case CAD3dFace face:
                     return new[] { new List<DPoint> { face.Point, face.Point1, face.Point2, face.Point3, face.Point } };
+                case CADInsert insert:
+                    return insert.Block.Entities.SelectMany(Runs).Select(run => run.Select(p => p + insert.Point).ToList()).ToList();
                 case CADPoint point:
                     return new[] { new List<DPoint> { point.Point } };
                 default:

@@ -1,7 +1,8 @@
 // Stand-in for the CADImport CAD library (not served): its file readers, written from what the
 // importers read. HPGL: pen select and colour, pen up/down, absolute and relative plotting (one
 // polyline per pen-down run, in mm at 40 plotter units per mm). ASCII DXF: layers, LINE, POINT,
-// CIRCLE, ARC, LWPOLYLINE and POLYLINE/VERTEX with bulges, 3DFACE. Excellon: the drill hits as
+// CIRCLE, ARC, LWPOLYLINE and POLYLINE/VERTEX with bulges, 3DFACE, blocks and their INSERTs (at
+// the insertion point less the block's base point). Excellon: the drill hits as
 // points (in mm). A file that can't be parsed is refused (the reader returns false).
 using System;
 using System.Collections.Generic;
@@ -282,6 +283,14 @@ namespace CADImport
             var polylineNormal = new DPoint(0, 0, 1);
             double? polylineElevation = null;
             CADLayout paperSpace = null;
+            var blocks = new Dictionary<string, CADBlock>();
+            CADBlock block = null;
+            CADBlock BlockByName(string name)
+            {
+                if (!blocks.TryGetValue(name, out var named))
+                    blocks[name] = named = new CADBlock();
+                return named;
+            }
             foreach (var record in records)
             {
                 if (record.Type == "SECTION")
@@ -297,7 +306,15 @@ namespace CADImport
                     layer.Visible = colorNumber >= 0 && ((int)record.Number(70) & 1) == 0;
                     continue;
                 }
-                if (section != "ENTITIES")
+                if (section == "BLOCKS" && (record.Type == "BLOCK" || record.Type == "ENDBLK"))
+                {
+                    // A block's Point is its base point.
+                    block = record.Type == "BLOCK" ? BlockByName(record.Text(2, "")) : null;
+                    if (block != null)
+                        block.Point = record.Point(10);
+                    continue;
+                }
+                if (section != "ENTITIES" && block == null)
                     continue;
 
                 CADEntity entity = null;
@@ -361,6 +378,10 @@ namespace CADImport
                             ToWorld(polyline, polylineNormal);
                         polyline = null;
                         continue;
+                    case "INSERT":
+                        var inserted = BlockByName(record.Text(2, ""));
+                        entity = new CADInsert { Block = inserted, Point = record.Point(10) - inserted.Point };
+                        break;
                     case "3DFACE":
                         entity = new CAD3dFace { Point = record.Point(10), Point1 = record.Point(11), Point2 = record.Point(12), Point3 = record.Point(13) };
                         break;
@@ -380,6 +401,11 @@ namespace CADImport
                 entity.Color = record.Text(420) != null ? Color.FromArgb(255, Color.FromArgb((int)record.Number(420)))
                     : aci == 0 || aci == 256 ? Color.FromArgb(255, 255, 255) : AciColor(Math.Abs(aci));
 
+                if (block != null)
+                {
+                    block.Entities.Add(entity);
+                    continue;
+                }
                 var layout = image.Layouts[0];
                 if ((int)record.Number(67) == 1)
                 {

@@ -1,9 +1,10 @@
 // Stand-in for SharpVectors' WPF SVG reader (not served), written from its callers: the served Svg
 // package reads the file, and the reader hands back the WPF drawing of its shapes. The drawing holds
-// a group for the <svg> element (its viewBox as transform), a group for each <g> and a
+// a group for the <svg> element (its viewBox as transform), a group for each <g> and <a> and a
 // GeometryDrawing for each shape: rectangles, circles, ellipses and lines as their WPF geometries,
-// paths, polylines, polygons and rounded rectangles as path geometries (arcs as Bézier curves);
-// the stroke gives the pen, the fill the brush. Text, images and <use> references are not drawn.
+// paths, polylines, polygons, rounded rectangles and text (its glyph outlines) as path geometries
+// (arcs as Bézier curves); the stroke gives the pen, the fill the brush. Images and <use>
+// references are not drawn.
 using System;
 using System.IO;
 using System.Linq;
@@ -63,7 +64,7 @@ namespace SharpVectors.Converters
             {
                 if (element is SvgVisualElement visual && (!visual.Visible || visual.Display == "none"))
                     continue;
-                if (element is SvgGroup)
+                if (element is SvgGroup || element is SvgAnchor)
                 {
                     var group = new DrawingGroup { Transform = ElementTransform(element) };
                     AddElements(group.Children, element, renderer);
@@ -95,6 +96,7 @@ namespace SharpVectors.Converters
                 case SvgPath _:
                 case SvgPolygon _:
                 case SvgRectangle _:
+                case SvgTextBase _:
                     return PathGeometryOf(shape.Path(renderer));
                 default:
                     return null;
