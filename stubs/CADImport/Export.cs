@@ -62,10 +62,10 @@ namespace CADImport.Export
 
         internal static string Number(double value) => value.ToString("0.######", CultureInfo.InvariantCulture);
 
-        /// <summary>Writes the text without closing the caller's stream.</summary>
+        /// <summary>Writes the text in the system's code page (as the reader reads it), leaving the stream open.</summary>
         internal static void Write(Stream stream, string text)
         {
-            var bytes = Encoding.ASCII.GetBytes(text);
+            var bytes = Encoding.Default.GetBytes(text);
             stream.Write(bytes, 0, bytes.Length);
         }
     }
