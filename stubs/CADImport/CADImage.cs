@@ -1,12 +1,15 @@
-// Plain stand-in for the CADImport CAD library (not served). A CAD system is not rebuilt: this
-// stand-in reads no drawing file (CreateImageByExtension finds no reader and returns null, so an
-// import reports the file as unknown) and writes no CAD or raster file (the exports throw
-// NotSupportedException). What it does hold is an in-memory image of layouts, layers and entities
-// that the callers build and read. Protection.Register only records its arguments.
+// Stand-in for the CADImport CAD library (not served), written from the project's callers: an
+// in-memory image of layouts, layers and entities that the callers build and read, a reader for
+// HPGL plot files, ASCII DXF drawings and Excellon drill files (Readers.cs) and writers for DXF
+// and HPGL (Export.cs).
+// Other drawing formats are not read (CreateImageByExtension returns null); a file that can't be
+// parsed leaves the image without a current layout. The import preview draws the entities as lines
+// through System.Drawing. Protection.Register only records its arguments.
 using System;
 using System.Collections.Generic;
 using System.Drawing.Imaging;
 using System.IO;
+using System.Linq;
 
 namespace CADImport
 {
@@ -32,8 +35,20 @@ namespace CADImport
             Converter = new CADConverter();
         }
 
-        /// <summary>No drawing format can be read: the stand-in has no reader for any extension.</summary>
-        public static CADImage CreateImageByExtension(string fileName) => null;
+        /// <summary>An image for an HPGL (.plt, .hpgl, .hgl) or DXF file or an Excellon drill file (first line M48), else null.</summary>
+        public static CADImage CreateImageByExtension(string fileName)
+        {
+            switch (Path.GetExtension(fileName)?.ToLowerInvariant())
+            {
+                case ".plt":
+                case ".hpgl":
+                case ".hgl":
+                case ".dxf":
+                    return new CADImage();
+                default:
+                    return IsExcellon(fileName) ? new CADImage() : null;
+            }
+        }
 
         public CADConverter Converter { get; }
         public List<CADLayout> Layouts { get; } = new List<CADLayout>();
@@ -58,11 +73,73 @@ namespace CADImport
             CurrentLayout = Layouts[0];
         }
 
-        public void LoadFromFile(string fileName) => throw new NotSupportedException("No CAD file reader: CADImport is a stand-in.");
+        /// <summary>
+        /// Reads the file into the model layout (and a paper layout for DXF paper-space entities).
+        /// A file that can't be parsed leaves no layouts, so CurrentLayout stays null.
+        /// </summary>
+        public void LoadFromFile(string fileName)
+        {
+            InitialNewImage();
+            var isDxf = Path.GetExtension(fileName)?.ToLowerInvariant() == ".dxf";
+            var text = File.ReadAllText(fileName, System.Text.Encoding.Default);
+            if (!(isDxf ? CADReaders.ReadDxf(text, this) : IsExcellon(fileName) ? CADReaders.ReadExcellon(text, this) : CADReaders.ReadHpgl(text, this)))
+            {
+                Layouts.Clear();
+                CurrentLayout = null;
+                return;
+            }
+            SetCurrentLayout(0);
+        }
 
-        public void SetCurrentLayout(int index) => CurrentLayout = Layouts[index];
+        private static bool IsExcellon(string fileName)
+        {
+            if (!File.Exists(fileName))
+                return false;
+            using (var reader = new StreamReader(fileName))
+                return reader.ReadLine()?.Trim() == "M48";
+        }
 
-        public void SaveToStream(Stream stream, ImageFormat format, DRect rect) => throw new NotSupportedException("No CAD renderer: CADImport is a stand-in.");
+        /// <summary>Selects a layout; PureExtents, Extents and Center then describe its entities.</summary>
+        public void SetCurrentLayout(int index)
+        {
+            CurrentLayout = Layouts[index];
+            PureExtents = Extents = CADGeometry.Extents(CurrentLayout.Entities);
+            Center = new DPoint(PureExtents.TopLeft.X + PureExtents.Width / 2, PureExtents.BottomRight.Y + PureExtents.Height / 2,
+                (PureExtents.z1 + PureExtents.z2) / 2);
+        }
+
+        /// <summary>
+        /// The preview: the current layout's entities drawn as lines into a picture of the rect's
+        /// size, fitted and centred (y up), in their colours (white ones in their layer's, white
+        /// as black on the white ground), or all black in Black mode.
+        /// </summary>
+        public void SaveToStream(Stream stream, ImageFormat format, DRect rect)
+        {
+            int width = Math.Max(1, (int)Math.Round(rect.Width)), height = Math.Max(1, (int)Math.Round(Math.Abs(rect.Height)));
+            var scale = Math.Min(width / Math.Max(PureExtents.Width, 1e-9), height / Math.Max(PureExtents.Height, 1e-9)) * (IsWithoutMargins ? 1 : 0.95);
+            System.Drawing.PointF ToPixel(DPoint p) => new System.Drawing.PointF((float)(width / 2.0 + (p.X - Center.X) * scale), (float)(height / 2.0 - (p.Y - Center.Y) * scale));
+            using (var bitmap = new System.Drawing.Bitmap(width, height))
+            using (var graphics = System.Drawing.Graphics.FromImage(bitmap))
+            {
+                graphics.Clear(System.Drawing.Color.White);
+                graphics.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
+                foreach (var entity in CurrentLayout?.Entities ?? new CADEntityCollection())
+                {
+                    var color = entity.Color.R == 255 && entity.Color.G == 255 && entity.Color.B == 255 && entity.Layer != null ? entity.Layer.Color : entity.Color;
+                    if (DrawMode == CADDrawMode.Black || color.R == 255 && color.G == 255 && color.B == 255)
+                        color = System.Drawing.Color.Black;
+                    using (var pen = new System.Drawing.Pen(System.Drawing.Color.FromArgb(255, color), Math.Max(1, NullWidth)))
+                        foreach (var run in CADGeometry.Runs(entity).Where(r => r.Count > 0))
+                        {
+                            if (run.Count > 1)
+                                graphics.DrawLines(pen, run.Select(ToPixel).ToArray());
+                            else
+                                graphics.FillRectangle(pen.Brush, ToPixel(run[0]).X, ToPixel(run[0]).Y, 1, 1);
+                        }
+                }
+                bitmap.Save(stream, format);
+            }
+        }
 
         public void Dispose() { }
     }
@@ -89,6 +166,8 @@ namespace CADImport
         }
 
         public CADLayout LayoutByName(string name) => null;
+
+        internal IEnumerable<CADLayer> Layers => _layers.Values;
 
         /// <summary>Prepares an entity for the image.</summary>
         public void Loads(CADEntity entity) => _loaded.Add(entity);
