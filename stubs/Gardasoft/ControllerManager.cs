@@ -1,5 +1,6 @@
 // Plain stand-in for the Gardasoft SDK's controller manager (a device SDK): one shared instance
-// whose discovery finds no controller, as no Gardasoft hardware is reachable here.
+// whose discovery finds the one stand-in controller (four channels), as no Gardasoft hardware is
+// reachable here.
 using System.Collections.Generic;
 using Gardasoft.Controller.API.Interfaces;
 
@@ -19,12 +20,15 @@ namespace Gardasoft.Controller.API.Managers
 
         public List<IController> Controllers { get; } = new List<IController>();
 
+        private readonly IController _standInController = new StandInController(1, 4);
+
         /// <summary>
-        /// Searches the network for controllers; the stand-in has none to find.
+        /// Searches the network for controllers; the stand-in finds its one controller.
         /// </summary>
         public void DiscoverControllers()
         {
             Controllers.Clear();
+            Controllers.Add(_standInController);
         }
     }
 
