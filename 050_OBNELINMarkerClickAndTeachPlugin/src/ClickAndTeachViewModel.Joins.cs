@@ -184,16 +184,6 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
             }
         }
 
-        /// <summary>Shows a modal message of the click &amp; teach.</summary>
-        private void ShowMessage(string title, string message)
-        {
-            hf?.GetEvent<ShowModalMessageEvent>().Publish(new ModalMessage(ModalMessage.MessageCategory.Information, nameof(ClickAndTeachViewModel))
-            {
-                Title = title,
-                Message = message
-            });
-        }
-
         /// <summary>Shows a message in the status bar.</summary>
         private void ShowMessage(string message, StatusBarNotification.NotificationType notificationType)
         {

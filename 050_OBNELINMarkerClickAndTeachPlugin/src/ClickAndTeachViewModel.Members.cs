@@ -177,6 +177,49 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
         private bool TryGetScanGalvoCalibData(out dmat4 fieldTrafo, out dmat4 processTrafo, out dmat4 laserHeadToWorld) =>
             GetDeviceCoordinateSystems(out fieldTrafo, out processTrafo, out laserHeadToWorld);
 
+        // Members that stand in the older click & teach too: its code, moved into ClickAndTeachViewModel.Tiling.cs.
+        private bool GetDeviceCoordinateSystems(out dmat4 fieldTrafo, out dmat4 processTrafo, out dmat4 deviceTrafo) =>
+            GetFieldAndProcessTrafo(out fieldTrafo, out processTrafo, out deviceTrafo);
+
+        private bool CalculateTilingParameters(BaseScanController scanController, dmat4 trafo, dvec3 position, out dvec3 devicePosition) =>
+            SetMirrorPositions(scanController, trafo, position, out devicePosition);
+
+        private bool TryGetCornersScanfield(bool includeVenierInScanfield, bool useScanField, out dvec2 boundariesX,
+            out dvec2 boundariesY, out dvec2 scanfieldSize, out dvec2 sizePixel) =>
+            CalcCanvasOrScanFieldSizeInWrldAndPxl(includeVenierInScanfield, useScanField, out boundariesX, out boundariesY, out scanfieldSize, out sizePixel);
+
+        private bool CheckIfWorkspaceMeetsCAndTRequirements(WorkspaceConfiguration workspace, out Cuboid canvasCuboidWrld,
+            out Cuboid unifiedCuboidWrld, out Cuboid intersectedCuboidWrld, out Cuboid tileCuboidWrld) =>
+            CalcUnifiedAndIntersectedCuboidsWrld(workspace, out canvasCuboidWrld, out unifiedCuboidWrld, out intersectedCuboidWrld, out tileCuboidWrld);
+
+        private List<dvec3> GenerateWorldLinePattern(dvec3 centerPointWrld, bool useZCoordinate, int rows, int cols, bool isToTransform) =>
+            CreateListOfTileMidpoints(centerPointWrld, useZCoordinate, rows, cols, isToTransform);
+
+        /// <summary>Tiles around the clicked point (in the scan field) as the picking mode says: one tile, a block, the selection or the contour.</summary>
+        private void TryTilePartialScanField(dvec3 pickedPointWrld)
+        {
+            if (EnumPickingMode == PickingModeType.Size1x1)
+            {
+                PickSingleTile(pickedPointWrld);
+            }
+            else
+            {
+                PickSeveralTiles(pickedPointWrld);
+            }
+        }
+
+        private void OnSaveTiles() => SaveTiles();
+
+        private void OnSaveLive() => SaveLiveView();
+
+        private void OnLoadLastUsedTiles() => LoadLastUsedTiles();
+
+        private void OnLoadTiles() => LoadTiles();
+
+        private void OnPreview() => StartStopPreview();
+
+        private void StopPreview() => ResetDataAfterPreviewIsDone();
+
         /// <summary>A job finished: the background is cleared or shown again.</summary>
         private void RefreshCanvasBackground((JobDefinition Job, BaseScanController Laser) finished)
         {
@@ -201,188 +244,6 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
         #endregion
 
         #region Coordinates
-
-        /// <summary>
-        /// The scan head's field transformation, the scan controller's process transformation and
-        /// both together (field after process); they are kept on the camera too. False without scan
-        /// controller or scan head (the out values stay identity).
-        /// </summary>
-        private bool GetDeviceCoordinateSystems(out dmat4 fieldTrafo, out dmat4 processTrafo, out dmat4 deviceTrafo)
-        {
-            fieldTrafo = processTrafo = deviceTrafo = dmat4.Identity;
-            BaseScanController scanController = GetScanController(Camera);
-            if (scanController == null || Camera == null)
-            {
-                return false;
-            }
-            if (Camera.ScanHead == null)
-            {
-                ShowMessage(GUIResources.ClickAndTeachConfigurationError, GUIResources.ClickAndTeachNoScanHeadAssigned);
-                return false;
-            }
-            processTrafo = scanController.GetProcessTransformation();
-            fieldTrafo = Camera.ScanHead.GetFieldTransformation();
-            Camera.FieldTrafo = fieldTrafo;
-            Camera.ProcessTrafo = processTrafo;
-            deviceTrafo = fieldTrafo * processTrafo;
-            return true;
-        }
-
-        /// <summary>
-        /// Moves the mirrors to the position (wavelength-scaled; z NaN takes the focus height): inside
-        /// the field the point itself, outside the nearest point 25 units inside the border. The
-        /// camera follows the head position; the emulator is not jumped. Waits JumpDelay ms.
-        /// </summary>
-        private bool CalculateTilingParameters(BaseScanController scanController, dmat4 trafo, dvec3 position, out dvec3 devicePosition)
-        {
-            devicePosition = dvec3.Zero;
-            if (scanController == null)
-            {
-                ShowMessage(GUIResources.ClickAndTeachConfigurationError, GUIResources.ClickAndTeachNoScanControllerFound);
-                return false;
-            }
-            if (!Camera.IsEmulator && scanController.IsExecutionInProgress())
-            {
-                scanController.AbortExecution(true);
-                System.Threading.Thread.Sleep(500);
-            }
-            position.x *= Camera.CorrectedWaveLengthScaleFactor.x;
-            position.y *= Camera.CorrectedWaveLengthScaleFactor.y;
-            position.z = double.IsNaN(position.z) ? ZCoordinate : position.z;
-
-            dvec3 fieldSize = scanController.FieldSize;
-            dvec4 pointInField = trafo * new dvec4(position, 1.0);
-            bool isInside = Math.Abs(pointInField.x) <= fieldSize.x / 2 && Math.Abs(pointInField.y) <= fieldSize.y / 2
-                            && Math.Abs(pointInField.z) <= fieldSize.z / 2;
-            devicePosition = position;
-            if (!isInside)
-            {
-                double x = Math.Max(Math.Min(pointInField.x, fieldSize.x / 2 - 25d), -fieldSize.x / 2 + 25d);
-                double y = Math.Max(Math.Min(pointInField.y, fieldSize.y / 2 - 25d), -fieldSize.y / 2 + 25d);
-                double z = Math.Max(Math.Min(pointInField.z, fieldSize.z / 2), -fieldSize.z / 2);
-                devicePosition = (trafo.Inverse * new dvec4(x, y, z, 1d)).xyz;
-            }
-            Camera.ScanHeadPosition = devicePosition;
-            if (!Camera.IsEmulator)
-            {
-                scanController.GoToXYZ(devicePosition, JumpSpeed, false);
-            }
-            System.Threading.Thread.Sleep((int)JumpDelay);
-            return isInside;
-        }
-
-        /// <summary>
-        /// The range that can be tiled: the scan head field around the origin without a workspace
-        /// configuration (or when the scan field is asked for), else the canvas of the workspace and
-        /// the scan controller fields. The pixel size is that range at the camera's pixel size and
-        /// downscale factor.
-        /// </summary>
-        private bool TryGetCornersScanfield(bool includeVenierInScanfield, bool useScanField, out dvec2 boundariesX,
-            out dvec2 boundariesY, out dvec2 scanfieldSize, out dvec2 sizePixel)
-        {
-            boundariesX = boundariesY = scanfieldSize = sizePixel = dvec2.Zero;
-            if (Camera?.ScanHead == null)
-            {
-                return false;
-            }
-            bool success = true;
-            WorkspaceConfiguration workspaceConfiguration = kw ? GetCurrentWorkspaceConfiguration() : null;
-            if (useScanField || workspaceConfiguration == null)
-            {
-                dvec2 half = Camera.ScanHead.FieldSize.xy / 2;
-                boundariesX = new dvec2(-half.x, half.x);
-                boundariesY = new dvec2(-half.y, half.y);
-                scanfieldSize = Camera.ScanHead.FieldSize.xy;
-            }
-            else
-            {
-                success = CheckIfWorkspaceMeetsCAndTRequirements(workspaceConfiguration, out Cuboid canvas, out _, out _, out _);
-                boundariesX = new dvec2(canvas.MinMinMin.x, canvas.MaxMaxMax.x);
-                boundariesY = new dvec2(canvas.MinMinMin.y, canvas.MaxMaxMax.y);
-                scanfieldSize = new dvec2(canvas.SizeX, canvas.SizeY);
-            }
-            sizePixel = scanfieldSize / Camera.PixelWidthWorld * Camera.DownscaleFactor;
-            return success;
-        }
-
-        /// <summary>
-        /// The canvas (controller fields with the workspace), the union of the enabled scan
-        /// controller fields, their intersection and the region the camera may tile. False when the
-        /// camera's scan controller has no enabled field in the configuration (its own field at the
-        /// origin is used then).
-        /// </summary>
-        private bool CheckIfWorkspaceMeetsCAndTRequirements(WorkspaceConfiguration workspace, out Cuboid canvasCuboidWrld,
-            out Cuboid unifiedCuboidWrld, out Cuboid intersectedCuboidWrld, out Cuboid tileCuboidWrld)
-        {
-            dvec3 scanFieldSize = Camera.ScanHead.FieldSize;
-            if (workspace == null)
-            {
-                canvasCuboidWrld = unifiedCuboidWrld = intersectedCuboidWrld = tileCuboidWrld = new Cuboid(dvec3.Zero, scanFieldSize);
-                return true;
-            }
-            bool success = true;
-            Cuboid workspaceCuboidWrld = new Cuboid(workspace.Workspace.Offset, workspace.Workspace.Size);
-            BaseScanController scanController = GetScanController(Camera);
-            Cuboid ownFieldWrld = null;
-            unifiedCuboidWrld = new Cuboid();
-            intersectedCuboidWrld = null;
-            foreach (var scSettings in workspace.ScanControllers.Where(x => x.IsEnabled))
-            {
-                dvec3 offset = workspace.MultiHeadMode == MultiHeadMode.STANDALONE ? dvec3.Zero : scSettings.Offset;
-                dvec3 p0 = offset - scSettings.FieldSize / 2;
-                Cuboid controllerCuboidWrld = new Cuboid(p0.x, p0.y, p0.z, scSettings.FieldSize.x, scSettings.FieldSize.y, scSettings.FieldSize.z);
-                unifiedCuboidWrld = unifiedCuboidWrld.UnionWith(controllerCuboidWrld);
-                intersectedCuboidWrld = intersectedCuboidWrld == null ? new Cuboid(controllerCuboidWrld) : intersectedCuboidWrld.IntersectWith(controllerCuboidWrld);
-                if (scanController != null && scanController.PluginMetadata.ShortLabel == scSettings.Name)
-                {
-                    ownFieldWrld = controllerCuboidWrld;
-                }
-            }
-            if (ownFieldWrld == null)
-            {
-                if (scanController != null)
-                {
-                    ShowMessage(GUIResources.ClickAndTeachConfigurationError,
-                        Camera.PluginMetadata.ShortLabel + ": \n" + GUIResources.ClickAndTeachScanHeadNotAssignedToScanController);
-                }
-                success = false;
-                ownFieldWrld = new Cuboid(dvec3.Zero, scanFieldSize);
-            }
-            intersectedCuboidWrld ??= new Cuboid(ownFieldWrld);
-            canvasCuboidWrld = unifiedCuboidWrld.UnionWith(workspaceCuboidWrld);
-            tileCuboidWrld = workspaceCuboidWrld;
-            if (workspaceCuboidWrld.IsAnyCornerInCuboid(ownFieldWrld) || ownFieldWrld.IsAnyCornerInCuboid(workspaceCuboidWrld))
-            {
-                tileCuboidWrld = ownFieldWrld.IntersectWith(workspaceCuboidWrld);
-            }
-            return success;
-        }
-
-        /// <summary>
-        /// The tile centres of a rows x cols block around the point (odd counts; an even one gets one
-        /// more), one camera field apart divided by the wavelength factor and the overlapping factor.
-        /// Computed in the scan field and taken back to the world (transform), at the focus height.
-        /// </summary>
-        private List<dvec3> GenerateWorldLinePattern(dvec3 centerPointWrld, bool useZCoordinate, int rows, int cols, bool isToTransform)
-        {
-            GetDeviceCoordinateSystems(out _, out _, out dmat4 deviceTrafo);
-            dmat4 fieldInverse = isToTransform ? deviceTrafo.Inverse : dmat4.Identity;
-            dvec3 centerInField = (deviceTrafo * new dvec4(centerPointWrld, 1.0)).xyz;
-            double stepX = Camera.FieldWidthWorld / Camera.CorrectedWaveLengthScaleFactor.x / OverlappingFactor;
-            double stepY = Camera.FieldHeightWorld / Camera.CorrectedWaveLengthScaleFactor.y / OverlappingFactor;
-            var points = new List<dvec3>();
-            for (int r = -(rows / 2); r <= rows / 2; r++)
-            {
-                for (int c = -(cols / 2); c <= cols / 2; c++)
-                {
-                    var pointInField = new dvec3(centerInField.x + c * stepX, centerInField.y + r * stepY, 0.0);
-                    dvec3 pointWrld = (fieldInverse * new dvec4(pointInField, 1.0)).xyz;
-                    pointWrld.z = useZCoordinate ? ZCoordinate : centerInField.z;
-                    points.Add(pointWrld);
-                }
-            }
-            return points;
-        }
 
         private List<dvec3> TilePoint(dvec3 centerPointWrld, bool useZCoordinate, int rows, int cols, bool isToTransform) =>
             GenerateWorldLinePattern(centerPointWrld, useZCoordinate, rows, cols, isToTransform);
@@ -460,7 +321,7 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
         private void ExecutePictureTiling(ClickAndTeachPickingSettings settings, bool isFirstImage)
         {
             BaseScanController scanController = GetScanController(Camera);
-            if (scanController == null || settings.PointList == null)
+            if (scanController == null || settings.PointList == null || !CheckOnMaxPixelSize())
             {
                 return;
             }
@@ -474,28 +335,22 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
             hf?.GetEvent<ClickAndTeachTilingOrCalibratingEvent>().Publish(true);
             GetDeviceCoordinateSystems(out _, out _, out dmat4 deviceTrafo);
             int total = settings.PointList.Count;
+            _savedPictureNo = 0;
             settings.RaisePickingEvent(this, new ClickAndTeachPickingEventArg { Type = ClickAndTeachPickingEventArg.Types.Init, TotalTiles = total, CenterPoint = settings.CenterPointWorld });
             int count = 0;
             try
             {
                 foreach (dvec3 point in settings.PointList)
                 {
-                    bool isInside = CalculateTilingParameters(scanController, deviceTrafo, point, out dvec3 devicePosition);
-                    if (isInside || !settings.IsOutOfFieldToSkip)
+                    bool isToClear = count == 0 && (EnumClearingMode == ClearingModeType.ClearBackground || isFirstImage);
+                    // The centre tile (within a world unit of the centre point) is the central one.
+                    dvec2 offCentre = point.xy - settings.CenterPointWorld.xy;
+                    bool isCentral = total == 1 || (Math.Abs(offCentre.x) < 1d && Math.Abs(offCentre.y) < 1d);
+                    // The older click & teach's step: jump, clear on a new downscale factor, take the tile, save it on request.
+                    if (PickPictureMat(scanController, deviceTrafo, point, settings.IsOutOfFieldToSkip, isCentral, isToClear,
+                        settings.ArePicturesToSave, settings.AreCoordinatesToAdd))
                     {
-                        bool isToClear = count == 0 && (EnumClearingMode == ClearingModeType.ClearBackground || isFirstImage);
-                        // The centre tile (within a world unit of the centre point) gets the cross hairs.
-                        dvec2 offCentre = point.xy - settings.CenterPointWorld.xy;
-                        bool isCentral = total == 1 || (Math.Abs(offCentre.x) < 1d && Math.Abs(offCentre.y) < 1d);
-                        Mat tile = Camera.TakePictureAndPutItIntoScanFieldImage(IsRectify, AreCrossHairsChecked && isCentral, CrossHairsSize,
-                            CrossHairsThickness, CrossHairsColor, devicePosition, isToClear);
-                        if (tile != null && settings.ArePicturesToSave)
-                        {
-                            string directory = Path.Combine(Path.GetTempPath(), nameof(ClickAndTeach));
-                            Directory.CreateDirectory(directory);
-                            string coordinates = settings.AreCoordinatesToAdd ? $"({(int)point.x},{(int)point.y})" : string.Empty;
-                            tile.Save(Path.Combine(directory, $"pic_{count:0000}{coordinates}.png"));
-                        }
+                        Mat tile = Camera.LastTakenImage;
                         settings.RaisePickingEvent(this, new ClickAndTeachPickingEventArg
                         {
                             Type = isCentral ? ClickAndTeachPickingEventArg.Types.CenterPicked : ClickAndTeachPickingEventArg.Types.Picked,
@@ -512,7 +367,7 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
                 }
                 if (Camera.ScanFieldImage != null)
                 {
-                    Camera.TransformedScanFieldImage = Camera.TransformScanFieldImage();
+                    Camera.TransformedScanFieldImage = CheckOnMaxPixelSizeAndTransformScanFieldImage();
                 }
             }
             finally
@@ -541,36 +396,6 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
 
         /// <summary>Hands a step of the picking run to the subscribers of HandlePickingEvent.</summary>
         private void OnModelPickingEvent(object sender, ClickAndTeachPickingEventArg e) => _clickAndTeachPicking?.Invoke(sender, e);
-
-        /// <summary>Tiles the block of the picking mode around the clicked point (in the scan field).</summary>
-        private void TryTilePartialScanField(dvec3 pickedPointWrld)
-        {
-            int rows, cols;
-            switch (EnumPickingMode)
-            {
-                case PickingModeType.Size3x3:
-                    rows = cols = 3;
-                    break;
-                case PickingModeType.Size5x5:
-                    rows = cols = 5;
-                    break;
-                case PickingModeType.Size10x10:
-                case PickingModeType.Size25x25:
-                case PickingModeType.Size50x50:
-                    double size = EnumPickingMode == PickingModeType.Size10x10 ? 10000d : EnumPickingMode == PickingModeType.Size25x25 ? 25000d : 50000d;
-                    cols = (int)Math.Ceiling(size / Camera.FieldWidthWorld);
-                    rows = (int)Math.Ceiling(size / Camera.FieldHeightWorld);
-                    break;
-                default:
-                    rows = cols = 1;
-                    break;
-            }
-            List<dvec3> points = GenerateWorldLinePattern(pickedPointWrld, true, rows, cols, true);
-            ClickAndTeachPickingSettings pickingSettings = CreatePickingSettings(points, !kw, kw && kx);
-            pickingSettings.CenterPointWorld = pickedPointWrld;
-            pickingSettings.UpdateCTPanel = kw;
-            ClickAndTeach_Picking(pickingSettings);
-        }
 
         /// <summary>The job is shown, i.e. no calibration hides it to show its picture (ChangeJobVisibilityEvent).</summary>
         private bool IsJobElementVisible() => !IsCalibrationInProgress;
@@ -603,135 +428,9 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
             System.Threading.Tasks.Task.Run(() => OthogonalByFiveStepApproach());
         }
 
-        private void OnSaveTiles()
-        {
-            if (Camera?.ScanFieldImage == null)
-            {
-                return;
-            }
-            string path = SaveMatWithDialog(Camera.ScanFieldImage, hg?.ActiveJobDefinition?.Label ?? string.Empty);
-            if (string.IsNullOrEmpty(path))
-            {
-                return;
-            }
-            if (Camera.TransformedScanFieldImage != null)
-            {
-                string transformed = Path.Combine(Path.GetDirectoryName(path), Path.GetFileNameWithoutExtension(path) + "_transformed" + Path.GetExtension(path));
-                Camera.TransformedScanFieldImage.Save(transformed);
-            }
-            _settings.LastUsedBackgroundFile = path;
-            IsLoadLastUsedTilesEnabled = true;
-            SaveSettings();
-        }
-
-        private void OnSaveLive()
-        {
-            Mat mat = PerformAnyImageChanges(IsRectify, AreCrossHairsChecked, CrossHairsSize * 1000, CrossHairsThickness, CrossHairsColor, 1d);
-            if (mat != null)
-            {
-                SaveMatWithDialog(mat, nameof(LiveViewImage));
-            }
-        }
-
-        private void OnLoadLastUsedTiles() => LoadTilesFrom(_settings?.LastUsedBackgroundFile);
-
-        private void OnLoadTiles()
-        {
-            string initialFileName = string.IsNullOrEmpty(_settings?.LastUsedBackgroundFile) ? string.Empty : Path.GetFileName(_settings.LastUsedBackgroundFile);
-            string filePath = hi.ShowOpenFileDialog(string.Empty, initialFileName, ImageFileExtension, string.Empty, ImageFileFilter, false, false)?.FirstOrDefault();
-            if (string.IsNullOrWhiteSpace(filePath) || !LoadTilesFrom(filePath))
-            {
-                return;
-            }
-            _settings.LastUsedBackgroundFile = filePath;
-            SaveSettings();
-            IsLoadLastUsedTilesEnabled = true;
-        }
-
-        private const string ImageFileExtension = ".png";
-        private const string ImageFileFilter = "PNG|*.png|BMP|*.bmp|JPG|*.jpg|TIF|*.tif";
-
-        /// <summary>Reads a saved scan field image as the camera's background and shows it.</summary>
-        private bool LoadTilesFrom(string filePath)
-        {
-            if (Camera == null || string.IsNullOrEmpty(filePath) || !File.Exists(filePath))
-            {
-                return false;
-            }
-            Camera.ScanFieldImage = CvInvoke.Imread(filePath, ImreadModes.Unchanged);
-            Camera.TransformedScanFieldImage = Camera.TransformScanFieldImage();
-            SetCanvasBackground(null);
-            return true;
-        }
-
-        /// <summary>Asks for a file name and writes the picture there; null when the dialog is cancelled.</summary>
-        private string SaveMatWithDialog(Mat mat, string initialFileName)
-        {
-            string filePath = hi.ShowSaveFileDialog(string.Empty, initialFileName, ImageFileExtension, string.Empty, ImageFileFilter);
-            if (string.IsNullOrWhiteSpace(filePath))
-            {
-                return null;
-            }
-            mat.Save(filePath);
-            return filePath;
-        }
-
         #endregion
 
         #region Preview
-
-        /// <summary>
-        /// Starts the job's preview with the live image and cross hairs on (at PreviewSpeed), or stops
-        /// the one it started.
-        /// </summary>
-        private void OnPreview()
-        {
-            if (_isPreviewing)
-            {
-                StopPreview();
-                return;
-            }
-            if (GetScanController(Camera) == null || !Camera.IsConnected)
-            {
-                IsPreviewChecked = false;
-                return;
-            }
-            if (hk.PreviewToggled)
-            {
-                hf.GetEvent<TogglePreviewEvent>().Publish(true);
-            }
-            _wasLiveImageCheckedBeforePreview = IsLiveImageChecked;
-            _wereCrossHairsCheckedBeforePreview = AreCrossHairsChecked;
-            IsLiveImageChecked = true;
-            AreCrossHairsChecked = true;
-            hk.PreviewSlider = Math.Log(PreviewSpeed / 1000.0);
-            kq = false;
-            kr = 0;
-            _isPreviewing = true;
-            _stopwatchForPreview.Restart();
-            hf.GetEvent<TogglePreviewEvent>().Publish(true);
-        }
-
-        private bool _wasLiveImageCheckedBeforePreview;
-        private bool _wereCrossHairsCheckedBeforePreview;
-
-        /// <summary>Ends the preview this view model started and restores the live image and cross hairs.</summary>
-        private void StopPreview()
-        {
-            IsPreviewChecked = false;
-            if (!_isPreviewing)
-            {
-                return;
-            }
-            _isPreviewing = false;
-            _stopwatchForPreview.Stop();
-            if (hk.PreviewToggled)
-            {
-                hf.GetEvent<TogglePreviewEvent>().Publish(true);
-            }
-            AreCrossHairsChecked = _wereCrossHairsCheckedBeforePreview;
-            IsLiveImageChecked = _wasLiveImageCheckedBeforePreview;
-        }
 
         private void TurnOffPreview() => StopPreview();
 

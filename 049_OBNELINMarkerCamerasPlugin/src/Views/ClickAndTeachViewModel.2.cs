@@ -31,13 +31,6 @@ namespace OBNELIN.Marker.CamerasPlugin.Views
 {
     public partial class ClickAndTeachViewModel : BindableBase
     {
-        List<BasePluginCamera> _sequenceOfUsedCameras = new List<BasePluginCamera>();
-
-        /// <summary>
-        /// Picking starts out enabled.
-        /// </summary>
-        private bool _isPickingEnabled = true;
-
         private readonly IEventAggregator _eventAggregator;
         private readonly MarkerAPI _markerAPI;
         private readonly JobDefinitionService _jobDefinitionService;
@@ -76,16 +69,12 @@ namespace OBNELIN.Marker.CamerasPlugin.Views
         private int _crossHairsThickness = 1;
         private Color _crossHairsColor = Colors.Red;
         private bool _isTilingInProgress;
-        private bool _isPickingInProgress;
         private bool _isTilingToStop;
         private int _progressValue;
-        private int _maxProgressValue;
         private Brush _liveViewBackground;
-        private Thread _pickingThread;
         private int _lastNumberOfConnectedCameras;
         private double _liveViewWidth;
         private double _liveViewHeight;
-        private double _lastUsedImageDownscaleFactor;
         private bool _isTilingChecked;
 
         private readonly DispatcherTimer _dispatcherTimer = new DispatcherTimer();
@@ -117,9 +106,6 @@ namespace OBNELIN.Marker.CamerasPlugin.Views
         private bool _areCrossHairsChecked;
         private bool _isPreviewEnabled = true;
         private bool _isPreviewChecked;
-        private bool _oldIsLiveViewOn;
-        private bool _oldAreCrossHairsChecked;
-        private double _oldPreviewSpeed;
         private bool _isAutoZoom;
         private bool _isPreviewInProgress;
         /// <summary>
@@ -129,10 +115,6 @@ namespace OBNELIN.Marker.CamerasPlugin.Views
         private double _previewSpeed = 5;
         private bool _isPreviewEndless = true;
         private int _stopPreviewCounter;
-        private dvec3 _oldProcessTrafoOffset;
-        private dvec3 _oldProcessTrafoScale;
-        private double _oldProcessTrafoRotation;
-        private int _savedPictureNo;
         private dvec3 _selectionRectangleStartPointWrld;
         private dvec3 _selectionRectangleEndPointWrld;
         private bool _isUsedByAPI;
@@ -141,8 +123,6 @@ namespace OBNELIN.Marker.CamerasPlugin.Views
         private Visibility _testButtonsVisibility = Visibility.Collapsed;
         private OBNELIN.Marker.Job.JobDefinition _lastActiveJobDefinition;
         private ILogger _logger;
-        private bool _isLiveImageToRestart;
-        private bool _putScanFieldImageIntoLiveView;
         private bool _isCanvasBackgroundToSet;
         private Visibility _focusSliderVisibility = Visibility.Collapsed;
 
@@ -150,8 +130,6 @@ namespace OBNELIN.Marker.CamerasPlugin.Views
         private double _zCoordinate;
         private double _minZCoordinate;
         private double _maxZCoordinate;
-        private dvec3 _lastWantedPointWrld = dvec3.Zero;
-
         private Visibility _crossHairsVisibility;
         private SolidColorBrush _crossHairsStroke;
         private double _crossHairsStrokeThickness;
@@ -170,8 +148,6 @@ namespace OBNELIN.Marker.CamerasPlugin.Views
         private double _alignLineP1Y;
         private double _alignLineP2X;
         private double _alignLineP2Y;
-
-        const int _maxPixelSize = 32766;
 
         private int _numberOfChannels;
         private int _numberOfColorChannels = 3;
@@ -653,12 +629,6 @@ namespace OBNELIN.Marker.CamerasPlugin.Views
                 SetProperty(ref _p2, value);
                 SaveSettings();
             }
-        }
-
-        public int MaxProgressValue
-        {
-            get { return _maxProgressValue; }
-            set { SetProperty(ref _maxProgressValue, value); }
         }
 
         public int ProgressValue

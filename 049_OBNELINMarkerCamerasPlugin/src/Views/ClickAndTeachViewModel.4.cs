@@ -690,29 +690,6 @@ namespace OBNELIN.Marker.CamerasPlugin.Views
 
 
         #region Change live image
-        public void StartStopLiveImage()
-        {
-            // When the camera is not connected, only the check box is reset and streaming is left
-            // untouched.
-            if (!((BaseDeviceController)Camera).IsConnected)
-            {
-                IsLiveImageChecked = false;
-                return;
-            }
-
-            if (_camera.IsStreaming)
-            {
-                Camera.StopStreaming();
-                // The background is cleared when streaming stops.
-                LiveViewBackground = null;
-                IsLiveImageChecked = false;
-            }
-            else
-            {
-                Camera.StartStreaming();
-                IsLiveImageChecked = true;
-            }
-        }
         #endregion
 
         #region Tile many rows & columns
