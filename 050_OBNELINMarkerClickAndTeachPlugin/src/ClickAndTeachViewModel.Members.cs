@@ -220,6 +220,8 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
 
         private void StopPreview() => ResetDataAfterPreviewIsDone();
 
+        private bool TryApplyZCoordinate() => SetFocus();
+
         /// <summary>A job finished: the background is cleared or shown again.</summary>
         private void RefreshCanvasBackground((JobDefinition Job, BaseScanController Laser) finished)
         {
@@ -445,25 +447,6 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
         #endregion
 
         #region Focus and jump
-
-        /// <summary>Moves the focus to ZCoordinate: the calibrations are interpolated at that height and the mirrors set to the last picked point there.</summary>
-        private bool TryApplyZCoordinate()
-        {
-            BaseScanController scanController = GetScanController(Camera);
-            if (scanController == null || Camera?.ScanHead == null)
-            {
-                return false;
-            }
-            if (!GetDeviceCoordinateSystems(out _, out _, out dmat4 deviceTrafo))
-            {
-                return false;
-            }
-            Camera.InterpolateCalibrations(_zCoordinate);
-            dvec3 point = GetPointInScanfield(Camera.LastPickedPointWorld ?? dvec3.Zero, false);
-            point.z = double.NaN;
-            CalculateTilingParameters(scanController, deviceTrafo, point, out _);
-            return true;
-        }
 
         /// <summary>
         /// What the jumps between tiles depend on for the selected camera and the job: the tile pitch

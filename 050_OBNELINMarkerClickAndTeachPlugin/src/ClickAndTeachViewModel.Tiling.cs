@@ -1638,5 +1638,30 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
             _eventAggregator.GetEvent<SetProcessTransformationEvent>().Publish((_oldProcessTrafoOffset, _oldProcessTrafoScale, _oldProcessTrafoRotation));
         }
 
+        // moved from 049 src/Views/ClickAndTeachViewModel.3.cs
+        private bool SetFocus()
+        {
+            var scanController = GetUsedScanController(_camera);
+
+            // Returns false, with nothing moved, when there is no scan controller, camera or scan
+            // head.
+            if (scanController == null|| _camera == null || _camera.ScanHead == null)
+            {
+                return false;
+            }
+
+            // Calc trafos
+            if (!GetFieldAndProcessTrafo(out dmat4 fieldTrafo, out dmat4 processTrafo, out dmat4 scanTrafo))
+                return false;
+
+            // Calc output position
+            _camera.InterpolateCalibrations(_zCoordinate);
+
+            _lastWantedPointWrld.z = double.NaN;
+            // The calibration is interpolated at _zCoordinate before the mirrors are positioned.
+            SetMirrorPositions(scanController, scanTrafo, _lastWantedPointWrld, out dvec3 beamPos);
+
+            return true;
+        }
     }
 }

@@ -60,31 +60,6 @@ namespace OBNELIN.Marker.CamerasPlugin.Views
             _markerAPI.ConfigurationManager.SaveConfiguration(_settings, nameof(ClickAndTeachSettings), ConfigurationLevel.User);
         }
         
-        private bool SetFocus()
-        {
-            var scanController = GetUsedScanController(_camera);
-
-            // Returns false, with nothing moved, when there is no scan controller, camera or scan
-            // head.
-            if (scanController == null|| _camera == null || _camera.ScanHead == null)
-            {
-                return false;
-            }
-
-            // Calc trafos
-            if (!GetFieldAndProcessTrafo(out dmat4 fieldTrafo, out dmat4 processTrafo, out dmat4 scanTrafo))
-                return false;
-
-            // Calc output position
-            _camera.InterpolateCalibrations(_zCoordinate);
-
-            _lastWantedPointWrld.z = double.NaN;
-            // The calibration is interpolated at _zCoordinate before the mirrors are positioned.
-            SetMirrorPositions(scanController, scanTrafo, _lastWantedPointWrld, out dvec3 beamPos);
-
-            return true;
-        }
-
         #region Job
         private void OnJobChangedEvent()
         {
