@@ -487,29 +487,16 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
             CalcImage(origin, nullpunktPx, matrix, refine, saveCrossMarks);
 
         /// <summary>
-        /// Ends a calibration: the camera frame taken before it is set again (isToReset), every
-        /// phase that was running is reported as not finished, and the background is cleared
-        /// (isToClear).
+        /// Ends a calibration: ApplyLocalCameraChanges (the older click &amp; teach's AbortCalibration)
+        /// sets the camera frame taken before it again (isToReset) and reports every running phase as
+        /// aborted; the background is cleared (isToClear).
         /// </summary>
         private void AbortCalibration(bool isToReset, bool isToClear)
         {
-            if (isToReset && Camera != null && jg > 0 && jh > 0)
-            {
-                Camera.SetCameraFieldSize(jg, jh, ji ? 2 : 1);
-            }
-            if (hf != null)
-            {
-                SetCalibrationFinished();
-            }
-            ig = ih = ii = ij = ik = ie = false;
+            ApplyLocalCameraChanges(isToReset);
             if (isToClear)
             {
                 Clear();
-            }
-            if (Camera != null)
-            {
-                Camera.CameraState = BasePluginCamera.State.Idle;
-                Camera.IsDirty = true;
             }
         }
 
