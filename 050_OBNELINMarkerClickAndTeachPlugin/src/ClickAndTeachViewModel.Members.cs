@@ -27,9 +27,9 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
 {
     /// <summary>
     /// Members the pieces of the view model call and none of them holds: the state they share under
-    /// short names (joined to the readable fields that carry the same value), and the handlers,
-    /// tiling, calibration and file steps written from their callers (several ported from the older
-    /// click &amp; teach in 049 src/Views, which is out of the build).
+    /// short names (joined to the readable fields that carry the same value), the handlers and
+    /// calibration steps written from their callers, and the names under which the pieces call the
+    /// older click &amp; teach's members (moved from 049 src/Views into ClickAndTeachViewModel.Tiling.cs).
     /// </summary>
     public partial class ClickAndTeachViewModel
     {
