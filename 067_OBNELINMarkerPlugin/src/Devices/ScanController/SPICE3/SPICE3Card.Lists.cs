@@ -40,6 +40,7 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
         private const double _inchToUm = 25400.0;
         private const double _cwFrequency = 100.0;
         private const string _trafoSyncVariable = "ProcessTransformationSync";
+        private const string _jobLoopVariable = "JobLoop";
 
         private ClientAPI _systemClient;
         private readonly ConcurrentBag<ClientAPI> _clientPool = new ConcurrentBag<ClientAPI>();
@@ -163,6 +164,7 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
         private void InitializeSPICE()
         {
             EnsureSyncVariable(_trafoSyncVariable, true);
+            EnsureSyncVariable(_jobLoopVariable, false);
             // Heads and laser assigned while the card was offline are connected now, as the
             // device does when they are assigned to a connected card.
             for (var i = 0; i < ScanHeads.Count; i++)
@@ -340,8 +342,14 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
             ResetEventHolder holder;
             lock (_resetEventMap)
             {
-                if (!_resetEventMap.TryGetValue(listID, out var holders) || !holders.Any())
-                    throw new ApplicationException($"No list has been set for listID={listID}.");
+                var holders = _resetEventMap.GetOrAdd(listID, _ => new List<ResetEventHolder>());
+                if (!holders.Any())
+                {
+                    // A list kept on the card (or stored there) runs again under the guid it was last set with.
+                    var listGuid = _masterListMap.FirstOrDefault(x => x.Value.Wrapper.MasterID == listID).Key;
+                    holders.Add(new ResetEventHolder { ResetEvent = new ManualResetEvent(false), ListGuid = listGuid == Guid.Empty ? Guid.NewGuid() : listGuid, ListID = listID });
+                    _listGuidToListIdMap[holders[0].ListGuid] = listID;
+                }
                 holder = holders.LastOrDefault(x => !x.IsExecuting) ?? holders.Last();
                 holder.IsExecuting = true;
             }
@@ -499,8 +507,32 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
                     case SetPenMetafileCommand setPen:
                         compiler.abj(setPen.PenNumber, true);
                         break;
-                    case LaserOnMetafileCommand:
-                        compiler.list.AppendLaserOn();
+                    case LaserOnMetafileCommand laserOn:
+                        // A drill fires its pulses (a time at the pen's frequency, as SplitByTime counts them); the list waits for them.
+                        compiler.list.AppendLaserOn(laserOn.Mode == LaserOnMode.Pulse ? laserOn.Pulses : (int)Math.Round(laserOn.Time * compiler.abe.laserFrequency), false);
+                        break;
+                    case SetDataMetafileCommand setData:
+                        AppendSetData(setData, compiler.list);
+                        break;
+                    case HardwareTriggerMetafileCommand trigger:
+                        var triggerCommand = new GoToAndTriggerCommand { OutBit = trigger.OutPin, OutPort = trigger.OutPort, OutPolarity = (OBNELIN.Marker.Device.IOController.Polarity?)(int?)trigger.OutPolarity,
+                            InBit = trigger.InPin, InPort = trigger.InPort, InPolarity = (OBNELIN.Marker.Device.IOController.Polarity?)(int?)trigger.InPolarity };
+                        AppendStartTriggerAndWaitForPulseStart(triggerCommand, compiler.list);
+                        // Without an input the pulse lasts its duration (ms).
+                        if (trigger.InPin == null) compiler.list.AppendSleep(trigger.Duration * MasterListOffset);
+                        AppendWaitForPulseStop(triggerCommand, compiler.list);
+                        break;
+                    case SetBitmapMetafileCommand setBitmap when setBitmap.Bitmap != null:
+                        // One bitmap line a pixel row, top row first; dark pixels get the pen's power, as in the bitmap lists.
+                        var bitmap = setBitmap.Bitmap;
+                        for (var row = 0; row < bitmap.Height; row++)
+                        {
+                            var y = setBitmap.Position.y + setBitmap.Size.y * (bitmap.Height - 0.5 - row) / bitmap.Height;
+                            var start = compiler.abf(new dvec3(setBitmap.Position.x, y, setBitmap.Position.z));
+                            compiler.list.AppendJumpAbs(start);
+                            compiler.list.AppendBitmapLineAbs(start, compiler.abf(new dvec3(setBitmap.Position.x + setBitmap.Size.x, y, setBitmap.Position.z)),
+                                Enumerable.Range(0, bitmap.Width).Select(x => bitmap.GetPixel(x, row)).Select(c => (ushort)((765 - c.Red - c.Green - c.Blue) / 765.0 * 65535 * (compiler.abe.activePen?.LaserPower ?? 0))).ToList());
+                        }
                         break;
                     case LaserOffMetafileCommand:
                         compiler.list.AppendLaserOff();
@@ -574,6 +606,49 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
             return spice3List.Guid;
         }
 
+        public override Guid PrepareSetDataCommand(SetDataMetafileCommand command, int delay, IOPortCondition condition, Guid? parentListGuid)
+        {
+            var spice3List = CreateContentList(condition, () =>
+            {
+                var list = new CommandList();
+                AppendSetData(command, list);
+                if (delay > 0)
+                {
+                    list.AppendLaserOff();
+                    list.AppendSleep(delay);
+                }
+                return list;
+            });
+            AddToParentList(spice3List, parentListGuid);
+            return spice3List.Guid;
+        }
+
+        /// <summary>
+        /// A set-data command as the card's command that carries it: the trace label, the dashed line's offset,
+        /// a head bias (head, axes, one bias an axis) and the bias's settling delay (µs). No code gives the
+        /// ramping codes data; the pen's ramps carry them.
+        /// </summary>
+        private void AppendSetData(SetDataMetafileCommand command, CommandList list)
+        {
+            var data = command.Data;
+            switch (command.Code)
+            {
+                case SetDataMetafileCommandCode.SetLabel:
+                    AppendTraceLabel(list, (int)data[0]);
+                    break;
+                case SetDataMetafileCommandCode.SetDashPattern:
+                    list.AppendEnableDashedLine(true, data[0]);
+                    break;
+                case SetDataMetafileCommandCode.SetActiveZBias:
+                    list.AppendHeadBias((int)data[0], (OBNELIN.SPICE3.Axes)(int)data[1], data.Skip(2).ToArray());
+                    break;
+                case SetDataMetafileCommandCode.SetBiasDelay:
+                    list.AppendLaserOff();
+                    list.AppendSleep(data[0]);
+                    break;
+            }
+        }
+
         public override Guid PrepareSetCorrectionFileIndex(int index, Guid? parentListGuid)
         {
             var commands = new cd { index = index, abw = this };
@@ -619,6 +694,8 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
             if (executions != 1)
             {
                 if (!string.IsNullOrWhiteSpace(markCounterName)) tail.AppendIncrementCounter(markCounterName);
+                // An endless job leaves its loop once the job loop is switched off (EnableJobLoop).
+                if (provideInfiniteLoopExit && executions < 0) tail.AppendExitList(_jobLoopVariable, true);
                 tail.AppendLoopEnd();
             }
             if (motfTriggerTailProfile != null) tail.AddRange(CreateMotfTailList(motfTriggerTailProfile));
@@ -656,9 +733,7 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
             return spice3List.Guid;
         }
 
-        public override void EnableJobLoop(bool enable)
-        {
-        }
+        public override void EnableJobLoop(bool enable) => SystemClient.Variables.BooleanVariable.SetValue(_jobLoopVariable, enable);
 
         #endregion
 
@@ -675,6 +750,9 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
             var list = new CommandList();
             list.AppendStartMotf();
             motfHeadShiftDistance = 0;
+            // A digital-input trigger waits for the part sensor; the distance then counts from there.
+            if (motfParameters.TriggerCondition == MarkOnTheFlyTriggerProfile.Trigger.Dio)
+                list.AppendMotfWaitPart();
             if (motfParameters.Distance > 0)
                 list.AppendMotfWaitDistance(motfParameters.Distance, MotfDistanceMode.Distance);
             return list;
@@ -945,6 +1023,56 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
         public override void RunStandAloneList() => SystemClient.List.Execute(StandAloneListID);
 
         public override int PositionDecoderCount => QuadratureDecoderConfig.ModuleCount;
+
+        // The MOTF sources are the quadrature decoders.
+        public override int MotfPositionDecoderCount => QuadratureDecoderConfig.ModuleCount;
+
+        public override void ResetDecoderCounts(int decoderID) => SystemClient.Motf.QuadratureDecoder.ResetEncoderPosition(decoderID);
+
+        public override void ResetMarkOnTheFlyState() => SystemClient.Motf.ResetState();
+
+        /// <summary>
+        /// The card's MOTF config (main source and direction from the primary decoder, compensation from the
+        /// secondary one when it is enabled) and the decoders' settings.
+        /// </summary>
+        public override void SetMarkOnTheFlyProfile(MarkOnTheFlyProfile motfProfile)
+        {
+            var motf = SystemClient.Motf.GetConfig();
+            motf.PartDistance = motfProfile.PartDistance;
+            motf.EnableDebounce = motfProfile.EnableDebounce;
+            motf.DebounceTime = motfProfile.DebounceTime;
+            motf.EnableSuppression = motfProfile.EnableSuppression;
+            motf.SuppressionDistance = motfProfile.SuppressionDistance;
+            motf.ResponseTime = motfProfile.ResponseTime;
+            motf.Offset = motfProfile.Offset.ToRPoint3D();
+            ApplyMotfSource(motfProfile.PrimaryMotfDecoder, motf.MainSource);
+            motf.MainDirection = motfProfile.PrimaryMotfDecoder.Direction.ToCartesian().ToRPoint3D();
+            motf.UseCompensation = motfProfile.SecondaryMotfDecoder.Enabled;
+            ApplyMotfSource(motfProfile.SecondaryMotfDecoder, motf.CompensationSource);
+            motf.CompensationDirection = motfProfile.SecondaryMotfDecoder.Direction.ToCartesian().ToRPoint3D();
+            SystemClient.Motf.SetConfig(motf);
+            var decoders = SystemClient.Motf.QuadratureDecoder.GetConfig();
+            foreach (var decoder in new[] { motfProfile.PrimaryMotfDecoder, motfProfile.SecondaryMotfDecoder })
+                ApplyQuadratureDecoderSettings(decoder, decoders.Modules[decoder.ModuleId]);
+            SystemClient.Motf.QuadratureDecoder.SetConfig(decoders);
+        }
+
+        public override void SetHeadBias(int head, dvec3 bias) => SetHeadBias(head, new[] { bias.x, bias.y, bias.z });
+
+        /// <summary>
+        /// The biases of the head's axes, in the card's axis order (X, Y, Z, zoom, auxiliary, sensor); the
+        /// bias array holds X, Y, Z, M, S, A.
+        /// </summary>
+        public override void SetHeadBias(int head, double[] bias)
+        {
+            var axes = GetAxes(head);
+            var slots = new[] { 0, 1, 2, 3, 5, 4 };
+            SystemClient.Scanner.SetHeadBias(head, axes, Enumerable.Range(0, slots.Length).Where(x => ((int)axes & (1 << x)) != 0)
+                .Select(x => slots[x] < bias.Length ? bias[slots[x]] : 0).ToArray());
+        }
+
+        // The card's clock follows the host's.
+        public override void SynchronizeDeviceTime() => SystemClient.System.SetSystemTime(DateTime.UtcNow);
 
         public override int ReadEncoderCounts(int decoderID) => SystemClient.Motf.QuadratureDecoder.ReadEncoderPosition(decoderID);
 
