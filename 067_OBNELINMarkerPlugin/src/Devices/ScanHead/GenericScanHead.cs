@@ -7,14 +7,15 @@ using OBNELIN.Marker.Device;
 using OBNELIN.Marker.Device.ScanHead;
 using OBNELIN.Marker.Plugin;
 using OBNELIN.Marker.Plugin.GUI;
+using OBNELIN.SPICE3.ScannerEnhancedProtocol;
 
 namespace OBNELIN.MarkerPlugin.Devices.ScanHead
 {
     /// <summary>
     /// A scan head driven through the scan controller's head interface. The controller it is
     /// assigned to sets its transceive delegates and its connector, which monitors it and reports
-    /// the state back through <see cref="UpdateDeviceStateError"/>. Tunings, statuses and head
-    /// information need a head with its own command set; this one has none.
+    /// the state back through <see cref="UpdateDeviceStateError"/>. Tunings, saving, statuses and head
+    /// information go through the enhanced protocol; no command reads tunings or axis parameters back.
     /// </summary>
     [PluginMetadata("Generic scan head", "Scan head connected to the scan controller's head interface")]
     public class GenericScanHead : BaseScanHead
@@ -65,8 +66,12 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanHead
             if (changed) InvokeStatusChanged();
         }
 
+        /// <summary>
+        /// Selects each axis's tuning with the enhanced protocol's select-tuning command, as a list of the
+        /// scan controller.
+        /// </summary>
         public override Guid SetTunings(IDictionary<Axes, uint> tuningIndexMap, int delay, IOPortCondition condition, Guid? parentListGuid) =>
-            throw new NotSupportedException($"{PluginMetadata.ShortLabel} has no tunings.");
+            PrepareSendEnhancedDelegate(ToCommands(tuningIndexMap.Select(x => (x.Key, (uint)EPCommandCode.selectTuning | x.Value))), delay, condition, parentListGuid);
 
         public override IDictionary<Axes, (uint forwardValue, uint backwardValue)> GetTunings(Axes axes) =>
             throw new NotSupportedException($"{PluginMetadata.ShortLabel} has no tunings.");
@@ -74,14 +79,41 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanHead
         public override IDictionary<Axes, AxisParameter> FetchAxisParameters(Axes axes) =>
             throw new NotSupportedException($"{PluginMetadata.ShortLabel} has no axis parameters.");
 
+        // The head keeps its data mode settings (enhanced protocol's data-mode storage, save).
         public override Guid SaveSettings(Axes axes, IOPortCondition condition, Guid? parentListGuid) =>
-            throw new NotSupportedException($"{PluginMetadata.ShortLabel} has no settings to save.");
+            PrepareSendEnhancedDelegate(ToCommands(new[] { (axes, (uint)EPCommandCode.dataModeStorage | (uint)EPDMStorage.dmSave) }), 0, condition, parentListGuid);
 
         public override IDictionary<Axes, uint> GetStatuses(Axes axes, int timeoutMilliseconds = 1) =>
-            throw new NotSupportedException($"{PluginMetadata.ShortLabel} reports no statuses.");
+            axes.ExtractAxesFlags().ToDictionary(x => x, x => Read(x, EPDataMode.statusWord, timeoutMilliseconds));
 
-        public override IDictionary<Axes, ScanHeadInformation> GetInformation(Axes axes, int timeoutMilliseconds = 1) =>
-            throw new NotSupportedException($"{PluginMetadata.ShortLabel} reports no information.");
+        /// <summary>
+        /// The head's numbers in the enhanced protocol's data modes, read through the first axis of the
+        /// given ones; 32-bit numbers come as a low and a high 16-bit word.
+        /// </summary>
+        public override IDictionary<Axes, ScanHeadInformation> GetInformation(Axes axes, int timeoutMilliseconds = 1)
+        {
+            var axis = axes.ExtractAxesFlags().First();
+            uint Read32(EPDataMode low, EPDataMode high) => Read(axis, low, timeoutMilliseconds) & 0xFFFF | Read(axis, high, timeoutMilliseconds) << 16;
+            return new Dictionary<Axes, ScanHeadInformation>
+            {
+                [axes] = new ScanHeadInformation
+                {
+                    SerialNumber = Read32(EPDataMode.serialNumberLow, EPDataMode.serialNumberHigh),
+                    ArticleNumber = Read32(EPDataMode.articleNumberLow, EPDataMode.articleNumberHigh),
+                    FirmwareVersion = Read(axis, EPDataMode.firmwareVersion, timeoutMilliseconds),
+                    Aperture = Read(axis, EPDataMode.aperture, timeoutMilliseconds),
+                    Wavelength = Read(axis, EPDataMode.wavelength, timeoutMilliseconds)
+                }
+            };
+        }
+
+        // One axis answers a set-data-mode command with its value in that mode.
+        private uint Read(Axes axis, EPDataMode mode, int timeoutMilliseconds) =>
+            TransceiveEnhancedDelegate(new[] { (uint)EPCommandCode.setDataMode | (uint)mode }, axis, timeoutMilliseconds)[0];
+
+        // The scan controller sends an enhanced command to one axis at a time.
+        private static IList<(Axes axes, uint value)> ToCommands(IEnumerable<(Axes axes, uint value)> commands) =>
+            commands.SelectMany(x => x.axes.ExtractAxesFlags().Select(axis => (axis, x.value))).ToList();
 
         public override bool IsOperational(Axes axes, int timeoutMilliseconds = 1) => IsConnected && !IsInError;
 
