@@ -54,21 +54,52 @@ namespace OBNELIN.Marker.Job.Executor.JobElementExecutor
                 // is the default key.
                 var pool = JobExecutorProfile.ListPoolMap.FirstOrDefault(x => x.Value == PoolType.Static).Key;
                 Guid listGuid;
+                // The card reports the parts of the list it runs under their list guids.
+                EventHandler<(int, Guid)> started = (_, e) => ReportCardPart(e.Item2, WaitType.ExecutionStarted);
+                EventHandler<(int, Guid)> finished = (_, e) => ReportCardPart(e.Item2, WaitType.ExecutionFinished);
+                ScanController.ExecutionStarted += started;
+                ScanController.ExecutionFinished += finished;
                 try
                 {
-                    listGuid = ScanController.ExecuteList(pool, true, CancellationToken);
+                    try
+                    {
+                        listGuid = ScanController.ExecuteList(pool, true, CancellationToken);
+                    }
+                    finally
+                    {
+                        // Runs in finally so the callback fires even when ExecuteList throws.
+                        JobElementExecuteListCalledDelegate?.Invoke(JobElement);
+                    }
+                    // The list id is recorded only after execution has finished. A cancelled wait
+                    // leaves it unrecorded.
+                    ScanController.WaitExecution(listGuid, CancellationToken);
+
+                    ListGuids.Add(listGuid);
                 }
                 finally
                 {
-                    // Runs in finally so the callback fires even when ExecuteList throws.
-                    JobElementExecuteListCalledDelegate?.Invoke(JobElement);
+                    ScanController.ExecutionStarted -= started;
+                    ScanController.ExecutionFinished -= finished;
+                    // Parts that were not reported on their own (the emulator reports the whole list) end with it.
+                    foreach (var part in CardParts())
+                    {
+                        part.ReportStage(WaitType.ExecutionStarted);
+                        part.ReportStage(WaitType.ExecutionFinished);
+                    }
                 }
-                // The list id is recorded only after execution has finished. A cancelled wait
-                // leaves it unrecorded.
-                ScanController.WaitExecution(listGuid, CancellationToken);
-
-                ListGuids.Add(listGuid);
             }
+        }
+
+        /// <summary>
+        /// The executors below this flow whose lists are parts of its single list.
+        /// </summary>
+        private IEnumerable<BaseJobElementExecutor> CardParts() =>
+            ChildExecutors.SelectMany(x => (x as BaseFlowJobElementExecutor)?.CardParts().Prepend(x) ?? new[] { x }).Where(x => x.IsCardPart);
+
+        private void ReportCardPart(Guid listGuid, WaitType waitType)
+        {
+            if (ListToJobElementMap.TryGetValue(listGuid, out var processingHolder))
+                CardParts().FirstOrDefault(x => x.ProcessingHolder == processingHolder)?.ReportStage(waitType);
         }
 
         protected override void RunNormal()

@@ -28,6 +28,7 @@ namespace OBNELIN.Marker.Job.Executor.JobElementExecutor
         private static int _lastExecutorId;
 
         private readonly IDictionary<WaitType, ManualResetEventSlim> _resetEvents;
+        private readonly HashSet<WaitType> _reportedStages = new HashSet<WaitType>();
         private readonly Stopwatch _acquireTimeStopWatch = new Stopwatch();
 
         protected BaseJobElementExecutor()
@@ -108,6 +109,12 @@ namespace OBNELIN.Marker.Job.Executor.JobElementExecutor
         protected internal Guid OwnerID { get; internal set; }
 
         protected internal bool IsSingleList => JobExecutorProfile.IsSingleList;
+
+        /// <summary>
+        /// A part of its parent's single list on the card: its run starts and ends when the card runs that
+        /// part, which the executing flow reports (ReportStage).
+        /// </summary>
+        internal bool IsCardPart => IsSingleList && ParentAllocationInfo != null && PreparedLists.Any();
 
         protected internal bool IsIgnored => ProcessingHolder.IsIgnored;
 
@@ -402,7 +409,16 @@ namespace OBNELIN.Marker.Job.Executor.JobElementExecutor
             var resetEvent = _resetEvents[waitType];
             if (resetEvent.IsSet) return;
             resetEvent.Set();
+            if (!(IsCardPart && waitType is WaitType.ExecutionStarted or WaitType.ExecutionFinished)) ReportStage(waitType);
+        }
 
+        /// <summary>
+        /// Reports a stage to the profile's handler, once a run.
+        /// </summary>
+        internal void ReportStage(WaitType waitType)
+        {
+            lock (_reportedStages)
+                if (!_reportedStages.Add(waitType)) return;
             if (JobExecutorProfile.ExecutorOptions.HasFlag(ExecutorOptions.NoEvents)) return;
             JobExecutorProfile.ProcessingStageFinishedHandler?.Invoke(this, new ProcessingStageFinishedEventArgs
             {

@@ -210,8 +210,11 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
                             innerScanList.AddRange(wrapper.Content.List);
                     }
                     else
+                    {
                         innerScanList = wrapper.RecursivelyGetContent(IOController, progressCommandList, 
                             (commandList, forced) => AppendMarkInProgress(commandList, forced));
+                        MapChildProgress(wrapper, innerScanList, progressCommandList, listID);
+                    }
 
                     #region Manipulate inner scan list for motf
 

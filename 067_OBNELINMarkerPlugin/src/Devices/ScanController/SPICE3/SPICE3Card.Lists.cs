@@ -55,6 +55,8 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
             new ConcurrentDictionary<Guid, (SPICE3ListWrapper Wrapper, ConcurrentQueue<SPICE3ListWrapper> Queue, ConcurrentBag<SPICE3ListWrapper> Hold)>();
         private readonly Dictionary<Guid, string> _listHashMap = new Dictionary<Guid, string>();
         private readonly HashSet<int> _endlessMotfIDs = new HashSet<int>();
+        private readonly ConcurrentDictionary<int, (int ListID, Guid ChildGuid)> _childProgressMap = new ConcurrentDictionary<int, (int ListID, Guid ChildGuid)>();
+        private readonly ConcurrentDictionary<int, Guid> _runningChildren = new ConcurrentDictionary<int, Guid>();
         private CommandList _internalList = new CommandList();
 
         private volatile bool _doCancelWaitForExternalStart;
@@ -736,6 +738,50 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
         public override void EnableJobLoop(bool enable) => SystemClient.Variables.BooleanVariable.SetValue(_jobLoopVariable, enable);
 
         #endregion
+
+        /// <summary>
+        /// Each child list's progress mark in a single list (the same command for every leaf, in the order
+        /// RecursivelyGetContent walks them) becomes a mark of its own, a free list id, so that the card
+        /// reports when it runs that child's part (see OnChildPart). The count of commands stays, so the
+        /// condition branches keep their targets.
+        /// </summary>
+        private void MapChildProgress(SPICE3ListWrapper wrapper, CommandList list, CommandList progressList, int listID)
+        {
+            foreach (var old in _childProgressMap.Where(x => x.Value.ListID == listID).ToList())
+            {
+                _childProgressMap.TryRemove(old.Key, out _);
+                ReleaseId(old.Key);
+            }
+            if (!progressList.Any()) return;
+            IEnumerable<SPICE3ListWrapper> Leaves(SPICE3ListWrapper node) => node.HasChildList ? node.ChildListsCopies.SelectMany(Leaves) : new[] { node };
+            using (var leaf = Leaves(wrapper).GetEnumerator())
+            {
+                for (var i = 0; i < list.Count; i++)
+                {
+                    if (!ReferenceEquals(list[i], progressList[0]) || !leaf.MoveNext()) continue;
+                    var progress = new CommandList();
+                    var id = GetNewId();
+                    progress.AppendProgress(id);
+                    _childProgressMap[id] = (listID, leaf.Current.Guid);
+                    list[i] = progress[0];
+                }
+            }
+        }
+
+        /// <summary>
+        /// Ends the child part that runs on the list and starts the next one (none once the list is done):
+        /// the execution events with the child's list guid.
+        /// </summary>
+        private void OnChildPart(int listID, Guid? childGuid)
+        {
+            if (_runningChildren.TryRemove(listID, out var running))
+                OnExecutionFinished((listID, running));
+            if (childGuid is Guid child)
+            {
+                _runningChildren[listID] = child;
+                OnExecutionStarted((listID, child));
+            }
+        }
 
         #region MOTF lists
 

@@ -47,7 +47,10 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3 {
                     resetEventHolder.IsExecuting = false;
                 }
                 else
-                    Task.Factory.StartNew(() => OnExecutionFinished((resetEventHolder.ListID, resetEventHolder.ListGuid))).Wait();
+                    Task.Factory.StartNew(() => {
+                        OnChildPart(resetEventHolder.ListID, null);
+                        OnExecutionFinished((resetEventHolder.ListID, resetEventHolder.ListGuid));
+                    }).Wait();
                 Logger.Trace($"Resetting list done wait event. Guid = {resetEventHolder.ListGuid}. List = {resetEventHolder.ListID}. Is executing = {resetEventHolder.IsExecuting}.");
                 // Releases whoever waits on this list's completion, before the map cleanup.
                 resetEventHolder.ResetEvent.Set();
@@ -95,6 +98,10 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3 {
             ResetEventHolder resetEventHolder = null;
             // Slice-start ids carry an offset of 10000 on the list id, e.g. 10042 maps back to
             // list 42.
+            // A child's part of a single list reports on its list (MapChildProgress).
+            var isChild = _childProgressMap.TryGetValue(progressId, out var child);
+            if(isChild)
+                progressId = child.ListID;
             var tmpProgressId = progressId >= 10000 ? progressId - 10000 : progressId;  // Remove slice offset
             lock(_resetEventMap) {
                 Logger.Trace("Done waiting for reset event lock.");
@@ -116,6 +123,8 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3 {
                 Logger.Trace("Done do running slice-start callback.");
             }
             else {
+                if(isChild)
+                    OnChildPart(child.ListID, child.ChildGuid);
                 Logger.Trace($"Running progress callback.");
                 Logger.Trace("Do running progress callback.");
                 OnExecutionStarted((resetEventHolder.ListID, resetEventHolder.ListGuid));

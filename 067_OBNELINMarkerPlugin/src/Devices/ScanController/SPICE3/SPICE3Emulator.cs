@@ -49,6 +49,7 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
         private readonly ManualResetEventSlim _listDoneResetEvent = new ManualResetEventSlim(false);
 
         private readonly ConcurrentDictionary<Guid, SPICE3List> _masterListMap = new ConcurrentDictionary<Guid, SPICE3List>();
+        private readonly ConcurrentDictionary<int, DateTime> _decoderStarts = new ConcurrentDictionary<int, DateTime>();
 
         private readonly double _powerScale = 1;
         private double _speedScale = 1;
@@ -191,6 +192,12 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
         public override void Initialize()
         {
             Connect();
+            // The assigned heads are connected and initialized as the card connects them.
+            foreach (var scanHead in ScanHeads.Where(x => x != null && !x.IsConnected))
+            {
+                scanHead.Connect();
+                scanHead.Initialize();
+            }
             // The connection has to come first, because field size lookups and other setters call
             // CheckConnection and throw when not connected.
             SetFieldSize();
@@ -359,6 +366,22 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
         }
 
         public override void SetFieldOffset(int head, double x, double y, double z) => SetFieldOffset(head, new glm.dvec3(x: x, y: y, z: z));
+
+        /// <summary>
+        /// A decoder with simulation moves at its profile's speed (distance per µs) and acceleration since its
+        /// first read or last reset, as the card's simulated encoders count; one without stands still.
+        /// </summary>
+        public override double ReadEncoderPosition(int decoderID)
+        {
+            var simulation = MotfProfile?.GetDecoderByID(decoderID).Profile.Simulation;
+            if (simulation?.Enabled != true) return 0;
+            var time = (DateTime.UtcNow - _decoderStarts.GetOrAdd(decoderID, _ => DateTime.UtcNow)).TotalMilliseconds * MasterListOffset;
+            return simulation.Speed * time + simulation.Acceleration * time * time / 2;
+        }
+
+        public override int ReadEncoderCounts(int decoderID) => (int)(ReadEncoderPosition(decoderID) / (MotfProfile?.GetDecoderByID(decoderID).Profile.DistancePerCount ?? 1));
+
+        public override void ResetDecoderCounts(int decoderID) => _decoderStarts[decoderID] = DateTime.UtcNow;
 
         public override void SetHeadBias(int head, glm.dvec3 offset)
         {
