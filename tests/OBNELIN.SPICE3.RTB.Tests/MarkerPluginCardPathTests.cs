@@ -46,6 +46,31 @@ namespace OBNELIN.SPICE3.RTB.Tests
             }
         }
 
+        // An endless job (preview) leaves its loop once EnableJobLoop(false) clears the card's JobLoop variable.
+        [Fact]
+        public void AnEndlessJobEndsWhenTheJobLoopIsSwitchedOff()
+        {
+            using (var client = _card.Connect())
+            {
+                if (!client.Variables.BooleanVariable.Exists("JobLoop")) client.Variables.BooleanVariable.Create("JobLoop");
+                client.Variables.BooleanVariable.SetValue("JobLoop", true);
+                var list = new CommandList();
+                list.AppendLoopStart(-1);
+                list.AppendMarkAbs(100, 0);
+                list.AppendLaserOff();
+                list.AppendSleep(10000);
+                list.AppendExitList("JobLoop", true);
+                list.AppendLoopEnd();
+                client.List.Set(93, list);
+                client.List.Execute(93);
+                var doneWhileLooping = client.List.TryWaitForListDone(out int? _, 500);
+                client.Variables.BooleanVariable.SetValue("JobLoop", false);
+                Assert.True(client.List.WaitForListDone(out int? doneID, 20000));
+                Assert.False(doneWhileLooping);
+                Assert.Equal(93, doneID);
+            }
+        }
+
         // A drill of 5 pulses (LaserOnMetafileCommand) is a pulsed laser-on that the list waits for.
         [Fact]
         public void ADrillReachesTheCardAsAPulsedLaserOn()

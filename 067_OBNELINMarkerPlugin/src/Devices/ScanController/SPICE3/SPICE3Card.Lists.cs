@@ -517,8 +517,9 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
                         AppendSetData(setData, compiler.list);
                         break;
                     case HardwareTriggerMetafileCommand trigger:
-                        var triggerCommand = new GoToAndTriggerCommand { OutBit = trigger.OutPin, OutPort = trigger.OutPort, OutPolarity = (OBNELIN.Marker.Device.IOController.Polarity?)(int?)trigger.OutPolarity,
-                            InBit = trigger.InPin, InPort = trigger.InPort, InPolarity = (OBNELIN.Marker.Device.IOController.Polarity?)(int?)trigger.InPolarity };
+                        var activeLow = OBNELIN.Marker.Device.IOController.Polarity.ActiveLow;
+                        var triggerCommand = new GoToAndTriggerCommand { OutBit = trigger.OutPin, OutPort = trigger.OutPort, OutPolarity = trigger.OutPolarity == HardwareTriggerPolarity.ActiveLow ? activeLow : null,
+                            InBit = trigger.InPin, InPort = trigger.InPort, InPolarity = trigger.InPolarity == HardwareTriggerPolarity.ActiveLow ? activeLow : null };
                         AppendStartTriggerAndWaitForPulseStart(triggerCommand, compiler.list);
                         // Without an input the pulse lasts its duration (ms).
                         if (trigger.InPin == null) compiler.list.AppendSleep(trigger.Duration * MasterListOffset);
