@@ -96,12 +96,12 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3 {
             Logger.Trace($"{PluginMetadata.ShortLabel}: list {progressId} progress callback");
             Logger.Trace("Waiting for reset event lock.");
             ResetEventHolder resetEventHolder = null;
-            // Slice-start ids carry an offset of 10000 on the list id, e.g. 10042 maps back to
-            // list 42.
             // A child's part of a single list reports on its list (MapChildProgress).
             var isChild = _childProgressMap.TryGetValue(progressId, out var child);
             if(isChild)
                 progressId = child.ListID;
+            // Slice-start ids carry an offset of 10000 on the list id, e.g. 10042 maps back to
+            // list 42.
             var tmpProgressId = progressId >= 10000 ? progressId - 10000 : progressId;  // Remove slice offset
             lock(_resetEventMap) {
                 Logger.Trace("Done waiting for reset event lock.");

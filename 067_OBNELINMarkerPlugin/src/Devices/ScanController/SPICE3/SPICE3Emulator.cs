@@ -192,15 +192,15 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
         public override void Initialize()
         {
             Connect();
+            // The connection has to come first, because field size lookups and other setters call
+            // CheckConnection and throw when not connected.
+            SetFieldSize();
             // The assigned heads are connected and initialized as the card connects them.
             foreach (var scanHead in ScanHeads.Where(x => x != null && !x.IsConnected))
             {
                 scanHead.Connect();
                 scanHead.Initialize();
             }
-            // The connection has to come first, because field size lookups and other setters call
-            // CheckConnection and throw when not connected.
-            SetFieldSize();
         }
 
         public override Guid PrepareMasterSingleList(int executions, bool assertExecutionInProgress,
