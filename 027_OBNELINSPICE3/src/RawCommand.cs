@@ -30,6 +30,14 @@ namespace OBNELIN.SPICE3
 		protected static readonly Regex RgxCommand = new Regex("(?<Command>[A-Za-z][A-Za-z0-9]*)\\s*(,\\s*V(?<Version>[\\d]+))?\\s*(,\\s*" + RgxParam + "\\s*)*");
 		protected static readonly Regex RgxBracketedCommand = new Regex("(?:\\[\\d+\\])?\\{\\s*\\[?\\s*" + RgxCommand + "\\s*\\]?\\s*\\}");
 
+		/// <summary>
+		/// The short acronym of each code, the name RgxCommand reads; the client library's CCA_ names
+		/// stand for the same values and are not printed.
+		/// </summary>
+		private static readonly Dictionary<CommandCode, string> _acronyms = Enum.GetNames(typeof(CommandCodeAcronym))
+			.Where(name => !name.StartsWith("CCA_"))
+			.ToDictionary(name => (CommandCode)Enum.Parse(typeof(CommandCodeAcronym), name));
+
 		public CommandCode CmdCode { get; set; }
 
 		public byte[] Payload
@@ -495,7 +503,7 @@ namespace OBNELIN.SPICE3
 				StringBuilder builder = new StringBuilder();
 				// Output form: "{ CODE, TYPE[ value ], ... }", the same shape the regexes parse
 				// back.
-				builder.AppendFormat("{{ {0}", (CommandCodeAcronym)CmdCode);
+				builder.AppendFormat("{{ {0}", _acronyms.TryGetValue(CmdCode, out var acronym) ? acronym : ((CommandCodeAcronym)CmdCode).ToString());
 
 				CommandValueType type;
 				// PeekType gives Invalid after the last value.
