@@ -166,6 +166,16 @@ namespace OBNELIN.SPICE3.ClientLib
         public MotfAPI Motf { get; }
 
         /// <summary>
+        /// Control the motors <see cref="MotorAPI"/>
+        /// </summary>
+        public MotorAPI Motor { get; }
+
+        /// <summary>
+        /// Control the trace buffer configuration <see cref="TraceBufferAPI"/>
+        /// </summary>
+        public TraceBufferAPI TraceBuffer { get; }
+
+        /// <summary>
         /// Access the API for configuring card settings.
         /// </summary>
         public ConfigurationAPI Configuration { get; }
@@ -195,6 +205,8 @@ namespace OBNELIN.SPICE3.ClientLib
             Variables = new VariableAPI(this);
             Laser = new LaserAPI(this);
             Motf = new MotfAPI(this);
+            Motor = new MotorAPI(this);
+            TraceBuffer = new TraceBufferAPI(this);
             ScannerCommunication = new ScannerCommunicationAPI(this);
             Sfio = new SfioAPI(this);
             SerialPort = new SerialPortAPI(this);
