@@ -7,6 +7,7 @@ using System.Threading;
 
 using System.Collections.Concurrent;
 using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
 
 namespace OBNELIN.SPICE3.TraceBuffer
 {
@@ -21,6 +22,13 @@ namespace OBNELIN.SPICE3.TraceBuffer
         static void Main()
         {
             AppDomain.CurrentDomain.ProcessExit += CurrentDomain_ProcessExit;
+            // .NET raises no ProcessExit on SIGTERM: the signal requests the same stop, once.
+            using var sigterm = PosixSignalRegistration.Create(PosixSignal.SIGTERM, context =>
+            {
+                context.Cancel = true;
+                AppDomain.CurrentDomain.ProcessExit -= CurrentDomain_ProcessExit;
+                CurrentDomain_ProcessExit(context, EventArgs.Empty);
+            });
             using (var tbs = new TraceBufferServer(9495))
             {
                 lock (_lock)

@@ -4,10 +4,10 @@
 Holds the other end of the /dev/spice3 FIFOs open so that the driver's blocking opens return, and answers
 on pcu0 what the driver waits for: a list's end-of-list word on engine0 is reported as its engine-done
 event, a progress id as a progress event, a write of wakeup_id as the wakeup event and a write of 1 to
-abort_mark as the software-abort-done event. The trace buffer records one set of samples on each clear, and its
-control registers read back what was written. The registers in REGISTERS read back what the driver wrote (GPIO
-outputs, port settings, mode, power and LED registers) about a millisecond after the write. Exits once the tree's
-folder is removed.
+abort_mark as the software-abort-done event. The trace buffer drops what is unread and records one set of samples
+on each clear, and sends a timer-overflow word at each wrap of its timestamp while control register 3 enables it.
+The registers in REGISTERS read back what the driver wrote (GPIO outputs, port settings, mode, power, LED, motor
+and trace control registers) as soon as the write is seen. Exits once the tree's folder is removed.
 """
 import ctypes
 import os
@@ -59,43 +59,46 @@ def engine_stream():
 
 threading.Thread(target=engine_stream, daemon=True).start()
 
-TRACE_LABEL, HEAD0_TX_X, HEAD0_TX_Y, PORT_LASER_OUT0 = 126, 32, 34, 11
-trace_tick = 0
+TRACE_LABEL, HEAD0_TX_X, HEAD0_TX_Y, PORT_LASER_OUT0, TIMER_OVERFLOW = 126, 32, 34, 11, 127
+TICKS_PER_SECOND, TIMER_OVERFLOW_ENABLE = 64_000_000, 0x8000_0000
+started = time.monotonic()
+unread = os.open(os.path.join(dev, 'trace'), os.O_RDONLY | os.O_NONBLOCK)
+
+
+def trace_words(words):
+    """Each word: timestamp (24 bits) | event type << 24, then the 32-bit payload."""
+    os.write(held['trace'], b''.join(struct.pack('<II', ts & 0xFFFFFF | kind << 24, payload) for ts, kind, payload in words))
 
 
 def trace_samples():
-    """A cleared trace buffer records anew: start label 1, head 0 at (1000, 2000), one laser-out-0 pulse,
-    end label 2. Each word: timestamp (24 bits) | event type << 24, then the 32-bit payload."""
-    global trace_tick
-    t, trace_tick = trace_tick, (trace_tick + 1024) % 0x800000
-    words = [(t, TRACE_LABEL, 1 << 16), (t + 64, HEAD0_TX_X, 1000), (t + 64, HEAD0_TX_Y, 2000),
-             (t + 96, PORT_LASER_OUT0, 0xFFFF0000), (t + 256, TRACE_LABEL, 2 << 16)]
-    os.write(held['trace'], b''.join(struct.pack('<II', ts | kind << 24, payload) for ts, kind, payload in words))
+    """A cleared trace buffer drops what is unread and records anew: start label 1, head 0 at (1000, 2000),
+    one laser-out-0 pulse, end label 2."""
+    try:
+        while os.read(unread, 65536):
+            pass
+    except BlockingIOError:
+        pass
+    t = int((time.monotonic() - started) * TICKS_PER_SECOND)
+    trace_words([(t, TRACE_LABEL, 1 << 16), (t + 64, HEAD0_TX_X, 1000), (t + 64, HEAD0_TX_Y, 2000),
+                 (t + 96, PORT_LASER_OUT0, 0xFFFF0000), (t + 256, TRACE_LABEL, 2 << 16)])
 
 
-def trace_registers():
-    """The trace buffer's control registers take a list of bits (bit 0 first) and read back "0: 0x..."."""
+def timer_overflows():
+    """The 24-bit timestamp wraps every 2^24 ticks (262 ms); the overflow word's payload counts the wraps."""
+    wraps = 0
     while os.path.isdir(root):
-        for n in range(4):
-            try:
-                with open(os.path.join(sysfs, 'tracebuffer_control%d' % n), 'r+b') as f:
-                    content = f.read()
-                    bits = [line.split() for line in content.replace(b'\0', b'').split(b'\n') if line.strip() and b':' not in line]
-                    if bits:
-                        f.seek(0)
-                        f.write(('0: 0x%08X' % sum(int(b) << i for i, b in enumerate(bits[-1]))).ljust(63).encode() + b'\n')
-                        f.flush()
-                        if os.fstat(f.fileno()).st_size == len(content):
-                            f.truncate(64)
-            except OSError:
-                pass
-        time.sleep(0.005)
+        wraps += 1
+        time.sleep(max(0.0, started + (wraps << 24) / TICKS_PER_SECOND - time.monotonic()))
+        control3 = registers.get('tracebuffer_control3')
+        if control3 and int(control3[0][0], 0) & TIMER_OVERFLOW_ENABLE:
+            trace_words([(0, TIMER_OVERFLOW, wraps)])
 
 
-threading.Thread(target=trace_registers, daemon=True).start()
+threading.Thread(target=timer_overflows, daemon=True).start()
 
 # Registers that read back what was written: name -> how a line shows its value ('hex', 'dec', 'bool', 'whole'
-# for a file whose one line is the whole last write, 'dac' for "commanded actual"). The driver writes "value" (line 0)
+# for a file whose one line is the whole last write, 'dac' for "commanded actual", 'bits' for a list of bits, bit 0
+# first, read back as "0: 0x..."). The driver writes "value" (line 0)
 # or "index value" at its file offset; each file is kept as fixed-width "index: value" lines, so the written text
 # is found as the bytes after the lines or, before the driver's first read, the bytes from the start.
 REGISTERS = dict(
@@ -105,6 +108,9 @@ REGISTERS = dict(
     **{n: 'dec' for n in ('power0_scale', 'power1_scale', 'port_level', 'disable_axes')},
     **{n: 'bool' for n in ('enable_pcorr0', 'enable_pcorr1', 'enable_vcorr0', 'enable_vcorr1', 'enable_power0cal',
                            'enable_power1cal', 'enable_pilot', 'arm_laser', 'enable_port')},
+    **{n: 'bits' for n in ('tracebuffer_control0', 'tracebuffer_control1', 'tracebuffer_control2', 'tracebuffer_control3')},
+    **{n: 'dec' for n in ('motor_step_width', 'motor_min_velocity')},
+    **{n: 'bool' for n in ('motor_disable_limit', 'motor_zeroing')},
     power0_config='whole', power1_config='whole', dac='dac')
 PORT_ACTIONS = {'port_set': lambda old, v: old | v, 'port_clear': lambda old, v: old & ~v,
                 'port_toggle': lambda old, v: old ^ v}
@@ -122,12 +128,22 @@ def show(kind, value):
     return value
 
 
-def store(name, values):
+def store(name, values, seen=None, fd=None):
+    """Rewrites the register's lines, unless the file no longer holds what was seen (the driver wrote again)."""
     content = b''.join(('%d: %s' % (i, v)).ljust(WIDTH - 1).encode() + b'\n' for i, v in enumerate(values))
+    if fd is not None:   # a file descriptor that fanotify handed on
+        os.pwrite(fd, content, 0)
+        os.ftruncate(fd, len(content))
+        registers[name][1] = content
+        return True
     with open(os.path.join(sysfs, name), 'r+b') as f:
+        if seen is not None and f.read() != seen:
+            return False
+        f.seek(0)
         f.write(content)
         f.truncate(len(content))
     registers[name][1] = content
+    return True
 
 
 def written_lines(name, data):
@@ -147,12 +163,12 @@ def written_lines(name, data):
     return [line.decode('ascii', 'replace').split() for line in lines if line.strip()]
 
 
-def apply(name, data):
+def apply(name, data, store=store):
     kind, values = REGISTERS.get(name), registers[name][0]
     for tokens in written_lines(name, data):
         try:
-            if kind == 'whole':
-                values[0] = ' '.join(tokens)
+            if kind in ('whole', 'bits'):
+                values[0] = ' '.join(tokens) if kind == 'whole' else '0x%08X' % sum(int(b) << i for i, b in enumerate(tokens))
                 continue
             index, value = (0, tokens[0]) if len(tokens) == 1 else (int(tokens[0]), tokens[1])
             if name in PORT_ACTIONS:
@@ -164,8 +180,8 @@ def apply(name, data):
             pass
     if name in PORT_ACTIONS:   # write-only: the file keeps growing, only the new bytes count
         registers[name][1] = data
-        name = 'port_latch'
-    store(name, registers[name][0])
+        return store('port_latch', registers['port_latch'][0])
+    return store(name, registers[name][0], data)
 
 
 def emulate_registers():
@@ -186,33 +202,64 @@ def emulate_registers():
             _, _, _, size = struct.unpack_from('iIII', events)
             name = events[16:16 + size].rstrip(b'\0').decode()
             events = events[16 + size:]
-            if name in registers:
+            while name in registers and name not in fanotified:   # until the file holds the register's lines again
                 with open(os.path.join(sysfs, name), 'rb') as f:
                     data = f.read()
-                if data != registers[name][1]:
-                    apply(name, data)
+                if data == registers[name][1] or apply(name, data):
+                    break
+            if name in watched:
+                answer(name)
 
 
-threading.Thread(target=emulate_registers, daemon=True).start()
-
-# the driver appends each write to these plain files: answer the new lines
+# the driver writes these plain files at its own offset: answer each written line, then empty the file, so that a
+# restarted driver writing from the start again is answered too
 watched = {'wakeup_id': lambda line: report(PCU_IRQ_WAKEUP),
            'abort_mark': lambda line: line == '1' and report(PCU_IRQ_ABORT_SW_DONE),
            'tracebuffer_clear': lambda line: line == '1' and trace_samples()}
-offsets = {name: os.path.getsize(os.path.join(sysfs, name)) for name in watched}
+
+
+def answer(name):
+    with open(os.path.join(sysfs, name), 'r+b') as f:
+        new = f.read().decode('ascii', 'replace')
+        if new:
+            f.truncate(0)
+    for line in new.replace('\0', '').split('\n'):
+        if line.strip() and ':' not in line:
+            watched[name](line.strip())
+
+
+fanotified = set()
+
+
+def serve_trace_controls():
+    """On the card a written register reads back at once. Where fanotify is allowed, a read of a trace control
+    register waits until the writes before it are applied (elsewhere inotify applies them as soon as it sees them)."""
+    libc = ctypes.CDLL(None, use_errno=True)
+    libc.fanotify_mark.argtypes = [ctypes.c_int, ctypes.c_uint, ctypes.c_uint64, ctypes.c_int, ctypes.c_char_p]
+    names = ['tracebuffer_control%d' % n for n in range(4)]
+    fan = libc.fanotify_init(0x4, os.O_RDWR)   # FAN_CLASS_CONTENT
+    access_perm, modify = 0x2_0000, 0x2
+    if fan < 0 or any(libc.fanotify_mark(fan, 0x1, access_perm | modify, -100, os.path.join(sysfs, n).encode()) for n in names):
+        return
+    fanotified.update(names)
+    while True:
+        events = os.read(fan, 4096)
+        while events:
+            length, _, _, _, mask, fd, pid = struct.unpack_from('IBBHQii', events)
+            events = events[length:]
+            try:
+                if pid != os.getpid():
+                    name = os.path.basename(os.readlink('/proc/self/fd/%d' % fd))
+                    data = os.pread(fd, 4096, 0)
+                    # a write shows in the register's value; a read (the driver waits) also gets the rewritten lines
+                    apply(name, data, lambda name, values, seen: store(name, values, fd=fd) if mask & access_perm else True)
+            finally:
+                if mask & access_perm:
+                    os.write(fan, struct.pack('iI', fd, 0x1))   # FAN_ALLOW
+                os.close(fd)
+
+
+threading.Thread(target=serve_trace_controls, daemon=True).start()
+threading.Thread(target=emulate_registers, daemon=True).start()
 while os.path.isdir(root):
-    for name, answer in watched.items():
-        path = os.path.join(sysfs, name)
-        try:
-            size = os.path.getsize(path)
-        except OSError:
-            break
-        if size > offsets[name]:
-            with open(path, 'rb') as f:
-                f.seek(offsets[name])
-                new = f.read(size - offsets[name]).decode('ascii', 'replace')
-            offsets[name] = size
-            for line in new.replace('\0', '').split('\n'):
-                if line.strip() and ':' not in line:
-                    answer(line.strip())
-    time.sleep(0.005)
+    time.sleep(0.2)
