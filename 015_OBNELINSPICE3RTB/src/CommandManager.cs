@@ -75,6 +75,9 @@ namespace OBNELIN.SPICE3.RTB {
         AdapterBoardManager.Instance.ExecuteAdapterBoardExtensions();
 
         ProcessVariableManager.Instance.ResetToDefaults();
+        MotorManager.Instance.ResetToDefaults();
+        MotorConfigManager.Instance.ResetToDefaults();
+        MotorVariableManager.Instance.ResetToDefaults();
 
         GC.Collect(GC.MaxGeneration, GCCollectionMode.Forced, blocking: true);
       } finally {

@@ -61,7 +61,7 @@ namespace OBNELIN.SPICE3.RTB
 
         /// <summary>
         /// Stops all axes, clears their position and reverts any configuration variable override
-        /// Called by <see cref="MotorCommandHandler.Reset"/>
+        /// Called by <see cref="CommandManager.ResetToDefaults"/>
         /// </summary>
         internal void ResetToDefaults()
         {

@@ -3,6 +3,7 @@ using System.Diagnostics.CodeAnalysis;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Threading;
 using CommandLine;
 using NLog;
@@ -35,6 +36,8 @@ namespace OBNELIN.SPICE3.RTB
             CmdLineOptions = parsed.Value;
             AppDomain.CurrentDomain.UnhandledException += rtbUnhandledException;
             AppDomain.CurrentDomain.ProcessExit += CurrentDomain_ProcessExit;
+            // .NET raises no ProcessExit on SIGTERM: the signal takes the same stop path, then ends the process.
+            using var sigterm = PosixSignalRegistration.Create(PosixSignal.SIGTERM, context => CurrentDomain_ProcessExit(context, EventArgs.Empty));
             Init();
             asyncInitPools();
             run();
@@ -131,6 +134,8 @@ namespace OBNELIN.SPICE3.RTB
                 ProcessVariableManager.Instance.Init();
                 SerialPortConfigManager.Instance.Init();
                 TraceBufferConfigManager.Instance.Init();
+                MotorConfigManager.Instance.Init();
+                MotorVariableManager.Instance.Init();
 
                 // power calibration needs LaserConfig, ScanheadFormat and the data tables
                 PowerCalibration.Instance.Init();

@@ -507,8 +507,9 @@ namespace OBNELIN.SPICE3
 		CMD_CONSOLE_ANALOG_IN = -2011,
 		CMD_CONSOLE_DEBUG = -2012,
 		ClearMask = -2013,
-		Nop_LaserEnableOn = -2014,
-		Nop_LaserEnableOff = -2015,
+		// The laser-on and laser-off lists of the card server (ListManager) hold these.
+		Nop_LaserEnableOn = LASER_ON,
+		Nop_LaserEnableOff = LASER_OFF,
 		CPBW8 = -2016,
 		// The names the card server's macro vector executor uses.
 		CmdSetProgress = PROGRESS_ID,

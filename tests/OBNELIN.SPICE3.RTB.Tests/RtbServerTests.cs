@@ -6,6 +6,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
+using OBNELIN.SPICE3;
 using OBNELIN.SPICE3.ClientLib;
 using Xunit;
 
@@ -166,6 +167,42 @@ namespace OBNELIN.SPICE3.RTB.Tests
                 if (value != expected) System.Threading.Thread.Sleep(25);
             }
             return value;
+        }
+
+        [Fact]
+        public void LaserIsSwitchedOnAndOffWithoutAListError()
+        {
+            using (var client = _card.Connect())
+            {
+                Exception received = null;
+                client.List.RegisterErrorEventCallback((c, id, ex) => received = ex);
+                client.Laser.LaserOn();
+                client.Laser.LaserOff();
+                Thread.Sleep(300);
+                Assert.Null(received);
+            }
+        }
+
+        [Fact]
+        public void MotorConfigReachesTheCardsStepWidthAndItsSoftLimitsAreChecked()
+        {
+            using (var client = _card.Connect())
+            {
+                var config = client.Motor.GetConfig();
+                config.Axes[0].StepWidth = 12.5;
+                config.Axes[0].MaximumSoftLimit = 10;
+                config.Axes[0].MinimumSoftLimit = 1;
+                config.Axes[0].EnableSoftLimit = Limit.Both;
+                client.Motor.SetConfig(config);
+                Assert.False(client.Motor.IsWithinSoftLimits(MotorAxis.M0));
+                config.Axes[0].MinimumSoftLimit = -1;
+                client.Motor.SetConfig(config);
+                Assert.True(client.Motor.IsWithinSoftLimits(MotorAxis.M0));
+
+                // 12.5 µs in clock cycles of 64 MHz, as the stand-in's register shows it.
+                var stepWidth = Path.Combine(_card.Root, "sys/class/engine/engine/motor_step_width");
+                Assert.Equal(800, ReadBack(() => double.Parse(File.ReadAllLines(stepWidth)[0].Split(':')[1]), 800));
+            }
         }
 
         [Fact]
