@@ -38,6 +38,7 @@ namespace OBNELIN.SPICE3.RTB
 
             var monitoring = Config.ScannerMonitoring;
             EngineSysOperations.Instance.SetScannerMonitoringConfig(monitoring, monitoring.ScanHeadAxes[0], monitoring.ScanHeadAxes[1]);
+            ScanHeadMonitor.Instance.EnableMonitoring(monitoring.Enabled);
         }
     }
 }
