@@ -231,8 +231,9 @@ namespace OBNELIN.Marker.Job
 
         /// <summary>
         /// Dry-runs the job and draws the contours and fillings of every vector graphic it
-        /// processes, once per iteration, in its pen's colour, onto a square of size pixels that
-        /// shows the job's workspace (times scale) around its offset.
+        /// processes, once per iteration, in its pen's colour, and the processed picture of every
+        /// bitmap graphic (and of a path's bitmap command) over its extent, onto a square of size
+        /// pixels that shows the job's workspace (times scale) around its offset.
         /// </summary>
         private SKBitmap Render(JobDefinition jobDefinition, int size, double scale, Color background)
         {
@@ -247,11 +248,12 @@ namespace OBNELIN.Marker.Job
             DryRunAsync(jobDefinition, false, null, (sender, e) =>
             {
                 var jobElementHolder = e.JobElement?.JobElementHolder;
-                if (e.WaitType != WaitType.AfterProcessing || !(jobElementHolder?.JobElement is BaseMarkableVectorGraphic vectorGraphic)) return;
+                if (e.WaitType != WaitType.AfterProcessing || !(jobElementHolder?.JobElement is BaseMarkableVectorGraphic || jobElementHolder?.JobElement is BaseMarkableBitmapGraphic)) return;
                 lock (processed)
                 {
                     if (!processed.Add((jobElementHolder, e.JobElement.IterationTag))) return;
-                    var modelMatrix = e.ProcessMarkableConfiguration.ModelMatrix * jobElementHolder.MarkableConfiguration.ModelMatrix * vectorGraphic.MarkableConfiguration.ModelMatrix;
+                    var markableJobElement = (BaseMarkableJobElement)jobElementHolder.JobElement;
+                    var modelMatrix = e.ProcessMarkableConfiguration.ModelMatrix * jobElementHolder.MarkableConfiguration.ModelMatrix * markableJobElement.MarkableConfiguration.ModelMatrix;
                     var penSet = jobElementHolder.ResolvePenSet(jobDefinition.PenSet);
                     SKPoint ToPixel(dvec3 point)
                     {
@@ -259,6 +261,26 @@ namespace OBNELIN.Marker.Job
                         return new SKPoint((float)(size / 2.0 + (p.x - center.x) * pixelsPerUnit), (float)(size / 2.0 - (p.y - center.y) * pixelsPerUnit));
                     }
 
+                    // A picture covers corner to corner + extent (element units, lower left first);
+                    // its top row lies at the top, as the executors mark it.
+                    void DrawPicture(SKBitmap picture, dvec3 corner, dvec3 extent)
+                    {
+                        var (topLeft, topRight, bottomLeft) = (ToPixel(corner + new dvec3(0, extent.y, 0)), ToPixel(corner + extent), ToPixel(corner));
+                        canvas.Save();
+                        canvas.SetMatrix(new SKMatrix((topRight.X - topLeft.X) / picture.Width, (bottomLeft.X - topLeft.X) / picture.Height, topLeft.X,
+                                                      (topRight.Y - topLeft.Y) / picture.Width, (bottomLeft.Y - topLeft.Y) / picture.Height, topLeft.Y, 0, 0, 1));
+                        canvas.DrawBitmap(picture, 0, 0);
+                        canvas.Restore();
+                    }
+
+                    if (markableJobElement is BaseMarkableBitmapGraphic bitmapGraphic)
+                    {
+                        var picture = bitmapGraphic.GetProcessedBitmap(modelMatrix)?.Bitmap;
+                        if (picture != null) DrawPicture(picture, new dvec3(-bitmapGraphic.Size / 2, 0), new dvec3(bitmapGraphic.Size, 0));
+                        return;
+                    }
+
+                    var vectorGraphic = (BaseMarkableVectorGraphic)markableJobElement;
                     var engine = vectorGraphic.VectorGraphicEngine;
                     foreach (var layer in engine.Layers.Concat(engine.GetAllFillings(null, 1)))
                     foreach (var path in layer.Paths)
@@ -269,7 +291,8 @@ namespace OBNELIN.Marker.Job
                         skPath.MoveTo(ToPixel(path.Location));
                         foreach (var command in path.Commands)
                         {
-                            if (command is SetPenMetafileCommand || command is LaserOffMetafileCommand) continue;
+                            if (command is SetBitmapMetafileCommand { Bitmap: not null } setBitmap) DrawPicture(setBitmap.Bitmap, setBitmap.Position, setBitmap.Size);
+                            if (command is SetPenMetafileCommand || command is LaserOffMetafileCommand || command is SetBitmapMetafileCommand) continue;
                             _metafileCommandWrapperFactory(command, ToPixel).AddToPath(skPath, dmat4.Identity, dvec2.Ones, 0, null);
                         }
                         using var paint = new SKPaint { Color = new SKColor(penColor.R, penColor.G, penColor.B), Style = SKPaintStyle.Stroke, StrokeWidth = 1, IsAntialias = true };
