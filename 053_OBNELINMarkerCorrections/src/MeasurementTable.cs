@@ -104,7 +104,7 @@ namespace OBNELIN.Marker.Corrections
 
         /// <summary>
         /// Allocates the grid for all five axes and fills it through Reset, which needs
-        /// FieldParameter set unless type is Scale.
+        /// FieldParameter set unless type is Scale or Power.
         /// </summary>
         public void Create(int rows, int columns, int layers, int magnifications, int?[] layersSelected, int?[] magnificationsSelected, MeasurementType type)
         {
@@ -118,7 +118,7 @@ namespace OBNELIN.Marker.Corrections
         }
 
         /// <summary>
-        /// Puts every point back to its neutral value: 1.0 for a Scale table, the ideal grid
+        /// Puts every point back to its neutral value: 1.0 for a Scale or Power table, the ideal grid
         /// position otherwise, and clears all masks.
         /// </summary>
         public void Reset()
@@ -126,7 +126,7 @@ namespace OBNELIN.Marker.Corrections
             if (_values == null)
                 return;
 
-            var isScalingFactor = Type == MeasurementType.Scale;
+            var isScalingFactor = Type == MeasurementType.Scale || Type == MeasurementType.Power;
 
             for (int m = 0; m < Magnifications; m++)
                 for (int l = 0; l < Layers; l++)
@@ -614,7 +614,8 @@ namespace OBNELIN.Marker.Corrections
                 [MeasurementType.Error] = "# The data contained herein describes the actual positions where the laser fired\n# All units (except for row and column etc) are in microns",
                 [MeasurementType.Offset] = "# The data contained herein describes the offset to be added to the correction values.\n# All units (except for row and column etc) are in bit",
                 [MeasurementType.Edit] = "# The data contained herein describes the correction value to be set.\n# Units (except for row and column etc) are in degree for x/y und µm for z",
-                [MeasurementType.Scale] = "# The data contained herein describes the scale applied to the correction values.\n# Scale of 1 equals original value"
+                [MeasurementType.Scale] = "# The data contained herein describes the scale applied to the correction values.\n# Scale of 1 equals original value",
+                [MeasurementType.Power] = "# The data contained herein describes the factor applied to the power correction values.\n# Factor of 1 equals original value"
             };
             var fcHeaderValues = new Dictionary<MeasurementType, string>
             {
@@ -622,6 +623,7 @@ namespace OBNELIN.Marker.Corrections
                 [MeasurementType.Offset] = "# OffsetX/Y/Z: bit offset",
                 [MeasurementType.Edit] = "# GalvoX/Y/Z: galvo position [°/µm] to set",
                 [MeasurementType.Scale] = "# ScaleX/Y/Z: multiplier",
+                [MeasurementType.Power] = "# Channel0/1: multiplier",
             };
 
             var fcColumHeads = new Dictionary<MeasurementType, string>
@@ -629,7 +631,8 @@ namespace OBNELIN.Marker.Corrections
                 [MeasurementType.Error] = "; Magnification []\tLayer []\tRow []\tColumn []\tActualX [um]\tActualY [um]\tActualZ [um]",
                 [MeasurementType.Offset] = "; Magnification []\tLayer []\tRow []\tColumn []\tOffsetX [bit]\tOffsetY [bit]\tOffsetZ [bit]",
                 [MeasurementType.Edit] = "; Magnification []\tLayer []\tRow []\tColumn []\tGalvoX [°]\tGalvoY [°]\tGalvoZ [µm]",
-                [MeasurementType.Scale] = "; Magnification []\tLayer []\tRow []\tColumn []\tScaleX []\tScaleY []\tScaleZ []"
+                [MeasurementType.Scale] = "; Magnification []\tLayer []\tRow []\tColumn []\tScaleX []\tScaleY []\tScaleZ []",
+                [MeasurementType.Power] = "; Magnification []\tLayer []\tRow []\tColumn []\tChannel0 []\tChannel1 []"
             };
 
             // Invariant culture keeps '.' as the decimal point, as the file header states.

@@ -90,12 +90,11 @@ namespace OBNELIN.Marker.Host.Tests
             Assert.Equal(Math.Round(created[1, 0, 0, 4, 4]), result[1, 0, 0, 4, 4]);
         }
 
-        [Fact]
-        public void MultiPointCorrectionApplyErrorScalesAPowerCorrectionUpToFour()
+        /// <summary>
+        /// A power correction as the editor generates it: two channels, every factor 1
+        /// </summary>
+        private FieldCorrection PowerCorrection(string path)
         {
-            // A power correction as the editor generates it: two channels, every factor 1
-            var input = Path.Combine(_dir, "power.pc3");
-            var output = Path.Combine(_dir, "out.pc3");
             var generated = new FieldCorrection(CorrectionType.Power);
             generated.Create(9, 9, 1, 1, 2);
             generated.FieldSizeX = generated.FieldSizeY = FieldSize;
@@ -103,7 +102,16 @@ namespace OBNELIN.Marker.Host.Tests
                 for (int row = 0; row < 9; row++)
                     for (int column = 0; column < 9; column++)
                         generated[channel, row, column] = 1;
-            generated.Save(input);
+            generated.Save(path);
+            return generated;
+        }
+
+        [Fact]
+        public void MultiPointCorrectionApplyErrorScalesAPowerCorrectionUpToFour()
+        {
+            var input = Path.Combine(_dir, "power.pc3");
+            var output = Path.Combine(_dir, "out.pc3");
+            PowerCorrection(input);
             // Channel 1 doubled at the centre, channel 2 asked for 5 in the first corner
             var sb = new StringBuilder("; Type: Power\n; FieldSize: " + FieldSize + "\t" + FieldSize + "\n");
             for (int row = 0; row < 3; row++)
@@ -120,6 +128,27 @@ namespace OBNELIN.Marker.Host.Tests
             Assert.Equal(1.5, result[0, 4, 2]);
             Assert.Equal(1, result[1, 4, 4]);
             Assert.Equal(4, result[1, 0, 0]);
+        }
+
+        [Fact]
+        public void APowerTableNewInTheEditorIsSavedAndLeavesThePowerCorrectionUnchanged()
+        {
+            var input = Path.Combine(_dir, "power.pc3");
+            var output = Path.Combine(_dir, "out.pc3");
+            var fieldParameter = new FieldParameter();
+            fieldParameter.SetDefaultsFrom(PowerCorrection(input));
+            // The table the editor starts with when it opens a .pc3, saved as its Save Table does
+            var table = new MeasurementTable { FieldParameter = fieldParameter };
+            table.Create(3, 3, 1, 1, null, null, MeasurementTable.MeasurementType.Power);
+            var path = Path.Combine(_dir, "power.txt");
+            table.Save(path);
+
+            Run("applyError", input, path, output);
+
+            var result = new FieldCorrection(CorrectionType.Power);
+            result.Load(output);
+            Assert.Equal(1, result[0, 0, 0]);
+            Assert.Equal(1, result[1, 4, 4]);
         }
 
         [Fact]
