@@ -160,8 +160,8 @@ namespace OBNELIN.Marker.Job
             Task.Run(() => RunSync(jobDefinition, jobExecutorProfile, cancellationTokenSource));
 
         /// <summary>
-        /// Builds the job without a scan controller: fills the statistics and registers its
-        /// elements for ValidateJobDefinition.
+        /// Builds the job without sending anything to its scan controllers: fills the statistics
+        /// and registers its elements for ValidateJobDefinition.
         /// </summary>
         public Task DryRunAsync(JobDefinition jobDefinition, bool calculateStatistics = true, CancellationTokenSource cancellationTokenSource = null, EventHandler<ProcessingStageFinishedEventArgs> processingStageFinishedHandler = null)
         {
