@@ -158,7 +158,7 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
 
         #endregion
 
-        #region Card features (the emulator keeps these defaults)
+        #region Card features (the card overrides them; the emulator overrides some)
 
         public virtual bool MarkInProgressEnabled => false;
         public virtual bool ExecutionInProgressEnabled => false;

@@ -281,9 +281,9 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
 						// one axis.
 						throw new ApplicationException("Only a single axis can be given.");
 					}
-					// Maps the single flag to the card's axis enum by subtracting one, so flag
-					// value 1 becomes axis 0.
-					OBNELIN.SPICE3.Axis axis = (OBNELIN.SPICE3.Axis)((int)axes - 1);
+					// Maps the single flag to the card's axis enum by its bit number, so flag
+					// value 1 becomes axis 0 and Z (4) axis 2.
+					OBNELIN.SPICE3.Axis axis = (OBNELIN.SPICE3.Axis)(int)Math.Round(Math.Log((int)axes, 2));
 					commandList.AppendEnhancedCommand(this.head, axis, value << 4);
 					commandList.AppendSleep(1000.0);
 				}
