@@ -133,20 +133,10 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
         /// <summary>The part of the scan field the calibration test pattern covers.</summary>
         private readonly double kf = 0.8;
 
-        /// <summary>
-        /// Sizes of the calibration test pattern: squares of a 15th of the standard measure, a pitch
-        /// of three squares, and the pattern area as the given part of the scan field around its
-        /// centre (upper left, lower right; y up).
-        /// </summary>
+        /// <summary>Sizes of the calibration test pattern (TilingMark).</summary>
         private void A(double standardMeasure, double percentage, out double blackSquareSizeWrld,
-            out double patternDistanceWrld, out dvec2 upperLeftCorner, out dvec2 lowerRightCorner)
-        {
-            blackSquareSizeWrld = standardMeasure / 15d;
-            patternDistanceWrld = blackSquareSizeWrld * 3;
-            dvec2 fieldSize = Camera.ScanHead.FieldSize.xy;
-            upperLeftCorner = new dvec2(-fieldSize.x * percentage / 2, fieldSize.y * percentage / 2);
-            lowerRightCorner = new dvec2(fieldSize.x * percentage / 2, -fieldSize.y * percentage / 2);
-        }
+            out double patternDistanceWrld, out dvec2 upperLeftCorner, out dvec2 lowerRightCorner) =>
+            TilingMark(standardMeasure, percentage, out blackSquareSizeWrld, out patternDistanceWrld, out upperLeftCorner, out lowerRightCorner);
 
         /// <summary>
         /// Connects (add) or disconnects the click &amp; teach requests of a job element and of its

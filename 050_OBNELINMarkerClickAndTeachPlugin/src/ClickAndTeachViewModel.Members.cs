@@ -521,47 +521,8 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
             }
         }
 
-        /// <summary>
-        /// Makes a calibration job for the camera's scan controller in the active workspace: the
-        /// workspace limits, or the filled rectification pattern, at the camera's pen; it is saved
-        /// in the temporary folder and opened.
-        /// </summary>
-        private void CreateCalibrationJob(bool isRectificationJob)
-        {
-            Camera.CameraState = BasePluginCamera.State.Idle;
-            BaseScanController scanController = GetScanController(Camera);
-            if (scanController == null)
-            {
-                return;
-            }
-            Camera.IsDirty = true;
-            string jobName = nameof(ClickAndTeach) + "_CalibrationJob";
-            foreach (JobDefinition jd in hg.Jobs.Where(x => x.Label == jobName).Take(1).ToList())
-            {
-                hf.GetEvent<CloseJobEvent>().Publish((jd, false));
-            }
-            JobDefinition jobDef = _markerAPI.JobManager.CreateNewJob(jobName);
-            WorkspaceConfiguration ws = _markerAPI.ConfigurationManager
-                .LoadConfiguration<List<WorkspaceConfiguration>>(nameof(WorkspaceConfiguration), ConfigurationLevel.User, null, true)
-                ?.FirstOrDefault(x => x.Name == jobDef.WorkspaceConfiguration);
-            if (ws == null)
-            {
-                jobDef.Workspace = Camera.ScanHead.FieldSize;
-            }
-            else
-            {
-                jobDef.Workspace = ws.Workspace.Size;
-                jobDef.WorkspaceOffset = ws.Workspace.Offset;
-            }
-            jobDef.ScanControllers.Add(scanController);
-            if (!AddForeignWorkspaceLimits(isRectificationJob, jobDef))
-            {
-                return;
-            }
-            string fullPath = Path.Combine(Path.GetTempPath(), jobName + ".rg");
-            _markerAPI.JobManager.SaveJob(jobDef, fullPath);
-            hf.GetEvent<OpenJobEvent>().Publish(fullPath);
-        }
+        /// <summary>The calibration job (the older click &amp; teach's builder, in ClickAndTeachViewModel.Tiling.cs).</summary>
+        private void CreateCalibrationJob(bool isRectificationJob) => CreateManualOrAutoCalibrationJob(isRectificationJob);
 
         /// <summary>
         /// The rectification marks to sense: their scan field positions (z 0), the same points in the

@@ -34,9 +34,9 @@ using PickingModeEnum = OBNELIN.Marker.ClickAndTeachPlugin.PickingModeType;
 namespace OBNELIN.Marker.ClickAndTeachPlugin
 {
     /// <summary>
-    /// The tiling, canvas, file and preview members of the older click &amp; teach, moved here from
-    /// 049 src/Views (out of the build): the members of this class that stood in both copies
-    /// forward to them.
+    /// The tiling, canvas, file, preview, focus and calibration-job members of the older click
+    /// &amp; teach, moved here from 049 src/Views (out of the build): the members of this class
+    /// that stood in both copies forward to them.
     /// </summary>
     public partial class ClickAndTeachViewModel
     {
@@ -1661,6 +1661,184 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
             // The calibration is interpolated at _zCoordinate before the mirrors are positioned.
             SetMirrorPositions(scanController, scanTrafo, _lastWantedPointWrld, out dvec3 beamPos);
 
+            return true;
+        }
+
+        // moved from 049 src/Views/ClickAndTeachViewModel.8.cs
+        private void CreateManualOrAutoCalibrationJob(bool isRectificationJob)
+        {
+            _camera.CameraState = BasePluginCamera.State.Idle;
+
+            // The camera is already set to Idle even when no scan controller is found and nothing
+            // is built.
+            BaseScanController scanController = GetUsedScanController(_camera);
+            if (scanController == null)
+            {
+                return;
+            }
+
+            string jobName = "OBROTOR" + "_CalibrationJob";
+            string jobFilename = jobName + ".rg";
+            _camera.IsDirty = true;
+            // inform GUI and close the job if its already open, we want to create a new one
+            foreach (JobDefinition jd in _jobDefinitionService.Jobs)
+            {
+                // Only the first job with this label is closed before the new one of the same name
+                // is created.
+                if (jd.Label == jobName)
+                {
+                    // just open a new one overwriting the old one
+                    _eventAggregator.GetEvent<CloseJobEvent>().Publish((jd, false));
+                    break;
+                }
+            }
+
+            JobDefinition jobDef = _markerAPI.JobManager.CreateNewJob(jobName);
+            var ws = _markerAPI.ConfigurationManager.LoadConfiguration<List<WorkspaceConfiguration>>(nameof(WorkspaceConfiguration), ConfigurationLevel.User).FirstOrDefault(x =>  x.Name == jobDef.WorkspaceConfiguration);
+
+            // With no workspace configuration matching the new job's name, the scan head field
+            // size is used, and the offset keeps whatever CreateNewJob set.
+            if ( ws == null )
+            {
+                jobDef.Workspace = _camera.ScanHead.FieldSize;
+            }
+            else
+            {
+                jobDef.Workspace = ws.Workspace.Size;
+                jobDef.WorkspaceOffset = ws.Workspace.Offset;
+            }
+
+            scanController = GetUsedScanController(_camera);
+            jobDef.ScanControllers.Add(scanController);
+
+            // On failure nothing is saved or opened. AreWSCSufficient has already shown its
+            // message.
+            if (_camera.IsAutoCalibration && !isRectificationJob)
+            {
+                if (!CreateAutoCalibrationJob(jobDef))
+                {
+                    return;
+                }
+            }
+            else
+            {
+                // The manual job (limits, scale and wavelength crosses) or the rectification pattern.
+                if (!AddForeignWorkspaceLimits(isRectificationJob, jobDef))
+                {
+                    return;
+                }
+            }
+
+            // The file name is fixed, so every run writes to the same path in the temp folder, and
+            // that path is what gets opened.
+            string fullPath = System.Environment.ExpandEnvironmentVariables(@"%temp%\") + @"\" + jobFilename;
+            _markerAPI.JobManager.SaveJob(jobDef, fullPath);
+
+            _eventAggregator.GetEvent<OpenJobEvent>().Publish(fullPath);
+        }
+
+        private bool CreateAutoCalibrationJob(JobDefinition jobDef)
+        {
+            WorkspaceConfiguration ws = GetWorkspaceConfiguration();
+
+            // get BlackSquareSizeWrld and PatternDistanceWrld
+            dvec3 offsetWrld = GetScanHeadOffsetWrld();
+            CalcUnifiedAndIntersectedCuboidsWrld(ws, out _, out _, out var wsIsFieldIntersectCuboidWrld, out var wsUnionFieldCuboidWrld);
+
+            // The auto job needs a StandardMeasure square around the offset; the manual job needs
+            // 20000 x 20000.
+            dvec3 minSize = new dvec3(_camera.StandardMeasure, _camera.StandardMeasure, 0d);
+            if (!AreWSCSufficient(minSize, offsetWrld, wsUnionFieldCuboidWrld))
+            {
+                return false;
+            }
+
+            TilingMark(
+                _camera.StandardMeasure,
+                kf,
+                out double blackSquareSizeWrld,
+                out double patternDistanceWrld,
+                out dvec2 upperLeftCorner,
+                out dvec2 lowerRightCorner);
+
+            // The center pattern is the only one built with the flipped diagonal.
+            AddCross(
+                jobDef,
+                blackSquareSizeWrld,
+                0,
+                0,
+                true);
+
+            // across the workspace
+            // rightward loop
+            double xPosWrld = patternDistanceWrld;
+            while (xPosWrld < _camera.StandardMeasure)
+            {
+                AddCross(
+                    jobDef,
+                    blackSquareSizeWrld,
+                    xPosWrld,
+                    0,
+                    false);
+                xPosWrld = xPosWrld + patternDistanceWrld;
+            }
+
+            // leftward loop
+            xPosWrld = -patternDistanceWrld;
+            while (xPosWrld > -_camera.StandardMeasure)
+            {
+                AddCross(
+                    jobDef,
+                    blackSquareSizeWrld,
+                    xPosWrld,
+                    0,
+                    false);
+                xPosWrld = xPosWrld - patternDistanceWrld;
+            }
+
+            _logger.Debug("Click&Teach: CreateAutoCalibrationJob(): create the wave length crosses ...");
+
+            // Top left corner
+            // Make sure pattern is completely contained
+            // this would be the minimum if we keep square sides symmetrical around the center
+            var mtWsUnionFieldCuboidWrld = new Cuboid(wsUnionFieldCuboidWrld);
+            mtWsUnionFieldCuboidWrld.Scale(new dvec3(.95,.95,.95));
+            // Corner positions are stored relative to offsetWrld, so the offset is added for the
+            // test and subtracted again on reset. A corner outside 95% of the union cuboid is
+            // placed at the percentage of the cuboid size around its center. Example: with center
+            // (0, 0), size 100000 and percentage 0.8, the upper left corner becomes (-40000,
+            // 40000).
+            if (!mtWsUnionFieldCuboidWrld.Contains(new dvec3(_camera.UpperLeftCornerWorld, 0) + offsetWrld))
+            {
+                double initialX = wsUnionFieldCuboidWrld.CenterX - wsUnionFieldCuboidWrld.SizeX * kf / 2;
+                double initialY = wsUnionFieldCuboidWrld.CenterY + wsUnionFieldCuboidWrld.SizeY * kf / 2;
+                _camera.UpperLeftCornerWorld = new dvec2(initialX, initialY) - offsetWrld.xy;
+            }
+
+            // Bottom right corner
+            if (!mtWsUnionFieldCuboidWrld.Contains(new dvec3(_camera.LowerRightCornerWorld, 0) + offsetWrld))
+            {
+                double initialX = wsUnionFieldCuboidWrld.CenterX + wsUnionFieldCuboidWrld.SizeX * kf / 2;
+                double initialY = wsUnionFieldCuboidWrld.CenterY - wsUnionFieldCuboidWrld.SizeY * kf / 2;
+                _camera.LowerRightCornerWorld = new dvec2(initialX, initialY) - offsetWrld.xy;
+            }
+
+            AddCross(
+                jobDef,
+                blackSquareSizeWrld,
+                _camera.UpperLeftCornerWorld.x,
+                _camera.UpperLeftCornerWorld.y,
+                false);
+
+            AddCross(
+                jobDef,
+                blackSquareSizeWrld,
+                _camera.LowerRightCornerWorld.x,
+                _camera.LowerRightCornerWorld.y,
+                false);
+
+            AccumulateTilingMetafilesInJob(jobDef);
+            _camera.IsDirty = true;
             return true;
         }
     }
