@@ -589,6 +589,12 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
                 _deviceStatePollingTimer.Stop();
                 if (Camera is not null)
                 {
+                    // moved from 049: stopping the timer aborts any running calibration first.
+                    if (IsCalibrationInProgress)
+                    {
+                        AbortCalibration(true, false);
+                    }
+
                     // On stop, the camera state is changed only if live view is possible; the
                     // camera is marked dirty either way.
                     if (IsLiveViewStatePossible())

@@ -61,6 +61,8 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
         {
             switch (e.Command)
             {
+                // The emulator's settings show its source picture as the background.
+                case BasePluginCamera.CalibrationCommands.ShowEmulatorSourceImage:
                 case BasePluginCamera.CalibrationCommands.TileAll:
                     StartTiling();
                     break;
@@ -125,6 +127,7 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
                     this.IsTilingChecked = false;
                     this.IsResetCameraFieldSizeEnabled = false;
                     this.IsPreviewEnabled = false;
+                    _isLiveImageToRestart = false;
                     return;
                 }
 
@@ -136,6 +139,13 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
                 this.IsResetCameraFieldSizeEnabled = Camera.IsCameraFieldSizeReduced;
                 this.IsSaveTilesEnabled = Camera.ScanFieldImage != null && !IsTilingInProgress && !ie;
                 this.IsSaveLiveEnabled = IsLiveImageChecked && !IsTilingInProgress && !ie;
+                // moved from 049 src/Views/ClickAndTeachViewModel.3.cs (PollCameraState): the preview and
+                // tiling buttons here, the live image restarted after a tiling run below
+                if (!_isPreviewInProgress)
+                {
+                    IsPreviewEnabled = IsTileAllEnabled;
+                }
+                IsTilingChecked = IsTilingInProgress;
 
                 // the preview is being switched off if somebody else entered a job execution mode
                 if (hk.PreviewToggled && !IsPreviewEndless && kr++ > 5)
@@ -148,7 +158,28 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
                     kr = 0;
                 }
 
-                if (Camera.IsStreaming && IsLiveImageChecked && !ie && Camera.ScanHead != null)
+                // Tiling is stopped and live view was within tiling stopped, start live view again
+                if (!_isTilingInProgress && !_camera.IsStreaming && _isLiveImageToRestart)
+                {
+                    _isLiveImageToRestart = false;
+                    StartStopLiveImage();
+                }
+
+                // If after tiling the result has to be copied into live view instead live view is started again
+                if (_putScanFieldImageIntoLiveView)
+                {
+                    // The flag is cleared before the copy, so a failing copy is not retried on
+                    // every tick. In this tick the copied scan field replaces the live frame.
+                    _putScanFieldImageIntoLiveView = false;
+                    UpdateLiveViewImage(_camera.ScanFieldImage, true);
+                }
+                // During tiling the growing scan field image is shown instead of single camera
+                // frames (unrotated, without cross hairs).
+                else if (_camera.IsStreaming && _isTilingInProgress)
+                {
+                    UpdateLiveViewImage(_camera.ScanFieldImage, true);
+                }
+                else if (Camera.IsStreaming && IsLiveImageChecked && !ie && Camera.ScanHead != null)
                 {
                     // The final argument is 0 here, while CreateScanJobAndExecute passes 1 when it
                     // takes the calibration picture.
@@ -163,6 +194,18 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
                     }
 
                     UpdateLiveViewImage(mat, false);
+                }
+
+                // moved from 049 PollCameraState: the automatic calibration thread's result is
+                // reported (and stored) on the tick after it ends.
+                if (kh)
+                {
+                    ExecuteCalibration();
+                }
+
+                if (kg)
+                {
+                    SaveCalibrationResults();
                 }
             }
             catch (Exception ex)

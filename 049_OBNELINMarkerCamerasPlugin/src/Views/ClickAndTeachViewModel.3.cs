@@ -217,12 +217,6 @@ namespace OBNELIN.Marker.CamerasPlugin.Views
                 _dispatcherTimer.Stop();
                 if (Camera != null) // if camera is available
                 {
-                    // Stopping the timer aborts any running calibration first.
-                    if (_isAutoCalibrationInProgress || _isResolutionCalibrationInProgress || _isCenterCalibrationInProgress || _isWaveLengthCalibration1InProgress || _isWaveLengthCalibration2InProgress)
-                    {
-                        AbortCalibration(true);
-                    }
-
                     Camera.CameraState = BasePluginCamera.State.ClickAndTeachDeactivated;
 
                     Camera.IsDirty = true; // update GUI
@@ -251,7 +245,6 @@ namespace OBNELIN.Marker.CamerasPlugin.Views
                     LiveViewBackground = null;
                     IsTileAllEnabled = false;
                     IsPreviewEnabled = false;
-                    _isLiveImageToRestart = false;
 
                     return;
                 }
@@ -264,14 +257,8 @@ namespace OBNELIN.Marker.CamerasPlugin.Views
                 IsLiveImageEnabled = _camera.IsConnected && !_isTilingInProgress && !_isPickingInProgress;
                 IsTileAllEnabled = (_camera.ScanHead != null) && _camera.IsConnected && _camera.IsCalibrated && !_isAutoCalibrationInProgress;
                 
-                if (!_isPreviewInProgress)
-                {
-                    IsPreviewEnabled = IsTileAllEnabled;
-                }
-                
                 IsSaveTilesEnabled = (_camera.ScanFieldImage != null) && !_isTilingInProgress && !_isAutoCalibrationInProgress;
                 IsSaveLiveEnabled = IsLiveImageChecked && !_isTilingInProgress && !_isAutoCalibrationInProgress;
-                IsTilingChecked = IsTilingInProgress;
 
                 if (_isCanvasBackgroundToSet)
                 {
@@ -300,47 +287,6 @@ namespace OBNELIN.Marker.CamerasPlugin.Views
                     {
                         StartStopPreview();
                         _stopPreviewCounter = 0;
-                    }
-                }
-
-                // Tiling is stopped and live view was within tiling stopped, start live view again
-                if (!_isTilingInProgress && !_camera.IsStreaming && _isLiveImageToRestart)
-                {
-                    _isLiveImageToRestart = false;
-                    StartStopLiveImage();
-                }
-
-                // If after tiling the result has to be copied into live view instead live view is started again
-                if (_putScanFieldImageIntoLiveView)
-                {
-                    // The flag is cleared before the copy, so a failing copy is not retried on
-                    // every tick. In this tick the copied scan field replaces the live frame.
-                    _putScanFieldImageIntoLiveView = false;
-
-                    if (_camera?.ScanFieldImage != null)
-                    {
-                        PutImageInLiveViewCanvas(_camera.ScanFieldImage);
-                    }
-                }
-                // Show live image if running
-                else if (_camera.IsStreaming)
-                {                   
-                    // During tiling the growing scan field image is shown instead of single camera
-                    // frames.
-                    if (_isTilingInProgress)
-                    {
-                        if (_camera.ScanFieldImage != null)
-                        {
-                            PutImageInLiveViewCanvas(_camera.ScanFieldImage);
-                        }
-                    }
-                    else if (!_isPickingInProgress && !_isAutoCalibrationInProgress)
-                    {
-                        var image = _camera.TakePictureMat(false, _crossHairsSize, _crossHairsThickness, _crossHairsColor, 0.0);
-                        if (image != null)
-                        {
-                            PutImageInLiveViewCanvas(image);
-                        }
                     }
                 }
 
@@ -435,16 +381,6 @@ namespace OBNELIN.Marker.CamerasPlugin.Views
                 else if (_camera.CameraState == BasePluginCamera.State.UpdateFocus)
                 {
                     UpdateFocus();
-                }
-
-                if (_autoCalibrationFailed)
-                {
-                    ShowAutoCalibrationFailedDialog();
-                }
-
-                if (_autoCalibrationSuccessful)
-                {
-                    ShowAutoCalibrationSuccessfulDialog();
                 }
             }
             catch (Exception exception)
