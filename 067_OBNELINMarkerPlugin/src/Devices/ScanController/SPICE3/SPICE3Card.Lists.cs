@@ -14,6 +14,7 @@ using OBNELIN.Marker.Device.ScanController;
 using OBNELIN.Marker.Profile.Model;
 using OBNELIN.Marker.VectorGraphicElement;
 using OBNELIN.Marker.VectorGraphicElement.MetafileCommand;
+using OBNELIN.MarkerPlugin.JobElements;
 using OBNELIN.SPICE3;
 using OBNELIN.SPICE3.ClientLib;
 using OBNELIN.SPICE3.Utils;
@@ -520,22 +521,20 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
                         var activeLow = OBNELIN.Marker.Device.IOController.Polarity.ActiveLow;
                         var triggerCommand = new GoToAndTriggerCommand { OutBit = trigger.OutPin, OutPort = trigger.OutPort, OutPolarity = trigger.OutPolarity == HardwareTriggerPolarity.ActiveLow ? activeLow : null,
                             InBit = trigger.InPin, InPort = trigger.InPort, InPolarity = trigger.InPolarity == HardwareTriggerPolarity.ActiveLow ? activeLow : null };
+                        // As GoToAndTrigger fires its trigger; no code gives the unit of Duration.
                         AppendStartTriggerAndWaitForPulseStart(triggerCommand, compiler.list);
-                        // Without an input the pulse lasts its duration (ms).
-                        if (trigger.InPin == null) compiler.list.AppendSleep(trigger.Duration * MasterListOffset);
                         AppendWaitForPulseStop(triggerCommand, compiler.list);
                         break;
                     case SetBitmapMetafileCommand setBitmap when setBitmap.Bitmap != null:
-                        // One bitmap line a pixel row, top row first; dark pixels get the pen's power, as in the bitmap lists.
-                        var bitmap = setBitmap.Bitmap;
-                        for (var row = 0; row < bitmap.Height; row++)
-                        {
-                            var y = setBitmap.Position.y + setBitmap.Size.y * (bitmap.Height - 0.5 - row) / bitmap.Height;
-                            var start = compiler.abf(new dvec3(setBitmap.Position.x, y, setBitmap.Position.z));
-                            compiler.list.AppendJumpAbs(start);
-                            compiler.list.AppendBitmapLineAbs(start, compiler.abf(new dvec3(setBitmap.Position.x + setBitmap.Size.x, y, setBitmap.Position.z)),
-                                Enumerable.Range(0, bitmap.Width).Select(x => bitmap.GetPixel(x, row)).Select(c => (ushort)((765 - c.Red - c.Green - c.Blue) / 765.0 * 65535 * (compiler.abe.activePen?.LaserPower ?? 0))).ToList());
-                        }
+                        // Marked as a bitmap element is (063's executor, PrepareBitmapGraphicList): the picture processed
+                        // by a MarkableBitmap at the resolution that spans its extent, in bitmap lines about its centre.
+                        var picture = new MarkableBitmap();
+                        picture.BitmapHolder.Bitmap = setBitmap.Bitmap;
+                        picture.MarkerProfile.BitmapMode = BitmapMode.Bitmap;
+                        picture.MarkerProfile.Resolution = new dvec2(setBitmap.Bitmap.Width, setBitmap.Bitmap.Height) / setBitmap.Size.xy * _inchToUm;
+                        var pictureMatrix = compiler.abe.transformation * dmat4.Translate(setBitmap.Position + setBitmap.Size / 2);
+                        AppendBitmapCommands(picture.GetProcessedBitmap(pictureMatrix), picture.MarkerProfile, compiler.list, new Dictionary<int, (double?, dvec3?)>(), 0, int.MaxValue,
+                            pictureMatrix, compiler.abe.activePen?.LaserPower ?? 0, compiler.abe.activePen?.JumpSpeed, null);
                         break;
                     case LaserOffMetafileCommand:
                         compiler.list.AppendLaserOff();
