@@ -120,14 +120,14 @@ namespace OBNELIN.SPICE3.RTB.Tests
             }
         }
 
-        // SetTuning: the enhanced protocol's select-tuning command (tuning 2) for head 0's X axis, in a list.
+        // SetTuning: the enhanced protocol's select-tuning command (tuning 2) for head 0's X axis, in a list (the word SetTunings sends).
         [Fact]
         public void ATuningReachesTheCardsScannerCommunication()
         {
             using (var client = _card.Connect())
             {
                 var list = new CommandList();
-                list.AppendEnhancedCommand(0, Axis.X, ((uint)ScannerEnhancedProtocol.EPCommandCode.selectTuning | 2) << 4);
+                list.AppendEnhancedCommand(0, Axis.X, (uint)ScannerEnhancedProtocol.EPCommandCode.selectTuning | 2 << 4);
                 client.List.Set(92, list);
                 client.List.Execute(92);
                 Assert.True(client.List.WaitForListDone(out int? doneID, 20000));

@@ -71,7 +71,7 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanHead
         /// scan controller.
         /// </summary>
         public override Guid SetTunings(IDictionary<Axes, uint> tuningIndexMap, int delay, IOPortCondition condition, Guid? parentListGuid) =>
-            PrepareSendEnhancedDelegate(ToCommands(tuningIndexMap.Select(x => (x.Key, (uint)EPCommandCode.selectTuning | x.Value))), delay, condition, parentListGuid);
+            PrepareSendEnhancedDelegate(ToCommands(tuningIndexMap.Select(x => (x.Key, (uint)EPCommandCode.selectTuning | x.Value << 4))), delay, condition, parentListGuid);
 
         public override IDictionary<Axes, (uint forwardValue, uint backwardValue)> GetTunings(Axes axes) =>
             throw new NotSupportedException($"{PluginMetadata.ShortLabel} has no tunings.");
@@ -107,13 +107,15 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanHead
             };
         }
 
-        // One axis answers a set-data-mode command with its value in that mode.
+        // One axis answers a set-data-mode command with its value in that mode, as the connector reads the
+        // status (0x500) and the wobble check a data mode (0x55C).
         private uint Read(Axes axis, EPDataMode mode, int timeoutMilliseconds) =>
-            TransceiveEnhancedDelegate(new[] { (uint)EPCommandCode.setDataMode | (uint)mode }, axis, timeoutMilliseconds)[0];
+            TransceiveEnhancedDelegate(new[] { ((uint)EPCommandCode.setDataMode | (uint)mode) >> 4 }, axis, timeoutMilliseconds)[0];
 
-        // The scan controller sends an enhanced command to one axis at a time.
+        // The scan controller sends an enhanced command to one axis at a time, and shifts the protocol's
+        // 20-bit word back by 4 bits (the connector's ping sends command >> 4).
         private static IList<(Axes axes, uint value)> ToCommands(IEnumerable<(Axes axes, uint value)> commands) =>
-            commands.SelectMany(x => x.axes.ExtractAxesFlags().Select(axis => (axis, x.value))).ToList();
+            commands.SelectMany(x => x.axes.ExtractAxesFlags().Select(axis => (axis, x.value >> 4))).ToList();
 
         public override bool IsOperational(Axes axes, int timeoutMilliseconds = 1) => IsConnected && !IsInError;
 
