@@ -191,6 +191,11 @@ namespace OBNELIN.SPICE3.RTB
             raiseEvent(new RpcMoveDoneEventArgs(axis));
         }
 
+        internal void RaiseHomeDoneEvent(MotorAxis axis)
+        {
+            raiseEvent(new RpcHomeDoneEventArgs(axis));
+        }
+
         internal void RaiseListDoneEvent(int listID)
         {
             try

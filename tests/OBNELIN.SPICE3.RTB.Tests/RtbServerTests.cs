@@ -206,6 +206,18 @@ namespace OBNELIN.SPICE3.RTB.Tests
         }
 
         [Fact]
+        public void HomingIsReportedDoneToTheClient()
+        {
+            using (var client = _card.Connect())
+            {
+                client.Motor.Home(MotorAxis.M1, HomeInput.Home, 10, async: true);
+                Assert.True(client.Motor.WaitForHomeDone(out MotorAxis? axis, 10000));
+                Assert.Equal(MotorAxis.M1, axis);
+                Assert.True(client.Motor.IsHomed(MotorAxis.M1));
+            }
+        }
+
+        [Fact]
         public void ProcessVariablesGpioMarkCountersAndSignalsChangeTheCardsState()
         {
             using (var client = _card.Connect())

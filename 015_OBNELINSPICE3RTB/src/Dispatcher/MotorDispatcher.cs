@@ -187,8 +187,18 @@ namespace OBNELIN.SPICE3.RTB.Dispatcher
             // instead of a position.
             var result = double.NaN;
             MotorManager.Instance.HomingCts[(int)axis] = new CancellationTokenSource();
-            MotorManager.Instance.ActiveHoming[(int)axis] =
-                Task.Run(() => result = MotorManager.Instance.Home(axis, input, maxDistance, positionToZero, MotorManager.Instance.HomingCts[(int)axis].Token));
+            // Clients learn that homing has ended, whatever its outcome, through the home-done event.
+            MotorManager.Instance.ActiveHoming[(int)axis] = Task.Run(() =>
+            {
+                try
+                {
+                    result = MotorManager.Instance.Home(axis, input, maxDistance, positionToZero, MotorManager.Instance.HomingCts[(int)axis].Token);
+                }
+                finally
+                {
+                    ChannelManager.Instance.EventManager.RaiseHomeDoneEvent(axis);
+                }
+            });
             if (!async)
                 MotorManager.Instance.ActiveHoming[(int)axis].Wait();
             return result;
