@@ -75,8 +75,15 @@ namespace OBNELIN.SPICE3.RTB
                 {
                     HomingCts[a].Cancel();
                     // The homing task is awaited after cancelling it so that it has left its
-                    // finally cleanup before the axis is stopped and its alarm cleared.
-                    ActiveHoming[a].Wait();
+                    // finally cleanup before the axis is stopped and its alarm cleared; a failed
+                    // or cancelled homing has left it too.
+                    try
+                    {
+                        ActiveHoming[a].Wait();
+                    }
+                    catch (AggregateException)
+                    {
+                    }
                 }
                 HomingCts[a] = null;
                 ActiveHoming[a] = null;

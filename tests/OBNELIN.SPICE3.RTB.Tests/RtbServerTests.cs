@@ -218,6 +218,21 @@ namespace OBNELIN.SPICE3.RTB.Tests
         }
 
         [Fact]
+        public void TheCardIsResetAfterAFailedHoming()
+        {
+            using (var client = _card.Connect())
+            {
+                var variables = client.Motor.GetVariables();
+                variables.Axes[2].HomingMethod = HomingMethod.MinimumHome;
+                client.Motor.SetVariables(variables);
+                // The stand-in's axes latch no home sensor edge.
+                Assert.ThrowsAny<Exception>(() => client.Motor.Home(MotorAxis.M2, HomeInput.Home, 10));
+                client.System.ResetToDefaults();
+                Assert.Equal(HomingMethod.CurrentPosition, client.Motor.GetVariables().Axes[2].HomingMethod);
+            }
+        }
+
+        [Fact]
         public void ProcessVariablesGpioMarkCountersAndSignalsChangeTheCardsState()
         {
             using (var client = _card.Connect())
