@@ -214,6 +214,8 @@ namespace OBNELIN.SPICE3.RTB.Tests
                 Assert.True(client.Motor.WaitForHomeDone(out MotorAxis? axis, 10000));
                 Assert.Equal(MotorAxis.M1, axis);
                 Assert.True(client.Motor.IsHomed(MotorAxis.M1));
+                // A finished homing run no longer blocks the next.
+                client.Motor.Home(MotorAxis.M1, HomeInput.Home, 10);
             }
         }
 

@@ -178,9 +178,9 @@ namespace OBNELIN.SPICE3.RTB.Dispatcher
             if (axis == MotorAxis.Coordinated)
                 throw new ArgumentException($"{axis} is a virtual axis.");
 
-            // A non-null token source marks a homing run in progress on this axis; a second
-            // request is refused until that slot is reset elsewhere.
-            if (MotorManager.Instance.HomingCts[(int)axis] != null)
+            // A non-null token source marks a homing run on this axis; a second request is
+            // refused while that run has not finished.
+            if (MotorManager.Instance.HomingCts[(int)axis] != null && MotorManager.Instance.ActiveHoming[(int)axis]?.IsCompleted != true)
                 throw new InvalidOperationException($"Homing for axis {axis} is already in progress.");
 
             // Stays NaN when the call returns before homing finishes, so async callers get NaN
