@@ -178,17 +178,27 @@ namespace OBNELIN.SPICE3.RTB.Dispatcher
             if (axis == MotorAxis.Coordinated)
                 throw new ArgumentException($"{axis} is a virtual axis.");
 
-            // A non-null token source marks a homing run in progress on this axis; a second
-            // request is refused until that slot is reset elsewhere.
-            if (MotorManager.Instance.HomingCts[(int)axis] != null)
+            // A non-null token source marks a homing run on this axis; a second request is
+            // refused while that run has not finished.
+            if (MotorManager.Instance.HomingCts[(int)axis] != null && MotorManager.Instance.ActiveHoming[(int)axis]?.IsCompleted != true)
                 throw new InvalidOperationException($"Homing for axis {axis} is already in progress.");
 
             // Stays NaN when the call returns before homing finishes, so async callers get NaN
             // instead of a position.
             var result = double.NaN;
             MotorManager.Instance.HomingCts[(int)axis] = new CancellationTokenSource();
-            MotorManager.Instance.ActiveHoming[(int)axis] =
-                Task.Run(() => result = MotorManager.Instance.Home(axis, input, maxDistance, positionToZero, MotorManager.Instance.HomingCts[(int)axis].Token));
+            // Clients learn that homing has ended, whatever its outcome, through the home-done event.
+            MotorManager.Instance.ActiveHoming[(int)axis] = Task.Run(() =>
+            {
+                try
+                {
+                    result = MotorManager.Instance.Home(axis, input, maxDistance, positionToZero, MotorManager.Instance.HomingCts[(int)axis].Token);
+                }
+                finally
+                {
+                    ChannelManager.Instance.EventManager.RaiseHomeDoneEvent(axis);
+                }
+            });
             if (!async)
                 MotorManager.Instance.ActiveHoming[(int)axis].Wait();
             return result;
