@@ -72,7 +72,9 @@ namespace OBNELIN.MarkerPlugin.JobElements
         /// </summary>
         protected override bool PreAllItemIteration(ProcessingHolder parentProcessingHolder, ProcessingHolder processingHolder, MarkableConfiguration processMarkableConfiguration, MarkableConfiguration localMarkableConfiguration, Guid ownerID, int? maxFlowJobElementExecutions = default)
         {
-            var tileCenter = (processMarkableConfiguration.ModelMatrix * new dvec4(CalculateOffsetToCenter(CurrentIteration), 1)).xyz;
+            // The children are placed by the pass configuration, which holds the tiler's holder and element matrices.
+            var tileCenter = (processMarkableConfiguration.ModelMatrix * processingHolder.JobElementHolder.MarkableConfiguration.ModelMatrix * MarkableConfiguration.ModelMatrix *
+                              new dvec4(CalculateOffsetToCenter(CurrentIteration), 1)).xyz;
             _currentTileItem = new TileItem
             {
                 Tag = processingHolder.Tag,

@@ -174,7 +174,8 @@ namespace OBNELIN.Marker.Job.Executor.FlowManagement
             _prepareExecutor(executor);
 
             var allocationInfo = CreateAllocationInfo(ResolveExecutorOptions(_profile.ExecutorOptions, _jobDefinition.MarkOnTheFlyMode), _profile.ListPoolMap,
-                jobElement is BaseMarkableVectorGraphic && !_profile.IsSingleList && !_profile.IgnoreScanController);
+                // Streaming counts its passes (endless ones stay on the card's list).
+                jobElement is BaseMarkableVectorGraphic vectorGraphic && vectorGraphic.ExecutionSequences.All(x => x.Executions > 0) && !_profile.IsSingleList && !_profile.IgnoreScanController);
             executor.SetParameters(new JobElementExecutorParametersHolder
             {
                 ParentProcessingHolder = parentProcessingHolder,

@@ -242,11 +242,13 @@ namespace OBNELIN.Marker.Job.Executor.JobElementExecutor
             WakeupExecutorsWaitingFor(WaitType.ListAcquired);
             if (AllocationInfo.ExecutorOptions.HasFlag(ExecutorOptions.Rebuild)) Rebuild();
             WakeupExecutorsWaitingFor(WaitType.ContentDone);
-            if (!IsIgnored && ScanController != null && AllocationInfo.ListIDs.Any())
+            // An element that marks nothing here (ignored, or left to its split parts) gives its lists back at once.
+            if (!IsIgnored && ScanController != null && AllocationInfo.ListIDs.Any() && AllocationInfo.ExecutorOptions.HasFlag(ExecutorOptions.Stream))
             {
                 RunStreamLists();
                 WaitExecution();
             }
+            else ReleaseLists();
             WakeupExecutorsWaitingFor(WaitType.ExecutionAppended);
             WaitExecutionStart();
             WakeupExecutorsWaitingFor(WaitType.ExecutionFinished);
