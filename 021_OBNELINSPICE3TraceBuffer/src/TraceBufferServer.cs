@@ -454,6 +454,10 @@ namespace OBNELIN.SPICE3.TraceBuffer
                     }
                 }
             }
+            catch (Exception) when (!_running)
+            {
+                // The listener closes the device on stop, which ends a blocking read with an error.
+            }
             finally
             {
                 lock (_Lock)
