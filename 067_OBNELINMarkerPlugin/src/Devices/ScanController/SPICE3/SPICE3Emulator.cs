@@ -270,8 +270,12 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
                 }
                 flattenedPathWrappers.AddRange(layersWrapper.GetFlattenedPaths());
             }
-            foreach (var flattened in flattenedPathWrappers)
+            // PathOffset and pathBatchSize count flattened paths, as the card does.
+            foreach (var flattened in flattenedPathWrappers.Skip(PathOffset))
             {
+                if (pathBatchSize >= 0 && ++totalPathCounter > pathBatchSize)
+                    break;
+
                 var flattenedPath = flattened.Path;
                 var id = flattened.PenNumber;
                 var activePen = markerProfile.PenSet.PenMap.ContainsKey(id)
@@ -279,14 +283,8 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
                     : markerProfile.DefaultPen;
 
                 var commandList = flattenedPath.Commands;
-                // PathOffset is applied to the command list of every path.
-                for (int j = PathOffset; j < commandList.Count; j++)
+                for (int j = 0; j < commandList.Count; j++)
                 {
-                    // If we reach the batch size, break out of the for loop
-                    // Our next PrepareVectorGraphicList start at PathOffset = PathOffset + batchSize
-                    if ((++totalPathCounter) > pathBatchSize && pathBatchSize >= 0)
-                        break;
-
                     if (commandList[j] is not  {} cmd)
                         continue;
 
