@@ -7,6 +7,7 @@ using OBNELIN.Marker.Device;
 using OBNELIN.Marker.Device.ScanHead;
 using OBNELIN.Marker.Plugin;
 using OBNELIN.Marker.Plugin.GUI;
+using OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3.Connector;
 using OBNELIN.SPICE3.ScannerEnhancedProtocol;
 
 namespace OBNELIN.MarkerPlugin.Devices.ScanHead
@@ -119,14 +120,10 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanHead
 
         public override bool IsOperational(Axes axes, int timeoutMilliseconds = 1) => IsConnected && !IsInError;
 
-        // Monitoring runs in the connector of the scan controller the head is assigned to.
-        public override void StartMonitoring()
-        {
-        }
+        // Monitoring runs on the card of the scan controller the head is assigned to: its connector switches it.
+        public override void StartMonitoring() => (Connector as GenericScanHeadConnector)?.SwitchMonitoring(true);
 
-        public override void StopMonitoring()
-        {
-        }
+        public override void StopMonitoring() => (Connector as GenericScanHeadConnector)?.SwitchMonitoring(false);
 
         // Get plugin settings UI: the first correction file with its laser and pointer calibrations,
         // and the tunings of each supported axis.

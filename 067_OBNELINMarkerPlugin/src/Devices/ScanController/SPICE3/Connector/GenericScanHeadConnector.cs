@@ -184,6 +184,21 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3.Connector
 		}
 
 		/// <summary>
+		/// Switches the card's monitoring of the heads in its system config, as VerifyMonitoringStatus does
+		/// around its ping; on only where the scan controller's monitoring is enabled. Without the card
+		/// (emulator, not connected) there is nothing to switch.
+		/// </summary>
+		internal void SwitchMonitoring(bool enable)
+		{
+			ClientAPI client = ScanController.GetClient();
+			if (client == null || !ScanController.IsConnected)
+				return;
+			SystemConfig systemConfig = client.System.GetConfig();
+			systemConfig.ScannerMonitoring.Enabled = enable && ScannerMonitoringEnabled();
+			client.System.SetConfig(systemConfig);
+		}
+
+		/// <summary>
 		/// Command, mask and expected value are shifted right by 4 before use, so the low nibble of
 		/// each is ignored. Every axis reply must match; a timeout or other exception gives false.
 		/// </summary>
