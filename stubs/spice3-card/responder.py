@@ -7,7 +7,8 @@ event, a progress id as a progress event, a write of wakeup_id as the wakeup eve
 abort_mark as the software-abort-done event. The trace buffer drops what is unread and records one set of samples
 on each clear, and sends a timer-overflow word at each wrap of its timestamp while control register 3 enables it.
 The registers in REGISTERS read back what the driver wrote (GPIO outputs, port settings, mode, power, LED, motor
-and trace control registers) as soon as the write is seen. Exits once the tree's folder is removed.
+and trace control registers) at once where fanotify is allowed, elsewhere as soon as the write is seen. Exits once the
+tree's folder is removed.
 """
 import ctypes
 import os
@@ -231,12 +232,13 @@ def answer(name):
 fanotified = set()
 
 
-def serve_trace_controls():
-    """On the card a written register reads back at once. Where fanotify is allowed, a read of a trace control
-    register waits until the writes before it are applied (elsewhere inotify applies them as soon as it sees them)."""
+def serve_registers():
+    """On the card a written register reads back at once. Where fanotify is allowed, a read of a register waits
+    until the writes before it (port set/clear/toggle included) are applied (elsewhere inotify applies them as soon
+    as it sees them)."""
     libc = ctypes.CDLL(None, use_errno=True)
     libc.fanotify_mark.argtypes = [ctypes.c_int, ctypes.c_uint, ctypes.c_uint64, ctypes.c_int, ctypes.c_char_p]
-    names = ['tracebuffer_control%d' % n for n in range(4)]
+    names = list(REGISTERS) + list(PORT_ACTIONS)
     fan = libc.fanotify_init(0x4, os.O_RDWR)   # FAN_CLASS_CONTENT
     access_perm, modify = 0x2_0000, 0x2
     if fan < 0 or any(libc.fanotify_mark(fan, 0x1, access_perm | modify, -100, os.path.join(sysfs, n).encode()) for n in names):
@@ -250,16 +252,16 @@ def serve_trace_controls():
             try:
                 if pid != os.getpid():
                     name = os.path.basename(os.readlink('/proc/self/fd/%d' % fd))
-                    data = os.pread(fd, 4096, 0)
+                    data = os.pread(fd, os.fstat(fd).st_size, 0)
                     # a write shows in the register's value; a read (the driver waits) also gets the rewritten lines
-                    apply(name, data, lambda name, values, seen: store(name, values, fd=fd) if mask & access_perm else True)
+                    apply(name, data, lambda name, values, seen=None: store(name, values, fd=fd) if mask & access_perm else True)
             finally:
                 if mask & access_perm:
                     os.write(fan, struct.pack('iI', fd, 0x1))   # FAN_ALLOW
                 os.close(fd)
 
 
-threading.Thread(target=serve_trace_controls, daemon=True).start()
+threading.Thread(target=serve_registers, daemon=True).start()
 threading.Thread(target=emulate_registers, daemon=True).start()
 while os.path.isdir(root):
     time.sleep(0.2)

@@ -156,17 +156,17 @@ namespace OBNELIN.SPICE3.RTB.Tests
             }
         }
 
-        // The stand-in's registers show a write only once its responder has rewritten the file
-        // (up to ~50 ms later), and a read during that rewrite can see a torn line: read again.
-        static double ReadBack(Func<double> read, double expected)
+        [Fact]
+        public void AWrittenLaserRegisterReadsBackAtOnce()
         {
-            double value = double.NaN;
-            for (int attempt = 0; attempt < 20 && value != expected; attempt++)
+            using (var client = _card.Connect())
             {
-                try { value = read(); } catch (OBNELIN.MsgPack.Rpc.RpcRemoteException) { }
-                if (value != expected) System.Threading.Thread.Sleep(25);
+                for (int i = 0; i < 200; i++)
+                {
+                    client.Laser.EnablePilot(i % 2 == 0);
+                    Assert.Equal(i % 2 == 0, client.Laser.IsPilotEnabled());
+                }
             }
-            return value;
         }
 
         [Fact]
@@ -201,7 +201,7 @@ namespace OBNELIN.SPICE3.RTB.Tests
 
                 // 12.5 µs in clock cycles of 64 MHz, as the stand-in's register shows it.
                 var stepWidth = Path.Combine(_card.Root, "sys/class/engine/engine/motor_step_width");
-                Assert.Equal(800, ReadBack(() => double.Parse(File.ReadAllLines(stepWidth)[0].Split(':')[1]), 800));
+                Assert.Equal(800, double.Parse(File.ReadAllLines(stepWidth)[0].Split(':')[1]));
             }
         }
 
@@ -243,7 +243,7 @@ namespace OBNELIN.SPICE3.RTB.Tests
                 Assert.Equal(2.5, client.Process.GetSpeedScale());
 
                 client.Gpio.SetWriteDelay(IOPort.PortB, 3);
-                Assert.Equal(3, ReadBack(() => client.Gpio.GetWriteDelay(IOPort.PortB), 3));
+                Assert.Equal(3, client.Gpio.GetWriteDelay(IOPort.PortB));
 
                 client.Variables.MarkCounter.Create("parts", 5);
                 client.Variables.MarkCounter.SetValue("parts", 9);
