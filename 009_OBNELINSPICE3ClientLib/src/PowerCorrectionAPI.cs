@@ -62,7 +62,7 @@ namespace OBNELIN.SPICE3.ClientLib
             // This asks the card to write the correction out before the files are checked. When
             // the temporary file is missing, the code falls back to the stored file.
             Client.Adapter.Call("GetPowerCorrection");
-            String remoteFile = $"_tmpPowerCorrection.{"sc3"}";
+            String remoteFile = $"_tmpPowerCorrection.active.{"sc3"}";
             if (!Client.Internal.File.Exists(DirectorySelector.Config, remoteFile))
             {
                 remoteFile = $"powerCorrection.{"sc3"}";
