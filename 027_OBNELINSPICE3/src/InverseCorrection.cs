@@ -81,7 +81,7 @@ namespace OBNELIN.SPICE3 {
             using (MemoryStream ms = new MemoryStream()) {
                 // The writer leaves the stream open, so the memory stream can still be rewound and
                 // read after the writer is disposed.
-                using (StreamWriter sw = new StreamWriter(ms, Encoding.Default, 4096, true)) {
+                using (StreamWriter sw = new StreamWriter(ms, new UTF8Encoding(false), 4096, true)) {
                     sw.Write(cf.GetExtraInfo());
                 }
                 ms.Position = 0;

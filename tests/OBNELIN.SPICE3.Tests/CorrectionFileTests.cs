@@ -9,7 +9,7 @@ using Xunit;
 
 public class CorrectionFileTests : IDisposable
 {
-    readonly string _dir = Directory.CreateTempSubdirectory("sc3").FullName;
+    readonly string _dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "sc3-" + Guid.NewGuid().ToString("N"))).FullName;
     readonly CorrectionFileLib _lib = new CorrectionFileLib();
 
     public void Dispose() => Directory.Delete(_dir, true);
