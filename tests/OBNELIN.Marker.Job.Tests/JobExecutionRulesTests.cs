@@ -55,7 +55,7 @@ public class JobExecutionRulesTests
     [Fact]
     public void ListPoolsFollowTheProfileAndHandOutFreeListsOnly()
     {
-        var map = new Dictionary<int, PoolType> { { 3, PoolType.PoolOne }, { 1, PoolType.Static }, { 10, PoolType.PoolTwo }, { 91, PoolType.Virtual } };
+        var map = new Dictionary<int, PoolType> { { 3, PoolType.PoolOne }, { 1, PoolType.Static }, { 10, PoolType.PoolTwo } };
         var pools = JobElementExecutorCoordinator.CreateListPools(map);
 
         Assert.Equal(2, pools.Count);
@@ -68,6 +68,17 @@ public class JobExecutionRulesTests
 
         pool.Release(new List<int> { 3 });
         Assert.Equal(new List<int> { 3 }, pool.Acquire(1));
+    }
+
+    // The device panel's pointer test pattern runs an on-card profile whose only list is virtual 91:
+    // the root flow takes it as its single list.
+    [Fact]
+    public void ThePointerPatternsRootFlowAcquiresItsVirtualList91()
+    {
+        var map = new Dictionary<int, PoolType> { { 91, PoolType.Virtual } };
+        var rootFlow = JobElementExecutorCoordinator.CreateAllocationInfo(ExecutorOptions.ALL_ACTIVE, map, false);
+
+        Assert.Equal(new List<int> { 91 }, JobElementExecutorCoordinator.CreateListPools(map)[rootFlow.ReqPoolType].Acquire(rootFlow.ReqLists));
     }
 
     [Fact]

@@ -16,8 +16,8 @@ namespace OBNELIN.Marker.Job.Executor
 
     /// <summary>
     /// The pool a list id of a profile's ListPoolMap belongs to. Static (PoolOne) lists hold one
-    /// element each; Stream (PoolTwo) lists are refilled while an element is streamed. Virtual
-    /// lists are never set on a card. The other names are the callers' names of the static pool.
+    /// element each; Stream (PoolTwo) lists are refilled while an element is streamed. A Virtual
+    /// list serves as a static one. The other names are the callers' names of the static pool.
     /// </summary>
     public enum PoolType
     {

@@ -58,13 +58,12 @@ namespace OBNELIN.Marker.Job.Executor.FlowManagement
         }
 
         /// <summary>
-        /// The profile's list ids grouped into one pool per pool type; virtual lists are never set
-        /// on a card and get no pool.
+        /// The profile's list ids grouped into one pool per pool type; a virtual list serves as a
+        /// static one (the pointer test pattern's single list).
         /// </summary>
         internal static IDictionary<PoolType, ListPool> CreateListPools(IDictionary<int, PoolType> listPoolMap)
         {
-            return listPoolMap.Where(x => x.Value != PoolType.Virtual)
-                .GroupBy(x => x.Value)
+            return listPoolMap.GroupBy(x => x.Value == PoolType.Virtual ? PoolType.Static : x.Value)
                 .ToDictionary(x => x.Key, x => new ListPool(x.Key, x.Select(y => y.Key).OrderBy(y => y).ToList()));
         }
 

@@ -50,9 +50,9 @@ namespace OBNELIN.Marker.Job.Executor.JobElementExecutor
         {
             if (IsSingleList)
             {
-                // Takes the first pool mapped to the static pool type. If no pool is mapped, this
-                // is the default key.
-                var pool = JobExecutorProfile.ListPoolMap.FirstOrDefault(x => x.Value == PoolType.Static).Key;
+                // Runs the list this flow set; without a Set stage (a job kept on the card) the
+                // profile's first static or virtual list.
+                var pool = AllocationInfo.ListIDs.DefaultIfEmpty(JobExecutorProfile.ListPoolMap.FirstOrDefault(x => x.Value != PoolType.Stream).Key).First();
                 Guid listGuid;
                 // The card reports the parts of the list it runs under their list guids.
                 EventHandler<(int, Guid)> started = (_, e) => ReportCardPart(e.Item2, WaitType.ExecutionStarted);
