@@ -468,6 +468,8 @@ namespace OBNELIN.Marker.Job.Executor.JobElementExecutor
                     isSessionMode = true;
                     goto case PreviewMode.JobElement;
 
+                // The pointer's live preview (the device panel's test pattern) marks the element.
+                case PreviewMode.LivePreview:
                 case PreviewMode.JobElement:
                     var executionWrappers = jobElement.VectorGraphicEngine
                         .PrepareLayersWrappers(
