@@ -1589,7 +1589,6 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
             // Must run before the preview is toggled on below, so the preview starts with the
             // wavelength-corrected scale.
             PatchProcessTransformation();
-            _markingViewModel.CanPreview = true;
             _eventAggregator.GetEvent<TogglePreviewEvent>().Publish(true);
             _isPreviewInProgress = true;
         }
