@@ -460,7 +460,7 @@ namespace OBNELIN.Marker.IlluminationControllersPlugin
                 {
                     if (this.PresetValuesPerChannel.Any(i=>i.Name == headerName))
                     {
-                        this.dialogService.ShowSimpleDialog(null, GUIResources.Confirmation, string.Format(IlluminationResource.PanelMessageOverride, headerName), res =>
+                        this.dialogService.ShowSimpleDialog("GeneralDialog", GUIResources.Confirmation, string.Format(IlluminationResource.PanelMessageOverride, headerName), res =>
                         {
                         }, ConfirmationType.YesNo);
                     }
@@ -501,7 +501,7 @@ namespace OBNELIN.Marker.IlluminationControllersPlugin
 
         private void DeletePreset(PresetValuesPerChannel si)
         {
-            this.dialogService.ShowSimpleDialog(null, GUIResources.Confirmation, IlluminationResource.PanelMessageDelete, res =>
+            this.dialogService.ShowSimpleDialog("GeneralDialog", GUIResources.Confirmation, IlluminationResource.PanelMessageDelete, res =>
             {
                 // Only a result of 0 counts as confirmation. A missing result parameter is treated
                 // as a cancel.
