@@ -9,6 +9,8 @@ using OBNELIN.Marker.DependencyFactory;
 using OBNELIN.Marker.Device.ScanController;
 using OBNELIN.Marker.Job.Executor.FlowManagement;
 using OBNELIN.Marker.Job.Executor.JobElementExecutor;
+using OBNELIN.Marker.JobElement;
+using OBNELIN.Marker.JobElement.Plugin;
 
 namespace OBNELIN.Marker.Job.Executor
 {
@@ -62,6 +64,26 @@ namespace OBNELIN.Marker.Job.Executor
                 profile.RunScanControllers.UnionWith(scanControllers.Where(x => x != null));
             }
             profile.JobStatisticsMap.Clear();
+
+            // An on-card run repeats on the card: each scan controller's job settings prepare the
+            // master list that wraps the job's content and loops it, so the job's flow makes one
+            // pass; with dynamic content and no endless limit the flow makes the passes and the
+            // list runs once (JobMasterFlowJobElement.GetCounter). Any other run has no settings;
+            // each run replaces the settings of the one before.
+            var zeroPowerAfterExecution = !profile.IgnoreZeroPowerAfterExecution && _configurationManager?.LoadApplicationConfiguration().ZeroPowerAfterExecution == true;
+            jobDefinition.InternalMasterJobElementHolder.Prepend(scanControllers.Where(x => x != null && profile.IsSingleList).Select(x =>
+            {
+                var jobElementHolder = new JobElementHolder();
+                jobElementHolder.SetJobElement(new JobSettingsAutomation
+                {
+                    Controller = x,
+                    Executions = jobDefinition.HasDynamicChild && !(profile.MaxExecutions < 0) ? 1 : profile.MaxExecutions ?? (jobDefinition.Repeat ? -1 : jobDefinition.Executions),
+                    ProvideInfiniteLoopExit = profile.ProvideInfiniteLoopExit,
+                    ZeroPowerAfterExecution = zeroPowerAfterExecution,
+                    CorrectionFileIndex = jobDefinition.CorrectionFileIndex
+                });
+                return jobElementHolder;
+            }).ToList());
 
             var scanControllerTieBreaker = new ScanControllerTieBreaker();
             using var loopIterationBarrier = profile.LoopIterationSync && scanControllers.Count > 1 ? new Barrier(scanControllers.Count) : null;

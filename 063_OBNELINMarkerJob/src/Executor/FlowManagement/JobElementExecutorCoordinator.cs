@@ -9,6 +9,7 @@ using OBNELIN.Marker.Configuration;
 using OBNELIN.Marker.Device.ScanController;
 using OBNELIN.Marker.Job.Executor.JobElementExecutor;
 using OBNELIN.Marker.JobElement;
+using OBNELIN.Marker.JobElement.Plugin;
 using OBNELIN.Marker.Profile.Model;
 
 namespace OBNELIN.Marker.Job.Executor.FlowManagement
@@ -210,6 +211,9 @@ namespace OBNELIN.Marker.Job.Executor.FlowManagement
             var typeMatches = _profile.Filters.Any(x => x.IsInstanceOfType(jobElement));
             if (_profile.FilterType == ListType.White && !typeMatches && !isFlow) return false;
             if (_profile.FilterType == ListType.Black && typeMatches) return false;
+            // The run's own job settings are no element of the job, which the element filters
+            // pick from.
+            if (jobElement is JobSettingsAutomation) return true;
 
             var elementMatches = _profile.JobElementFilters.Contains(jobElement);
             if (_profile.JobElementFilterType == ListType.White && !elementMatches && !isFlow) return false;

@@ -65,6 +65,12 @@ namespace OBNELIN.Marker.Job.Executor.JobElementExecutor
                     break;
                 case JobSettingsAutomation jobSettingsAutomation when jobSettingsAutomation.Controller == ScanController:
                     instructionId = jobSettingsAutomation.Execute(ProcessingHolder.JobElementHolder, ParentListGuid);
+                    // The job's content that follows is prepared into this master list, whose
+                    // head and tail (the card's loop) wrap it.
+                    ParentAllocationInfo.MasterId = instructionId;
+                    break;
+                // Another scan controller's job settings.
+                case JobSettingsAutomation _:
                     break;
                 default:
                     // Any other element is executed through late binding; its result is not kept,

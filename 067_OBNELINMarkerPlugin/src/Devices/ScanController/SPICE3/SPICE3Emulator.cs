@@ -209,7 +209,9 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
             Guid? parentListGuid, bool provideInfiniteLoopExit, int correctionFileIndex,
             string markCounterName, bool zeroPowerAfterExecution, bool callProcessTransformationList)
         {
-            return DoSetList();
+            // The content prepared into a master list adds to the list it lies in, as the content
+            // of any list does here.
+            return parentListGuid ?? DoSetList();
         }
 
         public override void EnableJobLoop(bool enable)

@@ -9,8 +9,8 @@ using OBNELIN.SPICE3.ClientLib;
 namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
 {
 	/// <summary>
-	/// A node in a tree of command lists; a node with children emits only its children's content,
-	/// while a leaf emits its own head, progress, content and tail.
+	/// A node in a tree of command lists; a node with children emits its head, its children's
+	/// content and its tail, while a leaf emits its own head, progress, content and tail.
 	/// </summary>
 	internal class SPICE3ListWrapper
 	{
@@ -101,6 +101,10 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
 				markInProgressAppender = null;
 
 			var content = new CommandList();
+			// A master list's head and tail (its loop) wrap its children as they wrap its own content.
+			if (SingleListMode && MotfHead.Item1 != null)
+				content.AddRange(MotfHead.Item1);
+
 			if (HasChildList)
 			{
 				foreach (var childList in ChildListsCopies)
@@ -111,9 +115,6 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
 			}
 			else
 			{
-				if (SingleListMode && MotfHead.Item1 != null)
-					content.AddRange(MotfHead.Item1);
-
 				// The mark-in-progress state is appended only when the progress list is not empty
 				// and MarkInProgress has a value.
 				if (progressList.Any())
@@ -124,10 +125,10 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
 				}
 
 				content.AddRange(Content.Item1);
-
-				if (SingleListMode && MotfTail.Item1 != null)
-					content.AddRange(MotfTail.Item1);
 			}
+
+			if (SingleListMode && MotfTail.Item1 != null)
+				content.AddRange(MotfTail.Item1);
 
 			// Empty content is not wrapped, so a node without commands yields no condition
 			// commands.
