@@ -9,6 +9,7 @@ using OBNELIN.Marker.Configuration;
 using OBNELIN.Marker.Device.ScanController;
 using OBNELIN.Marker.Job.Executor.JobElementExecutor;
 using OBNELIN.Marker.JobElement;
+using OBNELIN.Marker.JobElement.Plugin;
 using OBNELIN.Marker.Profile.Model;
 
 namespace OBNELIN.Marker.Job.Executor.FlowManagement
@@ -58,13 +59,12 @@ namespace OBNELIN.Marker.Job.Executor.FlowManagement
         }
 
         /// <summary>
-        /// The profile's list ids grouped into one pool per pool type; virtual lists are never set
-        /// on a card and get no pool.
+        /// The profile's list ids grouped into one pool per pool type; a virtual list serves as a
+        /// static one (the pointer test pattern's single list).
         /// </summary>
         internal static IDictionary<PoolType, ListPool> CreateListPools(IDictionary<int, PoolType> listPoolMap)
         {
-            return listPoolMap.Where(x => x.Value != PoolType.Virtual)
-                .GroupBy(x => x.Value)
+            return listPoolMap.GroupBy(x => x.Value == PoolType.Virtual ? PoolType.Static : x.Value)
                 .ToDictionary(x => x.Key, x => new ListPool(x.Key, x.Select(y => y.Key).OrderBy(y => y).ToList()));
         }
 
@@ -211,6 +211,9 @@ namespace OBNELIN.Marker.Job.Executor.FlowManagement
             var typeMatches = _profile.Filters.Any(x => x.IsInstanceOfType(jobElement));
             if (_profile.FilterType == ListType.White && !typeMatches && !isFlow) return false;
             if (_profile.FilterType == ListType.Black && typeMatches) return false;
+            // The run's own job settings are no element of the job, which the element filters
+            // pick from.
+            if (jobElement is JobSettingsAutomation) return true;
 
             var elementMatches = _profile.JobElementFilters.Contains(jobElement);
             if (_profile.JobElementFilterType == ListType.White && !elementMatches && !isFlow) return false;
