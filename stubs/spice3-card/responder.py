@@ -255,6 +255,8 @@ def serve_registers():
                     data = os.pread(fd, os.fstat(fd).st_size, 0)
                     # a write shows in the register's value; a read (the driver waits) also gets the rewritten lines
                     apply(name, data, lambda name, values, seen=None: store(name, values, fd=fd) if mask & access_perm else True)
+                    if not mask & access_perm:   # applied, not rewritten: the next read must not find these writes again
+                        registers[name][1] = data
             finally:
                 if mask & access_perm:
                     os.write(fan, struct.pack('iI', fd, 0x1))   # FAN_ALLOW

@@ -170,6 +170,19 @@ namespace OBNELIN.SPICE3.RTB.Tests
         }
 
         [Fact]
+        public void AGpioOutputWrittenRightAfterTheServerStartsReadsBack()
+        {
+            _card.Restart();
+            using (var client = _card.Connect())
+            {
+                client.Gpio.Write(IOPort.PortB, PinAction.Set, 0x5);
+                Assert.Equal(0x5u, client.Gpio.GetOutput(IOPort.PortB));
+                client.Gpio.Write(IOPort.PortB, PinAction.Clear, 0x1);
+                Assert.Equal(0x4u, client.Gpio.GetOutput(IOPort.PortB));
+            }
+        }
+
+        [Fact]
         public void LaserIsSwitchedOnAndOffWithoutAListError()
         {
             using (var client = _card.Connect())
