@@ -193,7 +193,7 @@ internal class Program
             markerApi.JobManager.RenderAsBitmap(job, targetImagePath, 1000);
             // This opens the PNG with the system's associated application. The Process object is
             // disposed in the finally block.
-            processToShowImage = Process.Start(targetImagePath);
+            processToShowImage = Process.Start(new ProcessStartInfo(targetImagePath) { UseShellExecute = true });
         }
         
         //assume the laser has been armed. Usually this would be triggered by a physical switch to arm the laser
