@@ -253,7 +253,7 @@ namespace OBNELIN.MsgPack.Rpc.Communication
 
         public bool Equals(ClientConnection other)
         {
-            return GetHashCode() == other.GetHashCode();
+            return _address.Equals(other._address) && _port == other._port;
         }
 
         public override bool Equals(object obj)
