@@ -113,6 +113,14 @@ namespace OBNELIN.MsgPack.Rpc.Tests
                 Assert.Null(events[0].Error);
 
                 Assert.True(client.Connected);
+
+                // A client stopped and started again keeps its new connection.
+                for (int i = 0; i < 20; i++)
+                {
+                    client.Stop();
+                    client.Start();
+                    Assert.Equal("c", client.Call<Sample>("Rename", new Sample(), "c").Name);
+                }
             });
         }
 

@@ -34,6 +34,7 @@ namespace OBNELIN.MsgPack.Rpc.Communication
 
         public override void Start()
         {
+            RemoteCommunication connection;
             lock (_lock)
             {
                 TcpClient client;
@@ -57,37 +58,37 @@ namespace OBNELIN.MsgPack.Rpc.Communication
                 // Drops responses left from an earlier connection so stale message IDs cannot be
                 // matched.
                 _received.Clear();
-                _connection = new RemoteCommunication(client, _config.BufferSize);
+                connection = _connection = new RemoteCommunication(client, _config.BufferSize);
             }
 
-            new Thread(receiver)
+            new Thread(() => receiver(connection))
             {
                 Name = "Client Transport Receiver for " + _config.Address + ":" + _config.Port + ".",
                 Priority = ThreadPriority.Normal
             }.Start();
         }
 
-        private void receiver()
+        private void receiver(RemoteCommunication c)
         {
             try
             {
                 _log.Info("Connection opened: {0}:{1}", _config.Address, _config.Port);
 
-                using (RemoteCommunication c = _connection)
+                using (c)
                 {
                     while (_active)
                     {
-                        int size = _connection.Read();
+                        int size = c.Read();
 
                         // Content is notification
-                        if ((_connection.ReceiveBuffer.Buffer[1] & (byte)PacketType.Notification) != 0)
+                        if ((c.ReceiveBuffer.Buffer[1] & (byte)PacketType.Notification) != 0)
                         {
                             // Priority is raised while the event callback runs and restored in
                             // finally.
                             Thread.CurrentThread.Priority = ThreadPriority.AboveNormal;
                             try
                             {
-                                using (InputPacket packet = InputPacket.Create(_connection.ReceiveBuffer.Buffer, 0, size))
+                                using (InputPacket packet = InputPacket.Create(c.ReceiveBuffer.Buffer, 0, size))
                                 {
                                     // The notification body must start with an array header; after
                                     // it come the event ID (or error) and then the arguments.
@@ -127,7 +128,7 @@ namespace OBNELIN.MsgPack.Rpc.Communication
                             // Responses are copied out because the shared receive buffer is
                             // overwritten by the next Read.
                             byte[] received = new byte[size];
-                            Buffer.BlockCopy(_connection.ReceiveBuffer.Buffer, 0, received, 0, size);
+                            Buffer.BlockCopy(c.ReceiveBuffer.Buffer, 0, received, 0, size);
 
                             InputPacket p = InputPacket.Create(received, 0, received.Length);
                             lock (_received)
@@ -170,7 +171,13 @@ namespace OBNELIN.MsgPack.Rpc.Communication
             {
                 // Wakes all waiting Read calls so they see the disconnect and throw instead of
                 // waiting for the full timeout.
-                _active = false;
+                lock (_lock)
+                {
+                    if (ReferenceEquals(c, _connection))
+                    {
+                        _active = false;
+                    }
+                }
                 lock (_received)
                 {
                     Monitor.PulseAll(_received);
