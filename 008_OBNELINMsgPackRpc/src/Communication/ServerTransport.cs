@@ -59,7 +59,7 @@ namespace OBNELIN.MsgPack.Rpc.Communication
 
                 // Either wildcard address binds one IPv6 socket with IPv6Only off, so IPv4 clients
                 // arrive on it as mapped addresses.
-                if (Config.Address == IPAddress.IPv6Any || Config.Address == IPAddress.Any)
+                if (IPAddress.IPv6Any.Equals(Config.Address) || IPAddress.Any.Equals(Config.Address))
                 {
                     _listener = new TcpListener(IPAddress.IPv6Any, Config.Port);
                     _listener.Server.SetSocketOption(SocketOptionLevel.IPv6, SocketOptionName.IPv6Only, false);
