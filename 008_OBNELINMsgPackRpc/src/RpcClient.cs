@@ -95,7 +95,10 @@ namespace OBNELIN.MsgPack.Rpc
                 request.Message.PackArrayHeader(argsCount);
                 for (int i = 0; i < argsCount; i++)
                 {
-                    Context.GetSerializer(args[i].GetType()).PackTo(request.Message, args[i]);
+                    if (args[i] == null)
+                        request.Message.PackNull();
+                    else
+                        Context.GetSerializer(args[i].GetType()).PackTo(request.Message, args[i]);
                 }
                 _clientTransport.Write((MemoryStream)request.Close());
                 request.Release();

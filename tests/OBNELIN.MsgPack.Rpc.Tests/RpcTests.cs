@@ -98,6 +98,7 @@ namespace OBNELIN.MsgPack.Rpc.Tests
             {
                 Sample renamed = client.Call<Sample>("Rename", new Sample { Name = "a", Shade = Shade.Light }, "b");
                 Assert.Equal(("b", Shade.Light), (renamed.Name, renamed.Shade));
+                Assert.Null(client.Call<Sample>("Rename", new Sample { Name = "a" }, null).Name);
 
                 var error = Assert.Throws<RpcRemoteException>(() => client.Call("Fail", "boom"));
                 Assert.Equal("boom", Assert.IsType<InvalidOperationException>(error.InnerException).Message);
