@@ -70,7 +70,7 @@ namespace OBNELIN.MsgPack.Rpc
         {
             packer.PackArrayHeader(3);
             packer.PackString(Message);
-            packer.PackString(InnerException.StackTrace);
+            packer.PackString(InnerException != null ? InnerException.StackTrace : StackTrace);
 
             exceptionToMessage(InnerException, packer);
         }

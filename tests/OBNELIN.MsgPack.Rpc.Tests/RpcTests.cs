@@ -50,6 +50,9 @@ namespace OBNELIN.MsgPack.Rpc.Tests
         public void Fail(string message) => throw new InvalidOperationException(message);
 
         [MsgPackRpcMethod]
+        public void Refuse(string message) => throw new RpcRemoteException(message);
+
+        [MsgPackRpcMethod]
         public void Raise(int eventId) => _server.RaiseClientEvent(new RpcEventArgs(eventId));
     }
 
@@ -102,6 +105,10 @@ namespace OBNELIN.MsgPack.Rpc.Tests
 
                 var error = Assert.Throws<RpcRemoteException>(() => client.Call("Fail", "boom"));
                 Assert.Equal("boom", Assert.IsType<InvalidOperationException>(error.InnerException).Message);
+                // The server's stack trace of the failure is sent with it.
+                Assert.Contains(nameof(TestService.Fail), error.StackTrace);
+                // A remote exception thrown as is, without an inner exception.
+                Assert.Equal("no", Assert.Throws<RpcRemoteException>(() => client.Call("Refuse", "no")).Message);
                 error = Assert.Throws<RpcRemoteException>(() => client.Call("NoSuchMethod"));
                 Assert.IsType<MissingMethodException>(error.InnerException);
 
