@@ -32,8 +32,12 @@ namespace OBNELIN.MsgPack.Rpc
 
         public override void Dispose()
         {
-            _serverTransport.Dispose();
-            _active = false;
+            lock (_lock)
+            {
+                _serverTransport.Dispose();
+                _active = false;
+                Monitor.PulseAll(_lock);
+            }
         }
 
         public override void Start()
