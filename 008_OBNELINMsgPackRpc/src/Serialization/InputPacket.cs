@@ -17,13 +17,13 @@ namespace OBNELIN.MsgPack.Rpc.Serialization
 
         internal static InputPacket Create(byte[] raw, int offset, int count)
         {
-            if (raw == null || raw.Length < 3 || raw[0] != 0x94)
+            if (raw == null || count < 3 || raw[offset] != 0x94)
             {
                 throw new ArgumentException($"Invalid packet! Packet length is {(raw == null ? "null" : raw.Length.ToString())}");
             }
             try
             {
-                InputPacket p = new InputPacket(new MemoryStream(raw, FullHeaderLen, count - FullHeaderLen, false), (PacketType)raw[1]);
+                InputPacket p = new InputPacket(new MemoryStream(raw, offset + FullHeaderLen, count - FullHeaderLen, false), (PacketType)raw[offset + 1]);
 
                 if (!p.IsNotification)
                 {
@@ -37,7 +37,7 @@ namespace OBNELIN.MsgPack.Rpc.Serialization
             {
                 _log.Error(e, "Invalid packet!");
             }
-            throw new ArgumentException($"Invalid packet! Type was {raw[1]}.");
+            throw new ArgumentException($"Invalid packet! Type was {raw[offset + 1]}.");
         }
 
         public void Dispose()
