@@ -45,7 +45,7 @@ namespace OBNELIN.MsgPack.Rpc.Serialization
         /// </summary>
         protected internal bool IsRequest
         {
-            get { return (_type & PacketType.Request) != 0; }
+            get { return _type == PacketType.Request; }
         }
 
         protected internal bool IsResponse
