@@ -190,7 +190,12 @@ namespace OBNELIN.SPICE3.ClientLib
         private void logArgument(StringBuilder sb, object arg)
         {
             string str;
-            // A null argument throws here, because GetType is called on it.
+            if (arg == null)
+            {
+                sb.Append("null");
+                return;
+            }
+            // The argument's type decides how it is written.
             var type = arg.GetType();
             if (typeof(string).IsAssignableFrom(type))
             {
