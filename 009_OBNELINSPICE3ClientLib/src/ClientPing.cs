@@ -55,11 +55,15 @@ namespace OBNELIN.SPICE3.ClientLib
 
                     // Each batch waits at most 5 s; pings not finished by then are skipped, not
                     // awaited.
-                    Task.WaitAll(pings.ToArray(), TimeSpan.FromSeconds(5));
+                    try {
+                        Task.WaitAll(pings.ToArray(), TimeSpan.FromSeconds(5));
+                    } catch (AggregateException) {
+                        // Failed pings are skipped below.
+                    }
 
                     // Connect to all cards that responded
                     var numResponses = 0;
-                    foreach (var r in pings.Where(pt => pt.IsCompleted).Select(pt => pt.Result)) {
+                    foreach (var r in pings.Where(pt => pt.Status == TaskStatus.RanToCompletion).Select(pt => pt.Result)) {
                         ++numResponses;
                         if (r.Status == IPStatus.Success) {
                             IPAddress cardIp = r.Address;
