@@ -81,10 +81,9 @@ namespace OBNELIN.SPICE3.ClientLib
                 var refs = entry.Value.References;
                 for (int i = 0; i < refs.Count; i++)
                 {
-                    // On removal, only a reference exactly at index is dropped, and i-- keeps the
-                    // loop from skipping the next item. References inside a range of more than one
-                    // removed command are shifted, not dropped.
-                    if ((refs[i] == index) && (count < 0))
+                    // On removal, every reference inside the removed range is dropped, and i-- keeps
+                    // the loop from skipping the next item.
+                    if ((count < 0) && (refs[i] >= index) && (refs[i] < index - count))
                     {
                         refs.RemoveAt(i);
                         i--;

@@ -37,6 +37,19 @@ namespace OBNELIN.SPICE3.ClientLib.Tests
             for (int i = 0; i < 3; i++)
                 using (var reader = new CommandValueReader((RawCommand)list[i]))
                     Assert.Equal(3, reader.AsInt32);
+
+            // Removing commands drops the label references they held and moves the others.
+            list = new CommandList();
+            list.AppendSpiWrite(0, 1u);
+            list.AppendBranchToLabel("end");
+            list.AppendBranchToLabel("end");
+            list.AppendBranchToLabel("end");
+            list.AppendLabel("end");
+            list.AppendSpiWrite(0, 1u);
+            list.RemoveRange(1, 2);
+            list.ResolveBranchesAndLabels();
+            using (var reader = new CommandValueReader((RawCommand)list[1]))
+                Assert.Equal(2, reader.AsInt32);
         }
     }
 }
