@@ -45,7 +45,7 @@ namespace OBNELIN.SPICE3.ClientLib
             {
                 if (_callbacks.Count > 0)
                 {
-                    foreach (Action<ClientAPI, ID> callback in _callbacks)
+                    foreach (Action<ClientAPI, ID> callback in new List<Action<ClientAPI, ID>>(_callbacks))
                     {
                         callback.Invoke(_listEvents.Client, (ID)(object)args.ID);
                     }
@@ -235,7 +235,7 @@ namespace OBNELIN.SPICE3.ClientLib
             {
                 if (_errorEventCallbacks.Count > 0 && args.Error.InnerException != null)
                 {
-                    foreach (Action<ClientAPI, int, Exception> action in _errorEventCallbacks)
+                    foreach (Action<ClientAPI, int, Exception> action in new List<Action<ClientAPI, int, Exception>>(_errorEventCallbacks))
                     {
                         // Error callbacks receive -1 as the list ID, because an error is not tied
                         // to a list.

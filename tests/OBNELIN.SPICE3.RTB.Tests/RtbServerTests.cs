@@ -99,16 +99,23 @@ namespace OBNELIN.SPICE3.RTB.Tests
         public void ListIsUploadedExecutedAndReportedDone()
         {
             using (var client = _card.Connect())
+            using (var called = new ManualResetEventSlim())
             {
                 var list = new CommandList();
                 list.AppendJumpAbs(0, 0);
                 list.AppendMarkAbs(1000, 1000);
                 list.AppendJumpAbs(-500, 200);
                 client.List.Set(3, list);
+                // A callback that hands over to another one once it has run.
+                Action<ClientAPI, int> once = null, next = (c, id) => { };
+                once = (c, id) => { c.List.UnregisterListDoneCallback(once); c.List.RegisterListDoneCallback(next); called.Set(); };
+                client.List.RegisterListDoneCallback(once);
                 client.List.Execute(3);
 
                 Assert.True(client.List.WaitForListDone(out int? doneID, 20000));
                 Assert.Equal(3, doneID);
+                Assert.True(called.Wait(20000));
+                Assert.Equal(File.ReadAllLines(Path.Combine(_card.Root, "tmp/eeprom/SN.txt"))[0], client.System.GetCardSerialNumber());
             }
         }
 
