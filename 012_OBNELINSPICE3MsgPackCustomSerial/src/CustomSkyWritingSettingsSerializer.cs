@@ -24,7 +24,7 @@ namespace OBNELIN.SPICE3.MsgPack.CustomSerialization
             // Base + skywriting version-specific data
             if (version < 4)
                 packer.PackArrayHeader(8);
-            else if (version == 4)
+            else
                 packer.PackArrayHeader(9);
 
             // Pack the supported config version and the settings.
