@@ -483,7 +483,7 @@ internal class CommandExecutor
                     // PerformSwitch returns a negative index when no case applies. In that case
                     // nothing is pushed, and execution continues in the current list.
                     int switchTargetIndex = removeListBeforeBranching ?
-                        _stack.Head.PerformSwitch(switchPortValue, out bool clearList) :
+                        _stack.Head.PerformSwitch(switchPortValue & switchMask, out bool clearList) :
                         _stack.Head.PerformSwitch((int)(switchPortValue & switchMask), out clearList);
                     if (switchTargetIndex >= 0)
                     {
@@ -782,10 +782,10 @@ internal class CommandExecutor
                     break;
                 case CommandCode.CMD_QUADBEZIER_ABSOLUTE_Z:
                     {
-                        // Only the control point goes through setZ. The end point's Z is not
-                        // remembered.
-                        Point3D control = pvm.CompositeTransformation.Transform(setZ(_valueReader.AsPoint3D));
-                        Point3D end = pvm.CompositeTransformation.Transform(_valueReader.AsPoint3D);
+                        // Only the end point goes through setZ, so the remembered Z follows the
+                        // end point.
+                        Point3D control = pvm.CompositeTransformation.Transform(_valueReader.AsPoint3D);
+                        Point3D end = pvm.CompositeTransformation.Transform(setZ(_valueReader.AsPoint3D));
                         macroVectorExecutor.cmdParametrizedGeometry(CubicBezier.FromQuadraticBezierControlPoints(
                             ref macroVectorExecutor.CmdPosition,
                             ref end,
@@ -794,8 +794,8 @@ internal class CommandExecutor
                     break;
                 case CommandCode.CMD_QUADBEZIER_RELATIVE_Z:
                     {
-                        Point3D control = macroVectorExecutor.CmdPosition + pvm.CompositeTransformation.TransformRel(addZ(_valueReader.AsPoint3D));
-                        Point3D end = macroVectorExecutor.CmdPosition + pvm.CompositeTransformation.TransformRel(_valueReader.AsPoint3D);
+                        Point3D control = macroVectorExecutor.CmdPosition + pvm.CompositeTransformation.TransformRel(_valueReader.AsPoint3D);
+                        Point3D end = macroVectorExecutor.CmdPosition + pvm.CompositeTransformation.TransformRel(addZ(_valueReader.AsPoint3D));
                         macroVectorExecutor.cmdParametrizedGeometry(CubicBezier.FromQuadraticBezierControlPoints(
                             ref macroVectorExecutor.CmdPosition,
                             ref end,
