@@ -83,6 +83,7 @@ namespace OBNELIN.SPICE3.RTB {
           this[i] = default;
           MarkCommandUnused(tmp);
         }
+        Clear();
       }
       _commandListPool.InsertOrDispose(this);
     }
