@@ -45,7 +45,7 @@ namespace OBNELIN.SPICE3.RTB {
     private void applyConfig(Type t) {
       IConfig config = _configurations[t];
       IConfigManager manager = _manager[t];
-      if (config != null && config.GetType() == typeof(ScannerConfig) && _corrections.Count > 0) {
+      if (config != null && config.GetType() == typeof(ScannerConfig) && (_corrections.Count > 0 || _deleteCorrections.Count > 0 || StoreCorrection)) {
         deleteCorrections();
         applyCorrections((ScannerConfig)config, manager);
         storeCorrections();

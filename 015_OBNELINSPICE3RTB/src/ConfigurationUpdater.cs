@@ -45,7 +45,7 @@ internal class ConfigurationUpdater
                 Exception innerEx = null;
                 try
                 {
-                    if (_deferredConfigurations.ContainsCorrections && !_deferredConfigurations.ContainsScannerConfig)
+                    if ((_deferredConfigurations.ContainsCorrections || _deferredConfigurations.ContainsDeleteCorrections || _deferredConfigurations.StoreCorrection) && !_deferredConfigurations.ContainsScannerConfig)
                     {
                         // update the ScanHeadFormat (in case the corrections for extra axes = heads changed)
                         _deferredConfigurations.Add(ScannerConfigManager.Instance.Config, ScannerConfigManager.Instance);
@@ -110,6 +110,8 @@ internal class ConfigurationUpdater
                     Exception outerEx;
                     try
                     {
+                        // The rollback does not store the corrections.
+                        _previousConfigurations.StoreCorrection = false;
                         _previousConfigurations.Apply();
                     }
                     catch (Exception ex)

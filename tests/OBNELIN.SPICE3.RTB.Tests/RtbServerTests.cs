@@ -164,6 +164,25 @@ namespace OBNELIN.SPICE3.RTB.Tests
         }
 
         [Fact]
+        public void AHeadCorrectionDeletedDuringAConfigurationUpdateIsGoneAfterIt()
+        {
+            // The card's stored correction of head 0 in its correction folder (named as the server names it).
+            string stored = Path.Combine(_card.Root, "home/spice3", Enum.GetName(typeof(DirectorySelector), DirectorySelector.CoreCD).ToLowerInvariant(), "head0Correction.sc3");
+            File.WriteAllBytes(stored, new byte[64]);
+            using (var client = _card.Connect())
+            {
+                Assert.True(client.HeadCorrection.Exists(0));
+
+                client.Configuration.BeginUpdate();
+                client.HeadCorrection.Delete(0);
+                client.Configuration.EndUpdate();
+
+                Assert.False(File.Exists(stored));
+                Assert.False(client.HeadCorrection.Exists(0));
+            }
+        }
+
+        [Fact]
         public void AWrittenLaserRegisterReadsBackAtOnce()
         {
             using (var client = _card.Connect())
