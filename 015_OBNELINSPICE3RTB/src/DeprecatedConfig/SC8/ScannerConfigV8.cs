@@ -167,8 +167,8 @@ namespace OBNELIN.SPICE3.RTB.DeprecatedConfig.SC8
         }
 
         /// <summary>
-        /// Source heads index the target, so the target must have at least as many heads and each
-        /// source head at least as many axes as the target.
+        /// Source heads index the target, so the target must have at least as many heads as the
+        /// source; axes are copied up to the shorter of the two arrays.
         /// </summary>
         public override void Convert(IConfig config)
         {
@@ -185,8 +185,8 @@ namespace OBNELIN.SPICE3.RTB.DeprecatedConfig.SC8
                 // The transform is assigned by reference, not copied.
                 cfg.Heads[headIdx].FieldTransform = Heads[headIdx].FieldTransform;
                 cfg.Heads[headIdx].EnableFieldCorrection = Heads[headIdx].EnableFieldCorrection;
-                // Axis count is taken from the target; a shorter source Axes array throws.
-                for (int axisIdx = 0; axisIdx < cfg.Heads[headIdx].Axes.Length; axisIdx++)
+                // Axis count is the shorter of the target and source arrays; a head without axes copies none.
+                for (int axisIdx = 0; Heads[headIdx].Axes != null && axisIdx < Math.Min(cfg.Heads[headIdx].Axes.Length, Heads[headIdx].Axes.Length); axisIdx++)
                 {
                     cfg.Heads[headIdx].Axes[axisIdx].TrackingError = Heads[headIdx].Axes[axisIdx].TrackingError;
                     cfg.Heads[headIdx].Axes[axisIdx].AccelerationTime = Heads[headIdx].Axes[axisIdx].AccelerationTime;

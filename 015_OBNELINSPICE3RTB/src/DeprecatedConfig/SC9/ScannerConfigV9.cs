@@ -168,7 +168,7 @@ namespace OBNELIN.SPICE3.RTB.DeprecatedConfig.SC9
 
         /// <summary>
         /// The loop runs over the source heads and indexes the target heads, so the target needs at
-        /// least as many heads and each head needs at least as many axes as the source.
+        /// least as many heads as the source; axes are copied up to the shorter of the two arrays.
         /// </summary>
         public override void Convert(IConfig config)
         {
@@ -186,8 +186,8 @@ namespace OBNELIN.SPICE3.RTB.DeprecatedConfig.SC9
                 // object.
                 cfg.Heads[headIdx].FieldTransform = Heads[headIdx].FieldTransform;
                 cfg.Heads[headIdx].EnableFieldCorrection = Heads[headIdx].EnableFieldCorrection;
-                // Axis count comes from the target, so a shorter source axis array throws.
-                for (int axisIdx = 0; axisIdx < cfg.Heads[headIdx].Axes.Length; axisIdx++)
+                // Axis count is the shorter of the target and source arrays; a head without axes copies none.
+                for (int axisIdx = 0; Heads[headIdx].Axes != null && axisIdx < Math.Min(cfg.Heads[headIdx].Axes.Length, Heads[headIdx].Axes.Length); axisIdx++)
                 {
                     cfg.Heads[headIdx].Axes[axisIdx].TrackingError = Heads[headIdx].Axes[axisIdx].TrackingError;
                     cfg.Heads[headIdx].Axes[axisIdx].AccelerationTime = Heads[headIdx].Axes[axisIdx].AccelerationTime;
