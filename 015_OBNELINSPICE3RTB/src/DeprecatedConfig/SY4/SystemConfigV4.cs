@@ -73,6 +73,7 @@ namespace OBNELIN.SPICE3.RTB.DeprecatedConfig.SY4
             SystemConfig target = (SystemConfig)config;
 
             target.StandAloneListID = StandAloneListID;
+            target.StandAloneExecuteOnErrorListID = StandAloneExecuteOnErrorListID;
             // The fields with no counterpart in V4 (ping-pong and the second command, mask and
             // good value) are cleared to off and zero.
             target.ScannerMonitoring.UsePingPong = false;
