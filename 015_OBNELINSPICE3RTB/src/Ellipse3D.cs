@@ -250,8 +250,8 @@ public class Ellipse3D : Plane
 		double de = (Ellipse3D.CalculateFromCenter(this.F1, this.F2, end) - p).Magnitude;
 
 		int safety = 0;
-		// The loop ends only when the window closes to a single angle or the tolerance is met. The
-		// safety counter does not bound it.
+		// The loop ends when the window closes to a single angle, the midpoint can no longer move,
+		// or the tolerance is met. The safety counter does not bound it.
 		while (start != end)
 		{
 			if (ds <= de)
@@ -273,6 +273,11 @@ public class Ellipse3D : Plane
 				// The offset is removed so the result can be passed back to Calculate(sweep).
 				sweep = guess - off;
 				return true;
+			}
+
+			if (guess == start || guess == end)
+			{
+				break;
 			}
 
 			safety++;
