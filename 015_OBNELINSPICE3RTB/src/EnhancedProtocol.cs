@@ -59,15 +59,15 @@ internal class EnhancedProtocol
             {
                 var splitReadAxes = (Axes)0;
                 var splitFailedAxes = (Axes)0;
-                cmds = headCommunication(head, splitAxes, cmds, timeoutMilliseconds, requestResponse, out splitReadAxes, out splitFailedAxes);
+                var response = headCommunication(head, splitAxes, cmds, timeoutMilliseconds, requestResponse, out splitReadAxes, out splitFailedAxes);
                 failedAxes = failedAxes | (Axes)((int)splitFailedAxes << (h * 3));
                 readAxes = readAxes | (Axes)((int)splitReadAxes << (h * 3));
-                if (cmds != null)
+                if (response != null)
                 {
                     // Unpack response only if we requested one
                     for (var a = 0; a < 3; a++)
                     {
-                        if ((splitAxes & (Axes)(1 << a)) != (Axes)0) results[resultIndex++] = cmds[a];
+                        if ((splitAxes & (Axes)(1 << a)) != (Axes)0) results[resultIndex++] = response[a];
                     }
                 }
             }
