@@ -133,6 +133,11 @@ internal class FileManager
             fileName = fileName.Replace(".sc3", ".active.sc3");
         }
 
+        if (fileName.Contains(".."))
+        {
+            throw new AccessViolationException();
+        }
+
         File.Delete(Path.Combine(FileDirs[path], fileName));
     }
 
