@@ -250,7 +250,7 @@ namespace OBNELIN.SPICE3.RTB.ListCommand
                                         // index 5 with offset 3 the target is 9.
                                         _stack._stack.Peek().Branch(CommandIndex + 1 + offset);
                                     }
-                                    catch (ArgumentException) { _stack._stack.Clear(); throw; }
+                                    catch (ArgumentException) { _stack.Clear(); throw; }
                                     // -1 means no sub-list: the caller fetches the next command
                                     // again at the new position.
                                     return -1; //tell caller to refetch next command
@@ -270,7 +270,7 @@ namespace OBNELIN.SPICE3.RTB.ListCommand
                                         // in the current list.
                                         _stack._stack.Peek().Branch(offset);
                                     }
-                                    catch (ArgumentException) { _stack._stack.Clear(); throw; }
+                                    catch (ArgumentException) { _stack.Clear(); throw; }
                                     return -1;  //tell caller to refetch next command
                                 }
 
@@ -339,7 +339,7 @@ namespace OBNELIN.SPICE3.RTB.ListCommand
                                         if (offset == 0) throw new ArgumentException("A relative branch offset may not be 0, which would cause an infinite loop).");
                                         _stack._stack.Peek().Branch(CommandIndex + 1 + offset);
                                     }
-                                    catch (ArgumentException) { _stack._stack.Clear(); throw; }
+                                    catch (ArgumentException) { _stack.Clear(); throw; }
                                     return -1; //tell caller to refetch next command
                                 }
 
@@ -355,7 +355,7 @@ namespace OBNELIN.SPICE3.RTB.ListCommand
                                     {
                                         _stack._stack.Peek().Branch(offset);
                                     }
-                                    catch (ArgumentException) { _stack._stack.Clear(); throw; }
+                                    catch (ArgumentException) { _stack.Clear(); throw; }
                                     
                                     return - 1; //tell caller to refetch next command
                                 }
