@@ -17,6 +17,7 @@ namespace OBNELIN.SPICE3.RTB
         /// </summary>
         private bool _clientEventsDisabled;
         private bool _waitAborted;
+        private int _abortCount;
         private readonly FpgaPcuEvent _eventHandler;
         private int _eventCount;
         private readonly object _lock = new object();
@@ -41,6 +42,7 @@ namespace OBNELIN.SPICE3.RTB
                     _clientEventsDisabled = value;
                     _eventCount = 0;
                     _waitAborted = true;
+                    _abortCount++;
                     System.Threading.Monitor.PulseAll(_lock);
                 }
             }
@@ -81,6 +83,8 @@ namespace OBNELIN.SPICE3.RTB
 
                 //restart waiting
                 _waitAborted = false;
+                int abortCount = _abortCount;
+                int deadline = Environment.TickCount + timeOutMs;
 
                 if (_eventCount > 0)
                 {
@@ -89,17 +93,21 @@ namespace OBNELIN.SPICE3.RTB
                 }
 
                 // Zero or a negative timeout waits without limit.
-                if (timeOutMs > 0)
+                while (_eventCount <= 0)
                 {
-                    if (System.Threading.Monitor.Wait(_lock, timeOutMs) == false)
-                        throw new TimeoutException($"WaitForEvent did not finish within the given timespan of {timeOutMs} ms");
-                }
-                else
-                    System.Threading.Monitor.Wait(_lock);
+                    if (timeOutMs > 0)
+                    {
+                        int remainingMs = deadline - Environment.TickCount;
+                        if (remainingMs <= 0 || System.Threading.Monitor.Wait(_lock, remainingMs) == false)
+                            throw new TimeoutException($"WaitForEvent did not finish within the given timespan of {timeOutMs} ms");
+                    }
+                    else
+                        System.Threading.Monitor.Wait(_lock);
 
-                //came from wait or timeout?
-                if (_waitAborted)
-                    return false; // wait was aborted
+                    //came from wait or timeout?
+                    if (_abortCount != abortCount)
+                        return false; // wait was aborted
+                }
                 //else : we come here, when the event occurred
 
                 _eventCount--;
