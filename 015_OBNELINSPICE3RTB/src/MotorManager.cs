@@ -87,6 +87,7 @@ namespace OBNELIN.SPICE3.RTB
                 }
                 HomingCts[a] = null;
                 ActiveHoming[a] = null;
+                SetHardwareOffset((MotorAxis)a, 0);
                 MotorSysOperations.Instance.Stop((MotorAxis)a);
                 MotorSysOperations.Instance.ClearAlarm((MotorAxis)a);
             }
@@ -342,12 +343,12 @@ namespace OBNELIN.SPICE3.RTB
 
             if (timeout_ms < 0)
             {
-                double seconds = calculateMoveTime(movement.Delta, minVelocity, velocity, acceleration);
+                double seconds = calculateMoveTime(Math.Abs(movement.Delta), minVelocity, velocity, acceleration);
                 // Timeout budget: the computed move time plus a fixed 1000 ms margin, clamped to
                 // Timeout.Infinite when it would not fit in an int. A negative timeout_ms means
                 // "compute it"; the value actually used is written back through the ref so callers
                 // can report it.
-                double ms = 0.001 * seconds + 1_000;
+                double ms = 1000 * seconds + 1_000;
                 timeout_ms = ms <= int.MaxValue ? (int) ms : Timeout.Infinite;
             }
 
@@ -605,7 +606,7 @@ namespace OBNELIN.SPICE3.RTB
                         ChannelManager.Instance.pcuEvents.DisableClientMoveDone(axis);
                         MotorSysOperations.Instance.Stop(axis);
                         // Optimal timeout value is roughly the time to decelerate from max velocity to 0 using max acceleration.
-                        int timeout_ms = (int)Math.Abs(1.0E-3 * mav.Velocity / mav.Acceleration) + 1000;
+                        int timeout_ms = (int)Math.Abs(1.0E3 * mav.Velocity / mav.Acceleration) + 1000;
 
                         log.Info("Axis {0} is moving. Stop before homing, with timeout of {1} ms", axis, timeout_ms);
                         // A timed-out wait is tolerated when the motor has nevertheless stopped.
