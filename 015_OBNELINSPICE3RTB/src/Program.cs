@@ -78,9 +78,7 @@ namespace OBNELIN.SPICE3.RTB
                     {
                         _log.Error(ex);
                         threadException = ex;
-                        // Rethrowing on a worker thread makes the exception unhandled on that
-                        // thread. The failure is also handed back to Init through threadException.
-                        throw;
+                        // The failure is handed back to Init through threadException.
                     }
                 });
                 animationDevices.Start();
@@ -105,7 +103,6 @@ namespace OBNELIN.SPICE3.RTB
                         {
                             _log.Error(ex);
                             threadException = ex;
-                            throw;
                         }
                     });
                     headThreads[i].Start();
@@ -834,6 +831,10 @@ namespace OBNELIN.SPICE3.RTB
                     if (timeout < 0)
                     {
                         onPingPongTimerExpired();
+                        if (_PingTimeout.HasValue)
+                        {
+                            awaitDelay = Math.Min(awaitDelay, Math.Max(0, (int)_PingTimeout.Value.Subtract(now).TotalMilliseconds));
+                        }
                     }
                     else
                     {
@@ -848,6 +849,10 @@ namespace OBNELIN.SPICE3.RTB
                     if (timeout < 0)
                     {
                         onTransmitTimerExpired();
+                        if (_TransmitTimeout.HasValue)
+                        {
+                            awaitDelay = Math.Min(awaitDelay, Math.Max(0, (int)_TransmitTimeout.Value.Subtract(now).TotalMilliseconds));
+                        }
                     }
                     else
                     {
