@@ -20,7 +20,14 @@ namespace OBNELIN.SPICE3.Mvvm
         /// </summary>
         public bool IsDisposed => _IsDisposed != 0;
 
-        public CancellationToken Token => DisposedCts.Token;
+        public CancellationToken Token
+        {
+            get
+            {
+                try { return DisposedCts.Token; }
+                catch (ObjectDisposedException) { return new CancellationToken(true); }
+            }
+        }
         public Task<bool> Task => DisposedTcs.Task;
 
         /// <summary>
