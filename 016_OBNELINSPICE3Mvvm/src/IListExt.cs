@@ -76,7 +76,7 @@ public static class IListExt
         }
 
         // remove
-        sourceIndex = list.Count + listOffset;
+        sourceIndex = list.Count;
         // Removes from the tail backwards so lower indices stay valid while removing.
         while (sourceIndex > frame)
         {
