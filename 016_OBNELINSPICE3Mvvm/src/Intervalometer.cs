@@ -135,9 +135,9 @@ namespace OBNELIN.SPICE3.Mvvm
             private readonly CancellationTokenSource DelayCts = new();
 
             /// <summary>
-            /// With a Stopwatch.Frequency of 10,000,000 this is 156,250 ticks, i.e. 15.625 ms.
+            /// This is 156,250 ticks, i.e. 15.625 ms.
             /// </summary>
-            private static readonly TimeSpan WindowsThreadSwitchingInterval = TimeSpan.FromTicks(Stopwatch.Frequency / 64);
+            private static readonly TimeSpan WindowsThreadSwitchingInterval = TimeSpan.FromTicks(TimeSpan.TicksPerSecond / 64);
 
             public Run(Intervalometer parent, bool immediately)
             {
@@ -209,7 +209,7 @@ namespace OBNELIN.SPICE3.Mvvm
                             else if (this.Strategy == Strategy.Await)
                                 await this._Current.End.ConfigureAwait(false);
                         }
-                        catch (TaskCanceledException)
+                        catch (OperationCanceledException)
                         { }
 
                         if (!IsRunning)
