@@ -47,7 +47,7 @@ namespace OBNELIN.SPICE3.Mvvm
                 else
                     return ThrowInvalidUnderlyingType();
             }
-            set => this.ExchangeValue(value);
+            set => this.Exchange(value);
         }
 
         /// <summary>
@@ -81,7 +81,7 @@ namespace OBNELIN.SPICE3.Mvvm
         /// <summary>
         /// Stores the initial value without raising any change notification.
         /// </summary>
-        public ObservableAsyncEnum(T initial) : this()
+        public ObservableAsyncEnum(T initial) : base(initial)
         {
             this.ExchangeValue(initial);
         }
