@@ -89,7 +89,7 @@ namespace OBNELIN.SPICE3.Mvvm
         {
             // Captured before Set overwrites the field.
             var old = _Current;
-            if (this.Set(ref this._Current, value))
+            if (this.Set(ref this._Current, value, nameof(Current)))
             {
                 // Notifications run on the thread pool, so callbacks run off the UI thread and
                 // rapid changes may be delivered out of order.
