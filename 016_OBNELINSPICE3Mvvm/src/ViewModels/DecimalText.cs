@@ -223,7 +223,7 @@ public class DecimalText : ViewModelBase
 			{
 				// This only reformats the text; Format is not re-run, so Value keeps its earlier
 				// rounding.
-				Set(ref _Text, ToString(Value));
+				Set(ref _Text, ToString(Value), nameof(Text));
 			}
 		}
 	}
@@ -255,7 +255,7 @@ public class DecimalText : ViewModelBase
 			{
 				// This only reformats the text; Value is not re-run through Format, so the
 				// ValueFormat round-trip applies from the next Update.
-				Set(ref _Text, ToString(Value));
+				Set(ref _Text, ToString(Value), nameof(Text));
 			}
 		}
 	}
