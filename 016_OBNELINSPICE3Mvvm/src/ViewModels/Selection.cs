@@ -102,7 +102,7 @@ public class SelectionGroup<T> : ObservableCollection<Selection<T>>, ISelectionG
 	IEnumerable<ISelection> ISelectionGroup.Selections
 	{
 		get => Selections;
-		set => Selections = value switch { IEnumerable<Selection<T>> ts => ts, _ => value.Cast<Selection<T>>() };
+		set => Selections = value switch { null => null, IEnumerable<Selection<T>> ts => ts, _ => value.Cast<Selection<T>>() };
 	}
 	private static readonly List<Selection<T>> EmptyList = new List<Selection<T>>(0);
 	public IEnumerable<Selection<T>> Selections
@@ -208,6 +208,12 @@ public class SelectionGroup<T> : ObservableCollection<Selection<T>>, ISelectionG
 				// Items added directly are bound to this group, which clears their IsSelected.
 				o.Group = this;
 			}
+		}
+
+		if (e.OldItems is { Count: > 0 } || e.Action == NotifyCollectionChangedAction.Reset)
+		{
+			// Drop selections whose items are no longer in this group.
+			Selections = _Selections.Where(s => Contains(s)).ToList();
 		}
 
 		base.OnCollectionChanged(e);
