@@ -126,7 +126,22 @@ namespace OBNELIN.SPICE3.TraceBuffer
 
             // Recording starts out disabled after connecting. Start has to be called to receive
             // trace data.
-            Stop();
+            try
+            {
+                Stop();
+            }
+            catch (Exception)
+            {
+                try
+                {
+                    Disconnect();
+                }
+                catch (Exception)
+                {
+                    // the original error is reported below
+                }
+                throw;
+            }
         }
 
         public void Disconnect()
@@ -566,10 +581,11 @@ namespace OBNELIN.SPICE3.TraceBuffer
                                                     int responsePayloadLength = buffer[searchIndex + 1];
                                                     if (responsePayloadLength > 0)
                                                     {
-                                                        //there is no valid response if the message is longer then the buffer, go to nexct command
+                                                        //the rest of the message is not received yet, read more bytes and check this header again
                                                         if ((searchIndex + 3 + responsePayloadLength) >= read)
                                                         {
-                                                            continue;
+                                                            responseStart = TraceBufferLib.ResponseHeaderLength - 1;
+                                                            break;
                                                         }
                                                         byte[] payload = new byte[responsePayloadLength];
                                                         Array.Copy(buffer, searchIndex + 2, payload, 0, responsePayloadLength);
@@ -594,6 +610,11 @@ namespace OBNELIN.SPICE3.TraceBuffer
                                                             break;
                                                         }
                                                     }
+                                                }
+                                                else
+                                                {
+                                                    responseStart = TraceBufferLib.ResponseHeaderLength - 1;
+                                                    break;
                                                 }
                                             }
                                         }
@@ -625,6 +646,21 @@ namespace OBNELIN.SPICE3.TraceBuffer
                                             // A header match may continue beyond the bytes
                                             // received so far. More bytes are appended to the end
                                             // of the buffer and the search goes on.
+                                            if (read == _bufferSize)
+                                            {
+                                                // The buffer is full, so the trace data before the
+                                                // header is queued and the header moved to the front.
+                                                int headerStart = searchIndex - responseStart;
+                                                if (headerStart > 0)
+                                                {
+                                                    byte[] tempBuffer = new byte[headerStart];
+                                                    Array.Copy(buffer, tempBuffer, headerStart);
+                                                    _rawTracePackets.Add(tempBuffer);
+                                                    Array.Copy(buffer, headerStart, buffer, 0, read - headerStart);
+                                                    read -= headerStart;
+                                                    searchIndex -= headerStart;
+                                                }
+                                            }
                                             read += _client.GetStream().Read(buffer, read, _bufferSize - read);
                                         }
                                         else
@@ -915,7 +951,7 @@ namespace OBNELIN.SPICE3.TraceBuffer
                 // If _firstTime was set before the first overflow, it still belongs to the
                 // previous period, so it is moved onto the new base to keep relative times
                 // continuous.
-                if (_firstTime <= _timestampMask)
+                if (_firstTime != 0 && _firstTime <= _timestampMask)
                 {
                     _firstTime = (_timestamp - (_timestampMask + 1)) + _firstTime;
                 }
