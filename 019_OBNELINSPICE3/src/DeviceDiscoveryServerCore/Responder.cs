@@ -76,8 +76,8 @@ namespace OBNELIN.SPICE3.DeviceDiscoveryServerCore
                 Console.WriteLine("Making UdpServerInfo for {0} on {1} ...", af, nic.Name);
             }
 
-            // Binding to the wildcard address lets both sockets of one family share port 1909; the
-            // group join picks the interface.
+            // Binding to the wildcard address lets both sockets of one family share port 1909; Run
+            // answers only datagrams that arrived on this socket's own interface.
             IPAddress bindAddr = af == AddressFamily.InterNetworkV6 ? IPAddress.IPv6Any : IPAddress.Any;
             IPAddress mcastAddr = af == AddressFamily.InterNetworkV6 ? MulticastV6AddrLinkLocal : MulticastV4Addr;
 
@@ -101,6 +101,7 @@ namespace OBNELIN.SPICE3.DeviceDiscoveryServerCore
                     // Every server on every interface binds the same port 1909, so the bind only
                     // succeeds because ExclusiveAddressUse was cleared first.
                     uc.Client.Bind(new IPEndPoint(bindAddr, 1909));
+                    uc.Client.SetSocketOption(af == AddressFamily.InterNetworkV6 ? SocketOptionLevel.IPv6 : SocketOptionLevel.IP, SocketOptionName.PacketInformation, true);
 
                     if (DeviceDiscoveryServerProgram.CmdLineOptions.Verbose)
                     {
@@ -237,18 +238,21 @@ namespace OBNELIN.SPICE3.DeviceDiscoveryServerCore
             try
             {
                 Console.WriteLine($"[{Task.CurrentId}] Responder.Run() listening to {uc.Client.LocalEndPoint} on {nic.Name}.");
+                int ifIndex = uc.Client.AddressFamily == AddressFamily.InterNetworkV6 ? nic.GetIPProperties().GetIPv6Properties().Index : nic.GetIPProperties().GetIPv4Properties().Index;
 
                 // This loop ends on token cancellation.
                 while (!ct.IsCancellationRequested)
                 {
                     // Start UdpClient listening.
-                    System.Threading.Tasks.Task <UdpReceiveResult> ut = uc.ReceiveAsync();
+                    byte[] buf = new byte[65536];
+                    EndPoint anyEp = new IPEndPoint(uc.Client.AddressFamily == AddressFamily.InterNetworkV6 ? IPAddress.IPv6Any : IPAddress.Any, 0);
+                    System.Threading.Tasks.Task <SocketReceiveMessageFromResult> ut = uc.Client.ReceiveMessageFromAsync(new ArraySegment<byte>(buf), SocketFlags.None, anyEp);
 
                     try
                     {
                         // Waiting with the token lets cancellation break a pending receive, which
                         // has no timeout of its own.
-                        ut.Wait(ct);
+                        Task.WaitAny(new Task[] { ut }, ct);
                     }
                     catch (OperationCanceledException e)
                     {
@@ -270,8 +274,13 @@ namespace OBNELIN.SPICE3.DeviceDiscoveryServerCore
                         }
                     }
 
+                    try
+                    {
                     // Read from UdpClient
-                    UdpReceiveResult res = ut.Result;
+                    SocketReceiveMessageFromResult rm = ut.GetAwaiter().GetResult();
+                    // Only the socket of the interface the datagram arrived on answers it.
+                    if (rm.PacketInformation.Interface != ifIndex) { continue; }
+                    UdpReceiveResult res = new UdpReceiveResult(new ArraySegment<byte>(buf, 0, rm.ReceivedBytes).ToArray(), (IPEndPoint)rm.RemoteEndPoint);
 
                     // Check for string `spice3carddevice` that is added to all M-SEARCH service types as part of
                     // the protocol.
@@ -301,6 +310,11 @@ namespace OBNELIN.SPICE3.DeviceDiscoveryServerCore
                             Console.WriteLine($"[{Task.CurrentId}] from {ipAddr.ToString()} ...");
                             Console.WriteLine("{0}", resString);
                         }
+                    }
+                    }
+                    catch (SocketException e)
+                    {
+                        Console.WriteLine($"[{Task.CurrentId}] Responder.Run() caught: {e.Message}");
                     }
                 }
             }
