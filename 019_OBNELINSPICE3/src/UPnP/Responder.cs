@@ -94,9 +94,10 @@ namespace OBNELIN.SPICE3.UPnP {
                     if (DeviceDiscoveryServerProgram.cmdLineOptions.Verbose) {
                         Console.WriteLine("Binding to {0} ...", endpointAddr);
                     }
-                    // Binding to the wildcard address receives on every interface;
-                    // JoinMulticastGroup below picks the interface for the group.
+                    // Binding to the wildcard address receives on every interface; Run answers
+                    // only datagrams that arrived on this socket's own interface.
                     uc.Client.Bind(new IPEndPoint(endpointAddr, 1909));
+                    uc.Client.SetSocketOption(af == AddressFamily.InterNetworkV6 ? SocketOptionLevel.IPv6 : SocketOptionLevel.IP, SocketOptionName.PacketInformation, true);
                     if (DeviceDiscoveryServerProgram.cmdLineOptions.Verbose) {
                         Console.WriteLine("Joining multicast group {0} ...", multicastGroupAddr);
                     }
@@ -207,12 +208,15 @@ namespace OBNELIN.SPICE3.UPnP {
             var loc = udpServerInfo.Location;
             try {
                 Console.WriteLine("[{0}] Responder.Run() listening to {1} on {2}.", Task.CurrentId, uc.Client.LocalEndPoint, nic.Name);
+                int ifIndex = uc.Client.AddressFamily == AddressFamily.InterNetworkV6 ? nic.GetIPProperties().GetIPv6Properties().Index : nic.GetIPProperties().GetIPv4Properties().Index;
                 while (!ct.IsCancellationRequested) {
-                    Task<UdpReceiveResult> t = uc.ReceiveAsync();
+                    var buf = new byte[65536];
+                    EndPoint anyEp = new IPEndPoint(uc.Client.AddressFamily == AddressFamily.InterNetworkV6 ? IPAddress.IPv6Any : IPAddress.Any, 0);
+                    Task<SocketReceiveMessageFromResult> t = uc.Client.ReceiveMessageFromAsync(new ArraySegment<byte>(buf), SocketFlags.None, anyEp);
                     try {
                         // Waiting with the token lets cancellation wake the task even though
                         // ReceiveAsync itself cannot be cancelled.
-                        t.Wait(ct);
+                        Task.WaitAny(new Task[] { t }, ct);
                     } catch (OperationCanceledException e) {
                         // the only exception thrown that we can see is **OperationCanceledException** !
                         if (DeviceDiscoveryServerProgram.cmdLineOptions.Verbose) {
@@ -233,7 +237,13 @@ namespace OBNELIN.SPICE3.UPnP {
                     // http://stackoverflow.com/questions/17540569/upnp-msearch-request-using-c-sharp
                     // sends out an MS-SEARCH every ~1s !!
                     // 
-                    UdpReceiveResult ur = t.Result;
+                    try {
+                    var rm = t.GetAwaiter().GetResult();
+                    // Only the socket of the interface the datagram arrived on answers it.
+                    if (rm.PacketInformation.Interface != ifIndex) {
+                        continue;
+                    }
+                    var ur = new UdpReceiveResult(new ArraySegment<byte>(buf, 0, rm.ReceivedBytes).ToArray(), (IPEndPoint)rm.RemoteEndPoint);
                     var msg = Encoding.ASCII.GetString(ur.Buffer);
                     var remoteEP = ur.RemoteEndPoint;
                     // On an IPv6 socket an IPv4 sender shows up mapped, so it is mapped back for
@@ -255,6 +265,9 @@ namespace OBNELIN.SPICE3.UPnP {
                     } else if (DeviceDiscoveryServerProgram.cmdLineOptions.AllTraffic) {
                         Console.WriteLine("[{0}] from {1} ...", Task.CurrentId, remoteIp.ToString());
                         Console.WriteLine("{0}", msg);
+                    }
+                    } catch (SocketException e) {
+                        Console.WriteLine("[{0}] Responder.Run() caught: {1}", Task.CurrentId, e.Message);
                     }
                 }
             } catch (Exception e) {
