@@ -569,6 +569,8 @@ namespace OBNELIN.SPICE3.TraceBuffer
             if (_running == true)
             {
                 _running = false;
+                // wake a sender blocked on the trace device before the configuration is cleared
+                forceIdle();
                 lock (_Lock)
                 {
                     disconnectClient();
