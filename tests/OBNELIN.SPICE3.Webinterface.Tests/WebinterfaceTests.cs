@@ -152,6 +152,7 @@ namespace OBNELIN.SPICE3.Webinterface.Tests
             Assert.Contains("must be of type", refused);
             Assert.Contains("enctype=\"multipart/form-data\"", refused);
             Assert.Contains("Invalid image version", Upload("update-spice3-1.33.9.tar.bz2"));
+            Assert.Contains("Invalid image version", Upload("update-spice3-1.33.9.tar.xz"));
             Assert.Contains("the update is running", Upload("update-spice3-1.38.3.tar.bz2"));
             Assert.Equal(new[] { "update-spice3-1.38.3.tar.bz2" }, Directory.GetFiles(card.Root + "/var/updates").Select(Path.GetFileName));
             Assert.Equal(image, File.ReadAllBytes(card.Root + "/var/updates/update-spice3-1.38.3.tar.bz2"));

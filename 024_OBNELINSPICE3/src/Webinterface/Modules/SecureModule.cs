@@ -30,7 +30,7 @@ namespace OBNELIN.SPICE3.Webinterface.Modules
         private SystemSettings _setting;
         private CardReset _cardreset;
         private readonly string[] _additionalLogs = { Driver.Utils.HardwarePath("/var/log/daemon.log"), Driver.Utils.HardwarePath("/var/log/kern.log"), Driver.Utils.HardwarePath("/var/log/syslog") };
-        private readonly Regex _imageVerRevRegex = new Regex(@"[^-]+-spice3-(\d+)\.(\d+)\.(\d+).*\.tar\.bz2", RegexOptions.IgnoreCase);
+        private readonly Regex _imageVerRevRegex = new Regex(@"[^-]+-spice3-(\d+)\.(\d+)\.(\d+).*\.tar\.(?:bz2|xz)", RegexOptions.IgnoreCase);
 
         public SecureModule() : base("/secure")
         {
@@ -468,7 +468,7 @@ namespace OBNELIN.SPICE3.Webinterface.Modules
 
                 // prepare update log file for writing
                 var updateLogFilename = string.Format("{0}{1}", _logPath, "update.spice3.log");
-                var joblog = File.ReadAllLines(updateLogFilename);
+                var joblog = File.Exists(updateLogFilename) ? File.ReadAllLines(updateLogFilename) : null;
 
                 // write logs
                 StreamWriter streamw = null;
