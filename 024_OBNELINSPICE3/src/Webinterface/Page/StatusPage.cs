@@ -389,13 +389,10 @@ namespace OBNELIN.SPICE3.Webinterface.Page
             }
             proc.Start();
             StringBuilder q = new StringBuilder();
-            while (proc.StandardOutput.Peek() > -1)
+            string outLine;
+            while ((outLine = proc.StandardOutput.ReadLine()) != null)
             {
-                q.AppendLine(proc.StandardOutput.ReadLine());
-                if (proc.StandardOutput.EndOfStream)
-                {
-                    break;
-                }
+                q.AppendLine(outLine);
             }
 
             if (!proc.StandardError.EndOfStream)
