@@ -181,6 +181,19 @@ namespace OBNELIN.SPICE3.Webinterface.Tests
         }
 
         [Fact]
+        public void AppsAreListedWhileTheAutostartFolderIsMissing()
+        {
+            using var card = new Card();
+            Directory.Delete(card.Root + "/home/spice3/autostart");
+            Directory.CreateDirectory(card.Root + "/home/spice3/binfiles/user");
+            File.WriteAllText(card.Root + "/home/spice3/binfiles/user/user", "");
+            File.SetUnixFileMode(card.Root + "/home/spice3/binfiles/user/user", UnixFileMode.UserRead | UnixFileMode.UserExecute);
+            using var client = card.Client();
+            Card.Login(client, "spice3", "obnelin");
+            Assert.Contains("name=\"user\" value=\"on\"", client.GetStringAsync("/secure/apps").Result);
+        }
+
+        [Fact]
         public void UnknownPageGivesPageNotFound()
         {
             using var card = new Card();

@@ -152,8 +152,12 @@ namespace OBNELIN.SPICE3.Webinterface
             try
             {
                 bool start = false, stop = false;
-                // Throws if the autostart directory does not exist, which bubbles up from both the
-                // scan and Enable.
+                // A missing autostart directory means no links exist, so the app is not enabled.
+                if (!Directory.Exists(_appAutostartDir))
+                {
+                    appInfo.IsActive = false;
+                    return false;
+                }
                 var appFiles = Directory.GetFiles(_appAutostartDir);
                 foreach (string file in appFiles)
                 {
