@@ -984,7 +984,7 @@ namespace OBNELIN.Marker.Permission
                 newOperation = new List<string>();
                 foreach (var op in role.GetOperations())
                 {
-                    var newOp = translations[op];
+                    var newOp = translations.ContainsKey(op) ? translations[op] : op;
                     newOperation.Add(newOp);
                 }
                 role.RemoveAllOperations();
@@ -997,7 +997,7 @@ namespace OBNELIN.Marker.Permission
             newOperation.Clear();
             foreach (var op in Operations)
             {
-                var newOp = translations[op];
+                var newOp = translations.ContainsKey(op) ? translations[op] : op;
                 newOperation.Add(newOp);
             }
             Operations.Clear();
