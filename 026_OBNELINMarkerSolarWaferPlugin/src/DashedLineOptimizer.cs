@@ -52,6 +52,8 @@ namespace OBNELIN.Marker.SolarWaferPlugin
 
         internal void SortXY(IList<VectorGraphicLayer> layers)
         {
+            patterns = new List<(List<double> pattern, double offset)>();
+
             foreach (VectorGraphicLayer layer in layers)
             {
                 vectorGraphicLayer = layer;
@@ -124,8 +126,6 @@ namespace OBNELIN.Marker.SolarWaferPlugin
                 List<Tuple<dvec3, dvec3>> sortedXSegments = xSegments.OrderBy(c => -Math.Round(c.Item1.y, digits)).ThenBy(c => Math.Round(c.Item1.x, digits)).ToList();
                 List<Tuple<dvec3, dvec3>> sortedYSegments = ySegments.OrderBy(c => Math.Round(c.Item1.x, digits)).ThenBy(c => Math.Round(c.Item1.y, digits)).ToList();
 
-                patterns = new List<(List<double> pattern, double offset)>();
-
                 // Delete path on VectorGraphicLayer
                 int count = vectorGraphicLayer.Paths.Count;
                 for (int i = 0; i < count; i++)
@@ -185,7 +185,7 @@ namespace OBNELIN.Marker.SolarWaferPlugin
                         pair = new List<Tuple<dvec3, dvec3>>();
                         outside = new List<List<Tuple<dvec3, dvec3>>>(1) { pair };
                     }
-                    else if (currentLength * (normal ? -1 : 1) > lastLength + Delta ||
+                    else if (Math.Abs(currentLength - lastLength) > Delta ||
                         lastDistance != Double.MaxValue && Math.Abs(dist - lastDistance) > Delta)
                     {
                         // A group of one segment is not closed, so a lone differing dash joins the
