@@ -46,6 +46,8 @@ namespace OBNELIN.SPICE3
             get { return PortConfigCollection.Ports[Port]; }
             set
             {
+                if (!_port.HasValue && PortConfigCollection.Ports.Any())
+                    _port = Port;
                 _portConfig = value;
                 Update();
             }
