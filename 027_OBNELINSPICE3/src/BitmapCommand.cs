@@ -65,9 +65,8 @@ namespace OBNELIN.SPICE3
 
     public override Int32 GetHashCode()
     {
-      // Hashes the array reference, not its contents, so this is not consistent with the
-      // content-based Equals.
-      return (83 * _powerCount) ^ ((PowerValues == null) ? 0 : PowerValues.GetHashCode());
+      // Hashes the array contents, so this is consistent with the content-based Equals.
+      return (83 * _powerCount) ^ ((PowerValues == null) ? 0 : PowerValues.Aggregate(17, (h, v) => unchecked((h * 31) + v)));
     }
 
     public override Boolean Equals(Object other)

@@ -63,9 +63,7 @@ namespace OBNELIN.SPICE3.LegacyCommand
 
         public override int GetHashCode()
         {
-            // Hashes the array reference, not its contents, so equal commands with different
-            // arrays get different hash codes.
-            return 83 * _powerCount ^ (this.PowerValues == null ? 0 : this.PowerValues.GetHashCode());
+            return 83 * _powerCount ^ (this.PowerValues == null ? 0 : this.PowerValues.Aggregate(17, (h, v) => unchecked(h * 31 + v)));
         }
 
         public override bool Equals(object other)
