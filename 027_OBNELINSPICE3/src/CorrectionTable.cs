@@ -102,7 +102,7 @@ internal unsafe class CorrectionTable : IDisposable, ICloneable {
 	public (Point4DInt min, Point4DInt max) FindMinMaxUnscaled() {
 		var blockCount = Environment.ProcessorCount;
 		// Ceiling division so the blocks cover every entry. When EntryCount is smaller than the
-		// processor count, trailing blocks get zero or negative length.
+		// processor count, trailing blocks are empty.
 		var blockSize = (EntryCount + blockCount - 1)/blockCount;
 		var mins = stackalloc Point4DInt[blockCount];
 		var maxs = stackalloc Point4DInt[blockCount];
@@ -110,7 +110,7 @@ internal unsafe class CorrectionTable : IDisposable, ICloneable {
 		// Parallel.For returns only after all workers finish, so the buffers are still valid.
 		Parallel.For(0, blockCount, i => {
 			var blockBegin = this.Entries + blockSize*i;
-			var blockLength = Math.Min(blockSize, EntryCount - blockSize*i);
+			var blockLength = Math.Max(0, Math.Min(blockSize, EntryCount - blockSize*i));
 			(var localMin, var localMax) = FindMinMaxUnscaled(new Span<Point4DInt>(blockBegin, blockLength));
 			mins[i] = localMin;
 			maxs[i] = localMax;

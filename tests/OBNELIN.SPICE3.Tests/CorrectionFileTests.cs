@@ -18,11 +18,11 @@ public class CorrectionFileTests : IDisposable
     static Point3DInt Scanner(double x, double y) =>
         new Point3DInt((int)Math.Round(8 * x + 2e-5 * x * y), (int)Math.Round(8 * y + 2e-5 * x * y), 0);
 
-    static OpticalParameters NewHeader() => new OpticalParameters
+    static OpticalParameters NewHeader(LAYERS layers) => new OpticalParameters
     {
         HeadFormat = ScanHeadFormat.XY2_Single3D,
-        XLayers = LAYERS.L9,
-        YLayers = LAYERS.L9,
+        XLayers = layers,
+        YLayers = layers,
         ZLayers = LAYERS.L1,
         MLayers = LAYERS.L1,
         MaxMagnification = 1,
@@ -32,19 +32,20 @@ public class CorrectionFileTests : IDisposable
     static List<ulong> Table(OpticalParameters header)
     {
         var table = new List<ulong>();
-        for (int j = 0; j < 9; j++)
-            for (int i = 0; i < 9; i++)
+        int n = (1 << (int)header.XLayers) + 1;
+        for (int j = 0; j < n; j++)
+            for (int i = 0; i < n; i++)
             {
-                var s = Scanner(-50000 + i * 12500, -50000 + j * 12500);
+                var s = Scanner(-50000 + i * 100000 / (n - 1), -50000 + j * 100000 / (n - 1));
                 // 21 bits per axis, stored with the zero at 2^19.
                 table.Add((ulong)(s.X + (1 << 19)) | (ulong)(s.Y + (1 << 19)) << 21 | (ulong)(s.Z + (1 << 19)) << 42);
             }
         return table;
     }
 
-    string CreateFile(out OpticalParameters header, out List<ulong> table)
+    string CreateFile(out OpticalParameters header, out List<ulong> table, LAYERS layers = LAYERS.L9)
     {
-        header = NewHeader();
+        header = NewHeader(layers);
         table = Table(header);
         var stream = new MemoryStream();
         var writer = new BinaryWriter(stream);
@@ -95,6 +96,20 @@ public class CorrectionFileTests : IDisposable
             // A normal correction file is no inverse one.
             var ex = Assert.Throws<FormatException>(() => _lib.OpenInverseCorrection(path));
             Assert.Contains("this is a normal correction file", ex.Message);
+        }
+    }
+
+    [Fact]
+    public void InverseOfAThreePointTableIsFound()
+    {
+        // Nine entries: from six processors on, the search for the table's extremes meets blocks past its end.
+        string path = CreateFile(out _, out _, LAYERS.L3);
+        using (var cf = _lib.OpenRead(path))
+        using (var inverse = cf.GetInverse())
+        {
+            var field = new Point3D(20000, -30000, 0);
+            Point3D back = inverse.FromScanner(cf.ToScanner(field));
+            Assert.True((back - field).Magnitude < 1, $"{field} came back as {back}");
         }
     }
 
