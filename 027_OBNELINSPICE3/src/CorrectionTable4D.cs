@@ -181,7 +181,7 @@ namespace OBNELIN.SPICE3
 		/// <summary>
 		/// The table is split into one block per processor, and each block's extremes are reduced
 		/// in parallel. The last block is cut short at the end of the table. When the table has
-		/// fewer entries than processors, some blocks get a blockStart past the end.
+		/// fewer entries than processors, some blocks start at the end and are empty.
 		/// </summary>
 		private void FindMinMax(out Point4DInt min, out Point4DInt max)
 		{
@@ -190,7 +190,7 @@ namespace OBNELIN.SPICE3
 			var maxs = new Point4DInt[processorCount];
 			Parallel.For(0, processorCount, i =>
 			{
-				var blockStart = i * blockSize;
+				var blockStart = Math.Min(i * blockSize, _correctionTable.Length);
 				var blockCount = blockSize;
 				if (blockStart + blockCount > _correctionTable.Length)
 					blockCount = _correctionTable.Length - blockStart;

@@ -277,7 +277,7 @@ namespace OBNELIN.SPICE3
             System.Threading.Tasks.Parallel.For(0, numOfProcessors,
                 i =>
                 {
-                    var start = i * blockSize;
+                    var start = Math.Min(i * blockSize, _correctionTable.Length);
                     var count = blockSize;
 
                     // The last block is shortened to end at the array length.
