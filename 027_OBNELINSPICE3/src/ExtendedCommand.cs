@@ -57,9 +57,18 @@ namespace OBNELIN.SPICE3 {
 		}
 
 		public override int GetHashCode() {
-			// Uses the reference hash of the array, so two commands with equal contents can hash
-			// differently. Throws when Payload is null.
-			return 39 * Payload.Length ^ Payload.GetHashCode();
+			// Hashes the array contents, so two commands with equal contents hash equally.
+			// A null Payload hashes to zero.
+			if (Payload == null) {
+				return 0;
+			}
+			unchecked {
+				int hash = 39 * Payload.Length;
+				foreach (byte b in Payload) {
+					hash = hash * 31 + b;
+				}
+				return hash;
+			}
 		}
 
 		public override bool Equals(object other) {
@@ -79,9 +88,12 @@ namespace OBNELIN.SPICE3 {
 			if (ReferenceEquals(this, other)) {
 				return true;
 			}
-			// A null Payload compares equal to any other command.
-			if (Payload == null) {
-				return true;
+			if (ReferenceEquals(other, null)) {
+				return false;
+			}
+			// A null Payload compares equal only to another command with a null Payload.
+			if (Payload == null || other.Payload == null) {
+				return Payload == other.Payload;
 			}
 			return Payload.SequenceEqual(other.Payload);
 		}
