@@ -1,5 +1,6 @@
 using OBNELIN.SPICE3.Utils;
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Text;
@@ -197,8 +198,7 @@ namespace OBNELIN.SPICE3.LegacyCommand
 
                 else if (IsOnOffPattern)
                 {
-                    // Each dash entry is sent as a full double, even though ToString prints it
-                    // truncated to an integer.
+                    // Each dash entry is sent as a full double.
                     byteCount += _onOffPattern.Length * sizeof(Double);
                 }
 
@@ -457,10 +457,9 @@ namespace OBNELIN.SPICE3.LegacyCommand
                 str.Append(", OnOffPattern[");
                 foreach(var val in _onOffPattern)
                 {
-                    // Dash values are truncated here (2.7 prints as 2), so a round trip through
-                    // the text format loses fractions.
-                    Int32 on = (Int32)val;
-                    str.AppendFormat("{0} ", on);
+                    // Dash values are printed in full with the invariant culture so they
+                    // round-trip through FromString.
+                    str.AppendFormat(CultureInfo.InvariantCulture, "{0} ", val);
                 }
                 str.Append("]");
             }
@@ -582,17 +581,18 @@ namespace OBNELIN.SPICE3.LegacyCommand
                     break;
                 case "BmpCmd":
                 case "PaSCmd":
-                    // One block (PowerValues only) builds a BitmapCommand, and two or more build a
-                    // PointAndShootCommand. Each value list has to end with a space or comma
+                    // A single PowerValues block for a non point-and-shoot code builds a
+                    // BitmapCommand; anything else builds a PointAndShootCommand. Each value list has to end with a space or comma
                     // before '}' to match.
                     var bmpExtractor = new Regex(@"(?<Name>[A-Za-z]+)\s*=\s*\{\s*(?<Vals>([0-9.-]+[\s,]+)*)\}");
                     var mcbmp = bmpExtractor.Matches(valMatch.Groups["Values"].Value);
                     if (mcbmp.Count == 0)
                         throw new FormatException("Unable to parse Bitmap command!");
 
-                    // If ExposureTimes is the only block, the cast below fails, because one block
-                    // always creates a plain BitmapCommand.
-                    var bitmap = (mcbmp.Count == 1 ? new BitmapCommand() : new PointAndShootCommand());
+                    // An ExposureTimes block or a point-and-shoot code always gets a
+                    // PointAndShootCommand, so the cast below holds.
+                    var bitmap = (mcbmp.Count == 1 && (int)c.CmdCode < 1552 && mcbmp[0].Groups["Name"].Value != "ExposureTimes"
+                        ? new BitmapCommand() : new PointAndShootCommand());
                     for (int v = 0; v < mcbmp.Count; v++)
                     {
                         var bmpVals = separateNumbers(mcbmp[v].Groups["Vals"].Value);
@@ -743,18 +743,28 @@ namespace OBNELIN.SPICE3.LegacyCommand
                 Get(i, out tmpDouble);
                 hash ^= tmpDouble.GetHashCode();
             }
-            // Arrays hash by reference here, but Equals compares their contents. Two equal dash or
-            // microvector commands can therefore get different hash codes.
+            // Arrays hash by their contents here, just as Equals compares their contents.
             if (IsTransformation)
                 hash ^= 47 + _transform.GetHashCode();
             else if (IsBitmapCommand)
                 hash ^= 43 + _bmc.GetHashCode();
             else if (IsOnOffPattern)
-                hash ^= 41 + _onOffPattern.GetHashCode();
+                hash ^= 41 + sequenceHash(_onOffPattern);
             else if (IsMicroVectorCommand)
-                hash ^= 41 + _bitPositions.GetHashCode();
+                hash ^= 41 + sequenceHash(_bitPositions);
             // The 64-bit value is folded to 32 bits by XOR-ing its two halves.
             return 53 + ((IIndex << 16 | IIndex << 24) ^ ((int)hash ^ (int)(hash >> 32)));
+        }
+
+        private static int sequenceHash<T>(T[] items)
+        {
+            unchecked
+            {
+                int h = 17;
+                foreach (var item in items)
+                    h = h * 31 + EqualityComparer<T>.Default.GetHashCode(item);
+                return h;
+            }
         }
 
         /// <summary>
