@@ -98,7 +98,7 @@ namespace OBNELIN.SPICE3.LegacyCommand
 
 		public override int GetHashCode()
 		{
-			return 89 * _exposureTimeCount ^ ((ExposureTimes != null ? ExposureTimes.GetHashCode() : 0) ^ base.GetHashCode());
+			return 89 * _exposureTimeCount ^ ((ExposureTimes != null ? ExposureTimes.Aggregate(17, (h, v) => unchecked(h * 31 + v.GetHashCode())) : 0) ^ base.GetHashCode());
 		}
 
 		public override bool Equals(object other)
