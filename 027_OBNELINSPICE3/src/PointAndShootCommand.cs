@@ -93,10 +93,9 @@ namespace OBNELIN.SPICE3
 
     public override Int32 GetHashCode()
     {
-      // The arrays hash by reference while Equals compares their contents, so two equal commands
-      // with separate arrays can hash differently.
+      // The exposure times hash by content, matching the element-by-element comparison in Equals.
       return (89 * _exposureTimeCount) ^
-              ((ExposureTimes == null) ? 0 : ExposureTimes.GetHashCode()) ^
+              ((ExposureTimes == null) ? 0 : ExposureTimes.Aggregate(17, (h, d) => unchecked(h * 31 + d.GetHashCode()))) ^
               base.GetHashCode();
     }
 
