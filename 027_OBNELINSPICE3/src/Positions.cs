@@ -45,8 +45,8 @@ namespace OBNELIN.SPICE3
             StringBuilder sb = new StringBuilder();
             sb.AppendFormat("Nominal (before): {0}; Nominal (after): {1}; Laser: {2}; User: {3}; Motf: {4}",
                 NominalBeforeTransformation, NominalAfterTransformation, Laser, User, Motf);
-            // Actual must not be null here or ToString throws, whereas a null Head is skipped.
-            for (int i = 0; i < Actual.Length; i++) sb.AppendFormat("; Actual{0}: {1}", i, Actual[i]);
+            // A null Actual or a null Head is skipped.
+            for (int i = 0; Actual != null && i < Actual.Length; i++) sb.AppendFormat("; Actual{0}: {1}", i, Actual[i]);
             for (int i = 0; Head != null && i < Head.Length; i++) sb.AppendFormat("; Head{0}: {1}", i, Head[i]);
             return sb.ToString();
         }
