@@ -336,9 +336,9 @@ namespace OBNELIN.SPICE3
 				if (required + HeaderLen > 921600)
 					throw new ArgumentException(String.Format("Command exceeds the maximum allowed command size of {0} bytes. Please split into several commands.", 921600));
 
-				// Grows by at least half the current size so repeated appends stay amortised
-				// linear.
-				Array.Resize(ref _payload, Math.Max(Payload.Length + (Payload.Length >> 1), required));
+				// Grows by at least half the current size, up to the maximum command size, so
+				// repeated appends stay amortised linear.
+				Array.Resize(ref _payload, Math.Min(Math.Max(Payload.Length + (Payload.Length >> 1), required), 921600 - HeaderLen));
 			}
 
 			return required;
