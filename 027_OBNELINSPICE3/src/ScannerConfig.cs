@@ -438,15 +438,15 @@ namespace OBNELIN.SPICE3
                                 switch (node.LocalName)
                                 {
                                     case "X":
-                                        // Parsed with the current culture, so the file's number
-                                        // format must match it.
-                                        lag.X = Double.Parse(node.FirstChild.Value);
+                                        // Parsed with the XML number format, independent of the
+                                        // current culture.
+                                        lag.X = XmlConvert.ToDouble(node.FirstChild.Value);
                                         break;
                                     case "Y":
-                                        lag.Y = Double.Parse(node.FirstChild.Value);
+                                        lag.Y = XmlConvert.ToDouble(node.FirstChild.Value);
                                         break;
                                     case "Z":
-                                        lag.Z = Double.Parse(node.FirstChild.Value);
+                                        lag.Z = XmlConvert.ToDouble(node.FirstChild.Value);
                                         break;
                                     default:
                                         throw new FormatException("Unable to parse xml!");
