@@ -65,7 +65,7 @@ namespace OBNELIN.SPICE3.Utils
 
             // Primitives use the invariant culture, so 1.5 is written with a dot whatever the
             // thread culture.
-            if(type.IsPrimitive)
+            if(type.IsPrimitive || value is string || value is decimal)
             {
                 if(value is IFormattable)
                     return ((IFormattable)value).ToString(null, CultureInfo.InvariantCulture);
