@@ -208,13 +208,13 @@ namespace OBNELIN.SPICE3.Utils {
 		} // Equals()
 
 		/// <summary>
-		/// Returns a hash code combining both coordinates.
+		/// Returns a hash code that is the same for all points.
 		/// </summary>
 		[MethodImpl( MethodImplOptions.AggressiveInlining )]
 		public override int GetHashCode() {
-			// Combines the hashes of both axes, so swapped points such as (1,2) and (2,1) share a
-			// hash.
-			return (X.GetHashCode() ^ Y.GetHashCode());
+			// Equals is tolerant and not transitive, so no hash derived from the coordinates can
+			// agree with it; every point shares one hash.
+			return 0;
 		} // GetHashCode()
 		#endregion // Operators
 
