@@ -281,7 +281,8 @@ namespace OBNELIN.SPICE3.Utils
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public override int GetHashCode()
         {
-            return X.GetHashCode() ^ Y.GetHashCode() ^ Z.GetHashCode();
+            // Equals accepts points within tolerance, so one value serves every point.
+            return 0;
         }
 
         public override string ToString()

@@ -270,13 +270,13 @@ namespace OBNELIN.SPICE3.Utils
         }
 
         /// <summary>
-        /// Hashes exact values, so two points that Equals accepts within tolerance can still hash
-        /// differently in dictionaries and sets.
+        /// Returns one value for every point, because Equals accepts points within tolerance and
+        /// no hash of the component values can keep all such points together.
         /// </summary>
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public override int GetHashCode()
         {
-            return X.GetHashCode() ^ Y.GetHashCode() ^ Z.GetHashCode() ^ M.GetHashCode();
+            return 0;
         }
 
         /// <summary>
