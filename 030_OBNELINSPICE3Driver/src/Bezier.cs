@@ -99,15 +99,14 @@ namespace OBNELIN.SPICE3.Driver
             EdgeLength = 0;
             int i = 0;
             P[0] = *controlPoints;
-            // Runs at least once, so order 0 would read controlPoints[1] past the end; callers
-            // pass order 1 or higher.
-            do
+            // Skipped for order 0, where P[0] is the only control point.
+            while (i < order)
             {
                 // The pre-increment makes this the distance from point i to point i+1, and the
                 // next line copies point i+1.
                 EdgeLength += FastMath.Sqrt((controlPoints[i] - controlPoints[++i]).MagnitudeSquared);
                 P[i] = controlPoints[i];
-            } while (i < order);
+            }
 
             var c = stackalloc Point3D[order + 1];
 
