@@ -294,7 +294,7 @@ namespace OBNELIN.SPICE3.Driver
                     break;
 
                 //Find a positive guess
-                var t1Positive = Math.Max(t1Guess, t0 * 1.0000000000000009);
+                var t1Positive = Math.Max(t1Guess, t0 != 0.0 || t1Guess > 0.0 ? t0 * 1.0000000000000009 : 1.0);
                 int positiveIteration;
                 if (c0 + t1Positive * (c1 + t1Positive * (c2 + t1Positive * (c3 + t1Positive * (c4 + t1Positive * (c5 + t1Positive * c6))))) >= 0)
                 {

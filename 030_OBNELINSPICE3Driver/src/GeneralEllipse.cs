@@ -386,8 +386,8 @@ namespace OBNELIN.SPICE3.Driver
                     {
                         case 0:
                             // t1 is pushed slightly above t0 so the doubling step t1+t1-t0 can
-                            // grow; with t0 of 0 the product stays 0.
-                            var t1 = Math.Max(t1Guess, t0 * 1.0000000000000009);
+                            // grow; with t0 of 0 and no positive guess the step starts at 1.
+                            var t1 = Math.Max(t1Guess, t0 != 0.0 || t1Guess > 0.0 ? t0 * 1.0000000000000009 : 1.0);
                             var distance = Evaluate(t1) - t0Evaluation;
                             if (distance.DotProduct(distance) - distanceSquared >= 0.0)
                             {
