@@ -71,7 +71,7 @@ public struct DashedLine
                 {
                     int newIndex = ((Index == 0) ? (_onOffPattern.Length) : Index) - 1; //Check if the array needs to be "wrapped"
                     double newLimit = _onOffPattern[newIndex];
-                    if (PositionAtIndex < newLimit)
+                    if (PositionAtIndex >= 0)
                         break;
                     Index = newIndex;
                     PositionAtIndex += newLimit;
