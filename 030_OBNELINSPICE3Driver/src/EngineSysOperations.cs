@@ -1499,7 +1499,8 @@ namespace OBNELIN.SPICE3.Driver
                 uint periodCount = (uint)( (uint)( config.Period * 1000 / 0.015625 ) );
                 _sysScannerMonitoringPeriod.Write( periodCount );
 
-                uint timeoutCount = (uint)( (uint)( timeout * 1000 / 0.015625 ) );
+                // Timeouts past the register's range (about 67 s) are written as its largest count.
+                uint timeoutCount = (uint)Math.Min( timeout * 1000.0 / 0.015625, uint.MaxValue );
                 _sysScannerMonitoringTimeout.Write( timeoutCount );
 
                 // The control register is written last, so monitoring is re-enabled only after the

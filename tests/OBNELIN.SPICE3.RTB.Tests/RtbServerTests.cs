@@ -295,4 +295,27 @@ namespace OBNELIN.SPICE3.RTB.Tests
             }
         }
     }
+
+    public class ScannerMonitoringTests : IClassFixture<CardServer>
+    {
+        readonly CardServer _card;
+
+        public ScannerMonitoringTests(CardServer card) => _card = card;
+
+        [Fact]
+        public void AMonitoringTimeoutPastTheRegistersRangeIsWrittenAsItsLargestCount()
+        {
+            using (var client = _card.Connect())
+            {
+                // 2100 ms x 1023 errors is about 36 minutes; the register counts 64 per µs up to 2^32 - 1 (about 67 s).
+                var system = client.System.GetConfig();
+                system.ScannerMonitoring.Enabled = true;
+                system.ScannerMonitoring.ScanHeadAxes[0] = Axes.None;
+                system.ScannerMonitoring.Period = 2100;
+                system.ScannerMonitoring.MinConsecutiveErrors = 1023;
+                client.System.SetConfig(system);
+            }
+            Assert.Equal(uint.MaxValue.ToString(), File.ReadAllLines(Path.Combine(_card.Root, "sys/class/engine/engine/smon_timeout"))[0]);
+        }
+    }
 }
