@@ -114,17 +114,17 @@ namespace OBNELIN.SPICE3.Driver
             var localY = @this.Transformation.Y;
             var localZ = @this.Transformation.Z;
             @this.Transformation.X =
-                transformation.X.X * localX +
-                transformation.X.Y * localY +
-                transformation.X.Z * localZ;
+                localX.X * transformation.X +
+                localX.Y * transformation.Y +
+                localX.Z * transformation.Z;
             @this.Transformation.Y =
-                transformation.Y.X * localX +
-                transformation.Y.Y * localY +
-                transformation.Y.Z * localZ;
+                localY.X * transformation.X +
+                localY.Y * transformation.Y +
+                localY.Z * transformation.Z;
             @this.Transformation.Z =
-                transformation.Z.X * localX +
-                transformation.Z.Y * localY +
-                transformation.Z.Z * localZ;
+                localZ.X * transformation.X +
+                localZ.Y * transformation.Y +
+                localZ.Z * transformation.Z;
 
             return @this;
         }
@@ -154,12 +154,13 @@ namespace OBNELIN.SPICE3.Driver
             var phase = Math.Atan2(a, turns < 0.0 ? -b : b); // phase is derivative-root
             var amplitude = Math.Sqrt(a * a + b * b);
             var trigRoot = amplitude * sweep;
-            // Zero amplitude or zero turns leave only the linear term, and this early return then
-            // sets the range to zero even when c is not zero.
+            // Zero amplitude or zero turns leave only the constant a plus the linear term, so the
+            // range runs from the start to the end of that line.
             if (!(trigRoot > 0.0))
             {
                 // no root, no local extremum!
-                min = max = 0.0;
+                min = a + Math.Min(0.0, c);
+                max = a + Math.Max(0.0, c);
                 return;
             }
             // The clamp keeps Acos defined when |c| exceeds amplitude*sweep, where no true
