@@ -111,7 +111,7 @@ namespace OBNELIN.SPICE3.Driver
                         Write(deviceID, i, 0xC6);
                     }
                     //check memory from 0 to 65k for a both overwriting testpatterns
-                } while (i < 65535);
+                } while (i < 65536);
             }
             finally
             {
