@@ -207,9 +207,14 @@ namespace OBNELIN.SPICE3.Driver
           if (!canSeek)
             throw new NotSupportedException($"Seek must be supported in order for {mode} to work!");
           this.Open(path, access, canSeek);
-          // Positions at the end so the first write appends. Seek throws for SeekOrigin.End, so
-          // Append mode currently always fails here.
-          this.Seek(0L, SeekOrigin.End);
+          // Positions at the end so the first write appends. Seek rejects SeekOrigin.End, so the
+          // native lseek is called directly with SEEK_END.
+          if (libc_lseek(_handle, 0, 2) < 0) // SEEK_END
+          {
+            int errno = Marshal.GetLastWin32Error();
+            CloseUnmanagedResources();
+            throw this.BuildException("Seek failed", this.Name, errno);
+          }
           break;
         default:
           throw new NotSupportedException($"FileMode={mode} is not supported!");
@@ -263,6 +268,9 @@ namespace OBNELIN.SPICE3.Driver
         _logHandle = libc_open(logPath, 66); // O_RDWR | O_CREAT
         _log.Debug("Handle={0} LogHandle={1} LogPath={2}", _handle, _logHandle, logPath);
       }
+      // Close frees the buffers, so they are allocated again when the stream is reopened.
+      if (_writeBuffer == IntPtr.Zero || _readBuffer == IntPtr.Zero)
+        InitBuffer();
       // Drops any bytes left pending from an earlier session so they never reach the new file.
       _writeCount = 0;
       _canSeek = canSeek;
@@ -435,9 +443,12 @@ namespace OBNELIN.SPICE3.Driver
       int offset = 0;
       do
       {
-        // This loop reuses the start of _readBuffer. A zero-byte read at end of file never
-        // advances offset, so the loop does not end.
-        offset += this.FileRead(_readBuffer + offset, 4 - offset);
+        // This loop reuses the start of _readBuffer. A zero-byte read at end of file ends the
+        // read with an exception.
+        int cnt = this.FileRead(_readBuffer + offset, 4 - offset);
+        if (cnt == 0)
+          throw new EndOfStreamException($"Error reading: expected 4 bytes, but received {offset} bytes: '{this.Name}'");
+        offset += cnt;
       }
       while (offset < 4);
       // Marshal.ReadInt32 uses the machine byte order, which is little-endian on the usual Linux
@@ -453,7 +464,10 @@ namespace OBNELIN.SPICE3.Driver
       int offset = 0;
       do
       {
-        offset += this.FileRead(_readBuffer + offset, 8 - offset);
+        int cnt = this.FileRead(_readBuffer + offset, 8 - offset);
+        if (cnt == 0)
+          throw new EndOfStreamException($"Error reading: expected 8 bytes, but received {offset} bytes: '{this.Name}'");
+        offset += cnt;
       }
       while (offset < 8);
       return (ulong)Marshal.ReadInt64(_readBuffer);
