@@ -137,7 +137,7 @@ namespace OBNELIN.SPICE3.Driver
                                   timeDelta.TotalMilliseconds);
                   // The message is used as a format string, so braces in it must match Data. An
                   // Item with null Data is sent as a notice.
-                  sb.AppendFormat(item.Message, item.Data);
+                  sb.AppendFormat(item.Message, item.Data ?? Array.Empty<object>());
                   sb.Append("\r\n");
                 }
                 while (sb.Length < _returnBufferSize);
