@@ -449,9 +449,10 @@ namespace OBNELIN.SPICE3.Driver
             double sampledCurveLength = 0;
 
             double t = 0.0;
-            // The last node is the most recently allocated one after SetPolynomial. It is taken
-            // off the pool and re-added at the end, so the samples stay in pool order.
-            var lastPoint = _NodePool.RecycleLast().Point;
+            // Every node after the first is returned to the pool, and the last point is re-added
+            // at the end, so the samples stay in pool order.
+            var lastPoint = _LastNode.Point;
+            _NodePool.Clear(1);
             _LastNode = null;
             while (true)
             {
@@ -486,13 +487,13 @@ namespace OBNELIN.SPICE3.Driver
             _CurveLength = sampledCurveLength + currentNode.DistanceToNext;
 
             var exitHeadingNode = currentNode;
-            // This finds the last segment that has a heading. It relies on at least one segment
-            // having one; a fully degenerate curve would walk to a null Previous.
-            while (exitHeadingNode.Heading == null)
+            // This finds the last segment that has a heading. A fully degenerate curve has none
+            // and leaves the exit heading null.
+            while (exitHeadingNode != null && exitHeadingNode.Heading == null)
             {
                 exitHeadingNode = exitHeadingNode.Previous;
             }
-            _ExitHeading = exitHeadingNode.Heading.Value;
+            _ExitHeading = exitHeadingNode?.Heading;
         }
 
         public static Point3D Compute(Point3D[] coefficients, double t)
