@@ -272,6 +272,8 @@ namespace OBNELIN.SPICE3.Driver
                         blockLevel = pulseCount; // (pulseCount % blockSize)
                         blockValue = 0;
                     }
+                    else if ( pulseCount > 0 )
+                        blockLevel = pulseCount;
                 }
                 else
                 {
@@ -304,8 +306,9 @@ namespace OBNELIN.SPICE3.Driver
                         }
 
                         blockValue >>= bitsPerSample;
-                        // New samples go in at bit 16 and older ones shift right. The first sample
-                        // ends at the low end once the block is full.
+                        // The mask keeps the top bits of the 16-bit power, so the shift by 16 puts
+                        // each new sample at the top of the word and older ones shift right. The
+                        // first sample ends at the low end once the block is full.
                         blockValue |= ( (uint)LastPower & (uint)mask ) << 16;
 
                         if ( ++blockLevel >= blockSize )
