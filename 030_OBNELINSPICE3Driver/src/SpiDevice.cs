@@ -107,13 +107,14 @@ namespace OBNELIN.SPICE3.Driver
                 while (!_isDisposed)
                 {
                     // Reads up to 1020 bytes (255 words); only whole 4-byte words are converted,
-                    // and the word count is result / 4.
-                    var result = _fd.Read(data, offset, 1020);
+                    // and the word count is (offset + result) / 4.
+                    var result = _fd.Read(data, offset, 1020 - offset);
+                    var total = offset + result;
 
                     // Keeps the position within a 4-byte word of any leftover bytes; e.g. offset 0
                     // and a read of 10 bytes gives offset 2 and 2 words.
-                    offset = (offset + result) % 4;
-                    var count = result / 4;
+                    offset = total % 4;
+                    var count = total / 4;
 
                     if (_readEnabled)
                     {
@@ -134,6 +135,11 @@ namespace OBNELIN.SPICE3.Driver
                         {
                             _log.Warn("SPI receiveBuffer is full. Discarded new data!");
                         }
+                    }
+
+                    if (offset > 0)
+                    {
+                        Array.Copy(data, count * 4, data, 0, offset);
                     }
                 }
             }
