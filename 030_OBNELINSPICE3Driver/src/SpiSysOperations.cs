@@ -281,7 +281,7 @@ namespace OBNELIN.SPICE3.Driver
             if (config.PreDelay > 0.0001)
             {
                 //// Note that 2 system clocks are equal to 1 spi clock
-                value |= ((uint)((config.PreDelay * 2 / config.ClockPeriod) + 0.5) - 1) << 16;
+                value |= (((uint)((config.PreDelay * 2 / config.ClockPeriod) + 0.5) - 1) << 16) & SPI_TIMING_PRE_SHOULDER_MASK;
             }
 
             // Set Post-shoulder bits, if used
@@ -295,7 +295,7 @@ namespace OBNELIN.SPICE3.Driver
             if (config.FrameDelay > 0.0001)
             {
                 //// Note that 2 system clocks are equal to 1 spi clock
-                value |= ((uint)((config.FrameDelay * 2 / config.ClockPeriod) + 0.5) - 1) << 8;
+                value |= (((uint)((config.FrameDelay * 2 / config.ClockPeriod) + 0.5) - 1) << 8) & SPI_TIMING_FRAME_DELAY_MASK;
             }
 
             // Set the last group of bits: Bits per frame
