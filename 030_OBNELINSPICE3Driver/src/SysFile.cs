@@ -43,9 +43,8 @@ namespace OBNELIN.SPICE3.Driver
             if (_fileAccess != FileAccess.Write)
             {
                 _readBuffer = new byte[bufferSize];
-                // Half as many chars as bytes; ReadToBuffer checks only the byte count against the
-                // byte buffer, not the decoded chars against this array.
-                _readCharBuffer = new char[bufferSize / 2];
+                // One char per byte, as ASCII decoding yields one char for each byte read.
+                _readCharBuffer = new char[bufferSize];
             }
 
             if (_fileAccess != FileAccess.Read)
@@ -127,24 +126,27 @@ namespace OBNELIN.SPICE3.Driver
             var lines = new List<string>();
             try
             {
-                int start = 0;
-                int end = -1;
-                int len = this.ReadToBuffer();
-                do
+                lock (_lock)
                 {
-                    this.ReadAndParseSingleLine(
-                        ref start,
-                        ref end,
-                        len);
-
-                    if (end >= 0)
+                    int start = 0;
+                    int end = -1;
+                    int len = this.ReadToBuffer();
+                    do
                     {
-                        lines.Add(new string(_readCharBuffer, start, end - start));
-                    }
+                        this.ReadAndParseSingleLine(
+                            ref start,
+                            ref end,
+                            len);
 
-                    start = end;
+                        if (end >= 0)
+                        {
+                            lines.Add(new string(_readCharBuffer, start, end - start));
+                        }
+
+                        start = end;
+                    }
+                    while (end >= 0);
                 }
-                while (end >= 0);
 
                 // An empty file or one without a newline counts as an error.
                 if (lines.Count == 0)
@@ -212,8 +214,11 @@ namespace OBNELIN.SPICE3.Driver
 
         internal string[] ReadItems(int lineIndex)
         {
-            this.ReadLine(out int start, out int end, lineIndex);
-            return new string(_readCharBuffer, start, end - start).Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+            lock (_lock)
+            {
+                this.ReadLine(out int start, out int end, lineIndex);
+                return new string(_readCharBuffer, start, end - start).Split(new[] { ' ', '\n' }, StringSplitOptions.RemoveEmptyEntries);
+            }
         }
 
         internal string ReadItem(int lineIndex, int itemIndex)
@@ -228,15 +233,18 @@ namespace OBNELIN.SPICE3.Driver
 
         internal bool ReadBool(int lineIndex)
         {
-            this.ReadLine(out int start, out int end, lineIndex);
-
-            // Only the first char of the value is checked; "10" reads as true.
-            if (_readCharBuffer[start] != '1' && _readCharBuffer[start] != '0')
+            lock (_lock)
             {
-                throw new FormatException("Expected value 0 or 1");
-            }
+                this.ReadLine(out int start, out int end, lineIndex);
 
-            return _readCharBuffer[start] == '1';
+                // Only the first char of the value is checked; "10" reads as true.
+                if (_readCharBuffer[start] != '1' && _readCharBuffer[start] != '0')
+                {
+                    throw new FormatException("Expected value 0 or 1");
+                }
+
+                return _readCharBuffer[start] == '1';
+            }
         }
 
         internal int ReadDecimal()
@@ -246,23 +254,26 @@ namespace OBNELIN.SPICE3.Driver
 
         internal int ReadDecimal(int lineIndex)
         {
-            this.ReadLine(out int start, out int end, lineIndex);
-            var num = 0;
-            // Stops at the first non-digit; no sign is handled, and an empty value gives 0.
-            for (var i = start; i < end; i++)
+            lock (_lock)
             {
-                if (_readCharBuffer[i] >= '0' && _readCharBuffer[i] <= '9')
+                this.ReadLine(out int start, out int end, lineIndex);
+                var num = 0;
+                // Stops at the first non-digit; no sign is handled, and an empty value gives 0.
+                for (var i = start; i < end; i++)
                 {
-                    num *= 10;
-                    num += _readCharBuffer[i] - '0';
+                    if (_readCharBuffer[i] >= '0' && _readCharBuffer[i] <= '9')
+                    {
+                        num *= 10;
+                        num += _readCharBuffer[i] - '0';
+                    }
+                    else
+                    {
+                        break;
+                    }
                 }
-                else
-                {
-                    break;
-                }
-            }
 
-            return num;
+                return num;
+            }
         }
 
         internal uint ReadHex32()
@@ -288,51 +299,54 @@ namespace OBNELIN.SPICE3.Driver
 
         internal ulong ReadHex64(int lineIndex)
         {
-            this.ReadLine(out int start, out int end, lineIndex);
-            var hex = 0UL;
-            var isHex = false;
-            for (var i = start; i < end; i++)
+            lock (_lock)
             {
-                // Digits start after the first 'x', so "0x1F" and "value x1F" both parse.
-                if (_readCharBuffer[i] == 'x')
+                this.ReadLine(out int start, out int end, lineIndex);
+                var hex = 0UL;
+                var isHex = false;
+                for (var i = start; i < end; i++)
                 {
-                    isHex = true;
-                    start = i + 1;
-                    break;
+                    // Digits start after the first 'x', so "0x1F" and "value x1F" both parse.
+                    if (_readCharBuffer[i] == 'x')
+                    {
+                        isHex = true;
+                        start = i + 1;
+                        break;
+                    }
                 }
-            }
 
-            if (!isHex)
-            {
-                throw new FormatException("String is not in hex format");
-            }
+                if (!isHex)
+                {
+                    throw new FormatException("String is not in hex format");
+                }
 
-            // Digits past 16 overflow silently; ReadHex32 detects values over 32 bits only while
-            // they still fit in 64.
-            for (var i = start; i < end; i++)
-            {
-                if (_readCharBuffer[i] >= '0' && _readCharBuffer[i] <= '9')
+                // Digits past 16 overflow silently; ReadHex32 detects values over 32 bits only while
+                // they still fit in 64.
+                for (var i = start; i < end; i++)
                 {
-                    hex *= 16;
-                    hex += (ulong)(_readCharBuffer[i] - '0');
+                    if (_readCharBuffer[i] >= '0' && _readCharBuffer[i] <= '9')
+                    {
+                        hex *= 16;
+                        hex += (ulong)(_readCharBuffer[i] - '0');
+                    }
+                    else if (_readCharBuffer[i] >= 'A' && _readCharBuffer[i] <= 'F')
+                    {
+                        hex *= 16;
+                        hex += (ulong)(_readCharBuffer[i] - 'A' + 10);
+                    }
+                    else if (_readCharBuffer[i] >= 'a' && _readCharBuffer[i] <= 'f')
+                    {
+                        hex *= 16;
+                        hex += (ulong)(_readCharBuffer[i] - 'a' + 10);
+                    }
+                    else
+                    {
+                        break;
+                    }
                 }
-                else if (_readCharBuffer[i] >= 'A' && _readCharBuffer[i] <= 'F')
-                {
-                    hex *= 16;
-                    hex += (ulong)(_readCharBuffer[i] - 'A' + 10);
-                }
-                else if (_readCharBuffer[i] >= 'a' && _readCharBuffer[i] <= 'f')
-                {
-                    hex *= 16;
-                    hex += (ulong)(_readCharBuffer[i] - 'a' + 10);
-                }
-                else
-                {
-                    break;
-                }
-            }
 
-            return hex;
+                return hex;
+            }
         }
 
         internal string ReadAll()
@@ -341,8 +355,11 @@ namespace OBNELIN.SPICE3.Driver
 
             try
             {
-                int len = ReadToBuffer();
-                return new string(_readCharBuffer, 0, len);
+                lock (_lock)
+                {
+                    int len = ReadToBuffer();
+                    return new string(_readCharBuffer, 0, len);
+                }
             }
             catch (IOException ex)
             {
