@@ -58,6 +58,7 @@ public partial class CardConnection : UserControl
 
         if (!string.IsNullOrEmpty(ip))
         {
+            this.cmbCards.ItemsSource = null;
             this.cmbCards.Items.Add(new ComboBoxItem()
             {
                 Content = ip,
