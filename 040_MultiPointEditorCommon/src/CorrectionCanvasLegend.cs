@@ -42,6 +42,7 @@ public class CorrectionCanvasLegend : Canvas
 	public CorrectionCanvasLegend()
 	{
 		Width = _defaultWidth;
+		GenerateBrush();
 
 		// Set background to MahApps accent brush
 		Background = (Brush)Application.Current.FindResource("MahApps.Brushes.Accent2");
