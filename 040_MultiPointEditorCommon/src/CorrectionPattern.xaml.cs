@@ -304,7 +304,7 @@ namespace MultiPointEditor.Common
                 // With the ratio locked, the other dimension is scaled from the old row count
                 // before _rows is overwritten. _suspendUpdate stops Columns from calling back into
                 // Rows. With 3 x 3 and Rows set to 5, Columns becomes 3*5/3 = 5.
-                if (IsRatioLocked && !_suspendUpdate)
+                if (IsRatioLocked && !_suspendUpdate && value != 0 && _rows != 0)
                 {
                     _suspendUpdate = true;
                     // This is integer division, so the result truncates. With 3 rows and 4
@@ -325,7 +325,7 @@ namespace MultiPointEditor.Common
             get { return this._columns; }
             set
             {
-                if (IsRatioLocked && !_suspendUpdate)
+                if (IsRatioLocked && !_suspendUpdate && value != 0 && _columns != 0)
                 {
                     _suspendUpdate = true;
                     // Mirrors the Rows setter. The old _columns is used because it is assigned
@@ -616,6 +616,11 @@ namespace MultiPointEditor.Common
                     MessageBoxImage.Information);
                 return;
             }
+            if (GridType == "3d" && this.CorrectionFile == null)
+            {
+                MessageBox.Show("A correction file must be loaded to generate the correction pattern.", "Info", MessageBoxButton.OK, MessageBoxImage.Information);
+                return;
+            }
             generatePattern(newZ, newM, true);
         }
 
@@ -638,8 +643,8 @@ namespace MultiPointEditor.Common
 
         private void generatePattern(double z, double m, bool updateUi)
         {
-            // The 3D pattern takes the correction file, and no pattern is built without one.
-            if (this.CorrectionFile == null) throw new InvalidOperationException("A correction file must be loaded to generate the correction pattern.");
+            // The 3D pattern takes the correction file, and no 3D pattern is built without one.
+            if (GridType == "3d" && this.CorrectionFile == null) throw new InvalidOperationException("A correction file must be loaded to generate the correction pattern.");
             // Goes through the dispatcher because Mark also calls this method from a worker task.
             Application.Current.Dispatcher.Invoke(() => Cursor = Cursors.Wait);
 
@@ -868,6 +873,11 @@ namespace MultiPointEditor.Common
             {
                 MessageBox.Show("Number of columns/rows must be at least two.", "Info", MessageBoxButton.OK,
                     MessageBoxImage.Information);
+                return;
+            }
+            if (GridType == "3d" && this.CorrectionFile == null)
+            {
+                MessageBox.Show("A correction file must be loaded to generate the correction pattern.", "Info", MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
             }
 
