@@ -20,7 +20,7 @@ namespace MultiPointEditor.Common
         /// <summary>
         /// The measurement table
         /// </summary>
-        public MeasurementTable Measurements { get => _measurements; set { _measurements = value; InvalidateVisual(); } }
+        public MeasurementTable Measurements { get => _measurements; set { _measurements = value; UpdateReduction(); InvalidateVisual(); } }
         /// <summary>
         /// The zoom level of the measurement table.
         /// </summary>
@@ -110,7 +110,7 @@ namespace MultiPointEditor.Common
             windowWidth = Measurements.FieldParameter.FieldSizeX + DistanceToBorder;
             // Negative height makes the scale transform flip Y so that positive field Y is drawn
             // upward.
-            windowHeight = -Measurements.FieldParameter.FieldSizeY + DistanceToBorder;
+            windowHeight = -Measurements.FieldParameter.FieldSizeY - DistanceToBorder;
 
             // Transforms are pushed in this order so that field coordinates are first shifted to
             // the window origin, then scaled, then moved to the viewport.
