@@ -97,8 +97,8 @@ namespace MultiPointEditor.Common
 
             if (e.Key == Key.C && (Keyboard.Modifiers & ModifierKeys.Control) == ModifierKeys.Control)
             {
-                // Copy uses the full data height for the row flip and no start offsets, so it
-                // matches the displayed cells only when the grid is not truncated.
+                // Copy maps grid cells through the visible window and its start offsets, so it
+                // matches the displayed cells.
                 int dataRows = _data[0].GetLength(0);
                 var selectedCells = fastGrid.GetSelectedModelCells();
                 if (!selectedCells.Any())
@@ -107,12 +107,12 @@ namespace MultiPointEditor.Common
                 StringBuilder str = new StringBuilder();
                 int? lastDataRow = null;
                 // Sorting by grid row gives data rows from top to bottom, and a new data row
-                // starts a new clipboard line. Within a row the columns are emitted in descending
+                // starts a new clipboard line. Within a row the columns are emitted in ascending
                 // order.
-                foreach (var cell in selectedCells.Where(x=>x.Row != null && x.Column != null).OrderBy(x=>x.Row).ThenByDescending(x=>x.Column))
+                foreach (var cell in selectedCells.Where(x=>x.Row != null && x.Column != null).OrderBy(x=>x.Row).ThenBy(x=>x.Column))
                 {
-                    int dataRow = dataRows - 1 - cell.Row.Value;
-                    int dataColumn = cell.Column.Value;
+                    int dataRow = ToDataRow(cell.Row.Value);
+                    int dataColumn = cell.Column.Value + _startColumn;
                     if(lastDataRow != null) 
                     {
                         if (lastDataRow != dataRow)
@@ -148,10 +148,13 @@ namespace MultiPointEditor.Common
                 for (int i = 0; i < rows.Length; i++)
                 {
                     var row = rows[i];
-                    // Skipped rows leave matrix[i] null. The later loop reads matrix[i].Length, so
-                    // a blank line between data lines fails there.
+                    // Skipped rows get an empty cell array, so a blank line between data lines
+                    // writes nothing.
                     if (row == "")
+                    {
+                        matrix[i] = new double[0];
                         continue;
+                    }
                     var columns = row.Split('\t');
                     var cells = new double[columns.Length];
                     for(int j = 0; j < columns.Length; j++)
@@ -185,8 +188,8 @@ namespace MultiPointEditor.Common
                 if (countValues > 1)
                 {
                     var firstCell = selectedCells.First();
-                    var lastRow = (dataRows - 1 - firstCell.Row).GetValueOrDefault();
-                    var lastColumn = firstCell.Column.GetValueOrDefault();
+                    var lastRow = ToDataRow(firstCell.Row.GetValueOrDefault());
+                    var lastColumn = firstCell.Column.GetValueOrDefault() + _startColumn;
                     for (int i = matrix.Length - 1; i >= 0; i--) 
                     {
                         for (int j = 0; j < matrix[i].Length; j++)
@@ -202,8 +205,8 @@ namespace MultiPointEditor.Common
                     // 3x3 selection sets nine cells.
                     foreach (var cell in selectedCells.Where(x => x.Row != null && x.Column != null))
                     {
-                        int dataRow = dataRows - 1 - cell.Row.Value;
-                        int dataColumn = cell.Column.Value;
+                        int dataRow = ToDataRow(cell.Row.Value);
+                        int dataColumn = cell.Column.Value + _startColumn;
                         _data[_selectedAxis][dataRow, dataColumn] = matrix[0][0] / DataScale;
                     }
                 }
@@ -250,9 +253,9 @@ namespace MultiPointEditor.Common
                 this._columnCount = _dataColumnCount;
             }
 
-            // Uses > rather than >=, so a SelectedAxis equal to the axis count is kept.
-            // GetCellText then guards it by returning empty text.
-            if (this.SelectedAxis > _data.GetLength(0))
+            // A SelectedAxis outside the available axes falls back to axis 0.
+            // GetCellText also guards it by returning empty text.
+            if (this.SelectedAxis >= _data.GetLength(0))
                 this.SelectedAxis = 0;
 
             this.NotifyRefresh();
