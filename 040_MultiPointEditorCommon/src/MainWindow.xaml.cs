@@ -665,6 +665,7 @@ public partial class MainWindow : INotifyPropertyChanged
 
         if (!SaveAsCorrections())
         {
+            IsDirty = true;
             MessageBox.Show("Be sure to save the correction file before marking.\nOtherwise the card will mark the pattern with the untransformed correction file.", "Correction file mismatch", MessageBoxButton.OK, MessageBoxImage.Warning);
         }
 
@@ -964,6 +965,9 @@ public partial class MainWindow : INotifyPropertyChanged
             return;
 
         var filename = e.Parameter.ToString();
+
+        if (!WarnAndSaveIfDirty())
+            return;
 
         OpenFile(filename);
     }
@@ -1302,6 +1306,7 @@ public partial class MainWindow : INotifyPropertyChanged
             return;
 
         FieldCorrection.ConvertTo2D(dlg.SelectedLayer);
+        IsDirty = true;
         UpdateMainView();
     }
 
@@ -2414,6 +2419,9 @@ public partial class MainWindow : INotifyPropertyChanged
         {
             string[] files = (string[])e.Data.GetData(DataFormats.FileDrop);
             // Only the first dropped file is opened.
+            if (!WarnAndSaveIfDirty())
+                return;
+
             OpenFile(files[0]);
         }
     }
