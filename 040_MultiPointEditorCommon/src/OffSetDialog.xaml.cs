@@ -45,12 +45,19 @@ namespace MultiPointEditor.Common
 
         private void btOk_Click(object sender, RoutedEventArgs e)
         {
-            XOffset = Convert.ToDouble(tbXOffset.Text);
-            YOffset = Convert.ToDouble(tbYOffset.Text);
-            Z1Offset = Convert.ToDouble(tbZ1Offset.Text);
-            Z2Offset = Convert.ToDouble(tbZ2Offset.Text);
-            ZCameraOffset = Convert.ToDouble(tbCameraOffset.Text);
-            ZMiscOffset = Convert.ToDouble(tbMiscOffset.Text);
+            try
+            {
+                XOffset = Convert.ToDouble(tbXOffset.Text);
+                YOffset = Convert.ToDouble(tbYOffset.Text);
+                Z1Offset = Convert.ToDouble(tbZ1Offset.Text);
+                Z2Offset = Convert.ToDouble(tbZ2Offset.Text);
+                ZCameraOffset = Convert.ToDouble(tbCameraOffset.Text);
+                ZMiscOffset = Convert.ToDouble(tbMiscOffset.Text);
+            }
+            catch (FormatException)
+            {
+                return;
+            }
             UnitMm = cbiMm.IsSelected;
             // mm also yields 16, so callers check UnitMm before using BitScale.
             BitScale = cbiPercent.IsSelected ? 10485.75 : cbiBit20.IsSelected ? 1 : 16;
