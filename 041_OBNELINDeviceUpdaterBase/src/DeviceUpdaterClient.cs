@@ -183,6 +183,7 @@ namespace OBNELIN.DeviceUpdater.Base
             HttpContent content = new StreamContent(fileToUpload);
             HttpRequestMessage msg = new HttpRequestMessage
             {
+                Method = HttpMethod.Post,
                 Content = content,
                 RequestUri = new Uri(Url),
             };
@@ -196,9 +197,12 @@ namespace OBNELIN.DeviceUpdater.Base
             {
                 track.Start();
                 HttpResponseMessage result = await Http.SendAsync(msg);
+                result.EnsureSuccessStatusCode();
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                _logger.Error(ex, $"{nameof(UploadFirmwareProgressAsync)} {_hostIPAddress} - {Url}");
+                throw;
             }
             finally
             {
