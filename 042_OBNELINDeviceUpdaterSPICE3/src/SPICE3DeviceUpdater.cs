@@ -128,6 +128,8 @@ namespace OBNELIN.DeviceUpdater.SPICE3
             // step with it.
             d.Properties = Newtonsoft.Json.JsonConvert.SerializeObject(props);
             d.Status = card.Status;
+            d.Username = card.Username;
+            d.Password = card.Password;
             return d;
         }
 
@@ -332,10 +334,14 @@ namespace OBNELIN.DeviceUpdater.SPICE3
         /// </summary>
         /// <param name="device"></param>
         /// <returns></returns>
-        private async Task MonitorUpdateAsync(Device device)
+        private Task MonitorUpdateAsync(Device device)
+        {
+            return MonitorUpdateAsync(device, new FirmwareUpdateProgress(this, device));
+        }
+
+        private async Task MonitorUpdateAsync(Device device, FirmwareUpdateProgress progress)
         {
             var card = Device2Card(device);
-            var progress = new FirmwareUpdateProgress(this, device);
 
             var failedArgs = new CompletedEventArgs()
             {
@@ -389,10 +395,10 @@ namespace OBNELIN.DeviceUpdater.SPICE3
 
         public void Update(IEnumerable<Device> devices, string imageFilename)
         {
-            var cards = Devices2Cards(devices.ToArray());
-            // Devices whose description is not a SPICE3 one get a failure event, but they are not
-            // filtered out. Cards were already built for every device above, and all of them are
-            // passed on.
+            var spice3Devices = devices.Where(d => Regex.Match(d.Description, @"^SPICE3:").Success).ToArray();
+            var cards = Devices2Cards(spice3Devices);
+            // Devices whose description is not a SPICE3 one get a failure event and are filtered
+            // out. Cards are built only for SPICE3 devices, and only those are passed on.
             foreach (var device in devices)
             {
                 if (!Regex.Match(device.Description, @"^SPICE3:").Success)
@@ -407,7 +413,7 @@ namespace OBNELIN.DeviceUpdater.SPICE3
                 }
             }
 
-            UpdateSPICE3Parallel(cards, devices.ToArray(), imageFilename);
+            UpdateSPICE3Parallel(cards, spice3Devices, imageFilename);
         }
 
         private void UpdateSPICE3Parallel(CardInfoExtended[] cards, Device[] devices, string imageFilename)
@@ -479,13 +485,18 @@ namespace OBNELIN.DeviceUpdater.SPICE3
                     uploadLimiter.Release();
                     return;
                 }
+                catch
+                {
+                    uploadLimiter.Release();
+                    throw;
+                }
                 progress.SetUpdating();
                 uploadLimiter.Release();
                 Logger.Debug("Firmware Upload Done.");
             }
             // Monitoring opens a new session from the device data, using the credentials stored on
             // the Device, after the upload session is disposed.
-            await MonitorUpdateAsync(device);
+            await MonitorUpdateAsync(device, progress);
             return;
         }
 
