@@ -46,7 +46,7 @@ namespace OBNELIN.DeviceUpdater.SPICE3
 			};
 			Http = new HttpClient(WebRequestHandler)
 			{
-				Timeout = UploadTimeout,
+				Timeout = Timeout.InfiniteTimeSpan,
 			};
 		}
 
