@@ -1031,9 +1031,8 @@ namespace OBNELIN.Marker.CamerasPlugin
                 if (Count == 0) return null;
                 var topFocusLevel = GetFocusLevels()[0];
                 // Keys are stored in micrometres while GetFocusLevels returns millimetres, so the
-                // top level is multiplied back by 1000; an unmatched key makes the dictionary
-                // indexer throw.
-                var key = (int)(topFocusLevel * 1000);
+                // top level is multiplied back by 1000 and rounded to the stored key.
+                var key = (int)Math.Round(topFocusLevel * 1000);
                 return _dicCalibrationData[key];
             }
 
@@ -1218,7 +1217,7 @@ namespace OBNELIN.Marker.CamerasPlugin
             SKBitmap skb;
 
             var bitmapSource = CreateBitmapSourceFromMat(TakePictureMatInternal(isRectify, isCrossHair, crossHairSize, crossHairThickness, crossHairColor, scale));
-            skb = bitmapSource.ToSKBitmap();
+            skb = bitmapSource?.ToSKBitmap();
 
             bmpHolder.Bitmap = skb;
             return bmpHolder;
@@ -1242,9 +1241,8 @@ namespace OBNELIN.Marker.CamerasPlugin
 
             if (isToClear || this.ScanFieldImage == null)
             {
-                // Mat takes rows first, so fieldSize.x is used as the row count here; a non-square
-                // field gives an image with width and height swapped.
-                ScanFieldImage = new Mat((int)fieldSize.x, (int)fieldSize.y, DepthType.Cv8U, taken.NumberOfChannels);
+                // Mat takes rows first, so fieldSize.y is used as the row count here.
+                ScanFieldImage = new Mat((int)fieldSize.y, (int)fieldSize.x, DepthType.Cv8U, taken.NumberOfChannels);
                 MCvScalar scalarOfblack;
                 if (taken.NumberOfChannels == 1)
                 {
@@ -1412,14 +1410,20 @@ namespace OBNELIN.Marker.CamerasPlugin
             {
                 width = dest.Cols - x;
                 Rectangle roi2 = new Rectangle(0, 0, width, height);
-                source = new Mat(source, roi2);
+                if (width > 0 && height > 0)
+                {
+                    source = new Mat(source, roi2);
+                }
             }
 
             if (y < 0)
             {
                 height = height + y;
                 Rectangle roi2 = new Rectangle(0, -y, width, height);
-                source = new Mat(source, roi2);
+                if (width > 0 && height > 0)
+                {
+                    source = new Mat(source, roi2);
+                }
                 y = 0;
             }
 
@@ -1887,9 +1891,9 @@ namespace OBNELIN.Marker.CamerasPlugin
             BitmapData bitmapData = bmp.LockBits(bounds, ImageLockMode.ReadWrite, bmp.PixelFormat);
             PixelFormat format = bmp.PixelFormat;
             IntPtr ptr = bitmapData.Scan0;
-            // With the camera's field size the row step is set to the pixel width, which fits only
-            // 8-bit single-channel rows without padding; otherwise the bitmap's stride is used.
-            int fieldWidth = useOwnFieldSize ? width : bitmapData.Stride;
+            // The row step is the bitmap's byte stride, which holds for every pixel format and
+            // field size.
+            int fieldWidth = bitmapData.Stride;
             Mat mat;
             if (format == PixelFormat.Format8bppIndexed)
             {
