@@ -385,16 +385,16 @@ namespace OBNELIN.Marker.CamerasPlugin.Emulator
 
 			if (virtFovX0 + fovW > _bigPictureMat.Width)
 			{
-				ww = _bigPictureMat.Width - virtFovX0;
+				ww = _bigPictureMat.Width - xx;
 			}
 
 			if (virtFovY0 + fovH > _bigPictureMat.Height)
 			{
-				hh = _bigPictureMat.Height - virtFovY0;
+				hh = _bigPictureMat.Height - yy;
 			}
 
 			Rectangle roiRect = new Rectangle(xx, yy, ww, hh);
-			Mat roi = new Mat(_bigPictureMat, roiRect);
+			using Mat roi = new Mat(_bigPictureMat, roiRect);
 
 			// From here virtFovX0/virtFovY0 mean the paste offset inside transparentMat, not the
 			// position in the big picture.
@@ -410,11 +410,19 @@ namespace OBNELIN.Marker.CamerasPlugin.Emulator
 			// handle scaling of image and get downscaled image
 			Mat resultMat = CreateDownscaledTakenPicture(transparentMat,
 				isCrossHair, crossHairSize, crossHairThickness, crossHairColor, scale);
+			if (!ReferenceEquals(resultMat, transparentMat))
+			{
+				transparentMat.Dispose();
+			}
 
 			Mat returnMat;
 			if (isRectify)
 			{
 				returnMat = Rectify(positionPixel, resultMat);
+				if (!ReferenceEquals(returnMat, resultMat))
+				{
+					resultMat.Dispose();
+				}
 			}
 			else
 			{
