@@ -340,9 +340,9 @@ namespace OBNELIN.Marker.CamerasPlugin.Emulator
             if (y < 0)
                 uncroppedTakenPictureHeight = cameraHeight + y;
             if (x + cameraWidth > _bigPictureMat.Width)
-                uncroppedTakenPictureWidth = _bigPictureMat.Width - x;
+                uncroppedTakenPictureWidth = _bigPictureMat.Width - uncroppedTakenPictureStartX;
             if (y + cameraHeight > _bigPictureMat.Height)
-                uncroppedTakenPictureHeight = _bigPictureMat.Height - y;
+                uncroppedTakenPictureHeight = _bigPictureMat.Height - uncroppedTakenPictureStartY;
 
             // Cut section from big picture
             var uncroppedTakenPictureROI = new System.Drawing.Rectangle(uncroppedTakenPictureStartX, uncroppedTakenPictureStartY, uncroppedTakenPictureWidth, uncroppedTakenPictureHeight);
