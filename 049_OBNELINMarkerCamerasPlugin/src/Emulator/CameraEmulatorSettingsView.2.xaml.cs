@@ -639,12 +639,12 @@ namespace OBNELIN.Marker.CamerasPlugin.Emulator
             if (idx < 0)
             {
                 CameraInfos.Add(ci);
+                idx = CameraInfos.Count - 1;
                 RaisePropertyChanged("CameraInfos");
             }
             if (repaint)
             {
-                // For a newly added camera idx stays -1, which clears the combo box selection
-                // rather than selecting the new entry.
+                // For a newly added camera idx points at the new entry, so it is selected.
                 CameraComboBox.SelectedIndex = idx;
 
             }
