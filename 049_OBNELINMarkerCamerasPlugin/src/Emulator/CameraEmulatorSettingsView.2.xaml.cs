@@ -567,6 +567,10 @@ namespace OBNELIN.Marker.CamerasPlugin.Emulator
             // chosen head.
             Camera.ScanHead = ScanHead;
             CameraInfo = (VirtualCameraDeviceInfo)CameraComboBox.SelectedItem;
+            if (CameraInfo == null)
+            {
+                return;
+            }
             Camera.Connect(CameraInfo.DisplayID);
             IsConnected = Camera.IsConnected;
             CalibrationUserControl.ShowCameraData();

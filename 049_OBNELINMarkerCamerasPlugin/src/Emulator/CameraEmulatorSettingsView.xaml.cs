@@ -398,6 +398,10 @@ public partial class CameraEmulatorSettingsView : BaseBindableView, ITabbedView,
         CameraEmulator.ScanHead = ScanHead;
 
         CameraInfo = (VirtualCameraDeviceInfo)cameraComboBox.SelectedItem;
+        if (CameraInfo == null)
+        {
+            return;
+        }
         CameraEmulator.Connect(CameraInfo.DisplayID);
         IsConnected = CameraEmulator.IsConnected;
         CalibrationUserControl.ShowCameraData();
