@@ -905,12 +905,15 @@ namespace OBNELIN.Marker.CamerasPlugin.JAICamera
             {
                 w = (int)Math.Ceiling(wantedWidth / 16.0) * 16;
                 x = (FieldWidthMaxPixel - w) / 2;
-                ok = x % 16 == 0;
+                // Exact centring on a multiple of 16 is only possible when the maximum width is
+                // congruent to 0 or 1 modulo 16; otherwise the offset is rounded down below.
+                ok = x % 16 == 0 || FieldWidthMaxPixel % 16 > 1;
                 if (!ok)
                 {
                     wantedWidth += 16;
                 }
             } while (!ok);
+            x -= x % 16;
 
 
             do

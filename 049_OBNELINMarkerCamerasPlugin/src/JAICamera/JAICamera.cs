@@ -874,10 +874,13 @@ namespace OBNELIN.Marker.CamerasPlugin.JAICamera
                 w = (int)Math.Ceiling(wantedWidth / (double)rangeWidth) * rangeWidth;
                 x = (FieldWidthMaxPixel - w) / 2;
 
-                redoCalc = x % rangeWidth != 0;
+                // Exact centring on a multiple of 16 is only possible when the maximum width is
+                // congruent to 0 or 1 modulo 16; otherwise the offset is rounded down below.
+                redoCalc = x % rangeWidth != 0 && FieldWidthMaxPixel % rangeWidth <= 1;
                 if (redoCalc) wantedWidth += rangeWidth;
             }
             while (redoCalc);
+            x -= x % rangeWidth;
 
             do
             {
