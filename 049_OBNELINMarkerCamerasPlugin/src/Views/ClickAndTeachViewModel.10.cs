@@ -354,6 +354,7 @@ namespace OBNELIN.Marker.CamerasPlugin.Views
 
                 // FloodFill requires a mask two pixels wider and higher than the filled image.
                 Mat mask = new Mat(result.Height + 2, result.Width + 2, DepthType.Cv8U, 1);
+                mask.SetTo(new MCvScalar(0));
 
                 // Floodfill in result Mat
                 CvInvoke.FloodFill(result, mask, maxLoc, valueToCheck, out var _, new MCvScalar(0.1), new MCvScalar(1.0));
