@@ -300,9 +300,10 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
                 {
                     // The alignment-line path only resizes the frame to the view size. It skips
                     // brightness, rotation, the gray profile and the cross hairs.
-                    var newCopyEmgu2 = new Mat();
+                    using var newCopyEmgu2 = new Mat();
                     var size = newCopyEmgu.ResizeTo(LiveViewWidth, LiveViewHeight);
-                    CvInvoke.Resize(newCopyEmgu.Clone(), newCopyEmgu2, size, 0, 0, Inter.Linear);
+                    using (var clone = newCopyEmgu.Clone())
+                        CvInvoke.Resize(clone, newCopyEmgu2, size, 0, 0, Inter.Linear);
                     LiveViewImage = BasePluginCamera.CreateBitmapSourceFromMat(newCopyEmgu2);
                 }
                 else
@@ -367,6 +368,7 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
                     }
 
                     LiveViewImage = BasePluginCamera.CreateBitmapSourceFromMat(newCopyEmgu);
+                    newCopyEmgu.Dispose();
 
                     if (IsPreviewChecked)
                     { 

@@ -520,15 +520,17 @@ namespace OBNELIN.Marker.CamerasPlugin.Views
                 _liveViewCanvasMat = new Mat((int)canvasHeight, (int)canvasWidth, DepthType.Cv8U, _numberOfChannels);
             }
 
+            Mat rotatedPictureMat = null;
             // The scan field image shown during tiling is never rotated.
             if (!_isTilingInProgress && _liveViewRotation != 0)
             {
                 // RotateStep90 works in place, so the camera's own Mat is cloned before rotating.
-                pictureMat = pictureMat.Clone(); // Clone it so that the original image is not affected
+                pictureMat = rotatedPictureMat = pictureMat.Clone(); // Clone it so that the original image is not affected
                 BasePluginCamera.RotateStep90(pictureMat, (BasePluginCamera.Rotation)_liveViewRotation);
             }
 
             var scaledPictureSize = PutPictureCenteredInCanvas(pictureMat, _liveViewCanvasMat);
+            rotatedPictureMat?.Dispose();
 
             var background = new ImageBrush(BasePluginCamera.CreateBitmapSourceFromMat(_liveViewCanvasMat));
             LiveViewBackground = background;
@@ -603,6 +605,7 @@ namespace OBNELIN.Marker.CamerasPlugin.Views
             {
                 // If the native resize fails, the canvas keeps its previous content and the caller
                 // still gets the computed size, so the crosshair math below keeps working.
+                scaledPictureMat.Dispose();
                 return scaledPictureSize;
             }
 
@@ -621,6 +624,7 @@ namespace OBNELIN.Marker.CamerasPlugin.Views
                 canvasMat.SetTo(new MCvScalar(255));
             }
             BasePluginCamera.PutMatIntoMat(scaledPictureMat, (int)newX, (int)newY, canvasMat);
+            scaledPictureMat.Dispose();
 
             return scaledPictureSize;
         }
@@ -715,7 +719,7 @@ namespace OBNELIN.Marker.CamerasPlugin.Views
             {
 
                 _camera.TransformedScanFieldImage?.Dispose();
-                _camera.TransformedScanFieldImage = new Mat(_camera.BigPictureMat.Width, _camera.BigPictureMat.Height, DepthType.Cv8U, _numberOfChannels);
+                _camera.TransformedScanFieldImage = new Mat(_camera.BigPictureMat.Height, _camera.BigPictureMat.Width, DepthType.Cv8U, _numberOfChannels);
 
                 PutPictureCenteredInCanvas(_camera.BigPictureMat, _camera.TransformedScanFieldImage);
                 SetCanvasBackground();
