@@ -437,8 +437,8 @@ namespace OBNELIN.Marker.CamerasPlugin.Views
             double canvasRatio = canvasSizePxl.x / canvasSizePxl.y;
             double cameraImageRatio = cameraSizeWrld.x / cameraSizeWrld.y;
 
-            double posX = size.x;
-            double posY = offset.x;
+            double posX = offset.x;
+            double posY = offset.y;
 
             //calc real scanhead offset to displayed position
             dvec3 scanHeadOffsetWrld = GetScanHeadOffsetWrld();
