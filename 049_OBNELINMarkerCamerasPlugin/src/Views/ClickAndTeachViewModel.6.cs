@@ -89,7 +89,7 @@ namespace OBNELIN.Marker.CamerasPlugin.Views
                 BaseScanController scanController = GetUsedScanController(_camera);
                 foreach (OBNELIN.Marker.Configuration.WorkspaceConfiguration.ScanControllerSettings item in workspaceConfig.ScanControllers)
                 {
-                    if (item.Name == scanController.PluginMetadata.ShortLabel)
+                    if (scanController != null && item.Name == scanController.PluginMetadata.ShortLabel)
                     {
                         sizeWrld = item.FieldSize;
                         offsetWrld = item.Offset;
