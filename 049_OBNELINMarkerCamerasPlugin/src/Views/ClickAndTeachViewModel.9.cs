@@ -408,6 +408,8 @@ namespace OBNELIN.Marker.CamerasPlugin.Views
             // the first match is used.
             var template = CreateTemplate(templateSizePxl, !isBlackBackground);
             var foundPointsPxl = FindMatchingPositions(scanOffset, dvec3.Zero, template, true, arePicturesToSave ? "ClickAndTeachFoundCenter.png" : "");
+            if (foundPointsPxl.Count == 0)
+                return false;
             var foundCenterPxl = foundPointsPxl[0];
 
             // find the borders
