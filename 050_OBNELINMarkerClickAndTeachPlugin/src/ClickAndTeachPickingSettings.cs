@@ -12,6 +12,8 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
     public class ClickAndTeachPickingSettings
     {
         #region Fields
+        private readonly object _pickingEventLock = new object();
+        private Task _lastPickingEventTask = Task.FromResult<object>(null);
         #endregion Fields
         #region Constructors
         public ClickAndTeachPickingSettings()
@@ -44,10 +46,13 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
             arg.Settings = this;
             // Handlers run on a thread-pool thread, not the caller's thread, so WPF UI work inside
             // a handler must be marshalled back, and raising returns before handlers finish.
-            Task.Run(() =>
+            lock (_pickingEventLock)
             {
-                PickingEvent?.Invoke(sender, arg);
-            });
+                _lastPickingEventTask = _lastPickingEventTask.ContinueWith(_ =>
+                {
+                    PickingEvent?.Invoke(sender, arg);
+                }, TaskScheduler.Default);
+            }
         }
         #endregion Delegates and Events
 
