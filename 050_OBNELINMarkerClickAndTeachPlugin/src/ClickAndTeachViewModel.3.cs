@@ -463,8 +463,8 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
             // The offset is converted back to pixel coordinates with Y pointing down, measured
             // from the Mat's centre.
             return new Point(
-                fieldImageCenterPixelX + imageMat.Width / 2,
-                imageMat.Height / 2 - fieldImageCenterPixelY);
+                fieldImageCenterPixelX + (int)matSize.Width / 2,
+                (int)matSize.Height / 2 - fieldImageCenterPixelY);
         }
 
 
@@ -480,7 +480,7 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
             // 800x600 at factor 1.5 becomes 1200x900.
             matSizeIncZoom.Width = (int)(matSizeIncZoom.Width * zoomFactor);
             matSizeIncZoom.Height = (int)(matSizeIncZoom.Height * zoomFactor);
-            Mat newRescaleMat = new();
+            using Mat newRescaleMat = new();
 
             try
             {
@@ -934,6 +934,7 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
 
             if (ii)
             {
+                ii = false;
                 hf.GetEvent<WaveLengthCalibrationFinishedEvent>().Publish(false);
             }
 
