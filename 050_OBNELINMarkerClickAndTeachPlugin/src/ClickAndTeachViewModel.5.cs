@@ -452,10 +452,10 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
             AppendMarkableCrossToLayer(refLayer, p2, circleRad);
             AppendMarkableCrossToLayer(refLayer, p3, circleRad);
             AppendMarkableCrossToLayer(refLayer, p4, circleRad);
-            ShowMessage(string.Format(Resources.Code_Testing__upper_left___x____y___0___1___364, (p1 / 1E3)), NotificationType.Info);
-            ShowMessage(string.Format(Resources.Codes_Testing__upper_right___x____y___0___1___370, (p2 / 1E3)), NotificationType.Info);
-            ShowMessage(string.Format(Resources.Codes_Testing__lower_left___x____y___0___1___367, (p3 / 1E3)), NotificationType.Info);
-            ShowMessage(string.Format(Resources.Codes_Testing__lower_right___x____y___0___1___949, (p4 / 1E3)), NotificationType.Info);
+            ShowMessage(string.Format(Resources.Code_Testing__upper_left___x____y___0___1___364, p1.x / 1E3, p1.y / 1E3), NotificationType.Info);
+            ShowMessage(string.Format(Resources.Codes_Testing__upper_right___x____y___0___1___370, p2.x / 1E3, p2.y / 1E3), NotificationType.Info);
+            ShowMessage(string.Format(Resources.Codes_Testing__lower_left___x____y___0___1___367, p3.x / 1E3, p3.y / 1E3), NotificationType.Info);
+            ShowMessage(string.Format(Resources.Codes_Testing__lower_right___x____y___0___1___949, p4.x / 1E3, p4.y / 1E3), NotificationType.Info);
         }
 
         private void AppendMarkableCirclesToLayer(VectorGraphicLayer refLayer, dvec2 p1, double crossWidth)
