@@ -125,6 +125,12 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
                     ? dc.ee.cS()
                     : dc.ee.b());
 
+            if (foundOriginsPix.Count == 0)
+            {
+                StatusType(dc.ee.cx());
+                return false;
+            }
+
             var center = foundOriginsPix[0];
 
             matrix = GetCrossHairs(width, rectify);
@@ -421,6 +427,7 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
 
                     // FloodFill requires a mask two pixels wider and taller than the filled image.
                     var mask = new Mat(result.Height + 2, result.Width + 2, DepthType.Cv8U, 1);
+                    mask.SetTo(new MCvScalar(0));
                     // Floods the peak's connected region with zero, using tolerances 0.1 below and
                     // 1.0 above the seed, so one cross is not reported twice.
                     CvInvoke.FloodFill(result, mask, maxLoc, black, out var rect,
