@@ -522,7 +522,7 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin.ImageViewer
                         sender.Image = new BitmapImage(new Uri(file.FullName));
                     }
                 }
-                else if (type == typeof(CachedBitmap) || type == typeof(BitmapSource))
+                else if (imageSource is BitmapSource)
                 {
                     // bitmap source
                     sender.Image = (BitmapSource)imageSource;
@@ -857,7 +857,7 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin.ImageViewer
             }
             else if (IsPixelCoordinates)
             {
-                ZoomInfoAndMousePosition = string.Format(Resource.CorPixel, position.X, position.Y) + colorInfo;
+                ZoomInfoAndMousePosition = string.Format(Resource.CorPixel, pointInPixel.X, pointInPixel.Y) + colorInfo;
             }
         }
 
@@ -888,10 +888,10 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin.ImageViewer
 
                 Trace.WriteLine(string.Format(Resource.MouseDiff, delta.X, delta.Y));
 
-                // The scroll offset is set absolutely, not moved relatively: the drag distance
-                // scaled by zoom. Example: a 50-unit drag at 200 % scrolls to offset 100.
-                scrollViewer.ScrollToVerticalOffset(delta.Y * ZoomFactor / 100);
-                scrollViewer.ScrollToHorizontalOffset(delta.X * ZoomFactor / 100);
+                // The scroll offset is moved relatively by the drag distance scaled by zoom.
+                // Example: a 50-unit drag at 200 % moves the offset by 100.
+                scrollViewer.ScrollToVerticalOffset(scrollViewer.VerticalOffset + delta.Y * ZoomFactor / 100);
+                scrollViewer.ScrollToHorizontalOffset(scrollViewer.HorizontalOffset + delta.X * ZoomFactor / 100);
             }
         }
         #endregion
