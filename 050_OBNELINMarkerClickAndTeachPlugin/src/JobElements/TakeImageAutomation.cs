@@ -145,7 +145,7 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin.JobElements
         {
             // Camera field reduction only happens when enabled, and only if the computed size
             // differs from the current one, to avoid needless mode switches.
-            if (ReduceCameraImageSize)
+            if (ReduceCameraImageSize && cam != null)
             {
                 var (upperLeftWorld, lowerRightWorld) = Roi.GetTilingRectangle();
                 var cameraFieldSize = CalcCameraFieldSize(cam, upperLeftWorld, lowerRightWorld);
@@ -353,14 +353,19 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin.JobElements
                 // The center is divided by 1000 and written with three decimals in invariant
                 // culture, so the name always uses a dot; a center of x 12345 gives "_X12.345".
                 string location = string.Format(CultureInfo.InvariantCulture, $"_X{centerInWorkspaceWorld.x / 1000:0.000}_Y{centerInWorkspaceWorld.y / 1000:0.000}");
-                // No extension is appended here, so the file format is whatever Mat.Save derives
-                // from the name.
-                var imagefile = new FileInfo(Path.Combine(ImageFileDirectory, FileNameWithDate(ImageFileName, DateFormat) + location));
+                // The extension of the configured name is appended after the location, so Mat.Save
+                // derives the file format from it; names without one are saved as PNG.
+                var extension = Path.GetExtension(ImageFileName);
+                if (string.IsNullOrEmpty(extension))
+                {
+                    extension = ".png";
+                }
+                var imagefile = new FileInfo(Path.Combine(ImageFileDirectory, FileNameWithDate(ImageFileName, DateFormat) + location + extension));
                 // A second capture within the same second gets milliseconds appended to the
                 // timestamp; if that name also exists, the older file is deleted.
                 if (imagefile.Exists)
                 {
-                    imagefile = new FileInfo(Path.Combine(ImageFileDirectory, FileNameWithDate(ImageFileName, DateFormat + ".fff") + location));
+                    imagefile = new FileInfo(Path.Combine(ImageFileDirectory, FileNameWithDate(ImageFileName, DateFormat + ".fff") + location + extension));
                     Logger.Warn($"Image {imagefile.FullName} already exists, file will be overwritten");
                     imagefile.Delete();
                 }
