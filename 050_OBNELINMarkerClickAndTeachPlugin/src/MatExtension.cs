@@ -372,8 +372,10 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
                 BitmapEncoder enc = new BmpBitmapEncoder();
                 enc.Frames.Add(BitmapFrame.Create(bitmapSource));
                 enc.Save(outStream);
-                // The Bitmap is created from a stream that is disposed afterwards.
-                bitmap = new System.Drawing.Bitmap(outStream);
+                // The pixels are copied into a new Bitmap so it does not depend on the stream,
+                // which is disposed afterwards.
+                using (var streamBitmap = new System.Drawing.Bitmap(outStream))
+                    bitmap = new System.Drawing.Bitmap(streamBitmap);
             }
             return bitmap;
         }
@@ -395,15 +397,14 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
         }
         #endregion Conversions
         /// <summary>
-        /// Reads the first channel of the pixel at row and column; the row offset uses Cols times
-        /// element size, so padded rows are not accounted for.
+        /// Reads the first channel of the pixel at row and column; the row offset uses the row step,
+        /// so padded rows are accounted for.
         /// </summary>
         public static object GetValues(this Mat mat, int row, int col)
         {
-            var values = GetColorType(mat.Depth);
-            // Copies three elements of the depth's type; this reads past a one-channel element for
-            // the last pixel.
-            Marshal.Copy(mat.DataPointer + (row * mat.Cols + col) * mat.ElementSize, values, 0, 3);
+            var values = GetValueType(mat.Depth);
+            // Copies one element of the depth's type, the first channel of the pixel.
+            Marshal.Copy(mat.DataPointer + row * mat.Step + col * mat.ElementSize, values, 0, 1);
             return values[0];
         }
         private static dynamic GetColorType(DepthType type) => type switch
