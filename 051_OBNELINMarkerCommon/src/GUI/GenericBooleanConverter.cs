@@ -40,7 +40,14 @@ namespace OBNELIN.Marker.Common.GUI
                 return true;
 
             var comp = x as IComparable;
-            return comp != null && comp.CompareTo(y) == 0;
+            try
+            {
+                return comp != null && comp.CompareTo(y) == 0;
+            }
+            catch (ArgumentException)
+            {
+                return false;
+            }
         }
     }
 }
