@@ -18,6 +18,7 @@ namespace OBNELIN.Marker.Common.GUI
         {
             if (values == null) return null;
             if(values[0] == null) return null;
+            if (!(values[1] is dmat4)) return null;
 
             var point = (dvec3)values[0];
             // The matrix is kept so that ConvertBack can undo the same transform.
