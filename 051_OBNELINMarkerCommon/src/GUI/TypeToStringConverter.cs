@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Globalization;
 using System.Resources;
 using System.Windows.Data;
@@ -26,8 +27,17 @@ namespace OBNELIN.Marker.Common.GUI
         {
             var s = (string) value;
             var resources = new ResourceManager("OBNELIN.Marker.Assets.GUIResources", typeof(Assets).Assembly);
-            // The lookup uses the displayed text as a key, with underscores turned back into dots.
-            if (s == resources.GetString(value.ToString().Replace('_', '.')))
+            // The displayed text is matched against the resource values; the matching key, with
+            // underscores turned back into dots, is the type name. Text with no entry is the full type name.
+            var set = resources.GetResourceSet(CultureInfo.InvariantCulture, true, true);
+            if (set != null)
+                foreach (DictionaryEntry entry in set)
+                {
+                    var key = entry.Key.ToString();
+                    if (s == resources.GetString(key))
+                        return Type.GetType(key.Replace('_', '.'));
+                }
+            if (s != null && Type.GetType(s) != null)
                 return Type.GetType(s);
 
             throw new ArgumentException("ConvertBack (GUIResources): unknown type value for type " + targetType.Name);
