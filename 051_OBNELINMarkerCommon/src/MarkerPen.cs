@@ -1761,9 +1761,9 @@ namespace OBNELIN.Marker.Common
 
         /// <summary>
         /// Compares backing fields directly, without the getters. Nullable == is true when both
-        /// sides are null, or both have values that are equal. For the five lists, SequenceEqual
-        /// compares elements in order and expects this pen's list to be non-null; an empty list is
-        /// not equal to a one-element list. MustHaveValue is not compared.
+        /// sides are null, or both have values that are equal. For the five lists, two nulls are
+        /// equal, one null differs, and otherwise SequenceEqual compares elements in order; an empty
+        /// list is not equal to a one-element list. MustHaveValue is not compared.
         /// </summary>
         public bool IsSame(MarkerPen pen) =>
             _jumpSpeed == pen._jumpSpeed &&
@@ -1782,6 +1782,7 @@ namespace OBNELIN.Marker.Common
             _skyWritingExtensionTime == pen._skyWritingExtensionTime &&
             _skyWritingLaserOnDelay == pen._skyWritingLaserOnDelay &&
             _skyWritingLaserOffDelay == pen._skyWritingLaserOffDelay &&
+            _skyWritingMergedExtensionsMaxCoH == pen._skyWritingMergedExtensionsMaxCoH &&
             _laserFrequency == pen._laserFrequency &&
             _lmWidth == pen._lmWidth &&
             _opticalPulseWidthIndex == pen._opticalPulseWidthIndex &&
@@ -1791,7 +1792,7 @@ namespace OBNELIN.Marker.Common
             _laserPower == pen._laserPower &&
             _velocityPowerCorrection == pen._velocityPowerCorrection &&
             _dashedLine == pen._dashedLine &&
-            _dashedLinePattern.SequenceEqual(pen._dashedLinePattern) &&
+            (_dashedLinePattern == pen._dashedLinePattern || (_dashedLinePattern != null && pen._dashedLinePattern != null && _dashedLinePattern.SequenceEqual(pen._dashedLinePattern))) &&
             _dashedLineOffset == pen._dashedLineOffset &&
             _zoomSpeed == pen._zoomSpeed &&
             _zoomFactor == pen._zoomFactor &&
@@ -1801,10 +1802,10 @@ namespace OBNELIN.Marker.Common
             _wobbleFrequency == pen._wobbleFrequency &&
             _wobblePhase == pen._wobblePhase &&
             _rampingMode == pen._rampingMode &&
-            _rampingStartSegments.SequenceEqual(pen._rampingStartSegments) &&
-            _rampingEndSegments.SequenceEqual(pen._rampingEndSegments) &&
-            _secondaryRampingStartSegments.SequenceEqual(pen._secondaryRampingStartSegments) &&
-            _secondaryRampingEndSegments.SequenceEqual(pen._secondaryRampingEndSegments) &&
+            (_rampingStartSegments == pen._rampingStartSegments || (_rampingStartSegments != null && pen._rampingStartSegments != null && _rampingStartSegments.SequenceEqual(pen._rampingStartSegments))) &&
+            (_rampingEndSegments == pen._rampingEndSegments || (_rampingEndSegments != null && pen._rampingEndSegments != null && _rampingEndSegments.SequenceEqual(pen._rampingEndSegments))) &&
+            (_secondaryRampingStartSegments == pen._secondaryRampingStartSegments || (_secondaryRampingStartSegments != null && pen._secondaryRampingStartSegments != null && _secondaryRampingStartSegments.SequenceEqual(pen._secondaryRampingStartSegments))) &&
+            (_secondaryRampingEndSegments == pen._secondaryRampingEndSegments || (_secondaryRampingEndSegments != null && pen._secondaryRampingEndSegments != null && _secondaryRampingEndSegments.SequenceEqual(pen._secondaryRampingEndSegments))) &&
             _beamProfileID == pen._beamProfileID &&
             _laserOutputMode == pen._laserOutputMode &&
             _waveform == pen._waveform &&
