@@ -23,6 +23,14 @@ namespace OBNELIN.Marker.Common.Tests
         }
 
         [Fact]
+        public void CustomTextKeepsPlainTextAfterAPercentSign()
+        {
+            var generator = new CustomTextGenerator { Text = "%O% done", Start = 7, MinDigits = 1 };
+
+            Assert.Equal("7% done", generator.GetNextValue(false, true, null));
+        }
+
+        [Fact]
         public void SimulationDoesNotAdvanceTheRealCounter()
         {
             var generator = new IncrementalNumber();

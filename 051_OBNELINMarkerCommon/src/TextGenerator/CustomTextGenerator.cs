@@ -118,7 +118,7 @@ namespace OBNELIN.Marker.Common.TextGenerator
                     continue;
 
                 // Token or variable
-                if (token.StartsWith("%") && token != "%")
+                if (Regex.IsMatch(token, @"^(%\(\w+\)|%[A-Za-z])\z"))
                 {
                     var match = Regex.Match(token, @"%\((\w+)\)");
                     if (match.Success)
