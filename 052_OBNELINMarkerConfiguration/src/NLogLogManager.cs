@@ -107,7 +107,7 @@ namespace OBNELIN.Marker.Configuration
       var fileWrapper = new AsyncTargetWrapper(fileTarget) { Name = name };
 
       // add wrapper target to configuration
-      config.AddTarget("file", fileWrapper);
+      config.AddTarget(name, fileWrapper);
 
       // set log level and apply config to existing loggers
       DoSetLogLevels(name, loggerConfiguration.Levels, config);
@@ -177,7 +177,7 @@ namespace OBNELIN.Marker.Configuration
 
         // set logLevels on wrapper
         if (loggerLevels.All(x => x == LoggerLevel.Off))
-          config.AddRule(NLog.LogLevel.Debug, NLog.LogLevel.Info, wrapper, wrapper.Name);
+          config.AddRule(NLog.LogLevel.Off, NLog.LogLevel.Off, wrapper, wrapper.Name);
         else
         {
           // Each level gets its own single-level rule, so the resulting level set is exactly the

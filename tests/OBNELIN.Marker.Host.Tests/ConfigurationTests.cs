@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using Newtonsoft.Json;
 using OBNELIN.Marker.Configuration;
@@ -71,6 +72,28 @@ namespace OBNELIN.Marker.Host.Tests
 
             var archive = Path.Combine(Path.GetDirectoryName(Path.Combine(manager.SystemDirectory, manager.ConfigurationDirectory, "Shared.json")), "Archive");
             Assert.Single(Directory.GetFiles(archive, "Shared-*.json"));
+        }
+
+        // The start makes the Marker's and the customer's loggers, each with its own file; the levels of the user's
+        // configuration are set later, and a level set Off silences a logger.
+        [Fact]
+        public void EachLoggerWritesItsOwnFileAndOffSilencesIt()
+        {
+            var logManager = new NLogLogManager();
+            foreach (var name in new[] { "h4first", "h4second" })
+                logManager.CreateLogger(name, new LoggerConfiguration { DirectoryName = "Logs", FileName = name + ".log" }, _root);
+            logManager.SetLogLevels("h4first", new HashSet<LoggerLevel> { LoggerLevel.Info });
+            logManager.SetLogLevels("h4second", new HashSet<LoggerLevel> { LoggerLevel.Info });
+            NLog.LogManager.GetLogger("h4first").Info("alpha");
+            NLog.LogManager.GetLogger("h4second").Info("bravo");
+            logManager.SetLogLevels("h4first", new HashSet<LoggerLevel> { LoggerLevel.Off });
+            NLog.LogManager.GetLogger("h4first").Info("charlie");
+            NLog.LogManager.Flush();
+
+            string Read(string name) => File.ReadAllText(Path.Combine(_root, "Logs", name + ".log"));
+            Assert.Contains("alpha", Read("h4first"));
+            Assert.Contains("bravo", Read("h4second"));
+            Assert.DoesNotContain("charlie", Read("h4first"));
         }
     }
 }
