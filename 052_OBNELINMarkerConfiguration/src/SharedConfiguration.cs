@@ -32,7 +32,8 @@ namespace OBNELIN.Marker.Configuration
       LastUsedStrokeFonts.AddRange(source.LastUsedStrokeFonts);
 
       StandAloneConfigurations.Clear();
-      StandAloneConfigurations.AddRange(source.StandAloneConfigurations);
+      foreach (var pair in source.StandAloneConfigurations)
+        StandAloneConfigurations[pair.Key] = new StandAloneCardSettings().CopyFrom(pair.Value);
 
       EnableStandAloneLogging = source.EnableStandAloneLogging;
       return this;
