@@ -1861,7 +1861,7 @@ namespace OBNELIN.Marker.Corrections
                     ++ct;
                 }
 
-                invCos /= ct;
+                invCos = ct > 0 ? invCos / ct : 1.0;
             }
 
             return (dl, invCos);
