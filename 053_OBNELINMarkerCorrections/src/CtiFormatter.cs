@@ -202,7 +202,7 @@ namespace OBNELIN.Marker.Corrections
                 sw.WriteLine("<Data type=\"CorrTableData\" rev=\"2.1\">");
                 sw.WriteLine("\t<TableParams>");
                 sw.WriteLine("\t\t<ReferenceInformation>");
-                sw.WriteLine($"\t\t\t<Description>{Path.GetFileNameWithoutExtension(filename)}</Description>");
+                sw.WriteLine($"\t\t\t<Description>{Path.GetFileNameWithoutExtension(filename).Replace("&", "&amp;").Replace("<", "&lt;")}</Description>");
                 sw.WriteLine("\t\t\t<SourceScanHeadID />");
                 sw.WriteLine("\t\t\t<SourceLensID />");
                 sw.WriteLine("\t\t\t<SourceSpacerID />");
@@ -277,7 +277,7 @@ namespace OBNELIN.Marker.Corrections
                 sw.Write(string.Join(",", tz));
                 sw.WriteLine("\t</z-axis>");
                 sw.WriteLine("\t<SupplementalLayers>");
-                // The document is written as raw text, so the description and the values are not
+                // The document is written as raw text, so the values are not
                 // XML-escaped.
                 sw.WriteLine("\t\t<Layer ZOffset=''>");
                 sw.WriteLine("\t\t\t <x-axis />");

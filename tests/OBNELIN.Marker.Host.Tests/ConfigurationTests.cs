@@ -24,6 +24,7 @@ namespace OBNELIN.Marker.Host.Tests
             if (type == typeof(Func<ApplicationConfiguration>)) return new Func<ApplicationConfiguration>(() => new ApplicationConfiguration());
             if (type == typeof(ILogManager)) return new NLogLogManager();
             if (type == typeof(IFileHistoryManager)) return new FileHistoryManager();
+            if (type == typeof(slf4net.ILogger)) return slf4net.LoggerFactory.GetLogger(nameof(ConfigurationTests));
             return Activator.CreateInstance(type, true);
         }
 

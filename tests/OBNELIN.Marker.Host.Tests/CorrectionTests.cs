@@ -151,6 +151,21 @@ namespace OBNELIN.Marker.Host.Tests
             Assert.Equal(1, result[1, 4, 4]);
         }
 
+        // The editor saves an .xml correction (XmlUtah, the cti table) under the name the user gives and opens it again
+        [Fact]
+        public void ACtiCorrectionSavedUnderANameWithAnAmpersandLoadsAgain()
+        {
+            var path = Path.Combine(_dir, "Lens A&B.xml");
+            var created = CalculatedCorrection();
+            created.CorrectionType = CorrectionType.Cti;
+            created.Save(path);
+
+            var loaded = new FieldCorrection(CorrectionType.Cti);
+            loaded.Load(path);
+            Assert.Equal(65, loaded.Columns);
+            Assert.InRange(loaded[0, 10, 20] - created[0, 10, 20], -16, 16);
+        }
+
         [Fact]
         public void MultiPointCorrectionReadsTheInfoFileBesideARelativeGcdPath()
         {
