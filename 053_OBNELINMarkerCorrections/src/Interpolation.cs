@@ -225,6 +225,8 @@ namespace OBNELIN.Marker.Corrections
                         // when the count is the same.
                         bool isLinear = inLayers == outLayers || outLayers == 1;
                         isLinear = isLinear && !(fieldSize - scale).Any(x => Math.Abs(x) > 0.001);
+                        // A layer offset on a multi-layer grid also forces the layer pass.
+                        isLinear = isLinear && !(inLayers > 1 && Math.Abs(fieldOffset.z) > 0.001);
 
                         if (!isLinear)
                         {
