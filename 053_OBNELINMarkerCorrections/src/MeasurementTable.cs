@@ -554,7 +554,7 @@ namespace OBNELIN.Marker.Corrections
                             {
                                 MaskedCells.Add((c, r));
                                 for (int a = 0; a < _supportedAxes; a++)
-                                    _values[a, m, l, r, c] = GetExpectedAt(a, r, c);
+                                    _values[a, keepTable ? ActiveMagnification : m, keepTable ? ActiveLayer : l, r, c] = GetExpectedAt(a, r, c);
                             }
                     }
                 }

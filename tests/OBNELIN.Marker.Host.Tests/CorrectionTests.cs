@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Text;
 using OBNELIN.Marker.Corrections;
 using OBNELIN.SPICE3;
@@ -149,6 +150,24 @@ namespace OBNELIN.Marker.Host.Tests
             result.Load(output);
             Assert.Equal(1, result[0, 0, 0]);
             Assert.Equal(1, result[1, 4, 4]);
+        }
+
+        // The editor's "load table, keep table": a measurement goes into the active layer, and a point the file lacks
+        // goes back to its ideal position there
+        [Fact]
+        public void AMeasurementLoadedIntoTheActiveLayerResetsThePointsItLacksThere()
+        {
+            var fieldParameter = new FieldParameter();
+            fieldParameter.SetDefaultsFrom(CalculatedCorrection());
+            var table = new MeasurementTable { FieldParameter = fieldParameter };
+            table.Create(3, 3, 2, 1, new int?[] { 1, 0 }, null, MeasurementTable.MeasurementType.Error);
+            table.ActiveLayer = 1;
+            table.Load(ErrorTable(10), true);
+
+            var partial = ErrorTable(20);
+            File.WriteAllLines(partial, File.ReadAllLines(partial).Where(line => !line.StartsWith("1\t1\t")));
+            table.Load(partial, true);
+            Assert.Equal((20.0, 0.0), (table.GetErrorAt(0, 0, 0), table.GetErrorAt(0, 1, 1)));
         }
 
         // The editor saves an .xml correction (XmlUtah, the cti table) under the name the user gives and opens it again
