@@ -22,8 +22,8 @@ namespace OBNELIN.Marker.Corrections
     {
         /// <summary>
         /// Starts at 3; Import lowers it to 2 without lens columns, sets 4 for magnification tables
-        /// and 5 to 7 for extensions, then raises it to at least 3. Load sizes its read buffer from
-        /// the current value.
+        /// and 5 to 7 for extensions, then raises it to at least 3. Load always reads three words
+        /// per point.
         /// </summary>
         private int _axes = 3;
         private readonly int _itemsPerAxis = 65;
@@ -390,7 +390,7 @@ namespace OBNELIN.Marker.Corrections
                 try
                 {
                     // Each point holds three 16-bit words, stored in the order Z, X, Y.
-                    var lineData = new byte[_axes * _Correction.Columns * 2];
+                    var lineData = new byte[3 * _Correction.Columns * 2];
                     for (var row = 0; row < _Correction.Rows; row++)
                     {
                         var valY = row * deltaY - 524288;
