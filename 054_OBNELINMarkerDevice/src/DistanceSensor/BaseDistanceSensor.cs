@@ -227,8 +227,8 @@ namespace OBNELIN.Marker.Device.DistanceSensor
         #region Public methods
 
         /// <summary>
-        /// The callback always runs, with false on failure; the exception is rethrown into an async
-        /// void method and so is not observable by the caller.
+        /// The callback always runs, with false on failure; the exception is logged and is not
+        /// passed on to the caller.
         /// </summary>
         public async void Connect(Action<bool> OnConnected)
         {
@@ -244,7 +244,7 @@ namespace OBNELIN.Marker.Device.DistanceSensor
                     OnConnected(false);
                     throw;
                 }
-            });
+            }).ContinueWith(t => { if (t.IsFaulted) Logger.Error($"Connect failed: {t.Exception?.GetBaseException().Message}"); });
         }
 
         public virtual bool Calibrate() => true;
@@ -357,6 +357,7 @@ namespace OBNELIN.Marker.Device.DistanceSensor
                         ScanController.AbortExecution(false);
 
                         if (e is RaydimeMeterException) throw;
+                        if (e is AggregateException ae && ae.Flatten().InnerExceptions.OfType<RaydimeMeterException>().FirstOrDefault() is RaydimeMeterException sensorError) throw sensorError;
                         if (receiveAbortSource.IsCancellationRequested) throw new RaydimeMeterDeviceException("Failed to receive a distance measurement");
                         if (token.IsCancellationRequested) throw new OperationCanceledException();
 
