@@ -49,6 +49,7 @@ namespace OBNELIN.Marker.Device.GUI
             control.RaisePropertyChanged("PowerCorrectionFile");
             control.RaisePropertyChanged("SecondaryPowerCalibrationFile");
             control.RaisePropertyChanged("SecondaryPowerTarget");
+            control.SecondaryPowerActive = control.SecondaryPowerTarget != PowerTarget.None;
             control.RaisePropertyChanged("MinPower");
             control.RaisePropertyChanged("MaxPower");
             control.RaisePropertyChanged("ValidationPowerUnit");
