@@ -292,6 +292,8 @@ namespace OBNELIN.Marker.Device.LaserController
 
         public bool ValidateDutyCycle(double powerLevel, double lmWidth, double frequency)
         {
+            Validator.Errors.Clear();
+
             var desiredPower = powerLevel;
             var desiredLmWidth = lmWidth;
             var localFrequency = frequency;
