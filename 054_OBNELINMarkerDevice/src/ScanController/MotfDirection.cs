@@ -47,12 +47,12 @@ public class MotfDirection
 
     public void FromCartesian(dvec3 unitVector)
     {
-        // The zero vector and pure ±Z vectors have no azimuth, so both angles become 0, which
-        // ToCartesian turns into +X.
+        // The zero vector and pure ±Z vectors have no azimuth, so azimuth becomes 0. Elevation is
+        // ±π/2 for pure ±Z vectors and 0 for the zero vector, which ToCartesian turns into +X.
         if (unitVector.y == 0 && unitVector.x == 0)
         {
             Azimuth = 0;
-            Elevation = 0;
+            Elevation = unitVector.z > 0 ? Math.PI / 2 : unitVector.z < 0 ? -Math.PI / 2 : 0;
         }
         else
         {
