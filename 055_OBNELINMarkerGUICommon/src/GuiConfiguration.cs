@@ -141,9 +141,12 @@ namespace OBNELIN.Marker.GUI.Common
             LaserDiagnostics.LaserOutputMode = source.LaserDiagnostics.LaserOutputMode;
 
             FocusTester.PenNumber = source.FocusTester.PenNumber;
-            // A null pen on this side skips the copy, and the pen is never replaced, so a pen on
-            // the source side alone is not taken over.
-            FocusTester.Pen?.CopyFrom(source.FocusTester.Pen);
+            // A null pen on this side takes over the source pen; otherwise the source pen is
+            // copied into the existing one.
+            if (FocusTester.Pen == null)
+                FocusTester.Pen = source.FocusTester.Pen;
+            else
+                FocusTester.Pen.CopyFrom(source.FocusTester.Pen);
             FocusTester.LineLength = source.FocusTester.LineLength;
             FocusTester.LineSeparation = source.FocusTester.LineSeparation;
             FocusTester.XPosition = source.FocusTester.XPosition;
