@@ -270,6 +270,7 @@ public class ObrotorDialogService : IDialogService
   {
     var _name = name;
     var dialogWindow = _windowMap[_name].Window;
+    var initialCallback = _windowMap[_name].Callback;
     RoutedEventHandler loadedHandler = null;
     CancelEventHandler closingHandler = null;
     EventHandler closedHandler = null;
@@ -300,8 +301,8 @@ public class ObrotorDialogService : IDialogService
       (dialogWindow.DataContext as IDialogAware).OnDialogClosed();
       dialogWindow.Result ??= new DialogResult();
       // The callback is read at close time, so it is the one stored by the latest Show call for
-      // this name.
-      Action<IDialogResult> callback = _windowMap[_name].Callback;
+      // this name while the entry still belongs to this window.
+      Action<IDialogResult> callback = _windowMap.TryGetValue(_name, out var entry) && entry.Window == dialogWindow ? entry.Callback : initialCallback;
       callback?.Invoke(dialogWindow.Result);
 
       dialogWindow.DataContext = null;
@@ -309,10 +310,13 @@ public class ObrotorDialogService : IDialogService
       BindingOperations.ClearBinding((DependencyObject) dialogWindow, MetroWindow.IsCloseButtonEnabledProperty);
       // In single-window mode the closed window stays mapped; because it is no longer loaded, the
       // next call creates a fresh one.
-      if (this.IsSingleWindow)
-        this._windowMap[_name] = (dialogWindow, null);
-      else
-        this._windowMap.Remove(_name);
+      if (this._windowMap.TryGetValue(_name, out var current) && current.Window == dialogWindow)
+      {
+        if (this.IsSingleWindow)
+          this._windowMap[_name] = (dialogWindow, null);
+        else
+          this._windowMap.Remove(_name);
+      }
       if (dialogWindow.Owner != null)
       {
         // Tag holds the StateChanged handler attached in ConfigureDialogWindowProperties.
