@@ -72,10 +72,12 @@ namespace OBNELIN.Marker.GUI.Common.Views
             DeleteRowCommand = new Prism.Commands.DelegateCommand(
                 () =>
                 {
+                    if (!CanDeleteCurrentSelection())
+                        return;
                     _simpleGridViewModel.DeleteRowCommand.Execute();
                     UpdatedIndices();
                 },
-                () => _simpleGridViewModel.DeleteRowCommand.CanExecute());
+                () => _simpleGridViewModel.DeleteRowCommand.CanExecute() && CanDeleteCurrentSelection());
 
             _simpleGridViewModel.DeleteRowCommand.CanExecuteChanged += (sender, args) =>
                 ((Prism.Commands.DelegateCommand)DeleteRowCommand).RaiseCanExecuteChanged();
