@@ -37,7 +37,7 @@ namespace OBNELIN.Marker.GUI.Common.Views
         /// own.
         /// </summary>
         public bool CanMoveUp => Rows.Count >= 1 && SelectedIndex > 0;
-        public bool CanMoveDown => Rows.Count >= 1 && SelectedIndex < Rows.Count - 1;
+        public bool CanMoveDown => Rows.Count >= 1 && SelectedIndex >= 0 && SelectedIndex < Rows.Count - 1;
         public bool CanDelete => Rows.Count >= 1 && SelectedIndex >= 0 && CanDeleteCurrentSelection();
         public bool CanDeleteALl => Rows.Count >= 1;
 
