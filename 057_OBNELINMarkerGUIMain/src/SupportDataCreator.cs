@@ -522,6 +522,8 @@ namespace OBNELIN.Marker.GUI.Main
 
                         ZipRecord CreateZipRecord(string filePath)
                         {
+                            if (filePath == null)
+                                return new ZipRecord(null, null);
                             // The entry name keeps only the file name, so linked files from
                             // different folders with the same name map to the same entry path.
                             return new ZipRecord(Path.Combine(cm.SystemDirectory, "LinkedFiles", Path.GetFileName(filePath)), filePath);
