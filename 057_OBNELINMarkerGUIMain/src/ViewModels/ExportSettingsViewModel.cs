@@ -46,7 +46,7 @@ namespace OBNELIN.Marker.GUI.Main.ViewModels {
 				return base.DoAction();
 			}
 
-			var otherFiles = OtherFiles();
+			var otherFiles = ExportSystemCorrectionFiles ? OtherFiles() : Array.Empty<string>();
 			// Warns about paths off the C: drive, mapped or UNC shares included, and about paths
 			// under the current user's profile. Either kind may be missing on another machine
 			// after restore.
@@ -70,8 +70,7 @@ namespace OBNELIN.Marker.GUI.Main.ViewModels {
 			if(string.IsNullOrEmpty(exportFile))
 				return Task.FromResult(false);
 
-			// Correction files are always passed in full; the ExportSystemCorrectionFiles flag is
-			// not consulted here.
+			// Correction files are passed only when the ExportSystemCorrectionFiles flag is set.
 			_configurationImportExportService.ExportSettings(new FileInfo(exportFile), UserConfigsToExport(), SystemConfigsToExport(), otherFiles);
 			_eventAggregator.GetEvent<AddNotificationEvent>().Publish(new Common.StatusBarNotification { Message = GUIResources.Settingsexported });
 
