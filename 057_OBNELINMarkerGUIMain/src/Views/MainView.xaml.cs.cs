@@ -237,10 +237,10 @@ namespace OBNELIN.Marker.GUI.Main.Views
             {
                 var panesToBeReopend = new List<string> { "Notifications", "TemplateManager", "ProcessTransformation" };
                 // Visibility before the reopen loop. ShowControl toggles IsHidden, so only panes
-                // that are visible now are toggled, which hides them in this layout.
+                // that are hidden now are toggled, which shows them in this layout.
                 var controlsVisibility = GetControlsVisibility() ?? new Dictionary<string, bool>();
                 foreach (var serializationTag in panesToBeReopend)
-                    if (controlsVisibility[serializationTag])
+                    if (!controlsVisibility[serializationTag])
                         ShowControl(serializationTag);
             }
 
@@ -277,12 +277,11 @@ namespace OBNELIN.Marker.GUI.Main.Views
 
             foreach (var jobPane in jobPanes) jobPane.RemoveFromParent();
 
-            if (string.IsNullOrWhiteSpace(xml))
-                using (Stream stream = new MemoryStream(System.Text.Encoding.UTF8.GetBytes(_defaultLayout)))
-                {
-                    stream.Seek(0, SeekOrigin.Begin);
-                    Docking.LoadLayout(stream);
-                }
+            using (Stream stream = new MemoryStream(System.Text.Encoding.UTF8.GetBytes(_defaultLayout)))
+            {
+                stream.Seek(0, SeekOrigin.Begin);
+                Docking.LoadLayout(stream);
+            }
 
             var defaultPanes = Docking.Panes.ToList();
 
