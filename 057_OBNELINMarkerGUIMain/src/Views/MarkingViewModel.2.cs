@@ -99,9 +99,9 @@ namespace OBNELIN.Marker.GUI.Main.Views
                     ((BaseScanController)scanControllerVM.DeviceController).RefreshReadyToMark();
                 }
 
-                // The old view model instance is kept in the list, not the one looked up from the
-                // service. Only the lookup result receives the subscription.
-                _lastActiveScanControllerViewModels.Add(scanControllerViewModel);
+                // The instance looked up from the service is kept when one exists, so the list
+                // holds the view model that carries the subscription.
+                _lastActiveScanControllerViewModels.Add(scanControllerVM ?? scanControllerViewModel);
             }
 
             DeviceControllerGroupViewModel? laserControllerGroupViewModel = _deviceControllerService.AllDeviceControllerViewModels
@@ -120,7 +120,7 @@ namespace OBNELIN.Marker.GUI.Main.Views
                 LaserControllerViewModel? laserControllerVM = laserControllerGroupViewModel?.DeviceControllerViewModels
                     .FirstOrDefault(x => x.DeviceController == laserControllerViewModel.DeviceController) as LaserControllerViewModel;
 
-                LaserControllerViewModels.Add(laserControllerViewModel);
+                LaserControllerViewModels.Add(laserControllerVM ?? laserControllerViewModel);
 
                 if (laserControllerVM != null)
                 {
@@ -131,7 +131,7 @@ namespace OBNELIN.Marker.GUI.Main.Views
                 // different view model instances for the same device.
                 if (lastLaserControllerViewModelsCurrentJob.Any(x => x.DeviceController == laserControllerViewModel.DeviceController))
                 {
-                    _currentJobLaserControllerViewModels.Add(laserControllerViewModel);
+                    _currentJobLaserControllerViewModels.Add(laserControllerVM ?? laserControllerViewModel);
                 }
             }
         }
