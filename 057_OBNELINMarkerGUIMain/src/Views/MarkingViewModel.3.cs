@@ -204,6 +204,7 @@ namespace OBNELIN.Marker.GUI.Main.Views
 				var previewTaskInfo = _previewTaskMap[id];
 				var previewJob = _jobDefinitionService.ActiveJobDefinition;
 				JobDefinition jobToRemove = null;
+				var previewCounted = false;
 
 				try
 				{
@@ -299,6 +300,7 @@ namespace OBNELIN.Marker.GUI.Main.Views
 					}
 
 					_jobDefinitionService.ActivePreviewCount++;
+					previewCounted = true;
 					var task = Task.Factory.StartNew(() =>
 					{
 						var state = previewTaskInfo;
@@ -366,8 +368,11 @@ namespace OBNELIN.Marker.GUI.Main.Views
 				finally
 				{
 					// The finally block also runs after the early return when a preview was
-					// cancelled, so the count is decremented even in that case.
-					_jobDefinitionService.ActivePreviewCount--;
+					// cancelled, so the count is decremented only if this preview incremented it.
+					if (previewCounted)
+					{
+						_jobDefinitionService.ActivePreviewCount--;
+					}
 					OnPreviewTaskCompleted(id);
 					UpdateMarkingCapabilities();
 				}
