@@ -90,9 +90,9 @@ namespace OBNELIN.Marker.GUI.Main.Views
             var previewTask = _previewTaskMap.Values.Where(x => x.JobDefinition == previewJob).OrderByDescending(x => x.TimeStamp).FirstOrDefault();
             if (previewTask == null) return;
                 
-            // Stops every preview for other jobs started after this job's newest preview, waiting
+            // Stops every preview of this job started before its newest preview, waiting
             // on each synchronously before turning off its looping.
-            foreach (var task in _previewTaskMap.Values.Where(x => x.TimeStamp > previewTask.TimeStamp && x.JobDefinition != previewJob).ToList())
+            foreach (var task in _previewTaskMap.Values.Where(x => x.TimeStamp < previewTask.TimeStamp && x.JobDefinition == previewJob).ToList())
             {
                 task.IsStopRequested = true;
                 Task.WaitAll(task.Tasks.ToArray());
