@@ -582,9 +582,11 @@ namespace OBNELIN.Marker.GUI.Main.Views
                 };
 
                 // Reloads from storage before appending, so the saved list is the stored one plus
-                // this template. A same-named template already stored is not removed here.
+                // this template. A same-named template already stored is replaced.
                 RefreshTemplates();
 
+                foreach (var existing in Templates.Where(x => x.TemplateName == templateName).ToList())
+                    Templates.Remove(existing);
                 Templates.Add(template);
                 _markerAPI.ConfigurationManager.SaveConfiguration(Templates.ToList(), "ParameterFinders");
                 IsLoadEnabled = true;
@@ -1055,13 +1057,12 @@ namespace OBNELIN.Marker.GUI.Main.Views
                             markerPen.Name = newElement.JobElement.PluginMetadata.ShortLabel;
 
                             // Inside a group, the stepped properties are cleared on the children
-                            // and kept on the group's pens. On single elements, they get the cell
-                            // value. This applies to every exported pen, not only those selected
-                            // for the axis.
-                            if (IsPenX)
+                            // and kept on the group's pens. On single elements, only the pens
+                            // selected for the axis get the cell value.
+                            if (IsPenX && (markableGroupJob is not null || pensX.Contains(penNumber)))
                                 SetPropertyValue(markerPen, SelectedPropertyX.PropertyName, markableGroupJob is not null ? null : xValue);
 
-                            if (IsPenY)
+                            if (IsPenY && (markableGroupJob is not null || pensY.Contains(penNumber)))
                                 SetPropertyValue(markerPen, SelectedPropertyY.PropertyName, markableGroupJob is not null ? null : yValue);
                         }
 
