@@ -154,14 +154,14 @@ namespace OBNELIN.Marker.GUI.Main.Views
             _permissionConfiguration.Users.ExceptWith(usersToRemove);
 
             // The keys are copied to a list first because entries are removed while looping.
-            // Non-empty sets are cleared in place, keeping their entries, while empty ones are
-            // dropped.
+            // Non-empty sets keep only the default local admin and stay in the map, while empty
+            // ones are dropped.
             var roleNames = _permissionConfiguration.UserRoleMap.Keys.ToList();
             foreach (var roleName in roleNames)
             {
                 var users = _permissionConfiguration.UserRoleMap[roleName];
                 if (users.Any())
-                    users.Clear();
+                    users.ExceptWith(users.Where(x => x != _permissionManager.DefaultLocalAdmin).ToList());
                 else
                     _permissionConfiguration.UserRoleMap.Remove(roleName);
             }
@@ -287,7 +287,9 @@ namespace OBNELIN.Marker.GUI.Main.Views
 
         private void ResetPassword()
         {
-            // This assumes a row is selected; SelectedIndex -1 would index out of range.
+            // Nothing happens when no row is selected.
+            if (SelectedIndex < 0)
+                return;
             var selectedPermissionViewModel = Rows[SelectedIndex];
 
             _dialogService.ShowSimpleDialog("GeneralDialog", "Reset password",
