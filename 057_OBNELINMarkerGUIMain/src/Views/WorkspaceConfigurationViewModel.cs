@@ -191,10 +191,10 @@ namespace OBNELIN.Marker.GUI.Main.Views
             if (parameters.TryGetValue<bool>("ShowOptimizationTab", out var showOptimizationTab))
                 ShowOptimizationTab = showOptimizationTab;
 
-            // If no workspace has this name, the selection becomes null, even though
-            // LoadConfiguration picked one earlier. Name matching is case-sensitive.
+            // If no workspace has this name, the selection made by LoadConfiguration is kept.
+            // Name matching is case-sensitive.
             if (parameters.TryGetValue<string>("WorkspaceNameToSelect", out string workspaceNameToSelect))
-                SelectedWorkspaceConfig = WorkSpaceConfigurationViewModels.Where(n => n.Name.Equals(workspaceNameToSelect)).FirstOrDefault();
+                SelectedWorkspaceConfig = WorkSpaceConfigurationViewModels.Where(n => n.Name.Equals(workspaceNameToSelect)).FirstOrDefault() ?? SelectedWorkspaceConfig;
 
             if (parameters.TryGetValue<bool>("ShowScannerCornerRadius", out var showScannerCornerRadius))
                 ShowScannerCornerRadius = showScannerCornerRadius;
