@@ -215,7 +215,7 @@ namespace OBNELIN.Marker.GUI.Plugin.Controls
                     DrawCustom(dc, new dvec2(0, FrequencyX), new dvec2(0, PhaseX), new dvec2(0, AmplitudeX), new dvec2(0, ResultingAmplitudeX));
                     break;
                 case WobbleMode.Circle2:
-                    DrawCustom(dc, new dvec2(FrequencyX, FrequencyX), new dvec2(0, Math.PI / 2), new dvec2(AmplitudeX, AmplitudeY), new dvec2(AmplitudeX, ResultingAmplitudeY));
+                    DrawCustom(dc, new dvec2(FrequencyX, FrequencyX), new dvec2(0, Math.PI / 2), new dvec2(AmplitudeX, AmplitudeY), new dvec2(ResultingAmplitudeX, ResultingAmplitudeY));
                     break;
                 default:
                     return;
