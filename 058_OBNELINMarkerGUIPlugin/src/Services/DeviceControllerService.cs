@@ -74,7 +74,7 @@ namespace OBNELIN.Marker.GUI.Plugin.Services
 		private readonly Func<BaseDeviceController, DeviceControllerViewModel> _deviceControllerViewModelFactory;
 		private Task _deviceLoader;
 		private bool _suppressDevicesChangedEvent;
-		private readonly System.Threading.CancellationTokenSource _connectionCancellationTokenSource;
+		private System.Threading.CancellationTokenSource _connectionCancellationTokenSource;
 
 		private bool _doMonitor;
 
@@ -97,12 +97,19 @@ namespace OBNELIN.Marker.GUI.Plugin.Services
 		public void ImportDeviceConfiguration(string filePath)
 		{
 			// A running connection pass is cancelled and awaited before the device manager is
-			// replaced; the token source is never renewed, so later connection passes stop at
-			// their first cancellation check.
+			// replaced; the token source is then renewed so later connection passes can run.
 			if (_deviceLoader != null && !_deviceLoader.IsCompleted)
 			{
 				_connectionCancellationTokenSource.Cancel();
-				_deviceLoader.Wait();
+				try
+				{
+					_deviceLoader.Wait();
+				}
+				catch (AggregateException ex)
+				{
+					_logger.Warn(ex.GetAllMessages());
+				}
+				_connectionCancellationTokenSource = new System.Threading.CancellationTokenSource();
 			}
 			// Suppression keeps OnDevicesChanged from rebuilding the view models mid-load;
 			// DoLoadDevices rebuilds them once afterwards. If LoadConfiguration throws, the flag
@@ -361,6 +368,8 @@ namespace OBNELIN.Marker.GUI.Plugin.Services
 			_suppressDevicesChangedEvent = true;
 			BaseDeviceController device = _markerAPI.DeviceManager.CloneDevice(deviceControllerViewModel.DeviceController);
 			_suppressDevicesChangedEvent = false;
+			if (device == null) return null;
+			SubscribeDeviceEvents(device);
 			var clonedDeviceControllerViewModel = DoAddDevice(device);
 			return clonedDeviceControllerViewModel;
 		}

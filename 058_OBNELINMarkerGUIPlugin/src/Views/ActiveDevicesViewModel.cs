@@ -381,6 +381,10 @@ namespace OBNELIN.Marker.GUI.Plugin.Views
                 return;
             }
             var clonedDeviceControllerViewModel = _deviceControllerService.CloneDevice(selectedDeviceControllerViewModel);
+            if (clonedDeviceControllerViewModel is null)
+            {
+                return;
+            }
             _eventAggregator.GetEvent<DeviceAdded>().Publish(clonedDeviceControllerViewModel);
         }
 
