@@ -4,6 +4,7 @@ namespace OBNELIN.Marker.GUI.Plugin.Views
     using System.Windows;
     using System.Windows.Controls;
     using System.Windows.Input;
+    using System.Windows.Media;
 
     /// <summary>
     /// Interaction logic for ActiveDevicesView.xaml
@@ -16,9 +17,9 @@ namespace OBNELIN.Marker.GUI.Plugin.Views
 
             InitializeComponent();
 
-             // The class handler is registered per constructed view and applies to every
-             // TreeViewItem in the application, not just this tree.
-             EventManager.RegisterClassHandler(typeof(TreeViewItem), Mouse.MouseDownEvent, new MouseButtonEventHandler(OnTreeViewItemMouseDown), false);
+             // The handler is attached to this view's tree only, so it applies to the
+             // TreeViewItems of this tree and is released together with the view.
+             RootTreeViewName.AddHandler(Mouse.MouseDownEvent, new MouseButtonEventHandler(OnTreeViewItemMouseDown), false);
         }
 
         private void OnTreeViewItemMouseDown(object sender, MouseButtonEventArgs e)
@@ -26,7 +27,7 @@ namespace OBNELIN.Marker.GUI.Plugin.Views
             // A right-click selects the clicked device before its context menu opens; marking it
             // handled stops parent items from reselecting themselves.
             if (e.RightButton == MouseButtonState.Pressed &&
-                (sender as FrameworkElement)?.DataContext is DeviceControllerViewModel model)
+                FindTreeViewItem(e.OriginalSource as DependencyObject)?.DataContext is DeviceControllerViewModel model)
             {
                 model.IsSelected = true;
                 e.Handled = true;
@@ -35,6 +36,16 @@ namespace OBNELIN.Marker.GUI.Plugin.Views
             // Focus is returned to the tree on every mouse-down so keyboard navigation follows the
             // click.
             RootTreeViewName.Focus();
+        }
+
+        private static TreeViewItem FindTreeViewItem(DependencyObject source)
+        {
+            while (source != null && !(source is TreeViewItem))
+            {
+                source = source is Visual ? VisualTreeHelper.GetParent(source) : LogicalTreeHelper.GetParent(source);
+            }
+
+            return source as TreeViewItem;
         }
 
         /// <summary>

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using System.Windows.Media;
 
 using OBNELIN.Marker.GUI.Common.JobItems;
 using OBNELIN.Shared.GUI;
@@ -30,11 +31,6 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
         /// </summary>
         bool _isSameSelection;
         /// <summary>
-        /// Cleared by the class-level mouse-up handler on tree items, so a mouse-up that reaches
-        /// the tree without passing through an item clears the job selection.
-        /// </summary>
-        bool _clearSelectionOnMouseUp = true;
-        /// <summary>
         /// True while SetSelectedItemsDelegate copies the view model's selection into the tree, so
         /// those changes are not reported back to the view model.
         /// </summary>
@@ -46,10 +42,9 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
 
             InitializeComponent();
 
-            // Class handlers apply to every RadTreeViewItem in the application, and each
-            // constructed view adds another pair.
-            EventManager.RegisterClassHandler(typeof(RadTreeViewItem), Mouse.MouseDownEvent, new MouseButtonEventHandler(OnTreeViewItemMouseDown), false);
-            EventManager.RegisterClassHandler(typeof(RadTreeViewItem), Mouse.MouseUpEvent, new MouseButtonEventHandler((_, _) => _clearSelectionOnMouseUp = false), false);
+            // The handler is attached to this view's tree only, so it applies to the items of this
+            // tree and is released together with the view.
+            JobTree.AddHandler(Mouse.MouseDownEvent, new MouseButtonEventHandler(OnTreeViewItemMouseDown), false);
 
             // The data context is normally not set yet at this point, so this usually leaves the
             // converter's default icon path in place.
@@ -60,14 +55,24 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
 
         private void OnTreeViewItemMouseDown(object sender, MouseButtonEventArgs e)
         {
+            var item = FindTreeViewItem(e.OriginalSource as DependencyObject);
+            if (item is null)
+                return;
             if (e.RightButton == MouseButtonState.Pressed)
             {
                 // Right-click selects the item under the pointer before its context menu opens;
                 // handling the event stops the tree's own selection for that click.
-                _dataContext.SelectViewModel((BaseJobItemViewModel)((FrameworkElement)sender).DataContext);
+                _dataContext.SelectViewModel((BaseJobItemViewModel)item.DataContext);
                 e.Handled = true;
             }
             JobTree.Focus();
+        }
+
+        private static RadTreeViewItem FindTreeViewItem(DependencyObject source)
+        {
+            while (source is not null and not RadTreeViewItem)
+                source = source is Visual ? VisualTreeHelper.GetParent(source) : LogicalTreeHelper.GetParent(source);
+            return source as RadTreeViewItem;
         }
 
         private void OnDataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
@@ -170,11 +175,8 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
         {
             // No tree item saw this mouse-up, so the click landed on empty space and the selection
             // is cleared.
-            if (_clearSelectionOnMouseUp)
+            if (FindTreeViewItem(e.OriginalSource as DependencyObject) is null)
                 _dataContext.OnJobSelectedItemsChanged(new List<(BaseJobItemViewModel, HashSet<int>)>(), false, false, false, true);
-
-            // Re-armed for the next click.
-            _clearSelectionOnMouseUp = true;
         }
 
         private void JobTree_PreviewLostKeyboardFocus(object sender, KeyboardFocusChangedEventArgs e)
