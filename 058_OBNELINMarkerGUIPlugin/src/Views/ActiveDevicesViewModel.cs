@@ -710,15 +710,28 @@ namespace OBNELIN.Marker.GUI.Plugin.Views
                     // The first run has no job loop. The executor option and job loop set next
                     // apply only to the second run. HandleCancelJobLoopRequested turns the loop
                     // off again.
-                    await _markerAPI.JobManager.RunAsync(jobDefinition, jobExecutorProfile);
-                    jobExecutorProfile.ExecutorOptions = OBNELIN.Marker.Job.Executor.JobElementExecutor.ExecutorOptions.SkipJumpsToFirstElement;
-                    usedScancontroller.EnableJobLoop(true);
-                    await _markerAPI.JobManager.RunAsync(jobDefinition, jobExecutorProfile);
-
-                    // The pointer and laser states are restored only after the second run's task
-                    // completes.
-                    if (!initialPointerState) usedScancontroller.LaserController.EnablePointer(false);
-                    if (initialTargetingState) usedScancontroller.LaserController.ArmLaser(true);
+                    try
+                    {
+                        await _markerAPI.JobManager.RunAsync(jobDefinition, jobExecutorProfile);
+                        jobExecutorProfile.ExecutorOptions = OBNELIN.Marker.Job.Executor.JobElementExecutor.ExecutorOptions.SkipJumpsToFirstElement;
+                        usedScancontroller.EnableJobLoop(true);
+                        await _markerAPI.JobManager.RunAsync(jobDefinition, jobExecutorProfile);
+                    }
+                    catch (Exception ex)
+                    {
+                        DialogService.ShowSimpleDialog("GeneralDialog",
+                            GUIResources.Error,
+                            ex.Message,
+                            null,
+                            ConfirmationType.Warning);
+                    }
+                    finally
+                    {
+                        // The pointer and laser states are restored once the runs have ended, also
+                        // after a failed run.
+                        if (!initialPointerState) usedScancontroller.LaserController.EnablePointer(false);
+                        if (initialTargetingState) usedScancontroller.LaserController.ArmLaser(true);
+                    }
 
                     jobExecutorProfile = null;
                 }
@@ -729,20 +742,34 @@ namespace OBNELIN.Marker.GUI.Plugin.Views
                     // falls back to the value captured above.
                     usedScancontroller.SetProcessTransformation(dmat4.Identity);
 
-                    if (initialPointerState) usedScancontroller.LaserController.EnablePointer(false);
-                    // The laser is armed only for this run, and the pointer is switched off during
-                    // it. Both are put back to their initial states right after the run.
-                    if (!initialTargetingState) usedScancontroller.LaserController.ArmLaser(true);
+                    try
+                    {
+                        if (initialPointerState) usedScancontroller.LaserController.EnablePointer(false);
+                        // The laser is armed only for this run, and the pointer is switched off during
+                        // it. Both are put back to their initial states right after the run.
+                        if (!initialTargetingState) usedScancontroller.LaserController.ArmLaser(true);
 
-                    // The job list is published before marking, and an empty list is published
-                    // afterwards.
-                    _eventAggregator.GetEvent<LaserEmissionChangedEvent>().Publish(new List<JobDefinition>() { jobDefinition });
+                        // The job list is published before marking, and an empty list is published
+                        // afterwards.
+                        _eventAggregator.GetEvent<LaserEmissionChangedEvent>().Publish(new List<JobDefinition>() { jobDefinition });
 
-                    await _markerAPI.JobManager.RunAsync(jobDefinition, typeof(OnHostJobExecutor));
-                    if (!initialTargetingState) usedScancontroller.LaserController.ArmLaser(false);
-                    if (initialPointerState) usedScancontroller.LaserController.EnablePointer(true);
+                        await _markerAPI.JobManager.RunAsync(jobDefinition, typeof(OnHostJobExecutor));
+                    }
+                    catch (Exception ex)
+                    {
+                        DialogService.ShowSimpleDialog("GeneralDialog",
+                            GUIResources.Error,
+                            ex.Message,
+                            null,
+                            ConfirmationType.Warning);
+                    }
+                    finally
+                    {
+                        if (!initialTargetingState) usedScancontroller.LaserController.ArmLaser(false);
+                        if (initialPointerState) usedScancontroller.LaserController.EnablePointer(true);
 
-                    _eventAggregator.GetEvent<LaserEmissionChangedEvent>().Publish(new List<JobDefinition>());//disarm laser
+                        _eventAggregator.GetEvent<LaserEmissionChangedEvent>().Publish(new List<JobDefinition>());//disarm laser
+                    }
                 }
             }
 
