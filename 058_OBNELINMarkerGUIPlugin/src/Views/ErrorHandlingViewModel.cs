@@ -268,7 +268,8 @@ public class ErrorHandlingViewModel : BaseDialogAwareViewModel
                         .Key as BaseIOController;
         }
         else
-            errorHandlingConfig.IOConfig.IOController = GetDeviceName(SelectedIOController);
+            errorHandlingConfig.IOConfig.IOController =
+                SelectedIOController is null ? null : GetDeviceName(SelectedIOController);
 
         // A saved port name not among the write ports leaves SelectedIOPort null and keeps the
         // stored name.
@@ -300,7 +301,8 @@ public class ErrorHandlingViewModel : BaseDialogAwareViewModel
                         .Key as BaseSerialController;
         }
         else
-            errorHandlingConfig.SerialConfig.SerialController = GetDeviceName(SelectedSerialController);
+            errorHandlingConfig.SerialConfig.SerialController =
+                SelectedSerialController is null ? null : GetDeviceName(SelectedSerialController);
 
         // A saved serial port is set as given, even when the selected controller has no port by
         // that name.
