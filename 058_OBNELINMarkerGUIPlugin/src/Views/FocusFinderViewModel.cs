@@ -456,7 +456,7 @@ namespace OBNELIN.Marker.GUI.Plugin.Views
 				{
 					ShortLabel = "test pattern"
 				},
-				CorrectionFile = _activeScanHead.CorrectionFile
+				CorrectionFile = _activeScanHead?.CorrectionFile
 			};
 		}
 
