@@ -48,13 +48,10 @@ namespace OBNELIN.Marker.GUI.Plugin.Views
             return source as TreeViewItem;
         }
 
-        /// <summary>
-        /// Throws if the new DataContext is not an ActiveDevicesViewModel, including when it is
-        /// cleared to null.
-        /// </summary>
         private void OnDataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
-            (this.DataContext as ActiveDevicesViewModel).DialogService.Caller = this;
+            if (this.DataContext is ActiveDevicesViewModel viewModel)
+                viewModel.DialogService.Caller = this;
         }
     }
 }

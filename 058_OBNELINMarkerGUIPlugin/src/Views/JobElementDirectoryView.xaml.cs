@@ -27,8 +27,11 @@ namespace OBNELIN.Marker.GUI.Plugin.Views
 
 		private void OnDataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
 		{
-			(DataContext as JobElementDirectoryViewModel).DialogService.Caller = this;
-			(DataContext as JobElementDirectoryViewModel).IsHorizontal = ActualWidth > ActualHeight;
+			if (DataContext is JobElementDirectoryViewModel vm)
+			{
+				vm.DialogService.Caller = this;
+				vm.IsHorizontal = ActualWidth > ActualHeight;
+			}
 		}
 
 		private void OnSizeChanged(object sender, SizeChangedEventArgs e)
