@@ -120,7 +120,7 @@ namespace OBNELIN.Marker.GUI.Plugin.Views
             if (!MoveToTheNextPen())
                 return;
 
-            if (IsSameAction)
+            if (IsSameAction && CanMerge)
                 MergePen();
         }
 
