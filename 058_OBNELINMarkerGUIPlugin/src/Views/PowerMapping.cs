@@ -140,9 +140,10 @@ namespace OBNELIN.Marker.GUI.Plugin.Views
 
         public void Remove(PowerMappingPoint powerMappingPoint)
         {
-            // Points whose power sits at or beyond a power limit are never removed, which also
-            // keeps the endpoints when they hold the default limits.
+            // Points whose power sits at or beyond a power limit are never removed, and the
+            // endpoints at 0 and 255 are always kept.
             if (!EditMode || powerMappingPoint.Power <= _minPower || powerMappingPoint.Power >= _maxPower) return;
+            if (powerMappingPoint.PixelValue is 0 or _maxIntensity) return;
             _setPoints.Remove(powerMappingPoint);
             UpdateMappingFromSetPoints();
         }
