@@ -304,7 +304,7 @@ namespace OBNELIN.Marker.GUI.Plugin.Views
                 _vg.VectorGraphicEngine.ProjectOnSurface( _solid.Facets, JobElementHolder.MarkableConfiguration.ModelMatrix, Transformation, DefaultZ, MaxLength, _vg.MarkerProfile.MarkingMode, UseTop, 500, 100 );
               
                 if( callDispatcher )
-                    Application.Current.Dispatcher.Invoke( Render );
+                    Application.Current.Dispatcher.BeginInvoke( Render );
                 else
                     Render?.Invoke( );
             }
