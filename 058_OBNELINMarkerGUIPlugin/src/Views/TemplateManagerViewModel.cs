@@ -133,7 +133,7 @@ namespace OBNELIN.Marker.GUI.Plugin.Views
         {
             // The resolver searches only assemblies already loaded in this AppDomain. Because
             // throwOnError is false, an unresolved type yields null instead of throwing.
-            Type jobElementType = Type.GetType(jobElementTemplateViewModel.Metadata.Type, name => AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(z => z.GetName().Name == name.FullName), null, false);
+            Type jobElementType = Type.GetType(jobElementTemplateViewModel.Metadata.Type, name => AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(z => z.GetName().Name == name.Name), null, false);
             var jobElement = _templateManager.CreateFromTemplate(jobElementTemplateViewModel.Name, jobElementType);
             _eventAggregator.GetEvent<AddRootJobElementEvent>().Publish((jobElement, null));
         }
@@ -184,6 +184,9 @@ namespace OBNELIN.Marker.GUI.Plugin.Views
                 return;
 
             TemplateManager.RenameFillingTemplate(template.Name, val);
+            int index = FillingTemplates.IndexOf(template);
+            if (index >= 0)
+                FillingTemplates[index] = new FillingTemplateViewModel { Name = val, Rename = template.Rename };
         }
 
         private void OnDeleteJobElementTemplate(JobElementTemplateViewModel jobElementTemplateViewModel)
@@ -233,7 +236,9 @@ namespace OBNELIN.Marker.GUI.Plugin.Views
                         Name = nj.Template.Item2,
                         IsDefault = nj.Template.Item1,
                         Type = nj.Metadata.Type,
-                        Metadata = nj.Metadata
+                        Metadata = nj.Metadata,
+                        DefaultChanged = OnJobElementTemplateDefaultChanged,
+                        Rename = (oldName, metadata, newName) => TemplateManager.RenameJobElementTemplate(oldName, metadata, newName)
                     })
                     .ToList();
 

@@ -510,7 +510,7 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
                         // The resolver only looks through assemblies already loaded and matches
                         // the simple assembly name. throwOnError is false, so targetType is null
                         // when nothing matches.
-                        return AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(z => z.GetName().Name == name.FullName);
+                        return AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(z => z.GetName().Name == name.Name);
                     }, null, false);
 
                 // create job element from template or prototype
