@@ -676,7 +676,7 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Controls
 
             // y is negated to turn the model direction into screen direction. A zero-length
             // segment gives zero, which GetBezierControlPoints treats as having no tangent.
-            return diff.xy.Normalized * new dvec2(1, -1);
+            return diff.xy.LengthSqr == 0 ? dvec2.Zero : diff.xy.Normalized * new dvec2(1, -1);
         }
 
         internal static dvec3 LastSegmentDirection(PolyLineMetafileCommand polyLine)
