@@ -167,9 +167,10 @@ internal partial class Workspace2DCanvas : BaseWorkspaceCanvas, IDisposable
 
         foreach (var handledPrimitive in uniqueJobElements)
         {
-            // containsGroup is overwritten on each call, so it reflects only the last holder
-            // crawled.
-            CrawlSelectedHolders(jobElementHolders, handledPrimitive, out containsGroup);
+            // containsGroup is accumulated, so it reports whether any crawled holder contained a
+            // group.
+            CrawlSelectedHolders(jobElementHolders, handledPrimitive, out var crawledGroup);
+            containsGroup |= crawledGroup;
         }
 
         containedGroup = containsGroup;
@@ -455,15 +456,15 @@ internal partial class Workspace2DCanvas : BaseWorkspaceCanvas, IDisposable
                         continue;
 
                     var baseTransformation = dvec3.Zero;
+                    var parentDragVector = jobElementDragVector;
                     if (groupParent != null)
                     {
-                        // This reassigns the shared drag vector, so each handled ancestor receives
-                        // the vector as already converted for the previous one.
-                        jobElementDragVector = InvertParentTransformation(jobElementDragVector, groupParent);
+                        // Each handled ancestor converts its own copy of the shared drag vector.
+                        parentDragVector = InvertParentTransformation(jobElementDragVector, groupParent);
                         baseTransformation = dvec3.Zero;
                     }
 
-                    var deltaTransformation = jobElementDragVector.xyz - baseTransformation;
+                    var deltaTransformation = parentDragVector.xyz - baseTransformation;
                     var translateMemento = MainWorkspaceViewModel.Container.Resolve<TranslateMemento>();
                     translateMemento.JobElementHolder = groupParent;
                     translateMemento.Translation = deltaTransformation;
