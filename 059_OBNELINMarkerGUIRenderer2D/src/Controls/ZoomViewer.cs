@@ -198,7 +198,7 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Controls
                 ZoomFixedCenter();
                 _keepCenter = false;
             }
-            else if (Math.Abs(e.ExtentHeightChange) > _delta || Math.Abs(e.ExtentWidthChange) > _delta)
+            else if (e != null && (Math.Abs(e.ExtentHeightChange) > _delta || Math.Abs(e.ExtentWidthChange) > _delta))
             {
                 Point? preTarget = null, postTarget = null;
                 // Without a cursor anchor, the stored viewport centre is kept fixed instead.
@@ -210,6 +210,7 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Controls
                         Point centerOfTargetNow = TranslatePoint(centerOfViewport, view);
                         preTarget = _lastCenterPositionOnTarget;
                         postTarget = centerOfTargetNow;
+                        _lastCenterPositionOnTarget = null;
                     }
                 }
                 else
@@ -217,6 +218,7 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Controls
                     preTarget = _lastMousePositionOnTarget;
                     postTarget = Mouse.GetPosition(view);
                     _lastMousePositionOnTarget = null;
+                    _lastCenterPositionOnTarget = null;
                 }
 
                 if (preTarget.HasValue)
