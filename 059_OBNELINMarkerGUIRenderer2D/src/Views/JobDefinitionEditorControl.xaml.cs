@@ -35,9 +35,8 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views {
                 throw new ApplicationException($"Cannot convert to vector graphic. No vector graphic of type {baseType} is available in your plug-ins. Please check your plug-ins.");
 
             var selectedItems = new HashSet<BaseSelectedJobItem>();
-            // Every selected item must be a JobElementHolderViewModel, otherwise the cast throws
-            // before anything is changed.
-            foreach (var vm in SelectedJobItems.Select(x => ((JobElementHolderViewModel)x).Item))
+            // Only job element items are kept for restoring the selection after conversion.
+            foreach (var vm in SelectedJobItems.OfType<JobElementHolderViewModel>().Select(x => x.Item))
                 selectedItems.Add(vm);
 
             // In persistent mode, elements that are already persistent are skipped; in extrusion
@@ -46,14 +45,15 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views {
             if (elementHolderViewModels.Count == 0)
                 return null;
 
-            // Rendering stays suspended while elements are replaced one by one. An exception
-            // thrown inside the loop leaves it suspended and records no memento.
+            // Rendering stays suspended while elements are replaced one by one. It is resumed and
+            // the mementos are recorded even when an exception is thrown inside the loop.
             _eventAggregator.GetEvent<SuspendRenderChangedEvent>().Publish(true);
 
             var mementos = new List<IMemento<JobDefinition>>();
             var description = $"convert to vector graphic {elementHolderViewModels.Count} job element{(elementHolderViewModels.Count == 1 ? string.Empty : "s")}";
 
             JobElementHolderViewModel jobElementHolderViewModel = null;
+            try {
             foreach (var jobElementHolderViewModel1 in elementHolderViewModels) {
                 var tuple = GetParent(jobElementHolderViewModel1);
                 var vector = _markerAPI.JobElementManager.Create(elementType) as BaseMarkableVectorGraphic;
@@ -128,9 +128,10 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views {
                     jobElementHolderViewModel = newJobElementHolderViewModel;
 
            }
-
+            } finally {
             _eventAggregator.GetEvent<SuspendRenderChangedEvent>().Publish(false);
             _mementoService.AddCompoundMemento(UndoRedoManager, mementos, description);
+            }
 
             DoSelectItems(selectedItems);
             _eventAggregator.GetEvent<RefreshWorkspaceEvent>().Publish((false, false));
