@@ -455,9 +455,9 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
         {
             int index = dropInfo.InsertIndex;
             var targetItem = dropInfo.TargetItem as JobElementHolderViewModel;
-            // Insertion into a flow job element needs the target to be one and Shift to be held.
+            // Insertion into a flow job element needs the target to be one and Shift not to be held.
             bool insertIntoFlowControl = targetItem?.JobElementHolder.JobElement is BaseFlowJobElement
-                && (dropInfo.KeyStates & DragDropKeyStates.ShiftKey) == DragDropKeyStates.ShiftKey;
+                && (dropInfo.KeyStates & DragDropKeyStates.ShiftKey) != DragDropKeyStates.ShiftKey;
 
             // The set holds the parent of the first dragged element. Every dragged element must
             // share that parent.
