@@ -155,7 +155,7 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
                     oldPen = spmc.PenNumber;
                 }
 
-                if (i == startIdx && !isInsideSelection)
+                if (i == startIdx && (!isInsideSelection || i != endIdx))
                 {
                     SetPenMetafileCommand newSPMC = new SetPenMetafileCommand()
                     {
