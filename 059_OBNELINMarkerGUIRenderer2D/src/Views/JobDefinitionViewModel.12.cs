@@ -182,10 +182,11 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
 
             var vgo = pathViewModel.MarkableVectorGraphic.VectorGraphicEngine.VectorGraphicOptimizer;
 
-            // Unlike the layer variant, the path variant always drills with 1 pulse and passes 100
-            // as the time, ignoring the ReplaceByDrill tolerances.
+            // Like the layer variant, the path variant takes mode, pulse count and time from the
+            // ReplaceByDrill tolerances.
             vgo.ReplaceArcByDrill(vectorGraphicPath, _tolerances.CircleToDrillRadius,
-                LaserOnMode.Pulse, 1, 100);
+                _tolerances.ReplaceByDrill.UsePulses ? LaserOnMode.Pulse : LaserOnMode.Time,
+                _tolerances.ReplaceByDrill.Pulses, _tolerances.ReplaceByDrill.Time);
 
             PreparePathUndoPart2(parentLayerViewModel, pathViewModel, modifyIndex, vectorGraphicPath,
                 undoStep, "replace arcs by drills");
