@@ -134,9 +134,9 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
                 var selectedItem = (BaseMetafileCommand)selectedItems.First().VectorGraphicElement;
                 // The command view model is looked up from the selected metafile command, because
                 // a selected point carries no parent of its own.
-                var cmdViewModel = PolylinePointsConverter.GetCommandViewModel(cmdViewModels, selectedItem);
-                var pathViewModel = (PathViewModel)cmdViewModel.Parent;
-                layerViewModel = (LayerViewModel)pathViewModel!.Parent;
+                var cmdViewModel = PolylinePointsConverter.GetCommandViewModel(_jobItemHolderService.JobItemHolderMap.Values.OfType<MetafileCommandViewModel>().ToList(), selectedItem);
+                var pathViewModel = (PathViewModel?)cmdViewModel?.Parent;
+                layerViewModel = (LayerViewModel?)pathViewModel?.Parent;
             }
 
             return layerViewModel;
