@@ -360,10 +360,10 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
                     continue;
 
                 // CreateArc may return null for a command that is already an arc. Such a command
-                // is still replaced, which lets the elliptical branch turn an existing arc into an
-                // ellipse.
+                // is still replaced in the elliptical case, which lets the elliptical branch turn
+                // an existing arc into an ellipse.
                 var arc = cmd.CreateArc(-1, _tolerances.NumOfPoints, _tolerances.CollinearityDistance);
-                if (arc == null && !(cmd is ArcToMetafileCommand))
+                if (arc == null && !(isEllipse && cmd is ArcToMetafileCommand))
                     continue;
 
                 int index = pathVm.MetafileCommands.IndexOf(commandVm);
