@@ -311,7 +311,7 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
                                                          scanController.ScanHeads.FirstOrDefault()),
                                 DistanceSensor0ViewModel = distanceSensorViewModel?.DeviceControllerViewModels
                                     .FirstOrDefault(x => ((BaseDistanceSensor)x.DeviceController).ScanHeadID ==
-                                                         scanController.ScanHeads.FirstOrDefault().PluginMetadata.ShortLabel),
+                                                         scanController.ScanHeads.FirstOrDefault()?.PluginMetadata.ShortLabel),
 
                             };
                             // Head-1 cameras and sensors are assigned after the initializer
