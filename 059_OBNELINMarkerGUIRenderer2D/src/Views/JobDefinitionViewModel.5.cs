@@ -251,7 +251,7 @@ public partial class
                                 newSelectedJobItem = jobElementHolderViewModel.Layers.First().Item;
                             else
                                 newSelectedJobItem = GetNextJobElementHolderViewModelInWorkspace(jobElementHolderViewModel)
-                                    .Item;
+                                    ?.Item;
                         }
                         else
                         {
