@@ -127,13 +127,14 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
                         selectedJobElementHoldersFiltered.Add(selectedJobElementHolder);
                 }
 
-                // This counts all children moved so far across groups, so each child goes to the
-                // next slot after the group's original index.
+                // This counts the children moved so far from the current group, so each child goes
+                // to the next slot after the group's index.
                 var elementCount = 0;
 
                 foreach (var jobElementHolder in selectedJobElementHoldersFiltered)
                 {
                     var (parent, idx) = GetParent(jobElementHolder);
+                    elementCount = 0;
                     var selectedJobElementHolder = jobElementHolder;
 
                     // Only markable groups are dissolved; other selected holders are left
