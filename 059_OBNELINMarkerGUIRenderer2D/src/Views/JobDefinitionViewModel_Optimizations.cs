@@ -301,10 +301,13 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
             if (jobElementHolders.Any())
             {
                 var msg = string.Format(GUI.Common.Properties.GUIResources.OverWriteExistingPenWarning, newPen);
-                // The callback ignores the dialog result, so ShowChangePenDialog runs whether the
-                // user confirms or cancels.
+                // ShowChangePenDialog runs only when the user confirms with Ok.
                 DialogService.ShowSimpleDialog("GeneralDialog", GUI.Common.Properties.GUIResources.Confirmation,
-                        msg, _ => { ShowChangePenDialog(); }, ConfirmationType.OkCancel);
+                        msg, r =>
+                        {
+                            if (r.Parameters.TryGetValue("SelectedActionIndex", out int actionIndex) && actionIndex == (int)ConfirmationType.Ok)
+                                ShowChangePenDialog();
+                        }, ConfirmationType.OkCancel);
             }
             else
             {
