@@ -273,9 +273,9 @@ public class JobElementHolderViewModel : BaseJobItemViewModel<SelectedJobElement
                 IsBinningEnabled = JobElementHolder.JobElement.Condition.UseCondition,
                 IsMarkEnabled = markableJobElement?.MarkableConfiguration.MarkerProfile.ShouldMark,
                 Passes = markableJobElement?.ExecutionSequences is { } es &&
-                         es.DefaultIfEmpty().Any(e => e.Executions == -1)
+                         es.Any(e => e.Executions == -1)
                     ? "∞"
-                    : markableJobElement?.ExecutionSequences?.DefaultIfEmpty().Sum(e => e.Executions).ToString(),
+                    : markableJobElement?.ExecutionSequences?.Sum(e => e.Executions).ToString(),
                 Pens = markableJobElement?.ExecutionSequences is null
                     ? null
                     : string.Join(",",
