@@ -80,8 +80,8 @@ namespace OBNELIN.Marker.IlluminationControllersPlugin.Gardasoft
         private string _backupControllerId;
         private readonly List<ChannelConfigurationData> _backupChannelDataList = new List<ChannelConfigurationData>();
         /// <summary>
-        /// Starts unsignalled and is set only when a command fails. Nothing here resets it, so
-        /// after the first failure every later wait returns at once.
+        /// Starts unsignalled and is set when a command completes or fails. SetChannelBrightness
+        /// resets it before each write.
         /// </summary>
         private readonly ManualResetEvent _resetEvent = new ManualResetEvent(false);
 
@@ -108,7 +108,7 @@ namespace OBNELIN.Marker.IlluminationControllersPlugin.Gardasoft
         {
             Logger.Info(Resources.LogIlluminationControllerStartConnect + controller.ControllerID);
             this.ControllerID = controller.ControllerID;
-            _controller = null;
+            ReleaseController();
             Connect();
             return new GardasoftController(_controller)
             {
@@ -452,10 +452,14 @@ namespace OBNELIN.Marker.IlluminationControllersPlugin.Gardasoft
             {
                 PopupControllerStatus(string.Format(Resources.LogIlluminationControllerCommandMessage, e.ControllerCommandStatus, msg));
             }
+            if (e.ControllerCommandStatus == ControllerCommandStatus.Complete)
+            {
+                // Wakes any SetChannelBrightness call waiting with a timeout.
+                _resetEvent.Set();
+            }
             if (e.ControllerCommandStatus == ControllerCommandStatus.Failed)
             {
-                // Wakes any SetChannelBrightness call waiting with a timeout. Success never sets
-                // the event, so a successful write waits the full timeout.
+                // Wakes any SetChannelBrightness call waiting with a timeout.
                 _resetEvent.Set();
                 if (Logger.IsDebugEnabled)
                 {
@@ -595,6 +599,7 @@ namespace OBNELIN.Marker.IlluminationControllersPlugin.Gardasoft
             {
                 Logger.Info(string.Format(Resources.LogIlluminationControllerSetBrightness, channelIndex, brightness, timeOut));
             }
+            _resetEvent.Reset();
             var result = SetControllerValue(channelIndex, RegisterBrightness, brightness, false, true);
             // A timeout of zero or less skips waiting. A timeout is only logged, and the value
             // read back is returned either way.
