@@ -458,9 +458,16 @@ public partial class IlluminationControllerSettingView : BaseBindableView, IHelp
 			SetProperty(ref _lightingRatingMinimum, value, ca.cq.P());
 			if (LightingRating < _lightingRatingMinimum)
 			{
-				// Sets the field directly, so no notification is raised and nothing is sent to the
-				// controller.
-				_lightingRating = _lightingRatingMinimum;
+				// While a channel is loading, sets the field directly, so no notification is raised
+				// and nothing is sent to the controller.
+				if (_isVoltageRatingRb)
+				{
+					_lightingRating = _lightingRatingMinimum;
+				}
+				else
+				{
+					LightingRating = _lightingRatingMinimum;
+				}
 			}
 		}
 	}
@@ -476,7 +483,14 @@ public partial class IlluminationControllerSettingView : BaseBindableView, IHelp
 			SetProperty(ref _lightingRatingMaximum, value, ca.cq.p());
 			if (LightingRating > _lightingRatingMaximum)
 			{
-				_lightingRating = _lightingRatingMaximum;
+				if (_isVoltageRatingRb)
+				{
+					_lightingRating = _lightingRatingMaximum;
+				}
+				else
+				{
+					LightingRating = _lightingRatingMaximum;
+				}
 			}
 		}
 	}
