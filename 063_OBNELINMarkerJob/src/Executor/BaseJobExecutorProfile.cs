@@ -152,6 +152,7 @@ namespace OBNELIN.Marker.Job.Executor
             ProcessingStageFinishedHandler = source.ProcessingStageFinishedHandler;
             ExecutorFinishedDelegate = source.ExecutorFinishedDelegate;
             LoopIterationSync = source.LoopIterationSync;
+            ProvideInfiniteLoopExit = source.ProvideInfiniteLoopExit;
             PrepareJobValidation = source.PrepareJobValidation;
             SyncProcessTransformationQueue = source.SyncProcessTransformationQueue;
             OptimizationSettings = source.OptimizationSettings;
