@@ -531,7 +531,7 @@ namespace OBNELIN.Marker.Job.Executor.JobElementExecutor {
             // Finds how far the box must travel past one field edge, given by two unit corners;
             // edges almost parallel to the motion (cosine below 0.001) add nothing.
             double CalculateMaxDistance(dvec2 corner0, dvec2 corner1, double mainDirection) {
-                if (Math.Cos(motfAzimuth - mainDirection) < 0.001) {
+                if (Math.Cos(motfAzimuthCalibrated - mainDirection) < 0.001) {
                     return 0;
                 }
                 var corner0Transformed = (ScanController.FieldSize / 2 * new dvec3(corner0, 1)).TransformPoint(scannerCalibration.Inverse).xy;
@@ -701,7 +701,7 @@ namespace OBNELIN.Marker.Job.Executor.JobElementExecutor {
                     ? currentJobElement.GetBoundingBox(resolvedMarkableConfiguration.ModelMatrix)
                     : ((BaseMarkableJobElement) ProcessingHolder.TileItem.TiledJobElementHolder.JobElement).GetBoundingBox(resolvedMarkableConfiguration
                         .ModelMatrix);
-                if (ProcessingHolder.TileItem != null) {
+                if (ProcessingHolder.TileItem != null && ProcessingHolder.TileItem.ModelMatrix != dmat4.Zero) {
                     jobElementBoundingBox.Transform(ProcessingHolder.TileItem.ModelMatrix);
                 }
                 // Only the XY footprint is tested; Z and its size are set to zero so height does
