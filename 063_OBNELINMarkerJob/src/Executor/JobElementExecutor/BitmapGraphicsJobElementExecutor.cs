@@ -441,8 +441,10 @@ namespace OBNELIN.Marker.Job.Executor.JobElementExecutor
 
 			Logger?.Trace($"JobElementID={joeID} Executor={ExecutorId}: preparing list {listId}...");
 
-			// The map is refreshed for every chunk, with no extra MOTF callback.
-			BuildMotfInformation(modelMatrix, markerProfile, null);
+			// The map is refreshed for every chunk through the extra MOTF callback.
+			BuildMotfInformation(modelMatrix, markerProfile, (motfAzimuth, localModelMatrix) =>
+				BuildExtraMotfInformation(bitmapHolder, markerProfile, motfAzimuth, localModelMatrix)
+			);
 
 			var ioPortCondition = ResolveIOPortCondition();
 			if (!IsSingleList)
