@@ -74,6 +74,8 @@ namespace OBNELIN.Marker.Job.Executor.JobElementExecutor
                         :
                         string.Empty;
 
+                _resetEvent.Reset();
+
                 _dialogAutomationService.Show(
                     dialogAutomation,
                     defaultValue,
