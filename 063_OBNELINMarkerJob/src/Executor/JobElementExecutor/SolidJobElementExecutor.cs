@@ -49,9 +49,13 @@ namespace OBNELIN.Marker.Job.Executor.JobElementExecutor
             _streamTask = Task.Factory.StartNew(() =>
             {
                 Logger?.Trace($"JobElementID={JobElement.JobElementID} Executor={ExecutorId}: ({JobElement.PluginMetadata.ShortLabel}): executor is waiting to obtain lists for streaming.");
-                // This is only signalled once AcquireLists yields list IDs, so streaming never
-                // starts without lists.
+                // This is signalled once AcquireLists returns; streaming never starts without
+                // lists.
                 _acquireListResetEvent.WaitOne(CancellationToken);
+                if (!AllocationInfo.ListIDs.Any())
+                {
+                    return;
+                }
                 Logger?.Trace($"JobElementID={JobElement.JobElementID} Executor={ExecutorId}: ({JobElement.PluginMetadata.ShortLabel}): executor is done waiting to obtain lists for streaming.");
                 RunStreamLists();
 
@@ -87,6 +91,10 @@ namespace OBNELIN.Marker.Job.Executor.JobElementExecutor
                     while (allAreDone)
                     {
                         GetBatchIndexRange(solid, out start, out end);
+                        if (end < 0)
+                        {
+                            break;
+                        }
                         for(int index = start; index <= end; index++)
                         {
                             if (!solid.HasSlice(index))
@@ -129,7 +137,7 @@ namespace OBNELIN.Marker.Job.Executor.JobElementExecutor
                 if (AllocationInfo.ExecutorOptions.HasFlag(ExecutorOptions.Set))
                 {
                     AcquireLists();
-                    if (AllocationInfo.ListIDs.Any()) _acquireListResetEvent.Set();
+                    _acquireListResetEvent.Set();
                 }
 
                 if (AllocationInfo.ExecutorOptions.HasFlag(ExecutorOptions.Rebuild))
