@@ -37,6 +37,11 @@ namespace OBNELIN.Marker.Job.Executor.JobElementExecutor
         /// continue the rotation.
         /// </summary>
         private int _listIndex;
+        /// <summary>
+        /// AutomaticMotfResetJumps of the element last prepared for execution; read when the motf
+        /// map is built.
+        /// </summary>
+        private bool _automaticMotfResetJumps;
 
         public VectorGraphicJobElementExecutor()
         {
@@ -53,6 +58,7 @@ namespace OBNELIN.Marker.Job.Executor.JobElementExecutor
         /// </summary>
         private void BuildExtraMotfInformation(IList<VectorGraphicPathWrapper> pathWrappers, double motfAzimuth, dmat4 modelMatrix)
         {
+            _pathMotfDistanceMap.Clear();
             // Build a collection with the path and the motf start distance for each path
             List<(VectorGraphicPath, double, dvec3)> distances = new List<(VectorGraphicPath, double, dvec3)>();
             double prevRightmostPoint = 0;
@@ -77,7 +83,7 @@ namespace OBNELIN.Marker.Job.Executor.JobElementExecutor
             var beltDirection = new dvec3(new dvec2(-1, 0).Rotated(motfAzimuth), 0);
             // Automatic mode derives resets from the distances; manual mode uses the paths'
             // IsMotfResetJump flags.
-            if (((BaseMarkableVectorGraphic)JobElement).VectorGraphicEngine.AutomaticMotfResetJumps)
+            if (_automaticMotfResetJumps)
             {
                 AutoBuildMotfMap(beltDirection, distances);
             }
@@ -127,7 +133,8 @@ namespace OBNELIN.Marker.Job.Executor.JobElementExecutor
                 {
                     // The previous path's entry pairs its own distance with the start location
                     // just computed for this path. Dictionary.Add throws for a path that already
-                    // has an entry, and the map is never cleared, so each path may reach it once.
+                    // has an entry, and the map is cleared before each build, so each path may
+                    // reach it once per build.
                     _pathMotfDistanceMap.Add(previousPath ?? throw new InvalidOperationException(), (lastMotfDistance, lastStartLocation));
                 }
 
@@ -589,6 +596,7 @@ namespace OBNELIN.Marker.Job.Executor.JobElementExecutor
                         pathWrappers.AddRange(pathWrapper.PathWrappers);
                 }
 
+                _automaticMotfResetJumps = jobElement.VectorGraphicEngine.AutomaticMotfResetJumps;
                 BuildMotfInformation(modelMatrix, markerProfile,
                     (motfAzimuth, localModelMatrix) => BuildExtraMotfInformation(pathWrappers, motfAzimuth, localModelMatrix));
             }
@@ -689,7 +697,7 @@ namespace OBNELIN.Marker.Job.Executor.JobElementExecutor
                             // A path that yields no parts is removed after the loop.
                             if (paths.Count == 0)
                             {
-                                nonMarkablePathWrapperIndices.Add(index);
+                                nonMarkablePathWrapperIndices.Add(splitPathsCount + index);
                                 processedPaths.Add(pathWrapper.Path);
                             }
                             else if (paths.Count > 0)
@@ -742,7 +750,7 @@ namespace OBNELIN.Marker.Job.Executor.JobElementExecutor
                                         : previousExecutionValue - (rampingInfo.Start ? 1 : 0) - (rampingInfo.End ? 1 : 0);
                                 }
                             }
-                            splitPathsCount += paths.Count;
+                            splitPathsCount += Math.Max(paths.Count - 1, 0);
                         }
 
                         // Remove paths not asigned to a pen to avoid jump to location
