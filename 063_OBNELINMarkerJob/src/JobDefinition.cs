@@ -443,7 +443,15 @@ namespace OBNELIN.Marker.Job
                     }
 
                     //Add the current local statistic to the job statistics
-                    map[localScanControllerLabel] = _jobStatisticsMap[localScanControllerLabel];
+                    var statisticCopy = new JobStatistics
+                    {
+                        EndlessMotfBeltSpeed = localStatistic.EndlessMotfBeltSpeed,
+                        ListHash = localStatistic.ListHash,
+                        FirstPosition = localStatistic.FirstPosition,
+                        LastPosition = localStatistic.LastPosition
+                    };
+                    foreach (var elementStatistics in localStatistic.JobElementStatistics) statisticCopy.AddStatistics(elementStatistics);
+                    map[localScanControllerLabel] = statisticCopy;
                     // The running time is reset to the controller's own execution time, without
                     // the waits computed in its loop.
                     timeMap[localScanControllerLabel] = _jobStatisticsMap[localScanControllerLabel].GetExecutionTime();
