@@ -305,10 +305,9 @@ namespace OBNELIN.Marker.Job
                 var scp = usedScanControllers.FirstOrDefault(x => x.Name == entry.Key);
                 if (scp == null)
                 {
-                    _errTxt.AddError("No scan controller with name '" + entry.Key + "' found.", JobValidatorCategory.None);
-                    // An unknown controller name records one error and stops, so the remaining
-                    // overrides in the dictionary are not applied to this element.
-                    return;
+                    // A controller name not used by this element is skipped, so the remaining
+                    // overrides in the dictionary are still applied to this element.
+                    continue;
                 }
 
                 foreach (var usedScp in usedScanControllers)
