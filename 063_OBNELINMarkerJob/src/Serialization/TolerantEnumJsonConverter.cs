@@ -36,7 +36,7 @@ namespace OBNELIN.Marker.Job.Serialization
 
                 // Flags values are written as names joined by ", ", so each part is checked before
                 // the whole text is parsed.
-                if (objectType.CustomAttributes.Any(x => x.AttributeType == typeof(FlagsAttribute)))
+                if (enumType.CustomAttributes.Any(x => x.AttributeType == typeof(FlagsAttribute)))
                 {
                     var enumTexts = enumText.Split(new String[] { ", " }, StringSplitOptions.None);
                     if (enumTexts.All(x => names.Any(n => string.Equals(n, x, StringComparison.CurrentCultureIgnoreCase))))
