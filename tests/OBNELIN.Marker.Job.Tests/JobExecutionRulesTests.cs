@@ -5,8 +5,10 @@ using OBNELIN.Marker.Job;
 using OBNELIN.Marker.Job.Executor;
 using OBNELIN.Marker.Job.Executor.FlowManagement;
 using OBNELIN.Marker.Job.Executor.JobElementExecutor;
+using OBNELIN.Marker.Job.Serialization;
 using OBNELIN.Marker.Job.Validation;
 using OBNELIN.Marker.Profile.Model;
+using Newtonsoft.Json;
 using Xunit;
 
 // The jobs themselves (create, validate, save, load, run) pass MarkerPen, a WPF-bound type that
@@ -97,5 +99,13 @@ public class JobExecutionRulesTests
         Assert.Equal(PoolType.Static, JobElementExecutorCoordinator.CreateAllocationInfo(ExecutorOptions.Execute, map, true).ReqPoolType);
         map.Remove(11);
         Assert.Equal(PoolType.Static, JobElementExecutorCoordinator.CreateAllocationInfo(ExecutorOptions.ALL_ACTIVE, map, true).ReqPoolType);
+    }
+
+    // A job's version is stored as Newtonsoft writes a Version: missing parts as -1.
+    [Fact]
+    public void AStoredJobVersionOfTwoOrThreePartsReadsBack()
+    {
+        foreach (var version in new[] { new Version(1, 2), new Version(1, 0, 2) })
+            Assert.Equal(version, JsonConvert.DeserializeObject<Version>(JsonConvert.SerializeObject(version), new VersionJsonConverter()));
     }
 }

@@ -20,9 +20,14 @@ namespace OBNELIN.Marker.Job.Serialization
 
         public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
         {
-            // Negative components make the Version constructor throw.
+            // A version of two or three parts stores -1 for the missing ones, which the Version
+            // constructor refuses, so they are left out.
             var dictionary = serializer.Deserialize<Dictionary<String, int>>(reader);
-            var version = new Version(dictionary["Major"], dictionary["Minor"], dictionary["Build"], dictionary["Revision"]);
+            var version = dictionary["Build"] < 0
+                ? new Version(dictionary["Major"], dictionary["Minor"])
+                : dictionary["Revision"] < 0
+                    ? new Version(dictionary["Major"], dictionary["Minor"], dictionary["Build"])
+                    : new Version(dictionary["Major"], dictionary["Minor"], dictionary["Build"], dictionary["Revision"]);
             return version;
         }
 
