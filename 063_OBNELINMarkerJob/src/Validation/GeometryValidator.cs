@@ -314,8 +314,8 @@ namespace OBNELIN.Marker.Job.Validation
 
                     Cuboid bboxInScanHeadTrafo = JobsValidator.CalcTranslatedAndRetranslatedBoundingBox(jehpd, actualTrafo, dvec3.Zero, true);
 
-                    // Unlike the other modes, a null box is not tolerated here.
-                    if (!bboxInScanHeadTrafo.HasAnyDimension())
+                    // As in the other modes, a null box is skipped here.
+                    if (bboxInScanHeadTrafo == null || !bboxInScanHeadTrafo.HasAnyDimension())
                     {
                         continue;
                     }
@@ -388,7 +388,7 @@ namespace OBNELIN.Marker.Job.Validation
 
                     Cuboid bboxInScanHeadTrafo = JobsValidator.CalcTranslatedAndRetranslatedBoundingBox(jehpd, actualTrafo, dvec3.Zero, true);
                     
-                    if (bboxInScanHeadTrafo.HasAnyDimension())
+                    if (bboxInScanHeadTrafo != null && bboxInScanHeadTrafo.HasAnyDimension())
                     {
                         boundingBoxAndScanFieldCuboids.Add((bboxInScanHeadTrafo, scanHeadCuboid));
                     }
