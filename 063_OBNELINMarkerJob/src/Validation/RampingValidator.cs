@@ -102,6 +102,9 @@ namespace OBNELIN.Marker.Job.Validation
             
             foreach (VectorGraphicLayer l in e.Layers)
             {
+                double layerStart = grouplength;
+                bool layerHasDrill = false;
+
                 // Die dritte Abfrage ist, ob im Layer einen Pen-Wechsel ist.
                 int layerPen = l.PenNumber ?? int.MinValue;
                 if (layerPen != int.MinValue)
@@ -134,6 +137,7 @@ namespace OBNELIN.Marker.Job.Validation
                     // Path length restarts for each path. The layer and graphic totals are built
                     // from it afterwards.
                     pathlength = 0;
+                    bool pathHasDrill = false;
 
                     foreach (BaseMetafileCommand metafileCommand in p.Commands)
                     {
@@ -153,9 +157,11 @@ namespace OBNELIN.Marker.Job.Validation
 
                             metafileCommandLength = markerPen.MarkSpeed.Value * time;
                             
-                            // Once set, this stays true for every later path and layer of the
-                            // graphic.
+                            // hasDrill covers the whole graphic; the layer and path flags restart
+                            // for each layer and path.
                             hasDrill = true;
+                            layerHasDrill = true;
+                            pathHasDrill = true;
 
                         }
                         pathlength += metafileCommandLength ?? 0;
@@ -173,18 +179,18 @@ namespace OBNELIN.Marker.Job.Validation
                     if (penRange == PenRange.Commands || penRange == PenRange.Path)
                     {
                         // Ramp Prüfung im Bereich der Commands 
-                        ValidateRamps(markerPen, pen, pathlength, hasDrill);
+                        ValidateRamps(markerPen, pen, pathlength, pathHasDrill);
                     }
-                }
 
-                // Only the last path's length is added here, because pathlength is reset per path
-                // and added once after the path loop.
-                grouplength += pathlength;
+                    // Each path's length is added to the running total; the layer's share
+                    // starts at layerStart.
+                    grouplength += pathlength;
+                }
 
                 if (penRange == PenRange.Layer)
                 {
                     // Ramp Prüfung im Bereich der Commands vom Layer
-                    ValidateRamps(markerPen, pen, grouplength, hasDrill);
+                    ValidateRamps(markerPen, pen, grouplength - layerStart, layerHasDrill);
                 }
             }
 
