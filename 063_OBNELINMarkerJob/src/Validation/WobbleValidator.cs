@@ -48,8 +48,9 @@ namespace OBNELIN.Marker.Job.Validation
                         string label = CreateLabels("", "", "", penLabel, $"Wobble '{scanheadLabel}': ");
 
                         // Parameters from the scanheads
-                        var galvoAxisState = scanhead.AxesStateMap[Axes.Galvo];
-                        var tuning = galvoAxisState.Tunings.FirstOrDefault(x => x.StorageNumber == galvoAxisState.ActiveTuningIndex);
+                        var tuning = scanhead.AxesStateMap.TryGetValue(Axes.Galvo, out var galvoAxisState)
+                            ? galvoAxisState.Tunings.FirstOrDefault(x => x.StorageNumber == galvoAxisState.ActiveTuningIndex)
+                            : null;
                         
                         double trackingError = scanhead.AxesStateMap.ContainsKey(Axes.Galvo)
                             ? tuning?.AxisParameter.TrackingError ?? 0
