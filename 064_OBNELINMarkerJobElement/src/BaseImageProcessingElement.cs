@@ -46,6 +46,8 @@ namespace OBNELIN.Marker.JobElement
             ApplicationDataDirectory = applicationConfiguration.ApplicationDataDirectory;
         }
 
+        public override PluginSettingsView ShowUI(string id) => ShowUI(id, null);
+
         public virtual PluginSettingsView ShowUI(string id, PropertyMask dirtyStatusMask)
         {
             PluginSettingsView settingsview = base.ShowUI(id);
