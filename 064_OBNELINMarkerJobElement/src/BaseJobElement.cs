@@ -356,11 +356,13 @@ namespace OBNELIN.Marker.JobElement
 
             maskKey = dirtyStatusMask.GetPropertyFullName(typeof(SharedJobElementSettingsView), nameof(SharedJobElementSettingsView.IsBinning));
             var binningMask = dirtyStatusMask.PropertyMap[maskKey];
-            // Binning is shown as mixed only when at least one element uses the condition and some
-            // condition field differs; differences with binning off on both sides are ignored.
+            // Binning is shown as mixed when the elements differ in using the condition, or when at
+            // least one element uses the condition and some condition field differs; differences
+            // with binning off on both sides are ignored.
             if (!binningMask.HasFlag(MultipleValuesFlag.Different) && 
                 (condition.UseCondition || otherCondition.UseCondition) && 
                 (
+                    condition.UseCondition != otherCondition.UseCondition ||
                     selectDevicesMask.HasFlag(MultipleValuesFlag.Different) ||
                     selectedPortMask.HasFlag(MultipleValuesFlag.Different) ||
                     portValueMask.HasFlag(MultipleValuesFlag.Different) ||
