@@ -256,7 +256,7 @@ public abstract class BaseMarkableBitmapGraphic : BaseMarkableJobElement,
 				delays += pixels * executions;
 				// In Line mode the beam crosses each line as a jump and fires per pixel, so line
 				// length counts as jump distance and each visible pixel as one delay.
-				distanceJump += size.x * pixel.y;
+				distanceJump += size.x * pixel.y * executions;
 			}
 		}
 		else
@@ -303,7 +303,8 @@ public abstract class BaseMarkableBitmapGraphic : BaseMarkableJobElement,
 					}
 					else
 					{
-						startPositionBitmap = start.xy;
+						// GetMinMax transforms without the offset, so the point is mapped back with w = 0.
+						startPositionBitmap = (transformation.Inverse * new dvec4(start, 0)).xy;
 					}
 
 					if (this.MarkerProfile.BitmapMode == BitmapMode.Grid)
@@ -318,7 +319,7 @@ public abstract class BaseMarkableBitmapGraphic : BaseMarkableJobElement,
 					}
 
 					lastPoint        = end;
-					endPositionBitamp = end.xy;
+					endPositionBitamp = (transformation.Inverse * new dvec4(end, 0)).xy;
 				}
 
 				index++;
