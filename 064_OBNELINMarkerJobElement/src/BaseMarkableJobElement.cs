@@ -328,13 +328,13 @@ namespace OBNELIN.Marker.JobElement
                 if (mask is null || sequencesFlag.HasFlag(MultipleValuesFlag.Dirty))
                 {
                     // The sequence list is rebuilt from the view models. An unset outline pen is
-                    // stored as 1, and infinite passes as -1.
+                    // stored as the profile default pen, and infinite passes as -1.
                     ExecutionSequences.Clear();
                     foreach (var viewModel in jobElementView.ExecutionSequences)
                     {
                         var seq = new ExecutionSequence
                         {
-                            OutlinePenNumber = viewModel.OutlinePenNumber ?? 1,
+                            OutlinePenNumber = viewModel.OutlinePenNumber ?? DefaultPenNumber,
                             FillingPenNumber = viewModel.FillingPenNumber,
                             Executions = viewModel.IsInfinitePasses == true ? -1 : viewModel.Executions ?? 1
                         };
