@@ -58,6 +58,10 @@ namespace OBNELIN.Marker.JobElement
                             BuildFillings(modelMatrix);
                             break;
                     }
+
+                    // As GetBoundingBox does after a rebuild; the configuration's flag stays for
+                    // the executors.
+                    IsDirty = false;
                 }
                 catch (Exception)
                 {
