@@ -26,9 +26,8 @@ namespace OBNELIN.Marker.JobElement.ImageProcessing
         public int SearchNo { get; set; }
 
         /// <summary>
-        /// Center, Length and Area keep their own storage; the copy constructor fills only the
-        /// protected nullable fields, so a subclass must read those fields if a clone is to report
-        /// the copied values.
+        /// Center, Length and Area keep their own storage; the copy constructor fills both them and
+        /// the protected nullable fields that subclasses cache in.
         /// </summary>
         public virtual dvec3 Center { get; internal set; }
         public virtual double DistanceToOrigin => Center.Length;
@@ -69,6 +68,10 @@ namespace OBNELIN.Marker.JobElement.ImageProcessing
             _area = other.Area;
             _angle = other.Angle;
             _length = other.Length;
+            Center = new dvec3(other.Center);
+            Area = other.Area;
+            Length = other.Length;
+            Angle = other.Angle;
             Size = new dvec2(other.Size);
             ImageIndex = other.ImageIndex;
             _objectColor = other.ObjectColor;
