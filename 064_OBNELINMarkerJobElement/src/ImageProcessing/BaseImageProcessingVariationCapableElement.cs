@@ -98,14 +98,14 @@ namespace OBNELIN.Marker.JobElement.ImageProcessing
         {
             foreach (VariationParameter vp in VariationParameters)
             {
-                // Once set from the first parameter's element, modelToChange is reused for every
-                // later parameter in the same loop.
-                if (modelToChange == null)
+                // When no model is given, each parameter's own element model is used.
+                object model = modelToChange;
+                if (model == null)
                 {
                     BaseImageProcessingVariationCapableElement ivce = vp.ImageProcessingElement;
-                    modelToChange = ivce.GetModel(null);
+                    model = ivce.GetModel(null);
                 }
-                object ppValue = GetPropertyValueFromPath(modelToChange, vp.ModelPath);
+                object ppValue = GetPropertyValueFromPath(model, vp.ModelPath);
                 vp.Reset();
                 // Properties that do not resolve to an IVariationParameter still get their
                 // counters reset, but no value is written back.
@@ -212,8 +212,8 @@ namespace OBNELIN.Marker.JobElement.ImageProcessing
                     IIImageProcessingModelView ivm = guiView as IIImageProcessingModelView;
                     if (ivm != null)
                     {
-                        srcObject = ivm;
-                        propertyInfo = GetPropertyInfoFromPath(ivm.GetModel(), propertyName);
+                        srcObject = ivm.GetModel();
+                        propertyInfo = GetPropertyInfoFromPath(srcObject, propertyName);
                     }
                 }
                 if (propertyInfo != null)
@@ -450,9 +450,8 @@ namespace OBNELIN.Marker.JobElement.ImageProcessing
             vp.CurrentValue = vp.BaseValue;
             vp.Counter = -1;
 
-            // VaryParameterSequential picks the first unfinished parameter, which may not be vp.
-            // It returns null when none are left, so the next line then throws.
-            vp = ipSe.VaryParameterSequential(view);
+            // The reset parameter itself is varied, which writes its base value into the model.
+            ipSe.ImageProcessingAutomation.VaryParameter(vp, view);
             vp.Counter = tmpCounter;
         }
 
@@ -484,7 +483,7 @@ namespace OBNELIN.Marker.JobElement.ImageProcessing
                     {
                         ImageProcessingAutomation.VaryParameter(vpn, guiView);
                         Debug.WriteLine($@"{vpn.ModelPath}: {vpn.Counter}");
-                        ResetParameter(vp);
+                        for (int j = 0; j <= vpIndex; j++) ResetParameter(vps[j]);
                         Debug.WriteLine($@"{vp.ModelPath}: {vp.Counter}");
                         return vpn;
                     }
