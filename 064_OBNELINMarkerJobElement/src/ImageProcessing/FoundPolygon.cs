@@ -19,14 +19,16 @@ namespace OBNELIN.Marker.JobElement.ImageProcessing
         public bool IsHexagon => Corners.Count == 6;
 
         /// <summary>
-        /// _area and _length are not reset here, so once read they keep values from the earlier
-        /// corner count.
+        /// _area and _length are reset here as well, so they are recomputed for the new corner
+        /// count.
         /// </summary>
         public void AddCorner(dvec3 corner)
         {
             Corners.Add(corner);
             _edges = null;
             _center = null;
+            _area = null;
+            _length = null;
         }
 
         public override dvec3 Center
@@ -119,9 +121,8 @@ namespace OBNELIN.Marker.JobElement.ImageProcessing
                 {
                     _length = 0;
 
-                    // Returns 0 until Edges has been read once, and caches that 0. Later reads of
-                    // Edges do not change it.
-                    if (_edges == null || _edges.Count == 0)
+                    // With no corners there are no edges, so the length stays 0.
+                    if (Corners.Count == 0)
                         return 0;
 
                     foreach (var edge in Edges)
