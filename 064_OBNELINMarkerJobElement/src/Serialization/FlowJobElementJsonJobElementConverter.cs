@@ -98,12 +98,15 @@ namespace OBNELIN.Marker.JobElement.Serialization
                     missingJobElements, 
                     serializer
                 );
-                // A child whose element could not be rebuilt is not added. The Populate call below
-                // still uses Children.Last(), so it then fills the previously added sibling, or
-                // throws when none exists yet.
+                // A child whose element could not be rebuilt is not added and is skipped, since it
+                // is already reported as missing.
                 if (childJobElementHolder?.JobElement != null && isFreshJobElement)
                 {
                     jobElementHolder.AddJobElementHolder(childJobElementHolder);
+                }
+                else if (isFreshJobElement)
+                {
+                    continue;
                 }
                 serializer.Populate(
                     childJobElementHolderObject.CreateReader(),
@@ -508,10 +511,9 @@ namespace OBNELIN.Marker.JobElement.Serialization
                                 waitPortAutomation2.Controller = ioController;
                             }
                         }
-                        else
+                        else if (missingJobElmDevsAndPortmappingsMap != null)
                         {
-                            // Unlike most other branches, this one does not check the map for
-                            // null, so it throws when the context carried no map.
+                            // Nothing is recorded when the context carried no map.
                             AddMissingDeviceController(
                                 missingJobElmDevsAndPortmappingsMap,
                                 childJobElement,
@@ -523,7 +525,7 @@ namespace OBNELIN.Marker.JobElement.Serialization
                                 }
                             );
                         }
-                        if (childJobElementPortDefinition != null)
+                        if (childJobElementPortDefinition != null && missingJobElmDevsAndPortmappingsMap != null)
                         {
                             CheckOnMissingPortmapping(
                                 isIOControllerMissing, 
@@ -552,7 +554,7 @@ namespace OBNELIN.Marker.JobElement.Serialization
                         {
                             scanHeadAutomation.ScanHead = scanHead;
                         }
-                        else
+                        else if (missingJobElmDevsAndPortmappingsMap != null)
                         {
                             AddMissingDeviceController(
                                 missingJobElmDevsAndPortmappingsMap,
@@ -586,7 +588,7 @@ namespace OBNELIN.Marker.JobElement.Serialization
                         {
                             laserAutomation.Controller = laserController;
                         }
-                        else
+                        else if (missingJobElmDevsAndPortmappingsMap != null)
                         {
                             AddMissingDeviceController(
                                 missingJobElmDevsAndPortmappingsMap,
@@ -621,7 +623,7 @@ namespace OBNELIN.Marker.JobElement.Serialization
                         {
                             scanControllerAutomation.Controller = scanController;
                         }
-                        else
+                        else if (missingJobElmDevsAndPortmappingsMap != null)
                         {
                             AddMissingDeviceController(
                                 missingJobElmDevsAndPortmappingsMap,
