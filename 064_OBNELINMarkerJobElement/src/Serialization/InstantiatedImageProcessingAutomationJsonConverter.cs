@@ -91,7 +91,7 @@ namespace OBNELIN.Marker.JobElement.Serialization
 
             // JobElementHolder
             jobElementHolder.SetJobElement(imageProcessingAutomation);
-            _imageProcessingAutomationJsonConverter.Populate(jObject, jobElementHolder, true, serializer);
+            _imageProcessingAutomationJsonConverter.Populate(jObject, jobElementHolder, false, serializer);
 
             return jobElementHolder.JobElement;
         }
