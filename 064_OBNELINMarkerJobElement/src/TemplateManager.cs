@@ -123,8 +123,9 @@ namespace OBNELIN.Marker.JobElement {
 
     /// <summary>
     /// Returns the cached list when present, so later edits work on the same instance that
-    /// SaveJobElementTemplates writes out. A failed or empty load yields an empty list that is
-    /// cached too.
+    /// SaveJobElementTemplates writes out. An empty load yields an empty list that is cached too;
+    /// a failed load yields an empty list that is not cached, and saving is refused until a load
+    /// succeeds.
     /// </summary>
     private IList<JobElementTemplate> LoadJobElementTemplates() {
       if (_templates != null) {
@@ -142,13 +143,14 @@ namespace OBNELIN.Marker.JobElement {
 
         _templates = _configurationManager.LoadConfiguration<IList<JobElementTemplate>>("JobElementTemplates", ConfigurationLevel.Environment, jsonSerializerSettings, true) ?? new List<JobElementTemplate>();
       } catch (Exception) {
-        _templates = new List<JobElementTemplate>();
-        return _templates;
+        return new List<JobElementTemplate>();
       }
       return _templates;
     }
 
     private void SaveJobElementTemplates(IList<JobElementTemplate> templates) {
+      if (_templates == null)
+        throw new InvalidOperationException("Job element templates could not be loaded.");
       _templates = templates;
       _configurationManager.SaveConfiguration(templates, "JobElementTemplates", ConfigurationLevel.Environment, _jsonSerializerSettings, true);
     }
@@ -342,7 +344,7 @@ namespace OBNELIN.Marker.JobElement {
 
     public void SaveFillingTemplate(string templateName, IEnumerable<BaseFillingProfile> fillingProfiles) {
       // Filling templates are saved directly and not cached, unlike job element templates.
-      IList<FillingTemplate> templates = LoadFillingTemplates() ?? new List<FillingTemplate>();
+      IList<FillingTemplate> templates = _configurationManager.LoadConfiguration<IList<FillingTemplate>>("FillingTemplates", ConfigurationLevel.Environment, _jsonSerializerSettings, true) ?? new List<FillingTemplate>();
       FillingTemplate template = templates.FirstOrDefault(x => string.Equals(x.Name, templateName, StringComparison.CurrentCultureIgnoreCase));
 
       if (template == null) {
