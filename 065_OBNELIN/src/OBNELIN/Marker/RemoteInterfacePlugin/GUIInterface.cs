@@ -465,7 +465,7 @@ namespace OBNELIN.Marker.RemoteInterfacePlugin
 
         private void SendPayload(string payload)
         {
-            if (_payload.Contains("ERROR"))
+            if (payload.Contains("ERROR"))
                 Send(payload);
             else
                 Send($"ACK: {payload}");
@@ -763,6 +763,8 @@ namespace OBNELIN.Marker.RemoteInterfacePlugin
             Application.Current.Dispatcher?.BeginInvoke(() => _eventAggregator.GetEvent<OpenJobEvent>().Publish(filename));
 
             WaitForEventAndRespond(_activeJobChangedResetEvent, _riConfiguration.OpenTimeout, "FILE_OPEN_ERROR");
+            if (!_activeJobChangedResetEvent.WaitOne(0))
+                _activeJobLabel = _activeJobDefinition.Label;
         }
 
         private void RunMarking(RemoteClientCommand rc)
@@ -798,7 +800,6 @@ namespace OBNELIN.Marker.RemoteInterfacePlugin
 
         private void SaveJob(RemoteClientCommand rc)
         {
-            string file = rc.Values[0];
             string filename = rc.Values[0];
             if (!CheckInputFileName(ref filename, out string errorText, false))
             {
@@ -807,7 +808,7 @@ namespace OBNELIN.Marker.RemoteInterfacePlugin
             }
             _recenctDocumentsChangedResetEvent.Reset();
 
-            Application.Current.Dispatcher?.BeginInvoke(() => _eventAggregator.GetEvent<SaveJobEvent>().Publish((_activeJobDefinition, file, false)));
+            Application.Current.Dispatcher?.BeginInvoke(() => _eventAggregator.GetEvent<SaveJobEvent>().Publish((_activeJobDefinition, filename, false)));
 
             WaitForEventAndRespond(_recenctDocumentsChangedResetEvent, _riConfiguration.SaveTimeout, "SAVE_ACTIVE_JOB_ERROR");
         }
@@ -907,9 +908,9 @@ namespace OBNELIN.Marker.RemoteInterfacePlugin
                         break;
                     case Event.JobValidationEvent:
                         if (enable)
-                            _eventAggregator.GetEvent<JobValidationEvent>().Subscribe(results => OnJobValidationEvent(results));
+                            _eventAggregator.GetEvent<JobValidationEvent>().Subscribe(OnJobValidationEvent);
                         else
-                            _eventAggregator.GetEvent<JobValidationEvent>().Unsubscribe(results => OnJobValidationEvent(results));
+                            _eventAggregator.GetEvent<JobValidationEvent>().Unsubscribe(OnJobValidationEvent);
                         break;
                     default:
                         break;
