@@ -59,6 +59,41 @@ public class RemoteServerTests
         Assert.False(server.IsListening);
     }
 
+    [Fact]
+    public void EachMessageEndsAtItsOwnEolItem()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+
+        var messages = new BlockingCollection<string>();
+        var notes = new BlockingCollection<string>();
+        var server = new RemoteServer
+        {
+            RaiseNotificationDelegate = n => notes.Add(n.Item1),
+            HandleMessageDelegate = messages.Add,
+            ConnectedDelegated = _ => { },
+            StopDelegate = _ => { }
+        };
+
+        Assert.False(server.StartStopListening(IPAddress.Loopback, port));
+        WaitFor(notes, "Waiting for a connection");
+        using (var client = new TcpClient())
+        {
+            client.Connect(IPAddress.Loopback, port);
+            var stream = client.GetStream();
+            Send(stream, "run,eol\r\nopen,C:\\geology\\a.sjf,");
+            Assert.True(messages.TryTake(out string first, 5000));
+            Assert.Equal("run,eol", first);
+            Send(stream, "eol");
+            Assert.True(messages.TryTake(out string second, 5000));
+            Assert.Equal("\r\nopen,C:\\geology\\a.sjf,eol", second);
+        }
+
+        Assert.True(server.StartStopListening(IPAddress.Loopback, port));
+    }
+
     private static void Send(NetworkStream stream, string text)
     {
         byte[] bytes = Encoding.UTF8.GetBytes(text);

@@ -4,6 +4,7 @@ using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Input;
 
@@ -153,12 +154,15 @@ namespace OBNELIN.Marker.RemoteInterfacePlugin
                             {
                                 int bytesRec = _handler.Receive(bytes);
                                 strData += Encoding.UTF8.GetString(bytes, 0, bytesRec);
-                                if (strData.IndexOf("eol", StringComparison.OrdinalIgnoreCase) > -1)
+                                // A message ends at an "eol" item (after an unescaped comma), not at "eol"
+                                // inside a value; the rest waits for its own "eol".
+                                Match eol;
+                                while ((eol = Regex.Match(strData, @"(?<!\\),\s*eol", RegexOptions.IgnoreCase)).Success)
                                 {
-                                    HandleMessageDelegate.Invoke(strData);
-                                    strData = null;
+                                    HandleMessageDelegate.Invoke(strData.Substring(0, eol.Index + eol.Length));
+                                    strData = strData.Substring(eol.Index + eol.Length);
                                 }
-                                else if (bytesRec == 0)
+                                if (bytesRec == 0)
                                 {
                                     break;
                                 }
