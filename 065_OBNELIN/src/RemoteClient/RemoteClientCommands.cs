@@ -206,7 +206,7 @@ namespace RemoteClient
                             sb[i] = ' ';
                     }
 
-                    cmd = sb.ToString();
+                    cmd = sb.ToString().Trim();
 
                     // change "command,EOL" to "command,eol" for downward compatibility
                     if (cmd.Equals("eol", StringComparison.OrdinalIgnoreCase))
