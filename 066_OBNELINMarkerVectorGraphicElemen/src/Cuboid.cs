@@ -293,7 +293,7 @@ namespace OBNELIN.Marker.VectorGraphicElement
     {
       var corners = GetCorners(this);
       var result = new dvec3[8];
-      for (var i = 0; i < 8; i++) result[i] = (transform * new dvec4(corners[i])).xyz;
+      for (var i = 0; i < 8; i++) result[i] = (transform * new dvec4(corners[i], 1)).xyz;
       return result;
     }
 
