@@ -164,8 +164,8 @@ namespace OBNELIN.Marker.VectorGraphicElement
       // Calculating with a growing precision
       var angle = 0.5;
       // Bisection on the fraction of a full turn. It starts at 1/2 and moves by 1/4, 1/8, 1/16 and
-      // so on, because pw is incremented before each power is taken. The loop ends only once the
-      // measured length is within delta of the target.
+      // so on, because pw is incremented before each power is taken. The loop ends once the
+      // measured length is within delta of the target, or once the step can no longer move the angle.
       var pw = 1;
       const int s = 100;
       for (; ; )
@@ -176,6 +176,8 @@ namespace OBNELIN.Marker.VectorGraphicElement
         if (Math.Abs(length - currentLength) <= delta)
           break;
         var exp = Math.Pow(2, -++pw);
+        if (angle + exp == angle)
+          break;
         if (currentLength > length)
           angle -= exp;
         else
