@@ -167,7 +167,7 @@ namespace OBNELIN.Marker.VectorGraphicElement
                                 // is checked as non-zero above so the division is defined.
                                 var time = laserOnMetafileCommand.Mode == LaserOnMode.Time
                                     ? laserOnMetafileCommand.Time
-                                    : laserOnMetafileCommand.Pulses / _laserFrequency;
+                                    : laserOnMetafileCommand.Pulses / _laserFrequency * 1e6;
                                 _listStats.ExecutionTime
                                     = _listStats.ExecutionTime.Add(TimeSpan.FromTicks((long)(time * TicksPerMicroSecond * pathWrapperExecutions)));
                             }
