@@ -286,6 +286,7 @@ namespace OBNELIN.Marker.VectorGraphicElement.Exporter
                 var polyline = arc.CreatePolyline(500, 100d);
                 
                 _lastAddedPolylinePoints = polyline.Points.ToList();
+                _isLastPolylineClosed = IsOutlineClosed(_lastAddedPolylinePoints, trafo);
             }
         }
 
@@ -466,6 +467,7 @@ namespace OBNELIN.Marker.VectorGraphicElement.Exporter
                 500, 100d);
 
             _lastAddedPolylinePoints = polyline.Points.ToList();
+            _isLastPolylineClosed = IsOutlineClosed(_lastAddedPolylinePoints, trafo);
             
         }
 
@@ -518,6 +520,19 @@ namespace OBNELIN.Marker.VectorGraphicElement.Exporter
 
             // A following hatch copies this flag onto its boundary.
             _isLastPolylineClosed = cadLine.Closed;
+        }
+
+        private bool IsOutlineClosed(List<dvec3> points, dmat4 trafo)
+        {
+            if (points.Count < 2)
+            {
+                return false;
+            }
+
+            var finalTrafo = dmat4.Scale(_scale) * trafo;
+
+            return (TransformVector(points[0], finalTrafo) -
+                    TransformVector(points[points.Count - 1], finalTrafo)).LengthSqr < 0.001;
         }
 
         private void Add3DVertex(CADPolyLine aPoly, double x, double y, double z)
