@@ -32,8 +32,8 @@ namespace OBNELIN.Marker.VectorGraphicElement.Filling
                             (x.Location - x.EndPoint).Length <= _delta).Select(x => x.GetBoundingBox()).ToArray();
             int directionMain = profile.Vertical ? 1 : 0;
             int directionSecondary = profile.Vertical ? 0 : 1;
-            // Throws on an empty sequence when no matching cell exists.
-            double minSize = bounds.Min(x => x.Size[directionSecondary]);
+            // Zero when no matching cell exists.
+            double minSize = bounds.Length == 0 ? 0 : bounds.Min(x => x.Size[directionSecondary]);
             int h = 0;
             for (var i = 0; i < commands.Count; i++)
             {
