@@ -1,11 +1,17 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using Clipper2Lib;
+using GlmSharp;
 using Newtonsoft.Json;
 using OBNELIN.Marker.Common;
 using OBNELIN.Marker.DependencyFactory;
 using OBNELIN.Marker.VectorGraphicElement.Barcode;
+using OBNELIN.Marker.VectorGraphicElement.Filling;
 using OBNELIN.Marker.VectorGraphicElement.Importer;
+using OBNELIN.Marker.VectorGraphicElement.Solid;
 using slf4net;
 using Xunit;
 
@@ -70,6 +76,37 @@ namespace OBNELIN.Marker.VectorGraphicElement.Tests
             var exception = Assert.Throws<ArgumentException>(() =>
                 Import(".dxf", "0\nSECTION\n2\nENTITIES\n0\nLINE\n10\nnot a number\n0\nENDSEC\n0\nEOF\n", null));
             Assert.Equal("CadImporter.ImportFile cadImage => CurrentLayout == null", exception.Message);
+        }
+
+        [Fact]
+        public void SolidImportKeepsWholeQuadFacesAndPutsAFlippedModelOnItsReference()
+        {
+            // One 3D face, a 10 x 10 square standing from z = 0 to z = 5, flipped in z and aligned by its bottom.
+            var facets = new List<Facet>();
+            new CadSurfaceImporter().Import(new SolidImportSettings
+            {
+                FilePath = WriteInput(".dxf", "0\nSECTION\n2\nENTITIES\n0\n3DFACE\n8\n0\n10\n0\n20\n0\n30\n0\n11\n10\n21\n0\n31\n0\n"
+                    + "12\n10\n22\n10\n32\n5\n13\n0\n23\n10\n33\n5\n0\nENDSEC\n0\nEOF\n"),
+                FlipZ = true,
+                ZAlignment = ZRefereceMode.Bottom,
+                ZReference = 2,
+            }, facets);
+
+            Assert.Equal(2, facets.Count);
+            var z = facets.SelectMany(f => new[] { f.Point0.z, f.Point1.z, f.Point2.z }).ToList();
+            Assert.Equal(2, z.Min(), 6);
+            Assert.Equal(7, z.Max(), 6);
+        }
+
+        [Fact]
+        public void PatternOfHorizontalLinesIsLaidOverTheShapeAndFinishes()
+        {
+            var pattern = new HatchPattern(WriteInput(".pat", "*LINE, Parallel horizontal lines\n0, 0,0, 0,.125, .25,-.125\n"));
+
+            var paths = Task.Run(() => pattern.ToDisplacedPaths(new Rect64(0, 0, 10000000, 10000000), new dvec2(1000000, 1000000)));
+
+            Assert.True(paths.Wait(TimeSpan.FromSeconds(30)), "the pattern was not laid in time");
+            Assert.NotEmpty(paths.Result);
         }
     }
 }

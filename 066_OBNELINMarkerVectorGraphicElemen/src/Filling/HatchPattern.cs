@@ -116,6 +116,15 @@ namespace OBNELIN.Marker.VectorGraphicElement.Filling
                 for (long vi = contourBBox.top; vi <= contourBBox.bottom; vi += (long)(scaledPatternXY.Y * hFactor))
                 {
                     hatchPaths.AddRange(this.TranslatePath(scaledUpPaths, new IntPoint(hi, vi)));
+                    if ((long)(scaledPatternXY.Y * hFactor) <= 0)
+                    {
+                        break;
+                    }
+                }
+
+                if ((long)(scaledPatternXY.X * wFactor) <= 0)
+                {
+                    break;
                 }
             }
 
