@@ -21,10 +21,10 @@ internal class InsetFiller : BaseFiller
         // Parameter sanity checks
         if (fillingProfile.NumberOfInsets == null && fillingProfile.Pitch < Delta)
             throw new ArgumentException("Pitch must be greater than zero if the number of insets is set to auto.");
-        // A butt-ended open path never runs out of offsets, so the loop would never end without a
+        // An open path never runs out of offsets, so the loop would never end without a
         // fixed count.
-        if (fillingProfile.NumberOfInsets == null && fillingProfile.EndType == EndType.Butt)
-            throw new ArgumentException("An open-butt end type must have a specific number of insets.");
+        if (fillingProfile.NumberOfInsets == null && fillingProfile.EndType is EndType.Butt or EndType.Square or EndType.Round)
+            throw new ArgumentException("An open end type must have a specific number of insets.");
 
         IList<IList<VectorGraphicPath>> resultingPaths = new List<IList<VectorGraphicPath>>();
         EndType endType = fillingProfile.EndType;
@@ -82,6 +82,7 @@ internal class InsetFiller : BaseFiller
         void Execute(Paths64 localPaths)
         {
             int numberOfInsets = fillingProfile.NumberOfInsets ?? default;
+            int firstOwnIndex = insetSolution.Count;
             // With padding, the first contour is offset by the padding distance, keeping the
             // pitch's sign; later contours add the full pitch, so the spacing is padding, then
             // padding plus pitch, and so on.
@@ -100,7 +101,7 @@ internal class InsetFiller : BaseFiller
             {
                 // Each step offsets the newest contour, so for open paths every inset is built
                 // from the one before it rather than from the original.
-                Path64 sourcePath = insetSolution.Any() ? insetSolution.Last() : localPaths.Last();
+                Path64 sourcePath = insetSolution.Count > firstOwnIndex ? insetSolution.Last() : localPaths.Last();
                 if (sourcePath is null)
                     return;
                 
