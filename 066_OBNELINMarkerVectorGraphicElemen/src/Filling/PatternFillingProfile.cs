@@ -85,7 +85,7 @@ namespace OBNELIN.Marker.VectorGraphicElement.Filling
 
 		protected bool Equals(PatternFillingProfile other)
 		{
-			if (base.Equals(other) && Angle.Equals(other.Angle) && object.Equals(HatchPattern, other.HatchPattern) && base.JoinType == other.JoinType)
+			if (base.Equals(other) && Angle.Equals(other.Angle) && object.Equals(HatchPattern, other.HatchPattern) && PatternWidth.Equals(other.PatternWidth) && PatternHeight.Equals(other.PatternHeight) && base.JoinType == other.JoinType)
 			{
 				return base.EndType == other.EndType;
 			}
