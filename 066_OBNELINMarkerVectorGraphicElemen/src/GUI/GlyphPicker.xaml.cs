@@ -109,9 +109,9 @@ namespace OBNELIN.Marker.VectorGraphicElement.GUI
                     item.TryGetGlyphTypeface(out GlyphTypeface gtf);
                     if (gtf is not null)
                     {
-                        // Only glyph indices above 32 are kept, sorted and with duplicates
-                        // removed, so each glyph is listed once.
-                        _characterIndeces = gtf.CharacterToGlyphMap.Values.Where(x => x > 32).OrderBy(x => x).Distinct().ToList();
+                        // Only character codes above 32 that fit in one UTF-16 unit are kept,
+                        // sorted and with duplicates removed, so each character is listed once.
+                        _characterIndeces = gtf.CharacterToGlyphMap.Keys.Where(x => x > 32 && x <= ushort.MaxValue).Select(x => (ushort)x).OrderBy(x => x).Distinct().ToList();
 
                         if (_timer == null)
                         {
@@ -131,7 +131,7 @@ namespace OBNELIN.Marker.VectorGraphicElement.GUI
                                     if (_index < _characterIndeces.Count)
                                     {
                                         int index = _characterIndeces[_index];
-                                        // Indices come from the glyph map values and are turned
+                                        // Codes come from the glyph map keys and are turned
                                         // into characters directly.
                                         glyph = Convert.ToChar(index).ToString();
                                     }
@@ -152,9 +152,10 @@ namespace OBNELIN.Marker.VectorGraphicElement.GUI
                         break;
                     }
                 }
-                // The scroll maximum is the number of full rows minus the 10 visible rows; for
-                // example 300 glyphs give 20 rows and a maximum of 10.
-                scroller.Maximum = _characterIndeces.Count / _columnCount - 10;
+                // The scroll maximum is the number of rows, counting a partial last row, minus the
+                // 10 visible rows and never below 0; for example 300 glyphs give 20 rows and a
+                // maximum of 10.
+                scroller.Maximum = Math.Max(0, (_characterIndeces.Count + _columnCount - 1) / _columnCount - 10);
             }));
         }
 
