@@ -203,6 +203,7 @@ namespace OBNELIN.Marker.VectorGraphicElement.GUI
             }
             // On an empty table the index is forced to 0 so Insert stays in range.
             index = IndexedPoints.Count > 0 ? index : 0;
+            point.Point.PointChanged += InvokeCommandChanged;
             IndexedPoints.Insert(index, point);
 
             SetSelectedRows([index]);
@@ -396,13 +397,6 @@ namespace OBNELIN.Marker.VectorGraphicElement.GUI
             IList selectedItems = dtgPoints.SelectedItems;
 
             _selectedRows.Clear();
-
-            // An empty selection returns here without raising the event or refreshing the enable
-            // properties.
-            if (selectedItems.Count == 0)
-            {
-                return;
-            }
 
             // update selected indices and raise event
             foreach (IndexedPoint item in selectedItems)
