@@ -56,10 +56,12 @@ namespace OBNELIN.Marker.VectorGraphicElement.Importer
             var zAlign = settings.ZAlignment switch
             {
                 ZRefereceMode.None => 0,
-                ZRefereceMode.Top => settings.ZReference / _scale.z - cadImage.PureExtents.z2,
+                ZRefereceMode.Top => settings.ZReference / _scale.z -
+                                     (_scale.z < 0 ? cadImage.PureExtents.z1 : cadImage.PureExtents.z2),
                 ZRefereceMode.Center => settings.ZReference / _scale.z - cadImage.PureExtents.z1 -
                                         cadImage.PureExtents.Size.Z / 2,
-                ZRefereceMode.Bottom => settings.ZReference / _scale.z - cadImage.PureExtents.z1,
+                ZRefereceMode.Bottom => settings.ZReference / _scale.z -
+                                        (_scale.z < 0 ? cadImage.PureExtents.z2 : cadImage.PureExtents.z1),
                 _ => throw new ArgumentException($"Unknown alignment: {settings.ZAlignment}")
             };
 
@@ -75,9 +77,10 @@ namespace OBNELIN.Marker.VectorGraphicElement.Importer
 
                 if (ent is not CAD3dFace face)
                     continue;
-                // Only the first three corners are read, so a quad face gives one triangle and its
-                // fourth corner is dropped.
+                // A quad face gives two triangles; a face whose fourth corner repeats the third gives one.
                 facets.Add(new Facet(ConvertPoint(face.Point), ConvertPoint(face.Point1), ConvertPoint(face.Point2)));
+                if (face.Point3.X != face.Point2.X || face.Point3.Y != face.Point2.Y || face.Point3.Z != face.Point2.Z)
+                    facets.Add(new Facet(ConvertPoint(face.Point), ConvertPoint(face.Point2), ConvertPoint(face.Point3)));
             }
 
         }
