@@ -563,6 +563,8 @@ namespace OBNELIN.Marker.VectorGraphicElement.Importer
                 dvec2 endVec = new dvec2(x2 - cxInRelWorldCoord, y2 - cyInRelWorldCoord).Normalized;
 
                 double totalAngle = Math.Atan2(endVec.y, endVec.x) - Math.Atan2(startVec.y, startVec.x);
+                if (totalAngle < 0)
+                    totalAngle += 2 * Math.PI;
 
                 bool largeArcCheck = totalAngle > Math.PI;
 
