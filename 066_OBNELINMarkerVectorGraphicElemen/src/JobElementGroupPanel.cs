@@ -20,9 +20,9 @@ namespace OBNELIN.Marker.VectorGraphicElement
     public dvec2 OffsetInitial { get; set; }
 
     /// <summary>
-    /// Initial offset plus the translation currently held by the render transform.
+    /// Translation currently held by the render transform, which already includes the initial offset.
     /// </summary>
-    public dvec2 OffsetActual => new dvec2(OffsetInitial.x + RenderTransform.Value.OffsetX, OffsetInitial.y + RenderTransform.Value.OffsetY);
+    public dvec2 OffsetActual => new dvec2(RenderTransform.Value.OffsetX, RenderTransform.Value.OffsetY);
 
     public double Rotation { get; set; }
 
