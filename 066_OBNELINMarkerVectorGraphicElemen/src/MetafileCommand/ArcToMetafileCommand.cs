@@ -119,10 +119,11 @@ namespace OBNELIN.Marker.VectorGraphicElement.MetafileCommand
         }
         protected override void DoCopyFrom(BaseMetafileCommand source)
         {
-            // IsHelix is not copied, so a copy keeps its own helix setting.
+            // IsHelix is copied too, so a copy matches its source's helix setting.
             ArcToMetafileCommand commandSource = (ArcToMetafileCommand)source;
             this._angle = commandSource.Angle;
             this._centerPoint = commandSource.CenterPoint;
+            this._isHelix = commandSource.IsHelix;
         }
         private static GlmSharp.dvec3 TransformPoint(GlmSharp.dvec3 point, GlmSharp.dmat4 transformation)
         {
