@@ -114,7 +114,7 @@ namespace OBNELIN.Marker.VectorGraphicElement.MetafileCommand
            new List<dvec3>() { CenterPoint };
 
         /// <summary>
-        /// IsHelix is not copied, so a copy keeps its own helix setting.
+        /// IsHelix is copied along with the other ellipse parameters.
         /// </summary>
         protected override void DoCopyFrom(BaseMetafileCommand source)
         {
@@ -123,6 +123,7 @@ namespace OBNELIN.Marker.VectorGraphicElement.MetafileCommand
             _orientationAngle = ellipseSource.OrientationAngle;
             _sweepAngle = ellipseSource.SweepAngle;
             _axesRatio = ellipseSource.AxesRatio;
+            _isHelix = ellipseSource.IsHelix;
 
             _centerPoint = ellipseSource.CenterPoint;
         }
