@@ -621,7 +621,10 @@ namespace OBNELIN.Marker.VectorGraphicElement.MetafileCommand
                         if (polyLine1.Points.Count > 1)
                         {
                             ArcToMetafileCommand arc = polyLine1.CreateArc(-1);
-                            list.Add(arc);
+                            if (arc != null)
+                                list.Add(arc);
+                            else
+                                list.Add(polyLine1);
                         }
                         else
                             list.Add(polyLine1);
