@@ -152,10 +152,31 @@ public class SetBitmapMetafileCommand : BaseMetafileCommand
         isEqual = isEqual && AreVecsEqual(SegmentEndPointPair.Item1, sbm.SegmentEndPointPair.Item1, d);
         isEqual = isEqual && AreVecsEqual(_position, sbm._position, d);
         isEqual = isEqual && AreVecsEqual(_size, sbm._size, d);
-        // Bitmaps are compared by reference equality, so two equal-looking copies made by
-        // DoCopyFrom do not match.
-        isEqual = isEqual && EqualityComparer<SKBitmap>.Default.Equals(_bitmap, sbm._bitmap);
+        // Bitmaps are compared by their dimensions, format and pixel content, so copies made by
+        // DoCopyFrom match.
+        isEqual = isEqual && AreBitmapsEqual(_bitmap, sbm._bitmap);
         return isEqual;
+    }
+
+    private static bool AreBitmapsEqual(SKBitmap a, SKBitmap b)
+    {
+        if (ReferenceEquals(a, b)) return true;
+        if (a == null || b == null) return false;
+        if (a.Width != b.Width || a.Height != b.Height || a.ColorType != b.ColorType || a.AlphaType != b.AlphaType)
+            return false;
+
+        var spanA = a.GetPixelSpan();
+        var spanB = b.GetPixelSpan();
+        if (spanA.IsEmpty || spanB.IsEmpty) return spanA.IsEmpty && spanB.IsEmpty;
+
+        var rowLength = a.Info.BytesPerPixel * a.Width;
+        for (var y = 0; y < a.Height; y++)
+        {
+            if (!spanA.Slice(y * a.RowBytes, rowLength).SequenceEqual(spanB.Slice(y * b.RowBytes, rowLength)))
+                return false;
+        }
+
+        return true;
     }
 
     /// <summary>
