@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using GlmSharp;
 using OBNELIN.Marker.Assets;
 using OBNELIN.Shared;
@@ -109,9 +110,8 @@ public class SetDataMetafileCommand : BaseMetafileCommand
         isEqual = isEqual && AreVecsEqual(SegmentEndPointPair.Item1, sdm.SegmentEndPointPair.Item1, d);
         isEqual = isEqual && _code == sdm.Code;
         isEqual = isEqual && _message == sdm._message;
-        // The default comparer on IList checks reference equality, so copied data lists are not
-        // equal.
-        isEqual = isEqual && EqualityComparer<IList<double>>.Default.Equals(Data, sdm.Data);
+        // The data lists are compared element by element, so copied data lists are equal.
+        isEqual = isEqual && Data.SequenceEqual(sdm.Data);
         return isEqual;
     }
 }
