@@ -73,10 +73,13 @@ internal abstract class BaseMetafileCommandWrapper
     /// <returns>List of spatial points and directions of the arrow within the path.</returns>
     public IList<(dvec2 spatialPosition, dvec2 arrowDirection)> GetArrows(dmat4 trafo)
     {
-        // The ready flags are never set here, so every call recalculates and appends to the same
-        // list again.
+        // The ready flags are set after the first calculation, so later calls return the same
+        // list without appending again.
         if (!AreArrowsReady)
+        {
             CalculateArrows(trafo);
+            AreArrowsReady = true;
+        }
         return Arrows;
     }
 
@@ -88,7 +91,10 @@ internal abstract class BaseMetafileCommandWrapper
     public (IList<(double directionInRad, dvec2 position)> corners, double headingInRad) GetSharpCorners(dmat4 trafo)
     {
         if (!AreSharpCornersReady)
+        {
             CalculateSharpCorners(trafo);
+            AreSharpCornersReady = true;
+        }
         return SharpCornersTuple;
     }
 
