@@ -36,7 +36,7 @@ namespace OBNELIN.Marker.VectorGraphicElement.MetafileCommandWrapper
         {
             // Despite its name, this holds the end tangent direction (end point minus second
             // control point), not a point.
-            dvec2 transformedStartPoint = Utils.TransformPoint(CubicCurveToMetafileCommand.EndPoint - CubicCurveToMetafileCommand.SecondControlPoint, trafo).xy;
+            dvec2 transformedStartPoint = Utils.TransformPoint(CubicCurveToMetafileCommand.EndPoint, trafo).xy - Utils.TransformPoint(CubicCurveToMetafileCommand.SecondControlPoint, trafo).xy;
             dvec2 transformedEndPoint = Utils.TransformPoint(CubicCurveToMetafileCommand.EndPoint, trafo).xy;
             // Arrow sits at the curve end and points along the final tangent.
             this.Arrows.Add((transformedEndPoint, transformedStartPoint.Normalized));
