@@ -28,10 +28,10 @@ namespace OBNELIN.Marker.VectorGraphicElement.MetafileCommandWrapper
 
         protected override void CalculateArrows(dmat4 trafo)
         {
-            // These are untransformed values: the end tangent and end point ignore trafo, unlike
+            // The end tangent and end point are transformed by trafo, like
             // the cubic wrapper.
-            dvec2 transformedStartPoint = (QuadraticCurveToMetafileCommand.EndPoint - QuadraticCurveToMetafileCommand.ControlPoint).xy;
-            dvec2 transformedEndPoint = QuadraticCurveToMetafileCommand.EndPoint.xy;
+            dvec2 transformedEndPoint = Utils.TransformPoint(QuadraticCurveToMetafileCommand.EndPoint, trafo).xy;
+            dvec2 transformedStartPoint = transformedEndPoint - Utils.TransformPoint(QuadraticCurveToMetafileCommand.ControlPoint, trafo).xy;
             this.Arrows.Add((transformedEndPoint, transformedStartPoint.Normalized));
         }
 
