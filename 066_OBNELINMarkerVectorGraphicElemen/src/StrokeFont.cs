@@ -101,9 +101,9 @@ namespace OBNELIN.Marker.VectorGraphicElement
             short currentEntryPos = (short)((content[headerTableSize + peekOffset] << 8) +
                                             content[headerTableSize + peekOffset - 1]);
 
-            // This is integer division: a charHeight of 300 gives 3, not 3.33, and a charHeight of
-            // zero throws.
-            double resolutionFactor = 1000 / charHeight;
+            // This is floating-point division: a charHeight of 300 gives 3.33, and a charHeight of
+            // zero gives infinity.
+            double resolutionFactor = 1000.0 / charHeight;
 
             // Glyph data starts after the header and the entry table, which holds 8 bytes per
             // character.
