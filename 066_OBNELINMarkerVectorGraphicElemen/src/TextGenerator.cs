@@ -334,8 +334,9 @@ internal class TextGenerator
 
             for (var i = 0; i < numLines; i++)
             {
-                // Per-line offsets let each line be aligned against the widest line. Every line
-                // index must own at least one figure, or Min throws on the empty sequence.
+                // Per-line offsets let each line be aligned against the widest line. A line index
+                // that owns no figure keeps a zero offset.
+                if (!horzCenterMap.Values.Any(x => x.lineIndex == i)) continue;
                 double localTextLim1 = horzCenterMap.Values.Where(x => x.lineIndex == i).Min(x => x.lower + x.spacingOffset);
                 double localTextLim2 = horzCenterMap.Values.Where(x => x.lineIndex == i).Max(x => x.higher + x.spacingOffset);
                 lineAllignementOffset[i] = fontInformation.Alignment switch
@@ -419,7 +420,7 @@ internal class TextGenerator
 
             // On lines that run right to left, slots are counted from the end so the column reads
             // in the processing direction.
-            var dir = GetLineDirectionCoefficient(lineCharacters[currentLine]) == 1 ? characterIndex : lineCharacters[currentLine] - characterIndex - 1;
+            var dir = GetLineDirectionCoefficient(currentLine) == 1 ? characterIndex : lineCharacters[currentLine] - characterIndex - 1;
 
             // The glyph is moved so its center sits on the column. It is then stepped down one
             // line height per slot, scaled by CharacterSpacing and shifted by the alignment slots.
@@ -494,7 +495,7 @@ internal class TextGenerator
         // (value − 1) / 3 gives 0 for top, 1 for middle and 2 for bottom. The first-line values
         // give 3, which leaves Y unchanged.
         var offSetX = (int)attachmentPoint % 3 == 0 ? -layerBounds.MaxMaxMax.x : (int)attachmentPoint % 3 == 2 ? -layerBounds.Center.x : -layerBounds.Origin.x;
-        var offSetY = ((int)attachmentPoint - 1) / 3 switch
+        var offSetY = (((int)attachmentPoint - 1) / 3) switch
         {
             0 => -layerBounds.MaxMaxMax.y,
             1 => -layerBounds.Center.y,
@@ -801,7 +802,7 @@ internal class TextGenerator
             var posLength = new double[textLines.Count];
             // In each stacked column, every glyph is moved so its center matches the largest
             // center on that line, which lines the column up on one X.
-            for (var i = 0; i < textLines.Count; i++) posLength[i] = horzCenterMap.Where(x => x.Value.Item4 == i).Max(x => x.Value.Item2);
+            for (var i = 0; i < textLines.Count; i++) posLength[i] = horzCenterMap.Where(x => x.Value.Item4 == i).Select(x => x.Value.Item2).DefaultIfEmpty().Max();
 
             foreach (var path in vectorGraphicLayer.Paths)
             {
