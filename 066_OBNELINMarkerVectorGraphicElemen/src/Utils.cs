@@ -147,9 +147,9 @@ namespace OBNELIN.Marker.VectorGraphicElement
 
 			dvec2 scale = GetScaleAbs(unflippedMatrix);
 
-			// The scale comes from the unflipped matrix, but the angle is read from the original
-			// matrix, so a flipped X axis changes the result of this overload.
-			double rotation = Math.Atan2(matrix.m01 / scale.x, matrix.m00 / scale.x);
+			// The scale and the angle are both read from the unflipped matrix, so known mirrors
+			// are removed before the rotation is measured.
+			double rotation = Math.Atan2(unflippedMatrix.m01 / scale.x, unflippedMatrix.m00 / scale.x);
 
 			return rotation;
 		}
