@@ -339,7 +339,7 @@ namespace OBNELIN.Marker.VectorGraphicElement
 								// leaving through the upper plane keeps the path above, so the
 								// remaining crossings of that plane switch back and forth starting
 								// with the additional side.
-								if (tempIntersections[0] < tempIntersections2[0])
+								if (Math.Abs(tempIntersections[0]) < Math.Abs(tempIntersections2[0]))
 								{
 									// The first crossing only leaves the neutral band and needs no
 									// split of its own, so it is skipped.
@@ -414,6 +414,7 @@ namespace OBNELIN.Marker.VectorGraphicElement
 						// After assigning the neutral start to one side, the next crossing must
 						// move the path to the opposite side.
 						placeAdditional = !placeAdditional;
+						currentOutsideAbove = null;
 					}
 					else
 					{
@@ -645,6 +646,8 @@ namespace OBNELIN.Marker.VectorGraphicElement
 
 					_targetPath = _layer0.AddPath(_lastPoint);
 				}
+
+				newSidePositive = !newSidePositive;
 			}
 			else
 				_targetPath = _targetSpace == Space.Positive ? _layer1.AddPath(_lastPoint) : _layer0.AddPath(_lastPoint);
