@@ -1101,8 +1101,10 @@ namespace OBNELIN.Marker.VectorGraphicElement
             }).ToArray();
 
             // The existing layers are detached first. ProcessLayer then appends a new projected
-            // layer for each one through AddLayer, and afterwards disposes the old one.
+            // layer for each one through AddLayer. The old layers are disposed once their fillings
+            // have been projected.
             var oldLayers = Layers.ToList();
+            var fillings = GetAllFillings(null, 1);
             _layers.Clear();
 
             VectorGraphicLayer ProcessLayer(VectorGraphicLayer layer, bool doDispose, bool enable)
@@ -1115,7 +1117,7 @@ namespace OBNELIN.Marker.VectorGraphicElement
                 VectorGraphicLayer inLayer = layer;
                 VectorGraphicLayer outLayer = AddLayer();
 
-                var pathAddedEvent = new AutoResetEvent(false);
+                var pathAddedEvent = new object();
 
                 void PathTransformer(int pathIndex)
                 {
@@ -1124,10 +1126,14 @@ namespace OBNELIN.Marker.VectorGraphicElement
                     dvec3 outPathLocation = PointTransformer(inPath.Location.xy);
                     // Paths are transformed in parallel but must be appended to outLayer in the
                     // same order as in inLayer. A worker whose predecessors have not been added
-                    // yet waits for another worker's Set before it calls AddPath.
-                    if (outLayer.Paths.Count < pathIndex) pathAddedEvent.WaitOne();
-                    VectorGraphicPath outPath = outLayer.AddPath(outPathLocation, false);
-                    pathAddedEvent.Set();
+                    // yet waits until all of them are present before it calls AddPath.
+                    VectorGraphicPath outPath;
+                    lock (pathAddedEvent)
+                    {
+                        while (outLayer.Paths.Count < pathIndex) Monitor.Wait(pathAddedEvent);
+                        outPath = outLayer.AddPath(outPathLocation, false);
+                        Monitor.PulseAll(pathAddedEvent);
+                    }
 
                     outPath.PenNumber = inPath.PenNumber;
 
@@ -1190,16 +1196,18 @@ namespace OBNELIN.Marker.VectorGraphicElement
             }
 
             foreach (var layer in oldLayers)
-                ProcessLayer(layer, true, exportOutline);
+                ProcessLayer(layer, false, exportOutline);
 
             // The fillings are projected as ordinary layers and then cleared, so after the
             // projection the engine holds them only as regular contour layers.
-            var fillings = GetAllFillings(null, 1);
             foreach (var layer in fillings)
             {
                 VectorGraphicLayer filling = ProcessLayer(layer, false, exportFills);
                 filling.Label = "Filling";
             }
+
+            foreach (var layer in oldLayers)
+                layer.Dispose();
 
             // This has to run after the filling layers have been processed, because GetAllFillings
             // above reads from the FillingManager.
@@ -1322,9 +1330,13 @@ namespace OBNELIN.Marker.VectorGraphicElement
 
         private void OnTextLayerDynamicChanged(bool value)
         {
-            // This takes over the value reported by the last changed layer rather than recomputing
-            // it across all layers.
-            IsDynamic = value;
+            // The flag is recomputed across all layers, because another dynamic text layer may
+            // still be present.
+            lock (_layers)
+            {
+                IsDynamic = value || _layers.Any(x => x is VectorGraphicTextLayer vectorGraphicTextLayer &&
+                                                      vectorGraphicTextLayer.IsDynamic);
+            }
         }
 
         private static VectorGraphicPathWrapper CreatePathWrapper(int localSequenceIndex, VectorGraphicPath path,
