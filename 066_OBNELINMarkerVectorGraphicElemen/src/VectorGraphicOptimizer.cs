@@ -119,7 +119,7 @@ namespace OBNELIN.Marker.VectorGraphicElement
 				// the segment ends. The index of the polygon matches the index of the path in
 				// layer.Paths, and InvertOrientation relies on that.
 				List<dvec3> current = new List<dvec3>() { path.Location };
-				current.AddRange(pathCopy.Commands.Cast<PolyLineMetafileCommand>().SelectMany(x => x.Points));
+				current.AddRange(pathCopy.Commands.OfType<PolyLineMetafileCommand>().SelectMany(x => x.Points));
 				polygons.Add(current);
 			}
 
@@ -617,7 +617,7 @@ namespace OBNELIN.Marker.VectorGraphicElement
                     start += range;
                 }
 
-                finalPaths.AddRange(currentLayers.SelectMany(l => l.Paths));
+                if(currentLayers != null) finalPaths.AddRange(currentLayers.SelectMany(l => l.Paths));
 				i++;
             }
 
@@ -736,7 +736,7 @@ namespace OBNELIN.Marker.VectorGraphicElement
                 // round.
                 if(splitLayers.Item1.Any()) AppendToPath(splitLayers.Item1[0]);
                 dif.Add(t + time);
-                remainingLayer = splitLayers.Item2[0];
+                remainingLayer = splitLayers.Item2.FirstOrDefault() ?? this._layerFactory();
                 var execTime = splitLayers.Item2.Any() ? GetLayerExecTime(splitLayers.Item2[0]) : default;
                 lastExecTime = execTime;
                 origin += new dvec3(result, 0, 0);
@@ -1284,6 +1284,7 @@ namespace OBNELIN.Marker.VectorGraphicElement
                         // that the loop continues after it.
                         foreach(var command in res)
                             path.InsertMetafileCommand(i++, command);
+                        i--;
                     }
                 }
             }
@@ -1542,7 +1543,8 @@ namespace OBNELIN.Marker.VectorGraphicElement
                 if(cmd is QuadraticCurveToMetafileCommand quad)
                 {
                     var res = quad.CreateArc(-1, numberOfPoints, collinearityDistance);
-                    arcList.Add(Tuple.Create(i, res));
+                    if(res != null)
+                        arcList.Add(Tuple.Create(i, res));
                 }
 
                 foreach(var pair in arcList)
