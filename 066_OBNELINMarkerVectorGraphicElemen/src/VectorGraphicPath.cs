@@ -492,6 +492,7 @@ public abstract class VectorGraphicPath : BaseVectorGraphicElement
             if (shouldMark)
             {
                 newPath = _pathFactory(!HasJump);
+                newPath.PenNumber = penNr;
                 newPath.Location = Location;
                 lastPosition = Location;
             }
@@ -1387,12 +1388,13 @@ public abstract class VectorGraphicPath : BaseVectorGraphicElement
             if (index >= 0)
             {
                 successor = Commands[index];
+                var firstIndex = index;
                 // Commands of the ignored type are skipped. On a closed path the search wraps
                 // around and could visit commands again, but it ends at -1 on an open path.
                 while (successor != null && successor.GetType() == typeToIgnore)
                 {
                     index = GetSuccessorIndex(index);
-                    if (index < 0 || index >= Commands.Count)
+                    if (index < 0 || index >= Commands.Count || index == firstIndex)
                     {
                         successor = null;
                         break;
@@ -1438,10 +1440,11 @@ public abstract class VectorGraphicPath : BaseVectorGraphicElement
             if (index >= 0)
             {
                 predecessor = Commands[index];
+                var firstIndex = index;
                 while (predecessor != null && predecessor.GetType() == typeToIgnore)
                 {
                     index = GetPredecessorIndex(index);
-                    if (index < 0 || index >= Commands.Count)
+                    if (index < 0 || index >= Commands.Count || index == firstIndex)
                     {
                         predecessor = null;
                         break;
