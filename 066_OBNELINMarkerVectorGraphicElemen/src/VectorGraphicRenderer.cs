@@ -178,13 +178,14 @@ namespace OBNELIN.Marker.VectorGraphicElement {
 					break;
 				case SetBitmapMetafileCommand setBitmap:
 					dvec3 posMin = GetTransformed3DCoordinate(setBitmap.Position, ref bounding);
-					// The bitmap box is built from its two transformed corners. A mirroring
-					// transform can give a negative size, and the Rect3D corners still span min to
-					// max.
+					// The bitmap box is built from its two transformed corners. The corners are
+					// ordered so the size is never negative, even under a mirroring or rotating
+					// transform.
 					dvec3 posMax = GetTransformed3DCoordinate(setBitmap.Position + setBitmap.Size, ref bounding);
 					dvec3 sizeDiff = posMax - posMin;
+					dvec3 rectOrigin = dvec3.Min(posMin, posMax);
 
-					Rect3D rect = new(posMin.x, posMin.y, posMin.z, sizeDiff.x, sizeDiff.y, sizeDiff.z);
+					Rect3D rect = new(rectOrigin.x, rectOrigin.y, rectOrigin.z, Math.Abs(sizeDiff.x), Math.Abs(sizeDiff.y), Math.Abs(sizeDiff.z));
 					UpdateLocalMinMaxRect(rect, ref bounding);
 					break;
 				case ArcToMetafileCommand arc:
