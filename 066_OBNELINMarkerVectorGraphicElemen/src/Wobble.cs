@@ -78,9 +78,10 @@ namespace OBNELIN.Marker.VectorGraphicElement
         /// <param name="speed">The speed</param>
         private void GenerateTrajectory(dvec2 frequency, dvec2 phase, dvec2 amplitude, double trackingError, double speed)
         {
-            // This is the number of steps needed to cover one period of the slower axis; a zero
-            // frequency divides by zero here.
-            int cyclesMax = (int)Math.Ceiling(1 / (_stepWidth * Math.Min(frequency.x, frequency.y)));
+            // This is the number of steps needed to cover one period of the slower axis; an axis
+            // with zero frequency does not oscillate and is not counted.
+            double minFrequency = frequency.x == 0 ? frequency.y : frequency.y == 0 ? frequency.x : Math.Min(frequency.x, frequency.y);
+            int cyclesMax = (int)Math.Ceiling(1 / (_stepWidth * minFrequency));
             // Five tracking-error lengths of extra samples are generated first so the filter
             // settles before the kept samples start.
             int trackingSteps = (int)Math.Ceiling(5 * trackingError / _stepWidth);
@@ -191,7 +192,7 @@ namespace OBNELIN.Marker.VectorGraphicElement
             // the result is NaN.
             var t1 = (Math.Acos(-parameters.markSpeed / (Math.Abs(parameters.amplitude) * 2.0 * Math.PI * parameters.frequency)) - parameters.phase) / (2.0 * Math.PI * parameters.frequency);
             // The second turning point is placed symmetric to the first within one period.
-            var t2 = 1 / parameters.frequency - t1;
+            var t2 = 1 / parameters.frequency - t1 - parameters.phase / (Math.PI * parameters.frequency);
 
             var d1 = fueval(t1);
             var d2 = fueval(t2);
