@@ -102,7 +102,7 @@ namespace OBNELIN.MarkerPlugin.Devices.Laser
     /// <inheritdoc />
     public override Task HandleExternalDeviceRequestAsync(IList<Tuple<ChainableFeatureType, ExpandoObject>> chainRequests, CancellationToken cancellationToken)
     {
-      return null;
+      return Task.FromResult(0);
     }
 
     #endregion
