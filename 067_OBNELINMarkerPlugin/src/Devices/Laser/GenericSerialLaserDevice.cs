@@ -75,8 +75,9 @@ namespace OBNELIN.MarkerPlugin.Devices.Laser
     /// <inheritdoc />
     public override void Initialize()
     {
-      // Initialize never sets IsInitialized, unlike the other controllers.
+      // Initialize sets IsInitialized after the setup command, like the other controllers.
       if (this.SetupCommand != null)  ExecuteCommand(this.SetupCommand.Invoke());
+      this.IsInitialized = true;
     }
 
     #endregion
@@ -136,9 +137,8 @@ namespace OBNELIN.MarkerPlugin.Devices.Laser
       // before the task starts.
       Task task = Task.Factory.StartNew(() =>
       {
-        // PreExecuteCommand and PostExecuteCommand are called without a null check, so both must
-        // be set before any chained request arrives.
-        ExecuteCommand(PreExecuteCommand.Invoke());
+        // PreExecuteCommand and PostExecuteCommand are optional; an unset delegate sends nothing.
+        ExecuteCommand(PreExecuteCommand?.Invoke());
         foreach (Tuple<ChainableFeatureType, ExpandoObject> tuple in chainRequests)
         {
           ChainableFeatureType type = tuple.Item1;
@@ -162,7 +162,7 @@ namespace OBNELIN.MarkerPlugin.Devices.Laser
               throw new ArgumentOutOfRangeException(nameof(chainRequests), "HandleExternalDeviceRequestAsync: invalid chainableFeatureType ");
           }
         }
-        ExecuteCommand(PostExecuteCommand.Invoke());
+        ExecuteCommand(PostExecuteCommand?.Invoke());
       }, cancellationToken);
 
       await task;
