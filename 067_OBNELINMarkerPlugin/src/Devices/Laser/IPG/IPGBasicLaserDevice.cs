@@ -16,7 +16,7 @@ public class IPGBasicLaserDevice : GenericDigitalLaserDevice
 }
 
 /// <summary>
-/// Uses nLight feature flags and power-target defaults, which differ from the validation rules
+/// Uses nLight feature flags and power-target defaults that match the validation rules
 /// below.
 /// </summary>
 [PluginMetadata("IPG YLS AMB", "Controller for IPG Adjustable Mode Beam laser device")]
@@ -54,9 +54,8 @@ public class YLSAMBLaserDevice : BaseLaserControllerPlugin
         LaserProfile.PowerScale = 1;
         LaserProfile.PowerScaleMultiplier = 1;
         LaserProfile.HotPowerTarget = PowerTarget.Power;
-        // The default secondary target is Duty, but ValidateProperties accepts only Disabled, so
-        // the defaults fail validation.
-        LaserProfile.SecondaryPowerTarget = PowerTarget.Duty;
+        // ValidateProperties accepts only Disabled as the secondary target.
+        LaserProfile.SecondaryPowerTarget = PowerTarget.Disabled;
         LaserProfile.EnablePowerCorrection = false;
         LaserProfile.EnablePowerCalibration = false;
         LaserProfile.TickleFrequency = 0.02;
