@@ -68,9 +68,9 @@ public class CommandProtocolBuilder
     private void ProcessCommandCode()
     {
         var endParameterIndex = _remainingString.IndexOf(";", StringComparison.OrdinalIgnoreCase);
-        // A new field is added on every call, so an op code split across chunks leaves a partial
-        // field behind instead of joining the next part to it.
-        _buffers.Add(string.Empty);
+        // A new field is added only on the first call, so an op code split across chunks is
+        // joined into one field.
+        if (_buffers.Count == 1) _buffers.Add(string.Empty);
         if (endParameterIndex < 0)
         {
             _buffers[^1] += _remainingString;
@@ -97,8 +97,8 @@ public class CommandProtocolBuilder
     private void ProcessParameter()
     {
         var endCharacterIndex = _remainingString.IndexOf("\r", StringComparison.OrdinalIgnoreCase);
-        // A parameter split across chunks also ends up as extra fields.
-        _buffers.Add(string.Empty);
+        // A parameter split across chunks is also joined into one field.
+        if (_buffers.Count == 3) _buffers.Add(string.Empty);
         if (endCharacterIndex < 0)
         {
             _buffers[^1] += _remainingString;
