@@ -309,8 +309,8 @@ namespace OBNELIN.MarkerPlugin.Devices.Laser.IPG.YLP
                 // Skips the mode switch when this index was the last one sent; the value is reset
                 // to -1 on disconnect so that the first switch after a reconnect is always sent.
                 if (apdIndex == _lastSentApdIndex) return;
-                // Emission is turned off before the mode index is changed and enabled again
-                // afterwards.
+                // Emission enable is turned off before the mode index is changed and turned on
+                // again afterwards.
                 DisarmLaser();
                 var command = this.SetApdModeIndexCommand(apdIndex);
                 Logger.Info($"Device {this.PluginMetadata.ShortLabel} is setting pulse width = {pulseWidth} µs.");
@@ -364,7 +364,7 @@ namespace OBNELIN.MarkerPlugin.Devices.Laser.IPG.YLP
             Validator.Is(() => LaserProfile.FpsStart >= Delta);
             Validator.Is(() => ValidateDouble(0, LaserProfile.FpsWidth, 10));
             Validator.Is(() => LaserProfile.PowerChangeSetup >= Delta);
-            Validator.Is(() => LaserProfile.HotPowerTarget == PowerTarget.LaserPort16Bit || LaserProfile.HotPowerTarget == PowerTarget.ApertureDrum);
+            Validator.Is(() => LaserProfile.HotPowerTarget == PowerTarget.LaserPort8Bit || LaserProfile.HotPowerTarget == PowerTarget.LaserPort16Bit || LaserProfile.HotPowerTarget == PowerTarget.ApertureDrum);
             Validator.Is(() => LaserProfile.SecondaryPowerTarget == PowerTarget.FrontEnd);
             // The tickle width has to stay below one period; at 0.02 this allows 1 to 49.
             Validator.Is(() => ValidateDouble(1, LaserProfile.TickleWidth, 1.0 / LaserProfile.TickleFrequency - 1));
@@ -431,10 +431,10 @@ namespace OBNELIN.MarkerPlugin.Devices.Laser.IPG.YLP
         private void DisarmLaser()
         {
             if (_lastLaserArmedState != null && !_lastLaserArmedState.Value) return;
-            // Disarming sends the emission-off command, not the emission-enable-off command.
-            var command = SetLaserEmissionOffCommand();
+            // Disarming sends the emission-enable-off command, not the emission-off command.
+            var command = SetEeOffCommand();
             CommandProtocol cmd = command;
-            Logger.Info("Device " + PluginMetadata.ShortLabel + " sets laser emission off.");
+            Logger.Info("Device " + PluginMetadata.ShortLabel + " sets emission enable off.");
             SendAndReadCommand(cmd);
             // Only the armed flag is changed here; _lastLaserEmissionState stays as it was.
             _lastLaserArmedState = false;
@@ -658,10 +658,9 @@ namespace OBNELIN.MarkerPlugin.Devices.Laser.IPG.YLP
                                 break;
                             case OpCode.SetPrr:
                             case OpCode.SetOperatingPower:
-                                // For power and repetition rate the stored reply is removed here
-                                // and the state is set to "Communication OK", so the waiting
-                                // ReadResponse can time out even though the laser answered.
-                                HandleCommonResponses(message, true);
+                                // For power and repetition rate the stored reply is kept for the
+                                // waiting ReadResponse, as for the other set commands.
+                                HandleCommonResponses(message, false);
                                 break;
                             default:
                                 HandleUnknownCommandType(message);
@@ -690,9 +689,8 @@ namespace OBNELIN.MarkerPlugin.Devices.Laser.IPG.YLP
         private void HandleReadDeviceStatusResponse(CommandProtocol message)
         {
             var codeAndParam = CreateOpCodeString(message);
-            // int.Parse throws on an empty or non-numeric parameter, and that FormatException is
-            // not caught by the reader loop, which only handles IO and timeout errors.
-            var statusValue = int.Parse(message.Parameter);
+            // An empty or non-numeric parameter gives a status of 0, which counts as not ready.
+            int.TryParse(message.Parameter, out var statusValue);
             // Shown as a 16-digit binary string for the log; a status of 5 prints as
             // 0000000000000101.
             var statusStr = Convert.ToString(statusValue, 2).PadLeft(16, '0');
@@ -718,7 +716,8 @@ namespace OBNELIN.MarkerPlugin.Devices.Laser.IPG.YLP
             var text = " in: " + codeAndParam + paramLenMsg;
             // -1 means no count has been received yet; GetPulseDurationList resets it to -1 before
             // asking and only reads descriptions once this handler has set a value.
-            _numberOfApdModes = int.Parse(message.Parameter);
+            if (int.TryParse(message.Parameter, out var numberOfApdModes))
+                _numberOfApdModes = numberOfApdModes;
             AppendMessage(text);
         }
 
