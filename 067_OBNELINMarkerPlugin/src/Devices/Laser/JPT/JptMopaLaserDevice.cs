@@ -62,9 +62,8 @@ public class JptMopaLaserDevice : BaseLaserControllerPlugin
         LaserProfile.PowerWriteWidth = 1;
         LaserProfile.PowerScale = 1;
         LaserProfile.PowerScaleMultiplier = 1;
-        // The cast sets an enum value with no named member here; ValidateProperties accepts only
-        // Power or PowerTable.
-        LaserProfile.HotPowerTarget = (PowerTarget)6;
+        // ValidateProperties accepts only Power or PowerTable.
+        LaserProfile.HotPowerTarget = PowerTarget.Power;
         LaserProfile.SecondaryPowerTarget = PowerTarget.Disabled;
         LaserProfile.EnablePowerCorrection = false;
         LaserProfile.EnablePowerCalibration = false;
