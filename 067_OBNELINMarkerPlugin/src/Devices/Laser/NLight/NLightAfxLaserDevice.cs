@@ -82,6 +82,8 @@ namespace OBNELIN.MarkerPlugin.Devices.Laser.NLight
             if (DeviceState == DeviceStateType.NoDevice || IsInitialized)
                 return;
 
+            var cts = new System.Threading.CancellationTokenSource();
+
             var initFunc = new Action(() =>
             {
                 bool? inErrorState;
@@ -89,7 +91,7 @@ namespace OBNELIN.MarkerPlugin.Devices.Laser.NLight
                 // A null value means "not yet tried", so each loop runs its command at least once
                 // even when the device already looks ready.
                 inErrorState = DeviceState != DeviceStateType.Error ? null : (bool?)true;
-                while (inErrorState == null || inErrorState.Value || !inputState.HasFlag(InputState.FirwareReady))
+                while (!cts.IsCancellationRequested && (inErrorState == null || inErrorState.Value || !inputState.HasFlag(InputState.FirwareReady)))
                 {
                     ClearError(true);
                     inputState = DoUpdateLaserState();
@@ -99,7 +101,7 @@ namespace OBNELIN.MarkerPlugin.Devices.Laser.NLight
                 }
 
                 inErrorState = null;
-                while (inErrorState == null || inErrorState.Value || !inputState.HasFlag(InputState.ExtControlReady))
+                while (!cts.IsCancellationRequested && (inErrorState == null || inErrorState.Value || !inputState.HasFlag(InputState.ExtControlReady)))
                 {
                     ClearError(true);
                     // The command is sent again only on the first pass or after an error. In
@@ -114,7 +116,7 @@ namespace OBNELIN.MarkerPlugin.Devices.Laser.NLight
                 }
 
                 inErrorState = null;
-                while (DeviceState != DeviceStateType.Standby)
+                while (!cts.IsCancellationRequested && DeviceState != DeviceStateType.Standby)
                 {
                     ClearError(true);
                     if (inErrorState == null || inErrorState.Value)
@@ -132,7 +134,7 @@ namespace OBNELIN.MarkerPlugin.Devices.Laser.NLight
                 }
 
                 inErrorState = null;
-                while (inErrorState == null || inErrorState.Value || !inputState.HasFlag(InputState.BppReady))
+                while (!cts.IsCancellationRequested && (inErrorState == null || inErrorState.Value || !inputState.HasFlag(InputState.BppReady)))
                 {
                     ClearError(true);
                     if (inErrorState == null || inErrorState.Value)
@@ -150,11 +152,14 @@ namespace OBNELIN.MarkerPlugin.Devices.Laser.NLight
             });
 
             var task = Task.Factory.StartNew(initFunc);
-            // The total budget is 4300 + 3900 = 8200 ms. If it runs out, the background task keeps
-            // polling after the exception is thrown, because nothing cancels it.
+            // The total budget is 4300 + 3900 = 8200 ms. If it runs out, the background task is
+            // told to stop polling before the exception is thrown.
             var completed = task.Wait(TimeSpan.FromMilliseconds(4300) + TimeSpan.FromMilliseconds(3900));
             if (!completed)
+            {
+                cts.Cancel();
                 throw new ApplicationException((DeviceState == DeviceStateType.Error ? "Laser alarm detected.\n" : string.Empty) + "Device " + PluginMetadata.ShortLabel + " cannot finish its initialization process.");
+            }
         }
 
         public override double NormalizePowerValue(double powerLevel)
@@ -502,12 +507,13 @@ namespace OBNELIN.MarkerPlugin.Devices.Laser.NLight
             if (DeviceState != DeviceStateType.Error)
                 return;
 
+            var cts = new System.Threading.CancellationTokenSource();
             Task task = Task.Factory.StartNew(() =>
             {
                 // Emission is always disarmed before the error is cleared.
                 ArmLaserDelegate(false, 0, null, null);
 
-                while (true)
+                while (!cts.IsCancellationRequested)
                 {
                     if (isToOffState)
                     {
@@ -533,7 +539,10 @@ namespace OBNELIN.MarkerPlugin.Devices.Laser.NLight
             // Standby.
             var completed = task.Wait(TimeSpan.FromMilliseconds((isToOffState ? _clearErrorToOffTimeout : _clearErrorToStandbyTimeout) * _clearErrorTrial * _waitMultiplier));
             if (!completed)
+            {
+                cts.Cancel();
                 throw new ApplicationException("Device " + PluginMetadata.ShortLabel + " cannot clear its error. Please manually fix it.");
+            }
         }
 
         public override Tuple<Color, string> GetDeviceStatusRepresentation()
