@@ -112,7 +112,7 @@ namespace OBNELIN.MarkerPlugin.Devices.Laser
             Validator.Is(() =>
                 LaserProfile.HotPowerTarget == PowerTarget.SPI || LaserProfile.HotPowerTarget == PowerTarget.AnalogPort);
             Validator.Is(() => LaserProfile.SecondaryPowerTarget == PowerTarget.None);
-            Validator.Is(() => ValidateDouble(0, LaserProfile.TickleWidth, 0));
+            Validator.Is(() => ValidateDouble(0, LaserProfile.TickleWidth, double.MaxValue));
             Validator.Is(() => ValidateDouble(2*10E-06, LaserProfile.TickleFrequency, 1));
             // The power ceiling follows the port type: 10 for analog and 255 otherwise, matching
             // the scaling in NormalizePowerValue.
