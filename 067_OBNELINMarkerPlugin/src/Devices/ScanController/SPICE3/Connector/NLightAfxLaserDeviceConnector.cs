@@ -30,9 +30,9 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3.Connector
 			else if (typeof(T) == typeof(bool))
 			{
 				ChangeBeamProfileAsCommands(profileID);
-				// Writes the pins right away and returns default (false) even though the pins were
+				// Writes the pins right away and returns true once the pins were
 				// written.
-				return default;
+				return (T)(object)true;
 			}
 
 			return default;
