@@ -289,17 +289,16 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
 
 		private void DisableAxes(int head, bool pointer)
 		{
-			// X, Y and Z assignments replace rather than combine, so only the last selected of
-			// these three stays set; Zoom, Sensor and Aux1 are OR-ed on top.
+			// Every selected axis, X, Y, Z, Zoom, Sensor and Aux1, is OR-ed into the mask.
 			Axes disableAxes = 0;
 			var disableAxesArray = pointer ? ScanHeads[head].DisableAxesOnPreview : ScanHeads[head].DisableAxes;
 			// Each array slot is read only if the array is long enough, so shorter arrays leave
 			// the later axes enabled.
-			if (disableAxesArray.Length != 0 && disableAxesArray[0]) disableAxes = Axes.X;
-			if (disableAxesArray.Length > 1 && disableAxesArray[1]) disableAxes = Axes.Y;
+			if (disableAxesArray.Length != 0 && disableAxesArray[0]) disableAxes = disableAxes | Axes.X;
+			if (disableAxesArray.Length > 1 && disableAxesArray[1]) disableAxes = disableAxes | Axes.Y;
 			// Z is considered only on heads with more than two axes, and Zoom, Sensor and Aux1
 			// only when the head reports that axis.
-			if (ScanHeads[head].Axes > 2 && disableAxesArray.Length > 2 && disableAxesArray[2]) disableAxes = Axes.Z;
+			if (ScanHeads[head].Axes > 2 && disableAxesArray.Length > 2 && disableAxesArray[2]) disableAxes = disableAxes | Axes.Z;
 
 			if (ScanHeads[head].HasOpticalZoom && disableAxesArray.Length > 3 && disableAxesArray[3]) disableAxes = disableAxes | Axes.Zoom;
 			if (ScanHeads[head].HasSensorAxis && disableAxesArray.Length > 4 && disableAxesArray[4]) disableAxes = disableAxes | Axes.Sensor;
