@@ -239,7 +239,8 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
                             var lastIsLaserOff = innerScanList.Last().CmdCode == CommandCode.LaserOff;
                             // Index Count - 2 needs at least two commands; a single command
                             // reaches this point only when it is not a lone ProgressACKC.
-                            var secondLastIsLaserOff = innerScanList[innerScanList.Count - 2].CmdCode == CommandCode.LaserOff;
+                            var secondLastIsLaserOff = innerScanList.Count > 1 &&
+                                                       innerScanList[innerScanList.Count - 2].CmdCode == CommandCode.LaserOff;
                             var lastIsEnduringStop = innerScanList.Last().CmdCode == CommandCode.EnduringStopMOTF ||
                                                      innerScanList.Last().CmdCode ==
                                                      CommandCode.EnduringStopMOTFComp;
@@ -338,6 +339,13 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
                                         // reset speed and the stop position.
                                         motfStart += 2;                                     // Increase MOTF start,
                                         mark += 2;                                          // and the mark index, because of the additional commands inserted
+                                        if (innerMotfPitch > 0)
+                                        {
+                                            // The wait distance command inserted further down
+                                            // also lands before both indices.
+                                            motfStart++;
+                                            mark++;
+                                        }
                                     }
                                     stopMotfInsertIndex = stopMOTF;
                                 }
@@ -431,11 +439,12 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
                                 commandReader.SetCommand((RawCommand)motfSubList[outerMarkIndex]);
                                 var outerWaitPos = commandReader.AsDouble;
                                 // Inner and outer waits are merged into one Distance wait in the
-                                // outer list; the inner one is then removed so it is not applied
-                                // twice.
+                                // outer list; both old waits are then removed so neither is
+                                // applied twice.
                                 motfSubList.AppendMotfWaitDistance(innerWaitPos + outerWaitPos, MotfDistanceMode.Distance);
                                 motfSubList.Insert(outerMarkIndex, motfSubList.Last());
                                 motfSubList.RemoveAt(motfSubList.Count - 1);
+                                motfSubList.RemoveAt(outerMarkIndex + 1);
 
                                 innerScanList.RemoveAt(innerMarkIndex);
                             }
