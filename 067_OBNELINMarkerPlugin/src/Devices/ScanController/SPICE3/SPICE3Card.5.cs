@@ -48,11 +48,19 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
                 _doCancelWaitForExternalStart = true;
                 _doCancelWaitPort = true;
 
-                // Clearing the map drops every ResetEventHolder, so no later progress callback can
-                // find and signal them.
+                // Every waiting ResetEventHolder is signalled before the map is cleared, since no
+                // later progress callback can find them.
                 lock (_resetEventMap)
                 {
                     // abort all executions, and release all threads waiting for executions
+                    foreach (var holders in _resetEventMap.Values)
+                    {
+                        foreach (var holder in holders)
+                        {
+                            holder.ResetEvent.Set();
+                        }
+                    }
+
                     _resetEventMap.Clear();
                 }
             }
