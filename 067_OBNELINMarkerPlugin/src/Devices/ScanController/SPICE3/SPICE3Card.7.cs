@@ -51,7 +51,9 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
 
                 // Only measures the jump's belt travel; nothing is added to the belt or scanner
                 // position here.
+                var measuredFrom = context.lastCommandedPosition;
                 double delay = AddLinearMove(stopPosition, context.jumpSpeed, 0, OBNELIN.SPICE3.Axes.All, false, out _, ref context);
+                context.lastCommandedPosition = measuredFrom;
 
                 // If the belt reaches the wait distance before the jump ends, or the stop lies
                 // behind the scanner in x, the scanner is taken to sit exactly at the stop.
@@ -84,7 +86,7 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
             }
             else
             {
-                context.pendingWaitDistance = distance;
+                context.pendingWaitDistance += distance;
             }
         }
 
