@@ -232,6 +232,8 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3 {
                     // functions below.
                     if(port == IOPort.LaserPort || port == IOPort.ScanPort)
                         portConfig.Directions[startBit+i] = direction == PortDirection.Out ? IODirection.Out : IODirection.In;
+                    else if(port == IOPort.GPIO1 || port == IOPort.GPIO2)
+                        portConfig.Directions[(startBit+i) / 8] = direction == PortDirection.Out ? IODirection.Out : IODirection.In;
                 }
             }
 
