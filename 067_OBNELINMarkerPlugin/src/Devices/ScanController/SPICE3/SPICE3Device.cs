@@ -175,10 +175,9 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
                 _laserController = value;
 
                 var needsChainSetup = false;
-                // The chain is removed for the old controller even when it is the same instance
-                // being reassigned. In that case it is not added back, because isActivated is
-                // false.
-                if (oldLaserController != null && oldLaserController.EnableChainableFeature)
+                // The chain is removed only for an abandoned controller. The same instance being
+                // reassigned keeps its chain, because isActivated is false and it is not added back.
+                if (isAbandoned && oldLaserController.EnableChainableFeature)
                 {
                     _deviceManager.RemoveChain(this, oldLaserController);
                 }
@@ -994,6 +993,7 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
 
         public bool IsSetVariableSignal(string value)
         {
+            if (IsUsingEmulator) return true;
             return _card.SystemClient.Variables.Signal.IsSet(value);
         }
 
