@@ -222,10 +222,10 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
             settingView.EipPort = SpecialFunctions.Eip.IsEnabled ? SpecialFunctions.Eip.Port : (IOPort?)null;
             settingView.EipPolarity = SpecialFunctions.Eip.Polarity;
             settingView.EipPin = SpecialFunctions.Eip.Pin;
-            // The dialog has one trigger port field. It shows the distance sensor port when that
-            // is enabled, otherwise the camera trigger port.
-            settingView.DistanceSensorTriggerPort = SpecialFunctions.DistanceSensorTriggerOut.IsEnabled ? SpecialFunctions.DistanceSensorTriggerOut.Port :
-                (SpecialFunctions.CameraTriggerOut.IsEnabled ? SpecialFunctions.CameraTriggerOut.Port : (IOPort?)null);
+            // The distance sensor and camera trigger ports are passed separately; a disabled one
+            // is shown as no port.
+            settingView.DistanceSensorTriggerPort = SpecialFunctions.DistanceSensorTriggerOut.IsEnabled ? SpecialFunctions.DistanceSensorTriggerOut.Port : (IOPort?)null;
+            settingView.CameraTriggerPort = SpecialFunctions.CameraTriggerOut.IsEnabled ? SpecialFunctions.CameraTriggerOut.Port : (IOPort?)null;
 
             // Only existing maps are loaded into the dialog. Disabled rows are never stored, so
             // they do not reappear.

@@ -49,6 +49,7 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
         private IOPort? _eipPort;
         private Polarity _eipPolarity;
         private IOPort? _distanceSensorTriggerPort;
+        private IOPort? _cameraTriggerPort;
         private LaserAlarmPin _laserAlarmPin;
         private Polarity _laserAlarmPolarity;
         private LaserSyncPin _laserSyncPin;
@@ -135,7 +136,15 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
             }
         }
 
-        public IOPort? CameraTriggerPort => DistanceSensorTriggerPort;
+        public IOPort? CameraTriggerPort
+        {
+            get => _cameraTriggerPort;
+            set
+            {
+                SetProperty(ref _cameraTriggerPort, value);
+                UpdateBlockedPins();
+            }
+        }
 
         public ObservableCollection<Tuple<IOPort?, string>> MipPorts { get; set; } = new ObservableCollection<Tuple<IOPort?, string>>();
         public ObservableCollection<int> MipPins { get; set; } = new ObservableCollection<int>();
@@ -634,12 +643,10 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
                 Block((IOPort)_distanceSensorTriggerPort, BaseDistanceSensor.TriggerOutBit);
             }
 
-            // The camera shares the distance sensor trigger port, which CameraTriggerPort mirrors,
-            // so both sets of trigger bits are blocked on that port.
-            if (_distanceSensorTriggerPort != null)
+            if (_cameraTriggerPort != null)
             {
-                Block((IOPort)_distanceSensorTriggerPort, Marker.Device.Camera.BaseCamera.TriggerInBit);
-                Block((IOPort)_distanceSensorTriggerPort, Marker.Device.Camera.BaseCamera.TriggerOutBit);
+                Block((IOPort)_cameraTriggerPort, Marker.Device.Camera.BaseCamera.TriggerInBit);
+                Block((IOPort)_cameraTriggerPort, Marker.Device.Camera.BaseCamera.TriggerOutBit);
             }
 
             foreach (var item in PortMaps)
