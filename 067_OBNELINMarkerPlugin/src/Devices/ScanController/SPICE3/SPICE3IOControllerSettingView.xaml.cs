@@ -632,6 +632,7 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
             Block((int)_abortMarkPin);
             Block((int)_partSensorPin);
             Block((int)_laserAlarmPin);
+            Block((int)_laserSyncPin);
             Block((int)_armLaserPin);
             Block((int)_pilotPin);
 
