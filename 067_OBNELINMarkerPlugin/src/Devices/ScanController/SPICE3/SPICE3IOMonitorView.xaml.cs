@@ -56,6 +56,7 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
 
 			SetDirections();
 			QueryIO();
+			IsRunning = true;
 			_timer.Start();
 		}
 
