@@ -112,9 +112,8 @@ public class SPICE3SerialController : BaseSerialController
     public override Task HandleExternalDeviceRequestAsync(IList<Tuple<ChainableFeatureType, ExpandoObject>> chainRequests,
         CancellationToken cancellationToken)
     {
-        // Returns null rather than a completed task, so a caller awaiting this gets a
-        // null-reference error.
-        return null;
+        // Nothing to handle here, so a completed task is returned.
+        return Task.CompletedTask;
     }
 
     public override void Initialize()
