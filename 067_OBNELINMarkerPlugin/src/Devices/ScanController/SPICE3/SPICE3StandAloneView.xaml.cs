@@ -39,7 +39,8 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
             "Jobs", "SelectedPort", "ErrorUseWrite0", "UseBinning", "DataSize", "StartingBitOffset", "PortSize",
             "DataSizeErrorWrite0", "StartingBitOffsetErrorWrite0", "PortSizeErrorWrite0", "ErrorDelay",
             "ErrorUseDelay", "ErrorRestart", "EnablePulse", "PulseWidth", "SetupTime", "EnableSetupTime", "RunSequential",
-            "WaitStart", "UseProcessTransformationQueue", "ErrorUseWrite0", "ErrorWrite0Value", "ConfigName", "EnableStandAlone"
+            "WaitStart", "UseProcessTransformationQueue", "ErrorUseWrite0", "ErrorWrite0Value", "ConfigName", "EnableStandAlone",
+            "ArmMode", "ErrorDisarm", "ErrorWritePort0"
         };
         private readonly HashSet<string> _monitoredJobProperties = new HashSet<string>()
         {
@@ -526,7 +527,11 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
             Mouse.OverrideCursor = Cursors.Wait;
             try
             {
-                await Task.Factory.StartNew(() => Task.WaitAll(tasks.ToArray()));
+                await Task.Factory.StartNew(() => Task.WaitAll(tasks.Where(t => t != null).ToArray()));
+            }
+            catch (Exception ex)
+            {
+                ShowMessageDelegate?.Invoke("Download failed", ex.GetBaseException().Message);
             }
             finally
             {
@@ -560,7 +565,14 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
                 cardConfig.TimeStamps.Clear();
                 ConfigurationManager.SaveConfiguration(shared, "Shared", ConfigurationLevel.User);
             });
-            await Task.Factory.StartNew(() => task.Wait());
+            try
+            {
+                await Task.Factory.StartNew(() => task.Wait());
+            }
+            catch (Exception ex)
+            {
+                ShowMessageDelegate?.Invoke("Deleting card jobs failed", ex.GetBaseException().Message);
+            }
         }
 
         private void OnUseBinning(bool toggle)
