@@ -1,6 +1,7 @@
 using System;
 using System.Collections.ObjectModel;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using Prism.Mvvm;
 using OBNELIN.Marker.Corrections;
@@ -16,6 +17,8 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanHead
     public class CalibrationsViewModel : BindableBase, IDisposable
     {
         private readonly double _maxLensTravel;
+        private readonly object _limitsLock = new object();
+        private int _updateVersion;
         private ObservableCollection<double> _biasMaxima;
         private ObservableCollection<double> _biasMinima;
         private string _correctionFile;
@@ -104,11 +107,16 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanHead
                 // ignored
             }
 
-            // Runs in the background, so the limits fill in later; an exception here is lost with
-            // the task, and the collections are written from a worker thread.
+            // Runs in the background, so the limits fill in later; the collections are written on
+            // the calling context, and only the latest run applies.
+            var context = SynchronizationContext.Current;
+            var version = Interlocked.Increment(ref _updateVersion);
+            var file = _correctionFile;
             Task.Factory.StartNew(() =>
             {
-                var correction = new FieldCorrection(_correctionFile);
+              try
+              {
+                var correction = new FieldCorrection(file);
                 var minZ = new double[correction.Axes];
                 var maxZ = new double[correction.Axes];
                 for (var i = 0; i < correction.Axes; i++)
@@ -132,6 +140,8 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanHead
                     maxZ[a] = Math.Max(maxZ[a], value);
                 }
 
+                RunOnContext(context, version, () =>
+                {
                 // The first three limits are always taken from axis indexes 0 to 2 of the file.
                 for (var i = 0; i < 3; i++)
                 {
@@ -153,7 +163,29 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanHead
                     BiasMinima[5] = convert(false, correction.HasAuxiliaryAxis, correction.AxisAuxiliary, minZ, maxZ);
                     BiasMaxima[5] = convert(true, correction.HasAuxiliaryAxis, correction.AxisAuxiliary, minZ, maxZ);
                 }
+                });
+              }
+              catch
+              {
+                  // A file that cannot be read keeps the current limits, as the analysis above does.
+              }
             });
+        }
+
+        private void RunOnContext(SynchronizationContext context, int version, Action action)
+        {
+            Action apply = () =>
+            {
+                lock (_limitsLock)
+                {
+                    if (version == Volatile.Read(ref _updateVersion))
+                        action();
+                }
+            };
+            if (context != null)
+                context.Post(_ => apply(), null);
+            else
+                apply();
         }
 
         private double convert(bool isMax, bool hasValue, int index, double[] minZ, double[] maxZ)
