@@ -279,7 +279,7 @@ namespace OBNELIN.MarkerPlugin.JobElements
             // it clears the cache only when the invert state is shared and a DPI axis is being
             // applied.
             if ((mask == null || (flagInvertPixel.HasFlag(MultipleValuesFlag.Unset) && (singleDpiX || singleDpiY)))
-                && (BitmapHolder.Bitmap != markableBitmapSettingView.BitmapHolder.Bitmap
+                && (BitmapHolder?.Bitmap != markableBitmapSettingView.BitmapHolder.Bitmap
                     || InvertPixel != markableBitmapSettingView.InvertPixel))
             {
                 _processedBitmap = (null, null, null, null, null, null, null);
@@ -325,13 +325,13 @@ namespace OBNELIN.MarkerPlugin.JobElements
                     // ResourceID 0. A new path registers a new resource, either embedded or loaded
                     // from file.
                     if (newBitmapHolder.Path == null && newBitmapHolder.Bitmap == null) ResourceID = 0;
-                    else if (newBitmapHolder.Path != BitmapHolder.Path) 
+                    else if (newBitmapHolder.Path != BitmapHolder?.Path) 
                         ResourceID = newBitmapHolder.IsEmbedded ? BitmapManager.EmbedBitmap(newBitmapHolder.Bitmap, newBitmapHolder.Path)
                                                                 : BitmapManager.LoadFromFile(newBitmapHolder.Path);
                     // Converts the resource when a path is given or the embedding mode changed.
                     // The conversion is global, so every element that shares this ResourceID
                     // follows.
-                    if (newBitmapHolder.Path != null || newBitmapHolder.Bitmap != null && newBitmapHolder.IsEmbedded != BitmapHolder.IsEmbedded)
+                    if (newBitmapHolder.Path != null || newBitmapHolder.Bitmap != null && newBitmapHolder.IsEmbedded != BitmapHolder?.IsEmbedded)
                     {
                         if (newBitmapHolder.IsEmbedded) BitmapManager.GlobalConvertToEmbedded(ResourceID);
                         else BitmapManager.GlobalConvertToNonEmbedded(ResourceID, markableBitmapSettingView.NonEmbeddedTargetFilename);
@@ -406,7 +406,14 @@ namespace OBNELIN.MarkerPlugin.JobElements
                 // Zip compares only the pairs both arrays have, so entries beyond the shorter
                 // array are not compared.
                 if (!attribute.HasFlag(MultipleValuesFlag.Modified)
-                    && MarkerProfile.PowerMapping.Zip(markableBitmap.MarkerProfile.PowerMapping, (m1, m2) => Math.Abs(m2 - m1) >= 5E-7).Any())
+                    && MarkerProfile.PowerMapping.Zip(markableBitmap.MarkerProfile.PowerMapping, (m1, m2) => Math.Abs(m2 - m1) >= 5E-7).Any(d => d))
+                    dirtyStatusMask.AddFlag(maskName, MultipleValuesFlag.Modified);
+                maskName = dirtyStatusMask.GetPropertyFullName(markableBitmapType, nameof(MarkableBitmapSettingView.PowerMappingSetPoints));
+                attribute = dirtyStatusMask.PropertyMap[maskName];
+                if (!attribute.HasFlag(MultipleValuesFlag.Modified)
+                    && (MarkerProfile.PowerMappingSetPoints.Count() != markableBitmap.MarkerProfile.PowerMappingSetPoints.Count()
+                        || MarkerProfile.PowerMappingSetPoints.Zip(markableBitmap.MarkerProfile.PowerMappingSetPoints,
+                            (p1, p2) => p1.Item1 != p2.Item1 || Math.Abs(p2.Item2 - p1.Item2) >= 5E-7).Any(d => d)))
                     dirtyStatusMask.AddFlag(maskName, MultipleValuesFlag.Modified);
                 maskName = dirtyStatusMask.GetPropertyFullName(markableBitmapType, nameof(MarkableBitmapSettingView.SkipWhiteFrame));
                 attribute = dirtyStatusMask.PropertyMap[maskName];
