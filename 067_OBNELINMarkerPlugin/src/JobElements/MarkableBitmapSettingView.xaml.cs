@@ -332,7 +332,7 @@ namespace OBNELIN.MarkerPlugin.JobElements
 		{
 			DataContext = this;
 			InitializeComponent();
-			RecentFileCommand = new DelegateCommand<string>(SetBitmap);
+			RecentFileCommand = new DelegateCommand<string>(TrySetBitmap);
 		}
 
 		public void RefreshBitmapHolder()
@@ -352,7 +352,19 @@ namespace OBNELIN.MarkerPlugin.JobElements
 				Dialog = { Title = GUIResources.Selectbitmap, InitialDirectory = dir },
 				Filter = "all|*.*|Bitmaps|*.jpg;*.jpeg;*.png;*.bmp;*.exif;*.gif",
 			};
-			if (dialog.ShowDialog()) SetBitmap(dialog.FileName);
+			if (dialog.ShowDialog()) TrySetBitmap(dialog.FileName);
+		}
+
+		private void TrySetBitmap(string path)
+		{
+			try
+			{
+				SetBitmap(path);
+			}
+			catch (Exception ex) when (ex is FileNotFoundException || ex is ArgumentException)
+			{
+				MessageBox.Show(ex.Message, GUIResources.Selectbitmap, MessageBoxButton.OK, MessageBoxImage.Warning);
+			}
 		}
 
 		/// <summary>
@@ -372,6 +384,7 @@ namespace OBNELIN.MarkerPlugin.JobElements
 			// Throws FileNotFoundException for a missing file and ArgumentException when SkiaSharp
 			// cannot decode it.
 			if (!File.Exists(path)) throw new FileNotFoundException("Bitmap not found:\n" + path);
+			var bmp = SKBitmap.Decode(path) ?? throw new ArgumentException("Unsupported file type.");
 
 			var pluginConfig = ConfigurationManager.LoadConfiguration<PluginConfiguration>(
 					"Plugin", ConfigurationLevel.User)
@@ -385,7 +398,6 @@ namespace OBNELIN.MarkerPlugin.JobElements
 			ConfigurationManager.SaveConfiguration(pluginConfig,
 				"Plugin", ConfigurationLevel.User);
 
-			var bmp = SKBitmap.Decode(path) ?? throw new ArgumentException("Unsupported file type.");
 			BitmapHolder.Bitmap = bmp;
 			BitmapHolder.Path = path;
 			// Resets the resolution to the file's own before recomputing sizes, which also resets
