@@ -267,7 +267,7 @@ namespace OBNELIN.MarkerPlugin.JobElements
             var isBackwards = shift < 0;
 
             // Only closed paths can have their start rotated without changing the drawn shape;
-            // open paths are left untouched and are also not translated in Z.
+            // open paths keep their start and are only translated in Z.
             foreach (var path in paths.Where(x => x.IsClosed))
             {
                 double itemOffset = 0;
@@ -311,6 +311,9 @@ namespace OBNELIN.MarkerPlugin.JobElements
                 }
                 Transform(path);
             }
+
+            foreach (var path in paths.Where(x => !x.IsClosed))
+                Transform(path);
         }
 
         private void BuildSliceFillings(int sliceIndex, double z, VectorGraphicLayer slice, dmat4 modelMatrix, bool shouldMultiThread)
@@ -424,7 +427,7 @@ namespace OBNELIN.MarkerPlugin.JobElements
                 Task t = Task.Factory.StartNew(() => PerformBuild(index));
                 tasks[i] = t;
             }
-            Task.WaitAll(tasks);
+            Task.WaitAll(tasks.Where(x => x != null).ToArray());
 
             void PerformBuild(int coreIndex)
             {
