@@ -135,8 +135,8 @@ public class MarkablePolygon : BaseMarkableVectorGraphic
 
             _layer = VectorGraphicEngine.AddLayer();
             // A corner radius below 5e-8 in either sign counts as zero and gives sharp corners. A
-            // negative radius beyond that goes to the rounded branch.
-            if (Math.Abs(_cornerRadius) < _delta)
+            // negative radius beyond that goes to the rounded branch. A star always has sharp corners.
+            if (Type != PolygonType.Regular || Math.Abs(_cornerRadius) < _delta)
             {
                 VectorGraphicPath? path = null;
                 for (int i = 0; i < points.Count; i++)
