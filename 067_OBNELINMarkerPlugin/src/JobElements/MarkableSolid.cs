@@ -36,6 +36,7 @@ namespace OBNELIN.MarkerPlugin.JobElements
         /// BuildAllSlices builds slices from several tasks at once.
         /// </summary>
         private readonly ConcurrentDictionary<int, bool> _builtSlicesMap = new ConcurrentDictionary<int, bool>();
+        private readonly object _placeholderLock = new object();
 
         #endregion
 
@@ -129,13 +130,16 @@ namespace OBNELIN.MarkerPlugin.JobElements
                 return false;
 
             //init slices, if slices list are empty create one layer for each slice and mark is as slice place holder
-            if (VectorGraphicEngine.Layers.Count == 0)
+            lock (this._placeholderLock)
             {
-                Logger?.Trace($"Create {this.SliceCount} layers for slice placeholders.");
-                for (var i = 0; i < this.SliceCount; i++)
+                if (VectorGraphicEngine.Layers.Count == 0)
                 {
-                    var placeholderLayer = VectorGraphicEngine.AddLayer();
-                    placeholderLayer.VectorGraphicElementMarkerProfile.ShouldMark = false; //mark placeholder as unmarkable
+                    Logger?.Trace($"Create {this.SliceCount} layers for slice placeholders.");
+                    for (var i = 0; i < this.SliceCount; i++)
+                    {
+                        var placeholderLayer = VectorGraphicEngine.AddLayer();
+                        placeholderLayer.VectorGraphicElementMarkerProfile.ShouldMark = false; //mark placeholder as unmarkable
+                    }
                 }
             }
 
