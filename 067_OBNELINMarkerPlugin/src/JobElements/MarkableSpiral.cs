@@ -334,6 +334,9 @@ public class MarkableSpiral : BaseMarkableVectorGraphic
         if (Orientation == SweepDirection.Clockwise)
             matrix *= dmat4.Scale(-1, 1, 1);
 
+        if (path == null)
+            return;
+
         // Only x is centred, from the polyline points; y stays as built. Points are read before
         // the transform, so the offset is in local coordinates.
         var points = path.Commands.OfType<PolyLineMetafileCommand>().SelectMany(x => x.Points);
@@ -421,6 +424,9 @@ public class MarkableSpiral : BaseMarkableVectorGraphic
                 path.ArcTo(Math.PI / 2, path.EndPoint + new dvec3(-r, 0, 0), false);
             L += new dvec2(Pitch);
         }
+
+        if (path == null)
+            return;
 
         // Orientation
         if (Span.y > Span.x)
