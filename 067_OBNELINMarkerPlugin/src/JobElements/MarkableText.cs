@@ -121,8 +121,12 @@ namespace OBNELIN.MarkerPlugin.JobElements
         public string LogPath
         {
             get => Source?.LogPath;
-            // With no generator, Source is null and this setter throws.
-            set => Source.LogPath = value;
+            // With no generator, Source is null and the value is ignored.
+            set
+            {
+                if (Source is not null)
+                    Source.LogPath = value;
+            }
         }
 
         public event Action<string> TextChangedEvent;
