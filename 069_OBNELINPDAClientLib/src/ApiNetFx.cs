@@ -35,9 +35,9 @@ namespace OBNELIN.PDA.ClientLib
                 var finalTarget = $"{uri.Host}:{uri.Port}";
                 Logger?.Info("ApiNetFx: Creating gRPC channel with cleaned target: {0}", finalTarget);
 
-                // Created once per process with plaintext credentials; later instances reuse it
-                // regardless of target.
-                if (_channel == null)
+                // Created with plaintext credentials; later instances reuse it while the target
+                // is the same.
+                if (_channel == null || _channel.Target != finalTarget)
                 {
                     _channel = new Channel(finalTarget, ChannelCredentials.Insecure);
                 }
