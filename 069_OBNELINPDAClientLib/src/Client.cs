@@ -17,10 +17,9 @@ namespace OBNELIN.PDA.ClientLib
     public class Client : IPda, IDisposable
     {
         /// <summary>
-        /// Static, so each new Client replaces the channel for all instances, and Dispose on any
-        /// instance shuts down the channel created last.
+        /// Each Client owns its own channel, and Dispose shuts down only that instance's channel.
         /// </summary>
-        private static GrpcChannel _channel;
+        private GrpcChannel _channel;
         private readonly NLog.ILogger _logger;
         /// <summary>
         /// When createlogger is false or setup throws, _logger stays null, which is why every log
