@@ -16,7 +16,7 @@ namespace OBNELIN.ScanfieldManager
         public static void Save(string path, Mat mat, bool addTimeStamp = true)
         {
             string directory = Path.GetDirectoryName(path);
-            if (!Directory.Exists(directory))
+            if (!string.IsNullOrEmpty(directory) && !Directory.Exists(directory))
                 Directory.CreateDirectory(directory);
             if (addTimeStamp)
             {
