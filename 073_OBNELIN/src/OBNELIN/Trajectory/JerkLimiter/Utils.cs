@@ -60,9 +60,9 @@ namespace OBNELIN.Trajectory.JerkLimiter
         {
 
             // find indices [start...stop]
-            int start = 0;
+            int start = tt.Length;
             // With no sample after t2 the phase runs to the array end; with no sample at or after
-            // t1 it restarts at 0.
+            // t1 it writes nothing.
             int stop = tt.Length - 1;
             for (int i = 0; i < tt.Length; i++)
             {
