@@ -76,7 +76,7 @@ namespace OBNELIN.Marker.VectorGraphicElement
     /// <summary>Point of the text block that is placed at the text's position.</summary>
     public enum AttachmentPoint
     {
-        TopLeft,
+        TopLeft = 1,
         TopCenter,
         TopRight,
         MiddleLeft,
