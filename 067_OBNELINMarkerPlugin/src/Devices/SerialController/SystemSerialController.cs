@@ -65,7 +65,7 @@ namespace OBNELIN.MarkerPlugin.Devices.SerialController
 
         public override Task HandleExternalDeviceRequestAsync(IList<Tuple<ChainableFeatureType, ExpandoObject>> chainRequests, CancellationToken cancellationToken)
         {
-            return null;
+            return Task.CompletedTask;
         }
 
         public override void Initialize()
