@@ -77,7 +77,9 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
 
         private void OnDataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
-            _dataContext = (JobDefinitionViewModel)DataContext;
+            _dataContext = DataContext as JobDefinitionViewModel;
+            if (_dataContext is null)
+                return;
             _dataContext.FocusTreeDelegate = () => JobTree.Focus();
             _dataContext.SetSelectedItemsDelegate = SetSelectedItemsDelegate;
             _dataContext.DialogService.Caller = this;
