@@ -187,7 +187,7 @@ namespace OBNELIN.Marker.Job
                     // use all scan controllers from job definition
                     var scp = new ScanControllerAndProperties(jobScanController, dvec3.Zero, jobScanController.FieldSize);
                     var bb = CalcTranslatedAndRetranslatedBoundingBox(scp, jehpd, false);
-                    if (!bb.HasVolumeOrArea())
+                    if (bb == null || !bb.HasVolumeOrArea())
                         continue;
                     if (scp.IsCompletelyInField(bb))
                     {
@@ -223,7 +223,7 @@ namespace OBNELIN.Marker.Job
                                     // A bounding box with no area or volume skips only this
                                     // workspace entry. The same controller can still match under
                                     // another entry with the same name.
-                                    if (!bb.HasVolumeOrArea())
+                                    if (bb == null || !bb.HasVolumeOrArea())
                                         continue;
                                     // A single controller that fully holds the element ends the
                                     // selection, and it discards controllers gathered so far.
