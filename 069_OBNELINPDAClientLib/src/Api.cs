@@ -26,9 +26,8 @@ namespace OBNELIN.PDA.ClientLib
             try
             {
                 Logger?.Info("Api: Creating gRPC channel for target: {0}", target);
-                // Created once per process; later instances reuse it even when given a different
-                // target.
-                if (_channel == null)
+                // Later instances reuse it while the target is the same.
+                if (_channel == null || _channel.Target != new Uri(target).Authority)
                 {
                     _channel = GrpcChannel.ForAddress(target);
                 }
