@@ -1461,8 +1461,11 @@ namespace OBNELIN.Marker.VectorGraphicElement
                 if(cmd is EllipseToMetafileCommand ellipse)
                 {
                     var res = ellipse.CreateArc();
-                    path.RemoveMetafileCommandAt(i);
-                    path.InsertMetafileCommand(i, res);
+                    if(res != null)
+                    {
+                        path.RemoveMetafileCommandAt(i);
+                        path.InsertMetafileCommand(i, res);
+                    }
                 }
             }
         }
