@@ -28,7 +28,7 @@ namespace OBNELIN.DeviceUpdater.SPICE3.Tests
             var config = AppDomain.CurrentDomain.BaseDirectory.Contains("/Release/") ? "Release" : "Debug";
             var pid = Start("bash", $"{repo}/stubs/spice3-card/make-card.sh {Root}", null).StandardOutput.ReadLine();
             int port = FreePort();
-            var web = Start("dotnet", $"{repo}/024_OBNELINSPICE3/bin/{config}/net10.0/OBNELIN.SPICE3.Webinterface.dll -p {port}", Root);
+            var web = Start("dotnet", $"{repo}/OBNELIN.SPICE3.Webinterface/bin/{config}/net10.0/OBNELIN.SPICE3.Webinterface.dll -p {port}", Root);
             web.StandardOutput.ReadLine();
             for (int i = 0; i < 100 && !Listening(port); i++) System.Threading.Thread.Sleep(100);
             Start("openssl", $"req -x509 -newkey rsa:2048 -nodes -keyout {Root}/tls.pem -out {Root}/tls.crt -days 1 -subj /CN=localhost", null).WaitForExit();
