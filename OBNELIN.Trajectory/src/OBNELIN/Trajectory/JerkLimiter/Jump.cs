@@ -109,9 +109,9 @@ namespace OBNELIN.Trajectory.JerkLimiter
             double a0 = p.Theta1 * p.IMax;
             double Jm = p.Jm;
             double T1 = a0 / Jm;
-            // vmax here is a phase duration in seconds, not a velocity; each case overwrites it
+            // jerkPhaseDuration is in seconds; each case overwrites it
             // with the jerk-phase length.
-            double vmax = T1;
+            double jerkPhaseDuration = T1;
 
             // Define critical checkpoint values
             double s_acc_check1 = T1 * velocity + velocity * velocity / (Jm * T1);
@@ -153,26 +153,26 @@ namespace OBNELIN.Trajectory.JerkLimiter
             switch (variant)
             {
                 case TrajectoryVariant.NoMaxAcc_MaxVelNotReached:
-                    vmax = Math.Pow(s_setpoint / (2 * Jm), 1.0 / 3);
+                    jerkPhaseDuration = Math.Pow(s_setpoint / (2 * Jm), 1.0 / 3);
                     // Duration is not rounded to dt here, so the last sample can overrun the exact
                     // end time; the final sample is overwritten below.
-                    state.Duration = 4 * vmax;
+                    state.Duration = 4 * jerkPhaseDuration;
                     MakeVector(ref state);
 
                     jerks = new[] { dir * Jm, -dir * Jm, dir * Jm };
-                    durations = new[] { vmax, 2 * vmax, vmax };
+                    durations = new[] { jerkPhaseDuration, 2 * jerkPhaseDuration, jerkPhaseDuration };
                     break;
 
                 case TrajectoryVariant.NoMaxAcc_MaxVelReached:
-                    vmax = Math.Pow(velocity / Jm, 0.5);
+                    jerkPhaseDuration = Math.Pow(velocity / Jm, 0.5);
                     // Remaining distance covered at constant speed after the ramps; it is negative
                     // when the ramps alone overshoot.
-                    time_const_a = (s_setpoint - 2 * Jm * Math.Pow(vmax, 3)) / velocity;
+                    time_const_a = (s_setpoint - 2 * Jm * Math.Pow(jerkPhaseDuration, 3)) / velocity;
 
-                    state.Duration = 4 * vmax + time_const_a;
+                    state.Duration = 4 * jerkPhaseDuration + time_const_a;
                     MakeVector(ref state);
                     jerks = new[] { dir * Jm, -dir * Jm, 0, -dir * Jm, dir * Jm };
-                    durations = new[] { vmax, vmax, time_const_a, vmax, vmax };
+                    durations = new[] { jerkPhaseDuration, jerkPhaseDuration, time_const_a, jerkPhaseDuration, jerkPhaseDuration };
                     // This case computes the trajectory twice, since ComputeTrajectory runs again
                     // after the switch; the second run overwrites the same arrays.
                     ComputeTrajectory(jerks, durations, state.Times, state.Positions, state.Velocities, state.Accelerations);
@@ -180,28 +180,28 @@ namespace OBNELIN.Trajectory.JerkLimiter
 
                 case TrajectoryVariant.MaxAccReached_NoMaxVelocity:
                     var s_acc_set_point = s_setpoint / 2;
-                    vmax = T1;
+                    jerkPhaseDuration = T1;
                     // Positive root of the quadratic for the constant-acceleration time that puts
                     // half the distance in the speed-up half.
-                    dvtr = (-3 * Jm * Math.Pow(vmax, 2) +
-                        Math.Sqrt(Jm * vmax * (8 * s_acc_set_point + Jm * Math.Pow(vmax, 3)))) / (2 * Jm * vmax);
+                    dvtr = (-3 * Jm * Math.Pow(jerkPhaseDuration, 2) +
+                        Math.Sqrt(Jm * jerkPhaseDuration * (8 * s_acc_set_point + Jm * Math.Pow(jerkPhaseDuration, 3)))) / (2 * Jm * jerkPhaseDuration);
 
-                    state.Duration = 2 * (2 * vmax + dvtr);
+                    state.Duration = 2 * (2 * jerkPhaseDuration + dvtr);
                     MakeVector(ref state);
                     jerks = new[] { dir * Jm, 0, -dir * Jm, 0, dir * Jm };
-                    durations = new[] { vmax, dvtr, 2 * vmax, dvtr, vmax };
+                    durations = new[] { jerkPhaseDuration, dvtr, 2 * jerkPhaseDuration, dvtr, jerkPhaseDuration };
                     break;
 
                 case TrajectoryVariant.MaxAccReached_MaxVelocityReached:
                     // Extra constant-acceleration time needed beyond the two jerk phases to reach
                     // the velocity.
-                    dvtr = -vmax + velocity / (Jm * vmax);
-                    time_const_a = (s_setpoint / velocity) - vmax - velocity / (Jm * vmax);
+                    dvtr = -jerkPhaseDuration + velocity / (Jm * jerkPhaseDuration);
+                    time_const_a = (s_setpoint / velocity) - jerkPhaseDuration - velocity / (Jm * jerkPhaseDuration);
 
-                    state.Duration = 4 * vmax + 2 * dvtr + time_const_a;
+                    state.Duration = 4 * jerkPhaseDuration + 2 * dvtr + time_const_a;
                     MakeVector(ref state);
                     jerks = new[] { dir * Jm, 0, -dir * Jm, 0, -dir * Jm, 0, dir * Jm };
-                    durations = new[] { vmax, dvtr, vmax, time_const_a, vmax, dvtr, vmax };
+                    durations = new[] { jerkPhaseDuration, dvtr, jerkPhaseDuration, time_const_a, jerkPhaseDuration, dvtr, jerkPhaseDuration };
                     break;
                 default:
                     throw new ArgumentException(StringTable.GetErrorMessage());
