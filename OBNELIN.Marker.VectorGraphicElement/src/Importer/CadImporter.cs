@@ -817,9 +817,9 @@ namespace OBNELIN.Marker.VectorGraphicElement.Importer
 
         // When the knot vector is not already in Bezier form, knots are inserted until every
         // segment is a Bezier piece.
-        var isColonel = CheckOnBspline(spline.Knots, spline.Controls.Count, spline.Degree);
+        var needsBezierConversion = CheckOnBspline(spline.Knots, spline.Controls.Count, spline.Degree);
 
-        if (isColonel)
+        if (needsBezierConversion)
           spline = ConvertBsplineToBezierCurves(spline);
 
         AddCommandBezierCurves(spline, insertOffset);
@@ -910,7 +910,7 @@ namespace OBNELIN.Marker.VectorGraphicElement.Importer
       var knots = (CADCollection<double>)oldSpline.Knots.Clone();
       var knotsInGroup = oldSpline.Degree + 1;
 
-      var num = 0;
+      var knotGroupCount = 0;
 
       // A sentinel knot is appended, one larger than the last, so the final group is also closed
       // by a value change.
@@ -923,25 +923,25 @@ namespace OBNELIN.Marker.VectorGraphicElement.Importer
         var prevVal = knots[i - 1];
 
         //knot counter
-        num++;
+        knotGroupCount++;
 
         //check if any of the new knots are present
         var val = knots[i];
 
         // When a knot value changes before the group reached full multiplicity, the new value is
         // inserted until the group is full.
-        if (Math.Abs(prevVal - val) > _delta && num < knotsInGroup)
+        if (Math.Abs(prevVal - val) > _delta && knotGroupCount < knotsInGroup)
         {
           //same knot group, insert the missing value or values
-          for (var j = num; j < knotsInGroup; j++)
+          for (var j = knotGroupCount; j < knotsInGroup; j++)
           {
-            num++;
+            knotGroupCount++;
             InsertKnot(newSpline, val);
           }
         }
 
-        if (num >= oldSpline.Degree)
-          num = 0;
+        if (knotGroupCount >= oldSpline.Degree)
+          knotGroupCount = 0;
       }
 
       return newSpline;
@@ -1524,13 +1524,13 @@ namespace OBNELIN.Marker.VectorGraphicElement.Importer
       // and rotation are not.
       insertOffset += insertEntity.Point;
 
-      foreach (var enty in blockEntityCollection)
+      foreach (var blockEntity in blockEntityCollection)
       {
-        if (enty.EntType != EntityType.Insert)
+        if (blockEntity.EntType != EntityType.Insert)
         {
-          CreatePensAndLayers(usePens, enty, penSet, useLayer, ref maxPen);
+          CreatePensAndLayers(usePens, blockEntity, penSet, useLayer, ref maxPen);
         }
-        AddCommand(enty, insertOffset, usePens, penSet, useLayer, ref maxPen);
+        AddCommand(blockEntity, insertOffset, usePens, penSet, useLayer, ref maxPen);
       }
     }
 
