@@ -113,7 +113,7 @@ internal class TextGenerator
         // line breaks still count as line breaks.
         if (fontInformation.SeparateCharacters) text = string.Join(_charSeperator, text.ToArray()).Replace("\r" + _charSeperator + "\n", "\r\n");
 
-        var formattedText2 = new FormattedText(text, CultureInfo.InvariantCulture, FlowDirection.LeftToRight, typeFace, 10, Brushes.Black, 1) { TextAlignment = (System.Windows.TextAlignment)fontInformation.Alignment };
+        var formattedFullText = new FormattedText(text, CultureInfo.InvariantCulture, FlowDirection.LeftToRight, typeFace, 10, Brushes.Black, 1) { TextAlignment = (System.Windows.TextAlignment)fontInformation.Alignment };
         var textDecorations = new TextDecorationCollection();
         if (fontInformation.Orientation == Orientation.Horizontal)
         {
@@ -125,13 +125,13 @@ internal class TextGenerator
             if (fontInformation.Decorations.Baseline) textDecorations.Add(System.Windows.TextDecorations.Baseline);
         }
 
-        formattedText2.SetTextDecorations(textDecorations);
+        formattedFullText.SetTextDecorations(textDecorations);
         var attachmentPoint = (int)fontInformation.AttachmentPoint;
-        var textGeometry1 = formattedText2.BuildGeometry(new(0, 0));
-        var textBounds = textGeometry1.Bounds;
+        var textGeometry = formattedFullText.BuildGeometry(new(0, 0));
+        var textBounds = textGeometry.Bounds;
         // Line count comes from '\n' only, so CRLF and LF each count as one break.
         int numLines = text.Count(c => c == '\n') + 1;
-        var lineHeight = formattedText2.Height / numLines;
+        var lineHeight = formattedFullText.Height / numLines;
         var rotationOffset = 0.0;
         double dx;
         // Attachment points 1, 4, 7 and 10 anchor left, and 2, 5, 8 and 11 anchor at the center.
@@ -165,7 +165,7 @@ internal class TextGenerator
             {
                 if (attachmentPoint is 10 or 11 or 12)
                 {
-                    dy = -formattedText2.Baseline;
+                    dy = -formattedFullText.Baseline;
                 }
                 else dy = -textBounds.Y - textBounds.Height;
             }
@@ -178,9 +178,9 @@ internal class TextGenerator
         transformGroup.Children.Add(new ScaleTransform(scale.x * fontInformation.XScale * metricScale, -scale.y * metricScale));
         transformGroup.Children.Add(new RotateTransform(rotation));
         transformGroup.Children.Add(new TranslateTransform(offset.x, offset.y));
-        textGeometry1.Transform = transformGroup;
+        textGeometry.Transform = transformGroup;
 
-        var path = textGeometry1.GetOutlinedPathGeometry();
+        var path = textGeometry.GetOutlinedPathGeometry();
 
         var convertPointScale = dvec3.Ones;
 
@@ -220,9 +220,9 @@ internal class TextGenerator
             var lineCount = 0;
             foreach (var line in textLines)
             {
-                var formattedText_l = new FormattedText(line, CultureInfo.InvariantCulture, FlowDirection.LeftToRight, typeFace, 10, Brushes.Black, 1) { TextAlignment = (System.Windows.TextAlignment)fontInformation.Alignment };
-                var glyphGeometry_l = formattedText_l.BuildGeometry(new(0, 0));
-                var p = glyphGeometry_l.GetOutlinedPathGeometry();
+                var lineFormattedText = new FormattedText(line, CultureInfo.InvariantCulture, FlowDirection.LeftToRight, typeFace, 10, Brushes.Black, 1) { TextAlignment = (System.Windows.TextAlignment)fontInformation.Alignment };
+                var lineGeometry = lineFormattedText.BuildGeometry(new(0, 0));
+                var p = lineGeometry.GetOutlinedPathGeometry();
                 lineCount += p.Figures.Count;
                 newLineIndexes.Add(lineCount);
             }
@@ -255,7 +255,7 @@ internal class TextGenerator
             // For convex text radiusSign is +1 and for concave text it is -1. Concave text
             // measures from one font height above the baseline, so glyph tops face the center.
             radiusSign = fontInformation.Orientation == Orientation.Convex ? 1 : -1;
-            lineEdge = formattedText2.Baseline;
+            lineEdge = formattedFullText.Baseline;
             if (fontInformation.Orientation == Orientation.Concave) lineEdge -= fontInformation.FontHeight / metricScale;
 
             for (var i = 0; i < paths.Count; i++)
@@ -662,10 +662,10 @@ internal class TextGenerator
             var lineOffset = fontInformation.Orientation == Orientation.Stacked ? new dvec3(i * totalLineHeight, 0, 0) : new dvec3(0, -i * totalLineHeight, 0);
 
             textAlignmentOffset = textLines[i].TextAlignmentOffset;
-            var text1 = textLines[i].Text;
-            for (var j = 0; j < text1.Length; j++)
+            var lineText = textLines[i].Text;
+            for (var j = 0; j < lineText.Length; j++)
             {
-                var c = text1[j];
+                var c = lineText[j];
                 // Characters missing from the font are skipped without advancing.
                 var success = strokeFont.Chars.TryGetValue(c, out var letter);
                 if (!success)
@@ -713,9 +713,9 @@ internal class TextGenerator
                     if (path.IsEmpty()) continue; //skip empty paths (seperators)
 
                     var pathTransformed = layerTemp.AddPath(PositionOnPath(path.Location), false);
-                    foreach (var command1 in path.Commands.ToList())
+                    foreach (var glyphCommand in path.Commands.ToList())
                     {
-                        switch (command1)
+                        switch (glyphCommand)
                         {
                             case PolyLineMetafileCommand polyLine:
 
@@ -723,7 +723,7 @@ internal class TextGenerator
                                 break;
                             default:
                                 throw new ArgumentException(
-                                    $"Unsupported command type for stroke font: {command1.GetType()}.");
+                                    $"Unsupported command type for stroke font: {glyphCommand.GetType()}.");
                         }
                     }
 
