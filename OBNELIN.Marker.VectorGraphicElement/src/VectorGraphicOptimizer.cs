@@ -294,19 +294,19 @@ namespace OBNELIN.Marker.VectorGraphicElement
                     // start of the group's first path. That tries to grow the chain backwards.
                     if(doInvert)
                     {
-                        var vv = currentGroup.Any() ? currentGroup.First() : startIndex.Value;
-                        current = (vv, true);
+                        var groupStartIndex = currentGroup.Any() ? currentGroup.First() : startIndex.Value;
+                        current = (groupStartIndex, true);
                     }
                     double minDis = Double.MaxValue;
                     var nextIndex = (0, true);
-                    // x selects whether distances are measured from the current path's start (slot
+                    // slot selects whether distances are measured from the current path's start (slot
                     // 0) or its end (slot 1).
-                    int x = current.isStart ? 0 : 1;
+                    int slot = current.isStart ? 0 : 1;
                     for(int i2 = 0; i2 < layer.Paths.Count; i2++)
                     {
                         if(pathsProcessed.Contains(i2)) continue;
                         
-                        var (dStartStart, dStartEnd) = GetDistanceValues(current.index, i2, x);
+                        var (dStartStart, dStartEnd) = GetDistanceValues(current.index, i2, slot);
                         if(dStartStart < minDis)
                         {
                             minDis = dStartStart;
@@ -419,9 +419,9 @@ namespace OBNELIN.Marker.VectorGraphicElement
                     {
                         layer.InsertPath(layer.Paths.Count, path);
                     }
-                    var lp = layer.Paths.Last();
-                    var lc = lp.Commands.LastOrDefault(x => x as SetPenMetafileCommand != null) as SetPenMetafileCommand;
-                    currentPenNumber = lc?.PenNumber ?? lp.PenNumber ?? defaultPenNumber;
+                    var lastPath = layer.Paths.Last();
+                    var lastSetPen = lastPath.Commands.LastOrDefault(x => x as SetPenMetafileCommand != null) as SetPenMetafileCommand;
+                    currentPenNumber = lastSetPen?.PenNumber ?? lastPath.PenNumber ?? defaultPenNumber;
                 }
             }
 
@@ -2248,7 +2248,7 @@ namespace OBNELIN.Marker.VectorGraphicElement
 
                 void HandleCommand(BaseMetafileCommand command, double length, double spacing, bool isLastCommand, bool lastInSegment)
                 {
-                    var flag = false;
+                    var pointAdded = false;
                     // lengthLastCommand carries over the length already covered since the last
                     // point. That way the spacing continues across command boundaries instead of
                     // starting again at every command.
@@ -2263,7 +2263,7 @@ namespace OBNELIN.Marker.VectorGraphicElement
                         command = second;
                         length = command.GetTransformedLength(transformation).Value;
                         lengthLastCommand = 0;
-                        flag = true;
+                        pointAdded = true;
                     }
 
                     // Add points on every endpoint of the current path if forceCorners is true
@@ -2276,13 +2276,13 @@ namespace OBNELIN.Marker.VectorGraphicElement
                     {
                         points.Add(command.SegmentEndPointPair.endPoint);
                         lengthLastCommand = 0;
-                        flag = true;
+                        pointAdded = true;
                     }
                     else
                     {
                         // If a point was set in this command, only the rest after it counts.
                         // Otherwise the whole length is added to what came before.
-                        lengthLastCommand = flag ? length : lengthLastCommand + length;
+                        lengthLastCommand = pointAdded ? length : lengthLastCommand + length;
 
                         if(!path.IsClosed && isLastCommand) 
                             points.Add(command.SegmentEndPointPair.endPoint);
