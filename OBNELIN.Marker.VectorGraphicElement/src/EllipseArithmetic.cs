@@ -306,8 +306,8 @@ namespace OBNELIN.Marker.VectorGraphicElement
       }
 
       // apply stretching to the ellipse by rotating the axis
-      var a0_ = Math.Cos(phi);
-      var b0_ = Math.Sin(phi);
+      var cosPhi = Math.Cos(phi);
+      var sinPhi = Math.Sin(phi);
 
       var scale = new dvec3(scl.x, scl.y, 0);
 
@@ -318,10 +318,10 @@ namespace OBNELIN.Marker.VectorGraphicElement
       var b0 = b;
 
       // Ratio of the two converted axes, as used by the coefficients below.
-      var bovera = a0 / b0;
+      var aOverB = a0 / b0;
       var s = scale.x / scale.y;
-      var A = bovera * a0_ * b0_ * (1 - s * s);
-      var B = s * s * bovera * bovera * a0_ * a0_ + bovera * bovera * b0_ * b0_ - s * s * b0_ * b0_ - a0_ * a0_;
+      var A = aOverB * cosPhi * sinPhi * (1 - s * s);
+      var B = s * s * aOverB * aOverB * cosPhi * cosPhi + aOverB * aOverB * sinPhi * sinPhi - s * s * sinPhi * sinPhi - cosPhi * cosPhi;
       var C = -A;
 
       // With A near zero the roots become tan t = 0 and tan t = infinity, which gives t = 0 and
@@ -334,17 +334,17 @@ namespace OBNELIN.Marker.VectorGraphicElement
       var angleA = Math.Atan(aEllipseX1);
       var angleB = Math.Atan(aEllipseX2);
 
-      var a_ = Utils.EvaluateEllipse2D(new dvec3(0, 0, 0), a0, b0, phi, angleA) * scale;
-      var b_ = Utils.EvaluateEllipse2D(new dvec3(0, 0, 0), a0, b0, phi, angleB) * scale;
+      var scaledAxisA = Utils.EvaluateEllipse2D(new dvec3(0, 0, 0), a0, b0, phi, angleA) * scale;
+      var scaledAxisB = Utils.EvaluateEllipse2D(new dvec3(0, 0, 0), a0, b0, phi, angleB) * scale;
 
       // Set new axes and scaled phi
-      newA = a_.Length;
-      newB = b_.Length;
+      newA = scaledAxisA.Length;
+      newB = scaledAxisB.Length;
       // The ratio is B over A of the mapped axes and may exceed 1 when the second mapped axis is
       // longer.
       double axisRatio = newB / newA;
       // The new orientation follows the direction of the first root's mapped point.
-      newPhi = Math.Atan2(a_.y, a_.x);
+      newPhi = Math.Atan2(scaledAxisA.y, scaledAxisA.x);
       return axisRatio;
     }
 
