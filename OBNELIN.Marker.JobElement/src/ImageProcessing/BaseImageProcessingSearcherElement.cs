@@ -122,7 +122,7 @@ namespace OBNELIN.Marker.JobElement.ImageProcessing
 
             var currentSize = System.Math.Sqrt(imageWidth * imageHeight);
             var optSize = System.Math.Sqrt(optWidth * optHeight);
-            var optLineThickness = (int)System.Math.Round((double)lineThickness * currentSize / optSize);
+            var optLineThickness = (int)System.Math.Round(lineThickness * currentSize / optSize);
 
             if (optLineThickness <= 0) optLineThickness = 1;
 

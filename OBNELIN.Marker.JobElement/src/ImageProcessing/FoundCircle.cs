@@ -66,7 +66,7 @@ namespace OBNELIN.Marker.JobElement.ImageProcessing
             Center = new dvec3(((-L) / (2 * K)), (-M / (2 * K)), 0);
             // For the points (1,0), (0,1) and (-1,0), this gives a center of (0,0) and a radius of
             // 1.
-            Radius = (double)Math.Sqrt((L * L + M * M - 4 * K * N) / (4 * K * K));
+            Radius = Math.Sqrt((L * L + M * M - 4 * K * N) / (4 * K * K));
 
             Size = new dvec2(Radius * 2, Radius * 2);
             Angle = 0;
