@@ -14,8 +14,7 @@ namespace OBNELIN.Marker.VectorGraphicElement
     {
         public static Func<double, double, double, double, double, double> EvaluateCubicBezier3D = (p0,p1,p2,p3, t) =>
         {
-            var f = ((p3 - (3 * p2) + (3*p1)- p0) * Math.Pow(t, 3.0)) + ((3 * p2) - (6 * p1) + (3 * p0)) * Math.Pow(t, 2.0) + ((3 * p1) - (3 * p0)) * t + p0;
-            return f;
+            return ((p3 - (3 * p2) + (3*p1)- p0) * Math.Pow(t, 3.0)) + ((3 * p2) - (6 * p1) + (3 * p0)) * Math.Pow(t, 2.0) + ((3 * p1) - (3 * p0)) * t + p0;
         };
 
         /// <summary>
@@ -98,8 +97,7 @@ namespace OBNELIN.Marker.VectorGraphicElement
                 maxZ = Math.Max(item.z, maxZ);
             }
 
-            var r3d = new Rect3D(minX, minY, minZ, maxX - minX, maxY - minY, maxZ - minZ);
-            return r3d;
+            return new Rect3D(minX, minY, minZ, maxX - minX, maxY - minY, maxZ - minZ);
         }
 
         /// <summary>

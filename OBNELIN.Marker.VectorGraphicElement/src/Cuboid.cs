@@ -229,8 +229,7 @@ namespace OBNELIN.Marker.VectorGraphicElement
     public bool IsPartlyInCuboid(Cuboid cuboid)
     {
       // True when the box is neither fully contained nor separated.
-      var ret = !this.Contains(cuboid) && !this.IsSeparatedCuboid(cuboid);
-      return ret;
+      return !this.Contains(cuboid) && !this.IsSeparatedCuboid(cuboid);
     }
 
     public Cuboid UnionWith(Cuboid cuboid)

@@ -783,8 +783,7 @@ namespace OBNELIN.Marker.VectorGraphicElement
 				}
                 var execTime = splitLayers.Item1.Any() ? GetLayerExecTime(splitLayers.Item1[0]) : default;
                 splitTime = execTime;
-                var value = splitTime.TotalMilliseconds - time;
-                return  value;
+                return splitTime.TotalMilliseconds - time;
             }
 
             void AppendToPath(VectorGraphicLayer layer)

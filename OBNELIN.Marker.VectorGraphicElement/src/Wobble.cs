@@ -149,8 +149,7 @@ namespace OBNELIN.Marker.VectorGraphicElement
             var igainRad = 141.3716694115407 / (180 * fieldSize); // mech. field size: 180 deg = +20...-20 V = 40 V = +10...-10 theta = 20 theta
             // Multiplying by 1e12 converts per us squared to per s squared; dividing by the square
             // root of 2 turns the peak value into an RMS value.
-            dvec2 result = new dvec2(maxXa, maxYa) * 1e12 * igainRad / theta1 / Math.Sqrt(2);
-            return result;
+            return new dvec2(maxXa, maxYa) * 1e12 * igainRad / theta1 / Math.Sqrt(2);
         }
 
         /// <summary>

@@ -332,8 +332,7 @@ namespace OBNELIN.Marker.VectorGraphicElement.Filling {
     protected bool NeedSortOrderAdjustment(double angle) {
       var needSortOrderAdjustment = (angle % (Math.PI * 2) + Math.PI * 2) % (Math.PI * 2);
       // True for angles in roughly (90°, 270°], allowing for Delta at the borders.
-      var result = needSortOrderAdjustment > Math.PI / 2 - Delta && needSortOrderAdjustment <= Math.PI * 1.5 - Delta;
-      return result;
+      return needSortOrderAdjustment > Math.PI / 2 - Delta && needSortOrderAdjustment <= Math.PI * 1.5 - Delta;
     }
 
     protected Paths64 Clip(Paths64 localInternalPaths, Paths64 localClippedMaskingSolution, bool isOpen) {

@@ -244,8 +244,7 @@ namespace OBNELIN.Marker.VectorGraphicElement.MetafileCommand
 				this.SegmentEndPointPair.Item2, this.FirstControlPoint, delta);
 			bool result2 = Utils.CheckThreePointsOnLinearityWithDistance(this.SegmentEndPointPair.Item1,
 				this.SegmentEndPointPair.Item2, this.SecondControlPoint, delta);
-			var ret = result1 && result2;
-			return ret;
+			return result1 && result2;
 		}
 
 		public override PolyLineMetafileCommand CreatePolyline(int numOfPoints = 500, double collinearityDistance = 100.0)

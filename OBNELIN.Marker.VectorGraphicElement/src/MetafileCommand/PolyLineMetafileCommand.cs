@@ -857,8 +857,7 @@ namespace OBNELIN.Marker.VectorGraphicElement.MetafileCommand
                 }
             }
             numberOfPoints = lastUsedIdx - startIdx;
-            ArcToMetafileCommand pc = CreateArc(startIdx, numberOfPoints, delta);
-            return pc;
+            return CreateArc(startIdx, numberOfPoints, delta);
         }
 
         /// <summary>

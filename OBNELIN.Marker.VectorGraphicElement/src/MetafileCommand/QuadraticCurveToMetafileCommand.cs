@@ -163,8 +163,7 @@ public class QuadraticCurveToMetafileCommand : BaseMetafileCommand
             EndPoint = endPoint,
             ControlPoint = controlPoint,
         };
-        double retVal = BezierArithmetic.GetLength(quadratic);
-        return retVal;
+        return BezierArithmetic.GetLength(quadratic);
     }
 
     /// <summary>

@@ -273,8 +273,7 @@ namespace OBNELIN.Shared.GUI
 			// A null value is treated as a default BindablePoint; a value of any other type throws
 			// InvalidCastException.
 			var vec = value != null ? (BindablePoint)value : new BindablePoint();
-			dvec3 res = vec.ToDvec3();
-			return res;
+			return vec.ToDvec3();
 		}
 
 		/// <summary>
@@ -284,8 +283,7 @@ namespace OBNELIN.Shared.GUI
 		{
 			// A null value becomes a default dvec3; any other type throws InvalidCastException.
 			var vec = value != null ? (dvec3)value : new dvec3();
-			BindablePoint res = vec.ToBindablePoint();
-			return res;
+			return vec.ToBindablePoint();
 		}
 
 		#endregion
@@ -305,8 +303,7 @@ namespace OBNELIN.Shared.GUI
 		{
 			// A null value gives 0. Only a boxed double is accepted, so π converts to 180.
 			double radVal = value == null ? 0 : (double)value;
-			double result = radVal * 180.0 / Math.PI;
-			return result;
+			return radVal * 180.0 / Math.PI;
 		}
 
 		/// <summary>
@@ -315,8 +312,7 @@ namespace OBNELIN.Shared.GUI
 		public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
 		{
 			double radVal = value == null ? 0.0 : (double)value;
-			double result = radVal * Math.PI / 180.0;
-			return result;
+			return radVal * Math.PI / 180.0;
 		}
 		#endregion
 	}
