@@ -448,7 +448,7 @@ namespace OBNELIN.Marker.VectorGraphicElement.Importer
 
       var location = ConvertPoint(pointEntity.Point, insertOffset);
 
-      //Fix for #1698 to mark points with the specific pulse width and power.
+      //Marks points with the specific pulse width and power.
       _currentPath = AddNewPath(location);
       // A point becomes a single pulse at its location rather than a zero-length line.
       _currentPath.LaserOn(1, 0, LaserOnMode.Pulse);
