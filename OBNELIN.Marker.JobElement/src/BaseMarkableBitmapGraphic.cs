@@ -211,18 +211,18 @@ public abstract class BaseMarkableBitmapGraphic : BaseMarkableJobElement,
 		int dim1 = horizontal ? pixelSize.x : pixelSize.y;
 		int dim2 = horizontal ? pixelSize.y : pixelSize.x;
 		var pixel = new ivec2(dim1, dim2);
-		dvec2 size1 = this.Size * scale;
-		var size = new dvec2(horizontal ? size1.x : size1.y, horizontal ? size1.y : size1.x);
+		dvec2 scaledSize = this.Size * scale;
+		var size = new dvec2(horizontal ? scaledSize.x : scaledSize.y, horizontal ? scaledSize.y : scaledSize.x);
 
 		// Per-delay cost in microseconds: pen jump and mark delays plus laser gate setup and hold,
 		// plus acceleration time in Grid mode or exposure time otherwise.
-		double dist1 = (pen.JumpDelay ?? 0) +
+		double timePerDelay = (pen.JumpDelay ?? 0) +
 		               (pen.MarkDelay ?? 0) +
 		               (laserProfile is null
 			                ? 0
 			                : laserProfile.GateHold + laserProfile.GateSetup);
 
-		dist1 += this.MarkerProfile.BitmapMode == BitmapMode.Grid
+		timePerDelay += this.MarkerProfile.BitmapMode == BitmapMode.Grid
 			         ? accelerationTime
 			         : this.MarkerProfile.ExposureTime;
 
@@ -435,14 +435,14 @@ public abstract class BaseMarkableBitmapGraphic : BaseMarkableJobElement,
 
 		// Distances in um over speeds in mm/s give ms after dividing by 1000; delays are in us, so
 		// the sum divided by 1000 is ms. One trailing jump delay is added once.
-		var cArr = new ListTypeStatistics
+		var contourStatistics = new ListTypeStatistics
 		           {
 			           PathCount     = executions,
 			           ExecutionTime = TimeSpan.FromMilliseconds((distanceJump / (pen.JumpSpeed ?? 0)
 				                                                      + distanceMark
 				                                                      / (pen.MarkSpeed ??
 				                                                      0)
-				                                                      + delays * dist1
+				                                                      + delays * timePerDelay
 				                                                      + (pen.JumpDelay ??
 				                                                      0)) / 1000),
 			           JumpLength    = distanceJump,
@@ -453,7 +453,7 @@ public abstract class BaseMarkableBitmapGraphic : BaseMarkableJobElement,
 
 
 		stats.EndPoint = (transformation * new dvec4(endPositionBitamp, 0, 1)).xyz;
-		stats.Contour  = cArr;
+		stats.Contour  = contourStatistics;
 
 		return stats;
 	}
@@ -484,27 +484,27 @@ public abstract class BaseMarkableBitmapGraphic : BaseMarkableJobElement,
 	public dvec2 GetEndPosition()
 	{
 		bool isHorizontal;
-		bool isloNtoHI;
+		bool isLowToHigh;
 		switch (this.MarkerProfile.ScanDirection)
 		{
 			case ScanDirection.LeftToRight:
 				// For horizontal scans in bidirectional mode, an even row count ends on the side
 				// it started; odd counts or unidirectional end on the far side.
 				isHorizontal = !this.MarkerProfile.Bidirectional || this.PixelSize.y % 2 != 0;
-				isloNtoHI    = true;
+				isLowToHigh    = true;
 				break;
 			case ScanDirection.RightToLeft:
 				isHorizontal = !this.MarkerProfile.Bidirectional || this.PixelSize.y % 2 != 0;
-				isloNtoHI    = false;
+				isLowToHigh    = false;
 				break;
 			case ScanDirection.BottomToTop:
 				isHorizontal = true;
 				// Vertical scans apply the same parity rule to columns along y.
-				isloNtoHI    = !this.MarkerProfile.Bidirectional || this.PixelSize.x % 2 != 0;
+				isLowToHigh    = !this.MarkerProfile.Bidirectional || this.PixelSize.x % 2 != 0;
 				break;
 			case ScanDirection.TopToBottom:
 				isHorizontal = false;
-				isloNtoHI    = !this.MarkerProfile.Bidirectional || this.PixelSize.x % 2 != 0;
+				isLowToHigh    = !this.MarkerProfile.Bidirectional || this.PixelSize.x % 2 != 0;
 				break;
 			default:
 				throw new ArgumentException("Unknown scan direction");
@@ -513,7 +513,7 @@ public abstract class BaseMarkableBitmapGraphic : BaseMarkableJobElement,
 		dvec2 h = this.Size / 2.0;
 
 		var x = isHorizontal ? h.x : -h.x;
-		var y = isloNtoHI ? h.y : -h.y;
+		var y = isLowToHigh ? h.y : -h.y;
 		return new dvec2(x, y);
 	}
 
