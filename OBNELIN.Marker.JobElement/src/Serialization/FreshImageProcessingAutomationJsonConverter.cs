@@ -121,11 +121,11 @@ namespace OBNELIN.Marker.JobElement.Serialization
             var me = serializer.Converters.First(x => x is FreshImageProcessingAutomationJsonConverter);
             serializer.Converters.Remove(me);
 
-            var bja = value as BaseImageProcessingAutomation;
-            if (null != bja)
+            var automation = value as BaseImageProcessingAutomation;
+            if (null != automation)
             {
                 // Values that are not automations write nothing at all.
-                serializer.Serialize(writer, bja);
+                serializer.Serialize(writer, automation);
             }
 
             serializer.Converters.Add(me);

@@ -29,10 +29,10 @@ namespace OBNELIN.Marker.JobElement.Serialization
 
         public override void Serialize(JsonWriter writer, object value, JsonSerializer serializer)
         {
-            if (value is not BaseImageProcessingAutomation bja)
+            if (value is not BaseImageProcessingAutomation automation)
                 return;
 
-            serializer.Serialize(writer, bja);
+            serializer.Serialize(writer, automation);
         }
 
         /// <summary>

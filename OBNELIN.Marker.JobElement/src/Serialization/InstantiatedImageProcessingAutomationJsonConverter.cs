@@ -103,10 +103,10 @@ namespace OBNELIN.Marker.JobElement.Serialization
             var me = serializer.Converters.First(x => x is InstantiatedImageProcessingAutomationJsonConverter);
             serializer.Converters.Remove(me);
 
-            var bja = value as BaseImageProcessingAutomation;
-            if (null != bja)
+            var automation = value as BaseImageProcessingAutomation;
+            if (null != automation)
             {
-                serializer.Serialize(writer, bja);
+                serializer.Serialize(writer, automation);
             }
 
             serializer.Converters.Add(me);
