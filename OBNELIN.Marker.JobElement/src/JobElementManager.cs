@@ -409,8 +409,8 @@ namespace OBNELIN.Marker.JobElement {
       // A group that received no paths would produce an empty element, so it is removed. A copy is
       // iterated so that removal is safe.
       if (anyGroup) {
-        var createdJobElementHolders2 = createdJobElementHolders.ToList();
-        foreach (var jobElementHolderToAdd in createdJobElementHolders2) {
+        var createdJobElementHoldersCopy = createdJobElementHolders.ToList();
+        foreach (var jobElementHolderToAdd in createdJobElementHoldersCopy) {
           if (((BaseMarkableVectorGraphic)jobElementHolderToAdd.JobElement).IsEmpty()) createdJobElementHolders.Remove(jobElementHolderToAdd);
         }
       }

@@ -253,14 +253,14 @@ namespace OBNELIN.Marker.JobElement.ImageProcessing
             object model = GetModel(guiView);
             // Auto-test is turned off while the model is written, so the change does not start a
             // test, and it is turned back on afterwards.
-            bool tmp = guiView?.IsAutoTest ?? false;
+            bool wasAutoTest = guiView?.IsAutoTest ?? false;
             if (guiView != null) guiView.IsAutoTest = false;
             object propertyValue = GetPropertyValueFromPath(model, variationParameter.ModelPath);
             if (propertyValue is IVariationParameter ivp)
             {
                 ivp.CurrentValue = variationParameter.CurrentValue;
             }
-            if (guiView != null) guiView.IsAutoTest = tmp;
+            if (guiView != null) guiView.IsAutoTest = wasAutoTest;
         }
 
         /// <summary>
