@@ -232,11 +232,11 @@ namespace OBNELIN.Shared.GUI
 		{
 			ScaleConverter _cvtMeterToMillimeter = Application.Current.TryFindResource("DistanceConverter") as ScaleConverter;
 
-			IList<double> pattern2 = value as IList<double>;
+			IList<double> pattern = value as IList<double>;
 			// Each length is scaled by the shared DistanceConverter. With Scale 1000, {0.001,
 			// 0.0025} becomes "1 2.5". If the resource is not found, any non-null list throws
 			// NullReferenceException.
-			return (pattern2 != null) ? string.Join(" ", pattern2.Select(x => ((double)_cvtMeterToMillimeter.Convert(x, typeof(string), null, null)).ToString("0.###"))) : string.Empty;
+			return (pattern != null) ? string.Join(" ", pattern.Select(x => ((double)_cvtMeterToMillimeter.Convert(x, typeof(string), null, null)).ToString("0.###"))) : string.Empty;
 		}
 
 		/// <summary>
