@@ -406,10 +406,10 @@ namespace OBNELIN.Marker.VectorGraphicElement
 
 			var dot = dvec3.Dot(SE, SP);
 
-			var tmp = dot / (lenSE * lenSP);
+			var cosAngle = dot / (lenSE * lenSP);
 			// Rounding can push the cosine slightly above 1, which would make Acos return NaN;
 			// that case is treated as a zero angle.
-			var angle = tmp > 1 ? 0.0 : Math.Acos(tmp);
+			var angle = cosAngle > 1 ? 0.0 : Math.Acos(cosAngle);
 			// This is the perpendicular distance of p from the line through s and e, so delta is a
 			// length.
 			var d = lenSP * Math.Sin(angle);

@@ -201,9 +201,9 @@ namespace OBNELIN.Marker.VectorGraphicElement
             amplitudeSmall = dpp / 2;
 
             // This is the distance travelled forward during one wobble period.
-            var svnufueval = parameters.markSpeed / parameters.frequency;
+            var distancePerPeriod = parameters.markSpeed / parameters.frequency;
 
-            amplitudeLarge = (dpp + svnufueval) / 2;
+            amplitudeLarge = (dpp + distancePerPeriod) / 2;
             // Overlap is the ratio of the backward to the forward excursion.
             overlap = amplitudeSmall / amplitudeLarge;
         }
