@@ -77,11 +77,10 @@ namespace OBNELIN.Marker.VectorGraphicElement.Importer
 
                     else if (child is GeometryDrawing geometryDrawing)
                     {
-                        var gd = geometryDrawing;
                         // A fill-only shape gets a pen in its fill brush, or black, so it stays
                         // visible once the fill is cleared.
-                        if (gd.Pen == null)
-                            gd.Pen = new Pen(geometryDrawing.Brush ?? System.Windows.Media.Brushes.Black, thickness);
+                        if (geometryDrawing.Pen == null)
+                            geometryDrawing.Pen = new Pen(geometryDrawing.Brush ?? System.Windows.Media.Brushes.Black, thickness);
                         geometryDrawing.Brush = null;
                     }
                 }
