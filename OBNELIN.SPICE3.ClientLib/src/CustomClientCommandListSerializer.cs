@@ -19,8 +19,8 @@ namespace OBNELIN.SPICE3.ClientLib
         {
             // One slot for the run limit plus one per command since the last split; e.g. split
             // positions 3 and 7 give a header of 5, with the limit and then commands 3 to 6.
-            packer.PackArrayHeader((int)((value.CurrentSplitPosition - value.PrevSplitPosition)+1));
-            packer.Pack((int)value.ExecutionLimit);
+            packer.PackArrayHeader((value.CurrentSplitPosition - value.PrevSplitPosition)+1);
+            packer.Pack(value.ExecutionLimit);
             // Only commands between the previous and current split points are sent, never the
             // whole list.
             for (int i = value.PrevSplitPosition; i < value.CurrentSplitPosition; i++)

@@ -99,7 +99,7 @@ namespace OBNELIN.SPICE3.ClientLib
                     byte[] data = new byte[0];
                     // Each request asks for no more than one block and no more than what is left.
                     // For example, 20000 bytes arrive as 8192, 8192 and 3616.
-                    while (remainingSize > 0 && (data = f.Read(Math.Min((int)remainingSize, PutAndGetFileBlockSize))).Length > 0)
+                    while (remainingSize > 0 && (data = f.Read(Math.Min(remainingSize, PutAndGetFileBlockSize))).Length > 0)
                     {                       
                         fileStream.Write(data, 0, data.Length);
                         remainingSize -= data.Length;

@@ -138,7 +138,7 @@ namespace OBNELIN.SPICE3.ClientLib
                     {
                         // Only the first reference is named in the message.
                         int cmdIdx = entry.Value.References[0];
-                        msg += string.Format(" (referenced from '{0}' at {1})",((RawCommand)commandList[cmdIdx]).CmdCode.ToString(), cmdIdx);
+                        msg += string.Format(" (referenced from '{0}' at {1})",commandList[cmdIdx].CmdCode.ToString(), cmdIdx);
                     }
                     msg += ".";
                     throw new ListLabelException(msg);
@@ -157,20 +157,20 @@ namespace OBNELIN.SPICE3.ClientLib
                         throw new ListLabelException(string.Format("Label '{0}' referenced from beyond end of list. ", entry.Key));
                     }
 
-                    switch(((RawCommand)commandList[idx]).CmdCode)
+                    switch(commandList[idx].CmdCode)
                     { 
                         case (CommandCode)CommandCodeAcronym.CCA_JUMP:
                         case (CommandCode)CommandCodeAcronym.CCA_JUMP_CONDITIONAL:
                         case (CommandCode)CommandCodeAcronym.CCA_BOOLEAN_JUMP:
                         case (CommandCode)CommandCodeAcronym.CCA_CASE_ABS:
                         case (CommandCode)CommandCodeAcronym.CCA_DEFAULT_ABS:
-                            using (var cw = new CommandValueReader((RawCommand)commandList[idx]))
+                            using (var cw = new CommandValueReader(commandList[idx]))
                             {
                                 cw.AsInt32 = entry.Value.Target.Value; //Replace reference with real intListOffset
                             }
                             break;
                         default:
-                            throw new ListLabelException(string.Format("Label '{0}' apparently referenced from invalid '{1}' at {2}.", entry.Key, ((RawCommand)commandList[idx]).CmdCode.ToString(), idx));
+                            throw new ListLabelException(string.Format("Label '{0}' apparently referenced from invalid '{1}' at {2}.", entry.Key, commandList[idx].CmdCode.ToString(), idx));
                     }
                 }
             }

@@ -74,7 +74,7 @@ namespace OBNELIN.SPICE3.ClientLib
                     {
                         // For example, commands of 96 bytes count as 100 each, so 9216 of them fit
                         // in one chunk and the 9217th command starts the next chunk.
-                        commandListBytesInMessage += ((RawCommand)list[list.CurrentSplitPosition]).ByteCount + 4;
+                        commandListBytesInMessage += list[list.CurrentSplitPosition].ByteCount + 4;
                         if (commandListBytesInMessage > 900 * 1024)
                         {
                             // The command that overflows is left out of this chunk and becomes the

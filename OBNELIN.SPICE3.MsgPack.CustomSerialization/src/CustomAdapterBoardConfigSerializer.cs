@@ -15,8 +15,8 @@ namespace OBNELIN.SPICE3.MsgPack.CustomSerialization
         /// </summary>
         public CustomAdapterBoardConfigSerializer(SerializationContext serializationContext, OBNELIN.MsgPack.Rpc.Rpc rpc) : base(serializationContext, rpc)
         {
-            _gpioConfigSerializer  = serializationContext.Serializers.Get<GpioConfig>(serializationContext as SerializationContext);
-           _portConfigSerializer  = serializationContext.Serializers.Get<PortConfig>(serializationContext as SerializationContext);
+            _gpioConfigSerializer  = serializationContext.Serializers.Get<GpioConfig>(serializationContext);
+           _portConfigSerializer  = serializationContext.Serializers.Get<PortConfig>(serializationContext);
         }
 
         protected override void PackToCore(Packer packer, AdapterBoardConfig value)

@@ -34,9 +34,9 @@ namespace OBNELIN.SPICE3.MsgPack.CustomSerialization
                 RemotePoint remotePoint = Rpc.GetRemotePoint();
                 if (remotePoint != null && remotePoint.ClientInfo != null)
                 {
-                    // The client info is cast through object to System.Version; another runtime
+                    // The client info is cast to System.Version; another runtime
                     // type throws InvalidCastException.
-                    return SupportedConfigVersion.GetSupportedConfigVersion<T>((System.Version)(object)remotePoint.ClientInfo);
+                    return SupportedConfigVersion.GetSupportedConfigVersion<T>((System.Version)remotePoint.ClientInfo);
                 }
             }
             return config.ConfigVersion;

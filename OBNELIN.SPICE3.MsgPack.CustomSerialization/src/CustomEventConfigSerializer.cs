@@ -10,7 +10,7 @@ namespace OBNELIN.SPICE3.MsgPack.CustomSerialization
         
         public CustomEventConfigSerializer(SerializationContext serializationContext, Rpc rpc) : base(serializationContext, rpc)
         {
-            _esSerializer = serializationContext.Serializers.Get<EventStatus>(serializationContext as SerializationContext);
+            _esSerializer = serializationContext.Serializers.Get<EventStatus>(serializationContext);
         }
 
         protected override void PackToCore(Packer packer, EventConfig value)

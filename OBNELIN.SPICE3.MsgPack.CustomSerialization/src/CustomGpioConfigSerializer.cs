@@ -10,7 +10,7 @@ namespace OBNELIN.SPICE3.MsgPack.CustomSerialization
         
         public CustomGpioConfigSerializer(SerializationContext serializationContext, Rpc rpc) : base(serializationContext, rpc)
         {
-            _pcSerializer = serializationContext.Serializers.Get<PortConfig>(serializationContext as SerializationContext);
+            _pcSerializer = serializationContext.Serializers.Get<PortConfig>(serializationContext);
         }
 
         protected override void PackToCore(Packer packer, GpioConfig value)

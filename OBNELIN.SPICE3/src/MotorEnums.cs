@@ -27,7 +27,7 @@ namespace OBNELIN.SPICE3
     [Flags]
     public enum Sfr3Bits
     {
-        None = (Int32)0,
+        None = 0,
         /// <summary>
         /// LimitN_0 and LimitN_1 are the two limit inputs of axis N; the level sits in bits 0 to 7,
         /// rising edges 8 higher and falling edges 16 higher.

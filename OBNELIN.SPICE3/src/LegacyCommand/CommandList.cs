@@ -71,7 +71,7 @@ namespace OBNELIN.SPICE3.LegacyCommand
             // FileShare.ReadWrite lets the list be read while another process still has the file
             // open for writing.
             using (var file = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
-                deserialized = ctx.GetSerializer<CommandList>().Unpack(file) as CommandList;
+                deserialized = ctx.GetSerializer<CommandList>().Unpack(file);
 
             if (deserialized == null)
                 throw new SerializationException(String.Format("Unable to load list {0}. Deserialization failed!", filePath));

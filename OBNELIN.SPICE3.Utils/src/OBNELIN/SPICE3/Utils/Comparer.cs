@@ -35,7 +35,7 @@ namespace OBNELIN.SPICE3.Utils
                         return false;
                 if ((l & 4) != 0) { if (*((int*)x1) != *((int*)x2)) return false; x1 += 4; x2 += 4; }
                 if ((l & 2) != 0) { if (*((short*)x1) != *((short*)x2)) return false; x1 += 2; x2 += 2; }
-                if ((l & 1) != 0) if (*((byte*)x1) != *((byte*)x2)) return false;
+                if ((l & 1) != 0) if (*x1 != *x2) return false;
                 return true;
             }
         }

@@ -59,8 +59,8 @@ namespace OBNELIN.SPICE3.Utils
 
                 //DIBHEADER BITMAPINFOHEADER
                 Marshal.WriteInt32((IntPtr)data,14, 40); //4 (14) Size
-                Marshal.WriteInt32((IntPtr)data, 18, (int)imageWidth); //4 (18) Width in pixels
-                Marshal.WriteInt32((IntPtr)data, 22, (int)imageHeight); //4 (22)  Height in pixels
+                Marshal.WriteInt32((IntPtr)data, 18, imageWidth); //4 (18) Width in pixels
+                Marshal.WriteInt32((IntPtr)data, 22, imageHeight); //4 (22)  Height in pixels
                 Marshal.WriteInt16((IntPtr)data, 26, 1); //2 (26)  Planes
                 Marshal.WriteInt16((IntPtr)data, 28, 32); //2 (28)  BitCount
                 Marshal.WriteInt32((IntPtr)data, 34, (int)pixelSize); //4 (34)  SizeImage (Raw Bitmap data)
