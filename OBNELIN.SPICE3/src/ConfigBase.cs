@@ -169,8 +169,7 @@ namespace OBNELIN.SPICE3
             var serializer = new DataContractSerializer(typeof(T));
             using (var fReader = new FileStream(filename, FileMode.Open, FileAccess.Read))
             {
-                var config = (T)serializer.ReadObject(fReader);
-                return config;
+                return (T)serializer.ReadObject(fReader);
             }
         }
 
