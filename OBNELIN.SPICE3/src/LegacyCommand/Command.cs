@@ -66,7 +66,7 @@ namespace OBNELIN.SPICE3.LegacyCommand
         /// <summary>Number of Double arguments present in this command.</summary>
         public int DIndex { get; private set; }
         /// <summary>Indicates whether this is a Point and Shoot command.</summary>
-        public bool IsPointAndShootCommand { get { return IsBitmapCommand && ((int)CmdCode >= 1552); } }
+        public bool IsPointAndShootCommand { get { return IsBitmapCommand && ((int)CmdCode >= (int)CommandCode.MARK_PAS); } }
         /// <summary>Indicates whether this is a Bitmap command.</summary>
         public bool IsBitmapCommand { get { return _bmc != null; } }
         /// <summary>Indicates whether this is a Transformation command.</summary>
@@ -74,19 +74,19 @@ namespace OBNELIN.SPICE3.LegacyCommand
         /// <summary>Indicates whether this is a Dashed Line command.</summary>
         public bool IsOnOffPattern { get { return _onOffPattern != null; } }
         /// <summary>Indicates whether this is a Branch command.</summary>
-        public bool IsBranchCommand { get { return (int)CmdCode > 1048576; } }
+        public bool IsBranchCommand { get { return (int)CmdCode > (int)CommandCode.START_OF_FLOW_CTRL_COMMANDS; } }
         /// <summary>Indicates whether this is a Vector command.</summary>
-        public bool IsVectorCommand { get { return ((int)CmdCode > 256) && ((int)CmdCode < 4096); } }
+        public bool IsVectorCommand { get { return ((int)CmdCode > (int)CommandCode.START_OF_VECTOR_COMMANDS) && ((int)CmdCode < (int)CommandCode.START_OF_PROCVAR_COMMANDS); } }
         /// <summary>Indicates whether this is a Mark command.</summary>
-        public bool IsMarkCommand { get { return ((int)CmdCode > 512) && ((int)CmdCode < 535); } }
+        public bool IsMarkCommand { get { return ((int)CmdCode > (int)CommandCode.START_OF_MARK_COMMANDS) && ((int)CmdCode < (int)CommandCode.END_OF_MARK_COMMANDS); } }
         /// <summary>Indicates whether this is a Curve command.</summary>
-        public bool IsCurveCommand { get { return ((int)CmdCode > 768) && ((int)CmdCode < 1191); } }
+        public bool IsCurveCommand { get { return ((int)CmdCode > (int)CommandCode.START_OF_MARK_ARC_COMMANDS) && ((int)CmdCode < (int)CommandCode.END_OF_MARK_BEZIER_COMMANDS); } }
         /// <summary>Indicates whether this is an Image sample transfer command.</summary>
-        public bool IsImgCommand { get { return ((int)CmdCode > 1280) && ((int)CmdCode < 1559); } }
+        public bool IsImgCommand { get { return ((int)CmdCode > (int)CommandCode.START_OF_MARK_BMP_COMMANDS) && ((int)CmdCode < (int)CommandCode.END_OF_MARK_PAS_COMMANDS); } }
         /// <summary>Indicates whether this is a Jump command.</summary>
-        public bool IsJumpCommand { get { return ((int)CmdCode > 256) && ((int)CmdCode < 385); } }
+        public bool IsJumpCommand { get { return ((int)CmdCode > (int)CommandCode.START_OF_JUMP_COMMANDS) && ((int)CmdCode < (int)CommandCode.END_OF_JUMP_COMMANDS); } }
         /// <summary>Indicates whether this is a Serial Port command.</summary>
-        public bool IsSerialPortCommand { get { return ((int)CmdCode > 5632) && ((int)CmdCode < 5668); } }
+        public bool IsSerialPortCommand { get { return ((int)CmdCode > (int)CommandCode.START_OF_SERIAL_PORT_COMMANDS) && ((int)CmdCode < (int)CommandCode.END_OF_SERIAL_PORT_COMMANDS); } }
 
         //
         // Vector command parameter checks
@@ -591,7 +591,7 @@ namespace OBNELIN.SPICE3.LegacyCommand
 
                     // An ExposureTimes block or a point-and-shoot code always gets a
                     // PointAndShootCommand, so the cast below holds.
-                    var bitmap = (mcbmp.Count == 1 && (int)c.CmdCode < 1552 && mcbmp[0].Groups["Name"].Value != "ExposureTimes"
+                    var bitmap = (mcbmp.Count == 1 && (int)c.CmdCode < (int)CommandCode.MARK_PAS && mcbmp[0].Groups["Name"].Value != "ExposureTimes"
                         ? new BitmapCommand() : new PointAndShootCommand());
                     for (int v = 0; v < mcbmp.Count; v++)
                     {

@@ -76,11 +76,11 @@ namespace OBNELIN.SPICE3.LegacyCommand
                 }
                 tmp.OnOffPattern = pattern.ToArray();
             }
-            else if ((int)tmp.CmdCode < 1303) // Marcs
+            else if ((int)tmp.CmdCode < (int)CommandCode.END_OF_MARK_BMP_COMMANDS) // Marcs
             {
                 tmp.BitmapCmd = _bcSerializer.UnpackFrom(unpacker);
             }
-            else if ((int)tmp.CmdCode < 1559) // PASMarcs
+            else if ((int)tmp.CmdCode < (int)CommandCode.END_OF_MARK_PAS_COMMANDS) // PASMarcs
             {
                 tmp.BitmapCmd = _pasSerializer.UnpackFrom(unpacker);
             }
