@@ -75,7 +75,7 @@ namespace OBNELIN.SPICE3.ClientLib
                         // For example, commands of 96 bytes count as 100 each, so 9216 of them fit
                         // in one chunk and the 9217th command starts the next chunk.
                         commandListBytesInMessage += list[list.CurrentSplitPosition].ByteCount + 4;
-                        if (commandListBytesInMessage > 900 * 1024)
+                        if (commandListBytesInMessage > Spice3CommandList.MaxPacketSize)
                         {
                             // The command that overflows is left out of this chunk and becomes the
                             // first command of the next one.
