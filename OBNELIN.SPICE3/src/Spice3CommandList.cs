@@ -151,9 +151,9 @@ namespace OBNELIN.SPICE3
                 {
                     // If MessagePack reading fails, the file is read as a legacy text list and its
                     // converted commands are added; those skip the validation below.
-                    var cmds2 = LegacyCommand.CommandList.Load(filePath);
+                    var legacyCommands = LegacyCommand.CommandList.Load(filePath);
                     cmds = instance;
-                    cmds.AddRange(cmds2.ConvertCommands());
+                    cmds.AddRange(legacyCommands.ConvertCommands());
                     return;
                 }
                 catch (Exception)
