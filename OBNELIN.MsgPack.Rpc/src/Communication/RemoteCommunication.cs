@@ -212,26 +212,26 @@ namespace OBNELIN.MsgPack.Rpc.Communication
                 while (sent < len)
                 {
                     int currentLen = Math.Min(_client.RawClient.Client.SendBufferSize, len - sent);
-                    int l = 0;
+                    int bytesSent = 0;
                     if (flush)
                     {
                         // NoDelay is toggled around the send to push it out at once, then restored
                         // for later buffered writes.
                         _client.RawClient.NoDelay = true;
-                        l = _client.RawClient.Client.Send(buf, sent, currentLen, SocketFlags.None);
+                        bytesSent = _client.RawClient.Client.Send(buf, sent, currentLen, SocketFlags.None);
                         _client.RawClient.NoDelay = false;
                     }
                     else
                     {
-                        l = _client.RawClient.Client.Send(buf, sent, currentLen, SocketFlags.None);
+                        bytesSent = _client.RawClient.Client.Send(buf, sent, currentLen, SocketFlags.None);
                     }
 
-                    if (l == 0)
+                    if (bytesSent == 0)
                     {
                         throw new Exception("Connection closed before all data was sent.");
                     }
                     
-                    sent += l;
+                    sent += bytesSent;
                 }
             }
         }
