@@ -38,7 +38,7 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
         /// Handles a buffered belt wait. Without a pending stop position the distance is only held
         /// until a stop arrives.
         /// </summary>
-        private void ProcessBufferedWaitBeltCommand(double distance, ref cm context)
+        private void ProcessBufferedWaitBeltCommand(double distance, ref BeltSimulationState context)
         {
             if (context.stopPosition != null)
             {
@@ -94,7 +94,7 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
         /// Offsets the scanner by the belt travel during the move; controlDelay is spent only once,
         /// on the first move long enough to apply it.
         /// </summary>
-        private void AddLinearMove(dvec3 target, double speed, double delay, OBNELIN.SPICE3.Axes axes, ref cm context)
+        private void AddLinearMove(dvec3 target, double speed, double delay, OBNELIN.SPICE3.Axes axes, ref BeltSimulationState context)
         {
             // Keeps the offset between real and commanded position so belt drift carries over to
             // the new target.
@@ -112,7 +112,7 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
         /// <summary>
         /// Tracks the smallest x margin between scanner and field box edge; it only ever shrinks.
         /// </summary>
-        private void UpdatePadding(ref cm context)
+        private void UpdatePadding(ref BeltSimulationState context)
         {
             var paddingCandidate = context.scannerPosition.x - context.fieldBox.X;
 
@@ -124,7 +124,7 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
         /// times belt speed. Moves under 0.001 count as zero time and leave the delay unapplied,
         /// e.g. length 10 at speed 1000 with delay 0.002 and belt speed 50 gives 0.012 * 50 = 0.6.
         /// </summary>
-        private double AddLinearMove(dvec3 target, double speed, double combinedDelay, OBNELIN.SPICE3.Axes axes, bool compareToScanner, out bool delayApplied, ref cm context)
+        private double AddLinearMove(dvec3 target, double speed, double combinedDelay, OBNELIN.SPICE3.Axes axes, bool compareToScanner, out bool delayApplied, ref BeltSimulationState context)
         {
             var relativeTarget = target - (compareToScanner ? context.scannerPosition : context.lastCommandedPosition);
 

@@ -23,7 +23,7 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
 	internal partial class SPICE3Card : BaseSPICE3Device
 	{
 		[StructLayout(LayoutKind.Auto)]
-		private struct bv
+		private struct LoopedVectorListState
 		{
 			public CommandList vectorList;
 			public int? jumpIndex;
@@ -32,12 +32,12 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
 		}
 
 		[StructLayout(LayoutKind.Auto)]
-		private struct ci
+		private struct PostProcessState
 		{
 			public CommandList commandList;
 			public CommandValueReader reader;
 			public CommandList dummyList;
-			public SPICE3Card acl;
+			public SPICE3Card card;
 			public dvec3 scanControllerOffset;
 			public double startWaitDistance;
 			public bool resetTileOffset;
@@ -45,9 +45,9 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
 		}
 
 		[StructLayout(LayoutKind.Auto)]
-		private struct cl
+		private struct BitmapListState
 		{
-			public SPICE3Card acq;
+			public SPICE3Card card;
 			public dmat4 transformation;
 			public (byte, byte)[] pixelMap;
 			public BitmapMarkerProfile bitmapMarkerProfile;
@@ -68,13 +68,13 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
 		}
 
 		[StructLayout(LayoutKind.Auto)]
-		private struct cm
+		private struct BeltSimulationState
 		{
 			public dmat4 transformation;
 			public dvec3 lastCommandedPosition;
 			public CommandValueReader commandValueReader;
 			public int polyPoints;
-			public SPICE3Card acr;
+			public SPICE3Card card;
 			public double markDelay;
 			public double polyDelay;
 			public double delay;
@@ -94,110 +94,110 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
 		}
 
 		[StructLayout(LayoutKind.Auto)]
-		private struct cn
+		private struct PolylineLoopState
 		{
 			public int i;
 		}
 
 		[StructLayout(LayoutKind.Auto)]
-		private struct co
+		private struct CommandState
 		{
 			public OBNELIN.SPICE3.Command command;
 		}
 
 		[StructLayout(LayoutKind.Auto)]
-		private struct cw
+		private struct GoToAndTriggerState
 		{
 			public GoToAndTriggerCommand goToAndTriggerCommand;
 			public CommandList list;
 		}
 
 		[StructLayout(LayoutKind.Auto)]
-		private struct de
+		private struct GpioConfigState
 		{
 			public HashSet<(IOPort, int, IODirection)> configuredDirections;
 			public GpioConfig config;
 		}
 
-		private sealed partial class bu
+		private sealed partial class VectorListCompiler
 		{
 			/// <summary>
 			/// Switches the active pen, building and caching the pen's command list on first use.
 			/// With doAppend false only the pen state is updated and nothing is written to the
 			/// list.
 			/// </summary>
-			internal void abj(int penNumber, bool doAppend)
+			internal void SetPen(int penNumber, bool doAppend)
 			{
 				// Selecting the pen that is already active is a no-op, so repeated pen changes add
 				// no duplicate commands.
-				if (this.abe.activePenNumber == penNumber)
+				if (this.state.activePenNumber == penNumber)
 				{
 					return;
 				}
-				if (!this.abe.spice3List.PenIdMap.ContainsKey(penNumber))
+				if (!this.state.spice3List.PenIdMap.ContainsKey(penNumber))
 				{
-					IReadOnlyDictionary<int, MarkerPen> penMap = this.abe.markerProfile.PenSet.PenMap;
+					IReadOnlyDictionary<int, MarkerPen> penMap = this.state.markerProfile.PenSet.PenMap;
 					// Pen numbers missing from the profile's pen set fall back to the default pen,
 					// but are still cached under the requested number.
-					MarkerPen pen = penMap.ContainsKey(penNumber) ? penMap[penNumber] : this.abe.markerProfile.DefaultPen;
-					CommandList penList = this.abe.abb.CreatePenList(pen);
+					MarkerPen pen = penMap.ContainsKey(penNumber) ? penMap[penNumber] : this.state.markerProfile.DefaultPen;
+					CommandList penList = this.state.card.CreatePenList(pen);
 					// In single-list mode pens get no list id, and their commands are later copied
 					// inline instead of being called.
-					int? penListId = !this.abe.singleListMode ? new int?(this.abe.abb.GetNewId()) : null;
-					this.abe.spice3List.PenIdMap.Add(penNumber, (pen, penList, penListId));
+					int? penListId = !this.state.singleListMode ? new int?(this.state.card.GetNewId()) : null;
+					this.state.spice3List.PenIdMap.Add(penNumber, (pen, penList, penListId));
 				}
-				var value = this.abe.spice3List.PenIdMap[penNumber];
-				MarkerPen item = value.Item1;
-				CommandList item2 = value.Item2;
-				int? item3 = value.Item3;
-				this.abe.activePen = item;
-				this.abe.activePenNumber = penNumber;
-				this.abe.lastPenNumber = penNumber;
-				this.abe.resetDashedLine = item.DashedLine ?? false;
-				this.abe.abb.GetLaserFrequencyLm(item, out var frequency, out var _);
-				this.abe.laserFrequency = frequency;
-				// A power ramp is requested only when that ramp is not already running and abd
+				var value = this.state.spice3List.PenIdMap[penNumber];
+				MarkerPen cachedPen = value.Item1;
+				CommandList cachedPenList = value.Item2;
+				int? cachedPenListId = value.Item3;
+				this.state.activePen = cachedPen;
+				this.state.activePenNumber = penNumber;
+				this.state.lastPenNumber = penNumber;
+				this.state.resetDashedLine = cachedPen.DashedLine ?? false;
+				this.state.card.GetLaserFrequencyLm(cachedPen, out var frequency, out var _);
+				this.state.laserFrequency = frequency;
+				// A power ramp is requested only when that ramp is not already running and IsPowerSetByRamp
 				// reports false for its index (0 for the start ramp, 1 for the end ramp).
-				bool startPowerRamp = !this.abe.isMainRamping && !this.abe.abd(0);
-				bool endPowerRamp = !this.abe.isSecondaryRamping && !this.abe.abd(1);
-				this.abe.velocityDependentPowerCorrection = this.abe.activePen?.VelocityPowerCorrection ?? false;
-				this.abe.jumpSpeed = this.abe.activePen?.JumpSpeed;
+				bool startPowerRamp = !this.state.isMainRamping && !this.state.IsPowerSetByRamp(0);
+				bool endPowerRamp = !this.state.isSecondaryRamping && !this.state.IsPowerSetByRamp(1);
+				this.state.velocityDependentPowerCorrection = this.state.activePen?.VelocityPowerCorrection ?? false;
+				this.state.jumpSpeed = this.state.activePen?.JumpSpeed;
 				if (doAppend)
 				{
-					if (this.abe.singleListMode)
+					if (this.state.singleListMode)
 					{
 						// The pulse-width check runs after the pen list and before the power, so
 						// those commands sit between them in the output.
-						list.AddRange(item2);
-						this.abm(penNumber);
-						this.abe.abb.AppendPower(this.abe.activePen, startPowerRamp, endPowerRamp, list);
+						list.AddRange(cachedPenList);
+						this.AppendOpticalPulseWidth(penNumber);
+						this.state.card.AppendPower(this.state.activePen, startPowerRamp, endPowerRamp, list);
 					}
-					else if (item3.HasValue)
+					else if (cachedPenListId.HasValue)
 					{
-						var listID = item3.Value;
+						var listID = cachedPenListId.Value;
 						list.AppendCallList(listID);
-						this.abm(penNumber);
-						this.abe.abb.AppendPower(this.abe.activePen, startPowerRamp, endPowerRamp, list);
+						this.AppendOpticalPulseWidth(penNumber);
+						this.state.card.AppendPower(this.state.activePen, startPowerRamp, endPowerRamp, list);
 					}
 				}
 			}
 
-			internal void abk(dvec3 location, bool ignoreTransformation)
+			internal void JumpTo(dvec3 location, bool ignoreTransformation)
 			{
 				// Jump target, in transformed coordinates unless ignoreTransformation is set.
-				Point3D point3D = (ignoreTransformation ? location.ToRPoint3D() : this.abf(location));
+				Point3D point3D = (ignoreTransformation ? location.ToRPoint3D() : this.Transform(location));
 				// The jump is skipped when the target matches the last transformed position
-				// according to ic, but dashed-line reset and position tracking still happen.
-				if (!this.abe.lastPositionTransformed.HasValue || !SPICE3Card.ArePointsClose(this.abe.lastPositionTransformed.Value, point3D))
+				// according to ArePointsClose, but dashed-line reset and position tracking still happen.
+				if (!this.state.lastPositionTransformed.HasValue || !SPICE3Card.ArePointsClose(this.state.lastPositionTransformed.Value, point3D))
 				{
-					list.AppendJumpAbs(ignoreTransformation ? location.ToRPoint3D() : this.abf(location));
+					list.AppendJumpAbs(ignoreTransformation ? location.ToRPoint3D() : this.Transform(location));
 				}
-				if (this.abe.resetDashedLine)
+				if (this.state.resetDashedLine)
 				{
-					double dashedLineOffset = this.abe.activePen?.DashedLineOffset ?? 0.0;
+					double dashedLineOffset = this.state.activePen?.DashedLineOffset ?? 0.0;
 					list.AppendEnableDashedLine(enable: true, dashedLineOffset);
 				}
-				this.abe.lastPositionTransformed = point3D;
+				this.state.lastPositionTransformed = point3D;
 			}
 
 			/// <summary>
@@ -205,24 +205,24 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
 			/// and the pen's profile differs from the last one sent. Expects penNumber to be cached
 			/// already in PenIdMap.
 			/// </summary>
-			internal void abl(int penNumber, bool hasLaserOff)
+			internal void AppendBeamProfile(int penNumber, bool hasLaserOff)
 			{
-				if (this.abe.abb.LaserController?.Features.HasFlag(LaserControllerFeatureType.BeamProfile) == true)
+				if (this.state.card.LaserController?.Features.HasFlag(LaserControllerFeatureType.BeamProfile) == true)
 				{
-					MarkerPen item = this.abe.spice3List.PenIdMap[penNumber].Item1;
+					MarkerPen pen = this.state.spice3List.PenIdMap[penNumber].Item1;
 					// Equal to BeamProfileID, or null when the pen has none.
-					int? num2 = (((int?)item.BeamProfileID != null) ? new int?((int)item.BeamProfileID.GetValueOrDefault()) : ((int?)null));
-					int lastBeamProfile = this.abe.lastBeamProfile;
+					int? beamProfileId = (((int?)pen.BeamProfileID != null) ? new int?((int)pen.BeamProfileID.GetValueOrDefault()) : ((int?)null));
+					int lastBeamProfile = this.state.lastBeamProfile;
 					// The skip needs an actual value: a pen without a profile always re-sends
 					// profile 0, even when 0 was the last one sent.
-					if (num2.GetValueOrDefault() == lastBeamProfile && num2.HasValue)
+					if (beamProfileId.GetValueOrDefault() == lastBeamProfile && beamProfileId.HasValue)
 					{
 						return;
 					}
-					ushort value = item.BeamProfileID ?? 0;
-					CommandList list = this.abe.abb.LaserController.ChangeBeamProfile<CommandList>(value, hasLaserOff);
+					ushort value = pen.BeamProfileID ?? 0;
+					CommandList list = this.state.card.LaserController.ChangeBeamProfile<CommandList>(value, hasLaserOff);
 					this.list.AddRange(list);
-					this.abe.lastBeamProfile = value;
+					this.state.lastBeamProfile = value;
 				}
 			}
 
@@ -230,17 +230,17 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
 			/// Emits an optical pulse-width change when the controller supports it. The width is
 			/// compared in whole nanoseconds, so 1.2345 becomes 1234 ns.
 			/// </summary>
-			internal void abm(int penNumber)
+			internal void AppendOpticalPulseWidth(int penNumber)
 			{
-				if (this.abe.abb.LaserController?.Features.HasFlag(LaserControllerFeatureType.OpticalPulseWidth) != true)
+				if (this.state.card.LaserController?.Features.HasFlag(LaserControllerFeatureType.OpticalPulseWidth) != true)
 				{
 					return;
 				}
-				MarkerPen item = this.abe.spice3List.PenIdMap[penNumber].Item1;
-				double? opticalPulseWidth = item.OpticalPulseWidth;
+				MarkerPen pen = this.state.spice3List.PenIdMap[penNumber].Item1;
+				double? opticalPulseWidth = pen.OpticalPulseWidth;
 				// Widths that truncate to the last sent nanosecond value are skipped. For example,
 				// 0.0504 and 0.0509 both give 50 ns.
-				if (!opticalPulseWidth.HasValue || (int)(opticalPulseWidth.Value * 1000.0) == this.abe.lastOpticalPulseWidthInNs)
+				if (!opticalPulseWidth.HasValue || (int)(opticalPulseWidth.Value * 1000.0) == this.state.lastOpticalPulseWidthInNs)
 				{
 					return;
 				}
@@ -249,15 +249,15 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
 				{
 					return;
 				}
-				CommandList value = this.abe.abb.LaserController.SetOpticalPulseWidth<CommandList>(opticalPulseWidth.Value);
+				CommandList value = this.state.card.LaserController.SetOpticalPulseWidth<CommandList>(opticalPulseWidth.Value);
 				this.list.AddRange(value);
 				// The cached value is truncated to ushort, so widths above 65.535 wrap around and
 				// will not match the int comparison above.
-				this.abe.lastOpticalPulseWidthInNs = (ushort)(opticalPulseWidth.Value * 1000.0);
+				this.state.lastOpticalPulseWidthInNs = (ushort)(opticalPulseWidth.Value * 1000.0);
 			}
 		}
 
-		private sealed class bz
+		private sealed class EnhancedCommandListBuilder
 		{
 			public IList<(Axes, uint)> commandsMap;
 			public int head;
@@ -267,7 +267,7 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
 			/// Builds one enhanced command per single-axis entry, each shifted left by 4 bits and
 			/// followed by a 1000 sleep. A positive delay then adds laser off and a final sleep.
 			/// </summary>
-			internal CommandList abp()
+			internal CommandList CreateList()
 			{
 				CommandList commandList = new CommandList();
 				foreach ((Axes, uint) command in commandsMap)
@@ -296,20 +296,20 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
 			}
 		}
 
-		private sealed class cd
+		private sealed class HeadCorrectionListBuilder
 		{
 			public int index;
-			public SPICE3Card abw;
+			public SPICE3Card card;
 
 			/// <summary>
 			/// Head 0 always gets the correction index. Head 1 gets it only if it exists and has a
 			/// correction file at that index.
 			/// </summary>
-			internal CommandList abx()
+			internal CommandList CreateSelectCorrectionList()
 			{
 				CommandList commandList = new CommandList();
 				commandList.AppendSelectHeadCorrection(0, this.index);
-				if (this.abw.ScanHeads[1] != null && this.abw.ScanHeads[1].CorrectionFiles.Length > this.index)
+				if (this.card.ScanHeads[1] != null && this.card.ScanHeads[1].CorrectionFiles.Length > this.index)
 				{
 					commandList.AppendSelectHeadCorrection(1, this.index);
 				}
@@ -320,51 +320,51 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
 			/// Returns one bias per controller axis. Axes beyond the head's own axis count, or
 			/// beyond the calibration data, get 0.
 			/// </summary>
-			internal double[] aby(int head, FieldCalibration calibration)
+			internal double[] GetBias(int head, FieldCalibration calibration)
 			{
-				int axisCount = ScannerConfig.GetAxisCount(this.abw.GetScanHeadFormat());
+				int axisCount = ScannerConfig.GetAxisCount(this.card.GetScanHeadFormat());
 				double[] bias = new double[axisCount];
 				for (int axis = 0; axis < bias.Length; axis++)
 				{
 					int biasIndex = axis;
 					// On a head with a sensor axis and no optical zoom, axis 3 takes its bias from
 					// calibration slot 4.
-					if (!this.abw.ScanHeads[head].HasOpticalZoom && this.abw.ScanHeads[head].HasSensorAxis && axis == 3)
+					if (!this.card.ScanHeads[head].HasOpticalZoom && this.card.ScanHeads[head].HasSensorAxis && axis == 3)
 					{
 						biasIndex = 4;
 					}
-					bias[axis] = (axis < this.abw.ScanHeads[head].Axes && biasIndex < calibration.Bias.Length) ? calibration.Bias[biasIndex] : 0.0;
+					bias[axis] = (axis < this.card.ScanHeads[head].Axes && biasIndex < calibration.Bias.Length) ? calibration.Bias[biasIndex] : 0.0;
 				}
 				return bias;
 			}
 		}
 
-		private sealed class ce
+		private sealed class StandAloneListState
 		{
 			public ClientAPI client;
-			public SPICE3Card abz;
+			public SPICE3Card card;
 			public StandAloneConfiguration configuration;
 			public SystemConfig systemConfig;
 
-			internal void aca()
+			internal void StoreErrorList()
 			{
-				this.client.List.Store(this.abz.ErrorListID);
+				this.client.List.Store(this.card.ErrorListID);
 			}
 
-			internal bool acb(PortMapItem portMapItem)
+			internal bool IsBinningPort(PortMapItem portMapItem)
 			{
 				return this.configuration.Port != null && portMapItem.LogicalPort.Name == this.configuration.Port.Name;
 			}
 
-			internal void acc()
+			internal void ApplySystemConfig()
 			{
-				this.abz.SystemClient.System.SetConfig(this.systemConfig);
+				this.card.SystemClient.System.SetConfig(this.systemConfig);
 			}
 
-			internal void acd(CommandList commandList, bool doArm)
+			internal void AppendArmLaser(CommandList commandList, bool doArm)
 			{
 				commandList.AppendArmLaser(doArm);
-				BaseLaserDeviceConnector connector = this.abz.LaserController?.Connector as BaseLaserDeviceConnector;
+				BaseLaserDeviceConnector connector = this.card.LaserController?.Connector as BaseLaserDeviceConnector;
 				CommandList armList = connector?.ArmLaser<CommandList>(doArm);
 				if (armList != null)
 				{
@@ -373,30 +373,30 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
 			}
 		}
 
-		private sealed class cg
+		private sealed class SetListState
 		{
 			public Guid listGuid;
-			public SPICE3Card acf;
+			public SPICE3Card card;
 			public CommandList masterList;
 			public HashSet<Guid> oldLists;
 
-			internal bool acg(SPICE3Card.ResetEventHolder holder)
+			internal bool IsOtherList(SPICE3Card.ResetEventHolder holder)
 			{
 				return holder.ListGuid != this.listGuid;
 			}
 
-			internal string ach()
+			internal string StoreListHash()
 			{
 				// Stores the list's MD5 hash in _listHashMap and returns it, so later changes can
 				// be detected by comparing hashes.
-				return this.acf._listHashMap[this.listGuid] = SPICE3Extensions.Md5Hash(this.masterList);
+				return this.card._listHashMap[this.listGuid] = SPICE3Extensions.Md5Hash(this.masterList);
 			}
 
 			/// <summary>
 			/// Recursively collects the Guids of this list, its single-list wrapper and all child
 			/// copies.
 			/// </summary>
-			internal void aci(SPICE3ListWrapper currentSpice3List)
+			internal void CollectOldLists(SPICE3ListWrapper currentSpice3List)
 			{
 				this.oldLists.Add(currentSpice3List.Guid);
 				if (currentSpice3List.SingleListWrapper != null)
@@ -405,7 +405,7 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
 				}
 				foreach (SPICE3ListWrapper childList in currentSpice3List.ChildListsCopies)
 				{
-					this.aci(childList);
+					this.CollectOldLists(childList);
 				}
 			}
 
@@ -413,29 +413,29 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
 			/// Inserts a stop-MOTF command and then a reset jump speed at index. Each is appended
 			/// and moved, so the jump speed ends up before the stop.
 			/// </summary>
-			internal void acj(CommandList commandList, int index)
+			internal void InsertMotfStop(CommandList commandList, int index)
 			{
 				commandList.AppendStopMotf(0.0, 0.0);
 				commandList.Insert(index, commandList.Last());
 				commandList.RemoveAt(commandList.Count - 1);
-				commandList.AppendJumpSpeed(this.acf.Wrapper.MotfProfile.ResetSpeed);
+				commandList.AppendJumpSpeed(this.card.Wrapper.MotfProfile.ResetSpeed);
 				commandList.Insert(index, commandList.Last());
 				commandList.RemoveAt(commandList.Count - 1);
 			}
 		}
 
-		private sealed class cz
+		private sealed class ScannerMonitoringState
 		{
-			public SPICE3Card adh;
+			public SPICE3Card card;
 			public SystemConfig config;
 			public ScannerMonitoring scannerMonitoring;
 
-			internal void adi()
+			internal void ApplySystemConfig()
 			{
-				this.adh.SystemClient.System.SetConfig(this.config);
+				this.card.SystemClient.System.SetConfig(this.config);
 			}
 
-			internal ScannerMonitoringConfig adj()
+			internal ScannerMonitoringConfig CreateMonitoringConfig()
 			{
 				ScannerMonitoringConfig monitoringConfig = new ScannerMonitoringConfig
 				{
@@ -452,8 +452,8 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
 					monitoringConfig.Mask = 933424u;
 					monitoringConfig.GoodValue = 925200u;
 					// A missing head gets the default (empty) axes value.
-					monitoringConfig.ScanHeadAxes[0] = this.adh.ScanHeads[0] != null ? OBNELIN.SPICE3.Axes.Y : default(OBNELIN.SPICE3.Axes);
-					monitoringConfig.ScanHeadAxes[1] = this.adh.ScanHeads[1] != null ? OBNELIN.SPICE3.Axes.Y : default(OBNELIN.SPICE3.Axes);
+					monitoringConfig.ScanHeadAxes[0] = this.card.ScanHeads[0] != null ? OBNELIN.SPICE3.Axes.Y : default(OBNELIN.SPICE3.Axes);
+					monitoringConfig.ScanHeadAxes[1] = this.card.ScanHeads[1] != null ? OBNELIN.SPICE3.Axes.Y : default(OBNELIN.SPICE3.Axes);
 					monitoringConfig.UsePingPong = false;
 				}
 				else
@@ -464,15 +464,15 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
 					monitoringConfig.Command1 = this.scannerMonitoring.Command1;
 					monitoringConfig.Mask1 = this.scannerMonitoring.Mask1;
 					monitoringConfig.GoodValue1 = this.scannerMonitoring.GoodValue1;
-					monitoringConfig.ScanHeadAxes[0] = this.adh.GetAxes(0);
-					monitoringConfig.ScanHeadAxes[1] = this.adh.GetAxes(1);
+					monitoringConfig.ScanHeadAxes[0] = this.card.GetAxes(0);
+					monitoringConfig.ScanHeadAxes[1] = this.card.GetAxes(1);
 					monitoringConfig.UsePingPong = true;
 				}
 				return monitoringConfig;
 			}
 		}
 
-		private sealed class df
+		private sealed class PortBlockDirectionState
 		{
 			public PortConfig portConfig;
 			public PortDirection direction;
@@ -482,7 +482,7 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
 			/// Sets one 8-pin block's direction and records it. The same port and block may not be
 			/// configured with conflicting directions.
 			/// </summary>
-			internal void adt(int block, ref SPICE3Card.de c)
+			internal void SetBlockDirection(int block, ref SPICE3Card.GpioConfigState c)
 			{
 				this.portConfig.Directions[block] = this.direction == PortDirection.Output ? IODirection.Output : IODirection.Input;
 				if (c.configuredDirections.Any(x => x.Item1 == this.port && x.Item2 == block && x.Item3 != this.portConfig.Directions[block]))

@@ -133,7 +133,7 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
             return false;
         }
 
-        private static PortConfig GetPortConfig(IOPort port, ref de ctx) => ctx.config.Ports[port];
+        private static PortConfig GetPortConfig(IOPort port, ref GpioConfigState ctx) => ctx.config.Ports[port];
 
         internal static PortConfig CreateDefaultPortConfig(IOPort port)
         {
@@ -177,7 +177,7 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
         /// stays outside the loop, and so does a trailing stop command. jumpIndex marks one command
         /// that is left out of the copied range.
         /// </summary>
-        private static void BuildLoopedVectorList(int loopCount, ref bv ctx)
+        private static void BuildLoopedVectorList(int loopCount, ref LoopedVectorListState ctx)
         {
             bool hasLoop = loopCount > 1 || loopCount < 0;
             bool startsWithWaitDistance = ctx.vectorList.Any() && ctx.vectorList.First().CmdCode == CommandCode.MOTF_WP_WAIT_DISTANCE;
@@ -230,7 +230,7 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
         /// before any line are dropped from the queue, and loops are re-entered so stops at a loop
         /// end can be matched against lines at the loop start.
         /// </summary>
-        private void OptimizeMotfStops(ref ci ctx)
+        private void OptimizeMotfStops(ref PostProcessState ctx)
         {
             bool hasMarkables = false;
             List<(Command command, int listIndex)> queuedMotfStops = new();
@@ -323,7 +323,7 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
                 throw new Exception("Error optimizing motf list. List does not comply expected structure.", e);
             }
         }
-        private void MoveMipCommandsBeforeMotfStops(ref ci ctx)
+        private void MoveMipCommandsBeforeMotfStops(ref PostProcessState ctx)
         {
             if (MarkInProgressEnabled)
             {
@@ -357,7 +357,7 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
         /// <summary>
         /// Splits wait distances exceeding the maximum motf wait distance and inserts a tile offset before the motf stop preceding each wait distance
         /// </summary>
-        private void SplitMotfWaitDistances(ref ci ctx)
+        private void SplitMotfWaitDistances(ref PostProcessState ctx)
         {
             double multiFieldOffset = ctx.scanControllerOffset.xy.Rotated(MotfProfile.PrimaryMotfDecoder.Direction.Azimuth).x;
             // absoluteWaitDistance accumulates every wait distance, starting from the negated
@@ -437,7 +437,7 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
         /// follows, they go right after the last LOOP_START, and at index 0 when the list has no
         /// loop.
         /// </summary>
-        private void InsertTransformationSync(ref ci ctx) {
+        private void InsertTransformationSync(ref PostProcessState ctx) {
             if (!ctx.callProcessTrafoList) return;
             int ci = 0;
             for (int i = 0; i < ctx.commandList.Count; i++)
@@ -456,7 +456,7 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
             ctx.dummyList.AppendWaitForSignal(_trafoSyncVariable, -1); ctx.commandList.Insert(ci++, ctx.dummyList.Last());
             ctx.dummyList.AppendCallList(ProcessTrafoListID); ctx.commandList.Insert(ci, ctx.dummyList.Last());
         }
-        private bool IsMipResetCommand(Command cmd, ref ci ctx)
+        private bool IsMipResetCommand(Command cmd, ref PostProcessState ctx)
         {
             if (cmd.CmdCode != CommandCode.SET_IO_OUT_PIN_WITH_POLARITY) return false;
             ctx.reader.SetCommand(cmd);
@@ -468,27 +468,27 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
                    ctx.reader.AsUInt32 == 1 << IOController.SpecialFunctions.Mip.Pin;
         }
 
-        private Point3D TransformBitmapPoint(double px, double py, ref cl ctx) => UseTransformationList || ctx.transformation == dmat4.Zero ? new Point3D(px, py, 0) :
+        private Point3D TransformBitmapPoint(double px, double py, ref BitmapListState ctx) => UseTransformationList || ctx.transformation == dmat4.Zero ? new Point3D(px, py, 0) :
                                                                                           ((ctx.transformation * new dvec4(px, py, 0, 1)).xyz).ToRPoint3D();
         /// <summary>
         /// In horizontal mode dim1 is the column and dim2 the row. Otherwise both axes are
         /// mirrored, so (0,0) maps to the last pixel, (width-1)+(height-1)*width.
         /// </summary>
-        private (byte pixel, byte alpha) GetPixel(int dim1, int dim2, ref cl ctx) => ctx.pixelMap[ctx.bitmapMarkerProfile.IsHorizontalScanDirection ? ctx.width * dim2 + dim1 : ctx.width * (ctx.height - 1 - dim1) + (ctx.width - 1 - dim2)];
+        private (byte pixel, byte alpha) GetPixel(int dim1, int dim2, ref BitmapListState ctx) => ctx.pixelMap[ctx.bitmapMarkerProfile.IsHorizontalScanDirection ? ctx.width * dim2 + dim1 : ctx.width * (ctx.height - 1 - dim1) + (ctx.width - 1 - dim2)];
         /// <summary>
         /// Example: scale 0.5 and laserPower 1 give 32767. The cast to ushort happens before
         /// Math.Min, so values above 65535 wrap instead of being clamped.
         /// </summary>
-        private ushort GetModulatedPower(byte pixel, ref cl ctx) => Math.Min(ushort.MaxValue, (ushort)(GetPixelScale(pixel, ref ctx) * 65535 * ctx.laserPower));
-        private double GetModulatedExposure(byte pixel, ref cl ctx) => GetPixelScale(pixel, ref ctx) * ctx.exposureTime;
+        private ushort GetModulatedPower(byte pixel, ref BitmapListState ctx) => Math.Min(ushort.MaxValue, (ushort)(GetPixelScale(pixel, ref ctx) * 65535 * ctx.laserPower));
+        private double GetModulatedExposure(byte pixel, ref BitmapListState ctx) => GetPixelScale(pixel, ref ctx) * ctx.exposureTime;
         /// <summary>
         /// The mapping needs one entry per 8-bit gray level, and each entry must lie between 0 and
         /// 1.
         /// </summary>
-        private bool IsPowerMappingValid(ref cl ctx) => ctx.bitmapMarkerProfile.PowerMapping.Length == 256 && !ctx.bitmapMarkerProfile.PowerMapping.Any(d => d is > 1 or < 0);
-        private double GetPixelScale(byte pixel, ref cl ctx) => ctx.usePowerMapping ? ctx.bitmapMarkerProfile.PowerMapping[pixel] : ctx.powerScale * ((255 - pixel) / 255.0) + ctx.bitmapMarkerProfile.MinScale;
+        private bool IsPowerMappingValid(ref BitmapListState ctx) => ctx.bitmapMarkerProfile.PowerMapping.Length == 256 && !ctx.bitmapMarkerProfile.PowerMapping.Any(d => d is > 1 or < 0);
+        private double GetPixelScale(byte pixel, ref BitmapListState ctx) => ctx.usePowerMapping ? ctx.bitmapMarkerProfile.PowerMapping[pixel] : ctx.powerScale * ((255 - pixel) / 255.0) + ctx.bitmapMarkerProfile.MinScale;
 
-        private void GetScanLine(int index, out Point3D start, out Point3D end, bool reverse, ref cl ctx)
+        private void GetScanLine(int index, out Point3D start, out Point3D end, bool reverse, ref BitmapListState ctx)
         {
             if (ctx.horizontal)
             {
@@ -511,7 +511,7 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
         /// or masked. Returns false when the whole line is blank. A single remaining pixel is
         /// widened to two so that the line keeps a length.
         /// </summary>
-        private bool ApplyScanLineModulation((byte, byte)[] values, ref Point3D start, ref Point3D end, ref cl ctx)
+        private bool ApplyScanLineModulation((byte, byte)[] values, ref Point3D start, ref Point3D end, ref BitmapListState ctx)
         {
             int startIndex = 0;
             int endIndex = values.Length - 1;
@@ -579,11 +579,11 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
             spice3QuadratureDecoderModule.SimulationAcceleration = motfDecoderProfile.Profile.Simulation.Acceleration;
         }
 
-        private dvec3 TransformCommandPoint(dvec3 point, ref cm ctx, ref co cmdCtx) => (ctx.transformation * new dvec4((cmdCtx.command.IsRelCommand ? ctx.lastCommandedPosition : dvec3.Zero) + point, 1)).xyz;
-        private dvec3 ReadCommandPoint(ref cm ctx, ref co cmdCtx) => cmdCtx.command.Is3DCommand ? ctx.commandValueReader.AsPoint3D.ToDvec3() : ctx.commandValueReader.AsPoint2D.ToDvec3();
-        private dvec3 ReadTransformedCommandPoint(ref cm ctx, ref co cmdCtx) => TransformCommandPoint(ReadCommandPoint(ref ctx, ref cmdCtx), ref ctx, ref cmdCtx);
+        private dvec3 TransformCommandPoint(dvec3 point, ref BeltSimulationState ctx, ref CommandState cmdCtx) => (ctx.transformation * new dvec4((cmdCtx.command.IsRelCommand ? ctx.lastCommandedPosition : dvec3.Zero) + point, 1)).xyz;
+        private dvec3 ReadCommandPoint(ref BeltSimulationState ctx, ref CommandState cmdCtx) => cmdCtx.command.Is3DCommand ? ctx.commandValueReader.AsPoint3D.ToDvec3() : ctx.commandValueReader.AsPoint2D.ToDvec3();
+        private dvec3 ReadTransformedCommandPoint(ref BeltSimulationState ctx, ref CommandState cmdCtx) => TransformCommandPoint(ReadCommandPoint(ref ctx, ref cmdCtx), ref ctx, ref cmdCtx);
 
-        private bool SimulatePolyline(BaseMetafileCommand metafileCommand, ref cm ctx, ref cn loopCtx)
+        private bool SimulatePolyline(BaseMetafileCommand metafileCommand, ref BeltSimulationState ctx, ref PolylineLoopState loopCtx)
         {
             PolyLineMetafileCommand li = metafileCommand.CreatePolyline(ctx.polyPoints, -1);
             // The polyline's last point gets the poly delay when the next internal command is also
@@ -603,7 +603,7 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
             ctx.layer.RemovePath(0, true);
             return true;
         }
-        private bool IsInsideField(ref cm ctx)
+        private bool IsInsideField(ref BeltSimulationState ctx)
         {
             return ctx.scannerPosition.x > ctx.fieldBox.Origin.x;
         }

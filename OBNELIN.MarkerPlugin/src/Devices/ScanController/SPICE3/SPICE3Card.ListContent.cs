@@ -249,9 +249,9 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
                     throw new ArgumentException("Unknown scan direction");
             }
 
-            var ctx = new cl
+            var ctx = new BitmapListState
             {
-                acq = this, transformation = transformation, pixelMap = pixelMap, bitmapMarkerProfile = bitmapMarkerProfile,
+                card = this, transformation = transformation, pixelMap = pixelMap, bitmapMarkerProfile = bitmapMarkerProfile,
                 width = width, height = height, laserPower = laserPower, exposureTime = exposureTime,
                 usePowerMapping = usePowerMapping, powerScale = powerScale, horizontal = horizontal,
                 startBitmap = startBitmap, deltaPixel = deltaPixel, max = max, isMasked = isMasked, constantPower = constantPower

@@ -81,7 +81,7 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
                     SetEventConfig(true);
             }
 
-            var closure = new cg { listGuid = listGuid, acf = this, oldLists = new HashSet<Guid>() };
+            var closure = new SetListState { listGuid = listGuid, card = this, oldLists = new HashSet<Guid>() };
             var oldLists = closure.oldLists;
             var listGuids = _masterListMap.Keys.ToList();
             Logger.Trace($"{PluginMetadata.ShortLabel}: removing old lists: {listGuids.Count} items");
@@ -98,7 +98,7 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
                 // Other lists bound to the same list ID are handed to AddListToRemove, since this
                 // list replaces them on the card.
                 if (scanWrapper.MasterID is int scanWrapperMasterID && scanWrapperMasterID == listID)
-                    closure.aci(scanWrapper);
+                    closure.CollectOldLists(scanWrapper);
             }
 
             foreach (var guid in oldLists)
@@ -386,7 +386,7 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
                                         motfSubList[stopMotfInsertIndex - 1].CmdCode !=
                                         CommandCode.EnduringStopMOTFComp) // add enduring stop, if not already done
                                     {
-                                        closure.acj(motfSubList, stopMotfInsertIndex);
+                                        closure.InsertMotfStop(motfSubList, stopMotfInsertIndex);
                                         // AddFinalMotfStop adds two commands before both indices.
                                         motfStart += 2;
                                         mark += 2;
@@ -421,7 +421,7 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
                                         }
                                         else
                                         {
-                                            closure.acj(motfSubList, preExistingMOTFWaitIndex + 1);
+                                            closure.InsertMotfStop(motfSubList, preExistingMOTFWaitIndex + 1);
                                             motfStart += 2;
                                         }
                                     }
@@ -457,7 +457,7 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
                                     !(innerMotfEndIndex < 0 || innerMotfEndIndex >= innerMarkIndex)
                                         ? innerMotfEndIndex
                                         : innerMarkIndex;
-                                closure.acj(innerScanList, innerWaitPosIndex);
+                                closure.InsertMotfStop(innerScanList, innerWaitPosIndex);
                             }
                         }
                         // The command at motfStart is replaced by the whole inner list, so
@@ -563,7 +563,7 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
                 {
                     var dumpDebugLog = wrapper.SingleListWrapper != null;
                     var logTask = dumpDebugLog 
-                        ? Task.Run<string>(closure.ach) 
+                        ? Task.Run<string>(closure.StoreListHash) 
                         : Task.CompletedTask;
 
                     SetList(client.List, listID, masterList, appendMode);
@@ -603,12 +603,12 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
         private void PostProcessCommandList(CommandList commandList, dvec3 scanControllerOffset,
             double startWaitDistance, bool resetTileOffset, bool callProcessTrafoList)
         {
-            var ctx = new ci
+            var ctx = new PostProcessState
             {
                 commandList = commandList,
                 reader = new CommandValueReader(),
                 dummyList = new CommandList(),
-                acl = this,
+                card = this,
                 scanControllerOffset = scanControllerOffset,
                 startWaitDistance = startWaitDistance,
                 resetTileOffset = resetTileOffset,

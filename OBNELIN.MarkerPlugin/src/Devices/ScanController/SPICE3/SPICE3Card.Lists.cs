@@ -460,7 +460,7 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
             };
             var state = new VectorListState
             {
-                abb = this,
+                card = this,
                 spice3List = spice3List,
                 markerProfile = markerProfile,
                 singleListMode = spice3List.SingleListMode,
@@ -471,21 +471,21 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
             var pathCounter = 0;
             foreach (var layersWrapper in layersWrappers)
             {
-                var compiler = new bu { abe = state, list = new CommandList() };
+                var compiler = new VectorListCompiler { state = state, list = new CommandList() };
                 foreach (var pathWrapper in layersWrapper.GetFlattenedPaths().Skip(pathOffset))
                 {
                     if (pathBatchSize >= 0 && ++pathCounter > pathBatchSize) break;
-                    compiler.abj(pathWrapper.PenNumber, true);
+                    compiler.SetPen(pathWrapper.PenNumber, true);
                     AppendPath(pathWrapper.Path, compiler);
                 }
-                var looped = new bv { vectorList = compiler.list, finalVectorList = new CommandList() };
+                var looped = new LoopedVectorListState { vectorList = compiler.list, finalVectorList = new CommandList() };
                 BuildLoopedVectorList(layersWrapper.Executions, ref looped);
                 content.AddRange(looped.finalVectorList);
             }
 
             if (repeatOnCard && totalExecutions != 1)
             {
-                var looped = new bv { vectorList = content, finalVectorList = new CommandList() };
+                var looped = new LoopedVectorListState { vectorList = content, finalVectorList = new CommandList() };
                 BuildLoopedVectorList(totalExecutions, ref looped);
                 content = looped.finalVectorList;
             }
@@ -498,21 +498,21 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
         /// A path is a jump to its start and marks along its geometry; curves are marked as the
         /// polyline they describe.
         /// </summary>
-        private void AppendPath(VectorGraphicPath path, bu compiler)
+        private void AppendPath(VectorGraphicPath path, VectorListCompiler compiler)
         {
             var position = path.Location;
             if (path.HasJump)
-                compiler.abk(position, path.IgnoreTransformation);
+                compiler.JumpTo(position, path.IgnoreTransformation);
             foreach (var command in path.Commands)
             {
                 switch (command)
                 {
                     case SetPenMetafileCommand setPen:
-                        compiler.abj(setPen.PenNumber, true);
+                        compiler.SetPen(setPen.PenNumber, true);
                         break;
                     case LaserOnMetafileCommand laserOn:
                         // A drill fires its pulses (a time at the pen's frequency, as SplitByTime counts them); the list waits for them.
-                        compiler.list.AppendLaserOn(laserOn.Mode == LaserOnMode.Pulse ? laserOn.Pulses : (int)Math.Round(laserOn.Time * compiler.abe.laserFrequency), false);
+                        compiler.list.AppendLaserOn(laserOn.Mode == LaserOnMode.Pulse ? laserOn.Pulses : (int)Math.Round(laserOn.Time * compiler.state.laserFrequency), false);
                         break;
                     case SetDataMetafileCommand setData:
                         AppendSetData(setData, compiler.list);
@@ -532,9 +532,9 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
                         picture.BitmapHolder.Bitmap = setBitmap.Bitmap;
                         picture.MarkerProfile.BitmapMode = BitmapMode.Bitmap;
                         picture.MarkerProfile.Resolution = new dvec2(setBitmap.Bitmap.Width, setBitmap.Bitmap.Height) / setBitmap.Size.xy * _inchToUm;
-                        var pictureMatrix = compiler.abe.transformation * dmat4.Translate(setBitmap.Position + setBitmap.Size / 2);
+                        var pictureMatrix = compiler.state.transformation * dmat4.Translate(setBitmap.Position + setBitmap.Size / 2);
                         AppendBitmapCommands(picture.GetProcessedBitmap(pictureMatrix), picture.MarkerProfile, compiler.list, new Dictionary<int, (double?, dvec3?)>(), 0, int.MaxValue,
-                            pictureMatrix, compiler.abe.activePen?.LaserPower ?? 0, compiler.abe.activePen?.JumpSpeed, null);
+                            pictureMatrix, compiler.state.activePen?.LaserPower ?? 0, compiler.state.activePen?.JumpSpeed, null);
                         break;
                     case LaserOffMetafileCommand:
                         compiler.list.AppendLaserOff();
@@ -544,9 +544,9 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
                         var points = command is BasePolyLineMetafileCommand polyLine ? polyLine.Points : command.CreatePolyline().Points;
                         foreach (var point in points)
                         {
-                            var target = path.IgnoreTransformation ? point.ToRPoint3D() : compiler.abf(point);
+                            var target = path.IgnoreTransformation ? point.ToRPoint3D() : compiler.Transform(point);
                             compiler.list.AppendMarkAbs(target);
-                            compiler.abe.lastPositionTransformed = target;
+                            compiler.state.lastPositionTransformed = target;
                         }
                         break;
                 }
@@ -564,14 +564,14 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
             };
             var state = new VectorListState
             {
-                abb = this,
+                card = this,
                 spice3List = spice3List,
                 markerProfile = markerProfile,
                 singleListMode = spice3List.SingleListMode,
                 transformation = modelMatrix
             };
-            var compiler = new bu { abe = state, list = new CommandList() };
-            compiler.abj(penNumber, true);
+            var compiler = new VectorListCompiler { state = state, list = new CommandList() };
+            compiler.SetPen(penNumber, true);
             var pen = state.activePen;
             AppendBitmapCommands(bitmapHolder, markerProfile, compiler.list, scanLineMotfDistanceMap, beginScanLine, scanlineCount, modelMatrix,
                 pen.LaserPower ?? 0, pen.JumpSpeed, parentListGuid);
@@ -579,7 +579,7 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
             var content = compiler.list;
             if (repeatOnCard && repeat != 1)
             {
-                var looped = new bv { vectorList = content, finalVectorList = new CommandList() };
+                var looped = new LoopedVectorListState { vectorList = content, finalVectorList = new CommandList() };
                 BuildLoopedVectorList(repeat, ref looped);
                 content = looped.finalVectorList;
             }
@@ -602,8 +602,8 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
 
         public override Guid PrepareEnhancedCommand(int head, IList<(Axes axes, uint value)> commandsMap, int delay, IOPortCondition condition, Guid? parentListGuid)
         {
-            var commands = new bz { commandsMap = commandsMap, head = head, delay = delay };
-            var spice3List = CreateContentList(condition, commands.abp);
+            var commands = new EnhancedCommandListBuilder { commandsMap = commandsMap, head = head, delay = delay };
+            var spice3List = CreateContentList(condition, commands.CreateList);
             AddToParentList(spice3List, parentListGuid);
             return spice3List.Guid;
         }
@@ -653,8 +653,8 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
 
         public override Guid PrepareSetCorrectionFileIndex(int index, Guid? parentListGuid)
         {
-            var commands = new cd { index = index, abw = this };
-            var spice3List = CreateContentList(null, commands.abx);
+            var commands = new HeadCorrectionListBuilder { index = index, card = this };
+            var spice3List = CreateContentList(null, commands.CreateSelectCorrectionList);
             AddToParentList(spice3List, parentListGuid);
             return spice3List.Guid;
         }
@@ -685,7 +685,7 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
         {
             var head = new CommandList();
             if (assertExecutionInProgress && ExecutionInProgressEnabled) AppendExecutionInProgress(head, true);
-            head.AddRange(new cd { index = correctionFileIndex, abw = this }.abx());
+            head.AddRange(new HeadCorrectionListBuilder { index = correctionFileIndex, card = this }.CreateSelectCorrectionList());
             if (motfTriggerHeadProfile != null) head.AddRange(CreateMotfHeadList(motfTriggerHeadProfile, false, parentListGuid, false, out _));
             if (executions != 1) head.AppendLoopStart(executions < 0 ? -1 : executions);
             if (motfTriggerRepetitionProfile != null) head.AddRange(CreateMotfHeadList(motfTriggerRepetitionProfile, true, parentListGuid, false, out _));
@@ -787,7 +787,7 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
 
         private bool IsPowerMappingEnabled(BitmapMarkerProfile bitmapMarkerProfile, (byte, byte)[] pixelMap)
         {
-            var ctx = new cl { bitmapMarkerProfile = bitmapMarkerProfile, pixelMap = pixelMap };
+            var ctx = new BitmapListState { bitmapMarkerProfile = bitmapMarkerProfile, pixelMap = pixelMap };
             return IsPowerMappingValid(ref ctx);
         }
 
@@ -921,9 +921,9 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
 
         public override void SetScannerMonitorConfiguration(ScannerMonitoring scannerMonitoring)
         {
-            var monitoring = new cz { adh = this, config = SystemClient.System.GetConfig(), scannerMonitoring = scannerMonitoring };
-            monitoring.config.ScannerMonitoring = monitoring.adj();
-            monitoring.adi();
+            var monitoring = new ScannerMonitoringState { card = this, config = SystemClient.System.GetConfig(), scannerMonitoring = scannerMonitoring };
+            monitoring.config.ScannerMonitoring = monitoring.CreateMonitoringConfig();
+            monitoring.ApplySystemConfig();
         }
 
         public override void GetTimeInfo(out DateTime universalTime, out DateTime systemTime, out OBNELIN.SPICE3.TimeZone timeZone)
@@ -969,7 +969,7 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
         /// </summary>
         public override void SetStandAloneList(StandAloneConfiguration configuration)
         {
-            var standAlone = new ce { client = GetClient(), abz = this, configuration = configuration, systemConfig = SystemClient.System.GetConfig() };
+            var standAlone = new StandAloneListState { client = GetClient(), card = this, configuration = configuration, systemConfig = SystemClient.System.GetConfig() };
             try
             {
                 if (configuration.UseProcessTransformationQueue)
@@ -985,7 +985,7 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
                 var error = configuration.Error;
                 var errorList = new CommandList();
                 if (error.DisarmLaser)
-                    standAlone.acd(errorList, false);
+                    standAlone.AppendArmLaser(errorList, false);
                 if (error.DoWritePort && error.WritePort != null)
                 {
                     ValidatePort(error.WritePort, PortDirection.Out, error.WritePortValue);
@@ -1021,14 +1021,14 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
                 if (error.RestartOnError)
                     errorList.AppendBranchStandAloneList();
                 SetList(standAlone.client.List, ErrorListID, errorList);
-                standAlone.aca();
+                standAlone.StoreErrorList();
 
                 var list = new CommandList();
                 if (configuration.ArmLaser != StandAloneConfiguration.LaserArmMode.Disabled)
-                    standAlone.acd(list, true);
+                    standAlone.AppendArmLaser(list, true);
                 if (configuration.WaitStart)
                     list.AppendWaitStart();
-                var binningPort = IOController.PortMaps.FirstOrDefault(standAlone.acb);
+                var binningPort = IOController.PortMaps.FirstOrDefault(standAlone.IsBinningPort);
                 foreach (var job in configuration.JobLists)
                 {
                     if (!job.UseBinning)
@@ -1049,7 +1049,7 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
                 standAlone.systemConfig.EnableStandAloneMode = configuration.Enable;
                 standAlone.systemConfig.StandAloneListID = StandAloneListID;
                 standAlone.systemConfig.StandAloneExecuteOnErrorListID = ErrorListID;
-                standAlone.acc();
+                standAlone.ApplySystemConfig();
                 SystemClient.System.StoreConfig();
             }
             finally
@@ -1132,11 +1132,11 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
 
         /// <summary>
         /// State of one run of the list compiler, shared by the pen, jump and mark steps of
-        /// <see cref="bu"/>.
+        /// <see cref="VectorListCompiler"/>.
         /// </summary>
         private sealed class VectorListState
         {
-            public SPICE3Card abb;
+            public SPICE3Card card;
             public SPICE3ListWrapper spice3List;
             public GenericMarkerProfile markerProfile;
             public bool singleListMode;
@@ -1158,18 +1158,18 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
             /// Whether a power ramp of the active pen sets the power of channel 0 (main) or 1
             /// (secondary); this compiler runs no ramps, so the pen's power is always set.
             /// </summary>
-            internal bool abd(int channel) => false;
+            internal bool IsPowerSetByRamp(int channel) => false;
         }
 
-        private sealed partial class bu
+        private sealed partial class VectorListCompiler
         {
-            public VectorListState abe;
+            public VectorListState state;
             public CommandList list;
 
             /// <summary>
             /// Model coordinates to card coordinates.
             /// </summary>
-            internal Point3D abf(dvec3 location) => (abe.transformation * new dvec4(location, 1)).xyz.ToRPoint3D();
+            internal Point3D Transform(dvec3 location) => (state.transformation * new dvec4(location, 1)).xyz.ToRPoint3D();
         }
     }
 }
