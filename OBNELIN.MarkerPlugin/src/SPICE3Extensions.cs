@@ -215,8 +215,7 @@ namespace OBNELIN.MarkerPlugin
                     .SelectMany(ToByteArray).ToArray();
                 var hash = md5.ComputeHash(arr);
                 // BitConverter gives "AB-CD-..."; the dashes are removed and letters lowered.
-                var res = BitConverter.ToString(hash).Replace("-", "").ToLowerInvariant();
-                return res;
+                return BitConverter.ToString(hash).Replace("-", "").ToLowerInvariant();
             }
         }
 

@@ -120,9 +120,8 @@ namespace OBNELIN.MarkerPlugin.JobElements
 
         protected override Control DoShowUI(JobElementHolder jobElementHolder, string id, Marker.Common.PropertyMask dirtyStatusMask)
         {
-            var obj = new MarkableHelixSettingView() {Mask = dirtyStatusMask, 
+            return new MarkableHelixSettingView() {Mask = dirtyStatusMask, 
                 Radius = Radius, Ratio = Ratio, ZDimension = ZDimension, Turns = Turns, FlatEnds = FlatEnds, Orientation = Orientation};
-            return obj;
         }
 
         protected override void DoShowUICallback(JobElementHolder jobElementHolder, PluginSettingsView settingsView)

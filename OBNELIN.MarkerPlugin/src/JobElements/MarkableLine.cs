@@ -72,11 +72,10 @@ namespace OBNELIN.MarkerPlugin.JobElements
 
         protected override Control DoShowUI(JobElementHolder jobElementHolder, string id, Marker.Common.PropertyMask dirtyStatusMask)
         {
-            var obj = new MarkableLineSettingView{
+            return new MarkableLineSettingView{
                 Mask = dirtyStatusMask,
                 Length = Length,
                 Centered = Centered};
-            return obj;
         }
 
         protected override void DoShowUICallback(JobElementHolder jobElementHolder, PluginSettingsView settingsView)

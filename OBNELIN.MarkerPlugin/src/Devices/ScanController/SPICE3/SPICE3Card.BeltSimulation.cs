@@ -153,9 +153,7 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
                 delayApplied = true;
             }
 
-            double end = time * context.beltSpeed;
-
-            return end;
+            return time * context.beltSpeed;
         }
 
         private class LocalMoveToMetafileCommand : SetDataMetafileCommand

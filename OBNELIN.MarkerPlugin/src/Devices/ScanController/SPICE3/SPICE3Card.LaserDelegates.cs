@@ -181,16 +181,14 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
 			{
 				if (!Wrapper.IsConnected) throw new ApplicationException("Device " + PluginMetadata.ShortLabel + " has not been connected.");
 
-				var systemStatus = SystemClient.Laser.IsLaserArmed();
-				return systemStatus;
+				return SystemClient.Laser.IsLaserArmed();
 			};
 
 			LaserController.IsPointerEnabledDelegate = () =>
 			{
 				if (!Wrapper.IsConnected) throw new ApplicationException("Device " + PluginMetadata.ShortLabel + " is not connected.");
 
-				var systemStatus = SystemClient.Laser.IsPilotEnabled();
-				return systemStatus;
+				return SystemClient.Laser.IsPilotEnabled();
 			};
 
 			LaserController.EnablePointerDelegate = (enable, correctionFileIndex, condition, parentlistGuid) =>

@@ -253,9 +253,7 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
         public override uint[] SpiTransceive(int module, uint[] commands, int timeoutMilliseconds = 1)
         {
             // Values sent and received a LSB aligned
-            var response = SystemClient.Sfio.Spi.Transceive(module, commands, timeoutMilliseconds);
-
-            return response;
+            return SystemClient.Sfio.Spi.Transceive(module, commands, timeoutMilliseconds);
         }
 
         /// <summary>

@@ -473,8 +473,7 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
             var length = (endPosiiton - startPosition).Length;
             // This divides length by speed * 1e6. For example, 150,000 at 1.5 gives 150,000 /
             // 1,500,000 = 0.1.
-            var result = length / (speed * 1000 * 1000);
-            return result;
+            return length / (speed * 1000 * 1000);
         }
 
         private double ExecutionTimeLine(glm.dvec3 endPosiiton, double speed) => ExecutionTimeLine(_lastPosition, endPosiiton, speed);

@@ -134,11 +134,9 @@ public class CommandProtocolBuilder
         AddCommandParameter(commands, parameters);
         AddCommandEndCharacter(commands);
 
-        var ret = new CommandProtocol(commands)
+        return new CommandProtocol(commands)
         {
         };
-
-        return ret;
     }
 
     private void AddCommandEndCharacter(List<string> commands)

@@ -77,80 +77,69 @@ namespace OBNELIN.MarkerPlugin.Devices.Laser.IPG.YLP
         {
             ReadLaserMainStateCommand = () =>
             {
-                var command = _commandProtocolBuilder.GenerateCommandProtocol(OpCode.ReadDeviceStatus, new List<string> { });
-                return command;
+                return _commandProtocolBuilder.GenerateCommandProtocol(OpCode.ReadDeviceStatus, new List<string> { });
             };
 
             SetOperatingPowerCommand = (powerLevel) =>
             {
                 var powerLevelStr = powerLevel.ToString("F1", CultureInfo.InvariantCulture);
-                var command = _commandProtocolBuilder.GenerateCommandProtocol(
+                return _commandProtocolBuilder.GenerateCommandProtocol(
                     OpCode.SetOperatingPower,
                     new List<string> { powerLevelStr});
-                return command;
             };
 
             SetPulseRepetitionCommand = (frequency) =>
             {
                 var frequencyStr = frequency.ToString("F1", CultureInfo.InvariantCulture);
-                var command = _commandProtocolBuilder.GenerateCommandProtocol(
+                return _commandProtocolBuilder.GenerateCommandProtocol(
                     OpCode.SetPrr,
                     new List<string> { frequencyStr });
-                return command;
             };
 
             ReadNumberOfApdModesCommand = () =>
             {
-                var command = _commandProtocolBuilder.GenerateCommandProtocol(OpCode.ReadNumberOfApdModes, new List<string> { });
-                return command;
+                return _commandProtocolBuilder.GenerateCommandProtocol(OpCode.ReadNumberOfApdModes, new List<string> { });
             };
 
             ReadApdModeDescriptionCommand = (numberOfApdModes) =>
             {
                 var apdMode = numberOfApdModes.ToString();
-                var command = _commandProtocolBuilder.GenerateCommandProtocol(
+                return _commandProtocolBuilder.GenerateCommandProtocol(
                     OpCode.ReadApdModeDescription,
                     new List<string> { apdMode });
-                return command;
             };
 
             ReadApdModeIndexCommand = () =>
             {
-                var command = _commandProtocolBuilder.GenerateCommandProtocol(OpCode.ReadApdModeIndex, new List<string> { });
-                return command;
+                return _commandProtocolBuilder.GenerateCommandProtocol(OpCode.ReadApdModeIndex, new List<string> { });
             };
 
             SetLaserEmissionOnCommand = () =>
             {
-                var command = _commandProtocolBuilder.GenerateCommandProtocol(OpCode.SetLaserEmissionOn, new List<string> { });
-                return command;
+                return _commandProtocolBuilder.GenerateCommandProtocol(OpCode.SetLaserEmissionOn, new List<string> { });
             };
 
             SetLaserEmissionOffCommand = () =>
             {
-                var command = _commandProtocolBuilder.GenerateCommandProtocol(OpCode.SetLaserEmissionOff, new List<string> { });
-                return command;
+                return _commandProtocolBuilder.GenerateCommandProtocol(OpCode.SetLaserEmissionOff, new List<string> { });
             };
 
             SetEeOnCommand = () =>
             {
-                var command = _commandProtocolBuilder.GenerateCommandProtocol(OpCode.SetEeOn, new List<string> { });
-                return command;
+                return _commandProtocolBuilder.GenerateCommandProtocol(OpCode.SetEeOn, new List<string> { });
             };
 
             SetEeOffCommand = () =>
             {
-                var command = _commandProtocolBuilder.GenerateCommandProtocol(OpCode.SetEeOff, new List<string> { });
-                return command;
+                return _commandProtocolBuilder.GenerateCommandProtocol(OpCode.SetEeOff, new List<string> { });
             };
 
             SetApdModeIndexCommand = (apdMode) =>
             {
                 var apdModeStr = apdMode.ToString();
-                var command = _commandProtocolBuilder.GenerateCommandProtocol(
+                return _commandProtocolBuilder.GenerateCommandProtocol(
                     OpCode.SetApdModeIndex,
                     new List<string> { apdModeStr });
-                return command;
             };
         }
         

@@ -88,9 +88,7 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3.Connector
 			byte[] checksum = crc.ComputeChecksumBytes(data.ToArray());
 			data.AddRange(checksum);
 
-			SerialPortBinaryData res = new SerialPortBinaryData() { TransmitMessage = data.ToArray() };
-
-			return res;
+			return new SerialPortBinaryData() { TransmitMessage = data.ToArray() };
 		}
 	}
 }
