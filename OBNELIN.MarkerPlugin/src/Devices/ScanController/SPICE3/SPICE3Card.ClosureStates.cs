@@ -211,7 +211,7 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
 				{
 					MarkerPen pen = this.state.spice3List.PenIdMap[penNumber].Item1;
 					// Equal to BeamProfileID, or null when the pen has none.
-					int? beamProfileId = (((int?)pen.BeamProfileID != null) ? new int?((int)pen.BeamProfileID.GetValueOrDefault()) : ((int?)null));
+					int? beamProfileId = pen.BeamProfileID;
 					int lastBeamProfile = this.state.lastBeamProfile;
 					// The skip needs an actual value: a pen without a profile always re-sends
 					// profile 0, even when 0 was the last one sent.
