@@ -107,7 +107,7 @@ public class YLSAMBLaserDevice : BaseLaserControllerPlugin
         powerScale = UsePowerCorrectionValue((uint)powerScale);
 
         // Maps the corrected 0..255 value onto 0..1; for example 127 becomes about 0.498.
-        return ((double)powerScale / 255);
+        return (powerScale / 255);
     }
     
     public override IList<ValidationError> ValidateProperties()

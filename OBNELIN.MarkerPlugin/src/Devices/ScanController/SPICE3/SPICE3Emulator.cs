@@ -311,8 +311,8 @@ namespace OBNELIN.MarkerPlugin.Devices.ScanController.SPICE3
                                 {
                                     // Time per segment is distance / (MarkSpeed * speed scale)
                                     // plus MarkDelay. For example, 1000 / (500 * 2) + 10 = 11.
-                                    executionTimeVector += d / ((double)activePen.MarkSpeed.Value * _speedScale);
-                                    executionTimeVector += (double)activePen.MarkDelay.Value;
+                                    executionTimeVector += d / (activePen.MarkSpeed.Value * _speedScale);
+                                    executionTimeVector += activePen.MarkDelay.Value;
                                 }
 
                                 masterList.Contents.Add(cmd);
