@@ -59,7 +59,7 @@ namespace OBNELIN.Marker.Builder
       InstanceResolver.ResolverDelegate = (Func<object, object>) (x =>
       {
         if ((((Type) x).IsInterface || ((Type) x).IsAbstract) && !_unityContainer.IsRegistered(x as Type))
-          return (object) null;
+          return null;
         return _unityContainer.Resolve(x as Type);
       });
       // Adds the code page encodings that are not built in by default so that they can be looked
@@ -88,22 +88,22 @@ namespace OBNELIN.Marker.Builder
       _unityContainer.RegisterType<IFileHistoryManager, FileHistoryManager>();
       // Initialize has to run before the instance is registered and used, since it sets the system
       // and user directories that loading and saving rely on.
-      IConfigurationManager instance = (IConfigurationManager) _unityContainer.Resolve<ConfigurationManager>();
+      IConfigurationManager instance = _unityContainer.Resolve<ConfigurationManager>();
       ((ConfigurationManager) instance).Initialize(systemDirectory, userDirectory);
       _unityContainer.RegisterInstance(instance);
       // Each configuration is saved straight after loading, so files on disk are rewritten in the
       // current format, with defaults in place of any missing values.
-      ApplicationConfiguration applicationConfiguration1 = instance.LoadApplicationConfiguration(ConfigurationLevel.System);
-      instance.SaveApplicationConfiguration(applicationConfiguration1, ConfigurationLevel.System);
-      ApplicationConfiguration applicationConfiguration2 = instance.LoadApplicationConfiguration(ConfigurationLevel.User);
-      instance.SaveApplicationConfiguration(applicationConfiguration2, ConfigurationLevel.User);
+      ApplicationConfiguration systemApplicationConfiguration = instance.LoadApplicationConfiguration(ConfigurationLevel.System);
+      instance.SaveApplicationConfiguration(systemApplicationConfiguration, ConfigurationLevel.System);
+      ApplicationConfiguration userApplicationConfiguration = instance.LoadApplicationConfiguration(ConfigurationLevel.User);
+      instance.SaveApplicationConfiguration(userApplicationConfiguration, ConfigurationLevel.User);
       // A null result from LoadWorkspaceConfigurations is replaced by an empty list, so an empty
       // workspace list is always saved.
       IList<WorkspaceConfiguration> source = instance.LoadWorkspaceConfigurations();
       List<WorkspaceConfiguration> workspaceConfigurationList;
       if (source == null)
       {
-        workspaceConfigurationList = (List<WorkspaceConfiguration>) null;
+        workspaceConfigurationList = null;
       }
       else
       {
@@ -113,18 +113,18 @@ namespace OBNELIN.Marker.Builder
       if (workspaceConfigurationList == null)
         workspaceConfigurationList = new List<WorkspaceConfiguration>();
       List<WorkspaceConfiguration> list = workspaceConfigurationList;
-      instance.SaveWorkspaceConfigurations((IList<WorkspaceConfiguration>) list);
+      instance.SaveWorkspaceConfigurations(list);
       // The logger is built from the user level configuration, so ILogger can only be resolved
       // after this call; messages before it are not logged.
-      this._unityContainer.Resolve<LoggerBuilder>().Build(_unityContainer, applicationConfiguration2);
-      ILogger logger1 = this._unityContainer.Resolve<ILogger>();
+      this._unityContainer.Resolve<LoggerBuilder>().Build(_unityContainer, userApplicationConfiguration);
+      ILogger logger = this._unityContainer.Resolve<ILogger>();
       // This logger may be null; it is only used through the null conditional call.
-      ILogger logger2 = LoggerFactory.GetLogger("RAYGUDECustomer");
+      ILogger customerLogger = LoggerFactory.GetLogger("RAYGUDECustomer");
       try
       {
-        string language = applicationConfiguration2.Language;
-        logger1.Info("MarkerAPI is loading with culture " + language + ".");
-        logger1.Info("Building composition root.");
+        string language = userApplicationConfiguration.Language;
+        logger.Info("MarkerAPI is loading with culture " + language + ".");
+        logger.Info("Building composition root.");
         if (!string.IsNullOrWhiteSpace(language))
         {
           SetCurrentCulture(language);
@@ -136,20 +136,20 @@ namespace OBNELIN.Marker.Builder
         _unityContainer.RegisterInstance<ILicenseManager>(licenceManager);
         // The licence server comes from the system level configuration, while the language comes
         // from the user level.
-        if (!string.IsNullOrWhiteSpace(applicationConfiguration1.LicenceServer))
-          licenceManager.SetLicenceServer(applicationConfiguration1.LicenceServer);
-        string str = typeof (MarkerAPI).Assembly.GetName().Version?.ToString();
-        if (!string.IsNullOrWhiteSpace(str))
-          logger1.Info("Version: " + str);
-        logger2?.Info("Application: OBROTOR (" + str + ") started");
-        string input = RuntimeInformation.FrameworkDescription;
+        if (!string.IsNullOrWhiteSpace(systemApplicationConfiguration.LicenceServer))
+          licenceManager.SetLicenceServer(systemApplicationConfiguration.LicenceServer);
+        string version = typeof (MarkerAPI).Assembly.GetName().Version?.ToString();
+        if (!string.IsNullOrWhiteSpace(version))
+          logger.Info("Version: " + version);
+        customerLogger?.Info("Application: OBROTOR (" + version + ") started");
+        string frameworkDescription = RuntimeInformation.FrameworkDescription;
         // Keeps everything from the first digit to the end of the framework description, so only
         // the version number is logged; when no digit is present the group is empty and an empty
         // string is logged.
-        string _3 = Regex.Match(input, ".*?(\\d.*)$").Groups[1].Value;
+        string frameworkVersion = Regex.Match(frameworkDescription, ".*?(\\d.*)$").Groups[1].Value;
         // The render capability tier is reported in the high word of RenderCapability.Tier, so
         // shifting right by 16 gives the plain tier number, for example 0x00020000 becomes 2.
-        logger1.Info($"Architecture: {Environment.GetEnvironmentVariable("PROCESSOR_ARCHITECTURE")}, OS: {(object) Environment.OSVersion} {(Environment.Is64BitOperatingSystem ? "64 bit" : "32 bit")}, Framework: {_3}, IntPtrSize: {IntPtr.Size}, Render capability tier: {RenderCapability.Tier >> 16}");
+        logger.Info($"Architecture: {Environment.GetEnvironmentVariable("PROCESSOR_ARCHITECTURE")}, OS: {Environment.OSVersion} {(Environment.Is64BitOperatingSystem ? "64 bit" : "32 bit")}, Framework: {frameworkVersion}, IntPtrSize: {IntPtr.Size}, Render capability tier: {RenderCapability.Tier >> 16}");
         List<string> licenseTexts = new List<string>();
         // The licence lookup runs on a pool thread so that plugin loading and registration can go
         // on meanwhile; its results are only read after the Wait further down.
@@ -167,7 +167,7 @@ namespace OBNELIN.Marker.Builder
             }
           }
         }));
-        logger1.Info("System folder: " + instance.SystemDirectory + ", User folder: " + instance.UserDirectory);
+        logger.Info("System folder: " + instance.SystemDirectory + ", User folder: " + instance.UserDirectory);
         // Plugins get the container before the core services below are registered, so any
         // registrations they make for the same types are replaced by the ones that follow.
         PluginBuilder pluginBuilder = this._unityContainer.Resolve<PluginBuilder>();
@@ -274,19 +274,19 @@ namespace OBNELIN.Marker.Builder
         // rethrows any task failure as an AggregateException into the catch block below.
         licenseHandling.Wait();
         foreach (string text in licenseTexts)
-          logger1.Info(text);
-        logger1.Debug("Done building composition root.");
+          logger.Info(text);
+        logger.Debug("Done building composition root.");
       }
       catch (Exception ex)
       {
-        logger1.Error("Critical exception on building composition root:");
-        logger1.Error(ex.GetAllMessages());
-        logger1.Error(ex.GetAllStackTraces());
+        logger.Error("Critical exception on building composition root:");
+        logger.Error(ex.GetAllMessages());
+        logger.Error(ex.GetAllStackTraces());
         // Rethrown after logging so the caller still sees the failure; the container is not
         // returned in that case.
         throw;
       }
-      return (IUnityContainer) this._unityContainer;
+      return this._unityContainer;
     }
 
     private void RegisterJsonConverter<T>(InjectionMember injectionConstructor = null) where T : JsonConverter
