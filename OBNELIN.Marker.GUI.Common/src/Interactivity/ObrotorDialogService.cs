@@ -117,12 +117,11 @@ public class ObrotorDialogService : IDialogService
     Action<IDialogResult> callback,
     ConfirmationType confirmationType = ConfirmationType.YesNo)
   {
-    DialogParameters parameters1 = new DialogParameters();
-    parameters1.Add("InternalTitle", (object) title);
-    parameters1.Add("Content", (object) message);
-    parameters1.Add("ConfirmationType", (object) confirmationType);
-    DialogParameters parameters = parameters1;
-    this.ShowDialogInternal(name, (IDialogParameters) parameters, callback, true);
+    DialogParameters parameters = new DialogParameters();
+    parameters.Add("InternalTitle", title);
+    parameters.Add("Content", message);
+    parameters.Add("ConfirmationType", confirmationType);
+    this.ShowDialogInternal(name, parameters, callback, true);
   }
 
   public virtual void ShowMessage(string title, string message)
@@ -182,15 +181,15 @@ public class ObrotorDialogService : IDialogService
     // A new window is created unless this is a modeless call in single-window mode and a window of
     // the same name is still loaded; only then is that window reused. `|` binds tighter than `||`,
     // so `!IsSingleWindow | isModal` is evaluated first.
-    bool flag = !this.IsSingleWindow | isModal || !this._windowMap.ContainsKey(name) || this._windowMap[name].Window?.IsLoaded != true;
-    BaseDefaultMetroWindow window = !flag ? this._windowMap[name].Window : this.CreateDialogWindow();
+    bool isNewWindow = !this.IsSingleWindow | isModal || !this._windowMap.ContainsKey(name) || this._windowMap[name].Window?.IsLoaded != true;
+    BaseDefaultMetroWindow window = !isNewWindow ? this._windowMap[name].Window : this.CreateDialogWindow();
     // The callback is replaced even when the window is reused, so the close handler reports to the
     // most recent caller.
     this._windowMap[name] = (window, callback);
     this.ConfigureDialogWindowContent(name, window, parameters, isModal);
     // Close and loading handlers are attached only to new windows; a reused window already has
     // them, and attaching them again would run cleanup twice.
-    if (flag)
+    if (isNewWindow)
       this.ConfigureDialogWindowEvents(name);
     if (isModal)
     {
@@ -241,7 +240,7 @@ public class ObrotorDialogService : IDialogService
     // can restore them. The map is shared across dialogs and is cleared on every close.
     this._opacityMap[owner] = owner.Opacity;
     owner.Opacity = opacity;
-    foreach (Window window in Application.Current.Windows.OfType<Window>().Where<Window>((Func<Window, bool>) (x => (object) x.Owner == (object) owner && (object) x != (object) dialogWindow)))
+    foreach (Window window in Application.Current.Windows.OfType<Window>().Where<Window>((Func<Window, bool>) (x => x.Owner == owner && x != dialogWindow)))
     {
       this._opacityMap[window] = window.Opacity;
       window.Opacity = opacity;
@@ -268,9 +267,8 @@ public class ObrotorDialogService : IDialogService
 
   private void ConfigureDialogWindowEvents(string name)
   {
-    var _name = name;
-    var dialogWindow = _windowMap[_name].Window;
-    var initialCallback = _windowMap[_name].Callback;
+    var dialogWindow = _windowMap[name].Window;
+    var initialCallback = _windowMap[name].Callback;
     RoutedEventHandler loadedHandler = null;
     CancelEventHandler closingHandler = null;
     EventHandler closedHandler = null;
@@ -288,11 +286,11 @@ public class ObrotorDialogService : IDialogService
     // before DataContext and Content are cleared, so it still sees the live result.
     closedHandler = (o, e) =>
     {
-      foreach (var window1 in _opacityMap)
+      foreach (var savedOpacity in _opacityMap)
       {
-        var window = window1.Key;
-        var num = window1.Value;
-        window.Opacity = num;
+        var window = savedOpacity.Key;
+        var opacity = savedOpacity.Value;
+        window.Opacity = opacity;
       }
       _opacityMap.Clear();
       dialogWindow.Closed -= closedHandler;
@@ -302,7 +300,7 @@ public class ObrotorDialogService : IDialogService
       dialogWindow.Result ??= new DialogResult();
       // The callback is read at close time, so it is the one stored by the latest Show call for
       // this name while the entry still belongs to this window.
-      Action<IDialogResult> callback = _windowMap.TryGetValue(_name, out var entry) && entry.Window == dialogWindow ? entry.Callback : initialCallback;
+      Action<IDialogResult> callback = _windowMap.TryGetValue(name, out var entry) && entry.Window == dialogWindow ? entry.Callback : initialCallback;
       callback?.Invoke(dialogWindow.Result);
 
       dialogWindow.DataContext = null;
@@ -310,12 +308,12 @@ public class ObrotorDialogService : IDialogService
       BindingOperations.ClearBinding((DependencyObject) dialogWindow, MetroWindow.IsCloseButtonEnabledProperty);
       // In single-window mode the closed window stays mapped; because it is no longer loaded, the
       // next call creates a fresh one.
-      if (this._windowMap.TryGetValue(_name, out var current) && current.Window == dialogWindow)
+      if (this._windowMap.TryGetValue(name, out var current) && current.Window == dialogWindow)
       {
         if (this.IsSingleWindow)
-          this._windowMap[_name] = (dialogWindow, null);
+          this._windowMap[name] = (dialogWindow, null);
         else
-          this._windowMap.Remove(_name);
+          this._windowMap.Remove(name);
       }
       if (dialogWindow.Owner != null)
       {
@@ -351,8 +349,8 @@ public class ObrotorDialogService : IDialogService
     bool isModal)
   {
     // The view model is resolved by name, so "GeneralDialog" resolves "GeneralDialogViewModel".
-    object ViewModel1 = this.ContainerExtension.Resolve<object>(dialogName + "ViewModel");
-    if (!(ViewModel1 is BaseDialogAwareViewModel ViewModel))
+    object resolvedViewModel = this.ContainerExtension.Resolve<object>(dialogName + "ViewModel");
+    if (!(resolvedViewModel is BaseDialogAwareViewModel viewModel))
       throw new NullReferenceException("A dialog's ViewModel must implement the BaseDialogAwareViewModel interface");
     FrameworkElement dialogContent;
     // Simple dialogs pass their content in "Content". Otherwise the view registered under the
@@ -366,18 +364,18 @@ public class ObrotorDialogService : IDialogService
     }
     else
     {
-      object dialogContent1 = this.ContainerExtension.Resolve<object>(dialogName);
-      if (!(dialogContent1 is FrameworkElement frameworkElement))
+      object dialogView = this.ContainerExtension.Resolve<object>(dialogName);
+      if (!(dialogView is FrameworkElement frameworkElement))
         throw new NullReferenceException("A dialog's content must be a FrameworkElement");
-      parameters.Add("Content", (object) frameworkElement);
-      if (dialogContent1 is IHelpView helpView)
+      parameters.Add("Content", frameworkElement);
+      if (dialogView is IHelpView helpView)
         ConfigureHelp(helpView.GetHelpID);
     }
     // The window's content is always a ConfirmationView; the dialog view reaches the view model
     // through the "Content" parameter given to OnDialogOpened.
     dialogContent = this.ContainerExtension.Resolve<ConfirmationView>();
-    this.ConfigureDialogWindowProperties(window, dialogContent, ViewModel);
-    MvvmHelpers.ViewAndViewModelAction<IDialogAware>((object) ViewModel, (Action<IDialogAware>) (d => d.OnDialogOpened(parameters)));
+    this.ConfigureDialogWindowProperties(window, dialogContent, viewModel);
+    MvvmHelpers.ViewAndViewModelAction<IDialogAware>(viewModel, (Action<IDialogAware>) (d => d.OnDialogOpened(parameters)));
     // This runs after ConfigureDialogWindowProperties, so an owner assigned there counts.
     if (!isModal || !parameters.TryGetValue<DialogResizeMode>("ResizeMode", out DialogResizeMode resizeMode) || resizeMode != DialogResizeMode.Stretched || window.Owner == null)
       return;
@@ -401,7 +399,7 @@ public class ObrotorDialogService : IDialogService
     Style windowStyle = Dialog.GetWindowStyle((DependencyObject) dialogContent);
     if (windowStyle != null)
       ((FrameworkElement) window).Style = windowStyle;
-    window.Content = (object) dialogContent;
+    window.Content = dialogContent;
     // A reused window still holds the previous view model, which is unregistered and closed before
     // being replaced.
     if (((FrameworkElement) window).DataContext != null)
@@ -409,7 +407,7 @@ public class ObrotorDialogService : IDialogService
       this.SubscribeRequestClose((IDialogWindow) window, true);
       (((FrameworkElement) window).DataContext as BaseDialogAwareViewModel)?.OnDialogClosed();
     }
-    ((FrameworkElement) window).DataContext = (object) viewModel;
+    ((FrameworkElement) window).DataContext = viewModel;
     if (((FrameworkElement) window).DataContext is BaseDialogAwareViewModel)
       BindingOperations.SetBinding((DependencyObject) window, MetroWindow.IsCloseButtonEnabledProperty, (BindingBase) new Binding("IsCloseEnabled"));
     this.SubscribeRequestClose((IDialogWindow) window, false);
@@ -431,7 +429,7 @@ public class ObrotorDialogService : IDialogService
     // The handler is kept in Tag so the closed handler can detach the same instance.
     EventHandler eventHandler = this.OnOwnerOnStateChanged(window);
     window.Owner.StateChanged += eventHandler;
-    ((FrameworkElement) window).Tag = (object) eventHandler;
+    ((FrameworkElement) window).Tag = eventHandler;
   }
 
   /// <summary>
