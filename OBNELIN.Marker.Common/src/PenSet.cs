@@ -214,8 +214,7 @@ namespace OBNELIN.Marker.Common
         /// <returns>디폴트팬 및 설정펜들 값이 모두 디폴트 상태면 true, 아니면 false</returns>
         public bool IsAllPensDefault()
         {
-            var result = DefaultPen.IsAllDefault() && PenMap.Values.All(markerPen => markerPen.IsAllDefault());
-            return result;
+            return DefaultPen.IsAllDefault() && PenMap.Values.All(markerPen => markerPen.IsAllDefault());
         }
 
         /// <summary>

@@ -1220,8 +1220,7 @@ namespace OBNELIN.Marker.Corrections
 
             var dz = -b + Math.Sqrt(D); // dz is corrected distance, here in mm
             dz *= (.5 / c);
-            var dddz = dz / _ct5Parameters.Kz;
-            return dddz;
+            return dz / _ct5Parameters.Kz;
         }
 
         /// <summary>

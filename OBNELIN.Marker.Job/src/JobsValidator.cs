@@ -265,8 +265,7 @@ namespace OBNELIN.Marker.Job
             // orientation correction, then the process transform, so swapping factors rotates
             // about a different origin.
             var correctedTrafor = procTrafo * toCorrTrafo * fieldTrafo;
-            var bb = CalcTranslatedAndRetranslatedBoundingBox(jehpd, correctedTrafor, dvec3.Zero, intersectWithTile);
-            return bb;
+            return CalcTranslatedAndRetranslatedBoundingBox(jehpd, correctedTrafor, dvec3.Zero, intersectWithTile);
         }
 
         private List<ScanControllerAndProperties> GetAllowedScanControllersOfJobElement(bool isMotf, JobElementHolderAndProcessData jehpd, WorkspaceConfiguration wrkSpcCnfg)

@@ -35,8 +35,7 @@ namespace OBNELIN.Marker.Common.GUI
             var point = (dvec3)value;
             // Maps the edited point back through the inverse of the last matrix. The matrix itself
             // is returned unchanged.
-            var result = new object[] { (_transformation.Inverse * new dvec4(point, 1)).xyz, _transformation};
-            return result;
+            return new object[] { (_transformation.Inverse * new dvec4(point, 1)).xyz, _transformation};
         }
     }
 }

@@ -158,8 +158,7 @@ namespace OBNELIN.Marker.Common.TextGenerator
             if (peek == false)
                 _currentIteration++;
             // E.g. Start 1, Increment 1, Batch 3: iterations 0,1,2 give 1, 3,4,5 give 2.
-            var ret = Increment * (_currentIteration / Batch) + Start;
-            return ret;
+            return Increment * (_currentIteration / Batch) + Start;
         }
 
         protected string GetFormatString()

@@ -226,8 +226,7 @@ namespace OBNELIN.Marker.Device.LaserController
                 }
             }
 
-            var res = ArmLaserDelegate?.Invoke(enable, setupTime, condition, parentListGuid) ?? Guid.Empty;
-            return res;
+            return ArmLaserDelegate?.Invoke(enable, setupTime, condition, parentListGuid) ?? Guid.Empty;
         }
 
         public virtual void EnablePointer(bool enable) => EnablePointer(enable, 0, null, null);
@@ -246,8 +245,7 @@ namespace OBNELIN.Marker.Device.LaserController
                 }
             }
             
-            var res = EnablePointerDelegate?.Invoke(enable, correctionFileIndex, condition, parentListGuid) ?? Guid.Empty;
-            return res;
+            return EnablePointerDelegate?.Invoke(enable, correctionFileIndex, condition, parentListGuid) ?? Guid.Empty;
         }
 
         #region Inner-workings and strictly laser-dependent

@@ -621,8 +621,7 @@ namespace OBNELIN.Marker.Device.ScanHead
         /// </summary>
         public virtual IList<TuningPreset> GetTuningPresets(string id)
         {
-            List<TuningPreset> list = new();
-            return list;
+            return new List<TuningPreset>();
         }
 
         /// <summary>

@@ -103,8 +103,7 @@ namespace OBNELIN.Marker.Device.Serialization
             {
                 serializeDevices = reader.ReadToEnd();
             }
-            Tuple<IList<BaseDeviceController>, IList<Metadata>> result = DoDeserialize(serializeDevices, registrationDelegate);
-            return result;
+            return DoDeserialize(serializeDevices, registrationDelegate);
         }
 
         #endregion

@@ -66,8 +66,7 @@ namespace OBNELIN.Marker.Job.Executor
 
                 if (allIDs.Count == 1)
                 {
-                    string temp = allIDs.Single();
-                    UpdateTimeNew(temp, allTimePerID);
+                    UpdateTimeNew(allIDs.Single(), allTimePerID);
                 }
             }
             List<string> DistributeWithBalance(TuplesList tupleOfTimeSpanAndValue)
@@ -112,8 +111,7 @@ namespace OBNELIN.Marker.Job.Executor
                 return outList;
             }
 
-            var returnList = DistributeWithBalance(inputList);
-            return returnList;
+            return DistributeWithBalance(inputList);
         }
 
         /// <summary>

@@ -25,8 +25,7 @@ namespace OBNELIN.Marker.Job.Serialization
             JObject jsonObject = JObject.Load(reader);
             TU item1 = serializer.Deserialize<TU>(jsonObject["Item1"].CreateReader());
             TV item2 = serializer.Deserialize<TV>(jsonObject["Item2"].CreateReader());
-            Tuple<TU, TV> tuple = new Tuple<TU, TV>(item1, item2);
-            return tuple;
+            return new Tuple<TU, TV>(item1, item2);
         }
 
         public override bool CanConvert(Type objectType)
