@@ -237,7 +237,7 @@ namespace OBNELIN.Marker.Job.Executor.JobElementExecutor
 			// matrix never remain.
 			_scanLineMotfDistanceMap.Clear();
 			double previousScanLineLength = 0;
-			double tmpValue = 0;
+			double scanLineLengthTwoBack = 0;
 			double minDistanceConfirmationScanLineIndex = 0;
 			// The loop runs one step past the last line because each pass writes the entry for the
 			// line before it. The extra pass stores the final line.
@@ -273,18 +273,18 @@ namespace OBNELIN.Marker.Job.Executor.JobElementExecutor
 							var value = _scanLineMotfDistanceMap[pIdx];
 							if (value.MinDistance.HasValue)
 							{
-								var delta = previousScanLineLength - tmpValue;
+								var delta = previousScanLineLength - scanLineLengthTwoBack;
 								value.MinDistance += delta;
 								_scanLineMotfDistanceMap[pIdx] = value;
 
 								// Mise a jour du positionCorrection (needed because value.MinDistance != px of position correction)
 								if (pIdx > 0)
 								{
-									var value2 = _scanLineMotfDistanceMap[pIdx - 1];
-									if (value2.PositionCorrection.HasValue)
+									var previousEntry = _scanLineMotfDistanceMap[pIdx - 1];
+									if (previousEntry.PositionCorrection.HasValue)
 									{
-										value2.PositionCorrection += delta * motfDir;
-										_scanLineMotfDistanceMap[pIdx - 1] = value2;
+										previousEntry.PositionCorrection += delta * motfDir;
+										_scanLineMotfDistanceMap[pIdx - 1] = previousEntry;
 									}
 								}
 
@@ -298,9 +298,9 @@ namespace OBNELIN.Marker.Job.Executor.JobElementExecutor
 
 				// update
 				maxDistance = Math.Max(motfDistance, maxDistance);
-				// tmpValue holds the distance from two lines back; it supplies the delta when a
+				// scanLineLengthTwoBack holds the distance from two lines back; it supplies the delta when a
 				// minimum is propagated.
-				tmpValue = previousScanLineLength;
+				scanLineLengthTwoBack = previousScanLineLength;
 				previousScanLineLength = motfDistance;
 			}
 
