@@ -42,8 +42,8 @@ namespace OBNELIN.Marker.Corrections
                     // Each value takes 2 bytes, so three axes need 3*65*65*2 = 25350 bytes and two
                     // axes need 16900.
                     var length = axes * _itemsPerAxis * _itemsPerAxis * 2;
-                    var x = new byte[length];
-                    var read = sr.Read(x, 0, x.Length);
+                    var fileBytes = new byte[length];
+                    var read = sr.Read(fileBytes, 0, fileBytes.Length);
 
                     // A short read is accepted only if it is exactly two axes long. The decrement
                     // inside the condition runs only after a short read, so axes becomes 2 and the
@@ -55,9 +55,9 @@ namespace OBNELIN.Marker.Corrections
                     _Correction.FieldSizeX = 100000;
                     _Correction.FieldSizeY = 100000;
 
-                    var p = 0;
+                    var bytePosition = 0;
                     // The file values are offset by 32768, so 32768 on disk means zero correction.
-                    var b = 1 << 15;
+                    var zeroOffset = 1 << 15;
 
                     for (int a = 0; a < axes; a++)
                     {
@@ -77,26 +77,26 @@ namespace OBNELIN.Marker.Corrections
                             {
                                 int rlRow, rlColumn;
                                 ToObnelin(out rlRow, out rlColumn, r, c);
-                                double item = BitConverter.ToUInt16(x, p);
+                                double item = BitConverter.ToUInt16(fileBytes, bytePosition);
                                 if (axis == 0)
                                 {
                                     // The file X axis has the opposite sign. For example, a raw
                                     // 32800 becomes -32 before scaling.
-                                    item = b - item;
+                                    item = zeroOffset - item;
                                 }
                                 else if (axis == 1)
                                 {
-                                    item -= b;
+                                    item -= zeroOffset;
                                 }
                                 else
                                 {
-                                    item -= b;
+                                    item -= zeroOffset;
                                 }
 
                                 // Each stored unit is 16 internal units, so the -32 above is
                                 // stored as -512.
                                 _Correction[@axis, rlRow, rlColumn] = item * 16;
-                                p += 2;
+                                bytePosition += 2;
                             }
                         }
                     }
@@ -119,12 +119,12 @@ namespace OBNELIN.Marker.Corrections
                 {
                     // With a Z axis, four blocks are written, and the last one repeats Z. Without
                     // Z, only the X and Y blocks are written.
-                    var @do = _Correction.Axes > 2 ? 4 : 2;
-                    var bb = new byte[@do * _Correction.Columns * _Correction.Rows * 2];
-                    var p = 0;
-                    var b = 1 << 15;
+                    var blockCount = _Correction.Axes > 2 ? 4 : 2;
+                    var fileBytes = new byte[blockCount * _Correction.Columns * _Correction.Rows * 2];
+                    var bytePosition = 0;
+                    var zeroOffset = 1 << 15;
 
-                    for (int y = 0; y < @do; y++)
+                    for (int y = 0; y < blockCount; y++)
                     {
                         int @axis;
                         if (y == 0) // X
@@ -145,28 +145,28 @@ namespace OBNELIN.Marker.Corrections
                                 var error = _Correction[@axis, rlRow, rlColumn] / 16;
                                 if (axis == 0) // X
                                 {
-                                    error = b - error;
+                                    error = zeroOffset - error;
                                 }
                                 else if (axis == 1) // Y
                                 {
-                                    error = (error + b);
+                                    error = (error + zeroOffset);
                                 }
                                 else // Z
                                 {
-                                    error = (error + b);
+                                    error = (error + zeroOffset);
                                 }
                                 
 
                                 // Convert.ToUInt16 throws an OverflowException if the offset value
                                 // falls outside 0..65535. Fractional values are rounded to even.
-                                Array.Copy(BitConverter.GetBytes(Convert.ToUInt16(error)), 0, bb, p, 2);
-                                p += 2;
+                                Array.Copy(BitConverter.GetBytes(Convert.ToUInt16(error)), 0, fileBytes, bytePosition, 2);
+                                bytePosition += 2;
                             }
 
                         }
                     }
 
-                    sw.Write(bb, 0, bb.Length);
+                    sw.Write(fileBytes, 0, fileBytes.Length);
                 }
                 catch (Exception e)
                 {
