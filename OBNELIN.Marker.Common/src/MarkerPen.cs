@@ -457,10 +457,10 @@ namespace OBNELIN.Marker.Common
             set
             {
                 ValidateProperty(value);
-                var xx = ValidateRampingValue(value);
+                var validationResult = ValidateRampingValue(value);
                 // The list is stored only when validation returns 0. On -1 or -2 the previous list
                 // stays and no exception is raised. A null value stores null.
-                if (xx == 0) _rampingStartSegments = value == null ? null : new List<Tuple<double, double>>(value);
+                if (validationResult == 0) _rampingStartSegments = value == null ? null : new List<Tuple<double, double>>(value);
             }
         }
         public IList<Tuple<double, double>> RampingEndSegments
@@ -469,11 +469,11 @@ namespace OBNELIN.Marker.Common
             set
             {
                 ValidateProperty(value);
-                var xx = ValidateRampingValue(value);
+                var validationResult = ValidateRampingValue(value);
                 // Same rule as RampingStartSegments: an invalid list keeps the previous value, and
                 // an accepted list is copied so later changes to the caller's list do not reach
                 // this pen.
-                if (xx == 0) _rampingEndSegments = value == null ? null : new List<Tuple<double, double>>(value);
+                if (validationResult == 0) _rampingEndSegments = value == null ? null : new List<Tuple<double, double>>(value);
             }
         }
         public IList<Tuple<double, double>> SecondaryRampingStartSegments
@@ -482,9 +482,9 @@ namespace OBNELIN.Marker.Common
             set
             {
                 ValidateProperty(value);
-                var xx = ValidateRampingValue(value);
+                var validationResult = ValidateRampingValue(value);
                 // Same validation and copy rule as the primary ramping start list.
-                if (xx == 0) _secondaryRampingStartSegments = value == null ? null : new List<Tuple<double, double>>(value);
+                if (validationResult == 0) _secondaryRampingStartSegments = value == null ? null : new List<Tuple<double, double>>(value);
             }
         }
         public IList<Tuple<double, double>> SecondaryRampingEndSegments
@@ -493,9 +493,9 @@ namespace OBNELIN.Marker.Common
             set
             {
                 ValidateProperty(value);
-                var xx = ValidateRampingValue(value);
+                var validationResult = ValidateRampingValue(value);
                 // Same validation and copy rule as the primary ramping end list.
-                if (xx == 0) _secondaryRampingEndSegments = value == null ? null : new List<Tuple<double, double>>(value);
+                if (validationResult == 0) _secondaryRampingEndSegments = value == null ? null : new List<Tuple<double, double>>(value);
             }
         }
 

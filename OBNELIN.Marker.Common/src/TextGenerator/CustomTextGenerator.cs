@@ -105,7 +105,7 @@ namespace OBNELIN.Marker.Common.TextGenerator
             var time = _time;
             string text = Text;
             // The iteration advances only on a committed call that is neither peek nor preUpdate.
-            var t = GetCurrentIndex(peek || preUpdate);
+            var currentIndex = GetCurrentIndex(peek || preUpdate);
 
             // token 문자열 또는 일반 문자열로 나누어 토큰 리스트 생성 후 리턴될 문자열 완성
             // The '%' chars which start tokens are case sensitive
@@ -135,7 +135,7 @@ namespace OBNELIN.Marker.Common.TextGenerator
                             continue;
 
                         // O alone formats the counter value; all other tokens format the time.
-                        var param = c == 'O' ? t : (object)time;
+                        var param = c == 'O' ? currentIndex : (object)time;
                         sb.Append(_tokens[c](param));
                     }
                 }
