@@ -19,8 +19,8 @@ namespace OBNELIN.Marker.Common.GUI
             if (!(value is bool) || value == null)
                 return null;
 
-            var flag = (bool) value;
-            return flag ? TrueValue : FalseValue;
+            var isTrue = (bool) value;
+            return isTrue ? TrueValue : FalseValue;
         }
 
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
