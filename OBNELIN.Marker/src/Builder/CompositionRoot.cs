@@ -81,7 +81,7 @@ namespace OBNELIN.Marker.Builder
       _genericFactory = _unityContainer.Resolve<GenericFactory>();
       this.RegisterFactory<ApplicationConfiguration>();
       FillingProfileFactory fillingProfileFactory = _unityContainer.Resolve<FillingProfileFactory>();
-      _unityContainer.RegisterFactory(typeof (Func<Type, BaseFillingProfile>), (Func<IUnityContainer, object>) (_ => (object) new Func<Type, BaseFillingProfile>(fillingProfileFactory.Create)));
+      _unityContainer.RegisterFactory(typeof (Func<Type, BaseFillingProfile>), _ => new Func<Type, BaseFillingProfile>(fillingProfileFactory.Create));
       _unityContainer.RegisterType<NLogLogManager>(new ContainerControlledLifetimeManager());
       _unityContainer.RegisterType<ILogManager, NLogLogManager>();
       _unityContainer.RegisterType<IInternalLogManager, NLogLogManager>();
@@ -227,37 +227,37 @@ namespace OBNELIN.Marker.Builder
         // the most parameters and try to resolve strings and enums it cannot supply.
         _unityContainer.RegisterType<SerialPort>(new InjectionMember[1]
         {
-          (InjectionMember) new InjectionConstructor(new object[0])
+          new InjectionConstructor(new object[0])
         });
         _unityContainer.RegisterType<Validator>(new InjectionMember[1]
         {
-          (InjectionMember) new InjectionConstructor(new object[0])
+          new InjectionConstructor(new object[0])
         });
         // Each factory is resolved once here and captured, so every Func resolved from the
         // container calls into this one factory instance.
         PluginFactory pluginFactory = this._unityContainer.Resolve<PluginFactory>();
-        _unityContainer.RegisterFactory(typeof (Func<Type, BasePlugin>), (Func<IUnityContainer, object>) (_ => (object) new Func<Type, BasePlugin>(pluginFactory.Create)));
+        _unityContainer.RegisterFactory(typeof (Func<Type, BasePlugin>), _ => new Func<Type, BasePlugin>(pluginFactory.Create));
         MetafileCommandFactory metafileCommandFactory = this._unityContainer.Resolve<MetafileCommandFactory>();
-        _unityContainer.RegisterFactory(typeof (Func<Type, BaseMetafileCommand>), (Func<IUnityContainer, object>) (_ => (object) new Func<Type, BaseMetafileCommand>(metafileCommandFactory.Create)));
+        _unityContainer.RegisterFactory(typeof (Func<Type, BaseMetafileCommand>), _ => new Func<Type, BaseMetafileCommand>(metafileCommandFactory.Create));
         MetafileCommandWrapperFactory commandWrapperFactory = this._unityContainer.Resolve<MetafileCommandWrapperFactory>();
-        _unityContainer.RegisterFactory(typeof (Func<BaseMetafileCommand, Func<dvec3, SKPoint>, BaseMetafileCommandWrapper>), (Func<IUnityContainer, object>) (_ => (object) new Func<BaseMetafileCommand, Func<dvec3, SKPoint>, BaseMetafileCommandWrapper>(commandWrapperFactory.Create)));
+        _unityContainer.RegisterFactory(typeof (Func<BaseMetafileCommand, Func<dvec3, SKPoint>, BaseMetafileCommandWrapper>), _ => new Func<BaseMetafileCommand, Func<dvec3, SKPoint>, BaseMetafileCommandWrapper>(commandWrapperFactory.Create));
         JobDefinitionFactory jobDefinitionFactory = this._unityContainer.Resolve<JobDefinitionFactory>();
-        _unityContainer.RegisterFactory(typeof (Func<string, JobDefinition>), (Func<IUnityContainer, object>) (_ => (object) new Func<string, JobDefinition>(jobDefinitionFactory.Create)));
+        _unityContainer.RegisterFactory(typeof (Func<string, JobDefinition>), _ => new Func<string, JobDefinition>(jobDefinitionFactory.Create));
         JobExecutorFactory jobExecutorFactory = this._unityContainer.Resolve<JobExecutorFactory>();
-        _unityContainer.RegisterFactory(typeof (Func<BaseJobExecutorProfile, BaseJobExecutor>), (Func<IUnityContainer, object>) (_ => (object) new Func<BaseJobExecutorProfile, BaseJobExecutor>(jobExecutorFactory.Create)));
-        _unityContainer.RegisterFactory(typeof (Func<Type, BaseJobExecutorProfile>), (Func<IUnityContainer, object>) (_ => (object) new Func<Type, BaseJobExecutorProfile>(jobExecutorFactory.CreateProfile)));
+        _unityContainer.RegisterFactory(typeof (Func<BaseJobExecutorProfile, BaseJobExecutor>), _ => new Func<BaseJobExecutorProfile, BaseJobExecutor>(jobExecutorFactory.Create));
+        _unityContainer.RegisterFactory(typeof (Func<Type, BaseJobExecutorProfile>), _ => new Func<Type, BaseJobExecutorProfile>(jobExecutorFactory.CreateProfile));
         JobElementExecutorFactory elementExecutorFactory = this._unityContainer.Resolve<JobElementExecutorFactory>();
-        _unityContainer.RegisterFactory(typeof (Func<Type, BaseJobElementExecutor>), (Func<IUnityContainer, object>) (_ => (object) new Func<Type, BaseJobElementExecutor>(elementExecutorFactory.Create)));
+        _unityContainer.RegisterFactory(typeof (Func<Type, BaseJobElementExecutor>), _ => new Func<Type, BaseJobElementExecutor>(elementExecutorFactory.Create));
         FillerFactory fillerFactory = this._unityContainer.Resolve<FillerFactory>();
-        _unityContainer.RegisterFactory(typeof (Func<BaseFillingProfile, BaseFiller>), (Func<IUnityContainer, object>) (_ => (object) new Func<BaseFillingProfile, BaseFiller>(fillerFactory.Create)));
+        _unityContainer.RegisterFactory(typeof (Func<BaseFillingProfile, BaseFiller>), _ => new Func<BaseFillingProfile, BaseFiller>(fillerFactory.Create));
         MarkableConfigurationFactory configurationFactory = this._unityContainer.Resolve<MarkableConfigurationFactory>();
-        _unityContainer.RegisterFactory(typeof (Func<Type, MarkableConfiguration>), (Func<IUnityContainer, object>) (_ => (object) new Func<Type, MarkableConfiguration>(configurationFactory.Create)));
+        _unityContainer.RegisterFactory(typeof (Func<Type, MarkableConfiguration>), _ => new Func<Type, MarkableConfiguration>(configurationFactory.Create));
         StrokeFontFactory strokeFontFactory = this._unityContainer.Resolve<StrokeFontFactory>();
-        _unityContainer.RegisterFactory(typeof (Func<string, string, string, StrokeFont>), (Func<IUnityContainer, object>) (_ => (object) new Func<string, string, string, StrokeFont>(strokeFontFactory.Create)));
+        _unityContainer.RegisterFactory(typeof (Func<string, string, string, StrokeFont>), _ => new Func<string, string, string, StrokeFont>(strokeFontFactory.Create));
         VectorGraphicPathFactory vectorGraphicPathFactory = this._unityContainer.Resolve<VectorGraphicPathFactory>();
-        _unityContainer.RegisterFactory(typeof (Func<bool, VectorGraphicPath>), (Func<IUnityContainer, object>) (_ => (object) new Func<bool, VectorGraphicPath>(vectorGraphicPathFactory.Create)));
+        _unityContainer.RegisterFactory(typeof (Func<bool, VectorGraphicPath>), _ => new Func<bool, VectorGraphicPath>(vectorGraphicPathFactory.Create));
         DeviceConnectorFactory connectorFactory = this._unityContainer.Resolve<DeviceConnectorFactory>();
-        _unityContainer.RegisterFactory(typeof (Func<Type, BaseDeviceConnector>), (Func<IUnityContainer, object>) (_ => (object) new Func<Type, BaseDeviceConnector>(connectorFactory.Create)));
+        _unityContainer.RegisterFactory(typeof (Func<Type, BaseDeviceConnector>), _ => new Func<Type, BaseDeviceConnector>(connectorFactory.Create));
         this.RegisterFactory<CommonMarkableJobElement>();
         this.RegisterFactory<CommonFlowJobElement>();
         this.RegisterFactory<MarkableConfiguration>();
@@ -323,7 +323,7 @@ namespace OBNELIN.Marker.Builder
     /// </summary>
     private void RegisterFactory<T>()
     {
-      _unityContainer.RegisterFactory(typeof (Func<T>), (Func<IUnityContainer, object>) (_ => (object) new Func<T>(_genericFactory.Create<T>)));
+      _unityContainer.RegisterFactory(typeof (Func<T>), _ => new Func<T>(_genericFactory.Create<T>));
     }
 
     private void SetCurrentCulture(string language)
