@@ -53,7 +53,7 @@ public class ObrotorDialogService : IDialogService
     IDialogParameters parameters,
     Action<IDialogResult> callback)
   {
-    this.Show(name, parameters, callback, (string) null);
+    this.Show(name, parameters, callback, null);
   }
 
   public virtual void Show(
@@ -70,7 +70,7 @@ public class ObrotorDialogService : IDialogService
     IDialogParameters parameters,
     Action<IDialogResult> callback)
   {
-    this.ShowDialog(name, parameters, callback, (string) null);
+    this.ShowDialog(name, parameters, callback, null);
   }
 
   public virtual void ShowDialog(
@@ -86,25 +86,25 @@ public class ObrotorDialogService : IDialogService
   {
     // Index 0 is the confirming choice. If the parameter is missing, TryGetValue leaves the result
     // at 0 and the action still runs.
-    this.ShowSimpleDialog("GeneralDialog", title, message, (Action<IDialogResult>) (dialogResult =>
+    this.ShowSimpleDialog("GeneralDialog", title, message, dialogResult =>
     {
       int result;
       dialogResult.Parameters.TryGetValue<int>("SelectedActionIndex", out result);
       if (result != 0)
         return;
       confirmedAction();
-    }), ConfirmationType.YesNo);
+    }, ConfirmationType.YesNo);
   }
 
   public bool ShowConfirmationDialog(string title, string message)
   {
     TaskCompletionSource<bool> tcs = new TaskCompletionSource<bool>();
-    this.ShowSimpleDialog("GeneralDialog", title, message, (Action<IDialogResult>) (dialogResult =>
+    this.ShowSimpleDialog("GeneralDialog", title, message, dialogResult =>
     {
       int result;
       dialogResult.Parameters.TryGetValue<int>("SelectedActionIndex", out result);
       tcs.SetResult(result == 0);
-    }), ConfirmationType.YesNo);
+    }, ConfirmationType.YesNo);
     // The modal window's Closed handler runs the callback before ShowDialog returns, so the task
     // is already complete here when the dialog closed normally.
     return tcs.Task.Result;
@@ -126,7 +126,7 @@ public class ObrotorDialogService : IDialogService
 
   public virtual void ShowMessage(string title, string message)
   {
-    this.ShowSimpleDialog("GeneralDialog", title, message, (Action<IDialogResult>) null, ConfirmationType.Ok);
+    this.ShowSimpleDialog("GeneralDialog", title, message, null, ConfirmationType.Ok);
   }
 
   public virtual string ShowSaveFileDialog(
@@ -164,7 +164,7 @@ public class ObrotorDialogService : IDialogService
     fileDialog.Dialog.IsFolderPicker = isFolderPicker;
     ((BaseObrotorFileDialog) fileDialog).Filter = filter;
     // A cancelled picker yields an empty list, never null.
-    return (IList<string>) (((BaseObrotorFileDialog) fileDialog).ShowDialog() ? fileDialog.Dialog.FileNames.ToList<string>() : new List<string>());
+    return ((BaseObrotorFileDialog) fileDialog).ShowDialog() ? fileDialog.Dialog.FileNames.ToList<string>() : new List<string>();
   }
 
   protected virtual BaseDefaultMetroWindow ResolveDialogWindow()
@@ -240,7 +240,7 @@ public class ObrotorDialogService : IDialogService
     // can restore them. The map is shared across dialogs and is cleared on every close.
     this._opacityMap[owner] = owner.Opacity;
     owner.Opacity = opacity;
-    foreach (Window window in Application.Current.Windows.OfType<Window>().Where<Window>((Func<Window, bool>) (x => x.Owner == owner && x != dialogWindow)))
+    foreach (Window window in Application.Current.Windows.OfType<Window>().Where<Window>(x => x.Owner == owner && x != dialogWindow))
     {
       this._opacityMap[window] = window.Opacity;
       window.Opacity = opacity;
@@ -254,7 +254,7 @@ public class ObrotorDialogService : IDialogService
       return baseDefaultMetroWindow;
     // This is null when Caller is not in a window. Assigning an owner can throw, and the error is
     // ignored, leaving the owner to be chosen in ConfigureDialogWindowProperties.
-    Window dialogOwner = Window.GetWindow((DependencyObject) this.Caller);
+    Window dialogOwner = Window.GetWindow(this.Caller);
     try
     {
       baseDefaultMetroWindow.Owner = dialogOwner;
@@ -324,7 +324,7 @@ public class ObrotorDialogService : IDialogService
       try
       {
         // Clearing the owner can throw; the failure is logged and cleanup continues.
-        dialogWindow.Owner = (Window) null;
+        dialogWindow.Owner = null;
       }
       catch (Exception ex)
       {
@@ -375,7 +375,7 @@ public class ObrotorDialogService : IDialogService
     // through the "Content" parameter given to OnDialogOpened.
     dialogContent = this.ContainerExtension.Resolve<ConfirmationView>();
     this.ConfigureDialogWindowProperties(window, dialogContent, viewModel);
-    MvvmHelpers.ViewAndViewModelAction<IDialogAware>(viewModel, (Action<IDialogAware>) (d => d.OnDialogOpened(parameters)));
+    MvvmHelpers.ViewAndViewModelAction<IDialogAware>(viewModel, d => d.OnDialogOpened(parameters));
     // This runs after ConfigureDialogWindowProperties, so an owner assigned there counts.
     if (!isModal || !parameters.TryGetValue<DialogResizeMode>("ResizeMode", out DialogResizeMode resizeMode) || resizeMode != DialogResizeMode.Stretched || window.Owner == null)
       return;
@@ -409,13 +409,13 @@ public class ObrotorDialogService : IDialogService
     }
     ((FrameworkElement) window).DataContext = viewModel;
     if (((FrameworkElement) window).DataContext is BaseDialogAwareViewModel)
-      BindingOperations.SetBinding((DependencyObject) window, MetroWindow.IsCloseButtonEnabledProperty, (BindingBase) new Binding("IsCloseEnabled"));
+      BindingOperations.SetBinding((DependencyObject) window, MetroWindow.IsCloseButtonEnabledProperty, new Binding("IsCloseEnabled"));
     this.SubscribeRequestClose((IDialogWindow) window, false);
     // Owner fallback order: the Caller's window, then the active application window, then the
     // native foreground window.
     if (window.Owner == null)
     {
-      window.Owner = Application.Current.Windows.OfType<Window>().FirstOrDefault<Window>((Func<Window, bool>) (w => w.IsActive));
+      window.Owner = Application.Current.Windows.OfType<Window>().FirstOrDefault<Window>(w => w.IsActive);
     }
     if (window.Owner == null)
     {
@@ -438,11 +438,11 @@ public class ObrotorDialogService : IDialogService
   /// </summary>
   private EventHandler OnOwnerOnStateChanged(BaseDefaultMetroWindow window)
   {
-    return (EventHandler) ((_, _) =>
+    return (_, _) =>
     {
       foreach (Window ownedWindow in window.OwnedWindows.OfType<Window>())
         ownedWindow.Visibility = window.Owner.WindowState == WindowState.Minimized ? Visibility.Hidden : Visibility.Visible;
-    });
+    };
   }
 
   private void SubscribeRequestClose(IDialogWindow window, bool isUnsubscribe)
