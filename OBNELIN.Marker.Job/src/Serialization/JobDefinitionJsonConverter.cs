@@ -107,9 +107,9 @@ class JobDefinitionJsonConverter : JsonConverter
     jObjectToDeserialize["Children"] = jObject["JobElements"];
     
     var jobElements = jObject["JobElements"].Children().ToList();
-    var array = (JArray)jObjectToDeserialize["JobElement"]["Children"];
+    var masterChildren = (JArray)jObjectToDeserialize["JobElement"]["Children"];
     // Each stored entry's JobElement is appended, so child index i matches jobElements[i].
-    foreach (var jobElement in jobElements) array.Add(jobElement["JobElement"]);
+    foreach (var jobElement in jobElements) masterChildren.Add(jobElement["JobElement"]);
     
     var (maindeserializedJobElementHolder, metadataList, jobReferenceMap) = serializer.Deserialize<(
       JobElementHolder deserializedJobElementHolder, IList<Metadata> metadataList,
