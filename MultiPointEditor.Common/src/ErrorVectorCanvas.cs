@@ -167,16 +167,16 @@ namespace MultiPointEditor.Common
                         dvec2 perpDiffVector = new(-diffVector.y, diffVector.x);
                         // Arrow head size is a third of the arrow length, capped by the maximum
                         // arrow size, and also sets the shaft thickness.
-                        double f = Math.Min(norm / 3.0, _maximumArrowSize);
-                        var tmp2 = baseVector - f * diffVector - f * perpDiffVector;
-                        var tmp3 = baseVector - f * diffVector + f * perpDiffVector;
+                        double headSize = Math.Min(norm / 3.0, _maximumArrowSize);
+                        var headCorner = baseVector - headSize * diffVector - headSize * perpDiffVector;
+                        var otherHeadCorner = baseVector - headSize * diffVector + headSize * perpDiffVector;
 
                         p3.X = baseVector.x;
                         p3.Y = baseVector.y;
-                        p4.X = tmp2.x;
-                        p4.Y = tmp2.y;
-                        p5.X = tmp3.x;
-                        p5.Y = tmp3.y;
+                        p4.X = headCorner.x;
+                        p4.Y = headCorner.y;
+                        p5.X = otherHeadCorner.x;
+                        p5.Y = otherHeadCorner.y;
 
                         PathFigure figure = new()
                         {
@@ -195,13 +195,13 @@ namespace MultiPointEditor.Common
 
                         // Shaft ends at the base of the head so that the thick line does not stick
                         // out past the tip.
-                        var tmp4 = baseVector - f * diffVector;
-                        p2.X = tmp4.x;
-                        p2.Y = tmp4.y;
+                        var shaftEnd = baseVector - headSize * diffVector;
+                        p2.X = shaftEnd.x;
+                        p2.Y = shaftEnd.y;
 
 
 
-                        dc.DrawLine(new Pen(Brushes.Red, f / 2), p1, p2);
+                        dc.DrawLine(new Pen(Brushes.Red, headSize / 2), p1, p2);
 
                         dc.DrawGeometry(Brushes.Red, _arrowPen, pg);
                     }
