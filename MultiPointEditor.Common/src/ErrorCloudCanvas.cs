@@ -46,15 +46,15 @@ public class ErrorCloudCanvas : Canvas, INotifyPropertyChanged
                 // The first half ramps red from 0 to 252 at green 160, running green to yellow.
                 // The second half holds red at 255 and drops green from 160 to about 1 at index
                 // 127.
-                double ten = 256 * i / (_Colors / 2f);
-                color.R = Convert.ToByte(ten);
+                double red = 256 * i / (_Colors / 2f);
+                color.R = Convert.ToByte(red);
                 color.G = 160;
             }
             else
             {
                 color.R = 255;
-                double ten = 160.0 - 160.0 / (_Colors - 1) * (i - _Colors / 2) * 2;
-                color.G = Convert.ToByte(ten);
+                double green = 160.0 - 160.0 / (_Colors - 1) * (i - _Colors / 2) * 2;
+                color.G = Convert.ToByte(green);
             }
             var pen = new Pen(new SolidColorBrush(color), width);
             pen.Freeze();
@@ -141,8 +141,8 @@ public class ErrorCloudCanvas : Canvas, INotifyPropertyChanged
                 // Columns - 1 puts the last column at +FieldSizeX/2.
                 var x = -Measurements.FieldParameter.FieldSizeX / 2 + j * Measurements.FieldParameter.FieldSizeX / (Measurements.Columns - 1.0);
                 var y = -Measurements.FieldParameter.FieldSizeY / 2 + i * Measurements.FieldParameter.FieldSizeY / (Measurements.Rows - 1.0);
-                var d = Math.Sqrt(x * x + y * y);
-                _errors.Add(new Tuple<dvec2, double>(new dvec2(errorX, errorY), d));
+                var distance = Math.Sqrt(x * x + y * y);
+                _errors.Add(new Tuple<dvec2, double>(new dvec2(errorX, errorY), distance));
             }
         }
 
