@@ -2240,18 +2240,18 @@ public partial class MainWindow : INotifyPropertyChanged
                 double multiplicatorX = e.ExtentWidth / canvasGrid.Width;
                 double multiplicatorY = e.ExtentHeight / canvasGrid.Height;
 
-                var stupid1 = scrollViewer.HorizontalOffset - dXInTargetPixels * multiplicatorX;
-                var stupid2 = scrollViewer.VerticalOffset - dYInTargetPixels * multiplicatorY;
+                var horizontalOffset = scrollViewer.HorizontalOffset - dXInTargetPixels * multiplicatorX;
+                var verticalOffset = scrollViewer.VerticalOffset - dYInTargetPixels * multiplicatorY;
 
                 // Offsets can be NaN, for example before the first layout; scrolling is skipped
                 // then.
-                if (double.IsNaN(stupid1) || double.IsNaN(stupid2))
+                if (double.IsNaN(horizontalOffset) || double.IsNaN(verticalOffset))
                 {
                     return;
                 }
 
-                scrollViewer.ScrollToHorizontalOffset(stupid1);
-                scrollViewer.ScrollToVerticalOffset(stupid2);
+                scrollViewer.ScrollToHorizontalOffset(horizontalOffset);
+                scrollViewer.ScrollToVerticalOffset(verticalOffset);
             }
         }
     }
