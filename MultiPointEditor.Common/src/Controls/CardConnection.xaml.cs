@@ -78,9 +78,9 @@ public partial class CardConnection : UserControl
         this._Storyboard.Begin(this, true);
 
         // Discovery runs on a worker thread so the window stays responsive.
-        var sender2 = new BackgroundWorker();
-        sender2.DoWork += discover_DoWork;
-        sender2.RunWorkerAsync();
+        var discoveryWorker = new BackgroundWorker();
+        discoveryWorker.DoWork += discover_DoWork;
+        discoveryWorker.RunWorkerAsync();
 
     }
 
