@@ -1095,12 +1095,11 @@ namespace MultiPointEditor.Common
             }
             // Adding the field offset back undoes the negated offset in layerToHeight, giving the
             // height without the offset.
-            var vgl = _fieldCorr.GetApproximateConversionFactorZ(height + _fieldCorr.OpticalParam.FieldOffset.Z);
+            var conversionFactorZ = _fieldCorr.GetApproximateConversionFactorZ(height + _fieldCorr.OpticalParam.FieldOffset.Z);
 
-            double conversionF = 1 / vgl;
             // Written to the backing field, so no ConversionFactor change is raised.
             // OnConversionChanged pushes the new value into the converter instead.
-            _conversionFactor = conversionF;
+            _conversionFactor = 1 / conversionFactorZ;
             OnConversionChanged(null, null);
         }
 
