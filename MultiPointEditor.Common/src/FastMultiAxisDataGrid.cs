@@ -132,8 +132,7 @@ namespace MultiPointEditor.Common
             }
             else if (e.Key == Key.V && (Keyboard.Modifiers & ModifierKeys.Control) == ModifierKeys.Control)
             {
-                var model2 = model as FastMultiAxisDataGrid;
-                if (!model2.AllowEdit)
+                if (!model.AllowEdit)
                     return;
 
                 var txt = Clipboard.GetText();
@@ -143,7 +142,7 @@ namespace MultiPointEditor.Common
                     .TrimEnd('\n')
                     .Split('\n');
                 var matrix = new double[rows.Length][];
-                double value = 0;
+                double absoluteSum = 0;
                 int countValues = 0;
                 for (int i = 0; i < rows.Length; i++)
                 {
@@ -166,7 +165,7 @@ namespace MultiPointEditor.Common
                         if (didParse)
                         {
                             cells[j] = currentValue * DataScale;
-                            value += Math.Abs(currentValue);
+                            absoluteSum += Math.Abs(currentValue);
                             countValues++;
                         }
                     }
@@ -174,7 +173,7 @@ namespace MultiPointEditor.Common
                 }
                 // An all-zero or unparsable clipboard is ignored, which also means a block of
                 // zeros can never be pasted.
-                if (value == 0)
+                if (absoluteSum == 0)
                     return; // no data within clipboard
 
                 int dataRows = _data[0].GetLength(0);
