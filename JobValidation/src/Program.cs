@@ -19,7 +19,7 @@ namespace JobValidation
             // The cast throws InvalidCastException if the profile is not a
             // VectorGraphicMarkerProfile.
             var msconfig = (VectorGraphicMarkerProfile)rect.MarkableConfiguration.MarkerProfile;
-            rect.MarkableConfiguration.MarkerProfile.DefaultPen.LaserPower = (double)1;
+            rect.MarkableConfiguration.MarkerProfile.DefaultPen.LaserPower = 1;
             // Speeds are written as per-second values divided by 1000, so 100 becomes 0.1 and 5000
             // becomes 5.
             rect.MarkableConfiguration.MarkerProfile.DefaultPen.MarkSpeed = 100.0/1000;

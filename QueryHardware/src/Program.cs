@@ -91,7 +91,7 @@ namespace QueryHardware
 
                         // Blocks for about one second, so the loop reads and prints roughly once a
                         // second until the process is killed.
-                        Task.Delay((int)(1000.0)).Wait();
+                        Task.Delay(1000).Wait();
                     }
                 }
             }

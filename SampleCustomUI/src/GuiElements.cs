@@ -84,7 +84,7 @@ namespace SampleCustomUI
             // With no binding attached the event has no handlers and is null. Invoking it then
             // would throw a NullReferenceException.
             if (this.PropertyChanged != null) {
-                this.PropertyChanged((object)this, new PropertyChangedEventArgs(propertyName));
+                this.PropertyChanged(this, new PropertyChangedEventArgs(propertyName));
             }
         }
     }

@@ -71,7 +71,7 @@ namespace ScannerConfig
                 return (value / ((ulong)1000 / units)).ToString() + " Milliseconds";
             }
             // Only counts up to 1000 reach this line, so multiplying by 10 cannot overflow.
-            return (value * (ulong)units).ToString() + " Microseconds";
+            return (value * units).ToString() + " Microseconds";
             
         }
 

@@ -51,7 +51,7 @@ namespace UsingPens
                 // penNumber is one past the pen count at this point; with pens 0 to 7 present it
                 // would be 9. The polygon below reuses this same number, so it must be computed
                 // before any pen is removed.
-                penSet.AddPen((int)penNumber, penD);
+                penSet.AddPen(penNumber, penD);
                 // We may also just modify pens that are existent
                 penSet.PenMap[2].MarkSpeed = 0.2;
                 // PenMap is indexed by pen number, not by position, so pens 2 and 3 must already
@@ -77,7 +77,7 @@ namespace UsingPens
                 ((GenericMarkerProfile)markableCircle.MarkerProfile).PenSet[4].MarkSpeed = 0.3;
 
                 // Finally we create a pen using the PenMap.AddPen method and assign it to the polygon.
-                markablePolygon.PenNumber = (int)penNumber;
+                markablePolygon.PenNumber = penNumber;
 
                 // If pens are not set to a job element, the default pen for the marker profile will be used. That is pen 0 for defalut profiles, or the defaultPenNumber
                 markableSpiral.PenNumber = penSet.DefaultPenNumber;
