@@ -37,8 +37,7 @@ internal class Program
         string cardIpAddress;
         if (!promptForShutdown)
         {
-            var settingsFile = args[0];
-            cardIpAddress = settingsFile;
+            cardIpAddress = args[0];
         }
         else
         {
