@@ -135,9 +135,9 @@ namespace StandAlone
 				var defB = new JobDefinition();
                 // Pen 1 is set after the element is added here, the reverse of job A; both orders
                 // are used, so either appears to work.
-                var rectB = new MarkableCircle();
-                defB.AddJobElement(rectB);
-                rectB.MarkerProfile.PenSet.AddPen(1, new OBNELIN.Marker.Common.MarkerPen { MarkSpeed = 0.01 });
+                var circleB = new MarkableCircle();
+                defB.AddJobElement(circleB);
+                circleB.MarkerProfile.PenSet.AddPen(1, new OBNELIN.Marker.Common.MarkerPen { MarkSpeed = 0.01 });
                 defB.ScanControllers.Add(scanController);
                 markerAPI.JobManager.SaveJob(defB, jobB);
 				UploadJob(defB, idB);
