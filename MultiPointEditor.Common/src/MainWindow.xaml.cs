@@ -1817,7 +1817,7 @@ public partial class MainWindow : INotifyPropertyChanged
                     // has Lines lines around its center, so for example 20 lines allow ±10.
                     var maxY = data.Cast<double?>().Max() / _deltaZ;
                     var minY = data.Cast<double?>().Min() / _deltaZ;
-                    var maxLines = (int)(usrCorrectionPattern.Lines / 2);
+                    var maxLines = usrCorrectionPattern.Lines / 2;
                     // The upper bound is checked only for tables created from the pattern; the
                     // lower bound is always checked. Either way the message only informs, and the
                     // errors are still applied.
