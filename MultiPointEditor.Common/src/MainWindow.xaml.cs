@@ -645,7 +645,7 @@ public partial class MainWindow : INotifyPropertyChanged
 
                         if (FieldCorrection.HasMagnificationAxis)
                         {
-                            FieldCorrection[3, mag, layer, row, column] += cardFocusOffsetZoom;
+                            FieldCorrection[FieldCorrection.AxisMagnification, mag, layer, row, column] += cardFocusOffsetZoom;
                         }
 
                         if (FieldCorrection.HasSensorAxis)
