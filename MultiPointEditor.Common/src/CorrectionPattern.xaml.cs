@@ -1105,11 +1105,11 @@ namespace MultiPointEditor.Common
 
         private void OnConversionChanged(object sender, SelectionChangedEventArgs e)
         {
-            var comparer = Resources["LtmConverter"] as ScaleConverter;
+            var converter = Resources["LtmConverter"] as ScaleConverter;
             // Focus mode scales by the height-dependent factor. Lens-travel mode scales by
             // LensTravel per full 20-bit step, 11000 / 0xFFFFF ≈ 0.0105. Both are then multiplied
             // by 0.001.
-            comparer.Scale = (cbiFocus.IsSelected ? _conversionFactor : LensTravel / 0xFFFFF) * 0.001;
+            converter.Scale = (cbiFocus.IsSelected ? _conversionFactor : LensTravel / 0xFFFFF) * 0.001;
             // Re-raising DeltaZ makes the binding re-run the converter with the new scale without
             // changing the stored value.
             OnPropertyChanged(nameof(DeltaZ));
