@@ -52,7 +52,7 @@ namespace MultiPointEditor.Common
                 else
                     Visibility = Visibility.Collapsed;
 
-                BrushConverter redConverter = new();
+                BrushConverter brushConverter = new();
 
                 if (_SelectorConfig.Type == SelecorType.Layer)
                 { 
@@ -63,7 +63,7 @@ namespace MultiPointEditor.Common
                 }
                 else
                 {
-                    Background = (Brush)redConverter.ConvertFromString("#fdf0b4");
+                    Background = (Brush)brushConverter.ConvertFromString("#fdf0b4");
                     lblType.Content = "Magn.";
                     lblUnit.Visibility = Visibility.Collapsed;
                 }
@@ -195,8 +195,8 @@ namespace MultiPointEditor.Common
             _DragStarted = false;
             // Only the final position is reported for a drag, since ValueChanged is held back
             // while the thumb moves. The old value passed here is always 0.
-            RoutedPropertyChangedEventArgs<double> oldValue = new(0, slLayer.Value);
-            ValueChanged?.Invoke(this, oldValue);
+            RoutedPropertyChangedEventArgs<double> valueChangedArgs = new(0, slLayer.Value);
+            ValueChanged?.Invoke(this, valueChangedArgs);
         }
 
         private void slLayer_DragStarted(object sender, DragStartedEventArgs e)
