@@ -207,10 +207,9 @@ public partial class CardConnection : UserControl
         animationUsingPath.Duration = TimeSpan.FromSeconds(5.0);
         animationUsingPath.RepeatBehavior = System.Windows.Media.Animation.RepeatBehavior.Forever;
         animationUsingPath.PathGeometry = pathGeometry;
-        MatrixAnimationUsingPath Animation_DownUp = animationUsingPath;
-        Storyboard.SetTargetName(Animation_DownUp, "MatrixTransform");
-        Storyboard.SetTargetProperty(Animation_DownUp, new PropertyPath(System.Windows.Media.MatrixTransform.MatrixProperty));
+        Storyboard.SetTargetName(animationUsingPath, "MatrixTransform");
+        Storyboard.SetTargetProperty(animationUsingPath, new PropertyPath(System.Windows.Media.MatrixTransform.MatrixProperty));
         this._Storyboard = new Storyboard();
-        this._Storyboard.Children.Add(Animation_DownUp);
+        this._Storyboard.Children.Add(animationUsingPath);
     }
 }
