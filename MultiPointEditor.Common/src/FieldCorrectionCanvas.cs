@@ -135,10 +135,10 @@ namespace MultiPointEditor.Common
             ZRangeChanged?.Invoke(Tuple.Create(
                 useRange
                     ? _zmin[AxisColorIndex - 2]
-                    : -524288.0,
+                    : -FieldCorrection.MaxPower20,
                 useRange
                     ? _zmax[AxisColorIndex - 2]
-                    : 524287.0));
+                    : FieldCorrection.MaxPower20 - 1));
         }
         #endregion
 
@@ -260,7 +260,7 @@ namespace MultiPointEditor.Common
 
             // Raw position values span ±2^19 and are scaled to field units, so a value of -524288
             // maps to -FieldSizeX/2.
-            const double max = 524288.0;
+            const double max = FieldCorrection.MaxPower20;
 
             var scaleX =  FieldCorrection.FieldSizeX / (max * 2);
             var scaleY = FieldCorrection.FieldSizeY / (max * 2);
