@@ -2078,19 +2078,19 @@ public partial class MainWindow : INotifyPropertyChanged
     {
         Canvas shownGraph = rbGraphCorrection.IsChecked == true ? cvFieldcorrection : rbGraphErrorVector.IsChecked == true ? cvErrorVector : cvErrorCloud;
 
-        double pixel = FieldCorrection.OpticalParam.FieldSize.X;
+        double shownFieldWidth = FieldCorrection.OpticalParam.FieldSize.X;
         if (rbGraphErrorCloud.IsChecked == true && rbGraphErrorCloud.IsChecked == true)
         {
             if (cvErrorCloud.PlotWidth == 0)
                 cvErrorCloud.CalculateSize();
-            pixel = cvErrorCloud.PlotWidth;
+            shownFieldWidth = cvErrorCloud.PlotWidth;
         }
 
         double canvasWidth = shownGraph.ActualWidth != 0 ? shownGraph.ActualWidth : canvasGrid.Width - shownGraph.Margin.Left - shownGraph.Margin.Right;
         // Microns of field per centimetre on screen, since dividing µm by 10000 gives cm. For
         // example, at 96 dpi a 780 px canvas is about 20.6 cm, so a 100000 µm field gives about
         // 4845 µm per cm.
-        double microns = pixel / (PixelToMicrons(canvasWidth * scaleTransform.ScaleX) / 10000);
+        double microns = shownFieldWidth / (PixelToMicrons(canvasWidth * scaleTransform.ScaleX) / 10000);
 
         int lineLength;
         if (microns >= 1000)
@@ -2123,7 +2123,7 @@ public partial class MainWindow : INotifyPropertyChanged
         }
         // Screen length of the bar. In the example above, 5000 µm of a 100000 µm field on 780 px
         // gives 39 px.
-        double pixelLength = PixelToMicrons(canvasWidth * scaleTransform.ScaleX) / pixel * lineLength;
+        double pixelLength = PixelToMicrons(canvasWidth * scaleTransform.ScaleX) / shownFieldWidth * lineLength;
         pixelLength = MicronsToPixel(pixelLength);
 
         var drawingImage = new DrawingImage();
