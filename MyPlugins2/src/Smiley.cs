@@ -98,10 +98,10 @@ namespace MyPlugins2
                 var maskValueEyeScaleFactor = MultipleValuesFlag.None;
                 if (mask != null)
                 {
-                    var t = typeof(SmileySettingsView);
-                    var name = mask.GetPropertyFullName(t, nameof(SmileySettingsView.Radius));
+                    var viewType = typeof(SmileySettingsView);
+                    var name = mask.GetPropertyFullName(viewType, nameof(SmileySettingsView.Radius));
                     maskValueRadius = mask.PropertyMap[name];
-                    name = mask.GetPropertyFullName(t, nameof(SmileySettingsView.EyeScaleFactor));
+                    name = mask.GetPropertyFullName(viewType, nameof(SmileySettingsView.EyeScaleFactor));
                     maskValueEyeScaleFactor = mask.PropertyMap[name];
                 }
 
