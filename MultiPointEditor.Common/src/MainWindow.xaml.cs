@@ -1633,7 +1633,7 @@ public partial class MainWindow : INotifyPropertyChanged
                             FieldCorrection[2, magIndex, layerIndex, row, col] = FieldCorrection[2, magIndex, layerIndex, row, col] + offsetZbit;
                             if (FieldCorrection.HasMagnificationAxis)
                             {
-                                FieldCorrection[3, magIndex, layerIndex, row, col] = FieldCorrection[3, magIndex, layerIndex, row, col] + offsetZ2Bit;
+                                FieldCorrection[FieldCorrection.AxisMagnification, magIndex, layerIndex, row, col] = FieldCorrection[FieldCorrection.AxisMagnification, magIndex, layerIndex, row, col] + offsetZ2Bit;
                             }
 
                             if (FieldCorrection.HasSensorAxis)
@@ -2354,7 +2354,7 @@ public partial class MainWindow : INotifyPropertyChanged
         cvFieldcorrection.AxisColorIndex = tag switch
         {
             "Z" => cvFieldcorrection.AxisColorIndex = 2,
-            "ZoomZ" => 3,
+            "ZoomZ" => FieldCorrection.AxisMagnification,
             "SensorZ" => FieldCorrection.AxisSensor,
             "Aux" => FieldCorrection.AxisAuxiliary,
             _ => throw new ArgumentException("Unknown axis: " + tag),
