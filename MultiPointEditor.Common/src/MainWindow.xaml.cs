@@ -2304,23 +2304,23 @@ public partial class MainWindow : INotifyPropertyChanged
     private void UpdateMeasurementSlider()
     {
         // With no layer selection, layer 0 is shown.
-        int?[] l = _measurementTable.LayersSelected ?? [0];
+        int?[] layersSelected = _measurementTable.LayersSelected ?? [0];
         slMesureLayer.SelectorConf = new()
         {
             Type = LayerSelector.SelecorType.Layer,
             Layers = _fieldCorrection.Layers,
             FieldSizeZ = _fieldCorrection.OpticalParam.FieldSize.Z,
             FieldOffsetZ = _fieldCorrection.OpticalParam.FieldOffset.Z,
-            LayersSelected = l,
+            LayersSelected = layersSelected,
         };
 
-        int?[] m = _measurementTable.MagnificationsSelected ?? [0];
+        int?[] magnificationsSelected = _measurementTable.MagnificationsSelected ?? [0];
         slMesureMagnification.SelectorConf = new()
         {
             Type = LayerSelector.SelecorType.Magnification,
             Layers = _fieldCorrection.Magnifications,
             MaxZoom = _fieldCorrection.OpticalParam.MaxMagnification,
-            LayersSelected = m
+            LayersSelected = magnificationsSelected
         };
     }
 
