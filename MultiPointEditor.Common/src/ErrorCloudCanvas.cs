@@ -211,8 +211,8 @@ public class ErrorCloudCanvas : Canvas, INotifyPropertyChanged
         {
             // The distance never exceeds the half-diagonal maxRadius, so the index runs from 0
             // (green) at the centre to 127 (red) at the corners.
-            var j = (int)(radius / maxRadius * (_Colors - 1));
-            dc.DrawEllipse(_PlotPen[j].Brush, null, transform(error), _radius, _radius);
+            var colorIndex = (int)(radius / maxRadius * (_Colors - 1));
+            dc.DrawEllipse(_PlotPen[colorIndex].Brush, null, transform(error), _radius, _radius);
         }
     }
 
