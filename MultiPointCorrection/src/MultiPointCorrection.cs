@@ -80,9 +80,9 @@ namespace MultiPointCorrection
                 {
                     // The subfield corners are offset ± half the size. For example, offset (10, 0)
                     // with size 20×40 gives the corners (0, -20) and (20, 20).
-                    dvec2 v1 = new dvec2(fieldParameter.OffsetX - 0.5 * fieldParameter.SubFieldSizeX, fieldParameter.OffsetY - 0.5 * fieldParameter.SubFieldSizeY);
-                    dvec2 v2 = new dvec2(fieldParameter.OffsetX + 0.5 * fieldParameter.SubFieldSizeX, fieldParameter.OffsetY + 0.5 * fieldParameter.SubFieldSizeY);
-                    _fieldCorrection.ApplyErrors(v1, v2, errors, errorTable.LayersSelected, errorTable.MagnificationsSelected);
+                    dvec2 bottomLeft = new dvec2(fieldParameter.OffsetX - 0.5 * fieldParameter.SubFieldSizeX, fieldParameter.OffsetY - 0.5 * fieldParameter.SubFieldSizeY);
+                    dvec2 topRight = new dvec2(fieldParameter.OffsetX + 0.5 * fieldParameter.SubFieldSizeX, fieldParameter.OffsetY + 0.5 * fieldParameter.SubFieldSizeY);
+                    _fieldCorrection.ApplyErrors(bottomLeft, topRight, errors, errorTable.LayersSelected, errorTable.MagnificationsSelected);
                 }
             }
 
