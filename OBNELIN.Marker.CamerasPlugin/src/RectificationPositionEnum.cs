@@ -1,17 +1,18 @@
-namespace OBNELIN.Marker.CamerasPlugin;
-
-/// <summary>
-/// These are nine positions on a 3x3 grid, named row first, then column.
-/// </summary>
-public enum RectificationPositionEnum
+namespace OBNELIN.Marker.CamerasPlugin
 {
-    BottomLeft,
-    BottomMiddle,
-    BottomRight,
-    MiddleLeft,
-    MiddleMiddle,
-    MiddleRight,
-    TopLeft,
-    TopMiddle,
-    TopRight,
+    /// <summary>
+    /// Members take implicit values 0-8, bottom row first, left to right.
+    /// </summary>
+    public enum RectificationPositionEnum
+    {
+        BottomLeft,
+        BottomMiddle,
+        BottomRight,
+        MiddleLeft,
+        MiddleMiddle,
+        MiddleRight,
+        TopLeft,
+        TopMiddle,
+        TopRight
+    }
 }

@@ -1,607 +1,752 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.Drawing;
+using System.Dynamic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Threading;
+using System.Threading.Tasks;
 using System.Windows;
-using System.Windows.Media;
+using System.Windows.Input;
+
+
 using Emgu.CV;
 using Emgu.CV.Structure;
+
+
 using GlmSharp;
-using OBNELIN.Marker.CamerasPlugin.Automation;
+
 using OBNELIN.Marker.Configuration;
 using OBNELIN.Marker.Device;
 using OBNELIN.Marker.Plugin;
 using OBNELIN.Marker.Plugin.GUI;
-using System.Collections.ObjectModel;
-using System.Windows.Controls;
-using System.Windows.Media.Imaging;
-using Application = System.Windows.Application;
-using Color = System.Windows.Media.Color;
-using Point = System.Windows.Point;
-using SkiaSharp;
-using OBNELIN.Marker.Device.Configurations;
-using OBNELIN.Marker.VectorGraphicElement;
-using OBNELIN.Marker.VectorGraphicElement.GuiInteraction.Interfaces;
-using OBNELIN.Marker.Device.WinForms;
-using OBNELIN.Shared;
-using Localization;
+
 
 namespace OBNELIN.Marker.CamerasPlugin.Emulator
 {
-    /// <summary>
-    /// Simulated camera that cuts a FieldWidthPixel x FieldHeightPixel section out of one big
-    /// picture, centred on the scan head position mapped into that picture.
-    /// </summary>
-    [PluginMetadata("Camera emulator", "Emulator to take a section of a bitmap as camera picture")]
-    public class CameraEmulator : BasePluginCamera
-    {
-        private readonly MarkerAPI _markerAPI;
-        private VirtualCameraDevice? _virtualCameraDevice;
-        private List<VirtualCameraDeviceInfo>? _cameraInfos;
-        private VirtualCameraDeviceInfo? _cameraInfo;
-        private CameraEmulatorSettingsView? _virtualCameraSettingsView;
-        private int _bigPictureRotation;
-
-        // 0=No rotation, 1=90&deg; clockwise rotation,
-        // 2=180&deg; rotation clockwise, 3=270&deg; rotation clockwise.
-        public int BigPictureRotation
-        {
-            get { return _bigPictureRotation; }
-            set { _bigPictureRotation = value; }
-        }
-
-        /// <summary>
-        /// Always true, as the emulator always reports a connection status.
-        /// </summary>
-        public override bool HasConnectedStatus
-        {
-            get { return true; }
-        }
-
-        public CameraEmulator(MarkerAPI markerAPI)
-            : base(markerAPI.DeviceManager)
-        {
-            _markerAPI = markerAPI;
-            IsEmulator = true;
-        }
-
-        public void Connect(String cameraID)
-        {
-            CameraID = cameraID;
-
-            IsStreaming = false;
-            Connect();
-        }
-
-        public override void Connect()
-        {
-            // Without an ID this returns before Disconnect, so an existing connection is left as
-            // it is.
-            if (string.IsNullOrEmpty(CameraID))
-                return;
-
-            // Only unset (zero) calibration sizes take the world field size, so stored calibration
-            // values are kept.
-            if (FieldWidthWorldFromCalib == 0.0) FieldWidthWorldFromCalib = FieldWidthWorld;
-            if (FieldHeightWorldFromCalib == 0.0) FieldHeightWorldFromCalib = FieldHeightWorld;
-
-            // Releases any previous device and clears IsConnected and IsInitialized. If a later
-            // step throws, both flags stay false.
-            Disconnect();
-
-            RetrieveCameraInfo();
-            if (_cameraInfo == null)
-                throw new ApplicationException(StringTable.GetText331() + CameraID + "'");
-
-            _virtualCameraDevice = VirtualCameraDevice.CreateAndConnect(_cameraInfo); // Connect
-            if (_virtualCameraDevice == null)
-                throw new ApplicationException("Could not connect to camera with ID '" + CameraID + "'");
-
-            // Must come before UpdateCameraInformation, which uses the big picture width for
-            // StandardMeasure.
-            LoadBigPicture();
-
-            //Get infos about camera
-            UpdateCameraInformation(true);
-
-            InterpolateCalibrations(0.0); // just to make sure interpolation info is up to date
-
-            // Set virtual head to center
-            ScanHeadPosition = new dvec3(0.0, 0.0, 0.0);
-
-            if (_virtualCameraSettingsView != null && IsSettingsDialogOpen)
-                _virtualCameraSettingsView.InfoGuiData = RetrieveInfoFromDevice();
-
-            // Set only after every step above has succeeded.
-            IsInitialized = true;
-            IsConnected = true;
-        }
-
-        /// <summary>
-        /// A cached list is tried first. If the ID is not in it, the list is rebuilt and the first
-        /// entry is used, so an unknown ID still connects. With a null ID the previous _cameraInfo
-        /// is kept.
-        /// </summary>
-        private void RetrieveCameraInfo()
-        {
-            if (_cameraInfos == null || _cameraInfos.Count == 0)
-                _cameraInfos = RetrieveCameraInfos();
-
-            if (CameraID != null)
-                _cameraInfo = _cameraInfos.FirstOrDefault(j => j.DisplayID == CameraID);
-
-            if (_cameraInfo != null)
-                return;
-
-            _cameraInfos = RetrieveCameraInfos();
-            if (_cameraInfos.Count == 0) return;
-
-            _cameraInfo = _cameraInfos.FirstOrDefault(j => j.DisplayID == CameraID)
-                          ?? _cameraInfos.FirstOrDefault();
-        }
-
-        /// <summary>
-        /// These IDs also name the big picture files "&lt;ID&gt;.bmp" in the configuration
-        /// directory.
-        /// </summary>
-        internal List<VirtualCameraDeviceInfo> RetrieveCameraInfos()
-        {
-            return new List<VirtualCameraDeviceInfo>(4)
-            {
-                new ("Brightspot_Vision3D"),
-                new ("Camezena_WarpedMounted"),
-                new ("Obnelin"),
-                new ("Obnelin_Zoom"),
-            };
-        }
-
-        /// <summary>
-        /// A file in the application configuration directory takes precedence. Otherwise the
-        /// embedded bitmap is used. The rotation is read only here, so BigPictureRotation must be
-        /// set before loading. Values other than 1 to 3 leave the picture unrotated.
-        /// </summary>
-        public void LoadBigPicture(string? fileName = null)
-        {
-            string appConfigDirectory =
-                _markerAPI.ConfigurationManager.LoadApplicationConfiguration(ConfigurationLevel.Alternative)
-                    .ConfigurationDirectory;
-            string configName = fileName ?? CameraID + ".bmp";
-            string configPath = Path.Combine(appConfigDirectory, configName);
-            
-            if (File.Exists(configPath))
-            {
-                var image = new Bitmap(configPath);
-                _bigPictureMat = ConvertBitmapToMat(image, false);
-            }
-            else
-            {
-                using Stream stream = Assembly.GetAssembly(typeof(CameraEmulator)).GetManifestResourceStream("OBNELIN.Marker.CamerasPlugin.Woodsman.bmp");
-                var image = new Bitmap(stream);
-                _bigPictureMat = ConvertBitmapToMat(image, false);
-            }
-
-            switch (BigPictureRotation)
-            {
-                case 1:
-                    RotateStep90(_bigPictureMat, Rotation.Rot90);
-                    break;
-                case 2:
-                    RotateStep90(_bigPictureMat, Rotation.Rot180);
-                    break;
-                case 3:
-                    RotateStep90(_bigPictureMat, Rotation.Rot270);
-                    break;
-            }
-        }
-
-        private void UpdateCameraInformation(bool force = false)
-        {
-            if (_virtualCameraDevice == null || !_virtualCameraDevice.IsConnected)
-                if (!force) return;
-
-            FieldWidthMinPixel = _virtualCameraDevice.FieldWidthMinPixel;
-            FieldWidthMaxPixel = _virtualCameraDevice.FieldWidthMaxPixel;
-            FieldHeightMinPixel = _virtualCameraDevice.FieldHeightMinPixel;
-            FieldHeightMaxPixel = _virtualCameraDevice.FieldHeightMaxPixel;
-
-            // Zero means unset and selects the maximum. Other values are capped at the maximum,
-            // with no lower limit applied here.
-            FieldWidthPixel = (FieldWidthPixel == 0) ? FieldWidthMaxPixel : Math.Min(FieldWidthPixel, FieldWidthMaxPixel);
-            FieldHeightPixel = (FieldHeightPixel == 0) ? FieldHeightMaxPixel : Math.Min(FieldHeightPixel, FieldHeightMaxPixel);
-
-            SetCameraFieldSize(FieldWidthPixel, FieldHeightPixel, 0);
-
-            // calc standard measure via big picture standard measure and field size 
-            if (StandardMeasure == 0 && ScanHead != null)
-                StandardMeasure = ScanHead.FieldSize.x / BigPictureMat.Width * _virtualCameraDevice.FieldWidthMaxPixel;
-
-            IsDirty = true;
-        }
-
-        public override void StartStreaming()
-        {
-            IsStreaming = true;
-        }
-
-        public override void StopStreaming()
-        {
-            IsStreaming = false;
-        }
-
-        public override void Disconnect()
-        {
-            DisconnectDevice();
-        }
-
-        private void DisconnectDevice()
-        {
-            // Both flags are cleared even when no device exists.
-            IsConnected = IsInitialized = false;
-            if (_virtualCameraDevice == null)
-                return;
-            StopStreaming();
-            _virtualCameraDevice.Disconnect();
-            // The open dialog shows "-" placeholders instead of device info.
-            if (_virtualCameraSettingsView != null && IsSettingsDialogOpen)
-            {
-                var info = new InfoGuiData()
-                {
-                    VendorName = "-",
-                    ModelName = "-",
-                    Version = "-",
-                    SerialNumber = "-",
-                    ConnectionID = "-"
-                };
-                _virtualCameraSettingsView.InfoGuiData = info;
-            }
-
-            _virtualCameraDevice = null;
-            IsDirty = true;
-        }
-
-        public override void Initialize()
-        {
-            if (_virtualCameraSettingsView != null && IsSettingsDialogOpen)
-            {
-                // Runs later on the UI thread, so IsConnected is read when the dispatcher executes
-                // it, not now.
-                Application.Current.Dispatcher?.BeginInvoke(new Action(() =>
-                {
-                    _virtualCameraSettingsView.IsConnected = IsConnected;
-                }));
-            }
-        }
-
-        public override Mat TakePictureMat(bool isRectify, bool isCrossHair, double crossHairSize,
-            double crossHairThickness, Color crossHairColor, double scale = 0.0)
-        {
-            // The position is divided by the wavelength scale, run through ProcessTrafo, then
-            // FieldTrafo, then scaled back. The transforms therefore work on unscaled coordinates.
-            // Both scale factors must be non-zero.
-            var t = new dvec3(ScanHeadPosition.x/WaveLengthScaleFactor.x, ScanHeadPosition.y/WaveLengthScaleFactor.y, ScanHeadPosition.z);
-            var targetPosition = (dmat4.Scale(WaveLengthScaleFactor.x, WaveLengthScaleFactor.y, 1.0)
-                                  *FieldTrafo*ProcessTrafo*new dvec4(t, 1.0)).xyz;
-
-            var takenPicture = GetTakenPictureCopy(targetPosition, isCrossHair, crossHairSize, crossHairThickness, crossHairColor, scale);
-            Mat? outputPicture;
-            
-            // Rectification uses the same target position as the cut, so both refer to one head
-            // position.
-            if (isRectify)
-                outputPicture = Rectify(targetPosition, takenPicture);
-            else
-                outputPicture = takenPicture;
-            
-            return outputPicture;
-        }
-
-        private Mat? GetTakenPictureCopy(dvec3 targetPosition, bool isCrossHair, double crossHairSize,
-            double crossHairThickness, Color crossHairColor, double scale = 0.0)
-        {
-            //Use the field size only if ScanHead has been set
-            double fieldWidth = ScanHead == null ? 300000 : ScanHead.FieldSize.x;
-            // Without a scan head, a 300000 x 300000 field is assumed so the mapping still has a
-            // non-zero size.
-            double fieldHeight = ScanHead == null ? 300000 : ScanHead.FieldSize.y;
-
-            int bigPictureWidth = _bigPictureMat.Width;
-            int bigPictureHeight = _bigPictureMat.Height;
-
-            int cameraWidth = FieldWidthPixel;
-            int cameraHeight = FieldHeightPixel;
-
-            double centerWorldX = targetPosition.x;
-            double centerWorldY = targetPosition.y;
-
-            var (cameraCenterPictureX, cameraCenterPictureY) =
-                ConvertFieldCoordsToBigPictureCoords(centerWorldX, centerWorldY, fieldWidth,
-                    fieldHeight, bigPictureWidth, bigPictureHeight);
-
-            // Top-left corner of the section, which may be negative or past the picture edge.
-            // Example: centre column 500 and width 640 give x = 180. The integer division puts an
-            // odd width's extra column on the right.
-            int x = cameraCenterPictureX - (cameraWidth / 2);
-            int y = cameraCenterPictureY - (cameraHeight / 2);
-
-            var takenPicture = new Mat(cameraHeight, cameraWidth, _bigPictureMat.Depth, _bigPictureMat.NumberOfChannels);
-            
-            // The ROI below must lie inside the big picture, so the section is clipped to it.
-            // Example: x = -100 and width 640 give start 0 and width 540.
-            int uncroppedTakenPictureStartX = Math.Max(x, 0);
-            int uncroppedTakenPictureStartY = Math.Max(y, 0);
-            int uncroppedTakenPictureWidth = cameraWidth;
-            int uncroppedTakenPictureHeight = cameraHeight;
-
-            // Trim picture that it fits within the boundaries of the big picture
-            if (x < 0)
-                uncroppedTakenPictureWidth = cameraWidth + x;
-            if (y < 0)
-                uncroppedTakenPictureHeight = cameraHeight + y;
-            if (x + cameraWidth > _bigPictureMat.Width)
-                uncroppedTakenPictureWidth = _bigPictureMat.Width - uncroppedTakenPictureStartX;
-            if (y + cameraHeight > _bigPictureMat.Height)
-                uncroppedTakenPictureHeight = _bigPictureMat.Height - uncroppedTakenPictureStartY;
-
-            // Cut section from big picture
-            var uncroppedTakenPictureROI = new System.Drawing.Rectangle(uncroppedTakenPictureStartX, uncroppedTakenPictureStartY, uncroppedTakenPictureWidth, uncroppedTakenPictureHeight);
-            var uncroppedTakenPicture = new Mat(_bigPictureMat, uncroppedTakenPictureROI);
-            
-            // After clipping, x and y become the offset where the clipped part lands in the
-            // full-size picture. Example: x = -100 gives an offset of 100, so the first 100
-            // columns stay black.
-            x = x < 0 ? -x : 0;
-            y = y < 0 ? -y : 0;
-
-            //Put taken picture into a bigger picture filled with black
-            takenPicture.SetTo(new MCvScalar(0), null);
-
-            // The full-size picture was filled with black first, so anything outside the big
-            // picture shows as black and the output size is always cameraWidth x cameraHeight.
-            PutMatIntoMat(uncroppedTakenPicture, x, y, takenPicture);
-
-            var outputPicture = CreateDownscaledTakenPicture(takenPicture, isCrossHair, crossHairSize, crossHairThickness, crossHairColor, scale);
-            
-            return outputPicture;
-        }
-
-        private (int, int) ConvertFieldCoordsToBigPictureCoords(double worldX, double worldY, double fieldWidth, double fieldHeight,
-            int bigPictureWidth, int bigPictureHeight)
-        {
-            // World origin is the field centre with y pointing up, while picture row 0 is the top.
-            // Example: field 300000 wide and picture 1001 px wide, so worldX 0 gives column 500
-            // and worldY +150000 gives row 0. Positions outside the field map outside the picture.
-            var cameraCenterPictureX = (int) Math.Round((worldX + fieldWidth / 2) / fieldWidth * (bigPictureWidth - 1));
-            var cameraCenterPictureY = (int) Math.Round(((fieldHeight / 2) - worldY) / fieldHeight * (bigPictureHeight - 1));
-            return (cameraCenterPictureX, cameraCenterPictureY);
-        }
-
-        protected override Control DoShowUI(string id)
-        {
-            bool isAutoConnect = IsAutoConnect;
-            RetrieveCameraInfo();
-            _virtualCameraSettingsView = new CameraEmulatorSettingsView
-            {
-                DataContext = this,
-                DeviceManager = _deviceManager,
-                InfoGuiData = RetrieveInfoFromDevice(),
-                CameraID = CameraID,
-                CameraInfos = new ObservableCollection<VirtualCameraDeviceInfo>(_cameraInfos),
-                CameraInfo = _cameraInfo,
-                DownscaleFactor = DownscaleFactor * 100,
-                BigPictureRotation = BigPictureRotation,
-                AutoConnect = isAutoConnect,
-                IsConnected = _virtualCameraDevice is {IsConnected: true},
-                IsCalibrationEnabled = IsConnected && CameraState != CalibrationState.Off,
-                HasScanHeadLensMounted = HasScanHeadLensMounted,
-                ShowDevice = InvokeDeviceUIRequested,
-                AddScanHead = DoShowUISubDevice,
-                ConfigurationManager = ConfigurationManager,
-                // Dramatic speedup: no updates while resetting view
-                IsReadingFromGuiForbidden = true
-            };
-            CreateScanHeadList(_deviceManager, _virtualCameraSettingsView.ScanHeads);
-            double topFocusLevel = CalibrationDataSet.GetTopFocusLevel();
-            _virtualCameraSettingsView.CalibrationGuiData = CreateCalibrationGuiData(topFocusLevel);
-
-            _virtualCameraSettingsView.IsDictionaryToKeep = true;
-            _virtualCameraSettingsView.ScanHead = ScanHead;
-            _virtualCameraSettingsView.IsDictionaryToKeep = false;
-            _virtualCameraSettingsView.CalibrationDataSet = CalibrationDataSet;
-
-            _virtualCameraSettingsView.IsReadingFromGuiForbidden = false;
-
-            // Stored before the dialog opens. IsSettingsDialogCancelled stays true until
-            // DoShowUICallback applies the dialog.
-            StoreCurrentCameraSettings();
-
-            IsSettingsDialogOpen = true;
-            IsSettingsDialogCancelled = true;
-            IsDirty = true;
-            return _virtualCameraSettingsView;
-        }
-
-        private InfoGuiData RetrieveInfoFromDevice()
-        {
-            return new ()
-            {
-                VendorName = "OBNELIN",
-                ModelName = "CAMERA EMULATOR",
-                Version = "1.0",
-                SerialNumber = "123456",
-                ConnectionID = _cameraInfo == null ? "123456" : _cameraInfo.DisplayID
-            };
-        }
-
-        private void DoShowUISubDevice(int index)
-        {
-        }
-
-        protected override void DoShowUICallback(PluginSettingsView settingsView)
-        {
-            // Views of any other type are ignored.
-            if (settingsView.CustomSettingsView is not CameraEmulatorSettingsView virtualCameraSettingsView) 
-                return;
-            
-            // The scope from InterruptStreaming is disposed even if one of the assignments throws.
-            using(InterruptStreaming())
-            {
-                CameraID = virtualCameraSettingsView.CameraID;
-                ScanHead = virtualCameraSettingsView.ScanHead;
-                _cameraInfo = virtualCameraSettingsView.CameraInfo;
-
-                HasScanHeadLensMounted = virtualCameraSettingsView.HasScanHeadLensMounted;
-
-                PenNumber = virtualCameraSettingsView.PenNumber;
-
-                IsAutoCalibration = virtualCameraSettingsView.CalibrationGuiData.IsAutoCalibrationMode;
-
-                FieldWidthPixel = virtualCameraSettingsView.FieldWidthPixel;
-                FieldHeightPixel = virtualCameraSettingsView.FieldHeightPixel;
-                DownscaleFactor = virtualCameraSettingsView.DownscaleFactor / 100;
-
-                BigPictureRotation = virtualCameraSettingsView.BigPictureRotation;
-                
-                StandardMeasure = virtualCameraSettingsView.CalibrationGuiData.StandardMeasure;
-                FieldWidthWorldFromCalib = virtualCameraSettingsView.CalibrationGuiData.FieldWidthWorldFromCalib;
-                FieldHeightWorldFromCalib = virtualCameraSettingsView.CalibrationGuiData.FieldHeightWorldFromCalib;
-
-                CenterOffsetWorld = new dvec2(virtualCameraSettingsView.CalibrationGuiData.CenterOffsetX,
-                    virtualCameraSettingsView.CalibrationGuiData.CenterOffsetY);
-                UpperLeftCornerWorld = new dvec2(virtualCameraSettingsView.CalibrationGuiData.UpperLeftCornerX,
-                    virtualCameraSettingsView.CalibrationGuiData.UpperLeftCornerY);
-                LowerRightCornerWorld = new dvec2(virtualCameraSettingsView.CalibrationGuiData.LowerRightCornerX,
-                    virtualCameraSettingsView.CalibrationGuiData.LowerRightCornerY);
-                WaveLengthScaleFactor = new dvec2(virtualCameraSettingsView.CalibrationGuiData.WaveLengthScaleFactorX,
-                    virtualCameraSettingsView.CalibrationGuiData.WaveLengthScaleFactorY);
-
-                IsConnected = virtualCameraSettingsView.IsConnected;
-
-                // The focus level is keyed in thousandths, truncated toward zero. Example: 1.2345
-                // gives 1234. The same key is used for SelectedFocusLevel below.
-                int levelInNm = (int) (virtualCameraSettingsView.CalibrationGuiData.SelectedFocusLevel * 1000);
-                var data = virtualCameraSettingsView.CalibrationDataSet.GetCalibrationData((int) levelInNm);
-
-                // The current calibration values are written back under the same key only if data
-                // exists for that level. Otherwise nothing is stored.
-                if (data != null)
-                {
-                    data.StandardMeasure = StandardMeasure;
-                    data.FieldWidthWorld = FieldWidthWorld;
-                    data.FieldHeightWorld = FieldHeightWorld;
-                    data.CenterOffsetWorld = CenterOffsetWorld;
-                    data.WaveLengthScaleFactor = WaveLengthScaleFactor;
-                    virtualCameraSettingsView.CalibrationDataSet.Replace((int) levelInNm, data);
-                }
-                CalibrationDataSet = virtualCameraSettingsView.CalibrationDataSet;
-
-                SelectedFocusLevel = (int) (virtualCameraSettingsView.CalibrationGuiData.SelectedFocusLevel * 1000);
-
-                IsAutoConnect = virtualCameraSettingsView.AutoConnect;
-
-                // Only has an effect while the device is connected. It caps the field size at the
-                // maximum before the size is passed on below.
-                UpdateCameraInformation(false);
-
-                IsDirty = true;
-
-                IsSettingsDialogCancelled = false;
-                if (_virtualCameraDevice != null)
-                {
-                    _virtualCameraDevice.FieldWidthPixel = FieldWidthPixel;
-                    _virtualCameraDevice.FieldHeightPixel = FieldHeightPixel;
-                }
-
-                virtualCameraSettingsView.FieldWidthMaxPixel = FieldWidthMaxPixel;
-                virtualCameraSettingsView.FieldHeightMaxPixel = FieldHeightMaxPixel;
-            }
-        }
-
-        /// <summary>
-        /// Minimum sizes are enforced and the size is rounded up to an even number. The offset
-        /// centres it within the maximum. Example: wanted width 301 and maximum 1000 give w = 302
-        /// and x = 349. Values above the maximum are not capped, so the offset can be negative.
-        /// </summary>
-        public override void CalcReducedWidthHeightAndOffsets(int wantedWidth, int wantedHeight, out int w, out int h, out int x, out int y)
-        {
-            // Check against min width values
-            if (wantedWidth < FieldWidthMinPixel) wantedWidth = FieldWidthMinPixel;
-            if (wantedHeight < FieldHeightMinPixel) wantedHeight = FieldHeightMinPixel;
-
-            // Width needs to be divisible by two, so recalc and if uneven value, increase
-            bool isModEqualZero;
-            do
-            {
-                w = (int)Math.Ceiling(wantedWidth / (double)2) * 2;
-                x = (FieldWidthMaxPixel - w) / 2;
-
-                isModEqualZero = (x % 1 == 0);
-                if (!isModEqualZero)
-                    wantedWidth += 1;
-            } while (!isModEqualZero);
-
-            // Same for height
-            do
-            {
-                h = (int)Math.Ceiling(wantedHeight / (double)2) * 2;
-                y = (FieldHeightMaxPixel - h) / 2;
-
-                isModEqualZero = (y % 1 == 0);
-                if (!isModEqualZero)
-                    wantedHeight += 1;
-            } while (!isModEqualZero);
-        }
-
-        /// <summary>
-        /// The emulator has no sensor, so this and the following setters accept every value and
-        /// report success.
-        /// </summary>
-        protected override bool SetGainOnCamera(double gain)
-        {
-            return true;
-        }
-
-        protected override bool SetExposureTimeOnCamera(double gain)
-        {
-            return true;
-        }
-
-        protected override bool SetIsAutoGainOnCamera(bool isAutoGain)
-        {
-            return true;
-        }
-
-        protected override bool SetIsAutoExposureOnCamera(bool isAutoExposure)
-        {
-            return true;
-        }
-
-        protected override bool SetIsAutoBrightnessOnCamera(bool isAutoBrightness)
-        {
-            return true;
-        }
-
-        protected override bool SetIsCombinePixelsOnCamera(bool isCombinePixels, bool isAveragePixels)
-        {
-            return true;
-        }
-
-        public override void ResetCameraFieldSize(bool isToApply)
-        {
-            // The base reset runs first, and then the resulting size is applied. The open dialog
-            // is set to the maximum size whether or not isToApply is true.
-            if (isToApply)
-            {
-                base.ResetCameraFieldSize(true);
-                SetCameraFieldSize(FieldWidthPixel, FieldHeightPixel, 0);
-            }
-
-            if (IsSettingsDialogOpen)
-            {
-                _virtualCameraSettingsView.FieldWidthPixel = FieldWidthMaxPixel;
-                _virtualCameraSettingsView.FieldHeightPixel = FieldHeightMaxPixel;
-            }
-        }
-    }
+	#region camera emulator device definition
+	[PluginMetadata("Camera emulator", "Emulator to take a section of a bitmap as camera picture")]
+	public class CameraEmulator : BasePluginCamera
+	{
+		#region internal data
+		private readonly MarkerAPI _markerAPI;			// link back to marker environment
+		private VirtualCameraDevice _cameraDevice;
+		private List<VirtualCameraDeviceInfo> _cameraInfos;
+		private VirtualCameraDeviceInfo _cameraInfo;
+		private CameraEmulatorSettingsView _settingsView;
+		private int _bigPictureRotation;
+
+		#region settings
+		public int BigPictureRotation
+		{
+			get => _bigPictureRotation;
+			set => _bigPictureRotation = value;
+		}
+		#endregion
+		#endregion
+
+		/// <inheritdoc />
+		public override bool HasConnectedStatus => true;
+
+		#region constructor
+		public CameraEmulator(MarkerAPI markerAPI) : base(markerAPI.DeviceManager)
+		{
+			_markerAPI = markerAPI;
+			IsEmulator = true;
+		}
+		#endregion
+
+		#region connect device
+		/// <summary>
+		/// String ID (casted) of the camera
+		/// </summary>
+		public void Connect(string cameraID)
+		{
+			CameraID = cameraID;
+			// Selecting a camera by ID resets streaming before connecting.
+			IsStreaming = false;
+			Connect();
+		}
+
+		/// <inheritdoc />
+		public override void Connect()
+		{
+			if (string.IsNullOrEmpty(CameraID))
+			{
+				return;
+			}
+
+			// store world size from Nazca calibration file for Nazca scanning
+			if (FieldWidthWorldFromCalib == 0)
+			{
+				FieldWidthWorldFromCalib = FieldWidthWorld;
+			}
+
+			if (FieldHeightWorldFromCalib == 0)
+			{
+				FieldHeightWorldFromCalib = FieldHeightWorld;
+			}
+
+			// Any previous device is dropped first. IsConnected is set again only at the end, so
+			// an exception below leaves the camera flagged disconnected.
+			Disconnect();
+
+			GetCameraInfos();
+			if (_cameraInfo == null)
+			{
+				throw new ApplicationException($"Failed to connect with camera '{CameraID}'.");
+			}
+
+			_cameraDevice = VirtualCameraDevice.CreateAndConnect(_cameraInfo);
+			if (_cameraDevice == null)
+			{
+				throw new ApplicationException($"Failed to create camera object using ID '{CameraID}'.");
+			}
+
+			// Loaded before ExtractProperties, which uses the picture width to default
+			// StandardMeasure.
+			LoadBigPicture();
+			ExtractProperties(true);
+
+			InterpolateCalibrations();
+
+			ScanHeadPosition = new dvec3();
+
+			// show connected in GUI
+			if (_settingsView != null && IsSettingsDialogOpen)
+			{
+				_settingsView.InfoGuiData = CreateInfoGuiData();
+			}
+
+			IsInitialized = true;
+			IsConnected = true;
+		}
+
+		private void GetCameraInfos()
+		{
+			// retrieve camera infos only once - as it is done for each GetCameraInfo !!!
+			if (_cameraInfos == null || _cameraInfos.Count == 0)
+			{
+				_cameraInfos = RetrieveCameraInfos();
+			}
+
+			if (CameraID != null)
+			{
+				_cameraInfo = _cameraInfos.FirstOrDefault(IsCurrentCameraInfo);
+			}
+
+			if (_cameraInfo != null)
+			{
+				return;
+			}
+
+
+			// if not found then retrieve param
+			_cameraInfos = RetrieveCameraInfos();
+
+			if (_cameraInfos.Count == 0)
+			{
+				return;
+			}
+
+			// An ID not in the list still connects, using the first entry, and ConnectionID then
+			// shows that entry's ID.
+			_cameraInfo = _cameraInfos.FirstOrDefault(IsConnectingEmulatedCam) ?? _cameraInfos.FirstOrDefault(); // in emulation we connect witht first available emulated camera
+		}
+
+		internal List<VirtualCameraDeviceInfo> RetrieveCameraInfos()
+		{
+			List<VirtualCameraDeviceInfo> resultAllCameraInfos = new()
+			{
+				new VirtualCameraDeviceInfo("Virtual camera 1"),
+				new VirtualCameraDeviceInfo("Virtual camera 2"),
+				new VirtualCameraDeviceInfo("Virtual camera 3"),
+				new VirtualCameraDeviceInfo("Virtual camera 4")
+			};
+
+			return resultAllCameraInfos;
+		}
+		#endregion
+
+		#region camera virtual functions
+
+		/// <summary>
+		/// Load big picture to emulate taking a picture from
+		/// </summary>
+		public void LoadBigPicture(string fileName = null)
+		{
+			string configDir = _markerAPI.ConfigurationManager.LoadApplicationConfiguration(ConfigurationLevel.Device).ConfigurationDirectory;
+			// Without a file name, "<CameraID>.png" in the device configuration directory is tried
+			// before the embedded picture.
+			string fileNameToLoad = fileName ?? $"{CameraID}.png";
+			string imagePath = Path.Combine(configDir, fileNameToLoad);
+			if (File.Exists(imagePath))
+			{
+				// Load the image file
+				Bitmap bmp = new Bitmap(imagePath);
+				_bigPictureMat = ConvertBitmapToMat(bmp);
+			}
+			else
+			{
+				// take from resources
+				Assembly assembly = Assembly.GetAssembly(typeof(CameraEmulator));
+				using (Stream resourceStream =
+						assembly.GetManifestResourceStream("OBNELIN.Marker.CamerasPlugin.Resources.BigCameraPicture.png"))
+				{
+					Bitmap bmp = new Bitmap(resourceStream);
+					_bigPictureMat = ConvertBitmapToMat(bmp);
+				}
+			}
+
+			// 1 to 3 are quarter turns. Any other value, including 0 or a negative, leaves the
+			// picture as loaded. The rotation acts on a freshly loaded picture, so repeated loads
+			// do not add up turns.
+			switch (BigPictureRotation)
+			{
+				case 1:
+					RotateStep90(_bigPictureMat, Rotation.Rot90);
+					break;
+				case 2:
+					RotateStep90(_bigPictureMat, Rotation.Rot180);
+					break;
+				case 3:
+					RotateStep90(_bigPictureMat, Rotation.Rot270);
+					break;
+				default:
+					break;
+			}
+		}
+		
+		private void ExtractProperties(bool isForce = false)
+		{
+			if (_cameraDevice == null || _cameraDevice.IsConnected == false)
+			{
+				if (isForce == false)
+				{
+					return;
+				}
+			}
+
+			// store size data of the connected camera
+			FieldWidthMinPixel = _cameraDevice.FieldWidthMinPixel;
+			FieldWidthMaxPixel = _cameraDevice.FieldWidthMaxPixel;
+			FieldHeightMinPixel = _cameraDevice.FieldHeightMinPixel;
+			FieldHeightMaxPixel = _cameraDevice.FieldHeightMaxPixel;
+			// Zero means unset and takes the maximum; otherwise the stored size is only clamped
+			// down. Example: max 1920 with 2048 stored gives 1920.
+			FieldWidthPixel = FieldWidthPixel == 0 ? FieldWidthMaxPixel : Math.Min(FieldWidthPixel, FieldWidthMaxPixel);
+			FieldHeightPixel = FieldHeightPixel == 0 ? FieldHeightMaxPixel : Math.Min(FieldHeightPixel, FieldHeightMaxPixel);
+			SetCameraFieldSize(FieldWidthPixel, FieldHeightPixel);
+
+			// default StandardMeasure from the XP2 if no value was set
+			if (StandardMeasure == 0 && ScanHead != null)
+			{
+				// Sets the world width seen by the full sensor width. Example: field 300000,
+				// picture width 3000 and max width 1000 pixels give 100000.
+				StandardMeasure = ScanHead.FieldSize.x / BigPictureMat.Width * _cameraDevice.FieldWidthMaxPixel;
+			}
+
+			IsDirty = true;
+		}
+		#endregion
+
+		#region camera control functions
+		public override void StartStreaming()
+		{
+			IsStreaming = true;
+		}
+
+		public override void StopStreaming()
+		{
+			IsStreaming = false;
+		}
+		#endregion
+
+		#region external device
+		public override void Disconnect()
+		{
+			Disconnect_internal();
+		}
+
+		private void Disconnect_internal()
+		{
+			// Note, that it is possible and quite normal that the settings dialog is closed,
+			// whereas device was opened and here disconnect needs to be performed
+			IsConnected = false;
+			IsInitialized = false;
+			if (_cameraDevice == null)
+			{
+				return;
+			}
+
+			// Streaming is stopped before the device is disconnected.
+			StopStreaming();
+			_cameraDevice.Disconnect();
+
+			// nothing connected - clean up info
+			if (_settingsView != null && IsSettingsDialogOpen)
+			{
+				InfoGuiData ivm = new InfoGuiData
+				{
+					VendorName = "",
+					ModelName = "",
+					Version = "",
+					SerialNumber = "",
+					ConnectionID = ""
+				};
+				_settingsView.InfoGuiData = ivm;
+			}
+
+			_cameraDevice = null;
+			IsDirty = true;
+		}
+
+		public override Task HandleExternalDeviceRequestAsync(IList<Tuple<ChainableFeatureType, ExpandoObject>> chainRequests, CancellationToken cancellationToken)
+		{
+			throw new NotSupportedException();
+		}
+
+		/// <inheritdoc />
+		public override void Initialize()
+		{
+			if (_settingsView != null && IsSettingsDialogOpen)
+			{
+				// Queued on the WPF dispatcher because the view's properties belong to the UI
+				// thread.
+				Application.Current.Dispatcher?.BeginInvoke(RefreshUi);
+			}
+		}
+		#endregion
+
+		#region SystemInterface methods
+		public override Mat TakePictureMat(bool isRectify, bool isCrossHair, double crossHairSize,
+			double crossHairThickness, System.Windows.Media.Color crossHairColor, double scale = 0)
+		{
+			// virtual position below should be in pixels : virtual camera FOV is equal to the big picture
+			// x : left to right
+			// y : top to bottom
+			// -> convert position to bitmap pixel coordinates
+			// adapt to marker world coordinates
+			dvec3 ScanHeadPositionAdjusted = new dvec3(ScanHeadPosition.x / WaveLengthScaleFactor.x, ScanHeadPosition.y / WaveLengthScaleFactor.y, ScanHeadPosition.z);
+			dvec3 positionPixel = (dmat4.Scale(WaveLengthScaleFactor.x, WaveLengthScaleFactor.y, 1) *
+								FieldTrafo * ProcessTrafo * new dvec4(ScanHeadPositionAdjusted, 1)).xyz;
+
+			// Without a scan head, a 300000 by 300000 field is assumed.
+			double fieldWidthMeter = ScanHead == null ? 300000d : ScanHead.FieldSize.x;
+			double fieldHeightMeter = ScanHead == null ? 300000d : ScanHead.FieldSize.y;
+
+			int bigW = _bigPictureMat.Width;
+			int bigH = _bigPictureMat.Height;
+
+			int fovW = FieldWidthPixel;
+			int fovH = FieldHeightPixel;
+
+			double camX = positionPixel.x;
+			double camY = positionPixel.y;
+
+			#region FIX MKRN-172 (Kalibrierung sync) #3
+
+			// 1. get virt pixel from camera result
+			(var virtX, var virtY) = GetVirtPixelFromCamResult(camX, camY, fieldWidthMeter, fieldHeightMeter, bigW, bigH);
+
+			// 2. result pixel to represent
+			var virtRepX = virtX;
+			var virtRepY = virtY;
+
+			// 3. calculate target pixel that should be represented in center of the final returned picture
+			var virtFovX0 = virtRepX - fovW / 2;
+			var virtFovY0 = virtRepY - fovH / 2;
+
+			// 4. get fov submat from big picture
+			Mat transparentMat = new Mat(fovH, fovW, _bigPictureMat.Depth, _bigPictureMat.NumberOfChannels);
+
+			// Clips the FOV rectangle to the big picture. Example: fovW 640 and virtFovX0 -100
+			// give xx 0 and ww 540; below, virtFovX0 becomes 100, so the cut is pasted 100 columns
+			// in and the left 100 columns stay zero.
+			int xx = Math.Max(virtFovX0, 0);
+			int yy = Math.Max(virtFovY0, 0);
+			int ww = fovW;
+			int hh = fovH;
+
+			if (virtFovX0 < 0)
+			{
+				ww = fovW + virtFovX0;
+			}
+
+			if (virtFovY0 < 0)
+			{
+				hh = fovH + virtFovY0;
+			}
+
+			if (virtFovX0 + fovW > _bigPictureMat.Width)
+			{
+				ww = _bigPictureMat.Width - xx;
+			}
+
+			if (virtFovY0 + fovH > _bigPictureMat.Height)
+			{
+				hh = _bigPictureMat.Height - yy;
+			}
+
+			Rectangle roiRect = new Rectangle(xx, yy, ww, hh);
+			using Mat roi = new Mat(_bigPictureMat, roiRect);
+
+			// From here virtFovX0/virtFovY0 mean the paste offset inside transparentMat, not the
+			// position in the big picture.
+			virtFovX0 = virtFovX0 < 0 ? -virtFovX0 : 0;
+			virtFovY0 = virtFovY0 < 0 ? -virtFovY0 : 0;
+
+			// The whole result is cleared first, so any area the ROI does not cover stays zero.
+			transparentMat.SetTo(new MCvScalar(0), null);    // set alpha channel value Transparent
+			PutMatIntoMat(roi, virtFovX0, virtFovY0, transparentMat);
+
+			#endregion
+
+			// handle scaling of image and get downscaled image
+			Mat resultMat = CreateDownscaledTakenPicture(transparentMat,
+				isCrossHair, crossHairSize, crossHairThickness, crossHairColor, scale);
+			if (!ReferenceEquals(resultMat, transparentMat))
+			{
+				transparentMat.Dispose();
+			}
+
+			Mat returnMat;
+			if (isRectify)
+			{
+				returnMat = Rectify(positionPixel, resultMat);
+				if (!ReferenceEquals(returnMat, resultMat))
+				{
+					resultMat.Dispose();
+				}
+			}
+			else
+			{
+				returnMat = resultMat;
+			}
+
+			return returnMat;
+		}
+
+		private (int, int) GetVirtPixelFromCamResult(double camX, double camY, 
+														double fieldWidthMeter, double fieldHeightMeter, 
+														int bigW, int bigH)
+		{
+			// X:
+			// offset towards right to left
+			var virtX = (int)Math.Round((camX + (fieldWidthMeter / 2)) / fieldWidthMeter * (bigW - 1));
+
+			// Y:
+			// offset from top to bottom
+			var virtY = (int)Math.Round(((fieldHeightMeter / 2) - camY) / fieldHeightMeter * (bigH - 1));
+
+			return (virtX, virtY);
+		}
+		#endregion
+
+		#region GUI
+		protected override System.Windows.Controls.Control DoShowUI(string id)
+		{
+			// check if cameras available
+			var isAutoConnect = IsAutoConnect;
+			GetCameraInfos();
+
+			_settingsView = new CameraEmulatorSettingsView
+			{
+				DataContext = this,
+				DeviceManager = _deviceManager,
+				InfoGuiData = CreateInfoGuiData(),
+				CameraID = CameraID,
+				CameraInfos = new ObservableCollection<VirtualCameraDeviceInfo>(_cameraInfos),
+				CameraInfo = _cameraInfo,
+				DownscaleFactor = DownscaleFactor * 100d,
+				BigPictureRotation = BigPictureRotation,
+				AutoConnect = isAutoConnect,
+				IsConnected = _cameraDevice?.IsConnected ?? false,
+				IsCalibrationEnabled = IsConnected && CameraState != State.Uninitialized,
+				HasScanHeadLensMounted = HasScanHeadLensMounted,
+				ShowDevice = InvokeDeviceUIRequested,
+				AddScanHead = AddScanHead,
+				ConfigurationManager = ConfigurationManager,
+				IsReadingFromGuiForbidden = true
+			};
+
+			// fill box with available scan-heads
+			CreateScanHeadList(_deviceManager, _settingsView.ScanHeads);
+
+			var selectedFocusPosition = CalibrationDataSet.GetTopFocusLevel();
+			_settingsView.CalibrationGuiData = CreateCalibrationGuiData(selectedFocusPosition);
+
+			_settingsView.IsDictionaryToKeep = true;
+			_settingsView.ScanHead = ScanHead;
+
+			_settingsView.IsDictionaryToKeep = false;
+			_settingsView.CalibrationDataSet = CalibrationDataSet;
+			// The flag stays set from creation until every value above has been assigned to the
+			// view.
+			_settingsView.IsReadingFromGuiForbidden = false;
+			StoreCurrentCameraSettings();
+
+			IsSettingsDialogOpen = true;
+			// The dialog starts out counted as cancelled. DoShowUICallback clears this flag when
+			// settings are applied.
+			IsSettingsDialogCancelled = true;
+			IsDirty = true;
+
+			return _settingsView;
+		}
+
+		private InfoGuiData CreateInfoGuiData()
+		{
+			InfoGuiData ivm = new InfoGuiData
+			{
+				VendorName = "OBNELIN GmbH",
+				ModelName = "Camera Emulation",
+				Version = "1.0.0",
+				SerialNumber = "-",
+				ConnectionID = _cameraInfo == null ? "-" : _cameraInfo.DisplayID
+			};
+			return ivm;
+		}
+
+		void AddScanHead(int _)
+		{
+		}
+
+		protected override void DoShowUICallback(PluginSettingsView settingsView)
+		{
+			CameraEmulatorSettingsView view = settingsView.CustomSettingsView as CameraEmulatorSettingsView;
+			if (view == null)
+			{
+				return;
+			}
+
+			using (InterruptStreaming())
+			{
+				CameraID = view.CameraID;
+				ScanHead = view.ScanHead;
+				_cameraInfo = view.CameraInfo;
+				HasScanHeadLensMounted = view.HasScanHeadLensMounted;
+				PenNumber = view.PenNumber;
+
+				IsAutoCalibration = view.CalibrationGuiData.IsAutoCalibrationMode;
+				FieldWidthPixel = view.FieldWidthPixel;
+				FieldHeightPixel = view.FieldHeightPixel;
+				// The dialog works in percent. Example: 50 shown there is stored as 0.5.
+				DownscaleFactor = view.DownscaleFactor / 100d;
+				BigPictureRotation = view.BigPictureRotation;
+				StandardMeasure = view.CalibrationGuiData.StandardMeasure;
+				FieldWidthWorldFromCalib = view.CalibrationGuiData.FieldWidthWorldFromCalib;
+				FieldHeightWorldFromCalib = view.CalibrationGuiData.FieldHeightWorldFromCalib;
+				CenterOffsetWorld = new dvec2(view.CalibrationGuiData.CenterOffsetX, view.CalibrationGuiData.CenterOffsetY);
+				UpperLeftCornerWorld = new dvec2(view.CalibrationGuiData.UpperLeftCornerX, view.CalibrationGuiData.UpperLeftCornerY);
+				LowerRightCornerWorld = new dvec2(view.CalibrationGuiData.LowerRightCornerX, view.CalibrationGuiData.LowerRightCornerY);
+				WaveLengthScaleFactor = new dvec2(view.CalibrationGuiData.WaveLengthScaleFactorX,
+					view.CalibrationGuiData.WaveLengthScaleFactorY);
+
+				IsConnected = view.IsConnected;
+
+				// adapt current calibration entry
+				int selectedFocusLevel = (int)(view.CalibrationGuiData.SelectedFocusLevel * 1000);
+				CalibrationData newCalibrationData = view.CalibrationDataSet.GetCalibrationData(selectedFocusLevel);
+				if (newCalibrationData != null)
+				{
+					newCalibrationData.StandardMeasure = StandardMeasure;
+					newCalibrationData.FieldWidthWorld = FieldWidthWorld;
+					newCalibrationData.FieldHeightWorld = FieldHeightWorld;
+					newCalibrationData.CenterOffsetWorld = CenterOffsetWorld;
+					newCalibrationData.WaveLengthScaleFactor = WaveLengthScaleFactor;
+					view.CalibrationDataSet.Replace(selectedFocusLevel, newCalibrationData);
+				}
+
+				CalibrationDataSet = view.CalibrationDataSet;
+				SelectedFocusLevel = (int)(view.CalibrationGuiData.SelectedFocusLevel * 1000);
+
+				IsAutoConnect = view.AutoConnect;
+
+				ExtractProperties();
+
+				IsDirty = true;
+
+				IsSettingsDialogCancelled = false;
+
+				if (_cameraDevice != null)
+				{
+					_cameraDevice.FieldWidthPixel = FieldWidthPixel;
+					_cameraDevice.FieldHeightPixel = FieldHeightPixel;
+				}
+
+				// mark again in gui with limits -> limits are changed from application layer inside CameraDevice
+				view.FieldWidthMaxPixel = FieldWidthMaxPixel;
+				view.FieldHeightMaxPixel = FieldHeightMaxPixel;
+			}
+		} 
+		#endregion
+
+		#region validify camera settings
+		public override void CalcReducedWidthHeightAndOffsets(int wantedWidth, int wantedHeight, out int w, out int h,
+			out int x, out int y)
+		{
+			// Sizes below the minimum are raised to it before rounding.
+			if (wantedWidth < FieldWidthMinPixel)
+			{
+				wantedWidth = FieldWidthMinPixel;
+			}
+
+			if (wantedHeight < FieldHeightMinPixel)
+			{
+				wantedHeight = FieldHeightMinPixel;
+			}
+
+			bool offsetIsEven;
+			do
+			{
+				// Rounds up to an even width. Example: 641 becomes 642, and with max 1000 the
+				// offset x is (1000 - 642) / 2 = 179 by integer division.
+				w = (int)(Math.Ceiling((double)wantedWidth / 2) * 2); // rounded up to 2 pixels multiple
+
+				// example: FieldWidthMaxPixel = 4, wanted = 4 -> offsetX = 0
+				// example: FieldWidthMaxPixel = 4, wanted = 2 -> offsetX = 1
+				// example: FieldWidthMaxPixel = 6, wanted = 2 -> offsetX = 2
+				x = (FieldWidthMaxPixel - w) / 2; // maybe not even - as not both may be odd (when both odd == even) 
+				offsetIsEven = (x % 1) == 0;
+
+				if (offsetIsEven == false)
+				{
+					wantedWidth++;
+				}
+			} while (offsetIsEven == false);
+
+			do
+			{
+				h = (int)(Math.Ceiling((double)wantedHeight / 2) * 2);
+				y = (FieldHeightMaxPixel - h) / 2;
+				offsetIsEven = (y % 1) == 0;
+
+				if (offsetIsEven == false)
+				{
+					wantedHeight++;
+				}
+			} while (offsetIsEven == false);
+		}
+		#endregion
+
+		#region GUI calibration
+		protected override bool SetGainOnCamera(double gain)
+		{
+			return true;
+		}
+		protected override bool SetExposureTimeOnCamera(double gain)
+		{
+			return true;
+		}
+
+		protected override bool SetIsAutoGainOnCamera(bool isAutoGain)
+		{
+			return true;
+		}
+
+		protected override bool SetIsAutoExposureOnCamera(bool isAutoExposure)
+		{
+			return true;
+		}
+
+		protected override bool SetIsAutoBrightnessOnCamera(bool isAutoBrightness)
+		{
+			return true;
+		}
+		protected override bool SetIsCombinePixelsOnCamera(bool isCombinePixels, bool isAveragePixels)
+		{
+			return true;
+		}
+		#endregion
+
+		#region reset camera size
+		public override void ResetCameraFieldSize(bool isToApply)
+		{
+			// BUGFIX MKRN-242 (Kamerabild einstellen) - must be first, as below call possibly marks isDirty
+			if (isToApply)
+			{
+				// apply camera size to device
+				base.ResetCameraFieldSize(isToApply);
+				SetCameraFieldSize(FieldWidthPixel, FieldHeightPixel); // must be after base.ResetCameraFieldSize(isToApply)
+			}
+
+			// Only the dialog fields are set to the maximum here. The camera's own size changes
+			// only when isToApply is set.
+			if (IsSettingsDialogOpen)
+			{
+				_settingsView.FieldWidthPixel = FieldWidthMaxPixel;
+				_settingsView.FieldHeightPixel = FieldHeightMaxPixel;
+			}
+		}
+		#endregion
+
+		private bool IsCurrentCameraInfo(VirtualCameraDeviceInfo devInfo)
+		{
+			return devInfo.DisplayID == CameraID;
+		}
+
+		private bool IsConnectingEmulatedCam(VirtualCameraDeviceInfo devInfo)
+		{
+			return devInfo.DisplayID == CameraID;
+		}
+
+		void RefreshUi()
+		{
+			_settingsView.IsConnected = IsConnected;
+		}
+	}
+
+	#endregion
+
+	#region Simulation specific control elements
+	internal static class CameraEmulatorSettingsCommands
+	{
+		private static readonly RoutedCommand _addScanHeadCommand = new RoutedCommand();
+		private static readonly RoutedCommand _editDeviceCommand = new RoutedCommand();
+
+		public static RoutedCommand AddScanHeadCommand
+		{
+			get
+			{
+				return _addScanHeadCommand;
+			}
+		}
+
+		public static RoutedCommand EditDeviceCommand
+		{
+			get
+			{
+				return _editDeviceCommand;
+			}
+		}
+	}
+
+	[System.Windows.Data.ValueConversion(typeof(string), typeof(string))]
+	internal class CameraImageSizeConverter : System.Windows.Data.IMultiValueConverter
+	{
+		public object Convert(object[] values,
+							  Type targetType,
+							  object parameter,
+							  CultureInfo culture)
+		{
+			// Both values are cast to string: "1920" and "1080" give "1920 x 1080". A non-string
+			// value throws InvalidCastException, and a null value shows as empty text.
+			return (string)values[0] + " x " + (string)values[1];
+		}
+
+		public object[] ConvertBack(object value,
+									Type[] targetTypes,
+									object parameter,
+									CultureInfo culture)
+		{
+			throw new NotSupportedException();
+		}
+	}
+	#endregion
 }

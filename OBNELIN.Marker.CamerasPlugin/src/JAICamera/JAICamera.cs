@@ -1,395 +1,452 @@
 using System;
 using System.Collections.Generic;
-using System.Collections.ObjectModel;
-using System.Diagnostics;
-using System.Drawing;
-using System.Drawing.Imaging;
-using System.Linq;
-using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
-using Emgu.CV;
 using GlmSharp;
-using Localization;
-using PvDotNet;
-using OBNELIN.Marker.Configuration;
+using OBNELIN.Marker.Common;
 using OBNELIN.Marker.Device;
 using OBNELIN.Marker.Plugin;
+using Emgu.CV;
+using System.Windows.Media;
+using System.Linq;
 using OBNELIN.Marker.Plugin.GUI;
+using System.Drawing;
+using System.Drawing.Imaging;
+using PvDotNet;
+using System.Collections.ObjectModel;
+using System.Collections;
+using System.Runtime;
+using PixelFormat = System.Drawing.Imaging.PixelFormat;
+using Color = System.Windows.Media.Color;
+using System.Threading;
+using System.Diagnostics;
+using Microsoft.Win32;
+using System.Diagnostics.CodeAnalysis;
+using System.Windows.Interop;
+using System.Windows.Threading;
 
 namespace OBNELIN.Marker.CamerasPlugin.JAICamera
 {
-    [PluginMetadata("JAI camera")]
+    /// <summary>
+    /// Camera plugin for a GigE camera driven through the eBUS SDK. Images are captured by software
+    /// trigger into a single stream buffer whose memory is a locked GDI+ bitmap.
+    /// </summary>
+    [PluginMetadata("JAI camera", "JAI camera", "JAICamera.cs")]
     public class JAICamera : BasePluginCamera
     {
-        private PvDevice _device;
-        private List<PvDeviceInfo> _cameraInfos;
-        private PvDeviceInfo _cameraInfo;
-        private JAICameraSettingView _settingsView;
-
-        private List<PvBuffer> _listBuffers = new List<PvBuffer>();
-
-        private readonly Dictionary<ulong, System.Drawing.Imaging.BitmapData> _mapBitmapData = new Dictionary<ulong, BitmapData>();
-
-        private PvStream _stream;
-        private const uint _bufferCount = 1; // 1 good for single shot
-
-        private uint _queuedBufferCount;
-        private Dictionary<ulong, Bitmap> _iBitmaps;
-        private bool _isTakePictureBusy;
-
-        private long _grabOperationModeDefault;
-        private long _testPatternDefault = 13;
-
-        private bool _isPreviousCombinePixels;
+        PvDevice _device;
+        List<PvDeviceInfo> _deviceInfos;
+        PvDeviceInfo _deviceInfo;
+        JAICameraSettingView _settingsView;
+        PvStream _stream;
+        const uint NumBuffers = 1;
+        /// <summary>
+        /// Number of stream buffers StartStreaming actually created. It is at most one.
+        /// </summary>
+        uint _numBuffersAllocated;
+        List<PvBuffer> _buffers = new List<PvBuffer>();
+        /// <summary>
+        /// Keys equal PvBuffer.ID. Each buffer's image memory is the Scan0 of the locked bitmap
+        /// under the same key, so that bitmap must stay locked while its buffer is queued.
+        /// </summary>
+        Dictionary<ulong, Bitmap> _bitmaps;
+        readonly Dictionary<ulong, BitmapData> _bitmapDatas = new Dictionary<ulong, BitmapData>();
+        /// <summary>
+        /// Set while TakePictureMat runs. StopStreaming waits up to 20 × 10 ms = 200 ms for it to
+        /// clear before stopping acquisition.
+        /// </summary>
+        bool _isTakingPicture;
+        /// <summary>
+        /// Trigger mode and source as read from the camera in StartStreaming. StopStreaming writes
+        /// them back.
+        /// </summary>
+        long _savedTriggerMode, _savedTriggerSource = 13;
+        /// <summary>
+        /// IsCombinePixels as it was when the settings dialog opened. The dialog callback compares
+        /// against it to halve or double the field size.
+        /// </summary>
+        bool _oldIsCombinePixels;
 
         public override bool HasConnectedStatus => true;
 
+        /// <summary>
+        /// Runs once, before first use of the type. A mismatch only shows a message box and never
+        /// stops construction.
+        /// </summary>
         static JAICamera()
         {
-            CheckRelevantSoftwareVersions();
+            VerifyProperDriverInstalled();
         }
 
         /// <summary>
-        /// Runs once from the static constructor. Only the exact native DLL version 6.2.4.5552
-        /// passes. A missing registry value or file also shows the mismatch message, but the plugin
-        /// still loads.
+        /// Builds the path of PvDotNet.dll from the eBUS install folder in the registry. The file
+        /// version must match all four required parts exactly. A missing key or file, any
+        /// exception, or any other version ends in the error box.
         /// </summary>
-        private static void CheckRelevantSoftwareVersions()
+        private static void VerifyProperDriverInstalled()
         {
-            const int versionMajor = 6;
-            const int versionMinor = 2;
-            const int versionBuild = 4;
-            const int versionPrivateBuild = 5552;
+            const int REQUIRED_MAJOR_VERSION = 6, REQUIRED_MINOR_VERSION = 2, REQUIRED_PATCH_VERSION = 4, REQUIRED_BUILD_VERSION = 5552;
+            string msg;
 
             try
             {
-                string path = (string)Microsoft.Win32.Registry.GetValue(rsJAICamera.csRayTechKey, rsJAICamera.csJAIInstallLocationRegValue, null) + rsJAICamera.csJAIDllNativeFile;
-                FileVersionInfo info = FileVersionInfo.GetVersionInfo(path);
-                if (info.FileMajorPart == versionMajor &&
-                    info.FileMinorPart == versionMinor &&
-                    info.FileBuildPart == versionBuild &&
-                    info.FilePrivatePart == versionPrivateBuild)
+                var dllLocation = (string)Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\Pleora Technologies Inc\\ebInstallerLib", "eBUSUniversalProForEthernet", null)
+                    + "\\PvDotNet.dll";
+                var pvDotNetVersion = FileVersionInfo.GetVersionInfo(dllLocation);
+                // FileBuildPart is the third version component and FilePrivatePart the fourth,
+                // hence the PATCH and BUILD mapping.
+                if (pvDotNetVersion.FileMajorPart == REQUIRED_MAJOR_VERSION
+                    && pvDotNetVersion.FileMinorPart == REQUIRED_MINOR_VERSION
+                    && pvDotNetVersion.FileBuildPart == REQUIRED_PATCH_VERSION
+                    && pvDotNetVersion.FilePrivatePart == REQUIRED_BUILD_VERSION)
                 {
                     return;
                 }
             }
             catch
             {
-                /* empty */
             }
 
-            string caption = rsJAICamera.csNotSupportedCaption;
-            MessageBox.Show(
-                string.Format(rsJAICamera.csJAIVersionsMismatchFormat, versionMajor, versionMinor, versionBuild, versionPrivateBuild),
-                caption,
-                MessageBoxButton.OK,
-                MessageBoxImage.Hand);
+            msg = "JAI camera error";
+            MessageBox.Show($"JAI camera driver not found - please install the\n'eBUS SDK 64-bit for JAI', version " 
+                + $"{REQUIRED_MAJOR_VERSION}.{REQUIRED_MINOR_VERSION}.{REQUIRED_PATCH_VERSION}.{REQUIRED_BUILD_VERSION}", msg, MessageBoxButton.OK, MessageBoxImage.Error);
         }
 
         public JAICamera(IDeviceManager deviceManager)
             : base(deviceManager)
         {
             _deviceManager = deviceManager;
-
             CameraState = State.ClickAndTeachDeactivated;
             IsStreaming = false;
         }
+
+        /// <summary>
+        /// Selects the camera by serial number, then connects. Throws ApplicationException when no
+        /// device can be opened.
+        /// </summary>
         public void Connect(string cameraID)
         {
             CameraID = cameraID;
             IsStreaming = false;
             Connect();
         }
+
+        /// <summary>
+        /// Connects from scratch. An empty CameraID does nothing. Throws ApplicationException when
+        /// no device info is found or the device cannot be opened, e.g. when another application
+        /// holds it.
+        /// </summary>
         public override void Connect()
         {
             if (string.IsNullOrEmpty(CameraID))
+            {
                 return;
+            }
 
-            // The world size from calibration is seeded from the nominal world size only while it
-            // is still 0.
+            // Zero means no calibrated field size was stored yet, so the nominal world size is
+            // used instead.
             if (FieldWidthWorldFromCalib == 0)
+            {
                 FieldWidthWorldFromCalib = FieldWidthWorld;
+            }
             if (FieldHeightWorldFromCalib == 0)
+            {
                 FieldHeightWorldFromCalib = FieldHeightWorld;
+            }
 
-            // Any previous device and stream are released before the new connection.
+            // Releases an open stream and the previous device handle before opening the device
+            // again.
             Disconnect();
 
-            NumberOfChannels = 1;
-
-            FindAndSetCameraInfoForID();
-
-            if (_cameraInfo == null)
-                throw new ApplicationException(rsJAICamera.csJAICameraMessagePart1 + CameraID + rsJAICamera.csJAICameraMessagePart2);
+            NumberOfChannels = 1; //wanted value
+            ConnectToDevice();
+            if (_deviceInfo == null)
+            {
+                throw new ApplicationException($"Failed to connect with camera '{CameraID}'.");
+            }
 
             try
             {
-                _device = PvDevice.CreateAndConnect(_cameraInfo);
+                _device = PvDevice.CreateAndConnect(_deviceInfo);
             }
             catch (Exception)
             {
-                throw new ApplicationException(rsJAICamera.csJAICameraMessagePart1 + CameraID + rsJAICamera.csJAICameraConnectionLostMessagePart2);
+                throw new ApplicationException($"Failed to connect with camera '{CameraID}'. Is it connected with another application?");
             }
 
             if (_device == null)
-                throw new ApplicationException(rsJAICamera.csJAICameraMessagePart3 + CameraID + rsJAICamera.csJAICameraMessagePart2);
+            {
+                throw new ApplicationException($"Failed to create camera object using ID '{CameraID}'.");
+            }
 
+            // Order matters: the values held here are written to the camera first and then read
+            // back. Out-of-range gain or exposure is not applied by the setters, so the read-back
+            // shows what the camera really uses.
             SetCurrentParameterValuesOnCamera();
-
-            InitCameraFieldSize(forceReconnect: true);
+            // true is needed here because IsConnected is only set at the end of this method.
+            RetrieveCameraParamAndUpdateMembers(true);
 
             InterpolateCalibrations(0);
 
             if (_settingsView != null && IsSettingsDialogOpen)
+            {
                 _settingsView.InfoGuiData = CreateInfoGuiData();
+            }
 
-            // Removing before adding keeps a single subscription when Connect runs repeatedly.
-            _device.OnLinkDisconnected -= OnLinkDisconnected_Callback;
-            _device.OnLinkDisconnected += OnLinkDisconnected_Callback;
+            // Remove before add, so repeated connects never register the handler twice.
+            _device.OnLinkDisconnected -= OnLinkDisconnected;
+            _device.OnLinkDisconnected += OnLinkDisconnected;
 
-            // The flags are set last, so a throw above leaves them false, as Disconnect set them.
+            // Set last, so both flags become true only after every step above succeeded.
             IsInitialized = true;
             IsConnected = true;
         }
+
         /// <summary>
-        /// The cached device list is searched first; a fresh scan happens only if the serial is not
-        /// found. If still unmatched, the first device found is used, so CameraID can differ from
-        /// _cameraInfo.SerialNumber.
+        /// Chooses _deviceInfo by serial number, first from the cached list and then after a fresh
+        /// discovery. If nothing matches, the first discovered camera is taken. When discovery
+        /// finds no camera, _deviceInfo is left as it is, possibly null.
         /// </summary>
-        private void FindAndSetCameraInfoForID()
+        private void ConnectToDevice()
         {
-            if (_cameraInfos == null || _cameraInfos.Count == 0)
-                _cameraInfos = RetrieveCameraInfos();
-
-            // With a null CameraID, the previously chosen _cameraInfo is kept.
+            if (_deviceInfos == null || _deviceInfos.Count == 0)
+            {
+                _deviceInfos = RetrieveCameraInfos();
+            }
             if (CameraID != null)
-                _cameraInfo = _cameraInfos.FirstOrDefault(cameraInfo => cameraInfo.SerialNumber == CameraID);
-
-            if (_cameraInfo != null)
+            {
+                _deviceInfo = _deviceInfos.FirstOrDefault(Filter);
+            }
+            if (_deviceInfo != null)
+            {
                 return;
+            }
 
-            _cameraInfos = RetrieveCameraInfos();
-
-            // No devices on a rescan leaves _cameraInfo null, and Connect then throws.
-            if (_cameraInfos.Count == 0)
+            // The cached list can be stale, e.g. for a camera plugged in after the first search,
+            // so discovery runs again before the fallback.
+            _deviceInfos = RetrieveCameraInfos();
+            if (_deviceInfos.Count == 0)
+            {
                 return;
-
-            _cameraInfo = _cameraInfos.FirstOrDefault(cameraInfo => cameraInfo.SerialNumber == CameraID)
-                          ?? _cameraInfos.FirstOrDefault();
+            }
+            _deviceInfo = _deviceInfos.FirstOrDefault(AllowConnect) ?? _deviceInfos.FirstOrDefault();
         }
 
         /// <summary>
-        /// Scans every interface on the system. It returns an empty list when no device answers.
+        /// Runs a full eBUS discovery over all interfaces. Returns an empty list, not null, when no
+        /// camera answers.
         /// </summary>
         internal List<PvDeviceInfo> RetrieveCameraInfos()
         {
-            List<PvDeviceInfo> cameraInfos = new List<PvDeviceInfo>();
+            var deviceInfos = new List<PvDeviceInfo>();
+            
+            var pvSystem = new PvSystem();
+            pvSystem.Find();
 
-            // -> connect to all interfaces on this system and get info 
-            // FindInterfaces will detect all the interfaces on your system and the device found on the interfaces
-            PvSystem system = new PvSystem();
-            system.Find();
-
-            // -> Get all connected devices
-            for (uint i = 0; i < system.InterfaceCount; i++)
+            // Go through all interfaces
+            for (uint i = 0; i < pvSystem.InterfaceCount; i++)
             {
-                PvInterface iface = system.GetInterface(i);
-                for (uint j = 0; j < iface.DeviceCount; j++)
+                // Get interface
+                var theInterface = pvSystem.GetInterface(i);
+
+                // Go through all devices on interface
+                for (uint j = 0; j < theInterface.DeviceCount; j++)
                 {
-                    PvDeviceInfo info = iface.GetDeviceInfo(j);
-                    cameraInfos.Add(info);
+                    // Get device info
+                    var devInfo = theInterface.GetDeviceInfo(j);
+
+                    deviceInfos.Add(devInfo);
                 }
             }
-            return cameraInfos;
+
+            return deviceInfos;
         }
-        private void InitCameraFieldSize(bool forceReconnect = false)
+
+        /// <summary>
+        /// Copies the camera's limits and current values into this object's properties. It does
+        /// nothing while not connected unless ignoreIsConnectedStatus is set.
+        /// </summary>
+        private void RetrieveCameraParamAndUpdateMembers(bool ignoreIsConnectedStatus = false)
         {
-            if (_device == null || !IsConnected)
+            if (((_device == null) || !IsConnected) && !ignoreIsConnectedStatus)
             {
-                if (!forceReconnect)
-                    return;
+                return;
             }
 
-            _device.Parameters.SetIntegerValue(rsJAICamera.csPayloadSize, 60000);
+            // GevHeartbeatTimeout is in milliseconds, so the camera tolerates 60 s without a
+            // heartbeat before dropping the link.
+            _device.Parameters.SetIntegerValue("GevHeartbeatTimeout", 60000);
 
-            int averaging = IsCombinePixels ? 2 : 1;
-            string pixelGrabMode = IsAveragePixels ? rsJAICamera.csAvgColSum : rsJAICamera.csColSum;
-            PvGenInteger pvGenInteger = (PvGenInteger)_device.Parameters.Get(rsJAICamera.csWidthMaxAsString);
-            // With combined pixels the minimum width is halved. For example, a camera minimum of
-            // 64 gives 32.
-            FieldWidthMinPixel = (int)(pvGenInteger).Min / averaging;
-            FieldWidthMaxPixel = (int)_device.Parameters.GetIntegerValue(StringTable.GetText372());
+            // The binning factor comes from IsCombinePixels, not from the camera. A factor of 2
+            // halves the width minimum, e.g. 64 becomes 32.
+            var factorBinning = IsCombinePixels ? 2 : 1;
+            var binningMode   = IsAveragePixels ? "Average" : "Sum";
 
-            //GET ACTUAL Min of Height
-            PvGenInteger pvGenIntegerH = (PvGenInteger)_device.Parameters.Get(rsJAICamera.csHeightMaxAsString);
-            FieldHeightMinPixel = (int)pvGenIntegerH.Min;
-            FieldHeightMaxPixel = (int)_device.Parameters.GetIntegerValue(StringTable.GetText373());
+            var width         = (PvGenInteger)_device.Parameters.Get("Width");
+            var rotatedWidth = (int)width.Min / factorBinning;
+            FieldWidthMinPixel= rotatedWidth;
+            FieldWidthMaxPixel = (int)_device.Parameters.GetIntegerValue("WidthMax");
 
-            // A size of 0 means "use the full sensor". Any other value is clamped to the maximum.
-            FieldWidthPixel = FieldWidthPixel == 0 ? FieldWidthMaxPixel : Math.Min(FieldWidthPixel, FieldWidthMaxPixel);
-            FieldHeightPixel = FieldHeightPixel == 0 ? FieldHeightMaxPixel : Math.Min(FieldHeightPixel, FieldHeightMaxPixel);
+            var height        = (PvGenInteger)_device.Parameters.Get("Height");
+            FieldHeightMinPixel= (int)height.Min;
+            FieldHeightMaxPixel = (int)_device.Parameters.GetIntegerValue("HeightMax");
 
-            Gain = _device.Parameters.GetFloatValue(rsJAICamera.csGainAsString);
-            string gainAuto = _device.Parameters.GetEnumValueAsString(rsJAICamera.csGainAutoAsString);
-            IsAutoGain = gainAuto == rsJAICamera.csGainAutoOn;
+            // Zero means no field size was chosen yet and selects the full sensor. Otherwise the
+            // stored size is clamped, e.g. 4000 with WidthMax 2560 gives 2560.
+            FieldWidthPixel = (FieldWidthPixel == 0) ? FieldWidthMaxPixel : Math.Min(FieldWidthPixel, FieldWidthMaxPixel);
+            FieldHeightPixel = (FieldHeightPixel == 0) ? FieldHeightMaxPixel : Math.Min(FieldHeightPixel, FieldHeightMaxPixel);
 
-            // The property holds the camera value divided by 1000. For example, 20000 becomes 20.
-            // SetExposureTimeOnCamera multiplies by 1000 again.
-            ExposureTime = _device.Parameters.GetFloatValue(rsJAICamera.csExpAsString) / 1000;
+            Gain              = _device.Parameters.GetFloatValue("Gain");
+            var gainAuto      = _device.Parameters.GetEnumValueAsString("GainAuto");
+            IsAutoGain        = gainAuto == "Continuous";
 
-            // When the binning-mode parameter is absent, the mode derived from IsAveragePixels is
-            // kept, so the flag is unchanged.
-            if (_device.Parameters.Get(rsJAICamera.csPixelHorizontalBinningMode) != null)
-                pixelGrabMode = _device.Parameters.GetEnumValueAsString(rsJAICamera.csPixelHorizontalBinningMode);
-            IsAveragePixels = pixelGrabMode == rsJAICamera.csAvgColSum;
-            IsCombinePixels = averaging != 1;
+            // ExposureTime on the camera is in microseconds, while this class keeps milliseconds:
+            // 5000 µs becomes 5 ms.
+            ExposureTime      = _device.Parameters.GetFloatValue("ExposureTime") / 1000;     //to convert to milliseconds
 
-            string pixelType = _device.Parameters.GetEnumValueAsString(rsJAICamera.csPixelFormatAsString);
-            // Mono pixel formats give one channel; every other format is treated as three.
-            NumberOfChannels = pixelType.Contains(rsJAICamera.csMonoAsString) ? 1 : 3;
+            // Not every model exposes BinningHorizontalMode. Without it, the mode derived from
+            // IsAveragePixels stays.
+            if (_device.Parameters.Get("BinningHorizontalMode") != null)
+            {
+                binningMode = _device.Parameters.GetEnumValueAsString("BinningHorizontalMode");
+            }
+            IsAveragePixels = (binningMode == "Average");
+            IsCombinePixels = (factorBinning != 1);
+
+            var pixelFormat = _device.Parameters.GetEnumValueAsString("PixelFormat");
+            // Any pixel format without "Mono" in its name counts as three channels.
+            NumberOfChannels = pixelFormat.Contains("Mono") ? 1 : 3;
 
             UpdateFieldSizeProperties();
 
-            // A StandardMeasure of 0 is replaced by 12000.
-            if (StandardMeasure == 0.0)
-                StandardMeasure = 12000.0;
+            // 12000 is used when no standard measure was stored.
+            if (StandardMeasure == 0)
+            {
+                StandardMeasure = 12000;
+            }
 
             IsDirty = true;
         }
 
+        /// <summary>
+        /// Opens a stream, attaches one buffer to a locked bitmap, switches the camera to software
+        /// triggering and starts acquisition. On failure the device is disconnected, reconnected,
+        /// and the user is told to try again.
+        /// </summary>
         public override void StartStreaming()
         {
-            Debug(rsJAICamera.csDebugStartStreamingCalled);
-
-            _listBuffers = new List<PvBuffer>();
-            _iBitmaps = new Dictionary<ulong, Bitmap>();
-
+            Debug("JAICamera.StartStreaming() invoked.");
+            _buffers = new List<PvBuffer>();
+            _bitmaps = new Dictionary<ulong, Bitmap>();
             try
             {
-                // Open the stream
-                _stream = PvStream.CreateAndOpen(_cameraInfo);
+                // The stream is opened from the same device info as the device, so both address
+                // the same camera.
+                _stream = PvStream.CreateAndOpen(_deviceInfo);
                 if (_stream == null)
                 {
-                    Warning(rsJAICamera.csWarningCouldNotStreamCam);
+                    Warning("JAICamera.StartStreaming() failed.");
                     return;
                 }
-
-                // NIC setup for GigE Vision. neg.PacketSize
-                PvDeviceGEV deviceGEV = _device as PvDeviceGEV;
-                // For GigE Vision, packet size is negotiated and the device is pointed at this
-                // stream's local IP and port before acquisition starts.
-                if (deviceGEV != null)
+                var device = _device as PvDeviceGEV;
+                if (device != null)
                 {
-                    // Negotiate packet size
-                    deviceGEV.NegotiatePacketSize();
-
-                    // Set stream destination
-                    PvStreamGEV streamGEV = (PvStreamGEV)_stream;
-                    deviceGEV.SetStreamDestination(streamGEV.LocalIPAddress, streamGEV.LocalPort);
+                    // For GigE devices the packet size is negotiated, and the camera is told this
+                    // stream's local address and port as its image destination.
+                    device.NegotiatePacketSize();
+                    var stream = (PvStreamGEV)_stream;
+                    device.SetStreamDestination(stream.LocalIPAddress, stream.LocalPort);
                 }
 
-                // Use BUFFER_COUNT or the maximum number of buffers, whichever is smaller
-                _queuedBufferCount = _stream.QueuedBufferMaximum < _bufferCount ? _stream.QueuedBufferMaximum : _bufferCount;
-
-                // Allocate buffers
-                for (uint i = 0; i < _queuedBufferCount; i++)
+                // Takes the smaller of the stream's maximum and 1, so at most one buffer exists.
+                _numBuffersAllocated = _stream.QueuedBufferMaximum < 1 ? _stream.QueuedBufferMaximum : 1;
+                for (uint i = 0; i < _numBuffersAllocated; ++i)
                 {
-                    // Create new buffer object
-                    PvBuffer buffer = new PvBuffer();
-
-                    // Add to external list - used to eventually release the buffers
-                    _listBuffers.Add(buffer);
-
-                    CreateAndAllocateBitmapForBuffer(buffer);
+                    var buffer = new PvBuffer();
+                    _buffers.Add(buffer);
+                    // The buffer writes straight into the bitmap's pixel memory, so frames arrive
+                    // in a Bitmap without a copy.
+                    CreateBitmap(buffer);
                 }
 
-
-                // Queue all buffers in the stream
-                foreach (PvBuffer buffer in _listBuffers)
+                // Queue all buffers
+                foreach (var buffer in _buffers)
                 {
                     _stream.QueueBuffer(buffer);
                 }
-
-                // Enable stream and send the AcquisitionStart command
+                
                 if (_device == null)
-                    throw new Exception(rsJAICamera.csExceptionDeviceIsNull);
+                {
+                    throw new Exception("JAICamera not connected!");
+                }
+                // The current trigger settings are saved before being overwritten. StopStreaming
+                // restores them after closing the stream.
+                _savedTriggerMode = _device.Parameters.GetEnumValueAsInt("TriggerMode");
+                _savedTriggerSource = _device.Parameters.GetEnumValueAsInt("TriggerSource");
+                _device.Parameters.SetEnumValue("TriggerMode", 1L);
+                _device.Parameters.SetEnumValue("TriggerSource", 2L);
 
-                // The current grab mode and test pattern are saved before they are overridden, so
-                // StopStreaming can put them back.
-                _grabOperationModeDefault = _device.Parameters.GetEnumValueAsInt(rsJAICamera.csGrabOperatingModeAsString);
-                _testPatternDefault = _device.Parameters.GetEnumValueAsInt(rsJAICamera.csTestPatternAsString);
-
-                _device.Parameters.SetEnumValue(rsJAICamera.csGrabOperatingModeAsString, 1);
-                _device.Parameters.SetEnumValue(rsJAICamera.csTestPatternAsString, 2);
+                // Enable streaming and send the AcquisitionStart command
                 _device.StreamEnable();
-                _device.Parameters.ExecuteCommand(rsJAICamera.csAcquisitionStartAsString);
-
+                _device.Parameters.ExecuteCommand("AcquisitionStart");
                 IsStreaming = true;
             }
             catch (Exception e)
             {
-                Error(rsJAICamera.csExceptionWhileStartingCamera, e);
-                UndoInitCamera();
+                Error("JAI camera error", e);
+                DisconnectIntern();
 
-                string caption = rsJAICamera.csExceptionWhileStartingCamera;
-                string messageText = rsJAICamera.csMessageCouldNotStartCameraStreaming;
-
-                Error(messageText, e);
+                var msg = "JAI camera error";
+                var msgToUser = "Start streaming failed - try again.";
+                Error(msgToUser, e);
                 Connect();
-                Error(messageText, e);
+                Error(msgToUser, e);
                 Connect();
-
-                MessageBox.Show(messageText, caption, MessageBoxButton.OK, MessageBoxImage.Hand);
+                MessageBox.Show(msgToUser, msg, MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
-        private unsafe void CreateAndAllocateBitmapForBuffer(PvBuffer buffer)
+        /// <summary>
+        /// Allocates a 24-bit bitmap at full sensor size, so any field of view fits, and attaches
+        /// its locked pixel memory to the buffer as Mono8. The lock is held for the buffer's
+        /// lifetime because Scan0 is fixed only while locked. Keys run 0, 1, … in creation order.
+        /// </summary>
+        private unsafe void CreateBitmap(PvBuffer frame)
         {
-            // The bitmap stays locked and the buffer is attached to its pixel memory, so frames
-            // are written straight into the bitmap. It is sized to the full sensor field, not the
-            // current ROI.
-            var bitmap = new Bitmap(FieldWidthMaxPixel, FieldHeightMaxPixel, PixelFormat.Format8bppIndexed);
-            BitmapData bitmapData = bitmap.LockBits(
-                new Rectangle(0, 0, FieldWidthMaxPixel, FieldHeightMaxPixel),
-                ImageLockMode.ReadWrite,
-                bitmap.PixelFormat);
-
-            buffer.Image.Attach((byte*)bitmapData.Scan0.ToPointer(),
-                (uint)bitmapData.Width,
-                (uint)bitmapData.Height,
-                PvPixelType.Mono8);
-
-            // The ID is the buffer's position in _iBitmaps, starting at 0. _iBitmaps is recreated
-            // in StartStreaming, so IDs restart and overwrite earlier entries in _mapBitmapData.
-            ulong id = (ulong)_iBitmaps.Count;
-            _iBitmaps[id] = bitmap;
-            _mapBitmapData[id] = bitmapData;
-            buffer.ID = id;
-        }
-
-        private void OnLinkDisconnected_Callback(PvDevice sender)
-        {
-            Debug(rsJAICamera.csDebugOnLinkDisconnectedCallback);
-
-            // StopStreaming is called again inside UndoInitCamera, where it returns at once
-            // because IsStreaming is already false.
-            StopStreaming();
-            UndoInitCamera();
+            var tmpBmp = new Bitmap(FieldWidthMaxPixel, FieldHeightMaxPixel, PixelFormat.Format24bppRgb);
+            var bitmapData = tmpBmp.LockBits(new Rectangle(0, 0, FieldWidthMaxPixel, FieldHeightMaxPixel), ImageLockMode.ReadWrite, tmpBmp.PixelFormat);
+            frame.Image.Attach((byte*)bitmapData.Scan0.ToPointer(), (uint)bitmapData.Width, (uint)bitmapData.Height, PvPixelType.Mono8);
+            var key = (ulong)_bitmaps.Count;
+            _bitmaps[key] = tmpBmp;
+            _bitmapDatas[key] = bitmapData;
+            frame.ID = key;
         }
 
         /// <summary>
-        /// The flags are cleared even when no device exists. Unsubscribing before Disconnect keeps
-        /// this method from being re-entered through the link-lost callback.
+        /// Called by the SDK when the link drops. It stops streaming and releases the device, so
+        /// the next Connect starts from scratch.
         /// </summary>
-        private void UndoInitCamera()
+        private void OnLinkDisconnected(PvDevice device)
+        {
+            Debug("JAICamera.OnLinkDisconnected: Invoked.");
+            StopStreaming();
+            DisconnectIntern();
+        }
+
+        /// <summary>
+        /// The flags are cleared before the null check, so the status reads disconnected even when
+        /// no device exists. The open settings dialog is shown blank device info.
+        /// </summary>
+        private void DisconnectIntern()
         {
             IsConnected = false;
             IsInitialized = false;
-
             if (_device == null)
+            {
                 return;
-
+            }
+            // The stream must be stopped while the device is still open, because StopStreaming
+            // sends AcquisitionStop to it.
             StopStreaming();
 
             if (_stream != null)
@@ -397,508 +454,483 @@ namespace OBNELIN.Marker.CamerasPlugin.JAICamera
                 _stream.Close();
                 _stream = null;
             }
+            // The handler is unhooked before disconnecting, so no further link events reach this
+            // instance.
+            _device.OnLinkDisconnected -= OnLinkDisconnected;
 
-            _device.OnLinkDisconnected -= OnLinkDisconnected_Callback;
             _device.Disconnect();
             _device.Dispose();
 
             if (_settingsView != null && IsSettingsDialogOpen)
             {
-                InfoGuiData infoGuiData = new InfoGuiData
+                InfoGuiData infoGuiData = new InfoGuiData()
                 {
-                    VendorName = rsJAICamera.csNotConnected,
-                    ModelName = rsJAICamera.csNotConnected,
-                    Version = rsJAICamera.csNotConnected,
-                    SerialNumber = rsJAICamera.csNotConnected,
-                    ConnectionID = rsJAICamera.csNotConnected
+                    VendorName = "",
+                    ModelName = "",
+                    Version = "",
+                    SerialNumber = "",
+                    ConnectionID = ""
                 };
                 _settingsView.InfoGuiData = infoGuiData;
             }
 
-            _device = null;
 
+            _device = null;
             IsDirty = true;
         }
 
+        /// <summary>
+        /// IsStreaming is cleared first so new TakePictureMat calls are rejected, then a running
+        /// call gets up to 200 ms to finish. Only PvException is caught here.
+        /// </summary>
         public override void StopStreaming()
         {
-            Debug(rsJAICamera.csDebugStopStreamingCalled);
-
+            Debug("JAICamera.StopStreaming() invoked.");
             if (!IsStreaming)
+            {
                 return;
+            }
 
             IsStreaming = false;
-
-            int counter = 0;
-            // Waits up to 20 × 10 ms for a running TakePictureMat. IsStreaming is already false,
-            // so new calls return null at once.
-            while (_isTakePictureBusy && counter++ < 20)
+            var count = 0;
+            while (_isTakingPicture && count++ < 20)
             {
-                Info(rsJAICamera.csStopStreamingAwaitingComplete + counter.ToString());
-
+                Info($"JAICamera: Waiting for taking picture end: {count}");
                 Thread.Sleep(10);
             }
 
             try
             {
-                PvBuffer operationResult = null;
-                PvResult lOperationResult = new PvResult(PvResultCode.OK);
+                PvBuffer pvBuffer = null;
+                PvResult pvResult = new PvResult(PvResultCode.OK);
 
-                _device.Parameters.ExecuteCommand(rsJAICamera.csAcquisitionStopAsString);
+                // Shutdown runs in reverse of startup: stop acquisition, then disable the stream.
+                _device.Parameters.ExecuteCommand("AcquisitionStop");
                 _device.StreamDisable();
 
                 if (_stream != null)
                 {
+                    // Abort all buffers from the stream and dequeue
                     _stream.AbortQueuedBuffers();
-
-                    // AbortQueuedBuffers hands back the queued buffers, and each is retrieved and
-                    // disposed before the stream is closed.
-                    for (int i = 0; i < (long)_stream.QueuedBufferCount; i++)
+                    for (var i = 0; i < _stream.QueuedBufferCount; i++)
                     {
-                        PvResult ret = _stream.RetrieveBuffer(ref operationResult, ref lOperationResult);
-                        if (ret.IsOK)
+                        if (_stream.RetrieveBuffer(ref pvBuffer, ref pvResult).IsOK)
                         {
-                            operationResult.Dispose();
-                            operationResult = null;
+                            pvBuffer.Dispose();
+                            pvBuffer = null;
                         }
                     }
 
                     _stream.Close();
                     _stream.Dispose();
                     _stream = null;
+                    Debug("JAICamera: _stream closed.");
 
-                    Debug(rsJAICamera.csDebugStopStreamCloseStream);
-
-                    PvDeviceGEV deviceGEV = _device as PvDeviceGEV;
-                    if (deviceGEV != null)
-                        deviceGEV.ResetStreamDestination();
-
-                    // These restore the values saved in StartStreaming. It only runs when a stream
-                    // exists.
-                    _device.Parameters.SetEnumValue(rsJAICamera.csTestPatternAsString, _testPatternDefault);
-                    _device.Parameters.SetEnumValue(rsJAICamera.csGrabOperatingModeAsString, _grabOperationModeDefault);
+                    // Trigger settings are restored only when a stream existed, matching the save
+                    // in StartStreaming.
+                    var device = _device as PvDeviceGEV;
+                    if (device != null)
+                    {
+                        device.ResetStreamDestination();
+                    }
+                    _device.Parameters.SetEnumValue("TriggerSource", _savedTriggerSource);
+                    _device.Parameters.SetEnumValue("TriggerMode", _savedTriggerMode);
                 }
             }
             catch (PvException e)
             {
-                string message = rsJAICamera.csWarningCantCloseCameraStream;
-                Error(message + e, null);
+                Error("Stopping the image stream failed.\n" + e);
             }
         }
 
         public override void Disconnect()
         {
-            UndoInitCamera();
+            DisconnectIntern();
         }
 
+        /// <summary>
+        /// Only updates an open settings dialog. BeginInvoke queues the update on the WPF UI thread
+        /// without waiting for it.
+        /// </summary>
         public override void Initialize()
         {
-            if (_settingsView != null && IsSettingsDialogOpen)
-                Application.Current.Dispatcher?.BeginInvoke(new Action(UpdateSettingsViewIsConnected));
+            if (_settingsView == null || !IsSettingsDialogOpen)
+            {
+                return;
+            }
+
+            Application.Current.Dispatcher?.BeginInvoke(new Action(HandleCameraConnectedStateChanged));
         }
 
-        private void UpdateSettingsViewIsConnected()
+        /// <summary>
+        /// Fires one software trigger and waits up to 1000 ms for the frame. Returns null for a
+        /// scale outside 0 to 1, when not streaming, on timeout, or for a failed frame.
+        /// </summary>
+        public override unsafe Mat TakePictureMat(bool isRectify, bool isCrossHair, double crossHairSize, double crossHairThickness, Color crossHairColor, double scale = 0)
         {
-            _settingsView.IsConnected = IsConnected;
-        }
-
-        public override unsafe Mat TakePictureMat(bool isRectify, bool isCrossHair, double crossHairSize, double crossHairThickness, System.Windows.Media.Color crossHairColor, double scale = 0)
-        {
-            Stopwatch stopwatch = Stopwatch.StartNew();
-
-            _isTakePictureBusy = true;
-
-            // Scale must be in [0, 1]. Every early return clears the busy flag so StopStreaming
-            // does not wait on it.
+            var stopwatch = Stopwatch.StartNew();
+            // Set before the streaming check, so StopStreaming waits on this call.
+            _isTakingPicture = true;
             if (scale < 0 || scale > 1)
             {
-                Error(string.Format(rsJAICamera.csScaleFactorMustBeFormat, scale));
-                _isTakePictureBusy = false;
+                Error($"TakePictureMat: invalid scale value = {scale}!");
+                _isTakingPicture = false;
                 return null;
             }
-
-            if (_stream == null || !IsStreaming)
+            // Local copy, so a concurrent StopStreaming that nulls _stream does not affect this
+            // call after the check.
+            var stream = _stream;
+                
+            if ((stream == null) || !IsStreaming)
             {
-                Error(rsJAICamera.csErrorStreamNotRunning);
-                _isTakePictureBusy = false;
+                Error("TakePictureMat: no streaming!");
+                _isTakingPicture = false;
                 return null;
             }
-
-            // Retrieve next buffer for stream
-            // Execute the software trigger command
 
             PvBuffer buffer = null;
-            PvResult operationResult = new PvResult(PvResultCode.OK);
-            // The software trigger must come before RetrieveBuffer, which then waits at most 1000
-            // ms for the frame.
-            _device.Parameters.ExecuteCommand(rsJAICamera.csSoftwareTriggerAsString);
-            PvResult result = _stream.RetrieveBuffer(ref buffer, ref operationResult, 1000);
+            var operationResult = new PvResult(PvResultCode.OK);
 
-            Mat downscaledTakenPictureMat = null;
+            //Trigger the camera
+            _device.Parameters.ExecuteCommand("TriggerSoftware");
 
-            // The scan head position is divided by the wavelength scale before the transforms and
-            // multiplied by it after. With a factor of (2, 1), x = 10 enters the transforms as 5.
-            var scanHeadPos = new dvec3(
-                ScanHeadPosition.x / WaveLengthScaleFactor.x,
-                ScanHeadPosition.y / WaveLengthScaleFactor.y,
-                ScanHeadPosition.z);
+            // Retrieve the returned image in 1 second timeout
+            PvResult result = stream.RetrieveBuffer(ref buffer, ref operationResult, 1000);
 
-            dvec3 rectifiedCenterPos = (dmat4.Scale(WaveLengthScaleFactor.x, WaveLengthScaleFactor.y, 1)
-                    * FieldTrafo
-                    * ProcessTrafo
-                    * new dvec4(scanHeadPos, 1)).xyz;
+            Mat tmpMat = null;
 
-            try
+            // x and y are divided by the wavelength scale, passed through FieldTrafo and
+            // ProcessTrafo, then scaled back. Those transforms therefore see unscaled coordinates,
+            // while z is untouched. Example: x 10 with factor 1.05 enters the transforms as about
+            // 9.52.
+            var scanHeadPosition = new dvec3(ScanHeadPosition.x / WaveLengthScaleFactor.x, ScanHeadPosition.y / WaveLengthScaleFactor.y, ScanHeadPosition.z);
+            var transformedPosition = (dmat4.Scale(WaveLengthScaleFactor.x, WaveLengthScaleFactor.y, 1.0) * FieldTrafo * ProcessTrafo * new dvec4(scanHeadPosition, 1.0)).xyz;
+
+            // Make sure image is OK
+            if (result.IsOK)
             {
-
-                // Make sure buffer filling wasn't corrupted
-                if (result.IsOK)
+                if (operationResult.IsOK)
                 {
-                    if (operationResult.IsOK)
+                    var image = buffer.Image;
+                    var bitmap = _bitmaps[buffer.ID];
+                    var bitmapData = _bitmapDatas[buffer.ID];
+
+                    // The bitmap is unlocked for GDI+ use. It is locked again in finally, which
+                    // can yield a different Scan0, so the image is re-attached to the new address
+                    // before the buffer is queued again.
+                    bitmap.UnlockBits(bitmapData);
+                    try
                     {
-                        PvImage loadedImage = buffer.Image;   // Reference "native" width/height
-                                                              // Create .NET/GDI+ image - wraps buffer data (does not copy)
-
-                        Bitmap currentBitmap = _iBitmaps[buffer.ID];
-                        BitmapData bitmapData = _mapBitmapData[buffer.ID];
-                        currentBitmap.UnlockBits(bitmapData);  // exit lock on buffer memory
-                        try
-                        {
-                            Mat originalMat = ConvertBitmapToMat(currentBitmap, isClone: true); // "light" version without resizing
-                            Mat downscaledMat = CreateDownscaledTakenPicture(originalMat, isCrossHair, crossHairSize, crossHairThickness, crossHairColor, scale);
-
-                            downscaledTakenPictureMat = isRectify ? Rectify(rectifiedCenterPos, downscaledMat) : downscaledMat;
-                        }
-                        finally
-                        {
-                            // Relocking can return a different Scan0, so the new BitmapData is
-                            // stored and the buffer is attached again. Otherwise the next frame
-                            // would land in memory the bitmap no longer maps.
-                            _mapBitmapData[buffer.ID] = currentBitmap.LockBits(
-                                new Rectangle(0, 0, currentBitmap.Width, currentBitmap.Height),
-                                ImageLockMode.ReadWrite,
-                                currentBitmap.PixelFormat);
-                            loadedImage.Attach(
-                                (byte*)_mapBitmapData[buffer.ID].Scan0.ToPointer(),// lock buffer memory again
-                                loadedImage.Width,                          // since we changed the image BitmapData
-                                loadedImage.Height,                         // object we must also asign the
-                                loadedImage.PixelType);                     // buffer to the new locked memory ...
-
-                            _isTakePictureBusy = false;
-                        }
+                        var sourceMat = ConvertBitmapToMat(bitmap, true);
+                        var takenPic = CreateDownscaledTakenPicture(sourceMat, isCrossHair, crossHairSize, crossHairThickness, crossHairColor, scale);
+                        tmpMat = isRectify ? Rectify(transformedPosition, takenPic) : takenPic;
                     }
-                    else
+                    finally
                     {
-                        Warning(rsJAICamera.csWarningBuffcorruptedUnableToDisplay + operationResult);
+                        _bitmapDatas[buffer.ID] = bitmap.LockBits(new Rectangle(0, 0, bitmap.Width, bitmap.Height), ImageLockMode.ReadWrite, bitmap.PixelFormat);
+                        image.Attach((byte*)_bitmapDatas[buffer.ID].Scan0.ToPointer(), image.Width, image.Height, image.PixelType);
+                        _isTakingPicture = false;
                     }
-                    // Only a retrieved buffer is re-queued, whether or not its data was valid.
-                    // With a single buffer, skipping this would make every later RetrieveBuffer
-                    // time out.
-                    _stream.QueueBuffer(buffer);  // Re-queue the buffer in the stream object
                 }
                 else
                 {
-                    Warning(rsJAICamera.csWarningTimeoutWaitingForBuffer + result);
+                    Warning("JAICamera.TakePictureMat: operationResult: " + operationResult.ToString());
                 }
+                // Queued again even after a failed operation, so the single buffer is ready for
+                // the next trigger.
+                stream.QueueBuffer(buffer);
             }
-            finally
+            else
             {
-                stopwatch.Stop();
-                Debug(string.Format(rsJAICamera.csMsgJAICameraTakePictures, stopwatch.ElapsedMilliseconds));
+                // Timeout
+                Warning("JAICamera.TakePictureMat(): result: " + result.ToString());
             }
-
-            return downscaledTakenPictureMat;
-
+            
+            stopwatch.Stop();
+            Debug($"JAICamera.TakePictureMat runtime: {stopwatch.ElapsedMilliseconds:N3} ms");
+            return tmpMat;
         }
 
+        /// <summary>
+        /// Builds the settings dialog from the current state. IsReadingFromGuiForbidden is cleared
+        /// only after every value is filled. IsSettingsDialogCancelled stays true until the
+        /// callback applies the dialog.
+        /// </summary>
         protected override Control DoShowUI(string id)
         {
-            bool isAutoConnect = IsAutoConnect;
-            // The binning state at opening is compared in the callback to decide whether the field
-            // size must be rescaled and the camera reconnected.
-            _isPreviousCombinePixels = IsCombinePixels;
-
-            FindAndSetCameraInfoForID();
-
-            // IsReadingFromGuiForbidden stays true while the view is filled and is cleared only
-            // after the scan head and calibration are set.
+            var oldAutoConnect = this.IsAutoConnect;
+            _oldIsCombinePixels = IsCombinePixels;
+            ConnectToDevice();
+            // DownscaleFactor is shown in percent (0.5 becomes 50), and the callback divides by
+            // 100 again.
             _settingsView = new JAICameraSettingView
             {
                 DataContext = this,
                 DeviceManager = _deviceManager,
                 InfoGuiData = CreateInfoGuiData(),
                 CameraID = CameraID,
-                CameraInfos = new ObservableCollection<PvDeviceInfo>(_cameraInfos),
-                CameraInfo = _cameraInfo,
+                CameraInfos = new ObservableCollection<PvDeviceInfo>(_deviceInfos),
+                CameraInfo = _deviceInfo,
                 RectificationCropFactor = RectificationCropFactor,
                 DownscaleFactor = DownscaleFactor * 100,
-                AutoConnect = isAutoConnect,
-                IsConnected = _device != null && _device.IsConnected,
+                AutoConnect = oldAutoConnect,
+                IsConnected = _device?.IsConnected ?? false,
                 HasScanHeadLensMounted = HasScanHeadLensMounted,
                 ShowDevice = InvokeDeviceUIRequested,
-                AddScanHead = HandleAddScanHeadRequest,
+                AddScanHead = AddScanHead,
                 ConfigurationManager = ConfigurationManager,
-                IsReadingFromGuiForbidden = true // sorry for that
+                IsReadingFromGuiForbidden = true
             };
-
             CreateScanHeadList(_deviceManager, _settingsView.ScanHeads);
-
-            double focusLevel = CalibrationDataSet == null ? 0 : CalibrationDataSet.GetTopFocusLevel();
-            _settingsView.CalibrationGuiData = CreateCalibrationGuiData(focusLevel);
-            _settingsView.IsDictionaryToKeep = true; // then SetScaleHead also restores CalibrationDataSet
-            _settingsView.ScanHead = ScanHead;
-            _settingsView.IsDictionaryToKeep = false; // have to reset it back!
+            // Without a calibration set, the focus level defaults to 0.
+            var currentFocusLevel = CalibrationDataSet == null ? 0.0 : CalibrationDataSet.GetTopFocusLevel();
+            _settingsView.CalibrationGuiData = CreateCalibrationGuiData(currentFocusLevel);
+            _settingsView.IsDictionaryToKeep = true;
+            _settingsView.ScanHead = this.ScanHead;
+            _settingsView.IsDictionaryToKeep = false;
             _settingsView.CalibrationDataSet = CalibrationDataSet;
-
             _settingsView.IsReadingFromGuiForbidden = false;
-
-            if (ScanHead != null)
-                _settingsView.calibrationControl.CalibrationGuiData.FocusBias = ScanHead.Calibration.Bias[4] * 100;
-
+            // The focus bias is multiplied by 100 for display.
+            if(ScanHead != null)
+                _settingsView.CalibrationGuiData.FocusBias = ScanHead.Calibration.Bias[(int)PreCorrectionBias.Focus] * 100.0;
             StoreCurrentCameraSettings();
-
             IsSettingsDialogOpen = true;
-            // The dialog counts as cancelled until DoShowUICallback clears this flag.
-            IsSettingsDialogCancelled = true; // here, none of the values have been touched
+            IsSettingsDialogCancelled = true;
             IsDirty = true;
-
             return _settingsView;
         }
+
+        /// <summary>
+        /// All fields are null when no device is selected. ConnectionID is blank without a serial
+        /// number.
+        /// </summary>
         private InfoGuiData CreateInfoGuiData()
         {
             return new InfoGuiData
             {
-                VendorName = _cameraInfo?.VendorName,
-                ModelName = _cameraInfo?.ModelName,
-                Version = _cameraInfo?.Version,
-                SerialNumber = _cameraInfo?.SerialNumber,
-                ConnectionID = string.IsNullOrEmpty(_cameraInfo?.SerialNumber) ?
-                            rsJAICamera.csNotConnected : _cameraInfo?.DisplayID
+                VendorName = _deviceInfo?.VendorName,
+                ModelName = _deviceInfo?.ModelName,
+                Version = _deviceInfo?.Version,
+                SerialNumber = _deviceInfo?.SerialNumber,
+                ConnectionID = String.IsNullOrEmpty(_deviceInfo?.SerialNumber) ? "" : _deviceInfo?.DisplayID
             };
         }
-        private void HandleAddScanHeadRequest(int penNumber)
+
+        private void AddScanHead(int maxHeadNumber)
         {
         }
+
+        /// <summary>
+        /// Applies the dialog values. Nothing changes when the view is of another type or no camera
+        /// is picked. All writes happen inside the scope returned by InterruptStreaming.
+        /// </summary>
         protected override void DoShowUICallback(PluginSettingsView settingsView)
         {
-            JAICameraSettingView customDataView = settingsView.CustomSettingsView as JAICameraSettingView;
-
-            if (customDataView == null)
+            var view = settingsView.CustomSettingsView as JAICameraSettingView;
+            if (view == null)
+            {
                 return;
+            }
 
-            if (customDataView.CameraInfo == null)
+            if (view.CameraInfo == null)
+            {
                 return;
+            }
 
-            // Every camera write in the callback happens inside the InterruptStreaming scope.
             using (InterruptStreaming())
             {
-                CameraID = customDataView.CameraInfo.SerialNumber;
+                // The serial number becomes CameraID, which is how Filter finds the camera again.
+                CameraID = view.CameraInfo.SerialNumber;
+                ScanHead = view.ScanHead;
+                _deviceInfo = view.CameraInfo;
+                HasScanHeadLensMounted = view.HasScanHeadLensMounted;
+                PenNumber = view.PenNumber;
+                IsAutoCalibration = view.CalibrationGuiData.IsAutoCalibrationMode;
+                RectificationCropFactor = view.RectificationCropFactor;
+                DownscaleFactor = view.DownscaleFactor / 100;
+                IsToFlip = view.IsToFlip;
 
-                ScanHead = customDataView.ScanHead;
+                SetGain(view.Gain);
+                SetIsAutoGain(view.IsAutoGain);
+                SetExposureTime(view.ExposureTime);
 
-                _cameraInfo = customDataView.CameraInfo;
-                HasScanHeadLensMounted = customDataView.HasScanHeadLensMounted;
-                PenNumber = customDataView.PenNumber;
-                IsAutoCalibration = customDataView.CalibrationGuiData.IsAutoCalibrationMode;
-                RectificationCropFactor = customDataView.RectificationCropFactor;
-                DownscaleFactor = customDataView.DownscaleFactor / 100;
-                IsToFlip = customDataView.IsToFlip;
-                SetGain(customDataView.Gain);
-                SetIsAutoGain(customDataView.IsAutoGain);
-                SetExposureTime(customDataView.ExposureTime);
-                StandardMeasure = customDataView.CalibrationGuiData.StandardMeasure;
-                FieldWidthWorldFromCalib = customDataView.CalibrationGuiData.FieldWidthWorldFromCalib;
-                FieldHeightWorldFromCalib = customDataView.CalibrationGuiData.FieldHeightWorldFromCalib;
-
-                FieldWidthPixel = customDataView.FieldWidthPixel;
-                FieldHeightPixel = customDataView.FieldHeightPixel;
-                // SetCameraFieldSize can round the size up, so the applied values are written back
-                // to the view.
+                StandardMeasure = view.CalibrationGuiData.StandardMeasure;
+                FieldWidthWorldFromCalib = view.CalibrationGuiData.FieldWidthWorldFromCalib;
+                FieldHeightWorldFromCalib = view.CalibrationGuiData.FieldHeightWorldFromCalib;
+                FieldWidthPixel = view.FieldWidthPixel;
+                FieldHeightPixel = view.FieldHeightPixel;
+                // The field size is applied before binning, and the size actually set is copied
+                // back to the view.
                 SetCameraFieldSize(FieldWidthPixel, FieldHeightPixel, 0);
+                view.FieldWidthPixel = FieldWidthPixel;
+                view.FieldHeightPixel = FieldHeightPixel;
+                SetIsCombinePixels(view.IsCombinePixels, view.IsAveragePixels);
 
-                customDataView.FieldWidthPixel = FieldWidthPixel;
-                customDataView.FieldHeightPixel = FieldHeightPixel;
-                SetIsCombinePixels(
-                    customDataView.IsCombinePixels,
-                    customDataView.IsAveragePixels);
+                CenterOffsetWorld = new dvec2(view.CalibrationGuiData.CenterOffsetX, view.CalibrationGuiData.CenterOffsetY);
+                UpperLeftCornerWorld = new dvec2(view.CalibrationGuiData.UpperLeftCornerX, view.CalibrationGuiData.UpperLeftCornerY);
+                LowerRightCornerWorld = new dvec2(view.CalibrationGuiData.LowerRightCornerX, view.CalibrationGuiData.LowerRightCornerY);
+                WaveLengthScaleFactor = new dvec2(view.CalibrationGuiData.WaveLengthScaleFactorX, view.CalibrationGuiData.WaveLengthScaleFactorY);
 
-                CenterOffsetWorld = new dvec2(
-                    customDataView.CalibrationGuiData.CenterOffsetX,
-                    customDataView.CalibrationGuiData.CenterOffsetY);
-                UpperLeftCornerWorld = new dvec2(
-                    customDataView.CalibrationGuiData.UpperLeftCornerX,
-                    customDataView.CalibrationGuiData.UpperLeftCornerY);
-                LowerRightCornerWorld = new dvec2(
-                    customDataView.CalibrationGuiData.LowerRightCornerX,
-                    customDataView.CalibrationGuiData.LowerRightCornerY);
+                IsConnected = view.IsConnected;
 
-                WaveLengthScaleFactor = new dvec2(
-                    customDataView.CalibrationGuiData.WaveLengthScaleFactorX,
-                    customDataView.CalibrationGuiData.WaveLengthScaleFactorY);
-
-                IsConnected = customDataView.IsConnected;
-
-                // Focus levels are keyed as thousandths. For example, 1.25 becomes 1250.
-                int currentFocusLevel = (int)(customDataView.CalibrationGuiData.SelectedFocusLevel * 1000);
-                CalibrationData currentCalibrationData = customDataView.CalibrationDataSet.GetCalibrationData(currentFocusLevel);
-
-                if (currentCalibrationData != null)
+                // The focus level is kept in thousandths, so 1.25 becomes 1250. The cast
+                // truncates.
+                var selectedFocusLevel = (int)(view.CalibrationGuiData.SelectedFocusLevel * 1000);
+                var calibrationData = view.CalibrationDataSet.GetCalibrationData(selectedFocusLevel);
+                if (calibrationData != null)
                 {
-                    currentCalibrationData.StandardMeasure = StandardMeasure;
-                    currentCalibrationData.FieldWidthWorld = FieldWidthWorld;
-                    currentCalibrationData.FieldHeightWorld = FieldHeightWorld;
-                    currentCalibrationData.CenterOffsetWorld = CenterOffsetWorld;
-                    currentCalibrationData.WaveLengthScaleFactor = WaveLengthScaleFactor;
-                    customDataView.CalibrationDataSet.Replace(currentFocusLevel, currentCalibrationData);
+                    calibrationData.StandardMeasure = StandardMeasure;
+                    calibrationData.FieldWidthWorld = FieldWidthWorld;
+                    calibrationData.FieldHeightWorld = FieldHeightWorld;
+                    calibrationData.CenterOffsetWorld = CenterOffsetWorld;
+                    calibrationData.WaveLengthScaleFactor = WaveLengthScaleFactor;
+                    view.CalibrationDataSet.Replace(selectedFocusLevel, calibrationData);
                 }
+                CalibrationDataSet = view.CalibrationDataSet;
+                SelectedFocusLevel = (int)(view.CalibrationGuiData.SelectedFocusLevel * 1000);
 
-                CalibrationDataSet = customDataView.CalibrationDataSet;
+                IsAutoConnect = view.AutoConnect;
 
-                SelectedFocusLevel = (int)(customDataView.CalibrationGuiData.SelectedFocusLevel * 1000);
-                IsAutoConnect = customDataView.AutoConnect;
-
-                // Captured before InitCameraFieldSize, which can clamp the size to the maximum.
-                int prevFieldWidthPixel = FieldWidthPixel;
-                int prevFieldHeightPixel = FieldHeightPixel;
-                InitCameraFieldSize();
+                // Binning changes the pixel count per axis by 2. When the binning choice changed,
+                // the size is converted, e.g. 1280 × 1024 becomes 640 × 512 when switching binning
+                // on.
+                var oldCameraWidth = FieldWidthPixel;
+                var oldCameraHeight = FieldHeightPixel;
+                RetrieveCameraParamAndUpdateMembers();
                 IsDirty = true;
-
                 IsSettingsDialogCancelled = false;
-
-                // Toggling binning halves or doubles the pixel size. For example, 2048 × 1024
-                // becomes 1024 × 512, and the camera is reconnected to apply it.
-                if (IsCombinePixels != _isPreviousCombinePixels)
+                if (IsCombinePixels != _oldIsCombinePixels)
                 {
                     if (IsCombinePixels)
                     {
-                        FieldWidthPixel = prevFieldWidthPixel / 2;
-                        FieldHeightPixel = prevFieldHeightPixel / 2;
+                        FieldWidthPixel = oldCameraWidth / 2;
+                        FieldHeightPixel = oldCameraHeight / 2;
                     }
                     else
                     {
-                        FieldWidthPixel = prevFieldWidthPixel * 2;
-                        FieldHeightPixel = prevFieldHeightPixel * 2;
+                        FieldWidthPixel = oldCameraWidth * 2;
+                        FieldHeightPixel = oldCameraHeight * 2;
                     }
-                    _isPreviousCombinePixels = IsCombinePixels;
+                    // Updated so a later confirm does not convert the size a second time.
+                    _oldIsCombinePixels = IsCombinePixels;
+                    // Reconnects so the camera's limits are read again under the new binning.
                     Connect();
                 }
-
-                // Re-subscribes the link-lost handler on whatever device exists after a possible
-                // reconnect, without duplicating it.
+                // Remove before add keeps exactly one registration, whether or not Connect ran.
                 if (_device != null)
                 {
-                    _device.OnLinkDisconnected -= OnLinkDisconnected_Callback;
-                    _device.OnLinkDisconnected += OnLinkDisconnected_Callback;
+                    _device.OnLinkDisconnected -= OnLinkDisconnected;
+                    _device.OnLinkDisconnected += OnLinkDisconnected;
                 }
 
-                customDataView.FieldWidthMaxPixel = FieldWidthMaxPixel;
-                customDataView.FieldHeightMaxPixel = FieldHeightMaxPixel;
+                view.FieldWidthMaxPixel = FieldWidthMaxPixel;
+                view.FieldHeightMaxPixel = FieldHeightMaxPixel;
             }
         }
 
+        /// <summary>
+        /// Returns false without a device. A positive wantedBinningValue changes binning first,
+        /// while 0 leaves it as is. The size actually set is passed to the base class.
+        /// </summary>
         public override bool SetCameraFieldSize(int wantedWidthPixel, int wantedHeightPixel, int wantedBinningValue)
         {
             if (_device == null)
+            {
                 return false;
+            }
+            var binningChanged = false;
 
-            bool reconnected = false;
-            // This reads the same parameter that receives w below. The wanted size is compared
-            // against the current ROI, not the sensor maximum.
-            long currentWidthPixel = _device.Parameters.GetIntegerValue(rsJAICamera.csWidthMaxAsString);
-            long currentHeightPixel = _device.Parameters.GetIntegerValue(rsJAICamera.csHeightMaxAsString);
-            int currentBinningValue = (int)_device.Parameters.GetIntegerValue(rsJAICamera.csAvgAsString);
+            long width = _device.Parameters.GetIntegerValue("Width");
+            long height = _device.Parameters.GetIntegerValue("Height");
+            int binning = (int)_device.Parameters.GetIntegerValue("BinningHorizontal");
 
             using (InterruptStreaming())
             {
-                // A binning change alters the sensor geometry, so the size is reread, and after
-                // the ROI is set the device is reconnected and the field size is applied again.
-                if (wantedBinningValue > 0 && currentBinningValue != wantedBinningValue)
+                if (wantedBinningValue > 0 && binning != wantedBinningValue)
                 {
                     SetIsCombinePixels(wantedBinningValue > 1, IsAveragePixels);
-                    InitCameraFieldSize();
-                    reconnected = true;
+                    RetrieveCameraParamAndUpdateMembers();
+                    binningChanged = true;
                 }
 
-                if (wantedWidthPixel != currentWidthPixel || wantedHeightPixel != currentHeightPixel)
+                if (wantedWidthPixel != width || wantedHeightPixel != height)
                 {
-                    CalcReducedWidthHeightAndOffsets(wantedWidthPixel, wantedHeightPixel,
-                        out int w, out int h, out int x, out int y);
+                    CalcReducedWidthHeightAndOffsets(wantedWidthPixel, wantedHeightPixel, out int w, out int h, out int x, out int y);
 
-                    // Reset the ROI offsets in order to make sure no range violation occurs
-                    // while setting width and height.
-                    _device.Parameters.SetIntegerValue(rsJAICamera.csROIOffsetXAsString, 0);
-                    _device.Parameters.SetIntegerValue(rsJAICamera.csROIOffsetYAsString, 0);
-
-                    _device.Parameters.SetIntegerValue(rsJAICamera.csWidthMaxAsString, w);
-                    _device.Parameters.SetIntegerValue(rsJAICamera.csHeightMaxAsString, h);
-                    _device.Parameters.SetIntegerValue(rsJAICamera.csROIOffsetXAsString, x);
-                    _device.Parameters.SetIntegerValue(rsJAICamera.csROIOffsetYAsString, y);
+                    // Offsets are zeroed before Width and Height change because offset plus size
+                    // must stay within the sensor maximum. The centred offsets are written
+                    // afterwards.
+                    _device.Parameters.SetIntegerValue("OffsetX", 0);
+                    _device.Parameters.SetIntegerValue("OffsetY", 0);
+                    _device.Parameters.SetIntegerValue("Width", w);
+                    _device.Parameters.SetIntegerValue("Height", h);
+                    _device.Parameters.SetIntegerValue("OffsetX", x);
+                    _device.Parameters.SetIntegerValue("OffsetY", y);
 
                     wantedWidthPixel = w;
                     wantedHeightPixel = h;
                 }
+                var result = base.SetCameraFieldSize(wantedWidthPixel, wantedHeightPixel, 0);
 
-                // Width and height passed on are the rounded values, not the caller's.
-                bool result = base.SetCameraFieldSize(wantedWidthPixel, wantedHeightPixel, 0);
-
-                if (reconnected)
+                if (binningChanged)
                 {
+                    // After a binning change the device is reconnected and the base size is
+                    // applied again.
                     Connect();
                     base.SetCameraFieldSize(wantedWidthPixel, wantedHeightPixel, 0);
                 }
-
                 return result;
             }
         }
 
-        public override void CalcReducedWidthHeightAndOffsets(int wantedWidth, int wantedHeight,
-            out int w, out int h, out int x, out int y)
+        /// <summary>
+        /// Centres a region on the sensor. Width is rounded up to a multiple of 16 and grown by 16
+        /// until the offset is also a multiple of 16: wanted 1000 with max 2448 gives w 1008 and x
+        /// 720. Height only needs an even offset: wanted 1001 with max 2048 gives y 523, so h
+        /// becomes 1003 and y 522. Values below the minimum are raised to it, with no upper clamp.
+        /// </summary>
+        public override void CalcReducedWidthHeightAndOffsets(int wantedWidth, int wantedHeight, out int w, out int h, out int x, out int y)
         {
-            // Sizes below the camera minimum are raised first, so the loops below only ever grow
-            // the size.
             if (wantedWidth < FieldWidthMinPixel)
+            {
                 wantedWidth = FieldWidthMinPixel;
-
+            }
             if (wantedHeight < FieldHeightMinPixel)
+            {
                 wantedHeight = FieldHeightMinPixel;
+            }
 
-            const int rangeWidth = 16;
-            const int rangeHeight = 1; // smallest height worked with OpenLoopMarking ... but would be 2, resulting in 44666 lines
-            bool redoCalc;
+            bool ok;
             do
             {
-                // Width is rounded up to a multiple of 16 and the centring offset x must also be a
-                // multiple of 16, so the wanted width grows by 16 until both hold. With
-                // FieldWidthMaxPixel 2048 and a wanted 1000: w = 1008 gives x = 520 (520 % 16 =
-                // 8), so retry with 1016: w = 1024, x = 512.
-                w = (int)Math.Ceiling(wantedWidth / (double)rangeWidth) * rangeWidth;
+                w = (int)Math.Ceiling(wantedWidth / 16.0) * 16;
                 x = (FieldWidthMaxPixel - w) / 2;
-
                 // Exact centring on a multiple of 16 is only possible when the maximum width is
                 // congruent to 0 or 1 modulo 16; otherwise the offset is rounded down below.
-                redoCalc = x % rangeWidth != 0 && FieldWidthMaxPixel % rangeWidth <= 1;
-                if (redoCalc) wantedWidth += rangeWidth;
-            }
-            while (redoCalc);
-            x -= x % rangeWidth;
+                ok = x % 16 == 0 || FieldWidthMaxPixel % 16 > 1;
+                if (!ok)
+                {
+                    wantedWidth += 16;
+                }
+            } while (!ok);
+            x -= x % 16;
+
 
             do
             {
-                // With rangeHeight 1, h equals the wanted height; only the offset y must be even,
-                // so the height grows by 2 until it is. With FieldHeightMaxPixel 1000 and a wanted
-                // 501: y = 499 / 2 = 249 (odd), so retry with 503: y = 497 / 2 = 248.
-                h = (int)Math.Ceiling(wantedHeight / (double)rangeHeight) * rangeHeight;
+                h = (int)Math.Ceiling(wantedHeight / 1.0) * 1;
                 y = (FieldHeightMaxPixel - h) / 2;
-
-                redoCalc = y % 2 != 0;
-                if (redoCalc) wantedHeight += 2;
-            }
-            while (redoCalc);
+                ok = y % 2 == 0;
+                if (!ok)
+                {
+                    wantedHeight += 2;
+                }
+            } while (!ok);
         }
 
         /// <summary>
-        /// If applying fails, a message is shown and the properties keep their values. The open
-        /// dialog is still reset to the maximum.
+        /// Resets to the full sensor. When isToApply is false, only the open dialog is updated. A
+        /// failure while applying is shown as a message, not rethrown.
         /// </summary>
         public override void ResetCameraFieldSize(bool isToApply)
         {
@@ -912,9 +944,7 @@ namespace OBNELIN.Marker.CamerasPlugin.JAICamera
                 }
                 catch
                 {
-                    MessageBox.Show(rsJAICamera.csMessageWarningPreviousCameraWidth,
-                        rsJAICamera.csCaptionWarningPreviousCameraWidth,
-                        MessageBoxButton.OK, MessageBoxImage.Hand);
+                    MessageBox.Show("Use the camera settings dialog to reset the field size.", "Field size reset error", MessageBoxButton.OK, MessageBoxImage.Error);
                 }
             }
 
@@ -924,110 +954,132 @@ namespace OBNELIN.Marker.CamerasPlugin.JAICamera
                 _settingsView.FieldHeightPixel = FieldHeightMaxPixel;
             }
         }
-
+        
         /// <summary>
-        /// Refreshes the gain limits from the camera. Out-of-range values are ignored and true is
-        /// still returned.
+        /// Reads the gain range on every call and stores it in GainMin and GainMax. A value outside
+        /// the range is not applied, and true is returned either way.
         /// </summary>
         protected override bool SetGainOnCamera(double gain)
         {
-            PvGenFloat gainParameter = (PvGenFloat)_device.Parameters.Get(rsJAICamera.csGainAsString);
-            GainMin = gainParameter.Min;
-            GainMax = gainParameter.Max;
-
+            var gainGen = (PvGenFloat)_device.Parameters.Get("Gain");
+            GainMin = gainGen.Min;
+            GainMax= gainGen.Max;
             if (gain >= GainMin && gain <= GainMax)
             {
-                _device.Parameters.SetFloatValue(rsJAICamera.csGainAsString, gain);
+                _device.Parameters.SetFloatValue("Gain", gain);
             }
-
-            return true;
-        }
-
-        protected override bool SetIsAutoGainOnCamera(bool isAutoGain)
-        {
-            string autoGainMode = isAutoGain ? rsJAICamera.csGainAutoOn : rsJAICamera.csGainAutoOff;
-            var gainAuto = _device.Parameters.Get(rsJAICamera.csGainAutoAsString);
-            // Auto gain is written only where the camera implements it and allows writing.
-            if (gainAuto.IsImplemented && gainAuto.IsWritable)
-            {
-                _device.Parameters.SetEnumValue(rsJAICamera.csGainAutoAsString, autoGainMode);
-            }
-
             return true;
         }
 
         /// <summary>
-        /// The limits and the written value use the same factor of 1000 as InitCameraFieldSize.
+        /// Skipped on models where GainAuto is not implemented or not writable.
+        /// </summary>
+        protected override bool SetIsAutoGainOnCamera(bool isAutoGain)
+        {
+            var gainAutoValue = isAutoGain ? "Continuous" : "Off";
+
+            var autoGainGen = _device.Parameters.Get("GainAuto");
+            if (autoGainGen.IsImplemented && autoGainGen.IsWritable)
+            {
+                _device.Parameters.SetEnumValue("GainAuto", gainAutoValue);
+            }
+            return true;
+        }
+
+        /// <summary>
+        /// The range is read in microseconds and kept in milliseconds, so 2.5 ms is written as
+        /// 2500.
         /// </summary>
         protected override bool SetExposureTimeOnCamera(double exposureTime)
         {
-            PvGenFloat exposureParameter = (PvGenFloat)_device.Parameters.Get(rsJAICamera.csExposureAsString);
-            double tmpExposureTime = exposureTime;
-            ExposureTimeMin = exposureParameter.Min / 1000;
-            ExposureTimeMax = exposureParameter.Max / 1000;
+            var exposureTimeGen = (PvGenFloat)_device.Parameters.Get("ExposureTime");
+            var wantedExposureTime = exposureTime;
 
-            if (tmpExposureTime >= ExposureTimeMin && tmpExposureTime <= ExposureTimeMax)
+            ExposureTimeMin = exposureTimeGen.Min / 1000;
+            ExposureTimeMax = exposureTimeGen.Max / 1000;
+            if (wantedExposureTime >= ExposureTimeMin && wantedExposureTime <= ExposureTimeMax)
             {
-                _device.Parameters.SetFloatValue(rsJAICamera.csExposureAsString, tmpExposureTime * 1000);
+                _device.Parameters.SetFloatValue("ExposureTime", wantedExposureTime * 1000);
             }
-
             return true;
         }
 
         protected override bool SetIsAutoBrightnessOnCamera(bool autoBrightness)
         {
-            throw new NotSupportedException(rsJAICamera.csNotSupportedAutoBrightness);
+            throw new NotSupportedException("JAICamera does not support SetIsAutoBrightness");
         }
 
         protected override bool SetIsAutoExposureOnCamera(bool autoExposure)
         {
-            throw new NotSupportedException(rsJAICamera.csNotSupportedAutoExposure);
+            throw new NotSupportedException("JAICamera does not support SetIsAutoExposure");
         }
 
         /// <summary>
-        /// Pushes the cached properties to a freshly connected device. It does nothing without one.
+        /// Writes the values held here to a freshly connected camera. Does nothing without a
+        /// device.
         /// </summary>
         protected override void SetCurrentParameterValuesOnCamera()
         {
             if (_device == null)
+            {
                 return;
+            }
 
             SetGainOnCamera(Gain);
             SetExposureTimeOnCamera(ExposureTime);
             SetIsAutoGainOnCamera(IsAutoGain);
-
             SetIsCombinePixelsOnCamera(IsCombinePixels, IsAveragePixels);
         }
 
         /// <summary>
-        /// Both averaging parameters are set to 2 when combining and to 1 otherwise.
+        /// Binning is applied equally on both axes, with a factor of 1 or 2. The mode is written
+        /// only where BinningHorizontalMode exists and is writable.
         /// </summary>
         protected override bool SetIsCombinePixelsOnCamera(bool isCombinePixels, bool isAveragePixels)
         {
-            int averaging = isCombinePixels ? 2 : 1;
-            string pixelGrabMode = isAveragePixels ? rsJAICamera.csAvgColSum : rsJAICamera.csColSum;
+            var factorBinning = isCombinePixels ? 2 : 1;
+            var binningModeValue = isAveragePixels ? "Average" : "Sum";
 
-            _device.Parameters.SetIntegerValue("AvgVert", averaging);
-            _device.Parameters.SetIntegerValue(StringTable.GetText364(), averaging);
+            _device.Parameters.SetIntegerValue("BinningHorizontal", factorBinning);
+            _device.Parameters.SetIntegerValue("BinningVertical", factorBinning);
 
-            PvGenParameter phbm = _device.Parameters.Get(rsJAICamera.csPixelHorizontalBinningMode);
-            if (phbm != null && phbm.IsImplemented && phbm.IsWritable)
+            var binningModeGen = _device.Parameters.Get("BinningHorizontalMode");
+            if (binningModeGen != null && binningModeGen.IsImplemented && binningModeGen.IsWritable)
             {
-                _device.Parameters.SetEnumValue("PixelHorizontalBinningMode", pixelGrabMode);
+                _device.Parameters.SetEnumValue("BinningHorizontalMode", binningModeValue);
             }
 
             return true;
         }
 
-        /// <summary>
-        /// Mirrors the factor into the open dialog.
-        /// </summary>
         public override void SetRectificationCropFactor(int cropFactor)
         {
             RectificationCropFactor = cropFactor;
-
             if (IsSettingsDialogOpen)
+            {
                 _settingsView.RectificationCropFactor = cropFactor;
+            }
+        }
+
+        /// <summary>
+        /// Cameras are matched by serial number, which is what the dialog stores as CameraID.
+        /// </summary>
+        private bool Filter(PvDeviceInfo x)
+        {
+            return (x.SerialNumber == CameraID);
+        }
+
+        private bool AllowConnect(PvDeviceInfo x)
+        {
+            return (x.SerialNumber == CameraID);
+        }
+
+        /// <summary>
+        /// Reached through the dispatcher from Initialize.
+        /// </summary>
+        private void HandleCameraConnectedStateChanged()
+        {
+            _settingsView.IsConnected = IsConnected;
         }
     }
 }

@@ -1,17 +1,3 @@
-using Emgu.CV;
-using Emgu.CV.CvEnum;
-using Emgu.CV.Structure;
-using GlmSharp;
-using MahApps.Metro.Controls;
-using PvDotNet;
-using OBNELIN.Marker.Common.BusinessObject;
-using OBNELIN.Marker.Common.GUI;
-using OBNELIN.Marker.Common.PluginInterface;
-using OBNELIN.Marker.Device;
-using OBNELIN.Marker.Device.ScanHead;
-using OBNELIN.Marker.Configuration;
-using OBNELIN.Shared.GUI;
-using OBNELIN.MarkerPlugin.Devices.ScanHead;
 using System;
 using System.Collections.ObjectModel;
 using System.Linq;
@@ -19,687 +5,703 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Threading;
-using System.Drawing.Imaging;
+using MahApps.Metro.Controls.Dialogs;
 using OBNELIN.Marker.CamerasPlugin.Properties;
-using static OBNELIN.Marker.CamerasPlugin.JAICamera.BasePluginCamera;
+using OBNELIN.Marker.Common.GUI;
+using OBNELIN.Marker.Configuration;
+using OBNELIN.Marker.Device;
+using OBNELIN.Marker.Device.ScanHead;
+using OBNELIN.MarkerPlugin.Devices.ScanHead;
+using OBNELIN.Shared.GUI;
+using PvDotNet;
 
 namespace OBNELIN.Marker.CamerasPlugin.JAICamera
 {
-  /// <summary>
-  /// Interaction logic for JAICameraSettingView.xaml
-  /// </summary>
-  public partial class JAICameraSettingView : BaseBindableView, ITabbedView, IHelpView
-  {
-    
-    private BaseScanHead lastScanHead;
-    /// <summary>
-    /// Static, so the suppression is shared by every instance of this view while it is set.
-    /// </summary>
-    private static bool noRectificationDataWarningPrompt;
-    /// <summary>
-    /// Polls the camera for changes every 100 ms on the UI thread. It runs only between Loaded and
-    /// Unloaded.
-    /// </summary>
-    private readonly DispatcherTimer checkActivity = new DispatcherTimer();
-
-    private ObservableCollection<BaseScanHead> scanHeads = new ObservableCollection<BaseScanHead>();
-    
-    /// <summary>
-    /// When false, switching away from an assigned scan head asks before calibration data is
-    /// discarded.
-    /// </summary>
-    private bool dictionaryToKeep = true;
-    /// <summary>
-    /// Event to be raised when the 'active tab index' of the TabControl has been changed
-    /// (so that the view can be resized)
-    /// </summary>
-    public event Action<int> ActiveTabIndexChanged;
-
-    public Action<int> AddScanHead { get; set; } 
-
-    private JAICamera Camera
-    {
-      get { return DataContext as JAICamera; }
-    } 
-
-    public Action<BaseDeviceController, Action> ShowDevice{ get; set; }
-
-    internal IDeviceManager DeviceManager { get; set; }
-
-    private InfoGuiData infoGuiData;
-    public InfoGuiData InfoGuiData
-    {
-      get { return infoGuiData; }
-      set
-      {
-        SetProperty(ref infoGuiData, value);
-        Dispatcher.CurrentDispatcher.Invoke(() => infoControl.CameraInfo = infoGuiData); // for updating panel on update information
-      }
-    }
-
-    private CalibrationGuiData calibrationGuiData;
-    public CalibrationGuiData CalibrationGuiData
-    {
-      get => calibrationGuiData;
-      set
-      {
-        SetProperty(ref calibrationGuiData, value);
-        calibrationControl.CalibrationGuiData = calibrationGuiData;
-        calibrationControl.Camera = calibrationGuiData.Camera;
-      }
-    }
-
-    private string cameraID;
-
-    public string CameraID
-    {
-      get { return cameraID; }
-      set
-      {
-        SetProperty(ref cameraID, value);
-        RaisePropertyChanged(nameof(IsConnectButtonEnabled));
-      }
-    }
-
-    private PvDeviceInfo cameraInfo;
-    public PvDeviceInfo CameraInfo
-    {
-      get { return cameraInfo; }
-      set
-      {
-        SetProperty(ref cameraInfo, value);
-        SelectOrAddCamera(value, true);
-        // Runs after the combo box sync. A null CameraInfo clears CameraID, which disables
-        // Connect.
-        CameraID = cameraInfo?.SerialNumber;
-        RaisePropertyChanged(nameof(IsConnectButtonEnabled));
-      }
-    }
-
-    private ObservableCollection<PvDeviceInfo> cameraInfos;
-    public ObservableCollection<PvDeviceInfo> CameraInfos
-    {
-      get => cameraInfos;
-      set => SetProperty(ref cameraInfos, value);
-    }
-
-    /// <summary>
-    /// Raised from the CameraID and CameraInfo setters, since it has no backing field.
-    /// </summary>
-    public bool IsConnectButtonEnabled => !string.IsNullOrEmpty(CameraID);
-
-    
-    #region ScanHead
-
-    public ObservableCollection<BaseScanHead> ScanHeads
-    {
-      get => scanHeads;
-      private set => scanHeads = value;
-    }
-
-    #endregion ScanHead
-
-    /// <summary>
-    /// Three possible values are given:
-    /// -1, if camera device controller dialog is closed
-    /// 0, if GeneralTab is selected
-    /// 1, if RectificationTab is selected
-    /// </summary>
-    private int mainTabIndex;
-    public int MainTabIndex
-    {
-      get => mainTabIndex;
-      set
-      {
-        SetProperty(ref mainTabIndex, value);
-        invokeActiveTabIndexChanged();
-      }
-    }
-
-    private bool autoConnect;
-    public bool AutoConnect
-    {
-      get => autoConnect;
-      set => SetProperty(
-        ref autoConnect,
-        value);
-    }
-    public bool IsDictionaryToKeep { get => dictionaryToKeep; set => dictionaryToKeep = value; }
-    
-    private BaseScanHead lens;
-    public BaseScanHead ScanHead
-    {
-      get => lens;
-      set
-      {
-        // Recorded on every assignment, even an unchanged one, so the warning can restore the
-        // selection that was there before.
-        lastScanHead = lens;
-        SetProperty(
-          ref lens,
-          value);
-      }
-    }
-    private bool scanHeadAssigned;
-    public bool IsScanHeadAssigned
-    {
-      get => scanHeadAssigned;
-      set => SetProperty(
-        ref scanHeadAssigned,
-        value);
-    }
-
-    private bool hasScanHeadLensMounted;
-    public bool HasScanHeadLensMounted
-    {
-      get => hasScanHeadLensMounted;
-      set
-      {
-        SetProperty(ref hasScanHeadLensMounted, value);
-        // Forwarded to the camera, so DataContext must already be a JAICamera.
-        Camera.HasScanHeadLensMounted = value;
-      }
-    }
-
-    private int rectificationCropFactor;
-    public int RectificationCropFactor
-    {
-      get => rectificationCropFactor;
-      set
-      {
-        SetProperty(ref rectificationCropFactor, value);
-        Camera.RectificationCropFactor = value;
-      }
-    }
-
-    private Visibility cropFactorVisibility;
-    public Visibility CropFactorVisibility
-    {
-      get => cropFactorVisibility;
-      set => SetProperty(ref cropFactorVisibility, value);
-    }
-
-    private double downscaleFactor = 0.1;
-    public double DownscaleFactor
-    {
-      get => downscaleFactor;
-      set => SetProperty(ref downscaleFactor, value);
-    }
-    #region ConnectStatus
-
-    private bool isConnected;
-    public bool IsConnected
-    {
-      get => isConnected;
-      set
-      {
-        SetProperty(ref isConnected, value);
-        RaisePropertyChanged(nameof(IsNotConnected));
-      }
-    }
-
-    public bool IsNotConnected
-    {
-      get { return !IsConnected; }
-    }
-
-    #endregion ConnectStatus
-    private int fieldWidthPixel;
-    public int FieldWidthPixel
-    {
-      get => fieldWidthPixel;
-      set
-      {
-        SetProperty(ref fieldWidthPixel, value);
-        calibrationControl.FieldWidthPixel = fieldWidthPixel;
-        RaisePropertyChanged(nameof(IsResetButtonEnabled));
-      }
-    }
-
-
-    private int fieldWidthMinPixel;
-
-    public int FieldWidthMinPixel
-    {
-      get => fieldWidthMinPixel;
-      set => SetProperty(ref fieldWidthMinPixel, value);
-    }
-
-    private int fieldWidthMaxPixel;
-
-    public int FieldWidthMaxPixel
-    {
-      get => fieldWidthMaxPixel;
-      set => SetProperty(ref fieldWidthMaxPixel, value);
-    }
-
-
-    private int fieldHeightPixel;
-    public int FieldHeightPixel
-    {
-      get => fieldHeightPixel;
-      set
-      {
-        SetProperty(ref fieldHeightPixel, value);
-        calibrationControl.FieldHeightPixel = fieldHeightPixel;
-        RaisePropertyChanged(nameof(IsResetButtonEnabled));
-      }
-    }
-
-    /// <summary>
-    /// True while the field is cropped below the sensor maximum, e.g. width 2000 with a maximum of
-    /// 2560. Only the width and height setters raise the change.
-    /// </summary>
-    public bool IsResetButtonEnabled => FieldWidthPixel != FieldWidthMaxPixel || FieldHeightPixel != FieldHeightMaxPixel;
-
-    private int fieldHeightMinPixel;
-
-    public int FieldHeightMinPixel
-    {
-      get => fieldHeightMinPixel;
-      set => SetProperty(ref fieldHeightMinPixel, value);
-    }
-
-    private int fieldHeightMaxPixel;
-    public int FieldHeightMaxPixel
-    {
-      get => fieldHeightMaxPixel;
-      set => SetProperty(ref fieldHeightMaxPixel, value);
-    }
-    
-    internal BasePluginCamera.CalibrationDataSetClass CalibrationDataSet
-    {
-      get => calibrationControl.CalibrationGuiData.CalibrationDataSet;
-      set {
-        calibrationControl.CalibrationGuiData.CalibrationDataSet = value;
-        // Fields are refreshed from the top-left position whenever a new data set is assigned.
-        calibrationControl.PutRectificationDataIntoGuiFields(RectificationPositionEnum.TopLeft);
-      }
-    }
-
-    public IConfigurationManager ConfigurationManager
-    {
-      get => calibrationControl.ConfigurationManager;
-      set => calibrationControl.ConfigurationManager = value;
-    }
-
-    #region Options
-
-    private bool isToFlip;
-    public bool IsToFlip
-    {
-      get => isToFlip;
-      set => SetProperty(ref isToFlip, value);
-    }
-
-    #endregion
-
-    #region AnalogControls
-
-    private double gainMin;
-    public double GainMin
-    {
-      get => gainMin;
-      set => SetProperty(ref gainMin, value);
-    }
-
-    private double gainMax;
-    public double GainMax
-    {
-      get => gainMax;
-      set => SetProperty(ref gainMax, value);
-    }
-
-    private double gain;
-    public double Gain
-    {
-      get => gain;
-      set => SetProperty(ref gain, value);
-    }
-
-    public bool IsGainEnabled => IsConnected && !isAutoGain;
-
-    private bool isAutoGain;
-    public bool IsAutoGain
-    {
-      get => isAutoGain;
-      set
-      {
-        SetProperty(ref isAutoGain, value);
-        RaisePropertyChanged(nameof(IsGainEnabled));
-      }
-    }
-
-    private double minExposureTime;
-    public double MinExposureTime
-    {
-      get => minExposureTime;
-      set => SetProperty(ref minExposureTime, value);
-    }
-
-    private double maxExposureTime;
-    public double MaxExposureTime
-    {
-      get => maxExposureTime;
-      set => SetProperty(ref maxExposureTime, value);
-    }
-
-    private double exposureTime;
-    public double ExposureTime
-    {
-      get => exposureTime;
-      set => SetProperty(ref exposureTime, value);
-    }
-
-    private bool isCombinePixels;
-    public bool IsCombinePixels
-    {
-      get => isCombinePixels;
-      set => SetProperty(ref isCombinePixels, value);
-    }
-
-    private bool isAveragePixels;
-    public bool IsAveragePixels
-    {
-      get => isAveragePixels;
-      set => SetProperty(ref isAveragePixels, value);
-    }
-
-    private bool isSumPixels;
-    public bool IsSumPixels
-    {
-      get => isSumPixels;
-      set => SetProperty(ref isSumPixels, value);
-    }
-
-    #endregion
-
-    public bool IsReadingFromGuiForbidden
-    {
-      // Reading is forbidden while no calibration data is attached.
-      get => calibrationGuiData == null || calibrationGuiData.IsReadingFromGuiForbidden;
-      set
-      {
-        // Without calibration data the value is discarded.
-        if (calibrationGuiData != null)
-        {
-          calibrationGuiData.IsReadingFromGuiForbidden = value;
-        }
-      }
-    }
-
-    public int PenNumber => calibrationControl.GetPenNumberFromPenIndex();
-
-    public JAICameraSettingView()
-    {
-      InitializeComponent();
-
-      DataContextChanged += CameraSettingView_DataContextChanged;
-      checkActivity.Tick += CheckActivity_Tick;
-      checkActivity.Interval = new TimeSpan(0, 0, 0, 0, 100);
-    }
-
-    private void CheckActivity_Tick(object sender, EventArgs eventArgs)
-    {
-      if (Camera == null)
-      {
-        return;
-      }
-
-      // The flag is cleared before refreshing, so a change the camera makes during the refresh is
-      // picked up on the next tick.
-      if (Camera.IsDirty)
-      {
-        Camera.IsDirty = false;
-        ShowCameraData();
-        calibrationControl.ShowCameraData();
-        calibrationControl.CalibrationGuiData.SetButtonStates(Camera);
-      }
-    }
-
-    /// <summary>
-    /// Each maximum is set before its current value, because the width and height setters
-    /// re-evaluate IsResetButtonEnabled against the maximum.
-    /// </summary>
-    private void ShowCameraData()
-    {
-      FieldWidthMinPixel = Camera.FieldWidthMinPixel;
-      FieldWidthMaxPixel = Camera.FieldWidthMaxPixel;
-      FieldWidthPixel = Camera.FieldWidthPixel;
-      FieldHeightMinPixel = Camera.FieldHeightMinPixel;
-      FieldHeightMaxPixel = Camera.FieldHeightMaxPixel;
-      FieldHeightPixel = Camera.FieldHeightPixel;
-
-      IsToFlip = Camera.IsToFlip;
-
-      GainMin = Camera.GainMin;
-      GainMax = Camera.GainMax;
-      Gain = Camera.Gain;
-      IsAutoGain = Camera.IsAutoGain;
-
-      MinExposureTime = Camera.ExposureTimeMin;
-      MaxExposureTime = Camera.ExposureTimeMax;
-      ExposureTime = Camera.ExposureTime;
-
-      IsCombinePixels = Camera.IsCombinePixels;
-      IsAveragePixels = Camera.IsAveragePixels;
-    }
-
-    private void CameraSettingView_DataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
-    {
-      // Keeps the connect buttons in step with the state of the newly assigned camera.
-      IsConnected = Camera.IsConnected;
-    }
-
-    private void invokeActiveTabIndexChanged()
-    {
-      // Tabs differ in size, so the host window is resized to fit the newly shown tab.
-      Window parent = Window.GetWindow(this);
-      if (parent != null) parent.SizeToContent = SizeToContent.WidthAndHeight;
-      ActiveTabIndexChanged?.Invoke(mainTabIndex);
-    }
-
-    public string GetHelpID()
-    {
-      // Index 0 is the General tab. Any other index maps to the calibration help page.
-      if (mainTabControl.SelectedIndex == 0)
-        return PLUGIN_CAMERA_USERGUIDE_HELP_WATHC4_HELP_DEVICECAMERADIALOG_MAINPAGE_HTM;
-      else
-        return PLUGIN_CAMERA_USERGUIDE_HELP_WATHC4_HELP_DEVICECAMERADIALOG_CALIBRATION_HTM;
-    }
-
-    private void Refresh(object sender, RoutedEventArgs e)
-    {
-      var cur = Cursor;
-      Cursor = Cursors.Wait;
-      var list = Camera.RetrieveCameraInfos();
-      CameraInfos = new ObservableCollection<PvDeviceInfo>(list);
-      
-      cameraComboBox.SelectedIndex = 0;
-      // The serial number is read from the item text, starting four characters after the first
-      // colon. Without a colon, IndexOf gives -1 and the text is read from index 3.
-      string s = (string)cameraComboBox.SelectedItem;
-      if (s != null)
-      {
-        var cameraInfo = s.Substring(s.IndexOf(":") + 4);
-        CameraInfo = CameraInfos.FirstOrDefault(c => c.SerialNumber == cameraInfo);
-        CameraID = CameraInfo?.SerialNumber;
-      }
-      Cursor = cur;
-    }
-
-
-    private void Test(object sender, RoutedEventArgs e)
-    {
-    }
-
-    private void Connect(object sender, RoutedEventArgs e)
-    {
-      /// get All data and fill view
-      Camera.ScanHead = ScanHead;
-      var cameraString = (string)cameraComboBox.SelectedItem;
-      // Here the item text is matched against DisplayID, while Refresh matches the parsed serial
-      // number.
-      CameraInfo = CameraInfos.FirstOrDefault(c => c.DisplayID == cameraString);
-      /// do real connect
-      Camera.Connect(CameraInfo.SerialNumber);
-      IsConnected = Camera.IsConnected;
-      // Limits and values are re-read after connecting, because they come from the connected
-      // device.
-      ShowCameraData();
-    }
-
-    private void Disconnect(object sender, RoutedEventArgs e)
-    {
-      Camera.Disconnect();
-      IsConnected = Camera.IsConnected;
-    }
-
-    private void NoLens(object sender, RoutedEventArgs e)
-    {
-      ScanHead = null;
-    }
-
-    private void Reset(object sender, RoutedEventArgs e)
-    {
-      Camera.ResetCameraFieldSize(false);
-    }
-
-    private void ShowDeviceDialog(object sender, ExecutedRoutedEventArgs e)
-    {
-      ShowDevice?.Invoke(e.Parameter as BaseDeviceController, ReAssignScanHeadComboBox);
-    }
-
-    private void AddScanHeadDevice(object sender, ExecutedRoutedEventArgs e)
-    {
-      // The alias is generated from the "ScanHead" base so that it does not collide with an
-      // existing device name.
-      string alias = DeviceManager.GenerateUniqueDeviceName<BaseScanHead>("ScanHead");
-      var scanHead = DeviceManager.AddDevice(alias, typeof(GenericScanHead)) as GenericScanHead;
-      ScanHeads.Add(scanHead as BaseScanHead);
-      AddScanHead?.Invoke(0);
-      // Opens the dialog for the device just added. Closing it reassigns the combo box so the new
-      // name is shown.
-      ShowDevice?.Invoke(ScanHeads.Last(), ReAssignScanHeadComboBox);
-    }
-
-    /// <summary>
-    /// Sets the static flag so that the null-then-restore round trip below neither prompts nor
-    /// reinitializes calibration data; clearing and restoring ScanHead forces the bound selection
-    /// to refresh, and the flag is cleared only after the combo box holds the restored lens.
-    /// </summary>
-    private void ReAssignScanHeadComboBox()
-    {
-      var lens = this.lens;
-      noRectificationDataWarningPrompt = true;
-      ScanHead = null;
-      ScanHead = lens;
-      // A new collection instance makes the combo box rebuild its items, so a name edited in the
-      // device dialog shows up.
-      ScanHeads = new ObservableCollection<BaseScanHead>(ScanHeads);  //To update combobox item text
-      RaisePropertyChanged(nameof(ScanHeads));
-      scanHeadComboBox.SelectedItem = lens;
-      noRectificationDataWarningPrompt = false;
-    }
-
-    /// <summary>
-    /// If this function finds out that the CameraInfo through the parameter (actually the newly selected CameraInfo from the selection changed event),
-    /// has not been added to the CameraInfos collection yet, then adds the CameraInfo to that collection
-    /// </summary>
-    /// <param name="cameraInfo">Camera info.</param>
-    /// <param name="newCameraSelected">If set to <c>true</c> new camera selected.</param>
-    private void SelectOrAddCamera(PvDeviceInfo cameraInfo, bool newCameraSelected)
-    {
-      if (cameraInfo == null) return;
-      // The index is taken before any add, so a camera appended here is not the one selected
-      // below.
-      int index = findCameraInCameraComboBox(cameraInfo.SerialNumber);
-      if (index < 0)
-      {
-        CameraInfos.Add(cameraInfo);
-        RaisePropertyChanged(nameof(CameraInfos));
-      }
-      if (newCameraSelected) cameraComboBox.SelectedIndex = index;
-    }
-
-    /// <summary>
-    /// Returns the first entry whose serial number matches, or -1 when none does.
-    /// </summary>
-    private int findCameraInCameraComboBox(string serial)
-    {
-      for (int i = 0; i < CameraInfos.Count; i++)
-      {
-        if (CameraInfos[i].SerialNumber == serial)
-          return i;
-      }
-      return -1;
-    }
-
-    private void CameraSetting_OnLoaded(object sender, RoutedEventArgs e)
-    {
-      checkActivity.Start();
-      Camera.IsSettingsDialogOpen = true;
-      // The crop factor control appears only if Left Shift is held at the moment the view loads.
-      CropFactorVisibility = Keyboard.IsKeyDown(Key.LeftShift) ? Visibility.Visible : Visibility.Collapsed;
-
-      calibrationControl.sp_DownscaleFlags.Visibility  = calibrationControl.birasterDownscale.Visibility =
-        calibrationControl.skewCorr.Visibility = calibrationControl.butComputeDownscale.Visibility = Visibility.Collapsed;
-    }
-
-    private void CameraSetting_OnUnloaded(object sender, RoutedEventArgs e)
-    {
-      // The timer stops first so no refresh runs while calibration is aborted and settings are
-      // reset.
-      checkActivity.Stop();
-      if (Camera.IsCalibrationInProgress)
-      {
-        Camera.HandleCalibration(new HandleCalibrationEventArgs(CalibrationCommands.Abort));
-      }
-      Camera.IsSettingsDialogOpen = false;
-      // Settings are reset only after the dialog is marked closed.
-      if (Camera.IsSettingsDialogCancelled) { Camera.ResetCameraSettings(); }
-    }
-
-    /// <summary>
-    /// Uses lens as the new selection and lastScanHead as the previous one. Does nothing while a
-    /// programmatic reassignment is running. When calibration data is not kept and a scan head was
-    /// assigned before, the user must confirm the loss first.
-    /// </summary>
-    private void UpdateRectificationFieldsOnScanHeadComboBoxUpdated(object sender, SelectionChangedEventArgs e)
-    {
-      if (noRectificationDataWarningPrompt)
-        return;
-      else if (!dictionaryToKeep && lastScanHead != null && !RectificationDataWarning())
-        return;
-
-      IsScanHeadAssigned = lens != null;
-      Camera.ScanHead = lens;
-      // dictionaryToKeep decides whether existing calibration data survives the scan head change.
-      calibrationControl.CalibrationGuiData.InitializeCalibrationDataSet(lens, dictionaryToKeep);
-
-      Camera.RearrangeCalibrationData();
-      // The GUI fields are refilled from the bottom-left position after the camera rearranges its
-      // data.
-      calibrationControl.PutRectificationDataIntoGuiFields(RectificationPositionEnum.BottomLeft);
-    }
-
-    /// <summary>
-    /// Returns false on Cancel after putting the previous scan head back. The flag stops that
-    /// restore from raising this warning again.
-    /// </summary>
-    private bool RectificationDataWarning()
-    {
-      var caption = CameraGUIResources.CalibrationDeletedWarning;
-      var title = CameraGUIResources.Warning;
-      var res = MessageBox.Show(caption, title, MessageBoxButton.OKCancel, MessageBoxImage.Warning);
-      if (res == MessageBoxResult.Cancel)
-      {
-        noRectificationDataWarningPrompt = true;
-        ScanHead = lastScanHead;
-        noRectificationDataWarningPrompt = false;
-        return false;
-      }
-      return true;
-    }
-  }
+	/// <summary>
+	/// Interaction logic for JAICameraSettingView.xaml
+	/// </summary>
+	public partial class JAICameraSettingView : BaseBindableView, ITabbedView, IHelpView
+	{
+		/// <summary>
+		/// This flag is static, so every instance of the view shares it. It is set while code
+		/// changes the selection, so MainComboBox_SelectionChanged skips its reassignment work.
+		/// </summary>
+		static bool _updateComboBoxSelectionInProgress = false;
+
+		/// <summary>
+		/// The ScanHead setter stores the previous value here before every change, so a cancelled
+		/// reassignment can restore it.
+		/// </summary>
+		private BaseScanHead _oldScanHead;					// the previous scan head
+
+		/// <summary>
+		/// Hides the base DataContext and yields null when the context is not a JAICamera.
+		/// </summary>
+		private new JAICamera DataContext => base.DataContext as JAICamera;
+
+		private readonly DispatcherTimer _refreshTimer = new DispatcherTimer();
+
+
+
+		public event Action<int> ActiveTabIndexChanged;
+
+		#region Construction and destruction
+
+		public JAICameraSettingView()
+		{
+			InitializeComponent();
+			DataContextChanged += TSIJCameraPlugin_DataContextChanged;
+			_refreshTimer.Tick += _refreshTimer_Tick;
+			// Polls every 100 ms.
+			_refreshTimer.Interval = new TimeSpan(0, 0, 0, 0, 100);
+		}
+
+		/// <summary>
+		/// Polls the camera's IsDirty flag on the UI thread. The flag is cleared before copying, so
+		/// a change made during the copy stays flagged and is picked up on the next tick.
+		/// </summary>
+		void _refreshTimer_Tick(object sender, EventArgs e)
+		{
+			if (DataContext == null)
+				return;
+
+			if (DataContext.IsDirty)
+			{
+				DataContext.IsDirty = false;
+				CopyCameraPropertiesToGui();
+				CalibrationUserControl.ShowCameraData();
+				CalibrationUserControl.CalibrationGuiData.SetButtonStates(DataContext);
+			}
+		}
+
+		/// <summary>
+		/// Copies camera state into the bindable properties. The field width and height setters
+		/// also push the values into the calibration control.
+		/// </summary>
+		private void CopyCameraPropertiesToGui()
+		{
+			FieldWidthMinPixel = DataContext.FieldWidthMinPixel;
+			FieldWidthMaxPixel = DataContext.FieldWidthMaxPixel;
+			FieldWidthPixel = DataContext.FieldWidthPixel;
+			FieldHeightMinPixel = DataContext.FieldHeightMinPixel;
+			FieldHeightMaxPixel = DataContext.FieldHeightMaxPixel;
+			FieldHeightPixel = DataContext.FieldHeightPixel;
+
+			IsToFlip = DataContext.IsToFlip;
+
+			GainMin = DataContext.GainMin;
+			GainMax = DataContext.GainMax;
+			Gain = DataContext.Gain;
+			IsAutoGain = DataContext.IsAutoGain;
+			MinExposureTime = DataContext.ExposureTimeMin;
+			MaxExposureTime = DataContext.ExposureTimeMax;
+			ExposureTime = DataContext.ExposureTime;
+			IsCombinePixels = DataContext.IsCombinePixels;
+			IsAveragePixels = DataContext.IsAveragePixels;
+		}
+
+		/// <summary>
+		/// Requires the new data context to be a JAICamera.
+		/// </summary>
+		private void TSIJCameraPlugin_DataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
+		{
+			IsConnected = DataContext.IsConnected;
+		}
+
+		/// <summary>
+		/// Lets the window resize to the newly shown tab before listeners are told.
+		/// </summary>
+		private void OnActiveTabIndexChanged()
+		{
+			var parentWindow = Window.GetWindow(this);
+			if (parentWindow != null)
+				parentWindow.SizeToContent = SizeToContent.WidthAndHeight;
+
+			ActiveTabIndexChanged?.Invoke(_mainTabIndex);
+		}
+
+		#endregion
+
+		#region ITabbedView Members
+
+		/// <summary>
+		/// The help topic follows the selected tab. Index 0 is the camera dialog and any other
+		/// index is the calibration page.
+		/// </summary>
+		public string GetHelpID()
+		{
+			if (MainTabControl.SelectedIndex == 0)
+				return "nameddest_Chapter_Camera-dialog";
+			else
+				return "nameddest_Chapter_Calibrating-the-camera-image";
+		}
+
+		#endregion
+
+		#region Properties
+
+		public Action<int> AddScanHead { get; set; }
+
+		public Action<BaseDeviceController, Action> ShowDevice { get; set; }
+
+		internal IDeviceManager DeviceManager { get; set; }
+
+		private InfoGuiData _infoGuiData;
+		public InfoGuiData InfoGuiData
+		{
+			get { return _infoGuiData; }
+			set 
+			{
+				SetProperty(ref _infoGuiData, value, () => InfoGuiData);
+				Dispatcher.CurrentDispatcher.Invoke(() => InfoUserControl.CameraInfo = _infoGuiData);
+			}
+		}
+
+		private CalibrationGuiData _calibrationGuiData;
+		public CalibrationGuiData CalibrationGuiData
+		{
+			get { return _calibrationGuiData; }
+			set
+			{
+				SetProperty(ref _calibrationGuiData, value, () => CalibrationGuiData);
+				CalibrationUserControl.CalibrationGuiData = _calibrationGuiData;
+				// The camera is read from the new value, so null cannot be assigned here.
+				CalibrationUserControl.Camera = _calibrationGuiData.Camera;
+			}
+		}
+
+		private string _cameraID;
+		public string CameraID
+		{
+			get { return _cameraID; }
+			set
+			{
+				SetProperty(ref _cameraID, value, () => CameraID);
+				RaisePropertyChanged(()=>IsConnectButtonEnabled);
+			}
+		}
+
+		private PvDeviceInfo _cameraInfo;
+		public PvDeviceInfo CameraInfo
+		{
+			get { return _cameraInfo; }
+			set
+			{
+				SetProperty(ref _cameraInfo, value, () => CameraInfo);
+				// Adds a device that is not yet listed and selects it. A null value gives CameraID
+				// "", which disables Connect.
+				AddCameraInfo(value,true);
+				CameraID = _cameraInfo == null ? "" : _cameraInfo.SerialNumber;
+				RaisePropertyChanged(()=>IsConnectButtonEnabled);
+			}
+		}
+
+		public ObservableCollection<PvDeviceInfo> CameraInfos
+		{
+			get { return _cameraInfos; }
+			set
+			{
+				SetProperty(ref _cameraInfos, value, ()=>CameraInfos);
+			}
+		}
+
+		/// <summary>
+		/// Connect is enabled only once a serial number is known.
+		/// </summary>
+		public bool IsConnectButtonEnabled => !string.IsNullOrEmpty(CameraID);
+
+		private ObservableCollection<BaseScanHead> _scanHeads = new ObservableCollection<BaseScanHead>();
+		public ObservableCollection<BaseScanHead> ScanHeads
+		{
+			get { return _scanHeads; }
+			private set { _scanHeads = value; }
+		}
+
+		private int _mainTabIndex;
+		public int MainTabIndex
+		{
+			get { return _mainTabIndex; }
+			set
+			{
+				SetProperty(ref _mainTabIndex, value, () => MainTabIndex);
+				OnActiveTabIndexChanged();
+			}
+		}
+
+		private bool _isAutoConnect;
+		public bool AutoConnect
+		{
+			get { return _isAutoConnect; }
+			set { SetProperty(ref _isAutoConnect, value, () => AutoConnect); }
+		}
+
+		private bool _isDictionaryToKeep = true;
+		public bool IsDictionaryToKeep
+		{
+			get { return _isDictionaryToKeep; }
+			set { _isDictionaryToKeep = value; }
+		}
+
+		private BaseScanHead _scanHead;
+		public BaseScanHead ScanHead
+		{
+			get { return _scanHead; }
+			set
+			{
+				// The previous head is remembered even when the same head is assigned again.
+				_oldScanHead = _scanHead;
+				SetProperty(ref _scanHead, value, () => ScanHead);
+			}
+		}
+
+		private bool _isScanHeadAssigned;
+		public bool IsScanHeadAssigned
+		{
+			get { return _isScanHeadAssigned; }
+			set { SetProperty(ref _isScanHeadAssigned, value, () => IsScanHeadAssigned); }
+		}
+
+		private bool _hasScanHeadLensMounted;
+		public bool HasScanHeadLensMounted
+		{
+			get { return _hasScanHeadLensMounted; }
+			set
+			{
+				SetProperty(ref _hasScanHeadLensMounted, value, () => HasScanHeadLensMounted);
+				// to be compatible with the story before "aktuelle_vG-Optik_eingebaut" became dependent on the Scan Head
+				DataContext.HasScanHeadLensMounted = value;
+			}
+		}
+
+		private int _rectificationCropFactor;
+		public int RectificationCropFactor
+		{
+			get => _rectificationCropFactor;
+			set
+			{
+				SetProperty(ref _rectificationCropFactor, value, () => RectificationCropFactor);
+                // to be compatible with the story before "RectificationCropFactor" became dependent on the Scan Head
+                DataContext.RectificationCropFactor = value;
+            }
+		}
+
+		private Visibility _cropFactorVisibility;
+		public Visibility CropFactorVisibility
+		{
+			get { return _cropFactorVisibility; }
+			set
+			{
+				SetProperty(ref _cropFactorVisibility, value, () => CropFactorVisibility);
+			}
+		}
+
+		private double _downscaleFactor = 0.1;
+		public double DownscaleFactor
+		{
+			get { return _downscaleFactor; }
+			set
+			{
+				SetProperty(ref _downscaleFactor, value, () => DownscaleFactor);
+			}
+		}
+
+		private bool _isConnected = false;
+		public bool IsConnected
+		{
+			get { return _isConnected ; }
+			set
+			{
+				SetProperty(ref _isConnected, value, () => IsConnected);
+				RaisePropertyChanged(() => IsNotConnected);
+			}
+		}
+
+		public bool IsNotConnected => !IsConnected;
+
+		private int _fieldWidthPixel = 1;
+		public int FieldWidthPixel
+		{
+			get { return _fieldWidthPixel; }
+			set
+			{
+				SetProperty(ref _fieldWidthPixel, value, () => FieldWidthPixel);
+				CalibrationUserControl.FieldWidthPixel = _fieldWidthPixel;
+				RaisePropertyChanged(() => IsResetButtonEnabled);
+			}
+		}
+
+		private int _fieldWidthMinPixel = 1;
+		public int FieldWidthMinPixel
+		{
+			get { return _fieldWidthMinPixel; }
+			set { SetProperty(ref _fieldWidthMinPixel, value, () => FieldWidthMinPixel); }
+		}
+
+		private int _fieldWidthMaxPixel = 1;
+		public int FieldWidthMaxPixel
+		{
+			get { return _fieldWidthMaxPixel; }
+			set { SetProperty(ref _fieldWidthMaxPixel, value, () => FieldWidthMaxPixel); }
+		}
+
+		private int _fieldHeightPixel = 1;
+		public int FieldHeightPixel
+		{
+			get { return _fieldHeightPixel; }
+			set
+			{
+				SetProperty(ref _fieldHeightPixel, value, () => FieldHeightPixel);
+				CalibrationUserControl.FieldHeightPixel = _fieldHeightPixel;
+				RaisePropertyChanged(() => IsResetButtonEnabled);
+			}
+		}
+
+		/// <summary>
+		/// Reset is offered while either dimension is below its sensor maximum. For example, 1024 x
+		/// 768 on a 1280 x 1024 maximum enables it.
+		/// </summary>
+		public bool IsResetButtonEnabled => FieldWidthPixel != FieldWidthMaxPixel || !(FieldHeightPixel == FieldHeightMaxPixel);
+
+		private int _fieldHeightMinPixel = 1;
+		public int FieldHeightMinPixel
+		{
+			get { return _fieldHeightMinPixel; }
+			set { SetProperty(ref _fieldHeightMinPixel, value, () => FieldHeightMinPixel); }
+		}
+
+		private int _fieldHeightMaxPixel = 1;
+		public int FieldHeightMaxPixel
+		{
+			get { return _fieldHeightMaxPixel; }
+			set { SetProperty(ref _fieldHeightMaxPixel, value, () => FieldHeightMaxPixel); }
+		}
+
+		internal BasePluginCamera.CalibrationDataSetClass CalibrationDataSet
+		{
+			get { return CalibrationUserControl.CalibrationGuiData.CalibrationDataSet; }
+
+			set
+			{
+				CalibrationUserControl.CalibrationGuiData.CalibrationDataSet = value;
+				CalibrationUserControl.PutRectificationDataIntoGuiFields(RectificationPositionEnum.TopLeft);
+			}
+		}
+
+		public IConfigurationManager ConfigurationManager
+		{
+			get { return CalibrationUserControl.ConfigurationManager; }
+			set { CalibrationUserControl.ConfigurationManager = value; }
+		}
+
+		private bool _isToFlip;
+		public bool IsToFlip
+		{
+			get { return _isToFlip; }
+			set { SetProperty(ref _isToFlip, value, () => IsToFlip); }
+		}
+
+		private double _gainMin;
+		public double GainMin
+		{
+			get { return _gainMin; }
+			set { SetProperty(ref _gainMin, value, () => GainMin); }
+		}
+
+		private double _gainMax;
+		public double GainMax
+		{
+			get { return _gainMax; }
+			set { SetProperty(ref _gainMax, value, () => GainMax); }
+		}
+
+		private double _gain;
+		public double Gain
+		{
+			get { return _gain; }
+			set { SetProperty(ref _gain, value, () => Gain); }
+		}
+
+		public bool IsGainEnabled
+		{
+			// Gain can be edited only when connected and not in auto gain mode.
+			get { return IsConnected && !IsAutoGain; }
+		}
+
+		private bool _isAutoGain;
+		public bool IsAutoGain
+		{
+			get { return _isAutoGain; }
+			set
+			{
+				SetProperty(ref _isAutoGain, value, () => IsAutoGain);
+				RaisePropertyChanged(() => IsGainEnabled);
+			}
+		}
+
+		private double _minExposureTime;
+		public double MinExposureTime
+		{
+			get { return _minExposureTime; }
+			set { SetProperty(ref _minExposureTime, value, () => MinExposureTime); }
+		}
+
+		private double _maxExposureTime;
+		public double MaxExposureTime
+		{
+			get { return _maxExposureTime; }
+			set { SetProperty(ref _maxExposureTime, value, () => MaxExposureTime); }
+		}
+
+		private double _exposureTime;
+		public double ExposureTime
+		{
+			get { return _exposureTime; }
+			set { SetProperty(ref _exposureTime, value, () => ExposureTime); }
+		}
+
+		private bool _isCombinePixels;
+		public bool IsCombinePixels
+		{
+			get { return _isCombinePixels; }
+			set { SetProperty(ref _isCombinePixels, value, () => IsCombinePixels); }
+		}
+
+		private bool _isAveragePixels;
+		public bool IsAveragePixels
+		{
+			get { return _isAveragePixels; }
+			set { SetProperty(ref _isAveragePixels, value, () => IsAveragePixels); }
+		}
+
+		private bool _isSumPixels = false;
+		public bool IsSumPixels
+		{
+			get { return _isSumPixels; }
+			set { SetProperty(ref _isSumPixels, value, () => IsSumPixels); }
+		}
+
+		public bool IsReadingFromGuiForbidden
+		{
+			// Without calibration data, reading from the GUI counts as forbidden and writes are
+			// dropped.
+			get { return _calibrationGuiData == null ? true : _calibrationGuiData.IsReadingFromGuiForbidden; }
+			set { if (_calibrationGuiData != null ) _calibrationGuiData.IsReadingFromGuiForbidden = value; }
+		}
+
+
+		public int PenNumber
+		{
+			get
+			{
+				return CalibrationUserControl.GetPenNumberFromPenIndex();
+			}
+		}
+
+		private ObservableCollection<PvDeviceInfo> _cameraInfos;
+
+		#endregion
+
+		#region Event handlers (For controls without properties)
+		/// <summary>
+		/// Re-enumerates the cameras and selects the first entry. The entry text must contain "SN:
+		/// " followed by the serial number, and +4 skips that marker: "Cam SN: 1234" gives "1234".
+		/// </summary>
+		private void RefreshClicked(object sender, RoutedEventArgs e)
+		{
+			var cursor = Cursor;
+			Cursor = Cursors.Wait;
+			var dialogInfos = DataContext.RetrieveCameraInfos();
+			CameraInfos = new ObservableCollection<PvDeviceInfo>(dialogInfos);
+			MainComboBox.SelectedIndex = 0;
+			var mainEntry = MainComboBox.SelectedItem as string;
+			if (mainEntry != null)
+			{
+				var startIndex = mainEntry.IndexOf("SN: ") + 4;
+				var serialNumber = mainEntry.Substring(startIndex);
+				CameraInfo = CameraInfos.FirstOrDefault(i => i.SerialNumber == serialNumber);
+				CameraID= CameraInfo?.SerialNumber;
+			}
+			Cursor = cursor;
+		}
+
+		private void NoOpClicked(object sender, RoutedEventArgs e)
+		{
+		}
+
+		/// <summary>
+		/// The scan head is handed to the camera before connecting. The selected combo text must
+		/// equal the DisplayID of an entry in CameraInfos.
+		/// </summary>
+		private void ConnectClicked(object sender, RoutedEventArgs e)
+		{
+			DataContext.ScanHead = ScanHead;
+			var deviceName = MainComboBox.SelectedItem as string;
+			CameraInfo = CameraInfos.FirstOrDefault(i => i.DisplayID == deviceName);
+			DataContext.Connect(CameraInfo.SerialNumber);
+			IsConnected = DataContext.IsConnected;
+			CopyCameraPropertiesToGui();
+		}
+
+		private void DisconnectClicked(object sender, RoutedEventArgs e)
+		{
+			DataContext.Disconnect();
+			IsConnected = DataContext.IsConnected;
+		}
+
+		private void ParseClicked(object sender, RoutedEventArgs e)
+		{
+			ScanHead = null;
+		}
+
+		private void ResetCameraFieldSizeClicked(object sender, RoutedEventArgs e)
+		{
+			// Resets the field size without saving it to file.
+			DataContext.ResetCameraFieldSize(isToApply: false);
+		}
+
+		private void OnShowDevice(object sender, ExecutedRoutedEventArgs args)
+		{
+			ShowDevice?.Invoke(args.Parameter as BaseDeviceController, RefreshScanHeadView);
+		}
+
+		/// <summary>
+		/// Creates a generic head with a name that is unique among scan heads and adds it to the
+		/// local list. It then opens its editor, which refreshes the view when done.
+		/// </summary>
+		private void TSIJCameraPlugin_AddScanHead(object sender, ExecutedRoutedEventArgs args)
+		{
+			var devicename = DeviceManager.GenerateUniqueDeviceName<BaseScanHead>("Generic deflection unit");
+			var sh = DeviceManager.AddDevice(devicename, typeof(GenericScanHead))
+				as GenericScanHead;
+			ScanHeads.Add(sh);
+			AddScanHead?.Invoke(0);
+			ShowDevice?.Invoke(ScanHeads.Last(), RefreshScanHeadView);
+		}
+		#endregion
+
+		#region Combo boxes
+		/// <summary>
+		/// Forces the bindings to re-read. Setting null and then the same head raises a change even
+		/// for an unchanged object. A new collection makes the combo rebuild its items. The guard
+		/// keeps the selection handler from treating these steps as user choices.
+		/// </summary>
+		private void RefreshScanHeadView()
+		{
+			var oldScanHead = ScanHead;
+			_updateComboBoxSelectionInProgress = true;
+			ScanHead = null;
+			ScanHead = oldScanHead;
+			ScanHeads = new ObservableCollection<BaseScanHead>(ScanHeads);
+			RaisePropertyChanged(()=>ScanHeads);
+			SilScanHeadComboBox.SelectedItem = oldScanHead;
+			_updateComboBoxSelectionInProgress = false;
+		}
+
+		/// <summary>
+		/// A device is added only if its serial number is not yet listed. The selection index is
+		/// looked up before the add.
+		/// </summary>
+		private void AddCameraInfo(PvDeviceInfo info, bool setSelectionAction)
+		{
+			if (info == null)
+				return ;
+
+			int info_index = DeviceSerialNumberIndex(info.SerialNumber);
+
+			if (info_index < 0)
+			{	
+				CameraInfos.Add(info);
+				RaisePropertyChanged(()=>CameraInfos);
+			}
+
+			if (setSelectionAction)
+				MainComboBox.SelectedIndex = info_index;
+		}
+
+		/// <summary>
+		/// Linear search by serial number; returns -1 when it is absent.
+		/// </summary>
+		private int DeviceSerialNumberIndex(string SerialNumber)
+		{
+			for (int i = 0; i < CameraInfos.Count; i++)
+				if (CameraInfos[i].SerialNumber == SerialNumber)
+					return i;
+
+			return -1;
+		}
+
+		#endregion
+
+		/// <summary>
+		/// The crop factor controls are visible only if Left Shift is held while the view loads.
+		/// </summary>
+		private void JAICameraView_Loaded(object sender, RoutedEventArgs e)
+		{
+			_refreshTimer.Start();
+			DataContext.IsSettingsDialogOpen = true;
+
+			CropFactorVisibility = Keyboard.IsKeyDown(Key.LeftShift) ? Visibility.Visible : Visibility.Collapsed;
+			CalibrationUserControl._DebugControlsStackPanel.Visibility = Visibility.Collapsed;
+			CalibrationUserControl._CropFactorControlsStackPanel.Visibility = Visibility.Collapsed;
+			CalibrationUserControl._CalibrateToAbsolutePositionsStackPanel.Visibility = Visibility.Collapsed;
+			CalibrationUserControl._calibrationOrderRadioButtonsStackPanel.Visibility = Visibility.Collapsed;
+		}
+
+		/// <summary>
+		/// Polling stops first. A running calibration is aborted before the dialog is marked
+		/// closed. A cancelled dialog restores the earlier camera settings.
+		/// </summary>
+		private void TSIJCameraPlugin_Unloaded(object sender, RoutedEventArgs e)
+		{
+			_refreshTimer.Stop();
+
+			if (DataContext.IsCalibrationInProgress)
+				DataContext.HandleCalibration(new BasePluginCamera.HandleCalibrationEventArgs(BasePluginCamera.CalibrationCommands.Abort));
+
+			DataContext.IsSettingsDialogOpen = false;
+			
+			if (DataContext.IsSettingsDialogCancelled)
+				DataContext.ResetCameraSettings();
+		}
+
+		/// <summary>
+		/// When the dictionary is not kept and a head was assigned before, the user must confirm
+		/// that the calibration will be discarded. The head is given to the camera before its
+		/// calibration data set is initialized, rearranged and shown.
+		/// </summary>
+		private void MainComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
+		{
+			if (_updateComboBoxSelectionInProgress)
+				return;
+
+			if ( !IsDictionaryToKeep && _oldScanHead != null && !AskAndProceedIfCalibrationIsDeleted() )
+				return;
+
+			IsScanHeadAssigned = _scanHead != null;
+			DataContext.ScanHead = _scanHead;
+			CalibrationUserControl.CalibrationGuiData.InitializeCalibrationDataSet(_scanHead, IsDictionaryToKeep);
+			DataContext.RearrangeCalibrationData();
+			CalibrationUserControl.PutRectificationDataIntoGuiFields(RectificationPositionEnum.BottomLeft);
+		}
+
+		/// <summary>
+		/// On Cancel, the previous head is restored under the guard so the restore does not
+		/// re-enter the selection handler. Returns true on OK.
+		/// </summary>
+		private bool AskAndProceedIfCalibrationIsDeleted()
+		{
+
+			string msg = CameraGUIResources.CalibrationDeletedWarning;
+			string caption = CameraGUIResources.Warning;
+			var result = MessageBox.Show(msg, caption, MessageBoxButton.OKCancel, MessageBoxImage.Warning);
+			if (result == MessageBoxResult.Cancel)
+			{
+				_updateComboBoxSelectionInProgress = true;
+				ScanHead = _oldScanHead;
+				_updateComboBoxSelectionInProgress = false;
+				return false;
+			}
+			return true;
+		}
+	}
 }

@@ -1,19 +1,40 @@
+using System.Windows;
 using System.Windows.Input;
 
 namespace OBNELIN.Marker.CamerasPlugin.JAICamera
 {
     /// <summary>
-    /// Routed commands for the settings view. Each property returns one static instance, so
-    /// bindings and handlers match.
+    /// Routed commands for the settings view. Each is one static instance, so every binding and
+    /// handler refers to the same command object.
     /// </summary>
     public static class JAICameraSettingsCommands
     {
-        private static readonly RoutedCommand AddScanHead                 = new RoutedCommand();
-        private static readonly RoutedCommand RemoveScanHead              = new RoutedCommand();
-        private static readonly RoutedCommand EditDevice                  = new RoutedCommand();
+        public static RoutedCommand AddScanHeadCommand
+        {
+            get
+            {
+                return scanHeadAddCommand;
+            }
+        }
 
-        public static RoutedCommand AddScanHeadCommand                 { get { return AddScanHead; } }
-        public static RoutedCommand RemoveScanHeadCommand              { get { return RemoveScanHead; } }
-        public static RoutedCommand EditDeviceCommand                  { get { return EditDevice; } }
+        public static RoutedCommand RemoveScanHeadCommand
+        {
+            get
+            {
+                return scanHeadRemoveCommand;
+            }
+        }
+
+        public static RoutedCommand EditDeviceCommand
+        {
+            get
+            {
+                return editDeviceCommand;
+            }
+        }
+
+        private static readonly RoutedCommand scanHeadAddCommand = new RoutedCommand();
+        private static readonly RoutedCommand scanHeadRemoveCommand = new RoutedCommand();
+        private static readonly RoutedCommand editDeviceCommand = new RoutedCommand();
     }
 }
