@@ -139,7 +139,7 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
                 this.IsResetCameraFieldSizeEnabled = Camera.IsCameraFieldSizeReduced;
                 this.IsSaveTilesEnabled = Camera.ScanFieldImage != null && !IsTilingInProgress && !ie;
                 this.IsSaveLiveEnabled = IsLiveImageChecked && !IsTilingInProgress && !ie;
-                // moved from 049 src/Views/ClickAndTeachViewModel.3.cs (PollCameraState): the preview and
+                // moved from 049 src/Views/ClickAndTeachViewModel.EventsPollingAndLiveView.cs (PollCameraState): the preview and
                 // tiling buttons here, the live image restarted after a tiling run below
                 if (!_isPreviewInProgress)
                 {

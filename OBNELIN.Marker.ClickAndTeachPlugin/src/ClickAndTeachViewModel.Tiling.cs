@@ -53,7 +53,7 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
         private (int neededRows, int neededCols) CalcNeededRowAndColNum(double widthWrld, double heightWrld, bool isTileAll) =>
             CalculateTilingDimensions(widthWrld, heightWrld, isTileAll);
 
-        // moved from 049 src/Views/ClickAndTeachViewModel.2.cs
+        // moved from 049 src/Views/ClickAndTeachViewModel.StateAndConstructors.cs
         List<BasePluginCamera> _sequenceOfUsedCameras = new List<BasePluginCamera>();
 
         /// <summary>
@@ -98,7 +98,7 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
         }
 
 
-        // moved from 049 src/Views/ClickAndTeachViewModel.4.cs
+        // moved from 049 src/Views/ClickAndTeachViewModel.CalibrationAndTiling.cs
         public void StartStopLiveImage()
         {
             // When the camera is not connected, only the check box is reset and streaming is left
@@ -124,7 +124,7 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
         }
 
 
-        // moved from 049 src/Views/ClickAndTeachViewModel.5.cs
+        // moved from 049 src/Views/ClickAndTeachViewModel.TilingCalculations.cs
         private bool StartPickingThread(object parameters)
         {
             // Only one tiling run is allowed at a time.
@@ -628,7 +628,7 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
         }
 
 
-        // moved from 049 src/Views/ClickAndTeachViewModel.6.cs
+        // moved from 049 src/Views/ClickAndTeachViewModel.FieldGeometry.cs
         /// <summary>
         /// jumps, if needed, to the new point in scan field wrld and
         /// sets giving point.
@@ -1066,7 +1066,7 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
         }
 
 
-        // moved from 049 src/Views/ClickAndTeachViewModel.7.cs
+        // moved from 049 src/Views/ClickAndTeachViewModel.Empty.cs
         /// <summary>
         /// gives all the VectorgraphicPath's within the selection from JobItemHolder.IsSelected.
         /// also takes into account if elements or layers are selected
@@ -1637,7 +1637,7 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
             _eventAggregator.GetEvent<SetProcessTransformationEvent>().Publish((_oldProcessTrafoOffset, _oldProcessTrafoScale, _oldProcessTrafoRotation));
         }
 
-        // moved from 049 src/Views/ClickAndTeachViewModel.3.cs
+        // moved from 049 src/Views/ClickAndTeachViewModel.EventsPollingAndLiveView.cs
         private bool SetFocus()
         {
             var scanController = GetUsedScanController(_camera);
@@ -1663,7 +1663,7 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
             return true;
         }
 
-        // moved from 049 src/Views/ClickAndTeachViewModel.8.cs
+        // moved from 049 src/Views/ClickAndTeachViewModel.ManualCalibrationJob.cs
         private void CreateManualOrAutoCalibrationJob(bool isRectificationJob)
         {
             _camera.CameraState = BasePluginCamera.State.Idle;
