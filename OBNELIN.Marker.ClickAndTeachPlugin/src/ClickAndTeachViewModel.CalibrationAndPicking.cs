@@ -51,39 +51,39 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
                 ShowMessage(GUIResources.ClickAndTeachConfigurationError, errorMessage);
             }
 
-            if (ig)
+            if (_calibrationPhase1Active)
             {
-                ig = false;
-                hf.GetEvent<ResolutionCalibrationFinishedEvent>().Publish(true);
+                _calibrationPhase1Active = false;
+                _eventAggregator.GetEvent<ResolutionCalibrationFinishedEvent>().Publish(true);
             }
 
-            if (ih)
+            if (_calibrationPhase2Active)
             {
-                ih = false;
+                _calibrationPhase2Active = false;
 
                 Camera.CenterOffsetWorld = new dvec2(je, jf);
                 Camera.IsDirty = true;
-                hf.GetEvent<CenterCalibrationFinishedEvent>().Publish(true);
+                _eventAggregator.GetEvent<CenterCalibrationFinishedEvent>().Publish(true);
             }
 
-            if (ii || ij)
+            if (_calibrationPhase3Active || _calibrationPhase4Active)
             {
-                ii = false;
-                ij = false;
-                hf.GetEvent<WaveLengthCalibrationFinishedEvent>().Publish(true);
+                _calibrationPhase3Active = false;
+                _calibrationPhase4Active = false;
+                _eventAggregator.GetEvent<WaveLengthCalibrationFinishedEvent>().Publish(true);
             }
 
-            if (ik)
+            if (_calibrationPhase5Active)
             {
-                ik = false;
-                hf.GetEvent<RectificationCalibrationFinishedEvent>().Publish(true);
+                _calibrationPhase5Active = false;
+                _eventAggregator.GetEvent<RectificationCalibrationFinishedEvent>().Publish(true);
             }
 
-            hf.GetEvent<ChangeJobVisibilityEvent>().Publish(closeDialog);
-            hf.GetEvent<ClickAndTeachTilingOrCalibratingEvent>().Publish(false);
-            if (kz != null && kz.IsTraceEnabled)
+            _eventAggregator.GetEvent<ChangeJobVisibilityEvent>().Publish(closeDialog);
+            _eventAggregator.GetEvent<ClickAndTeachTilingOrCalibratingEvent>().Publish(false);
+            if (_logger != null && _logger.IsTraceEnabled)
             {
-                kz?.Trace(ViewModels.ClickAndTeach.PPressureEffect);
+                _logger?.Trace(ViewModels.ClickAndTeach.PPressureEffect);
             }
             Camera.CameraState = BasePluginCamera.State.Idle;
             Camera.IsDirty = true;
@@ -93,15 +93,15 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
         {
             // Without a visible rectangle nothing can be tiled, so the camera is returned to idle
             // before leaving.
-            if (GetCurrentVisibleRectangle(hm) == null)
+            if (GetCurrentVisibleRectangle(_camera) == null)
             {
                 Camera.CameraState = BasePluginCamera.State.Idle;
                 return;
             }
 
             (dvec3 centerPointWrld, double rectWrldWidth, double rectWrldHeight) = GetCurrentVisibleRectangle(
-                kt,
-                ku);
+                _tilingUpperLeftCorner,
+                _tilingLowerRightCorner);
 
             // Each tile covers only the overlapping fraction of the camera field, so the count is
             // rounded up. For example, a height of 100 with a field height of 20 and an effective
@@ -118,12 +118,12 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
             List<dvec3> pointListWrld =
                 GenerateWorldLinePattern(centerPointWrld, true, numbOfRows, numbOfCols, true);
 
-            // An image is only awaited when the caller does not block on the result and both kw
-            // and kx are set.
-            var waitForImage = !waitForResult && kw && kx;
+            // An image is only awaited when the caller does not block on the result and both _isCalibrationViaTangoPlugin
+            // and _isKeyCheckBlockedForValueCalibration are set.
+            var waitForImage = !waitForResult && _isCalibrationViaTangoPlugin && _isKeyCheckBlockedForValueCalibration;
             // The third parameter of CreatePickingSettings is named waitForResult, and the second
             // is waitForImage. The values are passed in that positional order.
-            ClickAndTeachPickingSettings pickingSettings = CreatePickingSettings(pointListWrld,!kw | waitForResult, waitForImage);
+            ClickAndTeachPickingSettings pickingSettings = CreatePickingSettings(pointListWrld,!_isCalibrationViaTangoPlugin | waitForResult, waitForImage);
             pickingSettings.CenterPointWorld = centerPointWrld;
             pickingSettings.PointList = pointListWrld;
             pickingSettings.UpdateCTPanel = !waitForResult;
@@ -254,8 +254,8 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
                 { HelpMessageDialog.ActionsKey, actions },
             };
 
-            hi.ShowDialog(HelpMessageDialog.DialogName, parameters, res => { });
-            ie = false;
+            _dialogService.ShowDialog(HelpMessageDialog.DialogName, parameters, res => { });
+            _calibrationPhase6Active = false;
 
             Camera.CameraState = BasePluginCamera.State.Idle;
             Camera.IsDirty = true;
@@ -286,8 +286,8 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
                 { HelpMessageDialog.ActionsKey, actions },
             };
 
-            hi.ShowDialog(HelpMessageDialog.DialogName, parameters, res => { });
-            ie = false;
+            _dialogService.ShowDialog(HelpMessageDialog.DialogName, parameters, res => { });
+            _calibrationPhase6Active = false;
 
             Camera.CameraState = BasePluginCamera.State.Idle;
             Camera.IsDirty = true;
@@ -350,11 +350,11 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
             Camera.IsDirty = true;
             Camera.CameraState = BasePluginCamera.State.Idle;
             
-            if (kz != null && kz.IsTraceEnabled)
+            if (_logger != null && _logger.IsTraceEnabled)
             {
-                kz?.Trace(ViewModels.ClickAndTeach.PPressureEffect + guideLinePositions.Item1 + " / " + guideLinePositions.Item2);
-                kz?.Trace(ViewModels.ClickAndTeach.PPressureEffect + Camera.FieldWidthWorld + " / " + Camera.FieldHeightWorld);
-                kz?.Trace(ViewModels.ClickAndTeach.PPressureEffect + Camera.PixelWidthWorld + " / " + Camera.PixelHeightWorld);
+                _logger?.Trace(ViewModels.ClickAndTeach.PPressureEffect + guideLinePositions.Item1 + " / " + guideLinePositions.Item2);
+                _logger?.Trace(ViewModels.ClickAndTeach.PPressureEffect + Camera.FieldWidthWorld + " / " + Camera.FieldHeightWorld);
+                _logger?.Trace(ViewModels.ClickAndTeach.PPressureEffect + Camera.PixelWidthWorld + " / " + Camera.PixelHeightWorld);
             }
 
             var message = ViewModels.ClickAndTeach.PPressureEffect
@@ -429,9 +429,9 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
             Camera.IsDirty = true;
             Camera.CameraState = BasePluginCamera.State.Idle;
 
-            if (kz != null && kz.IsTraceEnabled)
+            if (_logger != null && _logger.IsTraceEnabled)
             {
-                kz?.Trace(ViewModels.ClickAndTeach.PPressureEffect + Camera.CenterOffsetWorld.x + ViewModels.ClickAndTeach.PPressureEffect + Camera.CenterOffsetWorld.y);
+                _logger?.Trace(ViewModels.ClickAndTeach.PPressureEffect + Camera.CenterOffsetWorld.x + ViewModels.ClickAndTeach.PPressureEffect + Camera.CenterOffsetWorld.y);
             }
 
             var message = ViewModels.ClickAndTeach.PPressureEffect + Camera.CenterOffsetWorld.x
@@ -450,10 +450,10 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
             double yOffsetFromSc = middlePosition.y - scanHeadOffset.y;
             dvec2 cameFieldWorld = new dvec2(Camera.FieldWidthWorld, Camera.FieldHeightWorld);
 
-            // The wavelength calibration runs in two passes. The first pass, flagged by ii, stores
+            // The wavelength calibration runs in two passes. The first pass, flagged by _calibrationPhase3Active, stores
             // the upper-left offset in kd and kc. The second pass uses those stored values, so the
             // upper-left pass must come first.
-            if (ii)
+            if (_calibrationPhase3Active)
             {
                 double xOffsetFactor = xOffsetFromSc / scanFieldWidth;
                 double yOffsetFactor = yOffsetFromSc / scanFieldHeight;
@@ -463,7 +463,7 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
                 kd = new dvec2(cameraOffsetX, cameraOffsetY);
                 kc.x = Camera.UpperLeftCornerWorld.x + cameraOffsetX;
                 kc.y = Camera.UpperLeftCornerWorld.y + cameraOffsetY;
-                ii = false;
+                _calibrationPhase3Active = false;
                 Camera.UpperLeftCornerCalibrationMarkRatio = new dvec2(xOffsetFactor, yOffsetFactor);
             }
             else
@@ -513,13 +513,13 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
                 double scaleFactorWidth = xScale;
                 double scaleFactorHeight = yScale;
                 Camera.WaveLengthScaleFactor = new dvec2(scaleFactorWidth, scaleFactorHeight);
-                ij = false;
+                _calibrationPhase4Active = false;
                 Camera.LowerRightCornerCalibrationMarkRatio = new dvec2(xOffsetFactor, yOffsetFactor);
                 Camera.CameraState = BasePluginCamera.State.Idle;
                 
-                if (kz != null && kz.IsTraceEnabled)
+                if (_logger != null && _logger.IsTraceEnabled)
                 {
-                    kz?.Trace(ViewModels.ClickAndTeach.CorrectioPressureEffect + Camera.WaveLengthScaleFactor.x + ViewModels.ClickAndTeach.CorrectioPressureEffect + Camera.WaveLengthScaleFactor.y);
+                    _logger?.Trace(ViewModels.ClickAndTeach.CorrectioPressureEffect + Camera.WaveLengthScaleFactor.x + ViewModels.ClickAndTeach.CorrectioPressureEffect + Camera.WaveLengthScaleFactor.y);
                 }
 
                 var message = ViewModels.ClickAndTeach.CorrectioPressureEffect
@@ -576,9 +576,9 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
             Camera.CameraState = BasePluginCamera.State.Idle;
 
             string messageToTrace = string.Format("topLeft: {0}, topRight: {1}, bottomLeftLeft: {2}, bottomRight: {3}", new object[] { positionTopLeft, positionTopRight, positionBottomLeft, positionBottomRight });
-            if (kz != null && kz.IsTraceEnabled)
+            if (_logger != null && _logger.IsTraceEnabled)
             {
-                kz?.Trace(ViewModels.ClickAndTeach.PPressureEffect + messageToTrace);
+                _logger?.Trace(ViewModels.ClickAndTeach.PPressureEffect + messageToTrace);
             }
 
             var message = ViewModels.ClickAndTeach.PPressureEffect + messageToTrace;
@@ -693,11 +693,11 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
             Camera.ScanFieldImage = null;
 
             List<dvec3> pointListWrld = GenerateWorldLinePattern(dvec3.Zero, true, numRows, numCols, true);
-            var waitForImage = kw && kx;
+            var waitForImage = _isCalibrationViaTangoPlugin && _isKeyCheckBlockedForValueCalibration;
             ClickAndTeachPickingSettings pickingSettings = CreatePickingSettings(pointListWrld,
-                !kw,
+                !_isCalibrationViaTangoPlugin,
                 waitForImage);
-            pickingSettings.UpdateCTPanel = kw;
+            pickingSettings.UpdateCTPanel = _isCalibrationViaTangoPlugin;
             ClickAndTeach_Picking(pickingSettings);
         }
 
@@ -715,7 +715,7 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
             var pickingSettings = new ClickAndTeachPickingSettings
             {
                 Model = this,
-                Logger= kz,
+                Logger= _logger,
                 CenterPointWorld = dvec3.Zero,
                 PointList = pointsWorld.ToList(),
                 IsContour = false,
@@ -747,7 +747,7 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
         {
             // This returns (0, 0) when there is no visible rectangle. TileAll treats that as the
             // signal to stop.
-            if(GetCurrentVisibleRectangle(hm) == null || hm == null)
+            if(GetCurrentVisibleRectangle(_camera) == null || _camera == null)
             {
                 return (0, 0);
             }
@@ -787,13 +787,13 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
             // A new picking request is refused while tiling runs, and false is reported.
             if (IsTilingInProgress)
             {
-                kz?.Warn(ViewModels.ClickAndTeach.SetJobTemplatePPressureEffect);
+                _logger?.Warn(ViewModels.ClickAndTeach.SetJobTemplatePPressureEffect);
                 return false;
             }
 
             if (!IsJobElementVisible())
             {
-                kz?.Warn(ViewModels.ClickAndTeach.PressurePPressureEffect);
+                _logger?.Warn(ViewModels.ClickAndTeach.PressurePPressureEffect);
                 AbortTiling();
                 return false;
             }
@@ -805,7 +805,7 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
             });
             if (clickAndTeachPickingSettings.WaitForImage)
             {
-                kz?.Info(ViewModels.ClickAndTeach.PPressurePPressureEffect);
+                _logger?.Info(ViewModels.ClickAndTeach.PPressurePPressureEffect);
                 // The wait is capped at 30 seconds. After that, true is returned even if tiling is
                 // still running.
                 tilingTask.Wait(TimeSpan.FromSeconds(30));
@@ -817,7 +817,7 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
         {
             // Clicks are ignored unless the camera is connected and calibrated, automatic
             // selection is active, and nothing else is running.
-            if (hm == null || Camera.ScanHead == null || !Camera.IsConnected || !Camera.IsCalibrated) { return; }
+            if (_camera == null || Camera.ScanHead == null || !Camera.IsConnected || !Camera.IsCalibrated) { return; }
             if (SelectionMode == ClickAndTeachSelection.Manual || SelectionMode == ClickAndTeachSelection.None) { return; }
             if (IsTilingInProgress || IsCalibrationInProgress) { return; }
 

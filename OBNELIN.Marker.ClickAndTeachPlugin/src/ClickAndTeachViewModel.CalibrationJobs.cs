@@ -131,7 +131,7 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
             vec3.z = 0.0;
             SetUpMatrices(out var mpos, out var mneg, out _);
             mpos.m32 = 0;
-            dmat4 m_node = dmat4.Translate(new dvec3(0.0, 0.0, lb));
+            dmat4 m_node = dmat4.Translate(new dvec3(0.0, 0.0, _hatchZoffset));
             // Only the z rotation angle of mpos is kept. Its scale is dropped before it is
             // combined with mneg and inverted.
             OBNELIN.Marker.VectorGraphicElement.Utils.GetScaleAbsRotation(mpos, out _, out var rot);
@@ -139,14 +139,14 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
             dmat4 dmat5 = mpos * mneg;
             dmat4 mtrans = dmat4.Translate(vec3);
             // The matrices are applied right to left: first the inverse of the rotation times
-            // mneg, then the workspace translation, then the z offset lb.
+            // mneg, then the workspace translation, then the z offset _hatchZoffset.
             return m_node * mtrans * dmat5.Inverse;
         }
 
         private MarkableVectorGraphic markWorkspaceLimits(dvec3 workspaceOrigin, Cuboid wsc)
         {
             {
-                kz?.Debug(Resources.Code_Testing__markWorkspaceLimits_is_No_15238);
+                _logger?.Debug(Resources.Code_Testing__markWorkspaceLimits_is_No_15238);
             }
             MarkableVectorGraphic mvg = new MarkableVectorGraphic();
             var ve = mvg.VectorGraphicEngine;
@@ -218,7 +218,7 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
             var blockLayer = ve.AddLayer();
             blockLayer.Label = Resources.Code_Testing__references_330;
             {
-                kz?.Debug(Resources.Code_Testing__AddVectorGraphicForCalibration__16142);
+                _logger?.Debug(Resources.Code_Testing__AddVectorGraphicForCalibration__16142);
             }
             // These horizontal rows start at -gridLength and stop at -3000. Together with the loop
             // below, this leaves a band with |y| < 3000 empty around the x axis.
@@ -245,7 +245,7 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
             var fovLayer = ve.AddLayer();
             fovLayer.Label = Resources.Code_Testing__fov_pos_332;
             {
-                kz?.Debug(Resources.Codes_Testing__340_17483);
+                _logger?.Debug(Resources.Codes_Testing__340_17483);
             }
             MarkableText markableText6 = new MarkableText { Text = Resources.Code_Testing_pos_y_361 };
             ((BaseMarkableJobElement)markableText6).PenNumber = Camera.PenNumber;
@@ -266,7 +266,7 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
             var dotsLayer = ve.AddLayer();
             dotsLayer.Label = Resources.Code_Testing_dots_333;
             {
-                kz?.Debug(Resources.Code_Testing__AddVectorGraphicForCalibration__16243);
+                _logger?.Debug(Resources.Code_Testing__AddVectorGraphicForCalibration__16243);
             }
             var paddedWsc = new Cuboid(wsc);
             paddedWsc.Scale(new dvec3(0.95, 0.95, 0.95));
@@ -395,7 +395,7 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
         private MarkableVectorGraphic CreateMarkableVectorGraphicForRectification()
         {
             {
-                kz?.Debug(Resources.Code_Testing_CreateMarkableVectorGraphicForRectification_17784);
+                _logger?.Debug(Resources.Code_Testing_CreateMarkableVectorGraphicForRectification_17784);
             }
             MarkableVectorGraphic mvg = new MarkableVectorGraphic();
             var ve = mvg.VectorGraphicEngine;
@@ -473,7 +473,7 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
         #region Public Methods
         internal void StartAutoCalibration(ClickAndTeachViewModel clickAndTeachViewModel = null, bool arePicturesToSave = false)
         {
-            if (ActiveCamera(hm) == null || hm == null)
+            if (ActiveCamera(_camera) == null || _camera == null)
             {
                 Camera.CameraState = BasePluginCamera.State.Idle;
                 return;
@@ -530,20 +530,20 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
             object[] objArray = (object[])clickAndTeachData;
             ClickAndTeachViewModel clickAndTeachViewModel = ((ClickAndTeachViewModel)objArray[0]);
             bool arePicturesToSave = (bool)objArray[1];
-            int num1 = clickAndTeachViewModel.hp;
-            BaseLaserController laserController = clickAndTeachViewModel.ActiveCamera(hm).LaserController;
+            int num1 = clickAndTeachViewModel._clearingMode;
+            BaseLaserController laserController = clickAndTeachViewModel.ActiveCamera(_camera).LaserController;
             bool stateOfPointer = laserController.GetPointerEnabled();
 
-            // hp and the pointer state are saved above and restored at the end. The pointer stays
+            // _clearingMode and the pointer state are saved above and restored at the end. The pointer stays
             // off while the tiles are imaged.
-            clickAndTeachViewModel.hp = 1;
+            clickAndTeachViewModel._clearingMode = 1;
             laserController.EnablePointer(false);
 
             {
-                clickAndTeachViewModel.hf?.GetEvent<ClickAndTeachTilingOrCalibratingEvent>().Publish(true);
+                clickAndTeachViewModel._eventAggregator?.GetEvent<ClickAndTeachTilingOrCalibratingEvent>().Publish(true);
             }
             {
-                clickAndTeachViewModel.ie = true;
+                clickAndTeachViewModel._calibrationPhase6Active = true;
             }
 
             // Each stage runs only if the previous one succeeded. Any failure sets kh, and only a
@@ -576,10 +576,10 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
 
 
             {
-                clickAndTeachViewModel.hf?.GetEvent<ClickAndTeachTilingOrCalibratingEvent>().Publish(false);
+                clickAndTeachViewModel._eventAggregator?.GetEvent<ClickAndTeachTilingOrCalibratingEvent>().Publish(false);
             }
 
-            clickAndTeachViewModel.hp = num1;
+            clickAndTeachViewModel._clearingMode = num1;
         }
 
         private int GetMaximalTilingSizePixel(out bool havtwos)

@@ -107,14 +107,6 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
         /// <summary>Set when the automatic calibration ran through.</summary>
         internal bool kg;
 
-        private IEventAggregator hf => _eventAggregator;
-        private ILogger kz => _logger;
-        private ref BasePluginCamera hm => ref _camera;
-        private ref ClickAndTeachSettings jp => ref _settings;
-        private ref UpdatePreviewPoint ng => ref _updatePreviewPoint;
-        private ref EventHandler<ClickAndTeachSelectionRectangleCalculatedArgument> nh => ref _selectionRectangleCalculated;
-        private ref EventHandler<ClickAndTeachWorkspaceRenderedArgument> ni => ref _workspaceRendered;
-
         /// <summary>The id of the workspace image asked for last; the rendered bytes answer it.</summary>
         private Guid _pendingWorkspaceImageId;
 
@@ -177,7 +169,7 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
         /// <summary>Shows a message in the status bar.</summary>
         private void ShowMessage(string message, StatusBarNotification.NotificationType notificationType)
         {
-            hf?.GetEvent<AddNotificationEvent>().Publish(new StatusBarNotification { Message = message, Type = notificationType });
+            _eventAggregator?.GetEvent<AddNotificationEvent>().Publish(new StatusBarNotification { Message = message, Type = notificationType });
         }
 
         private void JobElementUICreated((object Owner, BaseBindableView View) e) => AddGuiEvent((e.Owner, null, e.View));
@@ -191,18 +183,18 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
 
         private void OnShowRegionOfInterestOnWorkspace(object sender, ClickAndTeachShowWorkspaceRegionArgument arg)
         {
-            hf.GetEvent<ShowRegionOfInterests>().Publish((arg.Regions, true));
+            _eventAggregator.GetEvent<ShowRegionOfInterests>().Publish((arg.Regions, true));
         }
 
         private void OnRenderWorkspaceToImage(object sender, ClickAndTeachRenderWorkspaceToImageArgument arg)
         {
             _pendingWorkspaceImageId = arg.ImageId;
-            hf.GetEvent<RenderAsBitmapEvent>().Publish((null, Math.Max(arg.ImageSize.Width, arg.ImageSize.Height)));
+            _eventAggregator.GetEvent<RenderAsBitmapEvent>().Publish((null, Math.Max(arg.ImageSize.Width, arg.ImageSize.Height)));
         }
 
         private void HandleByteArrayRendering(byte[] imageBytes)
         {
-            ni?.Invoke(this, new ClickAndTeachWorkspaceRenderedArgument
+            _workspaceRendered?.Invoke(this, new ClickAndTeachWorkspaceRenderedArgument
             {
                 Success = imageBytes != null && imageBytes.Length > 0,
                 ImageId = _pendingWorkspaceImageId,

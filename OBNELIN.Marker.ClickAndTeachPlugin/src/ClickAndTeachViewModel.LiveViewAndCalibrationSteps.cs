@@ -39,7 +39,7 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
     {
         internal void EnableOrDisableExecutionButton(bool isToEnable)
         {
-            hf.GetEvent<EnableOrDisableExecutionButtonEvent>().Publish(isToEnable);
+            _eventAggregator.GetEvent<EnableOrDisableExecutionButtonEvent>().Publish(isToEnable);
         }
 
         internal void AbortJob()
@@ -132,13 +132,13 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
                 }
 
                 // Live view needs an assigned scan head, a connected camera and no tiling in
-                // progress. Tile-all also needs a calibrated camera and neither ie nor kp set.
+                // progress. Tile-all also needs a calibrated camera and neither _calibrationPhase6Active nor _isPreviewRunning set.
                 this.IsLiveImageEnabled = Camera.ScanHead != null && Camera.IsConnected && !IsTilingInProgress;
                 this.IsTileAllEnabled = Camera.ScanHead != null && Camera.IsConnected && Camera.IsCalibrated &&
-                                  !ie && !kp;
+                                  !_calibrationPhase6Active && !_isPreviewRunning;
                 this.IsResetCameraFieldSizeEnabled = Camera.IsCameraFieldSizeReduced;
-                this.IsSaveTilesEnabled = Camera.ScanFieldImage != null && !IsTilingInProgress && !ie;
-                this.IsSaveLiveEnabled = IsLiveImageChecked && !IsTilingInProgress && !ie;
+                this.IsSaveTilesEnabled = Camera.ScanFieldImage != null && !IsTilingInProgress && !_calibrationPhase6Active;
+                this.IsSaveLiveEnabled = IsLiveImageChecked && !IsTilingInProgress && !_calibrationPhase6Active;
                 // moved from 049 src/Views/ClickAndTeachViewModel.EventsPollingAndLiveView.cs (PollCameraState): the preview and
                 // tiling buttons here, the live image restarted after a tiling run below
                 if (!_isPreviewInProgress)
@@ -148,7 +148,7 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
                 IsTilingChecked = IsTilingInProgress;
 
                 // the preview is being switched off if somebody else entered a job execution mode
-                if (hk.PreviewToggled && !IsPreviewEndless && kr++ > 5)
+                if (_markingViewModel.PreviewToggled && !IsPreviewEndless && kr++ > 5)
                 {
                     // The counter uses a post-increment, so the preview is switched off only on
                     // the seventh tick in which the condition holds. The counter then restarts at
@@ -179,7 +179,7 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
                 {
                     UpdateLiveViewImage(_camera.ScanFieldImage, true);
                 }
-                else if (Camera.IsStreaming && IsLiveImageChecked && !ie && Camera.ScanHead != null)
+                else if (Camera.IsStreaming && IsLiveImageChecked && !_calibrationPhase6Active && Camera.ScanHead != null)
                 {
                     // The final argument is 0 here, while CreateScanJobAndExecute passes 1 when it
                     // takes the calibration picture.
@@ -210,7 +210,7 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
             }
             catch (Exception ex)
             {
-                kz?.Warn(ex, Resources.InView_ClickAndTeach_Warning1);
+                _logger?.Warn(ex, Resources.InView_ClickAndTeach_Warning1);
             }
             finally
             {
@@ -221,12 +221,12 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
         {
             // Only eligible plugin cameras are listed. The list is rebuilt only when their number
             // differs from the count stored in ir.
-            var cams = he.Devices.OfType<BasePluginCamera>().Where(x => x.IsConnected).ToArray();
+            var cams = _deviceManager.Devices.OfType<BasePluginCamera>().Where(x => x.IsConnected).ToArray();
             var camCount = cams.Length;
             var hasCamsCountChanged = camCount != ir;
             var isSelectedCameraInList = false;
 
-            BasePluginCamera visibleCamera = hm;
+            BasePluginCamera visibleCamera = _camera;
 
             if (hasCamsCountChanged)
             {
@@ -372,13 +372,13 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
 
                     if (IsPreviewChecked)
                     { 
-                        ng?.Invoke(LiveviewCameraCenterPixel);
+                        _updatePreviewPoint?.Invoke(LiveviewCameraCenterPixel);
                     }
                 }
             }
             catch (Exception e)
             {
-                kz.Warn(e, Resources.InView_ClickAndTeach_Warning6);
+                _logger.Warn(e, Resources.InView_ClickAndTeach_Warning6);
             }
         }
 
@@ -553,13 +553,13 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
             if (Camera.IsEmulator && GetScanControllerByCamera(Camera) != null)
             {
                 Camera.TransformedScanFieldImage?.Dispose();
-                // The tiled image is stored on hm rather than on Camera, because hm supplies the
+                // The tiled image is stored on _camera rather than on Camera, because _camera supplies the
                 // final image.
-                hm.TransformedScanFieldImage = Camera.BigPictureMat.Clone();                // use this hm for taking the final image!
+                _camera.TransformedScanFieldImage = Camera.BigPictureMat.Clone();                // use this _camera for taking the final image!
                 BasePluginCamera.PutPictureCenteredInCanvas(Camera.BigPictureMat, Camera.TransformedScanFieldImage, out GlmSharp.dvec2 _, out GlmSharp.dvec2 _);
                 SetCanvasBackground(displayBackgroundMatImmediately: false);
                 Rect zoomToRectangle = ZoomToRect();
-                hf.GetEvent<ZoomToRectangleEvent>().Publish(zoomToRectangle);
+                _eventAggregator.GetEvent<ZoomToRectangleEvent>().Publish(zoomToRectangle);
             }
 
             // Tiling always ends by returning the camera to Enabled, also when the emulator branch
@@ -586,14 +586,14 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
             }
 
             var pos = new dvec3(0, 0, Camera.FocusLevel);
-            // ig is set only after a successful capture, so SetCalibrationFinished reports
+            // _calibrationPhase1Active is set only after a successful capture, so SetCalibrationFinished reports
             // resolution only when the picture exists.
             if (!CreateScanJobAndExecute(pos, false, false, out var isStreaming))
             {
                 return;
             }
 
-            ig = true;
+            _calibrationPhase1Active = true;
             GlmSharp.dvec2 lineX = GetGuideLinePosX(new dvec2(Camera.LeftFieldWidthCalibrationMarkRatio, 0));
             double fieldSizeX = Camera.ScanHead.FieldSize.x;
 
@@ -618,7 +618,7 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
                 newStartPosXProv = maxOffsetX;
             }
             var startPoints = new dvec2(lineX.x, newStartPosXProv);
-            hf.GetEvent<CreateOrDeleteResolutionCalibrationGuideLinesEvent>().Publish(startPoints);
+            _eventAggregator.GetEvent<CreateOrDeleteResolutionCalibrationGuideLinesEvent>().Publish(startPoints);
         }
 
         private bool CreateScanJobAndExecute(dvec3 position, bool transformByProcessTrafo, bool emulatorUseFieldTrafo, out bool isStreamingCancelled)
@@ -640,7 +640,7 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
             }
 
             // if the scan controller is not used in the job showing an error and stopping the execution
-            if (!hg.ActiveJobDefinition.ScanControllers.Contains(scanController))
+            if (!_jobDefinitionService.ActiveJobDefinition.ScanControllers.Contains(scanController))
             {
                 var title = GUIResources.ClickAndTeachConfigurationError;
                 var message = Camera.PluginMetadata.ShortLabel + Resources.InView_ClickAndTeach_GeeTee +
@@ -687,7 +687,7 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
             // if individual transformation is false it stays as it is
             posUsed.z = position.z;
 
-            hf.GetEvent<ClickAndTeachTilingOrCalibratingEvent>().Publish(true);
+            _eventAggregator.GetEvent<ClickAndTeachTilingOrCalibratingEvent>().Publish(true);
 
             // calculate final picture, opencv shall calculate its nearest int itself
             if (Camera.IsEmulator)
@@ -727,20 +727,20 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
             // The canvas is square, using the larger maximum field dimension, so the picture fits
             // in either orientation.
             var biggestSize = Math.Max(Camera.FieldWidthMaxPixel, Camera.FieldHeightMaxPixel);
-            hm.TransformedScanFieldImage?.Dispose();
-            hm.TransformedScanFieldImage = new Mat(biggestSize, biggestSize, DepthType.Cv8U, Camera.NumberOfChannels);
+            _camera.TransformedScanFieldImage?.Dispose();
+            _camera.TransformedScanFieldImage = new Mat(biggestSize, biggestSize, DepthType.Cv8U, Camera.NumberOfChannels);
 
             if (cameraStreamingHasBeenHandledHere)
             {
                 Camera.StopStreaming();
             }
 
-            BasePluginCamera.PutPictureCenteredInCanvas(mat, hm.TransformedScanFieldImage, out GlmSharp.dvec2 _, out GlmSharp.dvec2 _);
+            BasePluginCamera.PutPictureCenteredInCanvas(mat, _camera.TransformedScanFieldImage, out GlmSharp.dvec2 _, out GlmSharp.dvec2 _);
             SetCanvasBackground(displayBackgroundMatImmediately: false);
             Rect zoomToRectangle = ZoomToRect();
 
-            hf.GetEvent<ChangeJobVisibilityEvent>().Publish(false);
-            hf.GetEvent<ZoomToRectangleEvent>().Publish(zoomToRectangle);
+            _eventAggregator.GetEvent<ChangeJobVisibilityEvent>().Publish(false);
+            _eventAggregator.GetEvent<ZoomToRectangleEvent>().Publish(zoomToRectangle);
             return true;
         }
 
@@ -771,7 +771,7 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
 
         private void StartCenterCalibration()
         {
-            if (GetScanControllerByCamera(hm) == null)
+            if (GetScanControllerByCamera(_camera) == null)
             {
                 AbortCalibration(false, true);
                 return;
@@ -783,7 +783,7 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
                 return;
             }
 
-            ih = true;
+            _calibrationPhase2Active = true;
             je = Camera.CenterOffsetWorld.x;
             jf = Camera.CenterOffsetWorld.y;
 
@@ -805,14 +805,14 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
             double posYProv = FullFieldHeight * RelToFieldY + previewPos.y;
             dvec2 crossCenter = new(posXProv, posYProv);
 
-            hf.GetEvent<CreateOrDeleteCenterCalibrationGuideLinesEvent>().
+            _eventAggregator.GetEvent<CreateOrDeleteCenterCalibrationGuideLinesEvent>().
                              Publish((true, Camera.FieldWidthWorld, Camera.FieldHeightWorld, crossCenter));
         }
 
         private void StartWaveLengthCalibration(bool isPartOne)
         {
             // do nothing if no scan controller belongs to the camera
-            if (GetScanControllerByCamera(hm) == null)
+            if (GetScanControllerByCamera(_camera) == null)
             {
                 AbortCalibration(false, true);
                 return;
@@ -823,13 +823,13 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
 
             if (isPartOne)
             {
-                ii = true;
+                _calibrationPhase3Active = true;
                 pos = new dvec3(Camera.UpperLeftCornerWorld + Camera.CenterOffsetWorld, Camera.FocusLevel);
                 markPosInPixel = CalculateCalibrationMarkPositionInPixel(Camera.UpperLeftCornerCalibrationMarkRatio);
             }
             else
             {
-                ij = true;
+                _calibrationPhase4Active = true;
                 pos = new dvec3(Camera.LowerRightCornerWorld + Camera.CenterOffsetWorld, Camera.FocusLevel);
                 markPosInPixel = CalculateCalibrationMarkPositionInPixel(Camera.LowerRightCornerCalibrationMarkRatio);
             }
@@ -851,7 +851,7 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
                 return;
 
             // pass the position of the cross to the caller
-            hf.GetEvent<CreateOrDeleteWaveLengthCalibrationGuideLinesEvent>().Publish(markPosInPixel);
+            _eventAggregator.GetEvent<CreateOrDeleteWaveLengthCalibrationGuideLinesEvent>().Publish(markPosInPixel);
         }
 
         /// <summary>
@@ -875,18 +875,18 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
 
         private void StartRectificationCalibration(RectificationPositionEnum position)
         {
-            if (GetScanControllerByCamera(hm) == null)
+            if (GetScanControllerByCamera(_camera) == null)
             {
                 AbortCalibration(false, true);
                 return;
             }
 
-            ik = true;
+            _calibrationPhase5Active = true;
 
             dvec3 pos;
             var listTilePos = Camera.GetRectificationCalibrationTilePositions();
-            // The enum value indexes the tile position list, with lb as the height.
-            pos = new dvec3(listTilePos[(int)position], lb);
+            // The enum value indexes the tile position list, with _hatchZoffset as the height.
+            pos = new dvec3(listTilePos[(int)position], _hatchZoffset);
 
             // The measured camera centre offset is added so the capture lands where the camera
             // actually looks.
@@ -894,7 +894,7 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
             if (!CreateScanJobAndExecute(pos + posAdditionalOffset, true, false, out var isStreaming))
                 return;
 
-            hf.GetEvent<ChangeJobVisibilityEvent>().Publish(false);
+            _eventAggregator.GetEvent<ChangeJobVisibilityEvent>().Publish(false);
 
             dvec2 middlePos = GetCalibrationMarkPosition(Camera.pointPosMiddle, true);
             dvec2 topLeftPos = GetCalibrationMarkPosition(Camera.pointPosTopLeft, true);
@@ -914,45 +914,45 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
             };
 
             // pass the positions of the cross to the caller
-            hf.GetEvent<CreateOrDeleteRectificationCalibrationGuideLinesEvent>().Publish(calibrationPoints);
+            _eventAggregator.GetEvent<CreateOrDeleteRectificationCalibrationGuideLinesEvent>().Publish(calibrationPoints);
         }
 
         private void SetCalibrationFinished()
         {
             // A finished event is published for each calibration flag that is set.
-            if (ig)
+            if (_calibrationPhase1Active)
             {
-                ig = false;
-                hf.GetEvent<ResolutionCalibrationFinishedEvent>().Publish(false);
+                _calibrationPhase1Active = false;
+                _eventAggregator.GetEvent<ResolutionCalibrationFinishedEvent>().Publish(false);
             }
 
-            if (ih)
+            if (_calibrationPhase2Active)
             {
-                ih = false;
-                hf.GetEvent<CenterCalibrationFinishedEvent>().Publish(false);
+                _calibrationPhase2Active = false;
+                _eventAggregator.GetEvent<CenterCalibrationFinishedEvent>().Publish(false);
             }
 
-            if (ii)
+            if (_calibrationPhase3Active)
             {
-                ii = false;
-                hf.GetEvent<WaveLengthCalibrationFinishedEvent>().Publish(false);
+                _calibrationPhase3Active = false;
+                _eventAggregator.GetEvent<WaveLengthCalibrationFinishedEvent>().Publish(false);
             }
 
-            if (ij)
+            if (_calibrationPhase4Active)
             {
-                ij = false;
-                hf.GetEvent<WaveLengthCalibrationFinishedEvent>().Publish(false);
+                _calibrationPhase4Active = false;
+                _eventAggregator.GetEvent<WaveLengthCalibrationFinishedEvent>().Publish(false);
             }
 
-            if (ik)
+            if (_calibrationPhase5Active)
             {
-                ik = false;
-                hf.GetEvent<RectificationCalibrationFinishedEvent>().Publish(false);
+                _calibrationPhase5Active = false;
+                _eventAggregator.GetEvent<RectificationCalibrationFinishedEvent>().Publish(false);
             }
 
             // Afterwards the job is shown again and the tiling or calibrating state is cleared.
-            hf.GetEvent<ChangeJobVisibilityEvent>().Publish(true);
-            hf.GetEvent<ClickAndTeachTilingOrCalibratingEvent>().Publish(false);
+            _eventAggregator.GetEvent<ChangeJobVisibilityEvent>().Publish(true);
+            _eventAggregator.GetEvent<ClickAndTeachTilingOrCalibratingEvent>().Publish(false);
         }
 
         #endregion

@@ -35,23 +35,6 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
     {
         #region Shared state under short names
 
-        private IDeviceManager he => _deviceManager;
-        private JobDefinitionService hg => _jobDefinitionService;
-        private ObrotorDialogService hi => _dialogService;
-        private MarkingViewModel hk => _markingViewModel;
-
-        /// <summary>The clearing mode, saved and forced to 1 (no clearing) while the automatic calibration tiles.</summary>
-        private ref int hp => ref _clearingMode;
-
-        // The calibration phases: resolution, centre, wavelength upper left and lower right,
-        // rectification, automatic calibration. IsCalibrationInProgress reads them.
-        private ref bool ig => ref _calibrationPhase1Active;
-        private ref bool ih => ref _calibrationPhase2Active;
-        private ref bool ii => ref _calibrationPhase3Active;
-        private ref bool ij => ref _calibrationPhase4Active;
-        private ref bool ik => ref _calibrationPhase5Active;
-        private ref bool ie => ref _calibrationPhase6Active;
-
         /// <summary>The automatic calibration failed.</summary>
         private bool kh;
 
@@ -60,9 +43,6 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
 
         /// <summary>Re-entrancy guard of the live view tick.</summary>
         private bool lw;
-
-        /// <summary>Tile all is held back while a preview runs.</summary>
-        private ref bool kp => ref _isPreviewRunning;
 
         /// <summary>The preview was switched off because another job execution took over.</summary>
         private bool kq;
@@ -90,27 +70,8 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
         private dvec2 kd;
         private dvec2 ke;
 
-        /// <summary>The height the calibration marks and tiles are taken at.</summary>
-        private ref double lb => ref _hatchZoffset;
-
-        /// <summary>The rectangle TileRectangle tiles (SetTilingRect, TileRoi and the workspace selection set it).</summary>
-        private ref dvec3 kt => ref _tilingUpperLeftCorner;
-        private ref dvec3 ku => ref _tilingLowerRightCorner;
-
-        /// <summary>Built by the GUI's constructor: the tiling panel is updated and runs without waiting.</summary>
-        private ref bool kw => ref _isCalibrationViaTangoPlugin;
-
-        /// <summary>Modifier keys are read (BlockKeyCheck stores the inverse of its argument).</summary>
-        private ref bool kx => ref _isKeyCheckBlockedForValueCalibration;
-
         private bool kj;
         private double iy;
-        private ref double ja => ref _overlappingFactor;
-        private ref double jb => ref _crossHairsSize;
-        private ref double jc => ref _crossHairsThickness;
-        private ref Color jd => ref _crossHairsColor;
-        private ref bool lz => ref _crossHairsWithCircle;
-        private ref double kn => ref _previewSpeed;
         private bool ko;
         private SolidColorBrush ma;
         private bool mm = true;
@@ -238,7 +199,7 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
             }));
         }
 
-        private void MenuToggledAbort() => hf?.GetEvent<AbortButtonPressedEvent>().Publish();
+        private void MenuToggledAbort() => _eventAggregator?.GetEvent<AbortButtonPressedEvent>().Publish();
 
         private void PublishAbortBehaviourOfRendering(string message, StatusBarNotification.NotificationType notificationType) =>
             ShowMessage(message, notificationType);
@@ -334,7 +295,7 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
             {
                 Camera.StartStreaming();
             }
-            hf?.GetEvent<ClickAndTeachTilingOrCalibratingEvent>().Publish(true);
+            _eventAggregator?.GetEvent<ClickAndTeachTilingOrCalibratingEvent>().Publish(true);
             GetDeviceCoordinateSystems(out _, out _, out dmat4 deviceTrafo);
             int total = settings.PointList.Count;
             _savedPictureNo = 0;
@@ -380,7 +341,7 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
                     Camera.StopStreaming();
                 }
                 IsTilingInProgress = false;
-                hf?.GetEvent<ClickAndTeachTilingOrCalibratingEvent>().Publish(false);
+                _eventAggregator?.GetEvent<ClickAndTeachTilingOrCalibratingEvent>().Publish(false);
             }
             if (settings.UpdateCTPanel && Application.Current != null)
             {
@@ -503,7 +464,7 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
         /// <summary>The automatic calibration failed: the GUI tells the user.</summary>
         private void ExecuteCalibration()
         {
-            if (kw)
+            if (_isCalibrationViaTangoPlugin)
             {
                 Application.Current?.Dispatcher?.BeginInvoke(new Action(DoAutoCalibrationFailedConfirmation));
             }
@@ -515,7 +476,7 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
             Camera.FieldWidthWorldFromCalib = Camera.FieldWidthWorld;
             Camera.FieldHeightWorldFromCalib = Camera.FieldHeightWorld;
             Camera.IsDirty = true;
-            if (kw)
+            if (_isCalibrationViaTangoPlugin)
             {
                 Application.Current?.Dispatcher?.BeginInvoke(new Action(DoAutoCalibrationConfirmation));
             }

@@ -339,7 +339,7 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
             var foundOriginsPix = new List<dvec2>();
             var isStreaming = Camera.IsStreaming;
 
-            var scanController = A(hm);
+            var scanController = A(_camera);
 
             if (!A(out var modelMatrix, out var viewMatrix, out var scanHeadMatrix))
             {
@@ -503,7 +503,7 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
                 StatusBarNotification.NotificationType.StatusBar)
         {
             // Without an event aggregator the message is dropped silently.
-            if (hf == null)
+            if (_eventAggregator == null)
             {
                 return;
             }
@@ -513,7 +513,7 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
                 Message = text,
                 Type = notificationType
             };
-            hf?.GetEvent<AddNotificationEvent>().Publish(statusMessage);
+            _eventAggregator?.GetEvent<AddNotificationEvent>().Publish(statusMessage);
         }
 
         #endregion TestFieldComputation
@@ -544,7 +544,7 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
         internal void ShowSettingUI()
         {
             // The dialog works on a copy, so cancelling leaves the current settings unchanged.
-            var settings = new ClickAndTeachSettingsView(jp.Copy())
+            var settings = new ClickAndTeachSettingsView(_settings.Copy())
             {
                 Owner = System.Windows.Application.Current.MainWindow
             };
@@ -553,8 +553,8 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
             settings.DoApply += Settings_DoApply1;
             if (settings.ShowDialog() == true)
             {
-                jp = settings.Model;
-                A(jp);
+                _settings = settings.Model;
+                A(_settings);
                 SaveSettings();
             }
 
@@ -565,8 +565,8 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
 
         private void Settings_DoApply1(ClickAndTeachSettings obj)
         {
-            jp = obj.Copy();
-            A(jp);
+            _settings = obj.Copy();
+            A(_settings);
             SaveSettings();
         }
 
@@ -583,7 +583,7 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
         {
             add
             {
-                UpdatePreviewPoint current = ng;
+                UpdatePreviewPoint current = _updatePreviewPoint;
                 UpdatePreviewPoint previous;
                 // Lock-free add. The exchange succeeds only if no other thread changed the field
                 // since it was read; otherwise it retries with the new value.
@@ -591,19 +591,19 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
                 {
                     previous = current;
                     var combined = (UpdatePreviewPoint) Delegate.Combine(previous, value);
-                    current = Interlocked.CompareExchange(ref ng, combined, previous);
+                    current = Interlocked.CompareExchange(ref _updatePreviewPoint, combined, previous);
                 } while (current != previous);
             }
             remove
             {
-                UpdatePreviewPoint current = ng;
+                UpdatePreviewPoint current = _updatePreviewPoint;
                 UpdatePreviewPoint previous;
                 // Same compare-and-retry loop for removal.
                 do
                 {
                     previous = current;
                     var reduced = (UpdatePreviewPoint) Delegate.Remove(previous, value);
-                    current = Interlocked.CompareExchange(ref ng, reduced, previous);
+                    current = Interlocked.CompareExchange(ref _updatePreviewPoint, reduced, previous);
                 } while (current != previous);
             }
         }
@@ -622,7 +622,7 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
         {
             add
             {
-                var current = nh;
+                var current = _selectionRectangleCalculated;
                 EventHandler<ClickAndTeachSelectionRectangleCalculatedArgument> previous;
                 do
                 {
@@ -630,12 +630,12 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
                     var combined =
                         (EventHandler<ClickAndTeachSelectionRectangleCalculatedArgument>)
                         Delegate.Combine(previous, value);
-                    current = Interlocked.CompareExchange(ref nh, combined, previous);
+                    current = Interlocked.CompareExchange(ref _selectionRectangleCalculated, combined, previous);
                 } while (current != previous);
             }
             remove
             {
-                var current = nh;
+                var current = _selectionRectangleCalculated;
                 EventHandler<ClickAndTeachSelectionRectangleCalculatedArgument> previous;
                 do
                 {
@@ -643,7 +643,7 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
                     var reduced =
                         (EventHandler<ClickAndTeachSelectionRectangleCalculatedArgument>)
                         Delegate.Remove(previous, value);
-                    current = Interlocked.CompareExchange(ref nh, reduced, previous);
+                    current = Interlocked.CompareExchange(ref _selectionRectangleCalculated, reduced, previous);
                 } while (current != previous);
             }
         }
@@ -652,26 +652,26 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
         {
             add
             {
-                var current = ni;
+                var current = _workspaceRendered;
                 EventHandler<ClickAndTeachWorkspaceRenderedArgument> previous;
                 do
                 {
                     previous = current;
                     var combined =
                         (EventHandler<ClickAndTeachWorkspaceRenderedArgument>) Delegate.Combine(previous, value);
-                    current = Interlocked.CompareExchange(ref ni, combined, previous);
+                    current = Interlocked.CompareExchange(ref _workspaceRendered, combined, previous);
                 } while (current != previous);
             }
             remove
             {
-                var current = ni;
+                var current = _workspaceRendered;
                 EventHandler<ClickAndTeachWorkspaceRenderedArgument> previous;
                 do
                 {
                     previous = current;
                     var reduced =
                         (EventHandler<ClickAndTeachWorkspaceRenderedArgument>) Delegate.Remove(previous, value);
-                    current = Interlocked.CompareExchange(ref ni, reduced, previous);
+                    current = Interlocked.CompareExchange(ref _workspaceRendered, reduced, previous);
                 } while (current != previous);
             }
         }

@@ -492,10 +492,10 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
 
         public double OverlappingFactor
         {
-            get => this.ja;
+            get => this._overlappingFactor;
             set
             {
-                this.SetProperty(ref this.ja, value, nameof(this.OverlappingFactor));
+                this.SetProperty(ref this._overlappingFactor, value, nameof(this.OverlappingFactor));
                 this.SaveSettings();
             }
         }
@@ -742,10 +742,10 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
 
         public double PreviewSpeed
         {
-            get => this.kn;
+            get => this._previewSpeed;
             set
             {
-                this.SetProperty(ref this.kn, value, nameof(this.PreviewSpeed));
+                this.SetProperty(ref this._previewSpeed, value, nameof(this.PreviewSpeed));
                 this.SaveSettings();
             }
         }
@@ -781,30 +781,30 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
 
         public double CrossHairsSize
         {
-            get => this.jb;
+            get => this._crossHairsSize;
             set
             {
-                this.SetProperty(ref this.jb, value, nameof(this.CrossHairsSize));
+                this.SetProperty(ref this._crossHairsSize, value, nameof(this.CrossHairsSize));
                 this.SaveSettings();
             }
         }
 
         public double CrossHairsThickness
         {
-            get => this.jc;
+            get => this._crossHairsThickness;
             set
             {
-                this.SetProperty(ref this.jc, value, nameof(this.CrossHairsThickness));
+                this.SetProperty(ref this._crossHairsThickness, value, nameof(this.CrossHairsThickness));
                 this.SaveSettings();
             }
         }
 
         public Color CrossHairsColor
         {
-            get => this.jd;
+            get => this._crossHairsColor;
             set
             {
-                this.SetProperty(ref this.jd, value, nameof(this.CrossHairsColor));
+                this.SetProperty(ref this._crossHairsColor, value, nameof(this.CrossHairsColor));
                 // A new brush is built on each assignment, and the end thumb of the gray-value
                 // line shares it so both follow the crosshair color.
                 this.CrossHairsStroke = new SolidColorBrush(value);
@@ -821,10 +821,10 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
 
         public bool CrossHairsWithCircle
         {
-            get => this.lz;
+            get => this._crossHairsWithCircle;
             set
             {
-                this.SetProperty(ref this.lz, value, nameof(this.CrossHairsWithCircle));
+                this.SetProperty(ref this._crossHairsWithCircle, value, nameof(this.CrossHairsWithCircle));
                 this.SaveSettings();
             }
         }
