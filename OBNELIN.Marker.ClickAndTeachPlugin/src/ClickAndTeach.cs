@@ -176,7 +176,7 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
             viewModel.StartAutoCalibration(viewModel, arePicturesToSave);
             // Read straight after StartAutoCalibration returns, so the result is only current if
             // that call runs to completion first.
-            return viewModel.kg;
+            return viewModel._autoCalibrationSucceeded;
         }
     }
 }

@@ -37,45 +37,45 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
             var cameraFieldSizeSet = false;
             if (refreshCameraFrameSize)
             {
-                var wlIsOne = ji ? 2 : 1;
-                cameraFieldSizeSet = Camera.SetCameraFieldSize(jg, jh, wlIsOne);
+                var wlIsOne = _oldCombinePixels ? 2 : 1;
+                cameraFieldSizeSet = Camera.SetCameraFieldSize(_oldCameraWidthPixel, _oldCameraHeightPixel, wlIsOne);
             }
 
             if (!cameraFieldSizeSet && refreshCameraFrameSize)
             {
                 var errorMessage = string.Format(
                     GUIResources.ClickAndTeachCameraFieldSizeCouldNotBeSet,
-                    jg,
-                    jh);
+                    _oldCameraWidthPixel,
+                    _oldCameraHeightPixel);
                 
                 ShowMessage(GUIResources.ClickAndTeachConfigurationError, errorMessage);
             }
 
-            if (_calibrationPhase1Active)
+            if (_isResolutionCalibrationInProgress)
             {
-                _calibrationPhase1Active = false;
+                _isResolutionCalibrationInProgress = false;
                 _eventAggregator.GetEvent<ResolutionCalibrationFinishedEvent>().Publish(true);
             }
 
-            if (_calibrationPhase2Active)
+            if (_isCenterCalibrationInProgress)
             {
-                _calibrationPhase2Active = false;
+                _isCenterCalibrationInProgress = false;
 
-                Camera.CenterOffsetWorld = new dvec2(je, jf);
+                Camera.CenterOffsetWorld = new dvec2(_oldCenterOffsetX, _oldCenterOffsetY);
                 Camera.IsDirty = true;
                 _eventAggregator.GetEvent<CenterCalibrationFinishedEvent>().Publish(true);
             }
 
-            if (_calibrationPhase3Active || _calibrationPhase4Active)
+            if (_isWaveLengthCalibration1InProgress || _isWaveLengthCalibration2InProgress)
             {
-                _calibrationPhase3Active = false;
-                _calibrationPhase4Active = false;
+                _isWaveLengthCalibration1InProgress = false;
+                _isWaveLengthCalibration2InProgress = false;
                 _eventAggregator.GetEvent<WaveLengthCalibrationFinishedEvent>().Publish(true);
             }
 
-            if (_calibrationPhase5Active)
+            if (_isRectificationCalibrationInProgress)
             {
-                _calibrationPhase5Active = false;
+                _isRectificationCalibrationInProgress = false;
                 _eventAggregator.GetEvent<RectificationCalibrationFinishedEvent>().Publish(true);
             }
 
@@ -234,7 +234,7 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
             string confirmationText = GUIResources.ClickAndTeachAutoCalibrationSuccessful;
 
             Mouse.OverrideCursor = null;
-            kg = false;
+            _autoCalibrationSucceeded = false;
 
             List<ConfirmationAction> actions = new List<ConfirmationAction>(1)
             {
@@ -255,7 +255,7 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
             };
 
             _dialogService.ShowDialog(HelpMessageDialog.DialogName, parameters, res => { });
-            _calibrationPhase6Active = false;
+            _isAutoCalibrationInProgress = false;
 
             Camera.CameraState = BasePluginCamera.State.Idle;
             Camera.IsDirty = true;
@@ -266,7 +266,7 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
             string confirmationText = GUIResources.ClickAndTeachAutoCalibrationFailed;
 
             Mouse.OverrideCursor = null;
-            kh = false;
+            _autoCalibrationFailed = false;
 
             List<ConfirmationAction> actions = new List<ConfirmationAction>(1)
             {
@@ -287,7 +287,7 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
             };
 
             _dialogService.ShowDialog(HelpMessageDialog.DialogName, parameters, res => { });
-            _calibrationPhase6Active = false;
+            _isAutoCalibrationInProgress = false;
 
             Camera.CameraState = BasePluginCamera.State.Idle;
             Camera.IsDirty = true;
@@ -332,17 +332,17 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
             dvec2 positionZoomed = CalculatePositionInOneCamFieldOpenGL(fieldWorldNew, positionSingle);
             Camera.LeftFieldWidthCalibrationMarkRatio = positionZoomed.x;
 
-            // The field size is scaled to the jg × jh frame. The height uses the width derived
+            // The field size is scaled to the _oldCameraWidthPixel × _oldCameraHeightPixel frame. The height uses the width derived
             // from the calibration, so the pixel aspect is preserved.
-            Camera.FieldWidthWorld = jg * Camera.StandardMeasure / zoomPixelTmp;
-            Camera.FieldHeightWorld = jh * fieldWidthWorldNew / Camera.FieldWidthPixel;
-            var wlIsOne = ji ? 2 : 1;
-            if (!Camera.SetCameraFieldSize(jg, jh, wlIsOne))
+            Camera.FieldWidthWorld = _oldCameraWidthPixel * Camera.StandardMeasure / zoomPixelTmp;
+            Camera.FieldHeightWorld = _oldCameraHeightPixel * fieldWidthWorldNew / Camera.FieldWidthPixel;
+            var wlIsOne = _oldCombinePixels ? 2 : 1;
+            if (!Camera.SetCameraFieldSize(_oldCameraWidthPixel, _oldCameraHeightPixel, wlIsOne))
             {
                 string errorMessage = string.Format(
                     GUIResources.ClickAndTeachCameraFieldSizeCouldNotBeSet,
-                    jg,
-                    jh);
+                    _oldCameraWidthPixel,
+                    _oldCameraHeightPixel);
                 
                 ShowMessage(GUIResources.ClickAndTeachConfigurationError, errorMessage);
             }
@@ -415,13 +415,13 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
             double yPosFromSc = (guideLinePositions.Item2 - scanHeadOffset.y) / sfHeigth;
             Camera.CenterOffsetWorld = new dvec2(Camera.FieldWidthWorld * xPosFromSc, Camera.FieldHeightWorld * yPosFromSc);
 
-            var wlIsOne = ji ? 2 : 1;
-            if (!Camera.SetCameraFieldSize(jg, jh, wlIsOne))
+            var wlIsOne = _oldCombinePixels ? 2 : 1;
+            if (!Camera.SetCameraFieldSize(_oldCameraWidthPixel, _oldCameraHeightPixel, wlIsOne))
             {
                 string errorMessage = string.Format(
                     GUIResources.ClickAndTeachCameraFieldSizeCouldNotBeSet,
-                    jg,
-                    jh);
+                    _oldCameraWidthPixel,
+                    _oldCameraHeightPixel);
                 
                 ShowMessage(GUIResources.ClickAndTeachConfigurationError, errorMessage);
             }
@@ -450,20 +450,20 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
             double yOffsetFromSc = middlePosition.y - scanHeadOffset.y;
             dvec2 cameFieldWorld = new dvec2(Camera.FieldWidthWorld, Camera.FieldHeightWorld);
 
-            // The wavelength calibration runs in two passes. The first pass, flagged by _calibrationPhase3Active, stores
-            // the upper-left offset in kd and kc. The second pass uses those stored values, so the
+            // The wavelength calibration runs in two passes. The first pass, flagged by _isWaveLengthCalibration1InProgress, stores
+            // the upper-left offset in _upperLeftWaveLengthCalibRealOffsetWrld and _upperLeftWaveLengthCalibPointWrld. The second pass uses those stored values, so the
             // upper-left pass must come first.
-            if (_calibrationPhase3Active)
+            if (_isWaveLengthCalibration1InProgress)
             {
                 double xOffsetFactor = xOffsetFromSc / scanFieldWidth;
                 double yOffsetFactor = yOffsetFromSc / scanFieldHeight;
                 double cameraOffsetX = cameFieldWorld.x * xOffsetFactor;
                 // Both offsets are scaled by the field width, cameFieldWorld.x.
                 double cameraOffsetY = cameFieldWorld.x * yOffsetFactor;
-                kd = new dvec2(cameraOffsetX, cameraOffsetY);
-                kc.x = Camera.UpperLeftCornerWorld.x + cameraOffsetX;
-                kc.y = Camera.UpperLeftCornerWorld.y + cameraOffsetY;
-                _calibrationPhase3Active = false;
+                _upperLeftWaveLengthCalibRealOffsetWrld = new dvec2(cameraOffsetX, cameraOffsetY);
+                _upperLeftWaveLengthCalibPointWrld.x = Camera.UpperLeftCornerWorld.x + cameraOffsetX;
+                _upperLeftWaveLengthCalibPointWrld.y = Camera.UpperLeftCornerWorld.y + cameraOffsetY;
+                _isWaveLengthCalibration1InProgress = false;
                 Camera.UpperLeftCornerCalibrationMarkRatio = new dvec2(xOffsetFactor, yOffsetFactor);
             }
             else
@@ -472,15 +472,15 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
                 double yOffsetFactor = yOffsetFromSc / scanFieldHeight;
                 double cameraOffsetX = cameFieldWorld.x * xOffsetFactor;
                 double cameraOffsetY = cameFieldWorld.x * yOffsetFactor;
-                ke.x = Camera.LowerRightCornerWorld.x + cameraOffsetX;
-                ke.y = Camera.LowerRightCornerWorld.y + cameraOffsetY;
+                _lowerRightWaveLengthCalibPointWrld.x = Camera.LowerRightCornerWorld.x + cameraOffsetX;
+                _lowerRightWaveLengthCalibPointWrld.y = Camera.LowerRightCornerWorld.y + cameraOffsetY;
 
                 double deltaOrgCoordinatesX = Camera.LowerRightCornerWorld.x - Camera.UpperLeftCornerWorld.x;
                 // The y deltas are taken upper minus lower, so they are positive when the
                 // upper-left corner has the larger y.
                 double deltaOrgCoordinatesY = Camera.UpperLeftCornerWorld.y - Camera.LowerRightCornerWorld.y;
-                double deltaPngX = ke.x - kc.x;
-                double deltaPngY = kc.y - ke.y;
+                double deltaPngX = _lowerRightWaveLengthCalibPointWrld.x - _upperLeftWaveLengthCalibPointWrld.x;
+                double deltaPngY = _upperLeftWaveLengthCalibPointWrld.y - _lowerRightWaveLengthCalibPointWrld.y;
 
                 // A zero corner span in either axis makes the scale infinite or NaN.
                 double xScale = deltaPngX / deltaOrgCoordinatesX;
@@ -490,18 +490,18 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
                 // scale settles toward a self-consistent value.
                 for (int i = 1; i <= 3; i++)
                 {
-                    double upperLeftX = kd.x * xScale;
-                    double upperLeftY = kd.y * yScale;
+                    double upperLeftX = _upperLeftWaveLengthCalibRealOffsetWrld.x * xScale;
+                    double upperLeftY = _upperLeftWaveLengthCalibRealOffsetWrld.y * yScale;
                     double lowerRightX = cameraOffsetX * xScale;
                     double lowerRightY = cameraOffsetY * yScale;
 
-                    kc.x = Camera.UpperLeftCornerWorld.x + upperLeftX;
-                    kc.y = Camera.UpperLeftCornerWorld.y + upperLeftY;
-                    ke.x = Camera.LowerRightCornerWorld.x + lowerRightX;
-                    ke.y = Camera.LowerRightCornerWorld.y + lowerRightY;
+                    _upperLeftWaveLengthCalibPointWrld.x = Camera.UpperLeftCornerWorld.x + upperLeftX;
+                    _upperLeftWaveLengthCalibPointWrld.y = Camera.UpperLeftCornerWorld.y + upperLeftY;
+                    _lowerRightWaveLengthCalibPointWrld.x = Camera.LowerRightCornerWorld.x + lowerRightX;
+                    _lowerRightWaveLengthCalibPointWrld.y = Camera.LowerRightCornerWorld.y + lowerRightY;
 
-                    deltaPngX = ke.x - kc.x;
-                    deltaPngY = kc.y - ke.y;
+                    deltaPngX = _lowerRightWaveLengthCalibPointWrld.x - _upperLeftWaveLengthCalibPointWrld.x;
+                    deltaPngY = _upperLeftWaveLengthCalibPointWrld.y - _lowerRightWaveLengthCalibPointWrld.y;
 
                     xScale = deltaPngX / deltaOrgCoordinatesX;
                     yScale = deltaPngY / deltaOrgCoordinatesY;
@@ -513,7 +513,7 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
                 double scaleFactorWidth = xScale;
                 double scaleFactorHeight = yScale;
                 Camera.WaveLengthScaleFactor = new dvec2(scaleFactorWidth, scaleFactorHeight);
-                _calibrationPhase4Active = false;
+                _isWaveLengthCalibration2InProgress = false;
                 Camera.LowerRightCornerCalibrationMarkRatio = new dvec2(xOffsetFactor, yOffsetFactor);
                 Camera.CameraState = BasePluginCamera.State.Idle;
                 
@@ -529,13 +529,13 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
                 ShowStatusMessage(message, StatusBarNotification.NotificationType.Debug);
             }
 
-            var wlIsOne = ji ? 2 : 1;
-            if (!Camera.SetCameraFieldSize(jg, jh, wlIsOne))
+            var wlIsOne = _oldCombinePixels ? 2 : 1;
+            if (!Camera.SetCameraFieldSize(_oldCameraWidthPixel, _oldCameraHeightPixel, wlIsOne))
             {
                 string errorMessage = string.Format(
                     GUIResources.ClickAndTeachCameraFieldSizeCouldNotBeSet,
-                    jg,
-                    jh);
+                    _oldCameraWidthPixel,
+                    _oldCameraHeightPixel);
                 
                 ShowMessage(GUIResources.ClickAndTeachConfigurationError, errorMessage);
             }
@@ -561,13 +561,13 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
             Camera.pointPosBottomLeft = positionBottomLeft;
             Camera.pointPosBottomRight = positionBottomRight;
 
-            var wlIsOne = ji ? 2 : 1;
-            if (!Camera.SetCameraFieldSize(jg, jh, wlIsOne))
+            var wlIsOne = _oldCombinePixels ? 2 : 1;
+            if (!Camera.SetCameraFieldSize(_oldCameraWidthPixel, _oldCameraHeightPixel, wlIsOne))
             {
                 string errorMessage = string.Format(
                     GUIResources.ClickAndTeachCameraFieldSizeCouldNotBeSet,
-                    jg,
-                    jh);
+                    _oldCameraWidthPixel,
+                    _oldCameraHeightPixel);
                 
                 ShowMessage(GUIResources.ClickAndTeachConfigurationError, errorMessage);
             }
@@ -658,13 +658,13 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
 
         private void OthogonalByFiveStepApproach()
         {
-            // Tiling that is already running is not interrupted. The im flag records the request
+            // Tiling that is already running is not interrupted. The _isRectangleTilingPending flag records the request
             // instead, and this method does not tile.
             if (IsTilingInProgress)
             {
                 //the current tiling must be finished 
                 //before the rectangle cam can be used stilably
-                im = true;
+                _isRectangleTilingPending = true;
                 return;
             }
 

@@ -275,14 +275,14 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
             // 0.95, so a corner within 5% of the edge is also replaced.
             if (!paddedWsc.Contains(new dvec3(Camera.UpperLeftCornerWorld, 0) + workspaceOrigin))
             {
-                var xloc = wsc.CenterX - wsc.SizeX * kf / 2;
-                var yloc = wsc.CenterY + wsc.SizeY * kf / 2;
+                var xloc = wsc.CenterX - wsc.SizeX * _testPatternFieldPortion / 2;
+                var yloc = wsc.CenterY + wsc.SizeY * _testPatternFieldPortion / 2;
                 Camera.UpperLeftCornerWorld = new dvec2(xloc, yloc) - workspaceOrigin.xy;
             }
             if (!paddedWsc.Contains(new dvec3(Camera.LowerRightCornerWorld, 0) + workspaceOrigin))
             {
-                var xloc = wsc.CenterX + wsc.SizeX * kf / 2;
-                var yloc = wsc.CenterY - wsc.SizeY * kf / 2;
+                var xloc = wsc.CenterX + wsc.SizeX * _testPatternFieldPortion / 2;
+                var yloc = wsc.CenterY - wsc.SizeY * _testPatternFieldPortion / 2;
                 Camera.LowerRightCornerWorld = new dvec2(xloc, yloc) - workspaceOrigin.xy;
             }
             int crossWidth = 4000;
@@ -479,7 +479,7 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
                 return;
             }
             // The emulator path derives the field size from the image and scan head sizes instead
-            // of measuring. It sets kg and returns before the later steps and before any saving.
+            // of measuring. It sets _autoCalibrationSucceeded and returns before the later steps and before any saving.
             if (Camera.IsEmulator)
             {
                 int w = Camera.BigPictureMat.Width;
@@ -495,7 +495,7 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
                 Camera.CenterOffsetWorld = new dvec2(Camera.PixelWidthWorld * 12, -Camera.PixelHeightWorld * 24);
                 Camera.WaveLengthScaleFactor = new dvec2(1, 1);
                 Camera.IsDirty = true;
-                kg = true;
+                _autoCalibrationSucceeded = true;
                 return;
             }
 
@@ -516,11 +516,11 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
                 clickAndTeachAlgorithm(objArray);
             }
             
-            if (kv) return;
+            if (_isAutoCalibrationNotAwaited) return;
             
-            if (kh)
+            if (_autoCalibrationFailed)
                 ExecuteCalibration();
-            if (kg)
+            if (_autoCalibrationSucceeded)
             {
                 SaveCalibrationResults();
             }
@@ -543,30 +543,30 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
                 clickAndTeachViewModel._eventAggregator?.GetEvent<ClickAndTeachTilingOrCalibratingEvent>().Publish(true);
             }
             {
-                clickAndTeachViewModel._calibrationPhase6Active = true;
+                clickAndTeachViewModel._isAutoCalibrationInProgress = true;
             }
 
-            // Each stage runs only if the previous one succeeded. Any failure sets kh, and only a
-            // full run sets kg.
+            // Each stage runs only if the previous one succeeded. Any failure sets _autoCalibrationFailed, and only a
+            // full run sets _autoCalibrationSucceeded.
             int maxSizeMaxPixel = clickAndTeachViewModel.GetMaximalTilingSizePixel(out bool havtwos);
             if (maxSizeMaxPixel < 0)
             {
-                clickAndTeachViewModel.kh = true;
+                clickAndTeachViewModel._autoCalibrationFailed = true;
             }
 
             else if (!clickAndTeachViewModel.CalibrateWithTiling(maxSizeMaxPixel, havtwos, arePicturesToSave))
             {
-                clickAndTeachViewModel.kh = true;
+                clickAndTeachViewModel._autoCalibrationFailed = true;
             }
 
             else if (!clickAndTeachViewModel.FindBestFocusForCamera(maxSizeMaxPixel, havtwos, arePicturesToSave))
             {
-                clickAndTeachViewModel.kh = true;
+                clickAndTeachViewModel._autoCalibrationFailed = true;
             }
 
             else
             {
-                clickAndTeachViewModel.kg = true;
+                clickAndTeachViewModel._autoCalibrationSucceeded = true;
             }
 
             if (laserController != null)

@@ -105,7 +105,7 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
         }
 
         /// <summary>Set when the automatic calibration ran through.</summary>
-        internal bool kg;
+        internal bool _autoCalibrationSucceeded;
 
         /// <summary>The id of the workspace image asked for last; the rendered bytes answer it.</summary>
         private Guid _pendingWorkspaceImageId;
@@ -123,7 +123,7 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
         private void A(bool isToReset, bool isToClear) => AbortCalibration(isToReset, isToClear);
 
         /// <summary>The part of the scan field the calibration test pattern covers.</summary>
-        private readonly double kf = 0.8;
+        private readonly double _testPatternFieldPortion = 0.8;
 
         /// <summary>Sizes of the calibration test pattern (TilingMark).</summary>
         private void A(double standardMeasure, double percentage, out double blackSquareSizeWrld,

@@ -103,12 +103,12 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
             // Re-entrancy guard: a preview tick that arrives while the previous one is still
             // running is dropped instead of overlapping it. The finally block always clears the
             // flag, so an exception cannot leave the preview blocked.
-            if (lw)
+            if (_isLiveViewTickRunning)
             {
                 return;
             }
 
-            lw = true;
+            _isLiveViewTickRunning = true;
 
             try
             {
@@ -132,13 +132,13 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
                 }
 
                 // Live view needs an assigned scan head, a connected camera and no tiling in
-                // progress. Tile-all also needs a calibrated camera and neither _calibrationPhase6Active nor _isPreviewRunning set.
+                // progress. Tile-all also needs a calibrated camera and neither _isAutoCalibrationInProgress nor _isPreviewRunning set.
                 this.IsLiveImageEnabled = Camera.ScanHead != null && Camera.IsConnected && !IsTilingInProgress;
                 this.IsTileAllEnabled = Camera.ScanHead != null && Camera.IsConnected && Camera.IsCalibrated &&
-                                  !_calibrationPhase6Active && !_isPreviewRunning;
+                                  !_isAutoCalibrationInProgress && !_isPreviewRunning;
                 this.IsResetCameraFieldSizeEnabled = Camera.IsCameraFieldSizeReduced;
-                this.IsSaveTilesEnabled = Camera.ScanFieldImage != null && !IsTilingInProgress && !_calibrationPhase6Active;
-                this.IsSaveLiveEnabled = IsLiveImageChecked && !IsTilingInProgress && !_calibrationPhase6Active;
+                this.IsSaveTilesEnabled = Camera.ScanFieldImage != null && !IsTilingInProgress && !_isAutoCalibrationInProgress;
+                this.IsSaveLiveEnabled = IsLiveImageChecked && !IsTilingInProgress && !_isAutoCalibrationInProgress;
                 // moved from 049 src/Views/ClickAndTeachViewModel.EventsPollingAndLiveView.cs (PollCameraState): the preview and
                 // tiling buttons here, the live image restarted after a tiling run below
                 if (!_isPreviewInProgress)
@@ -148,14 +148,14 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
                 IsTilingChecked = IsTilingInProgress;
 
                 // the preview is being switched off if somebody else entered a job execution mode
-                if (_markingViewModel.PreviewToggled && !IsPreviewEndless && kr++ > 5)
+                if (_markingViewModel.PreviewToggled && !IsPreviewEndless && _stopPreviewCounter++ > 5)
                 {
                     // The counter uses a post-increment, so the preview is switched off only on
                     // the seventh tick in which the condition holds. The counter then restarts at
                     // zero.
                     TurnOffPreview();
-                    kq = true;
-                    kr = 0;
+                    _isPreviewTakenOver = true;
+                    _stopPreviewCounter = 0;
                 }
 
                 // Tiling is stopped and live view was within tiling stopped, start live view again
@@ -179,7 +179,7 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
                 {
                     UpdateLiveViewImage(_camera.ScanFieldImage, true);
                 }
-                else if (Camera.IsStreaming && IsLiveImageChecked && !_calibrationPhase6Active && Camera.ScanHead != null)
+                else if (Camera.IsStreaming && IsLiveImageChecked && !_isAutoCalibrationInProgress && Camera.ScanHead != null)
                 {
                     // The final argument is 0 here, while CreateScanJobAndExecute passes 1 when it
                     // takes the calibration picture.
@@ -198,12 +198,12 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
 
                 // moved from 049 PollCameraState: the automatic calibration thread's result is
                 // reported (and stored) on the tick after it ends.
-                if (kh)
+                if (_autoCalibrationFailed)
                 {
                     ExecuteCalibration();
                 }
 
-                if (kg)
+                if (_autoCalibrationSucceeded)
                 {
                     SaveCalibrationResults();
                 }
@@ -214,16 +214,16 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
             }
             finally
             {
-                lw = false;
+                _isLiveViewTickRunning = false;
             }
         }
         private bool UpdateCamerasList()
         {
             // Only eligible plugin cameras are listed. The list is rebuilt only when their number
-            // differs from the count stored in ir.
+            // differs from the count stored in _lastNumberOfConnectedCameras.
             var cams = _deviceManager.Devices.OfType<BasePluginCamera>().Where(x => x.IsConnected).ToArray();
             var camCount = cams.Length;
-            var hasCamsCountChanged = camCount != ir;
+            var hasCamsCountChanged = camCount != _lastNumberOfConnectedCameras;
             var isSelectedCameraInList = false;
 
             BasePluginCamera visibleCamera = _camera;
@@ -269,7 +269,7 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
 
                 // Storing the count last means the rebuild runs once per change, not on every
                 // tick.
-                ir = camCount;
+                _lastNumberOfConnectedCameras = camCount;
             }
 
             // switch camera if user clicked "open settings" of another camera
@@ -402,8 +402,8 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
 
         private Point LiveviewCameraCenterPixel
         {
-            get => nf;
-            set => nf = value;
+            get => _liveviewCameraCenterPixel;
+            set => _liveviewCameraCenterPixel = value;
         }
 
         /// <summary>
@@ -586,14 +586,14 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
             }
 
             var pos = new dvec3(0, 0, Camera.FocusLevel);
-            // _calibrationPhase1Active is set only after a successful capture, so SetCalibrationFinished reports
+            // _isResolutionCalibrationInProgress is set only after a successful capture, so SetCalibrationFinished reports
             // resolution only when the picture exists.
             if (!CreateScanJobAndExecute(pos, false, false, out var isStreaming))
             {
                 return;
             }
 
-            _calibrationPhase1Active = true;
+            _isResolutionCalibrationInProgress = true;
             GlmSharp.dvec2 lineX = GetGuideLinePosX(new dvec2(Camera.LeftFieldWidthCalibrationMarkRatio, 0));
             double fieldSizeX = Camera.ScanHead.FieldSize.x;
 
@@ -658,14 +658,14 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
             }
 
             // value sent back to rectification plugin to create a bigger picture afterwards
-            jg = Camera.FieldWidthPixel;
-            jh = Camera.FieldHeightPixel;
+            _oldCameraWidthPixel = Camera.FieldWidthPixel;
+            _oldCameraHeightPixel = Camera.FieldHeightPixel;
 
             //if CombinePixels is set to true the smallest FieldSize for the tiling is bigger (double)
-            ji = Camera.IsCombinePixels;
+            _oldCombinePixels = Camera.IsCombinePixels;
             // With combined pixels, the maximum field is requested at double width and height.
-            int mcfMaximumWidth = ji ? (Camera.FieldWidthMaxPixel * 2) : Camera.FieldWidthMaxPixel;
-            int mcfMaximumHeight = ji ? (Camera.FieldHeightMaxPixel * 2) : Camera.FieldHeightMaxPixel;
+            int mcfMaximumWidth = _oldCombinePixels ? (Camera.FieldWidthMaxPixel * 2) : Camera.FieldWidthMaxPixel;
+            int mcfMaximumHeight = _oldCombinePixels ? (Camera.FieldHeightMaxPixel * 2) : Camera.FieldHeightMaxPixel;
 
             // Set field size and set the calibration to standard
             if (!Camera.SetCameraFieldSize(mcfMaximumWidth, mcfMaximumHeight, 1))
@@ -783,9 +783,9 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
                 return;
             }
 
-            _calibrationPhase2Active = true;
-            je = Camera.CenterOffsetWorld.x;
-            jf = Camera.CenterOffsetWorld.y;
+            _isCenterCalibrationInProgress = true;
+            _oldCenterOffsetX = Camera.CenterOffsetWorld.x;
+            _oldCenterOffsetY = Camera.CenterOffsetWorld.y;
 
             //Calculation of position matrix depending on plugin position        
             dvec2 previewPos = GetScanHeadOffsetWorld().xy;
@@ -823,13 +823,13 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
 
             if (isPartOne)
             {
-                _calibrationPhase3Active = true;
+                _isWaveLengthCalibration1InProgress = true;
                 pos = new dvec3(Camera.UpperLeftCornerWorld + Camera.CenterOffsetWorld, Camera.FocusLevel);
                 markPosInPixel = CalculateCalibrationMarkPositionInPixel(Camera.UpperLeftCornerCalibrationMarkRatio);
             }
             else
             {
-                _calibrationPhase4Active = true;
+                _isWaveLengthCalibration2InProgress = true;
                 pos = new dvec3(Camera.LowerRightCornerWorld + Camera.CenterOffsetWorld, Camera.FocusLevel);
                 markPosInPixel = CalculateCalibrationMarkPositionInPixel(Camera.LowerRightCornerCalibrationMarkRatio);
             }
@@ -881,7 +881,7 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
                 return;
             }
 
-            _calibrationPhase5Active = true;
+            _isRectificationCalibrationInProgress = true;
 
             dvec3 pos;
             var listTilePos = Camera.GetRectificationCalibrationTilePositions();
@@ -920,33 +920,33 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
         private void SetCalibrationFinished()
         {
             // A finished event is published for each calibration flag that is set.
-            if (_calibrationPhase1Active)
+            if (_isResolutionCalibrationInProgress)
             {
-                _calibrationPhase1Active = false;
+                _isResolutionCalibrationInProgress = false;
                 _eventAggregator.GetEvent<ResolutionCalibrationFinishedEvent>().Publish(false);
             }
 
-            if (_calibrationPhase2Active)
+            if (_isCenterCalibrationInProgress)
             {
-                _calibrationPhase2Active = false;
+                _isCenterCalibrationInProgress = false;
                 _eventAggregator.GetEvent<CenterCalibrationFinishedEvent>().Publish(false);
             }
 
-            if (_calibrationPhase3Active)
+            if (_isWaveLengthCalibration1InProgress)
             {
-                _calibrationPhase3Active = false;
+                _isWaveLengthCalibration1InProgress = false;
                 _eventAggregator.GetEvent<WaveLengthCalibrationFinishedEvent>().Publish(false);
             }
 
-            if (_calibrationPhase4Active)
+            if (_isWaveLengthCalibration2InProgress)
             {
-                _calibrationPhase4Active = false;
+                _isWaveLengthCalibration2InProgress = false;
                 _eventAggregator.GetEvent<WaveLengthCalibrationFinishedEvent>().Publish(false);
             }
 
-            if (_calibrationPhase5Active)
+            if (_isRectificationCalibrationInProgress)
             {
-                _calibrationPhase5Active = false;
+                _isRectificationCalibrationInProgress = false;
                 _eventAggregator.GetEvent<RectificationCalibrationFinishedEvent>().Publish(false);
             }
 

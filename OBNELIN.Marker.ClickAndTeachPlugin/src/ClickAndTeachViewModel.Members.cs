@@ -26,57 +26,56 @@ using Point = System.Windows.Point;
 namespace OBNELIN.Marker.ClickAndTeachPlugin
 {
     /// <summary>
-    /// Members the pieces of the view model call and none of them holds: the state they share under
-    /// short names (joined to the readable fields that carry the same value), the handlers and
-    /// calibration steps written from their callers, and the names under which the pieces call the
+    /// Members the pieces of the view model call and none of them holds: the state they share, the
+    /// handlers and calibration steps written from their callers, and the names under which the pieces call the
     /// older click &amp; teach's members (moved from 049 src/Views into ClickAndTeachViewModel.Tiling.cs).
     /// </summary>
     public partial class ClickAndTeachViewModel
     {
-        #region Shared state under short names
+        #region Shared state
 
         /// <summary>The automatic calibration failed.</summary>
-        private bool kh;
+        private bool _autoCalibrationFailed;
 
         /// <summary>The automatic calibration went on without waiting for its result.</summary>
-        private bool kv;
+        private bool _isAutoCalibrationNotAwaited;
 
         /// <summary>Re-entrancy guard of the live view tick.</summary>
-        private bool lw;
+        private bool _isLiveViewTickRunning;
 
         /// <summary>The preview was switched off because another job execution took over.</summary>
-        private bool kq;
+        private bool _isPreviewTakenOver;
 
         /// <summary>Ticks the foreign preview has been seen.</summary>
-        private int kr;
+        private int _stopPreviewCounter;
 
         /// <summary>The number of eligible cameras seen last.</summary>
-        private int ir;
+        private int _lastNumberOfConnectedCameras;
 
         /// <summary>A rectangle tiling was asked for while another tiling ran.</summary>
-        private bool im;
+        private bool _isRectangleTilingPending;
 
         // The camera frame before a calibration took the maximum field, restored afterwards.
-        private int jg;
-        private int jh;
-        private bool ji;
+        private int _oldCameraWidthPixel;
+        private int _oldCameraHeightPixel;
+        private bool _oldCombinePixels;
 
         // The centre offset before the centre calibration.
-        private double je;
-        private double jf;
+        private double _oldCenterOffsetX;
+        private double _oldCenterOffsetY;
 
         // Wavelength calibration: upper-left corner, its camera offset and lower-right corner.
-        private dvec2 kc;
-        private dvec2 kd;
-        private dvec2 ke;
+        private dvec2 _upperLeftWaveLengthCalibPointWrld;
+        private dvec2 _upperLeftWaveLengthCalibRealOffsetWrld;
+        private dvec2 _lowerRightWaveLengthCalibPointWrld;
 
-        private bool kj;
-        private double iy;
-        private bool ko;
-        private SolidColorBrush ma;
-        private bool mm = true;
-        private double mn = 1d;
-        private Point nf;
+        private bool _isPreviewEnabled;
+        private double _jumpSpeed;
+        private bool _isPreviewEndless;
+        private SolidColorBrush _startGrayValueLineThumStroke;
+        private bool _isNormalMode = true;
+        private double _liveViewImageZoomFactor = 1d;
+        private Point _liveviewCameraCenterPixel;
 
         #endregion
 

@@ -140,7 +140,7 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
                     ? dc.ee.cs()
                     : dc.ee.b());
             double fieldWidth_m = Camera.StandardMeasure;
-            A(fieldWidth_m, kf, out var _, out var spacing,
+            A(fieldWidth_m, _testPatternFieldPortion, out var _, out var spacing,
                 out var FieldMin, out var FieldMax);
             // At least two crosses are needed to measure a pixel span. With fewer, pixelAmount
             // could be zero.
@@ -235,7 +235,7 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
             // previous correction.
             Camera.WaveLengthScaleFactor = new dvec2(1, 1);
 
-            A(Camera.StandardMeasure, kf, out var _, out var _,
+            A(Camera.StandardMeasure, _testPatternFieldPortion, out var _, out var _,
                 out var FieldMin, out var FieldMax);
             StatusType(dc.ee.cY() + FieldMin.x / 1000 + dc.ee.cW() + FieldMin.y / 1000 + dc.ee.cw());
             StatusType(dc.ee.cy() + FieldMax.x / 1000 + dc.ee.cW() + FieldMax.y / 1000 + dc.ee.cw());
@@ -369,7 +369,7 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
                 return foundOriginsPix;
             }
 
-            var firstResolution = ji ? 2 : 0;
+            var firstResolution = _oldCombinePixels ? 2 : 0;
             // reset camera resolution
             if (!Camera.SetCameraFieldSize(oldFieldWidth, oldFieldHeight, firstResolution))
             {

@@ -43,7 +43,6 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
         // The older copy's names of the state this class holds under its own names.
         private ref bool _isUsedByAPI => ref _isCalibrationByMarkerPluginAtMarkerSoftware;
         private ref bool _isUsedByGUI => ref _isCalibrationViaTangoPlugin;
-        private ref double _jumpSpeed => ref iy;
         private ref bool _isPreviewInProgress => ref _isPreviewRunning;
         private ref bool _isTilingToStop => ref _isTilingAborted;
         private int _numberOfChannels => A();
@@ -1754,7 +1753,7 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
 
             TilingMark(
                 _camera.StandardMeasure,
-                kf,
+                _testPatternFieldPortion,
                 out double blackSquareSizeWrld,
                 out double patternDistanceWrld,
                 out dvec2 upperLeftCorner,
@@ -1809,16 +1808,16 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
             // 40000).
             if (!mtWsUnionFieldCuboidWrld.Contains(new dvec3(_camera.UpperLeftCornerWorld, 0) + offsetWrld))
             {
-                double initialX = wsUnionFieldCuboidWrld.CenterX - wsUnionFieldCuboidWrld.SizeX * kf / 2;
-                double initialY = wsUnionFieldCuboidWrld.CenterY + wsUnionFieldCuboidWrld.SizeY * kf / 2;
+                double initialX = wsUnionFieldCuboidWrld.CenterX - wsUnionFieldCuboidWrld.SizeX * _testPatternFieldPortion / 2;
+                double initialY = wsUnionFieldCuboidWrld.CenterY + wsUnionFieldCuboidWrld.SizeY * _testPatternFieldPortion / 2;
                 _camera.UpperLeftCornerWorld = new dvec2(initialX, initialY) - offsetWrld.xy;
             }
 
             // Bottom right corner
             if (!mtWsUnionFieldCuboidWrld.Contains(new dvec3(_camera.LowerRightCornerWorld, 0) + offsetWrld))
             {
-                double initialX = wsUnionFieldCuboidWrld.CenterX + wsUnionFieldCuboidWrld.SizeX * kf / 2;
-                double initialY = wsUnionFieldCuboidWrld.CenterY - wsUnionFieldCuboidWrld.SizeY * kf / 2;
+                double initialX = wsUnionFieldCuboidWrld.CenterX + wsUnionFieldCuboidWrld.SizeX * _testPatternFieldPortion / 2;
+                double initialY = wsUnionFieldCuboidWrld.CenterY - wsUnionFieldCuboidWrld.SizeY * _testPatternFieldPortion / 2;
                 _camera.LowerRightCornerWorld = new dvec2(initialX, initialY) - offsetWrld.xy;
             }
 

@@ -53,12 +53,12 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
         private bool _isSaveTilesEnabled;
         private bool _isLoadLastUsedTilesEnabled;
         private bool _isSaveLiveEnabled;
-        private bool _calibrationPhase6Active;
-        private bool _calibrationPhase1Active;
-        private bool _calibrationPhase2Active;
-        private bool _calibrationPhase3Active;
-        private bool _calibrationPhase4Active;
-        private bool _calibrationPhase5Active;
+        private bool _isAutoCalibrationInProgress;
+        private bool _isResolutionCalibrationInProgress;
+        private bool _isCenterCalibrationInProgress;
+        private bool _isWaveLengthCalibration1InProgress;
+        private bool _isWaveLengthCalibration2InProgress;
+        private bool _isRectificationCalibrationInProgress;
         private bool _isTilingInProgress;
         private bool _cameraChangedDuringTiling;
         private int _progressValue;
@@ -289,8 +289,8 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
 
         public bool IsPreviewEnabled
         {
-            get => this.kj;
-            set => this.SetProperty(ref this.kj, value, nameof(this.IsPreviewEnabled));
+            get => this._isPreviewEnabled;
+            set => this.SetProperty(ref this._isPreviewEnabled, value, nameof(this.IsPreviewEnabled));
         }
 
         public bool IsLiveImageChecked
@@ -472,10 +472,10 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
 
         public double JumpSpeed
         {
-            get => this.iy;
+            get => this._jumpSpeed;
             set
             {
-                this.SetProperty(ref this.iy, value, nameof(this.JumpSpeed));
+                this.SetProperty(ref this._jumpSpeed, value, nameof(this.JumpSpeed));
                 this.SaveSettings();
             }
         }
@@ -716,8 +716,8 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
 
         public double LiveViewImageZoomFactor
         {
-            get => this.mn;
-            set => this.SetProperty(ref this.mn, value, nameof(this.LiveViewImageZoomFactor));
+            get => this._liveViewImageZoomFactor;
+            set => this.SetProperty(ref this._liveViewImageZoomFactor, value, nameof(this.LiveViewImageZoomFactor));
         }
 
         public bool IsAutoZoom
@@ -752,10 +752,10 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
 
         public bool IsPreviewEndless
         {
-            get => this.ko;
+            get => this._isPreviewEndless;
             set
             {
-                this.SetProperty(ref this.ko, value, nameof(this.IsPreviewEndless));
+                this.SetProperty(ref this._isPreviewEndless, value, nameof(this.IsPreviewEndless));
                 this.SaveSettings();
             }
         }
@@ -765,8 +765,8 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
         /// stop a calibration when the camera is switched.
         /// </summary>
         public bool IsCalibrationInProgress =>
-            this._calibrationPhase1Active || this._calibrationPhase2Active || this._calibrationPhase3Active ||
-            this._calibrationPhase4Active || this._calibrationPhase5Active || this._calibrationPhase6Active;
+            this._isResolutionCalibrationInProgress || this._isCenterCalibrationInProgress || this._isWaveLengthCalibration1InProgress ||
+            this._isWaveLengthCalibration2InProgress || this._isRectificationCalibrationInProgress || this._isAutoCalibrationInProgress;
 
         /// <summary>
         /// Only stores the corners in world coordinates; nothing is recomputed until tiling reads
@@ -831,8 +831,8 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
 
         public SolidColorBrush StartGrayValueLineThumStroke
         {
-            get => this.ma;
-            set => this.SetProperty(ref this.ma, value, nameof(this.StartGrayValueLineThumStroke));
+            get => this._startGrayValueLineThumStroke;
+            set => this.SetProperty(ref this._startGrayValueLineThumStroke, value, nameof(this.StartGrayValueLineThumStroke));
         }
 
         public SolidColorBrush EndGrayValueLineThumStroke
@@ -1132,13 +1132,13 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
 
         public bool IsNormalMode
         {
-            get => this.mm;
+            get => this._isNormalMode;
             set
             {
                 // The notification and the side effects below run on every assignment, even when
                 // the value does not change.
-                this.SetProperty(ref this.mm, value, nameof(this.IsNormalMode));
-                if (!this.mm)
+                this.SetProperty(ref this._isNormalMode, value, nameof(this.IsNormalMode));
+                if (!this._isNormalMode)
                 {
                     // Leaving normal mode hides the gray-value progression and forces zoom on;
                     // returning to normal mode restores the progression setting and the always-on
