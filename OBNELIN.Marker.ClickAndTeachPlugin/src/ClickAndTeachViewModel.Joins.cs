@@ -87,8 +87,7 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
     }
 
     /// <summary>
-    /// The members the obfuscated pieces of the view model call under short names, joined to the
-    /// fields and methods the readable pieces hold, and the handlers that connect job element views
+    /// The members the pieces of the view model share, and the handlers that connect job element views
     /// (IClickAndTeach*) with the view model.
     /// </summary>
     public partial class ClickAndTeachViewModel
@@ -110,31 +109,17 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
         /// <summary>The id of the workspace image asked for last; the rendered bytes answer it.</summary>
         private Guid _pendingWorkspaceImageId;
 
-        private void A(ClickAndTeachSettings settings) => ApplySettings(settings);
-
         /// <summary>The channels of the camera picture (1 grey, 3 colour, 4 with alpha).</summary>
-        private int A() => Camera.NumberOfChannels;
-
-        private BaseScanController A(BasePluginCamera camera) => GetScanController(camera);
-
-        private bool A(out dmat4 fieldTrafo, out dmat4 processTrafo, out dmat4 deviceTrafo) =>
-            GetDeviceCoordinateSystems(out fieldTrafo, out processTrafo, out deviceTrafo);
-
-        private void A(bool isToReset, bool isToClear) => AbortCalibration(isToReset, isToClear);
+        private int GetNumberOfChannels() => Camera.NumberOfChannels;
 
         /// <summary>The part of the scan field the calibration test pattern covers.</summary>
         private readonly double _testPatternFieldPortion = 0.8;
-
-        /// <summary>Sizes of the calibration test pattern (TilingMark).</summary>
-        private void A(double standardMeasure, double percentage, out double blackSquareSizeWrld,
-            out double patternDistanceWrld, out dvec2 upperLeftCorner, out dvec2 lowerRightCorner) =>
-            TilingMark(standardMeasure, percentage, out blackSquareSizeWrld, out patternDistanceWrld, out upperLeftCorner, out lowerRightCorner);
 
         /// <summary>
         /// Connects (add) or disconnects the click &amp; teach requests of a job element and of its
         /// settings view with this view model.
         /// </summary>
-        private void A((object sender, BaseJobElement jobElement, BaseBindableView ui) arg, bool add)
+        private void ConnectClickAndTeachRequests((object sender, BaseJobElement jobElement, BaseBindableView ui) arg, bool add)
         {
             foreach (object part in new object[] { arg.jobElement, arg.ui })
             {

@@ -125,9 +125,6 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
         /// <summary>The scan controller the camera's scan head belongs to.</summary>
         private BaseScanController ActiveCamera(BasePluginCamera camera) => GetScanController(camera);
 
-        private void A(BaseScanController scanController, dmat4 trafo, dvec3 position, out dvec3 devicePosition) =>
-            CalculateTilingParameters(scanController, trafo, position, out devicePosition);
-
         private void StopCalibration(bool isToReset, bool isToClear) => AbortCalibration(isToReset, isToClear);
 
         private void ResetCameraFieldSize() => Camera?.ResetCameraFieldSize(true);

@@ -43,7 +43,7 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
             var bgColor = inv ? whiteColor : blackColor;
 
             // Create Mat for image
-            var mat = new Mat(width, width, DepthType.Cv8U, A());
+            var mat = new Mat(width, width, DepthType.Cv8U, GetNumberOfChannels());
 
             // Filled with the foreground first; the two diagonal squares drawn below take the
             // background, giving a checkerboard cross. inv swaps the two colours.
@@ -93,7 +93,7 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
         /// </summary>
         private void GetColors(out MCvScalar BlackColor, out MCvScalar WhiteColor, out MCvScalar GreenColor)
         {
-            switch (A())
+            switch (GetNumberOfChannels())
             {
                 case 3:
                     BlackColor = new MCvScalar(0d, 0d, 0d);
@@ -140,7 +140,7 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
                     ? dc.ee.cs()
                     : dc.ee.b());
             double fieldWidth_m = Camera.StandardMeasure;
-            A(fieldWidth_m, _testPatternFieldPortion, out var _, out var spacing,
+            TilingMark(fieldWidth_m, _testPatternFieldPortion, out var _, out var spacing,
                 out var FieldMin, out var FieldMax);
             // At least two crosses are needed to measure a pixel span. With fewer, pixelAmount
             // could be zero.
@@ -223,9 +223,9 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
         private bool wavelengthScaleFactorCalculation(int width, bool rectify, bool save = false)
         {
             var centerOffset = new dvec3(Camera.CenterOffsetWorld, 0);
-            if (!A(out var modelMatrix, out var viewMatrix, out var scanHeadMatrix))
+            if (!GetDeviceCoordinateSystems(out var modelMatrix, out var viewMatrix, out var scanHeadMatrix))
             {
-                A(true, true);
+                AbortCalibration(true, true);
                 return false;
             }
 
@@ -235,7 +235,7 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
             // previous correction.
             Camera.WaveLengthScaleFactor = new dvec2(1, 1);
 
-            A(Camera.StandardMeasure, _testPatternFieldPortion, out var _, out var _,
+            TilingMark(Camera.StandardMeasure, _testPatternFieldPortion, out var _, out var _,
                 out var FieldMin, out var FieldMax);
             StatusType(dc.ee.cY() + FieldMin.x / 1000 + dc.ee.cW() + FieldMin.y / 1000 + dc.ee.cw());
             StatusType(dc.ee.cy() + FieldMax.x / 1000 + dc.ee.cW() + FieldMax.y / 1000 + dc.ee.cw());
@@ -339,9 +339,9 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
             var foundOriginsPix = new List<dvec2>();
             var isStreaming = Camera.IsStreaming;
 
-            var scanController = A(_camera);
+            var scanController = GetScanController(_camera);
 
-            if (!A(out var modelMatrix, out var viewMatrix, out var scanHeadMatrix))
+            if (!GetDeviceCoordinateSystems(out var modelMatrix, out var viewMatrix, out var scanHeadMatrix))
             {
                 return foundOriginsPix;
             }
@@ -361,7 +361,7 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
                 return foundOriginsPix;
             }
 
-            A(scanController, modelMatrix, origin, out var devicePosition);
+            CalculateTilingParameters(scanController, modelMatrix, origin, out var devicePosition);
             var image = TakeTestFieldRecognitionImage(IsRectify, false, CrossHairsSize, CrossHairsThickness,
                 CrossHairsColor, 1);
             if (image == null)
@@ -554,7 +554,7 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
             if (settings.ShowDialog() == true)
             {
                 _settings = settings.Model;
-                A(_settings);
+                ApplySettings(_settings);
                 SaveSettings();
             }
 
@@ -566,7 +566,7 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
         private void Settings_DoApply1(ClickAndTeachSettings obj)
         {
             _settings = obj.Copy();
-            A(_settings);
+            ApplySettings(_settings);
             SaveSettings();
         }
 
@@ -613,7 +613,7 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
             // A null job element is ignored.
             if (jobElement != null)
             {
-                A((null, jobElement, null), addHandler);
+                ConnectClickAndTeachRequests((null, jobElement, null), addHandler);
             }
         }
 
@@ -678,12 +678,12 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
 
         private void AddGuiEvent((object sender, BaseJobElement jobElement, BaseBindableView ui) arg)
         {
-            A(arg, true);
+            ConnectClickAndTeachRequests(arg, true);
         }
 
         private void RemoveGuiEvent((object sender, BaseJobElement jobElement, BaseBindableView ui) arg)
         {
-            A(arg, false);
+            ConnectClickAndTeachRequests(arg, false);
         }
 
         #endregion Interface

@@ -45,7 +45,7 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
         private ref bool _isUsedByGUI => ref _isCalibrationViaTangoPlugin;
         private ref bool _isPreviewInProgress => ref _isPreviewRunning;
         private ref bool _isTilingToStop => ref _isTilingAborted;
-        private int _numberOfChannels => A();
+        private int _numberOfChannels => GetNumberOfChannels();
 
         private BaseScanController GetUsedScanController(BasePluginCamera camera) => GetScanController(camera);
 
