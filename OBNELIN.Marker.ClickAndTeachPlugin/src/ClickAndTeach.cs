@@ -90,7 +90,7 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
         public BitmapHolder Tile(dvec3 pointWorld, TilingSize tilingSize)
         {
             BitmapHolder res = new BitmapHolder();
-            ClickAndTeachViewModel.df pickingMode = ToPickingMode(tilingSize);
+            ClickAndTeachViewModel.TilePickingMode pickingMode = ToPickingMode(tilingSize);
             // Set before the click so the picking mode and clearing mode are in place when
             // OnMouseClicked runs.
             viewModel.ClearingMode = 1;
@@ -121,26 +121,26 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
             return res;
         }
 
-        private ClickAndTeachViewModel.df ToPickingMode(TilingSize tilingSize)
+        private ClickAndTeachViewModel.TilePickingMode ToPickingMode(TilingSize tilingSize)
         {
             // Tiling sizes not listed in the switch keep this default mode.
-            ClickAndTeachViewModel.df pickingMode = ClickAndTeachViewModel.df.a;
+            ClickAndTeachViewModel.TilePickingMode pickingMode = ClickAndTeachViewModel.TilePickingMode.a;
             switch (tilingSize)
             {
                 case TilingSize.Size3x3:
-                    pickingMode = ClickAndTeachViewModel.df.B;
+                    pickingMode = ClickAndTeachViewModel.TilePickingMode.B;
                     break;
                 case TilingSize.Size5x5:
-                    pickingMode = ClickAndTeachViewModel.df.b;
+                    pickingMode = ClickAndTeachViewModel.TilePickingMode.b;
                     break;
                 case TilingSize.Size10x10:
-                    pickingMode = ClickAndTeachViewModel.df.C;
+                    pickingMode = ClickAndTeachViewModel.TilePickingMode.C;
                     break;
                 case TilingSize.Size25x25:
-                    pickingMode = ClickAndTeachViewModel.df.c;
+                    pickingMode = ClickAndTeachViewModel.TilePickingMode.c;
                     break;
                 case TilingSize.Size50x50:
-                    pickingMode = ClickAndTeachViewModel.df.D;
+                    pickingMode = ClickAndTeachViewModel.TilePickingMode.D;
                     break;
             }
             return pickingMode;

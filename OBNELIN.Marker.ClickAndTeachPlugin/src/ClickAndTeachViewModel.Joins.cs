@@ -93,7 +93,7 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
     public partial class ClickAndTeachViewModel
     {
         /// <summary>Picking modes under the names ClickAndTeach uses; the values are PickingModeType's.</summary>
-        internal enum df
+        internal enum TilePickingMode
         {
             a = PickingModeType.Size1x1,
             B = PickingModeType.Size3x3,
