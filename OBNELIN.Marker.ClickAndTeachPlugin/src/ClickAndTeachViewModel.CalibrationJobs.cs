@@ -530,7 +530,7 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
             object[] objArray = (object[])clickAndTeachData;
             ClickAndTeachViewModel clickAndTeachViewModel = ((ClickAndTeachViewModel)objArray[0]);
             bool arePicturesToSave = (bool)objArray[1];
-            int num1 = clickAndTeachViewModel._clearingMode;
+            int oldClearingMode = clickAndTeachViewModel._clearingMode;
             BaseLaserController laserController = clickAndTeachViewModel.ActiveCamera(_camera).LaserController;
             bool stateOfPointer = laserController.GetPointerEnabled();
 
@@ -579,7 +579,7 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
                 clickAndTeachViewModel._eventAggregator?.GetEvent<ClickAndTeachTilingOrCalibratingEvent>().Publish(false);
             }
 
-            clickAndTeachViewModel._clearingMode = num1;
+            clickAndTeachViewModel._clearingMode = oldClearingMode;
         }
 
         private int GetMaximalTilingSizePixel(out bool havtwos)
