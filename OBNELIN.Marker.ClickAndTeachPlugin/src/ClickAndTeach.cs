@@ -93,7 +93,7 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
             ClickAndTeachViewModel.TilePickingMode pickingMode = ToPickingMode(tilingSize);
             // Set before the click so the picking mode and clearing mode are in place when
             // OnMouseClicked runs.
-            viewModel.ClearingMode = 1;
+            viewModel.ClearingMode = (int)ClearingModeType.PreserveBackground;
             viewModel.PickingMode = (int)pickingMode;
             viewModel.OnMouseClicked(pointWorld);
 
@@ -154,7 +154,7 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
             dvec3 upperWorldLeftCorner = new dvec3(upperLeftCorner, 0);
             dvec3 lowerWorldRightCorner = new dvec3(lowerRightCorner, 0);
 
-            viewModel.ClearingMode = 1;
+            viewModel.ClearingMode = (int)ClearingModeType.PreserveBackground;
             viewModel.SetTilingRect(upperWorldLeftCorner, lowerWorldRightCorner);
             viewModel.TileRectangle(true);
 

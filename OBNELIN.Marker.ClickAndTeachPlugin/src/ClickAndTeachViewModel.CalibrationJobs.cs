@@ -536,7 +536,7 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
 
             // _clearingMode and the pointer state are saved above and restored at the end. The pointer stays
             // off while the tiles are imaged.
-            clickAndTeachViewModel._clearingMode = 1;
+            clickAndTeachViewModel._clearingMode = (int)ClearingModeType.PreserveBackground;
             laserController.EnablePointer(false);
 
             {

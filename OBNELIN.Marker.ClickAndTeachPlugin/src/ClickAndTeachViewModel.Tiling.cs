@@ -1203,7 +1203,7 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
             vm._isPickingInProgress = true;
             vm._isTilingToStop = false;
             // Forced to 1 for the whole run and restored to oldClearingMode afterward.
-            vm._clearingMode = 1;
+            vm._clearingMode = (int)ClearingModeType.PreserveBackground;
             vm._isPickingEnabled = false;
             vm._eventAggregator?.GetEvent<ClickAndTeachTilingOrCalibratingEvent>().Publish(true);
             vm.MaxProgressValue = points.Count;
