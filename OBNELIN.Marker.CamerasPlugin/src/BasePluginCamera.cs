@@ -839,8 +839,7 @@ namespace OBNELIN.Marker.CamerasPlugin
                 double val2 = (this.TopRightPoint - new dvec2(offsetInv, offset)).Length;
                 double val3 = (this.BottomLeftPoint - new dvec2(offset, offsetInv)).Length;
                 double val4 = (this.BottomRightPoint - new dvec2(offsetInv)).Length;
-                double val = (val1 + val2 + val3 + val4) / 4;
-                return val;
+                return (val1 + val2 + val3 + val4) / 4;
             }
 
             #endregion
@@ -2149,8 +2148,7 @@ namespace OBNELIN.Marker.CamerasPlugin
             // Straight-line interpolation between (z1, value1) and (z2, value2); z1 equal to z2
             // would divide by zero, which InterpolateCalibrations avoids by taking the
             // single-level branch first.
-            var result = (z - z1) * (value2 - value1) / (z2 - z1) + value1;
-            return result;
+            return (z - z1) * (value2 - value1) / (z2 - z1) + value1;
         }
 
 
@@ -2662,8 +2660,7 @@ namespace OBNELIN.Marker.CamerasPlugin
         public static double GetMatElement(Mat mat, int row, int col)
         {
             var data = mat.GetData(true);
-            double result = ((double[,])data)[row, col];
-            return result;
+            return ((double[,])data)[row, col];
         }
 
         public dvec2 ConvertScanFieldPixelToWorld(dvec2 pointPixel)

@@ -959,8 +959,7 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
             // tile.
             dvec3 size = new dvec3(xscale, yscale, 0);
             Cuboid scanfieldRotatedCuboidPx = new Cuboid(GetPointInScanfield(pointInSfWrld, true), size);
-            var result = intersectedScanFieldRotatedCuboidWrld.IsAnyCornerInCuboid(scanfieldRotatedCuboidPx);
-            return result;
+            return intersectedScanFieldRotatedCuboidWrld.IsAnyCornerInCuboid(scanfieldRotatedCuboidPx);
         }
 
         private List<dvec3> CreateListOfSelectionTileMidpoints()

@@ -1371,8 +1371,7 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin.ImageViewer
         {
             get
             {
-                bool result = zoomImageImg != null && zoomImageImg.Source != null;
-                return result;
+                return zoomImageImg != null && zoomImageImg.Source != null;
             }
         }
 
