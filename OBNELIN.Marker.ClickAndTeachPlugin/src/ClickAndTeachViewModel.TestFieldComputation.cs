@@ -550,7 +550,7 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
             };
             // Apply stores and saves a copy without closing the dialog. OK then replaces the
             // settings with the dialog's model.
-            settings.DoApply += Settings_DoApply1;
+            settings.DoApply += Settings_DoApply;
             if (settings.ShowDialog() == true)
             {
                 _settings = settings.Model;
@@ -559,11 +559,11 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
             }
 
             // Unsubscribed after the dialog closes so repeated openings do not stack handlers.
-            settings.DoApply -= Settings_DoApply1;
+            settings.DoApply -= Settings_DoApply;
             IsSettingEnabled = false;
         }
 
-        private void Settings_DoApply1(ClickAndTeachSettings obj)
+        private void Settings_DoApply(ClickAndTeachSettings obj)
         {
             _settings = obj.Copy();
             ApplySettings(_settings);
