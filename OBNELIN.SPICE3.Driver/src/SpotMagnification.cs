@@ -21,9 +21,9 @@ namespace OBNELIN.SPICE3.Driver
 
         private double _MaxMagnification;
 
-        private double p;
-        private double q;
-        private double r;
+        private double _MagnificationPerBit;
+        private double _BitsPerMagnification;
+        private double _NegligibleMagnificationChange;
 
         private int _CurrentMagnificationN;
         private int _TargetMagnificationN;
@@ -38,12 +38,12 @@ namespace OBNELIN.SPICE3.Driver
         {
             readonly get
             {
-                return this.p;
+                return this._MagnificationPerBit;
             }
 
             private set
             {
-                this.p = value;
+                this._MagnificationPerBit = value;
             }
         }
 
@@ -51,12 +51,12 @@ namespace OBNELIN.SPICE3.Driver
         {
             readonly get
             {
-                return this.q;
+                return this._BitsPerMagnification;
             }
 
             private set
             {
-                this.q = value;
+                this._BitsPerMagnification = value;
             }
         }
 
@@ -64,12 +64,12 @@ namespace OBNELIN.SPICE3.Driver
         {
             readonly get
             {
-                return this.r;
+                return this._NegligibleMagnificationChange;
             }
 
             private set
             {
-                this.r = value;
+                this._NegligibleMagnificationChange = value;
             }
         }
 
