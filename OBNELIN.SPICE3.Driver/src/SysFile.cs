@@ -257,14 +257,14 @@ namespace OBNELIN.SPICE3.Driver
             lock (_lock)
             {
                 this.ReadLine(out int start, out int end, lineIndex);
-                var num = 0;
+                var value = 0;
                 // Stops at the first non-digit; no sign is handled, and an empty value gives 0.
                 for (var i = start; i < end; i++)
                 {
                     if (_readCharBuffer[i] >= '0' && _readCharBuffer[i] <= '9')
                     {
-                        num *= 10;
-                        num += _readCharBuffer[i] - '0';
+                        value *= 10;
+                        value += _readCharBuffer[i] - '0';
                     }
                     else
                     {
@@ -272,7 +272,7 @@ namespace OBNELIN.SPICE3.Driver
                     }
                 }
 
-                return num;
+                return value;
             }
         }
 
