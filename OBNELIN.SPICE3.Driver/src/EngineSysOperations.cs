@@ -1496,7 +1496,7 @@ namespace OBNELIN.SPICE3.Driver
 
                 // Period * 1000 / 0.015625 is 64000 counts per millisecond. For example, 1 ms
                 // gives 64000, and 60000 ms gives 3840000000, which still fits in a uint.
-                uint periodCount = (uint)( (uint)( config.Period * 1000 / 0.015625 ) );
+                uint periodCount = (uint)( config.Period * 1000 / 0.015625 );
                 _sysScannerMonitoringPeriod.Write( periodCount );
 
                 // Timeouts past the register's range (about 67 s) are written as its largest count.

@@ -312,10 +312,10 @@ internal class CommandExecutor
 
                 case CommandCode.CMD_BRANCH_RELATIVE:
                     // A relative branch target is the index after the skip plus the signed offset.
-                    _stack.Head.Branch(_stack.Head.CommandIndex + (int)_valueReader.AsInt32);
+                    _stack.Head.Branch(_stack.Head.CommandIndex + _valueReader.AsInt32);
                     break;
                 case CommandCode.CMD_BRANCH:
-                    _stack.Head.Branch((int)_valueReader.AsInt32);
+                    _stack.Head.Branch(_valueReader.AsInt32);
                     break;
 
                 case CommandCode.CMD_CALL:
@@ -327,7 +327,7 @@ internal class CommandExecutor
                         // The count is read before the second parameter, following the stored
                         // layout. A count of 0 starts the loop and leaves it at once, so the body
                         // is skipped.
-                        _stack.Head.StartLoop(count, (int)_valueReader.AsInt32);
+                        _stack.Head.StartLoop(count, _valueReader.AsInt32);
                         if (count == 0)
                         {
                             _stack.Head.ExitLoop();
@@ -335,27 +335,27 @@ internal class CommandExecutor
                     }
                     break;
                 case CommandCode.CMD_LOOPEND:
-                    _stack.Head.EndLoop((int)_valueReader.AsInt32);
+                    _stack.Head.EndLoop(_valueReader.AsInt32);
                     break;
                 case CommandCode.CMD_UNICODE_CHARACTER:
                     // The value must be a valid Unicode scalar value. char.ConvertFromUtf32 throws
                     // for surrogates and for values above 0x10FFFF.
-                    _stack.Push(char.ConvertFromUtf32((int)_valueReader.AsInt32));
+                    _stack.Push(char.ConvertFromUtf32(_valueReader.AsInt32));
                     break;
                 case CommandCode.CMD_READ_MARK_COUNTER_STRING:
                     // The counter index is read before the pad width. The counter value is
                     // left-padded with zeros to that width. For example, 7 with width 3 gives
                     // "007".
                     _stack.Push(CommandManager.Instance.MarkCounters[(uint)_valueReader.AsInt32].Value
-                        .ToString().PadLeft((int)_valueReader.AsInt32, '0'));
+                        .ToString().PadLeft(_valueReader.AsInt32, '0'));
                     break;
 
                 case CommandCode.CMD_BRANCH_RELATIVE_READ_PORT_CONDITION:
                     macroVectorExecutor.ProcessSkyTurningOffAndDeferredQueue(true);
                     macroVectorExecutor.cmdEndOfListAndWait(null, 0x0180_0100);
-                    int branchPosition = (int)_valueReader.AsInt32;
+                    int branchPosition = _valueReader.AsInt32;
                     var condValue = _valueReader.AsUInt32;
-                    int portAddress = (int)_valueReader.AsInt32;
+                    int portAddress = _valueReader.AsInt32;
                     var portValue = PortSysOperations.Instance.ReadPort((IOPort)portAddress);
                     bool isNegativeCondition = _valueReader.AsBool;
                     bool compareCondAsMask = _valueReader.AsBool;
@@ -364,7 +364,7 @@ internal class CommandExecutor
                     uint mask = _valueReader.HasNext ? _valueReader.AsUInt32 : uint.MaxValue;
                     if (evaluateCondition(condValue, (int)portValue, compareCondAsMask, isNegativeCondition, mask))
                     {
-                        _stack.Head.Branch((int)_stack.Head.CommandIndex + (int)branchPosition);
+                        _stack.Head.Branch(_stack.Head.CommandIndex + branchPosition);
                     }
                     break;
                 case CommandCode.CMD_BRANCH_RELATIVE_BOOLEAN_CONDITION:
@@ -470,7 +470,7 @@ internal class CommandExecutor
 
                 case CommandCode.CMD_BRANCH_RELATIVE_WITH_DROP:
                     _stack.RemoveAndNotify();
-                    _stack.Push((int)_valueReader.AsInt32);
+                    _stack.Push(_valueReader.AsInt32);
                     break;
 
                 case CommandCode.CMD_SWITCH_READ_PORT_CONDITION:
@@ -505,7 +505,7 @@ internal class CommandExecutor
                     _ = _valueReader.AsInt32;
                     var booleanVarId = _valueReader.AsUInt32;
                     // The switch value comes from the integer variables, using the id read here.
-                    int targetIndex = (int)_stack.Head.PerformSwitch(
+                    int targetIndex = _stack.Head.PerformSwitch(
                         CommandManager.Instance.IntegerVariables[booleanVarId].Value, out bool localClear);
                     if (targetIndex >= 0)
                     {

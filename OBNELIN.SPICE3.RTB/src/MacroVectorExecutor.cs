@@ -932,7 +932,7 @@ sealed class MacroVectorExecutor
                 cmdEndOfList(ListExecutor.Instance.LastExecutionStats, _valueReader.AsInt32, true);
                 break;
             case CmdSetProgress:
-                setProgress((int)_valueReader.AsInt32);
+                setProgress(_valueReader.AsInt32);
                 break;
             case CmdJump:
                 controller.AdvanceControlEngine(controller.GetTime(Engine.Control) + _valueReader.AsDouble);
@@ -1026,7 +1026,7 @@ sealed class MacroVectorExecutor
             case CmdSetDashLine:
                 if (!_valueReader.HasNext)
                     throw new ArgumentException("No On/Off-pattern for dashed lines supplied!");
-                using (var onOffPatternArr = (ArrayValue)_valueReader.AsArray)
+                using (var onOffPatternArr = _valueReader.AsArray)
                 {
                     pvmConfig.OnOffPattern = onOffPatternArr.AsDoubleArray;
                     pvm.NewDashPosition = 0.0;
@@ -1067,7 +1067,7 @@ sealed class MacroVectorExecutor
                 {
                     var head = (int)(uint)_valueReader.AsInt32;
                     var axes = (Axes)_valueReader.AsInt32;
-                    using var array = (ArrayValue)_valueReader.AsArray;
+                    using var array = _valueReader.AsArray;
 
                     var headFormat = ScannerConfigManager.Instance.Config.HeadFormat;
                     var without3D = EnhancedProtocol.HasNon3DAxes(axes);
@@ -1191,7 +1191,7 @@ sealed class MacroVectorExecutor
                 {
                     var t0 = calcPeripheralT0();
 
-                    var headMode = (int)_valueReader.AsInt32;
+                    var headMode = _valueReader.AsInt32;
                     var axis = (Axis)(int)_valueReader.AsUInt32;
                     var offset = _valueReader.AsUInt32;
 
@@ -1222,7 +1222,7 @@ sealed class MacroVectorExecutor
                 {
                     var t0 = calcPeripheralT0();
 
-                    var pinAction = (PinAction)(int)_valueReader.AsInt32;
+                    var pinAction = (PinAction)_valueReader.AsInt32;
                     uint[] pins = { _valueReader.AsUInt32, _valueReader.AsUInt32, 0, _valueReader.AsUInt32 | (1u << 31) };
 
                     controller.AddPeripheralTraceSetting(t0, pinAction, pins);
@@ -1254,7 +1254,7 @@ sealed class MacroVectorExecutor
                 }
             case CmdMicrovectorArray or CmdMicrovectorArrayLegacyMsgPack:
                 {
-                    using (var compiledQuads = (ArrayValue)_valueReader.AsArray)
+                    using (var compiledQuads = _valueReader.AsArray)
                     {
                         try
                         {

@@ -1007,7 +1007,7 @@ namespace OBNELIN.SPICE3.TraceBuffer
                 return events;
             }
             
-            var eventPos = (int)(_numPayloadBits - numBits);     // shift for retrieving next encoded subevent;
+            var eventPos = _numPayloadBits - numBits;     // shift for retrieving next encoded subevent;
             var retValue = (uint)packedEvent.Value;
             var currentTimestamp = packedEvent.Timestamp;
             var currentTime = packedEvent.Time;

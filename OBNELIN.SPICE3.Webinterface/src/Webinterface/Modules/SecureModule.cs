@@ -124,7 +124,7 @@ namespace OBNELIN.SPICE3.Webinterface.Modules
             Post("/changePwd", x =>
             {
                 string user = this.Context.CurrentUser.Identity.Name;
-                string userName = (string)user;
+                string userName = user;
                 
                 if (UserDatabase.ValidateUser(userName, (string)Request.Form.OldPwd).HasValue)
                 {
