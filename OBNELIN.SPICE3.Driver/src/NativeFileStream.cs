@@ -209,7 +209,7 @@ namespace OBNELIN.SPICE3.Driver
           this.Open(path, access, canSeek);
           // Positions at the end so the first write appends. Seek rejects SeekOrigin.End, so the
           // native lseek is called directly with SEEK_END.
-          if (libc_lseek(_handle, 0, 2) < 0) // SEEK_END
+          if (libc_lseek(_handle, 0, SeekFlags.SEEK_END) < 0)
           {
             int errno = Marshal.GetLastWin32Error();
             CloseUnmanagedResources();
