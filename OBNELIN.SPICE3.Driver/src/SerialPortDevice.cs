@@ -135,8 +135,7 @@ namespace OBNELIN.SPICE3.Driver
             response = new string( raw );
 
             // Ordinal, case-sensitive comparison.
-            bool ok = response.Equals( goodResponse );
-            return ok;
+            return response.Equals( goodResponse );
         }
 
 
@@ -186,8 +185,7 @@ namespace OBNELIN.SPICE3.Driver
             // ReadLine strips the NewLine configured in Init, so goodResponse must not include it.
             response = _SerialPort.ReadLine();
 
-            bool ok = response.Equals( goodResponse );
-            return ok;
+            return response.Equals( goodResponse );
         }
 
 
@@ -244,8 +242,7 @@ namespace OBNELIN.SPICE3.Driver
             }
 
             // Compares the arrays element by element, not by reference.
-            bool ok = StructuralComparisons.StructuralEqualityComparer.Equals( response, goodResponse );
-            return ok;
+            return StructuralComparisons.StructuralEqualityComparer.Equals( response, goodResponse );
         }
 
 

@@ -165,8 +165,7 @@ public class Ellipse3D : Plane
 		}
 		// The sweep of the start point is stored as SweepOffset, so Calculate(0) on the result
 		// returns start.
-		Ellipse3D output = new(center, rotatedF1, rotatedF2, t);
-		return output;
+		return new Ellipse3D(center, rotatedF1, rotatedF2, t);
 	}
 
 	/// <param name="t">The sweep or the angle of the pointer from f1 around f3.</param>

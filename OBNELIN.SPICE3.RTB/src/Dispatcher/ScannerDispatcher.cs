@@ -32,8 +32,7 @@ namespace OBNELIN.SPICE3.RTB.Dispatcher
     /// </summary>
     [MsgPackRpcMethod]
     public Point3D GetNominalPosition() {
-      var pos = MacroVectorExecutor.Instance.ControllerPosition - ProcessVariableManager.Instance.TileAdjustment;
-      return pos;
+      return MacroVectorExecutor.Instance.ControllerPosition - ProcessVariableManager.Instance.TileAdjustment;
     }
 
     /// <summary>
