@@ -445,8 +445,8 @@ namespace OBNELIN.SPICE3.TraceBuffer
             var events       = new List<TraceEvent>();
             double startTime = 0;
             double endTime   = 0;
-            bool sL          = false;
-            bool eL          = false;
+            bool startLabelSeen = false;
+            bool endLabelSeen = false;
 
 
 
@@ -455,10 +455,10 @@ namespace OBNELIN.SPICE3.TraceBuffer
                 // Index of the last event before this batch. reSort uses it to fix only the
                 // boundary between the old events and the new ones.
                 int count        = events.Count - 1;
-                int c            = 0;
-                if ((c=Read(buffer, 0, 4096)) > 0)
+                int readCount    = 0;
+                if ((readCount=Read(buffer, 0, 4096)) > 0)
                 {
-                    for (int i = 0; i < c; i++)
+                    for (int i = 0; i < readCount; i++)
                     {
                         debugcount++;
                         if (buffer[i].EventType == TraceEventType.Label)
@@ -467,13 +467,13 @@ namespace OBNELIN.SPICE3.TraceBuffer
                             if ((ushort)buffer[i].Value == startLabel)
                             {
                                 startTime = buffer[i].Time;
-                                sL        = true;
+                                startLabelSeen = true;
                                 buffer[i] = null;
                                 continue;
                             }
                             else if ((ushort)buffer[i].Value == endLabel)
                             {
-                                if (!sL)
+                                if (!startLabelSeen)
                                 {
                                     // An end label before any start label is rejected, instead of
                                     // returning an empty or open-ended range.
@@ -482,15 +482,15 @@ namespace OBNELIN.SPICE3.TraceBuffer
                                 // The extra microsecond keeps events that share the end label's
                                 // tick, or come just after it, inside the range.
                                 endTime = buffer[i].Time + 1;
-                                eL      = true;
+                                endLabelSeen = true;
                                 buffer[i] = null;
                                 continue;
                             }
                         }
 
-                        if (sL)
+                        if (startLabelSeen)
                         {
-                            if (eL && (endTime < buffer[i].Time))
+                            if (endLabelSeen && (endTime < buffer[i].Time))
                             {
                                 break;
                             }
@@ -500,11 +500,11 @@ namespace OBNELIN.SPICE3.TraceBuffer
                         }
                     }
 
-                    if (c > 0)
+                    if (readCount > 0)
                         reSort(events, count + 1);
                 }
 
-            } while (!eL);
+            } while (!endLabelSeen);
 
             return events;
         }
