@@ -519,7 +519,7 @@ namespace OBNELIN.SPICE3.RTBJITHelper
 
                 laserConfig = client.Laser.GetConfig();
                 // The original target is saved here and written back after the LM-width lists.
-                var temp = laserConfig.HotPowerTarget;
+                var originalHotPowerTarget = laserConfig.HotPowerTarget;
                 // Adding SyncLMWidthToFrequency makes the second bitmap run take the LM-width
                 // path.
                 laserConfig.HotPowerTarget = PowerTarget.PowerControlSecondary | PowerTarget.SyncLMWidthToFrequency;
@@ -539,7 +539,7 @@ namespace OBNELIN.SPICE3.RTBJITHelper
                 processJITCommandList(listID);
 
                 laserConfig = client.Laser.GetConfig();
-                laserConfig.HotPowerTarget = temp;
+                laserConfig.HotPowerTarget = originalHotPowerTarget;
                 client.Laser.SetConfig(laserConfig);
 
                 commandList.Clear();
