@@ -370,12 +370,12 @@ internal class CommandExecutor
                 case CommandCode.CMD_BRANCH_RELATIVE_BOOLEAN_CONDITION:
                     macroVectorExecutor.ProcessSkyTurningOffAndDeferredQueue(true);
                     macroVectorExecutor.cmdEndOfListAndWait(null, 0x0180_0100);
-                    int localbranchPosition = _valueReader.AsInt32;
-                    var localid2 = _valueReader.AsUInt32;
-                    bool localisNegativeCondition3 = _valueReader.AsBool;
-                    if (CommandManager.Instance.BooleanVariables[localid2].Value != localisNegativeCondition3)
+                    int booleanBranchPosition = _valueReader.AsInt32;
+                    var booleanBranchVariableId = _valueReader.AsUInt32;
+                    bool booleanBranchIsNegative = _valueReader.AsBool;
+                    if (CommandManager.Instance.BooleanVariables[booleanBranchVariableId].Value != booleanBranchIsNegative)
                     {
-                        _stack.Head.Branch(_stack.Head.CommandIndex + localbranchPosition);
+                        _stack.Head.Branch(_stack.Head.CommandIndex + booleanBranchPosition);
                     }
                     break;
                 case CommandCode.CMD_BRANCH_READ_PORT_CONDITION:
@@ -397,26 +397,26 @@ internal class CommandExecutor
                 case CommandCode.CMD_BRANCH_BOOLEAN_CONDITION:
                     macroVectorExecutor.ProcessSkyTurningOffAndDeferredQueue(true);
                     macroVectorExecutor.cmdEndOfListAndWait(null, 0x0180_0100);
-                    int localblock_index = _valueReader.AsInt32;
-                    var localid3 = _valueReader.AsUInt32;
+                    int booleanBlockIndex = _valueReader.AsInt32;
+                    var booleanBlockVariableId = _valueReader.AsUInt32;
                     bool negateCondition = _valueReader.AsBool;
-                    if (CommandManager.Instance.BooleanVariables[localid3].Value != negateCondition)
+                    if (CommandManager.Instance.BooleanVariables[booleanBlockVariableId].Value != negateCondition)
                     {
-                        _stack.Head.Branch(localblock_index);
+                        _stack.Head.Branch(booleanBlockIndex);
                     }
                     break;
                 case CommandCode.CMD_CALL_RELATIVE_READ_PORT_CONDITION:
                     macroVectorExecutor.ProcessSkyTurningOffAndDeferredQueue(true);
                     macroVectorExecutor.cmdEndOfListAndWait(null, 0x0180_0100);
                     int relativePosition = _valueReader.AsInt32;
-                    var sonditionValue = _valueReader.AsUInt32;
-                    int sortAddress = _valueReader.AsInt32;
-                    var sortValue = PortSysOperations.Instance.ReadPort((IOPort)sortAddress);
-                    bool sisNegativeCondition = _valueReader.AsBool;
-                    bool scompareCondAsMask = _valueReader.AsBool;
-                    uint smask = _valueReader.HasNext ? _valueReader.AsUInt32 : uint.MaxValue;
+                    var callConditionValue = _valueReader.AsUInt32;
+                    int callPortAddress = _valueReader.AsInt32;
+                    var callPortValue = PortSysOperations.Instance.ReadPort((IOPort)callPortAddress);
+                    bool callIsNegative = _valueReader.AsBool;
+                    bool callCompareAsMask = _valueReader.AsBool;
+                    uint callMask = _valueReader.HasNext ? _valueReader.AsUInt32 : uint.MaxValue;
                     {
-                        if (evaluateCondition(sonditionValue, (int)sortValue, scompareCondAsMask, sisNegativeCondition, smask))
+                        if (evaluateCondition(callConditionValue, (int)callPortValue, callCompareAsMask, callIsNegative, callMask))
                         {
                             // The condition only decides whether the list is called. The offset is
                             // pushed as given, not added to the current index.
@@ -427,26 +427,26 @@ internal class CommandExecutor
                 case CommandCode.CMD_CALL_RELATIVE_BOOLEAN_CONDITION:
                     macroVectorExecutor.ProcessSkyTurningOffAndDeferredQueue(true);
                     macroVectorExecutor.cmdEndOfListAndWait(null, 0x0180_0100);
-                    int lorelativePosition = _valueReader.AsInt32;
-                    var lorid = _valueReader.AsUInt32;
-                    bool lorisNegativeCondition = _valueReader.AsBool;
-                    if (CommandManager.Instance.BooleanVariables[lorid].Value != lorisNegativeCondition)
+                    int callBooleanRelativePosition = _valueReader.AsInt32;
+                    var callBooleanVariableId = _valueReader.AsUInt32;
+                    bool callBooleanIsNegative = _valueReader.AsBool;
+                    if (CommandManager.Instance.BooleanVariables[callBooleanVariableId].Value != callBooleanIsNegative)
                     {
-                        _stack.Push(lorelativePosition);
+                        _stack.Push(callBooleanRelativePosition);
                     }
                     break;
                 case CommandCode.CMD_BRANCH_RELATIVE_READ_PORT_CONDITION_WITH_DROP:
                     macroVectorExecutor.ProcessSkyTurningOffAndDeferredQueue(true);
                     macroVectorExecutor.cmdEndOfListAndWait(null, 0x0180_0100);
                     int droppedBranchPosition = _valueReader.AsInt32;
-                    var winVALUE = _valueReader.AsUInt32;
+                    var droppedConditionValue = _valueReader.AsUInt32;
                     int droppedPortAddress = _valueReader.AsInt32;
                     var droppedValue = PortSysOperations.Instance.ReadPort((IOPort)droppedPortAddress);
                     bool droppedIsNegative = _valueReader.AsBool;
                     bool droppedCompareAsMask = _valueReader.AsBool;
                     var droppedMask = _valueReader.HasNext ? _valueReader.AsUInt32 : uint.MaxValue;
                     {
-                        if (evaluateCondition(winVALUE, (int)droppedValue, droppedCompareAsMask, droppedIsNegative, droppedMask))
+                        if (evaluateCondition(droppedConditionValue, (int)droppedValue, droppedCompareAsMask, droppedIsNegative, droppedMask))
                         {
                             // The "with drop" variants remove the current list before pushing the
                             // target. Control then does not return to the list that branched.
@@ -503,10 +503,10 @@ internal class CommandExecutor
                     // The first parameter is read and discarded so that the variable id comes from
                     // the correct slot.
                     _ = _valueReader.AsInt32;
-                    var booleanVarId = _valueReader.AsUInt32;
+                    var integerVarId = _valueReader.AsUInt32;
                     // The switch value comes from the integer variables, using the id read here.
                     int targetIndex = _stack.Head.PerformSwitch(
-                        CommandManager.Instance.IntegerVariables[booleanVarId].Value, out bool localClear);
+                        CommandManager.Instance.IntegerVariables[integerVarId].Value, out bool localClear);
                     if (targetIndex >= 0)
                     {
                         if (localClear)
