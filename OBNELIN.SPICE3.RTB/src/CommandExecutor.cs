@@ -202,15 +202,15 @@ internal class CommandExecutor
                     // Pending output is flushed and waited for before the port is read. The
                     // condition then sees the port state after all earlier motion has finished.
                     macroVectorExecutor.cmdEndOfListAndWait(null, 0x0180_0100);
-                    var localcondValue = _valueReader.AsUInt32;
-                    int localportAddress = _valueReader.AsInt32;
-                    uint localportValue = PortSysOperations.Instance.ReadPort((IOPort)localportAddress);
-                    bool localisNegativeCondition = _valueReader.AsBool;
-                    bool localcompareCondAsMask = _valueReader.AsBool;
+                    var exitConditionValue = _valueReader.AsUInt32;
+                    int exitPortAddress = _valueReader.AsInt32;
+                    uint exitPortValue = PortSysOperations.Instance.ReadPort((IOPort)exitPortAddress);
+                    bool exitIsNegative = _valueReader.AsBool;
+                    bool exitCompareAsMask = _valueReader.AsBool;
                     // The mask is optional. Without it, all bits are compared.
-                    uint localmask = _valueReader.HasNext ? _valueReader.AsUInt32 : uint.MaxValue;
+                    uint exitMask = _valueReader.HasNext ? _valueReader.AsUInt32 : uint.MaxValue;
                     {
-                        if (evaluateCondition(localcondValue, (int)localportValue, localcompareCondAsMask, localisNegativeCondition, localmask))
+                        if (evaluateCondition(exitConditionValue, (int)exitPortValue, exitCompareAsMask, exitIsNegative, exitMask))
                         {
                             _stack.Head.ExitList();
                         }
@@ -218,11 +218,11 @@ internal class CommandExecutor
                     break;
                 case CommandCode.CMD_BOOLEAN_CONDITION_EXIT:
                     macroVectorExecutor.cmdEndOfListAndWait(null, 0x0180_0100);
-                    var localid = _valueReader.AsUInt32;
-                    bool localisNegativeCondition2 = _valueReader.AsBool;
+                    var exitBooleanVariableId = _valueReader.AsUInt32;
+                    bool exitBooleanIsNegative = _valueReader.AsBool;
                     // Exits when the variable differs from the negation flag. That is, it exits on
                     // true when not negated and on false when negated.
-                    if (CommandManager.Instance.BooleanVariables[localid].Value != localisNegativeCondition2)
+                    if (CommandManager.Instance.BooleanVariables[exitBooleanVariableId].Value != exitBooleanIsNegative)
                     {
                         _stack.Head.ExitList();
                     }
