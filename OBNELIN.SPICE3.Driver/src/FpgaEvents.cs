@@ -233,9 +233,9 @@ namespace OBNELIN.SPICE3.Driver
                             // The status part is the payload bits above bit 24 and the list ID is
                             // the low 25 bits; for example payload 0x0400_0005 gives status 0x2
                             // and ListID 5.
-                            var eventID2 = (fpgaResponse & 0xFFFF_FFFF_FE00_0000) >> 25;
-                            var eventID3 = 0x01FFFFFF & fpgaResponse;
-                            _log.Warn($"Could not read valid done id! For ListID={eventID3}, status=0x{eventID2:X}");
+                            var doneStatus = (fpgaResponse & 0xFFFF_FFFF_FE00_0000) >> 25;
+                            var listID = 0x01FFFFFF & fpgaResponse;
+                            _log.Warn($"Could not read valid done id! For ListID={listID}, status=0x{doneStatus:X}");
                         }
                         else
                         {
