@@ -263,9 +263,9 @@ namespace OBNELIN.SPICE3.RTB
                     // When there are fewer directions than functions, each direction covers an
                     // equal group of pins. For example, 16 functions with 2 directions means pins
                     // 0-7 use direction 0 and pins 8-15 use direction 1.
-                    int index2 = portConfig.Directions.Length == portConfig.Functions.Length ? pinIndex : (pinIndex / (portConfig.Functions.Length / portConfig.Directions.Length));
+                    int directionIndex = portConfig.Directions.Length == portConfig.Functions.Length ? pinIndex : (pinIndex / (portConfig.Functions.Length / portConfig.Directions.Length));
 
-                    output |= (byte)(((int)portConfig.Directions[index2] & 0x01) << pinShiftCount);
+                    output |= (byte)(((int)portConfig.Directions[directionIndex] & 0x01) << pinShiftCount);
                     output |= (byte)(((portConfig.Polarities[pinIndex] == Polarity.Inverted ? 1 : 0) & 0x01) << (pinShiftCount + 1));
                     output |= (byte)((portConfig.Functions[pinIndex] & 0x03) << (pinShiftCount + 2));
                 }
