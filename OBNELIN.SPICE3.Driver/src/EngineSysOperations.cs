@@ -604,7 +604,7 @@ namespace OBNELIN.SPICE3.Driver
             // from the previous format.
             registerValue &= ~( MODE_HEAD_FORMAT_MASK ); // Clear hardware mode
 
-            uint tmp = registerValue; // = hardwarMode without last 5 mode bits
+            uint modeWithoutHeadFormat = registerValue; // = hardwarMode without last 5 mode bits
 
             uint headFormat = 0;
             switch( mode )
@@ -635,7 +635,7 @@ namespace OBNELIN.SPICE3.Driver
                 default:
                     throw new System.InvalidOperationException( string.Format( "Cannot set scan head format: Unknown ScanHeadFormat '{0}'", mode ) );
             }
-            registerValue = tmp | headFormat; // Sets head format
+            registerValue = modeWithoutHeadFormat | headFormat; // Sets head format
             _sysMode.Write( registerValue );
         }
 
