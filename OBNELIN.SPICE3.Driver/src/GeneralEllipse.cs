@@ -196,9 +196,9 @@ namespace OBNELIN.SPICE3.Driver
             MinMax1D(Transformation.X.Y, Transformation.Y.Y, Transformation.Z.Y, Turns, out var minY, out var maxY);
             MinMax1D(Transformation.X.Z, Transformation.Y.Z, Transformation.Z.Z, Turns, out var minZ, out var maxZ);
             // The bounds are relative to the point at zero phase, which is C minus the X column.
-            var tmp = Transformation.C - Transformation.X;
-            min = tmp + new Point3D(minX, minY, minZ);
-            max = tmp + new Point3D(maxX, maxY, maxZ);
+            var zeroPhasePoint = Transformation.C - Transformation.X;
+            min = zeroPhasePoint + new Point3D(minX, minY, minZ);
+            max = zeroPhasePoint + new Point3D(maxX, maxY, maxZ);
         }
 
         /// <summary>
@@ -336,8 +336,8 @@ namespace OBNELIN.SPICE3.Driver
                                 shift.Y - 1.0,
                                 shift.X,
                                 delta));
-                            var tmp = guessEvaluation - derivPlusHalf;
-                            if (tmp.DotProduct(tmp) > distanceSquared + maxErrorSquared)
+                            var offsetPlusHalf = guessEvaluation - derivPlusHalf;
+                            if (offsetPlusHalf.DotProduct(offsetPlusHalf) > distanceSquared + maxErrorSquared)
                             {
                                 break;
                             }
@@ -348,8 +348,8 @@ namespace OBNELIN.SPICE3.Driver
                                     -1.0 - shift.Y,
                                     -shift.X,
                                     delta));
-                                var tmp2 = guessEvaluation - derivMinusHalf;
-                                if (tmp2.DotProduct(tmp2) > distanceSquared + maxErrorSquared)
+                                var offsetMinusHalf = guessEvaluation - derivMinusHalf;
+                                if (offsetMinusHalf.DotProduct(offsetMinusHalf) > distanceSquared + maxErrorSquared)
                                 {
                                     break;
                                 }
