@@ -103,12 +103,12 @@ namespace OBNELIN.SPICE3.Webinterface.Page
                             cur_interface = i;
                         }
                     }
-                    string tmp = line.TrimStart();
-                    if (tmp.StartsWith("inet"))
+                    string trimmedLine = line.TrimStart();
+                    if (trimmedLine.StartsWith("inet"))
                     {
-                        eth_status_dyn[cur_interface].Add(tmp.Substring(0, tmp.IndexOf(' ')).TrimStart());
-                        tmp = tmp.Substring(tmp.IndexOf(' ') + 1).TrimStart();
-                        eth_status_dyn[cur_interface].Add(tmp.Substring(0, tmp.IndexOf(' ')));
+                        eth_status_dyn[cur_interface].Add(trimmedLine.Substring(0, trimmedLine.IndexOf(' ')).TrimStart());
+                        trimmedLine = trimmedLine.Substring(trimmedLine.IndexOf(' ') + 1).TrimStart();
+                        eth_status_dyn[cur_interface].Add(trimmedLine.Substring(0, trimmedLine.IndexOf(' ')));
                     }
                 }
             }
@@ -123,12 +123,12 @@ namespace OBNELIN.SPICE3.Webinterface.Page
             // indexes 2 and 3, and j=5 the pair at 4 and 5.
             for (int i = 0; i < eth_dirs.Count; i++)
             {
-                List<string> tmp = new List<string>() { eth_dirs[i], eth_status_dyn[i][0], eth_status_dyn[i][1] };
-                eth_status.Add(tmp);
+                List<string> row = new List<string>() { eth_dirs[i], eth_status_dyn[i][0], eth_status_dyn[i][1] };
+                eth_status.Add(row);
                 for (int j = 3; j < eth_status_dyn[i].Count; j+= 2)
                 {
-                    tmp = new List<string>() { "", eth_status_dyn[i][j-1], eth_status_dyn[i][j] };
-                    eth_status.Add(tmp);
+                    row = new List<string>() { "", eth_status_dyn[i][j-1], eth_status_dyn[i][j] };
+                    eth_status.Add(row);
                 }
             }
 
@@ -140,8 +140,8 @@ namespace OBNELIN.SPICE3.Webinterface.Page
             List<string> bootstatus = new List<string> { name };
             try
             {
-                var tmp = getCommandOutput(command, args);
-                foreach (var line in tmp.Split(new string[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries))
+                var output = getCommandOutput(command, args);
+                foreach (var line in output.Split(new string[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries))
                 {
                     // Only a "U-Boot" line that also contains a hh:mm:ss time is accepted. The
                     // first such line is returned.
