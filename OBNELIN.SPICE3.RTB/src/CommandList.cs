@@ -79,9 +79,9 @@ namespace OBNELIN.SPICE3.RTB {
     internal void MarkUnused() {
       lock (_unusedLock) {
         for (int i = 0; i < Count; i++) {
-          Command tmp = this[i];
+          Command command = this[i];
           this[i] = default;
-          MarkCommandUnused(tmp);
+          MarkCommandUnused(command);
         }
         Clear();
       }
