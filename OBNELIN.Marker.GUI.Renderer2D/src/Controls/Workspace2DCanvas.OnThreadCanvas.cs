@@ -1,5 +1,5 @@
 // Left out of the build (see the csproj): these two methods of Workspace2DCanvas, moved here
-// unchanged from Workspace2DCanvas.2.cs, are called by nothing and are written against a
+// unchanged from Workspace2DCanvas.SkiaAndPanels.cs, are called by nothing and are written against a
 // scan-controller pattern API (SelectedPattern, CorrectionMatrix, thread offsets,
 // JobElementPanelFactory) that no part holds.
 using GlmSharp;

@@ -1,5 +1,5 @@
 // Left out of the build (see the csproj): the pen-icon step of the settings dialog's dispose delegate
-// in JobDefinitionViewModel.19.cs, moved here unchanged. It uses a pen-icon API (PenSettingsValues,
+// in JobDefinitionViewModel.JobElementUI.cs, moved here unchanged. It uses a pen-icon API (PenSettingsValues,
 // LastSelectedSettingsValues, GetPenIcons, PenSettings, PenIconSetting, GetPenColorHash) that no part holds.
 using System.Linq;
 using OBNELIN.Marker.GUI.Plugin.Views;
