@@ -43,14 +43,14 @@ public partial class JobDefinitionViewModel : BindableBase, IDragSource, IDropTa
     /// </summary>
     private void ReplaceQuadraticCurvesByPolylines()
     {
-        OptimizeLayer ol1 = ReplaceQuadraticCurvesByPolyLinesOnLayer;
-        OptimizePath op1 = ReplaceQuadraticCurvesByPolyLinesOnPath;
-        OptimizeCommands oc1 = ConvertToPolylineOnCmd;
+        OptimizeLayer layerOptimizer = ReplaceQuadraticCurvesByPolyLinesOnLayer;
+        OptimizePath pathOptimizer = ReplaceQuadraticCurvesByPolyLinesOnPath;
+        OptimizeCommands cmdsOptimizer = ConvertToPolylineOnCmd;
 
         // The type filter limits the command-level conversion to quadratic curves. It is reset to
         // null afterwards so later operations are not filtered by a stale type.
         _typeFilter = typeof(QuadraticCurveToMetafileCommand);
-        OptimizeOrChangePenOnAllLevels(ol1, op1, oc1);
+        OptimizeOrChangePenOnAllLevels(layerOptimizer, pathOptimizer, cmdsOptimizer);
         _typeFilter = null;
     }
 
@@ -75,12 +75,12 @@ public partial class JobDefinitionViewModel : BindableBase, IDragSource, IDropTa
 
     private void ReplaceQuadraticCurvesByArcs()
     {
-        OptimizeLayer ol1 = ReplaceQuadraticCurvesByArcsOnLayer;
-        OptimizePath op1 = ReplaceQuadraticCurvesByArcsOnPath;
-        OptimizeCommands oc1 = ConvertToCircularArcOnCmd;
+        OptimizeLayer layerOptimizer = ReplaceQuadraticCurvesByArcsOnLayer;
+        OptimizePath pathOptimizer = ReplaceQuadraticCurvesByArcsOnPath;
+        OptimizeCommands cmdsOptimizer = ConvertToCircularArcOnCmd;
 
         _typeFilter = typeof(QuadraticCurveToMetafileCommand);
-        OptimizeOrChangePenOnAllLevels(ol1, op1, oc1);
+        OptimizeOrChangePenOnAllLevels(layerOptimizer, pathOptimizer, cmdsOptimizer);
         _typeFilter = null;
     }
 
@@ -103,14 +103,14 @@ public partial class JobDefinitionViewModel : BindableBase, IDragSource, IDropTa
 
     private void ReplaceQuadraticCurvesByCubicCurves()
     {
-        OptimizeLayer ol1 = ReplaceQuadraticCurvesByCubicCurvesOnLayer;
-        OptimizePath op1 = ReplaceQuadraticCurvesByCubicCurvesOnPath;
-        OptimizeCommands oc1 = ConvertToCubicCurvesOnCmd;
+        OptimizeLayer layerOptimizer = ReplaceQuadraticCurvesByCubicCurvesOnLayer;
+        OptimizePath pathOptimizer = ReplaceQuadraticCurvesByCubicCurvesOnPath;
+        OptimizeCommands cmdsOptimizer = ConvertToCubicCurvesOnCmd;
 
         // The filter is set only for the duration of the call. It must be cleared afterwards
         // because the field is shared with the other conversions.
         _typeFilter = typeof(QuadraticCurveToMetafileCommand);
-        OptimizeOrChangePenOnAllLevels(ol1, op1, oc1);
+        OptimizeOrChangePenOnAllLevels(layerOptimizer, pathOptimizer, cmdsOptimizer);
         _typeFilter = null;
     }
     private void ReplaceQuadraticCurvesByCubicCurvesOnLayer(LayerViewModel layerViewModel)
@@ -137,12 +137,12 @@ public partial class JobDefinitionViewModel : BindableBase, IDragSource, IDropTa
     /// </summary>
     private void ReplaceCubicCurvesByLines()
     {
-        OptimizeLayer ol1 = ReplaceCubicCurvesByLinesOnLayer;
-        OptimizePath op1 = ReplaceCubicCurvesByLinesOnPath;
-        OptimizeCommands oc1 = ConvertToLineOnCmd;
+        OptimizeLayer layerOptimizer = ReplaceCubicCurvesByLinesOnLayer;
+        OptimizePath pathOptimizer = ReplaceCubicCurvesByLinesOnPath;
+        OptimizeCommands cmdsOptimizer = ConvertToLineOnCmd;
 
         _typeFilter = typeof(CubicCurveToMetafileCommand);
-        OptimizeOrChangePenOnAllLevels(ol1, op1, oc1);
+        OptimizeOrChangePenOnAllLevels(layerOptimizer, pathOptimizer, cmdsOptimizer);
         _typeFilter = null;
     }
 
@@ -165,12 +165,12 @@ public partial class JobDefinitionViewModel : BindableBase, IDragSource, IDropTa
 
     private void ReplaceCubicCurvesByPolylines()
     {
-        OptimizeLayer ol1 = ReplaceCubicCurvesByPolyLinesOnLayer;
-        OptimizePath op1 = ReplaceCubicCurvesByPolyLinesOnPath;
-        OptimizeCommands oc1 = ConvertToPolylineOnCmd;
+        OptimizeLayer layerOptimizer = ReplaceCubicCurvesByPolyLinesOnLayer;
+        OptimizePath pathOptimizer = ReplaceCubicCurvesByPolyLinesOnPath;
+        OptimizeCommands cmdsOptimizer = ConvertToPolylineOnCmd;
 
         _typeFilter = typeof(CubicCurveToMetafileCommand);
-        OptimizeOrChangePenOnAllLevels(ol1, op1, oc1);
+        OptimizeOrChangePenOnAllLevels(layerOptimizer, pathOptimizer, cmdsOptimizer);
         _typeFilter = null;
     }
 
@@ -193,12 +193,12 @@ public partial class JobDefinitionViewModel : BindableBase, IDragSource, IDropTa
 
     private void ReplaceCubicCurvesByCircularArcs()
     {
-        OptimizeLayer ol1 = ReplaceCubicCurvesByCircularArcsOnLayer;
-        OptimizePath op1 = ReplaceCubicCurvesByCircularArcsOnPath;
-        OptimizeCommands oc1 = ConvertToCircularArcOnCmd;
+        OptimizeLayer layerOptimizer = ReplaceCubicCurvesByCircularArcsOnLayer;
+        OptimizePath pathOptimizer = ReplaceCubicCurvesByCircularArcsOnPath;
+        OptimizeCommands cmdsOptimizer = ConvertToCircularArcOnCmd;
 
         _typeFilter = typeof(CubicCurveToMetafileCommand);
-        OptimizeOrChangePenOnAllLevels(ol1, op1, oc1);
+        OptimizeOrChangePenOnAllLevels(layerOptimizer, pathOptimizer, cmdsOptimizer);
         _typeFilter = null;
     }
 
@@ -220,13 +220,13 @@ public partial class JobDefinitionViewModel : BindableBase, IDragSource, IDropTa
 
     private void ReplaceCubicCurvesByQuadraticCurves()
     {
-        OptimizeLayer ol1 = ReplaceCubicCurvesByQuadraticCurvesOnLayer;
-        OptimizePath op1 = ReplaceCubicCurvesByQuadraticCurvesOnPath;
-        OptimizeCommands oc1 = ConvertToQuadraticCurvesOnCmd;
+        OptimizeLayer layerOptimizer = ReplaceCubicCurvesByQuadraticCurvesOnLayer;
+        OptimizePath pathOptimizer = ReplaceCubicCurvesByQuadraticCurvesOnPath;
+        OptimizeCommands cmdsOptimizer = ConvertToQuadraticCurvesOnCmd;
 
         // Unlike the other cubic conversions, this one leaves the type filter unchanged. Whatever
         // value _typeFilter holds at this point applies to the command-level step.
-        OptimizeOrChangePenOnAllLevels(ol1, op1, oc1);
+        OptimizeOrChangePenOnAllLevels(layerOptimizer, pathOptimizer, cmdsOptimizer);
     }
     private void ReplaceCubicCurvesByQuadraticCurvesOnLayer(LayerViewModel layerViewModel)
     {
