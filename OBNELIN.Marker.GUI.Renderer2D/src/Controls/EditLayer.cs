@@ -2427,18 +2427,18 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Controls
                 MainWorkspaceViewModel.RaiseRefreshPreviewPosition(movingThumbMetricPos);
             }
 
-            var im = delta[(int)Workspace2DCanvas.Projection];
+            var projectionDelta = delta[(int)Workspace2DCanvas.Projection];
 
-            if (Math.Abs(im) > _delta)
+            if (Math.Abs(projectionDelta) > _delta)
             {
-                var v1 = new double[3];
-                v1[(int)Workspace2DCanvas.Projection] = im;
-                var re = new dvec3(v1);
+                var projectionOffsetComponents = new double[3];
+                projectionOffsetComponents[(int)Workspace2DCanvas.Projection] = projectionDelta;
+                var projectionOffset = new dvec3(projectionOffsetComponents);
 
-                foreach (var invt in _offsetMap.Values)
+                foreach (var offsets in _offsetMap.Values)
                 {
-                    foreach (var item2 in invt.ToList())
-                        invt[item2.Key] = item2.Value + re;
+                    foreach (var offsetEntry in offsets.ToList())
+                        offsets[offsetEntry.Key] = offsetEntry.Value + projectionOffset;
                 }
             }
 
