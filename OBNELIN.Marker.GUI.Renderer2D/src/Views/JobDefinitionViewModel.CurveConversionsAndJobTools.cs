@@ -374,15 +374,15 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
                 dialogParams,
                 x =>
                 {
-                    bool rs = x.Parameters.TryGetValue<Guid>("ID", out var ID);
+                    bool found = x.Parameters.TryGetValue<Guid>("ID", out var ID);
                     // The showing flag is cleared only for the latest request, so a stale dialog
                     // closing cannot reset it.
-                    if (!rs || ID != _lastJobSettingsUIRequestID) return;
+                    if (!found || ID != _lastJobSettingsUIRequestID) return;
                     _isShowingJobSettingsUI = false;
-                    rs = x.Parameters.TryGetValue<int>("SelectedActionIndex", out int actionIndex);
+                    found = x.Parameters.TryGetValue<int>("SelectedActionIndex", out int actionIndex);
                     // The device configuration is saved and the settings update is published only
                     // when OK is chosen.
-                    if (!rs || actionIndex != 0) return;
+                    if (!found || actionIndex != 0) return;
                     _deviceControllerService.SaveDeviceConfiguration();
 
                     _eventAggregator.GetEvent<JobSettingsUpdatedEvent>().Publish();
@@ -406,8 +406,8 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
                 dialogParams,
                 x =>
                 {
-                    bool rs = x.Parameters.TryGetValue<Guid>("ID", out var ID);
-                    if (!rs || ID != _lastBitmapManagerID) return;
+                    bool found = x.Parameters.TryGetValue<Guid>("ID", out var ID);
+                    if (!found || ID != _lastBitmapManagerID) return;
                     _isShowingBitmapManagerUI = false;
                 });
         }
