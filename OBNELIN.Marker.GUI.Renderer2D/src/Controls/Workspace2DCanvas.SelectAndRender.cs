@@ -207,7 +207,7 @@ internal partial class Workspace2DCanvas : BaseWorkspaceCanvas, IDisposable
                     // A tiled holder takes its tag from the profile's IterationLevel. Otherwise
                     // the tag is the processing holder's tile iteration, or 0 when it has no tile.
                     // The cache lookup below matches panels on this tag.
-                    processingHolder.Tag = (jobElementHolder.TileItem is not null ? (int)((referenceMarkableJobElement as BaseMarkableVectorGraphic)?.MarkerProfile.IterationLevel ?? default) : (processingHolder.TileItem is not null ? (int)(processingHolder.TileItem.Iteration) : 0)).ToString();
+                    processingHolder.Tag = (jobElementHolder.TileItem is not null ? (int)((referenceMarkableJobElement as BaseMarkableVectorGraphic)?.MarkerProfile.IterationLevel ?? default) : (processingHolder.TileItem is not null ? processingHolder.TileItem.Iteration : 0)).ToString();
                 }
 
                 var p = processingHolder;

@@ -101,7 +101,7 @@ internal partial class Workspace2DCanvas : BaseWorkspaceCanvas, IDisposable
             if (!_jobElementMap.ContainsKey(jobElement))
             {
                 var groupPair = _jobElementMap.Where(item => item.Key.GetType() == typeof(JobElementPanel) &&
-                                                             ((JobElementPanel)item.Key).Children.Contains(jobElement)).FirstOrDefault();
+                                                             item.Key.Children.Contains(jobElement)).FirstOrDefault();
                 if(groupPair.Value != null) jobElementHolders.Add(GetGroupOrJobElement(groupPair.Value.JobElementHolder));
                 continue;
             }

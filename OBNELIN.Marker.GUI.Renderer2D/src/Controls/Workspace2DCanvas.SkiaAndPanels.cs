@@ -224,7 +224,7 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Controls
                 // A pending multi-selection transform center is applied once and then cleared at
                 // the end, so it is not reused on a later redraw.
                 if (_multiSelection.Item2.HasValue && MainWorkspaceViewModel.SelectedItems.Count > 1)
-                    ((ResizingAdorner)_adorner).UpdateTransformCenterWorld(_multiSelection.Item2.Value, false);
+                    _adorner.UpdateTransformCenterWorld(_multiSelection.Item2.Value, false);
 
                 // Sets cursor for the whole element, settings it earlier causes it not to work with multi-selection
                 adornedElement.Cursor = EnableManipulation ? Cursors.SizeAll : Cursors.Arrow;

@@ -50,9 +50,9 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views {
             jobElementHolderViewModel.JobElementHolder = jobElementHolder;
             // The view model is registered in the holder map before it is inserted, so lookups
             // made by selection handling already find it.
-            _jobItemHolderService.JobItemHolderMap[(BaseSelectedJobItem)jobElementHolderViewModel.Item] = jobElementHolderViewModel;
+            _jobItemHolderService.JobItemHolderMap[jobElementHolderViewModel.Item] = jobElementHolderViewModel;
             parentJobElementHolderViewModels.Insert(index, jobElementHolderViewModel);
-            DoSelectItems(new HashSet<BaseSelectedJobItem>(){ (BaseSelectedJobItem)jobElementHolderViewModel.Item });
+            DoSelectItems(new HashSet<BaseSelectedJobItem>(){ jobElementHolderViewModel.Item });
             return jobElementHolderViewModel;
         }
         private void DeleteControl(bool noConfirmation = true){
@@ -151,7 +151,7 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views {
             int insertIndex = parentLayerViewModel.Paths.IndexOf(parentPathViewModel) + 1;
             // The new path starts at the end point of the deleted command's segment, so the moved
             // commands keep drawing from the same position.
-            PathViewModel newPathViewModel = DoAddPath(parentLayerViewModel, insertIndex, ((BaseSelectedJobItem<BaseMetafileCommand>)metafileCommandViewModel.Item).VectorGraphicElement.SegmentEndPointPair.Item2);
+            PathViewModel newPathViewModel = DoAddPath(parentLayerViewModel, insertIndex, metafileCommandViewModel.Item.VectorGraphicElement.SegmentEndPointPair.Item2);
             mementos.Add(CreateAddPathMemento(newPathViewModel, insertIndex, true));
             int index = parentPathViewModel.MetafileCommands.IndexOf(metafileCommandViewModel);
             mementos.Add(CreateAddMetafileCommandMemento(metafileCommandViewModel, index, false));
@@ -164,7 +164,7 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views {
             for (int i = 0; i < count; i++) {
                 DoMoveMetafileCommand(parentPathViewModel, index, newPathViewModel, i, mementos);
             }
-            ((BaseJobElement)metafileCommandViewModel.MarkableVectorGraphic).IsDirty = true;
+            metafileCommandViewModel.MarkableVectorGraphic.IsDirty = true;
             _mementoService.AddCompoundMemento(UndoRedoManager, mementos, "split without closing", null);
             _eventAggregator.GetEvent<SuspendRenderChangedEvent>().Publish(false);
             _eventAggregator.GetEvent<RefreshWorkspaceEvent>().Publish((false, false));
@@ -233,7 +233,7 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views {
                         // For a split, the layers after the path's layer also follow; the "- 1"
                         // excludes the layer that holds the path itself.
                         int layerCount = split ? jobElementHolderViewModel.Layers.Count - layerIndex - 1 : 0;
-                        VectorGraphicLayer vectorGraphicElement = ((BaseSelectedJobItem<VectorGraphicLayer>)parentLayerViewModel.Item).VectorGraphicElement;
+                        VectorGraphicLayer vectorGraphicElement = parentLayerViewModel.Item.VectorGraphicElement;
                         LayerViewModel newLayerViewModel;
                         // If the target already has layers, from an earlier item in single-target
                         // mode, paths are appended to its last layer. Otherwise a layer is created
@@ -271,7 +271,7 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views {
             IList<IMemento<JobDefinition>> mementos = new List<IMemento<JobDefinition>>();
             HashSet<BaseSelectedJobItem> newSelectedJobItems = new();
             foreach (JobElementHolderViewModel jobElementHolderViewModel in jobElementHolderViewModels) {
-                JobElementHolder selectedJobElementHolder = ((BaseSelectedJobItem)jobElementHolderViewModel.Item).JobElementHolder;
+                JobElementHolder selectedJobElementHolder = jobElementHolderViewModel.Item.JobElementHolder;
                 // The layers are taken from a clone, so the original element stays unchanged until
                 // it is deleted through the memento path, and undo can restore it.
                 JobElementHolder clonedJobElementHolder = _markerAPI.JobElementManager.Clone(selectedJobElementHolder);
@@ -306,9 +306,9 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views {
                 JobElementHolderViewModel newJobElementHolderViewModel = InsertJobElement(parentJobElementHolderViewModel, jobElementHolder, index, false, mementos);
                 // The original is selected before deletion because DeleteJobElement regroups based
                 // on the current selection.
-                DoSelectItems(new HashSet<BaseSelectedJobItem>() { (BaseSelectedJobItem)jobElementHolderViewModel.Item });
-                DeleteJobElement(new List<BaseJobItemViewModel>() { (BaseJobItemViewModel)jobElementHolderViewModel }, mementos);
-                newSelectedJobItems.Add((BaseSelectedJobItem)newJobElementHolderViewModel.Item);
+                DoSelectItems(new HashSet<BaseSelectedJobItem>() { jobElementHolderViewModel.Item });
+                DeleteJobElement(new List<BaseJobItemViewModel>() { jobElementHolderViewModel }, mementos);
+                newSelectedJobItems.Add(newJobElementHolderViewModel.Item);
             }
             // All insertions and deletions across the selected elements are recorded as one
             // compound memento, so a single undo reverts the whole conversion.

@@ -67,7 +67,7 @@ public partial class JobDefinitionViewModel : BindableBase, IDragSource, IDropTa
     // before the confirm check.
     fillingView.HasFillingsChanged -= onFillingViewHasFillingsChanged;
     this._isShowingUI = false;
-    this._isShowingMassUpdatePensUI = (0, (BaseFillingProfile) null);
+    this._isShowingMassUpdatePensUI = (0, null);
     int selectedActionIndex;
     // Only action index 0 applies the new layer; any other action, or none at all, discards it.
     if (!dialogResult.Parameters.TryGetValue<int>("SelectedActionIndex", out selectedActionIndex) || selectedActionIndex != 0)

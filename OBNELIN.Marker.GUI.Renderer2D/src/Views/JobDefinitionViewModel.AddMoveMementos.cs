@@ -64,7 +64,7 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
                 UpdateShownUI();
                 return layer;
             };
-            memento.Description = $"{(isAdding ? "add" : "delete")} {((SelectedLayer) memento.JobItem).VectorGraphicElement}";
+            memento.Description = $"{(isAdding ? "add" : "delete")} {memento.JobItem.VectorGraphicElement}";
             return memento;
         }
 
@@ -104,7 +104,7 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
                 return insertedPathViewModel;
             };
             memento.Description =
-                $"{(isAdding ? "add" : "delete")} {((SelectedPath) memento.JobItem).VectorGraphicElement}";
+                $"{(isAdding ? "add" : "delete")} {memento.JobItem.VectorGraphicElement}";
             return memento;
         }
 
@@ -145,7 +145,7 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
                 return metafileCommand;
             };
             memento.Description =
-                $"{(isAdding ? "add" : "delete")} {((SelectedMetafileCommand) memento.JobItem).VectorGraphicElement}";
+                $"{(isAdding ? "add" : "delete")} {memento.JobItem.VectorGraphicElement}";
             return memento;
         }
 
@@ -202,7 +202,7 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
                 // instance, so it stays valid.
                 return layerViewModel;
             };
-            memento.Description = $"move pen {((SelectedLayer) memento.JobItem).VectorGraphicElement}";
+            memento.Description = $"move pen {memento.JobItem.VectorGraphicElement}";
             return memento;
         }
 
@@ -249,7 +249,7 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
                 // instance rather than replacing it.
                 return pathViewModel;
             };
-            memento.Description = $"move path {((SelectedPath) memento.JobItem).VectorGraphicElement}";
+            memento.Description = $"move path {memento.JobItem.VectorGraphicElement}";
             return memento;
         }
 
@@ -300,7 +300,7 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
                 return pathViewModel.MetafileCommands[targetIndex];
             };
             memento.Description =
-                $"move metafile command {((SelectedMetafileCommand) memento.JobItem).VectorGraphicElement}";
+                $"move metafile command {memento.JobItem.VectorGraphicElement}";
             return memento;
         }
 

@@ -341,7 +341,7 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
 
                         UpdatelocationAspectArcType(vectorGraphic, localModelMatrix, newTextLayer);
 
-                        newTextLayer.PenNumber = ((BaseMarkableJobElement)markableVectorGraphic).PenNumber;
+                        newTextLayer.PenNumber = markableVectorGraphic.PenNumber;
                     }
                     else
                     {
@@ -382,7 +382,7 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
 
                             // The element's pen is put on each layer, since the layers no longer
                             // belong to that element.
-                            newLayer.PenNumber = ((BaseMarkableJobElement)markableVectorGraphic).PenNumber;
+                            newLayer.PenNumber = markableVectorGraphic.PenNumber;
                             newLayers.InsertLayer(newLayers.Layers.Count, newLayer);
                         }
                     }

@@ -112,7 +112,7 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
         /// </summary>
         private void ShowJobElementUI(JobElementHolderViewModel jobElementHolderViewModel)
         {
-            var jobElement = ((BaseSelectedJobItem)jobElementHolderViewModel.Item).JobElementHolder.JobElement;
+            var jobElement = jobElementHolderViewModel.Item.JobElementHolder.JobElement;
 
             switch (jobElement)
             {
@@ -365,15 +365,15 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
                 bool isCopiedToBasePenSet = false;
                 if (ui.CustomSettingsView is JobElementSettingsHolderView customSettingsView && customSettingsView.MarkerPenView != null)
                 {
-                  penSavingOption = (int) ((EditMultiplePensViewModel) ((FrameworkElement) customSettingsView.MarkerPenView).DataContext).PenSavingOption;
-                  isCopiedToBasePenSet = ((EditMultiplePensViewModel) ((FrameworkElement) customSettingsView.MarkerPenView).DataContext).IsCopiedToBasePenSet;
+                  penSavingOption = (int) ((EditMultiplePensViewModel) customSettingsView.MarkerPenView.DataContext).PenSavingOption;
+                  isCopiedToBasePenSet = ((EditMultiplePensViewModel) customSettingsView.MarkerPenView.DataContext).IsCopiedToBasePenSet;
                 }
                 if (penSavingOption >= 0)
                   penSetSaved = HandlePensChanged(penSavingOption);
                 if (markableJobElement is BaseMarkableJobElement)
                 {
                   SharedMarkableJobElementSettingsView sharedMarkableSettingsView = (SharedMarkableJobElementSettingsView) ((SharedJobElementSettingsView) ui.SharedSettingsView).SharedSettingsView;
-                  ((BaseSelectedJobItem) jobElementHolderViewModel.Item).JobElementHolder.MarkableConfiguration.ModelMatrix = sharedMarkableSettingsView.GetModelMatrix();
+                  jobElementHolderViewModel.Item.JobElementHolder.MarkableConfiguration.ModelMatrix = sharedMarkableSettingsView.GetModelMatrix();
                   SaveLockTransformationRatioSetting(sharedMarkableSettingsView.LockTransformationRatio);
                   if (vectorGraphic != null)
                   {
@@ -384,12 +384,12 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
                       // The filling memento is taken only when a filling view exists, and before the
                       // filling list is cleared, so undo can restore the previous fillings.
                       fillingUndoRedoMemento = CreateJobElementFillingMemento(jobElementHolderViewModel.Item);
-                      ((BaseVectorGraphicElement) vectorGraphic.VectorGraphicEngine).FillingManager.ClearAllFillings();
+                      vectorGraphic.VectorGraphicEngine.FillingManager.ClearAllFillings();
                       // Fillings are rebuilt in the dialog's list order, and each profile's
                       // advanced-properties flag is remembered by profile instance.
                       foreach (FillingProfileViewModel filling in fillingView.Fillings)
                       {
-                        ((BaseVectorGraphicElement) vectorGraphic.VectorGraphicEngine).FillingManager.AddFilling(filling.Profile);
+                        vectorGraphic.VectorGraphicEngine.FillingManager.AddFilling(filling.Profile);
                         _showFillingAdvancedPropertyMap[filling.Profile] = filling.ShowAdvancedProperties;
                       }
                     }
@@ -398,7 +398,7 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
                 else if (jobElement is BaseFlowJobElement)
                 {
                   SharedFlowJobElementSettingsView flowJobElementView = (SharedFlowJobElementSettingsView) ((SharedJobElementSettingsView) ui.SharedSettingsView).SharedSettingsView;
-                  ((BaseSelectedJobItem) jobElementHolderViewModel.Item).JobElementHolder.MarkableConfiguration.ModelMatrix = flowJobElementView.GetModelMatrix();
+                  jobElementHolderViewModel.Item.JobElementHolder.MarkableConfiguration.ModelMatrix = flowJobElementView.GetModelMatrix();
                   // For flow elements the lock flag is read from the view held on the parent view model,
                   // not from the local flowJobElementView.
                   SaveLockTransformationRatioSetting(_activeSharedFlowJobElementSettingsView.LockTransformationRatio);
@@ -419,7 +419,7 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
                     penNumber = baseMarkableJobElement.PenNumber;
                   // The element's pen set is resolved against the top pen set, so values left unset on the
                   // clone are taken from the pen that pen number resolves to there.
-                  PenSet jobElementPenSet = ((BaseSelectedJobItem) jobElementHolderViewModel.Item).JobElementHolder.ResolvePenSet(_penResolutionService.GetTopPenSet(JobDefinition, false), false);
+                  PenSet jobElementPenSet = jobElementHolderViewModel.Item.JobElementHolder.ResolvePenSet(_penResolutionService.GetTopPenSet(JobDefinition, false), false);
                   List<PenClipboardItem> penItems = new List<PenClipboardItem>(1)
                   {
                     new PenClipboardItem()
@@ -430,8 +430,8 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
                       ResolvedPen = clonedMarkerPenViewModel?.ResolvedMarkerPen
                     }
                   };
-                  _penClipboardService.Copy((IList<PenClipboardItem>) penItems);
-                  (_systemPenSetService.PenSetViewModels.FirstOrDefault<PenSetViewModel>((Func<PenSetViewModel, bool>) (x => x.PenSet.ID == StoredPenSet?.ID)))?.PastePensCommand.Execute((object) null);
+                  _penClipboardService.Copy(penItems);
+                  (_systemPenSetService.PenSetViewModels.FirstOrDefault<PenSetViewModel>(x => x.PenSet.ID == StoredPenSet?.ID))?.PastePensCommand.Execute(null);
                 }
                 if (jobElement is BaseMultiCrossSectionVectorGraphic item)
                   _eventAggregator.GetEvent<SliceCountChanged>().Publish(item.SliceCount);
@@ -441,11 +441,11 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
               // fillings together.
               List<IMemento<JobDefinition>> undoRedoMementos = new List<IMemento<JobDefinition>>()
               {
-                (IMemento<JobDefinition>) undoRedoMemento
+                undoRedoMemento
               };
               if (fillingUndoRedoMemento != null)
-                undoRedoMementos.Add((IMemento<JobDefinition>) fillingUndoRedoMemento);
-              _mementoService.AddCompoundMemento(UndoRedoManager, (IList<IMemento<JobDefinition>>) undoRedoMementos, "property and filling change", (Action) null, (Action) null);
+                undoRedoMementos.Add(fillingUndoRedoMemento);
+              _mementoService.AddCompoundMemento(UndoRedoManager, undoRedoMementos, "property and filling change", null, null);
               jobElementHolderViewModel.RefreshShortLabel();
               // Sent last, after the undo entry and label refresh, so listeners see the final state. The
               // pen-set-saved flag tells them whether pen sets changed.
@@ -456,9 +456,9 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
             {
               // Falls back to a new configuration when none is stored for the user, so the first save
               // creates it.
-              GuiConfiguration guiConfiguration = _markerAPI.ConfigurationManager.LoadConfiguration<GuiConfiguration>("Gui", ConfigurationLevel.User, (JsonSerializerSettings) null, true) ?? new GuiConfiguration();
+              GuiConfiguration guiConfiguration = _markerAPI.ConfigurationManager.LoadConfiguration<GuiConfiguration>("Gui", ConfigurationLevel.User, null, true) ?? new GuiConfiguration();
               guiConfiguration.LockTransformationRatio.JobElement = isLocked;
-              _markerAPI.ConfigurationManager.SaveConfiguration<GuiConfiguration>(guiConfiguration, "Gui", ConfigurationLevel.User, (JsonSerializerSettings) null, true);
+              _markerAPI.ConfigurationManager.SaveConfiguration<GuiConfiguration>(guiConfiguration, "Gui", ConfigurationLevel.User, null, true);
             }
 
             void OnJobElementUICancel()
@@ -482,33 +482,33 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
             void OnPowerMappingDialogRequestedEvent(
               BaseMarkableBitmapGraphic.PowerMappingDialogRequest request)
             {
-              DialogService.ShowDialog("PowerMapping", (IDialogParameters) new DialogParameters()
+              DialogService.ShowDialog("PowerMapping", new DialogParameters()
               {
                 {
                   "InternalTitle",
-                  (object) GUIResources.Editpowermapping
+                  GUIResources.Editpowermapping
                 },
                 {
                   "ConfirmationType",
-                  (object) ConfirmationType.Callback
+                  ConfirmationType.Callback
                 },
                 {
                   "InitialSetPoints",
-                  (object) request.SetPoints
+                  request.SetPoints
                 },
                 {
                   "InitialMapping",
-                  (object) request.PowerMapping
+                  request.PowerMapping
                 },
                 {
                   "MinPower",
-                  (object) request.MinPower
+                  request.MinPower
                 },
                 {
                   "MaxPower",
-                  (object) request.MaxPower
+                  request.MaxPower
                 }
-              }, (Action<IDialogResult>) (dialogResult =>
+              }, dialogResult =>
               {
                 PowerMapping result;
                 // The callback is skipped when the dialog returns no mapping, so cancelling leaves the
@@ -517,10 +517,10 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
                   return;
                 request.Callback(new BaseMarkableBitmapGraphic.PowerMappingDialogRequest()
                 {
-                  PowerMapping = result.Mapping.Select<PowerMappingPoint, double>((Func<PowerMappingPoint, double>) (m => m.Power)).ToArray<double>(),
-                  SetPoints = result.SetPoints.Select<PowerMappingPoint, (int, double)>((Func<PowerMappingPoint, (int, double)>) (m => (m.PixelValue, m.Power))).ToArray<(int, double)>()
+                  PowerMapping = result.Mapping.Select<PowerMappingPoint, double>(m => m.Power).ToArray<double>(),
+                  SetPoints = result.SetPoints.Select<PowerMappingPoint, (int, double)>(m => (m.PixelValue, m.Power)).ToArray<(int, double)>()
                 });
-              }));
+              });
             }
 
 
@@ -528,7 +528,7 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
             {
               if (jobElementSettings != null && jobElementSettings.MarkerPenView != null)
               {
-                EditMultiplePensViewModel dataContext = (EditMultiplePensViewModel) ((FrameworkElement) jobElementSettings.MarkerPenView).DataContext;
+                EditMultiplePensViewModel dataContext = (EditMultiplePensViewModel) jobElementSettings.MarkerPenView.DataContext;
                 // A null holder in the resolution map means the pen comes from the job definition's own
                 // pen set.
                 activePenSet = penNumberResolutionMap[penNumber].Item1?.MarkableConfiguration.MarkerProfile.PenSet ?? JobDefinition.PenSet;
@@ -564,7 +564,7 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
             {
               // An existing view model is reused only when the active shared pen set is the same pen set
               // this dialog edits; otherwise a fresh one is built below.
-              markerPenViewModel = _sharedPenSetService.ActivePenSetViewModel.PenSet == activePenSet ? _sharedPenSetService.ActivePenSetViewModel.MarkerPenViewModels.FirstOrDefault<MarkerPenViewModel>((Func<MarkerPenViewModel, bool>) (x => x.PenNumber == penNumber)) : (MarkerPenViewModel) null;
+              markerPenViewModel = _sharedPenSetService.ActivePenSetViewModel.PenSet == activePenSet ? _sharedPenSetService.ActivePenSetViewModel.MarkerPenViewModels.FirstOrDefault<MarkerPenViewModel>(x => x.PenNumber == penNumber) : null;
               if (markerPenViewModel == null)
               {
                 MarkerPen markerPen;
@@ -611,7 +611,7 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
                 {
                   // A new pen takes the next number after the highest key in the pen map, e.g. keys 1, 2
                   // and 5 give pen 6. Max throws if the pen map is empty.
-                  int key = penSet.PenMap.Max<KeyValuePair<int, MarkerPen>>((Func<KeyValuePair<int, MarkerPen>, int>) (x => x.Key)) + 1;
+                  int key = penSet.PenMap.Max<KeyValuePair<int, MarkerPen>>(x => x.Key) + 1;
                   penSet.AddPen(key, new MarkerPen().CopyFrom(markerPen));
                   penNumber = key;
                   if (markableJobElement is BaseMarkableJobElement newPenJobElement)
@@ -622,7 +622,7 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
                 // to the set and the caller is told the pen set was saved.
                 if (_sharedPenSetService.ActivePenSetViewModel.PenSet == penSet)
                 {
-                  if (_sharedPenSetService.ActivePenSetViewModel.MarkerPenViewModels.Any<MarkerPenViewModel>((Func<MarkerPenViewModel, bool>) (x => x.PenNumber == penNumber)))
+                  if (_sharedPenSetService.ActivePenSetViewModel.MarkerPenViewModels.Any<MarkerPenViewModel>(x => x.PenNumber == penNumber))
                   {
                     markerPenViewModel?.ReplaceWith(markerPen);
                   }
@@ -645,30 +645,30 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
             {
               // The filling flag also stays set when any layer already has filling profiles, even if the
               // dialog's own list is empty.
-              _activeSharedMarkableJobElementSettingsView.HasFilling = hasFilling || vectorGraphic.VectorGraphicEngine.Layers.Any<VectorGraphicLayer>((Func<VectorGraphicLayer, bool>) (x => ((BaseVectorGraphicElement) x).GetAllFillingProfiles().Any<BaseFillingProfile>()));
+              _activeSharedMarkableJobElementSettingsView.HasFilling = hasFilling || vectorGraphic.VectorGraphicEngine.Layers.Any<VectorGraphicLayer>(x => x.GetAllFillingProfiles().Any<BaseFillingProfile>());
             }
 
             void ShowPortView(BaseIOController ioController)
             {
-              DeviceControllerGroupViewModel ioControllerGroupViewModel = _deviceControllerService.AllDeviceControllerViewModels.FirstOrDefault<DeviceControllerGroupViewModel>((Func<DeviceControllerGroupViewModel, bool>) (deviceGroup => deviceGroup.InterfaceType == typeof (BaseIOController)));
+              DeviceControllerGroupViewModel ioControllerGroupViewModel = _deviceControllerService.AllDeviceControllerViewModels.FirstOrDefault<DeviceControllerGroupViewModel>(deviceGroup => deviceGroup.InterfaceType == typeof (BaseIOController));
               // The controller is matched by reference, first among IO controllers and then through each
               // scan controller's IO controller.
-              DeviceControllerViewModel controllerViewModel = ioControllerGroupViewModel?.DeviceControllerViewModels.FirstOrDefault<DeviceControllerViewModel>((Func<DeviceControllerViewModel, bool>) (viewModel => (object) viewModel.DeviceController == ioController));
+              DeviceControllerViewModel controllerViewModel = ioControllerGroupViewModel?.DeviceControllerViewModels.FirstOrDefault<DeviceControllerViewModel>(viewModel => viewModel.DeviceController == ioController);
               if (controllerViewModel == null)
               {
-                DeviceControllerGroupViewModel scanControllerGroupViewModel = _deviceControllerService.AllDeviceControllerViewModels.FirstOrDefault<DeviceControllerGroupViewModel>((Func<DeviceControllerGroupViewModel, bool>) (deviceGroup => deviceGroup.InterfaceType == typeof (BaseScanController)));
+                DeviceControllerGroupViewModel scanControllerGroupViewModel = _deviceControllerService.AllDeviceControllerViewModels.FirstOrDefault<DeviceControllerGroupViewModel>(deviceGroup => deviceGroup.InterfaceType == typeof (BaseScanController));
                 // This cast assumes every controller in the scan group is a BaseScanController.
-                controllerViewModel = scanControllerGroupViewModel?.DeviceControllerViewModels.FirstOrDefault<DeviceControllerViewModel>((Func<DeviceControllerViewModel, bool>) (viewModel => (object) ((BaseScanController) viewModel.DeviceController).IOController == ioController));
+                controllerViewModel = scanControllerGroupViewModel?.DeviceControllerViewModels.FirstOrDefault<DeviceControllerViewModel>(viewModel => ((BaseScanController) viewModel.DeviceController).IOController == ioController);
               }
               // If no registered view model matches, a temporary non-default one is built so the device UI
               // can still be shown.
               if (controllerViewModel == null)
                 controllerViewModel = new DeviceControllerViewModel()
                 {
-                  DeviceController = (BaseDeviceController) ioController,
+                  DeviceController = ioController,
                   IsDefault = false,
-                  ShortLabel = ((BasePlugin) ioController).PluginMetadata.ShortLabel,
-                  IsConnected = ((BaseDeviceController) ioController).IsConnected
+                  ShortLabel = ioController.PluginMetadata.ShortLabel,
+                  IsConnected = ioController.IsConnected
                 };
               _eventAggregator.GetEvent<ShowDeviceUIRequested>().Publish(controllerViewModel);
             }
@@ -677,7 +677,7 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
             {
               // Closing is announced before any handlers are detached, so listeners can still reach the
               // settings view.
-              _eventAggregator.GetEvent<JobElementUIClosing>().Publish(((object) this, (object) ui.CustomSettingsView as BaseBindableView));
+              _eventAggregator.GetEvent<JobElementUIClosing>().Publish((this, (object) ui.CustomSettingsView as BaseBindableView));
               if (jobElement is BaseImageProcessingAutomation imageProcessingAutomation)
                 imageProcessingAutomation.ImageProcessingElementUIRequested -= new Action<BaseImageProcessingAutomation, object, BaseImageProcessingElement, int, Action<BaseImageProcessingElement>>(OnImageProcessingElementUIRequested);
               if (ui.CustomSettingsView is JobElementSettingsHolderView customSettingsView)
@@ -686,19 +686,19 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
                 customSettingsView.PenNumberChanged -= new Action<int>(OnPenNumberChange);
                 // The shared-view references are cleared so later filling callbacks don't write to a
                 // closed dialog.
-                _activeSharedMarkableJobElementSettingsView = (SharedMarkableJobElementSettingsView) null;
-                _activeSharedFlowJobElementSettingsView = (SharedFlowJobElementSettingsView) null;
+                _activeSharedMarkableJobElementSettingsView = null;
+                _activeSharedFlowJobElementSettingsView = null;
               }
               if (jobElement is BaseWritePortAutomation baseWritePortAutomation)
-                ((BasePortAutomation<Guid>) baseWritePortAutomation).ShowControllerUIDelegate = (Action<BaseIOController>) null;
+                baseWritePortAutomation.ShowControllerUIDelegate = null;
               if (vectorGraphic != null && vectorGraphic.IsFillable)
               {
-                _subDialogService.Caller = (Control) null;
+                _subDialogService.Caller = null;
                 if (fillingView != null)
                 {
-                  fillingView.EditPenDelegate = (Action<BaseFillingProfile>) null;
-                  fillingView.PenNumberChangedDelegate = (Action<BaseFillingProfile>) null;
-                  fillingView.PenNumberResolutionMap = (IDictionary<int, (JobElementHolder, bool, MarkerPen)>) null;
+                  fillingView.EditPenDelegate = null;
+                  fillingView.PenNumberChangedDelegate = null;
+                  fillingView.PenNumberResolutionMap = null;
                   fillingView.HasFillingsChanged -= new Action<bool>(OnFillingViewHasFillingsChanged);
                 }
               }
@@ -708,7 +708,7 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
                 markableBitmapGraphic.BitmapManagerRequested -= new Action<bool, bool>(OnBitmapManagerRequestedEvent);
                 markableBitmapGraphic.PowerMappingDialogRequested -= new Action<BaseMarkableBitmapGraphic.PowerMappingDialogRequest>(OnPowerMappingDialogRequestedEvent);
               }
-              ((BasePlugin) jobElement).DisposeUI(ui);
+              jobElement.DisposeUI(ui);
             }
 
             void SelectedTabItemChanged(int index)

@@ -485,13 +485,13 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
                 // The parent view model is looked up again each time, because the view model held
                 // when the memento was created may have been replaced. If no match is found, the
                 // lookup yields null.
-                var parentItem = _jobItemHolderService.JobItemHolderMap.FirstOrDefault(x => x.Key == (SelectedJobElementHolder)memento.ParentJobItem).Value;
+                var parentItem = _jobItemHolderService.JobItemHolderMap.FirstOrDefault(x => x.Key == memento.ParentJobItem).Value;
                 DoDeleteChildJobElement((JobElementHolderViewModel)parentItem, index);
                 this.UpdateShownUI();
             };
             memento.AddCallback = _ =>
             {
-                var parentItem = _jobItemHolderService.JobItemHolderMap.FirstOrDefault(x => x.Key == (SelectedJobElementHolder)memento.ParentJobItem).Value;
+                var parentItem = _jobItemHolderService.JobItemHolderMap.FirstOrDefault(x => x.Key == memento.ParentJobItem).Value;
                 var jobElementHolderVM = DoAddChildJobElement((JobElementHolderViewModel)parentItem, memento.JobItem.VectorGraphicElement, index);
                 this.UpdateShownUI();
                 return jobElementHolderVM;

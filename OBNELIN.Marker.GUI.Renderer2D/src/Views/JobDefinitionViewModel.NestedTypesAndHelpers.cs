@@ -529,9 +529,9 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
                 // path pen, then layer pen, then the element's own pen. Any SetPen met before the
                 // command replaces it with a positive number.
                 var oldPen = -(path.PenNumber ?? parent.PenNumber ??
-                               ((BaseMarkableJobElement) ((BaseMarkableVectorGraphic) cmdViewModel
+                               ((BaseMarkableVectorGraphic) cmdViewModel
                                        .JobElementHolderViewModel
-                                       .JobElementHolder.JobElement))
+                                       .JobElementHolder.JobElement)
                                .PenNumber);
                 // Only SetPen commands up to and including the command's own position count. Later
                 // ones are ignored because the loop breaks on reaching the command.

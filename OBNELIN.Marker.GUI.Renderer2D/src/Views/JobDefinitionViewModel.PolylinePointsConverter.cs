@@ -200,7 +200,7 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
 				int nrOfPoints = srcPolyline.Points.Count;
 				foreach (PolylinePart part in _polylineParts)
 				{
-					PolyLineMetafileCommand newPolyline = (PolyLineMetafileCommand)srcPolyline.CreateEmptyPolyline();
+					PolyLineMetafileCommand newPolyline = srcPolyline.CreateEmptyPolyline();
 					// A part starting at -1 keeps the source start point; others start at their
 					// first point, and only their first point is used with dvec3.Zero as the
 					// second item.

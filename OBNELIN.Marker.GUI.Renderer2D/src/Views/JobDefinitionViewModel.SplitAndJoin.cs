@@ -131,7 +131,7 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
 
             if (layerViewModel == null && selectedItems.Count > 0)
             {
-                var selectedItem = (BaseMetafileCommand)selectedItems.First().VectorGraphicElement;
+                var selectedItem = selectedItems.First().VectorGraphicElement;
                 // The command view model is looked up from the selected metafile command, because
                 // a selected point carries no parent of its own.
                 var cmdViewModel = PolylinePointsConverter.GetCommandViewModel(_jobItemHolderService.JobItemHolderMap.Values.OfType<MetafileCommandViewModel>().ToList(), selectedItem);

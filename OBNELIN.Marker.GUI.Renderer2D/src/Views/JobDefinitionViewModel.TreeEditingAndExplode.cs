@@ -43,7 +43,7 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
             // tree.
             parentLayerViewModel.Paths[index].Dispose();
 #pragma warning disable CS8597 // Thrown value may be null.
-            ((BaseSelectedJobItem<VectorGraphicLayer>)parentLayerViewModel.Item).VectorGraphicElement!.RemovePath(index);
+            parentLayerViewModel.Item.VectorGraphicElement!.RemovePath(index);
 #pragma warning restore CS8597 // Thrown value may be null.
             parentLayerViewModel.Paths.RemoveAt(index);
             parentLayerViewModel.RefreshLabels();
@@ -64,7 +64,7 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
                 mementos.Add(CreateAddPathMemento(movedPathViewModel, sourceIndex, false));
 
 #pragma warning disable CS8597 // Thrown value may be null.
-                VectorGraphicPath vectorGraphicPath = ((BaseSelectedJobItem<VectorGraphicPath>)movedPathViewModel.Item).VectorGraphicElement!;
+                VectorGraphicPath vectorGraphicPath = movedPathViewModel.Item.VectorGraphicElement!;
 
                 // The path object is read before deletion because deleting disposes its view
                 // model.
@@ -80,7 +80,7 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
 
 #pragma warning disable CS8597 // Thrown value may be null.
                 sourceParentLayerViewModel.Paths.Move(sourceIndex, targetIndex);
-                ((BaseSelectedJobItem<VectorGraphicLayer>)sourceParentLayerViewModel.Item).VectorGraphicElement!.MovePath(sourceIndex, targetIndex);
+                sourceParentLayerViewModel.Item.VectorGraphicElement!.MovePath(sourceIndex, targetIndex);
 #pragma warning restore CS8597 // Thrown value may be null.
             }
 
@@ -96,7 +96,7 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
             // When only the view model is built, the command must already be in the path at this
             // index, or the view and the model drift apart.
             if (!onlyViewModel)
-                ((BaseSelectedJobItem<VectorGraphicPath>)parentPathViewModel.Item).VectorGraphicElement!.InsertMetafileCommand(index, command);
+                parentPathViewModel.Item.VectorGraphicElement!.InsertMetafileCommand(index, command);
 
             MetafileCommandViewModel metafileCommandViewModel = _container.Resolve<MetafileCommandViewModel>();
 
@@ -134,7 +134,7 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
         {
             parentPathViewModel.MetafileCommands[index].Dispose();
 #pragma warning disable CS8597 // Thrown value may be null.
-            VectorGraphicPath vectorGraphicPath = ((BaseSelectedJobItem<VectorGraphicPath>)parentPathViewModel.Item).VectorGraphicElement!;
+            VectorGraphicPath vectorGraphicPath = parentPathViewModel.Item.VectorGraphicElement!;
 #pragma warning restore CS8597 // Thrown value may be null.
             // Removal is by object and not by index, so the model's command at the index must be
             // the one shown at that index.
@@ -159,7 +159,7 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
             {
 #pragma warning disable CS8597 // Thrown value may be null.
                 BaseMetafileCommand baseMetafileCommand =
-                    ((BaseSelectedJobItem<BaseMetafileCommand>)movedMetafileCommandViewModel.Item).VectorGraphicElement!;
+                    movedMetafileCommandViewModel.Item.VectorGraphicElement!;
 #pragma warning restore CS8597 // Thrown value may be null.
 
                 mementos.Add(CreateAddMetafileCommandMemento(movedMetafileCommandViewModel, sourceIndex, false));
@@ -175,7 +175,7 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
                 mementos.Add(CreateMoveMetafileCommandMemento(movedMetafileCommandViewModel, sourceIndex, targetIndex));
 
                 sourceParentPathViewModel.MetafileCommands.Move(sourceIndex, targetIndex);
-                ((BaseSelectedJobItem<VectorGraphicPath>)sourceParentPathViewModel.Item).VectorGraphicElement!.MoveMetafileCommand(sourceIndex, targetIndex);
+                sourceParentPathViewModel.Item.VectorGraphicElement!.MoveMetafileCommand(sourceIndex, targetIndex);
             }
 
             sourceParentPathViewModel.RefreshLabel();

@@ -305,9 +305,9 @@ public partial class JobDefinitionViewModel : BindableBase, IDragSource, IDropTa
                         // step assumes the holder's element is a BaseMarkableJobElement; any other
                         // type throws InvalidCastException.
                         int penNumber = p.PenNumber ?? ((LayerViewModel)parent).Item.VectorGraphicElement.PenNumber ??
-                                        ((BaseMarkableJobElement)((BaseMarkableVectorGraphic)pathViewModel
+                                        ((BaseMarkableVectorGraphic)pathViewModel
                                             .JobElementHolderViewModel.Item.VectorGraphicElement
-                                            .JobElement)).PenNumber;
+                                            .JobElement).PenNumber;
                         PenSet topPenSet =
                             _penResolutionService.GetTopPenSet(JobDefinition, false);
                         PenSet resolvedPenSet =

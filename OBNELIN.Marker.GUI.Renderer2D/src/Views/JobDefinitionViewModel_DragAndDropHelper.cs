@@ -124,7 +124,7 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
                         targetJobElementEntry = lcaVM?.JobElementHolderViewModel;
                         // A null common ancestor stands for the root, so the element is appended
                         // to the root list.
-                        positionInParentJobElement = ((JobElementHolderViewModel)lcaVM)?.ChildJobElementHolderViewModels.Count
+                        positionInParentJobElement = lcaVM?.ChildJobElementHolderViewModels.Count
                                                      ?? JobElementHolderViewModels.Count;
                         newParentViewModel = InsertJobElement(targetJobElementEntry, newJobElementHolder,
                             positionInParentJobElement, false, mementos);

@@ -160,7 +160,7 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
 				CorrectionFileIndex = CorrectionFileIndex,
 				ScanControllers = ScanControllerViewModels.Select(x => new ScanControllerSettings
 				{
-					Name = ((BasePlugin)x.DeviceControllerViewModel.DeviceController).PluginMetadata.ShortLabel,
+					Name = x.DeviceControllerViewModel.DeviceController.PluginMetadata.ShortLabel,
 					IsEnabled = x.IsSelected,
 					Offset = x.FieldOffset.ToDvec3(),
 					FieldSize = x.FieldSize.ToDvec3(),
