@@ -936,7 +936,7 @@ namespace OBNELIN.Marker.GUI.Plugin.Views
             {
                 return window;
             }
-            return FindParentWindow(window.Owner as Window);
+            return FindParentWindow(window.Owner);
         }
 
         /// <summary>

@@ -19,9 +19,9 @@ namespace OBNELIN.Marker.GUI.Plugin.Views
 
         /// <summary>
         /// Reading this before any DeviceMonitoringErrorEvent has arrived dereferences a null event
-        /// args; the event source must be a BasePlugin or the cast throws.
+        /// args.
         /// </summary>
-        public string Message => $"{GUIResources.DeflectionUnit}: {((BasePlugin)_deviceMonitoringErrorEventArgs.Source).PluginMetadata.ShortLabel}" +
+        public string Message => $"{GUIResources.DeflectionUnit}: {_deviceMonitoringErrorEventArgs.Source.PluginMetadata.ShortLabel}" +
             $"\n{GUIResources.Error}: {_deviceMonitoringErrorEventArgs.Message}";
 
         public MonitoringErrorViewModel(MarkerAPI markerAPI, Prism.Events.IEventAggregator eventAggregator)

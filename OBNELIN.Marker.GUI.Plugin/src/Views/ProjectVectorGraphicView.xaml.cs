@@ -242,7 +242,7 @@ namespace OBNELIN.Marker.GUI.Plugin.Views
 
                     // Push every geometric command as point
                     foreach (var command in path.Commands.Where(x => x.IsGeometric))
-                        points.AddRange(((BasePolyLineMetafileCommand)command.CreatePolyline(500, 100)).Points.Select(x => Utils.TransformPoint(x, trafo, true).ToSeriesPoint3D(_scaleµmToMm, color)));
+                        points.AddRange(command.CreatePolyline(500, 100).Points.Select(x => Utils.TransformPoint(x, trafo, true).ToSeriesPoint3D(_scaleµmToMm, color)));
 
                     // We need a color jump for the next path, get the last point
                     var lastPoint = points.Last();
