@@ -370,8 +370,7 @@ namespace OBNELIN.Marker.GUI.Plugin.Services
 			_suppressDevicesChangedEvent = false;
 			if (device == null) return null;
 			SubscribeDeviceEvents(device);
-			var clonedDeviceControllerViewModel = DoAddDevice(device);
-			return clonedDeviceControllerViewModel;
+			return DoAddDevice(device);
 		}
 
 		public void SetDefaultScanController(DeviceControllerViewModel defaultDeviceControllerViewModel)
@@ -583,12 +582,11 @@ namespace OBNELIN.Marker.GUI.Plugin.Services
 
 		private ActiveDevicesViewWrapper LoadViewConfiguration()
 		{
-			var data = _markerAPI.ConfigurationManager.LoadConfiguration<ActiveDevicesViewWrapper>("ActiveDevicesView", ConfigurationLevel.User, new JsonSerializerSettings
+			return _markerAPI.ConfigurationManager.LoadConfiguration<ActiveDevicesViewWrapper>("ActiveDevicesView", ConfigurationLevel.User, new JsonSerializerSettings
 			{
 				PreserveReferencesHandling = PreserveReferencesHandling.None,
 				ContractResolver = _pluginJsonContractResolver
 			});
-			return data;
 		}
 
 		public void SaveViewConfiguration()

@@ -80,8 +80,7 @@ namespace OBNELIN.Marker.GUI.Plugin.Views
             // connection flags from the controller.
             if (SelectedActionIndex is 0 or 2)
             {
-                var isSuccessful = await DoApply();
-                return isSuccessful;
+                return await DoApply();
             }
 
             DeviceControllerViewModel.IsConnected = DeviceControllerViewModel.DeviceController.IsConnected;

@@ -819,9 +819,7 @@ namespace OBNELIN.Marker.GUI.Plugin.Views
             int activePenSetIndex = (applicationMachineConfiguration.PenSetsConfiguration.ActivePenSetIndex < 0 ? -applicationMachineConfiguration.PenSetsConfiguration.ActivePenSetIndex - 1 : applicationMachineConfiguration.PenSetsConfiguration.ActivePenSetIndex + applicationMachineConfiguration.PenSetsConfiguration.PenSets.Count);
             // Any index outside the combined list falls back to the default pen set, so a stale
             // index never throws.
-            PenSet activePenSet = (activePenSetIndex < 0 || activePenSetIndex >= penSets.Count ? applicationConfiguration.PenSetsConfiguration.DefaultPenSet : penSets[activePenSetIndex]);
-
-            return activePenSet;
+            return activePenSetIndex < 0 || activePenSetIndex >= penSets.Count ? applicationConfiguration.PenSetsConfiguration.DefaultPenSet : penSets[activePenSetIndex];
         }
 
         private void OpenCalibrationWindow(BaseScanController usedScancontroller, (int, Action<string>) payload, BaseScanHead scanHead)
@@ -958,9 +956,7 @@ namespace OBNELIN.Marker.GUI.Plugin.Views
                 throw new Exception($"Plug-in '{pluginSourceName}' not found!");
             }
 
-            var vectorGraphicElement = (OBNELIN.Marker.JobElement.BaseMarkablePersistentVectorGraphic)_markerAPI.JobElementManager.Create(vectorGraphicType);
-
-            return vectorGraphicElement;
+            return (OBNELIN.Marker.JobElement.BaseMarkablePersistentVectorGraphic)_markerAPI.JobElementManager.Create(vectorGraphicType);
         }
 
         /// <summary>

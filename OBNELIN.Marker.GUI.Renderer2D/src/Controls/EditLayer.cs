@@ -684,8 +684,7 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Controls
             // A single-point polyline takes its start from the segment end point pair.
             var start = polyLine.Points.Count > 1 ? polyLine.Points[^2] : polyLine.SegmentEndPointPair.Item1;
             var end = polyLine.Points[^1];
-            var diff = end - start;
-            return diff;
+            return end - start;
         }
 
         public bool IsLeft(SKPoint a, SKPoint b, SKPoint c) => (b.X - a.X) * (c.Y - a.Y) - (b.Y - a.Y) * (c.X - a.X) > 0;
@@ -2072,10 +2071,8 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Controls
 
             // The model-space difference is turned back into screen pixels with y flipped, to
             // match the drag delta's units.
-            var result = (Utils.TransformPoint(pos - _lastSelectedThumb.Position, ModelMatrix, false))
+            return (Utils.TransformPoint(pos - _lastSelectedThumb.Position, ModelMatrix, false))
                 .ToProjection(Workspace2DCanvas.Projection) * new dvec2(1, -1) * UmToPixel * _zoom;
-
-            return result;
         }
 
         private MetafileCommandPropertyMemento CreateMetafileCommandPropertyMemento(BaseMetafileCommand metafileCommand)

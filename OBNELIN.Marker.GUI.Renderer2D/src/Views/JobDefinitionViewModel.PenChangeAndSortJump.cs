@@ -55,10 +55,9 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
             LayerViewModel layerViewModel = (LayerViewModel)orgPvm.Parent;
             VectorGraphicPath orgPath = orgPvm.Item.VectorGraphicElement;
             VectorGraphicLayer orgLayer = layerViewModel.Item.VectorGraphicElement;
-            int oldPen = orgPath.PenNumber ??
+            return orgPath.PenNumber ??
                 orgLayer.PenNumber ??
                 ((BaseMarkableJobElement)layerViewModel.JobElementHolderViewModel.JobElementHolder.JobElement).PenNumber;
-            return oldPen;
         }
 
         /// <summary>

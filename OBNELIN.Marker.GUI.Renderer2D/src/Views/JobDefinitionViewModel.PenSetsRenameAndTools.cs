@@ -720,8 +720,7 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
             var newJobElementHolder = JobDefinition.InsertJobElement(jobElementHolder.JobElement, index);
             TakeOverJobElementHolderState(newJobElementHolder, jobElementHolder);
 
-            var jobItemHolderViewModel = InsertJobElementHolder(JobElementHolderViewModels, newJobElementHolder, index);
-            return jobItemHolderViewModel;
+            return InsertJobElementHolder(JobElementHolderViewModels, newJobElementHolder, index);
         }
 
         #endregion

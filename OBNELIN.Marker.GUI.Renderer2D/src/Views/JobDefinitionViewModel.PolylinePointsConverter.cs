@@ -187,10 +187,9 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
 				int lastSelPointIdx = _selectedPointIndices.Count - 1;
 				// A path counts as closed only if its start and end lie closer than delta and the
 				// selection covers both the start (index -1 or 0) and the last point.
-				bool isToJoin = isSegmentClosed &&
+				return isSegmentClosed &&
 				                (_selectedPointIndices[0] == -1 || _selectedPointIndices[0] == 0) &&
 				                _selectedPointIndices[lastSelPointIdx] == lastPointIdx;
-				return isToJoin;
 			}
 
 			private void CreatePolylines()

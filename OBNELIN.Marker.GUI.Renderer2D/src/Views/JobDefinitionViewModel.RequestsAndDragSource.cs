@@ -187,11 +187,9 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
             
             var penComponentSet = penSetToUse[penNumber];
 
-            var result = new MarkerPen()
+            return new MarkerPen()
                 .CopyFrom(penComponentSet)
                 .InheritValuesFrom(penFromParent);
-            
-            return result;
         }
 
         private void OnRequestPens((string jobElementLabel, Action<String> reply) pars)

@@ -600,8 +600,7 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
                 explodedJobElementHolder.Transform(parentModelMatrix.Inverse);
             }
 
-            IList<JobElementHolder> result = explodedJobElementHolders.Select(x => x.Item1).ToList();
-            return result;
+            return explodedJobElementHolders.Select(x => x.Item1).ToList();
         }
 
         /// <summary>

@@ -269,11 +269,9 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
                 : appConfuser.PenSetsConfiguration.ActivePenSetIndex + appConfuser.PenSetsConfiguration.PenSets.Count;
 
             // An index outside the combined list falls back to the default pen set.
-            var activePenSet = penSetIndex >= 0 && penSetIndex < penSets.Count
+            return penSetIndex >= 0 && penSetIndex < penSets.Count
                 ? penSets[penSetIndex]
                 : appConfdef.PenSetsConfiguration.DefaultPenSet;
-
-            return activePenSet;
         }
     }
 }

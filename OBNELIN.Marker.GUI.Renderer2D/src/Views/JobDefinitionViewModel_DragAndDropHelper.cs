@@ -188,18 +188,14 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
         {
             var vectorGraphicEngine = ((BaseMarkableVectorGraphic)parentJobElementHolderViewModel.JobElementHolder.JobElement).VectorGraphicEngine;
             var vectorGraphicLayer = addTextLayer ? vectorGraphicEngine.InsertTextLayer(index) : vectorGraphicEngine.InsertLayer(index);
-            var layerViewModel = DoDoInsertLayer(parentJobElementHolderViewModel, index, vectorGraphicLayer);
-
-            return layerViewModel;
+            return DoDoInsertLayer(parentJobElementHolderViewModel, index, vectorGraphicLayer);
         }
 
         private LayerViewModel DoInsertLayer(JobElementHolderViewModel parentJobElementHolderViewModel, int index, VectorGraphicLayer newLayer, List<int> expandedPathsIndices = null)
         {
             var vectorGraphicEngine = ((BaseMarkableVectorGraphic)parentJobElementHolderViewModel.JobElementHolder.JobElement).VectorGraphicEngine;
             vectorGraphicEngine.InsertLayer(index, newLayer);
-            var layerViewModel = DoDoInsertLayer(parentJobElementHolderViewModel, index, newLayer, expandedPathsIndices);
-
-            return layerViewModel;
+            return DoDoInsertLayer(parentJobElementHolderViewModel, index, newLayer, expandedPathsIndices);
         }
 
         /// <summary>
@@ -318,18 +314,14 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
         {
             var vectorGraphicLayer = parentLayerViewModel.Item.VectorGraphicElement;
             var vectorGraphicPath = vectorGraphicLayer.InsertPath(index, location, false);
-            var pathViewModel = DoDoInsertPath(parentLayerViewModel, index, vectorGraphicPath);
-
-            return pathViewModel;
+            return DoDoInsertPath(parentLayerViewModel, index, vectorGraphicPath);
         }
 
         private PathViewModel DoInsertPath(LayerViewModel parentLayerViewModel, int index, VectorGraphicPath newPath)
         {
             var vectorGraphicLayer = parentLayerViewModel.Item.VectorGraphicElement;
             vectorGraphicLayer.InsertPath(index, newPath);
-            var pathViewModel = DoDoInsertPath(parentLayerViewModel, index, newPath);
-
-            return pathViewModel;
+            return DoDoInsertPath(parentLayerViewModel, index, newPath);
         }
 
         private PathViewModel DoDoInsertPath(LayerViewModel parentLayerViewModel, int index, VectorGraphicPath newPath)
