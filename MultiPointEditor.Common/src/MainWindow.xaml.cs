@@ -2349,8 +2349,8 @@ public partial class MainWindow : INotifyPropertyChanged
     private void CmbGraphAxis_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
         var tag = ((ComboBoxItem)((ComboBox)sender).SelectedItem).Tag as string;
-        // Axis indices for the graph colours: Z is 2, Z2 is 3, and the extended and auxiliary axes
-        // come from the correction.
+        // Axis indices for the graph colours: Z is 2; the zoom, sensor and auxiliary axes come from
+        // the correction.
         cvFieldcorrection.AxisColorIndex = tag switch
         {
             "Z" => cvFieldcorrection.AxisColorIndex = 2,
