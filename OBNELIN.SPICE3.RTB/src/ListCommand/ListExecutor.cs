@@ -307,14 +307,14 @@ namespace OBNELIN.SPICE3.RTB.ListCommand
 
 		private void AbortFpgaExecution()
 		{
+			if (!_fpgaSoftwareAbortDoneLock.Wait(_maxFpgaWaitTimeMs))
+			{
+				_log.Fatal(_maxFpgaWaitTimeMs);
+				throw new TimeoutException(_maxSoftwareAbortingWaitMessage);
+			}
+
 			try
 			{
-				if (!_fpgaSoftwareAbortDoneLock.Wait(_maxFpgaWaitTimeMs))
-				{
-					_log.Fatal(_maxFpgaWaitTimeMs);
-					throw new TimeoutException(_maxSoftwareAbortingWaitMessage);
-				}
-
 				// The event is reset before the engine is switched to software abort, so a done
 				// IRQ from an earlier abort cannot satisfy this wait. A missing IRQ only logs a
 				// warning, and the abort then goes on.
