@@ -39,7 +39,6 @@ internal class ScanHeadMonitor
             {
                 log.Info("Enabling scan head monitoring.");
                 _monitoringThread = new Thread(monitor);
-                _monitoringThread.Start();
             }
             else
             {
@@ -59,11 +58,16 @@ internal class ScanHeadMonitor
                 }
             }
 
-            // Clears a leftover scanner error on both enable and disable; otherwise a restarted
-            // loop would exit at once because its condition checks HasScannerError.
+            // Clears a leftover scanner error on both enable and disable, before a new thread
+            // starts; otherwise it would exit at once because its condition checks HasScannerError.
             if (OperatingStateManager.Instance.HasScannerError)
             {
                 OperatingStateManager.Instance.ResetState();
+            }
+
+            if (enable)
+            {
+                _monitoringThread.Start();
             }
         }
     }

@@ -318,4 +318,52 @@ namespace OBNELIN.SPICE3.RTB.Tests
             Assert.Equal(uint.MaxValue.ToString(), File.ReadAllLines(Path.Combine(_card.Root, "sys/class/engine/engine/smon_timeout"))[0]);
         }
     }
+
+    /// <summary>
+    /// On a card of its own: the stand-in's smon_timeout keeps the first value written, which the test above reads.
+    /// </summary>
+    public class ScanHeadMonitorTests : IClassFixture<CardServer>
+    {
+        readonly CardServer _card;
+
+        public ScanHeadMonitorTests(CardServer card) => _card = card;
+
+        [Fact]
+        public void MonitoringEnabledAfterAHardwareScannerErrorPollsTheHead()
+        {
+            using (var client = _card.Connect())
+            {
+                var system = client.System.GetConfig();
+                system.ScannerMonitoring.Enabled = false;
+                client.System.SetConfig(system);
+                // The card's own scanner monitoring reports an error (PCU event: status, then id).
+                using (var pcu = new FileStream(Path.Combine(_card.Root, "dev/spice3/pcu0"), FileMode.Open, FileAccess.Write))
+                {
+                    pcu.Write(BitConverter.GetBytes((ulong)Driver.PcuIrqStatus.PCU_IRQ_SCANNER_MONITORING_ERROR));
+                }
+                Assert.True(ScannerErrorWithin(client, 10));
+
+                // Enabling clears it; the stand-in's head gives no good reply, so the monitor sets it again.
+                system.ScannerMonitoring.Enabled = true;
+                system.ScannerMonitoring.ScanHeadAxes[0] = Axes.X;
+                system.ScannerMonitoring.Period = 50;
+                system.ScannerMonitoring.MinConsecutiveErrors = 1;
+                system.ScannerMonitoring.ContinueOnError = false;
+                client.System.SetConfig(system);
+                Assert.True(ScannerErrorWithin(client, 5));
+            }
+        }
+
+        static bool ScannerErrorWithin(ClientAPI client, int seconds)
+        {
+            for (var until = DateTime.Now.AddSeconds(seconds); client.System.GetOperatingState() != OperatingState.ScannerError; Thread.Sleep(50))
+            {
+                if (DateTime.Now > until)
+                {
+                    return false;
+                }
+            }
+            return true;
+        }
+    }
 }
