@@ -218,14 +218,14 @@ public sealed class Engines : IDisposable
 
     internal void Kick()
     {
-        // Collects before entering the no-GC region, so the 15 MB budget starts from a compacted
-        // heap.
-        GC.Collect(1, GCCollectionMode.Forced, true, true);
-
         // Starts a new no-GC region only when none is active. A kick made while a region is
         // running does not change its end time.
         if (NoGCActiveEndInTicks == long.MinValue) // we are NOT already in a NoGC region
         {
+            // Collects before entering the no-GC region, so the 15 MB budget starts from a compacted
+            // heap. A collection inside an active region would end it.
+            GC.Collect(1, GCCollectionMode.Forced, true, true);
+
             // Enter no GC region, enough to hold output codes for a far field
             // This region can only last 2s (measured on json parser that the last string parsing takes 1.6s), after the
             // engines are kicked from time to time, this region is extended for another 2s.
