@@ -143,7 +143,7 @@ namespace OBNELIN.SPICE3.ClientLib
         public new void Reverse()
         {
             // Reversal mirrors every label index, so a label at i in a list of n lands at n-1-i.
-            Labels.AdjustForReverse();
+            Labels.AdjustForReverse(Count);
             base.Reverse();
         }
 

@@ -104,19 +104,18 @@ namespace OBNELIN.SPICE3.ClientLib
             AdjustForInsertOrRemove(index, -count);
         }
 
-        public void AdjustForReverse()
+        public void AdjustForReverse(int count)
         { 
             foreach (var entry in this)
             { 
                 if (entry.Value.Target!=null)
                 {
-                    // This mirrors by this.Count, the number of labels, not the number of
-                    // commands.
-                    entry.Value.Target = ((this.Count - 0) - entry.Value.Target);
+                    // Mirrors by count, the number of commands: index i lands at count-1-i.
+                    entry.Value.Target = ((count - 1) - entry.Value.Target);
                 }
                 for (int i = 0; i < entry.Value.References.Count;i++ )
                 { 
-                    entry.Value.References[i] = (this.Count - 0) - entry.Value.References[i];
+                    entry.Value.References[i] = (count - 1) - entry.Value.References[i];
                 }
             }
         }

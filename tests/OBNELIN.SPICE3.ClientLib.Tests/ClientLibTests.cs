@@ -50,6 +50,18 @@ namespace OBNELIN.SPICE3.ClientLib.Tests
             list.ResolveBranchesAndLabels();
             using (var reader = new CommandValueReader((RawCommand)list[1]))
                 Assert.Equal(2, reader.AsInt32);
+
+            // Reversing a list of 4 commands moves the branch from 0 to 3 and the label from 2 to 1.
+            list = new CommandList();
+            list.AppendBranchToLabel("end");
+            list.AppendSpiWrite(0, 1u);
+            list.AppendLabel("end");
+            list.AppendSpiWrite(0, 2u);
+            list.AppendSpiWrite(0, 3u);
+            list.Reverse();
+            list.ResolveBranchesAndLabels();
+            using (var reader = new CommandValueReader((RawCommand)list[3]))
+                Assert.Equal(1, reader.AsInt32);
         }
     }
 }
