@@ -260,10 +260,10 @@ namespace MultiPointEditor.Common
                 return;
             wpLayers.Children.Clear();
             epLayers.IsEnabled = false;
-            // A single layer needs no choice, so the expander stays disabled.
-            if (Layers < 2) return;
-
+            // Clamped before the count check, so the check uses the clamped value. A single
+            // layer needs no choice, so the expander stays disabled.
             _layers = Math.Min(_fieldCorrection.Layers, _layers);
+            if (Layers < 2) return;
 
             epLayers.IsEnabled = true;
             for (int n = 0; n < Layers; n++)
