@@ -519,9 +519,10 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
 
             if (!GetFieldAndProcessTrafo(out var processTrafo, out var fieldTrafo, out var fieldAndProcessTrafo)) return;
 
-            // Keyboard modifiers are read only in GUI use.
-            bool skipSafetyCheck = !_isUsedByAPI && Keyboard.IsKeyDown(Key.LeftShift);
-            bool isPictureToSave = !_isUsedByAPI && Keyboard.IsKeyDown(Key.LeftCtrl);
+            // Keyboard modifiers are read only in GUI use: Shift saves the tile, Ctrl adds the
+            // coordinates to its file name, as CreatePickingSettings reads them.
+            bool isPictureToSave = !_isUsedByAPI && Keyboard.IsKeyDown(Key.LeftShift);
+            bool areCoordinatesToAdd = !_isUsedByAPI && Keyboard.IsKeyDown(Key.LeftCtrl);
 
             if (!isLiveImageRunning)
             {
@@ -530,7 +531,7 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
 
             // The picked height is always replaced by ZCoordinate.
             pickedPointWrld.z = ZCoordinate;
-            PickPictureMat(sc, fieldAndProcessTrafo, pickedPointWrld, false, true, false, skipSafetyCheck, isPictureToSave);
+            PickPictureMat(sc, fieldAndProcessTrafo, pickedPointWrld, false, true, false, isPictureToSave, areCoordinatesToAdd);
             _camera.TransformedScanFieldImage = CheckOnMaxPixelSizeAndTransformScanFieldImage();
 
             if (_isUsedByGUI)
