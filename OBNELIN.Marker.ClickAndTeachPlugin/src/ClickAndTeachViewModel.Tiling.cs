@@ -1610,6 +1610,7 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
             // factor (1.02, 0.98) becomes (1.02, 0.98, 1).
             var trafoScale = new dvec3(oldProcessTrafoScale * _camera.CorrectedWaveLengthScaleFactor, 1);
             _oldProcessTrafoScale = new dvec3(oldProcessTrafoScale, 1);
+            _oldProcessTrafoRotation = oldRotation;
             _eventAggregator.GetEvent<SetProcessTransformationEvent>().Publish((_oldProcessTrafoOffset, trafoScale, oldRotation));
         }
 
@@ -1632,7 +1633,7 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
             SaveSettings();
             _markingViewModel.PreviewSlider = _oldPreviewSpeed;
             _isPreviewInProgress = false;
-            // Sends back the offset and scale captured by PatchProcessTransformation.
+            // Sends back the offset, scale and rotation captured by PatchProcessTransformation.
             _eventAggregator.GetEvent<SetProcessTransformationEvent>().Publish((_oldProcessTrafoOffset, _oldProcessTrafoScale, _oldProcessTrafoRotation));
         }
 
