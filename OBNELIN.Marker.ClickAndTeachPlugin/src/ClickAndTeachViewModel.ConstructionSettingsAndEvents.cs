@@ -630,11 +630,12 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
             // thread; when no application dispatcher exists nothing is applied at all.
             System.Windows.Application.Current.Dispatcher?.BeginInvoke(new Action(() =>
             {
-                if (Camera is not null)
+                // GetScanController returns null (after showing a message) when no controller
+                // owns the camera's scan head; nothing is applied then.
+                var scanController = GetScanController(Camera);
+                if (Camera is not null && scanController is not null)
                 {
-                    // GetScanController returns null (after showing a message) when no controller
-                    // owns the camera's scan head, and it is dereferenced directly here.
-                    sdmat4 oriProcessTrafo = GetScanController(Camera).GetProcessTransformation();
+                    sdmat4 oriProcessTrafo = scanController.GetProcessTransformation();
                     var finalMatrix = sdmat4.Identity;
                     // The rotation arrives in degrees and is converted to radians here, so 180
                     // becomes π.
@@ -663,7 +664,7 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
                     // two lines above, so the final M34 is always offset.z.
                     finalMatrix.M34 = offset.z;
 
-                    GetScanController(Camera).SetProcessTransformation(finalMatrix);
+                    scanController.SetProcessTransformation(finalMatrix);
                     SetCanvasBackground();
                 }
             }));
@@ -671,11 +672,12 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
 
         internal (dvec3 offset, dvec3 scale, double rotation) GetProcessTrafo()
         {
-            if (Camera is null)
+            var scanController = GetScanController(Camera);
+            if (Camera is null || scanController is null)
             {
                 return default;
             }
-            var processSettingsDouble = GetScanController(Camera).GetProcessTransformation();
+            var processSettingsDouble = scanController.GetProcessTransformation();
             // The scale returned has only two components; the dvec3 built from it below repeats
             // the last argument as z, so the third value does not come from the matrix.
             Utils.GetScaleAbsRotation(processSettingsDouble, out dvec2 scale, out double rotation);
