@@ -158,9 +158,9 @@ namespace OBNELIN.Marker.Common
             ID = source.ID;
             CopyToDefaultPen(source.DefaultPen);
             Clear();
-            // With keepPens the dictionary instance itself is shared with source, so later adds or
-            // removes on either set affect both; otherwise each pen is copied.
-            if (keepPens) _markerPenMap = source._markerPenMap;
+            // With keepPens the source's pen objects are taken over into this set's own dictionary,
+            // so later adds or removes on either set leave the other alone; otherwise each pen is copied.
+            if (keepPens) _markerPenMap = new Dictionary<int, MarkerPen>(source._markerPenMap);
             else foreach (var i in source._markerPenMap.Keys) AddPen(i, new MarkerPen().CopyFrom(source[i]));
             // Assigned last so the getter's fallback and the setter's auto-add work against the
             // pens just copied.
