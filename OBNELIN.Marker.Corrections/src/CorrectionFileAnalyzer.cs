@@ -87,9 +87,11 @@ namespace OBNELIN.Marker.Corrections
 		public CorrectionFileAnalyzer(string path)
 		{
 			_path = path;
-			// Anything other than .fc3 is handled as raw gcd bytes here, although
-			// GetCorrectionFileInfo also accepts .ct5 and rejects other extensions first.
+			// Anything other than .fc3 is handled as raw gcd bytes here; GetCorrectionFileInfo
+			// rejects other extensions first, and a .ct5, which it accepts, holds no gcd data.
 			_isFc3 = Path.GetExtension(_path).ToLower() == ".fc3";
+			if (Path.GetExtension(_path).ToLower() == ".ct5")
+				throw new ArgumentException("Correction values can only be read from fc3 and gcd files: " + _path);
 
 			// Reads the header first, so an unknown extension or missing gcd description throws
 			// before any file is opened.

@@ -208,6 +208,20 @@ namespace OBNELIN.Marker.Host.Tests
             Assert.InRange(result[0, 32, 32], -10 * gcd.CalFactor - 16, -10 * gcd.CalFactor + 16);
         }
 
+        // The analyzer decodes fc3 and gcd tables only; a .ct5, which the header check accepts, is not read as gcd bytes
+        [Fact]
+        public void TheAnalyzerRefusesACt5CorrectionItCannotDecode()
+        {
+            var path = Path.Combine(_dir, "field.ct5");
+            var ct5 = CalculatedCorrection();
+            ct5.Interpolate(257, 257, 1, 1);
+            ct5.CorrectionType = CorrectionType.Ct5;
+            ct5.Save(path);
+            Assert.InRange(CorrectionFileAnalyzer.GetCorrectionFileInfo(path).FieldSize.x, FieldSize - 10, FieldSize);
+
+            Assert.Throws<ArgumentException>(() => new CorrectionFileAnalyzer(path));
+        }
+
         [Fact]
         public void CorrectionsBeyondTheCommandRangeAreClippedBeforeSaving()
         {
