@@ -118,10 +118,9 @@ namespace OBNELIN.Marker.Device.Serialization
                                                                                             ContractResolver = _contractResolver,
                                                                                             Converters = _jsonConverters
                                                                                         });
-            // Serialized backslashes are collapsed from two to one, so a path is written as
-            // C:\data rather than C:\\data. Deserialization doubles them again before parsing, and
-            // both steps must be kept together.
-            return result.Replace(@"\\", @"\");
+            // Written as serialized, so backslashes stay doubled and an escaped newline or quote
+            // loads back unchanged.
+            return result;
         }
 
         /// <summary>
@@ -139,10 +138,17 @@ namespace OBNELIN.Marker.Device.Serialization
             IDictionary<string, BaseScanHead> scanHeads = new Dictionary<string, BaseScanHead>();
             IDictionary<BaseCamera, string> cameraMap = new Dictionary<BaseCamera, string>();
             IDictionary<string, BaseIlluminationController> illumControllers = new Dictionary<string, BaseIlluminationController>();
-            // This undoes the backslash collapse done in DoSerialize so that JArray.Parse sees
-            // valid escapes. Any text that already held an escaped quote or a doubled backslash
-            // changes meaning here.
-            JArray serializedDevices = JArray.Parse(serializedDeviceConfiguration.Replace(@"\", @"\\"));
+            // Files written with collapsed backslashes (C:\data) are no valid JSON; only for them
+            // is every backslash doubled before parsing, as such files were always read.
+            JArray serializedDevices;
+            try
+            {
+                serializedDevices = JArray.Parse(serializedDeviceConfiguration);
+            }
+            catch (JsonReaderException)
+            {
+                serializedDevices = JArray.Parse(serializedDeviceConfiguration.Replace(@"\", @"\\"));
+            }
             IList<Metadata> unsupportedElements = new List<Metadata>();
 
             foreach(JToken serializedDevice in serializedDevices)
