@@ -119,8 +119,8 @@ namespace OBNELIN.Marker.GUI.Plugin.Views
                 "Power Mapping | *.rpm");
             // Cancelling the dialog returns no names and leaves the curve untouched.
             if (!fileName.Any()) return;
-            // Loading starts from the two endpoints, so file lines only add interior points; lines
-            // at 0 or 255 are rejected as duplicates, unlike a Move.
+            // Loading starts from the two endpoints; a line at 0 or 255 moves that endpoint, other
+            // lines add interior points.
             PowerMapping.Reset();
             using var sr = new StreamReader(fileName.Single());
             string line;
@@ -140,9 +140,14 @@ namespace OBNELIN.Marker.GUI.Plugin.Views
                 if (!int.TryParse(parts[0], out var xValue) ||
                     !double.TryParse(parts[1], NumberStyles.Any, CultureInfo.InvariantCulture, out var yValue))
                     throw new InvalidOperationException("Invalid power correction file!");
-                // Rejected points, such as out-of-range or duplicate ones, are skipped without
-                // notice.
-                PowerMapping.TryAdd(xValue, yValue);
+                // The 255 endpoint is first raised to a higher power of the file, so that it does not
+                // clamp the points before it. Rejected points, such as out-of-range or duplicate ones,
+                // are skipped without notice.
+                var last = PowerMapping.SetPoints.Last();
+                if (yValue > last.Power) PowerMapping.Move(last, last.PixelValue, yValue);
+                var endpoint = xValue == 0 ? PowerMapping.SetPoints.First() : xValue == PowerMapping._maxIntensity ? last : null;
+                if (endpoint is null) PowerMapping.TryAdd(xValue, yValue);
+                else PowerMapping.Move(endpoint, xValue, yValue);
             }
         }
 
