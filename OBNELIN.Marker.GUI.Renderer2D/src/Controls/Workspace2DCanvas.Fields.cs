@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
@@ -38,7 +39,7 @@ internal partial class Workspace2DCanvas
     private readonly List<Rectangle> _tileUiElements = new();
     private readonly List<(dmat4 transform, Cuboid bound, bool pathWithError)> _tiles = new();
     private readonly HashSet<Guid> _warnedJobElements = new();
-    private readonly object _renderTasksLock = new();
+    private readonly SemaphoreSlim _renderTasksLock = new(1, 1);
     private readonly object _paintLock = new();
     private readonly object _tilesLock = new();
     private readonly object _clearChildrenLock = new();

@@ -104,10 +104,11 @@ internal partial class Workspace2DCanvas : BaseWorkspaceCanvas, IDisposable
     bool skipClean = false,
     bool suppressUi = false)
     {
-        // Render is not re-entrant: a call made while another render holds the lock returns at
-        // once without rendering, so a change requested during a render is dropped rather than
-        // queued. The lock is released only in the finally block at the end.
-        if (!Monitor.TryEnter(_renderTasksLock))
+        // Render is not re-entrant: a call made while another render holds the lock, even from
+        // the same thread, returns at once without rendering, so a change requested during a
+        // render is dropped rather than queued. The lock is released only in the finally block at
+        // the end, on whichever thread the render resumed.
+        if (!_renderTasksLock.Wait(0))
             return;
 
         try
@@ -606,7 +607,7 @@ internal partial class Workspace2DCanvas : BaseWorkspaceCanvas, IDisposable
         finally
         {
             // Always runs, so a failed pass never leaves the render lock held.
-            Monitor.Exit(_renderTasksLock);
+            _renderTasksLock.Release();
         }
     }
 }
