@@ -141,7 +141,8 @@ internal partial class Workspace2DCanvas : BaseWorkspaceCanvas, IDisposable
             // the cache. Only the list of panels rendered in this pass is reset.
             if (skipClean)
             {
-                _renderedJobElements.Clear();
+                lock (_renderedJobElementsLock)
+                    _renderedJobElements.Clear();
             }
             else
             {

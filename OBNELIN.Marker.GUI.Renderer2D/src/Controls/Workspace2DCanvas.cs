@@ -714,7 +714,8 @@ internal partial class Workspace2DCanvas : BaseWorkspaceCanvas, IDisposable
                 _renderedUiElements.Add(panel);
 
                 if (!processingHolder.IsTile)
-                    _renderedJobElements.Add(processingHolder);
+                    lock (_renderedJobElementsLock)
+                        _renderedJobElements.Add(processingHolder);
 
                 var mainJobElementIndex = MainWorkspaceViewModel.JobDefinition.JobElements.ToList().IndexOf(jobElementHolder);
                 var primarySecondaryText = mainJobElementIndex + 1 + ": " + jobElement.PluginMetadata.ShortLabel;
