@@ -275,9 +275,9 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Controls
 
             // Grid nodes are spaced about 10 mm apart and the count is rounded up to odd. For
             // example, a 100 mm range gives 10, which becomes 11 nodes and 10 cells.
-            int sizeX = (int)Math.Ceiling((zAxis.Maximum - zAxis.Minimum) / 10);
+            int sizeX = (int)Math.Ceiling((xAxis.Maximum - xAxis.Minimum) / 10);
             sizeX = sizeX % 2 == 0 ? sizeX + 1 : sizeX;
-            int sizeY = (int)Math.Ceiling((xAxis.Maximum - xAxis.Minimum) / 10);
+            int sizeY = (int)Math.Ceiling((zAxis.Maximum - zAxis.Minimum) / 10);
             sizeY = sizeY % 2 == 0 ? sizeY + 1 : sizeY;
 
             var grid2 = new SurfaceGridSeries3D(_chart.View3D, Axis3DBinding.Primary, Axis3DBinding.Primary, Axis3DBinding.Primary)
