@@ -1,6 +1,7 @@
 using GongSolutions.Wpf.DragDrop;
 using Prism.Events;
 using Prism.Mvvm;
+using OBNELIN.Marker.DependencyFactory;
 using OBNELIN.Marker.GUI.Common.Events;
 using OBNELIN.Marker.GUI.Common.JobItems;
 using OBNELIN.Marker.GUI.Events;
@@ -72,10 +73,12 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
             foreach (var commandVm in commandVMs)
             {
                 var pathVm = (PathViewModel)commandVm.Parent;
-                var cmd = commandVm.Item.VectorGraphicElement;
+                var oldCmd = commandVm.Item.VectorGraphicElement;
 
-                // The command is changed in place before being re-inserted, so the memento
-                // recorded just below wraps an object that is already flattened.
+                // A copy is flattened and inserted, so the original command, still held by the
+                // delete memento recorded just below, keeps its Z values for undo.
+                var cmd = InstanceResolver.Create<Func<Type, BaseMetafileCommand>>()(oldCmd.GetType()).CopyFrom(oldCmd);
+                cmd.SegmentEndPointPair = oldCmd.SegmentEndPointPair;
                 cmd.SetZCoordsToZero();
 
                 // The index is read before the delete and reused for the insert, so the
