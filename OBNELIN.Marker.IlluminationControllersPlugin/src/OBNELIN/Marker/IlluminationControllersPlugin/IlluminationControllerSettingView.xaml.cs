@@ -355,9 +355,7 @@ public partial class IlluminationControllerSettingView : BaseBindableView, IHelp
 		set
 		{
 			SetProperty(ref _brightness2, value, ca.cq.b());
-			// Writes the second brightness into the same Brightness field as the first one, while
-			// the controller receives it on its own register.
-			ChannelDataList[ChannelIndex].Brightness = _brightness2;
+			ChannelDataList[ChannelIndex].Brightness2 = _brightness2;
 			Controller.SetControllerValue(ChannelIndex, RegisterBrightness2, value, IsUploadBlocked);
 		}
 	}
