@@ -260,10 +260,10 @@ public class RingBuffer<T> : IDisposable
 
     public void Clear()
     {
-        // The write lock is taken before the read lock; any other code taking both must keep this
-        // order or risk deadlock.
-        lock (_writeLock) {
-            lock (_readLock) {
+        // The read lock is taken before the write lock, so writers go on while Clear waits for a
+        // reader that waits for items; any other code taking both must keep this order or risk deadlock.
+        lock (_readLock) {
+            lock (_writeLock) {
                 _head = 0;
                 _tail = 0;
             }
