@@ -4,6 +4,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Runtime.Serialization.Json;
 using System.Security.Cryptography;
@@ -750,13 +751,26 @@ namespace OBNELIN.SPICE3
                 try
                 {
                     _correction.Position = 0L;
-                    _header = (OpticalParameters)new BinaryFormatter().Deserialize(new MemoryStream(buffer, 0, separatorIndex));
+                    _header = (OpticalParameters)new BinaryFormatter { Binder = new HeaderBinder() }.Deserialize(new MemoryStream(buffer, 0, separatorIndex));
                     _header.ConfigVersion = new OpticalParameters().ConfigVersion;
                 }
                 catch (Exception)
                 {
                     throw exception;
                 }
+            }
+        }
+
+        /// <summary>
+        /// Binary headers hold OpticalParameters with its enums and points; any other type is refused.
+        /// </summary>
+        private sealed class HeaderBinder : SerializationBinder
+        {
+            private static readonly Type[] _headerTypes = { typeof(OpticalParameters), typeof(ScanHeadFormat), typeof(Axes), typeof(LAYERS), typeof(Point3D), typeof(Point4D) };
+
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                return _headerTypes.FirstOrDefault(type => type.FullName == typeName) ?? throw new SerializationException($"Type {typeName} is no part of a correction file header.");
             }
         }
 

@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.Serialization;
+using System.Runtime.Serialization.Formatters.Binary;
 using OBNELIN.SPICE3;
 using OBNELIN.SPICE3.Correction;
 using OBNELIN.SPICE3.Utils;
@@ -125,5 +127,43 @@ public class CorrectionFileTests : IDisposable
 
         var ex = Assert.Throws<FormatException>(() => _lib.OpenRead(path));
         Assert.Equal("No header found in correction file!", ex.Message);
+    }
+
+    [Serializable]
+    public class NotAHeader
+    {
+        public static bool Read;
+
+        [OnDeserialized]
+        void Done(StreamingContext context) => Read = true;
+    }
+
+    // Older files hold the header in binary form before the separator.
+    static void WriteBinaryHeader(string path, object header)
+    {
+        byte[] bytes = File.ReadAllBytes(path);
+        int separator = bytes.AsSpan().IndexOf(new byte[] { 198, 45, 234 });
+        var stream = new MemoryStream();
+        new BinaryFormatter().Serialize(stream, header);
+        stream.Write(bytes, separator, bytes.Length - separator);
+        File.WriteAllBytes(path, stream.ToArray());
+    }
+
+    [Fact]
+    public void BinaryHeaderIsReadAndNoOtherTypeInItsPlace()
+    {
+        string path = CreateFile(out var header, out var table);
+        WriteBinaryHeader(path, header);
+        using (var cf = _lib.OpenRead(path))
+        {
+            Assert.Equal(table, cf.Read(0).ToList());
+            Assert.Equal(header.FieldSize, cf.Header.FieldSize);
+            Assert.Equal(header.Hash, cf.Header.Hash);
+        }
+
+        WriteBinaryHeader(path, new NotAHeader());
+        // The JSON reader's error is reported.
+        Assert.ThrowsAny<System.Xml.XmlException>(() => _lib.OpenRead(path));
+        Assert.False(NotAHeader.Read);
     }
 }
