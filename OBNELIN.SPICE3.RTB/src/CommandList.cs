@@ -256,13 +256,24 @@ namespace OBNELIN.SPICE3.RTB {
       } catch (SerializationException) {
         //Perform Compatibility search only when Serialization was unsuccessful.
         using (FileStream fs = new FileStream(filePath, FileMode.Open, FileAccess.Read)) {
-          newList = (CommandList)(new BinaryFormatter().Deserialize(fs));
+          newList = (CommandList)(new BinaryFormatter { Binder = new ListBinder() }.Deserialize(fs));
         }
         foreach (Command cmd in newList)
           CommandValidator.ConvertAndValidate(cmd);
         newList.Store(filePath);
       }
       return newList;
+    }
+
+    /// <summary>
+    /// A binary list file holds the list, its commands and their codes; any other type is refused.
+    /// </summary>
+    private sealed class ListBinder : SerializationBinder {
+      private static readonly Type[] _listTypes = { typeof(CommandList), typeof(Command), typeof(CommandCode) };
+
+      public override Type BindToType(string assemblyName, string typeName) {
+        return Array.Find(_listTypes, type => type.FullName == typeName) ?? throw new SerializationException($"Type {typeName} is no part of a command list file.");
+      }
     }
 
 
