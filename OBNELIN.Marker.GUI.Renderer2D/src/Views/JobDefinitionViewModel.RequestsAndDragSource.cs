@@ -476,14 +476,15 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
                     // "rel" and "relative" are relative, ignoring case. "abs" and "absolute" pass
                     // IsValidMode and fall through to absolute.
                     bool relative = IsRelativeMode(mode);
+                    var given = (scaleX, scaleY, scaleZ, rotationX, rotationY, rotationZ, offsetX, offsetY, offsetZ);
                     
                     foreach (var jobElement in jobElements)
                     {
                         // In relative mode scale is multiplied and rotation and offset are added.
                         // For example, scaleX 2 on a current scale of 1.5 gives 3, and offsetX 5
-                        // on a current offset of 10 gives 15. The nullable is updated in place, so
-                        // with several matching elements the second one adds onto the first one's
-                        // result.
+                        // on a current offset of 10 gives 15. Each element starts again from the
+                        // given values, so several matching elements each get the same change.
+                        (scaleX, scaleY, scaleZ, rotationX, rotationY, rotationZ, offsetX, offsetY, offsetZ) = given;
                         if (relative)
                         {
                             if (scaleX.HasValue)
