@@ -220,10 +220,10 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
 
         private void OnFillingTemplateApplying((string path, bool overwriteSettings) properties)
         {
-            // Takes vector-graphic holders that are not layers, and also paths.
+            // Takes vector-graphic holders, layers and paths.
             var selectedItems = SelectedJobItems
-                .Where(x => (x is JobElementHolderViewModel jobElementHolderViewModel && jobElementHolderViewModel.JobElementHolder.JobElement is BaseMarkableVectorGraphic
-                             && x is not LayerViewModel) || x is PathViewModel)
+                .Where(x => (x is JobElementHolderViewModel jobElementHolderViewModel && jobElementHolderViewModel.JobElementHolder.JobElement is BaseMarkableVectorGraphic)
+                             || x is LayerViewModel || x is PathViewModel)
                 .ToList();
 
             // collect mementos for compound undo/redo
@@ -241,8 +241,6 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
                         memento = CreateJobElementFillingMemento(selectedItem.JobElementHolderViewModel.Item);
                         break;
 
-                    // Layers are filtered out above, so this branch never runs for the items
-                    // collected there.
                     case LayerViewModel layerViewModel:
                         vectorGraphicElement = layerViewModel.Item.VectorGraphicElement;
                         memento = CreateLayerFillingMemento(layerViewModel.Item);
