@@ -274,7 +274,7 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
 
         /// <summary>
         /// Edits laser-on commands in bulk. Selected holders, layers and paths are expanded to the
-        /// laser-on commands they contain. Commands selected directly are kept as they are.
+        /// laser-on commands they contain. Laser-on commands selected directly are kept as they are.
         /// </summary>
         private void ShowCommonLaserOnMetafileUI()
         {
@@ -303,10 +303,7 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
                     case PathViewModel pathViewModel:
                         selectedJobItems.AddRange(pathViewModel.MetafileCommands.Where(x => x.Item.VectorGraphicElement is LaserOnMetafileCommand));
                         break;
-                    case MetafileCommandViewModel:
-                        // A directly selected metafile command is added even if it is not a
-                        // laser-on command. The Apply loop casts every entry to
-                        // LaserOnMetafileCommandViewModel.
+                    case MetafileCommandViewModel commandViewModel when commandViewModel.Item.VectorGraphicElement is LaserOnMetafileCommand:
                         selectedJobItems.Add(regroupedItem);
                         break;
                 }
