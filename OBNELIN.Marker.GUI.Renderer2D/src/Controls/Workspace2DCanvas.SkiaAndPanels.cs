@@ -263,11 +263,12 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Controls
             // The thread dictionary is updated on the calling thread, while disposal and removal
             // from Children run on the UI dispatcher, because WPF elements can be touched only
             // there.
-            ProcessingThreadJobElementDictionaries[processingHolder.ThreadId]
-                .Remove(processingHolder.Id);
+            if (ProcessingThreadJobElementDictionaries.TryGetValue(processingHolder.ThreadId, out var threadJobElements))
+                threadJobElements.Remove(processingHolder.Id);
 
             Application.Current.Dispatcher.Invoke(() =>
             {
+                _jobElementMap.TryRemove(panel, out _);
                 panel.Dispose();
                 Children.Remove(panel);
             });
