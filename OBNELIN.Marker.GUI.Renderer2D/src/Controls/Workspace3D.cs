@@ -65,11 +65,11 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Controls
             switch (view)
             {
                 case CameraView.Top:
-                    _chart.View3D.Camera.SetEulerAngles(0, 0, 0);
+                    _chart.View3D.Camera.SetEulerAngles(90, 0, 0);
                     break;
 
                 case CameraView.Front:
-                    _chart.View3D.Camera.SetEulerAngles(90, 0, 0);
+                    _chart.View3D.Camera.SetEulerAngles(0, 0, 0);
                     break;
 
                 case CameraView.Bottom:
