@@ -88,9 +88,18 @@ internal partial class Workspace2DCanvas : BaseWorkspaceCanvas, IDisposable
         if (_aLayer is null || _adorner is null) return;
         _adorner.Redraw -= ResizeAdorner_Redraw;
         _aLayer.Remove(_adorner);
-        // The adorned element returns to the normal Z order and a locked panel gets the plain
-        // arrow cursor.
-        if (_adornedElement is not null) Panel.SetZIndex(_adornedElement, _zNormal);
+        ZoomViewer.PreviewMouseMove -= MouseMoveEventListener;
+        ZoomViewer.PreviewMouseDown -= MousePressEventListener;
+        ZoomViewer.PreviewMouseUp -= MouseReleaseEventListener;
+        // The adorned element loses the mouse handlers, returns to the normal Z order and a
+        // locked panel gets the plain arrow cursor.
+        if (_adornedElement is not null)
+        {
+            _adornedElement.PreviewMouseMove -= MouseMoveEventListener;
+            _adornedElement.PreviewMouseDown -= MousePressEventListener;
+            _adornedElement.PreviewMouseUp -= MouseReleaseEventListener;
+            Panel.SetZIndex(_adornedElement, _zNormal);
+        }
         _adorner.Dispose();
         if (_adornedElement is JobElementPanel panel)
         {
