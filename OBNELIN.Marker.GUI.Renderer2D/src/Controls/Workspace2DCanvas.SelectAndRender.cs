@@ -592,11 +592,6 @@ internal partial class Workspace2DCanvas : BaseWorkspaceCanvas, IDisposable
             System.Diagnostics.Debug.WriteLineIf(false, $"Leaving performing render, ID = {Environment.CurrentManagedThreadId}");
         }
 
-        catch (InvalidOperationException)
-        {
-
-        }
-
         catch (Exception ex)
         {
             System.Diagnostics.Debug.WriteLine(ex);
