@@ -117,6 +117,9 @@ internal partial class Workspace2DCanvas : BaseWorkspaceCanvas, IDisposable
             // A pass that ended with the sort leaves no semaphore; each pass counts its elements on a
             // new one.
             jobElementSemaphore ??= new SemaphoreSlim(0);
+            // Each pass starts with no element in process, so a later pass draws them again.
+            lock (_paintLock)
+                ProcessingJobElements.Clear();
             // Get all markable job elements
             var jobElements = jobElementHolders is null ? GetOnWorkspaceJobElements().Where(x => !ProcessingJobElements.Contains(x.jobElement.JobElementID)) : jobElementHolders.Select(x => (jobElementHolder: x, jobElement: x.JobElement));
             // A vector element is left out once its execution has moved past its iteration level.
@@ -201,8 +204,8 @@ internal partial class Workspace2DCanvas : BaseWorkspaceCanvas, IDisposable
                     : new dvec2(800d / _unifiedFieldSize.y);
                 var offsetCanvasCenter = _origin;
                 var offsetJobElement = vcTrafo.Column3.xyz.ToProjection(_projection) * scaleField * new dvec2(1d, -1d);
-                // The ID is added to ProcessingJobElements under the paint lock. A later render
-                // with no explicit holders skips any ID still in this set.
+                // The ID is added to ProcessingJobElements under the paint lock. The rest of this
+                // pass, with no explicit holders, skips any ID in this set.
                 lock (_paintLock)
                 {
                     ProcessingJobElements.Add(jobElement.JobElementID);
