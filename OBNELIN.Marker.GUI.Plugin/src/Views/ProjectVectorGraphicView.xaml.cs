@@ -49,7 +49,7 @@ namespace OBNELIN.Marker.GUI.Plugin.Views
             switch (view)
             {
                 case CameraView.Top:
-                    _chart.View3D.Camera.SetEulerAngles(0, 0, 0);
+                    _chart.View3D.Camera.SetEulerAngles(-90, 0, 0);
                     break;
                 case CameraView.Bottom:
                     _chart.View3D.Camera.SetEulerAngles(90, 0, 0);
@@ -64,7 +64,7 @@ namespace OBNELIN.Marker.GUI.Plugin.Views
                     _chart.View3D.Camera.SetEulerAngles(0, 180, 0);
                     break;
                 case CameraView.Front:
-                    _chart.View3D.Camera.SetEulerAngles(-90, 0, 0);
+                    _chart.View3D.Camera.SetEulerAngles(0, 0, 0);
                     break;
                 default:
                     throw new ArgumentException($"Unknown view: {view}.");
