@@ -106,9 +106,10 @@ namespace MultiPointEditor.Common
                 return _rows;
             }
             set {
-                // Scales the other value by new/old, multiplying first. Integer division
-                // truncates: 10 columns, 3 rows, rows set to 4 gives 40 / 3 = 13 columns.
-                if (IsRatioLocked && !_suspendUpdate)
+                // Scales the other value by new/old, multiplying first; an old 0 has no ratio to
+                // keep. Integer division truncates: 10 columns, 3 rows, rows set to 4 gives
+                // 40 / 3 = 13 columns.
+                if (IsRatioLocked && !_suspendUpdate && _rows != 0)
                 {
                     _suspendUpdate = true;
                     Columns = _columns * value / _rows;
@@ -124,7 +125,7 @@ namespace MultiPointEditor.Common
                 return _columns;
             }
             set {
-                if (IsRatioLocked && !_suspendUpdate)
+                if (IsRatioLocked && !_suspendUpdate && _columns != 0)
                 {
                     _suspendUpdate = true;
                     Rows = _rows * value / _columns;
