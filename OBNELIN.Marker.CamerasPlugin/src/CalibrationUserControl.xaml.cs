@@ -467,7 +467,7 @@ namespace OBNELIN.Marker.CamerasPlugin
 			{
 				has_one_calibration_been_finished = false;
 				Camera.HandleCalibration(new BasePluginCamera.HandleWavelengthCalibrationEventArgs() { IsPartOne = false });
-				Camera.CameraState = BasePluginCamera.State.CalibWaveLength1;
+				Camera.CameraState = BasePluginCamera.State.CalibWaveLength2;
 			}
 
 			// Only the Finish button named btnSendCameraDataToServer triggers the crop factor
