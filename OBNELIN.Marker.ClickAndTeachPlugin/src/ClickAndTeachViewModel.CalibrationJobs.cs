@@ -500,7 +500,9 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
             }
 
             // Without a view model the algorithm runs on a background thread, and the wait cursor
-            // is shown. With one it runs synchronously on the caller's thread.
+            // is shown; its result is then left to the live view tick. With one it runs
+            // synchronously on the caller's thread.
+            _isAutoCalibrationNotAwaited = clickAndTeachViewModel == null;
             if (clickAndTeachViewModel == null)
             {
                 // Holding left Shift when the calibration starts makes it save the pictures.
