@@ -244,9 +244,8 @@ namespace OBNELIN.Marker.ClickAndTeachPlugin
             // The histogram is always computed on a grey copy, so colour input is accepted.
             var channels = new int[1] { 0 };               // only one channel, mono image
             var hBins = new int[] { histogrmmSize };
-            // The range upper bound equals the bin count, so each bin is one grey level only when
-            // the size is 256.
-            var histRange = new float[] { 0, histogrmmSize };           // pixel value range
+            // The range covers all 8-bit grey levels, so with 64 bins each bin holds four levels.
+            var histRange = new float[] { 0, 256 };           // pixel value range
 
             var accumulate = false;                            // clear internal buffer before calculation
             var hist = new Mat();
