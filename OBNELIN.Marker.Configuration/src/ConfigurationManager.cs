@@ -5,6 +5,7 @@ using System.Security.AccessControl;
 using System.Security.Principal;
 using System.Text;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using OBNELIN.Marker.Common;
 using OBNELIN.Marker.DependencyFactory;
 using System;
@@ -232,7 +233,7 @@ namespace OBNELIN.Marker.Configuration
                     string json = JsonConvert.SerializeObject(configuration, Formatting.Indented, _jsonConverters);
                     using (var stream = new FileStream(fi.FullName, FileMode.Create)) {
                         using (var writer = new StreamWriter(stream, Encoding.UTF8, 1024, true)) {
-                            writer.Write(json.Replace(@"\\", @"\"));
+                            writer.Write(json);
                         }
                     }
                 }
@@ -328,7 +329,7 @@ namespace OBNELIN.Marker.Configuration
 
             lock (_fileConfigLock) {
                 _configurationMap[(configurationName, configurationLevel)] = configuration;
-                File.WriteAllText(configurationFullPath, json.Replace(@"\\", @"\"));
+                File.WriteAllText(configurationFullPath, json);
             }
         }
 
@@ -357,7 +358,14 @@ namespace OBNELIN.Marker.Configuration
         {
             try {
                 var json = File.ReadAllText(configurationFullPath); 
-                json = json.Replace(@"\", @"\\");  
+                // Files written with collapsed backslashes (C:\data) are no valid JSON; only for them
+                // is every backslash doubled before parsing, as such files were always read.
+                try {
+                    JToken.Parse(json);
+                }
+                catch (JsonReaderException) {
+                    json = json.Replace(@"\", @"\\");
+                }
                 var result = JsonConvert.DeserializeObject<T>(json,jsonSerializerSettings ?? new JsonSerializerSettings
                 {
                     PreserveReferencesHandling = PreserveReferencesHandling.None,

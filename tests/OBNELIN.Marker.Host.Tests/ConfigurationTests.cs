@@ -64,6 +64,19 @@ namespace OBNELIN.Marker.Host.Tests
             Assert.Null(reloaded.LoadConfiguration<SharedConfiguration>("Other", ConfigurationLevel.User));
         }
 
+        // Files of earlier saves hold paths with single backslashes and still load.
+        [Fact]
+        public void QuotesNewlinesAndTabsAreSavedAndLoadedUnchanged()
+        {
+            var manager = NewManagerWithFolders();
+            manager.SaveConfiguration(new SharedConfiguration { LastUsedBitmapPath = "C:\\logo \"A\"\n\t.bmp" }, "Shared", ConfigurationLevel.User);
+            File.WriteAllText(Path.Combine(manager.UserDirectory, manager.ConfigurationDirectory, "Old.json"), "{ \"LastUsedBitmapPath\": \"C:\\data\\logo.bmp\" }");
+
+            var reloaded = NewManager();
+            Assert.Equal("C:\\logo \"A\"\n\t.bmp", reloaded.LoadConfiguration<SharedConfiguration>("Shared", ConfigurationLevel.User)?.LastUsedBitmapPath);
+            Assert.Equal("C:\\data\\logo.bmp", reloaded.LoadConfiguration<SharedConfiguration>("Old", ConfigurationLevel.User)?.LastUsedBitmapPath);
+        }
+
         [Fact]
         public void SavingKeepsTheFormerFileInTheArchive()
         {
