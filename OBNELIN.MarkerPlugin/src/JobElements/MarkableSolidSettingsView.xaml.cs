@@ -129,13 +129,13 @@ namespace OBNELIN.MarkerPlugin.JobElements
 
         /// <summary>
         /// Each entry pairs a display name with its size in µm; for example, 1 in = 25.4 mm = 25400
-        /// µm is stored here as 2540.0.
+        /// µm is stored here as 25400.0.
         /// </summary>
         public List<Tuple<string, double>> Units { get; } = new List<Tuple<string, double>>(3)
         {
             Tuple.Create("µm", 1.0),
             Tuple.Create("mm", 1000.0),
-            Tuple.Create("in", 2540.0),
+            Tuple.Create("in", 25400.0),
         };
 
         public bool FlipHorizontally
