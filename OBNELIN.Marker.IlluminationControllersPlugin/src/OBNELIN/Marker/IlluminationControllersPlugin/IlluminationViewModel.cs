@@ -90,11 +90,10 @@ namespace OBNELIN.Marker.IlluminationControllersPlugin
                 if (!string.IsNullOrEmpty(key))
                 {
                     // Passing false reuses the cached channel copies for this key when they exist.
-                    // This must run before the preset lookup below, because it is what creates the
-                    // DevicePresetPerChannel entry on first selection.
                     SelectedDevice_Connected(SelectedDevice, false);//just to initialize array and prest list
-                    // select that device list
-                    PresetValuesPerChannel = new ObservableCollection<PresetValuesPerChannel>(DevicePresetPerChannel[key]);
+                    // All devices share one saved preset list, so it is read again here and not
+                    // taken from the copy cached at this device's first selection.
+                    PresetValuesPerChannel = new ObservableCollection<PresetValuesPerChannel>(SelectPresents(key));
 
                     //attach events
                     this.selectedDevice.Connected += this.SelectedDevice_Connected;
