@@ -60,7 +60,7 @@ namespace OBNELIN.MarkerPlugin.JobElements
             this._importSettings = new SolidImportSettings
             {
                 ScaleSize = shouldScaleToSize ? pluginConfiguration.Solid.ScaleSize : (double?)null,
-                UnitScale = shouldScaleToSize ? 1.0 : pluginConfiguration.Solid.UnitScale * pluginConfiguration.VectorGraphic.Unit,
+                UnitScale = shouldScaleToSize ? 1.0 : pluginConfiguration.Solid.UnitScale * pluginConfiguration.Solid.Unit,
                 Center = pluginConfiguration.Solid.Center,
                 ZAlignment = pluginConfiguration.Solid.ZAlignment,
                 ZReference = pluginConfiguration.Solid.ZReference,
