@@ -3,6 +3,7 @@ using Prism.Events;
 using Prism.Mvvm;
 using Prism.Services.Dialogs;
 using OBNELIN.Marker.Device;
+using OBNELIN.Marker.GUI.Common;
 using OBNELIN.Marker.GUI.Common.Interactivity;
 using OBNELIN.Marker.GUI.Common.Properties;
 using OBNELIN.Marker.GUI.Events;
@@ -459,9 +460,12 @@ namespace OBNELIN.Marker.IlluminationControllersPlugin
                 {
                     if (this.PresetValuesPerChannel.Any(i=>i.Name == headerName))
                     {
+                        var isOverwriteConfirmed = false;
                         this.dialogService.ShowSimpleDialog("GeneralDialog", GUIResources.Confirmation, string.Format(IlluminationResource.PanelMessageOverride, headerName), res =>
                         {
+                            isOverwriteConfirmed = res.IsOk();
                         }, ConfirmationType.YesNo);
+                        if (!isOverwriteConfirmed) return;
                     }
 
                     PresetCreate(headerName);
