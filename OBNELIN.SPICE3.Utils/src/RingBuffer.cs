@@ -222,16 +222,16 @@ public class RingBuffer<T> : IDisposable
         if( offset + count > sourceArray.Length )
             throw new IndexOutOfRangeException("Source array was not long enough.");
 
-        // More data than fits writes as much as fits and then throws, so the caller cannot tell
-        // how many items were kept.
-        if(count>Available)
-        {
-            Write(sourceArray, offset, Available);
-            throw new IndexOutOfRangeException("Buffer is full!");
-        }
-
         lock( _writeLock )
         {
+            // More data than fits writes as much as fits and then throws, so the caller cannot tell
+            // how many items were kept.
+            if(count>Available)
+            {
+                Write(sourceArray, offset, Available);
+                throw new IndexOutOfRangeException("Buffer is full!");
+            }
+
             int head = (_head + count) % _buffer.Length;
             // Copies up to the array end first, then the wrapped rest. Example: length 8, head 6,
             // count 4 gives 2 items at 6..7, then 2 at 0..1, and the new head is 2.
