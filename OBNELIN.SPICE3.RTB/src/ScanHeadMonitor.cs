@@ -80,7 +80,7 @@ internal class ScanHeadMonitor
             // itself. More than 2 heads or 4 set axes throws here, and the outer catch then
             // switches the system into ERROR.
             var retCount = new int[2, 4]; // max. 2 heads, max. 4 axes
-            var communicationErrorCount = 0;
+            var communicationErrorCount = new int[2];
             var cmdData = new uint[1];
 
             while (_monitoringActive && !OperatingStateManager.Instance.HasScannerError)
@@ -121,9 +121,9 @@ internal class ScanHeadMonitor
                         {
                             var ret = EnhancedProtocol.Instance.Transceive(head, axes, cmdData,
                                 _transceiveTimeout);
-                            // One counter is shared by all heads, so any successful transceive on
-                            // any head clears earlier failures.
-                            communicationErrorCount = 0;
+                            // Each head has its own counter, so a working head does not clear the
+                            // failures of another.
+                            communicationErrorCount[head] = 0;
                             for (var a = 0; a < ax; a++)
                             {
                                 // Stops mid-reply once monitoring is disabled, so no error is
@@ -175,13 +175,13 @@ internal class ScanHeadMonitor
                             // Communication failures use a strict greater-than, so one more is
                             // needed than for bad readings: with 3, the fourth failed transceive
                             // in a row triggers the error.
-                            if (++communicationErrorCount > monitoringConfig.MinConsecutiveErrors)
+                            if (++communicationErrorCount[head] > monitoringConfig.MinConsecutiveErrors)
                             {
                                 log.Error(ein, string.Format(
                                     "Communication error when monitoring the scanhead status. " +
-                                    "Communication failed for {0} consecutive calls.", communicationErrorCount));
+                                    "Communication failed for {0} consecutive calls.", communicationErrorCount[head]));
 
-                                communicationErrorCount = 0;
+                                communicationErrorCount[head] = 0;
 
                                 EngineSysOperations.Instance.TriggerScannerError();
 
