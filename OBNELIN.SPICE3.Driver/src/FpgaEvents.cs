@@ -268,24 +268,25 @@ namespace OBNELIN.SPICE3.Driver
         {
             _callback = callback;
             // Started at raised priority so interrupts are drained promptly; the thread is a
-            // foreground thread, so it keeps the process alive until Dispose returns.
+            // background thread, so a read that no event ends does not keep the process alive.
             _eventThread = new Thread(ThreadRun)
             {
                 Name = "FPGA Event Handler",
-                Priority = ThreadPriority.AboveNormal
+                Priority = ThreadPriority.AboveNormal,
+                IsBackground = true
             };
             _eventThread.Start();
         }
 
         #region Implementation of IDisposable
         /// <summary>
-        /// Join waits for the blocking read to return, so Dispose does not finish until one more
-        /// hardware event arrives.
+        /// Join waits at most a second for the blocking read to return, so Dispose also finishes
+        /// when no further hardware event arrives.
         /// </summary>
         public void Dispose()
         {
             _shouldStop = true;
-            _eventThread.Join();
+            _eventThread.Join(1000);
         }
         #endregion
     }
