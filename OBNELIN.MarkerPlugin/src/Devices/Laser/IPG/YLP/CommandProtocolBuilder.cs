@@ -32,7 +32,7 @@ public class CommandProtocolBuilder
         if (isNew) ResetStreamCommandProtocol();
 
         //Due to how the serial port is read, its initial read is missing the first character which is a $;
-        _remainingString = "$" + Encoding.ASCII.GetString(bytes);
+        _remainingString = (isNew ? "$" : "") + Encoding.ASCII.GetString(bytes);
 
         while (!string.IsNullOrEmpty(_remainingString))
             _currentProcess();
