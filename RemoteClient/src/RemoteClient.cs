@@ -220,6 +220,7 @@ namespace RemoteClient
             if (RemoteCommand.IsDisConnect)
             {
                 Disconnect();
+                _socket?.Close();
                 _socket = null;
                 _isConnected = false;
                 return true;
@@ -291,6 +292,9 @@ namespace RemoteClient
                 IPEndPoint endPoint = new IPEndPoint(ipAddress, port);
                 Console.WriteLine($"Trying to connect with port {port} on IP Address {ipAddress} ...");
 
+                // A socket left from an earlier connection is closed, which ends its receive task.
+                _socket?.Close();
+
                 Socket socket = new Socket(ipAddress.AddressFamily, SocketType.Stream, ProtocolType.Tcp)
                 {
                     ReceiveBufferSize = _bufferSize,
@@ -304,12 +308,11 @@ namespace RemoteClient
                     _socket = socket;
                     WriteColoredLine($"Socket connected to {socket.RemoteEndPoint}", ConsoleColor.Green);
                     Console.Title = $"Connected to {socket.RemoteEndPoint}";
-                    // The receive task starts only after _socket is assigned, because
-                    // ReceiveChannel reads _socket directly.
+                    // The receive task reads only this socket, never one of a later connection.
                     _isConnected = true; // mark as connected
 
                     // start receive loop
-                    Task.Factory.StartNew(ReceiveChannel);
+                    Task.Factory.StartNew(() => ReceiveChannel(socket));
                 }
                 catch (Exception e)
                 {
@@ -380,6 +383,9 @@ namespace RemoteClient
                 _stopwatch.Reset();
                 _stopwatch.Start();
 
+                // A reply that came after an earlier wait timed out must not end this wait.
+                _dataReceivedEvent.Reset();
+
                 // Send one line with one command to the remote device.
                 _socket.Send(bytes);
 
@@ -389,8 +395,7 @@ namespace RemoteClient
                 if (!_dataReceivedEvent.WaitOne(_timeout))
                 {
                     WriteColoredLine("Timed out waiting for response.", ConsoleColor.Red);
-                    // A later "connect" will then open a second socket while the old receive task
-                    // is still running.
+                    // A later "connect" closes this socket, which ends its receive task.
                     _isConnected = false;
                 }
             }
@@ -404,14 +409,14 @@ namespace RemoteClient
         /// <summary>
         /// Async handling of the data received by the socket
         /// </summary>
-        private void ReceiveChannel()
+        private void ReceiveChannel(Socket socket)
         {
             while (true)
             {
                 byte[] bytes = new byte[_bufferSize];
 
                 // Receive the response from the remote device, blocks until data available.
-                int bytesRec = _socket.Receive(bytes);
+                int bytesRec = socket.Receive(bytes);
 
                 string readString = Encoding.UTF8.GetString(bytes, 0, bytesRec);
 
