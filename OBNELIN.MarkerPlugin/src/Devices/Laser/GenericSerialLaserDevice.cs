@@ -149,7 +149,7 @@ namespace OBNELIN.MarkerPlugin.Devices.Laser
           switch (type)
           {
             case ChainableFeatureType.LaserPower:
-              this.SetPowerScaleMultiplier(value.LaserPower);
+              ExecuteCommand(PowerCommand?.Invoke(value.LaserPower));
               break;
             case ChainableFeatureType.LaserPulseRepetition:
               this.SetPulseRepetition(value.LaserPulseRepetition);
