@@ -341,9 +341,9 @@ namespace OBNELIN.MarkerPlugin.Devices.Laser.NLight
                     }
                 }
             });
-            // Arming waits 20500 ms. Disarming waits 3200 ms with DisarmToOffState and 17300 ms
-            // without it. A timeout throws only when arming.
-            var completed = task.Wait(TimeSpan.FromMilliseconds((enable ? 20500 : DisarmToOffState ? 3200 : 17300) * _waitMultiplier));
+            // Arming waits 20500 ms. Disarming waits 17300 ms, and with DisarmToOffState 3200 ms
+            // more for the drop to Off, 20500 ms in all. A timeout throws only when arming.
+            var completed = task.Wait(TimeSpan.FromMilliseconds((enable ? 20500 : DisarmToOffState ? 17300 + 3200 : 17300) * _waitMultiplier));
             if (enable && !completed)
                 throw new ApplicationException((DeviceState == DeviceStateType.Error ? "Laser alarm detected.\n" : string.Empty) + "Device " + PluginMetadata.ShortLabel + " cannot finish its arming state changes.");
         }
