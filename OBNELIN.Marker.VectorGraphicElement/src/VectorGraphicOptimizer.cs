@@ -2310,14 +2310,13 @@ namespace OBNELIN.Marker.VectorGraphicElement
             if(layers.Count < 2) return;
 
             var labelMap = new Dictionary<string,VectorGraphicLayer>();
-            // A layer with ShouldMark is required, because marking.Label is read right away. The
-            // first marking layer and the first contour layer are the targets that the others
-            // merge into.
+            // The first marking layer and the first contour layer are the targets that the others
+            // merge into; either may be missing.
             var marking = layers.FirstOrDefault(x => x.VectorGraphicElementMarkerProfile.ShouldMark);
             var contour = layers.FirstOrDefault(x => !x.VectorGraphicElementMarkerProfile.ShouldMark);
             // A marking layer without a label is stored under "Combined layer" in the name map.
-            var name = marking.Label ?? "Combined layer";
-            labelMap[name] = marking;
+            var name = marking?.Label ?? "Combined layer";
+            if(marking != null) labelMap[name] = marking;
 
             for(int i = 1; i < layers.Count; i++)
             {

@@ -57,6 +57,22 @@ namespace OBNELIN.Marker.VectorGraphicElement.Tests
             Assert.StartsWith("Error creating barcode:", exception.Message);
         }
 
+        [Fact]
+        public void JoiningLayersOfWhichNoneIsMarkedMovesAllPathsIntoTheFirstLayer()
+        {
+            var engine = Engine();
+            for (var i = 0; i < 2; i++)
+            {
+                var layer = engine.AddLayer();
+                layer.VectorGraphicElementMarkerProfile.ShouldMark = false;
+                layer.AddPath(new dvec3(i, 0, 0));
+            }
+
+            engine.JoinLayers(false);
+
+            Assert.Equal(2, engine.Layers.Single().Paths.Count);
+        }
+
         // The importers' jobs: each imported shape gets a pen of a WPF colour (MarkerPen), so the
         // imports can't run under Mono; a refused file stops before.
 
