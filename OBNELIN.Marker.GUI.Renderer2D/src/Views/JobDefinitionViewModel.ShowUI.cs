@@ -144,7 +144,7 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
                 BaseJobElement clonedJobElement = clonedJobElementHolder.JobElement;
 
                 // Update property mask
-                PropertyMask? commonMask = null;
+                PropertyMask? commonMask = new();
 
                 // True when every selected item is the first item's type or derives from it.
                 // Otherwise the mask starts empty, so only the base properties are compared.
@@ -182,8 +182,8 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
                 // is not a markable mask. Only the shared settings stay editable then.
                 if (!hasCommonType || commonMask is not MarkableJobElementMask)
                 {
-                    JobElementSettingsHolderView customSettingsView = (JobElementSettingsHolderView)ui.CustomSettingsView;
-                    customSettingsView.SettingsView = null;
+                    if (ui.CustomSettingsView is JobElementSettingsHolderView customSettingsView)
+                        customSettingsView.SettingsView = null;
                 }
 
                 if (clonedJobElement is BaseMarkableJobElement)
@@ -206,18 +206,20 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
                 // graphic.
                 if (selectedJobItems.Any(x => x.JobElementHolderViewModel.JobElementHolder.JobElement is not BaseMarkableVectorGraphic {IsFillable: true}))
                 {
-                    JobElementSettingsHolderView customSettingsView = (JobElementSettingsHolderView)ui.CustomSettingsView;
-                    customSettingsView.IsFillable = false;
+                    if (ui.CustomSettingsView is JobElementSettingsHolderView customSettingsView)
+                        customSettingsView.IsFillable = false;
 
-                    var sharedSettingView = (SharedMarkableJobElementSettingsView)((SharedJobElementSettingsView)ui.SharedSettingsView).SharedSettingsView;
-                    sharedSettingView.HasFilling = false;
-                    sharedSettingView.IsFillable = false;
-                    sharedSettingView.SupportIterationLevel = false;
+                    if (((SharedJobElementSettingsView)ui.SharedSettingsView).SharedSettingsView is SharedMarkableJobElementSettingsView sharedSettingView)
+                    {
+                        sharedSettingView.HasFilling = false;
+                        sharedSettingView.IsFillable = false;
+                        sharedSettingView.SupportIterationLevel = false;
+                    }
                 }
                 if (selectedJobItems.Any(x => x.JobElementHolderViewModel.JobElementHolder.JobElement is not BaseMarkableJobElement{ SupportIterationLevel: true }))
                 {
-                    var sharedSettingView = (SharedMarkableJobElementSettingsView)((SharedJobElementSettingsView)ui.SharedSettingsView).SharedSettingsView;
-                    sharedSettingView.SupportIterationLevel = false;
+                    if (((SharedJobElementSettingsView)ui.SharedSettingsView).SharedSettingsView is SharedMarkableJobElementSettingsView sharedSettingView)
+                        sharedSettingView.SupportIterationLevel = false;
                 }
 
                 List<ConfirmationAction> actions = new(3)
