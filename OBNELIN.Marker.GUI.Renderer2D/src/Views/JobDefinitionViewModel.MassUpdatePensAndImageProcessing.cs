@@ -283,7 +283,7 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
             switch (jobItemViewModel)
             {
                 case JobElementHolderViewModel jobElementHolderViewModel:
-                    ((BaseMarkableVectorGraphic)jobElementHolderViewModel.Item.VectorGraphicElement.JobElement).PenNumber = newPenNumber;
+                    ((BaseMarkableJobElement)jobElementHolderViewModel.Item.VectorGraphicElement.JobElement).PenNumber = newPenNumber;
                     break;
                 case LayerViewModel layerViewModel:
                     layerViewModel.Item.VectorGraphicElement.PenNumber = newPenNumber;
