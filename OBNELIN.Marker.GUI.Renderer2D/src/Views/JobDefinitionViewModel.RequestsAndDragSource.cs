@@ -71,6 +71,8 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
         {
             string error = null;
             JobDefinition job = _jobDefinitionService.ActiveJobDefinition;
+            if (job == null)
+                return errorHeader + ": No active job available.";
             var jobElementHolder = job.JobElements.FirstOrDefault(x => x.JobElement.PluginMetadata.ShortLabel == jobElementLabel);
             JobElementHolder jobElement = jobElementHolder;
             if (jobElement == null)
@@ -244,8 +246,8 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
 
         /// <summary>
         /// Sets pen properties on the active job's pen set from name/value pairs. E1 means no
-        /// pairs, E4 means no pen number and E2 means a non-integer pen number. Otherwise the pen
-        /// set refresh event is published and OK is sent.
+        /// pairs, E4 means no pen number, E2 means a non-integer pen number and E0 means no active
+        /// job. Otherwise the pen set refresh event is published and OK is sent.
         /// </summary>
         private void OnSetPenEvent((string penNumber, (string element, string property, string value)[] keyValues, Action<string> reply) tuple)
         {
@@ -266,6 +268,12 @@ namespace OBNELIN.Marker.GUI.Renderer2D.Views
             if (!int.TryParse(tuple.penNumber, out int number))
             {
                 tuple.reply("E2");
+                return;
+            }
+
+            if (job == null)
+            {
+                tuple.reply("E0");
                 return;
             }
 
