@@ -661,7 +661,7 @@ namespace OBNELIN.SPICE3.RTB
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         internal void CalculateSingleAxisMove(MotorAxis axis, double userTarget, bool isRelative, out double dt, out double distance, out double minVelocity, out double velocity, out double acceleration)
         {
-            getMovement(out var movement, axis, userTarget, isRelative);
+            getMovement(out var movement, axis, userTarget, isRelative, updateCache: false);
             calculateSingleAxisMove(movement, out dt, out distance, out minVelocity, out velocity, out acceleration);
         }
 
@@ -715,29 +715,29 @@ namespace OBNELIN.SPICE3.RTB
         internal void CalculateCoordinatedMove(Point4D userTarget, int axisCount, bool relative, out double dt, out Point4D deltas, out double minVelocity, out Point4D velocities, out Point4D accelerations)
         {
             var movements = new Movement[axisCount];
-            getMovements(movements, userTarget, axisCount, relative);
+            getMovements(movements, userTarget, axisCount, relative, updateCache: false);
             calculateCoordinatedMove(movements, out dt, out deltas, out minVelocity, out velocities, out accelerations);
         }
 
-        private bool getMovement(out Movement movement, MotorAxis axis, double userTarget, bool isRelative, bool checkSoftLimit = true, bool throwException = true)
+        private bool getMovement(out Movement movement, MotorAxis axis, double userTarget, bool isRelative, bool checkSoftLimit = true, bool throwException = true, bool updateCache = true)
         {
             movement = fromUserTarget(axis, userTarget, isRelative, getHardwarePosition(axis));
             bool withinLimits = !checkSoftLimit || this.checkSoftLimit(ref movement, throwException);
             // The cache takes the planned end position, not a reading, so later relative moves
-            // chain from it. The validity flag is left unchanged, and this also runs for
-            // calculation-only calls.
-            _cachedHardwarePosition[(int)axis] = movement.End;
+            // chain from it. The validity flag is left unchanged, and calculation-only calls,
+            // which move nothing, leave the cache as it is.
+            if (updateCache) _cachedHardwarePosition[(int)axis] = movement.End;
             return withinLimits;
         }
 
-        private bool getMovements(Movement[] movements, Point4D userTarget, int axisCount, bool isRelative, bool checkSoftLimit = true, bool throwException = true)
+        private bool getMovements(Movement[] movements, Point4D userTarget, int axisCount, bool isRelative, bool checkSoftLimit = true, bool throwException = true, bool updateCache = true)
         {
             bool withinLimits = true;
             for (int i = 0; i < axisCount; ++i)
             {
                 // Every axis is checked even after a failure. When throwException is set, the
                 // first out-of-limit axis throws and stops the loop.
-                bool wl = getMovement(out movements[i], (MotorAxis)i, userTarget[i], isRelative, checkSoftLimit, throwException);
+                bool wl = getMovement(out movements[i], (MotorAxis)i, userTarget[i], isRelative, checkSoftLimit, throwException, updateCache);
                 withinLimits &= wl;
             }
             return withinLimits;
@@ -857,6 +857,7 @@ namespace OBNELIN.SPICE3.RTB
         public void Stop(MotorAxis axis)
         {
             log.Info("Stopping axis {0}...", axis);
+            InvalidatePositionCache(axis);
             MotorSysOperations.Instance.Stop(axis);
         }
         
